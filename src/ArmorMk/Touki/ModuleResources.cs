@@ -1,0 +1,16 @@
+using System.IO;
+using System.Reflection;
+using PRIRONOR.Embedded;
+
+namespace PRIRONOR.ArmorMk.Touki
+{
+    internal static class ModuleResources
+    {
+        /// <summary>
+        /// Resource names are looked up under this module prefix first, then bare.
+        /// </summary>
+        internal const string Prefix = "MT.ArmorMk.Touki/";
+        internal static Stream Open(Assembly assembly, string name) { return Resources.Open(assembly, name, Prefix); }
+        internal static string[] Names(Assembly assembly) { return Resources.Names(assembly, Prefix); }
+    }
+}

@@ -1,0 +1,9 @@
+namespace PRIRONOR.Companions.Backpack
+{
+    internal enum ArmorWeight
+    {
+        Heavy,
+        Medium,
+        Mage
+    }
+}

@@ -1,0 +1,10 @@
+namespace PRIRONOR.Companions.Orders
+{
+    internal enum CombatPosture
+    {
+        Melee,
+        Vanguard,
+        Ranged,
+        Support
+    }
+}

@@ -1,0 +1,8 @@
+namespace PRIRONOR.Companions.Orders
+{
+    internal enum ExplorerMode
+    {
+        Follow,
+        Reconnaissance
+    }
+}

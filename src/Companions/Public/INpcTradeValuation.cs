@@ -1,0 +1,7 @@
+namespace PRIRONOR.Companions.Public
+{
+    public interface INpcTradeValuation
+    {
+        float Value(string prefab, int quality);
+    }
+}

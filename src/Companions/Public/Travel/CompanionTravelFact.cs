@@ -1,0 +1,8 @@
+namespace PRIRONOR.Companions.Public.Travel
+{
+    public enum CompanionTravelFact
+    {
+        BackHome,
+        GuideDied
+    }
+}

@@ -1,0 +1,11 @@
+namespace PRIRONOR.Companions.Travel
+{
+    public enum GuideOrder
+    {
+        Go,
+        Wait,
+        Return,
+        Farewell,
+        Identified
+    }
+}

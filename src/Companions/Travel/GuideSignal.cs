@@ -1,0 +1,28 @@
+using HarmonyLib;
+using PRIRONOR.Companions.Collection;
+using PRIRONOR.Eyes.Identification;
+using PRIRONOR.Foundation.Fx;
+using PRIRONOR.Foundation.Public.Npc;
+using PRIRONOR.Foundation.SaveTransfer;
+using PRIRONOR.Foundation.Web;
+using UnityEngine;
+using ValheimAi = PRIRONOR.Foundation.Public.Npc.ValheimAi;
+
+namespace PRIRONOR.Companions.Travel
+{
+    /// <summary>
+    /// Signals a guide shows the party; None means no signal.
+    /// </summary>
+    public enum GuideSignal
+    {
+        None,
+        Direction,
+        Stop,
+        Regroup,
+        Danger,
+        Found,
+        Farewell,
+        NeedBoat,
+        Swim
+    }
+}

@@ -1,0 +1,23 @@
+using HarmonyLib;
+using Jotunn.Managers;
+using PRIRONOR.Foundation.Diagnostics;
+using PRIRONOR.Foundation.Localization;
+using PRIRONOR.Foundation.Public.Equipment;
+using PRIRONOR.Foundation.Public.Focus;
+using PRIRONOR.Foundation.Public.Journal;
+using PRIRONOR.Foundation.Public.Mutations;
+using PRIRONOR.Foundation.Public.Presence;
+using UnityEngine;
+
+namespace PRIRONOR.Foundation.Focus
+{
+    /// <summary>
+    /// Entered and exited around a focused window's input capture; calls should come in matched
+    /// pairs.
+    /// </summary>
+    internal interface IFocusInputGate
+    {
+        void Enter();
+        void Exit();
+    }
+}

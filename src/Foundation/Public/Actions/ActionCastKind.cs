@@ -1,0 +1,12 @@
+namespace PRIRONOR.Foundation.Public.Actions
+{
+    public enum ActionCastKind
+    {
+        Unspecified,
+        Instant,
+        Channeled,
+        Sustained,
+        Posture,
+        PreparedAttack
+    }
+}

@@ -1,0 +1,10 @@
+namespace PRIRONOR.Foundation.Public.Actions
+{
+    public enum ActionCastPhase
+    {
+        None,
+        Reciting,
+        Charging,
+        Sustaining
+    }
+}

@@ -1,0 +1,8 @@
+namespace PRIRONOR.Foundation.Public.Actions
+{
+    public enum ActionInvocationSource
+    {
+        Hotbar,
+        Wheel
+    }
+}

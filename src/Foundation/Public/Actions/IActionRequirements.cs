@@ -1,0 +1,7 @@
+namespace PRIRONOR.Foundation.Public.Actions
+{
+    public interface IActionRequirements
+    {
+        string GetRequirementText(string actionId);
+    }
+}

@@ -1,0 +1,7 @@
+namespace PRIRONOR.Foundation.Public.Combat
+{
+    public interface IWeaponEmpowermentProvider
+    {
+        bool IsActive(long playerId);
+    }
+}

@@ -1,0 +1,12 @@
+namespace PRIRONOR.Foundation.Public.Focus
+{
+    public enum FocusCloseReason
+    {
+        Escape,
+        UserDismissed,
+        PlayerDeath,
+        CharacterChanged,
+        WorldExit,
+        PluginDisabled
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace PRIRONOR.Foundation.Public.Focus
+{
+    public interface IFocusToken : IDisposable
+    {
+        bool IsActive { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace PRIRONOR.Foundation.Public.Focus
+{
+    public interface IModWindow
+    {
+        void Close(FocusCloseReason reason);
+    }
+}

@@ -1,0 +1,10 @@
+using System.Collections.Generic;
+
+namespace PRIRONOR.Foundation.Public.Journal
+{
+    public interface IJournalIconTabsContext
+    {
+        int DrawIconTabs(IReadOnlyList<string> labels,
+            IReadOnlyList<string> loadouts, int selected);
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace PRIRONOR.Foundation.Public.Journal
+{
+    public interface IJournalPageChangeSource
+    {
+        event Action PagesChanged;
+    }
+}

@@ -1,0 +1,15 @@
+using System;
+using Jotunn.Managers;
+using PRIRONOR.Foundation.Diagnostics;
+using PRIRONOR.Foundation.Modding;
+using PRIRONOR.Foundation.Public.Equipment;
+using PRIRONOR.Foundation.Public.Focus;
+
+namespace PRIRONOR.Foundation.Public.Journal
+{
+    public interface IJournalPageRegistration : IDisposable
+    {
+        string ProviderId { get; }
+        bool IsActive { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace PRIRONOR.Foundation.Public.Journal
+{
+    public interface IJournalTabsContext
+    {
+        int DrawTabs(IReadOnlyList<string> labels, int selected);
+    }
+}

@@ -1,0 +1,7 @@
+namespace PRIRONOR.Foundation.Public.Journal
+{
+    public interface IJournalTalentTreeContext
+    {
+        void DrawTalentTree(string treeId);
+    }
+}

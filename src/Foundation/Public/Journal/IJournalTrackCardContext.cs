@@ -1,0 +1,7 @@
+namespace PRIRONOR.Foundation.Public.Journal
+{
+    public interface IJournalTrackCardContext
+    {
+        bool DrawTrackCard(JournalTrackCard card);
+    }
+}

@@ -1,0 +1,15 @@
+namespace PRIRONOR.Foundation.Public.Movement
+{
+    public enum MovementStopReason
+    {
+        Completed,
+        Cancelled,
+        Replaced,
+        Interrupted,
+        PlayerDeath,
+        CharacterChanged,
+        WorldExit,
+        PluginDisabled,
+        Faulted
+    }
+}

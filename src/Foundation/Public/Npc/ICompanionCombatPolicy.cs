@@ -1,0 +1,7 @@
+namespace PRIRONOR.Foundation.Public.Npc
+{
+    public interface ICompanionCombatPolicy
+    {
+        bool CanEngage(Character target);
+    }
+}

@@ -1,0 +1,7 @@
+namespace PRIRONOR.Foundation.Public.Npc
+{
+    public interface ICompanionDailyLife
+    {
+        bool UsesCompanionDailyLife { get; }
+    }
+}

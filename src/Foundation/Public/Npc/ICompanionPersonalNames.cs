@@ -1,0 +1,7 @@
+namespace PRIRONOR.Foundation.Public.Npc
+{
+    public interface ICompanionPersonalNames
+    {
+        string PersonalName(Character character);
+    }
+}

@@ -1,0 +1,27 @@
+using System.IO;
+using MT;
+using System.Reflection;
+
+namespace PRIRONOR.SevenPowers.Companions
+{
+    /// <summary>
+    /// Binds this module's resource prefix so callers pass bare names.
+    /// </summary>
+    internal static class ModuleResources
+    {
+        /// <summary>
+        /// Must end with the slash that Strip also cuts at.
+        /// </summary>
+        internal const string Prefix = "MT.SevenPowers.Companions/";
+
+        internal static Stream Open(Assembly assembly, string name)
+        {
+            return Embedded.ResourceLookup.Open(assembly, name, Prefix);
+        }
+
+        internal static string[] Names(Assembly assembly)
+        {
+            return Embedded.ResourceLookup.Names(assembly, Prefix);
+        }
+    }
+}

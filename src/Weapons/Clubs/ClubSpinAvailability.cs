@@ -1,0 +1,17 @@
+using UnityEngine;
+
+namespace PRIRONOR.Weapons.Clubs
+{
+    /// <summary>
+    /// Ready allows use.
+    /// </summary>
+    internal enum ClubSpinAvailability
+    {
+        Ready,
+        WrongWeapon,
+        NotLearned,
+        Cooldown,
+        InsufficientStamina,
+        InvalidState
+    }
+}

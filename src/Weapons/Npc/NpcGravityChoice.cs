@@ -1,0 +1,15 @@
+using BepInEx;
+using PRIRONOR.Weapons.Config;
+
+namespace PRIRONOR.Weapons.Npc
+{
+    /// <summary>
+    /// Whether a warrior NPC pulls or pushes.
+    /// </summary>
+    public enum NpcGravityChoice
+    {
+        None,
+        Attract,
+        Repel
+    }
+}

@@ -1,0 +1,3 @@
+using System;
+namespace PRIRONOR.Weapons.Presentation{internal static class PowershotTrailRules{internal const float WakeLifetimeMin=6,WakeLifetimeMax=8,WakeHoldFraction=.35f;internal static float Taper(float fraction)=>Math.Max(0,Math.Min(1,Math.Min(fraction*24,(1-fraction)*24)));internal static float Travel(float distance)=>Math.Max(.12f,Math.Min(.65f,distance/120));internal static float Alpha(float shotAge,float fraction,float travel)
+{float wakeAge=shotAge-fraction*travel;if(wakeAge<0)return 0;float fade=Math.Max(0,Math.Min(1,(wakeAge/WakeLifetimeMax-WakeHoldFraction)/.65f));return 1-fade;}internal static bool Finished(float age,float lastEmissionAge)=>age>=lastEmissionAge+WakeLifetimeMax;}}
