@@ -1,0 +1,1 @@
+// Stand-in for assembly_valheim: placeholder.
