@@ -14,12 +14,12 @@ namespace PRIRONOR.Companions
 
         internal static Stream Open(Assembly assembly, string name)
         {
-            return Embedded.ep.Open(assembly, name, Prefix);
+            return Embedded.EmbeddedResources.Open(assembly, name, Prefix);
         }
 
         internal static string[] Names(Assembly assembly)
         {
-            return Embedded.ep.Names(assembly, Prefix);
+            return Embedded.EmbeddedResources.Names(assembly, Prefix);
         }
     }
 }

@@ -12,9 +12,9 @@ namespace PRIRONOR.Guild
         internal const string Prefix = "PRIRONOR.Guild/";
 
         internal static Stream Open(Assembly assembly, string name) =>
-            Embedded.MtEmbeddedResources.Open(assembly, name, Prefix);
+            Embedded.EmbeddedResources.Open(assembly, name, Prefix);
 
         internal static string[] Names(Assembly assembly) =>
-            Embedded.MtEmbeddedResources.Names(assembly, Prefix);
+            Embedded.EmbeddedResources.Names(assembly, Prefix);
     }
 }

@@ -11,7 +11,7 @@ internal static class ModuleResources
 {
     internal const string Prefix = "MT.Hud/";
 
-    internal static Stream? Open(Assembly assembly, string name) => Embedded.iw.Open(assembly, name, Prefix);
+    internal static Stream? Open(Assembly assembly, string name) => Embedded.EmbeddedResources.Open(assembly, name, Prefix);
 
-    internal static string[] Names(Assembly assembly) => Embedded.iw.Names(assembly, Prefix);
+    internal static string[] Names(Assembly assembly) => Embedded.EmbeddedResources.Names(assembly, Prefix);
 }

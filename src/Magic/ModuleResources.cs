@@ -11,7 +11,7 @@ internal static class ModuleResources
     /// </summary>
     internal const string Prefix = "PRIRONOR.Magic/";
 
-    internal static Stream Open(Assembly assembly, string name) => PRIRONOR.Embedded.jo.Open(assembly, name, Prefix);
+    internal static Stream Open(Assembly assembly, string name) => PRIRONOR.Embedded.EmbeddedResources.Open(assembly, name, Prefix);
 
-    internal static string[] Names(Assembly assembly) => PRIRONOR.Embedded.jo.Names(assembly, Prefix);
+    internal static string[] Names(Assembly assembly) => PRIRONOR.Embedded.EmbeddedResources.Names(assembly, Prefix);
 }

@@ -12,12 +12,12 @@ namespace PRIRONOR.Monsters
         /// </summary>
         internal static Stream Open(Assembly assembly, string name)
         {
-            return Embedded.pj.Open(assembly, name, Prefix);
+            return Embedded.EmbeddedResources.Open(assembly, name, Prefix);
         }
 
         internal static string[] Names(Assembly assembly)
         {
-            return Embedded.pj.Names(assembly, Prefix);
+            return Embedded.EmbeddedResources.Names(assembly, Prefix);
         }
     }
 }

@@ -13,12 +13,12 @@ namespace PRIRONOR.Trade
         /// </summary>
         internal static Stream Open(Assembly assembly, string name)
         {
-            return sm.Open(assembly, name, Prefix);
+            return EmbeddedResources.Open(assembly, name, Prefix);
         }
 
         internal static string[] Names(Assembly assembly)
         {
-            return sm.Names(assembly, Prefix);
+            return EmbeddedResources.Names(assembly, Prefix);
         }
     }
 }

@@ -111,9 +111,9 @@ namespace PRIRONOR.Villages
         internal const string Prefix = "MT.Villages/";
 
         internal static Stream Open(Assembly assembly, string name)
-            => Embedded.tm.Open(assembly, name, Prefix);
+            => Embedded.EmbeddedResources.Open(assembly, name, Prefix);
 
         internal static string[] Names(Assembly assembly)
-            => Embedded.tm.Names(assembly, Prefix);
+            => Embedded.EmbeddedResources.Names(assembly, Prefix);
     }
 }

@@ -14,7 +14,7 @@ namespace PRIRONOR.Visuals
         {
             try
             {
-                using Stream stream = Embedded.Resource.Open(typeof(AudioAsset).Assembly, resourceName);
+                using Stream stream = Embedded.EmbeddedResources.Open(typeof(AudioAsset).Assembly, resourceName);
                 if (stream == null) return null;
                 using BinaryReader reader = new BinaryReader(stream);
                 return ParseWav(reader.ReadBytes((int)stream.Length), clipName);

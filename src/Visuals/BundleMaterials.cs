@@ -44,13 +44,13 @@ namespace PRIRONOR.Visuals
 				}
 			}
 			System.Reflection.Assembly assembly = typeof(BundleMaterials).Assembly;
-			foreach (string item in gt.Names(assembly))
+			foreach (string item in EmbeddedResources.Names(assembly))
 			{
 				// Resource names carry a namespace prefix, so the bundle is matched by suffix and
 				// the first match wins.
 				if (item.EndsWith("." + bundleName))
 				{
-					using Stream stream = gt.Open(assembly, item);
+					using Stream stream = EmbeddedResources.Open(assembly, item);
 					using MemoryStream memoryStream = new MemoryStream();
 					if (stream != null)
 					{

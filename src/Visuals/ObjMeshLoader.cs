@@ -30,7 +30,7 @@ namespace PRIRONOR.Visuals
         internal static Mesh LoadMesh(Assembly dll, string modelName, out List<string> materials)
         {
             materials = new List<string>();
-            using (Stream stream = PRIRONOR.Embedded.jo.Open(dll, "Models/" + modelName + ".obj"))
+            using (Stream stream = PRIRONOR.Embedded.EmbeddedResources.Open(dll, "Models/" + modelName + ".obj"))
             {
                 if (stream == null)
                 {

@@ -100,6 +100,7 @@ namespace BepInEx.Bootstrap
         public static void Start(IEnumerable<Assembly> assemblies)
         {
             var log = Logger.CreateLogSource("BepInEx");
+            HarmonyLib.HarmonyXExtensions.Apply();
             var found = new Dictionary<string, PluginInfo>();
             foreach (var asm in assemblies)
                 foreach (var t in SafeTypes(asm))

@@ -4,6 +4,12 @@ using System;
 namespace UnityEngine
 {
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioSourceCurveType { CustomRolloff, SpatialBlend, ReverbZoneMix, Spread }
+    public static class AudioSettings
+    {
+        /// <summary>The audio clock: here the unscaled time since start.</summary>
+        public static double dspTime => Time.realtimeSinceStartupAsDouble;
+    }
     public sealed class AudioClip : Object
     {
         private float[] m_data = new float[0];
@@ -42,6 +48,10 @@ namespace UnityEngine
         public void Play() { isPlaying = clip != null; }
         public void Play(ulong delay) => Play();
         public void PlayDelayed(float delay) => Play();
+        public void PlayScheduled(double time) => Play();
+        private readonly System.Collections.Generic.Dictionary<AudioSourceCurveType, AnimationCurve> m_curves = new System.Collections.Generic.Dictionary<AudioSourceCurveType, AnimationCurve>();
+        public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => m_curves[type] = curve;
+        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => m_curves.TryGetValue(type, out var c) ? c : null;
         public void PlayOneShot(AudioClip clip) { }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
         public void Stop() { isPlaying = false; }

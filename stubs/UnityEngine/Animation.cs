@@ -15,7 +15,7 @@ namespace UnityEngine
     public struct AnimatorStateInfo { public int fullPathHash { get; set; } public int shortNameHash { get; set; } public int tagHash { get; set; } public float normalizedTime { get; set; } public float length { get; set; } public float speed { get; set; } public bool loop { get; set; } public bool IsName(string name) => Animator.StringToHash(name) == shortNameHash || Animator.StringToHash(name) == fullPathHash; public bool IsTag(string tag) => Animator.StringToHash(tag) == tagHash; }
     public struct AnimatorClipInfo { public AnimationClip clip { get; set; } public float weight { get; set; } }
     public class Motion : Object { }
-    public class AnimationClip : Motion { public float length { get; set; } public float frameRate { get; set; } = 30f; public bool legacy { get; set; } public WrapMode wrapMode { get; set; } public AnimationEvent[] events { get; set; } = new AnimationEvent[0]; public void AddEvent(AnimationEvent e) { } }
+    public class AnimationClip : Motion { public float length { get; set; } public float frameRate { get; set; } = 30f; public bool legacy { get; set; } public WrapMode wrapMode { get; set; } public AnimationEvent[] events { get; set; } = new AnimationEvent[0]; public void AddEvent(AnimationEvent e) { } public void SampleAnimation(GameObject go, float time) { } }
     public class AnimationEvent { public string functionName { get; set; } public float time { get; set; } public string stringParameter { get; set; } public float floatParameter { get; set; } public int intParameter { get; set; } }
     public class RuntimeAnimatorController : Object { public AnimationClip[] animationClips { get; set; } = new AnimationClip[0]; }
     public class AnimatorOverrideController : RuntimeAnimatorController
@@ -84,6 +84,7 @@ namespace UnityEngine
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) => new AnimatorStateInfo { speed = speed, length = 1f };
         public AnimatorStateInfo GetNextAnimatorStateInfo(int layer) => new AnimatorStateInfo();
         public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layer) => new AnimatorClipInfo[0];
+        public void GetCurrentAnimatorClipInfo(int layerIndex, List<AnimatorClipInfo> clips) => clips.Clear();
         public AnimatorClipInfo[] GetNextAnimatorClipInfo(int layer) => new AnimatorClipInfo[0];
         public bool IsInTransition(int layer) => false;
         public float GetLayerWeight(int layer) => 1f;
@@ -173,5 +174,77 @@ namespace UnityEngine
             for (int i = 0; i < alphaKeys.Length; i++) { if (i == 0 || t >= alphaKeys[i].time) a = alphaKeys[i].alpha; if (i + 1 < alphaKeys.Length && t >= alphaKeys[i].time && t <= alphaKeys[i + 1].time) { a = Mathf.Lerp(alphaKeys[i].alpha, alphaKeys[i + 1].alpha, (t - alphaKeys[i].time) / Mathf.Max(1E-6f, alphaKeys[i + 1].time - alphaKeys[i].time)); break; } }
             c.a = a; return c;
         }
+    }
+}
+
+namespace UnityEngine.Playables
+{
+    public enum DirectorUpdateMode { DSPClock, GameTime, UnscaledGameTime, Manual }
+
+    /// <summary>A node of a playable graph: its inputs and their weights are kept; nothing is evaluated.</summary>
+    internal sealed class PlayableNode
+    {
+        internal readonly List<Playable> m_inputs = new List<Playable>();
+        internal readonly List<float> m_weights = new List<float>();
+        internal bool m_destroyed;
+        internal double m_time;
+        internal PlayableNode(int inputs) { for (int i = 0; i < inputs; i++) { m_inputs.Add(default); m_weights.Add(0f); } }
+    }
+
+    public struct Playable
+    {
+        internal PlayableNode m_node;
+        public bool IsValid() => m_node != null && !m_node.m_destroyed;
+        public void Destroy() { if (m_node != null) m_node.m_destroyed = true; }
+    }
+
+    public struct PlayableGraph
+    {
+        private PlayableNode m_node;
+        public static PlayableGraph Create(string name) => new PlayableGraph { m_node = new PlayableNode(0) };
+        public bool IsValid() => m_node != null && !m_node.m_destroyed;
+        public void SetTimeUpdateMode(DirectorUpdateMode mode) { }
+        public void Play() { }
+        public void Destroy() { if (m_node != null) m_node.m_destroyed = true; }
+        public bool Connect(Playable source, int sourceOutputPort, Playable destination, int destinationInputPort)
+        {
+            if (!source.IsValid() || !destination.IsValid() || destinationInputPort < 0 || destinationInputPort >= destination.m_node.m_inputs.Count) return false;
+            destination.m_node.m_inputs[destinationInputPort] = source; return true;
+        }
+        public void Disconnect(Playable input, int inputPort) { if (input.IsValid() && inputPort >= 0 && inputPort < input.m_node.m_inputs.Count) input.m_node.m_inputs[inputPort] = default; }
+    }
+}
+
+namespace UnityEngine.Animations
+{
+    using UnityEngine.Playables;
+
+    public struct AnimationPlayableOutput
+    {
+        private Playable m_source;
+        private float m_weight;
+        public static AnimationPlayableOutput Create(PlayableGraph graph, string name, Animator target) => new AnimationPlayableOutput { m_weight = 1f };
+        public void SetSourcePlayable(Playable value) => m_source = value;
+        public void SetWeight(float value) => m_weight = value;
+    }
+
+    public struct AnimationMixerPlayable
+    {
+        private Playable m_playable;
+        public static AnimationMixerPlayable Create(PlayableGraph graph, int inputCount) => new AnimationMixerPlayable { m_playable = new Playable { m_node = new PlayableNode(inputCount) } };
+        public Playable GetInput(int inputPort) => m_playable.IsValid() && inputPort >= 0 && inputPort < m_playable.m_node.m_inputs.Count ? m_playable.m_node.m_inputs[inputPort] : default;
+        public void SetInputWeight(int inputIndex, float weight) { if (m_playable.IsValid() && inputIndex >= 0 && inputIndex < m_playable.m_node.m_weights.Count) m_playable.m_node.m_weights[inputIndex] = weight; }
+        public static implicit operator Playable(AnimationMixerPlayable playable) => playable.m_playable;
+    }
+
+    public struct AnimationClipPlayable
+    {
+        private Playable m_playable;
+        private AnimationClip m_clip;
+        private bool m_footIK;
+        public static AnimationClipPlayable Create(PlayableGraph graph, AnimationClip clip) => new AnimationClipPlayable { m_playable = new Playable { m_node = new PlayableNode(0) }, m_clip = clip };
+        public void SetTime(double value) { if (m_playable.m_node != null) m_playable.m_node.m_time = value; }
+        public void SetApplyFootIK(bool value) => m_footIK = value;
+        public static implicit operator Playable(AnimationClipPlayable playable) => playable.m_playable;
     }
 }

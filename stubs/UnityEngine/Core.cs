@@ -113,7 +113,7 @@ namespace UnityEngine
 
     public static class SystemInfo
     {
-        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.Null;
+        public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.OpenGLCore;
         public static string deviceUniqueIdentifier => "standin-device";
         public static string operatingSystem => Environment.OSVersion.ToString();
         public static int processorCount => Environment.ProcessorCount;

@@ -46,6 +46,15 @@ namespace UnityEngine
         public void SetPixels(Color[] colors) { Array.Copy(colors, m_pixels, Math.Min(colors.Length, m_pixels.Length)); }
         public void SetPixels(int x, int y, int w, int h, Color[] colors) { for (int j = 0; j < h; j++) for (int i = 0; i < w; i++) SetPixel(x + i, y + j, colors[j * w + i]); }
         public void SetPixels32(Color32[] colors) { for (int i = 0; i < Math.Min(colors.Length, m_pixels.Length); i++) m_pixels[i] = colors[i]; }
+        /// <summary>Copies from RenderTexture.active (which keeps what was blitted into it).</summary>
+        public void ReadPixels(Rect source, int destX, int destY)
+        {
+            RenderTexture rt = RenderTexture.active;
+            for (int y = 0; y < (int)source.height; y++)
+                for (int x = 0; x < (int)source.width; x++)
+                    SetPixel(destX + x, destY + y, rt != null ? rt.GetPixel((int)source.x + x, (int)source.y + y) : Color.clear);
+        }
+        public void Compress(bool highQuality) { }
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
@@ -53,9 +62,32 @@ namespace UnityEngine
         public void LoadRawTextureData(byte[] data) { for (int i = 0; i + 3 < data.Length && i / 4 < m_pixels.Length; i += 4) m_pixels[i / 4] = new Color32(data[i], data[i + 1], data[i + 2], data[i + 3]); }
     }
 
+    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, RGB565 = 4 }
+    public struct RenderTextureDescriptor
+    {
+        public int width { get; set; }
+        public int height { get; set; }
+        public int depthBufferBits { get; set; }
+        public RenderTextureFormat colorFormat { get; set; }
+        public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits) { this.width = width; this.height = height; this.colorFormat = colorFormat; this.depthBufferBits = depthBufferBits; }
+    }
+
     public sealed class RenderTexture : Texture
     {
-        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
+        private Color[] m_pixels;
+        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
+        public RenderTexture(int width, int height, int depth, RenderTextureFormat format) { this.width = width; this.height = height; descriptor = new RenderTextureDescriptor(width, height, format, depth); m_pixels = new Color[Math.Max(0, width * height)]; }
+        public RenderTextureDescriptor descriptor { get; private set; }
+        internal Color GetPixel(int x, int y) => x >= 0 && y >= 0 && x < width && y < height ? m_pixels[y * width + x] : Color.clear;
+        /// <summary>Graphics.Blit: a nearest-pixel copy of a Texture2D source; nothing else is drawn.</summary>
+        internal void CopyFrom(Texture src)
+        {
+            for (int y = 0; y < height; y++)
+                for (int x = 0; x < width; x++)
+                    m_pixels[y * width + x] = src is Texture2D t ? t.GetPixel(x * t.width / Math.Max(1, width), y * t.height / Math.Max(1, height)) : src is RenderTexture r ? r.GetPixel(x * r.width / Math.Max(1, width), y * r.height / Math.Max(1, height)) : Color.clear;
+        }
+        public static RenderTexture GetTemporary(int w, int h, int d, RenderTextureFormat format) => new RenderTexture(w, h, d, format);
+        public static RenderTexture GetTemporary(RenderTextureDescriptor desc) => new RenderTexture(desc.width, desc.height, desc.depthBufferBits, desc.colorFormat);
         public static RenderTexture active { get; set; }
         public bool Create() => true;
         public void Release() { }
@@ -94,6 +126,31 @@ namespace UnityEngine
         public bool dynamic => true;
         public static Font CreateDynamicFontFromOSFont(string fontname, int size) { var f = new Font(fontname) { fontSize = size }; PlayerLoop.RegisterAsset(f); return f; }
         public static string[] GetOSInstalledFontNames() => new string[0];
+    }
+
+    public struct TextGenerationSettings
+    {
+        public Font font;
+        public Color color;
+        public int fontSize;
+        public float lineSpacing;
+        public bool richText;
+        public float scaleFactor;
+        public FontStyle fontStyle;
+        public TextAnchor textAnchor;
+        public bool updateBounds;
+        public Vector2 generationExtents;
+        public Vector2 pivot;
+        public bool generateOutOfBounds;
+        public UI.HorizontalWrapMode horizontalOverflow;
+        public UI.VerticalWrapMode verticalOverflow;
+    }
+    /// <summary>Measures text plainly, as the other stand-in text does: 0.55 of the font size a character, 1.2 a line.</summary>
+    public sealed class TextGenerator
+    {
+        private static string[] Lines(string s) => GUIStyle.Plain(s).Split('\n');
+        public float GetPreferredWidth(string str, TextGenerationSettings settings) { float w = 0f; foreach (string l in Lines(str)) w = Mathf.Max(w, l.Length * settings.fontSize * 0.55f); return w * settings.scaleFactor; }
+        public float GetPreferredHeight(string str, TextGenerationSettings settings) => Lines(str).Length * settings.fontSize * 1.2f * settings.lineSpacing * settings.scaleFactor;
     }
 
     public class Shader : Object
@@ -155,6 +212,8 @@ namespace UnityEngine
         public void DisableKeyword(string k) => m_keywords.Remove(k);
         public bool IsKeywordEnabled(string k) => m_keywords.Contains(k);
         public void SetOverrideTag(string tag, string value) { }
+        public void SetBuffer(string n, ComputeBuffer buffer) => m_props[n] = buffer;
+        public bool SetPass(int pass) => true;
         public void CopyPropertiesFromMaterial(Material m) { foreach (var p in m.m_props) m_props[p.Key] = p.Value; color = m.color; }
     }
     [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4 }
@@ -172,6 +231,8 @@ namespace UnityEngine
         public void SetTexture(int id, Texture v) => m_props["#" + id] = v;
         public float GetFloat(string n) => m_props.TryGetValue(n, out var v) && v is float f ? f : 0f;
         public Color GetColor(string n) => m_props.TryGetValue(n, out var v) && v is Color c ? c : Color.clear;
+        public Color GetColor(int id) => GetColor("#" + id);
+        public bool HasColor(int id) => m_props.TryGetValue("#" + id, out var v) && v is Color;
         public void Clear() => m_props.Clear();
         public bool isEmpty => m_props.Count == 0;
     }
@@ -187,6 +248,8 @@ namespace UnityEngine
         public Color[] colors { get; set; } = new Color[0];
         public Color32[] colors32 { get; set; } = new Color32[0];
         public int[] triangles { get; set; } = new int[0];
+        public BoneWeight[] boneWeights { get; set; } = new BoneWeight[0];
+        public Matrix4x4[] bindposes { get; set; } = new Matrix4x4[0];
         public int vertexCount => vertices.Length;
         public int subMeshCount { get; set; } = 1;
         public Bounds bounds { get; set; }
@@ -194,11 +257,19 @@ namespace UnityEngine
         public bool isReadable => true;
         public void Clear() { vertices = new Vector3[0]; triangles = new int[0]; normals = new Vector3[0]; uv = new Vector2[0]; colors = new Color[0]; }
         public void SetVertices(List<Vector3> v) => vertices = v.ToArray();
+        public void SetVertices(Vector3[] v, int start, int length) { var a = new Vector3[length]; Array.Copy(v, start, a, 0, length); vertices = a; }
+        public void GetVertices(List<Vector3> v) { v.Clear(); v.AddRange(vertices); }
+        public void GetUVs(int channel, List<Vector2> v) { v.Clear(); v.AddRange(channel == 0 ? uv : uv2); }
+        public void GetColors(List<Color> v) { v.Clear(); v.AddRange(colors); }
+        public void GetTriangles(List<int> t, int submesh) { t.Clear(); t.AddRange(triangles); }
+        public uint GetIndexCount(int submesh) => (uint)triangles.Length;
         public void SetNormals(List<Vector3> v) => normals = v.ToArray();
         public void SetUVs(int channel, List<Vector2> v) { if (channel == 0) uv = v.ToArray(); else uv2 = v.ToArray(); }
+        public void SetUVs(int channel, Vector2[] v, int start, int length) { var a = new Vector2[length]; Array.Copy(v, start, a, 0, length); if (channel == 0) uv = a; else uv2 = a; }
         public void SetColors(List<Color> v) => colors = v.ToArray();
         public void SetTriangles(int[] t, int submesh) => triangles = t;
         public void SetTriangles(List<int> t, int submesh) => triangles = t.ToArray();
+        public void SetTriangles(int[] t, int start, int length, int submesh, bool calculateBounds, int baseVertex) { var a = new int[length]; for (int i = 0; i < length; i++) a[i] = t[start + i] + baseVertex; triangles = a; if (calculateBounds) RecalculateBounds(); }
         public int[] GetTriangles(int submesh) => triangles;
         public void SetIndices(int[] indices, MeshTopology topology, int submesh) => triangles = indices;
         public void RecalculateNormals() { }
@@ -208,6 +279,35 @@ namespace UnityEngine
         public void MarkDynamic() { }
         public void Optimize() { }
     }
+    public struct BoneWeight
+    {
+        public int boneIndex0 { get; set; }
+        public int boneIndex1 { get; set; }
+        public int boneIndex2 { get; set; }
+        public int boneIndex3 { get; set; }
+        public float weight0 { get; set; }
+        public float weight1 { get; set; }
+        public float weight2 { get; set; }
+        public float weight3 { get; set; }
+    }
+
+    public enum ComputeBufferType { Default = 0, Raw = 1, Append = 2, Counter = 4, Constant = 8, Structured = 16 }
+    /// <summary>A GPU buffer: keeps a copy of the data set on it.</summary>
+    public sealed class ComputeBuffer : IDisposable
+    {
+        private Array m_data;
+        public int count { get; }
+        public int stride { get; }
+        public ComputeBuffer(int count, int stride, ComputeBufferType type) { this.count = count; this.stride = stride; }
+        public void SetData(Array data, int managedBufferStartIndex, int computeBufferStartIndex, int count)
+        {
+            m_data ??= Array.CreateInstance(data.GetType().GetElementType(), this.count);
+            Array.Copy(data, managedBufferStartIndex, m_data, computeBufferStartIndex, count);
+        }
+        public void Release() { m_data = null; }
+        public void Dispose() => Release();
+    }
+
     public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
 
 
@@ -229,8 +329,11 @@ namespace UnityEngine
         public string sortingLayerName { get; set; }
         public bool forceRenderingOff { get; set; }
         public Rendering.LightProbeUsage lightProbeUsage { get; set; }
+        public Rendering.ReflectionProbeUsage reflectionProbeUsage { get; set; }
         public void GetPropertyBlock(MaterialPropertyBlock block) { }
+        public void GetPropertyBlock(MaterialPropertyBlock block, int materialIndex) { }
         public void SetPropertyBlock(MaterialPropertyBlock block) { }
+        public void SetPropertyBlock(MaterialPropertyBlock block, int materialIndex) { }
         public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(m_materials); }
     }
     public class MeshRenderer : Renderer { }
@@ -240,10 +343,13 @@ namespace UnityEngine
         public Transform[] bones { get; set; } = new Transform[0];
         public Transform rootBone { get; set; }
         public bool updateWhenOffscreen { get; set; }
+        public SkinQuality quality { get; set; }
         public void BakeMesh(Mesh mesh) { }
+        public void BakeMesh(Mesh mesh, bool useScale) { }
         public float GetBlendShapeWeight(int i) => 0f;
         public void SetBlendShapeWeight(int i, float w) { }
     }
+    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
     public class SpriteRenderer : Renderer { public Sprite sprite { get; set; } public Color color { get; set; } = Color.white; public bool flipX { get; set; } public bool flipY { get; set; } }
     public class LineRenderer : Renderer
     {
@@ -260,9 +366,10 @@ namespace UnityEngine
         public void SetPositions(Vector3[] p) { m_points = (Vector3[])p.Clone(); }
         public int GetPositions(Vector3[] p) { Array.Copy(m_points, p, Math.Min(p.Length, m_points.Length)); return m_points.Length; }
     }
-    public class TrailRenderer : Renderer { public float time { get; set; } public float startWidth { get; set; } public float endWidth { get; set; } public float widthMultiplier { get; set; } = 1f; public bool emitting { get; set; } = true; public Color startColor { get; set; } public Color endColor { get; set; } public Gradient colorGradient { get; set; } public float minVertexDistance { get; set; } public AnimationCurve widthCurve { get; set; } public void Clear() { } }
+    public class TrailRenderer : Renderer { public float time { get; set; } public float startWidth { get; set; } public float endWidth { get; set; } public float widthMultiplier { get; set; } = 1f; public bool emitting { get; set; } = true; public Color startColor { get; set; } public Color endColor { get; set; } public Gradient colorGradient { get; set; } public float minVertexDistance { get; set; } public AnimationCurve widthCurve { get; set; } public int numCapVertices { get; set; } public LineTextureMode textureMode { get; set; } public void Clear() { } public void AddPosition(Vector3 position) { } }
     public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
     public enum LineAlignment { View, TransformZ }
+    public class LODGroup : Component { }
     public class MeshFilter : Component { public Mesh mesh { get; set; } public Mesh sharedMesh { get => mesh; set => mesh = value; } }
 
     public enum LightType { Spot, Directional, Point, Area }
@@ -282,6 +389,7 @@ namespace UnityEngine
         public int cullingMask { get; set; } = -1;
     }
 
+    [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
     public class Camera : Behaviour
     {
@@ -291,7 +399,9 @@ namespace UnityEngine
         public float fieldOfView { get; set; } = 65f;
         public float nearClipPlane { get; set; } = 0.1f;
         public float farClipPlane { get; set; } = 1000f;
-        public float aspect => pixelWidth / (float)Mathf.Max(1, pixelHeight);
+        private float m_aspect = -1f;
+        public float aspect { get => m_aspect > 0f ? m_aspect : pixelWidth / (float)Mathf.Max(1, pixelHeight); set => m_aspect = value; }
+        public DepthTextureMode depthTextureMode { get; set; }
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
         public Rect pixelRect => new Rect(0, 0, pixelWidth, pixelHeight);

@@ -509,6 +509,33 @@ namespace UnityEngine
             for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) { float s = 0; for (int k = 0; k < 4; k++) s += x[i + k * 4] * y[k + j * 4]; r[i + j * 4] = s; }
             return FromArray(r);
         }
+        public static Matrix4x4 Translate(Vector3 v) { Matrix4x4 m = identity; m.m03 = v.x; m.m13 = v.y; m.m23 = v.z; return m; }
+        public static Matrix4x4 Scale(Vector3 v) => new Matrix4x4 { m00 = v.x, m11 = v.y, m22 = v.z, m33 = 1 };
+        public Vector4 GetColumn(int i) { float[] a = ToArray(); return new Vector4(a[i * 4], a[i * 4 + 1], a[i * 4 + 2], a[i * 4 + 3]); }
+        public Vector3 lossyScale => new Vector3(((Vector3)GetColumn(0)).magnitude, ((Vector3)GetColumn(1)).magnitude, ((Vector3)GetColumn(2)).magnitude);
+        public Quaternion rotation => Quaternion.LookRotation(GetColumn(2), GetColumn(1));
+        /// <summary>Gauss-Jordan inverse; a singular matrix gives zero.</summary>
+        public Matrix4x4 inverse
+        {
+            get
+            {
+                float[] a = ToArray(), r = identity.ToArray();
+                for (int c = 0; c < 4; c++)
+                {
+                    int p = c; for (int i = c + 1; i < 4; i++) if (Math.Abs(a[i + c * 4]) > Math.Abs(a[p + c * 4])) p = i;
+                    if (Math.Abs(a[p + c * 4]) < 1E-12f) return new Matrix4x4();
+                    for (int j = 0; j < 4; j++) { float t = a[c + j * 4]; a[c + j * 4] = a[p + j * 4]; a[p + j * 4] = t; t = r[c + j * 4]; r[c + j * 4] = r[p + j * 4]; r[p + j * 4] = t; }
+                    float d = a[c + c * 4];
+                    for (int j = 0; j < 4; j++) { a[c + j * 4] /= d; r[c + j * 4] /= d; }
+                    for (int i = 0; i < 4; i++)
+                    {
+                        if (i == c) continue; float f = a[i + c * 4];
+                        for (int j = 0; j < 4; j++) { a[i + j * 4] -= f * a[c + j * 4]; r[i + j * 4] -= f * r[c + j * 4]; }
+                    }
+                }
+                return FromArray(r);
+            }
+        }
         private float[] ToArray() => new[] { m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33 };
         private static Matrix4x4 FromArray(float[] r) => new Matrix4x4 { m00 = r[0], m10 = r[1], m20 = r[2], m30 = r[3], m01 = r[4], m11 = r[5], m21 = r[6], m31 = r[7], m02 = r[8], m12 = r[9], m22 = r[10], m32 = r[11], m03 = r[12], m13 = r[13], m23 = r[14], m33 = r[15] };
     }

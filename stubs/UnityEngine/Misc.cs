@@ -17,6 +17,40 @@ namespace UnityEngine
         public static void UnloadAsset(Object o) { }
     }
 
+    /// <summary>An asset bundle: bundles can't be read here, so a loaded bundle holds no assets.</summary>
+    public sealed class AssetBundle : Object
+    {
+        private static readonly List<AssetBundle> s_loaded = new List<AssetBundle>();
+        public static AssetBundle LoadFromMemory(byte[] binary)
+        {
+            if (binary == null || binary.Length == 0) return null;
+            var b = new AssetBundle(); s_loaded.Add(b); return b;
+        }
+        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => s_loaded.ToArray();
+        public bool Contains(string name) => false;
+        public T LoadAsset<T>(string name) where T : Object => null;
+        public T[] LoadAllAssets<T>() where T : Object => new T[0];
+        public void Unload(bool unloadAllLoadedObjects) { s_loaded.Remove(this); }
+    }
+
+    public static class QualitySettings
+    {
+        public static int GetQualityLevel() => 3;
+    }
+
+    /// <summary>Immediate-mode drawing: nothing is drawn.</summary>
+    public static class GL
+    {
+        public const int TRIANGLES = 4;
+        public static void PushMatrix() { }
+        public static void PopMatrix() { }
+        public static void LoadPixelMatrix(float left, float right, float bottom, float top) { }
+        public static void Begin(int mode) { }
+        public static void End() { }
+        public static void Color(Color c) { }
+        public static void Vertex3(float x, float y, float z) { }
+    }
+
     public sealed class FrameTiming { public double cpuFrameTime; public double gpuFrameTime; public double cpuMainThreadFrameTime; }
     public static class FrameTimingManager
     {
@@ -27,7 +61,7 @@ namespace UnityEngine
 
     public static class Graphics
     {
-        public static void Blit(Texture src, RenderTexture dst) { }
+        public static void Blit(Texture src, RenderTexture dst) => dst?.CopyFrom(src);
         public static void Blit(Texture src, RenderTexture dst, Material mat) { }
         public static void DrawMesh(Mesh mesh, Vector3 position, Quaternion rotation, Material material, int layer) { }
         public static void DrawMesh(Mesh mesh, Matrix4x4 matrix, Material material, int layer) { }
@@ -121,4 +155,10 @@ namespace UnityEngine.Profiling
         public static long GetTotalAllocatedMemoryLong() => GC.GetTotalMemory(false);
         public static long GetMonoUsedSizeLong() => GC.GetTotalMemory(false);
     }
+}
+
+namespace JetBrains.Annotations
+{
+    [AttributeUsage(AttributeTargets.All)] public sealed class NotNullAttribute : Attribute { }
+    [AttributeUsage(AttributeTargets.All)] public sealed class CanBeNullAttribute : Attribute { }
 }

@@ -37,6 +37,7 @@ namespace UnityEngine
     public class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
+        public Vector3 linearVelocity { get => velocity; set => velocity = value; }
         public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
         public float drag { get; set; }
@@ -75,7 +76,30 @@ namespace UnityEngine
         public void WakeUp() { }
         public bool IsSleeping() => velocity == Vector3.zero;
         public void ResetCenterOfMass() { centerOfMass = Vector3.zero; }
+        /// <summary>Casts the body's position along direction against the colliders of other bodies.</summary>
+        public bool SweepTest(Vector3 direction, out RaycastHit hitInfo, float maxDistance, QueryTriggerInteraction q)
+        {
+            foreach (var h in Physics.RaycastAll(new Ray(position, direction), maxDistance, Physics.AllLayers, q))
+                if (h.collider.attachedRigidbody != this) { hitInfo = h; return true; }
+            hitInfo = default; return false;
+        }
     }
+
+    /// <summary>Cloth: not simulated; keeps its settings.</summary>
+    public class Cloth : Component
+    {
+        public bool enabled { get; set; } = true;
+        public CapsuleCollider[] capsuleColliders { get; set; } = new CapsuleCollider[0];
+        public ClothSphereColliderPair[] sphereColliders { get; set; } = new ClothSphereColliderPair[0];
+        public float worldVelocityScale { get; set; } = 0.5f;
+        public float worldAccelerationScale { get; set; } = 1f;
+        public float clothSolverFrequency { get; set; } = 120f;
+        public float stretchingStiffness { get; set; } = 1f;
+        public float bendingStiffness { get; set; }
+        public float damping { get; set; }
+        public void ClearTransformMotion() { }
+    }
+    public struct ClothSphereColliderPair { public SphereCollider first { get; set; } public SphereCollider second { get; set; } }
 
     public struct RaycastHit
     {
@@ -155,12 +179,13 @@ namespace UnityEngine
         }
         public static bool Linecast(Vector3 a, Vector3 b, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Raycast(a, b - a, (b - a).magnitude, layerMask, q);
         public static bool Linecast(Vector3 a, Vector3 b, out RaycastHit hit, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Raycast(a, b - a, out hit, (b - a).magnitude, layerMask, q);
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 dir, out RaycastHit hit, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Raycast(origin, dir, out hit, maxDistance, layerMask, q);
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Raycast(origin, direction, out hitInfo, maxDistance, layerMask, q);
         public static bool SphereCast(Ray ray, float radius, out RaycastHit hit, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Raycast(ray, out hit, maxDistance, layerMask, q);
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 dir, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => RaycastAll(new Ray(origin, dir), maxDistance, layerMask, q);
         public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => RaycastAll(ray, maxDistance, layerMask, q);
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 dir, RaycastHit[] results, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Fill(SphereCastAll(origin, radius, dir, maxDistance, layerMask, q), results);
-        public static bool CapsuleCast(Vector3 p1, Vector3 p2, float radius, Vector3 dir, out RaycastHit hit, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Raycast((p1 + p2) * 0.5f, dir, out hit, maxDistance, layerMask, q);
+        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Raycast((point1 + point2) * 0.5f, direction, maxDistance, layerMask, q);
+        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Raycast((point1 + point2) * 0.5f, direction, out hitInfo, maxDistance, layerMask, q);
         public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 dir, out RaycastHit hit, Quaternion orientation, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => Raycast(center, dir, out hit, maxDistance, layerMask, q);
         public static Collider[] OverlapSphere(Vector3 p, float radius, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) => All(layerMask, q).Where(c => c.bounds.SqrDistance(p) <= radius * radius).ToArray();
         public static int OverlapSphereNonAlloc(Vector3 p, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction q = QueryTriggerInteraction.UseGlobal) { var all = OverlapSphere(p, radius, layerMask, q); int n = Math.Min(all.Length, results.Length); Array.Copy(all, results, n); return n; }

@@ -76,6 +76,7 @@ namespace UnityEngine.UI
     {
         public virtual Color color { get; set; } = Color.white;
         public virtual Material material { get; set; }
+        public virtual Material materialForRendering => material;
         public bool raycastTarget { get; set; } = true;
         public RectTransform rectTransform => transform as RectTransform;
         public Canvas canvas => GetComponentInParent<Canvas>();
@@ -122,6 +123,7 @@ namespace UnityEngine.UI
         public HorizontalWrapMode horizontalOverflow { get; set; }
         public VerticalWrapMode verticalOverflow { get; set; }
         public float lineSpacing { get; set; } = 1f;
+        public bool alignByGeometry { get; set; }
         public float preferredWidth => text.Length * fontSize * 0.55f;
         public float preferredHeight => fontSize * 1.2f;
     }
@@ -236,6 +238,7 @@ namespace TMPro
         public float outlineWidth { get; set; }
         public Color32 outlineColor { get; set; }
         public Color faceColor { get; set; } = Color.white;
+        public float alpha { get => color.a; set { Color c = color; c.a = value; color = c; } }
         public Vector4 margin { get; set; }
         public bool autoSizeTextContainer { get; set; }
         public float preferredWidth => (text ?? "").Length * fontSize * 0.55f;

@@ -63,23 +63,19 @@ namespace PRIRONOR.Foundation.Combat
     }
 
     /// <summary>
-    /// Maps the native blocked number to the block entry and ordinary damage numbers to the
-    /// current custom kind, or to the general entry when none is set.
+    /// Maps ordinary damage numbers to the current custom kind, or to the general entry when none
+    /// is set. The native blocked number keeps its native style.
     /// </summary>
     [HarmonyPatch(typeof(DamageText), "ShowText", new[] { typeof(DamageText.TextType), typeof(UnityEngine.Vector3), typeof(string), typeof(bool) })]
     internal static class CombatNumberTextPatch
     {
         // Kinds at or above GeneralNumber are passed through as they are. A Current below it maps
         // to GeneralNumber.
-        private const DamageText.TextType NativeBlocked = (DamageText.TextType)7;
         private const int GeneralNumber = 1000;
-        private const int BlockNumber = 1001;
 
         private static void Prefix(ref DamageText.TextType type)
         {
-            if (type == NativeBlocked)
-                type = (DamageText.TextType)BlockNumber;
-            else if (type == DamageText.TextType.Normal
+            if (type == DamageText.TextType.Normal
                 || type == DamageText.TextType.Weak
                 || type == DamageText.TextType.Resistant)
                 type = (DamageText.TextType)((int)CombatNumberContext.Current >= GeneralNumber

@@ -2,7 +2,6 @@ using BepInEx.Configuration;
 using Jotunn.Managers;
 using PRIRONOR.Foundation.Public.Actions;
 using PRIRONOR.Foundation.Public.Npc;
-using PRIRONOR.Foundation.Reflection;
 using UnityEngine;
 
 namespace PRIRONOR.Foundation.Configuration

@@ -63,7 +63,7 @@ namespace PRIRONOR.Foundation.Construction
             if (_disposed || !_catalogs.TryGetValue(catalogId, out var catalog)) return Array.Empty<BlueprintDescriptor>();
             var ids = new SortedSet<string>(StringComparer.Ordinal);
             if (catalog.ResourceAssembly != null)
-                foreach (string resource in PRIRONOR.Embedded.ac.Names(catalog.ResourceAssembly))
+                foreach (string resource in PRIRONOR.Embedded.EmbeddedResources.Names(catalog.ResourceAssembly))
                     if (resource.StartsWith(catalog.ResourcePrefix, StringComparison.Ordinal) && IsBlueprint(resource))
                         ids.Add(Path.GetFileNameWithoutExtension(resource.Substring(catalog.ResourcePrefix.Length)));
             if (!string.IsNullOrEmpty(catalog.LocalFolder) && Directory.Exists(catalog.LocalFolder))
@@ -111,7 +111,7 @@ namespace PRIRONOR.Foundation.Construction
                     }
                 }
                 for (int index = 0; index < extensions.Length && text == null && catalog.ResourceAssembly != null; index++)
-                    using (var stream = PRIRONOR.Embedded.ac.Open(catalog.ResourceAssembly, catalog.ResourcePrefix + blueprintId + extensions[index]))
+                    using (var stream = PRIRONOR.Embedded.EmbeddedResources.Open(catalog.ResourceAssembly, catalog.ResourcePrefix + blueprintId + extensions[index]))
                     {
                         if (stream == null) continue;
                         if (stream.Length > 16777216L)

@@ -1,12 +1,7 @@
 using HarmonyLib;
 using Jotunn.Managers;
-using PRIRONOR.Foundation.Diagnostics;
-using PRIRONOR.Foundation.Localization;
-using PRIRONOR.Foundation.Public.Equipment;
 using PRIRONOR.Foundation.Public.Focus;
 using PRIRONOR.Foundation.Public.Journal;
-using PRIRONOR.Foundation.Public.Mutations;
-using PRIRONOR.Foundation.Public.Presence;
 using UnityEngine;
 
 namespace PRIRONOR.Foundation.Focus

@@ -281,7 +281,7 @@ namespace PRIRONOR.Foundation.Kernel
                 NativeActorEffectPresentation.Enable();
                 PerformanceSettings.Bind(Config);
                 BindProfiler();
-                Logger.LogInfo("MT Foundation 0.2.5 initialized (focus, movement, presentation, actions, journal and NPC intents; v2 preview).");
+                Logger.LogInfo("MT Foundation " + Version + " initialized (focus, movement, presentation, actions, journal and NPC intents; v2 preview).");
             }
             catch
             {

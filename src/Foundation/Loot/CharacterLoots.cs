@@ -6,7 +6,6 @@ using System.Reflection.Emit;
 using System.Runtime.CompilerServices;
 using HarmonyLib;
 using UnityEngine;
-using PRIRONOR.Foundation.Public.Items;
 using PRIRONOR.Foundation.Public.Loot;
 
 namespace PRIRONOR.Foundation.Loot;

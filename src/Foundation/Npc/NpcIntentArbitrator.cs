@@ -521,7 +521,7 @@ namespace PRIRONOR.Foundation.Npc
                 // still stops at the current provider so cheaper weaker providers
                 // do not run while the commitment holds.
                 if (held && !NpcCommitmentRules.MayTakeOver(
-                        provider.Kind, eligible, permitted: true))
+                        provider.Kind, eligible, locked: true))
                 {
                     return current;
                 }

@@ -23,10 +23,10 @@ internal static class ImpactNumberPatch
             return true;
         }
 
-        // Managed kinds are the custom range Normal..Bleed; classic ones are the vanilla types
+        // Managed kinds are the custom range Normal..Frost; classic ones are the vanilla types
         // this patch restyles. Other types only keep the native distance limit; restyled numbers
         // beyond the configured range from the local player are dropped.
-        bool managed = (int)type >= (int)CombatNumberKind.Normal && (int)type <= (int)CombatNumberKind.Bleed; bool classic = (int)type == 0 || type == DamageText.TextType.Weak || type == DamageText.TextType.Resistant || type == DamageText.TextType.Bonus;
+        bool managed = (int)type >= (int)CombatNumberKind.Normal && (int)type <= (int)CombatNumberKind.Frost; bool classic = (int)type == 0 || type == DamageText.TextType.Weak || type == DamageText.TextType.Resistant || type == DamageText.TextType.Bonus;
         if (!managed && !classic)
             return ImpactNumberPool.Current == null || distance <= ImpactNumberPool.Current.NativeRange; var p=Player.m_localPlayer; float r=MTHudPlugin.DamageNumberRange.Value; if(p==null || (p.transform.position-pos).sqrMagnitude>r*r)return false;
         // Non-numeric, non-finite, zero or negative text is suppressed, not shown by either path.

@@ -5,6 +5,7 @@ namespace PRIRONOR.Foundation.Public.Actions
         None,
         Reciting,
         Charging,
-        Sustaining
+        Sustaining,
+        Channeling
     }
 }

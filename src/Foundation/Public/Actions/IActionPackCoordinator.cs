@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using HarmonyLib;
-using PRIRONOR.Foundation.Diagnostics;
-using PRIRONOR.Foundation.Public.Equipment;
 using PRIRONOR.Foundation.Public.Focus;
 using UnityEngine;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using PRIRONOR.Foundation.Public.Equipment;
 
 namespace PRIRONOR.Foundation.Public.Journal
 {

@@ -1,8 +1,5 @@
 using System;
 using Jotunn.Managers;
-using PRIRONOR.Foundation.Diagnostics;
-using PRIRONOR.Foundation.Modding;
-using PRIRONOR.Foundation.Public.Equipment;
 using PRIRONOR.Foundation.Public.Focus;
 
 namespace PRIRONOR.Foundation.Public.Journal

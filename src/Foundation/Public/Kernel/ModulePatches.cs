@@ -46,7 +46,13 @@ namespace PRIRONOR.Foundation.Public.Kernel
         /// </summary>
         public static bool Owns(string root, string typeNamespace)
         {
-            return string.Equals(Owner(typeNamespace), root, StringComparison.Ordinal);
+            return string.Equals(Owner(Legacy(typeNamespace)), Legacy(root), StringComparison.Ordinal);
+        }
+
+        // Namespaces and some callers say "PRIRONOR.X"; Roots and most callers say "MT.X".
+        private static string Legacy(string name)
+        {
+            return name != null && name.StartsWith("PRIRONOR.", StringComparison.Ordinal) ? "MT." + name.Substring(9) : name;
         }
 
         internal static string Owner(string typeNamespace)

@@ -10,6 +10,8 @@ namespace PRIRONOR.Foundation.Public.Movement
         CharacterChanged,
         WorldExit,
         PluginDisabled,
-        Faulted
+        Faulted,
+        InvalidSession,
+        Normal = Completed
     }
 }

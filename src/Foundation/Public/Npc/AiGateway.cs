@@ -8,6 +8,7 @@ namespace PRIRONOR.Foundation.Public.Npc
 		Idle,
 		FollowOrPatrol,
 		Alert,
+		SelfDefense,
 		Combat,
 		ForcedReturn
 	}

@@ -18,7 +18,8 @@ namespace PRIRONOR.Foundation.Public.Npc
 	{
 		Stop,
 		Chain,
-		Secondary
+		Secondary,
+		Done = Stop
 	}
 
 	public interface INpcCombatStepProvider

@@ -30,6 +30,7 @@ namespace PRIRONOR.Guild.Guards
 		Infantry,
 		Archer,
 		Captain,
-		Master
+		Master,
+		Guard = Infantry
 	}
 }

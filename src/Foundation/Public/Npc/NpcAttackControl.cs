@@ -12,7 +12,7 @@ public static class NpcAttackControl
     static readonly AccessTools.FieldRef<Character, ZSyncAnimation> ZAnim = ValheimAi.ZAnim;
     static readonly AccessTools.FieldRef<Character, ZNetView> View = ValheimAi.View;
 
-    public static bool TryStartChained(Humanoid body, Character target, bool secondary)
+    public static bool TryStartChained(Humanoid body, Character target, bool secondary = false)
     {
         // Dead, staggering or dodging bodies never start a chained attack.
         if (body == null || !NpcControlRules.MayAttemptChainedAttack(true, body.IsDead(), body.IsStaggering(), body.InDodge())) return false;

@@ -100,12 +100,12 @@ public sealed class NpcComboDriver
         }
 
         // A secondary that fails to start falls back to an ordinary chain link in the same frame.
-        if (step == NpcComboStep.Secondary && !NpcAttackControl.TryStartChained(body, target, first: true))
+        if (step == NpcComboStep.Secondary && !NpcAttackControl.TryStartChained(body, target, secondary: true))
         {
             step = NpcComboStep.Chain;
         }
 
-        if (step == NpcComboStep.Chain && !NpcAttackControl.TryStartChained(body, target, first: false))
+        if (step == NpcComboStep.Chain && !NpcAttackControl.TryStartChained(body, target, secondary: false))
         {
             return false;
         }
@@ -152,7 +152,7 @@ public sealed class NpcComboDriver
         }
 
         // The flag tells the next swing start that it is this follow-up, not a fresh combo.
-        _followUp = NpcAttackControl.TryStartChained(body, target, first: true);
+        _followUp = NpcAttackControl.TryStartChained(body, target, secondary: true);
         return _followUp;
     }
 }

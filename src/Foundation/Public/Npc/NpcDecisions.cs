@@ -1,4 +1,5 @@
 using PRIRONOR.Foundation.Npc;
+using UnityEngine;
 
 namespace PRIRONOR.Foundation.Public.Npc;
 

@@ -1,4 +1,6 @@
 using HarmonyLib;
+using System;
+using UnityEngine;
 
 namespace PRIRONOR.Foundation.Public.Npc;
 

@@ -1,3 +1,5 @@
+using UnityEngine;
+
 namespace PRIRONOR.Foundation.Public.Npc;
 
 /// <summary>

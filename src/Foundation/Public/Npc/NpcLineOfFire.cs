@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using UnityEngine;
 
 namespace PRIRONOR.Foundation.Public.Npc;
 

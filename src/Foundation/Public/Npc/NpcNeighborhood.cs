@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using PRIRONOR.Foundation.Npc;
+using UnityEngine;
 
 namespace PRIRONOR.Foundation.Public.Npc;
 

@@ -16,7 +16,13 @@ namespace PRIRONOR.Foundation.Public.Npc
 		Solo,
 		Work,
 		Fish,
-		Gather
+		Gather,
+		Play,
+		Chop,
+		Trade,
+		Sit,
+		Eat,
+		Drink
 	}
 
 	public interface INpcEmoteReactions

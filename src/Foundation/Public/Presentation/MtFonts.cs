@@ -46,7 +46,7 @@ public static class MtFonts
         }
 
         _nextSearch = Time.realtimeSinceStartup + 5f;
-        var fonts = Resources.FindObjectsOfTypeAll<Font>();
+        var fonts = UnityEngine.Resources.FindObjectsOfTypeAll<Font>();
 
         foreach (var prefix in NorsePrefixes)
         {
@@ -82,7 +82,7 @@ public static class MtFonts
         }
 
         _nextTmpSearch = Time.realtimeSinceStartup + 5f;
-        var fonts = Resources.FindObjectsOfTypeAll<TMPro.TMP_FontAsset>();
+        var fonts = UnityEngine.Resources.FindObjectsOfTypeAll<TMPro.TMP_FontAsset>();
 
         foreach (var prefix in NorsePrefixes)
         {

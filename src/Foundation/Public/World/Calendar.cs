@@ -1,13 +1,5 @@
 namespace PRIRONOR.Foundation.Public.World
 {
-    public enum WorldSeason
-    {
-        Spring,
-        Summer,
-        Autumn,
-        Winter
-    }
-
     public interface IWorldCalendarService
     {
         WorldDate CurrentDate { get; }

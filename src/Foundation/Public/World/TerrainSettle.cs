@@ -19,5 +19,5 @@ public static class TerrainSettle
         => TerrainFoundationService.Place(floor, radius, blend, paved);
 
     public static void AddLocationFoundation(Transform parent, float radius, float blend = Blend)
-        => TerrainFoundationPatch.AddModifiers(parent, radius, blend);
+        => TerrainFoundationPatch.AddModifiers(parent, radius, blend, false);
 }

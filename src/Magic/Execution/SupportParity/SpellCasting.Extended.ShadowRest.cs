@@ -28,7 +28,7 @@ namespace PRIRONOR.Magic.Execution.SupportParity
         internal const string RpcName="MT_Magic_ShadowDispel_v1";
         private const string EndKey="mt_magic_shadow_dispel_end";
         private ZNetView _view;private long _ends;
-        internal static bool IsShadow(Character actor){return actor!=null&&(PRIRONOR.Creatures.kc.IsShadow(Utils.GetPrefabName(actor.gameObject))||FlashGhostDispel.IsGhost(actor));}
+        internal static bool IsShadow(Character actor){return actor!=null&&(PRIRONOR.Creatures.KnifeVeilRules.IsShadow(Utils.GetPrefabName(actor.gameObject))||FlashGhostDispel.IsGhost(actor));}
         internal static bool Begin(Character actor,ZNetView view)
         {
             if(!IsShadow(actor)||view==null||!view.IsValid()||!view.IsOwner()||ZNet.instance==null)return false;

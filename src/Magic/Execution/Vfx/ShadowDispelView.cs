@@ -116,7 +116,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
             if (ZNet.instance == null) return;
             // Apply uses network time, so every client fades the actor in step with the shared end
             // time.
-            float t = kc.Opacity(ZNet.instance.GetTimeSeconds(), _ends);
+            float t = KnifeVeilRules.Opacity(ZNet.instance.GetTimeSeconds(), _ends);
             for (int i = 0; i < _slots.Count; i++)
             {
                 Slot slot = _slots[i];

@@ -1,0 +1,76 @@
+// The game's part of the host: a single-player world (this machine is the server) with a local Player, the game's
+// own prefabs, the "main" scene and the Jotunn relay; and the player's hands for the typed lines.
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace Host
+{
+    public static class GameWorld
+    {
+        public const long LocalPlayerId = 1001L;
+
+        public static void StartWorld()
+        {
+            var world = new GameObject("_GameMain");
+            world.AddComponent<ZNet>();
+            world.AddComponent<ZNetScene>();
+            world.AddComponent<ObjectDB>();
+            world.AddComponent<ZoneSystem>();
+            world.AddComponent<EnvMan>();
+            world.AddComponent<Game>();
+            var gui = new GameObject("_GameMain/GUI");
+            gui.AddComponent<Hud>();
+            gui.AddComponent<EnemyHud>();
+            gui.AddComponent<Chat>();
+            gui.AddComponent<DamageText>();
+            gui.AddComponent<Menu>();
+            gui.AddComponent<Console>();
+            VanillaPrefabs.Register(ZNetScene.instance, ObjectDB.instance);
+            SceneManager.LoadScene("main");
+            Jotunn.Main.OnWorldStart();
+
+            var camera = new GameObject("Main Camera").AddComponent<Camera>();
+            Camera.main = camera;
+            GameObject body = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), Vector3.zero, Quaternion.identity);
+            Player player = body.GetComponent<Player>();
+            Player.m_localPlayer = player;
+            player.SetPlayerID(LocalPlayerId, "Tester");
+            player.OnSpawned(true);
+            camera.transform.position = body.transform.position + new Vector3(0f, 2f, -3f);
+        }
+
+        public static void Console(string line) => global::Console.instance.TryRunCommand(line);
+
+        /// <summary>The nearest active object whose name holds the text, with the component that the player would use.</summary>
+        private static T Nearest<T>(string name) where T : class
+        {
+            Vector3 from = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : Vector3.zero;
+            return Object.FindObjectsOfType<MonoBehaviour>()
+                .Where(c => c is T && c.gameObject.name.IndexOf(name, System.StringComparison.OrdinalIgnoreCase) >= 0 && c.gameObject != Player.m_localPlayer?.gameObject)
+                .OrderBy(c => Vector3.Distance(from, c.transform.position))
+                .Select(c => c as T).FirstOrDefault();
+        }
+
+        public static string Interact(string name, bool alt)
+        {
+            var target = Nearest<Interactable>(name);
+            if (target == null) return "interact: nothing named " + name;
+            bool done = Player.m_localPlayer.Interact(((Component)target).gameObject, false, alt);
+            return "interact: " + ((Component)target).gameObject.name + (done ? "" : " (nothing happened)");
+        }
+
+        public static string Hover(string name)
+        {
+            var target = Nearest<Hoverable>(name);
+            return target == null ? "hover: nothing named " + name : "hover: " + target.GetHoverText();
+        }
+
+        /// <summary>Text shown by uGUI and TextMeshPro components that are active in the world.</summary>
+        public static IEnumerable<string> ScreenText() =>
+            Object.FindObjectsOfType<TMPro.TMP_Text>().Select(t => t.text)
+                .Concat(Object.FindObjectsOfType<UnityEngine.UI.Text>().Select(t => t.text))
+                .Where(t => !string.IsNullOrEmpty(t));
+    }
+}

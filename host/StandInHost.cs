@@ -1,0 +1,89 @@
+// The host's part: the BepInEx chainloader (plugins from MT.dll and the Jotunn replacement), then the game's
+// (a single-player world with a local Player, frames at a fixed step) and the typed lines of README.md.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Bootstrap;
+using BepInEx.Logging;
+using UnityEngine;
+
+namespace Host
+{
+    public sealed class StandInHost
+    {
+        public const float Step = 0.02f;
+        private readonly TextWriter _out;
+        private readonly List<string> _log = new List<string>();
+
+        public StandInHost(TextWriter output) { _out = output; }
+
+        /// <summary>Lines of log, console, chat and messages printed so far.</summary>
+        public IReadOnlyList<string> Log => _log;
+        public int Errors { get; private set; }
+
+        public void Print(string line)
+        {
+            _log.Add(line);
+            _out?.WriteLine(line);
+        }
+
+        public void Start()
+        {
+            Debug.Logged += (type, message) =>
+            {
+                if (type == LogType.Error || type == LogType.Exception || type == LogType.Assert) Errors++;
+                Print("[Unity " + type + "] " + message);
+            };
+            BepInEx.Logging.Logger.Written += e =>
+            {
+                if (e.Level <= LogLevel.Error && e.Level != LogLevel.None) Errors++;
+                Print(e.ToString());
+            };
+            string root = Path.Combine(Path.GetTempPath(), "mt-host-" + Environment.ProcessId);
+            BepInEx.Paths.SetGameRoot(root);
+            Chainloader.Start(new[] { typeof(Jotunn.Main).Assembly, Assembly.Load("MT") });
+            Frames(2);
+            GameWorld.StartWorld();
+            Frames(5);
+        }
+
+        public void Frames(int count)
+        {
+            for (int i = 0; i < count; i++) PlayerLoop.RunFrame(Step);
+        }
+
+        public void Wait(float seconds) => Frames(Math.Max(1, (int)Math.Ceiling(seconds / Step)));
+
+        /// <summary>One typed line: a verb of the host, or else a line for the game's console.</summary>
+        public void Execute(string line)
+        {
+            line = line?.Trim();
+            if (string.IsNullOrEmpty(line) || line.StartsWith("#")) return;
+            string verb = line.Split(' ')[0];
+            string rest = line.Length > verb.Length ? line.Substring(verb.Length).Trim() : "";
+            switch (verb)
+            {
+                case "wait": Wait(float.Parse(rest, CultureInfo.InvariantCulture)); break;
+                case "key": Input.Press(Key(rest)); Frames(1); break;
+                case "hold": Input.Hold(Key(rest)); Frames(1); break;
+                case "release": Input.Release(Key(rest)); Frames(1); break;
+                case "click": GUI.QueueClick(rest); Frames(1); break;
+                case "type": GUI.QueueTyping(rest); Frames(1); break;
+                case "screen": Frames(1); foreach (string text in GUI.LastFrameText.Concat(GameWorld.ScreenText())) Print("screen: " + text); break;
+                case "interact":
+                    bool alt = rest.StartsWith("alt ");
+                    Print(GameWorld.Interact(alt ? rest.Substring(4).Trim() : rest, alt));
+                    Frames(1);
+                    break;
+                case "hover": Print(GameWorld.Hover(rest)); break;
+                default: GameWorld.Console(line); Frames(1); break;
+            }
+        }
+
+        private static KeyCode Key(string name) =>
+            (KeyCode)Enum.Parse(typeof(KeyCode), name.Length == 1 && char.IsDigit(name[0]) ? "Alpha" + name : name, true);
+    }
+}

@@ -1,0 +1,113 @@
+// Stand-in for Jotunn's localization (CustomLocalization, LocalizationManager): per-language token tables filled from
+// json files or one by one, translated in the game's selected language (English as fallback), also inside the game's Localize.
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Text;
+using System.Text.Json;
+using Jotunn.Entities;
+using Jotunn.Managers;
+
+namespace Jotunn.Entities
+{
+    /// <summary>One mod's translations: language -> token (without "$") -> text.</summary>
+    public class CustomLocalization
+    {
+        internal readonly Dictionary<string, Dictionary<string, string>> Map =
+            new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
+
+        /// <summary>Reads a flat json object {"token": "text", ...}; entries that are not strings are skipped.</summary>
+        public void AddJsonFile(string language, string fileContent)
+        {
+            if (string.IsNullOrEmpty(language) || string.IsNullOrEmpty(fileContent)) return;
+            var options = new JsonDocumentOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip };
+            try
+            {
+                using (JsonDocument doc = JsonDocument.Parse(fileContent, options))
+                {
+                    if (doc.RootElement.ValueKind != JsonValueKind.Object) return;
+                    foreach (JsonProperty p in doc.RootElement.EnumerateObject())
+                        if (p.Value.ValueKind == JsonValueKind.String) AddTranslation(language, p.Name, p.Value.GetString());
+                }
+            }
+            catch (JsonException ex) { Logger.LogWarning("Could not read " + language + " translations: " + ex.Message); }
+        }
+
+        public void AddTranslation(string language, string token, string translation)
+        {
+            if (string.IsNullOrEmpty(language) || string.IsNullOrEmpty(token) || translation == null) return;
+            if (!Map.TryGetValue(language, out var words)) Map[language] = words = new Dictionary<string, string>();
+            words[token.TrimStart('$')] = translation;
+        }
+
+        public void AddTranslation(ref string language, ref string token, string translation) =>
+            AddTranslation(language, token, translation);
+
+        /// <summary>The token's text in the selected language, else in English, else the word as given.</summary>
+        public string TryTranslate(string word)
+        {
+            return TryGet(word, out string text) ? text : word;
+        }
+
+        internal bool TryGet(string word, out string text)
+        {
+            text = null;
+            if (string.IsNullOrEmpty(word)) return false;
+            string token = word.TrimStart('$');
+            return Map.TryGetValue(LocalizationManager.SelectedLanguage, out var words) && words.TryGetValue(token, out text)
+                || Map.TryGetValue("English", out words) && words.TryGetValue(token, out text);
+        }
+    }
+}
+
+namespace Jotunn.Managers
+{
+    public class LocalizationManager
+    {
+        public static LocalizationManager Instance { get; } = new LocalizationManager();
+
+        private readonly Dictionary<Assembly, CustomLocalization> _byAssembly = new Dictionary<Assembly, CustomLocalization>();
+
+        internal static string SelectedLanguage => global::Localization.instance.GetSelectedLanguage();
+
+        /// <summary>The calling mod's own localization, made on first use.</summary>
+        public CustomLocalization GetLocalization()
+        {
+            Assembly asm = Assembly.GetCallingAssembly();
+            if (!_byAssembly.TryGetValue(asm, out var loc)) _byAssembly[asm] = loc = new CustomLocalization();
+            return loc;
+        }
+
+        /// <summary>Translates a "$token" (or a text holding tokens) from the mods' tables, else through the game.</summary>
+        public string TryTranslate(string word)
+        {
+            return Find(word, out string text) ? text : global::Localization.instance.Localize(word);
+        }
+
+        /// <summary>Replaces each "$token" of a text that a mod's table knows (the game's Localize ends with this).</summary>
+        internal string ReplaceTokens(string text)
+        {
+            if (string.IsNullOrEmpty(text) || text.IndexOf('$') < 0) return text;
+            var sb = new StringBuilder();
+            int i = 0;
+            while (i < text.Length)
+            {
+                if (text[i] != '$') { sb.Append(text[i++]); continue; }
+                int end = i + 1;
+                while (end < text.Length && (char.IsLetterOrDigit(text[end]) || text[end] == '_')) end++;
+                string token = text.Substring(i, end - i);
+                sb.Append(Find(token, out string word) ? word : token);
+                i = end;
+            }
+            return sb.ToString();
+        }
+
+        private bool Find(string token, out string word)
+        {
+            word = null;
+            foreach (var loc in _byAssembly.Values)
+                if (loc.TryGet(token, out word)) return true;
+            return false;
+        }
+    }
+}

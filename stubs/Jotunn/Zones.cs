@@ -1,0 +1,45 @@
+// Stand-in for Jotunn's ZoneManager: location containers (inactive holders that the mod fills with pieces), custom
+// locations handed to the game's ZoneSystem, and the OnVanillaLocationsAvailable event.
+using System;
+using System.Collections.Generic;
+using Jotunn.Entities;
+using UnityEngine;
+
+namespace Jotunn.Managers
+{
+    public class ZoneManager
+    {
+        public static ZoneManager Instance { get; } = new ZoneManager();
+
+        /// <summary>Fired at world start, once the game's own locations are set up.</summary>
+        public static event Action OnVanillaLocationsAvailable;
+
+        internal readonly Dictionary<string, CustomLocation> Locations = new Dictionary<string, CustomLocation>();
+        private GameObject _container;
+
+        /// <summary>An empty, inactive GameObject to build a location in.</summary>
+        public GameObject CreateLocationContainer(string name)
+        {
+            if (_container == null)
+            {
+                _container = new GameObject("Jotunn_LocationContainer");
+                _container.SetActive(false);
+                UnityEngine.Object.DontDestroyOnLoad(_container);
+            }
+            var go = new GameObject(name);
+            go.transform.SetParent(_container.transform, false);
+            return go;
+        }
+
+        public bool AddCustomLocation(CustomLocation customLocation)
+        {
+            if (customLocation?.Prefab == null) return false;
+            string name = customLocation.Prefab.name;
+            if (Locations.ContainsKey(name)) { Logger.LogWarning("Location " + name + " was already added."); return false; }
+            Locations[name] = customLocation;
+            return true;
+        }
+
+        internal void FireVanillaLocationsAvailable() => PrefabManager.Invoke(OnVanillaLocationsAvailable, "OnVanillaLocationsAvailable");
+    }
+}

@@ -1,1 +1,0 @@
-// Stand-in for assembly_valheim: placeholder.

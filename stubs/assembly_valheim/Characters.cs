@@ -1,0 +1,628 @@
+// Stand-in for the game's creatures (Character, Humanoid, Player, Ragdoll, ZSyncAnimation, VisEquipment, Sadle, Tameable, CharacterDrop, Attack, Skills, Interactable/Hoverable/IDestructible): health, damage and death, movement, hand items, use.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+[Flags]
+public enum DestructibleType { None = 0, Default = 1, Tree = 2, Character = 4, Everything = Default | Tree | Character }
+
+public interface Interactable
+{
+    bool Interact(Humanoid user, bool hold, bool alt);
+    bool UseItem(Humanoid user, ItemDrop.ItemData item);
+}
+
+public interface Hoverable
+{
+    string GetHoverText();
+    string GetHoverName();
+}
+
+public interface IDestructible
+{
+    DestructibleType GetDestructibleType();
+    void Damage(HitData hit);
+}
+
+public class Character : MonoBehaviour, IDestructible
+{
+    public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned, TrainingDummy }
+
+    private static readonly List<Character> s_characters = new List<Character>();
+
+    public string m_name = "";
+    public string m_group = "";
+    public Faction m_faction = Faction.AnimalsVeg;
+    public bool m_boss;
+    public bool m_hideHud;
+    public float m_health = 10f;
+    public float m_walkSpeed = 1.6f;
+    public float m_speed = 4f;
+    public float m_runSpeed = 7f;
+    public float m_turnSpeed = 300f;
+    public float m_jumpForce = 8f;
+    public bool m_canSwim = true;
+    public float m_swimDepth = 2f;
+    public float m_swimSpeed = 2f;
+    public float m_swimTurnSpeed = 100f;
+    public float m_swimAcceleration = 0.05f;
+    public EffectList m_hitEffects = new EffectList();
+    public EffectList m_critHitEffects = new EffectList();
+    public EffectList m_backstabHitEffects = new EffectList();
+    public EffectList m_jumpEffects = new EffectList();
+    public EffectList m_deathEffects = new EffectList();
+    public Action m_onDeath;
+    public Action<float, Character> m_onDamaged;
+
+    protected ZNetView m_nview;
+    protected ZSyncAnimation m_zanim;
+    protected Animator m_animator;
+    protected SEMan m_seman;
+    protected Rigidbody m_body;
+    protected BaseAI m_baseAI;
+    protected bool m_blocking;
+    protected float m_backstabTime = -99999f;
+    protected bool m_crouchToggled;
+    protected float m_staggerTimer;
+    protected Vector3 m_moveDir = Vector3.zero;
+    protected Vector3 m_lookDir = Vector3.forward;
+    protected bool m_run;
+    private float m_localHealth = -1f;
+    private float m_verticalVelocity;
+    private float m_groundHeight;
+    private bool m_airborne;
+
+    protected virtual void Awake()
+    {
+        s_characters.Add(this);
+        m_nview = GetComponent<ZNetView>();
+        m_zanim = GetComponent<ZSyncAnimation>();
+        m_body = GetComponent<Rigidbody>();
+        m_baseAI = GetComponent<BaseAI>();
+        m_animator = GetComponentInChildren<Animator>();
+        m_seman = new SEMan(this, m_nview);
+        if (m_nview != null && m_nview.IsValid())
+        {
+            if (m_nview.GetZDO().GetFloat("health", -1f) < 0f) SetupMaxHealth();
+            m_nview.Register<HitData>("RPC_Damage", RPC_Damage);
+        }
+    }
+
+    protected virtual void OnDestroy() => s_characters.Remove(this);
+
+    protected virtual void FixedUpdate()
+    {
+        if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) return;
+        float dt = Time.fixedDeltaTime;
+        if (m_nview != null && m_nview.IsValid()) m_seman.Update(m_nview.GetZDO(), dt);
+        if (m_staggerTimer > 0f) m_staggerTimer -= dt;
+        UpdateMotion(dt);
+    }
+
+    /// <summary>Walks or runs along the move direction, turns toward the look direction, and carries a jump to landing.</summary>
+    private void UpdateMotion(float dt)
+    {
+        if (IsDead()) return;
+        Vector3 position = transform.position;
+        if (CanMove() && m_moveDir.sqrMagnitude > 0.0001f)
+        {
+            float speed = IsSwimming() ? m_swimSpeed : (m_run ? m_runSpeed : m_speed);
+            position += new Vector3(m_moveDir.x, 0f, m_moveDir.z).normalized * speed * Mathf.Min(1f, m_moveDir.magnitude) * dt;
+        }
+        if (m_airborne)
+        {
+            m_verticalVelocity -= 20f * dt;
+            position.y += m_verticalVelocity * dt;
+            if (position.y <= m_groundHeight && m_verticalVelocity <= 0f) { position.y = m_groundHeight; m_airborne = false; m_verticalVelocity = 0f; }
+        }
+        transform.position = position;
+        Vector3 look = new Vector3(m_lookDir.x, 0f, m_lookDir.z);
+        if (look.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(look.normalized), m_turnSpeed * dt);
+    }
+
+    public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
+    public void SetLookDir(Vector3 dir, float transitionTime = 0f) { if (dir.sqrMagnitude > 0.0001f) m_lookDir = dir.normalized; }
+    public Vector3 GetLookDir() => m_lookDir;
+    public void SetRun(bool run) => m_run = run;
+    public virtual bool CanMove() => !IsDead() && !IsStaggering();
+    public bool IsOnGround() => !m_airborne;
+    public bool IsSwimming() => m_canSwim && ZoneSystem.instance != null && transform.position.y < ZoneSystem.instance.m_waterLevel - m_swimDepth;
+    public virtual bool InAttack() => false;
+    public virtual bool InDodge() => false;
+    public bool IsStaggering() => m_staggerTimer > 0f;
+
+    public void Jump(bool force = false)
+    {
+        if (!force && (!IsOnGround() || !CanMove())) return;
+        ForceJump(Vector3.up * m_jumpForce);
+    }
+
+    public void ForceJump(Vector3 force, bool effects = true)
+    {
+        if (!m_airborne) m_groundHeight = transform.position.y;
+        m_airborne = true;
+        m_verticalVelocity = force.y;
+        transform.position += new Vector3(force.x, 0f, force.z) * 0.1f;
+        if (effects) m_jumpEffects.Create(transform.position, transform.rotation, transform);
+    }
+
+    protected virtual void SetupMaxHealth() => SetHealth(GetMaxHealth());
+
+    public static List<Character> GetAllCharacters() => s_characters;
+
+    public SEMan GetSEMan() => m_seman;
+    public BaseAI GetBaseAI() => m_baseAI;
+    public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
+    public bool IsOwner() => m_nview != null && m_nview.IsValid() && m_nview.IsOwner();
+    public virtual bool IsPlayer() => false;
+    public bool IsBoss() => m_boss;
+    public virtual string GetHoverName() => Localization.instance.Localize(m_name);
+    public Vector3 GetCenterPoint() => transform.position + Vector3.up;
+    public Vector3 GetEyePoint() => transform.position + Vector3.up * 1.6f;
+    public float GetRadius() { CapsuleCollider capsule = GetComponent<CapsuleCollider>(); return capsule != null ? capsule.radius : 0.5f; }
+
+    public int GetLevel() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt("level", 1) : 1;
+
+    public float GetHealth()
+    {
+        if (m_nview != null && m_nview.IsValid()) return m_nview.GetZDO().GetFloat("health", GetMaxHealth());
+        return m_localHealth < 0f ? GetMaxHealth() : m_localHealth;
+    }
+    public void SetHealth(float health)
+    {
+        health = Mathf.Max(health, 0f);
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("health", health);
+        else m_localHealth = health;
+    }
+    public virtual float GetMaxHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("max_health", m_health) : m_health;
+    public float GetHealthPercentage() => GetMaxHealth() <= 0f ? 0f : GetHealth() / GetMaxHealth();
+    public virtual bool IsDead() => false;
+
+    public virtual bool IsCrouching() => m_crouchToggled;
+    public virtual float GetStealthFactor() => IsCrouching() ? 0.5f : 1f;
+    public virtual float GetNoiseRange() => IsCrouching() ? 5f : 15f;
+
+    public DestructibleType GetDestructibleType() => DestructibleType.Character;
+
+    public void Damage(HitData hit)
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        m_nview.InvokeRPC("RPC_Damage", hit);
+    }
+
+    private void RPC_Damage(long sender, HitData hit)
+    {
+        if (!m_nview.IsOwner() || GetHealth() <= 0f || IsDead()) return;
+        Character attacker = hit.GetAttacker();
+        if (hit.HaveAttacker() && attacker == null) return;
+        if (attacker != null && !attacker.IsPlayer() && m_baseAI != null && !m_baseAI.IsAlerted()) hit.m_backstabBonus = Mathf.Max(hit.m_backstabBonus, 1f);
+        m_seman.OnDamaged(hit, attacker);
+        if (m_baseAI != null) m_baseAI.OnDamaged(hit.GetTotalDamage(), attacker);
+        ApplyDamage(hit, true, true, HitData.DamageModifier.Normal);
+    }
+
+    protected void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)
+    {
+        if (IsDead()) return;
+        float total = hit.GetTotalDamage();
+        if (showDamageText && total > 0f && DamageText.instance != null)
+            DamageText.instance.ShowText(mod, hit.m_point, total, IsPlayer() || (hit.GetAttacker() != null && hit.GetAttacker().IsPlayer()));
+        if (total <= 0f) return;
+        float health = GetHealth() - total;
+        SetHealth(health);
+        m_onDamaged?.Invoke(total, hit.GetAttacker());
+        if (health <= 0f) OnDeath();
+    }
+
+    protected virtual void OnDeath()
+    {
+        GameObject[] created = m_deathEffects.Create(transform.position, transform.rotation, transform);
+        foreach (GameObject go in created)
+        {
+            Ragdoll ragdoll = go.GetComponent<Ragdoll>();
+            if (ragdoll != null) OnRagdollCreated(ragdoll);
+        }
+        m_onDeath?.Invoke();
+        if (ZNetScene.instance != null && m_nview != null && m_nview.IsValid()) ZNetScene.instance.Destroy(gameObject);
+        else Destroy(gameObject);
+    }
+
+    protected virtual void OnRagdollCreated(Ragdoll ragdoll) { }
+}
+
+public class Humanoid : Character
+{
+    public ItemDrop.ItemData m_unarmedWeapon;
+    public EffectList m_pickupEffects = new EffectList();
+    public EffectList m_dropEffects = new EffectList();
+    public EffectList m_equipEffects = new EffectList();
+    protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
+    protected VisEquipment m_visEquipment;
+    protected ItemDrop.ItemData m_leftItem;
+    protected ItemDrop.ItemData m_rightItem;
+    protected ItemDrop.ItemData m_hiddenLeftItem;
+    protected ItemDrop.ItemData m_hiddenRightItem;
+    protected Attack m_currentAttack;
+    protected bool m_currentAttackIsSecondary;
+    protected float m_timeSinceLastAttack;
+
+    protected override void Awake()
+    {
+        base.Awake();
+        m_visEquipment = GetComponent<VisEquipment>();
+        SetupAnimationState();
+        SetupVisEquipment(m_visEquipment, false);
+    }
+
+    protected override void FixedUpdate()
+    {
+        base.FixedUpdate();
+        m_timeSinceLastAttack += Time.fixedDeltaTime;
+        if (m_currentAttack != null && !m_currentAttack.Update(Time.fixedDeltaTime)) m_currentAttack = null;
+    }
+
+    public Inventory GetInventory() => m_inventory;
+    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem ?? m_unarmedWeapon;
+    public override bool InAttack() => m_currentAttack != null;
+
+    public virtual bool StartAttack(Character target, bool secondaryAttack)
+    {
+        if ((InAttack() && !HaveQueuedChain()) || InDodge() || !CanMove()) return false;
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        if (weapon == null) return false;
+        if (m_currentAttack != null) m_currentAttack.Stop();
+        m_currentAttack = new Attack();
+        if (!m_currentAttack.Start(this, m_body, m_zanim, weapon, secondaryAttack, target))
+        {
+            m_currentAttack = null;
+            return false;
+        }
+        m_currentAttackIsSecondary = secondaryAttack;
+        m_timeSinceLastAttack = 0f;
+        return true;
+    }
+
+    /// <summary>A chained weapon may follow up once the current swing has landed.</summary>
+    protected bool HaveQueuedChain() => m_currentAttack != null && m_currentAttack.m_attackChainLevels > 1 && m_currentAttack.HasLanded();
+
+    public void HideHandItems(bool onlyRightHand = false, bool animation = true)
+    {
+        if (m_leftItem == null && m_rightItem == null) return;
+        if (!onlyRightHand) { m_hiddenLeftItem = m_leftItem; m_leftItem = null; }
+        m_hiddenRightItem = m_rightItem;
+        m_rightItem = null;
+        SetupVisEquipment(m_visEquipment, false);
+    }
+
+    protected void ShowHandItems(bool onlyRightHand = false, bool animation = true)
+    {
+        if (!onlyRightHand && m_hiddenLeftItem != null) { m_leftItem = m_hiddenLeftItem; m_hiddenLeftItem = null; }
+        if (m_hiddenRightItem != null) { m_rightItem = m_hiddenRightItem; m_hiddenRightItem = null; }
+        SetupVisEquipment(m_visEquipment, false);
+    }
+
+    public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null) return false;
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield) m_leftItem = item;
+        else m_rightItem = item;
+        item.m_equipped = true;
+        SetupAnimationState();
+        SetupVisEquipment(m_visEquipment, false);
+        return true;
+    }
+
+    public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    {
+        if (item == null) return;
+        if (m_leftItem == item) m_leftItem = null;
+        if (m_rightItem == item) m_rightItem = null;
+        item.m_equipped = false;
+        SetupAnimationState();
+        SetupVisEquipment(m_visEquipment, false);
+    }
+
+    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (item == m_leftItem || item == m_rightItem);
+
+    protected void SetupAnimationState()
+    {
+        if (m_zanim == null) return;
+        ItemDrop.ItemData weapon = GetCurrentWeapon();
+        m_zanim.SetInt("statef", weapon != null ? (int)weapon.m_shared.m_animationState : 0);
+    }
+
+    protected virtual void SetupVisEquipment(VisEquipment visEq, bool isRagdoll)
+    {
+        if (visEq == null) return;
+        visEq.SetLeftItem(m_leftItem != null && m_leftItem.m_dropPrefab != null ? m_leftItem.m_dropPrefab.name : "", 0);
+        visEq.SetRightItem(m_rightItem != null && m_rightItem.m_dropPrefab != null ? m_rightItem.m_dropPrefab.name : "");
+    }
+
+    protected override void OnRagdollCreated(Ragdoll ragdoll)
+    {
+        VisEquipment visEq = ragdoll.GetComponent<VisEquipment>();
+        if (visEq != null) SetupVisEquipment(visEq, true);
+    }
+}
+
+public class Player : Humanoid
+{
+    public static Player m_localPlayer;
+    private static readonly List<Player> s_players = new List<Player>();
+
+    public Dictionary<string, string> m_customData = new Dictionary<string, string>();
+    private long m_playerID;
+    private string m_playerName = "";
+    private bool m_dead;
+    private bool m_pvp;
+    private Skills m_skills;
+    private IDoodadController m_doodadController;
+
+    protected override void Awake()
+    {
+        base.Awake();
+        s_players.Add(this);
+        m_faction = Faction.Players;
+        m_skills = GetComponent<Skills>();
+    }
+
+    protected override void OnDestroy()
+    {
+        s_players.Remove(this);
+        if (m_localPlayer == this) m_localPlayer = null;
+        base.OnDestroy();
+    }
+
+    public static List<Player> GetAllPlayers() => s_players;
+
+    public virtual void OnSpawned(bool spawnValkyrie) { m_dead = false; }
+
+    public override bool IsPlayer() => true;
+    public override bool IsDead() => m_dead;
+    public long GetPlayerID() => m_playerID;
+
+    /// <summary>The player's Use on an object: the first Interactable on it or its parents handles it.</summary>
+    public bool Interact(GameObject go, bool hold, bool alt)
+    {
+        if (go == null || IsDead() || InAttack()) return false;
+        Interactable interactable = go.GetComponentInParent<Interactable>();
+        return interactable != null && interactable.Interact(this, hold, alt);
+    }
+    public void SetPlayerID(long playerID, string name) { m_playerID = playerID; m_playerName = name; }
+    public string GetPlayerName() => m_playerName;
+    public override string GetHoverName() => m_playerName;
+    public Skills GetSkills() => m_skills;
+    public float GetSkillLevel(Skills.SkillType skill) => m_skills != null ? m_skills.GetSkillLevel(skill) : 0f;
+    public bool IsTeleporting() => false;
+    public bool IsPVPEnabled() => m_pvp;
+    public IDoodadController GetDoodadController() => m_doodadController;
+    public float GetBodyArmor()
+    {
+        float armor = 0f;
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems()) if (item.m_equipped && item.IsEquipable()) armor += item.GetArmor();
+        return armor;
+    }
+
+    protected override void OnDeath()
+    {
+        m_dead = true;
+        m_onDeath?.Invoke();
+    }
+}
+
+public class Ragdoll : MonoBehaviour
+{
+    public float m_ttl;
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_nview = GetComponent<ZNetView>();
+    }
+
+    private void Start()
+    {
+        if (m_ttl > 0f) InvokeRepeating("DestroyNow", m_ttl, 1f);
+    }
+
+    public Vector3 GetAverageBodyPosition()
+    {
+        Rigidbody[] bodies = GetComponentsInChildren<Rigidbody>();
+        if (bodies.Length == 0) return transform.position;
+        Vector3 sum = Vector3.zero;
+        foreach (Rigidbody body in bodies) sum += body.transform.position;
+        return sum / bodies.Length;
+    }
+
+    private void DestroyNow()
+    {
+        if (m_nview != null && m_nview.IsValid() && !m_nview.IsOwner()) return;
+        if (ZNetScene.instance != null && m_nview != null && m_nview.IsValid()) ZNetScene.instance.Destroy(gameObject);
+        else Destroy(gameObject);
+    }
+}
+
+public class ZSyncAnimation : MonoBehaviour
+{
+    private Animator m_animator;
+
+    private void Awake() => m_animator = GetComponentInChildren<Animator>();
+
+    public static int GetHash(string name) => Animator.StringToHash(name);
+    public bool HasParameter(string name, AnimatorControllerParameterType type)
+    {
+        int hash = GetHash(name);
+        return m_animator != null && m_animator.parameters.Any(p => p.nameHash == hash && p.type == type);
+    }
+    public void SetTrigger(string name) { if (m_animator != null) m_animator.SetTrigger(name); }
+    public void SetBool(string name, bool value) => SetBool(GetHash(name), value);
+    public void SetBool(int hash, bool value) { if (m_animator != null) m_animator.SetBool(hash, value); }
+    public void SetFloat(string name, float value) => SetFloat(GetHash(name), value);
+    public void SetFloat(int hash, float value) { if (m_animator != null) m_animator.SetFloat(hash, value); }
+    public void SetInt(string name, int value) => SetInt(GetHash(name), value);
+    public void SetInt(int hash, int value) { if (m_animator != null) m_animator.SetInteger(hash, value); }
+}
+
+public class VisEquipment : MonoBehaviour
+{
+    public bool m_isPlayer;
+    private string m_leftItem = "";
+    private string m_rightItem = "";
+    private int m_leftItemVariant;
+    private int m_leftBackItem;
+    private int m_leftBackItemVariant;
+    private int m_leftBackItemQuality;
+    private int m_rightBackItem;
+    private int m_rightBackItemQuality;
+    private int m_modelIndex;
+    private int m_hairItem;
+    private int m_beardItem;
+    private Vector3 m_skinColor = Vector3.one;
+    private Vector3 m_hairColor = Vector3.one;
+
+    public void SetLeftItem(string name, int variant) { m_leftItem = name; m_leftItemVariant = variant; }
+    public void SetRightItem(string name) => m_rightItem = name;
+    public void SetLeftBackItem(int hash, int variant, int quality) { m_leftBackItem = hash; m_leftBackItemVariant = variant; m_leftBackItemQuality = quality; }
+    public void SetRightBackItem(int hash, int quality) { m_rightBackItem = hash; m_rightBackItemQuality = quality; }
+    public void SetModel(int index) => m_modelIndex = index;
+    public void SetHairItem(int hash) => m_hairItem = hash;
+    public void SetBeardItem(int hash) => m_beardItem = hash;
+    public void SetSkinColor(Vector3 color) => m_skinColor = color;
+    public void SetHairColor(Vector3 color) => m_hairColor = color;
+}
+
+public interface IDoodadController
+{
+    Component GetControlledComponent();
+    bool IsValid();
+}
+
+public class Sadle : MonoBehaviour, IDoodadController
+{
+    private Character m_character;
+    private ZNetView m_nview;
+
+    private void Awake()
+    {
+        m_character = GetComponentInParent<Character>();
+        m_nview = m_character != null ? m_character.GetComponent<ZNetView>() : null;
+    }
+
+    public Character GetCharacter() => m_character;
+    public Component GetControlledComponent() => m_character;
+    public bool IsValid() => this;
+    public bool HaveValidUser() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetLong(ZDOVars.s_user) != 0L;
+}
+
+public class Tameable : MonoBehaviour
+{
+    public Sadle m_saddle;
+}
+
+public class CharacterDrop : MonoBehaviour
+{
+    [Serializable]
+    public class Drop
+    {
+        public GameObject m_prefab;
+        public int m_amountMin = 1;
+        public int m_amountMax = 1;
+        public float m_chance = 1f;
+        public bool m_onePerPlayer;
+        public bool m_levelMultiplier = true;
+    }
+
+    public Vector3 m_spawnOffset = Vector3.zero;
+    public List<Drop> m_drops = new List<Drop>();
+    private Character m_character;
+
+    private void Start()
+    {
+        m_character = GetComponent<Character>();
+        if (m_character != null) m_character.m_onDeath += OnDeath;
+    }
+
+    private void OnDeath()
+    {
+        if (m_character == null || !m_character.IsOwner()) return;
+        DropItems(GenerateDropList(), m_character.GetCenterPoint() + transform.TransformVector(m_spawnOffset), 0.5f);
+    }
+
+    public List<KeyValuePair<GameObject, int>> GenerateDropList()
+    {
+        var result = new List<KeyValuePair<GameObject, int>>();
+        int level = m_character != null ? Mathf.Max(1, (int)Mathf.Pow(2f, m_character.GetLevel() - 1)) : 1;
+        foreach (Drop drop in m_drops)
+        {
+            if (drop.m_prefab == null || UnityEngine.Random.value > drop.m_chance) continue;
+            int amount = UnityEngine.Random.Range(drop.m_amountMin, drop.m_amountMax);
+            if (drop.m_levelMultiplier) amount *= level;
+            if (amount > 0) result.Add(new KeyValuePair<GameObject, int>(drop.m_prefab, amount));
+        }
+        return result;
+    }
+
+    public static void DropItems(List<KeyValuePair<GameObject, int>> drops, Vector3 centerPos, float dropArea, bool cheated = false)
+    {
+        foreach (KeyValuePair<GameObject, int> drop in drops)
+            for (int i = 0; i < drop.Value; i++)
+            {
+                Quaternion rotation = Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f);
+                Vector3 position = centerPos + UnityEngine.Random.insideUnitSphere * dropArea;
+                GameObject go = Instantiate(drop.Key, position, rotation);
+                ItemDrop item = go.GetComponent<ItemDrop>();
+                if (item != null) { item.m_itemData.m_worldLevel = (byte)Game.m_worldLevel; item.m_itemData.m_cheated = cheated; }
+            }
+    }
+}
+
+public class Attack
+{
+    public string m_attackAnimation = "";
+    public int m_attackRandomAnimations;
+    public int m_attackChainLevels;
+    public float m_attackRange = 1.5f;
+    public float m_attackDuration = 0.8f;
+    private float m_time;
+    private bool m_stopped;
+    public Humanoid m_character;
+    public ItemDrop.ItemData m_weapon;
+    public Character m_target;
+
+    public bool Start(Humanoid character, Rigidbody body, ZSyncAnimation zanim, ItemDrop.ItemData weapon, bool secondary, Character target)
+    {
+        m_character = character;
+        m_weapon = weapon;
+        m_target = target;
+        Attack source = secondary ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
+        if (source != null) { m_attackAnimation = source.m_attackAnimation; m_attackRandomAnimations = source.m_attackRandomAnimations; m_attackChainLevels = source.m_attackChainLevels; m_attackRange = source.m_attackRange; m_attackDuration = source.m_attackDuration; }
+        if (zanim != null && !string.IsNullOrEmpty(m_attackAnimation)) zanim.SetTrigger(m_attackAnimation);
+        if (target != null && Vector3.Distance(character.transform.position, target.transform.position) <= m_attackRange + 1f)
+        {
+            var hit = new HitData { m_damage = weapon.GetDamage(), m_point = target.GetCenterPoint(), m_dir = (target.transform.position - character.transform.position).normalized };
+            hit.SetAttacker(character);
+            target.Damage(hit);
+        }
+        return true;
+    }
+
+    /// <summary>False once the swing is over or was stopped.</summary>
+    public bool Update(float dt)
+    {
+        m_time += dt;
+        return !m_stopped && m_time < m_attackDuration;
+    }
+
+    public bool HasLanded() => m_time >= m_attackDuration * 0.5f;
+    public void Stop() => m_stopped = true;
+    public Attack Clone() => (Attack)MemberwiseClone();
+}
+
+public class Skills : MonoBehaviour
+{
+    public enum SkillType { None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8, ElementalMagic = 9, BloodMagic = 10, Unarmed = 11, Pickaxes = 12, WoodCutting = 13, Crossbows = 14, Jump = 100, Sneak = 101, Run = 102, Swim = 103, Fishing = 104, Ride = 110, All = 999 }
+
+    private readonly Dictionary<SkillType, float> m_levels = new Dictionary<SkillType, float>();
+    public float GetSkillLevel(SkillType skill) => m_levels.TryGetValue(skill, out float level) ? level : 0f;
+}

@@ -1,0 +1,217 @@
+// Stand-in for the game's HUD (EnemyHud, Hud, Chat speech rows, DamageText, Menu, Localization): which characters show a nameplate, floating texts, the pause menu.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+public class EnemyHud : MonoBehaviour
+{
+    public static EnemyHud instance;
+    public float m_maxShowDistance = 10f;
+    public GameObject m_hudRoot;
+    private readonly Dictionary<Character, HudData> m_huds = new Dictionary<Character, HudData>();
+
+    private class HudData
+    {
+        public Character m_character;
+        public GameObject m_gui;
+        public float m_hoverTimer = 99999f;
+    }
+
+    private void Awake()
+    {
+        instance = this;
+        if (m_hudRoot == null) { m_hudRoot = new GameObject("EnemyHudRoot"); m_hudRoot.transform.SetParent(transform, false); }
+    }
+
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    private void LateUpdate()
+    {
+        Player player = Player.m_localPlayer;
+        if (player != null)
+            foreach (Character c in Character.GetAllCharacters().ToArray())
+                if (c != player && TestShow(c, true)) ShowHud(c, false);
+        UpdateHuds(player, null, Time.deltaTime);
+    }
+
+    private bool TestShow(Character c, bool isVisible)
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null || c == null || c.IsDead() || c.m_hideHud) return false;
+        float distance = Vector3.Distance(player.transform.position, c.transform.position);
+        return c.IsBoss() || distance <= m_maxShowDistance && isVisible;
+    }
+
+    private void ShowHud(Character c, bool isMount)
+    {
+        if (m_huds.TryGetValue(c, out HudData data)) { data.m_hoverTimer = 0f; return; }
+        var gui = new GameObject("EnemyHud " + c.m_name);
+        gui.transform.SetParent(m_hudRoot.transform, false);
+        m_huds[c] = new HudData { m_character = c, m_gui = gui, m_hoverTimer = 0f };
+    }
+
+    private void UpdateHuds(Player player, Sadle sadle, float dt)
+    {
+        foreach (Character c in m_huds.Keys.ToArray())
+        {
+            HudData data = m_huds[c];
+            data.m_hoverTimer += dt;
+            if (c == null || c.IsDead() || data.m_hoverTimer > 60f || player == null)
+            {
+                Destroy(data.m_gui);
+                m_huds.Remove(c);
+            }
+        }
+    }
+}
+
+public class Hud : MonoBehaviour
+{
+    public static Hud instance;
+    private bool m_userHidden;
+
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    public bool IsVisible() => !m_userHidden;
+    public static bool IsUserHidden() => instance != null && instance.m_userHidden;
+}
+
+public class Chat : MonoBehaviour
+{
+    public class NpcText
+    {
+        public string m_topic;
+        public string m_text;
+        public GameObject m_go;
+        public Vector3 m_offset;
+        public float m_cullDistance = 20f;
+        public GameObject m_gui;
+        public float m_ttl;
+        public float m_timeout;
+    }
+
+    public static Chat instance;
+    private readonly List<NpcText> m_npcTexts = new List<NpcText>();
+    private GameObject m_npcTextRoot;
+
+    private void Awake()
+    {
+        instance = this;
+        m_npcTextRoot = new GameObject("NpcTexts");
+        m_npcTextRoot.transform.SetParent(transform, false);
+    }
+
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    private void LateUpdate() => UpdateNpcTexts(Time.deltaTime);
+
+    public void SetNpcText(GameObject talker, Vector3 offset, float cullDistance, float ttl, string topic, string text, bool large)
+    {
+        if (talker == null) return;
+        foreach (NpcText old in m_npcTexts.Where(r => r.m_go == talker).ToArray())
+        {
+            Destroy(old.m_gui);
+            m_npcTexts.Remove(old);
+        }
+        if (string.IsNullOrEmpty(text)) return;
+        var gui = new GameObject(large ? "NpcTextLarge" : "NpcText", typeof(RectTransform));
+        gui.transform.SetParent(m_npcTextRoot.transform, false);
+        m_npcTexts.Add(new NpcText { m_topic = topic, m_text = text, m_go = talker, m_offset = offset, m_cullDistance = cullDistance, m_gui = gui, m_ttl = ttl });
+        Debug.Log("[Say] " + Utils.GetPrefabName(talker) + ": " + (string.IsNullOrEmpty(topic) ? "" : topic + " - ") + Localization.instance.Localize(text));
+    }
+
+    private void UpdateNpcTexts(float dt)
+    {
+        foreach (NpcText row in m_npcTexts.ToArray())
+        {
+            row.m_timeout += dt;
+            if (row.m_go == null || row.m_timeout > row.m_ttl)
+            {
+                Destroy(row.m_gui);
+                m_npcTexts.Remove(row);
+                continue;
+            }
+            row.m_gui.transform.position = row.m_go.transform.position + row.m_offset;
+        }
+    }
+}
+
+public class DamageText : MonoBehaviour
+{
+    public enum TextType { Normal, Resistant, Weak, Immune, Heal, TooHard, Blocked, Bonus }
+
+    public static DamageText instance;
+    public float m_maxTextDistance = 30f;
+
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    public void ShowText(HitData.DamageModifier type, Vector3 pos, float dmg, bool player = false)
+    {
+        TextType textType = type switch
+        {
+            HitData.DamageModifier.Immune => TextType.Immune,
+            HitData.DamageModifier.Resistant or HitData.DamageModifier.VeryResistant or HitData.DamageModifier.SlightlyResistant => TextType.Resistant,
+            HitData.DamageModifier.Weak or HitData.DamageModifier.VeryWeak or HitData.DamageModifier.SlightlyWeak => TextType.Weak,
+            _ => TextType.Normal,
+        };
+        ShowText(textType, pos, Mathf.CeilToInt(dmg).ToString(), player);
+    }
+
+    public void ShowText(TextType type, Vector3 pos, string text, bool player = false)
+    {
+        Debug.Log("[DamageText " + type + "] " + text);
+    }
+}
+
+public class Menu : MonoBehaviour
+{
+    public static Menu instance;
+    private bool m_visible;
+
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    private void Update()
+    {
+        if (Input.GetKeyDown(KeyCode.Escape)) { if (m_visible) Hide(); else Show(); }
+    }
+
+    public static bool IsVisible() => instance != null && instance.m_visible;
+    public void Show() => m_visible = true;
+    public void Hide() => m_visible = false;
+}
+
+public class Localization
+{
+    private static Localization s_instance;
+    private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();
+    private string m_language = "English";
+
+    public static Localization instance => s_instance ??= new Localization();
+
+    public string GetSelectedLanguage() => m_language;
+    public void AddWord(string key, string value) => m_translations[key] = value;
+
+    public string Localize(string text)
+    {
+        if (string.IsNullOrEmpty(text)) return text ?? "";
+        var sb = new System.Text.StringBuilder();
+        int i = 0;
+        while (i < text.Length)
+        {
+            if (text[i] == '$')
+            {
+                int end = i + 1;
+                while (end < text.Length && (char.IsLetterOrDigit(text[end]) || text[end] == '_')) end++;
+                string key = text.Substring(i + 1, end - i - 1);
+                sb.Append(key.Length > 0 && m_translations.TryGetValue(key, out string word) ? word : text.Substring(i, end - i));
+                i = end;
+            }
+            else sb.Append(text[i++]);
+        }
+        return sb.ToString();
+    }
+}

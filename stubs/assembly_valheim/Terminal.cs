@@ -1,0 +1,107 @@
+// Stand-in for the game's console (Terminal, Console): registered commands run from typed lines, the game's own devcommands and spawn, printed output.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+public class Terminal : MonoBehaviour
+{
+    public static bool m_cheat;
+    public static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>(StringComparer.OrdinalIgnoreCase);
+    private static bool s_initialized;
+
+    public delegate void ConsoleEvent(ConsoleEventArgs args);
+
+    public class ConsoleEventArgs
+    {
+        public string[] Args;
+        public string FullLine;
+        public Terminal Context;
+        public ConsoleEventArgs(string line, Terminal context) { FullLine = line; Context = context; Args = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries); }
+        public int Length => Args.Length;
+        public string this[int i] => Args[i];
+    }
+
+    public class ConsoleCommand
+    {
+        public string Command;
+        public string Description;
+        public bool IsCheat;
+        private readonly ConsoleEvent m_action;
+
+        public ConsoleCommand(string command, string description, ConsoleEvent action, bool isCheat = false)
+        {
+            Command = command;
+            Description = description;
+            IsCheat = isCheat;
+            m_action = action;
+            commands[command] = this;
+        }
+
+        public void RunAction(ConsoleEventArgs args) => m_action?.Invoke(args);
+    }
+
+    protected virtual void Awake() => InitTerminal();
+
+    /// <summary>The game's own commands.</summary>
+    private static void InitTerminal()
+    {
+        if (s_initialized) return;
+        s_initialized = true;
+        new ConsoleCommand("devcommands", "enables cheats", args =>
+        {
+            m_cheat = !m_cheat;
+            args.Context?.AddString("Dev commands: " + m_cheat);
+        });
+        new ConsoleCommand("spawn", "[prefab] [amount] spawns in front of the player", args =>
+        {
+            Player player = Player.m_localPlayer;
+            if (args.Length < 2 || player == null || ZNetScene.instance == null) return;
+            GameObject prefab = ZNetScene.instance.GetPrefab(args[1]);
+            if (prefab == null) { args.Context?.AddString("Missing object " + args[1]); return; }
+            int amount = args.Length > 2 && int.TryParse(args[2], out int n) ? Mathf.Max(1, n) : 1;
+            for (int i = 0; i < amount; i++)
+            {
+                Vector3 position = player.transform.position + player.transform.forward * 2f + Vector3.up + UnityEngine.Random.insideUnitSphere * (amount > 1 ? 0.5f : 0f);
+                Instantiate(prefab, position, Quaternion.Euler(0f, player.transform.rotation.eulerAngles.y, 0f));
+            }
+            args.Context?.AddString("Spawning object " + args[1]);
+        }, true);
+    }
+
+    public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)
+    {
+        if (string.IsNullOrWhiteSpace(text)) return;
+        var args = new ConsoleEventArgs(text.Trim(), this);
+        if (!commands.TryGetValue(args[0], out ConsoleCommand command))
+        {
+            if (!silentFail) AddString("Unknown command " + args[0]);
+            return;
+        }
+        if (command.IsCheat && !m_cheat && !skipAllowedCheck)
+        {
+            AddString("Command " + args[0] + " needs devcommands");
+            return;
+        }
+        command.RunAction(args);
+    }
+
+    public virtual void AddString(string text) => Debug.Log("[Console] " + text);
+}
+
+public class Console : Terminal
+{
+    public static Console instance;
+    private bool m_visible;
+
+    protected override void Awake()
+    {
+        base.Awake();
+        instance = this;
+    }
+
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    public static bool IsVisible() => instance != null && instance.m_visible;
+    public void Print(string text) => AddString(text);
+}

@@ -1,0 +1,168 @@
+// Stand-in for the game's own prefabs: the ones the project's code clones, spawns or looks up by name, each a plain
+// GameObject with the components of its kind that the code reads. World start puts them in ZNetScene and ObjectDB.
+using System.Collections.Generic;
+using UnityEngine;
+
+public static class VanillaPrefabs
+{
+    private struct ItemRow
+    {
+        public string Name; public ItemDrop.ItemData.ItemType Type; public int Stack; public Skills.SkillType Skill; public float Damage; public float Armor; public int Value;
+        public ItemRow(string name, ItemDrop.ItemData.ItemType type, int stack, Skills.SkillType skill = Skills.SkillType.None, float damage = 0f, float armor = 0f, int value = 0)
+        { Name = name; Type = type; Stack = stack; Skill = skill; Damage = damage; Armor = armor; Value = value; }
+    }
+
+    private static readonly ItemRow[] Items =
+    {
+        new ItemRow("Coins", ItemDrop.ItemData.ItemType.Material, 999, value: 1),
+        new ItemRow("Resin", ItemDrop.ItemData.ItemType.Material, 50, value: 0),
+        new ItemRow("Stone", ItemDrop.ItemData.ItemType.Material, 50),
+        new ItemRow("CookedMeat", ItemDrop.ItemData.ItemType.Consumable, 20),
+        new ItemRow("CookedDeerMeat", ItemDrop.ItemData.ItemType.Consumable, 20),
+        new ItemRow("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, Skills.SkillType.Clubs, 12f),
+        new ItemRow("SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, Skills.SkillType.Swords, 55f),
+        new ItemRow("KnifeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, Skills.SkillType.Knives, 10f),
+        new ItemRow("AxeIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, Skills.SkillType.Axes, 40f),
+        new ItemRow("PickaxeAntler", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1, Skills.SkillType.Pickaxes, 12f),
+        new ItemRow("Hoe", ItemDrop.ItemData.ItemType.Tool, 1),
+        new ItemRow("FishingRod", ItemDrop.ItemData.ItemType.Tool, 1, Skills.SkillType.Fishing),
+        new ItemRow("StaffFireball", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1, Skills.SkillType.ElementalMagic, 60f),
+        new ItemRow("StaffGreenRoots", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1, Skills.SkillType.ElementalMagic, 20f),
+        new ItemRow("skeleton_bow", ItemDrop.ItemData.ItemType.Bow, 1, Skills.SkillType.Bows, 14f),
+        new ItemRow("ArrowWood", ItemDrop.ItemData.ItemType.Ammo, 100, Skills.SkillType.Bows, 22f),
+        new ItemRow("ArrowCarapace", ItemDrop.ItemData.ItemType.Ammo, 100, Skills.SkillType.Bows, 72f),
+        new ItemRow("ShieldIronTower", ItemDrop.ItemData.ItemType.Shield, 1, Skills.SkillType.Blocking, armor: 0f),
+        new ItemRow("HelmetLeather", ItemDrop.ItemData.ItemType.Helmet, 1, armor: 2f),
+        new ItemRow("ArmorRagsChest", ItemDrop.ItemData.ItemType.Chest, 1, armor: 2f),
+        new ItemRow("ArmorRagsLegs", ItemDrop.ItemData.ItemType.Legs, 1, armor: 2f),
+        new ItemRow("ArmorBronzeChest", ItemDrop.ItemData.ItemType.Chest, 1, armor: 8f),
+        new ItemRow("CapeLinen", ItemDrop.ItemData.ItemType.Shoulder, 1, armor: 1f),
+        new ItemRow("CapeDeerHide", ItemDrop.ItemData.ItemType.Shoulder, 1, armor: 1f),
+        new ItemRow("BeltStrength", ItemDrop.ItemData.ItemType.Utility, 1),
+    };
+
+    private static readonly (string Name, Character.Faction Faction, float Health, bool Humanoid)[] Creatures =
+    {
+        ("Skeleton", Character.Faction.Undead, 40f, true),
+        ("Draugr", Character.Faction.Undead, 100f, true),
+        ("Dverger", Character.Faction.Dverger, 200f, true),
+        ("Hatchling", Character.Faction.MountainMonsters, 100f, false),
+        ("Raven", Character.Faction.Players, 10f, false),
+    };
+
+    private static readonly string[] Pieces =
+    {
+        "fire_pit", "bed", "wood_pole2", "wood_beam", "stone_wall_2x1", "stone_floor_2x2", "stake_wall", "sign",
+        "piece_stonecutter", "piece_cookingstation", "guard_stone", "paved_road", "rock4_forest", "Rock_3",
+    };
+
+    private static readonly string[] Effects =
+    {
+        "fx_land", "fx_StaffShield_Hit", "vfx_odin_despawn", "vfx_RockHit", "fx_raven_despawn", "sfx_spear_throw",
+        "sfx_sledge_hit", "sfx_shield_blocked", "sfx_crossbow_fire", "sfx_bow_fire", "sfx_ballista_fire", "sfx_arbalest_fire",
+    };
+
+    private static readonly string[] Projectiles = { "troll_throw_projectile", "projectile_troll_stone" };
+
+    /// <summary>Builds every prefab under an inactive root (so no Awake runs on them) and adds them to the scene and database.</summary>
+    public static void Register(ZNetScene scene, ObjectDB db)
+    {
+        var root = new GameObject("_VanillaPrefabs");
+        root.SetActive(false);
+        scene.m_prefabs.Add(PlayerPrefab(root.transform));
+        foreach (ItemRow row in Items)
+        {
+            GameObject item = ItemPrefab(row, root.transform);
+            scene.m_prefabs.Add(item);
+            db.m_items.Add(item);
+        }
+        foreach (var c in Creatures) scene.m_prefabs.Add(CreaturePrefab(c.Name, c.Faction, c.Health, c.Humanoid, root.transform));
+        foreach (string name in Pieces) scene.m_prefabs.Add(PiecePrefab(name, root.transform));
+        foreach (string name in Effects) scene.m_nonNetViewPrefabs.Add(Plain(name, root.transform));
+        foreach (string name in Projectiles)
+        {
+            GameObject projectile = Networked(name, root.transform);
+            projectile.AddComponent<Projectile>();
+            scene.m_prefabs.Add(projectile);
+        }
+    }
+
+    private static GameObject Plain(string name, Transform parent)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent, false);
+        return go;
+    }
+
+    private static GameObject Networked(string name, Transform parent)
+    {
+        GameObject go = Plain(name, parent);
+        go.AddComponent<ZNetView>();
+        return go;
+    }
+
+    private static void Body(GameObject go)
+    {
+        go.layer = LayerMask.NameToLayer("character");
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<CapsuleCollider>();
+        var visual = new GameObject("Visual");
+        visual.transform.SetParent(go.transform, false);
+        visual.AddComponent<Animator>();
+        new GameObject("body").transform.SetParent(visual.transform, false);
+    }
+
+    private static GameObject PlayerPrefab(Transform parent)
+    {
+        GameObject go = Networked("Player", parent);
+        Body(go);
+        go.AddComponent<Player>().m_name = "Human";
+        go.AddComponent<VisEquipment>();
+        go.AddComponent<FootStep>();
+        return go;
+    }
+
+    private static GameObject CreaturePrefab(string name, Character.Faction faction, float health, bool humanoid, Transform parent)
+    {
+        GameObject go = Networked(name, parent);
+        Body(go);
+        Character character = humanoid ? go.AddComponent<Humanoid>() : go.AddComponent<Character>();
+        character.m_name = "$enemy_" + name.ToLowerInvariant();
+        character.m_faction = faction;
+        character.m_health = health;
+        if (humanoid) go.AddComponent<VisEquipment>();
+        go.AddComponent<MonsterAI>();
+        go.AddComponent<CharacterDrop>();
+        go.AddComponent<FootStep>();
+        return go;
+    }
+
+    private static GameObject ItemPrefab(ItemRow row, Transform parent)
+    {
+        GameObject go = Networked(row.Name, parent);
+        go.layer = LayerMask.NameToLayer("item");
+        go.AddComponent<Rigidbody>();
+        go.AddComponent<BoxCollider>();
+        ItemDrop drop = go.AddComponent<ItemDrop>();
+        ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
+        shared.m_name = "$item_" + row.Name.ToLowerInvariant();
+        shared.m_itemType = row.Type;
+        shared.m_maxStackSize = row.Stack;
+        shared.m_skillType = row.Skill;
+        shared.m_damages.m_slash = row.Damage;
+        shared.m_armor = row.Armor;
+        shared.m_value = row.Value;
+        shared.m_useDurability = row.Stack == 1 && row.Type != ItemDrop.ItemData.ItemType.Utility;
+        drop.m_itemData.m_dropPrefab = go;
+        return go;
+    }
+
+    private static GameObject PiecePrefab(string name, Transform parent)
+    {
+        GameObject go = Networked(name, parent);
+        go.layer = LayerMask.NameToLayer("piece");
+        go.AddComponent<BoxCollider>();
+        go.AddComponent<Piece>().m_name = "$piece_" + name.ToLowerInvariant();
+        return go;
+    }
+}

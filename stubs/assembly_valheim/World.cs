@@ -1,0 +1,319 @@
+// Stand-in for the game's world (Game, EnvMan, ZoneSystem with global keys, Heightmap, TerrainModifier, ClutterSystem, EffectArea, Piece, Pickable, FootStep, Utils, ZInput, ZLog): zones, terrain heights, helpers.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+public class Game : MonoBehaviour
+{
+    public static Game instance;
+    public static int m_worldLevel;
+
+    private void Awake() => instance = this;
+
+    private void Start() { }
+
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    public void Shutdown() { }
+}
+
+public class EnvMan : MonoBehaviour
+{
+    public static EnvMan instance;
+    public long m_dayLengthSec = 1200L;
+
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+}
+
+public struct Vector2s : IEquatable<Vector2s>
+{
+    public short x, y;
+    public Vector2s(int x, int y) { this.x = (short)x; this.y = (short)y; }
+    public bool Equals(Vector2s o) => x == o.x && y == o.y;
+    public override bool Equals(object obj) => obj is Vector2s o && Equals(o);
+    public override int GetHashCode() => x * 73856093 ^ y * 19349663;
+    public static bool operator ==(Vector2s a, Vector2s b) => a.Equals(b);
+    public static bool operator !=(Vector2s a, Vector2s b) => !a.Equals(b);
+    public override string ToString() => "(" + x + ", " + y + ")";
+}
+
+public class ZoneSystem : MonoBehaviour
+{
+    public static ZoneSystem instance;
+    public float m_zoneSize = 64f;
+    public float m_waterLevel = 30f;
+    private readonly HashSet<string> m_globalKeys = new HashSet<string>();
+
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    public static Vector2s GetZone(Vector3 point) => new Vector2s(Mathf.FloorToInt((point.x + 32f) / 64f), Mathf.FloorToInt((point.z + 32f) / 64f));
+    public bool IsZoneLoaded(Vector2s zone) => Heightmap.FindHeightmap(new Vector3(zone.x * 64f, 0f, zone.y * 64f)) != null;
+
+    public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
+    public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
+    public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
+    public List<string> GetGlobalKeys() => m_globalKeys.ToList();
+}
+
+public class Heightmap : MonoBehaviour
+{
+    [Flags]
+    public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512, All = 895 }
+
+    [Flags]
+    public enum BiomeArea { Edge = 1, Median = 2, Center = 4, Everything = 7 }
+
+    private static readonly List<Heightmap> s_heightmaps = new List<Heightmap>();
+    public int m_width = 32;
+    public float m_scale = 1f;
+    public float m_baseHeight = 30f;
+    private int m_pokes;
+
+    private void Awake() => s_heightmaps.Add(this);
+    private void OnDestroy() => s_heightmaps.Remove(this);
+
+    private float HalfSize => m_width * m_scale;
+
+    private bool Contains(Vector3 point) => Mathf.Abs(point.x - transform.position.x) <= HalfSize && Mathf.Abs(point.z - transform.position.z) <= HalfSize;
+
+    private float Distance(Vector3 point)
+    {
+        float dx = Mathf.Max(0f, Mathf.Abs(point.x - transform.position.x) - HalfSize);
+        float dz = Mathf.Max(0f, Mathf.Abs(point.z - transform.position.z) - HalfSize);
+        return Mathf.Sqrt(dx * dx + dz * dz);
+    }
+
+    public static Heightmap FindHeightmap(Vector3 point) => s_heightmaps.FirstOrDefault(h => h != null && h.isActiveAndEnabled && h.Contains(point));
+
+    public static void FindHeightmap(Vector3 point, float radius, List<Heightmap> heightmaps)
+    {
+        foreach (Heightmap h in s_heightmaps)
+            if (h != null && h.isActiveAndEnabled && h.Distance(point) <= radius) heightmaps.Add(h);
+    }
+
+    /// <summary>The base height with every active levelling TerrainModifier applied, in sort order.</summary>
+    public bool GetWorldHeight(Vector3 worldPos, out float height)
+    {
+        height = m_baseHeight;
+        if (!Contains(worldPos)) return false;
+        foreach (TerrainModifier mod in TerrainModifier.GetAllInstances().OrderBy(m => m.m_sortOrder))
+        {
+            if (!mod.isActiveAndEnabled || !mod.m_level) continue;
+            Vector3 center = mod.transform.position;
+            float dx = worldPos.x - center.x, dz = worldPos.z - center.z;
+            float distance = mod.m_square ? Mathf.Max(Mathf.Abs(dx), Mathf.Abs(dz)) : Mathf.Sqrt(dx * dx + dz * dz);
+            if (distance <= mod.m_levelRadius) height = center.y;
+            else if (mod.m_smooth && distance <= mod.m_smoothRadius)
+            {
+                float t = Mathf.Pow(1f - (distance - mod.m_levelRadius) / Mathf.Max(0.0001f, mod.m_smoothRadius - mod.m_levelRadius), mod.m_smoothPower);
+                height = Mathf.Lerp(height, center.y, t);
+            }
+        }
+        return true;
+    }
+
+    public void Poke(int delayed, bool keepOnLoad) => m_pokes++;
+}
+
+public class TerrainModifier : MonoBehaviour
+{
+    public enum PaintType { Dirt, Cultivate, Paved, Reset, ClearVegetation }
+
+    private static readonly List<TerrainModifier> s_instances = new List<TerrainModifier>();
+    private static bool m_triggerOnPlaced;
+
+    public int m_sortOrder;
+    public bool m_useTerrainCompiler;
+    public bool m_playerModifiction;
+    public bool m_square = true;
+    public bool m_level;
+    public float m_levelOffset;
+    public float m_levelRadius = 2f;
+    public bool m_smooth;
+    public float m_smoothRadius = 2f;
+    public float m_smoothPower = 3f;
+    public bool m_paintCleared = true;
+    public bool m_paintHeightCheck;
+    public PaintType m_paintType;
+    public float m_paintRadius = 2f;
+    public float m_paintStrength = 1f;
+    private bool m_wasEnabled;
+
+    private void Awake()
+    {
+        s_instances.Add(this);
+        if (m_triggerOnPlaced) OnPlaced();
+    }
+
+    private void OnDestroy() => s_instances.Remove(this);
+
+    private void OnPlaced()
+    {
+        var heightmaps = new List<Heightmap>();
+        Heightmap.FindHeightmap(transform.position, Mathf.Max(m_levelRadius, m_smoothRadius, m_paintRadius), heightmaps);
+        foreach (Heightmap h in heightmaps) h.Poke(0, false);
+    }
+
+    public static void SetTriggerOnPlaced(bool trigger) => m_triggerOnPlaced = trigger;
+    internal static List<TerrainModifier> GetAllInstances() => s_instances;
+}
+
+public class ClutterSystem : MonoBehaviour
+{
+    public static ClutterSystem instance;
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+    public void ResetGrass(Vector3 center, float radius) { }
+}
+
+public class EffectArea : MonoBehaviour
+{
+    [Flags]
+    public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8, Teleport = 16, NoMonsters = 32, WarmCozyArea = 64, PrivateProperty = 128 }
+
+    private static readonly List<EffectArea> s_allAreas = new List<EffectArea>();
+    public Type m_type = Type.None;
+    public float m_radius = 2f;
+
+    private void Awake() => s_allAreas.Add(this);
+    private void OnDestroy() => s_allAreas.Remove(this);
+
+    public static EffectArea IsPointInsideArea(Vector3 p, Type type, float radius = 0f)
+    {
+        foreach (EffectArea area in s_allAreas)
+            if (area != null && area.isActiveAndEnabled && (area.m_type & type) != 0 && Vector3.Distance(area.transform.position, p) <= area.m_radius + radius)
+                return area;
+        return null;
+    }
+}
+
+public class Piece : MonoBehaviour
+{
+    public enum PieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4, Feasts = 5, Food = 6, Meads = 7, Max = 8, All = 100 }
+
+    [Serializable]
+    public class Requirement
+    {
+        public ItemDrop m_resItem;
+        public int m_amount = 1;
+        public int m_amountPerLevel = 1;
+        public bool m_recover = true;
+    }
+
+    public string m_name = "";
+    public string m_description = "";
+    public Sprite m_icon;
+    public PieceCategory m_category;
+    public Requirement[] m_resources = new Requirement[0];
+}
+
+public class PieceTable : MonoBehaviour
+{
+    public List<GameObject> m_pieces = new List<GameObject>();
+}
+
+public class CraftingStation : MonoBehaviour
+{
+    public string m_name = "";
+}
+
+public class Recipe : ScriptableObject
+{
+    public ItemDrop m_item;
+    public int m_amount = 1;
+    public bool m_enabled = true;
+    public int m_minStationLevel = 1;
+    public CraftingStation m_craftingStation;
+    public CraftingStation m_repairStation;
+    public Piece.Requirement[] m_resources = new Piece.Requirement[0];
+}
+
+public class Pickable : MonoBehaviour
+{
+    public GameObject m_itemPrefab;
+    public int m_amount = 1;
+}
+
+public class FootStep : MonoBehaviour
+{
+    [Serializable]
+    public class StepEffect
+    {
+        public string m_name = "";
+        public EffectList m_effectPrefabs = new EffectList();
+    }
+
+    public List<StepEffect> m_effects = new List<StepEffect>();
+}
+
+public static class Utils
+{
+    public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
+
+    public static string GetPrefabName(string name)
+    {
+        int clone = name.IndexOf("(Clone)", StringComparison.Ordinal);
+        if (clone >= 0) name = name.Substring(0, clone);
+        int space = name.IndexOf(" (", StringComparison.Ordinal);
+        if (space >= 0) name = name.Substring(0, space);
+        return name.Trim();
+    }
+}
+
+public class ZInput
+{
+    public static ZInput instance = new ZInput();
+
+    /// <summary>Named buttons and their keys; the game's own defaults, and buttons added by mods.</summary>
+    private readonly Dictionary<string, KeyCode> m_buttons = new Dictionary<string, KeyCode>
+    {
+        { "Attack", KeyCode.Mouse0 }, { "SecondaryAttack", KeyCode.Mouse2 }, { "Block", KeyCode.Mouse1 }, { "Use", KeyCode.E },
+        { "Run", KeyCode.LeftShift }, { "Jump", KeyCode.Space }, { "Crouch", KeyCode.LeftControl },
+    };
+
+    public void AddButton(string name, KeyCode key) => m_buttons[name] = key;
+
+    private static KeyCode Key(string name) => instance != null && instance.m_buttons.TryGetValue(name, out KeyCode key) ? key : KeyCode.None;
+
+    public static bool GetButton(string name) => Key(name) != KeyCode.None && Input.GetKey(Key(name));
+    public static bool GetButtonDown(string name) => Key(name) != KeyCode.None && Input.GetKeyDown(Key(name));
+    public static bool GetButtonUp(string name) => Key(name) != KeyCode.None && Input.GetKeyUp(Key(name));
+    public static bool GetKeyDown(KeyCode key, bool logWarning = true) => Input.GetKeyDown(key);
+    public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
+}
+
+public static class ZLog
+{
+    public static void Log(object o) => Debug.Log(o);
+    public static void LogWarning(object o) => Debug.LogWarning(o);
+    public static void LogError(object o) => Debug.LogError(o);
+}
+
+public class Destructible : MonoBehaviour, IDestructible
+{
+    public DestructibleType m_destructibleType = DestructibleType.Default;
+    public float m_health = 1f;
+    private ZNetView m_nview;
+
+    private void Awake() => m_nview = GetComponent<ZNetView>();
+
+    public DestructibleType GetDestructibleType() => m_destructibleType;
+
+    public void Damage(HitData hit)
+    {
+        m_health -= hit.GetTotalDamage();
+        if (m_health > 0f) return;
+        if (ZNetScene.instance != null && m_nview != null && m_nview.IsValid()) ZNetScene.instance.Destroy(gameObject);
+        else Destroy(gameObject);
+    }
+}
+
+public class TreeBase : MonoBehaviour { }
+public class TreeLog : MonoBehaviour { }
+public class MineRock : MonoBehaviour { }
+public class MineRock5 : MonoBehaviour { }
+public class SpawnArea : MonoBehaviour { }
+public class CreatureSpawner : MonoBehaviour { }
