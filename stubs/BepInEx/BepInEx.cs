@@ -12,7 +12,7 @@ using UnityEngine;
 namespace BepInEx
 {
     [AttributeUsage(AttributeTargets.Class)]
-    public class BepInPlugin : Attribute
+    public partial class BepInPlugin : Attribute
     {
         public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = new Version(Version); }
         public string GUID { get; }
@@ -21,7 +21,7 @@ namespace BepInEx
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInDependency : Attribute
+    public partial class BepInDependency : Attribute
     {
         [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
@@ -32,12 +32,12 @@ namespace BepInEx
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInIncompatibility : Attribute { public BepInIncompatibility(string IncompatibilityGUID) { this.IncompatibilityGUID = IncompatibilityGUID; } public string IncompatibilityGUID { get; } }
+    public partial class BepInIncompatibility : Attribute { public BepInIncompatibility(string IncompatibilityGUID) { this.IncompatibilityGUID = IncompatibilityGUID; } public string IncompatibilityGUID { get; } }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInProcess : Attribute { public BepInProcess(string ProcessName) { this.ProcessName = ProcessName; } public string ProcessName { get; } }
+    public partial class BepInProcess : Attribute { public BepInProcess(string ProcessName) { this.ProcessName = ProcessName; } public string ProcessName { get; } }
 
-    public class PluginInfo
+    public partial class PluginInfo
     {
         public BepInPlugin Metadata { get; internal set; }
         public IEnumerable<BepInDependency> Dependencies { get; internal set; } = new BepInDependency[0];
@@ -47,7 +47,7 @@ namespace BepInEx
         public override string ToString() => Metadata.Name + " " + Metadata.Version;
     }
 
-    public abstract class BaseUnityPlugin : MonoBehaviour
+    public abstract partial class BaseUnityPlugin : MonoBehaviour
     {
         protected BaseUnityPlugin()
         {
@@ -62,14 +62,14 @@ namespace BepInEx
         public ConfigFile Config { get; }
     }
 
-    public static class MetadataHelper
+    public static partial class MetadataHelper
     {
         public static BepInPlugin GetMetadata(object plugin) => GetMetadata(plugin.GetType());
         public static BepInPlugin GetMetadata(Type t) => (BepInPlugin)t.GetCustomAttributes(typeof(BepInPlugin), false).FirstOrDefault();
         public static IEnumerable<BepInDependency> GetDependencies(Type t) => t.GetCustomAttributes(typeof(BepInDependency), true).Cast<BepInDependency>();
     }
 
-    public static class Paths
+    public static partial class Paths
     {
         private static string s_root = Path.Combine(Path.GetTempPath(), "mt-standin");
         /// <summary>Host: where the game folder lies (BepInEx/config, BepInEx/plugins ... below it).</summary>
@@ -89,7 +89,7 @@ namespace BepInEx
 
 namespace BepInEx.Bootstrap
 {
-    public static class Chainloader
+    public static partial class Chainloader
     {
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
         public static List<BaseUnityPlugin> Plugins => PluginInfos.Values.Select(p => p.Instance).Where(p => p != null).ToList();
@@ -145,15 +145,15 @@ namespace BepInEx.Logging
 {
     [Flags] public enum LogLevel { None = 0, Fatal = 1, Error = 2, Warning = 4, Message = 8, Info = 16, Debug = 32, All = 63 }
 
-    public class LogEventArgs : EventArgs
+    public partial class LogEventArgs : EventArgs
     {
         public LogEventArgs(object data, LogLevel level, ILogSource source) { Data = data; Level = level; Source = source; }
         public object Data { get; } public LogLevel Level { get; } public ILogSource Source { get; }
         public override string ToString() => "[" + Level + ":" + Source.SourceName + "] " + Data;
     }
-    public interface ILogSource { string SourceName { get; } event EventHandler<LogEventArgs> LogEvent; }
+    public partial interface ILogSource { string SourceName { get; } event EventHandler<LogEventArgs> LogEvent; }
 
-    public class ManualLogSource : ILogSource
+    public partial class ManualLogSource : ILogSource
     {
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
         public string SourceName { get; }
@@ -168,7 +168,7 @@ namespace BepInEx.Logging
         public void Dispose() { }
     }
 
-    public static class Logger
+    public static partial class Logger
     {
         /// <summary>Every message of every source; the host prints them.</summary>
         public static event Action<LogEventArgs> Written;

@@ -10,7 +10,7 @@ using UnityEngine;
 
 namespace BepInEx.Configuration
 {
-    public sealed class ConfigDefinition : IEquatable<ConfigDefinition>
+    public sealed partial class ConfigDefinition : IEquatable<ConfigDefinition>
     {
         public ConfigDefinition(string section, string key) { Section = section; Key = key; }
         public string Section { get; }
@@ -21,7 +21,7 @@ namespace BepInEx.Configuration
         public override string ToString() => Section + "." + Key;
     }
 
-    public abstract class AcceptableValueBase
+    public abstract partial class AcceptableValueBase
     {
         protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
         public Type ValueType { get; }
@@ -29,7 +29,7 @@ namespace BepInEx.Configuration
         public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
-    public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
+    public partial class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
         public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T)) { MinValue = minValue; MaxValue = maxValue; }
         public T MinValue { get; } public T MaxValue { get; }
@@ -37,7 +37,7 @@ namespace BepInEx.Configuration
         public override bool IsValid(object value) => value is T v && v.CompareTo(MinValue) >= 0 && v.CompareTo(MaxValue) <= 0;
         public override string ToDescriptionString() => "# Acceptable value range: From " + MinValue + " to " + MaxValue;
     }
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
+    public partial class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
     {
         public AcceptableValueList(params T[] acceptableValues) : base(typeof(T)) { AcceptableValues = acceptableValues; }
         public virtual T[] AcceptableValues { get; }
@@ -46,7 +46,7 @@ namespace BepInEx.Configuration
         public override string ToDescriptionString() => "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(v => v.ToString()));
     }
 
-    public class ConfigDescription
+    public partial class ConfigDescription
     {
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags) { Description = description ?? ""; AcceptableValues = acceptableValues; Tags = tags ?? new object[0]; }
         public string Description { get; }
@@ -55,7 +55,7 @@ namespace BepInEx.Configuration
         public static ConfigDescription Empty { get; } = new ConfigDescription("");
     }
 
-    public abstract class ConfigEntryBase
+    public abstract partial class ConfigEntryBase
     {
         protected internal ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription configDescription)
         { ConfigFile = configFile; Definition = definition; SettingType = settingType; DefaultValue = defaultValue; Description = configDescription ?? ConfigDescription.Empty; }
@@ -71,7 +71,7 @@ namespace BepInEx.Configuration
         protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender, this);
     }
 
-    public sealed class ConfigEntry<T> : ConfigEntryBase
+    public sealed partial class ConfigEntry<T> : ConfigEntryBase
     {
         private T _typedValue;
         internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription configDescription) : base(configFile, definition, typeof(T), defaultValue, configDescription)
@@ -85,13 +85,13 @@ namespace BepInEx.Configuration
         public override object BoxedValue { get => Value; set => Value = (T)value; }
     }
 
-    public sealed class SettingChangedEventArgs : EventArgs
+    public sealed partial class SettingChangedEventArgs : EventArgs
     {
         public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
         public ConfigEntryBase ChangedSetting { get; }
     }
 
-    public class ConfigFile : IDictionary<ConfigDefinition, ConfigEntryBase>
+    public partial class ConfigFile : IDictionary<ConfigDefinition, ConfigEntryBase>
     {
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         private readonly Dictionary<ConfigDefinition, string> _orphans = new Dictionary<ConfigDefinition, string>();
@@ -192,7 +192,7 @@ namespace BepInEx.Configuration
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public struct KeyboardShortcut
+    public partial struct KeyboardShortcut
     {
         public static readonly KeyboardShortcut Empty = new KeyboardShortcut();
         private readonly KeyCode[] _allKeys;
@@ -213,7 +213,7 @@ namespace BepInEx.Configuration
         public override int GetHashCode() => MainKey == KeyCode.None ? 0 : _allKeys.Aggregate(0, (h, k) => h * 31 + (int)k);
     }
 
-    public static class TomlTypeConverter
+    public static partial class TomlTypeConverter
     {
         public static string ConvertToString(object value, Type valueType)
         {

@@ -7,7 +7,7 @@ using System.Reflection;
 
 namespace HarmonyLib
 {
-    public static class HarmonyXExtensions
+    public static partial class HarmonyXExtensions
     {
         /// <summary>Removes every patch made under this instance's id.</summary>
         public static void UnpatchSelf(this Harmony harmony) => harmony.UnpatchAll(harmony.Id);

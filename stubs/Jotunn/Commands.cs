@@ -6,7 +6,7 @@ using Jotunn.Entities;
 
 namespace Jotunn.Managers
 {
-    public class CommandManager
+    public partial class CommandManager
     {
         public static CommandManager Instance { get; } = new CommandManager();
 

@@ -7,7 +7,7 @@ using UnityEngine;
 namespace Jotunn.Configs
 {
     /// <summary>One resource of a recipe or a piece: the item's prefab name, how many, how many more per level.</summary>
-    public class RequirementConfig
+    public partial class RequirementConfig
     {
         public string Item;
         public int Amount;
@@ -37,7 +37,7 @@ namespace Jotunn.Configs
         }
     }
 
-    public class ItemConfig
+    public partial class ItemConfig
     {
         public string Name;
         public string Description;
@@ -49,7 +49,7 @@ namespace Jotunn.Configs
         public RequirementConfig[] Requirements = new RequirementConfig[0];
     }
 
-    public class PieceConfig
+    public partial class PieceConfig
     {
         public string Name;
         public string Description;
@@ -66,14 +66,14 @@ namespace Jotunn.Configs
         }
     }
 
-    public class CreatureConfig
+    public partial class CreatureConfig
     {
         public string Name;
         public Character.Faction? Faction;
         public string Group;
     }
 
-    public class SkillConfig
+    public partial class SkillConfig
     {
         public string Identifier;
         public string Name;
@@ -82,7 +82,7 @@ namespace Jotunn.Configs
         public float IncreaseStep = 1f;
     }
 
-    public class LocationConfig
+    public partial class LocationConfig
     {
         public Heightmap.Biome Biome;
         public Heightmap.BiomeArea BiomeArea = Heightmap.BiomeArea.Everything;
@@ -100,14 +100,14 @@ namespace Jotunn.Configs
     }
 
     /// <summary>A key that the game's input reads under Name (ZInput.GetButtonDown(Name)).</summary>
-    public class ButtonConfig
+    public partial class ButtonConfig
     {
         public string Name;
         public KeyCode Key;
     }
 
     /// <summary>One item turned into another by the fermenter.</summary>
-    public class FermenterConversionConfig
+    public partial class FermenterConversionConfig
     {
         public string Station = "fermenter";
         public string FromItem;
@@ -116,7 +116,7 @@ namespace Jotunn.Configs
     }
 
     /// <summary>Prefab names of the game's crafting stations.</summary>
-    public static class CraftingStations
+    public static partial class CraftingStations
     {
         public const string Workbench = "piece_workbench";
         public const string Forge = "forge";

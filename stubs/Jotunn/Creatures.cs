@@ -5,7 +5,7 @@ using Jotunn.Entities;
 
 namespace Jotunn.Managers
 {
-    public class CreatureManager
+    public partial class CreatureManager
     {
         public static CreatureManager Instance { get; } = new CreatureManager();
 

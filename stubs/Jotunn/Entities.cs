@@ -8,14 +8,14 @@ using UnityEngine;
 
 namespace Jotunn.Entities
 {
-    public class CustomPrefab
+    public partial class CustomPrefab
     {
         public GameObject Prefab { get; }
 
         public CustomPrefab(GameObject prefab, bool fixReference) { Prefab = prefab; }
     }
 
-    public class CustomRecipe
+    public partial class CustomRecipe
     {
         public Recipe Recipe { get; }
         internal string CraftingStation, RepairStation;
@@ -32,7 +32,7 @@ namespace Jotunn.Entities
         }
     }
 
-    public class CustomItem
+    public partial class CustomItem
     {
         public GameObject ItemPrefab { get; }
         public ItemDrop ItemDrop { get; }
@@ -70,7 +70,7 @@ namespace Jotunn.Entities
         }
     }
 
-    public class CustomPiece
+    public partial class CustomPiece
     {
         public GameObject PiecePrefab { get; }
         public Piece Piece { get; }
@@ -92,7 +92,7 @@ namespace Jotunn.Entities
         }
     }
 
-    public class CustomCreature
+    public partial class CustomCreature
     {
         public GameObject Prefab { get; }
 
@@ -112,14 +112,14 @@ namespace Jotunn.Entities
         }
     }
 
-    public class CustomStatusEffect
+    public partial class CustomStatusEffect
     {
         public StatusEffect StatusEffect { get; }
 
         public CustomStatusEffect(StatusEffect statusEffect, bool fixReference = false) { StatusEffect = statusEffect; }
     }
 
-    public class CustomLocation
+    public partial class CustomLocation
     {
         public GameObject Prefab { get; }
         public LocationConfig Config { get; }
@@ -130,14 +130,14 @@ namespace Jotunn.Entities
         }
     }
 
-    public class CustomItemConversion
+    public partial class CustomItemConversion
     {
         public FermenterConversionConfig Config { get; }
         public CustomItemConversion(FermenterConversionConfig config) { Config = config; }
     }
 
     /// <summary>A console command: typed as "Name arg1 arg2 ...", Run gets the arguments after the name.</summary>
-    public abstract class ConsoleCommand
+    public abstract partial class ConsoleCommand
     {
         public abstract string Name { get; }
         public abstract string Help { get; }

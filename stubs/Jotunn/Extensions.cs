@@ -1,5 +1,5 @@
 // Stand-in for Jotunn's extension methods (Jotunn.Extensions): the project imports the namespace but calls none of them.
 namespace Jotunn.Extensions
 {
-    public static class GameObjectExtension { }
+    public static partial class GameObjectExtension { }
 }

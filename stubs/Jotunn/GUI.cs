@@ -5,7 +5,7 @@ using UnityEngine.Rendering;
 
 namespace Jotunn.Managers
 {
-    public class GUIManager
+    public partial class GUIManager
     {
         private static int _blocks;
 

@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace Jotunn.Managers
 {
-    public class InputManager
+    public partial class InputManager
     {
         public static InputManager Instance { get; } = new InputManager();
 

@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace Jotunn.Managers
 {
-    public class ItemManager
+    public partial class ItemManager
     {
         public static ItemManager Instance { get; } = new ItemManager();
 

@@ -11,7 +11,7 @@ using Jotunn.Managers;
 namespace Jotunn.Entities
 {
     /// <summary>One mod's translations: language -> token (without "$") -> text.</summary>
-    public class CustomLocalization
+    public partial class CustomLocalization
     {
         internal readonly Dictionary<string, Dictionary<string, string>> Map =
             new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase);
@@ -62,7 +62,7 @@ namespace Jotunn.Entities
 
 namespace Jotunn.Managers
 {
-    public class LocalizationManager
+    public partial class LocalizationManager
     {
         public static LocalizationManager Instance { get; } = new LocalizationManager();
 

@@ -7,7 +7,7 @@ using Jotunn.Managers;
 namespace Jotunn
 {
     [BepInPlugin(ModGuid, ModName, Version)]
-    public class Main : BaseUnityPlugin
+    public partial class Main : BaseUnityPlugin
     {
         public const string ModGuid = "com.jotunn.jotunn";
         public const string ModName = "Jotunn";
@@ -32,7 +32,7 @@ namespace Jotunn
     }
 
     /// <summary>Jotunn's own log source.</summary>
-    public static class Logger
+    public static partial class Logger
     {
         private static readonly ManualLogSource Source = BepInEx.Logging.Logger.CreateLogSource("Jotunn");
         public static void LogInfo(object data) => Source.LogInfo(data);

@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace Jotunn
 {
-    internal static class Patches
+    internal static partial class Patches
     {
         private static bool _applied;
 

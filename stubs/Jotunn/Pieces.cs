@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace Jotunn.Managers
 {
-    public class PieceManager
+    public partial class PieceManager
     {
         public static PieceManager Instance { get; } = new PieceManager();
 

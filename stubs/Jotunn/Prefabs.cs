@@ -8,7 +8,7 @@ using UnityEngine;
 
 namespace Jotunn.Managers
 {
-    public class PrefabManager
+    public partial class PrefabManager
     {
         public static PrefabManager Instance { get; } = new PrefabManager();
 
@@ -109,7 +109,7 @@ namespace Jotunn.Managers
         }
 
         /// <summary>Every loaded object, found by type and name.</summary>
-        public static class Cache
+        public static partial class Cache
         {
             public static T GetPrefab<T>(string name) where T : UnityEngine.Object
             {
@@ -129,7 +129,7 @@ namespace Jotunn.Managers
     }
 
     /// <summary>Finds a prefab by name: the custom ones, then the game's ZNetScene and ObjectDB.</summary>
-    internal static class PrefabLookup
+    internal static partial class PrefabLookup
     {
         internal static GameObject Find(string name)
         {

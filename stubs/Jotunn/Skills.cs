@@ -6,7 +6,7 @@ using Jotunn.Configs;
 
 namespace Jotunn.Managers
 {
-    public class SkillManager
+    public partial class SkillManager
     {
         public static SkillManager Instance { get; } = new SkillManager();
 

@@ -11,7 +11,7 @@ namespace Jotunn.Utils
 
     /// <summary>What a plugin asks of the other side of a connection (kept; a single-player world has no other side).</summary>
     [AttributeUsage(AttributeTargets.Class)]
-    public class NetworkCompatibilityAttribute : Attribute
+    public partial class NetworkCompatibilityAttribute : Attribute
     {
         public CompatibilityLevel EnforceModOnClients { get; }
         public VersionStrictness EnforceSameVersion { get; }
@@ -22,7 +22,7 @@ namespace Jotunn.Utils
         }
     }
 
-    public static class AssetUtils
+    public static partial class AssetUtils
     {
         /// <summary>A texture read from an image file; null when the file is missing or not an image.</summary>
         public static Texture2D LoadTexture(string texturePath, bool relativePath = true)

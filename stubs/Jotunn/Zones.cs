@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace Jotunn.Managers
 {
-    public class ZoneManager
+    public partial class ZoneManager
     {
         public static ZoneManager Instance { get; } = new ZoneManager();
 

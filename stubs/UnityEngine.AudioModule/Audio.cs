@@ -5,12 +5,12 @@ namespace UnityEngine
 {
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
     public enum AudioSourceCurveType { CustomRolloff, SpatialBlend, ReverbZoneMix, Spread }
-    public static class AudioSettings
+    public static partial class AudioSettings
     {
         /// <summary>The audio clock: here the unscaled time since start.</summary>
         public static double dspTime => Time.realtimeSinceStartupAsDouble;
     }
-    public sealed class AudioClip : Object
+    public sealed partial class AudioClip : Object
     {
         private float[] m_data = new float[0];
         public int samples { get; private set; }
@@ -27,7 +27,7 @@ namespace UnityEngine
         public bool GetData(float[] data, int offsetSamples) { Array.Copy(m_data, offsetSamples * channels, data, 0, Math.Min(data.Length, m_data.Length - offsetSamples * channels)); return true; }
         public bool LoadAudioData() => true;
     }
-    public sealed class AudioSource : Behaviour
+    public sealed partial class AudioSource : Behaviour
     {
         public AudioClip clip { get; set; }
         public float volume { get; set; } = 1f;
@@ -60,11 +60,11 @@ namespace UnityEngine
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { }
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { }
     }
-    public sealed class AudioListener : Behaviour { public static float volume { get; set; } = 1f; public static bool pause { get; set; } }
+    public sealed partial class AudioListener : Behaviour { public static float volume { get; set; } = 1f; public static bool pause { get; set; } }
 }
 
 namespace UnityEngine.Audio
 {
-    public class AudioMixer : Object { public bool SetFloat(string name, float value) => true; public bool GetFloat(string name, out float value) { value = 0f; return true; } }
-    public class AudioMixerGroup : Object { public AudioMixer audioMixer { get; set; } }
+    public partial class AudioMixer : Object { public bool SetFloat(string name, float value) => true; public bool GetFloat(string name, out float value) { value = 0f; return true; } }
+    public partial class AudioMixerGroup : Object { public AudioMixer audioMixer { get; set; } }
 }

@@ -4,7 +4,7 @@ using System;
 
 namespace UnityEngine
 {
-    public static class ImageConversion
+    public static partial class ImageConversion
     {
         public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)

@@ -11,14 +11,14 @@ namespace UnityEngine
     public enum HumanBodyBones { Hips = 0, LeftUpperLeg, RightUpperLeg, LeftLowerLeg, RightLowerLeg, LeftFoot, RightFoot, Spine, Chest, Neck, Head, LeftShoulder, RightShoulder, LeftUpperArm, RightUpperArm, LeftLowerArm, RightLowerArm, LeftHand, RightHand, LeftToes, RightToes, LeftEye, RightEye, Jaw, UpperChest = 54, LastBone = 55 }
     public enum WrapMode { Once = 1, Loop = 2, PingPong = 4, Default = 0, ClampForever = 8 }
 
-    public class AnimatorControllerParameter { public string name { get; set; } public AnimatorControllerParameterType type { get; set; } public int nameHash => Animator.StringToHash(name); public float defaultFloat { get; set; } public int defaultInt { get; set; } public bool defaultBool { get; set; } }
-    public struct AnimatorStateInfo { public int fullPathHash { get; set; } public int shortNameHash { get; set; } public int tagHash { get; set; } public float normalizedTime { get; set; } public float length { get; set; } public float speed { get; set; } public bool loop { get; set; } public bool IsName(string name) => Animator.StringToHash(name) == shortNameHash || Animator.StringToHash(name) == fullPathHash; public bool IsTag(string tag) => Animator.StringToHash(tag) == tagHash; }
-    public struct AnimatorClipInfo { public AnimationClip clip { get; set; } public float weight { get; set; } }
-    public class Motion : Object { }
-    public class AnimationClip : Motion { public float length { get; set; } public float frameRate { get; set; } = 30f; public bool legacy { get; set; } public WrapMode wrapMode { get; set; } public AnimationEvent[] events { get; set; } = new AnimationEvent[0]; public void AddEvent(AnimationEvent e) { } public void SampleAnimation(GameObject go, float time) { } }
-    public class AnimationEvent { public string functionName { get; set; } public float time { get; set; } public string stringParameter { get; set; } public float floatParameter { get; set; } public int intParameter { get; set; } }
-    public class RuntimeAnimatorController : Object { public AnimationClip[] animationClips { get; set; } = new AnimationClip[0]; }
-    public class AnimatorOverrideController : RuntimeAnimatorController
+    public partial class AnimatorControllerParameter { public string name { get; set; } public AnimatorControllerParameterType type { get; set; } public int nameHash => Animator.StringToHash(name); public float defaultFloat { get; set; } public int defaultInt { get; set; } public bool defaultBool { get; set; } }
+    public partial struct AnimatorStateInfo { public int fullPathHash { get; set; } public int shortNameHash { get; set; } public int tagHash { get; set; } public float normalizedTime { get; set; } public float length { get; set; } public float speed { get; set; } public bool loop { get; set; } public bool IsName(string name) => Animator.StringToHash(name) == shortNameHash || Animator.StringToHash(name) == fullPathHash; public bool IsTag(string tag) => Animator.StringToHash(tag) == tagHash; }
+    public partial struct AnimatorClipInfo { public AnimationClip clip { get; set; } public float weight { get; set; } }
+    public partial class Motion : Object { }
+    public partial class AnimationClip : Motion { public float length { get; set; } public float frameRate { get; set; } = 30f; public bool legacy { get; set; } public WrapMode wrapMode { get; set; } public AnimationEvent[] events { get; set; } = new AnimationEvent[0]; public void AddEvent(AnimationEvent e) { } public void SampleAnimation(GameObject go, float time) { } }
+    public partial class AnimationEvent { public string functionName { get; set; } public float time { get; set; } public string stringParameter { get; set; } public float floatParameter { get; set; } public int intParameter { get; set; } }
+    public partial class RuntimeAnimatorController : Object { public AnimationClip[] animationClips { get; set; } = new AnimationClip[0]; }
+    public partial class AnimatorOverrideController : RuntimeAnimatorController
     {
         private readonly Dictionary<string, AnimationClip> m_overrides = new Dictionary<string, AnimationClip>();
         public AnimatorOverrideController() { }
@@ -30,9 +30,9 @@ namespace UnityEngine
         public void GetOverrides(List<KeyValuePair<AnimationClip, AnimationClip>> list) { list.Clear(); }
         public void ApplyOverrides(IList<KeyValuePair<AnimationClip, AnimationClip>> list) { foreach (var p in list) if (p.Key != null) m_overrides[p.Key.name] = p.Value; }
     }
-    public class Avatar : Object { public bool isHuman => true; public bool isValid => true; }
+    public partial class Avatar : Object { public bool isHuman => true; public bool isValid => true; }
 
-    public class Animator : Behaviour
+    public partial class Animator : Behaviour
     {
         private readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
         private readonly Dictionary<int, int> m_ints = new Dictionary<int, int>();
@@ -106,7 +106,7 @@ namespace UnityEngine
     }
     public enum AvatarIKGoal { LeftFoot, RightFoot, LeftHand, RightHand }
 
-    public class Animation : Behaviour, System.Collections.IEnumerable
+    public partial class Animation : Behaviour, System.Collections.IEnumerable
     {
         public AnimationClip clip { get; set; }
         public bool playAutomatically { get; set; } = true;
@@ -120,7 +120,7 @@ namespace UnityEngine
     }
 
     [Serializable]
-    public struct Keyframe
+    public partial struct Keyframe
     {
         public float time, value, inTangent, outTangent;
         public Keyframe(float time, float value) { this.time = time; this.value = value; inTangent = outTangent = 0f; }
@@ -129,7 +129,7 @@ namespace UnityEngine
 
     /// <summary>Linear interpolation between keys (a plain stand-in for Unity's Hermite curves).</summary>
     [Serializable]
-    public class AnimationCurve
+    public partial class AnimationCurve
     {
         private List<Keyframe> m_keys = new List<Keyframe>();
         public AnimationCurve() { }
@@ -161,7 +161,7 @@ namespace UnityEngine
     [Serializable] public struct GradientColorKey { public Color color; public float time; public GradientColorKey(Color col, float time) { color = col; this.time = time; } }
     [Serializable] public struct GradientAlphaKey { public float alpha; public float time; public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; } }
     [Serializable]
-    public class Gradient
+    public partial class Gradient
     {
         public GradientColorKey[] colorKeys { get; set; } = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
         public GradientAlphaKey[] alphaKeys { get; set; } = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
@@ -182,7 +182,7 @@ namespace UnityEngine.Playables
     public enum DirectorUpdateMode { DSPClock, GameTime, UnscaledGameTime, Manual }
 
     /// <summary>A node of a playable graph: its inputs and their weights are kept; nothing is evaluated.</summary>
-    internal sealed class PlayableNode
+    internal sealed partial class PlayableNode
     {
         internal readonly List<Playable> m_inputs = new List<Playable>();
         internal readonly List<float> m_weights = new List<float>();
@@ -191,14 +191,14 @@ namespace UnityEngine.Playables
         internal PlayableNode(int inputs) { for (int i = 0; i < inputs; i++) { m_inputs.Add(default); m_weights.Add(0f); } }
     }
 
-    public struct Playable
+    public partial struct Playable
     {
         internal PlayableNode m_node;
         public bool IsValid() => m_node != null && !m_node.m_destroyed;
         public void Destroy() { if (m_node != null) m_node.m_destroyed = true; }
     }
 
-    public struct PlayableGraph
+    public partial struct PlayableGraph
     {
         private PlayableNode m_node;
         public static PlayableGraph Create(string name) => new PlayableGraph { m_node = new PlayableNode(0) };
@@ -219,7 +219,7 @@ namespace UnityEngine.Animations
 {
     using UnityEngine.Playables;
 
-    public struct AnimationPlayableOutput
+    public partial struct AnimationPlayableOutput
     {
         private Playable m_source;
         private float m_weight;
@@ -228,7 +228,7 @@ namespace UnityEngine.Animations
         public void SetWeight(float value) => m_weight = value;
     }
 
-    public struct AnimationMixerPlayable
+    public partial struct AnimationMixerPlayable
     {
         private Playable m_playable;
         public static AnimationMixerPlayable Create(PlayableGraph graph, int inputCount) => new AnimationMixerPlayable { m_playable = new Playable { m_node = new PlayableNode(inputCount) } };
@@ -237,7 +237,7 @@ namespace UnityEngine.Animations
         public static implicit operator Playable(AnimationMixerPlayable playable) => playable.m_playable;
     }
 
-    public struct AnimationClipPlayable
+    public partial struct AnimationClipPlayable
     {
         private Playable m_playable;
         private AnimationClip m_clip;

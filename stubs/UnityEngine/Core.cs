@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public static class Time
+    public static partial class Time
     {
         private static readonly System.Diagnostics.Stopwatch s_clock = System.Diagnostics.Stopwatch.StartNew();
         private static float s_time, s_unscaled, s_fixedTime, s_savedDelta;
@@ -40,7 +40,7 @@ namespace UnityEngine
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
 
-    public static class Debug
+    public static partial class Debug
     {
         /// <summary>Where the log goes; the host prints it.</summary>
         public static event Action<LogType, string> Logged;
@@ -67,10 +67,10 @@ namespace UnityEngine
         public static void DrawRay(Vector3 a, Vector3 d, Color c, float t) { }
     }
 
-    public static class Random
+    public static partial class Random
     {
         private static System.Random s_rng = new System.Random(12345);
-        public struct State { internal int seed; internal int calls; }
+        public partial struct State { internal int seed; internal int calls; }
         private static int s_seed = 12345, s_calls;
         public static State state { get => new State { seed = s_seed, calls = s_calls }; set { s_seed = value.seed; s_rng = new System.Random(s_seed); s_calls = 0; for (int i = 0; i < value.calls; i++) Next(); } }
         public static void InitState(int seed) { s_seed = seed; s_calls = 0; s_rng = new System.Random(seed); }
@@ -89,7 +89,7 @@ namespace UnityEngine
     public enum RuntimePlatform { WindowsPlayer = 2, LinuxPlayer = 13, OSXPlayer = 1, WindowsEditor = 7 }
     public enum SystemLanguage { English = 10, Spanish = 34, Unknown = 42 }
 
-    public static class Application
+    public static partial class Application
     {
         public static bool isPlaying => true;
         public static bool isEditor => false;
@@ -111,7 +111,7 @@ namespace UnityEngine
         public static event Action<string, string, LogType> logMessageReceived;
     }
 
-    public static class SystemInfo
+    public static partial class SystemInfo
     {
         public static Rendering.GraphicsDeviceType graphicsDeviceType => Rendering.GraphicsDeviceType.OpenGLCore;
         public static string deviceUniqueIdentifier => "standin-device";
@@ -127,7 +127,7 @@ namespace UnityEngine
 
 namespace UnityEngine.SceneManagement
 {
-    public struct Scene
+    public partial struct Scene
     {
         internal string m_name;
         public string name => m_name;
@@ -137,7 +137,7 @@ namespace UnityEngine.SceneManagement
         public GameObject[] GetRootGameObjects() { var list = new System.Collections.Generic.List<GameObject>(); foreach (var g in UnityEngine.PlayerLoop.AllGameObjects()) if (g.transform.parent == null) list.Add(g); return list.ToArray(); }
     }
     public enum LoadSceneMode { Single, Additive }
-    public static class SceneManager
+    public static partial class SceneManager
     {
         private static Scene s_active = new Scene { m_name = "start" };
         public static Scene GetActiveScene() => s_active;
@@ -158,7 +158,7 @@ namespace UnityEngine.SceneManagement
 
 namespace UnityEngine
 {
-    public static class ColorUtility
+    public static partial class ColorUtility
     {
         public static string ToHtmlStringRGB(Color c) { Color32 k = c; return k.r.ToString("X2") + k.g.ToString("X2") + k.b.ToString("X2"); }
         public static string ToHtmlStringRGBA(Color c) { Color32 k = c; return k.r.ToString("X2") + k.g.ToString("X2") + k.b.ToString("X2") + k.a.ToString("X2"); }

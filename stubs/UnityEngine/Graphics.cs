@@ -11,7 +11,7 @@ namespace UnityEngine
     public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
     public enum SpriteMeshType { FullRect, Tight }
 
-    public class Texture : Object
+    public partial class Texture : Object
     {
         public virtual int width { get; set; }
         public virtual int height { get; set; }
@@ -22,7 +22,7 @@ namespace UnityEngine
         public Vector2 texelSize => new Vector2(width > 0 ? 1f / width : 0f, height > 0 ? 1f / height : 0f);
     }
 
-    public sealed class Texture2D : Texture
+    public sealed partial class Texture2D : Texture
     {
         internal Color[] m_pixels;
         public TextureFormat format { get; private set; }
@@ -63,7 +63,7 @@ namespace UnityEngine
     }
 
     public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, RGB565 = 4 }
-    public struct RenderTextureDescriptor
+    public partial struct RenderTextureDescriptor
     {
         public int width { get; set; }
         public int height { get; set; }
@@ -72,7 +72,7 @@ namespace UnityEngine
         public RenderTextureDescriptor(int width, int height, RenderTextureFormat colorFormat, int depthBufferBits) { this.width = width; this.height = height; this.colorFormat = colorFormat; this.depthBufferBits = depthBufferBits; }
     }
 
-    public sealed class RenderTexture : Texture
+    public sealed partial class RenderTexture : Texture
     {
         private Color[] m_pixels;
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
@@ -96,7 +96,7 @@ namespace UnityEngine
         public static void ReleaseTemporary(RenderTexture t) { }
     }
 
-    public sealed class Sprite : Object
+    public sealed partial class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
@@ -117,7 +117,7 @@ namespace UnityEngine
         }
     }
 
-    public sealed class Font : Object
+    public sealed partial class Font : Object
     {
         public Font() { }
         public Font(string name) { this.name = name; }
@@ -128,7 +128,7 @@ namespace UnityEngine
         public static string[] GetOSInstalledFontNames() => new string[0];
     }
 
-    public struct TextGenerationSettings
+    public partial struct TextGenerationSettings
     {
         public Font font;
         public Color color;
@@ -146,14 +146,14 @@ namespace UnityEngine
         public UI.VerticalWrapMode verticalOverflow;
     }
     /// <summary>Measures text plainly, as the other stand-in text does: 0.55 of the font size a character, 1.2 a line.</summary>
-    public sealed class TextGenerator
+    public sealed partial class TextGenerator
     {
         private static string[] Lines(string s) => GUIStyle.Plain(s).Split('\n');
         public float GetPreferredWidth(string str, TextGenerationSettings settings) { float w = 0f; foreach (string l in Lines(str)) w = Mathf.Max(w, l.Length * settings.fontSize * 0.55f); return w * settings.scaleFactor; }
         public float GetPreferredHeight(string str, TextGenerationSettings settings) => Lines(str).Length * settings.fontSize * 1.2f * settings.lineSpacing * settings.scaleFactor;
     }
 
-    public class Shader : Object
+    public partial class Shader : Object
     {
         private static readonly Dictionary<string, int> s_ids = new Dictionary<string, int>();
         public static Shader Find(string name) { var s = new Shader { name = name }; return s; }
@@ -167,7 +167,7 @@ namespace UnityEngine
         public static void SetGlobalTexture(string n, Texture v) { }
     }
 
-    public class Material : Object
+    public partial class Material : Object
     {
         private readonly Dictionary<string, object> m_props = new Dictionary<string, object>();
         private readonly HashSet<string> m_keywords = new HashSet<string>();
@@ -218,7 +218,7 @@ namespace UnityEngine
     }
     [Flags] public enum MaterialGlobalIlluminationFlags { None = 0, RealtimeEmissive = 1, BakedEmissive = 2, EmissiveIsBlack = 4 }
 
-    public sealed class MaterialPropertyBlock
+    public sealed partial class MaterialPropertyBlock
     {
         private readonly Dictionary<string, object> m_props = new Dictionary<string, object>();
         public void SetFloat(string n, float v) => m_props[n] = v;
@@ -237,7 +237,7 @@ namespace UnityEngine
         public bool isEmpty => m_props.Count == 0;
     }
 
-    public sealed class Mesh : Object
+    public sealed partial class Mesh : Object
     {
         public Mesh() { PlayerLoop.RegisterAsset(this); }
         public Vector3[] vertices { get; set; } = new Vector3[0];
@@ -279,7 +279,7 @@ namespace UnityEngine
         public void MarkDynamic() { }
         public void Optimize() { }
     }
-    public struct BoneWeight
+    public partial struct BoneWeight
     {
         public int boneIndex0 { get; set; }
         public int boneIndex1 { get; set; }
@@ -293,7 +293,7 @@ namespace UnityEngine
 
     public enum ComputeBufferType { Default = 0, Raw = 1, Append = 2, Counter = 4, Constant = 8, Structured = 16 }
     /// <summary>A GPU buffer: keeps a copy of the data set on it.</summary>
-    public sealed class ComputeBuffer : IDisposable
+    public sealed partial class ComputeBuffer : IDisposable
     {
         private Array m_data;
         public int count { get; }
@@ -311,7 +311,7 @@ namespace UnityEngine
     public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
 
 
-    public class Renderer : Component
+    public partial class Renderer : Component
     {
         private Material[] m_materials = new Material[0];
         public bool enabled { get; set; } = true;
@@ -336,8 +336,8 @@ namespace UnityEngine
         public void SetPropertyBlock(MaterialPropertyBlock block, int materialIndex) { }
         public void GetSharedMaterials(List<Material> m) { m.Clear(); m.AddRange(m_materials); }
     }
-    public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer
+    public partial class MeshRenderer : Renderer { }
+    public partial class SkinnedMeshRenderer : Renderer
     {
         public Mesh sharedMesh { get; set; }
         public Transform[] bones { get; set; } = new Transform[0];
@@ -350,8 +350,8 @@ namespace UnityEngine
         public void SetBlendShapeWeight(int i, float w) { }
     }
     public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
-    public class SpriteRenderer : Renderer { public Sprite sprite { get; set; } public Color color { get; set; } = Color.white; public bool flipX { get; set; } public bool flipY { get; set; } }
-    public class LineRenderer : Renderer
+    public partial class SpriteRenderer : Renderer { public Sprite sprite { get; set; } public Color color { get; set; } = Color.white; public bool flipX { get; set; } public bool flipY { get; set; } }
+    public partial class LineRenderer : Renderer
     {
         private Vector3[] m_points = new Vector3[0];
         public int positionCount { get => m_points.Length; set => Array.Resize(ref m_points, value); }
@@ -366,16 +366,16 @@ namespace UnityEngine
         public void SetPositions(Vector3[] p) { m_points = (Vector3[])p.Clone(); }
         public int GetPositions(Vector3[] p) { Array.Copy(m_points, p, Math.Min(p.Length, m_points.Length)); return m_points.Length; }
     }
-    public class TrailRenderer : Renderer { public float time { get; set; } public float startWidth { get; set; } public float endWidth { get; set; } public float widthMultiplier { get; set; } = 1f; public bool emitting { get; set; } = true; public Color startColor { get; set; } public Color endColor { get; set; } public Gradient colorGradient { get; set; } public float minVertexDistance { get; set; } public AnimationCurve widthCurve { get; set; } public int numCapVertices { get; set; } public LineTextureMode textureMode { get; set; } public void Clear() { } public void AddPosition(Vector3 position) { } }
+    public partial class TrailRenderer : Renderer { public float time { get; set; } public float startWidth { get; set; } public float endWidth { get; set; } public float widthMultiplier { get; set; } = 1f; public bool emitting { get; set; } = true; public Color startColor { get; set; } public Color endColor { get; set; } public Gradient colorGradient { get; set; } public float minVertexDistance { get; set; } public AnimationCurve widthCurve { get; set; } public int numCapVertices { get; set; } public LineTextureMode textureMode { get; set; } public void Clear() { } public void AddPosition(Vector3 position) { } }
     public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
     public enum LineAlignment { View, TransformZ }
-    public class LODGroup : Component { }
-    public class MeshFilter : Component { public Mesh mesh { get; set; } public Mesh sharedMesh { get => mesh; set => mesh = value; } }
+    public partial class LODGroup : Component { }
+    public partial class MeshFilter : Component { public Mesh mesh { get; set; } public Mesh sharedMesh { get => mesh; set => mesh = value; } }
 
     public enum LightType { Spot, Directional, Point, Area }
     public enum LightShadows { None, Hard, Soft }
     public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
-    public class Light : Behaviour
+    public partial class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
         public Color color { get; set; } = Color.white;
@@ -391,7 +391,7 @@ namespace UnityEngine
 
     [Flags] public enum DepthTextureMode { None = 0, Depth = 1, DepthNormals = 2, MotionVectors = 4 }
     public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public class Camera : Behaviour
+    public partial class Camera : Behaviour
     {
         public static Camera main { get; set; }
         public static Camera current => main;
@@ -434,7 +434,7 @@ namespace UnityEngine
         public void Render() { }
     }
 
-    public struct LayerMask
+    public partial struct LayerMask
     {
         private int m_Mask;
         public int value { get => m_Mask; set => m_Mask = value; }

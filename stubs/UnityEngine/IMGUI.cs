@@ -9,7 +9,7 @@ namespace UnityEngine
     public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8, DragUpdated = 9, DragPerform = 10, Ignore = 11, Used = 12, ContextClick = 16, MouseEnterWindow = 20, MouseLeaveWindow = 21 }
     [Flags] public enum EventModifiers { None = 0, Shift = 1, Control = 2, Alt = 4, Command = 8, Numeric = 16, CapsLock = 32, FunctionKey = 64 }
 
-    public sealed class Event
+    public sealed partial class Event
     {
         public static Event current { get; set; } = new Event { type = EventType.Repaint };
         public EventType type { get; set; }
@@ -38,7 +38,7 @@ namespace UnityEngine
     public enum ImagePosition { ImageLeft, ImageAbove, ImageOnly, TextOnly }
     public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
 
-    public class GUIContent
+    public partial class GUIContent
     {
         public static GUIContent none => new GUIContent("");
         public string text { get; set; } = "";
@@ -54,14 +54,14 @@ namespace UnityEngine
         public static GUIContent Temp(string t) => new GUIContent(t);
     }
 
-    public class GUIStyleState
+    public partial class GUIStyleState
     {
         public Texture2D background { get; set; }
         public Color textColor { get; set; } = Color.white;
         public Texture2D[] scaledBackgrounds { get; set; }
     }
 
-    public class RectOffset
+    public partial class RectOffset
     {
         public int left { get; set; } public int right { get; set; } public int top { get; set; } public int bottom { get; set; }
         public RectOffset() { }
@@ -72,7 +72,7 @@ namespace UnityEngine
         public Rect Remove(Rect r) => new Rect(r.x + left, r.y + top, r.width - horizontal, r.height - vertical);
     }
 
-    public class GUIStyle
+    public partial class GUIStyle
     {
         public static GUIStyle none => new GUIStyle();
         public string name { get; set; } = "";
@@ -139,7 +139,7 @@ namespace UnityEngine
         internal static string Plain(string s) => System.Text.RegularExpressions.Regex.Replace(s ?? "", "<[^>]+>", "");
     }
 
-    public sealed class GUISkin : ScriptableObject
+    public sealed partial class GUISkin : ScriptableObject
     {
         public Font font { get; set; }
         public GUIStyle box { get; set; } = new GUIStyle("box");
@@ -160,7 +160,7 @@ namespace UnityEngine
         public GUIStyle GetStyle(string styleName) => new GUIStyle(styleName);
         public GUIStyle FindStyle(string styleName) => new GUIStyle(styleName);
     }
-    public sealed class GUISettings { public Color cursorColor { get; set; } public Color selectionColor { get; set; } public float cursorFlashSpeed { get; set; } }
+    public sealed partial class GUISettings { public Color cursorColor { get; set; } public Color selectionColor { get; set; } public float cursorFlashSpeed { get; set; } }
 
     public static partial class GUI
     {
@@ -296,7 +296,7 @@ namespace UnityEngine
         public static void FocusControl(string name) => s_focused = string.IsNullOrEmpty(name) ? null : name;
     }
 
-    public static class GUIUtility
+    public static partial class GUIUtility
     {
         public static int hotControl { get; set; }
         public static int keyboardControl { get; set; }
@@ -313,9 +313,9 @@ namespace UnityEngine
     }
     public enum FocusType { Native, Keyboard, Passive }
 
-    public sealed class GUILayoutOption { internal GUILayoutOption() { } }
+    public sealed partial class GUILayoutOption { internal GUILayoutOption() { } }
 
-    public static class GUILayout
+    public static partial class GUILayout
     {
         private static readonly GUILayoutOption s_opt = new GUILayoutOption();
         public static GUILayoutOption Width(float w) => s_opt;
@@ -388,7 +388,7 @@ namespace UnityEngine
         public static Rect Window(int id, Rect r, GUI.WindowFunction func, GUIContent c, GUIStyle style, params GUILayoutOption[] o) => GUI.Window(id, r, func, c?.text);
     }
 
-    public static class GUILayoutUtility
+    public static partial class GUILayoutUtility
     {
         public static Rect GetRect(float width, float height) => new Rect(0, 0, width, height);
         public static Rect GetRect(float width, float height, params GUILayoutOption[] o) => new Rect(0, 0, width, height);

@@ -22,7 +22,7 @@ namespace UnityEngine
         JoystickButton0 = 330, JoystickButton1, JoystickButton2, JoystickButton3, JoystickButton4, JoystickButton5, JoystickButton6, JoystickButton7, JoystickButton8, JoystickButton9,
     }
 
-    public static class Input
+    public static partial class Input
     {
         private static readonly HashSet<KeyCode> s_held = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
@@ -72,7 +72,7 @@ namespace UnityEngine
 
     public enum IMECompositionMode { Auto, On, Off }
     public enum CursorLockMode { None, Locked, Confined }
-    public static class Cursor
+    public static partial class Cursor
     {
         public static bool visible { get; set; } = true;
         public static CursorLockMode lockState { get; set; }
@@ -80,7 +80,7 @@ namespace UnityEngine
     }
     public enum CursorMode { Auto, ForceSoftware }
 
-    public static class Screen
+    public static partial class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
@@ -88,5 +88,5 @@ namespace UnityEngine
         public static bool fullScreen { get; set; }
         public static Resolution currentResolution => new Resolution { width = width, height = height, refreshRate = 60 };
     }
-    public struct Resolution { public int width, height, refreshRate; }
+    public partial struct Resolution { public int width, height, refreshRate; }
 }

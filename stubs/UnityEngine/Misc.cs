@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public static class Resources
+    public static partial class Resources
     {
         public static T[] FindObjectsOfTypeAll<T>() where T : Object => PlayerLoop.AllObjects(typeof(T), true).Cast<T>().ToArray();
         public static Object[] FindObjectsOfTypeAll(Type type) => PlayerLoop.AllObjects(type, true).ToArray();
@@ -18,7 +18,7 @@ namespace UnityEngine
     }
 
     /// <summary>An asset bundle: bundles can't be read here, so a loaded bundle holds no assets.</summary>
-    public sealed class AssetBundle : Object
+    public sealed partial class AssetBundle : Object
     {
         private static readonly List<AssetBundle> s_loaded = new List<AssetBundle>();
         public static AssetBundle LoadFromMemory(byte[] binary)
@@ -33,13 +33,13 @@ namespace UnityEngine
         public void Unload(bool unloadAllLoadedObjects) { s_loaded.Remove(this); }
     }
 
-    public static class QualitySettings
+    public static partial class QualitySettings
     {
         public static int GetQualityLevel() => 3;
     }
 
     /// <summary>Immediate-mode drawing: nothing is drawn.</summary>
-    public static class GL
+    public static partial class GL
     {
         public const int TRIANGLES = 4;
         public static void PushMatrix() { }
@@ -51,15 +51,15 @@ namespace UnityEngine
         public static void Vertex3(float x, float y, float z) { }
     }
 
-    public sealed class FrameTiming { public double cpuFrameTime; public double gpuFrameTime; public double cpuMainThreadFrameTime; }
-    public static class FrameTimingManager
+    public sealed partial class FrameTiming { public double cpuFrameTime; public double gpuFrameTime; public double cpuMainThreadFrameTime; }
+    public static partial class FrameTimingManager
     {
         public static void CaptureFrameTimings() { }
         public static uint GetLatestTimings(uint count, FrameTiming[] timings) => 0;
         public static bool IsFeatureEnabled() => false;
     }
 
-    public static class Graphics
+    public static partial class Graphics
     {
         public static void Blit(Texture src, RenderTexture dst) => dst?.CopyFrom(src);
         public static void Blit(Texture src, RenderTexture dst, Material mat) { }
@@ -72,7 +72,7 @@ namespace UnityEngine
 
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
     public enum AdditionalCanvasShaderChannels { None = 0, TexCoord1 = 1, TexCoord2 = 2, TexCoord3 = 4, Normal = 8, Tangent = 16 }
-    public sealed class Canvas : Behaviour
+    public sealed partial class Canvas : Behaviour
     {
         public RenderMode renderMode { get; set; }
         public int sortingOrder { get; set; }
@@ -88,14 +88,14 @@ namespace UnityEngine
         public AdditionalCanvasShaderChannels additionalShaderChannels { get; set; }
         public static void ForceUpdateCanvases() { }
     }
-    public sealed class CanvasGroup : Behaviour
+    public sealed partial class CanvasGroup : Behaviour
     {
         public float alpha { get; set; } = 1f;
         public bool interactable { get; set; } = true;
         public bool blocksRaycasts { get; set; } = true;
         public bool ignoreParentGroups { get; set; }
     }
-    public sealed class CanvasRenderer : Component
+    public sealed partial class CanvasRenderer : Component
     {
         public Color GetColor() => m_color; public void SetColor(Color c) => m_color = c; private Color m_color = Color.white;
         public float GetAlpha() => m_color.a; public void SetAlpha(float a) => m_color.a = a;
@@ -103,7 +103,7 @@ namespace UnityEngine
         public void Clear() { }
     }
 
-    public sealed class RectTransform : Transform
+    public sealed partial class RectTransform : Transform
     {
         public enum Edge { Left, Right, Top, Bottom }
         public enum Axis { Horizontal, Vertical }
@@ -122,7 +122,7 @@ namespace UnityEngine
         public void GetLocalCorners(Vector3[] corners) { Rect r = rect; corners[0] = new Vector3(r.xMin, r.yMin); corners[1] = new Vector3(r.xMin, r.yMax); corners[2] = new Vector3(r.xMax, r.yMax); corners[3] = new Vector3(r.xMax, r.yMin); }
         public void ForceUpdateRectTransforms() { }
     }
-    public static class RectTransformUtility
+    public static partial class RectTransformUtility
     {
         public static bool ScreenPointToLocalPointInRectangle(RectTransform rect, Vector2 screenPoint, Camera cam, out Vector2 local) { Vector3 l = rect.InverseTransformPoint(screenPoint); local = new Vector2(l.x, l.y); return true; }
         public static bool RectangleContainsScreenPoint(RectTransform rect, Vector2 screenPoint) => rect.rect.Contains((Vector2)rect.InverseTransformPoint(screenPoint));
@@ -146,7 +146,7 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Profiling
 {
-    public static class Profiler
+    public static partial class Profiler
     {
         public static bool enabled { get; set; }
         public static void BeginSample(string name) { }

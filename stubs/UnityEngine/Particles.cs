@@ -16,10 +16,10 @@ namespace UnityEngine
     public enum ParticleSystemCollisionMode { Collision3D, Collision2D }
     public enum ParticleSystemCollisionQuality { High, Medium, Low }
 
-    public sealed class ParticleSystem : Component
+    public sealed partial class ParticleSystem : Component
     {
         /// <summary>What a module keeps: its values by name, shared by every copy of the module struct.</summary>
-        internal sealed class Store
+        internal sealed partial class Store
         {
             private readonly Dictionary<string, object> m_values = new Dictionary<string, object>();
             public T Get<T>(string key, T fallback) => m_values.TryGetValue(key, out object v) ? (T)v : fallback;
@@ -59,7 +59,7 @@ namespace UnityEngine
         public void Clear(bool withChildren) { foreach (var p in Systems(withChildren)) p.m_count = 0; }
         public void Emit(EmitParams emitParams, int count) => m_count = Math.Min(m_count + Math.Max(0, count), main.maxParticles);
 
-        public struct MinMaxCurve
+        public partial struct MinMaxCurve
         {
             private ParticleSystemCurveMode m_mode;
             private float m_multiplier;
@@ -72,7 +72,7 @@ namespace UnityEngine
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
-        public struct MinMaxGradient
+        public partial struct MinMaxGradient
         {
             public ParticleSystemGradientMode mode { get; set; }
             public Color color { get => colorMax; set => colorMax = value; }
@@ -89,14 +89,14 @@ namespace UnityEngine
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }
 
-        public struct Burst
+        public partial struct Burst
         {
             private float m_time;
             private MinMaxCurve m_count;
             public Burst(float time, short count) { m_time = time; m_count = count; }
         }
 
-        public struct EmitParams
+        public partial struct EmitParams
         {
             public Vector3 position { get; set; }
             public bool applyShapeToPosition { get; set; }
@@ -108,7 +108,7 @@ namespace UnityEngine
             public uint randomSeed { get; set; }
         }
 
-        public struct MainModule
+        public partial struct MainModule
         {
             internal Store s;
             public float duration { get => s.Get("duration", 5f); set => s.Set("duration", value); }
@@ -133,7 +133,7 @@ namespace UnityEngine
             public MinMaxCurve gravityModifier { get => s.Get("gravityModifier", new MinMaxCurve(0f)); set => s.Set("gravityModifier", value); }
         }
 
-        public struct EmissionModule
+        public partial struct EmissionModule
         {
             internal Store s;
             public bool enabled { get => s.Get("enabled", true); set => s.Set("enabled", value); }
@@ -142,7 +142,7 @@ namespace UnityEngine
             public void SetBursts(Burst[] bursts) => s.Set("bursts", (Burst[])bursts.Clone());
         }
 
-        public struct ShapeModule
+        public partial struct ShapeModule
         {
             internal Store s;
             public bool enabled { get => s.Get("enabled", true); set => s.Set("enabled", value); }
@@ -161,7 +161,7 @@ namespace UnityEngine
             public bool useMeshMaterialIndex { get => s.Get("useMeshMaterialIndex", false); set => s.Set("useMeshMaterialIndex", value); }
         }
 
-        public struct VelocityOverLifetimeModule
+        public partial struct VelocityOverLifetimeModule
         {
             internal Store s;
             public bool enabled { get => s.Get("enabled", false); set => s.Set("enabled", value); }
@@ -175,7 +175,7 @@ namespace UnityEngine
             public MinMaxCurve radial { get => s.Get("radial", new MinMaxCurve(0f)); set => s.Set("radial", value); }
         }
 
-        public struct LimitVelocityOverLifetimeModule
+        public partial struct LimitVelocityOverLifetimeModule
         {
             internal Store s;
             public bool enabled { get => s.Get("enabled", false); set => s.Set("enabled", value); }
@@ -184,28 +184,28 @@ namespace UnityEngine
             public MinMaxCurve drag { get => s.Get("drag", new MinMaxCurve(0f)); set => s.Set("drag", value); }
         }
 
-        public struct ColorOverLifetimeModule
+        public partial struct ColorOverLifetimeModule
         {
             internal Store s;
             public bool enabled { get => s.Get("enabled", false); set => s.Set("enabled", value); }
             public MinMaxGradient color { get => s.Get("color", new MinMaxGradient(Color.white)); set => s.Set("color", value); }
         }
 
-        public struct SizeOverLifetimeModule
+        public partial struct SizeOverLifetimeModule
         {
             internal Store s;
             public bool enabled { get => s.Get("enabled", false); set => s.Set("enabled", value); }
             public MinMaxCurve size { get => s.Get("size", new MinMaxCurve(1f)); set => s.Set("size", value); }
         }
 
-        public struct RotationOverLifetimeModule
+        public partial struct RotationOverLifetimeModule
         {
             internal Store s;
             public bool enabled { get => s.Get("enabled", false); set => s.Set("enabled", value); }
             public MinMaxCurve z { get => s.Get("z", new MinMaxCurve(0f)); set => s.Set("z", value); }
         }
 
-        public struct TextureSheetAnimationModule
+        public partial struct TextureSheetAnimationModule
         {
             internal Store s;
             public bool enabled { get => s.Get("enabled", false); set => s.Set("enabled", value); }
@@ -216,7 +216,7 @@ namespace UnityEngine
             public MinMaxCurve startFrame { get => s.Get("startFrame", new MinMaxCurve(0f)); set => s.Set("startFrame", value); }
         }
 
-        public struct NoiseModule
+        public partial struct NoiseModule
         {
             internal Store s;
             public bool enabled { get => s.Get("enabled", false); set => s.Set("enabled", value); }
@@ -224,7 +224,7 @@ namespace UnityEngine
             public float frequency { get => s.Get("frequency", 0.5f); set => s.Set("frequency", value); }
         }
 
-        public struct CollisionModule
+        public partial struct CollisionModule
         {
             internal Store s;
             public bool enabled { get => s.Get("enabled", false); set => s.Set("enabled", value); }
@@ -237,7 +237,7 @@ namespace UnityEngine
             public MinMaxCurve lifetimeLoss { get => s.Get("lifetimeLoss", new MinMaxCurve(0f)); set => s.Set("lifetimeLoss", value); }
         }
 
-        public struct TrailModule
+        public partial struct TrailModule
         {
             internal Store s;
             public bool enabled { get => s.Get("enabled", false); set => s.Set("enabled", value); }
@@ -245,7 +245,7 @@ namespace UnityEngine
             public MinMaxGradient colorOverTrail { get => s.Get("colorOverTrail", new MinMaxGradient(Color.white)); set => s.Set("colorOverTrail", value); }
         }
 
-        public struct ColorBySpeedModule
+        public partial struct ColorBySpeedModule
         {
             internal Store s;
             public bool enabled { get => s.Get("enabled", false); set => s.Set("enabled", value); }
@@ -253,7 +253,7 @@ namespace UnityEngine
         }
     }
 
-    public sealed class ParticleSystemRenderer : Renderer
+    public sealed partial class ParticleSystemRenderer : Renderer
     {
         public ParticleSystemRenderMode renderMode { get; set; }
         public float lengthScale { get; set; } = 2f;
@@ -263,12 +263,12 @@ namespace UnityEngine
         public Mesh mesh { get; set; }
     }
 
-    public sealed class ParticleSystemForceField : Behaviour
+    public sealed partial class ParticleSystemForceField : Behaviour
     {
     }
 }
 
 namespace UnityEngine.ParticleSystemJobs
 {
-    public struct ParticleSystemJobData { }
+    public partial struct ParticleSystemJobData { }
 }

@@ -12,9 +12,9 @@ namespace UnityEngine
     public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
     [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
 
-    public class PhysicMaterial : Object { public float dynamicFriction { get; set; } public float staticFriction { get; set; } public float bounciness { get; set; } }
+    public partial class PhysicMaterial : Object { public float dynamicFriction { get; set; } public float staticFriction { get; set; } public float bounciness { get; set; } }
 
-    public class Collider : Component
+    public partial class Collider : Component
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
@@ -26,15 +26,15 @@ namespace UnityEngine
         public Vector3 ClosestPointOnBounds(Vector3 p) => bounds.ClosestPoint(p);
         public bool Raycast(Ray ray, out RaycastHit hit, float maxDistance) => Physics.RayBounds(this, ray, maxDistance, out hit);
     }
-    public class BoxCollider : Collider { public Vector3 center { get; set; } public Vector3 size { get; set; } = Vector3.one; public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.Scale(size, transform.lossyScale)); }
-    public class SphereCollider : Collider { public Vector3 center { get; set; } public float radius { get; set; } = 0.5f; public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.one * radius * 2f * transform.lossyScale.x); }
-    public class CapsuleCollider : Collider { public Vector3 center { get; set; } public float radius { get; set; } = 0.5f; public float height { get; set; } = 2f; public int direction { get; set; } = 1; public override Bounds bounds => new Bounds(transform.TransformPoint(center), new Vector3(radius * 2f, height, radius * 2f)); }
-    public class MeshCollider : Collider { public Mesh sharedMesh { get; set; } public bool convex { get; set; } }
-    public class TerrainCollider : Collider { }
-    public class CharacterController : Collider { public float height { get; set; } = 2f; public float radius { get; set; } = 0.5f; public Vector3 center { get; set; } public bool isGrounded => true; public CollisionFlags Move(Vector3 m) { transform.position += m; return CollisionFlags.None; } }
+    public partial class BoxCollider : Collider { public Vector3 center { get; set; } public Vector3 size { get; set; } = Vector3.one; public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.Scale(size, transform.lossyScale)); }
+    public partial class SphereCollider : Collider { public Vector3 center { get; set; } public float radius { get; set; } = 0.5f; public override Bounds bounds => new Bounds(transform.TransformPoint(center), Vector3.one * radius * 2f * transform.lossyScale.x); }
+    public partial class CapsuleCollider : Collider { public Vector3 center { get; set; } public float radius { get; set; } = 0.5f; public float height { get; set; } = 2f; public int direction { get; set; } = 1; public override Bounds bounds => new Bounds(transform.TransformPoint(center), new Vector3(radius * 2f, height, radius * 2f)); }
+    public partial class MeshCollider : Collider { public Mesh sharedMesh { get; set; } public bool convex { get; set; } }
+    public partial class TerrainCollider : Collider { }
+    public partial class CharacterController : Collider { public float height { get; set; } = 2f; public float radius { get; set; } = 0.5f; public Vector3 center { get; set; } public bool isGrounded => true; public CollisionFlags Move(Vector3 m) { transform.position += m; return CollisionFlags.None; } }
     [Flags] public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
 
-    public class Rigidbody : Component
+    public partial class Rigidbody : Component
     {
         public Vector3 velocity { get; set; }
         public Vector3 linearVelocity { get => velocity; set => velocity = value; }
@@ -86,7 +86,7 @@ namespace UnityEngine
     }
 
     /// <summary>Cloth: not simulated; keeps its settings.</summary>
-    public class Cloth : Component
+    public partial class Cloth : Component
     {
         public bool enabled { get; set; } = true;
         public CapsuleCollider[] capsuleColliders { get; set; } = new CapsuleCollider[0];
@@ -99,9 +99,9 @@ namespace UnityEngine
         public float damping { get; set; }
         public void ClearTransformMotion() { }
     }
-    public struct ClothSphereColliderPair { public SphereCollider first { get; set; } public SphereCollider second { get; set; } }
+    public partial struct ClothSphereColliderPair { public SphereCollider first { get; set; } public SphereCollider second { get; set; } }
 
-    public struct RaycastHit
+    public partial struct RaycastHit
     {
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
@@ -114,7 +114,7 @@ namespace UnityEngine
         public Vector3 barycentricCoordinate => Vector3.zero;
     }
 
-    public class Collision
+    public partial class Collision
     {
         public Collider collider { get; set; }
         public GameObject gameObject => collider?.gameObject;
@@ -125,9 +125,9 @@ namespace UnityEngine
         public int contactCount => contacts.Length;
         public ContactPoint GetContact(int i) => contacts[i];
     }
-    public struct ContactPoint { public Vector3 point { get; set; } public Vector3 normal { get; set; } public Collider thisCollider { get; set; } public Collider otherCollider { get; set; } public float separation { get; set; } }
+    public partial struct ContactPoint { public Vector3 point { get; set; } public Vector3 normal { get; set; } public Collider thisCollider { get; set; } public Collider otherCollider { get; set; } public float separation { get; set; } }
 
-    public static class Physics
+    public static partial class Physics
     {
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;

@@ -10,7 +10,7 @@ using UnityEngine.SceneManagement;
 
 namespace UnityEngine
 {
-    public static class PlayerLoop
+    public static partial class PlayerLoop
     {
         private static readonly List<GameObject> s_objects = new List<GameObject>();
         private static readonly List<Object> s_assets = new List<Object>();
@@ -225,7 +225,7 @@ namespace UnityEngine
     }
 
     /// <summary>Instantiate: copies a hierarchy's components and serializable fields, remapping references inside it.</summary>
-    internal static class Cloner
+    internal static partial class Cloner
     {
         internal static Object Clone(Object original, Transform parent, bool placed, Vector3 position, Quaternion rotation)
         {

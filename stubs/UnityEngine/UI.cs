@@ -8,8 +8,8 @@ namespace UnityEngine.Events
     public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-    public abstract class UnityEventBase { }
-    public class UnityEvent : UnityEventBase
+    public abstract partial class UnityEventBase { }
+    public partial class UnityEvent : UnityEventBase
     {
         private readonly List<UnityAction> m_calls = new List<UnityAction>();
         public void AddListener(UnityAction call) => m_calls.Add(call);
@@ -18,7 +18,7 @@ namespace UnityEngine.Events
         public int GetPersistentEventCount() => 0;
         public void Invoke() { foreach (var c in m_calls.ToArray()) c(); }
     }
-    public class UnityEvent<T0> : UnityEventBase
+    public partial class UnityEvent<T0> : UnityEventBase
     {
         private readonly List<UnityAction<T0>> m_calls = new List<UnityAction<T0>>();
         public void AddListener(UnityAction<T0> call) => m_calls.Add(call);
@@ -30,8 +30,8 @@ namespace UnityEngine.Events
 
 namespace UnityEngine.EventSystems
 {
-    public class UIBehaviour : MonoBehaviour { public virtual bool IsActive() => isActiveAndEnabled; }
-    public class EventSystem : UIBehaviour
+    public partial class UIBehaviour : MonoBehaviour { public virtual bool IsActive() => isActiveAndEnabled; }
+    public partial class EventSystem : UIBehaviour
     {
         public static EventSystem current { get; set; }
         public GameObject currentSelectedGameObject { get; private set; }
@@ -40,8 +40,8 @@ namespace UnityEngine.EventSystems
         public bool IsPointerOverGameObject(int id) => false;
         public void RaycastAll(PointerEventData data, List<RaycastResult> results) { results.Clear(); }
     }
-    public class BaseEventData { public BaseEventData(EventSystem es) { } public void Use() { used = true; } public bool used { get; private set; } }
-    public class PointerEventData : BaseEventData
+    public partial class BaseEventData { public BaseEventData(EventSystem es) { } public void Use() { used = true; } public bool used { get; private set; } }
+    public partial class PointerEventData : BaseEventData
     {
         public enum InputButton { Left, Right, Middle }
         public PointerEventData(EventSystem es) : base(es) { }
@@ -54,17 +54,17 @@ namespace UnityEngine.EventSystems
         public GameObject pointerDrag { get; set; }
         public Vector2 scrollDelta { get; set; }
     }
-    public struct RaycastResult { public GameObject gameObject { get; set; } public float distance { get; set; } }
-    public interface IEventSystemHandler { }
-    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
-    public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
-    public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
-    public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
-    public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
-    public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
-    public interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
+    public partial struct RaycastResult { public GameObject gameObject { get; set; } public float distance { get; set; } }
+    public partial interface IEventSystemHandler { }
+    public partial interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
+    public partial interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
+    public partial interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
+    public partial interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
+    public partial interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
+    public partial interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
+    public partial interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
+    public partial interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
+    public partial interface IScrollHandler : IEventSystemHandler { void OnScroll(PointerEventData eventData); }
 }
 
 namespace UnityEngine.UI
@@ -72,7 +72,7 @@ namespace UnityEngine.UI
     using UnityEngine.Events;
     using UnityEngine.EventSystems;
 
-    public abstract class Graphic : UIBehaviour
+    public abstract partial class Graphic : UIBehaviour
     {
         public virtual Color color { get; set; } = Color.white;
         public virtual Material material { get; set; }
@@ -88,8 +88,8 @@ namespace UnityEngine.UI
         public void CrossFadeAlpha(float alpha, float duration, bool ignoreTimeScale) { Color c = color; c.a = alpha; color = c; }
         public void CrossFadeColor(Color target, float duration, bool ignoreTimeScale, bool useAlpha) { color = target; }
     }
-    public abstract class MaskableGraphic : Graphic { public bool maskable { get; set; } = true; }
-    public class Image : MaskableGraphic
+    public abstract partial class MaskableGraphic : Graphic { public bool maskable { get; set; } = true; }
+    public partial class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
         public enum FillMethod { Horizontal, Vertical, Radial90, Radial180, Radial360 }
@@ -108,8 +108,8 @@ namespace UnityEngine.UI
         public float pixelsPerUnitMultiplier { get; set; } = 1f;
         public void SetNativeSize() { }
     }
-    public class RawImage : MaskableGraphic { public Texture texture { get; set; } public Rect uvRect { get; set; } = new Rect(0, 0, 1, 1); public void SetNativeSize() { } }
-    public class Text : MaskableGraphic
+    public partial class RawImage : MaskableGraphic { public Texture texture { get; set; } public Rect uvRect { get; set; } = new Rect(0, 0, 1, 1); public void SetNativeSize() { } }
+    public partial class Text : MaskableGraphic
     {
         public virtual string text { get; set; } = "";
         public Font font { get; set; }
@@ -129,7 +129,7 @@ namespace UnityEngine.UI
     }
     public enum HorizontalWrapMode { Wrap, Overflow }
     public enum VerticalWrapMode { Truncate, Overflow }
-    public class Selectable : UIBehaviour
+    public partial class Selectable : UIBehaviour
     {
         public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
@@ -139,16 +139,16 @@ namespace UnityEngine.UI
         public virtual void Select() { }
         public bool IsInteractable() => interactable;
     }
-    public struct ColorBlock { public Color normalColor { get; set; } public Color highlightedColor { get; set; } public Color pressedColor { get; set; } public Color selectedColor { get; set; } public Color disabledColor { get; set; } public float colorMultiplier { get; set; } public float fadeDuration { get; set; } public static ColorBlock defaultColorBlock => new ColorBlock { normalColor = Color.white, highlightedColor = Color.white, pressedColor = Color.white, selectedColor = Color.white, disabledColor = Color.gray, colorMultiplier = 1f, fadeDuration = 0.1f }; }
-    public struct Navigation { public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 } public Mode mode { get; set; } public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic }; }
-    public class Button : Selectable
+    public partial struct ColorBlock { public Color normalColor { get; set; } public Color highlightedColor { get; set; } public Color pressedColor { get; set; } public Color selectedColor { get; set; } public Color disabledColor { get; set; } public float colorMultiplier { get; set; } public float fadeDuration { get; set; } public static ColorBlock defaultColorBlock => new ColorBlock { normalColor = Color.white, highlightedColor = Color.white, pressedColor = Color.white, selectedColor = Color.white, disabledColor = Color.gray, colorMultiplier = 1f, fadeDuration = 0.1f }; }
+    public partial struct Navigation { public enum Mode { None = 0, Horizontal = 1, Vertical = 2, Automatic = 3, Explicit = 4 } public Mode mode { get; set; } public static Navigation defaultNavigation => new Navigation { mode = Mode.Automatic }; }
+    public partial class Button : Selectable
     {
-        public class ButtonClickedEvent : UnityEvent { }
+        public partial class ButtonClickedEvent : UnityEvent { }
         public ButtonClickedEvent onClick { get; set; } = new ButtonClickedEvent();
     }
-    public class Toggle : Selectable
+    public partial class Toggle : Selectable
     {
-        public class ToggleEvent : UnityEvent<bool> { }
+        public partial class ToggleEvent : UnityEvent<bool> { }
         private bool m_on;
         public bool isOn { get => m_on; set { if (m_on == value) return; m_on = value; onValueChanged.Invoke(value); } }
         public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
@@ -156,10 +156,10 @@ namespace UnityEngine.UI
         public ToggleGroup group { get; set; }
         public void SetIsOnWithoutNotify(bool v) => m_on = v;
     }
-    public class ToggleGroup : UIBehaviour { public bool allowSwitchOff { get; set; } }
-    public class Slider : Selectable
+    public partial class ToggleGroup : UIBehaviour { public bool allowSwitchOff { get; set; } }
+    public partial class Slider : Selectable
     {
-        public class SliderEvent : UnityEvent<float> { }
+        public partial class SliderEvent : UnityEvent<float> { }
         private float m_value;
         public float minValue { get; set; } public float maxValue { get; set; } = 1f; public bool wholeNumbers { get; set; }
         public float value { get => m_value; set { float v = Mathf.Clamp(value, minValue, maxValue); if (m_value == v) return; m_value = v; onValueChanged.Invoke(v); } }
@@ -168,8 +168,8 @@ namespace UnityEngine.UI
         public RectTransform fillRect { get; set; } public RectTransform handleRect { get; set; }
         public void SetValueWithoutNotify(float v) => m_value = v;
     }
-    public class Scrollbar : Selectable { public float value { get; set; } public float size { get; set; } }
-    public class ScrollRect : UIBehaviour
+    public partial class Scrollbar : Selectable { public float value { get; set; } public float size { get; set; } }
+    public partial class ScrollRect : UIBehaviour
     {
         public RectTransform content { get; set; } public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } public bool vertical { get; set; } = true;
@@ -177,10 +177,10 @@ namespace UnityEngine.UI
         public Vector2 normalizedPosition { get; set; } public float scrollSensitivity { get; set; } = 1f;
         public Scrollbar verticalScrollbar { get; set; } public Scrollbar horizontalScrollbar { get; set; }
     }
-    public class InputField : Selectable
+    public partial class InputField : Selectable
     {
-        public class OnChangeEvent : UnityEvent<string> { }
-        public class SubmitEvent : UnityEvent<string> { }
+        public partial class OnChangeEvent : UnityEvent<string> { }
+        public partial class SubmitEvent : UnityEvent<string> { }
         private string m_text = "";
         public string text { get => m_text; set { m_text = value ?? ""; onValueChanged.Invoke(m_text); } }
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();
@@ -192,20 +192,20 @@ namespace UnityEngine.UI
         public void ActivateInputField() { isFocused = true; }
         public void DeactivateInputField() { isFocused = false; }
     }
-    public class Mask : UIBehaviour { public bool showMaskGraphic { get; set; } = true; }
-    public class RectMask2D : UIBehaviour { }
-    public class Outline : Shadow { }
-    public class Shadow : UIBehaviour { public Color effectColor { get; set; } = new Color(0, 0, 0, 0.5f); public Vector2 effectDistance { get; set; } = new Vector2(1, -1); public bool useGraphicAlpha { get; set; } = true; }
-    public abstract class LayoutGroup : UIBehaviour { public RectOffset padding { get; set; } = new RectOffset(); public TextAnchor childAlignment { get; set; } }
-    public abstract class HorizontalOrVerticalLayoutGroup : LayoutGroup { public float spacing { get; set; } public bool childForceExpandWidth { get; set; } = true; public bool childForceExpandHeight { get; set; } = true; public bool childControlWidth { get; set; } = true; public bool childControlHeight { get; set; } = true; public bool childScaleWidth { get; set; } public bool childScaleHeight { get; set; } }
-    public class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-    public class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
-    public class GridLayoutGroup : LayoutGroup { public enum Constraint { Flexible, FixedColumnCount, FixedRowCount } public Vector2 cellSize { get; set; } = new Vector2(100, 100); public Vector2 spacing { get; set; } public Constraint constraint { get; set; } public int constraintCount { get; set; } = 2; }
-    public class LayoutElement : UIBehaviour { public float minWidth { get; set; } = -1; public float minHeight { get; set; } = -1; public float preferredWidth { get; set; } = -1; public float preferredHeight { get; set; } = -1; public float flexibleWidth { get; set; } = -1; public float flexibleHeight { get; set; } = -1; public bool ignoreLayout { get; set; } }
-    public class ContentSizeFitter : UIBehaviour { public enum FitMode { Unconstrained, MinSize, PreferredSize } public FitMode horizontalFit { get; set; } public FitMode verticalFit { get; set; } }
-    public class CanvasScaler : UIBehaviour { public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize } public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink } public ScaleMode uiScaleMode { get; set; } public Vector2 referenceResolution { get; set; } = new Vector2(800, 600); public float matchWidthOrHeight { get; set; } public ScreenMatchMode screenMatchMode { get; set; } public float scaleFactor { get; set; } = 1f; }
-    public class GraphicRaycaster : UIBehaviour { }
-    public static class LayoutRebuilder { public static void ForceRebuildLayoutImmediate(RectTransform r) { } public static void MarkLayoutForRebuild(RectTransform r) { } }
+    public partial class Mask : UIBehaviour { public bool showMaskGraphic { get; set; } = true; }
+    public partial class RectMask2D : UIBehaviour { }
+    public partial class Outline : Shadow { }
+    public partial class Shadow : UIBehaviour { public Color effectColor { get; set; } = new Color(0, 0, 0, 0.5f); public Vector2 effectDistance { get; set; } = new Vector2(1, -1); public bool useGraphicAlpha { get; set; } = true; }
+    public abstract partial class LayoutGroup : UIBehaviour { public RectOffset padding { get; set; } = new RectOffset(); public TextAnchor childAlignment { get; set; } }
+    public abstract partial class HorizontalOrVerticalLayoutGroup : LayoutGroup { public float spacing { get; set; } public bool childForceExpandWidth { get; set; } = true; public bool childForceExpandHeight { get; set; } = true; public bool childControlWidth { get; set; } = true; public bool childControlHeight { get; set; } = true; public bool childScaleWidth { get; set; } public bool childScaleHeight { get; set; } }
+    public partial class HorizontalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+    public partial class VerticalLayoutGroup : HorizontalOrVerticalLayoutGroup { }
+    public partial class GridLayoutGroup : LayoutGroup { public enum Constraint { Flexible, FixedColumnCount, FixedRowCount } public Vector2 cellSize { get; set; } = new Vector2(100, 100); public Vector2 spacing { get; set; } public Constraint constraint { get; set; } public int constraintCount { get; set; } = 2; }
+    public partial class LayoutElement : UIBehaviour { public float minWidth { get; set; } = -1; public float minHeight { get; set; } = -1; public float preferredWidth { get; set; } = -1; public float preferredHeight { get; set; } = -1; public float flexibleWidth { get; set; } = -1; public float flexibleHeight { get; set; } = -1; public bool ignoreLayout { get; set; } }
+    public partial class ContentSizeFitter : UIBehaviour { public enum FitMode { Unconstrained, MinSize, PreferredSize } public FitMode horizontalFit { get; set; } public FitMode verticalFit { get; set; } }
+    public partial class CanvasScaler : UIBehaviour { public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize } public enum ScreenMatchMode { MatchWidthOrHeight, Expand, Shrink } public ScaleMode uiScaleMode { get; set; } public Vector2 referenceResolution { get; set; } = new Vector2(800, 600); public float matchWidthOrHeight { get; set; } public ScreenMatchMode screenMatchMode { get; set; } public float scaleFactor { get; set; } = 1f; }
+    public partial class GraphicRaycaster : UIBehaviour { }
+    public static partial class LayoutRebuilder { public static void ForceRebuildLayoutImmediate(RectTransform r) { } public static void MarkLayoutForRebuild(RectTransform r) { } }
 }
 
 namespace TMPro
@@ -216,9 +216,9 @@ namespace TMPro
     public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate, ScrollRect, Page, Linked }
     [Flags] public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4, LowerCase = 8, UpperCase = 16, SmallCaps = 32, Strikethrough = 64 }
     public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
-    public class TMP_FontAsset : ScriptableObject { public Font sourceFontFile { get; set; } public Material material { get; set; } public static TMP_FontAsset CreateFontAsset(Font font) { var a = CreateInstance<TMP_FontAsset>(); a.sourceFontFile = font; a.name = font?.name; return a; } }
-    public class TMP_SpriteAsset : ScriptableObject { }
-    public abstract class TMP_Text : MaskableGraphic
+    public partial class TMP_FontAsset : ScriptableObject { public Font sourceFontFile { get; set; } public Material material { get; set; } public static TMP_FontAsset CreateFontAsset(Font font) { var a = CreateInstance<TMP_FontAsset>(); a.sourceFontFile = font; a.name = font?.name; return a; } }
+    public partial class TMP_SpriteAsset : ScriptableObject { }
+    public abstract partial class TMP_Text : MaskableGraphic
     {
         public virtual string text { get; set; } = "";
         public TMP_FontAsset font { get; set; }
@@ -253,12 +253,12 @@ namespace TMPro
         public Vector2 GetPreferredValues(string t) => new Vector2((t ?? "").Length * fontSize * 0.55f, fontSize * 1.2f);
         public Vector2 GetPreferredValues(string t, float w, float h) => GetPreferredValues(t);
     }
-    public class TextMeshProUGUI : TMP_Text { }
-    public class TextMeshPro : TMP_Text { }
-    public class TMP_InputField : Selectable
+    public partial class TextMeshProUGUI : TMP_Text { }
+    public partial class TextMeshPro : TMP_Text { }
+    public partial class TMP_InputField : Selectable
     {
-        public class OnChangeEvent : UnityEngine.Events.UnityEvent<string> { }
-        public class SubmitEvent : UnityEngine.Events.UnityEvent<string> { }
+        public partial class OnChangeEvent : UnityEngine.Events.UnityEvent<string> { }
+        public partial class SubmitEvent : UnityEngine.Events.UnityEvent<string> { }
         private string m_text = "";
         public string text { get => m_text; set { m_text = value ?? ""; onValueChanged.Invoke(m_text); } }
         public OnChangeEvent onValueChanged { get; set; } = new OnChangeEvent();

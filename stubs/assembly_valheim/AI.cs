@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class BaseAI : MonoBehaviour
+public partial class BaseAI : MonoBehaviour
 {
     public float m_viewRange = 50f;
     public float m_viewAngle = 90f;
@@ -105,7 +105,7 @@ public class BaseAI : MonoBehaviour
     }
 }
 
-public class MonsterAI : BaseAI
+public partial class MonsterAI : BaseAI
 {
     public float m_alertRange = 9999f;
     public EffectList m_wakeupEffects = new EffectList();
@@ -157,13 +157,13 @@ public class MonsterAI : BaseAI
     }
 }
 
-public class StaticTarget : MonoBehaviour
+public partial class StaticTarget : MonoBehaviour
 {
     public bool m_primaryTarget;
     public bool m_randomTarget = true;
 }
 
-public class NpcTalk : MonoBehaviour
+public partial class NpcTalk : MonoBehaviour
 {
     public string m_name = "";
     public float m_maxRange = 15f;

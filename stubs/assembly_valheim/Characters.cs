@@ -7,25 +7,25 @@ using UnityEngine;
 [Flags]
 public enum DestructibleType { None = 0, Default = 1, Tree = 2, Character = 4, Everything = Default | Tree | Character }
 
-public interface Interactable
+public partial interface Interactable
 {
     bool Interact(Humanoid user, bool hold, bool alt);
     bool UseItem(Humanoid user, ItemDrop.ItemData item);
 }
 
-public interface Hoverable
+public partial interface Hoverable
 {
     string GetHoverText();
     string GetHoverName();
 }
 
-public interface IDestructible
+public partial interface IDestructible
 {
     DestructibleType GetDestructibleType();
     void Damage(HitData hit);
 }
 
-public class Character : MonoBehaviour, IDestructible
+public partial class Character : MonoBehaviour, IDestructible
 {
     public enum Faction { Players, AnimalsVeg, ForestMonsters, Undead, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, MistlandsMonsters, Dverger, PlayerSpawned, TrainingDummy }
 
@@ -231,7 +231,7 @@ public class Character : MonoBehaviour, IDestructible
     protected virtual void OnRagdollCreated(Ragdoll ragdoll) { }
 }
 
-public class Humanoid : Character
+public partial class Humanoid : Character
 {
     public ItemDrop.ItemData m_unarmedWeapon;
     public EffectList m_pickupEffects = new EffectList();
@@ -346,7 +346,7 @@ public class Humanoid : Character
     }
 }
 
-public class Player : Humanoid
+public partial class Player : Humanoid
 {
     public static Player m_localPlayer;
     private static readonly List<Player> s_players = new List<Player>();
@@ -411,7 +411,7 @@ public class Player : Humanoid
     }
 }
 
-public class Ragdoll : MonoBehaviour
+public partial class Ragdoll : MonoBehaviour
 {
     public float m_ttl;
     private ZNetView m_nview;
@@ -443,7 +443,7 @@ public class Ragdoll : MonoBehaviour
     }
 }
 
-public class ZSyncAnimation : MonoBehaviour
+public partial class ZSyncAnimation : MonoBehaviour
 {
     private Animator m_animator;
 
@@ -464,7 +464,7 @@ public class ZSyncAnimation : MonoBehaviour
     public void SetInt(int hash, int value) { if (m_animator != null) m_animator.SetInteger(hash, value); }
 }
 
-public class VisEquipment : MonoBehaviour
+public partial class VisEquipment : MonoBehaviour
 {
     public bool m_isPlayer;
     private string m_leftItem = "";
@@ -492,13 +492,13 @@ public class VisEquipment : MonoBehaviour
     public void SetHairColor(Vector3 color) => m_hairColor = color;
 }
 
-public interface IDoodadController
+public partial interface IDoodadController
 {
     Component GetControlledComponent();
     bool IsValid();
 }
 
-public class Sadle : MonoBehaviour, IDoodadController
+public partial class Sadle : MonoBehaviour, IDoodadController
 {
     private Character m_character;
     private ZNetView m_nview;
@@ -515,15 +515,15 @@ public class Sadle : MonoBehaviour, IDoodadController
     public bool HaveValidUser() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetLong(ZDOVars.s_user) != 0L;
 }
 
-public class Tameable : MonoBehaviour
+public partial class Tameable : MonoBehaviour
 {
     public Sadle m_saddle;
 }
 
-public class CharacterDrop : MonoBehaviour
+public partial class CharacterDrop : MonoBehaviour
 {
     [Serializable]
-    public class Drop
+    public partial class Drop
     {
         public GameObject m_prefab;
         public int m_amountMin = 1;
@@ -577,7 +577,7 @@ public class CharacterDrop : MonoBehaviour
     }
 }
 
-public class Attack
+public partial class Attack
 {
     public string m_attackAnimation = "";
     public int m_attackRandomAnimations;
@@ -619,7 +619,7 @@ public class Attack
     public Attack Clone() => (Attack)MemberwiseClone();
 }
 
-public class Skills : MonoBehaviour
+public partial class Skills : MonoBehaviour
 {
     public enum SkillType { None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8, ElementalMagic = 9, BloodMagic = 10, Unarmed = 11, Pickaxes = 12, WoodCutting = 13, Crossbows = 14, Jump = 100, Sneak = 101, Run = 102, Swim = 103, Fishing = 104, Ride = 110, All = 999 }
 

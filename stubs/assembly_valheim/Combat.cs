@@ -2,7 +2,7 @@
 using System;
 using UnityEngine;
 
-public class HitData
+public partial class HitData
 {
     public enum DamageModifier { Normal, Resistant, Weak, Immune, Ignore, VeryResistant, VeryWeak, SlightlyResistant, SlightlyWeak }
 
@@ -10,7 +10,7 @@ public class HitData
     public enum DamageType { Blunt = 1, Slash = 2, Pierce = 4, Chop = 8, Pickaxe = 16, Fire = 32, Frost = 64, Lightning = 128, Poison = 256, Spirit = 512, Physical = 31, Elemental = 224 }
 
     [Serializable]
-    public struct DamageTypes
+    public partial struct DamageTypes
     {
         public float m_damage;
         public float m_blunt;

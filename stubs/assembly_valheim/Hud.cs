@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-public class EnemyHud : MonoBehaviour
+public partial class EnemyHud : MonoBehaviour
 {
     public static EnemyHud instance;
     public float m_maxShowDistance = 10f;
@@ -66,7 +66,7 @@ public class EnemyHud : MonoBehaviour
     }
 }
 
-public class Hud : MonoBehaviour
+public partial class Hud : MonoBehaviour
 {
     public static Hud instance;
     private bool m_userHidden;
@@ -78,9 +78,9 @@ public class Hud : MonoBehaviour
     public static bool IsUserHidden() => instance != null && instance.m_userHidden;
 }
 
-public class Chat : MonoBehaviour
+public partial class Chat : MonoBehaviour
 {
-    public class NpcText
+    public partial class NpcText
     {
         public string m_topic;
         public string m_text;
@@ -138,7 +138,7 @@ public class Chat : MonoBehaviour
     }
 }
 
-public class DamageText : MonoBehaviour
+public partial class DamageText : MonoBehaviour
 {
     public enum TextType { Normal, Resistant, Weak, Immune, Heal, TooHard, Blocked, Bonus }
 
@@ -166,7 +166,7 @@ public class DamageText : MonoBehaviour
     }
 }
 
-public class Menu : MonoBehaviour
+public partial class Menu : MonoBehaviour
 {
     public static Menu instance;
     private bool m_visible;
@@ -184,7 +184,7 @@ public class Menu : MonoBehaviour
     public void Hide() => m_visible = false;
 }
 
-public class Localization
+public partial class Localization
 {
     private static Localization s_instance;
     private readonly Dictionary<string, string> m_translations = new Dictionary<string, string>();

@@ -4,15 +4,15 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-public class ItemDrop : MonoBehaviour, Hoverable, Interactable
+public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
 {
     [Serializable]
-    public class ItemData
+    public partial class ItemData
     {
         public enum ItemType { None = 0, Material = 1, Consumable = 2, OneHandedWeapon = 3, Bow = 4, Shield = 5, Helmet = 6, Chest = 7, Ammo = 9, Customization = 10, Legs = 11, Hands = 12, Trophy = 13, TwoHandedWeapon = 14, Torch = 15, Misc = 16, Shoulder = 17, Utility = 18, Tool = 19, Attach_Atgeir = 20, Fish = 21, TwoHandedWeaponLeft = 22, AmmoNonEquipable = 23, Trinket = 24 }
 
         [Serializable]
-        public class SharedData
+        public partial class SharedData
         {
             public string m_name = "";
             public string m_description = "";
@@ -107,7 +107,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     }
 }
 
-public class Inventory
+public partial class Inventory
 {
     private readonly string m_name;
     private readonly int m_width;
@@ -199,7 +199,7 @@ public class Inventory
     private void Changed() => m_onChanged?.Invoke();
 }
 
-public class ObjectDB : MonoBehaviour
+public partial class ObjectDB : MonoBehaviour
 {
     public static ObjectDB instance;
     public List<GameObject> m_items = new List<GameObject>();
@@ -223,7 +223,7 @@ public class ObjectDB : MonoBehaviour
     public StatusEffect GetStatusEffect(int nameHash) => m_StatusEffects.FirstOrDefault(se => se != null && se.NameHash() == nameHash);
 }
 
-public class StatusEffect : ScriptableObject
+public partial class StatusEffect : ScriptableObject
 {
     public string m_name = "";
     public string m_tooltip = "";
@@ -250,7 +250,7 @@ public class StatusEffect : ScriptableObject
     public virtual void Stop() { }
 }
 
-public class SEMan
+public partial class SEMan
 {
     public static readonly int s_statusEffectBurning = "Burning".GetStableHashCode();
 
@@ -315,10 +315,10 @@ public class SEMan
 }
 
 [Serializable]
-public class EffectList
+public partial class EffectList
 {
     [Serializable]
-    public class EffectData
+    public partial class EffectData
     {
         public GameObject m_prefab;
         public bool m_enabled = true;
@@ -345,7 +345,7 @@ public class EffectList
     }
 }
 
-public class Projectile : MonoBehaviour
+public partial class Projectile : MonoBehaviour
 {
     public float m_ttl = 4f;
     public float m_gravity;
@@ -374,7 +374,7 @@ public class Projectile : MonoBehaviour
     }
 }
 
-public class Container : MonoBehaviour, Hoverable, Interactable
+public partial class Container : MonoBehaviour, Hoverable, Interactable
 {
     public string m_name = "Container";
     public int m_width = 3;

@@ -7,7 +7,7 @@ using System.Reflection;
 using System.Text;
 using UnityEngine;
 
-public static class StringExtensionMethods
+public static partial class StringExtensionMethods
 {
     public static int GetStableHashCode(this string str)
     {
@@ -25,7 +25,7 @@ public static class StringExtensionMethods
     }
 }
 
-public struct ZDOID : IEquatable<ZDOID>
+public partial struct ZDOID : IEquatable<ZDOID>
 {
     public static readonly ZDOID None = new ZDOID(0L, 0u);
     public ZDOID(long userID, uint id) { UserID = userID; ID = id; }
@@ -40,7 +40,7 @@ public struct ZDOID : IEquatable<ZDOID>
     public override string ToString() => UserID + ":" + ID;
 }
 
-public class ZDO
+public partial class ZDO
 {
     public enum ObjectType : sbyte { Default, Prioritized, Solid, Terrain }
 
@@ -123,13 +123,13 @@ public class ZDO
 }
 
 /// <summary>Hashed ZDO keys the code reads by name.</summary>
-public static class ZDOVars
+public static partial class ZDOVars
 {
     public static readonly int s_creator = "creator".GetStableHashCode();
     public static readonly int s_user = "user".GetStableHashCode();
 }
 
-public struct Vector2i : IEquatable<Vector2i>
+public partial struct Vector2i : IEquatable<Vector2i>
 {
     public int x, y;
     public Vector2i(int x, int y) { this.x = x; this.y = y; }
@@ -141,7 +141,7 @@ public struct Vector2i : IEquatable<Vector2i>
     public override string ToString() => "(" + x + ", " + y + ")";
 }
 
-public struct SimulationDistance
+public partial struct SimulationDistance
 {
     public int m_area;
     public int m_distantArea;
@@ -149,7 +149,7 @@ public struct SimulationDistance
     public SimulationDistance(int area, int distantArea, bool includeDistant) { m_area = area; m_distantArea = distantArea; m_includeDistant = includeDistant; }
 }
 
-public class ZDOMan
+public partial class ZDOMan
 {
     public static ZDOMan instance;
     private readonly long m_sessionID;
@@ -199,7 +199,7 @@ public class ZDOMan
     public void Shutdown() { if (instance == this) instance = null; }
 }
 
-public class ZPackage
+public partial class ZPackage
 {
     private MemoryStream m_stream = new MemoryStream();
     private BinaryWriter m_writer;
@@ -322,7 +322,7 @@ public class ZPackage
     }
 }
 
-public class ZNetPeer
+public partial class ZNetPeer
 {
     public long m_uid;
     public string m_playerName = "";
@@ -331,7 +331,7 @@ public class ZNetPeer
     public ZNetPeer(long uid) { m_uid = uid; }
 }
 
-public class ZNet : MonoBehaviour
+public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     private static long s_uid;
@@ -371,7 +371,7 @@ public class ZNet : MonoBehaviour
     public DateTime GetTime() => new DateTime(2000, 1, 1).AddSeconds(m_netTime);
 }
 
-public class ZRoutedRpc
+public partial class ZRoutedRpc
 {
     public const long Everybody = 0L;
     public static ZRoutedRpc instance;
@@ -437,7 +437,7 @@ public class ZRoutedRpc
     }
 }
 
-public class ZNetView : MonoBehaviour
+public partial class ZNetView : MonoBehaviour
 {
     public static bool m_forceDisableInit;
     internal static ZDO s_initZDO;
@@ -517,7 +517,7 @@ public class ZNetView : MonoBehaviour
     }
 }
 
-public class ZNetScene : MonoBehaviour
+public partial class ZNetScene : MonoBehaviour
 {
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();

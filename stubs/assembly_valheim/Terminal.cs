@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-public class Terminal : MonoBehaviour
+public partial class Terminal : MonoBehaviour
 {
     public static bool m_cheat;
     public static readonly Dictionary<string, ConsoleCommand> commands = new Dictionary<string, ConsoleCommand>(StringComparer.OrdinalIgnoreCase);
@@ -12,7 +12,7 @@ public class Terminal : MonoBehaviour
 
     public delegate void ConsoleEvent(ConsoleEventArgs args);
 
-    public class ConsoleEventArgs
+    public partial class ConsoleEventArgs
     {
         public string[] Args;
         public string FullLine;
@@ -22,7 +22,7 @@ public class Terminal : MonoBehaviour
         public string this[int i] => Args[i];
     }
 
-    public class ConsoleCommand
+    public partial class ConsoleCommand
     {
         public string Command;
         public string Description;
@@ -89,7 +89,7 @@ public class Terminal : MonoBehaviour
     public virtual void AddString(string text) => Debug.Log("[Console] " + text);
 }
 
-public class Console : Terminal
+public partial class Console : Terminal
 {
     public static Console instance;
     private bool m_visible;

@@ -3,7 +3,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public static class VanillaPrefabs
+public static partial class VanillaPrefabs
 {
     private struct ItemRow
     {

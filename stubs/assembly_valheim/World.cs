@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 
-public class Game : MonoBehaviour
+public partial class Game : MonoBehaviour
 {
     public static Game instance;
     public static int m_worldLevel;
@@ -18,7 +18,7 @@ public class Game : MonoBehaviour
     public void Shutdown() { }
 }
 
-public class EnvMan : MonoBehaviour
+public partial class EnvMan : MonoBehaviour
 {
     public static EnvMan instance;
     public long m_dayLengthSec = 1200L;
@@ -27,7 +27,7 @@ public class EnvMan : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 }
 
-public struct Vector2s : IEquatable<Vector2s>
+public partial struct Vector2s : IEquatable<Vector2s>
 {
     public short x, y;
     public Vector2s(int x, int y) { this.x = (short)x; this.y = (short)y; }
@@ -39,7 +39,7 @@ public struct Vector2s : IEquatable<Vector2s>
     public override string ToString() => "(" + x + ", " + y + ")";
 }
 
-public class ZoneSystem : MonoBehaviour
+public partial class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
     public float m_zoneSize = 64f;
@@ -58,7 +58,7 @@ public class ZoneSystem : MonoBehaviour
     public List<string> GetGlobalKeys() => m_globalKeys.ToList();
 }
 
-public class Heightmap : MonoBehaviour
+public partial class Heightmap : MonoBehaviour
 {
     [Flags]
     public enum Biome { None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32, DeepNorth = 64, Ocean = 256, Mistlands = 512, All = 895 }
@@ -118,7 +118,7 @@ public class Heightmap : MonoBehaviour
     public void Poke(int delayed, bool keepOnLoad) => m_pokes++;
 }
 
-public class TerrainModifier : MonoBehaviour
+public partial class TerrainModifier : MonoBehaviour
 {
     public enum PaintType { Dirt, Cultivate, Paved, Reset, ClearVegetation }
 
@@ -161,7 +161,7 @@ public class TerrainModifier : MonoBehaviour
     internal static List<TerrainModifier> GetAllInstances() => s_instances;
 }
 
-public class ClutterSystem : MonoBehaviour
+public partial class ClutterSystem : MonoBehaviour
 {
     public static ClutterSystem instance;
     private void Awake() => instance = this;
@@ -169,7 +169,7 @@ public class ClutterSystem : MonoBehaviour
     public void ResetGrass(Vector3 center, float radius) { }
 }
 
-public class EffectArea : MonoBehaviour
+public partial class EffectArea : MonoBehaviour
 {
     [Flags]
     public enum Type { None = 0, Heat = 1, Fire = 2, PlayerBase = 4, Burning = 8, Teleport = 16, NoMonsters = 32, WarmCozyArea = 64, PrivateProperty = 128 }
@@ -190,12 +190,12 @@ public class EffectArea : MonoBehaviour
     }
 }
 
-public class Piece : MonoBehaviour
+public partial class Piece : MonoBehaviour
 {
     public enum PieceCategory { Misc = 0, Crafting = 1, BuildingWorkbench = 2, BuildingStonecutter = 3, Furniture = 4, Feasts = 5, Food = 6, Meads = 7, Max = 8, All = 100 }
 
     [Serializable]
-    public class Requirement
+    public partial class Requirement
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
@@ -210,17 +210,17 @@ public class Piece : MonoBehaviour
     public Requirement[] m_resources = new Requirement[0];
 }
 
-public class PieceTable : MonoBehaviour
+public partial class PieceTable : MonoBehaviour
 {
     public List<GameObject> m_pieces = new List<GameObject>();
 }
 
-public class CraftingStation : MonoBehaviour
+public partial class CraftingStation : MonoBehaviour
 {
     public string m_name = "";
 }
 
-public class Recipe : ScriptableObject
+public partial class Recipe : ScriptableObject
 {
     public ItemDrop m_item;
     public int m_amount = 1;
@@ -231,16 +231,16 @@ public class Recipe : ScriptableObject
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
 
-public class Pickable : MonoBehaviour
+public partial class Pickable : MonoBehaviour
 {
     public GameObject m_itemPrefab;
     public int m_amount = 1;
 }
 
-public class FootStep : MonoBehaviour
+public partial class FootStep : MonoBehaviour
 {
     [Serializable]
-    public class StepEffect
+    public partial class StepEffect
     {
         public string m_name = "";
         public EffectList m_effectPrefabs = new EffectList();
@@ -249,7 +249,7 @@ public class FootStep : MonoBehaviour
     public List<StepEffect> m_effects = new List<StepEffect>();
 }
 
-public static class Utils
+public static partial class Utils
 {
     public static string GetPrefabName(GameObject gameObject) => GetPrefabName(gameObject.name);
 
@@ -263,7 +263,7 @@ public static class Utils
     }
 }
 
-public class ZInput
+public partial class ZInput
 {
     public static ZInput instance = new ZInput();
 
@@ -285,14 +285,14 @@ public class ZInput
     public static bool GetKey(KeyCode key, bool logWarning = true) => Input.GetKey(key);
 }
 
-public static class ZLog
+public static partial class ZLog
 {
     public static void Log(object o) => Debug.Log(o);
     public static void LogWarning(object o) => Debug.LogWarning(o);
     public static void LogError(object o) => Debug.LogError(o);
 }
 
-public class Destructible : MonoBehaviour, IDestructible
+public partial class Destructible : MonoBehaviour, IDestructible
 {
     public DestructibleType m_destructibleType = DestructibleType.Default;
     public float m_health = 1f;
@@ -311,9 +311,9 @@ public class Destructible : MonoBehaviour, IDestructible
     }
 }
 
-public class TreeBase : MonoBehaviour { }
-public class TreeLog : MonoBehaviour { }
-public class MineRock : MonoBehaviour { }
-public class MineRock5 : MonoBehaviour { }
-public class SpawnArea : MonoBehaviour { }
-public class CreatureSpawner : MonoBehaviour { }
+public partial class TreeBase : MonoBehaviour { }
+public partial class TreeLog : MonoBehaviour { }
+public partial class MineRock : MonoBehaviour { }
+public partial class MineRock5 : MonoBehaviour { }
+public partial class SpawnArea : MonoBehaviour { }
+public partial class CreatureSpawner : MonoBehaviour { }
