@@ -109,6 +109,7 @@ namespace Jotunn.Entities
             if (character == null || config == null) return;
             if (!string.IsNullOrEmpty(config.Name)) character.m_name = config.Name;
             if (config.Faction.HasValue) character.m_faction = config.Faction.Value;
+            if (!string.IsNullOrEmpty(config.Group)) character.m_group = config.Group;
         }
     }
 

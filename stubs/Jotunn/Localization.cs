@@ -1,9 +1,9 @@
 // Stand-in for Jotunn's localization (CustomLocalization, LocalizationManager): per-language token tables filled from
-// json files or one by one, translated in the game's selected language (English as fallback), also inside the game's Localize.
+// json files or one by one, translated in the game's selected language (English as fallback) and handed to the game's Localization.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
-using System.Text;
 using System.Text.Json;
 using Jotunn.Entities;
 using Jotunn.Managers;
@@ -38,6 +38,7 @@ namespace Jotunn.Entities
             if (string.IsNullOrEmpty(language) || string.IsNullOrEmpty(token) || translation == null) return;
             if (!Map.TryGetValue(language, out var words)) Map[language] = words = new Dictionary<string, string>();
             words[token.TrimStart('$')] = translation;
+            LocalizationManager.Instance.Added(language, token.TrimStart('$'), translation);
         }
 
         public void AddTranslation(ref string language, ref string token, string translation) =>
@@ -84,22 +85,14 @@ namespace Jotunn.Managers
             return Find(word, out string text) ? text : global::Localization.instance.Localize(word);
         }
 
-        /// <summary>Replaces each "$token" of a text that a mod's table knows (the game's Localize ends with this).</summary>
-        internal string ReplaceTokens(string text)
+        /// <summary>A word goes to the game's Localization if it is in the selected language, or in English where the
+        /// selected language has none.</summary>
+        internal void Added(string language, string token, string text)
         {
-            if (string.IsNullOrEmpty(text) || text.IndexOf('$') < 0) return text;
-            var sb = new StringBuilder();
-            int i = 0;
-            while (i < text.Length)
-            {
-                if (text[i] != '$') { sb.Append(text[i++]); continue; }
-                int end = i + 1;
-                while (end < text.Length && (char.IsLetterOrDigit(text[end]) || text[end] == '_')) end++;
-                string token = text.Substring(i, end - i);
-                sb.Append(Find(token, out string word) ? word : token);
-                i = end;
-            }
-            return sb.ToString();
+            string selected = SelectedLanguage;
+            if (string.Equals(language, selected, StringComparison.OrdinalIgnoreCase)
+                || language == "English" && !_byAssembly.Values.Any(l => l.Map.TryGetValue(selected, out var words) && words.ContainsKey(token)))
+                global::Localization.instance.AddWord(token, text);
         }
 
         private bool Find(string token, out string word)

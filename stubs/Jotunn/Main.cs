@@ -14,8 +14,6 @@ namespace Jotunn
         // The project's plugins ask for at least 2.30.2 ([BepInDependency(Jotunn.Main.ModGuid, "2.30.2")]).
         public const string Version = "2.30.2";
 
-        private void Awake() => Patches.Apply();
-
         /// <summary>Host: call at world start, once ZNetScene.instance and ObjectDB.instance hold the game's own prefabs.
         /// Fires PrefabManager.OnVanillaPrefabsAvailable (the first time only, as after the game's first load), registers
         /// every custom prefab, item (with its recipe), status effect, piece and creature added so far into ZNetScene,
@@ -37,6 +35,5 @@ namespace Jotunn
         private static readonly ManualLogSource Source = BepInEx.Logging.Logger.CreateLogSource("Jotunn");
         public static void LogInfo(object data) => Source.LogInfo(data);
         public static void LogWarning(object data) => Source.LogWarning(data);
-        public static void LogError(object data) => Source.LogError(data);
     }
 }

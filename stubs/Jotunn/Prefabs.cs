@@ -84,18 +84,13 @@ namespace Jotunn.Managers
             foreach (var p in Prefabs.Values.ToList()) Register(p.Prefab);
         }
 
-        private readonly Dictionary<int, GameObject> _registered = new Dictionary<int, GameObject>();
-
         /// <summary>Puts a prefab into the game's prefab list, once.</summary>
         internal static void Register(GameObject prefab)
         {
             ZNetScene scene = ZNetScene.instance;
             if (scene == null || prefab == null || scene.m_prefabs.Contains(prefab)) return;
             scene.m_prefabs.Add(prefab);
-            Instance._registered[prefab.name.GetStableHashCode()] = prefab;
         }
-
-        internal GameObject FindRegistered(int hash) => _registered.TryGetValue(hash, out GameObject prefab) ? prefab : null;
 
         /// <summary>Runs each handler on its own, so one failing handler doesn't stop the others.</summary>
         internal static void Invoke(Action handlers, string name)
