@@ -1,5 +1,4 @@
-// Stand-in for Jotunn's CommandManager: adds the mods' ConsoleCommands to the game's console (Terminal.commands), a
-// cheat command needing devcommands as the game's own do.
+// Stand-in for Jotunn's CommandManager: adds the mods' ConsoleCommands to the game's console (Terminal.commands); a cheat one needs devcommands.
 using System.Collections.Generic;
 using System.Linq;
 using Jotunn.Entities;

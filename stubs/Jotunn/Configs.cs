@@ -1,5 +1,4 @@
-// Stand-in for Jotunn's configuration types (Jotunn.Configs): what a custom item, piece, creature, skill, location,
-// button or conversion is made with, and the names of the game's crafting stations.
+// Stand-in for Jotunn's configuration types (Jotunn.Configs): what custom items, pieces, creatures, skills, locations, buttons and conversions are made with; the crafting stations' prefab names.
 using System.Collections.Generic;
 using Jotunn.Managers;
 using UnityEngine;

@@ -1,6 +1,4 @@
-// Stand-in for Jotunn's custom entities (Jotunn.Entities): a cloned prefab with its config, as handed to the managers
-// that register it into the game (CustomPrefab, CustomItem, CustomRecipe, CustomPiece, CustomCreature,
-// CustomStatusEffect, CustomLocation, CustomItemConversion) and the console command base class.
+// Stand-in for Jotunn's custom entities (Jotunn.Entities): cloned prefabs with their config applied, as handed to the managers, and the ConsoleCommand base class.
 using System.Collections.Generic;
 using Jotunn.Configs;
 using Jotunn.Managers;

@@ -1,5 +1,4 @@
-// Stand-in for Jotunn's GUIManager: whether there is a screen at all (IsHeadless), and BlockInput, whose holds are
-// counted (the stand-in game has no player input for it to hold).
+// Stand-in for Jotunn's GUIManager: IsHeadless (no graphics device) and BlockInput, whose holds are counted (the stand-in game has no player input to hold).
 using UnityEngine;
 using UnityEngine.Rendering;
 

@@ -1,5 +1,4 @@
-// Stand-in for Jotunn's InputManager: named buttons bound to keys, added to the game's input (ZInput.AddButton), so
-// that ZInput.GetButtonDown(name) / GetButton(name) read the key.
+// Stand-in for Jotunn's InputManager: named buttons bound to keys, added to the game's input (ZInput.AddButton) so ZInput.GetButtonDown(name) reads them.
 using System.Collections.Generic;
 using Jotunn.Configs;
 

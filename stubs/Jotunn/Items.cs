@@ -1,5 +1,4 @@
-// Stand-in for Jotunn's ItemManager: registers custom items (and their recipes), status effects and fermenter
-// conversions into the game's ObjectDB and ZNetScene at world start, or at once when added later.
+// Stand-in for Jotunn's ItemManager: custom items (with recipes) and status effects go into ObjectDB and ZNetScene at world start, or at once when added later; fermenter conversions are kept.
 using System.Collections.Generic;
 using System.Linq;
 using Jotunn.Entities;

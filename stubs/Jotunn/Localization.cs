@@ -1,5 +1,4 @@
-// Stand-in for Jotunn's localization (CustomLocalization, LocalizationManager): per-language token tables filled from
-// json files or one by one, translated in the game's selected language (English as fallback) and handed to the game's Localization.
+// Stand-in for Jotunn's localization (CustomLocalization, LocalizationManager): json and single translations per language, translated in the game's language (English fallback) and given to its Localization.
 using System;
 using System.Collections.Generic;
 using System.Linq;

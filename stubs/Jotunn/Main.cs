@@ -1,5 +1,4 @@
-// Stand-in for Jotunn's plugin entry (Jotunn.Main) and its logger: the plugin the chainloader loads first, and the
-// world-start trigger (Main.OnWorldStart) the host calls once the game's vanilla prefabs exist.
+// Stand-in for Jotunn's plugin entry (Jotunn.Main, loaded first by the chainloader), its world-start trigger Main.OnWorldStart for the host, and Jotunn.Logger.
 using BepInEx;
 using BepInEx.Logging;
 using Jotunn.Managers;

@@ -1,5 +1,4 @@
-// Stand-in for Jotunn's PieceManager: registers custom pieces into ZNetScene and into their piece table (e.g. the
-// hammer's "_HammerPieceTable"), with their resources and build category.
+// Stand-in for Jotunn's PieceManager: custom pieces go into ZNetScene and their piece table (e.g. "_HammerPieceTable"), with resources and build category.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,5 +1,4 @@
-// Stand-in for Jotunn's prefab handling (PrefabManager, PrefabManager.Cache): clones the game's prefabs into an
-// inactive container (so no Awake runs on them), finds prefabs by name and registers custom ones in ZNetScene.
+// Stand-in for Jotunn's PrefabManager (and its Cache): clones prefabs into an inactive container (no Awake runs), finds prefabs by name, registers custom ones in ZNetScene.
 using System;
 using System.Collections.Generic;
 using System.Linq;

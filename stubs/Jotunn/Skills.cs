@@ -1,5 +1,4 @@
-// Stand-in for Jotunn's SkillManager: a custom skill gets a stable SkillType from its identifier (the game keeps skill
-// levels by SkillType, so it needs no more), its config kept.
+// Stand-in for Jotunn's SkillManager: a custom skill gets a stable SkillType from its identifier (the game keeps levels by SkillType); its config is kept.
 using System;
 using System.Collections.Generic;
 using Jotunn.Configs;

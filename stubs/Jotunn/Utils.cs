@@ -1,5 +1,4 @@
-// Stand-in for Jotunn's utilities (Jotunn.Utils): the network compatibility attribute a plugin declares, and
-// AssetUtils to read a texture from a file.
+// Stand-in for Jotunn's utilities (Jotunn.Utils): the NetworkCompatibility attribute a plugin declares, and AssetUtils.LoadTexture reading an image file.
 using System;
 using System.IO;
 using UnityEngine;

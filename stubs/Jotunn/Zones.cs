@@ -1,5 +1,4 @@
-// Stand-in for Jotunn's ZoneManager: location containers (inactive holders that the mod fills with pieces), custom
-// locations handed to the game's ZoneSystem, and the OnVanillaLocationsAvailable event.
+// Stand-in for Jotunn's ZoneManager: location containers (inactive holders the mods fill), custom locations kept, and the OnVanillaLocationsAvailable event.
 using System;
 using System.Collections.Generic;
 using Jotunn.Entities;

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Linq;
+using PRIRONOR.Foundation.Public.Actions;
 using PRIRONOR.Foundation.Kernel;
 using PRIRONOR.Foundation.Public.Combat;
 using PRIRONOR.Foundation.Public.Focus;
@@ -35,6 +37,38 @@ namespace MT.Tests
                 Assert.False(Menu.IsVisible());
             }
             Assert.False(focus.HasFocus);
+        }
+
+        private sealed class Provider : IActionProvider
+        {
+            public readonly List<string> Invoked = new List<string>();
+            public string ProviderId => "test.provider";
+            public int Priority => 0;
+            public IReadOnlyList<ActionLoadoutDescriptor> GetLoadouts() => new[] { new ActionLoadoutDescriptor("test.loadout", "Test") };
+            public string GetActiveLoadoutId() => "test.loadout";
+            public IReadOnlyList<ActionDescriptor> GetDescriptors() => new[] { new ActionDescriptor("test.strike", "Strike", "", "", "test.loadout") };
+            public bool TryGetSlotState(int slotIndex, out ActionSlotState state) { state = default; return false; }
+            public bool TryGetActionState(string actionId, out ActionSlotState state) { state = new ActionSlotState(0, actionId, true, 0f, 0f, 0, 0); return true; }
+            public ActionInvocationResult Invoke(ActionInvocation invocation) { Invoked.Add(invocation.ActionId); return new ActionInvocationResult(true, true, ""); }
+        }
+
+        [Fact]
+        public void ActionPacksAreSavedOnThePlayerAndSlotsInvokeTheirAction()
+        {
+            Assert.True(MTFoundationPlugin.TryGetActions(out IActionRegistry actions));
+            var provider = new Provider();
+            using (actions.Register(provider))
+            {
+                IActionPackCoordinator packs = actions.Packs;
+                Assert.True(packs.AddPack("test.loadout"));
+                packs.SetSlotAssignment("test.loadout", 1, 2, "test.strike");
+                packs.SetActivePackIndex("test.loadout", 1);
+                Dictionary<string, string> saved = Player.m_localPlayer.m_customData;
+                Assert.Equal("2", saved["PRIRONOR.Foundation.Actions.v2.test.loadout.Count"]);
+                Assert.Equal("1", saved["PRIRONOR.Foundation.Actions.v2.test.loadout.Active"]);
+                Assert.True(actions.InvokeSlot(2, Player.m_localPlayer.GetPlayerID(), false).Success);
+                Assert.Equal(new[] { "test.strike" }, provider.Invoked);
+            }
         }
 
         [Fact]
