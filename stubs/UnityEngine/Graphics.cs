@@ -293,19 +293,17 @@ namespace UnityEngine
 
     public enum ComputeBufferType { Default = 0, Raw = 1, Append = 2, Counter = 4, Constant = 8, Structured = 16 }
     /// <summary>A GPU buffer: keeps a copy of the data set on it.</summary>
-    public sealed partial class ComputeBuffer : IDisposable
+    public sealed partial class ComputeBuffer
     {
         private Array m_data;
-        public int count { get; }
-        public int stride { get; }
-        public ComputeBuffer(int count, int stride, ComputeBufferType type) { this.count = count; this.stride = stride; }
+        private readonly int m_count;
+        public ComputeBuffer(int count, int stride, ComputeBufferType type) { m_count = count; }
         public void SetData(Array data, int managedBufferStartIndex, int computeBufferStartIndex, int count)
         {
-            m_data ??= Array.CreateInstance(data.GetType().GetElementType(), this.count);
+            m_data ??= Array.CreateInstance(data.GetType().GetElementType(), m_count);
             Array.Copy(data, managedBufferStartIndex, m_data, computeBufferStartIndex, count);
         }
         public void Release() { m_data = null; }
-        public void Dispose() => Release();
     }
 
     public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }

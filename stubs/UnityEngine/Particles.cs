@@ -64,10 +64,10 @@ namespace UnityEngine
             private ParticleSystemCurveMode m_mode;
             private float m_multiplier;
             private AnimationCurve m_curveMin, m_curveMax;
-            public float constantMin { get; set; }
+            private float m_constantMin;
             public float constantMax { get; set; }
-            public MinMaxCurve(float constant) : this() { m_mode = ParticleSystemCurveMode.Constant; constantMin = constantMax = constant; }
-            public MinMaxCurve(float min, float max) : this() { m_mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
+            public MinMaxCurve(float constant) : this() { m_mode = ParticleSystemCurveMode.Constant; m_constantMin = constantMax = constant; }
+            public MinMaxCurve(float min, float max) : this() { m_mode = ParticleSystemCurveMode.TwoConstants; m_constantMin = min; constantMax = max; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { m_mode = ParticleSystemCurveMode.Curve; m_multiplier = multiplier; m_curveMax = curve; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }

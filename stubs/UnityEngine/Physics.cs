@@ -99,7 +99,7 @@ namespace UnityEngine
         public float damping { get; set; }
         public void ClearTransformMotion() { }
     }
-    public partial struct ClothSphereColliderPair { public SphereCollider first { get; set; } public SphereCollider second { get; set; } }
+    public partial struct ClothSphereColliderPair { }
 
     public partial struct RaycastHit
     {

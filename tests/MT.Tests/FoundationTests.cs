@@ -4,6 +4,8 @@ using PRIRONOR.Foundation.Public.Actions;
 using PRIRONOR.Foundation.Kernel;
 using PRIRONOR.Foundation.Public.Combat;
 using PRIRONOR.Foundation.Public.Focus;
+using PRIRONOR.Foundation.Public.Npc;
+using PRIRONOR.Foundation.Public.Presentation;
 using UnityEngine;
 using Xunit;
 
@@ -113,6 +115,48 @@ namespace MT.Tests
             }
             Assert.Equal(full - 5f, skeleton.GetHealth(), 2);
             ZNetScene.instance.Destroy(skeleton.gameObject);
+        }
+    
+        private sealed class Guard : INpcIntentProvider, INpcState
+        {
+            public int Updates;
+            public NpcIntentKind Kind => NpcIntentKind.FollowOrPatrol;
+            public int Priority => 10;
+            public bool CanExecute(NpcContext context) => true;
+            public INpcState CreateState(NpcContext context) => this;
+            public void Enter(NpcContext context) { }
+            public bool Update(NpcContext context, float dt) { Updates++; return true; }
+            public void Exit(NpcContext context) { }
+        }
+
+        [Fact]
+        public void AnIntentProviderDrivesTheNpcItIsRegisteredFor()
+        {
+            Assert.True(MTFoundationPlugin.TryGetNpcIntents(out INpcIntentService intents));
+            GameObject npc = Object.Instantiate(ZNetScene.instance.GetPrefab("Skeleton"), Vector3.right * 4f, Quaternion.identity);
+            var guard = new Guard();
+            using (intents.Register(npc.GetComponent<MonsterAI>(), guard))
+                _host.Host.Wait(2f);
+            Assert.True(guard.Updates > 0);
+            ZNetScene.instance.Destroy(npc);
+        }
+
+        [Fact]
+        public void ANewSpawnOfThePlayerEndsTheSessionAndClosesWindows()
+        {
+            Assert.True(MTFoundationPlugin.TryGetFocus(out IFocusService focus));
+            var window = new Window();
+            using (focus.Acquire(window))
+                Player.m_localPlayer.OnSpawned(false);
+            Assert.NotNull(window.Closed);
+            Assert.False(focus.HasFocus);
+        }
+
+        [Fact]
+        public void RankUpNoticeIsShownOnScreen()
+        {
+            RankUpNotice.Show("", "Iron Rank", "Tester");
+            Assert.Contains("screen: Iron Rank", _host.Run("wait 0.5", "screen"));
         }
     }
 }
