@@ -7,9 +7,9 @@ using PRIRONOR.Foundation.Kernel;
 using PRIRONOR.Foundation.Public.Focus;
 using PRIRONOR.Foundation.Public.Icons;
 using UnityEngine;
-using Et = PRIRONOR.Shared.UI.et;
-using Eq = PRIRONOR.Shared.UI.eq;
-using Er = PRIRONOR.Shared.UI.er;
+using Et = PRIRONOR.Shared.UI.ParchmentUi;
+using Eq = PRIRONOR.Shared.UI.ParchmentPalette;
+using Er = PRIRONOR.Shared.UI.ParchmentText;
 
 namespace PRIRONOR.Companions.UI
 {

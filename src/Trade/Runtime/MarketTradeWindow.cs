@@ -11,7 +11,6 @@ using PRIRONOR.Trade.Localization;
 using PRIRONOR.Trade.Market;
 using PRIRONOR.Trade.Public;
 using UnityEngine;
-using so = PRIRONOR.Shared.UI.so; using sn = PRIRONOR.Shared.UI.sn; using sp = PRIRONOR.Shared.UI.sp;
 
 namespace PRIRONOR.Trade.Runtime
 {
