@@ -16,17 +16,27 @@ namespace UnityEngine
     public enum ParticleSystemCollisionMode { Collision3D, Collision2D }
     public enum ParticleSystemCollisionQuality { High, Medium, Low }
 
+    [RequireComponent(typeof(ParticleSystemRenderer))]
     public sealed partial class ParticleSystem : Component
     {
-        /// <summary>What a module keeps: its values by name, shared by every copy of the module struct.</summary>
+        /// <summary>What a module keeps: its values by name, shared by every copy of the module struct. Kept in
+        /// lists (not dictionaries) so that Instantiate copies them with the system instead of sharing them.</summary>
+        [Serializable]
         internal sealed partial class Store
         {
-            private readonly Dictionary<string, object> m_values = new Dictionary<string, object>();
-            public T Get<T>(string key, T fallback) => m_values.TryGetValue(key, out object v) ? (T)v : fallback;
-            public void Set(string key, object value) => m_values[key] = value;
+            private readonly List<string> m_keys = new List<string>();
+            private readonly List<object> m_values = new List<object>();
+            public T Get<T>(string key, T fallback) { int i = m_keys.IndexOf(key); return i >= 0 ? (T)m_values[i] : fallback; }
+            public void Set(string key, object value) { int i = m_keys.IndexOf(key); if (i >= 0) m_values[i] = value; else { m_keys.Add(key); m_values.Add(value); } }
         }
-        private readonly Dictionary<string, Store> m_modules = new Dictionary<string, Store>();
-        private Store Module(string name) { if (!m_modules.TryGetValue(name, out Store s)) m_modules[name] = s = new Store(); return s; }
+        private readonly List<string> m_moduleNames = new List<string>();
+        private readonly List<Store> m_moduleStores = new List<Store>();
+        private Store Module(string name)
+        {
+            int i = m_moduleNames.IndexOf(name);
+            if (i >= 0) return m_moduleStores[i];
+            var s = new Store(); m_moduleNames.Add(name); m_moduleStores.Add(s); return s;
+        }
         private bool m_emitting;
         private int m_count;
 

@@ -309,6 +309,14 @@ namespace UnityEngine
                 return list;
             }
             if (t.IsValueType) { object boxed = RuntimeHelpers.GetUninitializedObject(t); CopyAll(v, boxed, map); return boxed; }
+            if (t.IsGenericType && (t.GetGenericTypeDefinition() == typeof(Dictionary<,>) || t.GetGenericTypeDefinition() == typeof(HashSet<>)))
+            {
+                // A copy owns its own collection (a clone never shares one with its original), with the same comparer.
+                var copy = Activator.CreateInstance(t, t.GetProperty("Comparer").GetValue(v)); map[v] = copy;
+                if (copy is IDictionary d) foreach (DictionaryEntry e in (IDictionary)v) d[Map(e.Key, map)] = Map(e.Value, map);
+                else { MethodInfo add = t.GetMethod("Add"); foreach (object e in (IEnumerable)v) add.Invoke(copy, new[] { Map(e, map) }); }
+                return copy;
+            }
             if (t.GetCustomAttribute<SerializableAttribute>() != null && !(v is IDictionary) && t.Assembly != typeof(object).Assembly)
             {
                 object copy = RuntimeHelpers.GetUninitializedObject(t); map[v] = copy;

@@ -4,6 +4,7 @@ using PRIRONOR.Foundation.Public.Actions;
 using PRIRONOR.Foundation.Kernel;
 using PRIRONOR.Foundation.Public.Combat;
 using PRIRONOR.Foundation.Public.Focus;
+using PRIRONOR.Foundation.Public.Movement;
 using PRIRONOR.Foundation.Public.Npc;
 using PRIRONOR.Foundation.Public.Presentation;
 using UnityEngine;
@@ -157,6 +158,29 @@ namespace MT.Tests
         {
             RankUpNotice.Show("", "Iron Rank", "Tester");
             Assert.Contains("screen: Iron Rank", _host.Run("wait 0.5", "screen"));
+        }
+    
+        private sealed class Dash : IMovementOperation
+        {
+            public int Steps; public int Length; public MovementStopReason? Stopped;
+            public bool Step(float deltaTime) => ++Steps < Length;
+            public void Stop(MovementStopReason reason) => Stopped = reason;
+        }
+
+        [Fact]
+        public void MovementRunsOneOperationAtATimeUntilItEnds()
+        {
+            Assert.True(MTFoundationPlugin.TryGetMovement(out IMovementService movement));
+            var first = new Dash { Length = 1000 };
+            var second = new Dash { Length = 5 };
+            Assert.True(movement.TryStart(new MovementRequest(first, 5), out IMovementToken one));
+            Assert.False(movement.TryStart(new MovementRequest(new Dash(), 0), out _));
+            Assert.True(movement.TryStart(new MovementRequest(second, 5), out IMovementToken two));
+            Assert.Equal(MovementStopReason.Replaced, first.Stopped);
+            _host.Host.Wait(0.5f);
+            Assert.Equal(5, second.Steps);
+            Assert.False(two.IsActive);
+            Assert.False(movement.HasActiveMovement);
         }
     }
 }
