@@ -69,14 +69,21 @@ public static partial class VanillaPrefabs
     {
         var root = new GameObject("_VanillaPrefabs");
         root.SetActive(false);
-        scene.m_prefabs.Add(PlayerPrefab(root.transform));
+        GameObject player = PlayerPrefab(root.transform);
+        scene.m_prefabs.Add(player);
+        Die(player.GetComponent<Character>(), scene, root.transform);
         foreach (ItemRow row in Items)
         {
             GameObject item = ItemPrefab(row, root.transform);
             scene.m_prefabs.Add(item);
             db.m_items.Add(item);
         }
-        foreach (var c in Creatures) scene.m_prefabs.Add(CreaturePrefab(c.Name, c.Faction, c.Health, c.Humanoid, root.transform));
+        foreach (var c in Creatures)
+        {
+            GameObject creature = CreaturePrefab(c.Name, c.Faction, c.Health, c.Humanoid, root.transform);
+            scene.m_prefabs.Add(creature);
+            if (c.Humanoid) Die(creature.GetComponent<Character>(), scene, root.transform);
+        }
         foreach (string name in Pieces) scene.m_prefabs.Add(PiecePrefab(name, root.transform));
         foreach (string name in Effects) scene.m_nonNetViewPrefabs.Add(Plain(name, root.transform));
         foreach (string name in Projectiles)
@@ -85,6 +92,16 @@ public static partial class VanillaPrefabs
             projectile.AddComponent<Projectile>();
             scene.m_prefabs.Add(projectile);
         }
+    }
+
+    /// <summary>A humanoid leaves a ragdoll ("NAME_ragdoll") through its death effects.</summary>
+    private static void Die(Character character, ZNetScene scene, Transform parent)
+    {
+        GameObject ragdoll = Networked(character.gameObject.name + "_ragdoll", parent);
+        ragdoll.AddComponent<Rigidbody>();
+        ragdoll.AddComponent<Ragdoll>().m_ttl = 8f;
+        scene.m_prefabs.Add(ragdoll);
+        character.m_deathEffects.m_effectPrefabs = new[] { new EffectList.EffectData { m_prefab = ragdoll } };
     }
 
     private static GameObject Plain(string name, Transform parent)

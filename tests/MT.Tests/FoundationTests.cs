@@ -182,5 +182,42 @@ namespace MT.Tests
             Assert.False(two.IsActive);
             Assert.False(movement.HasActiveMovement);
         }
+    
+        private static GameObject HumanPrefab(string name)
+        {
+            Assert.True(MTFoundationPlugin.TryGetNpcHumanoidVisuals(out INpcHumanoidVisualService visuals));
+            GameObject prefab = Jotunn.Managers.PrefabManager.Instance.CreateClonedPrefab(name, "Skeleton");
+            Assert.True(visuals.ApplyHumanBody(prefab));
+            return prefab;
+        }
+
+        [Fact]
+        public void HumanBodyTakesThePlayersVisualAndAnAppearance()
+        {
+            GameObject prefab = HumanPrefab("MT_TestHumanBody");
+            Assert.NotNull(prefab.transform.Find("Visual/body"));
+            Assert.True(prefab.GetComponent<VisEquipment>().m_isPlayer);
+            GameObject npc = Object.Instantiate(prefab, Vector3.left * 4f, Quaternion.identity);
+            _host.Host.Frames(2);
+            Assert.True(npc.GetComponent<ZNetView>().GetZDO().GetBool("mt_apariencia"));
+            ZNetScene.instance.Destroy(npc);
+        }
+
+        [Fact]
+        public void AHumanNpcLeavesAMarkedCorpse()
+        {
+            GameObject npc = Object.Instantiate(HumanPrefab("MT_TestHumanCorpse"), Vector3.left * 6f, Quaternion.identity);
+            Ragdoll remains = null;
+            System.Action<Humanoid, Ragdoll> created = (body, ragdoll) => remains = ragdoll;
+            NpcRemains.Created += created;
+            var hit = new HitData { m_point = npc.transform.position };
+            hit.m_damage.m_blunt = 10000f;
+            npc.GetComponent<Character>().Damage(hit);
+            _host.Host.Frames(2);
+            NpcRemains.Created -= created;
+            Assert.NotNull(remains);
+            Assert.True(remains.GetComponent<ZNetView>().GetZDO().GetBool("mt_npc_corpse"));
+            Assert.Equal(600f, remains.m_ttl);
+        }
     }
 }
