@@ -27,12 +27,14 @@ namespace Host
             gui.AddComponent<DamageText>();
             gui.AddComponent<Menu>();
             gui.AddComponent<Console>();
+            gui.AddComponent<Minimap>();
             VanillaPrefabs.Register(ZNetScene.instance, ObjectDB.instance);
             SceneManager.LoadScene("main");
             Jotunn.Main.OnWorldStart();
 
             var camera = new GameObject("Main Camera").AddComponent<Camera>();
             Camera.main = camera;
+            camera.gameObject.AddComponent<GameCamera>();
             GameObject body = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), Vector3.zero, Quaternion.identity);
             Player player = body.GetComponent<Player>();
             Player.m_localPlayer = player;

@@ -425,9 +425,10 @@ namespace PRIRONOR.Map
             float s = Estilo.S;
             Event e = Event.current;
             Rect v = _panel;
-            // Rebuilds only on Layout, at most every 0.3 s, so Layout and the Repaint after it see
-            // the same row count. Setting _refrescar to 0 forces a rebuild on the next Layout.
-            if (e.type == EventType.Layout && Time.unscaledTime >= _refrescar)
+            // Rebuilds only on Repaint (PanelMapaGui turns the layout pass off, so no Layout event
+            // comes), at most every 0.3 s, so the clicks after it hit the rows that were drawn.
+            // Setting _refrescar to 0 forces a rebuild on the next Repaint.
+            if (e.type == EventType.Repaint && Time.unscaledTime >= _refrescar)
             {
                 _refrescar = Time.unscaledTime + 0.3f;
                 Reconstruir(p);

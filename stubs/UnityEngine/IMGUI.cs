@@ -194,7 +194,13 @@ namespace UnityEngine
             KeyCode down = KeyCode.None;
             foreach (KeyCode k in new[] { KeyCode.Escape, KeyCode.Return, KeyCode.KeypadEnter, KeyCode.Tab, KeyCode.Backspace })
                 if (Input.GetKeyDown(k)) { down = k; break; }
-            Event.current = down != KeyCode.None ? new Event { type = EventType.KeyDown, keyCode = down } : new Event { type = EventType.Repaint, mousePosition = Input.mousePosition };
+            EventModifiers mods = (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift) ? EventModifiers.Shift : 0)
+                | (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl) ? EventModifiers.Control : 0)
+                | (Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt) ? EventModifiers.Alt : 0);
+            int button = Input.GetMouseButtonDown(0) ? 0 : Input.GetMouseButtonDown(1) ? 1 : Input.GetMouseButtonDown(2) ? 2 : -1;
+            Event.current = down != KeyCode.None ? new Event { type = EventType.KeyDown, keyCode = down, modifiers = mods }
+                : button >= 0 ? new Event { type = EventType.MouseDown, button = button, clickCount = 1, mousePosition = Input.mousePosition, modifiers = mods }
+                : new Event { type = EventType.Repaint, mousePosition = Input.mousePosition, modifiers = mods };
         }
         internal static void BeginBehaviour() { color = Color.white; backgroundColor = Color.white; contentColor = Color.white; enabled = true; matrix = Matrix4x4.identity; s_groups.Clear(); }
         internal static void EndFrame() { s_last = s_frame; s_clicks.Clear(); if (s_typed != null && s_textFieldSeen) s_typed = null; }
