@@ -57,7 +57,7 @@ namespace PRIRONOR.Dialogue.Conversation
             {
                 // dueToOngoing is false, meaning this line answers the player rather than an
                 // ongoing event.
-                string key = Runtime.DialogueDirector.Selector.Pick(profile, ChatTopics[(first + i) % ChatTopics.Length], null, Time.time, dueToOngoing: false, Random01);
+                string key = Runtime.DialogueDirector.Selector.Pick(profile, ChatTopics[(first + i) % ChatTopics.Length], null, Time.time, mix: false, Random01);
                 if (key != null)
                 {
                     string spelled = player.GetPlayerName();

@@ -58,7 +58,7 @@ namespace PRIRONOR.Dialogue.Runtime
                 speaker.View.GetZDO().Set(CompanionMemory.HLeaderFallen, true);
                 // Clearing this cooldown lets the lament play right away.
                 speaker.ReadyAt[2] = 0f;
-                director.Say(speaker, Situation.LeaderDied, null, player.GetPlayerName(), Time.time);
+                director.Say(speaker, Situation.LeaderDied, null, player.GetPlayerName(), Time.time, false);
                 speaker.LeaderDeathSaid = true;
             }
         }
@@ -89,7 +89,7 @@ namespace PRIRONOR.Dialogue.Runtime
                 if (!lamentGiven && speaker.IsOwner)
                 {
                     speaker.ReadyAt[3] = 0f;
-                    lamentGiven = director.Say(speaker, Situation.AllyDied, null, deadName, Time.time);
+                    lamentGiven = director.Say(speaker, Situation.AllyDied, null, deadName, Time.time, false);
                 }
             }
         }

@@ -187,9 +187,9 @@ namespace PRIRONOR.Dialogue.Runtime
         /// </summary>
         private static bool IsSpanish()
         {
-            if ((object)Localization.instance == null)
+            if ((object)global::Localization.instance == null)
                 return true;
-            return string.Equals(Localization.instance.GetSelectedLanguage(),
+            return string.Equals(global::Localization.instance.GetSelectedLanguage(),
                 "Spanish", StringComparison.OrdinalIgnoreCase);
         }
 

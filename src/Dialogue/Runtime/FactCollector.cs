@@ -95,8 +95,8 @@ namespace PRIRONOR.Dialogue.Runtime
                 // new order holds for 5 seconds, and the opposite one is cleared.
                 if (e.OrderKnown && e.OrderLeader == e.LeaderId && e.LeaderId != 0L && following != e.WasFollowing)
                 {
-                    e.FactUntil[(int)Situation.Follow] = e.FactUntil[(int)Situation.Stay] = 0f;
-                    e.FactUntil[following ? (int)Situation.Follow : (int)Situation.Stay] = t + 5f;
+                    e.FactUntil[(int)Situation.Follow] = e.FactUntil[(int)Situation.Wait] = 0f;
+                    e.FactUntil[following ? (int)Situation.Follow : (int)Situation.Wait] = t + 5f;
                 }
                 e.WasFollowing = following;
                 e.OrderLeader = e.LeaderId;
@@ -650,7 +650,7 @@ namespace PRIRONOR.Dialogue.Runtime
             /* A new world is not a storm this companion has "just" seen. */
             if (e.Started && w != e.PreviousWeather && w != 0)
             {
-                On(e, w == 2 ? Situation.Sleet : Situation.Rain);
+                On(e, w == 2 ? Situation.Snow : Situation.Rain);
             }
             e.PreviousWeather = w;
         }

@@ -1,0 +1,235 @@
+// Stand-in for the game's members that the Dialogue part calls (map pins, messages, weather and day, world biome, emotes, character points and states): plain, one-biome world.
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class Minimap : MonoBehaviour
+{
+    public static Minimap instance;
+
+    public enum PinType { Icon0, Icon1, Icon2, Icon3, Icon4 }
+
+    public partial class PinData
+    {
+        public Vector3 m_pos;
+        public PinType m_type;
+        public string m_name;
+        public bool m_save;
+        public bool m_checked;
+        public long m_ownerID;
+    }
+
+    public readonly List<PinData> m_pins = new List<PinData>();
+    private bool m_largeMap;
+
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    public static bool IsOpen() => instance != null && instance.m_largeMap;
+
+    public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked, long ownerID, Splatform.PlatformUserID author)
+    {
+        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked, m_ownerID = ownerID };
+        m_pins.Add(pin);
+        return pin;
+    }
+
+    public void RemovePin(PinData pin) => m_pins.Remove(pin);
+}
+
+namespace Splatform
+{
+    public partial struct PlatformUserID
+    {
+    }
+}
+
+public partial class MessageHud : MonoBehaviour
+{
+    public enum MessageType { TopLeft = 1, Center = 2 }
+}
+
+public partial class InventoryGui : MonoBehaviour
+{
+    public static InventoryGui instance;
+    private bool m_visible;
+
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    public static bool IsVisible() => instance != null && instance.m_visible;
+}
+
+public partial class TextInput : MonoBehaviour
+{
+    public static TextInput instance;
+    private bool m_visible;
+
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    public static bool IsVisible() => instance != null && instance.m_visible;
+}
+
+/// <summary>The world's biome layout: the stand-in world is one meadow.</summary>
+public partial class WorldGenerator
+{
+    private static WorldGenerator s_instance;
+
+    public static WorldGenerator instance => s_instance ??= new WorldGenerator();
+
+    public Heightmap.Biome GetBiome(Vector3 point) => Heightmap.Biome.Meadows;
+}
+
+public partial class EnvSetup
+{
+    public string m_name = "";
+    public bool m_isWet;
+    public bool m_isFreezing;
+}
+
+/// <summary>Day count and day/night from the network time; one clear environment.</summary>
+public partial class EnvMan
+{
+    private readonly EnvSetup m_currentEnv = new EnvSetup { m_name = "Clear" };
+    private float m_windIntensity;
+
+    public EnvSetup GetCurrentEnvironment() => m_currentEnv;
+    public float GetWindIntensity() => m_windIntensity;
+
+    public float GetDayFraction() => ZNet.instance == null ? 0.5f : (float)(ZNet.instance.GetTimeSeconds() % m_dayLengthSec / m_dayLengthSec);
+    public int GetDay() => ZNet.instance == null ? 0 : (int)(ZNet.instance.GetTimeSeconds() / m_dayLengthSec);
+
+    public static bool IsNight()
+    {
+        if (instance == null) return false;
+        float fraction = instance.GetDayFraction();
+        return fraction < 0.25f || fraction > 0.75f;
+    }
+}
+
+public partial class AnimalAI : BaseAI
+{
+}
+
+public partial class MonsterAI
+{
+    public bool m_passiveAggresive;
+}
+
+public partial class Ship : MonoBehaviour
+{
+}
+
+public static partial class ZDOVars
+{
+    public static readonly int s_emote = "emote".GetStableHashCode();
+    public static readonly int s_emoteID = "emoteID".GetStableHashCode();
+}
+
+public partial class ZDO
+{
+    public void Set(int hash, int value, bool okForNotOwner) => Set(hash, value);
+}
+
+public partial class Chat
+{
+    private bool m_focused;
+
+    public bool HasFocus() => m_focused;
+    public void AddString(string text) => Debug.Log("[Chat] " + text);
+}
+
+public partial class Inventory
+{
+    public List<ItemDrop.ItemData> GetEquippedItems() => m_inventory.FindAll(item => item.m_equipped);
+}
+
+public partial class VisEquipment
+{
+    public int GetModelIndex() => m_modelIndex;
+}
+
+public partial class Character
+{
+    public Transform m_head;
+    public Transform m_eye;
+    protected HitData m_lastHit;
+
+    public Vector3 GetHeadPoint() => m_head != null ? m_head.position : GetEyePoint();
+
+    public Vector3 GetTopPoint()
+    {
+        Collider collider = GetComponent<Collider>();
+        return collider != null ? new Vector3(transform.position.x, collider.bounds.max.y, transform.position.z) : transform.position + Vector3.up * 2f;
+    }
+
+    /// <summary>The walking or running speed that the fixed step moves the body with.</summary>
+    public Vector3 GetVelocity()
+    {
+        if (IsDead() || !CanMove() || m_moveDir.sqrMagnitude <= 0.0001f) return Vector3.zero;
+        float speed = IsSwimming() ? m_swimSpeed : (m_run ? m_runSpeed : m_speed);
+        return new Vector3(m_moveDir.x, 0f, m_moveDir.z).normalized * speed * Mathf.Min(1f, m_moveDir.magnitude);
+    }
+
+    public bool InInterior() => false;
+
+    /// <summary>Sitting is the "sit" emote that the character's ZDO holds.</summary>
+    public bool IsSitting() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetString(ZDOVars.s_emote, "") == "sit";
+}
+
+public partial class Player
+{
+    public float m_maxStamina = 100f;
+    public float m_maxCarryWeight = 300f;
+    private float m_stamina = 100f;
+    private int m_emoteID;
+    private bool m_inBed;
+    private bool m_placeMode;
+    private bool m_attachedToShip;
+    private Ship m_standingOnShip;
+
+    public static Player GetPlayer(long playerID) => s_players.Find(p => p != null && p.GetPlayerID() == playerID);
+
+    /// <summary>A message on this player's screen: printed, as the host prints what the player is shown.</summary>
+    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    {
+        if (this == m_localPlayer) Debug.Log("[Message " + type + "] " + msg);
+    }
+
+    public bool InBed() => m_inBed;
+    public bool InPlaceMode() => m_placeMode;
+    public bool IsAttachedToShip() => m_attachedToShip;
+    public Ship GetStandingOnShip() => m_standingOnShip;
+    public float GetStaminaPercentage() => m_maxStamina <= 0f ? 0f : m_stamina / m_maxStamina;
+    public Heightmap.Biome GetCurrentBiome() => WorldGenerator.instance.GetBiome(transform.position);
+
+    public bool IsEncumbered()
+    {
+        float weight = 0f;
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems()) weight += item.m_shared.m_weight * item.m_stack;
+        return weight > m_maxCarryWeight;
+    }
+
+    /// <summary>Starts an emote: its name and a new id go into the player's ZDO, which the next update plays.</summary>
+    public void StartEmote(string emote, bool oneshot = true)
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        ZDO zdo = m_nview.GetZDO();
+        zdo.Set(ZDOVars.s_emoteID, zdo.GetInt(ZDOVars.s_emoteID, 0) + 1);
+        zdo.Set(ZDOVars.s_emote, emote);
+    }
+
+    private void Update() => UpdateEmote();
+
+    /// <summary>Takes up an emote id that changed in the ZDO and plays its animation trigger.</summary>
+    private void UpdateEmote()
+    {
+        if (m_nview == null || !m_nview.IsValid()) return;
+        ZDO zdo = m_nview.GetZDO();
+        int id = zdo.GetInt(ZDOVars.s_emoteID, 0);
+        if (id == m_emoteID) return;
+        m_emoteID = id;
+        string emote = zdo.GetString(ZDOVars.s_emote, "");
+        if (m_zanim != null && emote.Length > 0) m_zanim.SetTrigger("emote_" + emote);
+    }
+}
