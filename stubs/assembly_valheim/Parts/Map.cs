@@ -46,7 +46,7 @@ public partial class Minimap : MonoBehaviour
     public float m_exploreRadius = 100f;
     public float m_exploreInterval = 1f;
 
-    private readonly List<PinData> m_pins = new List<PinData>();
+    public readonly List<PinData> m_pins = new List<PinData>();
     private bool[] m_explored;
     private MapMode m_mode = MapMode.None;
     /// <summary>The large map shows the local player's position plus this offset.</summary>
@@ -319,21 +319,7 @@ public partial class Chat
     public bool HasFocus() => m_hasFocus;
 }
 
-public partial class TextInput : MonoBehaviour
-{
-    public static TextInput instance;
-    private bool m_visible;
 
-    public static bool IsVisible() => instance != null && instance.m_visible;
-}
-
-public partial class InventoryGui : MonoBehaviour
-{
-    public static InventoryGui instance;
-    private bool m_visible;
-
-    public static bool IsVisible() => instance != null && instance.m_visible;
-}
 
 public partial class GameCamera : MonoBehaviour
 {
