@@ -77,7 +77,7 @@ namespace UnityEngine
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
-            AddComponentInternal(typeof(Transform), false);
+            AddComponentInternal(components.Contains(typeof(RectTransform)) ? typeof(RectTransform) : typeof(Transform), false);
             PlayerLoop.Register(this);
             foreach (Type t in components) AddComponent(t);
         }
@@ -101,7 +101,7 @@ namespace UnityEngine
         public Component AddComponent(Type type) => AddComponentInternal(type, true);
         internal Component AddComponentInternal(Type type, bool lifecycle)
         {
-            if (type == typeof(Transform) && m_components.Count > 0) return transform;
+            if (typeof(Transform).IsAssignableFrom(type) && m_components.Count > 0 && type.IsInstanceOfType(m_components[0])) return transform;
             if (type.GetCustomAttributes(typeof(DisallowMultipleComponent), true).Length > 0 && GetComponent(type) != null) return null;
             Component c;
             try { c = (Component)Activator.CreateInstance(type, true); }

@@ -53,8 +53,8 @@ internal sealed class RankUpNoticeView : MonoBehaviour
     private static bool HudVisible()
     {
         var p = Player.m_localPlayer;
-        return p != null && !p.IsDead() && Hud.instance != null && Hud.instance.IsVisible()
-            && !Hud.IsUserHidden();
+        return p != null && !p.IsDead() && global::Hud.instance != null && global::Hud.instance.IsVisible()
+            && !global::Hud.IsUserHidden();
     }
 
     private void OnGUI()

@@ -24,8 +24,8 @@ internal sealed class ReticleBarView : MonoBehaviour, IReticleBarService
         int count = _rules.Count(Time.frameCount);
         if (count == 0) return;
         var localPlayer = Player.m_localPlayer;
-        if (localPlayer == null || localPlayer.IsDead() || Hud.instance == null
-            || !Hud.instance.IsVisible() || Hud.IsUserHidden())
+        if (localPlayer == null || localPlayer.IsDead() || global::Hud.instance == null
+            || !global::Hud.instance.IsVisible() || global::Hud.IsUserHidden())
             return;
 
         float scale = Mathf.Clamp(Screen.height / 1080f, 0.7f, 2.5f);

@@ -1,0 +1,360 @@
+// Stand-in for the game's HUD parts that the Hud part reads (hotkey bar, Eitr bar, key hints, messages, damage texts) and the player's hotbar keys, vitals and foods.
+using System.Collections.Generic;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+
+public partial class Hud
+{
+    public GameObject m_healthPanel;
+    public RectTransform m_staminaBar2Root;
+    public RectTransform m_eitrBarRoot;
+    public GuiBar m_eitrBarFast;
+    public GuiBar m_eitrBarSlow;
+    public TMP_Text m_eitrText;
+    public RectTransform m_statusEffectListRoot;
+    private bool m_pieceSelectionVisible;
+    private bool m_radialVisible;
+
+    public static bool IsPieceSelectionVisible() => instance != null && instance.m_pieceSelectionVisible;
+    public static bool InRadial() => instance != null && instance.m_radialVisible;
+
+    /// <summary>The HUD prefab's parts: vitals panels, the Eitr bar, the status list and the hotkey bar; with the key hints and messages beside them.</summary>
+    private void Start()
+    {
+        m_healthPanel = Panel("HealthPanel", transform).gameObject;
+        m_staminaBar2Root = Panel("StaminaBar2", transform);
+        m_statusEffectListRoot = Panel("StatusEffects", transform);
+        m_eitrBarRoot = Panel("EitrBar", transform);
+        m_eitrBarSlow = GuiBar.Create("bar_slow", m_eitrBarRoot);
+        m_eitrBarFast = GuiBar.Create("bar_fast", m_eitrBarRoot);
+        m_eitrText = Label("EitrText", m_eitrBarRoot);
+        m_eitrBarRoot.gameObject.SetActive(false);
+
+        var bar = Panel("HotKeyBar", transform);
+        bar.gameObject.SetActive(false);
+        bar.gameObject.AddComponent<HotkeyBar>().m_elementPrefab = HotkeyBar.ElementPrefab();
+        bar.gameObject.SetActive(true);
+        Panel("KeyHints", transform).gameObject.AddComponent<KeyHints>();
+        Panel("MessageHud", transform).gameObject.AddComponent<MessageHud>();
+    }
+
+    internal static RectTransform Panel(string name, Transform parent)
+    {
+        var rect = (RectTransform)new GameObject(name, typeof(RectTransform)).transform;
+        rect.SetParent(parent, false);
+        return rect;
+    }
+
+    internal static TMP_Text Label(string name, Transform parent)
+    {
+        var text = Panel(name, parent).gameObject.AddComponent<TextMeshProUGUI>();
+        text.text = "";
+        return text;
+    }
+}
+
+/// <summary>A bar whose fill image is m_bar, m_width wide at full value.</summary>
+public partial class GuiBar : MonoBehaviour
+{
+    public RectTransform m_bar;
+    private float m_width = 100f;
+    private float m_value = 1f;
+
+    internal static GuiBar Create(string name, Transform parent)
+    {
+        var root = Hud.Panel(name, parent);
+        var bar = root.gameObject.AddComponent<GuiBar>();
+        bar.m_bar = Hud.Panel("bar", root);
+        bar.m_bar.gameObject.AddComponent<Image>();
+        return bar;
+    }
+
+    public void SetWidth(float width)
+    {
+        m_width = width;
+        SetValue(m_value);
+    }
+
+    public void SetValue(float value)
+    {
+        m_value = Mathf.Clamp01(value);
+        m_bar.sizeDelta = new Vector2(m_width * m_value, m_bar.sizeDelta.y);
+    }
+
+    public void SetColor(Color color) => m_bar.GetComponent<Image>().color = color;
+}
+
+/// <summary>The hotbar: one element per slot of the inventory's first row, cloned from m_elementPrefab.</summary>
+public partial class HotkeyBar : MonoBehaviour
+{
+    public GameObject m_elementPrefab;
+    public float m_elementSpace = 70f;
+
+    /// <summary>The element: icon, key binding, amount and the equipped/durability/queued/selected marks, on a button.</summary>
+    internal static GameObject ElementPrefab()
+    {
+        var element = Hud.Panel("HotkeyElement", null).gameObject;
+        element.SetActive(false);
+        var icon = Hud.Panel("icon", element.transform).gameObject.AddComponent<Image>();
+        Hud.Label("binding", element.transform);
+        Hud.Label("amount", element.transform);
+        foreach (var mark in new[] { "equiped", "durability", "queued", "selected" })
+            Hud.Panel(mark, element.transform).gameObject.SetActive(false);
+        element.AddComponent<Button>().targetGraphic = icon;
+        return element;
+    }
+
+    private void Awake()
+    {
+        for (int i = 0; i < 8; i++)
+        {
+            var element = Instantiate(m_elementPrefab, transform);
+            element.transform.localPosition = new Vector3(i * m_elementSpace, 0f, 0f);
+            element.transform.Find("binding").GetComponent<TMP_Text>().text = (i + 1).ToString();
+            element.SetActive(true);
+        }
+    }
+
+    private void OnEnable() { }
+
+    private void Update()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null) return;
+        for (int i = 0; i < 8 && i < transform.childCount; i++)
+        {
+            ItemDrop.ItemData item = player.GetInventory().GetItemAt(i, 0);
+            Transform element = transform.GetChild(i);
+            element.Find("amount").GetComponent<TMP_Text>().text = item != null && item.m_shared.m_maxStackSize > 1 ? item.m_stack.ToString() : "";
+            element.Find("equiped").gameObject.SetActive(item != null && item.m_equipped);
+        }
+    }
+}
+
+/// <summary>Key hints at the bottom of the screen; the combat hints show while the player holds a weapon.</summary>
+public partial class KeyHints : MonoBehaviour
+{
+    public static KeyHints instance;
+    private GameObject m_combatHints;
+
+    private void Awake()
+    {
+        instance = this;
+        m_combatHints = Hud.Label("CombatHints", transform).gameObject;
+        m_combatHints.GetComponent<TMP_Text>().text = "Attack Mouse-1";
+    }
+
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    private void Update() => UpdateHints();
+
+    private void UpdateHints()
+    {
+        Player player = Player.m_localPlayer;
+        ItemDrop.ItemData weapon = player != null ? player.GetCurrentWeapon() : null;
+        m_combatHints.SetActive(weapon != null && weapon.m_shared.m_skillType != Skills.SkillType.Unarmed);
+    }
+}
+
+/// <summary>Messages shown to the player: printed to the log; unlock messages are kept in their list.</summary>
+public partial class MessageHud : MonoBehaviour
+{
+    public enum MessageType { TopLeft = 1, Center = 2 }
+
+    public static MessageHud instance;
+    public int m_maxUnlockMsgSpace = 110;
+    private TMP_Text m_messageText;
+    private Image m_messageIcon;
+    private List<GameObject> m_unlockMessages = new List<GameObject>();
+
+    private void Awake()
+    {
+        instance = this;
+        m_messageText = Hud.Label("MessageText", transform);
+        m_messageIcon = Hud.Panel("MessageIcon", transform).gameObject.AddComponent<Image>();
+    }
+
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    public void ShowMessage(MessageType type, string text)
+    {
+        text = Localization.instance.Localize(text);
+        if (type == MessageType.Center) m_messageText.text = text;
+        Debug.Log("[Message " + type + "] " + text);
+    }
+}
+
+public partial class DamageText
+{
+    public GameObject m_worldTextBase = WorldText();
+    public float m_largeFontSize = 24f;
+
+    private static GameObject WorldText()
+    {
+        var text = Hud.Label("WorldText", null);
+        text.gameObject.SetActive(false);
+        return text.gameObject;
+    }
+
+    /// <summary>A number in the world at pos, seen from distance; it stays on screen for a moment.</summary>
+    private void AddInworldText(TextType type, Vector3 pos, float distance, string text, bool mySelf)
+    {
+        var go = Instantiate(m_worldTextBase, transform);
+        go.GetComponent<TMP_Text>().text = text;
+        go.SetActive(true);
+        Destroy(go, 1.5f);
+    }
+}
+
+public partial class Player
+{
+    public partial class Food
+    {
+        public ItemDrop.ItemData m_item;
+        public float m_time;
+    }
+
+    private readonly List<Food> m_foods = new List<Food>();
+    private Vector2 m_mouseLook;
+    private float m_stamina = 50f;
+    private float m_maxStamina = 50f;
+    private float m_eitr;
+    private float m_maxEitr;
+
+    public List<Food> GetFoods() => m_foods;
+    public float GetStamina() => m_stamina;
+    public float GetMaxStamina() => m_maxStamina;
+    public float GetEitr() => m_eitr;
+    public float GetMaxEitr() => m_maxEitr;
+
+    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    {
+        if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg);
+    }
+
+    /// <summary>Hotbar keys 1-8 use or equip the item in that slot of the inventory's first row.</summary>
+    private void Update()
+    {
+        if (this != m_localPlayer || !TakeInput()) return;
+        for (int i = 0; i < 8; i++)
+            if (Input.GetKeyDown(KeyCode.Alpha1 + i)) UseHotbarItem(i + 1);
+        SetMouseLook(ZInput.GetMouseDelta());
+    }
+
+    private bool TakeInput() => !IsDead() && !Console.IsVisible() && !Menu.IsVisible();
+
+    public void UseHotbarItem(int index)
+    {
+        ItemDrop.ItemData item = m_inventory.GetItemAt(index - 1, 0);
+        if (item == null) return;
+        if (!item.IsEquipable()) { Debug.Log("[Hotbar] used " + item.m_shared.m_name); return; }
+        if (IsItemEquiped(item)) UnequipItem(item);
+        else EquipItem(item);
+    }
+
+    public void SetMouseLook(Vector2 mouseLook) => m_mouseLook = mouseLook;
+}
+
+public partial class ZInput
+{
+    private static Vector3 s_lastMouse;
+    private static int s_lastMouseFrame = -1;
+    private static Vector2 s_mouseDelta;
+
+    /// <summary>How far the mouse moved since the frame before.</summary>
+    public static Vector2 GetMouseDelta()
+    {
+        if (Time.frameCount != s_lastMouseFrame)
+        {
+            s_mouseDelta = Input.mousePosition - s_lastMouse;
+            s_lastMouse = Input.mousePosition;
+            s_lastMouseFrame = Time.frameCount;
+        }
+        return s_mouseDelta;
+    }
+
+    public static float GetMouseScrollWheel() => Input.GetAxis("Mouse ScrollWheel");
+    public static bool GetKeyUp(KeyCode key, bool logWarning = true) => Input.GetKeyUp(key);
+    public static bool IsGamepadActive() => false;
+}
+
+public partial class ItemDrop
+{
+    public partial class ItemData
+    {
+        public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
+        public float GetDurabilityPercentage() => GetMaxDurability() > 0f ? m_durability / GetMaxDurability() : 1f;
+    }
+}
+
+public partial class Inventory
+{
+    public bool ContainsItem(ItemDrop.ItemData item) => m_inventory.Contains(item);
+}
+
+public static partial class Utils
+{
+    public static Camera GetMainCamera() => Camera.main;
+    public static Vector3 WorldToScreenPointScaled(Camera camera, Vector3 point) => camera.WorldToScreenPoint(point);
+}
+
+public partial class Chat
+{
+    private bool m_focused;
+
+    public bool HasFocus() => m_focused;
+}
+
+/// <summary>The windows that take the player's input while open; none of them is opened in this world.</summary>
+public partial class InventoryGui : MonoBehaviour
+{
+    public static InventoryGui instance;
+    private bool m_visible;
+    private EffectList m_openInventoryEffects = new EffectList();
+
+    public static bool IsVisible() => instance != null && instance.m_visible;
+}
+
+public partial class StoreGui : MonoBehaviour
+{
+    public static StoreGui instance;
+    private bool m_visible;
+
+    public static bool IsVisible() => instance != null && instance.m_visible;
+}
+
+public partial class TextInput : MonoBehaviour
+{
+    public static TextInput instance;
+    private bool m_visible;
+
+    public static bool IsVisible() => instance != null && instance.m_visible;
+}
+
+public partial class Minimap : MonoBehaviour
+{
+    private bool m_largeMapOpen;
+
+    public static bool IsOpen() => FindObjectOfType<Minimap>() is Minimap map && map.m_largeMapOpen;
+}
+
+public partial class GameCamera : MonoBehaviour
+{
+    public static GameCamera instance;
+    private bool m_freeFly;
+
+    public static bool InFreeFly() => instance != null && instance.m_freeFly;
+}
+
+public partial class PlayerCustomizaton : MonoBehaviour
+{
+    private static bool s_barberVisible;
+
+    public static bool IsBarberGuiVisible() => s_barberVisible;
+}
+
+public partial class ZSFX : MonoBehaviour
+{
+    public AudioClip[] m_audioClips = new AudioClip[0];
+}
