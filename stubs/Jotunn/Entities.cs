@@ -1,6 +1,4 @@
-// Stand-in for Jotunn's custom entities (Jotunn.Entities): a cloned prefab with its config, as handed to the managers
-// that register it into the game (CustomPrefab, CustomItem, CustomRecipe, CustomPiece, CustomCreature,
-// CustomStatusEffect, CustomLocation, CustomItemConversion) and the console command base class.
+// Stand-in for Jotunn's custom entities (Jotunn.Entities): cloned prefabs with their config applied, as handed to the managers, and the ConsoleCommand base class.
 using System.Collections.Generic;
 using Jotunn.Configs;
 using Jotunn.Managers;
@@ -109,6 +107,7 @@ namespace Jotunn.Entities
             if (character == null || config == null) return;
             if (!string.IsNullOrEmpty(config.Name)) character.m_name = config.Name;
             if (config.Faction.HasValue) character.m_faction = config.Faction.Value;
+            if (!string.IsNullOrEmpty(config.Group)) character.m_group = config.Group;
         }
     }
 

@@ -1,5 +1,4 @@
-// Stand-in for Jotunn's plugin entry (Jotunn.Main) and its logger: the plugin the chainloader loads first, and the
-// world-start trigger (Main.OnWorldStart) the host calls once the game's vanilla prefabs exist.
+// Stand-in for Jotunn's plugin entry (Jotunn.Main, loaded first by the chainloader), its world-start trigger Main.OnWorldStart for the host, and Jotunn.Logger.
 using BepInEx;
 using BepInEx.Logging;
 using Jotunn.Managers;
@@ -13,8 +12,6 @@ namespace Jotunn
         public const string ModName = "Jotunn";
         // The project's plugins ask for at least 2.30.2 ([BepInDependency(Jotunn.Main.ModGuid, "2.30.2")]).
         public const string Version = "2.30.2";
-
-        private void Awake() => Patches.Apply();
 
         /// <summary>Host: call at world start, once ZNetScene.instance and ObjectDB.instance hold the game's own prefabs.
         /// Fires PrefabManager.OnVanillaPrefabsAvailable (the first time only, as after the game's first load), registers
@@ -37,6 +34,5 @@ namespace Jotunn
         private static readonly ManualLogSource Source = BepInEx.Logging.Logger.CreateLogSource("Jotunn");
         public static void LogInfo(object data) => Source.LogInfo(data);
         public static void LogWarning(object data) => Source.LogWarning(data);
-        public static void LogError(object data) => Source.LogError(data);
     }
 }

@@ -1,5 +1,4 @@
-// Stand-in for Jotunn's prefab handling (PrefabManager, PrefabManager.Cache): clones the game's prefabs into an
-// inactive container (so no Awake runs on them), finds prefabs by name and registers custom ones in ZNetScene.
+// Stand-in for Jotunn's PrefabManager (and its Cache): clones prefabs into an inactive container (no Awake runs), finds prefabs by name, registers custom ones in ZNetScene.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -84,18 +83,13 @@ namespace Jotunn.Managers
             foreach (var p in Prefabs.Values.ToList()) Register(p.Prefab);
         }
 
-        private readonly Dictionary<int, GameObject> _registered = new Dictionary<int, GameObject>();
-
         /// <summary>Puts a prefab into the game's prefab list, once.</summary>
         internal static void Register(GameObject prefab)
         {
             ZNetScene scene = ZNetScene.instance;
             if (scene == null || prefab == null || scene.m_prefabs.Contains(prefab)) return;
             scene.m_prefabs.Add(prefab);
-            Instance._registered[prefab.name.GetStableHashCode()] = prefab;
         }
-
-        internal GameObject FindRegistered(int hash) => _registered.TryGetValue(hash, out GameObject prefab) ? prefab : null;
 
         /// <summary>Runs each handler on its own, so one failing handler doesn't stop the others.</summary>
         internal static void Invoke(Action handlers, string name)

@@ -1,0 +1,162 @@
+using System.Collections.Generic;
+using System.Linq;
+using PRIRONOR.Foundation.Public.Actions;
+using PRIRONOR.Foundation.Kernel;
+using PRIRONOR.Foundation.Public.Combat;
+using PRIRONOR.Foundation.Public.Focus;
+using PRIRONOR.Foundation.Public.Npc;
+using PRIRONOR.Foundation.Public.Presentation;
+using UnityEngine;
+using Xunit;
+
+namespace MT.Tests
+{
+    [Collection("host")]
+    public sealed class FoundationTests
+    {
+        private readonly HostFixture _host;
+        public FoundationTests(HostFixture host) { _host = host; }
+
+        private sealed class Window : IModWindow
+        {
+            public FocusCloseReason? Closed;
+            public void Close(FocusCloseReason reason) => Closed = reason;
+        }
+
+        [Fact]
+        public void EscapeClosesOnlyTheTopWindowAndKeepsTheMenuShut()
+        {
+            Assert.True(MTFoundationPlugin.TryGetFocus(out IFocusService focus));
+            var bottom = new Window();
+            var top = new Window();
+            using (focus.Acquire(bottom))
+            using (focus.Acquire(top))
+            {
+                Assert.True(focus.HasFocus);
+                _host.Run("key Escape");
+                Assert.Equal(FocusCloseReason.Escape, top.Closed);
+                Assert.Null(bottom.Closed);
+                Assert.False(Menu.IsVisible());
+            }
+            Assert.False(focus.HasFocus);
+        }
+
+        private sealed class Provider : IActionProvider
+        {
+            public readonly List<string> Invoked = new List<string>();
+            public string ProviderId => "test.provider";
+            public int Priority => 0;
+            public IReadOnlyList<ActionLoadoutDescriptor> GetLoadouts() => new[] { new ActionLoadoutDescriptor("test.loadout", "Test") };
+            public string GetActiveLoadoutId() => "test.loadout";
+            public IReadOnlyList<ActionDescriptor> GetDescriptors() => new[] { new ActionDescriptor("test.strike", "Strike", "", "", "test.loadout") };
+            public bool TryGetSlotState(int slotIndex, out ActionSlotState state) { state = default; return false; }
+            public bool TryGetActionState(string actionId, out ActionSlotState state) { state = new ActionSlotState(0, actionId, true, 0f, 0f, 0, 0); return true; }
+            public ActionInvocationResult Invoke(ActionInvocation invocation) { Invoked.Add(invocation.ActionId); return new ActionInvocationResult(true, true, ""); }
+        }
+
+        [Fact]
+        public void ActionPacksAreSavedOnThePlayerAndSlotsInvokeTheirAction()
+        {
+            Assert.True(MTFoundationPlugin.TryGetActions(out IActionRegistry actions));
+            var provider = new Provider();
+            using (actions.Register(provider))
+            {
+                IActionPackCoordinator packs = actions.Packs;
+                Assert.True(packs.AddPack("test.loadout"));
+                packs.SetSlotAssignment("test.loadout", 1, 2, "test.strike");
+                packs.SetActivePackIndex("test.loadout", 1);
+                Dictionary<string, string> saved = Player.m_localPlayer.m_customData;
+                Assert.Equal("2", saved["PRIRONOR.Foundation.Actions.v2.test.loadout.Count"]);
+                Assert.Equal("1", saved["PRIRONOR.Foundation.Actions.v2.test.loadout.Active"]);
+                Assert.True(actions.InvokeSlot(2, Player.m_localPlayer.GetPlayerID(), false).Success);
+                Assert.Equal(new[] { "test.strike" }, provider.Invoked);
+            }
+        }
+
+        [Fact]
+        public void CalendarCountsDaysFromNetworkTime()
+        {
+            Assert.True(MTFoundationPlugin.TryGetWorldCalendar(out var calendar));
+            long length = EnvMan.instance.m_dayLengthSec;
+            EnvMan.instance.m_dayLengthSec = 1;
+            long before = calendar.CurrentDate.Day;
+            _host.Host.Wait(1.01f);
+            Assert.Equal(before + 1, calendar.CurrentDate.Day);
+            EnvMan.instance.m_dayLengthSec = length;
+            Assert.Equal(20, calendar.GetDate(25).DaysPerSeason);
+            Assert.Equal(6, calendar.GetDate(25).DayOfSeason);
+        }
+
+        [Fact]
+        public void WorldRecordRunsAnOperationOnTheServerAndStoresItsValue()
+        {
+            Assert.True(MTFoundationPlugin.TryGetWorldRecord(out var record));
+            _host.Host.Wait(4f);
+            Assert.True(record.IsReady);
+            using (record.RegisterOperation("test.set", (sender, data, writer) => writer.Write("test.value", data)))
+            {
+                Assert.True(record.Request("test.set", "42"));
+                _host.Host.Frames(2);
+                Assert.Equal("42", record.Read("test.value"));
+            }
+        }
+
+        [Fact]
+        public void PersonalDefenseStageSoftensAHit()
+        {
+            Character skeleton = Object.Instantiate(ZNetScene.instance.GetPrefab("Skeleton"), Vector3.forward * 3f, Quaternion.identity).GetComponent<Character>();
+            float full = skeleton.GetHealth();
+            using (IncomingHitDefense.RegisterPersonal(100, (target, hit) => { if (target == skeleton) hit.m_damage.m_slash *= 0.5f; }))
+            {
+                var hit = new HitData { m_point = skeleton.transform.position };
+                hit.m_damage.m_slash = 10f;
+                skeleton.Damage(hit);
+                _host.Host.Frames(1);
+            }
+            Assert.Equal(full - 5f, skeleton.GetHealth(), 2);
+            ZNetScene.instance.Destroy(skeleton.gameObject);
+        }
+    
+        private sealed class Guard : INpcIntentProvider, INpcState
+        {
+            public int Updates;
+            public NpcIntentKind Kind => NpcIntentKind.FollowOrPatrol;
+            public int Priority => 10;
+            public bool CanExecute(NpcContext context) => true;
+            public INpcState CreateState(NpcContext context) => this;
+            public void Enter(NpcContext context) { }
+            public bool Update(NpcContext context, float dt) { Updates++; return true; }
+            public void Exit(NpcContext context) { }
+        }
+
+        [Fact]
+        public void AnIntentProviderDrivesTheNpcItIsRegisteredFor()
+        {
+            Assert.True(MTFoundationPlugin.TryGetNpcIntents(out INpcIntentService intents));
+            GameObject npc = Object.Instantiate(ZNetScene.instance.GetPrefab("Skeleton"), Vector3.right * 4f, Quaternion.identity);
+            var guard = new Guard();
+            using (intents.Register(npc.GetComponent<MonsterAI>(), guard))
+                _host.Host.Wait(2f);
+            Assert.True(guard.Updates > 0);
+            ZNetScene.instance.Destroy(npc);
+        }
+
+        [Fact]
+        public void ANewSpawnOfThePlayerEndsTheSessionAndClosesWindows()
+        {
+            Assert.True(MTFoundationPlugin.TryGetFocus(out IFocusService focus));
+            var window = new Window();
+            using (focus.Acquire(window))
+                Player.m_localPlayer.OnSpawned(false);
+            Assert.NotNull(window.Closed);
+            Assert.False(focus.HasFocus);
+        }
+
+        [Fact]
+        public void RankUpNoticeIsShownOnScreen()
+        {
+            RankUpNotice.Show("", "Iron Rank", "Tester");
+            Assert.Contains("screen: Iron Rank", _host.Run("wait 0.5", "screen"));
+        }
+    }
+}
