@@ -77,10 +77,6 @@ namespace PRIRONOR.Hud.Kernel
             // Runs after every Interface entry is bound, because entries not yet bound are skipped
             // by the ContainsKey check.
             MigrateLegacySection("1. General", "Interface");
-            ShowHud.SettingChanged += OnSettingChanged;
-
-            _harmony  = new HarmonyLib.Harmony(Guid);
-            Foundation.Public.Kernel.ModulePatches.Apply(_harmony, typeof(MTHudPlugin).Assembly, "MT.Hud");
         }
 
         private void MigrateLegacySection(string oldSection, string newSection)
@@ -129,6 +125,11 @@ namespace PRIRONOR.Hud.Kernel
 
         private void OnEnable()
         {
+            // Subscribed and patched on every enable, because Stop undoes both.
+            ShowHud.SettingChanged += OnSettingChanged;
+            _harmony  = new HarmonyLib.Harmony(Guid);
+            Foundation.Public.Kernel.ModulePatches.Apply(_harmony, typeof(MTHudPlugin).Assembly, "MT.Hud");
+
             // Return values are ignored; on failure the session receives whatever the out
             // parameters hold.
             Foundation.Kernel.MTFoundationPlugin.TryGetPresentation(out var presentationLeases);
@@ -180,8 +181,7 @@ namespace PRIRONOR.Hud.Kernel
             }
             if (_harmony != null)
             {
-                // Patches are applied only in Awake, so after a disable and re-enable they are not
-                // reapplied.
+                // OnEnable applies the patches again after a disable and re-enable.
                 _harmony.UnpatchSelf();
                 _harmony = null;
             }

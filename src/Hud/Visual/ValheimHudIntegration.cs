@@ -49,6 +49,7 @@ internal sealed class ValheimHudIntegration : MonoBehaviour
     private TextMeshProUGUI _mantle;
     private RectTransform _status;
     private Vector3 _statusScale;
+    private bool _shown;
 
     private void LateUpdate()
     {
@@ -63,9 +64,11 @@ internal sealed class ValheimHudIntegration : MonoBehaviour
         var player = Player.m_localPlayer;
         if (hud == null || player == null || !MTHudPlugin.ShowHud.Value)
         {
-            Hide();
+            // Restored once, so Valheim's own labels are not rewritten every frame while hidden.
+            if (_shown) Hide();
             return;
         }
+        _shown = true;
         if (_actions == null) MTFoundationPlugin.TryGetActions(out _actions);
         _native.Render(player, _actions);
 
@@ -256,6 +259,7 @@ internal sealed class ValheimHudIntegration : MonoBehaviour
 
     private void Hide()
     {
+        _shown = false;
         _native.SetVisible(false);
         _hider.Restore();
         if (_root != null && _root.gameObject.activeSelf) _root.gameObject.SetActive(false);

@@ -85,7 +85,7 @@ public partial class GuiBar : MonoBehaviour
     public void SetColor(Color color) => m_bar.GetComponent<Image>().color = color;
 }
 
-/// <summary>The hotbar: one element per slot of the inventory's first row, cloned from m_elementPrefab.</summary>
+/// <summary>The hotbar: one element per hotbar key, cloned from m_elementPrefab.</summary>
 public partial class HotkeyBar : MonoBehaviour
 {
     public GameObject m_elementPrefab;
@@ -117,19 +117,6 @@ public partial class HotkeyBar : MonoBehaviour
     }
 
     private void OnEnable() { }
-
-    private void Update()
-    {
-        Player player = Player.m_localPlayer;
-        if (player == null) return;
-        for (int i = 0; i < 8 && i < transform.childCount; i++)
-        {
-            ItemDrop.ItemData item = player.GetInventory().GetItemAt(i, 0);
-            Transform element = transform.GetChild(i);
-            element.Find("amount").GetComponent<TMP_Text>().text = item != null && item.m_shared.m_maxStackSize > 1 ? item.m_stack.ToString() : "";
-            element.Find("equiped").gameObject.SetActive(item != null && item.m_equipped);
-        }
-    }
 }
 
 /// <summary>Key hints at the bottom of the screen; the combat hints show while the player holds a weapon.</summary>
@@ -160,7 +147,7 @@ public partial class KeyHints : MonoBehaviour
 /// <summary>Messages shown to the player: printed to the log; unlock messages are kept in their list.</summary>
 public partial class MessageHud : MonoBehaviour
 {
-    public enum MessageType { TopLeft = 1, Center = 2 }
+    public enum MessageType { TopLeft, Center }
 
     public static MessageHud instance;
     public int m_maxUnlockMsgSpace = 110;
