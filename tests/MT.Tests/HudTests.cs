@@ -27,6 +27,7 @@ namespace MT.Tests
         public HudTests(HostFixture host)
         {
             _host = host;
+            if (Minimap.IsOpen()) Minimap.instance.SetMapMode(Minimap.MapMode.Small);
             Assert.True(MTFoundationPlugin.TryGetActions(out IActionRegistry actions));
             _registration = actions.Register(_skill);
             actions.Packs.SetSlotAssignment("hud.loadout", 0, 0, "hud.strike");

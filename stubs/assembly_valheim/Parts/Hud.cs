@@ -144,11 +144,9 @@ public partial class KeyHints : MonoBehaviour
     }
 }
 
-/// <summary>Messages shown to the player: printed to the log; unlock messages are kept in their list.</summary>
-public partial class MessageHud : MonoBehaviour
+/// <summary>The message texts of the screen; unlock messages are kept in their list.</summary>
+public partial class MessageHud
 {
-    public enum MessageType { TopLeft, Center }
-
     public static MessageHud instance;
     public int m_maxUnlockMsgSpace = 110;
     private TMP_Text m_messageText;
@@ -163,13 +161,6 @@ public partial class MessageHud : MonoBehaviour
     }
 
     private void OnDestroy() { if (instance == this) instance = null; }
-
-    public void ShowMessage(MessageType type, string text)
-    {
-        text = Localization.instance.Localize(text);
-        if (type == MessageType.Center) m_messageText.text = text;
-        Debug.Log("[Message " + type + "] " + text);
-    }
 }
 
 public partial class DamageText
@@ -215,11 +206,6 @@ public partial class Player
     public float GetEitr() => m_eitr;
     public float GetMaxEitr() => m_maxEitr;
 
-    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
-    {
-        if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg);
-    }
-
     /// <summary>Hotbar keys 1-8 use or equip the item in that slot of the inventory's first row.</summary>
     private void Update()
     {
@@ -261,7 +247,6 @@ public partial class ZInput
         return s_mouseDelta;
     }
 
-    public static float GetMouseScrollWheel() => Input.GetAxis("Mouse ScrollWheel");
     public static bool GetKeyUp(KeyCode key, bool logWarning = true) => Input.GetKeyUp(key);
     public static bool IsGamepadActive() => false;
 }
@@ -286,23 +271,13 @@ public static partial class Utils
     public static Vector3 WorldToScreenPointScaled(Camera camera, Vector3 point) => camera.WorldToScreenPoint(point);
 }
 
-public partial class Chat
+/// <summary>The effects played when the inventory opens.</summary>
+public partial class InventoryGui
 {
-    private bool m_focused;
-
-    public bool HasFocus() => m_focused;
-}
-
-/// <summary>The windows that take the player's input while open; none of them is opened in this world.</summary>
-public partial class InventoryGui : MonoBehaviour
-{
-    public static InventoryGui instance;
-    private bool m_visible;
     private EffectList m_openInventoryEffects = new EffectList();
-
-    public static bool IsVisible() => instance != null && instance.m_visible;
 }
 
+/// <summary>Windows and camera modes that take the player's input; none of them is opened in this world.</summary>
 public partial class StoreGui : MonoBehaviour
 {
     public static StoreGui instance;
@@ -311,24 +286,8 @@ public partial class StoreGui : MonoBehaviour
     public static bool IsVisible() => instance != null && instance.m_visible;
 }
 
-public partial class TextInput : MonoBehaviour
+public partial class GameCamera
 {
-    public static TextInput instance;
-    private bool m_visible;
-
-    public static bool IsVisible() => instance != null && instance.m_visible;
-}
-
-public partial class Minimap : MonoBehaviour
-{
-    private bool m_largeMapOpen;
-
-    public static bool IsOpen() => FindObjectOfType<Minimap>() is Minimap map && map.m_largeMapOpen;
-}
-
-public partial class GameCamera : MonoBehaviour
-{
-    public static GameCamera instance;
     private bool m_freeFly;
 
     public static bool InFreeFly() => instance != null && instance.m_freeFly;
