@@ -137,9 +137,9 @@ public partial class Character
 
 public partial class Player
 {
-    public float m_maxStamina = 100f;
+    public float m_maxStamina = 50f;
     public float m_maxCarryWeight = 300f;
-    private float m_stamina = 100f;
+    private float m_stamina = 50f;
     private int m_emoteID;
     private bool m_inBed;
     private bool m_placeMode;
@@ -170,7 +170,11 @@ public partial class Player
         zdo.Set(ZDOVars.s_emote, emote);
     }
 
-    private void Update() => UpdateEmote();
+    private void Update()
+    {
+        UpdateEmote();
+        UpdateHotbar();
+    }
 
     /// <summary>Takes up an emote id that changed in the ZDO and plays its animation trigger.</summary>
     private void UpdateEmote()
