@@ -93,7 +93,7 @@ namespace UnityEngine
     {
         public static bool isPlaying => true;
         public static bool isEditor => false;
-        public static bool isBatchMode => true;
+        public static bool isBatchMode => false;
         public static bool isFocused => true;
         public static bool runInBackground { get; set; } = true;
         public static int targetFrameRate { get; set; } = -1;
