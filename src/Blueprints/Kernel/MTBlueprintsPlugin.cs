@@ -35,9 +35,9 @@ namespace PRIRONOR.Blueprints.Kernel {
    if (!MTFoundationPlugin.TryGetWorldConstruction(out service))
     throw new InvalidOperationException("MT Foundation construction service is unavailable.");
    _provider.enabled=true; _registration=service.RegisterProvider(_provider);
-   // Local blueprints are read from the MT/planos folder under the BepInEx config path.
+   // Local blueprints are read from the PRIRONOR/planos folder under the BepInEx config path.
    _catalog=service.RegisterCatalog(new ConstructionCatalog("blueprints.local",null,null,
-    Path.Combine(Paths.ConfigPath,"MT","planos"), null));
+    Path.Combine(Paths.ConfigPath,"PRIRONOR","planos"), null));
    if (_window!=null) { _window.Initialize(service); _window.enabled=true; }
   }
   private void OnDisable() {

@@ -62,7 +62,7 @@ namespace PRIRONOR.Blueprints.Presentation
             }
             else
             {
-                if (shape == CaptureShape.Cube)
+                if (shape == CaptureShape.Box)
                 {
                     Square(_lines[0], radius, -below);
                     Square(_lines[1], radius, above);
@@ -78,7 +78,7 @@ namespace PRIRONOR.Blueprints.Presentation
                 for (int i = 0; i < 4; i++)
                 {
                     float angle = (float)Math.PI * (.25f + i * .5f);
-                    float corner = shape == CaptureShape.Cube ? radius * Mathf.Sqrt(2f) : radius;
+                    float corner = shape == CaptureShape.Box ? radius * Mathf.Sqrt(2f) : radius;
                     Vector3 start = new Vector3(Mathf.Cos(angle) * corner, -below, Mathf.Sin(angle) * corner);
                     Vector3 end = start; end.y = above;
                     Segment(_lines[i + 2], start, end);

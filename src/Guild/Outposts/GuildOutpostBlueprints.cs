@@ -34,7 +34,7 @@ namespace PRIRONOR.Guild.Outposts
                 CatalogId,
                 typeof(GuildOutpostBlueprints).Assembly,
                 "PlanosPuestos/",
-                Path.Combine(Paths.ConfigPath, "MT", "planos", "puestos"),
+                Path.Combine(Paths.ConfigPath, "PRIRONOR", "planos", "puestos"),
                 MapPrefab));
         }
 

@@ -22,7 +22,7 @@ namespace PRIRONOR.Villages.World
         {
             if (!MTFoundationPlugin.TryGetWorldConstruction(out IWorldConstructionService construction)
                 || !construction.IsAvailable) return false;
-            var directory = Path.Combine(Paths.ConfigPath, "MT", "planos", "aldeas");
+            var directory = Path.Combine(Paths.ConfigPath, "PRIRONOR", "planos", "aldeas");
             if (!Directory.Exists(directory)) return false;
             try
             {
