@@ -46,6 +46,7 @@ public partial class BaseAI : MonoBehaviour
         if (fa == fb) return false;
         if (fa == Character.Faction.AnimalsVeg || fb == Character.Faction.AnimalsVeg) return false;
         if (fa == Character.Faction.PlayerSpawned && fb == Character.Faction.Players || fb == Character.Faction.PlayerSpawned && fa == Character.Faction.Players) return false;
+        if (fa == Character.Faction.Dverger && fb == Character.Faction.Players || fb == Character.Faction.Dverger && fa == Character.Faction.Players) return false;
         return true;
     }
 

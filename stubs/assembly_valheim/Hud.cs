@@ -163,6 +163,8 @@ public partial class DamageText : MonoBehaviour
     public void ShowText(TextType type, Vector3 pos, string text, bool player = false)
     {
         Debug.Log("[DamageText " + type + "] " + text);
+        float distance = Camera.main != null ? Vector3.Distance(Camera.main.transform.position, pos) : 0f;
+        if (m_worldTextBase != null) AddInworldText(type, pos, distance, text, player);
     }
 }
 

@@ -9,11 +9,14 @@ namespace MT.Tests
     public sealed class HostFixture
     {
         public StandInHost Host { get; }
+        /// <summary>Where the local player stands when the world has started.</summary>
+        public UnityEngine.Vector3 Home { get; }
 
         public HostFixture()
         {
             Host = new StandInHost(null);
             Host.Start();
+            Home = Player.m_localPlayer.transform.position;
         }
 
         /// <summary>Runs typed lines and returns what they printed.</summary>

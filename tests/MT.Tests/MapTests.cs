@@ -27,7 +27,7 @@ namespace MT.Tests
         private void Clean()
         {
             if (Minimap.IsOpen()) Minimap.instance.SetMapMode(Minimap.MapMode.Small);
-            Player.m_localPlayer.transform.position = Vector3.zero;
+            Player.m_localPlayer.transform.position = _f.Home;
             Input.mousePosition = Vector3.zero;
             Press(MapPlugin.TeclaDejarDeSeguir, KeyCode.F9);
             foreach (var pin in Pins.Where(p => p.m_name.StartsWith("mapa_") || p.m_name.StartsWith("Test")).ToArray())
@@ -75,7 +75,7 @@ namespace MT.Tests
         {
             string log = Press(MapPlugin.TeclaMarcarAqui, KeyCode.F8) + _f.Run("key M", "click mapa_seguir", "key M")
                 + Press(MapPlugin.TeclaDejarDeSeguir, KeyCode.F9);
-            Assert.Contains(Pins, p => p.m_type == Minimap.PinType.Icon3 && p.m_name == "mapa_nombre_marca" && p.m_pos == Vector3.zero);
+            Assert.Contains(Pins, p => p.m_type == Minimap.PinType.Icon3 && p.m_name == "mapa_nombre_marca" && p.m_pos == _f.Home);
             Assert.Contains("mapa_msg_marca", log);
             Assert.Contains("mapa_msg_siguiendo", log);
             Assert.Contains("mapa_msg_dejar_todo", log);
