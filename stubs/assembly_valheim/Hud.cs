@@ -15,6 +15,14 @@ public partial class EnemyHud : MonoBehaviour
     {
         public Character m_character;
         public GameObject m_gui;
+        public GameObject m_healthRoot;
+        public RectTransform m_level2;
+        public RectTransform m_level3;
+        public GuiBar m_healthFast;
+        public GuiBar m_healthSlow;
+        public GuiBar m_healthFastFriendly;
+        public TMPro.TextMeshProUGUI m_healthText;
+        public TMPro.TextMeshProUGUI m_name;
         public float m_hoverTimer = 99999f;
     }
 
@@ -46,9 +54,31 @@ public partial class EnemyHud : MonoBehaviour
     private void ShowHud(Character c, bool isMount)
     {
         if (m_huds.TryGetValue(c, out HudData data)) { data.m_hoverTimer = 0f; return; }
-        var gui = new GameObject("EnemyHud " + c.m_name);
+        var gui = new GameObject("EnemyHud " + c.m_name, typeof(RectTransform));
         gui.transform.SetParent(m_hudRoot.transform, false);
-        m_huds[c] = new HudData { m_character = c, m_gui = gui, m_hoverTimer = 0f };
+        var health = new GameObject("Health", typeof(RectTransform));
+        health.transform.SetParent(gui.transform, false);
+        data = new HudData
+        {
+            m_character = c, m_gui = gui, m_hoverTimer = 0f, m_healthRoot = health,
+            m_healthFast = GuiBar.Create("health_fast", health.transform),
+            m_healthSlow = GuiBar.Create("health_slow", health.transform),
+            m_healthFastFriendly = GuiBar.Create("health_fast_friendly", health.transform),
+            m_healthText = Label("HealthText", health.transform),
+            m_name = Label("Name", gui.transform),
+            m_level2 = (RectTransform)new GameObject("level_2", typeof(RectTransform)).transform,
+            m_level3 = (RectTransform)new GameObject("level_3", typeof(RectTransform)).transform,
+        };
+        data.m_level2.SetParent(gui.transform, false);
+        data.m_level3.SetParent(gui.transform, false);
+        m_huds[c] = data;
+    }
+
+    private static TMPro.TextMeshProUGUI Label(string name, Transform parent)
+    {
+        var go = new GameObject(name, typeof(RectTransform));
+        go.transform.SetParent(parent, false);
+        return go.AddComponent<TMPro.TextMeshProUGUI>();
     }
 
     private void UpdateHuds(Player player, Sadle sadle, float dt)
@@ -61,7 +91,15 @@ public partial class EnemyHud : MonoBehaviour
             {
                 Destroy(data.m_gui);
                 m_huds.Remove(c);
+                continue;
             }
+            data.m_name.text = Localization.instance.Localize(c.m_name);
+            data.m_level2.gameObject.SetActive(c.GetLevel() == 2);
+            data.m_level3.gameObject.SetActive(c.GetLevel() == 3);
+            float health = c.GetHealth(), max = c.GetMaxHealth();
+            (c.m_faction == Character.Faction.Players ? data.m_healthFastFriendly : data.m_healthFast).SetValue(max > 0f ? health / max : 0f);
+            data.m_healthSlow.SetValue(max > 0f ? health / max : 0f);
+            data.m_healthText.text = Mathf.CeilToInt(health) + " / " + Mathf.CeilToInt(max);
         }
     }
 }

@@ -219,5 +219,18 @@ namespace MT.Tests
             Assert.True(remains.GetComponent<ZNetView>().GetZDO().GetBool("mt_npc_corpse"));
             Assert.Equal(600f, remains.m_ttl);
         }
+    
+        [Fact]
+        public void APublishedReserveSwapsTheNameplatesHealthForTheVitalsBars()
+        {
+            Transform player = Player.m_localPlayer.transform;
+            GameObject npc = Object.Instantiate(ZNetScene.instance.GetPrefab("Dverger"), player.position + player.forward * 3f, Quaternion.identity);
+            Assert.Contains("screen: 200 / 200", _host.Run("wait 0.5", "screen"));
+            NpcVitals.Publish(npc.GetComponent<Character>(), NpcVitalKind.Touki, 50f, 100f, 0f);
+            string shown = _host.Run("wait 0.5", "screen");
+            ZNetScene.instance.Destroy(npc);
+            Assert.Contains("screen: $enemy_dverger", shown);
+            Assert.DoesNotContain("screen: 200 / 200", shown);
+        }
     }
 }
