@@ -4,6 +4,7 @@ using PRIRONOR.Foundation.Public.Actions;
 using PRIRONOR.Foundation.Kernel;
 using PRIRONOR.Foundation.Public.Combat;
 using PRIRONOR.Foundation.Public.Focus;
+using PRIRONOR.Foundation.Public.Loot;
 using PRIRONOR.Foundation.Public.Movement;
 using PRIRONOR.Foundation.Public.Npc;
 using PRIRONOR.Foundation.Public.Presentation;
@@ -231,6 +232,24 @@ namespace MT.Tests
             ZNetScene.instance.Destroy(npc);
             Assert.Contains("screen: $enemy_dverger", shown);
             Assert.DoesNotContain("screen: 200 / 200", shown);
+        }
+    
+        [Fact]
+        public void ALootContributorAddsDropsToAKill()
+        {
+            GameObject skeleton = Object.Instantiate(ZNetScene.instance.GetPrefab("Skeleton"), Vector3.back * 5f + Player.m_localPlayer.transform.position, Quaternion.identity);
+            _host.Host.Frames(1);
+            int before = Object.FindObjectsOfType<ItemDrop>().Count(d => d.name.StartsWith("Coins"));
+            using (CreatureLoot.Register(context => { if (context.Prefab == "Skeleton") context.Drops.Add(new KeyValuePair<GameObject, int>(ObjectDB.instance.GetItemPrefab("Coins"), 7)); }))
+            {
+                var hit = new HitData { m_point = skeleton.transform.position };
+                hit.m_damage.m_blunt = 10000f;
+                skeleton.GetComponent<Character>().Damage(hit);
+                _host.Host.Frames(2);
+            }
+            ItemDrop[] coins = Object.FindObjectsOfType<ItemDrop>().Where(d => d.name.StartsWith("Coins")).ToArray();
+            Assert.Equal(7, coins.Skip(before).Sum(d => d.m_itemData.m_stack));
+            foreach (ItemDrop coin in coins) ZNetScene.instance.Destroy(coin.gameObject);
         }
     }
 }
