@@ -8,6 +8,7 @@ using PRIRONOR.Foundation.Public.Loot;
 using PRIRONOR.Foundation.Public.Movement;
 using PRIRONOR.Foundation.Public.Npc;
 using PRIRONOR.Foundation.Public.Presentation;
+using PRIRONOR.Foundation.Public.World;
 using UnityEngine;
 using Xunit;
 
@@ -250,6 +251,17 @@ namespace MT.Tests
             ItemDrop[] coins = Object.FindObjectsOfType<ItemDrop>().Where(d => d.name.StartsWith("Coins")).ToArray();
             Assert.Equal(7, coins.Skip(before).Sum(d => d.m_itemData.m_stack));
             foreach (ItemDrop coin in coins) ZNetScene.instance.Destroy(coin.gameObject);
+        }
+    
+        [Fact]
+        public void SettlingTerrainLevelsTheGroundUnderAFloor()
+        {
+            Vector3 floor = Player.m_localPlayer.transform.position + new Vector3(20f, 1.5f, 20f);
+            Assert.True(TerrainSettle.TrySettle(floor, 4f));
+            _host.Host.Frames(2);
+            GameObject foundation = Object.FindObjectsOfType<ZNetView>().Select(v => v.gameObject).Last(g => g.name.StartsWith("MT_TerrainFoundation_v1"));
+            Assert.Equal(4f, foundation.GetComponent<ZNetView>().GetZDO().GetFloat("mt_terrain_radius"), 3);
+            Assert.Equal(floor.y, ZoneSystem.instance.GetGroundHeight(floor), 1);
         }
     }
 }
