@@ -263,5 +263,19 @@ namespace MT.Tests
             Assert.Equal(4f, foundation.GetComponent<ZNetView>().GetZDO().GetFloat("mt_terrain_radius"), 3);
             Assert.Equal(floor.y, ZoneSystem.instance.GetGroundHeight(floor), 1);
         }
+    
+        [Fact]
+        public void ASheathedNpcDrawsItsWeaponBeforeItsFirstSwing()
+        {
+            GameObject npc = Object.Instantiate(ZNetScene.instance.GetPrefab("Skeleton"), Player.m_localPlayer.transform.position + Vector3.right * 8f, Quaternion.identity);
+            var body = npc.GetComponent<Humanoid>();
+            var club = ObjectDB.instance.GetItemPrefab("Club").GetComponent<ItemDrop>().m_itemData.Clone();
+            body.GetInventory().AddItem(club);
+            body.EquipItem(club);
+            body.HideHandItems(false, false);
+            Assert.False(body.StartAttack(null, false));
+            Assert.Same(club, ValheimAi.RightItem(body));
+            ZNetScene.instance.Destroy(npc);
+        }
     }
 }
