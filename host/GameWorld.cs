@@ -28,6 +28,7 @@ namespace Host
             gui.AddComponent<Menu>();
             gui.AddComponent<Console>();
             VanillaPrefabs.Register(ZNetScene.instance, ObjectDB.instance);
+            VanillaPrefabs.RegisterTrade(ZNetScene.instance, ObjectDB.instance);
             SceneManager.LoadScene("main");
             Jotunn.Main.OnWorldStart();
 

@@ -391,22 +391,22 @@ namespace PRIRONOR.Trade.Bank
             try
             {
                 GUI.depth = -50;
-                float s = UI.sp.Px(MockWidth, 1f), h = UI.sp.Px(MockHeight, 1f);
-                float scale = UI.sp.Scale(s, h);
-                Rect r = UI.sp.Window(UI.sp.Centered(s, h, scale), scale);
-                float y = r.y + UI.sp.Header(r, scale, _icon, _title, _shared);
-                float x = r.x + UI.sp.Px(6f, scale);
-                if (UI.sp.Tab(ref x, y, _accountTab, _page == Page.Account, scale, CommonUiIcon.Deposit))
+                float s = sp.Px(MockWidth, 1f), h = sp.Px(MockHeight, 1f);
+                float scale = sp.Scale(s, h);
+                Rect r = sp.Window(sp.Centered(s, h, scale), scale);
+                float y = r.y + sp.Header(r, scale, _icon, _title, _shared);
+                float x = r.x + sp.Px(6f, scale);
+                if (sp.Tab(ref x, y, _accountTab, _page == Page.Account, scale, CommonUiIcon.Deposit))
                     SelectPage(Page.Account);
-                if (UI.sp.Tab(ref x, y, _loanTab, _page == Page.Loan, scale, CommonUiIcon.Borrow))
+                if (sp.Tab(ref x, y, _loanTab, _page == Page.Loan, scale, CommonUiIcon.Borrow))
                     SelectPage(Page.Loan);
-                if (UI.sp.Tab(ref x, y, _movesTab, _page == Page.Movements, scale, CommonUiIcon.Calendar))
+                if (sp.Tab(ref x, y, _movesTab, _page == Page.Movements, scale, CommonUiIcon.Calendar))
                     SelectPage(Page.Movements);
-                y += UI.sp.Px(25f, scale) - UI.sp.Line(scale);
-                float actionTop = UI.sp.Px(40f, scale);
-                Rect field = UI.sp.Panel(new Rect(r.x, y,
+                y += sp.Px(25f, scale) - sp.Line(scale);
+                float actionTop = sp.Px(40f, scale);
+                Rect field = sp.Panel(new Rect(r.x, y,
                     r.width, r.yMax - actionTop - y), scale);
-                Rect sheet = UI.sp.Sheet(field, scale);
+                Rect sheet = sp.Sheet(field, scale);
                 if (_page == Page.Account)
                     DrawAccount(sheet, scale);
                 else if (_page == Page.Loan)
@@ -414,9 +414,9 @@ namespace PRIRONOR.Trade.Bank
                 else
                     DrawMovements(sheet, scale);
 
-                float actions = r.yMax - UI.sp.Px(26f, scale);
+                float actions = r.yMax - sp.Px(26f, scale);
                 float closeRight = r.xMax;
-                if (UI.sp.ButtonRight(ref closeRight, actions, _close, scale, CommonUiIcon.Close))
+                if (sp.ButtonRight(ref closeRight, actions, _close, scale, CommonUiIcon.Close))
                 {
                     Close(FocusCloseReason.UserDismissed);
                     // Close has already cleared the player, so the rest of the frame is skipped.
@@ -426,15 +426,15 @@ namespace PRIRONOR.Trade.Bank
                     : _isOverdue ? _overdue : "";
                 if (note.Length > 0)
                 {
-                    float icon = UI.sp.Px(18f, scale);
+                    float icon = sp.Px(18f, scale);
                     // The overdue note is recognised by comparing it with the overdue text, so it
                     // gets the warning style even though it is not an error message.
                     bool warning = _messageIsError || note == _overdue;
-                    CommonUiIcons.Draw(new Rect(r.x, actions + UI.sp.Px(4f, scale),
+                    CommonUiIcons.Draw(new Rect(r.x, actions + sp.Px(4f, scale),
                         icon, icon), warning ? CommonUiIcon.Warning : CommonUiIcon.Success);
-                    UI.sp.Write(new Rect(r.x + icon + UI.sp.Px(6f, scale), actions,
-                        closeRight - r.x - icon, UI.sp.Px(26f, scale)),
-                        note, warning ? UI.so.WoodSoft : UI.so.Wood, scale,
+                    sp.Write(new Rect(r.x + icon + sp.Px(6f, scale), actions,
+                        closeRight - r.x - icon, sp.Px(26f, scale)),
+                        note, warning ? so.WoodSoft : so.Wood, scale,
                         TextAnchor.MiddleLeft, true);
                 }
             }
@@ -461,64 +461,64 @@ namespace PRIRONOR.Trade.Bank
         // Section 1: account balance + purse, amount row, deposit/withdraw.
         private void DrawAccount(Rect sheet, float s)
         {
-            float gap = UI.sp.Px(12f, s), boxHeight = UI.sp.Px(72f, s);
+            float gap = sp.Px(12f, s), boxHeight = sp.Px(72f, s);
             float box = (sheet.width - gap) / 2f;
             float y = sheet.y;
-            Box(new Rect(sheet.x, y, box, boxHeight), _purse, _coinsText, CommonUiIcon.Backpack, UI.sn.RewardFill, s);
-            Box(new Rect(sheet.x + box + gap, y, box, boxHeight), _account, _balanceText, CommonUiIcon.Coins, UI.sn.ChipGold, s);
+            Box(new Rect(sheet.x, y, box, boxHeight), _purse, _coinsText, CommonUiIcon.Backpack, sn.RewardFill, s);
+            Box(new Rect(sheet.x + box + gap, y, box, boxHeight), _account, _balanceText, CommonUiIcon.Coins, sn.ChipGold, s);
             y += boxHeight + gap;
             y = AmountRow(sheet, y, s, _allPurse, _coins, _allAccount, _balance);
-            float buttonH = UI.sp.Px(32f, s);
-            if (UI.sp.Button(new Rect(sheet.x, y, box, buttonH), _deposit, s, CommonUiIcon.Deposit))
+            float buttonH = sp.Px(32f, s);
+            if (sp.Button(new Rect(sheet.x, y, box, buttonH), _deposit, s, CommonUiIcon.Deposit))
                 Operate(true);
-            if (UI.sp.Button(new Rect(sheet.x + box + gap, y, box, buttonH), _withdraw, s, CommonUiIcon.Withdraw))
+            if (sp.Button(new Rect(sheet.x + box + gap, y, box, buttonH), _withdraw, s, CommonUiIcon.Withdraw))
                 Operate(false);
             y += buttonH + gap;
-            UI.sp.Write(new Rect(sheet.x, y, sheet.width, sheet.yMax - y), _description, UI.so.Soft, s, TextAnchor.UpperLeft, true);
+            sp.Write(new Rect(sheet.x, y, sheet.width, sheet.yMax - y), _description, so.Soft, s, TextAnchor.UpperLeft, true);
         }
 
         // Loan section: the three terms always; while a debt is open, its state
         // and the repay form instead (one loan per account, so no second borrow).
         private void DrawLoan(Rect sheet, float s)
         {
-            float gap = UI.sp.Px(12f, s);
+            float gap = sp.Px(12f, s);
             float y = sheet.y;
             if (_debt > 0)
             {
-                float box = (sheet.width - gap) / 2f, boxH = UI.sp.Px(72f, s);
+                float box = (sheet.width - gap) / 2f, boxH = sp.Px(72f, s);
                 Box(new Rect(sheet.x, y, box, boxH), _debtLabel, _debtText, CommonUiIcon.Repay,
-                    _isOverdue ? UI.sn.ChipRed : UI.sn.RewardFill, s);
-                Box(new Rect(sheet.x + box + gap, y, box, boxH), _purse, _coinsText, CommonUiIcon.Backpack, UI.sn.RewardFill, s);
+                    _isOverdue ? sn.ChipRed : sn.RewardFill, s);
+                Box(new Rect(sheet.x + box + gap, y, box, boxH), _purse, _coinsText, CommonUiIcon.Backpack, sn.RewardFill, s);
                 y += boxH + gap;
-                CommonUiIcons.Draw(new Rect(sheet.x, y, UI.sp.Px(18f, s), UI.sp.Px(18f, s)), CommonUiIcon.Calendar);
-                UI.sp.Write(new Rect(sheet.x + UI.sp.Px(24f, s), y, sheet.width, UI.sp.Px(18f, s)), _dueText, _isOverdue ? UI.so.Warning : UI.so.Sheet, s);
-                y += UI.sp.Px(24f, s);
+                CommonUiIcons.Draw(new Rect(sheet.x, y, sp.Px(18f, s), sp.Px(18f, s)), CommonUiIcon.Calendar);
+                sp.Write(new Rect(sheet.x + sp.Px(24f, s), y, sheet.width, sp.Px(18f, s)), _dueText, _isOverdue ? so.Warning : so.Sheet, s);
+                y += sp.Px(24f, s);
                 // The progress bar is the repaid fraction of principal plus interest. It is
                 // guarded against division by zero when no loan total is known.
-                UI.sp.Bar(new Rect(sheet.x, y, sheet.width, UI.sp.Px(10f, s)), _loanTotal > 0 ? (float)_loanRepaid / _loanTotal : 0f, s);
-                y += UI.sp.Px(20f, s);
+                sp.Bar(new Rect(sheet.x, y, sheet.width, sp.Px(10f, s)), _loanTotal > 0 ? (float)_loanRepaid / _loanTotal : 0f, s);
+                y += sp.Px(20f, s);
                 y = AmountRow(sheet, y, s);
-                float buttonH = UI.sp.Px(32f, s);
+                float buttonH = sp.Px(32f, s);
                 // Text that does not parse does nothing here. "0" parses and reaches Repay, which
                 // reports it as invalid.
-                if (UI.sp.Button(new Rect(sheet.x, y, box, buttonH), _repay, s, CommonUiIcon.Repay)
+                if (sp.Button(new Rect(sheet.x, y, box, buttonH), _repay, s, CommonUiIcon.Repay)
                     && int.TryParse(_amount, NumberStyles.None, CultureInfo.InvariantCulture, out int repayAmount))
                     Repay(repayAmount);
-                if (UI.sp.Button(new Rect(sheet.x + box + gap, y, box, buttonH), _repayAll, s, CommonUiIcon.Coins))
+                if (sp.Button(new Rect(sheet.x + box + gap, y, box, buttonH), _repayAll, s, CommonUiIcon.Coins))
                     Repay(Math.Min(_debt, _coins));
                 return;
             }
 
-            float termW = (sheet.width - gap * 2f) / 3f, termH = UI.sp.Px(62f, s);
+            float termW = (sheet.width - gap * 2f) / 3f, termH = sp.Px(62f, s);
             Term(new Rect(sheet.x, y, termW, termH), _termMax, _termMaxValue, s);
             Term(new Rect(sheet.x + termW + gap, y, termW, termH), _termDays, _termDaysValue, s);
             Term(new Rect(sheet.x + (termW + gap) * 2f, y, termW, termH), _termInterest, _termInterestValue, s);
             y += termH + gap;
-            float warnIcon = UI.sp.Px(18f, s);
+            float warnIcon = sp.Px(18f, s);
             CommonUiIcons.Draw(new Rect(sheet.x, y, warnIcon, warnIcon), CommonUiIcon.Warning);
-            float warnH = UI.sp.Height(_loanWarning, UI.so.Warning, s, sheet.width - warnIcon - UI.sp.Px(6f, s));
-            UI.sp.Write(new Rect(sheet.x + warnIcon + UI.sp.Px(6f, s), y,
-                sheet.width - warnIcon - UI.sp.Px(6f, s), warnH), _loanWarning, UI.so.Warning, s,
+            float warnH = sp.Height(_loanWarning, so.Warning, s, sheet.width - warnIcon - sp.Px(6f, s));
+            sp.Write(new Rect(sheet.x + warnIcon + sp.Px(6f, s), y,
+                sheet.width - warnIcon - sp.Px(6f, s), warnH), _loanWarning, so.Warning, s,
                 TextAnchor.UpperLeft, true);
             y += warnH + gap;
 
@@ -526,32 +526,32 @@ namespace PRIRONOR.Trade.Bank
             // borrow button.
             if (_confirmAmount > 0)
             {
-                float panelH = UI.sp.Px(84f, s);
+                float panelH = sp.Px(84f, s);
                 Rect panel = new Rect(sheet.x, y, sheet.width, panelH);
-                UI.sp.Box(panel, UI.sn.ChipRed, UI.sn.ChipRedRim, UI.sp.Line(s) * 2f, UI.sp.Px(3f, s));
-                UI.sp.Write(new Rect(panel.x + gap, panel.y + UI.sp.Px(6f, s),
-                    panel.width - gap * 2f, UI.sp.Px(40f, s)),
-                    _confirmText, UI.so.Sheet, s, TextAnchor.UpperLeft, true);
-                float actionH = UI.sp.Px(26f, s);
+                sp.Box(panel, sn.ChipRed, sn.ChipRedRim, sp.Line(s) * 2f, sp.Px(3f, s));
+                sp.Write(new Rect(panel.x + gap, panel.y + sp.Px(6f, s),
+                    panel.width - gap * 2f, sp.Px(40f, s)),
+                    _confirmText, so.Sheet, s, TextAnchor.UpperLeft, true);
+                float actionH = sp.Px(26f, s);
                 float actionW = (panel.width - gap * 3f) / 2f;
-                float actionY = panel.yMax - actionH - UI.sp.Px(8f, s);
-                if (UI.sp.Button(new Rect(panel.x + gap, actionY, actionW, actionH), _cancel, s, CommonUiIcon.Back))
+                float actionY = panel.yMax - actionH - sp.Px(8f, s);
+                if (sp.Button(new Rect(panel.x + gap, actionY, actionW, actionH), _cancel, s, CommonUiIcon.Back))
                 {
                     _confirmAmount = 0;
                     Say("");
                 }
                 Rect confirmButton = new Rect(panel.x + gap * 2f + actionW, actionY, actionW, actionH);
-                UI.sp.Box(UI.sp.Grow(confirmButton, UI.sp.Px(2f, s)),
-                    UI.sn.Highlight, UI.sn.Highlight, 0f, UI.sp.Px(4f, s));
-                if (UI.sp.Button(confirmButton, _confirm, s, CommonUiIcon.Borrow))
+                sp.Box(sp.Grow(confirmButton, sp.Px(2f, s)),
+                    sn.Highlight, sn.Highlight, 0f, sp.Px(4f, s));
+                if (sp.Button(confirmButton, _confirm, s, CommonUiIcon.Borrow))
                     ConfirmLoan();
                 return;
             }
 
             y = AmountRow(sheet, y, s);
-            float requestH = UI.sp.Px(32f, s);
-            float requestW = Mathf.Min(sheet.width, UI.sp.ButtonWidth(_borrow, s, CommonUiIcon.Borrow) + UI.sp.Px(20f, s));
-            if (UI.sp.Button(new Rect(sheet.x, y, requestW, requestH), _borrow, s, CommonUiIcon.Borrow))
+            float requestH = sp.Px(32f, s);
+            float requestW = Mathf.Min(sheet.width, sp.ButtonWidth(_borrow, s, CommonUiIcon.Borrow) + sp.Px(20f, s));
+            if (sp.Button(new Rect(sheet.x, y, requestW, requestH), _borrow, s, CommonUiIcon.Borrow))
                 AskLoan();
         }
 
@@ -559,24 +559,24 @@ namespace PRIRONOR.Trade.Bank
         // indexed row per movement, alternate rows shaded.
         private void DrawMovements(Rect sheet, float s)
         {
-            float headerH = UI.sp.Px(26f, s), dayColumn = UI.sp.Px(70f, s);
-            float trunk = UI.sp.Px(110f, s), icon = UI.sp.Px(18f, s);
+            float headerH = sp.Px(26f, s), dayColumn = sp.Px(70f, s);
+            float trunk = sp.Px(110f, s), icon = sp.Px(18f, s);
             float y = sheet.y;
-            UI.sp.Write(new Rect(sheet.x, y, dayColumn, headerH), _colDay, UI.so.Soft, s);
-            UI.sp.Write(new Rect(sheet.x + dayColumn, y, sheet.width - dayColumn - trunk, headerH), _colMove, UI.so.Soft, s);
-            UI.sp.Write(new Rect(sheet.xMax - trunk, y, trunk, headerH), _colAmount, UI.so.Soft, s, TextAnchor.MiddleRight);
+            sp.Write(new Rect(sheet.x, y, dayColumn, headerH), _colDay, so.Soft, s);
+            sp.Write(new Rect(sheet.x + dayColumn, y, sheet.width - dayColumn - trunk, headerH), _colMove, so.Soft, s);
+            sp.Write(new Rect(sheet.xMax - trunk, y, trunk, headerH), _colAmount, so.Soft, s, TextAnchor.MiddleRight);
             y += headerH;
-            UI.sp.Fill(new Rect(sheet.x, y, sheet.width, UI.sp.Line(s)), UI.sn.Rule);
+            sp.Fill(new Rect(sheet.x, y, sheet.width, sp.Line(s)), sn.Rule);
             if (_moveCount == 0)
             {
-                UI.sp.Write(new Rect(sheet.x, y + UI.sp.Px(10f, s), sheet.width, UI.sp.Px(40f, s)), _movesEmpty, UI.so.Soft, s, TextAnchor.UpperLeft, true);
+                sp.Write(new Rect(sheet.x, y + sp.Px(10f, s), sheet.width, sp.Px(40f, s)), _movesEmpty, so.Soft, s, TextAnchor.UpperLeft, true);
                 return;
             }
-            Rect content = new Rect(sheet.x, y + UI.sp.Px(2f, s), sheet.width, sheet.yMax - y - UI.sp.Px(2f, s));
+            Rect content = new Rect(sheet.x, y + sp.Px(2f, s), sheet.width, sheet.yMax - y - sp.Px(2f, s));
             // Each row is one header height tall. When the rows exceed the visible height, 16 px
             // are reserved for the vertical scrollbar.
             float rows = _moveCount * headerH;
-            float rowWidth = content.width - (rows > content.height ? UI.sp.Px(16f, s) : 0f);
+            float rowWidth = content.width - (rows > content.height ? sp.Px(16f, s) : 0f);
             _movesScroll = GUI.BeginScrollView(content, _movesScroll,
                 new Rect(0f, 0f, rowWidth, Mathf.Max(content.height, rows)));
             for (int i = 0; i < _moveCount; i++)
@@ -584,11 +584,11 @@ namespace PRIRONOR.Trade.Bank
                 float rowY = i * headerH;
                 // Odd rows are shaded, so rows alternate starting with an unshaded first row.
                 if (i % 2 == 1)
-                    UI.sp.Fill(new Rect(0f, rowY, rowWidth, headerH), new Color(0.71f, 0.57f, 0.34f, 0.13f));
-                UI.sp.Write(new Rect(UI.sp.Px(6f, s), rowY, dayColumn, headerH), _moveDay[i], UI.so.Sheet, s);
+                    sp.Fill(new Rect(0f, rowY, rowWidth, headerH), new Color(0.71f, 0.57f, 0.34f, 0.13f));
+                sp.Write(new Rect(sp.Px(6f, s), rowY, dayColumn, headerH), _moveDay[i], so.Sheet, s);
                 CommonUiIcons.Draw(new Rect(dayColumn, rowY + (headerH - icon) / 2f, icon, icon), _moveIcon[i]);
-                UI.sp.Write(new Rect(dayColumn + icon + UI.sp.Px(6f, s), rowY, rowWidth - dayColumn - icon - trunk, headerH), _moveText[i], UI.so.Sheet, s);
-                UI.sp.Write(new Rect(rowWidth - trunk, rowY, trunk - UI.sp.Px(6f, s), headerH), _moveAmount[i], _movePositive[i] ? UI.so.Gain : UI.so.Warning, s, TextAnchor.MiddleRight);
+                sp.Write(new Rect(dayColumn + icon + sp.Px(6f, s), rowY, rowWidth - dayColumn - icon - trunk, headerH), _moveText[i], so.Sheet, s);
+                sp.Write(new Rect(rowWidth - trunk, rowY, trunk - sp.Px(6f, s), headerH), _moveAmount[i], _movePositive[i] ? so.Gain : so.Warning, s, TextAnchor.MiddleRight);
             }
             GUI.EndScrollView();
         }
@@ -598,13 +598,13 @@ namespace PRIRONOR.Trade.Bank
         private float AmountRow(Rect sheet, float y, float s, string firstLabel = null, int firstValue = 0,
             string secondLabel = null, int secondValue = 0)
         {
-            float h = UI.sp.Px(26f, s), gap = UI.sp.Px(8f, s);
-            float labelWidth = UI.sp.Width(_quantity, UI.so.Sheet, s);
-            UI.sp.Write(new Rect(sheet.x, y, labelWidth + 2f, h), _quantity, UI.so.Sheet, s, TextAnchor.MiddleLeft);
-            Rect field = new Rect(sheet.x + labelWidth + gap, y, UI.sp.Px(120f, s), h);
+            float h = sp.Px(26f, s), gap = sp.Px(8f, s);
+            float labelWidth = sp.Width(_quantity, so.Sheet, s);
+            sp.Write(new Rect(sheet.x, y, labelWidth + 2f, h), _quantity, so.Sheet, s, TextAnchor.MiddleLeft);
+            Rect field = new Rect(sheet.x + labelWidth + gap, y, sp.Px(120f, s), h);
             // A 9-character limit keeps any digit string below int.MaxValue. The largest is
             // 999,999,999, well under 2,147,483,647.
-            string edited = UI.sp.WoodTextField(field, "PRIRONOR.Bank.Amount", _amount, 9, s);
+            string edited = sp.WoodTextField(field, "PRIRONOR.Bank.Amount", _amount, 9, s);
             if (edited != _amount)
             {
                 _amount = edited;
@@ -616,38 +616,38 @@ namespace PRIRONOR.Trade.Bank
             float cursor = field.xMax + gap;
             if (firstLabel != null)
             {
-                float width = UI.sp.ButtonWidth(firstLabel, s);
-                if (UI.sp.Button(new Rect(cursor, y, width, h), firstLabel, s))
+                float width = sp.ButtonWidth(firstLabel, s);
+                if (sp.Button(new Rect(cursor, y, width, h), firstLabel, s))
                     _amount = firstValue.ToString(CultureInfo.InvariantCulture);
                 cursor += width + gap;
             }
             if (secondLabel != null)
             {
-                float width = UI.sp.ButtonWidth(secondLabel, s);
-                if (UI.sp.Button(new Rect(cursor, y, width, h), secondLabel, s))
+                float width = sp.ButtonWidth(secondLabel, s);
+                if (sp.Button(new Rect(cursor, y, width, h), secondLabel, s))
                     _amount = secondValue.ToString(CultureInfo.InvariantCulture);
             }
-            return y + h + UI.sp.Px(12f, s);
+            return y + h + sp.Px(12f, s);
         }
 
         private static void Box(Rect r, string label, string value, CommonUiIcon icon, Color fill, float s)
         {
-            UI.sp.Box(r, fill, UI.sn.SheetBorder, UI.sp.Line(s), UI.sp.Px(3f, s));
-            float pad = UI.sp.Px(10f, s), coin = UI.sp.Px(30f, s);
-            UI.sp.Write(new Rect(r.x + pad, r.y + UI.sp.Px(6f, s), r.width - pad * 2f, UI.sp.Px(16f, s)), label, UI.so.Soft, s);
-            CommonUiIcons.Draw(new Rect(r.x + pad, r.y + UI.sp.Px(28f, s), coin, coin), icon);
-            UI.sp.Write(new Rect(r.x + pad + coin + UI.sp.Px(8f, s), r.y + UI.sp.Px(24f, s),
-                r.width - coin - pad * 2f, UI.sp.Px(38f, s)), value, UI.so.Big, s);
+            sp.Box(r, fill, sn.SheetBorder, sp.Line(s), sp.Px(3f, s));
+            float pad = sp.Px(10f, s), coin = sp.Px(30f, s);
+            sp.Write(new Rect(r.x + pad, r.y + sp.Px(6f, s), r.width - pad * 2f, sp.Px(16f, s)), label, so.Soft, s);
+            CommonUiIcons.Draw(new Rect(r.x + pad, r.y + sp.Px(28f, s), coin, coin), icon);
+            sp.Write(new Rect(r.x + pad + coin + sp.Px(8f, s), r.y + sp.Px(24f, s),
+                r.width - coin - pad * 2f, sp.Px(38f, s)), value, so.Big, s);
         }
 
         // One loan term: a figure over its label, boxed like every other pair.
         private static void Term(Rect r, string label, string value, float s)
         {
-            UI.sp.Box(r, UI.sn.RewardFill, UI.sn.SheetBorder, UI.sp.Line(s), UI.sp.Px(3f, s));
-            UI.sp.Write(new Rect(r.x, r.y + UI.sp.Px(6f, s), r.width, UI.sp.Px(28f, s)),
-                value, UI.so.Figure, s, TextAnchor.MiddleCenter);
-            UI.sp.Write(new Rect(r.x, r.y + UI.sp.Px(36f, s), r.width, UI.sp.Px(18f, s)),
-                label, UI.so.Soft, s, TextAnchor.MiddleCenter);
+            sp.Box(r, sn.RewardFill, sn.SheetBorder, sp.Line(s), sp.Px(3f, s));
+            sp.Write(new Rect(r.x, r.y + sp.Px(6f, s), r.width, sp.Px(28f, s)),
+                value, so.Figure, s, TextAnchor.MiddleCenter);
+            sp.Write(new Rect(r.x, r.y + sp.Px(36f, s), r.width, sp.Px(18f, s)),
+                label, so.Soft, s, TextAnchor.MiddleCenter);
         }
     }
 }

@@ -89,7 +89,7 @@ namespace PRIRONOR.Trade.Career
             // The tab bar is optional on the context; without it each tab falls back to a plain
             // button that sets the tab when pressed.
             if (tabs != null) _tab = tabs.DrawTabs(_tabs, _tab);
-            else for (int i = 0; i < _tabs.Length; i++) if (context.DrawButton(_tabs[i])) _tab = i;
+            else for (int i = 0; i < _tabs.Length; i++) if (context.DrawButton(_tabs[i], true)) _tab = i;
             // Degree labels under the header are drawn only on the progress tab.
             if (_tab == 0)
                 JournalTalentTreeExtensions.DrawSegmentLabels(context, LevelNames(), LevelIcons);

@@ -8,7 +8,6 @@ using UnityEngine;
 using PRIRONOR.Foundation.Kernel;
 using PRIRONOR.Foundation.Public.Icons;
 using PRIRONOR.Foundation.Public.Kernel;
-using PRIRONOR.Foundation.Public.NetworkProtocol;
 using PRIRONOR.Trade.Bank;
 using PRIRONOR.Trade.Career;
 using PRIRONOR.Trade.Market;

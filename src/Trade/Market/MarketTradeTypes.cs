@@ -9,7 +9,10 @@ namespace PRIRONOR.Trade.Market
         PlayerApplied = 1,
         Settled = 2,
         Cancelled = 3,
-        ReviewRequired = 4
+        ReviewRequired = 4,
+        // Older names of the prepared state, still read by the store and the executor.
+        Proposed = Prepared,
+        SellerApplied = Prepared
     }
 
     /// <summary>

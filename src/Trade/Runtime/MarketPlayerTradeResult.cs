@@ -1,8 +1,6 @@
 using HarmonyLib;
 using PRIRONOR.Trade.Bank;
-using PRIRONOR.Trade.Journal;
 using PRIRONOR.Trade.Market;
-using PRIRONOR.Trade.Scheme;
 using PRIRONOR.Trade.Valuation;
 using UnityEngine;
 

@@ -634,7 +634,11 @@ namespace PRIRONOR.Trade.Runtime {
                             store.SaleBaseValue(localPlayerOwnsOperation ? sourceItem : item.m_itemData),
                             quantity, storeStock, current.Cash, store.SaleFactor(itemId, quantity, playerProfileId),
                             out int expectedUnitPrice, out int computedTotal, store.SaleAffinity(itemId)) ||
-                        (localPlayerOwnsOperation ? computedTotal != expectedTotal : expectedTotal > computedTotal)) {
+                        (localPlayerOwnsOperation
+                            ? computedTotal != expectedTotal && HaggledTotal(store, sourceItem,
+                                itemId, storeStock, current.Cash, playerProfileId, quantity, computedTotal) != expectedTotal
+                            : expectedTotal > HaggledTotal(store, item.m_itemData, itemId, storeStock, current.Cash,
+                                playerProfileId, quantity, computedTotal))) {
                         SendOperationResponse(sender, RejectedResponse, operationId, null); return;
                     }
                     // The sale is prepared at the client's expected total, which the check above
@@ -703,6 +707,19 @@ namespace PRIRONOR.Trade.Runtime {
             } catch (Exception exception) {
                 MTTradePlugin.Log?.LogWarning("MT Trade ignored a malformed operation request: " + exception.GetType().Name);
             }
+        }
+
+        /// <summary>
+        /// The sale total with the sale tab's haggle bonus, which the window adds per unit on top of
+        /// the priced total: the bonus is won on the one-unit offer at the seller's trust.
+        /// </summary>
+        private static int HaggledTotal(MarketTraderStore store, ItemDrop.ItemData item, string itemId,
+            int storeStock, int cash, long playerId, int quantity, int computedTotal) {
+            if (!MarketTradeQuoteRules.TryGetSaleTotal(store.SaleBaseValue(item), 1, storeStock, cash,
+                store.SaleFactor(itemId, 1, playerId), out int offer, out int _, store.SaleAffinity(itemId))) {
+                return computedTotal;
+            }
+            return computedTotal + MarketHagglingRules.Bonus(offer, store.Trust(playerId)) * quantity;
         }
 
         private static bool TryGetAuthorizedInstances(

@@ -511,7 +511,8 @@ namespace PRIRONOR.Trade.Runtime
             double con = _store != null ? _store.SaleFactor(entry.ItemId, quantity, _playerId) : entry.Demand;
             int ignored;
             bool success = MarketTradeQuoteRules.TryGetSaleTotal(entry.BaseValue, quantity,
-                entry.StoreStock, _storeCash, con, out ignored, out total);
+                entry.StoreStock, _storeCash, con, out ignored, out total,
+                _store != null ? _store.SaleAffinity(entry.ItemId) : 1f);
             // HaggleBonus is per unit. For example, a bonus of 3 on 5 units adds 15 to the total.
             if (success && entry.HaggleBonus > 0)
             {
@@ -630,8 +631,8 @@ namespace PRIRONOR.Trade.Runtime
             {
                 GUI.depth = -50;
 
-                float w = sp.Px(MockWidth);
-                float h = sp.Px(MockHeight);
+                float w = sp.Px(MockWidth, 1f);
+                float h = sp.Px(MockHeight, 1f);
                 float ui = sp.Scale(w, h);
                 Rect window = sp.Window(sp.Centered(w, h, ui), ui);
                 float y = window.y + sp.Header(window, ui, _icon, _titleText,
