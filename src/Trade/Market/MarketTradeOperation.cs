@@ -52,7 +52,7 @@ namespace PRIRONOR.Trade.Market
 
                 if (!TryParse(rows[index], out var operation) ||
                     ContainsId(operations, operation.OperationId) ||
-                    HasAnotherActiveOperation(operations, operation))
+                    IsActive(operation) && HasAnotherActiveOperation(operations, operation))
                 {
                     operations.Clear();
                     return false;
@@ -82,7 +82,7 @@ namespace PRIRONOR.Trade.Market
                 var operation = operations[index];
                 if (!MarketTradeOperationRules.IsValid(operation) ||
                     HasDuplicateId(operations, index, operation.OperationId) ||
-                    HasAnotherActiveOperation(operations, index, operation))
+                    IsActive(operation) && HasAnotherActiveOperation(operations, index, operation))
                 {
                     return false;
                 }

@@ -155,13 +155,6 @@ public partial class Inventory
     }
 }
 
-public partial class ZNet
-{
-    private static long s_worldUID;
-
-    public long GetWorldUID() => s_worldUID != 0L ? s_worldUID : (s_worldUID = GetUID() ^ 0x5EEDL);
-}
-
 public partial class ItemDrop
 {
     public partial class ItemData
@@ -189,34 +182,10 @@ public partial class ObjectDB
     }
 }
 
-public partial class MessageHud : MonoBehaviour
-{
-    public enum MessageType { TopLeft = 1, Center = 2 }
-}
-
-public partial class Player
-{
-    /// <summary>A message shown to the local player: printed.</summary>
-    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
-    {
-        if (this == m_localPlayer) Debug.Log("[Message " + type + "] " + Localization.instance.Localize(msg));
-    }
-}
-
-public partial class InventoryGui : MonoBehaviour
-{
-    public static InventoryGui instance;
-    private bool m_visible;
-
-    public static bool IsVisible() => instance != null && instance.m_visible;
-}
-
-/// <summary>The world's biome layout: the stand-in world is one meadow, flat 2 m above the water.</summary>
+/// <summary>The world's biome at a world x and z, and its flat land 2 m above the water.</summary>
 public partial class WorldGenerator
 {
-    public static WorldGenerator instance = new WorldGenerator();
-
-    public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel, bool waterAlwaysOcean) => Heightmap.Biome.Meadows;
+    public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel, bool waterAlwaysOcean) => Heightmap.FindBiome(new Vector3(wx, 0f, wy));
     public float GetHeight(float wx, float wy) => ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel + 2f : 0f;
 }
 
