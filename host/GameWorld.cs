@@ -30,13 +30,16 @@ namespace Host
             gui.AddComponent<Minimap>();
             VanillaPrefabs.Register(ZNetScene.instance, ObjectDB.instance);
             VanillaPrefabs.RegisterTrade(ZNetScene.instance, ObjectDB.instance);
+            VanillaPrefabs.AddPieceParts(ZNetScene.instance);
             SceneManager.LoadScene("main");
             Jotunn.Main.OnWorldStart();
 
             var camera = new GameObject("Main Camera").AddComponent<Camera>();
             Camera.main = camera;
             camera.gameObject.AddComponent<GameCamera>();
-            GameObject body = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), Vector3.zero, Quaternion.identity);
+            // The world is a flat meadow 2 m above the sea (ZoneSystem loads that ground around the player).
+            var spawn = new Vector3(0f, ZoneSystem.instance.m_waterLevel + 2f, 0f);
+            GameObject body = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), spawn, Quaternion.identity);
             Player player = body.GetComponent<Player>();
             Player.m_localPlayer = player;
             player.SetPlayerID(LocalPlayerId, "Tester");
@@ -56,12 +59,13 @@ namespace Host
                 .Select(c => c as T).FirstOrDefault();
         }
 
+        /// <summary>Use goes to what the player hovers: something to use, or else a creature.</summary>
         public static string Interact(string name, bool alt)
         {
-            var target = Nearest<Interactable>(name);
+            var target = (Component)Nearest<Interactable>(name) ?? Nearest<Character>(name);
             if (target == null) return "interact: nothing named " + name;
-            bool done = Player.m_localPlayer.Interact(((Component)target).gameObject, false, alt);
-            return "interact: " + ((Component)target).gameObject.name + (done ? "" : " (nothing happened)");
+            bool done = Player.m_localPlayer.Interact(target.gameObject, false, alt);
+            return "interact: " + target.gameObject.name + (done ? "" : " (nothing happened)");
         }
 
         public static string Hover(string name)

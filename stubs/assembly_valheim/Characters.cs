@@ -196,6 +196,7 @@ public partial class Character : MonoBehaviour, IDestructible
         if (!m_nview.IsOwner() || GetHealth() <= 0f || IsDead()) return;
         Character attacker = hit.GetAttacker();
         if (hit.HaveAttacker() && attacker == null) return;
+        m_lastHit = hit;
         if (attacker != null && !attacker.IsPlayer() && m_baseAI != null && !m_baseAI.IsAlerted()) hit.m_backstabBonus = Mathf.Max(hit.m_backstabBonus, 1f);
         m_seman.OnDamaged(hit, attacker);
         if (m_baseAI != null) m_baseAI.OnDamaged(hit.GetTotalDamage(), attacker);

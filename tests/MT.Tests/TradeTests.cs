@@ -30,7 +30,7 @@ namespace MT.Tests
         {
             _f = fixture;
             _data = new Dictionary<string, string>(Me.m_customData);
-            Me.transform.position = Vector3.zero;
+            Me.transform.position = Ground;
             Me.GetInventory().RemoveAll();
         }
 
@@ -46,6 +46,11 @@ namespace MT.Tests
         }
 
         private static Player Me => Player.m_localPlayer;
+
+        /// <summary>Where the player stands; merchants are placed 2 m ahead of it.</summary>
+        private static Vector3 Ground => new Vector3(0f, ZoneSystem.instance.m_waterLevel + 2f, 0f);
+
+        private static Vector3 Ahead => Ground + Ahead;
 
         private static object Call(object target, string method, params object[] args) =>
             (target as Type ?? target.GetType()).GetMethod(method, Any).Invoke(target is Type ? null : target, args);
@@ -68,7 +73,7 @@ namespace MT.Tests
             return go;
         }
 
-        private GameObject Trader() => Spawn("Haldor", new Vector3(0f, 0f, 2f));
+        private GameObject Trader() => Spawn("Haldor", Ahead);
 
         private static void Give(string item, int amount) => Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(item), amount);
 
@@ -90,7 +95,7 @@ namespace MT.Tests
         private GameObject Stall(MerchantProfile profile)
         {
             var go = new GameObject("MerchantStall");
-            go.transform.position = new Vector3(0f, 0f, 2f);
+            go.transform.position = Ahead;
             go.AddComponent<ZNetView>();
             _spawned.Add(go);
             TradeApi.ConfigureMerchant(go, profile);
@@ -298,7 +303,7 @@ namespace MT.Tests
         [Fact]
         public void TheBankCounterDepositsWithdrawsLendsAndLogs()
         {
-            Spawn("MT_Banco", new Vector3(0f, 0f, 2f));
+            Spawn("MT_Banco", Ahead);
             Give("Coins", 200);
             Assert.Contains("screen: bank_title", _f.Run("interact MT_Banco", "screen"));
             _f.Run("type 150");
@@ -335,7 +340,7 @@ namespace MT.Tests
         [Fact]
         public void CreditsPayIntoTheAccountOnceAndAccessGatesCloseTheCounter()
         {
-            Spawn("MT_Banco", new Vector3(0f, 0f, 2f));
+            Spawn("MT_Banco", Ahead);
             Assert.True(BankApi.TryCreditPlayer(1001, "rent-7", 40));
             Assert.True(BankApi.TryCreditPlayer(1001, "rent-7", 40));
             Assert.Equal(40, BankApi.Balance(Me));
@@ -404,14 +409,14 @@ namespace MT.Tests
         public void CompanionsBuyAtTheNearestStoreWithinTheirRadius()
         {
             GameObject haldor = Trader();
-            Assert.True(TradeApi.TryNpcBuyNear(Vector3.zero, 15f, "FishingBait", 5, 35, out int bought, out int spent));
+            Assert.True(TradeApi.TryNpcBuyNear(Ground, 15f, "FishingBait", 5, 35, out int bought, out int spent));
             Assert.Equal((3, 30), (bought, spent));
             (int, int) done = (-1, -1);
-            Assert.True(TradeApi.TryNpcBuyNearAsync(Vector3.zero, 15f, "FishingBait", 2, 100, (b, s) => done = (b, s)));
+            Assert.True(TradeApi.TryNpcBuyNearAsync(Ground, 15f, "FishingBait", 2, 100, (b, s) => done = (b, s)));
             Assert.Equal((2, 20), done);
             Assert.Contains("npc:", Zdo(haldor).GetString("MT_Trade_NpcPurchaseLedger"));
             Assert.Equal(15, Stock(haldor)["FishingBait"]);
-            Assert.False(TradeApi.TryNpcBuyNear(new Vector3(50f, 0f, 0f), 15f, "FishingBait", 5, 100, out _, out _));
+            Assert.False(TradeApi.TryNpcBuyNear(Ground + new Vector3(50f, 0f, 0f), 15f, "FishingBait", 5, 100, out _, out _));
         }
     }
 }

@@ -159,8 +159,6 @@ public partial class ItemDrop
 {
     public partial class ItemData
     {
-        public Sprite GetIcon() => m_shared.m_icons.Length > 0 ? m_shared.m_icons[Mathf.Clamp(m_variant, 0, m_shared.m_icons.Length - 1)] : null;
-
         public partial class SharedData
         {
             public float m_blockPower;
