@@ -50,7 +50,7 @@ namespace MT.Tests
         /// <summary>Where the player stands; merchants are placed 2 m ahead of it.</summary>
         private static Vector3 Ground => new Vector3(0f, ZoneSystem.instance.m_waterLevel + 2f, 0f);
 
-        private static Vector3 Ahead => Ground + Ahead;
+        private static Vector3 Ahead => Ground + new Vector3(0f, 0f, 2f);
 
         private static object Call(object target, string method, params object[] args) =>
             (target as Type ?? target.GetType()).GetMethod(method, Any).Invoke(target is Type ? null : target, args);
@@ -82,8 +82,6 @@ namespace MT.Tests
         private static ZDO Zdo(GameObject go) => go.GetComponent<ZNetView>().GetZDO();
 
         private static string State(GameObject merchant) => Zdo(merchant).GetString("mt_trade_store_state_v1");
-
-        private static object Store(GameObject merchant) => merchant.GetComponent(TradeType("Runtime.MarketTraderStore"));
 
         private static object Window => Get(TradeType("Runtime.MarketTradeWindow"), "Instance");
 
@@ -135,7 +133,7 @@ namespace MT.Tests
             Call(Window, "SetMode", mode);
             var rows = ((IList)Get(Window, "CurrentEntries")).Cast<object>().ToList();
             int index = rows.FindIndex(r => (string)Get(r, "ItemId") == item);
-            Assert.True(index >= 0, item + " is not listed: " + Get(Window, "_stateText") + " open " + Get(Window, "IsOpen") + " " + string.Join(",", rows.Select(r => Get(r, "ItemId"))));
+            Assert.True(index >= 0, item + " is not listed");
             Window.GetType().GetField("_selected", Any).SetValue(Window, index);
             Window.GetType().GetField("_quantity", Any).SetValue(Window, quantity);
             return rows[index];
@@ -250,9 +248,9 @@ namespace MT.Tests
         [Fact]
         public void HaggleOutcomesFollowTrustAndAnOverdueLoanForbidsHaggling()
         {
-            Assert.Equal(HaggleOutcome.Rejected, Haggle(10, 12, 0f).Outcome);
-            Assert.Equal((HaggleOutcome.CounterOffer, 53), (Haggle(50, 58, 0f).Outcome, Haggle(50, 58, 0f).AgreedPrice));
-            Assert.Equal((HaggleOutcome.Accepted, 58), (Haggle(50, 58, 1f).Outcome, Haggle(50, 58, 1f).AgreedPrice));
+            Assert.Equal((HaggleOutcome.Rejected, 10), Haggle(10, 12, 0f));
+            Assert.Equal((HaggleOutcome.CounterOffer, 53), Haggle(50, 58, 0f));
+            Assert.Equal((HaggleOutcome.Accepted, 58), Haggle(50, 58, 1f));
             Trader();
             Give("SilverNecklace", 1);
             Me.m_customData[Key("MT.Trade.v2.Bank")] = "MTBK1|0|-1|100|10|0|0";
@@ -267,14 +265,10 @@ namespace MT.Tests
             finally { NetTime(ZNet.instance) = now; }
         }
 
-        private static dynamic Haggle(int offer, int ask, float trust) =>
-            new Evaluation(Call(TradeType("Market.MarketHagglingRules"), "Evaluate", offer, ask, trust, 0, 0f));
-
-        private sealed class Evaluation
+        private static (HaggleOutcome, int) Haggle(int offer, int ask, float trust)
         {
-            public readonly HaggleOutcome Outcome;
-            public readonly int AgreedPrice;
-            public Evaluation(object e) { Outcome = (HaggleOutcome)Get(e, "Outcome"); AgreedPrice = (int)Get(e, "AgreedPrice"); }
+            object e = Call(TradeType("Market.MarketHagglingRules"), "Evaluate", offer, ask, trust, 0, 0f);
+            return ((HaggleOutcome)Get(e, "Outcome"), (int)Get(e, "AgreedPrice"));
         }
 
         [Fact]
