@@ -29,6 +29,7 @@ namespace Host
             gui.AddComponent<Console>();
             gui.AddComponent<Minimap>();
             VanillaPrefabs.Register(ZNetScene.instance, ObjectDB.instance);
+            VanillaPrefabs.RegisterTrade(ZNetScene.instance, ObjectDB.instance);
             VanillaPrefabs.AddPieceParts(ZNetScene.instance);
             SceneManager.LoadScene("main");
             Jotunn.Main.OnWorldStart();
