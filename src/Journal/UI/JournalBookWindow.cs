@@ -483,7 +483,7 @@ namespace PRIRONOR.Journal.UI
 				// Key clicks must reach the focused field, including Backspace,
 				// rather than becoming Journal page scrolling.
 				_pageScroll.HandleInput(pageArea, _pageContentHeight, s,
-					allowKeyboardControl: !JournalSettingsPage.HasSearchFocus);
+					keyboard: !JournalSettingsPage.HasSearchFocus);
 				GUI.BeginGroup(pageArea);
 				try
 				{

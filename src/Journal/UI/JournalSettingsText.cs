@@ -35,7 +35,7 @@ namespace PRIRONOR.Journal.UI
             Dictionary<string, string> table;
             if (Languages.TryGetValue(language, out table)) return table;
             table = new Dictionary<string, string>(StringComparer.Ordinal);
-            using (Stream stream = ModuleResources.Open(typeof(JournalSettingsText).Assembly, "MT.Journal.SettingsText." + language + ".json"))
+            using (Stream stream = ModuleResources.Open(typeof(JournalSettingsText).Assembly, "SettingsText/" + language + ".json"))
             if (stream != null)
             using (StreamReader reader = new StreamReader(stream, Encoding.UTF8))
                 foreach (Match pair in Pair.Matches(reader.ReadToEnd()))

@@ -7,6 +7,7 @@ namespace PRIRONOR.Foundation.Public.Actions
         Channeled,
         Sustained,
         Posture,
-        PreparedAttack
+        PreparedAttack,
+        Item
     }
 }
