@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine's immediate-mode GUI (UnityEngine.IMGUIModule): nothing is rendered; drawn text is
-// recorded for the host's `screen`, and the host's `click`/`type` answer buttons and text fields by label.
+// recorded with its place for the host's `screen`; the host's `click`/`type` answer buttons and text fields by label, and a
+// click also presses the mouse where that text was drawn (each frame: key, mouse, then Repaint passes; groups clip).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -133,9 +134,9 @@ namespace UnityEngine
             return Mathf.Ceil((s.x - padding.horizontal) / Mathf.Max(1f, width - padding.horizontal)) * lineHeight + padding.vertical;
         }
         public void CalcMinMaxWidth(GUIContent content, out float minWidth, out float maxWidth) { minWidth = maxWidth = CalcSize(content).x; }
-        public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) => GUI.Record(content?.text);
+        public void Draw(Rect position, GUIContent content, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) => GUI.Record(content?.text, position);
         public void Draw(Rect position, bool isHover, bool isActive, bool on, bool hasKeyboardFocus) { }
-        public void Draw(Rect position, GUIContent content, int controlID) => GUI.Record(content?.text);
+        public void Draw(Rect position, GUIContent content, int controlID) => GUI.Record(content?.text, position);
         internal static string Plain(string s) => System.Text.RegularExpressions.Regex.Replace(s ?? "", "<[^>]+>", "");
     }
 
@@ -171,6 +172,10 @@ namespace UnityEngine
         private static string s_nextControl, s_focused;
         private static bool s_textFieldSeen;
         private static readonly Stack<Vector2> s_groups = new Stack<Vector2>();
+        private static List<Rect> s_frameRects = new List<Rect>(), s_lastRects = new List<Rect>();
+        private static readonly Queue<Event> s_passes = new Queue<Event>();
+        private static string s_pointed;
+        private static readonly Stack<Rect> s_clips = new Stack<Rect>();
         public static GUISkin skin { get; set; } = ScriptableObject.CreateInstance<GUISkin>();
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
@@ -187,17 +192,57 @@ namespace UnityEngine
         public static void QueueTyping(string text) => s_typed = text;
         /// <summary>Host: the text drawn in the last frame.</summary>
         public static IReadOnlyList<string> LastFrameText => s_last;
-        internal static void Record(string text) { if (!string.IsNullOrEmpty(text)) s_frame.Add(GUIStyle.Plain(text)); }
+        internal static void Record(string text) => Record(text, new Rect(-1f, -1f, 0f, 0f));
+        /// <summary>Text and its screen rect, kept from the Repaint pass only (each frame has one).</summary>
+        internal static void Record(string text, Rect r)
+        {
+            if (string.IsNullOrEmpty(text) || Event.current.type != EventType.Repaint) return;
+            Vector2 origin = Vector2.zero;
+            foreach (Vector2 g in s_groups) origin += g;
+            var screen = new Rect(r.x + origin.x, r.y + origin.y, r.width, r.height);
+            // Text wholly outside the enclosing groups is clipped away, as the engine does.
+            if (r.width > 0f && s_clips.Count > 0 && !s_clips.Peek().Overlaps(screen)) return;
+            s_frame.Add(GUIStyle.Plain(text));
+            s_frameRects.Add(screen);
+        }
+        /// <summary>A frame's OnGUI passes: one KeyDown per key pressed, a MouseDown/MouseUp at the text that a queued
+        /// click names (drawn in the last frame), then Repaint, as the engine sends them.</summary>
         internal static void BeginFrame()
         {
-            s_frame = new List<string>(); s_textFieldSeen = false;
-            KeyCode down = KeyCode.None;
-            foreach (KeyCode k in new[] { KeyCode.Escape, KeyCode.Return, KeyCode.KeypadEnter, KeyCode.Tab, KeyCode.Backspace })
-                if (Input.GetKeyDown(k)) { down = k; break; }
-            Event.current = down != KeyCode.None ? new Event { type = EventType.KeyDown, keyCode = down } : new Event { type = EventType.Repaint, mousePosition = Input.mousePosition };
+            s_frame = new List<string>(); s_frameRects = new List<Rect>(); s_textFieldSeen = false; s_passes.Clear(); s_pointed = null;
+            foreach (KeyCode k in Enum.GetValues(typeof(KeyCode)))
+                if (k != KeyCode.None && k < KeyCode.Mouse0 && Input.GetKeyDown(k)) s_passes.Enqueue(new Event { type = EventType.KeyDown, keyCode = k });
+            foreach (string click in s_clicks)
+                if (Pointed(click, out Vector2 point))
+                {
+                    s_passes.Enqueue(new Event { type = EventType.MouseDown, button = 0, clickCount = 1, mousePosition = point });
+                    s_passes.Enqueue(new Event { type = EventType.MouseUp, button = 0, clickCount = 1, mousePosition = point });
+                    s_pointed = click;
+                    break;
+                }
+            s_passes.Enqueue(new Event { type = EventType.Repaint, mousePosition = Input.mousePosition });
+            Event.current = s_passes.Dequeue();
         }
-        internal static void BeginBehaviour() { color = Color.white; backgroundColor = Color.white; contentColor = Color.white; enabled = true; matrix = Matrix4x4.identity; s_groups.Clear(); }
-        internal static void EndFrame() { s_last = s_frame; s_clicks.Clear(); if (s_typed != null && s_textFieldSeen) s_typed = null; }
+        /// <summary>Moves to the frame's next OnGUI pass; false after Repaint. A click taken by the mouse passes is spent.</summary>
+        internal static bool NextPass()
+        {
+            if (s_passes.Count == 0) return false;
+            if (s_passes.Count == 1 && s_pointed != null) { s_clicks.Remove(s_pointed); s_pointed = null; }
+            Event.current = s_passes.Dequeue();
+            return true;
+        }
+        private static bool Pointed(string text, out Vector2 point)
+        {
+            int found = -1;
+            for (int i = 0; i < s_last.Count && found < 0; i++)
+                if (string.Equals(s_last[i], text, StringComparison.OrdinalIgnoreCase) && s_lastRects[i].width > 0f) found = i;
+            for (int i = 0; i < s_last.Count && found < 0; i++)
+                if (s_last[i].IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0 && s_lastRects[i].width > 0f) found = i;
+            point = found >= 0 ? s_lastRects[found].center : default;
+            return found >= 0;
+        }
+        internal static void BeginBehaviour() { foreach (Vector2 g in s_groups) Event.current.mousePosition += g; color = Color.white; backgroundColor = Color.white; contentColor = Color.white; enabled = true; matrix = Matrix4x4.identity; s_groups.Clear(); s_clips.Clear(); }
+        internal static void EndFrame() { s_last = s_frame; s_lastRects = s_frameRects; s_clicks.Clear(); if (s_typed != null && s_textFieldSeen) s_typed = null; }
         internal static bool Clicked(string label)
         {
             if (!enabled || string.IsNullOrEmpty(label)) return false;
@@ -216,27 +261,27 @@ namespace UnityEngine
             return text ?? "";
         }
 
-        public static void Label(Rect r, string text) => Record(text);
-        public static void Label(Rect r, string text, GUIStyle style) => Record(text);
-        public static void Label(Rect r, GUIContent content) => Record(content?.text);
-        public static void Label(Rect r, GUIContent content, GUIStyle style) => Record(content?.text);
+        public static void Label(Rect r, string text) => Record(text, r);
+        public static void Label(Rect r, string text, GUIStyle style) => Record(text, r);
+        public static void Label(Rect r, GUIContent content) => Record(content?.text, r);
+        public static void Label(Rect r, GUIContent content, GUIStyle style) => Record(content?.text, r);
         public static void Label(Rect r, Texture image) { }
         public static void Label(Rect r, Texture image, GUIStyle style) { }
-        public static void Box(Rect r, string text) => Record(text);
-        public static void Box(Rect r, string text, GUIStyle style) => Record(text);
-        public static void Box(Rect r, GUIContent content) => Record(content?.text);
-        public static void Box(Rect r, GUIContent content, GUIStyle style) => Record(content?.text);
+        public static void Box(Rect r, string text) => Record(text, r);
+        public static void Box(Rect r, string text, GUIStyle style) => Record(text, r);
+        public static void Box(Rect r, GUIContent content) => Record(content?.text, r);
+        public static void Box(Rect r, GUIContent content, GUIStyle style) => Record(content?.text, r);
         public static void Box(Rect r, Texture image) { }
         public static void Box(Rect r, Texture image, GUIStyle style) { }
-        public static bool Button(Rect r, string text) { Record(text); return Clicked(text); }
-        public static bool Button(Rect r, string text, GUIStyle style) { Record(text); return Clicked(text); }
-        public static bool Button(Rect r, GUIContent content) { Record(content?.text); return Clicked(content?.text ?? content?.tooltip); }
-        public static bool Button(Rect r, GUIContent content, GUIStyle style) { Record(content?.text); return Clicked(string.IsNullOrEmpty(content?.text) ? content?.tooltip : content.text); }
+        public static bool Button(Rect r, string text) { Record(text, r); return Clicked(text); }
+        public static bool Button(Rect r, string text, GUIStyle style) { Record(text, r); return Clicked(text); }
+        public static bool Button(Rect r, GUIContent content) { Record(content?.text, r); return Clicked(content?.text ?? content?.tooltip); }
+        public static bool Button(Rect r, GUIContent content, GUIStyle style) { Record(content?.text, r); return Clicked(string.IsNullOrEmpty(content?.text) ? content?.tooltip : content.text); }
         public static bool Button(Rect r, Texture image) => false;
         public static bool Button(Rect r, Texture image, GUIStyle style) => false;
         public static bool RepeatButton(Rect r, string text) => Button(r, text);
         public static bool RepeatButton(Rect r, string text, GUIStyle style) => Button(r, text);
-        public static bool Toggle(Rect r, bool value, string text) { Record(text); return Clicked(text) ? !value : value; }
+        public static bool Toggle(Rect r, bool value, string text) { Record(text, r); return Clicked(text) ? !value : value; }
         public static bool Toggle(Rect r, bool value, string text, GUIStyle style) => Toggle(r, value, text);
         public static bool Toggle(Rect r, bool value, GUIContent content) => Toggle(r, value, content?.text);
         public static bool Toggle(Rect r, bool value, GUIContent content, GUIStyle style) => Toggle(r, value, content?.text);
@@ -278,11 +323,20 @@ namespace UnityEngine
         public static void BringWindowToFront(int id) { }
         public static void FocusWindow(int id) { }
         public static void UnfocusWindow() { }
-        public static void BeginGroup(Rect r) { s_groups.Push(r.position); }
+        public static void BeginGroup(Rect r)
+        {
+            Vector2 origin = Vector2.zero;
+            foreach (Vector2 g in s_groups) origin += g;
+            var clip = new Rect(r.x + origin.x, r.y + origin.y, r.width, r.height);
+            if (s_clips.Count > 0) { Rect outer = s_clips.Peek(); clip = Rect.MinMaxRect(Mathf.Max(clip.xMin, outer.xMin), Mathf.Max(clip.yMin, outer.yMin), Mathf.Min(clip.xMax, outer.xMax), Mathf.Min(clip.yMax, outer.yMax)); }
+            s_clips.Push(clip);
+            s_groups.Push(r.position);
+            Event.current.mousePosition -= r.position;
+        }
         public static void BeginGroup(Rect r, GUIStyle style) => BeginGroup(r);
         public static void BeginGroup(Rect r, string text, GUIStyle style) { Record(text); BeginGroup(r); }
         public static void BeginGroup(Rect r, GUIContent content, GUIStyle style) { Record(content?.text); BeginGroup(r); }
-        public static void EndGroup() { if (s_groups.Count > 0) s_groups.Pop(); }
+        public static void EndGroup() { if (s_groups.Count > 0) Event.current.mousePosition += s_groups.Pop(); if (s_clips.Count > 0) s_clips.Pop(); }
         public static void BeginClip(Rect r) { }
         public static void EndClip() { }
         public static Vector2 BeginScrollView(Rect position, Vector2 scroll, Rect view) => scroll;

@@ -215,7 +215,8 @@ namespace UnityEngine
             RunInvokes();
             Call("LateUpdate");
             GUI.BeginFrame();
-            foreach (var mb in Active()) if (!mb.m_destroyed && mb.m_enabled) { GUI.BeginBehaviour(); Invoke(mb, "OnGUI", null); }
+            do foreach (var mb in Active()) if (!mb.m_destroyed && mb.m_enabled) { GUI.BeginBehaviour(); Invoke(mb, "OnGUI", null); }
+            while (GUI.NextPass());
             GUI.EndFrame();
             RunCoroutines("end");
             foreach (var d in s_destroy.ToArray()) if (d.at <= Time.time) { s_destroy.Remove(d); if (!d.obj.m_destroyed) DestroyNow(d.obj); }

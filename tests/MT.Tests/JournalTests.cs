@@ -94,17 +94,24 @@ namespace MT.Tests
             {
                 Assert.Contains("screen: Sword techniques", Screen("key F8"));
                 Assert.Equal("sword_techniques", Book.ActivePageId);
-                Pages().RequestOpenPage("first_steps");
-                Assert.Contains("screen: journal guide open packs", Screen());
+                string guide = Screen("click journal nav guide");
+                Assert.Contains("screen: journal guide equipment title", guide);
+                Screen("click journal guide open packs");
+                Assert.Equal("packs", Book.ActivePageId);
             }
         }
 
         [Fact]
-        public void A_page_shows_its_number_and_one_whose_provider_left_falls_back_to_packs()
+        public void Tabs_and_page_keys_move_around_the_book_and_a_page_whose_provider_left_falls_back_to_packs()
         {
-            IJournalPageRegistration registration = Pages().Register(new Page());
-            Pages().RequestOpenPage("tests_page");
-            Assert.Contains("screen: — 3 · tests page title —", Screen());
+            var page = new Page { Render = c => { for (int i = 0; i < 60; i++) c.DrawParagraph("line " + i); } };
+            IJournalPageRegistration registration = Pages().Register(page);
+            Screen("key J");
+            string shown = Screen("click tests page title");
+            Assert.Equal("tests_page", Book.ActivePageId);
+            Assert.Contains("screen: line 0", shown);
+            Assert.DoesNotContain("screen: line 0", Screen("key PageDown"));
+            Assert.Contains("screen: line 0", Screen("key Home"));
 
             registration.Dispose();
             Assert.Contains("— 1 · journal page packs —", Screen());
@@ -148,10 +155,20 @@ namespace MT.Tests
                 IActionPackCoordinator packs = actions.Packs;
                 string shown = Screen("key P");
                 Assert.Contains("screen: • tests blade name", shown);
-                Assert.Contains("screen: tests cut name", shown);
                 Assert.Contains("screen: tests thrust name", shown);
-                Assert.Contains("screen: 1*", shown);
+                Screen("click +");
+                Assert.Equal(2, packs.GetPackCount("tests_blade"));
+                Assert.Equal(1, packs.GetActivePackIndex("tests_blade"));
+                Screen("click −");
                 Assert.Equal(1, packs.GetPackCount("tests_blade"));
+
+                shown = Screen("click tests thrust name");
+                Assert.Contains("Needs a second rank", shown);
+                shown = Screen("click tests cut name");
+                Assert.Contains("screen: Cooldown 4 s", shown);
+                shown = Screen("click Swing");
+                Assert.Equal(1, blade.Cycles);
+                Assert.Contains("screen: Lunge", shown);
             }
         }
 
@@ -166,7 +183,12 @@ namespace MT.Tests
                 string shown = Screen();
                 Assert.Contains("screen: Written by another plugin", shown);
                 Assert.Contains("screen: Ser Tester  ·  journal rank label III", shown);
-                Assert.Contains("screen: Storm Cut", shown);
+                shown = Screen("click Storm Cut");
+                Assert.Contains("screen: A cut that calls the wind.", shown);
+                Assert.DoesNotContain("calls the wind", Screen("key Escape"));
+                Assert.True(Book.IsOpen);
+                Screen("key Escape");
+                Assert.False(Book.IsOpen);
             }
         }
 
@@ -198,12 +220,14 @@ namespace MT.Tests
                 Pages().RequestOpenPage("tests_page");
                 string shown = Screen();
                 Assert.Contains("screen: 1 points", shown);
-                Assert.Contains("screen: Keen Edge", shown);
-                Assert.Contains("screen: journal talent learn", shown);
-                talents.Learned.Add("edge");
-                shown = Screen();
+                shown = Screen("click talent learn");
+                Assert.Equal(new[] { "edge" }, talents.Learned);
                 Assert.Contains("screen: 0 points", shown);
-                Assert.Contains("screen: journal talent chosen", shown);
+                shown = Screen("click talent reset");
+                Assert.Equal(0, talents.Resets);
+                shown = Screen("click talent reset accept");
+                Assert.Equal(1, talents.Resets);
+                Assert.Empty(talents.Learned);
             }
         }
 
@@ -241,8 +265,7 @@ namespace MT.Tests
                 _fixture.Run("wait 1.2");
                 Chronicle().Record(Me, "tests.leaf." + Guid.NewGuid().ToString("N"), "tests_met", "Bjorn");
                 Screen("key F8");
-                Book.Open("chronicle");
-                string shown = Screen();
+                string shown = Screen("click open chronicle");
                 Assert.Equal("chronicle", Book.ActivePageId);
                 Assert.Contains("screen: Met Bjorn by the river.", shown);
                 Assert.Contains("screen: In journal biome meadows", shown);
@@ -258,14 +281,19 @@ namespace MT.Tests
         {
             ConfigFile config = Chainloader.PluginInfos["elriren.mt.foundation"].Instance.Config;
             var distance = (ConfigEntry<float>)config[new ConfigDefinition("Performance", "NameplateDistance")];
-            Pages().RequestOpenPage("settings");
+            Screen("key F8");
+            Screen("click open settings");
             Assert.Equal("settings", Book.ActivePageId);
             string shown = Screen("type nameplate");
             Assert.Contains("screen: 1 settings, 0 changed", shown);
             Assert.Contains("screen: Nameplate Distance", shown);
-            distance.Value = 12f;
-            Assert.Contains("screen: 1 settings, 1 changed", Screen());
-            distance.Value = 10f;
+
+            Screen("click +");
+            Assert.Equal(11f, distance.Value);
+            Assert.Contains("screen: 1 settings, 1 changed", Screen("click MT Foundation", "click settings reset"));
+            Assert.Equal(11f, distance.Value);
+            Screen("click reset accept");
+            Assert.Equal(10f, distance.Value);
         }
     }
 }
