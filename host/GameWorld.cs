@@ -28,11 +28,13 @@ namespace Host
             gui.AddComponent<Menu>();
             gui.AddComponent<Console>();
             VanillaPrefabs.Register(ZNetScene.instance, ObjectDB.instance);
+            VanillaPrefabs.RegisterEyes(ZNetScene.instance, ObjectDB.instance);
             SceneManager.LoadScene("main");
             Jotunn.Main.OnWorldStart();
 
             var camera = new GameObject("Main Camera").AddComponent<Camera>();
             Camera.main = camera;
+            camera.gameObject.AddComponent<GameCamera>();
             GameObject body = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), Vector3.zero, Quaternion.identity);
             Player player = body.GetComponent<Player>();
             Player.m_localPlayer = player;

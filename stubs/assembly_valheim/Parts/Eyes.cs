@@ -1,0 +1,178 @@
+// Stand-in for the game's members that the Eyes part calls (status icon text, item durability and set data, equipped items, eitr, messages, the game camera, menus that block input, tamed and targeted creatures, damage modifiers, pickables) and the prefabs its jobs use: plain.
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class StatusEffect
+{
+    /// <summary>Text shown on the status icon; none by default.</summary>
+    public virtual string GetIconText() => "";
+}
+
+public partial class ItemDrop
+{
+    public partial class ItemData
+    {
+        public partial class SharedData
+        {
+            public StatusEffect m_setStatusEffect;
+            public string m_setName = "";
+            public int m_setSize;
+            public float m_durabilityPerLevel;
+            public bool m_canBeReparied;
+            public bool m_destroyBroken;
+            public float m_durabilityDrain;
+        }
+    }
+}
+
+public partial class Inventory
+{
+    public List<ItemDrop.ItemData> GetEquippedItems() => m_inventory.FindAll(item => item.m_equipped);
+}
+
+public partial class MessageHud : MonoBehaviour
+{
+    public enum MessageType { TopLeft = 1, Center = 2 }
+}
+
+public partial class Player
+{
+    private float m_eitr;
+
+    public float GetEitr() => m_eitr;
+    public void UseEitr(float v) => m_eitr = Mathf.Max(0f, m_eitr - v);
+    // The stand-in player has no bow draw.
+    public bool IsDrawingBow() => false;
+    public float GetAttackDrawPercentage() => 0f;
+
+    /// <summary>A message shown to the local player: printed.</summary>
+    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    {
+        if (this == m_localPlayer) Debug.Log("[Message " + type + "] " + Localization.instance.Localize(msg));
+    }
+}
+
+public partial class Character
+{
+    public HitData.DamageModifiers m_damageModifiers;
+
+    /// <summary>Tamed state, kept in the creature's ZDO.</summary>
+    public bool IsTamed() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool("tamed", false);
+}
+
+public partial class HitData
+{
+    public partial struct DamageModifiers
+    {
+        public DamageModifier m_blunt;
+        public DamageModifier m_slash;
+        public DamageModifier m_pierce;
+        public DamageModifier m_fire;
+        public DamageModifier m_frost;
+        public DamageModifier m_lightning;
+        public DamageModifier m_poison;
+        public DamageModifier m_spirit;
+    }
+}
+
+public partial class BaseAI
+{
+    /// <summary>The creature this AI hunts; only a monster AI hunts.</summary>
+    public Character GetTargetCreature() => this is MonsterAI monster ? monster.GetTargetCreature() : null;
+}
+
+public partial class Pickable
+{
+    public string GetHoverName()
+    {
+        ItemDrop drop = m_itemPrefab != null ? m_itemPrefab.GetComponent<ItemDrop>() : null;
+        return Localization.instance.Localize(drop != null ? drop.m_itemData.m_shared.m_name : Utils.GetPrefabName(gameObject));
+    }
+}
+
+public partial class Chat
+{
+    private bool m_hasFocus;
+
+    public bool HasFocus() => m_hasFocus;
+}
+
+public partial class InventoryGui : MonoBehaviour
+{
+    public static InventoryGui instance;
+    private bool m_visible;
+
+    public static bool IsVisible() => instance != null && instance.m_visible;
+}
+
+public partial class Minimap : MonoBehaviour
+{
+    public static Minimap instance;
+    private bool m_largeMapOpen;
+
+    public static bool IsOpen() => instance != null && instance.m_largeMapOpen;
+}
+
+public partial class TextInput : MonoBehaviour
+{
+    public static TextInput instance;
+    private bool m_visible;
+
+    public static bool IsVisible() => instance != null && instance.m_visible;
+}
+
+public partial class GameCamera : MonoBehaviour
+{
+    public static GameCamera instance;
+
+    private void Awake() => instance = this;
+    private void OnDestroy() { if (instance == this) instance = null; }
+}
+
+public static partial class VanillaPrefabs
+{
+    private static readonly ItemRow[] EyesItems =
+    {
+        new ItemRow("GreydwarfEye", ItemDrop.ItemData.ItemType.Material, 50),
+        new ItemRow("LeatherScraps", ItemDrop.ItemData.ItemType.Material, 50),
+        new ItemRow("Iron", ItemDrop.ItemData.ItemType.Material, 30),
+        new ItemRow("TrollHide", ItemDrop.ItemData.ItemType.Material, 50),
+        new ItemRow("Silver", ItemDrop.ItemData.ItemType.Material, 30),
+        new ItemRow("Crystal", ItemDrop.ItemData.ItemType.Material, 50),
+        new ItemRow("TrophyHatchling", ItemDrop.ItemData.ItemType.Trophy, 20),
+        new ItemRow("Ruby", ItemDrop.ItemData.ItemType.Material, 30),
+    };
+
+    /// <summary>The prefabs of the Eyes jobs: the eyes' materials, the workbench and forge, and a Greydwarf, a monster
+    /// that swings at what it hunts (its swing sets an animation trigger). Call after Register, before world start.</summary>
+    public static void RegisterEyes(ZNetScene scene, ObjectDB db)
+    {
+        var root = new GameObject("_VanillaPrefabs_Eyes");
+        root.SetActive(false);
+        foreach (ItemRow row in EyesItems)
+        {
+            if (scene.GetPrefab(row.Name) != null) continue;
+            GameObject item = ItemPrefab(row, root.transform);
+            scene.m_prefabs.Add(item);
+            db.m_items.Add(item);
+        }
+        foreach (string name in new[] { "piece_workbench", "forge" })
+        {
+            if (scene.GetPrefab(name) != null) continue;
+            GameObject station = PiecePrefab(name, root.transform);
+            station.AddComponent<CraftingStation>().m_name = "$piece_" + name.Replace("piece_", "");
+            scene.m_prefabs.Add(station);
+        }
+        if (scene.GetPrefab("Greydwarf") == null)
+        {
+            GameObject greydwarf = CreaturePrefab("Greydwarf", Character.Faction.ForestMonsters, 40f, true, root.transform);
+            greydwarf.AddComponent<ZSyncAnimation>();
+            var claws = new ItemDrop.ItemData();
+            claws.m_shared.m_name = "Greydwarf_attack";
+            claws.m_shared.m_damages.m_slash = 5f;
+            claws.m_shared.m_attack.m_attackAnimation = "attack";
+            greydwarf.GetComponent<Humanoid>().m_unarmedWeapon = claws;
+            scene.m_prefabs.Add(greydwarf);
+        }
+    }
+}
