@@ -27,6 +27,7 @@ namespace Host
             gui.AddComponent<DamageText>();
             gui.AddComponent<Menu>();
             gui.AddComponent<Console>();
+            gui.AddComponent<Minimap>();
             VanillaPrefabs.Register(ZNetScene.instance, ObjectDB.instance);
             VanillaPrefabs.RegisterEyes(ZNetScene.instance, ObjectDB.instance);
             SceneManager.LoadScene("main");

@@ -24,6 +24,7 @@ namespace MT.Tests
         private ItemDrop.ItemData Wear(string prefab)
         {
             if (!Terminal.m_cheat) _host.Run("devcommands");
+            if (Minimap.IsOpen()) _host.Run("key M"); // an open map keeps the eyes' keys from the game
             _host.Run("spawn " + prefab, "interact " + prefab);
             string name = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
             ItemDrop.ItemData item = Me.GetInventory().GetAllItems().Last(i => i.m_shared.m_name == name);
@@ -34,6 +35,7 @@ namespace MT.Tests
 
         private Character Spawn(string prefab, float ahead)
         {
+            Me.transform.position = Vector3.zero; // the camera stays 3 m behind the start
             _host.Run("spawn " + prefab);
             Character creature = Character.GetAllCharacters().Last(c => c.name.StartsWith(prefab));
             creature.transform.position = Me.transform.position + Vector3.forward * ahead + Vector3.up;

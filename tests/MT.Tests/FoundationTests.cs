@@ -4,6 +4,7 @@ using PRIRONOR.Foundation.Public.Actions;
 using PRIRONOR.Foundation.Kernel;
 using PRIRONOR.Foundation.Public.Combat;
 using PRIRONOR.Foundation.Public.Focus;
+using PRIRONOR.Foundation.Public.Movement;
 using PRIRONOR.Foundation.Public.Npc;
 using PRIRONOR.Foundation.Public.Presentation;
 using UnityEngine;
@@ -157,6 +158,66 @@ namespace MT.Tests
         {
             RankUpNotice.Show("", "Iron Rank", "Tester");
             Assert.Contains("screen: Iron Rank", _host.Run("wait 0.5", "screen"));
+        }
+    
+        private sealed class Dash : IMovementOperation
+        {
+            public int Steps; public int Length; public MovementStopReason? Stopped;
+            public bool Step(float deltaTime) => ++Steps < Length;
+            public void Stop(MovementStopReason reason) => Stopped = reason;
+        }
+
+        [Fact]
+        public void MovementRunsOneOperationAtATimeUntilItEnds()
+        {
+            Assert.True(MTFoundationPlugin.TryGetMovement(out IMovementService movement));
+            var first = new Dash { Length = 1000 };
+            var second = new Dash { Length = 5 };
+            Assert.True(movement.TryStart(new MovementRequest(first, 5), out IMovementToken one));
+            Assert.False(movement.TryStart(new MovementRequest(new Dash(), 0), out _));
+            Assert.True(movement.TryStart(new MovementRequest(second, 5), out IMovementToken two));
+            Assert.Equal(MovementStopReason.Replaced, first.Stopped);
+            _host.Host.Wait(0.5f);
+            Assert.Equal(5, second.Steps);
+            Assert.False(two.IsActive);
+            Assert.False(movement.HasActiveMovement);
+        }
+    
+        private static GameObject HumanPrefab(string name)
+        {
+            Assert.True(MTFoundationPlugin.TryGetNpcHumanoidVisuals(out INpcHumanoidVisualService visuals));
+            GameObject prefab = Jotunn.Managers.PrefabManager.Instance.CreateClonedPrefab(name, "Skeleton");
+            Assert.True(visuals.ApplyHumanBody(prefab));
+            return prefab;
+        }
+
+        [Fact]
+        public void HumanBodyTakesThePlayersVisualAndAnAppearance()
+        {
+            GameObject prefab = HumanPrefab("MT_TestHumanBody");
+            Assert.NotNull(prefab.transform.Find("Visual/body"));
+            Assert.True(prefab.GetComponent<VisEquipment>().m_isPlayer);
+            GameObject npc = Object.Instantiate(prefab, Vector3.left * 4f, Quaternion.identity);
+            _host.Host.Frames(2);
+            Assert.True(npc.GetComponent<ZNetView>().GetZDO().GetBool("mt_apariencia"));
+            ZNetScene.instance.Destroy(npc);
+        }
+
+        [Fact]
+        public void AHumanNpcLeavesAMarkedCorpse()
+        {
+            GameObject npc = Object.Instantiate(HumanPrefab("MT_TestHumanCorpse"), Vector3.left * 6f, Quaternion.identity);
+            Ragdoll remains = null;
+            System.Action<Humanoid, Ragdoll> created = (body, ragdoll) => remains = ragdoll;
+            NpcRemains.Created += created;
+            var hit = new HitData { m_point = npc.transform.position };
+            hit.m_damage.m_blunt = 10000f;
+            npc.GetComponent<Character>().Damage(hit);
+            _host.Host.Frames(2);
+            NpcRemains.Created -= created;
+            Assert.NotNull(remains);
+            Assert.True(remains.GetComponent<ZNetView>().GetZDO().GetBool("mt_npc_corpse"));
+            Assert.Equal(600f, remains.m_ttl);
         }
     }
 }

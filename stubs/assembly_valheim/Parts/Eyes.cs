@@ -1,4 +1,4 @@
-// Stand-in for the game's members that the Eyes part calls (status icon text, item durability and set data, equipped items, eitr, messages, the game camera, menus that block input, tamed and targeted creatures, damage modifiers, pickables) and the prefabs its jobs use: plain.
+// Stand-in for the game's members that the Eyes part calls (status icon text, item durability and set data, equipped items, eitr, bow draw, targeted creatures, damage modifiers, pickables) and the prefabs its jobs use: plain.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -30,11 +30,6 @@ public partial class Inventory
     public List<ItemDrop.ItemData> GetEquippedItems() => m_inventory.FindAll(item => item.m_equipped);
 }
 
-public partial class MessageHud : MonoBehaviour
-{
-    public enum MessageType { TopLeft = 1, Center = 2 }
-}
-
 public partial class Player
 {
     private float m_eitr;
@@ -44,20 +39,11 @@ public partial class Player
     // The stand-in player has no bow draw.
     public bool IsDrawingBow() => false;
     public float GetAttackDrawPercentage() => 0f;
-
-    /// <summary>A message shown to the local player: printed.</summary>
-    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
-    {
-        if (this == m_localPlayer) Debug.Log("[Message " + type + "] " + Localization.instance.Localize(msg));
-    }
 }
 
 public partial class Character
 {
     public HitData.DamageModifiers m_damageModifiers;
-
-    /// <summary>Tamed state, kept in the creature's ZDO.</summary>
-    public bool IsTamed() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetBool("tamed", false);
 }
 
 public partial class HitData
@@ -88,45 +74,6 @@ public partial class Pickable
         ItemDrop drop = m_itemPrefab != null ? m_itemPrefab.GetComponent<ItemDrop>() : null;
         return Localization.instance.Localize(drop != null ? drop.m_itemData.m_shared.m_name : Utils.GetPrefabName(gameObject));
     }
-}
-
-public partial class Chat
-{
-    private bool m_hasFocus;
-
-    public bool HasFocus() => m_hasFocus;
-}
-
-public partial class InventoryGui : MonoBehaviour
-{
-    public static InventoryGui instance;
-    private bool m_visible;
-
-    public static bool IsVisible() => instance != null && instance.m_visible;
-}
-
-public partial class Minimap : MonoBehaviour
-{
-    public static Minimap instance;
-    private bool m_largeMapOpen;
-
-    public static bool IsOpen() => instance != null && instance.m_largeMapOpen;
-}
-
-public partial class TextInput : MonoBehaviour
-{
-    public static TextInput instance;
-    private bool m_visible;
-
-    public static bool IsVisible() => instance != null && instance.m_visible;
-}
-
-public partial class GameCamera : MonoBehaviour
-{
-    public static GameCamera instance;
-
-    private void Awake() => instance = this;
-    private void OnDestroy() { if (instance == this) instance = null; }
 }
 
 public static partial class VanillaPrefabs
