@@ -1,5 +1,4 @@
-// Stand-in for the game's members that the Eyes part calls (status icon text, item durability and set data, equipped items, eitr, bow draw, targeted creatures, damage modifiers, pickables) and the prefabs its jobs use: plain.
-using System.Collections.Generic;
+// Stand-in for the game's members that the Eyes part calls (status icon text, item durability and set data, eitr use, bow draw, targeted creatures, damage modifiers, pickables) and the prefabs its jobs use: plain.
 using UnityEngine;
 
 public partial class StatusEffect
@@ -25,16 +24,8 @@ public partial class ItemDrop
     }
 }
 
-public partial class Inventory
-{
-    public List<ItemDrop.ItemData> GetEquippedItems() => m_inventory.FindAll(item => item.m_equipped);
-}
-
 public partial class Player
 {
-    private float m_eitr;
-
-    public float GetEitr() => m_eitr;
     public void UseEitr(float v) => m_eitr = Mathf.Max(0f, m_eitr - v);
     // The stand-in player has no bow draw.
     public bool IsDrawingBow() => false;
