@@ -53,6 +53,7 @@ namespace MT.Tests
             foreach (Character c in Character.GetAllCharacters().ToList().Where(c => c.name.StartsWith("Greydwarf") || c.name.StartsWith("Raven")))
                 ZNetScene.instance.Destroy(c.gameObject);
             Eitr = 0f;
+            View.transform.rotation = Quaternion.identity;
             Me.SetHealth(Me.GetMaxHealth());
             _host.Run("wait 0.2");
         }
