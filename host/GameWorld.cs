@@ -30,6 +30,7 @@ namespace Host
             gui.AddComponent<Minimap>();
             VanillaPrefabs.Register(ZNetScene.instance, ObjectDB.instance);
             VanillaPrefabs.AddPieceParts(ZNetScene.instance);
+            VanillaPrefabs.RegisterEyes(ZNetScene.instance, ObjectDB.instance);
             SceneManager.LoadScene("main");
             Jotunn.Main.OnWorldStart();
 
