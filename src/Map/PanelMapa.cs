@@ -127,6 +127,7 @@ namespace PRIRONOR.Map
             }
             _arrastrando = RatonEncima = Escribiendo = false;
             _hayPanel = false;
+            _refrescar = 0f;
         }
 
         // True while the panel or its toggle tab is under the cursor, so a click near
