@@ -19,6 +19,7 @@ namespace MT.Tests
 
         public BlueprintsTests(HostFixture fixture)
         {
+            fixture.Reset();
             _fixture = fixture;
             // The game's pieces as the lead's world start is to give them (WearNTear and a mesh).
             VanillaPrefabs.AddPieceParts(ZNetScene.instance);

@@ -18,7 +18,7 @@ namespace MT.Tests
         private readonly List<GameObject> _spawned = new List<GameObject>();
         private readonly List<IDisposable> _leases = new List<IDisposable>();
 
-        public DialogueTests(HostFixture fixture) { _fixture = fixture; }
+        public DialogueTests(HostFixture fixture) { fixture.Reset(); _fixture = fixture; }
 
         public void Dispose()
         {

@@ -12,7 +12,7 @@ namespace MT.Tests
     public sealed class EyesTests : IDisposable
     {
         private readonly HostFixture _host;
-        public EyesTests(HostFixture host) { _host = host; }
+        public EyesTests(HostFixture host) { host.Reset(); _host = host; }
 
         private static Player Me => Player.m_localPlayer;
         private static Camera View => GameCamera.instance.GetComponent<Camera>();
@@ -35,7 +35,7 @@ namespace MT.Tests
 
         private Character Spawn(string prefab, float ahead)
         {
-            Me.transform.position = Vector3.zero; // the camera stays 3 m behind the start
+            Me.transform.position = _host.Home; // the camera stays 2 m above and 3 m behind the start
             _host.Run("spawn " + prefab);
             Character creature = Character.GetAllCharacters().Last(c => c.name.StartsWith(prefab));
             creature.transform.position = Me.transform.position + Vector3.forward * ahead + Vector3.up;

@@ -16,7 +16,7 @@ namespace MT.Tests
     public sealed class FoundationTests
     {
         private readonly HostFixture _host;
-        public FoundationTests(HostFixture host) { _host = host; }
+        public FoundationTests(HostFixture host) { host.Reset(); _host = host; }
 
         private sealed class Window : IModWindow
         {

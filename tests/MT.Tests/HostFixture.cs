@@ -1,6 +1,9 @@
 using System;
 using System.Linq;
 using Host;
+using PRIRONOR.Foundation.Kernel;
+using PRIRONOR.Foundation.Public.Focus;
+using UnityEngine;
 using Xunit;
 
 namespace MT.Tests
@@ -17,6 +20,23 @@ namespace MT.Tests
             Host = new StandInHost(null);
             Host.Start();
             Home = Player.m_localPlayer.transform.position;
+        }
+
+        /// <summary>Puts the shared world back as it started, as far as tests disturb it: no focus window open, the
+        /// small map, no pause menu, the player at Home alive and whole, the mouse at zero, no key held, no dev commands.</summary>
+        public void Reset()
+        {
+            for (int i = 0; i < 5 && MTFoundationPlugin.TryGetFocus(out IFocusService focus) && focus.HasFocus; i++) Run("key Escape");
+            if (Minimap.IsOpen()) Minimap.instance.SetMapMode(Minimap.MapMode.Small);
+            Menu.instance?.Hide();
+            Player me = Player.m_localPlayer;
+            me.transform.position = Home;
+            if (me.IsDead()) me.OnSpawned(false);
+            me.SetHealth(me.GetMaxHealth());
+            UnityEngine.Input.mousePosition = Vector3.zero;
+            foreach (KeyCode key in Enum.GetValues(typeof(KeyCode))) UnityEngine.Input.Release(key);
+            Terminal.m_cheat = false;
+            Run("wait 0.02");
         }
 
         /// <summary>Runs typed lines and returns what they printed.</summary>

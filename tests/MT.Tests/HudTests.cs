@@ -26,6 +26,7 @@ namespace MT.Tests
         /// <summary>A skill from another plugin in slot 1 of the active pack, and a sword in hand.</summary>
         public HudTests(HostFixture host)
         {
+            host.Reset();
             _host = host;
             if (Minimap.IsOpen()) Minimap.instance.SetMapMode(Minimap.MapMode.Small);
             Assert.True(MTFoundationPlugin.TryGetActions(out IActionRegistry actions));

@@ -21,6 +21,7 @@ namespace MT.Tests
 
         public JournalTests(HostFixture fixture)
         {
+            fixture.Reset();
             _fixture = fixture;
             Book.Close(FocusCloseReason.UserDismissed);
         }

@@ -73,7 +73,7 @@ namespace MT.Tests
         [Fact]
         public void PinHereAndUnfollowAllKeys()
         {
-            string log = Press(MapPlugin.TeclaMarcarAqui, KeyCode.F8) + _f.Run("key M", "click mapa_seguir", "key M")
+            string log = Press(MapPlugin.TeclaMarcarAqui, KeyCode.F10) + _f.Run("key M", "click mapa_seguir", "key M")
                 + Press(MapPlugin.TeclaDejarDeSeguir, KeyCode.F9);
             Assert.Contains(Pins, p => p.m_type == Minimap.PinType.Icon3 && p.m_name == "mapa_nombre_marca" && p.m_pos == _f.Home);
             Assert.Contains("mapa_msg_marca", log);

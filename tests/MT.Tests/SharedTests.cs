@@ -12,7 +12,7 @@ namespace MT.Tests
     {
         private const string SharedKey = "MT.CombatPower.v2";
 
-        public SharedTests(HostFixture fixture) { }
+        public SharedTests(HostFixture fixture) { fixture.Reset(); }
 
         private static object Call(string type, string method, params object[] args) =>
             Assembly.Load("MT").GetType("PRIRONOR.Shared.Progression." + type, true)
