@@ -31,6 +31,7 @@ namespace Host
             VanillaPrefabs.Register(ZNetScene.instance, ObjectDB.instance);
             VanillaPrefabs.RegisterTrade(ZNetScene.instance, ObjectDB.instance);
             VanillaPrefabs.AddPieceParts(ZNetScene.instance);
+            VanillaPrefabs.RegisterEyes(ZNetScene.instance, ObjectDB.instance);
             SceneManager.LoadScene("main");
             Jotunn.Main.OnWorldStart();
 
