@@ -29,6 +29,7 @@ namespace MT.Tests
         public TradeTests(HostFixture fixture)
         {
             _f = fixture;
+            _f.Reset();
             _data = new Dictionary<string, string>(Me.m_customData);
             Me.transform.position = Ground;
             Me.GetInventory().RemoveAll();
