@@ -237,21 +237,32 @@ namespace UnityEngine
             Event.current = s_passes.Dequeue();
             return true;
         }
+        /// <summary>Where the text was drawn; "TEXT #N" names its N-th drawing when the same text stands several times.</summary>
         private static bool Pointed(string text, out Vector2 point)
         {
-            int found = -1;
-            for (int i = 0; i < s_last.Count && found < 0; i++)
-                if (string.Equals(s_last[i], text, StringComparison.OrdinalIgnoreCase) && s_lastRects[i].width > 0f) found = i;
-            for (int i = 0; i < s_last.Count && found < 0; i++)
-                if (s_last[i].IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0 && s_lastRects[i].width > 0f) found = i;
+            int found = -1, skip = 0, mark = text.LastIndexOf(" #", StringComparison.Ordinal);
+            if (mark > 0 && int.TryParse(text.Substring(mark + 2), out int nth) && nth > 0) { skip = nth - 1; text = text.Substring(0, mark); }
+            for (int i = 0, seen = 0; i < s_last.Count && found < 0; i++)
+                if (string.Equals(s_last[i], text, StringComparison.OrdinalIgnoreCase) && s_lastRects[i].width > 0f && seen++ == skip) found = i;
+            for (int i = 0, seen = 0; i < s_last.Count && found < 0; i++)
+                if (s_last[i].IndexOf(text, StringComparison.OrdinalIgnoreCase) >= 0 && s_lastRects[i].width > 0f && seen++ == skip) found = i;
             point = found >= 0 ? s_lastRects[found].center : default;
             return found >= 0;
         }
         internal static void BeginBehaviour() { foreach (Vector2 g in s_groups) Event.current.mousePosition += g; color = Color.white; backgroundColor = Color.white; contentColor = Color.white; enabled = true; matrix = Matrix4x4.identity; s_groups.Clear(); s_clips.Clear(); }
         internal static void EndFrame() { s_last = s_frame; s_lastRects = s_frameRects; s_clicks.Clear(); if (s_typed != null && s_textFieldSeen) s_typed = null; }
+        /// <summary>A button is pressed by a left click released inside its rect (the mouse passes of a `click`).</summary>
+        internal static bool Pressed(Rect r)
+        {
+            Event e = Event.current;
+            if (!enabled || e.type != EventType.MouseUp || e.button != 0 || !r.Contains(e.mousePosition)) return false;
+            e.Use(); changed = true;
+            return true;
+        }
+        /// <summary>A queued click whose text was not drawn in the last frame presses the button with that label.</summary>
         internal static bool Clicked(string label)
         {
-            if (!enabled || string.IsNullOrEmpty(label)) return false;
+            if (!enabled || string.IsNullOrEmpty(label) || s_pointed != null) return false;
             string plain = GUIStyle.Plain(label);
             for (int i = 0; i < s_clicks.Count; i++)
                 if (plain.IndexOf(s_clicks[i], StringComparison.OrdinalIgnoreCase) >= 0) { s_clicks.RemoveAt(i); changed = true; return true; }
@@ -279,15 +290,15 @@ namespace UnityEngine
         public static void Box(Rect r, GUIContent content, GUIStyle style) => Record(content?.text, r);
         public static void Box(Rect r, Texture image) { }
         public static void Box(Rect r, Texture image, GUIStyle style) { }
-        public static bool Button(Rect r, string text) { Record(text, r); return Clicked(text); }
-        public static bool Button(Rect r, string text, GUIStyle style) { Record(text, r); return Clicked(text); }
-        public static bool Button(Rect r, GUIContent content) { Record(content?.text, r); return Clicked(content?.text ?? content?.tooltip); }
-        public static bool Button(Rect r, GUIContent content, GUIStyle style) { Record(content?.text, r); return Clicked(string.IsNullOrEmpty(content?.text) ? content?.tooltip : content.text); }
-        public static bool Button(Rect r, Texture image) => false;
-        public static bool Button(Rect r, Texture image, GUIStyle style) => false;
+        public static bool Button(Rect r, string text) { Record(text, r); return Pressed(r) || Clicked(text); }
+        public static bool Button(Rect r, string text, GUIStyle style) { Record(text, r); return Pressed(r) || Clicked(text); }
+        public static bool Button(Rect r, GUIContent content) { Record(content?.text, r); return Pressed(r) || Clicked(content?.text ?? content?.tooltip); }
+        public static bool Button(Rect r, GUIContent content, GUIStyle style) { Record(content?.text, r); return Pressed(r) || Clicked(string.IsNullOrEmpty(content?.text) ? content?.tooltip : content.text); }
+        public static bool Button(Rect r, Texture image) => Pressed(r);
+        public static bool Button(Rect r, Texture image, GUIStyle style) => Pressed(r);
         public static bool RepeatButton(Rect r, string text) => Button(r, text);
         public static bool RepeatButton(Rect r, string text, GUIStyle style) => Button(r, text);
-        public static bool Toggle(Rect r, bool value, string text) { Record(text, r); return Clicked(text) ? !value : value; }
+        public static bool Toggle(Rect r, bool value, string text) { Record(text, r); return Pressed(r) || Clicked(text) ? !value : value; }
         public static bool Toggle(Rect r, bool value, string text, GUIStyle style) => Toggle(r, value, text);
         public static bool Toggle(Rect r, bool value, GUIContent content) => Toggle(r, value, content?.text);
         public static bool Toggle(Rect r, bool value, GUIContent content, GUIStyle style) => Toggle(r, value, content?.text);
