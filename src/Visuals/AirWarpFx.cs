@@ -31,7 +31,7 @@ namespace PRIRONOR.Visuals
                 if (!_tried)
                 {
                     _tried = true;
-                    _template = WindWall.Material("MT_WindWall", "mt_ghost");
+                    _template = VisualBundles.Material("MT_WindWall", "mt_ghost");
                 }
                 // Reports unavailable on a null graphics device so no meshes or materials are
                 // built there.

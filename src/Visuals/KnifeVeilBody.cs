@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using HarmonyLib;
 using PRIRONOR.Magic;
-using PRIRONOR.Negative;
 using UnityEngine;
 using UnityEngine.Rendering;
 
@@ -65,7 +64,7 @@ internal sealed class KnifeVeilBody : MonoBehaviour
     internal static void Preload()
     {
         if (Jotunn.Managers.GUIManager.IsHeadless() || _day != null) return;
-        Material shared = jq.Material(CloakMaterial, CloakBundle);
+        Material shared = SharedVfxBundle.Material(CloakMaterial, CloakBundle);
         // The bundle material serves both day and night, so ClearMaterials must not destroy it.
         if (shared != null) _day = _night = shared;
         else
@@ -81,7 +80,7 @@ internal sealed class KnifeVeilBody : MonoBehaviour
 
     internal static void ClearMaterials()
     {
-        Material shared = jq.Material(CloakMaterial, CloakBundle);
+        Material shared = SharedVfxBundle.Material(CloakMaterial, CloakBundle);
         if (_day != null && _day != shared) Destroy(_day);
         // Skips _night when it is the same object as _day, so a shared material is destroyed only
         // once.

@@ -48,8 +48,8 @@ internal static class RuneGlyphPainter
         camera = null;
         if (Event.current.type != EventType.Repaint || GameCamera.instance == null)
             return false;
-        if (Hud.IsPieceSelectionVisible() ||
-            (Hud.instance != null && !Hud.instance.IsVisible()))
+        if (global::Hud.IsPieceSelectionVisible() ||
+            (global::Hud.instance != null && !global::Hud.instance.IsVisible()))
             return false;
         camera = CameraField(GameCamera.instance);
         if (camera == null) camera = Camera.main;

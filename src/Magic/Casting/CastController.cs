@@ -81,7 +81,7 @@ namespace PRIRONOR.Magic.Casting
         }
 
         public float CurrentCharge => _hold == HoldSource.None ? 1f : _charge;
-        public bool IsActive => _remoteUtility != null || State.Phase != CastPhase.None || _hold != HoldSource.None;
+        public bool IsActive => _remoteUtility != null || State.Phase != CastPhase.Idle || _hold != HoldSource.None;
 
         public bool IsReciting => State.Phase == CastPhase.Channeling;
 
@@ -293,7 +293,7 @@ namespace PRIRONOR.Magic.Casting
                 // An unavailable participant or stage is an outcome, not an exception.
                 var outcome = CastEffectTransaction.Execute(_owner.Mana, _cost, () =>
                     SpellExecutor.Execute(_player, Spell, out deferred, _focus, _charge, _rank, _supportTarget, _cost / Spell.ManaCost, null));
-                if (outcome != CastEffectOutcome.Applied)
+                if (outcome != CastEffectOutcome.Succeeded)
                 {
                     Cancel();
                     MagicAimIndicator.Failure(_player, Spell, FailureReason(outcome));
@@ -459,9 +459,9 @@ namespace PRIRONOR.Magic.Casting
             if (spell == null) return false;
             if (!_awaitRelease && spell.Id == "levitar" && WorldParityMovement.StopFlight(player))
             { _awaitRelease = true; return true; }
-            if (_hold != HoldSource.None || State.Phase != CastPhase.None || _awaitRelease) return true;
+            if (_hold != HoldSource.None || State.Phase != CastPhase.Idle || _awaitRelease) return true;
             if (spell.Id == "levitar"
-                || (_scrollSelection && MagicScrollRules.ClickActivation(spell, MagicActionProvider.ModeOf(spell)) == MagicActivationKind.OneShot))
+                || (_scrollSelection && MagicScrollRules.ClickActivation(spell, MagicActionProvider.ModeOf(spell)) == MagicActivation.Instant))
             {
                 if (!TryStartCast(player, spell.Id, primaryRank, secondaryRank, isLearned, out string fast))
                     MagicAimIndicator.Failure(player, spell, fast);
@@ -734,7 +734,7 @@ namespace PRIRONOR.Magic.Casting
             }
 
             // A recite started without a hold completes of itself.
-            if (State.Phase != CastPhase.None && State.ActiveSpell != null && State.ElapsedTime >= State.TargetTime)
+            if (State.Phase != CastPhase.Idle && State.ActiveSpell != null && State.ElapsedTime >= State.TargetTime)
             {
                 MagicSpellDefinition spell = State.ActiveSpell;
                 State.Cancel();
@@ -818,7 +818,7 @@ namespace PRIRONOR.Magic.Casting
             // The modifiers are reset whatever the outcome, so a failed fire cannot carry its
             // surcharge or recite power into the next cast.
             _recitePower = _costMultiplier = 1f;
-            if (effect != CastEffectOutcome.Applied) { reasonKey = FailureReason(effect); return false; }
+            if (effect != CastEffectOutcome.Succeeded) { reasonKey = FailureReason(effect); return false; }
             LaunchPresentation(player, spell);
             // Session utilities keep their own cooldowns.
             if (!UtilitySpellRules.IsSession(spell.Id)) State.SetCooldown(spell.Id, TalentCooldown(player, spell));
@@ -929,7 +929,7 @@ namespace PRIRONOR.Magic.Casting
         /// <summary>Opens the cast's presentation for its current phase.</summary>
         private void Present(Player player, MagicSpellDefinition spell, CastPhase phase)
         {
-            if (spell != null && spell.Role == SpellRole.Visible) ActorConcealment.Reveal(player);
+            if (spell != null && spell.Role == SpellRole.Offensive) ActorConcealment.Reveal(player);
             if (player != null && spell != null && SpellPresentationRules.FacesAimOnStart(spell.Id)) player.FaceLookDirection();
             _presentation = CastingPresentationView.For(player);
             _presentation?.Begin(spell, phase);
@@ -939,7 +939,7 @@ namespace PRIRONOR.Magic.Casting
         private void StopPresentation() { _presentation?.Stop(); _presentation = null; }
         private void LaunchPresentation(Player player, MagicSpellDefinition spell, bool gesture = true)
         {
-            if (spell != null && spell.Role == SpellRole.Visible) ActorConcealment.Reveal(player);
+            if (spell != null && spell.Role == SpellRole.Offensive) ActorConcealment.Reveal(player);
             CastingPresentationView.For(player)?.Launch(spell, gesture);
             _presentation = null;
         }
@@ -989,7 +989,7 @@ namespace PRIRONOR.Magic.Casting
             bool firstBusy = State.Phase == CastPhase.Charging || State.Phase == CastPhase.Sustaining;
             int designRank = MagicProgressionRuntime.GetRank(player, first.School);
             SecondCastKind kind = MagicSecondCastRules.Resolve(QuickSecondEnabled, first, firstBusy, designRank, spell, primaryRank, key != KeyCode.None);
-            if (kind == SecondCastKind.Blocked) { reasonKey = "magic_error_already_casting"; return false; }
+            if (kind == SecondCastKind.None) { reasonKey = "magic_error_already_casting"; return false; }
             // A utility session already running for this spell blocks a second cast of it.
             if (PRIRONOR.Magic.Execution.Utility.UtilitySpellSession.Has(player, spellId)) { reasonKey = "magic_error_already_casting"; return false; }
             float second = CastFocus.ManaCost(player, spell);
@@ -1134,8 +1134,8 @@ namespace PRIRONOR.Magic.Casting
             bool effectDeferred = false;
             CastEffectOutcome effect = CastEffectTransaction.Execute(Mana, cost, () =>
                 SpellExecutor.Execute(player, spell, out effectDeferred, CastFocus.Power(player, spell), charge, rank, null, cost / spell.ManaCost, talent));
-            if (effect != CastEffectOutcome.Applied) { reasonKey = FailureReason(effect); return false; }
-            if (spell.Role == SpellRole.Visible) ActorConcealment.Reveal(player);
+            if (effect != CastEffectOutcome.Succeeded) { reasonKey = FailureReason(effect); return false; }
+            if (spell.Role == SpellRole.Offensive) ActorConcealment.Reveal(player);
             CastingPresentationView.For(player)?.Accent(spell);
             if (!UtilitySpellRules.IsSession(spell.Id)) State.SetCooldown(spell.Id, TalentCooldown(player, spell));
             if (spell.Id == "fertilidad") Execution.Utility.UtilityCooldownStore.Finish(player, spell.Id, spell.Cooldown);
@@ -1199,7 +1199,7 @@ namespace PRIRONOR.Magic.Casting
             // A spell with no secondary school checks the primary rank twice.
             int second = spell.SecondarySchool.HasValue ? plugin.GetRank(player, spell.SecondarySchool.Value) : rank;
             bool learned = MagicSpellKnowledge.Knows(player, spell);
-            if (MagicCastModeRules.Resolve(spell, MagicActionProvider.ModeOf(spell)) == MagicActivationKind.OneShot)
+            if (MagicCastModeRules.Resolve(spell, MagicActionProvider.ModeOf(spell)) == MagicActivation.Instant)
             {
                 if (!TryStartCast(player, spell.Id, rank, second, learned, out string fast, target)) MagicAimIndicator.Failure(player, spell, fast);
                 // Same restore as a click cast: TryStartCast cleared the selection, and the held

@@ -2,7 +2,6 @@ using System;
 using UnityEngine;
 using PRIRONOR.Foundation.Kernel;
 using PRIRONOR.Foundation.Public.Focus;
-using PRIRONOR.Magic.Input;
 
 namespace PRIRONOR.Magic.Casting
 {

@@ -7,6 +7,8 @@ internal static class LifeTransferRules
     internal const float LinkShare = 0.25f;
     internal const float DrainDamage = 24f;
     internal const int DrainPulses = 4;
+    internal const float Range = 15f;
+    internal const float AimThreshold = 2f;
 
     internal static float MaximumDrainPower => MagicPowerRules.SchoolPower(6) *
         1.6f * MagicSpellMasteryRules.PowerMultiplier(1f) *

@@ -28,7 +28,7 @@ namespace PRIRONOR.Magic.Definitions
         {
             // Echo is limited to chargeable, non-sustained offensive projectiles, with two spells
             // excluded by id.
-            return null != spell && spell.IsChargeable && !spell.Sustained && SpellRole.Offense == spell.Role
+            return null != spell && spell.IsChargeable && !spell.Sustained && SpellRole.Offensive == spell.Role
                 && SpellActionKind.Projectile == spell.ActionKind && "bola_fuego" != spell.Id && "impacto_astral" != spell.Id;
         }
         /// <summary>

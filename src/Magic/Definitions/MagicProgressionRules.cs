@@ -74,7 +74,7 @@ namespace PRIRONOR.Magic.Definitions
                 MagicSpellDefinition spell = spells[i];
                 // Only a school with a rank-0 offensive spell requires 25 defeats for its first
                 // rank-up.
-                if (null != spell && BelongsToSchool(spell, school) && 0 == (int)spell.RequiredRank && SpellRole.Offense == spell.Role) return true;
+                if (null != spell && BelongsToSchool(spell, school) && 0 == (int)spell.RequiredRank && SpellRole.Offensive == spell.Role) return true;
             }
             return false;
         }

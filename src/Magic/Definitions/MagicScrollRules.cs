@@ -38,7 +38,7 @@ namespace PRIRONOR.Magic.Definitions
         public static MagicActivation ClickActivation(MagicSpellDefinition spell, MagicCastMode mode)
         {
             // Any resolved non-default cast mode needs the button held.
-            return MagicCastModeRules.Resolve(spell, mode) != default(MagicCastMode) ? MagicActivation.Hold : MagicActivation.Instant;
+            return MagicCastModeRules.Resolve(spell, mode) != default(MagicActivation) ? MagicActivation.Hold : MagicActivation.Instant;
         }
     }
 }

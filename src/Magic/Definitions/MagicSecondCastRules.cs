@@ -10,7 +10,7 @@ namespace PRIRONOR.Magic.Definitions
             // Quick second casts are limited to instant, non-offensive, non-charged, non-sustained
             // invocations.
             return quickEnabled && null!=primary && null!=second && primary!=second && !MagicProjectileRules.HasMinimumChannel(second)
-                && SpellRole.Offense!=second.Role && SpellCastType.Invocation==second.CastType && !second.IsChargeable
+                && SpellRole.Offensive!=second.Role && SpellCastType.Instant==second.CastType && !second.IsChargeable
                 && !MagicCastingParityRules.IsSustained(second);
         }
         public static bool CanDualChannel(MagicSpellDefinition primary, bool primaryChanneling, int primarySchoolRank, MagicSpellDefinition second, int secondSchoolRank)
@@ -20,7 +20,7 @@ namespace PRIRONOR.Magic.Definitions
             // sustain.
             if (!second.IsChargeable && !MagicProjectileRules.HasMinimumChannel(second) && !MagicCastingParityRules.IsSustained(second)) return false;
             // Two offensive spells may never channel together.
-            if (SpellRole.Offense==primary.Role && SpellRole.Offense==second.Role) return false;
+            if (SpellRole.Offensive==primary.Role && SpellRole.Offensive==second.Role) return false;
             // Both schools need rank 3 or more.
             return primarySchoolRank >= 3 && secondSchoolRank >= 3;
         }
@@ -32,7 +32,7 @@ namespace PRIRONOR.Magic.Definitions
             if (CanQuickSecond(quickEnabled, primary, second)) return SecondCastKind.Quick;
             if (hasKey && CanDualChannel(primary, primaryChanneling, primarySchoolRank, second, secondSchoolRank)) return SecondCastKind.Dual;
             if (MagicProjectileRules.HasMinimumChannel(second)) return SecondCastKind.None;
-            if (!quickEnabled || SpellRole.Offense == second.Role || SpellCastType.Channeled == second.CastType) return SecondCastKind.None;
+            if (!quickEnabled || SpellRole.Offensive == second.Role || SpellCastType.Channeled == second.CastType) return SecondCastKind.None;
             // Sustained second spells need the key held.
             if (MagicCastingParityRules.IsSustained(second)) return hasKey ? SecondCastKind.Sustain : SecondCastKind.None;
             // Anything left is cast immediately without charging.

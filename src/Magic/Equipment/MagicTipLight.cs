@@ -116,7 +116,7 @@ namespace PRIRONOR.Magic.Equipment
             // gap.
             _color = Color.Lerp(_color, SchoolColor(tipSchool), Time.deltaTime * 6f);
             var cast = MTMagicPlugin.Current?.CastCtrl?.State;
-            float target = cast != null && cast.Phase != CastPhase.Inactive ? 1f : 0.35f;
+            float target = cast != null && cast.Phase != CastPhase.Idle ? 1f : 0.35f;
             // Brightness climbs 2 units per second: from 0.35 idle to 1 while casting takes about
             // 0.33 s.
             _brillo = Mathf.MoveTowards(_brillo, target, Time.deltaTime * 2f);

@@ -112,7 +112,7 @@ namespace PRIRONOR.Magic.Execution
             var context = new MagicCastContext(power, 1f,
                 MagicProgressionRuntime.GetRank(player, spell.School));
             SpellOutcome outcome = effect(player, spell, context);
-            if (outcome == SpellOutcome.Rejected) return false;
+            if (outcome == SpellOutcome.Failed) return false;
             // Any outcome other than Useful is reported as deferred.
             effectDeferred = outcome != SpellOutcome.Useful;
             return true;
@@ -167,7 +167,7 @@ namespace PRIRONOR.Magic.Execution
             SpellOutcome outcome;
             try { outcome = effect(player, spell, context); }
             finally { MagicTalentCapstone.Current = previousTalent; }
-            if (outcome == SpellOutcome.Rejected) return false;
+            if (outcome == SpellOutcome.Failed) return false;
             // Committed only once the effect was not rejected.
             MagicTalentCapstone.Commit(talent);
             effectDeferred = outcome != SpellOutcome.Useful;

@@ -7,7 +7,7 @@ namespace PRIRONOR.Magic.Execution
 
         private float _remainingCapacity;
         private ShieldCapacityBarView _capacityBar;
-        private BarrierIconText _iconText;
+        private Vfx.BarrierIconText _iconText;
 
         internal float RemainingCapacity => _remainingCapacity;
         internal float InitialCapacity { get; private set; }

@@ -8,7 +8,7 @@ namespace PRIRONOR.Magic.Execution
         /// Default capacity of 300, also used when SetLevel gets an invalid value.
         /// </summary>
         private float _capacity = 300f;
-        private BarrierIconText _iconText;
+        private Vfx.BarrierIconText _iconText;
         private float _nextStaggerTime;
 
         public override void Setup(Character character)

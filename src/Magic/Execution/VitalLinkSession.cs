@@ -40,7 +40,7 @@ namespace PRIRONOR.Magic.Execution
    if(link._session==null)return false;
    // Both ids map to the same session, so either body can be looked up.
    Participants.Add(caster.GetInstanceID(),link);Participants.Add(target.GetInstanceID(),link);
-   LifeTetherView.Set(caster,target);MagicFx.Visual("vfx_Potion_health_medium",target.GetCenterPoint(),0.5f);return true;
+   LifeTetherView.Set(caster,target,false);MagicFx.Visual("vfx_Potion_health_medium",target.GetCenterPoint(),0.5f);return true;
   }
   private bool Valid()=>_caster!=null&&_target!=null&&!_caster.IsDead()&&!_target.IsDead()&&!_caster.IsTeleporting()&&!_target.IsTeleporting()&&_caster.IsOwner()&&_target.IsOwner()&&!_caster.IsPVPEnabled()&&_target.IsTamed()&&_ai!=null&&_ai.GetFollowTarget()==_caster.gameObject;
   private bool Tick(float dt)
@@ -55,7 +55,7 @@ namespace PRIRONOR.Magic.Execution
   }
   private void Cleanup()
   {
-   LifeTetherView.Set(_caster,null);
+   LifeTetherView.Set(_caster,null,false);
    // An entry is removed only if it still points to this session, so a newer link on the same body
    // is kept.
    VitalLinkSession current;if(Participants.TryGetValue(_casterId,out current)&&ReferenceEquals(current,this))Participants.Remove(_casterId);

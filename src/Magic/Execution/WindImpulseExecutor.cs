@@ -131,7 +131,7 @@ namespace PRIRONOR.Magic.Execution
             Execution.Vfx.WindImpulseVisual.Spawn(
                 player,
                 player.GetLookDir(),
-                isMage: true);
+                leaves: true);
         }
 
     }

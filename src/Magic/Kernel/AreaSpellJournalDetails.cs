@@ -68,7 +68,7 @@ namespace PRIRONOR.Magic.Kernel
             // Throws KeyNotFoundException for an id without a registered writer. The usage line
             // must already be written, because every writer appends after it.
             Spells[spell.Id](new Page(player, spell, rank,
-                ProjectileJournalDetails.CastPower(player, spell, rank), text));
+                ProjectileJournalDetails.CastPower(player, spell, rank, 1f), text));
             // With no player, the custom data passed is null.
             int uses = MagicSpellMasteryRules.Uses(player != null ? player.m_customData : null, spell.Id);
             int usesToMaster = MagicSpellMasteryRules.UsesToMaster(spell.RequiredRank);
@@ -232,7 +232,7 @@ namespace PRIRONOR.Magic.Kernel
                 // so the shown seconds match that talent.
                 float seconds = WorldParityRules.WellSeconds(p.Rank)
                     * MagicTalentProvider.Instance.For(p.Player,
-                        MagicTalentKind.SpellDurationGravity).Duration;
+                        (int)MagicSchool.Gravity).Duration;
                 Note(p, seconds, MagicPeriodicRules.Interval(p.Spell.Id),
                     8f, 45f * p.Power, Slow(0.5f, p.Rank, 4));
             });
@@ -294,7 +294,7 @@ namespace PRIRONOR.Magic.Kernel
         /// </summary>
         private static float Slow(float fraction, int rank, int requiredRank)
         {
-            return WorldParityRules.GravitySlow(fraction, rank, requiredRank) * 100f;
+            return WorldParityRules.GravitySlow(fraction, rank, requiredRank, false) * 100f;
         }
 
         private static void AddEarth()

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using PRIRONOR.Foundation.Public.Actions;
 using PRIRONOR.Magic.Definitions;
-using PRIRONOR.Magic.Support;
 
 namespace PRIRONOR.Magic.Kernel
 {

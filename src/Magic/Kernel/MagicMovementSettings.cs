@@ -1,7 +1,5 @@
 using BepInEx.Configuration;
-using PRIRONOR.Foundation.Public.Status;
 using PRIRONOR.Magic.Definitions;
-using PRIRONOR.Magic.Support;
 
 namespace PRIRONOR.Magic.Kernel
 {

@@ -34,9 +34,7 @@ using PRIRONOR.Foundation.Public.Icons;
 using PRIRONOR.Foundation.Public.Journal;
 using PRIRONOR.Foundation.Public.Kernel;
 using PRIRONOR.Foundation.Public.Loot;
-using PRIRONOR.Foundation.Public.Magic;
 using PRIRONOR.Foundation.Public.Npc;
-using PRIRONOR.Foundation.Public.Status;
 using PRIRONOR.Foundation.Public.Talents;
 using PRIRONOR.Magic.Localization;
 using PRIRONOR.Magic.Resources;
@@ -106,9 +104,9 @@ namespace PRIRONOR.Magic.Kernel
             if (!GUIManager.IsHeadless()) {
                 StoneSkinMaterial.Load();
                 IceBodyMaterial.Load();
-                PRIRONOR.Visuals.GlowMaterials.Load(MagicMaterials.FindShader("Legacy Shaders/Particles/Additive") ?? MagicMaterials.FindShader("Sprites/Default"));
-                MagicMaterials.Counted(PRIRONOR.Visuals.GlowMaterials.Material);
-                MagicMaterials.Counted(PRIRONOR.Visuals.GlowMaterials.SparkMaterial);
+                PRIRONOR.Visuals.ArcaneRuneResources.Load(MagicMaterials.FindShader("Legacy Shaders/Particles/Additive") ?? MagicMaterials.FindShader("Sprites/Default"));
+                MagicMaterials.Counted(PRIRONOR.Visuals.ArcaneRuneResources.Material);
+                MagicMaterials.Counted(PRIRONOR.Visuals.ArcaneRuneResources.SparkMaterial);
             }
             MagicSoundSettings.Bind(Config);
             CastingFizzle.Bind(Config);
@@ -217,7 +215,7 @@ namespace PRIRONOR.Magic.Kernel
             _barrierDefenseRegistration?.Dispose();
             _barrierDefenseRegistration = null;
             GravityPresentationResources.Cleanup();
-            PRIRONOR.Visuals.GlowEffects.ClearAll();
+            PRIRONOR.Visuals.ArcaneAuraParticles.ClearAll();
             PRIRONOR.Magic.Execution.SupportParity.AlliedAnimalBuff.Shutdown();
             _scrollLoot?.Dispose();
             _scrollLoot = null;
@@ -242,7 +240,7 @@ namespace PRIRONOR.Magic.Kernel
             if (aim != null) aim.enabled = false;
             // An active cast is cancelled with its mana refunded, so disabling never takes mana
             // for a spell that did not happen.
-            CastCtrl?.CancelCurrentCast(refundMana: true);
+            CastCtrl?.CancelCurrentCast(cancelUtilities: true);
             Execution.CastingPresentation.CastingPresentationView.ClearAll();
             CastRunePresentation.ClearAll();
             HumanoidLevitationAnimation.ClearAll();
@@ -289,7 +287,7 @@ namespace PRIRONOR.Magic.Kernel
         }
 
         private void OnDestroy() {
-            PRIRONOR.Visuals.GlowMaterials.Release();
+            PRIRONOR.Visuals.ArcaneRuneResources.Release();
             if (_allowVitalBonds != null) _allowVitalBonds.SettingChanged -= OnVitalBondSettingChanged;
             MagicBossWitness.Unbind();
             PRIRONOR.Magic.Execution.Decoys.MagicPhantomVeil.Clear();
@@ -321,7 +319,7 @@ namespace PRIRONOR.Magic.Kernel
             if (!focused) {
                 // Losing focus cancels the cast with a refund and stops flight, so nothing
                 // continues while input cannot reach the game.
-                CastCtrl?.CancelCurrentCast(refundMana: true);
+                CastCtrl?.CancelCurrentCast(cancelUtilities: true);
                 PRIRONOR.Magic.Execution.WorldParity.WorldParityMovement.StopFlight(Player.m_localPlayer);
             }
         }

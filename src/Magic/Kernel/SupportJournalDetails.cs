@@ -46,7 +46,7 @@ namespace PRIRONOR.Magic.Kernel
    // The companion radius is listed even while locked, along with the rank that unlocks it.
    if(h.CompanionRadius>0)text+=" "+Tr.Format(h.HasCompanion(rank)?"support_journal_companion":"support_journal_companion_locked",h.CompanionRadius,Tr.Get("magic_rank_"+h.CompanionRank));return text;}
    if(SupportSpellRules.IsSummon(id))return Summon(player,id,rank);
-   if(id=="invocar_esqueletos")return Tr.Format("support_journal_legion",SkeletonLegionRules.Stars(rank),90f*MagicTalentProvider.Instance.For(player,(int)MagicSchool.NecromancerMagic).Duration,4);
+   if(id=="invocar_esqueletos")return Tr.Format("support_journal_legion",SkeletonLegionRules.Stars(rank),90f*MagicTalentProvider.Instance.For(player,(int)MagicSchool.Summoning).Duration,4);
    float regen=SupportSpellRules.RegenerationPerTick(power,rank);float seconds=SupportStatusEffects.Duration(SupportStatusKind.Regeneration);
    switch(id)
    {
@@ -68,7 +68,7 @@ namespace PRIRONOR.Magic.Kernel
    var profile=SupportSpellRules.Summon(id);int limit=SupportParityRules.SummonLimit(rank);
    if(profile.Saddle)return Tr.Format("support_journal_mount",profile.Level,profile.Slots,limit);
    // Summon duration scales with the necromancy talent duration; mounts have no duration line.
-   float seconds=profile.Seconds*MagicTalentProvider.Instance.For(player,(int)MagicSchool.NecromancerMagic).Duration;
+   float seconds=profile.Seconds*MagicTalentProvider.Instance.For(player,(int)MagicSchool.Summoning).Duration;
    return Tr.Format("support_journal_summon",profile.Count,profile.Level,seconds,profile.Slots,limit);
   }
  }

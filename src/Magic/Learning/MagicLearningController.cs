@@ -348,7 +348,7 @@ namespace PRIRONOR.Magic.Learning
             int maximum = Mathf.Min(biomeRank, playerRank + 1);
             foreach (MagicSpellDefinition definition in MagicSpellCatalog.All)
             {
-                if (definition.LearningSource == MagicLearningSource.SpellLearning &&
+                if (definition.LearningSource == MagicLearningSource.Runestone &&
                     (int)definition.RequiredRank <= maximum &&
                     !MagicSpellKnowledge.Knows(player, definition))
                 {

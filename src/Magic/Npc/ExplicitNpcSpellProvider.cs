@@ -3,7 +3,6 @@ using System.Linq;
 using PRIRONOR.Foundation.Public.Npc;
 using PRIRONOR.Magic.Casting;
 using PRIRONOR.Magic.Definitions;
-using PRIRONOR.Magic.Execution.Exploration;
 using PRIRONOR.Magic.Public;
 
 namespace PRIRONOR.Magic.Npc

@@ -73,7 +73,7 @@ namespace PRIRONOR.Magic.Npc
             FireAreaSpellStats area = FireAreaSpellRules.Get(s); float radius = FireAreaSpellRules.Radius(area, ctx.Charge);
             Vector3 dir = (target.GetCenterPoint() - Origin(actor)).normalized;
             // Falls back to an empty prefab name when none of the beam prefabs exist.
-            ElementalVfxRpc.Send(ElementalVisual.Beam, Origin(actor), dir, area.Duration, 1f, 0f, 0f, default(Color), default(Color), MagicFx.FirstExisting(BeamPrefabs) ?? string.Empty, actor.GetZDOID(), default, true);
+            ElementalVfxRpc.Send(ElementalVisual.Breath, Origin(actor), dir, area.Duration, 1f, 0f, 0f, default(Color), default(Color), MagicFx.FirstExisting(BeamPrefabs) ?? string.Empty, actor.GetZDOID(), default, true);
             MagicFx.Visual("sfx_goblinking_beam", Origin(actor), 1f);
             var damage = MagicFx.Damage(ctx.Power, area);
             MagicScheduler.Repeat(area.Interval, area.Duration, () =>
@@ -94,7 +94,7 @@ namespace PRIRONOR.Magic.Npc
         {
             FireAreaSpellStats area = FireAreaSpellRules.Get(s); Vector3 pt = actor.transform.position; float radius = FireAreaSpellRules.Radius(area, ctx.Charge);
             MagicFx.Visual("fx_goblinking_groundpunch", pt, 1f); MagicFx.Visual("fx_goblinking_nova", pt, 1.5f);
-            FireVfx.Wave(pt, radius, .6f); FireVfx.Burst(pt + Vector3.up, 4f, 220); FireVfx.Flash(pt, 30f, 7f);
+            FireVfx.Wave(pt, radius, .6f); FireVfx.Burst(pt + Vector3.up, 4f, 220); FireVfx.Flash(pt, 30f, 7f, .8f);
             var damage = MagicFx.Damage(ctx.Power, area);
             foreach (Character c in Enemies(actor, pt, radius)) Hit(actor, c, damage, area.Push, area.Stagger);
             FireVfx.Flames(pt, radius * .8f, area.Duration, 160, .7f);

@@ -28,8 +28,8 @@ namespace PRIRONOR.Magic.Npc
             if (active)
             {
                 if (!was) { vfx?.OnStart(actor); SpellSphereVisual.Flight(actor, true, true); }
-                vfx?.SetState(actor, moving ? HumanoidLevitationAnimation.FlightPose.Moving
-                    : HumanoidLevitationAnimation.FlightPose.Idle);
+                vfx?.SetState(actor, moving ? HumanoidLevitationAnimation.FlightPose.Flying
+                    : HumanoidLevitationAnimation.FlightPose.Floating);
             }
             else if (was) { SpellSphereVisual.Flight(actor, false, true); vfx?.OnStop(actor); }
         }

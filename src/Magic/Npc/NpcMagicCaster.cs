@@ -355,7 +355,7 @@ internal sealed class NpcMagicCaster : INpcSpellCaster, IDisposable, INpcUtility
         Character TargetFor(NpcSupportRules.Spell spell, Character worst, Character afflicted, Character guarded) {
             // Area spells center on the caster; heals, cleanses and guards fall back to the caster
             // when no other target was found.
-            return !spell.SingleTarget ? _actor : spell.Kind == NpcSupportRules.Kind.Heal
+            return !spell.SingleTarget ? _actor : spell.Kind == NpcSupportRules.Kind.SingleHeal
                 ? worst ?? _actor : spell.Kind == NpcSupportRules.Kind.Cleanse ? afflicted ?? _actor
                 : guarded ?? _actor;
         }

@@ -11,7 +11,7 @@ internal static class ChronosphereNpcIntentPatch {
         __result = false; return false;
     }
 }
-[HarmonyPatch(typeof(AnimalAI), nameof(AnimalAI.UpdateAI))]
+[HarmonyPatch(typeof(AnimalAI), "UpdateAI")]
 internal static class ChronosphereAnimalAiPatch {
     private static bool Prefix(AnimalAI __instance, ref float dt) {
         var actor = __instance.GetComponent<Character>();
@@ -21,7 +21,7 @@ internal static class ChronosphereAnimalAiPatch {
         return !ChronosphereRpc.Holds(actor);
     }
 }
-[HarmonyPatch(typeof(Player), nameof(Player.TakeInput))]
+[HarmonyPatch(typeof(Player), "TakeInput")]
 internal static class ChronospherePlayerInputPatch {
     private static void Postfix(Player __instance, ref bool __result) {
         // Postfix, so the game's own input checks still run, and held players just report no
@@ -33,7 +33,7 @@ internal static class ChronospherePlayerInputPatch {
 internal static class ChronosphereControlsPatch {
     private static bool Prefix(Player __instance) => !ChronosphereRpc.Holds(__instance);
 }
-[HarmonyPatch(typeof(Character), nameof(Character.UpdateMotion))]
+[HarmonyPatch(typeof(Character), "UpdateMotion")]
 internal static class ChronosphereMotionPatch {
     private static bool Prefix(Character __instance) => !ChronosphereRpc.Holds(__instance);
 }
@@ -93,7 +93,7 @@ internal static class ChronosphereSlowRotationPatch {
     private static void Prefix(Character __instance, ref float dt) =>
         dt *= ChronosphereRpc.TimeScale(__instance);
 }
-[HarmonyPatch(typeof(ZNet), nameof(ZNet.Awake))]
+[HarmonyPatch(typeof(ZNet), "Awake")]
 internal static class ContainerPlacementRouterPatch {
     private static void Postfix() => ContainerPlacementRpc.Initialize();
 }
@@ -133,12 +133,12 @@ internal static class ContainerTransportRequestPatch {
         return false;
     }
 }
-[HarmonyPatch(typeof(PRIRONOR.Magic.Kernel.MTMagicPlugin), nameof(PRIRONOR.Magic.Kernel.MTMagicPlugin.OnDisable))]
+[HarmonyPatch(typeof(PRIRONOR.Magic.Kernel.MTMagicPlugin), "OnDisable")]
 internal static class DirectedFireInteractionCleanupPatch {
     private static void Prefix() =>
         PRIRONOR.Magic.Execution.Vfx.DirectedFireInteraction.Clear();
 }
-[HarmonyPatch(typeof(Character), nameof(Character.Awake))]
+[HarmonyPatch(typeof(Character), "Awake")]
 internal static class EmberFairyRegistrationPatch {
     private static void Postfix(Character __instance) {
         if (__instance.GetComponent<PRIRONOR.Magic.Execution.Net.EmberFairyRpc>() == null)

@@ -4,7 +4,7 @@ using PRIRONOR.Magic.Execution.Utility;
 
 namespace PRIRONOR.Magic.Patches
 {
-    [HarmonyPatch(typeof(Character), nameof(Character.RPC_Damage))]
+    [HarmonyPatch(typeof(Character), "RPC_Damage")]
     internal static class EmberFairyContactPatch
     {
         /// <summary>

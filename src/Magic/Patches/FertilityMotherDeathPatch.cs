@@ -3,7 +3,7 @@ using PRIRONOR.Magic.Execution.World;
 
 namespace PRIRONOR.Magic.Patches
 {
-    [HarmonyPatch(typeof(Character), nameof(Character.OnDeath))]
+    [HarmonyPatch(typeof(Character), "OnDeath")]
     internal static class FertilityMotherDeathPatch
     {
         /// <summary>

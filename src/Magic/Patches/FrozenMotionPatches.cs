@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace PRIRONOR.Magic.Patches
 {
-    [HarmonyPatch(typeof(Character), nameof(Character.Awake))]
+    [HarmonyPatch(typeof(Character), "Awake")]
     internal static class FrozenImpactRegistration
     {
         /// <summary>
@@ -37,7 +37,7 @@ namespace PRIRONOR.Magic.Patches
         }
     }
 
-    [HarmonyPatch(typeof(Character), nameof(Character.Awake))]
+    [HarmonyPatch(typeof(Character), "Awake")]
     internal static class GravityGraspRegistrationPatch
     {
         private static void Postfix(Character __instance)
@@ -59,7 +59,7 @@ namespace PRIRONOR.Magic.Patches
         }
     }
 
-    [HarmonyPatch(typeof(MonsterAI), nameof(MonsterAI.UpdateAI))]
+    [HarmonyPatch(typeof(MonsterAI), "UpdateAI")]
     internal static class GravityGraspAiPatch
     {
         /// <summary>
@@ -90,7 +90,7 @@ namespace PRIRONOR.Magic.Patches
         }
     }
 
-    [HarmonyPatch(typeof(Character), nameof(Character.Awake))]
+    [HarmonyPatch(typeof(Character), "Awake")]
     internal static class GravityRepulsionRegistration
     {
         private static void Postfix(Character __instance)
@@ -100,7 +100,7 @@ namespace PRIRONOR.Magic.Patches
         }
     }
 
-    [HarmonyPatch(typeof(Character), nameof(Character.UpdateMotion))]
+    [HarmonyPatch(typeof(Character), "UpdateMotion")]
     internal static class IceLanceMotionPatch
     {
         /// <summary>
@@ -179,7 +179,7 @@ namespace PRIRONOR.Magic.Patches
         }
     }
 
-    [HarmonyPatch(typeof(Character), nameof(Character.Awake))]
+    [HarmonyPatch(typeof(Character), "Awake")]
     internal static class IceStasisRegistration
     {
         private static void Postfix(Character __instance)
@@ -206,7 +206,7 @@ namespace PRIRONOR.Magic.Patches
         }
     }
 
-    [HarmonyPatch(typeof(Character), nameof(Character.RPC_Damage))]
+    [HarmonyPatch(typeof(Character), "RPC_Damage")]
     internal static class IceStasisDamage
     {
         [HarmonyPriority(Priority.First)]
@@ -224,7 +224,7 @@ namespace PRIRONOR.Magic.Patches
         }
     }
 
-    [HarmonyPatch(typeof(Character), nameof(Character.ApplyDamage))]
+    [HarmonyPatch(typeof(Character), "ApplyDamage")]
     internal static class IceStasisDamageOverTime
     {
         [HarmonyPriority(Priority.First)]

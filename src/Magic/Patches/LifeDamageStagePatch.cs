@@ -10,7 +10,7 @@ using WorldWaterIce = PRIRONOR.Magic.Execution.WorldParity.WorldWaterIce;
 
 namespace PRIRONOR.Magic.Patches
 {
-    [HarmonyPatch(typeof(Character), nameof(Character.RPC_Damage))]
+    [HarmonyPatch(typeof(Character), "RPC_Damage")]
     internal static class LifeDamageStagePatch
     {
         private static readonly Action<Character, float, short> NativeFrost =

@@ -3,7 +3,7 @@ using PRIRONOR.Magic.Presentation.Utility;
 
 namespace PRIRONOR.Magic.Patches
 {
-    [HarmonyPatch(typeof(Player), nameof(Player.Awake))]
+    [HarmonyPatch(typeof(Player), "Awake")]
     internal static class LivingFlamePresentationPatch
     {
         /// <summary>

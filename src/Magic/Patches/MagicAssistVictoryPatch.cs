@@ -7,7 +7,7 @@ using PRIRONOR.Magic.Progression;
 namespace PRIRONOR.Magic.Patches
 {
     /// <summary>Credits an enemy assisted by the local player's own damage.</summary>
-    [HarmonyPatch(typeof(Character), nameof(Character.OnDeath))]
+    [HarmonyPatch(typeof(Character), "OnDeath")]
     internal static class MagicAssistVictoryPatch
     {
         /// <summary>

@@ -14,7 +14,7 @@ namespace PRIRONOR.Magic.Patches
         private static void Postfix() => CastRunePresentation.RegisterNetwork();
     }
 
-    [HarmonyPatch(typeof(Player), nameof(Player.OnDeath))]
+    [HarmonyPatch(typeof(Player), "OnDeath")]
     internal static class MagicCastDeathPatch
     {
         /// <summary>
@@ -29,7 +29,7 @@ namespace PRIRONOR.Magic.Patches
         }
     }
 
-    [HarmonyPatch(typeof(Player), nameof(Player.OnDestroy))]
+    [HarmonyPatch(typeof(Player), "OnDestroy")]
     internal static class MagicCastDestroyPatch
     {
         private static void Prefix(Player __instance)

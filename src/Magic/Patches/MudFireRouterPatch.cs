@@ -4,7 +4,7 @@ using PRIRONOR.Magic.Execution.Net;
 
 namespace PRIRONOR.Magic.Patches
 {
-    [HarmonyPatch(typeof(ZNet), nameof(ZNet.Awake))]
+    [HarmonyPatch(typeof(ZNet), "Awake")]
     internal static class MudFireRouterPatch
     {
         /// <summary>

@@ -32,9 +32,9 @@ namespace PRIRONOR.Magic.Public
         public static bool Begin(Humanoid actor, string spellId, CastPhase phase)
         {
             Definitions.MagicSpellDefinition spell;
-            // CastPhase.None is refused, and an unknown spell id returns false without touching
+            // CastPhase.Idle is refused, and an unknown spell id returns false without touching
             // the view.
-            if (!Owns(actor) || phase == CastPhase.None ||
+            if (!Owns(actor) || phase == CastPhase.Idle ||
                 !Definitions.MagicSpellCatalog.TryGet(spellId, out spell)) return false;
             CastingPresentationView.For(actor).Begin(spell, phase);
             return true;

@@ -38,7 +38,7 @@ namespace PRIRONOR.Magic.Public
                 // projectile does not spawn inside a wall.
                 Vector3 origin = NpcSpellCharge.Origin(actor);
                 Vector3 dir = (target.GetCenterPoint() - origin).normalized;
-                MagicCastContext context = new MagicCastContext(power);
+                MagicCastContext context = new MagicCastContext(power, 1f, 0);
                 Projectile p;
                 switch (id)
                 {

@@ -128,7 +128,7 @@ namespace PRIRONOR.Magic.Runtime
             Text.Append("\n  visuals spawned: ").Append(_visuals)
                 .Append(", materials created: ").Append(_materials)
                 .Append(", RPC/s: ").Append((_rpcs / DumpSeconds).ToString("0.0"));
-            Debug.Log(Text.ToString());
+            UnityEngine.Debug.Log(Text.ToString());
             // All window counters reset together so the next log covers only the new window.
             _frames = _visuals = _materials = _rpcs = 0;
             _nextDump = now + DumpSeconds;

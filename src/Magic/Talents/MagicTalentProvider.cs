@@ -69,6 +69,7 @@ namespace PRIRONOR.Magic.Talents {
         /// <summary>
         /// Other players and out-of-range indices get Identity, so their casts are never scaled.
         /// </summary>
+        internal MagicTalentModifiers For(Player player, MagicSchool school) { return For(player, (int)school); }
         internal MagicTalentModifiers For(Player player, int index) { if (player == null || player != Player.m_localPlayer || index < 0 || index >= _modifiers.Length) return MagicTalentModifiers.Identity; Bind(player); return _modifiers[index]; }
     }
 }

@@ -104,7 +104,7 @@ namespace PRIRONOR.Magic.UI
 
         private bool CanShow(Player player)
         {
-            return player != null && !player.IsDead() && !player.IsTeleporting() && Hud.instance != null && Hud.instance.IsVisible() && !Hud.IsUserHidden() && !Menu.IsVisible() && !InventoryGui.IsVisible() && !Minimap.IsOpen() && !Console.IsVisible() && !global::TextInput.IsVisible() && (_focus == null || !_focus.HasFocus) && (Chat.instance == null || !Chat.instance.HasFocus());
+            return player != null && !player.IsDead() && !player.IsTeleporting() && global::Hud.instance != null && global::Hud.instance.IsVisible() && !global::Hud.IsUserHidden() && !Menu.IsVisible() && !InventoryGui.IsVisible() && !Minimap.IsOpen() && !Console.IsVisible() && !global::TextInput.IsVisible() && (_focus == null || !_focus.HasFocus) && (Chat.instance == null || !Chat.instance.HasFocus());
         }
 
         private void Update()

@@ -34,8 +34,8 @@ namespace PRIRONOR.Magic.UI
 
         private bool Visible(Player player)
         {
-            return player != null && !player.IsDead() && !player.IsTeleporting() && Hud.instance != null &&
-                Hud.instance.IsVisible() && !Hud.IsUserHidden() && !Menu.IsVisible() && !InventoryGui.IsVisible() &&
+            return player != null && !player.IsDead() && !player.IsTeleporting() && global::Hud.instance != null &&
+                global::Hud.instance.IsVisible() && !global::Hud.IsUserHidden() && !Menu.IsVisible() && !InventoryGui.IsVisible() &&
                 !Minimap.IsOpen() && !Console.IsVisible() && !TextInput.IsVisible() &&
                 MagicActionProvider.HasMagicFocus(player);
         }

@@ -4,7 +4,6 @@ using HarmonyLib;
 using PRIRONOR.Foundation.Public.Presentation;
 using PRIRONOR.Magic.Casting;
 using PRIRONOR.Magic.Definitions;
-using PRIRONOR.Magic.Execution.Projectiles;
 using PRIRONOR.Magic.Execution.Vfx;
 using PRIRONOR.Magic.Kernel;
 using System;

@@ -23,8 +23,8 @@ internal sealed class RunicChant : MonoBehaviour
         if (Vfx.ElementalVfxRpc.Headless || Available) return;
 
         Clear();
-        _lowClip = jw.LoadWavFromResource("Audio/runic_chant_low.wav", "MT_RunicChantLow");
-        _highClip = jw.LoadWavFromResource("Audio/runic_chant_high.wav", "MT_RunicChantHigh");
+        _lowClip = EmbeddedAudioSample.LoadWavFromResource("Audio/runic_chant_low.wav", "MT_RunicChantLow");
+        _highClip = EmbeddedAudioSample.LoadWavFromResource("Audio/runic_chant_high.wav", "MT_RunicChantHigh");
         if (!Available)
             Jotunn.Logger.LogWarning("Runic chant unavailable; using the original murmur.");
     }

@@ -31,7 +31,8 @@ internal static class WeatherGesture
                Time.time < limit) yield return null;
         if (p == null || p.IsDead() || !p.IsOnGround() || p.IsSwimming() ||
             p.IsAttached() || p.InAttack()) yield break;
-        if (!p.StartEmote(SpellGestureRules.WeatherEmote, true)) yield break;
+        p.StartEmote(SpellGestureRules.WeatherEmote, true);
+        if (!p.InEmote()) yield break;
 
         yield return new WaitForSeconds(SpellGestureRules.WeatherEmoteSeconds);
         // Ends the emote after its set time, only if the player is still in one.

@@ -45,18 +45,18 @@ internal static class MagicPhantomVeil
             // The same end time means the effect is already attached with the right length.
             if (until == before) return;
             Shown[id] = until;
-            PlayerQuality.Attach(p, (until - now) / 1000f);
+            PhantomVeilVisual.Attach(p, (until - now) / 1000f);
         }
         else if (before != 0)
         {
             Shown.Remove(id);
-            PlayerQuality.Release(p);
+            PhantomVeilVisual.Release(p);
         }
     }
     internal static void Clear()
     {
         Shown.Clear();
-        PlayerQuality.ClearAll();
-        PlayerQuality.ClearMaterials();
+        PhantomVeilVisual.ClearAll();
+        PhantomVeilVisual.ClearMaterials();
     }
 }

@@ -116,7 +116,7 @@ internal static class MirageVeil
 internal static class MirageVeilRpcRegistration { private static void Postfix()=>MirageVeil.RegisterRpc(); }
 [HarmonyPatch(typeof(VisEquipment), "UpdateLodgroup")]
 internal static class MagicPhantomVeilEquipmentPatch {
-    private static void Postfix(VisEquipment __instance) => PlayerQuality.EquipmentChanged(__instance);
+    private static void Postfix(VisEquipment __instance) => PhantomVeilVisual.EquipmentChanged(__instance);
 }
 [HarmonyPatch(typeof(Player), "Update")]
 internal static class MirageVeilTick { private static void Postfix(Player __instance) { if (__instance == Player.m_localPlayer) MirageVeil.Tick(); } }

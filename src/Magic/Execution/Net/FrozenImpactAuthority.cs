@@ -1,5 +1,4 @@
 using PRIRONOR.Foundation.Public.Combat;
-using PRIRONOR.Magic.Cast;
 using PRIRONOR.Magic.Definitions;
 using PRIRONOR.Magic.Execution.SupportParity;
 using PRIRONOR.Magic.Execution.Vfx;

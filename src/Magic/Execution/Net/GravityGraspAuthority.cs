@@ -94,7 +94,7 @@ namespace PRIRONOR.Magic.Execution.Net
             // caster owner all match.
             bool current=_phase!=Phase.Idle&&_generation==generation&&_caster==caster&&_casterOwner==sender;
             var operation=(GravityGraspOperation)operationValue;
-            if(operation==GravityGraspOperation.Close)
+            if(operation==GravityGraspOperation.Stop)
             {
                 // A close for an unknown session still answers Closed, so the caster can stop
                 // waiting.
@@ -138,7 +138,7 @@ namespace PRIRONOR.Magic.Execution.Net
             _direction=direction.normalized;_distance=distance;_expires=Time.time+.75f;
             if(_phase==Phase.Reserved)
             {
-                if(operation!=GravityGraspOperation.Activate)return;
+                if(operation!=GravityGraspOperation.Commit)return;
                 _phase=Phase.Holding;
                 // Saved so End or budget exhaustion can restore the body's own gravity setting.
                 _gravity=_body.useGravity;

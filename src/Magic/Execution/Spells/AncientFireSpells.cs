@@ -48,7 +48,7 @@ namespace PRIRONOR.Magic.Execution.Spells
             Vector3 origin = CastOrigin(p);
             Vector3 dir = AimDir(p);
             string prefab = FirstExisting(BeamPrefabs) ?? string.Empty;
-            ElementalVfxRpc.Send(ElementalVisual.SearingBeam, origin, dir, dur, 1f, 0f, 0f,
+            ElementalVfxRpc.Send(ElementalVisual.Breath, origin, dir, dur, 1f, 0f, 0f,
                 default(Color), default(Color), prefab, p.GetZDOID(), default(ZDOID), true);
             Visual("sfx_goblinking_beam", CastOrigin(p), 1f);
 

@@ -1,5 +1,4 @@
 using PRIRONOR.Magic.Definitions;
-using PRIRONOR.Magic.Execution.Combat;
 using PRIRONOR.Magic.Execution.Vfx;
 using PRIRONOR.Magic.Talents;
 using UnityEngine;
@@ -93,7 +92,7 @@ namespace PRIRONOR.Magic.Execution.Spells
                 MagicFx.Visual("vfx_RockHit", context.SupportTarget.GetCenterPoint(), 1.2f);
                 return SpellOutcome.Fired;
             }
-            var modifiers = MagicTalentProvider.Instance.For(player, MagicSchool.WindEarth);
+            var modifiers = MagicTalentProvider.Instance.For(player, MagicSchool.Earth);
             defence *= modifiers.Power + (modifiers.Focus ? .10f : 0f);
             seconds *= modifiers.Duration;
             SEMan manager = player.GetSEMan();

@@ -39,7 +39,7 @@ namespace PRIRONOR.Magic.Execution.Spells
             // at Saint rank.
             float power = FireballSpellRules.PayloadPower(ctx.Power, ctx.Charge);
             float radius = MagicChargeRules.FireballRadius(ctx.Charge, ctx.AtLeast(MagicRank.Saint));
-            GameObject ball = MagicFx.Projectile(p, s, ctx, Fireball, MagicFx.AimDir(p), 30f, MagicFx.Damage(power, 3f, 0f, 0f, FireballSpellRules.Fire), 0f, null, null, 1f, radius);
+            Projectile ball = MagicFx.Projectile(p, s, ctx, Fireball, MagicFx.AimDir(p), 30f, MagicFx.Damage(power, 3f, 0f, 0f, FireballSpellRules.Fire), 0f, null, null, 1f, radius);
             if (!ball) return SpellOutcome.Failed;
             return SpellOutcome.Fired;
         }
@@ -47,7 +47,7 @@ namespace PRIRONOR.Magic.Execution.Spells
         static SpellOutcome ExodusFlame(Player p, MagicSpellDefinition s, MagicCastContext ctx)
         {
             ProjectileSpellStats stats = ProjectileSpellRules.Get(s, ctx.SchoolRank, ctx.Charge);
-            GameObject ball = MagicFx.Projectile(p, s, ctx, Fireball, MagicFx.AimDir(p), stats.Speed, MagicFx.Damage(ctx.Power, stats), 0f, null, null, 2f, stats.Area);
+            Projectile ball = MagicFx.Projectile(p, s, ctx, Fireball, MagicFx.AimDir(p), stats.Speed, MagicFx.Damage(ctx.Power, stats), 0f, null, null, 2f, stats.Area);
             if (!ball) return SpellOutcome.Failed;
             Vector3 origin = MagicFx.CastOrigin(p);
             FireVfx.Embers(origin, 0.5f, 60, 0.8f);
@@ -167,7 +167,7 @@ namespace PRIRONOR.Magic.Execution.Spells
             FireVfx.Embers(center, 1f, 150, 1.4f);
             FireVfx.Smoke(center + Vector3.up * 2f, 2.5f, 30, 0.1f, 0f);
             FireVfx.Flash(center, 25f, 6f, 0.8f);
-            MagicFx.Shake(center, 30f);                    // a big one should be felt
+            MagicFx.Shake(center, 30f, 1f);                  // a big one should be felt
             return MagicFx.DamageArea(p, ctx, center, area.Radius, MagicFx.Damage(ctx.Power, area),
                 area.Push, area.Stagger, s) > 0 ? SpellOutcome.Useful : SpellOutcome.Fired;
         }
@@ -178,7 +178,7 @@ namespace PRIRONOR.Magic.Execution.Spells
         static SpellOutcome EmeraldFire(Player p, MagicSpellDefinition s, MagicCastContext ctx)
         {
             FireAreaSpellStats area = FireAreaSpellRules.Get(s);
-            int emerald = (int)ElementalVisual.FlamebreathGreen;
+            int emerald = (int)ElementalVisual.Breath;
             Vector3 origin = MagicFx.CastOrigin(p), aim = MagicFx.AimDir(p);
             float life = area.Duration;
             ElementalVfxRpc.Send((ElementalVisual)emerald, origin, aim, life, 1f, 0f, 0f,

@@ -33,7 +33,7 @@ namespace PRIRONOR.Magic.Execution.Spells
             EmberFairyCombat combat = EmberFairyCombat.Attach(p);
             EmberFairyWarmth warmth = EmberFairyWarmth.Attach(p);
 
-            GameObject token = UtilitySpellSession.Start(p, spell, ctx, 300f, 0.6f,
+            UtilitySpellSession token = UtilitySpellSession.Start(p, spell, ctx, 300f, 0.6f,
                 step => { warmth.Tick(step, radius); return combat.Tick(step); },
                 () => { combat.Clear(); warmth.Clear(); if (nv != null && nv.IsValid() && nv.IsOwner()) nv.GetZDO().Set(ActiveKey, 0f); });
             // If the session could not start, the published radius is cleared so no phantom warmth

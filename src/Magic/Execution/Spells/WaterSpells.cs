@@ -99,7 +99,7 @@ namespace PRIRONOR.Magic.Execution.Spells
                 // Shots fan out symmetrically around the aim: with 3 shots and a spread of 10
                 // degrees the offsets are -10, 0 and +10; a single shot goes straight.
                 Vector3 d = Quaternion.AngleAxis((i - (count - 1) / 2f) * stats.Spread, Vector3.up) * dir;
-                useful |= MagicFx.Projectile(p, s, ctx, "staff_iceshard_projectile", d, stats.Speed, MagicFx.Damage(ctx.Power, stats), stats.Push, null, "Wet", 1f, area: stats.Area, look: ProjectileLook.WaterBall) != null;
+                useful |= MagicFx.Projectile(p, s, ctx, "staff_iceshard_projectile", d, stats.Speed, MagicFx.Damage(ctx.Power, stats), stats.Push, null, "Wet", 1f, aoe: stats.Area, look: ProjectileLook.WaterBall) != null;
             }
             // Fails only when no projectile could be spawned at all.
             return useful ? SpellOutcome.Fired : SpellOutcome.Failed;
@@ -121,7 +121,7 @@ namespace PRIRONOR.Magic.Execution.Spells
             return useful ? SpellOutcome.Useful : SpellOutcome.Fired;
         }
         static SpellOutcome IceLance(Player p, MagicSpellDefinition s, MagicCastContext ctx)
-        { var st = ProjectileSpellRules.Get(s, ctx.SchoolRank, ctx.Charge); return MagicFx.Projectile(p, s, ctx, "dragon_ice_projectile", MagicFx.AimDir(p), st.Speed, MagicFx.Damage(ctx.Power, st), 0, area: st.Area, look: ProjectileLook.IceLance) != null ? SpellOutcome.Fired : SpellOutcome.Failed; }
+        { var st = ProjectileSpellRules.Get(s, ctx.SchoolRank, ctx.Charge); return MagicFx.Projectile(p, s, ctx, "dragon_ice_projectile", MagicFx.AimDir(p), st.Speed, MagicFx.Damage(ctx.Power, st), 0, aoe: st.Area, look: ProjectileLook.IceLance) != null ? SpellOutcome.Fired : SpellOutcome.Failed; }
         static SpellOutcome SteamCurtain(Player p, MagicSpellDefinition s, MagicCastContext ctx)
         {
             if (p == null) return SpellOutcome.Failed; Vector3 pos=p.transform.position; FireVfx.Smoke(pos+Vector3.up*1.2f,12f,144,20f,168f);

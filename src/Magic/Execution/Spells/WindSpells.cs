@@ -36,12 +36,12 @@ internal static class WindSpells
         var o = MagicFx.CastOrigin(p);
         var d = MagicFx.AimDir(p);
         DirectedFireInteraction.Wind(DirectedFireInteraction.NewEvent(), o, d, 7f, 2f);
-        WindVfx.Wind(o, d, range: 9f, speed: 30f, new Color(0.9f, 0.95f, 0.9f, 0.6f));
-        WindVfx.Wind(o + Vector3.up * 0.4f, d, range: 11f, speed: 18f,
+        WindVfx.Wind(o, d, range: 9f, spreadDeg: 30f, new Color(0.9f, 0.95f, 0.9f, 0.6f));
+        WindVfx.Wind(o + Vector3.up * 0.4f, d, range: 11f, spreadDeg: 18f,
             new Color(0.85f, 1f, 0.9f, 0.5f));
         WindVfx.Leaves(o, d, range: 10f, count: 70);
         WindVfx.Leaves(p.transform.position + Vector3.up * 0.3f, d, range: 7f, count: 40);
-        WindVfx.Lines(o, d, range: 8f, count: 5);
+        WindVfx.Lines(o, d, range: 8f, strokes: 5);
         var dmg = MagicFx.Damage(ctx.Power, WindSpellRules.Gust);
         var flat = new Vector3(d.x, 0, d.z).normalized;
         var enemies = MagicFx.EnemiesInCone(p, 7f, 0.5f);
@@ -116,7 +116,7 @@ internal static class WindSpells
         DirectedFireInteraction.Wind(DirectedFireInteraction.NewEvent(), o, d3, len, 1.2f);
         WindVfx.Blade(o, d3, len, new Color(0.85f, 1f, 0.9f, 0.8f));
         WindVfx.Wind(o, d3, 15f, 10f, WindLineColor);
-        WindVfx.Lines(o, d3, range: 12f, count: 3);
+        WindVfx.Lines(o, d3, range: 12f, strokes: 3);
         var dmg = MagicFx.Damage(ctx.Power, WindSpellRules.Blade);
         var enemies = MagicFx.EnemiesInLine(p, 15f, 1.2f);
         var any = false;
@@ -146,7 +146,7 @@ internal static class WindSpells
     {
         if (p == null) return SpellOutcome.Failed;
         var paralysis = MagicSideEffectRules.ElectricParalysisReady(
-            inPvp: false, Time.time, _nextElectricParalysis);
+            sustainStarted: false, Time.time, _nextElectricParalysis);
         // The paralysis side effect has its own 2 s cooldown shared by all casts, so rapid casts
         // do not chain paralysis.
         if (paralysis) _nextElectricParalysis = Time.time + 2f;
@@ -338,8 +338,8 @@ internal static class WindSpells
         var se = p.GetSEMan().GetStatusEffect("MT_Magic_WorldSteps".GetStableHashCode());
         if (se != null) se.m_ttl = MagicTalentEffects.DurationSeconds(p, s, 10f);
         var c = p.transform.position;
-        WindVfx.Wind(c, Vector3.up, range: 6f, speed: 50f, WindLineColor);
-        WindVfx.LinesRing(c + Vector3.up * 0.3f, 3f, count: 5);
+        WindVfx.Wind(c, Vector3.up, range: 6f, spreadDeg: 50f, WindLineColor);
+        WindVfx.LinesRing(c + Vector3.up * 0.3f, 3f, directions: 5);
         WindVfx.Leaves(c + Vector3.up * 0.3f, Vector3.up, range: 4f, count: 40);
         return SpellOutcome.Useful;
     }
@@ -368,8 +368,8 @@ internal static class WindSpells
         WorldStatusEffects.Apply(p, "MT_Magic_WorldLanding");
         // Estela de viento en el paso atrás, hacia donde va el golpe.
         var o = p.transform.position + Vector3.up * 1.1f;
-        WindVfx.Wind(o + back * 0.5f, back, range: 7f, speed: 22f, WindStepGreen);
-        WindVfx.Lines(o, back, range: 5f, count: 5);
+        WindVfx.Wind(o + back * 0.5f, back, range: 7f, spreadDeg: 22f, WindStepGreen);
+        WindVfx.Lines(o, back, range: 5f, strokes: 5);
         WindVfx.Leaves(p.transform.position + Vector3.up * 0.8f, back, range: 4f, count: 40);
         return any ? SpellOutcome.Useful : SpellOutcome.Fired;
     }
@@ -489,7 +489,7 @@ internal static class WindSpells
 
         WindVfx.Wind(p.transform.position, Vector3.up, 12f, 60f,
             new Color(0.95f, 0.95f, 1f, 0.8f));
-        WindVfx.LinesRing(p.transform.position + Vector3.up * 1.0f, 9f, count: 8, dir: 2);
+        WindVfx.LinesRing(p.transform.position + Vector3.up * 1.0f, 9f, directions: 8, strokesPerDirection: 2);
         return SpellOutcome.Useful;
     }
 
@@ -508,11 +508,11 @@ internal static class WindSpells
         {
             if (p == null || p.IsDead()) return;
             // Viento y daño alrededor del punto de lanzamiento.
-            WindVfx.Wind(center + Vector3.up * 0.5f, Vector3.up, range: 16f, speed: 75f,
+            WindVfx.Wind(center + Vector3.up * 0.5f, Vector3.up, range: 16f, spreadDeg: 75f,
                 WindLineColor);
             WindVfx.Wind(center + UnityEngine.Random.insideUnitSphere * 8f + Vector3.up,
-                UnityEngine.Random.onUnitSphere, range: 12f, speed: 25f, WindLineColor);
-            WindVfx.LinesRing(center + Vector3.up * 1.2f, 14f, count: 6, dir: 2);
+                UnityEngine.Random.onUnitSphere, range: 12f, spreadDeg: 25f, WindLineColor);
+            WindVfx.LinesRing(center + Vector3.up * 1.2f, 14f, directions: 6, strokesPerDirection: 2);
             MagicFx.DamageArea(p, ctx, center, 18f,
                 MagicFx.Damage(ctx.Power, WindSpellRules.Hurricane),
                 WindSpellRules.Hurricane.Push, WindSpellRules.Hurricane.Stagger, s);

@@ -16,7 +16,7 @@ namespace PRIRONOR.Magic.Execution.SupportParity
         private static Material ForceField()
         {
             if(_searched&&_vanilla!=null)return _vanilla;_searched=true;
-            Material[] all=Resources.FindObjectsOfTypeAll<Material>();
+            Material[] all=UnityEngine.Resources.FindObjectsOfTypeAll<Material>();
             for(int i=0;i<all.Length;i++)
             {
                 string n=all[i]!=null?all[i].name.ToLowerInvariant():"";

@@ -17,7 +17,7 @@ internal static class SupportParityVisuals
         // When not playing locally the visual is sent over the network instead; while playing, the
         // local totem is built directly.
         if (!ElementalVfxRpc.IsPlaying)
-            ElementalVfxRpc.Send(ElementalVisual.Halo, center, Vector3.zero, radius, seconds);
+            ElementalVfxRpc.Send(ElementalVisual.Sanctuary, center, Vector3.zero, radius, seconds);
         else SanctuaryTotemVisual.Create(center, radius, seconds);
     }
 
@@ -48,7 +48,7 @@ internal static class SupportParityVisuals
     {
         FireVfx.Flash(center + Vector3.up * 3f, 25f, 8f, .8f, new Color(1f, .85f, .4f));
         FireVfx.Wave(center, radius, .7f, new Color(1f, .92f, .6f, .9f), new Color(1f, .8f, .3f, .3f));
-        ElementalVfxRpc.Send(ElementalVisual.ShieldField, center, Vector3.zero, radius, seconds, 0, 0, new Color(1f, .82f, .35f, 1f));
+        ElementalVfxRpc.Send(ElementalVisual.Honeycomb, center, Vector3.zero, radius, seconds, 0, 0, new Color(1f, .82f, .35f, 1f));
     }
 
     internal static void SacredShield(Character ally, float seconds) =>
@@ -72,7 +72,7 @@ internal static class SupportParityVisuals
         if (ally == null) return;
         // The ally's network id lets receivers attach the dome to that character; shatter travels
         // as 1 or 0 in a float slot.
-        ElementalVfxRpc.Send(ElementalVisual.AllyDome, ally.transform.position, Vector3.zero,
+        ElementalVfxRpc.Send(ElementalVisual.SacredShield, ally.transform.position, Vector3.zero,
             radius, seconds, shatter ? 1f : 0f, 0, color, default(Color), "", ally.GetZDOID());
     }
 
@@ -82,21 +82,21 @@ internal static class SupportParityVisuals
         // shared and static.
         if (ally == null || Time.time < _nextHitFlash) return;
         _nextHitFlash = Time.time + .15f;
-        ElementalVfxRpc.Send(ElementalVisual.AllyDomeHit, ally.transform.position, Vector3.zero,
+        ElementalVfxRpc.Send(ElementalVisual.AllyShieldHit, ally.transform.position, Vector3.zero,
             0, 0, 0, 0, new Color(), new Color(), "", ally.GetZDOID());
     }
 
     internal static void AllyDomeBreak(Character ally)
     {
         if (ally == null) return;
-        ElementalVfxRpc.Send(ElementalVisual.AllyDomeBreak, ally.transform.position, Vector3.zero,
+        ElementalVfxRpc.Send(ElementalVisual.AllyShieldBreak, ally.transform.position, Vector3.zero,
             0, 0, 0, 0, new Color(), new Color(), "", ally.GetZDOID());
     }
 
     internal static void Seal(Character target, float seconds)
     {
         if (target == null) return;
-        if (!ElementalVfxRpc.IsPlaying) { ElementalVfxRpc.Send(ElementalVisual.Cage, target.transform.position, Vector3.zero, seconds, 0, 0, 0, new Color(), new Color(), "", target.GetZDOID()); return; }
+        if (!ElementalVfxRpc.IsPlaying) { ElementalVfxRpc.Send(ElementalVisual.Seal, target.transform.position, Vector3.zero, seconds, 0, 0, 0, new Color(), new Color(), "", target.GetZDOID()); return; }
         SupportSealVisual.Attach(target, seconds);
     }
 }
@@ -221,7 +221,7 @@ internal sealed class SupportSealChains : MonoBehaviour
         // Only the authoritative copy broadcasts, so remote clients show chains without also
         // applying the seal.
         if (authoritative)
-            ElementalVfxRpc.Send(ElementalVisual.Chains, caster.transform.position, Vector3.zero, 0, 0, 0, 0,
+            ElementalVfxRpc.Send(ElementalVisual.SealChains, caster.transform.position, Vector3.zero, 0, 0, 0, 0,
                 new Color(), new Color(), "", caster.GetZDOID(), target.GetZDOID(), false);
         GameObject go = new GameObject("MT_Magic_SealChains");
         SupportSealChains s = go.AddComponent<SupportSealChains>();

@@ -20,7 +20,7 @@ namespace PRIRONOR.Magic.Execution.SupportParity
         // current pool remaining
         internal float Value;
         private ShieldCapacityBarView _capacityBar;
-        private BarrierIconText _iconText;
+        private Vfx.BarrierIconText _iconText;
         private float _tick;
         /// <summary>
         /// Reset whenever the level is reapplied.

@@ -68,12 +68,12 @@ namespace PRIRONOR.Magic.Execution.SupportParity
             {
                 if (operation == SupportOperation.Status)
                     MagicTalentEffects.Status(casterPlayer, target, kind, ref value, ref duration);
-                else if (operation == SupportOperation.DirectHeal)
+                else if (operation == SupportOperation.Heal)
                     value = MagicTalentEffects.DirectHealing(casterPlayer, target, value);
                 else if (operation == SupportOperation.StoneSkin)
                 {
                     MagicTalentModifiers stone = MagicTalentProvider.Instance.For(casterPlayer,
-                        MagicSchool.WindEarth);
+                        MagicSchool.Earth);
                     value *= stone.Power + (stone.Focus ? 0.10f : 0f);
                     duration *= stone.Duration;
                 }
@@ -116,10 +116,10 @@ namespace PRIRONOR.Magic.Execution.SupportParity
             float duration = packet.ReadSingle();
             // Enum values, finite floats and caps are checked before use: values up to 100000,
             // durations up to 216 seconds, and the caster within 80 units (6400 squared).
-            if ((int)operation < (int)SupportOperation.DirectHeal
-                || (int)operation > (int)SupportOperation.ManaSteal
-                || (int)kind < (int)SupportStatusKind.Slow
-                || (int)kind > (int)SupportStatusKind.Shield
+            if ((int)operation < (int)SupportOperation.Heal
+                || (int)operation > (int)SupportOperation.HealPulse
+                || (int)kind < (int)SupportStatusKind.Shield
+                || (int)kind > (int)SupportStatusKind.Blind
                 || float.IsNaN(value) || float.IsInfinity(value)
                 || float.IsNaN(duration) || float.IsInfinity(duration)
                 || value < 0f || duration < 0f || duration > 216f || value > 100000f
@@ -177,7 +177,7 @@ namespace PRIRONOR.Magic.Execution.SupportParity
                     defence.ConfigureDuration(duration);
                 return true;
             }
-            if (operation == SupportOperation.DirectHeal
+            if (operation == SupportOperation.Heal
                 || operation == SupportOperation.HealPulse)
             {
                 // The 0.01 margin stops rounding at full health from counting as a wound; the
@@ -193,7 +193,7 @@ namespace PRIRONOR.Magic.Execution.SupportParity
                 // plain heal flash plays, larger for heals of 60 or more.
                 if (wasWounded && duration > 0f)
                 {
-                    ElementalVfxRpc.Send(ElementalVisual.ProtectionBubble,
+                    ElementalVfxRpc.Send(ElementalVisual.FairyHeal,
                         _character.transform.position, Vector3.zero, duration, 0f, 0f, 0f,
                         default(Color), default(Color), "", _character.GetZDOID(),
                         default(ZDOID), true);

@@ -7,7 +7,6 @@ using PRIRONOR.Magic.Execution.SupportParity;
 using PRIRONOR.Magic.Execution.Spells;
 using PRIRONOR.Magic.Execution.Vfx;
 using PRIRONOR.Magic.Kernel;
-using PRIRONOR.Magic.Network;
 using PRIRONOR.Magic.Presentation.Utility;
 using PRIRONOR.Magic.Runtime;
 using UnityEngine;

@@ -23,7 +23,7 @@ internal sealed class AbsoluteZeroFieldVisual : MonoBehaviour {
     /// </summary>
     internal static void Create(Vector3 center, float radius, float seconds) {
         if (!ElementalVfxRpc.IsPlaying) {
-            ElementalVfxRpc.Send(ElementalVisual.ColdField, center, Vector3.zero, radius, seconds);
+            ElementalVfxRpc.Send(ElementalVisual.AbsoluteZeroField, center, Vector3.zero, radius, seconds);
             return;
         }
         // Headless instances and players with custom effects off get no field, but the forwarded

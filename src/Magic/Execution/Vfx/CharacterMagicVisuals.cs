@@ -9,7 +9,7 @@ namespace PRIRONOR.Magic.Execution.Vfx {
                 // Outside play mode the effect is only sent over the network and nothing is built
                 // locally. The loop flag travels as the float a, 1 for a looping regeneration and
                 // 0 for a one-shot heal.
-                ElementalVfxRpc.Send(ElementalVisual.Heal, target.transform.position, duration: duration, a: loop ? 1f : 0f, color: color, targetZdo: target.GetZDOID());
+                ElementalVfxRpc.Send(ElementalVisual.Heal, target.transform.position, a: duration, b: loop ? 1f : 0f, first: color, actor: target.GetZDOID());
                 return;
             }
             if (ElementalVfxRpc.Headless || !MagicVfxSettings.CustomEffects) return;
@@ -19,7 +19,7 @@ namespace PRIRONOR.Magic.Execution.Vfx {
             if (loop) StopRegeneration(target);
             var go = new GameObject(loop ? "MT_RegenerationVFX" : "MT_HealVFX");
             go.transform.SetParent(target.transform, false);
-            PRIRONOR.Visuals.jr.Attach(go.transform, target, color, duration);
+            PRIRONOR.Visuals.ArcaneAuraParticles.Attach(go.transform, target, color, duration);
             var v = go.AddComponent<HealingVisual>();
             v.style = HealingVisual.Style.Glitter;
             v.color = color;
@@ -51,7 +51,7 @@ namespace PRIRONOR.Magic.Execution.Vfx {
         internal static void StopRegeneration (Character target) {
             if (target == null) return;
             if (!ElementalVfxRpc.IsPlaying) {
-                ElementalVfxRpc.Send(ElementalVisual.StopRegeneration, target.transform.position, targetZdo: target.GetZDOID());
+                ElementalVfxRpc.Send(ElementalVisual.HealStop, target.transform.position, actor: target.GetZDOID());
                 return;
             }
             var old = target.transform.Find("MT_RegenerationVFX");
@@ -117,7 +117,7 @@ namespace PRIRONOR.Magic.Execution.Vfx {
         internal static void Electric (Character target, float duration = 2f) {
             if (target == null) return;
             if (!ElementalVfxRpc.IsPlaying) {
-                ElementalVfxRpc.Send(ElementalVisual.Electric, target.transform.position, duration: duration, targetZdo: target.GetZDOID());
+                ElementalVfxRpc.Send(ElementalVisual.Electric, target.transform.position, a: duration, actor: target.GetZDOID());
                 return;
             }
             if (ElementalVfxRpc.Headless || !MagicVfxSettings.CustomEffects) return;
@@ -128,7 +128,7 @@ namespace PRIRONOR.Magic.Execution.Vfx {
             if (old != null) Object.Destroy(old.gameObject);
             var go = new GameObject("MT_ElectricVFX");
             go.transform.SetParent(target.transform, false);
-            PRIRONOR.Visuals.jr.Attach(go.transform, target, new Color(0.35f, 0.75f, 1f), duration);
+            PRIRONOR.Visuals.ArcaneAuraParticles.Attach(go.transform, target, new Color(0.35f, 0.75f, 1f), duration);
             var v = go.AddComponent<ElectricVisual>();
             v.duration = duration;
             v.boltsTexture = MagicMaterials.Tex("electric_bolts");

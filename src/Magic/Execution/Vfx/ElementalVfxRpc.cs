@@ -3,8 +3,6 @@ using System.IO;
 using UnityEngine.Rendering;
 using PRIRONOR.Foundation.Public.Icons;
 using PRIRONOR.Magic.Execution.SupportParity;
-using PRIRONOR.Magic.Execution.Water;
-using PRIRONOR.Magic.Presentation.Elemental;
 using PRIRONOR.Magic.Presentation.Gravity;
 using PRIRONOR.Magic.Presentation.Water;
 using PRIRONOR.Magic.Runtime;

@@ -18,7 +18,7 @@ internal static class FairyHealingAura
         // Parenting to the character makes the aura follow it. The particles themselves simulate
         // in world space.
         visual.transform.SetParent(target.transform, false);
-        CharacterGlow.Attach(visual.transform, target, new Color(0.25f, 1f, 0.45f), duration);
+        ArcaneAuraParticles.Attach(visual.transform, target, new Color(0.25f, 1f, 0.45f), duration);
         HealingVisual behaviour = visual.AddComponent<HealingVisual>();
         behaviour.style = HealingVisual.Style.Crosses;
         behaviour.color = new Color(0.25f, 1f, 0.45f, 0.85f);

@@ -19,7 +19,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
             // locally.
             if (!ElementalVfxRpc.IsPlaying)
             {
-                ElementalVfxRpc.Send(ElementalVisual.Lava, pos, radius: radius, a: seconds);
+                ElementalVfxRpc.Send(ElementalVisual.LavaPool, pos, a: radius, b: seconds);
             }
             else
             {
@@ -37,7 +37,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
             {
                 // The RPC has generic slots: here a carries the seconds, b the spawn rate and c
                 // the size scale, so the receiver has to read them in that same order.
-                ElementalVfxRpc.Send(ElementalVisual.Flames, pos, radius: radius, a: seconds, b: perSecond, c: size);
+                ElementalVfxRpc.Send(ElementalVisual.Flames, pos, a: radius, b: seconds, c: perSecond, d: size);
             }
             else
             {
@@ -63,7 +63,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
             {
                 // The count travels in the float slot a and is converted back on the receiving
                 // side, so it only survives as a whole number if the receiver rounds it.
-                ElementalVfxRpc.Send(ElementalVisual.Embers, pos, radius: radius, a: count, b: strength);
+                ElementalVfxRpc.Send(ElementalVisual.Embers, pos, a: radius, b: count, c: strength);
             }
             else
             {
@@ -92,7 +92,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
             {
                 // With the defaults (0.1 s, rate 0) only the burst of count plumes appears; a
                 // positive perSecond adds a trickle for the given seconds.
-                ElementalVfxRpc.Send(ElementalVisual.Smoke, pos, radius: radius, a: count, b: seconds, c: perSecond);
+                ElementalVfxRpc.Send(ElementalVisual.Smoke, pos, a: radius, b: count, c: seconds, d: perSecond);
             }
             else
             {
@@ -122,7 +122,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
         {
             if (!ElementalVfxRpc.IsPlaying)
             {
-                ElementalVfxRpc.Send(ElementalVisual.Burst, pos, radius: radius, a: count);
+                ElementalVfxRpc.Send(ElementalVisual.Burst, pos, a: radius, b: count);
             }
             else
             {
@@ -152,7 +152,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
                 // Null colors are replaced with the defaults before sending, which means the
                 // receiver always gets explicit colors; the local path keeps FireWave's own
                 // defaults, and these are the same Yellow and Red.
-                ElementalVfxRpc.Send(ElementalVisual.Wave, pos, radius: radius, a: seconds, start: start ?? Yellow, end: end ?? Red);
+                ElementalVfxRpc.Send(ElementalVisual.Wave, pos, a: radius, b: seconds, first: start ?? Yellow, second: end ?? Red);
             }
             else
             {
@@ -175,7 +175,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
         {
             if (!ElementalVfxRpc.IsPlaying)
             {
-                ElementalVfxRpc.Send(ElementalVisual.Flash, pos, radius: range, a: intensity, b: seconds, start: color ?? new Color(1f, 0.55f, 0.2f));
+                ElementalVfxRpc.Send(ElementalVisual.Flash, pos, a: range, b: intensity, c: seconds, first: color ?? new Color(1f, 0.55f, 0.2f));
             }
             else
             {
@@ -198,7 +198,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
         {
             if (!ElementalVfxRpc.IsPlaying)
             {
-                ElementalVfxRpc.Send(ElementalVisual.Pillar, pos, radius: radius, a: height, b: seconds);
+                ElementalVfxRpc.Send(ElementalVisual.Pillar, pos, a: radius, b: height, c: seconds);
             }
             else
             {

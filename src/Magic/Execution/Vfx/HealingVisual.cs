@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using PRIRONOR.Net;
 using PRIRONOR.Visuals;
 using UnityEngine;
 
@@ -69,7 +68,7 @@ internal sealed class HealingVisual : MonoBehaviour
     // Material propio por sistema, creado vía MagicMaterials con la textura dada.
     private Material MakeMaterial(Texture2D tex)
     {
-        Material mat = MagicMaterials.New();
+        Material mat = MagicMaterials.New(tex);
         mat.mainTexture = tex;
         return mat;
     }

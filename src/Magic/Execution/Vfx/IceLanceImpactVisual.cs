@@ -12,7 +12,7 @@ internal sealed class IceLanceImpactVisual : MonoBehaviour {
     private float _age;
 
     internal static void Preload() {
-        PRIRONOR.Visuals.VfxBundle.Material("MT_IceLanceImpact", "mt_ice_lance");
+        PRIRONOR.Visuals.VisualBundles.Material("MT_IceLanceImpact", "mt_ice_lance");
     }
 
     /// <summary>
@@ -20,7 +20,7 @@ internal sealed class IceLanceImpactVisual : MonoBehaviour {
     /// </summary>
     internal static void Show(Vector3 center, float radius, int rank) {
         if (ElementalVfxRpc.Headless || !MagicVfxSettings.CustomEffects) return;
-        Material prefab = PRIRONOR.Visuals.VfxBundle.Material("MT_IceLanceImpact", "mt_ice_lance");
+        Material prefab = PRIRONOR.Visuals.VisualBundles.Material("MT_IceLanceImpact", "mt_ice_lance");
         if (prefab == null) return;
         Camera camera = Camera.main;
         // The distortion shader needs scene depth, so the depth texture is switched on for the

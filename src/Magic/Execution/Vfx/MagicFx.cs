@@ -335,7 +335,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
             // Outside the local playing path, the effect is sent over the RPC instead and nothing
             // is spawned here.
             if (!ElementalVfxRpc.IsPlaying)
-                return ElementalVfxRpc.Send(ElementalVisual.Prefab, pos, default(Vector3), scale, 0f, 0f, 0f,
+                return ElementalVfxRpc.Send(ElementalVisual.Visual, pos, default(Vector3), scale, 0f, 0f, 0f,
                     default(Color), default(Color), name, default(ZDOID), default(ZDOID), true);
             if (ElementalVfxRpc.Headless) return null; // dedicated server has no scene/GPU; client-only presentation
             GameObject prefab = Prefab(name);

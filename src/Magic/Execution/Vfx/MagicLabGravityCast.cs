@@ -6,8 +6,8 @@ namespace PRIRONOR.Magic.Execution.Vfx
     // Transient local presentation only.  DE/MP timing remains authoritative.
     internal sealed class GravityCastVisual : MonoBehaviour
     {
-        Visuals.GravityStoneField _rocks;
-        Visuals.HeldAirVisual _heldAir;
+        Visuals.GravityRockField _rocks;
+        Visuals.AirWarp _heldAir;
         SpellSphereVisual _sphere;
         Character _actor;
         Vector3 _center;
@@ -18,7 +18,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
         internal static void Cast(Vector3 center, float radius, float duration, GravityCastStyle style, Character actor = null)
         {
             // The style travels in a float slot of the relay, so the enum is cast to float here.
-            ElementalVfxRpc.Send(PRIRONOR.Magic.Execution.Vfx.ElementalVisual.GravityCastDE, center, default, radius, duration, (float)style, 0f, default, default, "", actor != null ? actor.GetZDOID() : default, default, headlessExempt: true);
+            ElementalVfxRpc.Send(PRIRONOR.Magic.Execution.Vfx.ElementalVisual.GravityCast, center, default, radius, duration, (float)style, 0f, default, default, "", actor != null ? actor.GetZDOID() : default, default);
         }
 
         internal static GravityCastVisual Local(UnityEngine.Vector3 center, float radius, float duration, GravityCastStyle style, Character actor = null, UnityEngine.Transform lifetime = null)
@@ -42,19 +42,19 @@ namespace PRIRONOR.Magic.Execution.Vfx
             // presentation.
             if (actor != null) actor.m_onDeath += new System.Action(gcv.Stop);       // dying ends a presentation still inside its cast duration
             bool cosmic = style == GravityCastStyle.Gravity || style == GravityCastStyle.Pull;
-            PRIRONOR.Visuals.GravityStoneField.Motion motion = style == GravityCastStyle.Pull ? PRIRONOR.Visuals.GravityStoneField.Motion.Pull
-                : style == GravityCastStyle.Repel ? PRIRONOR.Visuals.GravityStoneField.Motion.Push
-                : (style == GravityCastStyle.Pressure || style == GravityCastStyle.Sky) ? PRIRONOR.Visuals.GravityStoneField.Motion.Depth
-                : PRIRONOR.Visuals.GravityStoneField.Motion.Decay;
+            PRIRONOR.Visuals.GravityRockField.Motion motion = style == GravityCastStyle.Pull ? PRIRONOR.Visuals.GravityRockField.Motion.Pull
+                : style == GravityCastStyle.Repel ? PRIRONOR.Visuals.GravityRockField.Motion.Push
+                : (style == GravityCastStyle.Pressure || style == GravityCastStyle.Sky) ? PRIRONOR.Visuals.GravityRockField.Motion.Down
+                : PRIRONOR.Visuals.GravityRockField.Motion.Orbit;
             // Only Captured stones follow the actor's Transform. Every other style keeps a fixed
             // centre.
-            gcv._rocks = Visuals.GravityStoneField.Show(center, radius, duration, motion, style == GravityCastStyle.Captured && actor != null ? actor.transform : null,
+            gcv._rocks = Visuals.GravityRockField.Show(center, radius, duration, motion, style == GravityCastStyle.Captured && actor != null ? actor.transform : null,
                 style == GravityCastStyle.Captured ? 12 : 24, 0f);
             if (cosmic) gcv._sphere = SpellSphereVisual.Create(center, radius, duration, GravityVisuals.Purple, null, false, "MT_GravitySpellPulse", false, 0.35f, false, false, false, false, false);
             if (style == GravityCastStyle.Captured && actor != null)
             {
-                gcv._heldAir = Visuals.HeldAirVisual.Follow(actor.transform, duration, radius, 0.55f, actor.GetHeight() * 0.5f, false);
-                if (gcv._heldAir != null) gcv._heldAir.SetHeldTint(PRIRONOR.Visuals.GravityBursts.Purple);
+                gcv._heldAir = Visuals.AirWarp.Follow(actor.transform, duration, radius, 0.55f, actor.GetHeight() * 0.5f, false);
+                if (gcv._heldAir != null) gcv._heldAir.SetHeldTint(PRIRONOR.Visuals.GravityAirFronts.Purple);
             }
             else gcv.Front();
             // Only a Well keeps emitting fronts, every 0.6 s. With a duration of 3 s this gives
@@ -72,8 +72,8 @@ namespace PRIRONOR.Magic.Execution.Vfx
             if (!MagicVfxSettings.CustomEffects) { Stop(); return; }
             // A captured target moves, so each front re-centres on the actor.
             if (_style == GravityCastStyle.Captured && _actor != null) _center = _actor.transform.position;
-            if (_style == GravityCastStyle.Sky || _style == GravityCastStyle.Pressure) Visuals.GravityBursts.Downward(_center, _radius);
-            else { Visuals.GravityBursts.Radial(_center, _radius, _style != GravityCastStyle.Gravity, Visuals.GravityBursts.Purple); }
+            if (_style == GravityCastStyle.Sky || _style == GravityCastStyle.Pressure) Visuals.GravityAirFronts.Downward(_center, _radius);
+            else { Visuals.GravityAirFronts.Radial(_center, _radius, _style != GravityCastStyle.Gravity, Visuals.GravityAirFronts.Purple); }
             // The initial Front runs at age 0 and never plays this pulse, which avoids doubling
             // the cast sound from Local. The first repeat at 0.6 s is past 0.5 s, so every repeat
             // pulses.
@@ -83,7 +83,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
         void Update()
         {
             if (_sphere != null)
-                _sphere.SetExternalFrame(_center, Mathf.Max(0.001f, Visuals.GravityStoneField.PulseRadius(Time.time - _born, _radius, _style == GravityCastStyle.Pull)));
+                _sphere.SetExternalFrame(_center, Mathf.Max(0.001f, Visuals.GravityRockField.PulseRadius(Time.time - _born, _radius, _style == GravityCastStyle.Pull)));
         }
 
         internal void Stop()
@@ -144,7 +144,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
                 for (int i = 0; i < names.Length; i++)
                 {
                     List<string> log;
-                    _meshes[i] = PRIRONOR.Visuals.EmbeddedMeshLoader.LoadMesh(typeof(GravityPresentationResources).Assembly, names[i], out log);
+                    _meshes[i] = PRIRONOR.Visuals.EmbeddedObjGeometry.LoadMesh(typeof(GravityPresentationResources).Assembly, names[i], out log);
                 }
                 Material source = PRIRONOR.Visuals.BundleMaterials.Material("MT_CrackedStone", "mt_earth");
                 if (source == null)
@@ -158,14 +158,14 @@ namespace PRIRONOR.Magic.Execution.Vfx
                 _stone.SetColor("_CoolColor", new Color(0.24f, 0.18f, 0.13f, 1f));
                 _stone.SetFloat("_Heat", 0.15f);
             }
-            PRIRONOR.Visuals.GravityStoneField.Initialize(_meshes, _stone, 192);
+            PRIRONOR.Visuals.GravityRockField.Initialize(_meshes, _stone, 192);
             GravityMagicAudio.Initialize(parent);
         }
 
         internal static void Cleanup()
         {
             GravityCastVisual.ClearAll();
-            PRIRONOR.Visuals.GravityStoneField.Cleanup();
+            PRIRONOR.Visuals.GravityRockField.Cleanup();
             GravityMagicAudio.Cleanup();
             if (_meshes != null)
             {
@@ -187,7 +187,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
         {
             // Outside relay playback this call only broadcasts and returns. Drawing happens when
             // the relayed call comes back with IsPlaying true.
-            if (!ElementalVfxRpc.IsPlaying) { ElementalVfxRpc.Send(PRIRONOR.Magic.Execution.Vfx.ElementalVisual.GravityPressureDE, center, default, radius, 0f, 0f, 0f, default, default, "", default, default, headlessExempt: true); return; }
+            if (!ElementalVfxRpc.IsPlaying) { ElementalVfxRpc.Send(PRIRONOR.Magic.Execution.Vfx.ElementalVisual.GravityPressure, center, default, radius, 0f, 0f, 0f, default, default, "", default, default); return; }
             if (ElementalVfxRpc.Headless || !MagicVfxSettings.CustomEffects) return;
             ParticleSystem dust = MagicParticles.Spawn(center, new MagicParticles.Config { ColorA = new Color(0.46f, 0.41f, 0.35f, 0.32f), ColorB = new Color(0.64f, 0.58f, 0.48f, 0.2f), LifeMin = 0.6f, LifeMax = 0.9f, SpeedMin = 0f, SpeedMax = 0f, SizeMin = 0.18f, SizeMax = 0.4f, Radius = 0f, Additive = false, Grow = 1.4f, Max = 80 }, null);
             ParticleSystem fragments = MagicParticles.Spawn(center, new MagicParticles.Config { ColorA = new Color(0.3f, 0.28f, 0.25f), ColorB = new Color(0.49f, 0.45f, 0.39f), LifeMin = 0.55f, LifeMax = 0.75f, SpeedMin = 0f, SpeedMax = 0f, SizeMin = 0.05f, SizeMax = 0.11f, Radius = 0f, Additive = false, Gravity = 0.7f, Max = Fragments }, null);
@@ -231,7 +231,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
         public static void Gravity(Character target, float duration, float radius = 0.7f)
         {
             if (target == null) return;
-            if (!ElementalVfxRpc.IsPlaying) { ElementalVfxRpc.Send(PRIRONOR.Magic.Execution.Vfx.ElementalVisual.GravityDE, target.transform.position, default, duration, radius, 0f, 0f, default, default, "", target.GetZDOID(), default, headlessExempt: true); return; }
+            if (!ElementalVfxRpc.IsPlaying) { ElementalVfxRpc.Send(PRIRONOR.Magic.Execution.Vfx.ElementalVisual.GravityAura, target.transform.position, default, duration, radius, 0f, 0f, default, default, "", target.GetZDOID(), default); return; }
             if (target == null || !MagicVfxSettings.CustomEffects) return;
             CharacterMagicVisualLifetime.Bind(target);
             // An existing aura is replaced, so recasting never stacks two auras on one target.
@@ -239,7 +239,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
             if (old != null) Object.Destroy(old.gameObject);
             GameObject go = new GameObject("MT_GravedadAura");
             go.transform.SetParent(target.transform, false); go.transform.localPosition = Vector3.up * 0.9f;
-            Visuals.CharacterAura.Attach(go.transform, target, Purple, duration);
+            Visuals.ArcaneAuraParticles.Attach(go.transform, target, Purple, duration);
             // The new system is stopped and cleared so it is configured while idle. Properties
             // such as duration can only be set on a stopped system.
             ParticleSystem ps = go.AddComponent<ParticleSystem>(); ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
@@ -259,7 +259,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
         }
         public static void GravityPoint(Vector3 point, float radius, int count = 48)
         {
-            if (!ElementalVfxRpc.IsPlaying) { ElementalVfxRpc.Send(PRIRONOR.Magic.Execution.Vfx.ElementalVisual.GravityPointDE, point, default, radius, count, 0f, 0f, default, default, "", default, default, headlessExempt: true); return; }
+            if (!ElementalVfxRpc.IsPlaying) { ElementalVfxRpc.Send(PRIRONOR.Magic.Execution.Vfx.ElementalVisual.GravityPoint, point, default, radius, count, 0f, 0f, default, default, "", default, default); return; }
             if (!MagicVfxSettings.CustomEffects) return;
             GameObject go = new GameObject("MT_GravedadImpacto"); go.transform.position = point;
             ParticleSystem ps = go.AddComponent<ParticleSystem>(); ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
@@ -276,7 +276,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
         }
         public static void Glow(Vector3 point, float radius)
         {
-            if (!ElementalVfxRpc.IsPlaying) { ElementalVfxRpc.Send(PRIRONOR.Magic.Execution.Vfx.ElementalVisual.GravityGlowDE, point, default, radius, 0f, 0f, 0f, default, default, "", default, default, headlessExempt: true); return; }
+            if (!ElementalVfxRpc.IsPlaying) { ElementalVfxRpc.Send(PRIRONOR.Magic.Execution.Vfx.ElementalVisual.GravityGlow, point, default, radius, 0f, 0f, 0f, default, default, "", default, default); return; }
             if (!MagicVfxSettings.CustomEffects) return;
             GameObject go = new GameObject("MT_Glow"); go.transform.position = point;
             // The light range never drops below 3. A radius of 5 gives 8.
@@ -290,7 +290,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
         }
         public static void GravityPull(Vector3 from, Vector3 to)
         {
-            if (!ElementalVfxRpc.IsPlaying) { ElementalVfxRpc.Send(PRIRONOR.Magic.Execution.Vfx.ElementalVisual.GravityPullDE, from, to, 0f, 0f, 0f, 0f, default, default, "", default, default, headlessExempt: true); return; }
+            if (!ElementalVfxRpc.IsPlaying) { ElementalVfxRpc.Send(PRIRONOR.Magic.Execution.Vfx.ElementalVisual.GravityPull, from, to, 0f, 0f, 0f, 0f, default, default, "", default, default); return; }
             if (!MagicVfxSettings.CustomEffects) return;
             GameObject go = new GameObject("MT_GravedadAtraccion"); LineRenderer line = go.AddComponent<LineRenderer>(); line.useWorldSpace = true; line.positionCount = 12; line.widthMultiplier = 0.13f; line.endColor = line.startColor = Purple;
             line.sharedMaterial = MagicMaterials.New(MagicMaterials.Tex("heal_streak"), Purple);
@@ -305,7 +305,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
         public static void WindFeet(Character target, float duration)
         {
             if (target == null) return;
-            if (!ElementalVfxRpc.IsPlaying) { ElementalVfxRpc.Send(PRIRONOR.Magic.Execution.Vfx.ElementalVisual.GravityWindFeetDE, target.transform.position, default, duration, 0f, 0f, 0f, default, default, "", target.GetZDOID(), default, headlessExempt: true); return; }
+            if (!ElementalVfxRpc.IsPlaying) { ElementalVfxRpc.Send(PRIRONOR.Magic.Execution.Vfx.ElementalVisual.WindFeet, target.transform.position, default, duration, 0f, 0f, 0f, default, default, "", target.GetZDOID(), default); return; }
             if (target == null || !MagicVfxSettings.CustomEffects) return;
             CharacterMagicVisualLifetime.Bind(target);
             // A leftover object with this name is removed before attaching, to avoid duplicates.

@@ -69,7 +69,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
             // requires a radius above zero.
             if (marker.Fireball)
             {
-                ElementalVfxRpc.Send(ElementalVisual.Fireball, hitPoint, Vector3.zero, marker.Radius,
+                ElementalVfxRpc.Send(ElementalVisual.FireballImpact, hitPoint, Vector3.zero, marker.Radius,
                     marker.FireballStage, 0f, 0f, marker.Color, default(Color), null,
                     ZDOID.None, ZDOID.None, true);
                 return;
@@ -79,7 +79,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
 
             if (marker.IceLance)
             {
-                ElementalVfxRpc.Send(ElementalVisual.IceRock, hitPoint, Vector3.zero, radius,
+                ElementalVfxRpc.Send(ElementalVisual.IceLanceImpact, hitPoint, Vector3.zero, radius,
                     marker.IceRank, 0f, 0f, default(Color), default(Color), null, ZDOID.None, ZDOID.None,
                     true);
                 return;
@@ -335,12 +335,12 @@ namespace PRIRONOR.Magic.Execution.Vfx
             // Runs only once until Cleanup resets _voices. It does nothing on headless instances,
             // so Play finds no voices there.
             if (_voices != null || ElementalVfxRpc.Headless) return;
-            _pulse = PRIRONOR.Visuals.SynthesizedClips.BuildGravityPulseClip();
-            _implosion = PRIRONOR.Visuals.SynthesizedClips.BuildGravityImplosionClip();
-            _rumble = PRIRONOR.Visuals.SynthesizedClips.BuildEarthRumbleClip();
-            _guard = PRIRONOR.Visuals.WavResources.LoadWavFromResource("Audio/club_guard_impact.wav",
+            _pulse = PRIRONOR.Visuals.GravityAudioClips.BuildGravityPulseClip();
+            _implosion = PRIRONOR.Visuals.GravityAudioClips.BuildGravityImplosionClip();
+            _rumble = PRIRONOR.Visuals.GravityAudioClips.BuildEarthRumbleClip();
+            _guard = PRIRONOR.Visuals.EmbeddedAudioSample.LoadWavFromResource("Audio/club_guard_impact.wav",
                 "MT_ClubGuardImpact");
-            _heavy = PRIRONOR.Visuals.WavResources.LoadWavFromResource("Audio/axe_splitter_impact.wav",
+            _heavy = PRIRONOR.Visuals.EmbeddedAudioSample.LoadWavFromResource("Audio/axe_splitter_impact.wav",
                 "MT_ClubHeavySplitter");
             // 14 pooled voices. When all of them are playing, a new sound is dropped instead of
             // cutting one off.

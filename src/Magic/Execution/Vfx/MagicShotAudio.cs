@@ -20,7 +20,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
             float level = prefabName == "MT_BalaPiedra" ? MagicSoundSettings.StoneShotVolume : 1f;
             ZNetView projectileView = projectile != null ? projectile.GetComponent<ZNetView>() : null;
             ZDOID projectileId = projectileView != null && projectileView.IsValid() ? projectileView.GetZDO().m_uid : default;
-            ElementalVfxRpc.Send(ElementalVisual.FireAudio, position, velocity, kind, level, 0f, 0f,
+            ElementalVfxRpc.Send(ElementalVisual.ShotAudio, position, velocity, kind, level, 0f, 0f,
                 default, default, "", projectileId, default, true);
         }
 

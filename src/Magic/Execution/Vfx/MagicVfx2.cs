@@ -7,6 +7,6 @@ namespace PRIRONOR.Magic.Execution.Vfx
     /// </summary>
     internal enum GravityCastStyle
     {
-        Repel, Pull, Pressure, Well, Sky, Captured
+        Repel, Pull, Pressure, Well, Sky, Captured, Gravity
     }
 }

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using PRIRONOR.Net;
 using UnityEngine;
 
 namespace PRIRONOR.Magic.Execution.Vfx;
@@ -28,7 +27,7 @@ public class SanctuaryDomeVisual : MonoBehaviour
         {
             // The color is passed whole, alpha included, so receivers tint the dome the same way.
             ElementalVfxRpc.Send(ElementalVisual.SanctuaryDome, centro, default, radio, segundos,
-                color: color);
+                first: color);
             return;
         }
         if (ElementalVfxRpc.Headless || !MagicVfxSettings.CustomEffects)

@@ -122,7 +122,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
             // Zero or negative seconds means the shell lasts until closed, so the scale helper
             // gets an infinite life.
             if (actor != null)
-                PRIRONOR.Visuals.MagicScale.Attach(root.transform, actor, tint,
+                PRIRONOR.Visuals.ArcaneAuraParticles.Attach(root.transform, actor, tint,
                     seconds > 0f ? seconds : float.PositiveInfinity);
             v._center = center;
             v._radius = radius;

@@ -1,7 +1,6 @@
 using System;
 using System.Reflection;
 using Jotunn.Managers;
-using PRIRONOR.Magic.Spellbook;
 using UnityEngine;
 
 namespace PRIRONOR.Magic.Execution.Vfx
@@ -221,8 +220,8 @@ namespace PRIRONOR.Magic.Execution.Vfx
             // One burst and a trail, on the first frame only
             enabled = false;
             if (!MagicVfxSettings.CustomEffects) return;
-            PRIRONOR.Visuals.AirStreaks.Burst(transform.position, transform.forward, 2.5f, 0.3f, 50f, 0.8f);
-            PRIRONOR.Visuals.AirStreaks.Follow(transform, 8f, 0.75f, 0.65f);
+            PRIRONOR.Visuals.AirWarp.Burst(transform.position, transform.forward, 2.5f, 0.3f, 50f, 0.8f);
+            PRIRONOR.Visuals.AirWarp.Follow(transform, 8f, 0.75f, 0.65f);
         }
     }
 }

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using Jotunn.Managers;
 using Jotunn.Utils;
-using PRIRONOR.Magic.Spellbook;
 using UnityEngine;
 
 namespace PRIRONOR.Magic.Execution.Vfx

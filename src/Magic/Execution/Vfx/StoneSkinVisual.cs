@@ -24,7 +24,7 @@ public class StoneSkinVisual : MonoBehaviour
     private readonly List<SkinnedMeshRenderer> _piezas = new List<SkinnedMeshRenderer>();
     private readonly List<SkinnedMeshRenderer> _removed = new List<SkinnedMeshRenderer>();
     private MaterialPropertyBlock _bloque;
-    private PRIRONOR.Visuals.RunePresenter _runes;
+    private PRIRONOR.Visuals.ArcaneBodyRunes _runes;
     private VisEquipment _equipment;
     private float _nace, _hasta;
     private float _hitFlash;
@@ -57,8 +57,8 @@ public class StoneSkinVisual : MonoBehaviour
         CharacterMagicVisualLifetime.Bind(p);
         v.enabled = true;
         v.RefreshMeshes();
-        v._equipment = PRIRONOR.Visuals.RunePresenter.EquipmentOf(p);
-        if (v._runes == null) v._runes = p.gameObject.AddComponent<PRIRONOR.Visuals.RunePresenter>();
+        v._equipment = PRIRONOR.Visuals.ArcaneBodyRunes.EquipmentOf(p);
+        if (v._runes == null) v._runes = p.gameObject.AddComponent<PRIRONOR.Visuals.ArcaneBodyRunes>();
         // Re-casts only refresh the duration; the burst below plays once per petrification.
         if (!fresh_local) return;                      // re-casts only refresh the duration
 
@@ -211,7 +211,7 @@ public class StoneSkinVisual : MonoBehaviour
         if (p == null) return;
         if (!ElementalVfxRpc.IsPlaying)
         {
-            ElementalVfxRpc.Send(ElementalVisual.StoneSkinHide, p.transform.position, Vector3.zero, 0f, 0f, 0f, 0f, default, default, "", p.GetZDOID());
+            ElementalVfxRpc.Send(ElementalVisual.StoneSkinStop, p.transform.position, Vector3.zero, 0f, 0f, 0f, 0f, default, default, "", p.GetZDOID());
             return;
         }
         p.GetComponent<StoneSkinVisual>()?.Quitar();

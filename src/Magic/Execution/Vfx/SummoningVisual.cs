@@ -15,7 +15,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
         {
             if (!ElementalVfxRpc.IsPlaying)
             {
-                ElementalVfxRpc.Send(ElementalVisual.SummoningCircle, position, Vector3.zero, radius, seconds, 0f, 0f, color, default);
+                ElementalVfxRpc.Send(ElementalVisual.SummonCircle, position, Vector3.zero, radius, seconds, 0f, 0f, color, default);
                 return;
             }
             if (ElementalVfxRpc.Headless || !MagicVfxSettings.CustomEffects) return;
@@ -32,7 +32,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
         {
             if (!ElementalVfxRpc.IsPlaying)
             {
-                ElementalVfxRpc.Send(ElementalVisual.SummonBirth, position, Vector3.zero, height, 0f, 0f, 0f, color);
+                ElementalVfxRpc.Send(ElementalVisual.SummonAppear, position, Vector3.zero, height, 0f, 0f, 0f, color);
                 return;
             }
             if (ElementalVfxRpc.Headless || !MagicVfxSettings.CustomEffects) return;

@@ -34,7 +34,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
         {
             if (!ElementalVfxRpc.IsPlaying)
             {
-                ElementalVfxRpc.Send(ElementalVisual.Beam, from, to, 0f, 0f, 0f, 0f, default, default, "", owner);
+                ElementalVfxRpc.Send(ElementalVisual.ThunderBeam, from, to, 0f, 0f, 0f, 0f, default, default, "", owner);
                 return;
             }
             ShowLocal(owner, from, to);

@@ -23,7 +23,7 @@ internal sealed class WallEmergenceVisual : MonoBehaviour
         if (!ElementalVfxRpc.IsPlaying)
         {
             var nv = wall.GetComponent<ZNetView>();
-            ElementalVfxRpc.Send(ElementalVisual.WallEmergence, wall.transform.position, Vector3.zero, 0f, 0f, 0f, 0f, default, default, "",
+            ElementalVfxRpc.Send(ElementalVisual.WallRise, wall.transform.position, Vector3.zero, 0f, 0f, 0f, 0f, default, default, "",
                 nv != null && nv.IsValid() ? nv.GetZDO().m_uid : default);
             return;
         }

@@ -201,7 +201,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
         {
             var holder = new GameObject("MT_VientoPies");
             holder.transform.SetParent(target.transform, false);
-            PRIRONOR.Visuals.jr.Attach(holder.transform, target, Green, duration);
+            PRIRONOR.Visuals.ArcaneAuraParticles.Attach(holder.transform, target, Green, duration);
             holder.AddComponent<WindFeetSpirits>().Build(duration, leaf);
         }
 
@@ -453,7 +453,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
                 var dir = direction;
                 float leavesF = leaves ? 1f : 0f;
                 float rX = 0f, rY = 0f, rZ = 0f;
-                var c0 = default(Color), c1 = default(Color);
+                Color c0 = default(Color), c1 = default(Color);
                 string t0 = "";
                 var net = player.GetZDOID();
                 var none = default(ZDOID);

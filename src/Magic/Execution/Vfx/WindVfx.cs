@@ -26,12 +26,12 @@ namespace PRIRONOR.Magic.Execution.Vfx
             {
                 // Radius is half the range, kept within 2..8. For example, range 10 gives 5 and
                 // range 30 gives 8.
-                AirGust.Dome(origin, Mathf.Clamp(range * 0.5f, 2f, 8f), 0.6f, 0.9f);
+                AirWarp.Dome(origin, Mathf.Clamp(range * 0.5f, 2f, 8f), 0.6f, 0.9f);
                 return;
             }
             // Reach is 0.7 × range within 2..12, and the cone is 1.5 × spread within 30..85°. For
             // example, range 10 and spread 40 give 7 and 60°.
-            AirGust.Burst(origin, dir, Mathf.Clamp(range * 0.7f, 2f, 12f), 0.5f,
+            AirWarp.Burst(origin, dir, Mathf.Clamp(range * 0.7f, 2f, 12f), 0.5f,
                 Mathf.Clamp(spreadDeg * 1.5f, 30f, 85f), 0.9f);
         }
 
@@ -126,7 +126,7 @@ namespace PRIRONOR.Magic.Execution.Vfx
             // Parented with local simulation, so the whirl follows the owner as it moves.
             host.transform.SetParent(owner.transform, false);
             host.transform.localPosition = Vector3.up * 1f;
-            MagicLight.Attach(host.transform, owner, new Color(0.55f, 1f, 0.45f), seconds);
+            ArcaneAuraParticles.Attach(host.transform, owner, new Color(0.55f, 1f, 0.45f), seconds);
             var ps = host.AddComponent<ParticleSystem>();
             ps.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
             var main = ps.main;

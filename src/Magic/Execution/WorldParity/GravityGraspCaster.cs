@@ -120,13 +120,13 @@ internal sealed class GravityGraspCaster
             MagicProgressionRuntime.RecordReserveExperience(_player, delta * 12f);
             if (!_practiced && MagicSpellCatalog.TryGet("presa_gravitatoria", out var grasp)) { _practiced = true; MagicProgressionRuntime.RecordUsefulCast(_player, grasp); }
         }
-        if (reply == GravityGraspReply.Invalid || reply == GravityGraspReply.Closed)
+        if (reply == GravityGraspReply.Rejected || reply == GravityGraspReply.Closed)
         {
             if (_phase is Phase.Closed) return;
             // Unserved prepaid time is refunded; the entry cost comes back only if the commit was
             // refused.
             float refund = Mathf.Max(0f, _paidSeconds - served) * 12f;
-            if (reply == GravityGraspReply.Invalid && _entryPaid && _phase == Phase.Committing) refund += 35f;
+            if (reply == GravityGraspReply.Rejected && _entryPaid && _phase == Phase.Committing) refund += 35f;
             if (_player == Player.m_localPlayer) _mana.Restore(refund);
             Close(); return;
         }

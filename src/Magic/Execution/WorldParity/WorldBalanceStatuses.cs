@@ -3,7 +3,6 @@ using PRIRONOR.Magic.Definitions;
 using PRIRONOR.Magic.Execution.Spells;
 using PRIRONOR.Magic.Execution.Vfx;
 using PRIRONOR.Magic.Kernel;
-using PRIRONOR.Magic.Network;
 using PRIRONOR.Magic.Presentation.Utility;
 using UnityEngine;
 

@@ -312,10 +312,10 @@ namespace PRIRONOR.Magic.Execution.WorldParity
                 _presentation?.SetState(
                     Player,
                     flyPose
-                        ? Presentation.HumanoidLevitationAnimation.FlightPose.Fly
+                        ? Presentation.HumanoidLevitationAnimation.FlightPose.Flying
                         : vertical > 0f
-                            ? Presentation.HumanoidLevitationAnimation.FlightPose.Rise
-                            : Presentation.HumanoidLevitationAnimation.FlightPose.Hover);
+                            ? Presentation.HumanoidLevitationAnimation.FlightPose.Rising
+                            : Presentation.HumanoidLevitationAnimation.FlightPose.Floating);
                 if (!flyPose)
                 {
                     if (_animator != null)
@@ -474,7 +474,7 @@ namespace PRIRONOR.Magic.Execution.WorldParity
             MagicCastMode authored = MagicActionProvider.ModeOf(s);
             // Aimed casts follow the aim; self casts use horizontal move input, falling back to
             // facing.
-            if (MagicCastModeRules.Resolve(s, authored) != MagicCastMode.Self)
+            if (MagicCastModeRules.Resolve(s, authored) != MagicActivation.Instant)
             {
                 return MagicFx.AimDir(p);
             }

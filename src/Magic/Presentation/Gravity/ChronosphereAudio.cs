@@ -30,7 +30,7 @@ namespace PRIRONOR.Magic.Presentation.Gravity
         {
             if (ElementalVfxRpc.Headless || _clip != null)
                 return;
-            _clip = WavLoader.LoadWavFromResource(
+            _clip = EmbeddedAudioSample.LoadWavFromResource(
                 "Audio/chronosphere_time.wav",
                 "MT_ChronosphereTime");
         }

@@ -116,11 +116,8 @@ namespace PRIRONOR.Magic.Presentation.Gravity
                 20f,
                 remaining,
                 BoundaryColor,
-                prefabName: "MT_ChronosphereVisual",
-                emitMeteor: false,
-                circleHeightOffset: 0.15f,
-                expandOnStart: false,
-                scaleCirclesWithExpansion: false);
+                purpose: "MT_ChronosphereVisual",
+                grow: 0f);
             if (_sphere != null)
             {
                 _sphere.transform.SetParent(transform, true);

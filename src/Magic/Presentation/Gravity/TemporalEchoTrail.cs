@@ -53,7 +53,7 @@ internal sealed class TemporalEchoTrail : MonoBehaviour {
                 && renderers[i].gameObject.activeInHierarchy) drawable++;
         }
         if (drawable == 0) return null;
-        Material material = MagicMaterials.Counted(PRIRONOR.Visuals.jp.Create(new Color(.65f, .42f, 1f, Opacity)));
+        Material material = MagicMaterials.Counted(PRIRONOR.Visuals.GhostMaterials.Create(new Color(.65f, .42f, 1f, Opacity)));
         if (material == null) return null;
         GameObject root = new GameObject("MT_TemporalEchoTrail");
         TemporalEchoTrail trail = root.AddComponent<TemporalEchoTrail>();

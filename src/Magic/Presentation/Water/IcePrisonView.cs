@@ -1,5 +1,4 @@
 using PRIRONOR.Magic.Execution.Vfx;
-using PRIRONOR.Magic.Execution.Water;
 using UnityEngine;
 
 namespace PRIRONOR.Magic.Presentation.Water;
@@ -14,6 +13,6 @@ internal static class IcePrisonView
         if (target == null || target.IsDead() || ElementalVfxRpc.Headless ||
             !MagicVfxSettings.CustomEffects) return;
         // Reuse the mature IceBody material, shell and fracture language for ICE effects.
-        IceBodyVisual.Show(target, duration);
+        IceBodyVisual.Show(target, duration, true);
     }
 }

@@ -1,0 +1,772 @@
+// Stand-in for the game's members that the Magic part calls and patches (Eitr use and regen, status-effect modifiers, item use, projectile hits, resource damage RPCs, terrain paint, animals' procreation, crops, beds and cover, runestones, drop tables): plain, single-player.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+
+public partial class HitData
+{
+    public enum HitType { Undefined, EnemyHit, PlayerHit, Fall, Drowning, Burning, Freezing, Poisoned, Water, Smoke, EdgeOfWorld, Impact, Cart, Tree, Self, Structural, Turret, Boat, Stalagtite, Catapult, CinderFire, AshlandsOcean }
+
+    public HitType m_hitType;
+    public float m_healthReturn;
+    public float m_eitrAdd;
+    public short m_weakSpot = -1;
+    public Collider m_hitCollider;
+
+    [Serializable]
+    public partial struct DamageModPair
+    {
+        public DamageType m_type;
+        public DamageModifier m_modifier;
+    }
+
+    [Serializable]
+    public partial struct DamageModifiers
+    {
+        public DamageModifier m_blunt;
+        public DamageModifier m_slash;
+        public DamageModifier m_pierce;
+        public DamageModifier m_chop;
+        public DamageModifier m_pickaxe;
+        public DamageModifier m_fire;
+        public DamageModifier m_frost;
+        public DamageModifier m_lightning;
+        public DamageModifier m_poison;
+        public DamageModifier m_spirit;
+
+        public DamageModifier GetModifier(DamageType type)
+        {
+            switch (type)
+            {
+                case DamageType.Blunt: return m_blunt;
+                case DamageType.Slash: return m_slash;
+                case DamageType.Pierce: return m_pierce;
+                case DamageType.Chop: return m_chop;
+                case DamageType.Pickaxe: return m_pickaxe;
+                case DamageType.Fire: return m_fire;
+                case DamageType.Frost: return m_frost;
+                case DamageType.Lightning: return m_lightning;
+                case DamageType.Poison: return m_poison;
+                case DamageType.Spirit: return m_spirit;
+                default: return DamageModifier.Normal;
+            }
+        }
+
+        public void Apply(List<DamageModPair> modifiers)
+        {
+            foreach (DamageModPair pair in modifiers)
+            {
+                switch (pair.m_type)
+                {
+                    case DamageType.Blunt: m_blunt = pair.m_modifier; break;
+                    case DamageType.Slash: m_slash = pair.m_modifier; break;
+                    case DamageType.Pierce: m_pierce = pair.m_modifier; break;
+                    case DamageType.Chop: m_chop = pair.m_modifier; break;
+                    case DamageType.Pickaxe: m_pickaxe = pair.m_modifier; break;
+                    case DamageType.Fire: m_fire = pair.m_modifier; break;
+                    case DamageType.Frost: m_frost = pair.m_modifier; break;
+                    case DamageType.Lightning: m_lightning = pair.m_modifier; break;
+                    case DamageType.Poison: m_poison = pair.m_modifier; break;
+                    case DamageType.Spirit: m_spirit = pair.m_modifier; break;
+                }
+            }
+        }
+    }
+}
+
+public partial class StatusEffect
+{
+    public virtual void SetLevel(int itemLevel, float skillLevel) { }
+    public virtual string GetIconText() => m_ttl > 0f ? Mathf.CeilToInt(GetRemaningTime()).ToString() : "";
+    public virtual string GetTooltipString() => m_tooltip;
+    public virtual bool CanAdd(Character character) => true;
+    public virtual void ResetTime() => m_time = 0f;
+    public virtual void SetAttacker(Character attacker) { }
+    public virtual void OnDestroy() { }
+    public virtual void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { }
+    public virtual void ModifyJump(Vector3 baseJump, ref Vector3 jump) { }
+    public virtual void ModifyWalkVelocity(ref Vector3 vel) { }
+    public virtual void ModifyMaxCarryWeight(float baseLimit, ref float limit) { }
+    public virtual void ModifyFallDamage(float baseDamage, ref float damage) { }
+    public virtual void ModifyAttack(Skills.SkillType skill, ref HitData hitData) { }
+    public virtual void ModifyEitrRegen(ref float eitrRegen) { }
+    public virtual void ModifyDamageMods(ref HitData.DamageModifiers modifiers) { }
+}
+
+public partial class SEMan
+{
+    public static readonly int s_statusEffectWet = "Wet".GetStableHashCode();
+    public static readonly int s_statusEffectCold = "Cold".GetStableHashCode();
+    public static readonly int s_statusEffectFreezing = "Freezing".GetStableHashCode();
+    public static readonly int s_statusEffectFrost = "Frost".GetStableHashCode();
+
+    /// <summary>Adds the effect and hands it the item and skill level, as the game does.</summary>
+    public StatusEffect AddStatusEffect(int nameHash, bool resetTime, int itemLevel, float skillLevel, int voiceIndex = -1)
+    {
+        StatusEffect se = AddStatusEffect(nameHash, resetTime);
+        if (se != null) se.SetLevel(itemLevel, skillLevel);
+        return se;
+    }
+
+    public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime, int itemLevel, float skillLevel, int voiceIndex = -1)
+    {
+        StatusEffect se = AddStatusEffect(statusEffect, resetTime);
+        if (se != null) se.SetLevel(itemLevel, skillLevel);
+        return se;
+    }
+
+    public void ApplyDamageMods(ref HitData.DamageModifiers mods)
+    {
+        foreach (StatusEffect se in m_statusEffects) se.ModifyDamageMods(ref mods);
+    }
+
+    public void ModifyEitrRegen(ref float eitrRegen)
+    {
+        foreach (StatusEffect se in m_statusEffects) se.ModifyEitrRegen(ref eitrRegen);
+    }
+
+    public void ApplyStatusEffectSpeedMods(ref float speed, Vector3 dir)
+    {
+        float baseSpeed = speed;
+        foreach (StatusEffect se in m_statusEffects) se.ModifySpeed(baseSpeed, ref speed, m_character, dir);
+    }
+
+    public void ApplyStatusEffectJumpMods(ref Vector3 jump)
+    {
+        Vector3 baseJump = jump;
+        foreach (StatusEffect se in m_statusEffects) se.ModifyJump(baseJump, ref jump);
+    }
+
+    public void ModifyWalkVelocity(ref Vector3 vel)
+    {
+        foreach (StatusEffect se in m_statusEffects) se.ModifyWalkVelocity(ref vel);
+    }
+
+    public void ModifyFallDamage(float baseDamage, ref float damage)
+    {
+        foreach (StatusEffect se in m_statusEffects) se.ModifyFallDamage(baseDamage, ref damage);
+    }
+
+    public void ModifyAttack(Skills.SkillType skill, ref HitData hitData)
+    {
+        foreach (StatusEffect se in m_statusEffects) se.ModifyAttack(skill, ref hitData);
+    }
+}
+
+public partial class Character
+{
+    public HitData.DamageModifiers m_damageModifiers;
+    public bool m_aiSkipTarget;
+    public string m_bossEvent = "";
+    public string m_defeatSetGlobalKey = "";
+    public bool m_flying;
+    public float m_flySlowSpeed = 5f;
+    public float m_flyFastSpeed = 12f;
+    public EffectList m_flyingContinuousEffect = new EffectList();
+    public EffectList m_waterEffects = new EffectList();
+    public bool m_tolerateWater = true;
+    public bool m_tolerateSmoke = true;
+    protected Vector3 m_pushForce;
+    private float m_noise;
+
+    /// <summary>The per-frame step of the game's fixed update; the host's frame calls it through FixedUpdate's order.</summary>
+    public void CustomFixedUpdate(float dt) { }
+    public void UpdateRotation(float turnSpeed, float dt) { }
+    public void AddRootMotion(ref Vector3 vel) { }
+
+    public Character.Faction GetFaction() => m_faction;
+    public float GetHeight() { CapsuleCollider capsule = GetComponent<CapsuleCollider>(); return capsule != null ? capsule.height : 2f; }
+    public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetOwner() : 0L;
+    public GameObject GetVisual() { Transform visual = transform.Find("Visual"); return visual != null ? visual.gameObject : gameObject; }
+    public ZSyncAnimation GetZAnim() => m_zanim;
+    public virtual bool IsAttached() => false;
+    public virtual bool IsEncumbered() => false;
+    public virtual bool IsTeleporting() => false;
+    public bool IsFlying() => m_flying;
+    public bool IsKnockedBack() => false;
+    public bool IsTamed(float distance) => IsTamed();
+    public void SetTamed(bool tamed) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("tamed", tamed); }
+    public void SetLevel(int level) { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("level", level); SetupMaxHealth(); }
+
+    public void SetMaxHealth(float health)
+    {
+        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("max_health", health);
+        if (GetHealth() > health) SetHealth(health);
+    }
+
+    public void Heal(float hp, bool showText = true)
+    {
+        if (hp <= 0f || IsDead()) return;
+        SetHealth(Mathf.Min(GetHealth() + hp, GetMaxHealth()));
+    }
+
+    public HitData.DamageModifiers GetDamageModifiers(WeakSpot weakspot = null)
+    {
+        HitData.DamageModifiers mods = m_damageModifiers;
+        m_seman?.ApplyDamageMods(ref mods);
+        return mods;
+    }
+
+    public void Stagger(Vector3 forceDirection) => m_staggerTimer = 1f;
+    public void ApplyPushback(Vector3 dir, float pushForce) => m_pushForce += dir.normalized * pushForce;
+    public void StopMovementXZ() { m_moveDir = Vector3.zero; m_pushForce = Vector3.zero; }
+    public void AddNoise(float range) => m_noise = Mathf.Max(m_noise, range);
+    public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
+}
+
+public partial class WeakSpot : MonoBehaviour { }
+
+public partial class Humanoid
+{
+    /// <summary>Consumes or equips an item, as the game's inventory use does.</summary>
+    public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
+    {
+        if (inventory == null) inventory = m_inventory;
+        if (item == null || !inventory.ContainsItem(item)) return;
+        if (item.IsEquipable()) { if (IsItemEquiped(item)) UnequipItem(item); else EquipItem(item); return; }
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable) inventory.RemoveOneItem(item);
+    }
+
+    public void UpdateAttack(float dt) { }
+
+    [Serializable]
+    public partial class ItemSet
+    {
+        public string m_name = "";
+        public GameObject[] m_items = new GameObject[0];
+    }
+
+    [Serializable]
+    public partial class RandomItem
+    {
+        public GameObject m_prefab;
+        public float m_chance = 0.5f;
+    }
+
+    public GameObject[] m_defaultItems = new GameObject[0];
+    public GameObject[] m_randomWeapon = new GameObject[0];
+    public GameObject[] m_randomArmor = new GameObject[0];
+    public GameObject[] m_randomShield = new GameObject[0];
+    public ItemSet[] m_randomSets = new ItemSet[0];
+    public RandomItem[] m_randomItems = new RandomItem[0];
+
+    public VisEquipment GetVisEquipment() => m_visEquipment;
+}
+
+public partial class Inventory
+{
+    public bool RemoveOneItem(ItemDrop.ItemData item) => RemoveItem(item, 1);
+    public float GetTotalWeight() => m_inventory.Sum(item => item.m_shared.m_weight * item.m_stack);
+}
+
+public partial class Player
+{
+    public void Start() { }
+
+    public void UseEitr(float v)
+    {
+        if (v == 0f) return;
+        m_eitr = Mathf.Clamp(m_eitr - v, 0f, Mathf.Max(m_eitr, m_maxEitr));
+    }
+
+    public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false) { }
+
+    public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
+    {
+        transform.position = pos;
+        transform.rotation = rot;
+        return true;
+    }
+
+    public bool AlwaysRotateCamera() => false;
+
+    public float m_eiterRegen = 5f;
+    public EffectList m_skillLevelupEffects = new EffectList();
+    private int m_playerModel;
+
+    public void AddEitr(float v) => m_eitr = Mathf.Min(m_eitr + v, m_maxEitr);
+    public bool HaveEitr(float amount = 0f) => m_eitr > amount;
+    public void AddStamina(float v) => m_stamina = Mathf.Clamp(m_stamina + v, 0f, m_maxStamina);
+    public void FaceLookDirection() { Vector3 look = new Vector3(m_lookDir.x, 0f, m_lookDir.z); if (look.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.LookRotation(look.normalized); }
+    public Vector3 GetMoveDir() => m_moveDir;
+    public int GetPlayerModel() => m_playerModel;
+    public bool IsSneaking() => IsCrouching();
+    public void OnNearFire(Vector3 point) { }
+    public bool InEmote() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetString(ZDOVars.s_emote, "").Length > 0;
+
+    public void RaiseSkill(Skills.SkillType skill, float value = 1f)
+    {
+        if (m_skills != null) m_skills.RaiseSkill(skill, value);
+    }
+}
+
+public partial class Skills
+{
+    /// <summary>Each raise adds a tenth of its value to the skill level, up to 100.</summary>
+    public void RaiseSkill(SkillType skillType, float factor = 1f)
+    {
+        m_levels[skillType] = Mathf.Min(100f, GetSkillLevel(skillType) + factor * 0.1f);
+    }
+}
+
+public partial class BaseAI
+{
+    public void MoveTowards(Vector3 dir, bool run) { }
+}
+
+public partial class MonsterAI
+{
+    private GameObject m_follow;
+
+    public GameObject GetFollowTarget() => m_follow;
+    public void SetFollowTarget(GameObject go) => m_follow = go;
+}
+
+public partial class WearNTear
+{
+    public float m_snowBuildup;
+
+    public void Damage(HitData hit) { }
+    public void ChangeSnow(float amount) => m_snowBuildup = Mathf.Clamp01(m_snowBuildup + amount);
+    public void UpdateSnowVisual() { }
+}
+
+public partial class Projectile
+{
+    public HitData.DamageTypes m_damage;
+    public float m_aoe;
+    public bool m_blockable;
+    public EffectList m_hitEffects = new EffectList();
+    public float m_rayRadius;
+    public float m_rotateVisual;
+    public float m_rotateVisualY;
+    public float m_rotateVisualZ;
+    public GameObject m_spawnOnHit;
+    public bool m_spawnOnTtl;
+    public string m_statusEffect = "";
+    public GameObject m_visual;
+    private bool m_didHit;
+
+    public void OnHit(Collider collider, Vector3 hitPoint, bool water, Vector3 normal)
+    {
+        m_didHit = true;
+    }
+}
+
+public partial class Destructible
+{
+    public HitData.DamageModifiers m_damages;
+    public EffectList m_destroyedEffect = new EffectList();
+    public EffectList m_hitEffect = new EffectList();
+    public int m_minToolTier;
+    public Action m_onDamaged;
+    public Action m_onDestroyed;
+
+    public void RPC_Damage(long sender, HitData hit) => Damage(hit);
+}
+
+public partial class TreeBase
+{
+    public void Damage(HitData hit) { }
+    public void RPC_Damage(long sender, HitData hit) { }
+}
+
+public partial class TreeLog
+{
+    public void RPC_Damage(long sender, HitData hit) { }
+}
+
+public partial class MineRock
+{
+    public void RPC_Hit(long sender, HitData hit, int hitAreaIndex) { }
+}
+
+public partial class MineRock5
+{
+    public HitData.DamageModifiers m_damageModifiers;
+
+    public void Damage(HitData hit) { }
+    public void RPC_Damage(long sender, HitData hit) { }
+}
+
+public partial class TerrainComp : MonoBehaviour
+{
+    private Heightmap m_hmap;
+    private Color[] m_paintMask;
+    private bool[] m_modifiedPaint;
+
+    private void Awake() => m_hmap = GetComponent<Heightmap>();
+    private void Save(bool force) { }
+}
+
+public partial class Procreation : MonoBehaviour
+{
+    public float m_totalCheckRange = 10f;
+    public int m_maxCreatures = 4;
+    public float m_partnerCheckRange = 3f;
+    public GameObject m_offspring;
+    public GameObject m_seperatePartner;
+    public EffectList m_loveEffects = new EffectList();
+
+    public bool ReadyForProcreation()
+    {
+        Character character = GetComponent<Character>();
+        return character != null && character.IsTamed();
+    }
+}
+
+public partial class Plant : MonoBehaviour
+{
+    public enum Status { Healthy, NoSun, NotEnoughSpace, WrongBiome, NoAttachPiece, TooHot, TooCold }
+
+    public GameObject[] m_grownPrefabs = new GameObject[0];
+    public bool m_needCultivatedGround;
+    private Status m_status;
+
+    public Status GetStatus() => m_status;
+    public void UpdateHealth(double timeSincePlanted) => m_status = Status.Healthy;
+
+    /// <summary>Replaces the plant with its first grown prefab.</summary>
+    public GameObject Grow()
+    {
+        if (m_status != Status.Healthy || m_grownPrefabs.Length == 0) return null;
+        GameObject grown = Instantiate(m_grownPrefabs[0], transform.position, transform.rotation);
+        ZNetView view = GetComponent<ZNetView>();
+        if (ZNetScene.instance != null && view != null && view.IsValid()) ZNetScene.instance.Destroy(gameObject);
+        else Destroy(gameObject);
+        return grown;
+    }
+}
+
+public partial class Bed : MonoBehaviour
+{
+    private bool CheckExposure(Player human) => true;
+}
+
+public partial class Cover
+{
+    public static void GetCoverForPoint(Vector3 startPos, out float coverPercentage, out bool underRoof, float offset = 0.5f)
+    {
+        coverPercentage = 0f;
+        underRoof = false;
+    }
+
+    public static bool IsUnderRoof(Vector3 startPos) => false;
+}
+
+public partial class RuneStone : MonoBehaviour
+{
+    public bool Interact(Humanoid character, bool hold, bool alt) => !hold;
+}
+
+[Serializable]
+public partial class DropTable
+{
+    [Serializable]
+    public partial struct DropData
+    {
+        public GameObject m_item;
+        public int m_stackMin;
+        public int m_stackMax;
+        public float m_weight;
+    }
+
+    public List<DropData> m_drops = new List<DropData>();
+    public int m_dropMin = 1;
+    public int m_dropMax = 1;
+    public float m_dropChance = 1f;
+
+    public List<GameObject> GetDropList() => new List<GameObject>();
+    public List<ItemDrop.ItemData> GetDropListItems() => new List<ItemDrop.ItemData>();
+}
+
+public partial class ImpactEffect : MonoBehaviour
+{
+    private void OnCollisionEnter(Collision collision) { }
+}
+
+public partial class ZSyncTransform : MonoBehaviour
+{
+    public bool m_syncPosition = true;
+
+    public void SyncNow() { }
+}
+
+public partial class TimedDestruction : MonoBehaviour
+{
+    public float m_timeout = 1f;
+}
+
+public partial class ShieldDomeImageEffect : MonoBehaviour
+{
+    public partial struct ShieldDome
+    {
+        public Vector3 position;
+        public float radius;
+        public float fuelFactor;
+        public float lastHitTime;
+    }
+
+    public Texture m_noiseTexture;
+    public Texture m_curlNoiseTexture;
+    public float m_noiseSize = 1f;
+    public float m_curlSize = 1f;
+    public float m_curlStrength = 1f;
+    public float m_depthFadeDistance = 1f;
+    public float m_drawDistance = 100f;
+    public float m_edgeGlowDistance = 1f;
+    public float m_normalBias = 0.1f;
+    public float m_refractStrength = 1f;
+    public float m_smoothing = 1f;
+    public float m_surfaceDistance = 0.1f;
+}
+
+public partial class Attack
+{
+    public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
+
+    public AttackType m_attackType;
+    public float m_attackEitr;
+    public GameObject m_attackProjectile;
+    public GameObject m_spawnOnHit;
+    public EffectList m_startEffect = new EffectList();
+    public EffectList m_triggerEffect = new EffectList();
+
+    public void DoAreaAttack() { }
+    public void DoMeleeAttack() { }
+    public void ProjectileAttackTriggered() { }
+}
+
+public partial class ItemDrop
+{
+    public partial class ItemData
+    {
+        public partial class SharedData
+        {
+            public StatusEffect m_attackStatusEffect;
+            public StatusEffect m_consumeStatusEffect;
+            public bool m_canBeReparied = true;
+            public bool m_destroyBroken = true;
+            public float m_durabilityPerLevel = 50f;
+            public float m_useDurabilityDrain = 1f;
+            public EffectList m_hitTerrainEffect = new EffectList();
+            public EffectList m_startEffect = new EffectList();
+            public EffectList m_triggerEffect = new EffectList();
+        }
+    }
+}
+
+public partial class EffectList
+{
+    public partial class EffectData
+    {
+        public bool m_randomRotation;
+    }
+}
+
+public partial class Recipe
+{
+    public bool m_noCraftOnlyUpgrade;
+}
+
+public partial class Container
+{
+    public bool IsInUse() => false;
+}
+
+public partial class EnvMan
+{
+    private string m_forceEnv = "";
+
+    public void SetForceEnvironment(string env) => m_forceEnv = env ?? "";
+    public void ForceInstantEnvironmentSwitch() { }
+}
+
+public partial class Game
+{
+    public static float m_durabilityRate = 1f;
+}
+
+public partial class GameCamera
+{
+    public void AddShake(Vector3 point, float range, float strength, bool continous) { }
+}
+
+public partial class Heightmap
+{
+    public bool IsDistantLod => false;
+
+    public Biome GetBiome(Vector3 point, float oceanLevel = 0.02f, bool waterAlwaysOcean = false) => m_biome;
+    public bool HaveBiome(Biome biome) => (m_biome & biome) != Biome.None;
+    public float GetHeightOffset(Vector3 worldPos) => 0f;
+    public Vector3 VertexMaskToWorld(int x, int y) => transform.position + new Vector3((x - m_width) * m_scale, 0f, (y - m_width) * m_scale);
+
+    public TerrainComp GetAndCreateTerrainCompiler()
+    {
+        TerrainComp comp = GetComponent<TerrainComp>();
+        return comp != null ? comp : gameObject.AddComponent<TerrainComp>();
+    }
+}
+
+public partial class Hud
+{
+    public Animator m_eitrAnimator;
+}
+
+public partial class Piece
+{
+    private static readonly List<Piece> s_magicPieces = new List<Piece>();
+
+    public static void GetAllPiecesInRadius(Vector3 p, float radius, List<Piece> pieces)
+    {
+        foreach (Piece piece in FindObjectsByType<Piece>(FindObjectsSortMode.None))
+            if (Vector3.Distance(piece.transform.position, p) < radius) pieces.Add(piece);
+    }
+
+    public long GetCreator()
+    {
+        ZNetView view = GetComponent<ZNetView>();
+        return view != null && view.IsValid() ? view.GetZDO().GetLong(ZDOVars.s_creator, 0L) : 0L;
+    }
+
+    public bool IsPlacedByPlayer() => GetCreator() != 0L;
+}
+
+public partial class Sadle
+{
+    public float GetStamina() => 100f;
+}
+
+public partial class Tameable
+{
+    public bool m_dropSaddleOnDeath = true;
+    public float m_tamingTime = 1800f;
+
+    public bool IsTamed() { Character character = GetComponent<Character>(); return character != null && character.IsTamed(); }
+    public bool IsHungry() => false;
+}
+
+public partial class VisEquipment
+{
+    public SkinnedMeshRenderer m_bodyModel;
+}
+
+public partial class ZDO
+{
+    public void RemoveZDOID(string name) => RemoveZDOID(name.GetStableHashCode());
+    public void RemoveZDOID(int hash) { m_ids.Remove(hash); }
+}
+
+public static partial class ZDOVars
+{
+    public static readonly int s_emoteOneshot = "emote_oneshot".GetStableHashCode();
+    public static readonly int s_lovePoints = "lovePoints".GetStableHashCode();
+    public static readonly int s_pregnant = "pregnant".GetStableHashCode();
+    public static readonly int s_plantTime = "plantTime".GetStableHashCode();
+    public static readonly int s_tameTimeLeft = "TameTimeLeft".GetStableHashCode();
+    public static readonly int s_tameLastFeeding = "TameLastFeeding".GetStableHashCode();
+    public static readonly int s_fuel = "fuel".GetStableHashCode();
+}
+
+public partial class ZInput
+{
+    public static bool GetMouseButton(int button) => Input.GetMouseButton(button);
+}
+
+public partial class ZNetView
+{
+    public const long Everybody = 0L;
+}
+
+public partial class ZSFX
+{
+    public float m_minPitch = 1f;
+    public float m_maxPitch = 1f;
+    public float m_minVol = 1f;
+    public float m_maxVol = 1f;
+    public bool m_playOnAwake = true;
+}
+
+public partial class ZoneSystem
+{
+    public bool GetGroundHeight(Vector3 p, out float height)
+    {
+        Heightmap heightmap = Heightmap.FindHeightmap(p);
+        height = heightmap != null && heightmap.GetWorldHeight(p, out float h) ? h : 0f;
+        return heightmap != null;
+    }
+
+    public bool GetSolidHeight(Vector3 p, out float height, int heightMargin = 1000) => GetGroundHeight(p, out height);
+    public bool IsLava(Vector3 p) => false;
+}
+
+public partial class AudioMan : MonoBehaviour
+{
+    public static AudioMan instance;
+    public UnityEngine.Audio.AudioMixerGroup m_ambientMixer;
+
+    public static float GetSFXVolume() => 1f;
+}
+
+public partial class GraphicsSettingsManager
+{
+    public partial class GraphicsSettings
+    {
+        public int m_lod;
+    }
+
+    public static GraphicsSettingsManager Instance;
+    public GraphicsSettings ActiveSettings = new GraphicsSettings();
+}
+
+public partial class SE_Shield : StatusEffect
+{
+    public EffectList m_breakEffects = new EffectList();
+}
+
+public partial class Demister : MonoBehaviour { }
+
+public partial class Raven : MonoBehaviour
+{
+    public EffectList m_idleEffect = new EffectList();
+}
+
+public partial class DropOnDestroyed : MonoBehaviour
+{
+    public DropTable m_dropWhenDestroyed = new DropTable();
+}
+
+public partial class RandomSpeak : MonoBehaviour { }
+
+public partial class LevelEffects : MonoBehaviour { }
+
+public partial class SpawnSystem
+{
+    public static int GetNrOfInstances(GameObject prefab, Vector3 center, float maxRange, bool eventCreaturesOnly = false, bool procreationOnly = false)
+    {
+        string name = prefab != null ? prefab.name : "";
+        int count = 0;
+        foreach (Character character in Character.GetAllCharacters())
+            if (character != null && Utils.GetPrefabName(character.gameObject) == name && Vector3.Distance(character.transform.position, center) <= maxRange) count++;
+        return count;
+    }
+}
+
+public partial class PrivateArea : MonoBehaviour
+{
+    /// <summary>No ward stands in this world, so every point is open.</summary>
+    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true, bool wardCheck = false) => true;
+}
+
+public partial class Fireplace : MonoBehaviour
+{
+    public float m_maxFuel = 10f;
+
+    public void AddFuel(float fuel)
+    {
+        ZNetView view = GetComponent<ZNetView>();
+        if (view == null || !view.IsValid()) return;
+        view.GetZDO().Set(ZDOVars.s_fuel, Mathf.Clamp(view.GetZDO().GetFloat(ZDOVars.s_fuel, 0f) + fuel, 0f, m_maxFuel));
+    }
+}
