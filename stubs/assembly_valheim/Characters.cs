@@ -200,6 +200,8 @@ public partial class Character : MonoBehaviour, IDestructible
         if (attacker != null && !attacker.IsPlayer() && m_baseAI != null && !m_baseAI.IsAlerted()) hit.m_backstabBonus = Mathf.Max(hit.m_backstabBonus, 1f);
         m_seman.OnDamaged(hit, attacker);
         if (m_baseAI != null) m_baseAI.OnDamaged(hit.GetTotalDamage(), attacker);
+        ApplyPushback(hit);
+        if (hit.m_damage.m_frost > 0f) AddFrostDamage(hit.m_damage.m_frost, hit.m_itemLevel);
         ApplyDamage(hit, true, true, HitData.DamageModifier.Normal);
     }
 

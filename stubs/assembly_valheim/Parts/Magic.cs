@@ -210,6 +210,18 @@ public partial class Character
 
     public void Stagger(Vector3 forceDirection) => m_staggerTimer = 1f;
     public void ApplyPushback(Vector3 dir, float pushForce) => m_pushForce += dir.normalized * pushForce;
+    public void ApplyPushback(HitData hit) { if (hit.m_pushForce > 0f) ApplyPushback(hit.m_dir, hit.m_pushForce); }
+
+    /// <summary>Frost in a hit chills the target: the game's Frost status effect.</summary>
+    public void AddFrostDamage(float damage, short itemLevel)
+    {
+        if (m_seman != null && ObjectDB.instance != null && ObjectDB.instance.GetStatusEffect(SEMan.s_statusEffectFrost) != null)
+            m_seman.AddStatusEffect(SEMan.s_statusEffectFrost, true, itemLevel, 0f);
+    }
+
+    protected virtual void Start() { }
+    public virtual string GetHoverText() => GetHoverName();
+    public void UpdateFlying(float dt) { }
     public void StopMovementXZ() { m_moveDir = Vector3.zero; m_pushForce = Vector3.zero; }
     public void AddNoise(float range) => m_noise = Mathf.Max(m_noise, range);
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
@@ -295,6 +307,46 @@ public partial class Player
     public void OnNearFire(Vector3 point) { }
     public bool InEmote() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetString(ZDOVars.s_emote, "").Length > 0;
 
+    /// <summary>The game's fixed step for a player: character motion, then food and Eitr.</summary>
+    protected override void FixedUpdate()
+    {
+        base.FixedUpdate();
+        float dt = Time.fixedDeltaTime;
+        CustomFixedUpdate(dt);
+        UpdateFood(dt);
+        UpdateStats(dt);
+    }
+
+    private void UpdateFood(float dt)
+    {
+        GetTotalFoodValue(out float hp, out float stamina, out float eitr);
+        m_maxEitr = eitr;
+        if (m_eitr > m_maxEitr) m_eitr = m_maxEitr;
+    }
+
+    private void UpdateStats(float dt)
+    {
+        if (m_eitr >= m_maxEitr) return;
+        float multiplier = 1f;
+        m_seman?.ModifyEitrRegen(ref multiplier);
+        m_eitr = Mathf.Min(m_maxEitr, m_eitr + m_eiterRegen * multiplier * dt);
+    }
+
+    /// <summary>Base health and stamina, plus what the eaten foods give; Eitr comes from foods only.</summary>
+    public void GetTotalFoodValue(out float hp, out float stamina, out float eitr)
+    {
+        hp = 25f;
+        stamina = 50f;
+        eitr = 0f;
+        foreach (Food food in m_foods)
+        {
+            if (food.m_item == null) continue;
+            hp += food.m_item.m_shared.m_food;
+            stamina += food.m_item.m_shared.m_foodStamina;
+            eitr += food.m_item.m_shared.m_foodEitr;
+        }
+    }
+
     public void RaiseSkill(Skills.SkillType skill, float value = 1f)
     {
         if (m_skills != null) m_skills.RaiseSkill(skill, value);
@@ -313,11 +365,24 @@ public partial class Skills
 public partial class BaseAI
 {
     public void MoveTowards(Vector3 dir, bool run) { }
+
+    public static bool CanSenseTarget(Transform me, Vector3 eyePoint, float hearRange, float viewRange, float viewAngle, bool alerted, bool passiveAggresive, Character target, bool includePlayers, bool includeTamed)
+        => target != null && Vector3.Distance(eyePoint, target.transform.position) <= Mathf.Max(hearRange, viewRange);
+
+    public static bool CanSeeTarget(Transform me, Vector3 eyePoint, float viewRange, float viewAngle, bool alerted, bool passiveAggresive, Character target)
+        => target != null && Vector3.Distance(eyePoint, target.transform.position) <= viewRange;
 }
 
 public partial class MonsterAI
 {
     private GameObject m_follow;
+
+    private bool UpdateTarget(Humanoid humanoid, float dt, out bool canHearTarget, out bool canSeeTarget)
+    {
+        canHearTarget = CanHearTarget(m_targetCreature);
+        canSeeTarget = CanSeeTarget(m_targetCreature);
+        return m_targetCreature != null;
+    }
 
     public GameObject GetFollowTarget() => m_follow;
     public void SetFollowTarget(GameObject go) => m_follow = go;
@@ -533,6 +598,7 @@ public partial class Attack
     public EffectList m_startEffect = new EffectList();
     public EffectList m_triggerEffect = new EffectList();
 
+    public void FireProjectileBurst() { }
     public void DoAreaAttack() { }
     public void DoMeleeAttack() { }
     public void ProjectileAttackTriggered() { }
@@ -553,6 +619,9 @@ public partial class ItemDrop
             public EffectList m_hitTerrainEffect = new EffectList();
             public EffectList m_startEffect = new EffectList();
             public EffectList m_triggerEffect = new EffectList();
+            public float m_food;
+            public float m_foodStamina;
+            public float m_foodEitr;
         }
     }
 }
@@ -573,6 +642,20 @@ public partial class Recipe
 public partial class Container
 {
     public bool IsInUse() => false;
+    private void RPC_RequestOpen(long uid, long playerID) { }
+    private void RPC_RequestStack(long uid, long playerID) { }
+    private void RPC_RequestTakeAll(long uid, long playerID) { }
+}
+
+public partial class AnimalAI
+{
+    protected override bool UpdateAI(float dt) => base.UpdateAI(dt);
+}
+
+public partial class InventoryGui
+{
+    public void Show(Container container, int activeGroup = 1) => m_visible = true;
+    private void DoCrafting(Player player) { }
 }
 
 public partial class EnvMan
@@ -590,6 +673,9 @@ public partial class Game
 
 public partial class GameCamera
 {
+    private Camera m_camera;
+
+    private void Start() => m_camera = GetComponent<Camera>() ?? Camera.main;
     public void AddShake(Vector3 point, float range, float strength, bool continous) { }
 }
 
@@ -612,6 +698,8 @@ public partial class Heightmap
 public partial class Hud
 {
     public Animator m_eitrAnimator;
+
+    private void UpdateEitr(Player player, float dt) { }
 }
 
 public partial class Piece
@@ -640,6 +728,9 @@ public partial class Sadle
 
 public partial class Tameable
 {
+    private void Awake() { }
+    private bool DropSaddle(Vector3 userPoint) => false;
+
     public bool m_dropSaddleOnDeath = true;
     public float m_tamingTime = 1800f;
 
@@ -650,6 +741,16 @@ public partial class Tameable
 public partial class VisEquipment
 {
     public SkinnedMeshRenderer m_bodyModel;
+    private int m_chestItem;
+    private int m_legItem;
+    private int m_shoulderItem;
+    private int m_helmetItem;
+
+    private void UpdateLodgroup() { }
+    private bool SetChestEquipped(int hash) { if (m_chestItem == hash) return false; m_chestItem = hash; UpdateLodgroup(); return true; }
+    private bool SetLegEquipped(int hash) { if (m_legItem == hash) return false; m_legItem = hash; UpdateLodgroup(); return true; }
+    private bool SetShoulderEquipped(int hash, int variant) { if (m_shoulderItem == hash) return false; m_shoulderItem = hash; UpdateLodgroup(); return true; }
+    private bool SetHelmetEquipped(int hash, int hairHash) { if (m_helmetItem == hash) return false; m_helmetItem = hash; UpdateLodgroup(); return true; }
 }
 
 public partial class ZDO
