@@ -305,6 +305,7 @@ public partial class Player
     public int GetPlayerModel() => m_playerModel;
     public bool IsSneaking() => IsCrouching();
     public void OnNearFire(Vector3 point) { }
+    public void StopEmote() { if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_emote, ""); }
     public bool InEmote() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetString(ZDOVars.s_emote, "").Length > 0;
 
     /// <summary>The game's fixed step for a player: character motion, then food and Eitr.</summary>
@@ -395,6 +396,7 @@ public partial class WearNTear
     public void Damage(HitData hit) { }
     public void ChangeSnow(float amount) => m_snowBuildup = Mathf.Clamp01(m_snowBuildup + amount);
     public void UpdateSnowVisual() { }
+    private void ClearCachedSupport() { }
 }
 
 public partial class Projectile
@@ -592,6 +594,7 @@ public partial class Attack
     public enum AttackType { Horizontal, Vertical, Projectile, None, Area, TriggerProjectile }
 
     public AttackType m_attackType;
+    private ItemDrop.ItemData m_ammoItem;
     public float m_attackEitr;
     public GameObject m_attackProjectile;
     public GameObject m_spawnOnHit;
@@ -654,6 +657,8 @@ public partial class AnimalAI
 
 public partial class InventoryGui
 {
+    private Recipe m_craftRecipe;
+
     public void Show(Container container, int activeGroup = 1) => m_visible = true;
     private void DoCrafting(Player player) { }
 }
@@ -723,7 +728,10 @@ public partial class Piece
 
 public partial class Sadle
 {
-    public float GetStamina() => 100f;
+    private float m_stamina = 100f;
+
+    public float GetStamina() => m_stamina;
+    private void UseStamina(float v) => m_stamina = Mathf.Max(0f, m_stamina - v);
 }
 
 public partial class Tameable
@@ -741,6 +749,7 @@ public partial class Tameable
 public partial class VisEquipment
 {
     public SkinnedMeshRenderer m_bodyModel;
+    private GameObject m_rightItemInstance;
     private int m_chestItem;
     private int m_legItem;
     private int m_shoulderItem;
