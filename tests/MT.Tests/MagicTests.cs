@@ -15,6 +15,7 @@ namespace MT.Tests
         {
             _host = host;
             Terminal.m_cheat = true;
+            if (Minimap.IsOpen()) Minimap.instance.SetMapMode(Minimap.MapMode.Small);
         }
 
         private static Player Me => Player.m_localPlayer;
@@ -70,8 +71,8 @@ namespace MT.Tests
                 _host.Run("mt_magic_mana 150", "wait 0.5");
                 Me.SetHealth(Me.GetMaxHealth() * 0.3f);
                 float health = Me.GetHealth(), eitr = Me.GetEitr();
-                _host.Run("key Alpha2", "wait 2");
-                Assert.True(Me.GetEitr() < eitr - 1f, "eitr " + eitr + " -> " + Me.GetEitr());
+                string log = _host.Run("key Alpha2", "wait 2");
+                Assert.True(Me.GetEitr() < eitr - 1f, "eitr " + eitr + " -> " + Me.GetEitr() + " dead " + Me.IsDead() + " weapon " + Me.GetCurrentWeapon()?.m_shared.m_name + "\n" + log);
                 Assert.True(Me.GetHealth() > health, "health " + health + " -> " + Me.GetHealth());
             }
             finally { Drop(wand); }
