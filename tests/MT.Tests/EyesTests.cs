@@ -17,8 +17,19 @@ namespace MT.Tests
         private static Player Me => Player.m_localPlayer;
         private static Camera View => GameCamera.instance.GetComponent<Camera>();
 
-        // Eitr comes from food (or the Magic part) in the game; the stand-in player has none of its own.
-        private static float Eitr { set => AccessTools.Field(typeof(Player), "m_eitr").SetValue(Me, value); }
+        /// <summary>Eitr as the game gives it: a food whose Eitr is the value, just eaten.</summary>
+        private static float Eitr
+        {
+            set
+            {
+                var food = new ItemDrop.ItemData();
+                food.m_shared.m_foodEitr = value;
+                Me.GetFoods().Clear();
+                Me.GetFoods().Add(new Player.Food { m_item = food, m_time = 1000f });
+                AccessTools.Field(typeof(Player), "m_eitr").SetValue(Me, value);
+                AccessTools.Field(typeof(Player), "m_eitrRegenTimer").SetValue(Me, 0f);
+            }
+        }
 
         /// <summary>Spawns the eye, picks it up and wears it, as the hotbar key does.</summary>
         private ItemDrop.ItemData Wear(string prefab)
@@ -150,6 +161,7 @@ namespace MT.Tests
         public void FarSightNeedsEitrAndAWholeEye()
         {
             ItemDrop.ItemData eye = Wear(EyeItems.FarSight);
+            Eitr = 0f;
             string log = _host.Run("hold V", "wait 0.2", "release V");
             Assert.Contains("no_mana_far_sight", log);
             Eitr = 10f;

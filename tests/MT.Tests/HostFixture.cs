@@ -33,6 +33,7 @@ namespace MT.Tests
             me.transform.position = Home;
             if (me.IsDead()) me.OnSpawned(false);
             me.SetHealth(me.GetMaxHealth());
+            me.GetFoods().Clear();
             UnityEngine.Input.mousePosition = Vector3.zero;
             foreach (KeyCode key in Enum.GetValues(typeof(KeyCode))) UnityEngine.Input.Release(key);
             Terminal.m_cheat = false;

@@ -3,8 +3,6 @@ using UnityEngine;
 
 public partial class StatusEffect
 {
-    /// <summary>Text shown on the status icon; none by default.</summary>
-    public virtual string GetIconText() => "";
 }
 
 public partial class ItemDrop
@@ -16,9 +14,6 @@ public partial class ItemDrop
             public StatusEffect m_setStatusEffect;
             public string m_setName = "";
             public int m_setSize;
-            public float m_durabilityPerLevel;
-            public bool m_canBeReparied;
-            public bool m_destroyBroken;
             public float m_durabilityDrain;
         }
     }
@@ -26,31 +21,12 @@ public partial class ItemDrop
 
 public partial class Player
 {
-    public void UseEitr(float v) => m_eitr = Mathf.Max(0f, m_eitr - v);
     // The stand-in player has no bow draw.
     public bool IsDrawingBow() => false;
     public float GetAttackDrawPercentage() => 0f;
 }
 
-public partial class Character
-{
-    public HitData.DamageModifiers m_damageModifiers;
-}
 
-public partial class HitData
-{
-    public partial struct DamageModifiers
-    {
-        public DamageModifier m_blunt;
-        public DamageModifier m_slash;
-        public DamageModifier m_pierce;
-        public DamageModifier m_fire;
-        public DamageModifier m_frost;
-        public DamageModifier m_lightning;
-        public DamageModifier m_poison;
-        public DamageModifier m_spirit;
-    }
-}
 
 public partial class BaseAI
 {

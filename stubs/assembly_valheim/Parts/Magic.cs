@@ -280,6 +280,7 @@ public partial class Player
     {
         if (v == 0f) return;
         m_eitr = Mathf.Clamp(m_eitr - v, 0f, Mathf.Max(m_eitr, m_maxEitr));
+        m_eitrRegenTimer = 0f;
     }
 
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false) { }
@@ -294,6 +295,8 @@ public partial class Player
     public bool AlwaysRotateCamera() => false;
 
     public float m_eiterRegen = 5f;
+    public float m_eitrRegenDelay = 2f;
+    private float m_eitrRegenTimer;
     public EffectList m_skillLevelupEffects = new EffectList();
     private int m_playerModel;
 
@@ -325,9 +328,11 @@ public partial class Player
         if (m_eitr > m_maxEitr) m_eitr = m_maxEitr;
     }
 
+    /// <summary>Eitr comes back at its regen rate once none was used for the regen delay.</summary>
     private void UpdateStats(float dt)
     {
-        if (m_eitr >= m_maxEitr) return;
+        m_eitrRegenTimer += dt;
+        if (m_eitr >= m_maxEitr || m_eitrRegenTimer < m_eitrRegenDelay) return;
         float multiplier = 1f;
         m_seman?.ModifyEitrRegen(ref multiplier);
         m_eitr = Mathf.Min(m_maxEitr, m_eitr + m_eiterRegen * multiplier * dt);

@@ -52,11 +52,6 @@ public partial class PlayerProfile
     }
 }
 
-public partial class Player
-{
-    private void Start() { }
-}
-
 public partial class Game
 {
     private readonly PlayerProfile m_playerProfile = new PlayerProfile();
@@ -162,9 +157,6 @@ public partial class ItemDrop
         public partial class SharedData
         {
             public float m_blockPower;
-            public float m_food;
-            public float m_foodStamina;
-            public float m_foodEitr;
         }
     }
 }
