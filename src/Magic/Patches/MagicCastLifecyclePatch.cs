@@ -5,7 +5,7 @@ using PRIRONOR.Magic.Resources;
 
 namespace PRIRONOR.Magic.Patches
 {
-    [HarmonyPatch(typeof(Player), nameof(Player.Start))]
+    [HarmonyPatch(typeof(Player), "Start")]
     internal static class MagicCastNetworkRegistrationPatch
     {
         /// <summary>

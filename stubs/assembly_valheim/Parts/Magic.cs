@@ -24,16 +24,8 @@ public partial class HitData
     [Serializable]
     public partial struct DamageModifiers
     {
-        public DamageModifier m_blunt;
-        public DamageModifier m_slash;
-        public DamageModifier m_pierce;
         public DamageModifier m_chop;
         public DamageModifier m_pickaxe;
-        public DamageModifier m_fire;
-        public DamageModifier m_frost;
-        public DamageModifier m_lightning;
-        public DamageModifier m_poison;
-        public DamageModifier m_spirit;
 
         public DamageModifier GetModifier(DamageType type)
         {
@@ -78,7 +70,6 @@ public partial class HitData
 public partial class StatusEffect
 {
     public virtual void SetLevel(int itemLevel, float skillLevel) { }
-    public virtual string GetIconText() => m_ttl > 0f ? Mathf.CeilToInt(GetRemaningTime()).ToString() : "";
     public virtual string GetTooltipString() => m_tooltip;
     public virtual bool CanAdd(Character character) => true;
     public virtual void ResetTime() => m_time = 0f;
@@ -156,7 +147,6 @@ public partial class SEMan
 
 public partial class Character
 {
-    public HitData.DamageModifiers m_damageModifiers;
     public bool m_aiSkipTarget;
     public string m_bossEvent = "";
     public string m_defeatSetGlobalKey = "";
@@ -274,14 +264,6 @@ public partial class Inventory
 
 public partial class Player
 {
-    public void Start() { }
-
-    public void UseEitr(float v)
-    {
-        if (v == 0f) return;
-        m_eitr = Mathf.Clamp(m_eitr - v, 0f, Mathf.Max(m_eitr, m_maxEitr));
-    }
-
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false) { }
 
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
@@ -615,16 +597,10 @@ public partial class ItemDrop
         {
             public StatusEffect m_attackStatusEffect;
             public StatusEffect m_consumeStatusEffect;
-            public bool m_canBeReparied = true;
-            public bool m_destroyBroken = true;
-            public float m_durabilityPerLevel = 50f;
             public float m_useDurabilityDrain = 1f;
             public EffectList m_hitTerrainEffect = new EffectList();
             public EffectList m_startEffect = new EffectList();
             public EffectList m_triggerEffect = new EffectList();
-            public float m_food;
-            public float m_foodStamina;
-            public float m_foodEitr;
         }
     }
 }
