@@ -351,6 +351,19 @@ public partial class Humanoid : Character
 
 public partial class Player : Humanoid
 {
+    /// <summary>The local player's frame: emotes, hotbar keys, and walking with W/A/S/D (Shift runs) along the look direction.</summary>
+    private void Update()
+    {
+        UpdateEmote();
+        UpdateHotbar();
+        if (this != m_localPlayer || !TakeInput()) return;
+        Vector3 forward = new Vector3(m_lookDir.x, 0f, m_lookDir.z).normalized, right = new Vector3(forward.z, 0f, -forward.x);
+        Vector3 move = (Input.GetKey(KeyCode.W) ? forward : Vector3.zero) - (Input.GetKey(KeyCode.S) ? forward : Vector3.zero)
+            + (Input.GetKey(KeyCode.D) ? right : Vector3.zero) - (Input.GetKey(KeyCode.A) ? right : Vector3.zero);
+        SetMoveDir(move);
+        SetRun(Input.GetKey(KeyCode.LeftShift));
+    }
+
     public static Player m_localPlayer;
     private static readonly List<Player> s_players = new List<Player>();
 

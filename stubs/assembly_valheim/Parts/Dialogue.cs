@@ -170,12 +170,6 @@ public partial class Player
         zdo.Set(ZDOVars.s_emote, emote);
     }
 
-    private void Update()
-    {
-        UpdateEmote();
-        UpdateHotbar();
-    }
-
     /// <summary>Takes up an emote id that changed in the ZDO and plays its animation trigger.</summary>
     private void UpdateEmote()
     {
