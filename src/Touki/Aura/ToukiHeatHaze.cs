@@ -38,9 +38,9 @@ namespace PRIRONOR.Touki.Aura
 
         internal static void LoadMaterial()
         {
-            _template = Visuals.rl.Material("MT_ToukiHeatHaze", "mt_touki_heat");
+            _template = Visuals.Materials.Material("MT_ToukiHeatHaze", "mt_touki_heat");
             _distortion = _template != null;
-            if (_template == null) _template = Visuals.rl.Material("MT_ToukiAura", "mt_vfx");
+            if (_template == null) _template = Visuals.Materials.Material("MT_ToukiAura", "mt_vfx");
             if (_template == null)
                 Debug.LogWarning("MT.Touki: Tōki presence material unavailable.");
         }

@@ -33,7 +33,7 @@ internal sealed class WarcryVisual : MonoBehaviour
         _audio = gameObject.AddComponent<WarcryAudio>();
         // Prefers the bundled sphere material; without it a flat ring mesh drawn with a built-in
         // sprite shader stands in.
-        var sphere = Visuals.rl.Material("MT_SoundSphere", "mt_ghost");
+        var sphere = Visuals.Materials.Material("MT_SoundSphere", "mt_ghost");
         if (sphere != null)
         {
             _sphere = true;
@@ -86,7 +86,7 @@ internal sealed class WarcryVisual : MonoBehaviour
         HideSlot(slot, stopAudio: true);
         _casters[slot] = caster;
         _audio?.Play(slot, origin + Vector3.up * 0.45f);
-        Visuals.rm.Dome(origin, Mathf.Min(radius, WarcryPresentationRules.CasterCameraRange),
+        Visuals.AirWarp.Dome(origin, Mathf.Min(radius, WarcryPresentationRules.CasterCameraRange),
             0.8f, 0.9f);
         var camera = GameCamera.instance;
         bool localCaster = Player.m_localPlayer != null

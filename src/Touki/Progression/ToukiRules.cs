@@ -655,6 +655,13 @@ namespace PRIRONOR.Touki.Progression
 
     // ---- Pure decision result --------------------------------------------------------
 
+    /// <summary>The blocker codes of AssimilationBlock.</summary>
+    public static class ToukiAssimilationBlocker
+    {
+        public const int InsufficientEffort = 1;
+        public const int AssimilationCooldown = 2;
+    }
+
     /// <summary>The outcome of one night's assimilation.</summary>
     public sealed class ToukiAssimilationResult
     {

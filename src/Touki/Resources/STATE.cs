@@ -357,7 +357,7 @@ namespace PRIRONOR.Touki.Resources
             RuntimeState state = GetRuntime(player);
             if (state == null)
                 return false;
-            if (state.Reserve.Spend(amount, Time.time) == ReservePayment.Insufficient)
+            if (state.Reserve.Spend(amount, Time.time) == ToukiSpend.Refused)
                 return false;
             if (state.Reserve.Charge <= 0f && amount > 0f)
                 player.Message(MessageHud.MessageType.TopLeft, Tr.Value("touki_exhausted"));

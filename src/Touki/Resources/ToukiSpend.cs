@@ -27,6 +27,7 @@ namespace PRIRONOR.Touki.Resources
     public enum WarcryPayment
     {
         None,
-        Touki
+        Touki,
+        Charge
     }
 }

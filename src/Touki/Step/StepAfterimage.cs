@@ -65,7 +65,7 @@ namespace PRIRONOR.Touki.Step
                 var mf = child.AddComponent<MeshFilter>();
                 mf.sharedMesh = mesh;
                 var mr = child.AddComponent<MeshRenderer>();
-                var material = AuraVisualUtils.Create(color);
+                var material = Visuals.GhostMaterials.Create(color);
                 // Without a material the child and its mesh are discarded and the other parts
                 // still get a ghost.
                 if (material == null)
@@ -100,7 +100,7 @@ namespace PRIRONOR.Touki.Step
             var color = _baseColor * new Color(1f, 1f, 1f, alpha);
             if (_materials != null)
                 for (var i = 0; i < _materials.Length; i++)
-                    AuraVisualUtils.SetTint(_materials[i], color);
+                    Visuals.GhostMaterials.SetTint(_materials[i], color);
         }
 
         private void OnDestroy()
