@@ -69,7 +69,6 @@ public partial class Character : MonoBehaviour, IDestructible
     protected Vector3 m_lookDir = Vector3.forward;
     protected bool m_run;
     private float m_localHealth = -1f;
-    private float m_verticalVelocity;
     private float m_groundHeight;
     private bool m_airborne;
 
@@ -100,23 +99,16 @@ public partial class Character : MonoBehaviour, IDestructible
         UpdateMotion(dt);
     }
 
-    /// <summary>Walks or runs along the move direction, turns toward the look direction, and carries a jump to landing.</summary>
+    /// <summary>Walks or swims along the move direction into the body's velocity, falls while airborne, moves by that velocity, lands, and turns toward the look direction.</summary>
     private void UpdateMotion(float dt)
     {
         if (IsDead()) return;
-        Vector3 position = transform.position;
-        if (CanMove() && m_moveDir.sqrMagnitude > 0.0001f)
-        {
-            float speed = IsSwimming() ? m_swimSpeed : (m_run ? m_runSpeed : m_speed);
-            position += new Vector3(m_moveDir.x, 0f, m_moveDir.z).normalized * speed * Mathf.Min(1f, m_moveDir.magnitude) * dt;
-        }
-        if (m_airborne)
-        {
-            m_verticalVelocity -= 20f * dt;
-            position.y += m_verticalVelocity * dt;
-            if (position.y <= m_groundHeight && m_verticalVelocity <= 0f) { position.y = m_groundHeight; m_airborne = false; m_verticalVelocity = 0f; }
-        }
-        transform.position = position;
+        if (IsSwimming()) UpdateSwimming(dt); else UpdateWalking(dt);
+        Vector3 velocity = GetBodyVelocity();
+        if (m_airborne) velocity.y -= 20f * dt; else velocity.y = 0f;
+        SetBodyVelocity(velocity);
+        transform.position += velocity * dt;
+        UpdateGroundContact(dt);
         Vector3 look = new Vector3(m_lookDir.x, 0f, m_lookDir.z);
         if (look.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(look.normalized), m_turnSpeed * dt);
     }
@@ -142,7 +134,7 @@ public partial class Character : MonoBehaviour, IDestructible
     {
         if (!m_airborne) m_groundHeight = transform.position.y;
         m_airborne = true;
-        m_verticalVelocity = force.y;
+        SetBodyVelocity(new Vector3(GetBodyVelocity().x, force.y, GetBodyVelocity().z));
         transform.position += new Vector3(force.x, 0f, force.z) * 0.1f;
         if (effects) m_jumpEffects.Create(transform.position, transform.rotation, transform);
     }

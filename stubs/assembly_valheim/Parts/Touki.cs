@@ -54,12 +54,59 @@ public partial class Player
         return limit;
     }
 
+    private StatusEffect m_guardianSE;
+
+    /// <summary>Uses the chosen Forsaken Power: its effect goes on the player; with none chosen nothing happens.</summary>
+    private bool StartGuardianPower()
+    {
+        if (m_guardianSE == null) return false;
+        m_seman.AddStatusEffect(m_guardianSE, true);
+        return true;
+    }
+
     public bool IsSleeping() => m_sleeping;
     public void SetSleeping(bool sleep) => m_sleeping = sleep;
 }
 
 public partial class Character
 {
+    private float m_maxAirAltitude = -10000f;
+    private Vector3 m_velocity;
+
+    private Vector3 GetBodyVelocity() => m_body != null ? m_body.linearVelocity : m_velocity;
+    private void SetBodyVelocity(Vector3 velocity) { if (m_body != null) m_body.linearVelocity = velocity; else m_velocity = velocity; }
+
+    /// <summary>Walking or running sets the body's planar velocity along the move direction.</summary>
+    private void UpdateWalking(float dt)
+    {
+        Vector3 planar = new Vector3(m_moveDir.x, 0f, m_moveDir.z);
+        Vector3 walk = CanMove() && planar.sqrMagnitude > 0.0001f ? planar.normalized * (m_run ? m_runSpeed : m_speed) * Mathf.Min(1f, m_moveDir.magnitude) : Vector3.zero;
+        SetBodyVelocity(new Vector3(walk.x, GetBodyVelocity().y, walk.z));
+    }
+
+    /// <summary>Swimming speeds the body up toward the swim speed along the move direction, and lets it drift to a stop at half that rate.</summary>
+    private void UpdateSwimming(float dt)
+    {
+        Vector3 planar = new Vector3(m_moveDir.x, 0f, m_moveDir.z);
+        bool moving = CanMove() && planar.sqrMagnitude > 0.0001f;
+        Vector3 target = moving ? planar.normalized * m_swimSpeed * Mathf.Min(1f, m_moveDir.magnitude) : Vector3.zero;
+        Vector3 velocity = GetBodyVelocity();
+        Vector3 swim = Vector3.Lerp(new Vector3(velocity.x, 0f, velocity.z), target, moving ? m_swimAcceleration : m_swimAcceleration * 0.5f);
+        SetBodyVelocity(new Vector3(swim.x, velocity.y, swim.z));
+    }
+
+    /// <summary>A falling character lands back on the ground it jumped from; the highest point of its flight is kept until then.</summary>
+    private void UpdateGroundContact(float dt)
+    {
+        if (!m_airborne) { m_maxAirAltitude = transform.position.y; return; }
+        m_maxAirAltitude = Mathf.Max(m_maxAirAltitude, transform.position.y);
+        Vector3 velocity = GetBodyVelocity();
+        if (transform.position.y > m_groundHeight || velocity.y > 0f) return;
+        transform.position = new Vector3(transform.position.x, m_groundHeight, transform.position.z);
+        m_airborne = false;
+        SetBodyVelocity(new Vector3(velocity.x, 0f, velocity.z));
+    }
+
     public virtual bool HaveStamina(float amount = 0f) => true;
     public virtual bool IsBlocking() => m_blocking;
     public bool IsRunning() => m_run && m_moveDir.sqrMagnitude > 0.0001f;
