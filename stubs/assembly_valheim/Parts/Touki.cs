@@ -111,3 +111,9 @@ public partial class Character
     public virtual bool IsBlocking() => m_blocking;
     public bool IsRunning() => m_run && m_moveDir.sqrMagnitude > 0.0001f;
 }
+
+/// <summary>A rune stone is read with the player's Use.</summary>
+public partial class RuneStone : Interactable
+{
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+}

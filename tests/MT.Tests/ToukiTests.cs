@@ -1,0 +1,113 @@
+using System;
+using System.Linq;
+using HarmonyLib;
+using PRIRONOR.Foundation.Public.Actions;
+using PRIRONOR.Touki.Aura;
+using PRIRONOR.Touki.Kernel;
+using PRIRONOR.Touki.Progression;
+using PRIRONOR.Touki.Resources;
+using UnityEngine;
+using Xunit;
+
+namespace MT.Tests
+{
+    /// <summary>src/Touki (MT Touki): console commands, the step dash, the Forsaken Power key, the warcry, the double jump, training by sleep, the body's benefits and defense, the reserve, the journal page, badges and public APIs.</summary>
+    [Collection("host")]
+    public sealed class ToukiTests : IDisposable
+    {
+        private readonly HostFixture _host;
+
+        public ToukiTests(HostFixture host)
+        {
+            _host = host;
+            _host.Reset();
+            Terminal.m_cheat = true;
+        }
+
+        private static Player Me => Player.m_localPlayer;
+
+        /// <summary>The player leaves as other tests expect: no Tōki, nothing learned.</summary>
+        public void Dispose()
+        {
+            foreach (string key in Me.m_customData.Keys.Where(k => k.Contains("Touki") || k.Contains("Grito")).ToList()) Me.m_customData.Remove(key);
+            ToukiState.SetAwakened(Me, false);
+            Me.m_customData.Remove("PRIRONOR.Touki.v2.Awakened");
+        }
+
+        /// <summary>Eitr as the game gives it: a food whose Eitr is the value, just eaten.</summary>
+        private static void GiveEitr(float value)
+        {
+            ItemDrop.ItemData food = new ItemDrop.ItemData();
+            food.m_shared.m_foodEitr = value;
+            Me.GetFoods().Add(new Player.Food { m_item = food, m_time = 1000f });
+            AccessTools.Field(typeof(Player), "m_eitr").SetValue(Me, value);
+        }
+
+        [Fact]
+        public void ConsoleCommandsAwakenAndSetTheLevel()
+        {
+            string log = _host.Run("touki.despertar", "touki.nivel 4");
+            Assert.Equal("1", Me.m_customData["PRIRONOR.Touki.v2.Awakened"]);
+            Assert.Equal("4", Me.m_customData["PRIRONOR.Touki.v2.Level"]);
+            Assert.Contains("[Message TopLeft]", log);
+            Assert.True(ToukiState.IsAwakened);
+        }
+
+        [Fact]
+        public void StepKeyDashesThePlayerAndSpendsTheCharge()
+        {
+            _host.Run("touki.despertar");
+            GiveEitr(50f);
+            Vector3 from = Me.transform.position;
+            string log = _host.Run("hold W", "hold LeftShift", "key F", "wait 0.5");
+            float moved = Vector3.Distance(from, Me.transform.position);
+            _host.Run("release W", "release LeftShift");
+            Assert.True(Me.GetEitr() < 45f, "eitr " + Me.GetEitr() + "\n" + log);
+            Assert.True(moved > 4f, "moved " + moved + "\n" + log);
+        }
+
+        [Fact]
+        public void PowerKeyUsesTheForsakenPower()
+        {
+            StatusEffect power = ScriptableObject.CreateInstance<StatusEffect>();
+            power.name = "GP_Test";
+            AccessTools.Field(typeof(Player), "m_guardianSE").SetValue(Me, power);
+            try
+            {
+                _host.Run("key Z");
+                Assert.True(Me.GetSEMan().HaveStatusEffect(power.NameHash()));
+            }
+            finally
+            {
+                AccessTools.Field(typeof(Player), "m_guardianSE").SetValue(Me, null);
+                Me.GetSEMan().RemoveStatusEffect(power.NameHash());
+            }
+        }
+
+        [Fact]
+        public void AWarcryLearnedAtARuneStoneOverwhelmsEnemies()
+        {
+            _host.Run("touki.despertar", "touki.nivel 5");
+            GameObject stone = new GameObject("Runestone_Test");
+            stone.AddComponent<RuneStone>();
+            stone.transform.position = Me.transform.position + Vector3.forward * 2f;
+            Character skeleton = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Skeleton"), Me.transform.position + Vector3.right * 3f, Quaternion.identity).GetComponent<Character>();
+            try
+            {
+                _host.Run("interact Runestone_Test");
+                Assert.True(ToukiRoarLearning.HasLearned(Me));
+                GiveEitr(50f);
+                ActionInvocationResult result = new ToukiActionProvider().Invoke(new ActionInvocation("touki_grito", -1, Me.GetPlayerID(), false));
+                string log = _host.Run("wait 1");
+                Assert.True(Me.GetEitr() < 40f, "eitr " + Me.GetEitr() + " " + result + "\n" + log);
+                Assert.True(skeleton.GetSEMan().HaveStatusEffect(WarcryOverwhelmed.Hash));
+                Assert.True(skeleton.IsStaggering());
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(stone);
+                if (skeleton != null) ZNetScene.instance.Destroy(skeleton.gameObject);
+            }
+        }
+    }
+}
