@@ -343,7 +343,7 @@ public partial class Humanoid : Character
 
 public partial class Player : Humanoid
 {
-    /// <summary>The local player's frame: emotes, hotbar keys, and walking with W/A/S/D (Shift runs) along the look direction.</summary>
+    /// <summary>The local player's frame: emotes, hotbar keys, walking with W/A/S/D (Shift runs) along the look direction, and Space jumps.</summary>
     private void Update()
     {
         UpdateEmote();
@@ -354,6 +354,7 @@ public partial class Player : Humanoid
             + (Input.GetKey(KeyCode.D) ? right : Vector3.zero) - (Input.GetKey(KeyCode.A) ? right : Vector3.zero);
         SetMoveDir(move);
         SetRun(Input.GetKey(KeyCode.LeftShift));
+        if (ZInput.GetButtonDown("Jump")) Jump();
     }
 
     public static Player m_localPlayer;

@@ -109,5 +109,59 @@ namespace MT.Tests
                 if (skeleton != null) ZNetScene.instance.Destroy(skeleton.gameObject);
             }
         }
+
+        [Fact]
+        public void AJumpPressInTheAirJumpsAgainForEitr()
+        {
+            _host.Run("touki.despertar", "touki.nivel 6");
+            GiveEitr(50f);
+            float ground = Me.transform.position.y;
+            _host.Run("key Space", "wait 0.3");
+            float eitr = Me.GetEitr();
+            string log = _host.Run("key Space", "wait 0.3");
+            Assert.InRange(Me.GetEitr(), eitr - 8.5f, eitr - 7.5f);
+            Assert.True(Me.transform.position.y > ground + 2f, "height " + (Me.transform.position.y - ground) + "\n" + log);
+            _host.Run("wait 2");
+        }
+
+        [Fact]
+        public void SleepTurnsTheDaysTrainingIntoStamina()
+        {
+            _host.Run("touki.despertar");
+            Character skeleton = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Skeleton"), Me.transform.position + Vector3.right * 2f, Quaternion.identity).GetComponent<Character>();
+            GameObject bed = new GameObject("bed_test");
+            bed.AddComponent<Bed>();
+            bed.transform.position = Me.transform.position + Vector3.forward;
+            try
+            {
+                HitData hit = new HitData { m_skill = Skills.SkillType.Swords };
+                hit.m_damage.m_slash = 30f;
+                hit.SetAttacker(Me);
+                skeleton.Damage(hit);
+                Assert.True(ToukiProgressionStore.DailyEffort(Me.m_customData) > 0f);
+                Me.GetTotalFoodValue(out float _, out float stamina, out float _);
+                string log = _host.Run("interact bed_test", "wait 6", "interact bed_test");
+                Me.GetTotalFoodValue(out float _, out float rested, out float _);
+                Assert.True(ToukiProgressionStore.TrainedStamina(Me.m_customData) > 0f, log);
+                Assert.True(rested > stamina);
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(bed);
+                if (skeleton != null) ZNetScene.instance.Destroy(skeleton.gameObject);
+            }
+        }
+
+        [Fact]
+        public void TheAwakenedBodyGainsHealthCarryWeightAndThePassiveStatus()
+        {
+            Me.GetTotalFoodValue(out float health, out float _, out float _);
+            float carry = Me.GetMaxCarryWeight();
+            _host.Run("touki.despertar", "touki.nivel 5", "wait 1.5");
+            Me.GetTotalFoodValue(out float trained, out float _, out float _);
+            Assert.True(trained > health, health + " -> " + trained);
+            Assert.True(Me.GetMaxCarryWeight() > carry);
+            Assert.True(Me.GetSEMan().HaveStatusEffect("MT_ToukiPasivo".GetStableHashCode()));
+        }
     }
 }

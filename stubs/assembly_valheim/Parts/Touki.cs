@@ -76,11 +76,13 @@ public partial class Character
     private Vector3 GetBodyVelocity() => m_body != null ? m_body.linearVelocity : m_velocity;
     private void SetBodyVelocity(Vector3 velocity) { if (m_body != null) m_body.linearVelocity = velocity; else m_velocity = velocity; }
 
-    /// <summary>Walking or running sets the body's planar velocity along the move direction.</summary>
+    /// <summary>Walking or running sets the body's planar velocity along the move direction, at the speed the status effects leave.</summary>
     private void UpdateWalking(float dt)
     {
         Vector3 planar = new Vector3(m_moveDir.x, 0f, m_moveDir.z);
-        Vector3 walk = CanMove() && planar.sqrMagnitude > 0.0001f ? planar.normalized * (m_run ? m_runSpeed : m_speed) * Mathf.Min(1f, m_moveDir.magnitude) : Vector3.zero;
+        float speed = m_run ? m_runSpeed : m_speed;
+        m_seman.ApplyStatusEffectSpeedMods(ref speed, planar);
+        Vector3 walk = CanMove() && planar.sqrMagnitude > 0.0001f ? planar.normalized * speed * Mathf.Min(1f, m_moveDir.magnitude) : Vector3.zero;
         SetBodyVelocity(new Vector3(walk.x, GetBodyVelocity().y, walk.z));
     }
 
@@ -110,6 +112,36 @@ public partial class Character
     public virtual bool HaveStamina(float amount = 0f) => true;
     public virtual bool IsBlocking() => m_blocking;
     public bool IsRunning() => m_run && m_moveDir.sqrMagnitude > 0.0001f;
+}
+
+/// <summary>Using a bed lies the player down asleep; using it again wakes them.</summary>
+public partial class Bed : Interactable
+{
+    public bool Interact(Humanoid human, bool repeat, bool alt)
+    {
+        if (repeat || !(human is Player player)) return false;
+        player.SetSleeping(!player.IsSleeping());
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+}
+
+public static partial class VanillaPrefabs
+{
+    /// <summary>The prefabs of the Touki jobs: the bed is slept in, and a rune stone is read. Call after Register, before world start.</summary>
+    public static void RegisterTouki(ZNetScene scene)
+    {
+        GameObject bed = scene.GetPrefab("bed");
+        if (bed != null && bed.GetComponent<Bed>() == null) bed.AddComponent<Bed>();
+        if (scene.GetPrefab("runestone") != null) return;
+        var root = new GameObject("_VanillaPrefabs_Touki");
+        root.SetActive(false);
+        GameObject stone = Networked("runestone", root.transform);
+        stone.AddComponent<BoxCollider>();
+        stone.AddComponent<RuneStone>();
+        scene.m_prefabs.Add(stone);
+    }
 }
 
 /// <summary>A rune stone is read with the player's Use.</summary>
