@@ -2,6 +2,10 @@ using System;
 using System.Linq;
 using HarmonyLib;
 using PRIRONOR.Foundation.Public.Actions;
+using PRIRONOR.Foundation.Public.Presentation;
+using PRIRONOR.Foundation.Public.Progression;
+using PRIRONOR.Foundation.Public.Resources;
+using PRIRONOR.Touki.Public;
 using PRIRONOR.Touki.Aura;
 using PRIRONOR.Touki.Kernel;
 using PRIRONOR.Touki.Progression;
@@ -162,6 +166,88 @@ namespace MT.Tests
             Assert.True(trained > health, health + " -> " + trained);
             Assert.True(Me.GetMaxCarryWeight() > carry);
             Assert.True(Me.GetSEMan().HaveStatusEffect("MT_ToukiPasivo".GetStableHashCode()));
+        }
+
+        private static Character Spawn(string prefab, Vector3 offset) =>
+            UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), Me.transform.position + offset, Quaternion.identity).GetComponent<Character>();
+
+        private static HitData Slash(Character attacker, float damage)
+        {
+            HitData hit = new HitData { m_skill = Skills.SkillType.Swords };
+            hit.m_damage.m_slash = damage;
+            hit.SetAttacker(attacker);
+            return hit;
+        }
+
+        [Fact]
+        public void ToukiCutsTheDamageTakenAndALethalBlowLeavesFiveHealth()
+        {
+            _host.Run("touki.despertar", "touki.nivel 10", "wait 0.1");
+            Character skeleton = Spawn("Skeleton", Vector3.right * 2f);
+            try
+            {
+                Me.SetHealth(Me.GetMaxHealth());
+                float health = Me.GetHealth();
+                Me.Damage(Slash(skeleton, 4f));
+                Assert.InRange(health - Me.GetHealth(), 0f, 4f * 0.7f * 0.85f + 0.01f);
+                Me.Damage(Slash(skeleton, 1000f));
+                Assert.Equal(5f, Me.GetHealth(), 2);
+                Assert.False(Me.IsDead());
+            }
+            finally { if (skeleton != null) ZNetScene.instance.Destroy(skeleton.gameObject); }
+        }
+
+        [Fact]
+        public void TheReserveIsTheHudsToukiAndIsSavedWithThePlayer()
+        {
+            _host.Run("touki.despertar", "touki.nivel 3");
+            IToukiResource touki = ToukiRegistry.Current;
+            Assert.True(touki.IsAwakened && touki.IsMantleActive && touki.MaxCharge > 0f);
+            ToukiState.SetCharge(0f, Me);
+            Assert.Equal(0f, touki.CurrentCharge);
+            // It refills once the player is out of combat (hits in other tests count) and the refill delay is over.
+            _host.Run("wait " + (ToukiState.CombatCalmSeconds + 3f).ToString(System.Globalization.CultureInfo.InvariantCulture));
+            Assert.True(touki.CurrentCharge > 0f);
+            Assert.True(Me.m_customData.ContainsKey("PRIRONOR.Touki.v2.Charge"));
+        }
+
+        [Fact]
+        public void TheJournalShowsTheToukiPageWithItsTabs()
+        {
+            _host.Run("touki.despertar", "key J");
+            string page = _host.Run("click journal nav body", "click body_tab_passives", "screen");
+            _host.Run("key Escape");
+            Assert.Contains("screen: touki journal page", page);
+            Assert.Contains("screen: body_tab_routine", page);
+        }
+
+        [Fact]
+        public void ThePlayersMantleBadgeIsPublishedUnderTheKeyItsBadgeReads()
+        {
+            _host.Run("touki.despertar", "wait 1.2");
+            int key = "PRIRONOR.Touki.v2.MantleBadge".GetStableHashCode();
+            Assert.True(Me.GetComponent<ZNetView>().GetZDO().GetBool(key, false));
+            var badges = (System.Collections.IEnumerable)AccessTools.Field(typeof(ActorEffectRegistry), "All").GetValue(null);
+            Assert.Contains(badges.Cast<object>(), entry => (int)AccessTools.Field(entry.GetType(), "Key").GetValue(entry) == key);
+        }
+
+        [Fact]
+        public void OtherPluginsPublishAnNpcsToukiAndReadThePlayersCombatPower()
+        {
+            Character skeleton = Spawn("Skeleton", Vector3.right * 3f);
+            try
+            {
+                NpcToukiPresentation.Publish(skeleton, true, 7);
+                Assert.True(NpcToukiPresentation.IsPublishedActive(skeleton));
+                Assert.Equal(7, ToukiBodyApi.NpcToukiLevel(skeleton));
+                NpcToukiPresentation.Publish(skeleton, false);
+                Assert.False(NpcToukiPresentation.IsPublishedActive(skeleton));
+                _host.Run("touki.despertar", "touki.nivel 4");
+                Assert.True(PlayerCombatProgression.Evaluate(Me) >= 40f);
+                using (ToukiMagicSupport.RegisterControl(p => 3f)) Assert.Equal(3f, ToukiMagicSupport.ControlLevel(Me));
+                Assert.Equal(0f, ToukiMagicSupport.ControlLevel(Me));
+            }
+            finally { if (skeleton != null) ZNetScene.instance.Destroy(skeleton.gameObject); }
         }
     }
 }

@@ -46,7 +46,7 @@ namespace PRIRONOR.Touki.UI
                     "effect_touki",
                     55,
                     null,
-                    "MT.Touki.v2.MantleBadge",
+                    Resources.ToukiState.MantleBadgeKey,
                     false),
             });
         }
