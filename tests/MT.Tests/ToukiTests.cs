@@ -10,6 +10,7 @@ using PRIRONOR.Touki.Aura;
 using PRIRONOR.Touki.Kernel;
 using PRIRONOR.Touki.Progression;
 using PRIRONOR.Touki.Resources;
+using PRIRONOR.Touki.Step;
 using UnityEngine;
 using Xunit;
 
@@ -33,6 +34,7 @@ namespace MT.Tests
         /// <summary>The player leaves as other tests expect: no Tōki, nothing learned.</summary>
         public void Dispose()
         {
+            if (StepController.CooldownRemaining > 0f) _host.Run("wait " + (StepController.CooldownRemaining + 0.1f).ToString(System.Globalization.CultureInfo.InvariantCulture));
             foreach (string key in Me.m_customData.Keys.Where(k => k.Contains("Touki") || k.Contains("Grito")).ToList()) Me.m_customData.Remove(key);
             ToukiState.SetAwakened(Me, false);
             Me.m_customData.Remove("PRIRONOR.Touki.v2.Awakened");
@@ -248,6 +250,44 @@ namespace MT.Tests
                 Assert.Equal(0f, ToukiMagicSupport.ControlLevel(Me));
             }
             finally { if (skeleton != null) ZNetScene.instance.Destroy(skeleton.gameObject); }
+        }
+
+        [Fact]
+        public void AStepOnCooldownSpendsNothingAndAHitDuringTheDashIsDiscarded()
+        {
+            _host.Run("touki.despertar");
+            GiveEitr(50f);
+            Character skeleton = Spawn("Skeleton", Vector3.right * 2f);
+            try
+            {
+                _host.Run("hold W", "hold LeftShift", "key F");
+                float health = Me.GetHealth();
+                Me.Damage(Slash(skeleton, 4f));
+                Assert.Equal(health, Me.GetHealth());
+                float eitr = Me.GetEitr();
+                _host.Run("wait 0.5", "key F");
+                Assert.Equal(eitr, Me.GetEitr());
+            }
+            finally
+            {
+                _host.Run("release W", "release LeftShift");
+                if (skeleton != null) ZNetScene.instance.Destroy(skeleton.gameObject);
+            }
+        }
+
+        [Fact]
+        public void ARuneStoneTeachesTheWarcryOnlyFromLevelFive()
+        {
+            _host.Run("touki.despertar", "touki.nivel 4");
+            GameObject stone = new GameObject("Runestone_Low");
+            stone.AddComponent<RuneStone>();
+            stone.transform.position = Me.transform.position + Vector3.forward * 2f;
+            try
+            {
+                _host.Run("interact Runestone_Low");
+                Assert.False(ToukiRoarLearning.HasLearned(Me));
+            }
+            finally { UnityEngine.Object.Destroy(stone); }
         }
     }
 }
