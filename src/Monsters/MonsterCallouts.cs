@@ -2,6 +2,7 @@ using Jotunn.Managers;
 using UnityEngine;
 using PRIRONOR.Monsters.Kernel;
 using PRIRONOR.Monsters.Localization;
+using PRIRONOR.Monsters.Tactics;
 
 namespace PRIRONOR.Monsters
 {

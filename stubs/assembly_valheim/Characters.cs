@@ -236,7 +236,7 @@ public partial class Character : MonoBehaviour, IDestructible
 
 public partial class Humanoid : Character
 {
-    public ItemDrop.ItemData m_unarmedWeapon;
+    public ItemDrop m_unarmedWeapon;
     public EffectList m_pickupEffects = new EffectList();
     public EffectList m_dropEffects = new EffectList();
     public EffectList m_equipEffects = new EffectList();
@@ -266,7 +266,7 @@ public partial class Humanoid : Character
     }
 
     public Inventory GetInventory() => m_inventory;
-    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem ?? m_unarmedWeapon;
+    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem ?? (m_unarmedWeapon != null ? m_unarmedWeapon.m_itemData : null);
     public override bool InAttack() => m_currentAttack != null;
 
     public virtual bool StartAttack(Character target, bool secondaryAttack)

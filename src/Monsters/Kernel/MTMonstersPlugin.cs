@@ -48,13 +48,13 @@ namespace PRIRONOR.Monsters.Kernel
             _lootPolicy = CreatureLoot.RegisterPolicy(new MonsterLootPolicy());
             // Each entry pairs an id and an icon token with a number and the status effect names
             // that show the badge.
-            _effectBadges = ActorEffectRegistry.Register("monsters", new ActorEffectDefinition(
+            _effectBadges = ActorEffectRegistry.Register("monsters", new[] { new ActorEffectDefinition(
                 "rage", "effect_fury", 55, new[] { "MT_Monsters_SpeciesRage" }),
                 new ActorEffectDefinition("pursuit", "effect_speed", 45, new[] { "MT_Monsters_SpeciesPursuit" }),
                 new ActorEffectDefinition("venom", "effect_poison", 50, new[] { "MT_Monsters_SpeciesVenom" }),
                 new ActorEffectDefinition("harden", "effect_stone_armor", 50, new[] { "MT_Monsters_SpeciesHarden" }),
                 new ActorEffectDefinition("bark", "effect_shield", 55, new[] { "MT_Monsters_BarkWard" }),
-                new ActorEffectDefinition("roots", "effect_root", 65, new[] { "MT_Monsters_RunicRoots" }));
+                new ActorEffectDefinition("roots", "effect_root", 65, new[] { "MT_Monsters_RunicRoots" }) });
         }
 
         private void OnDisable()

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using PRIRONOR.Monsters.Tactics;
+using PRIRONOR.Monsters.MiniBosses;
 
 namespace PRIRONOR.Monsters.Kernel
 {

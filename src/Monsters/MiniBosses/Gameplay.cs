@@ -63,7 +63,7 @@ namespace PRIRONOR.Monsters.MiniBosses
         }
     }
 
-    [HarmonyPatch(typeof(Character), nameof(Character.OnDeath))]
+    [HarmonyPatch(typeof(Character), "OnDeath")]
     internal static class MiniBossDeathPatch
     {
         /// <summary>
@@ -94,7 +94,7 @@ namespace PRIRONOR.Monsters.MiniBosses
         }
     }
 
-    [HarmonyPatch(typeof(Character), nameof(Character.ApplyDamage))]
+    [HarmonyPatch(typeof(Character), "ApplyDamage")]
     internal static class MiniBossHitSoundPatch
     {
         private static void Postfix(Character __instance, HitData hit, bool triggerEffects)

@@ -682,7 +682,7 @@ namespace PRIRONOR.Monsters.MiniBosses
         }
     }
 
-    [HarmonyPatch(typeof(Character), nameof(Character.Awake))]
+    [HarmonyPatch(typeof(Character), "Awake")]
     internal static class CharacterAwakePatch
     {
         private static void Postfix(Character __instance)

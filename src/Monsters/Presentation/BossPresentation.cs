@@ -127,7 +127,7 @@ namespace PRIRONOR.Monsters.Presentation
                 if (!_tried)
                 {
                     _tried = true;
-                    _template = Visuals.pk.Material("MT_GroundTelegraph", "mt_ghost");
+                    _template = Visuals.Materials.Material("MT_GroundTelegraph", "mt_ghost");
                 }
                 return _template != null;
             }

@@ -406,7 +406,7 @@ public sealed class MonsterBodyShaderView : MonoBehaviour
         // The flag is set before loading, so a failed load is never retried until ReleaseResources
         // runs.
         _auraLoaded = true;
-        var source = Visuals.pk.Material("MT_AuraMantle", "mt_ghost");
+        var source = Visuals.Materials.Material("MT_AuraMantle", "mt_ghost");
         if (source != null)
         {
             _sharedAuraMaterial = new Material(source) { name = "MT_MonsterAuraShared" };

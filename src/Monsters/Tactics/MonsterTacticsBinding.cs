@@ -885,7 +885,7 @@ public sealed class MonsterTacticsBinding : MonoBehaviour
         _slotValid = false;
     }
     private bool UsesStamina => _armedHumanoid && MonstersConfig.StrategicStamina
-        && MonstersConfig.Difficulty != MTDifficulty.Casual;
+        && MonstersConfig.Difficulty != MonsterDifficulty.Off;
     private void TickStamina(float now, bool inAttack)
     {
         if (!UsesStamina)

@@ -55,7 +55,8 @@ namespace PRIRONOR.Monsters.Tactics
 		HoldRing,
 		HoldLine,
 		Flank,
-		Hesitate
+		Hesitate,
+		None
 	}
 
 	public enum Formation

@@ -1,0 +1,163 @@
+// Stand-in for the game's members that the Monsters part calls and patches (ragdoll setup, ZDO state arrival and owner change, animation speed, level effects, stat status effects): plain, single-player.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class Ragdoll
+{
+    public void Setup(Vector3 velocity, float hue, float saturation, float value, CharacterDrop characterDrop) { }
+}
+
+public partial class ZDO
+{
+    public void SetOwnerInternal(long uid) => m_owner = uid;
+    public void Deserialize(ZPackage pkg) { }
+}
+
+public partial class ZSyncAnimation
+{
+    public void SetSpeed(float speed) { if (m_animator != null) m_animator.speed = speed; }
+}
+
+public partial class LevelEffects
+{
+    [Serializable]
+    public partial class LevelSetup
+    {
+        public float m_scale = 1f;
+    }
+
+    public List<LevelSetup> m_levelSetups = new List<LevelSetup>();
+
+    public void SetupLevelVisualization(int level) { }
+}
+
+public partial class SE_Stats : StatusEffect
+{
+}
+
+public partial class SE_Stats
+{
+    public float m_speedModifier;
+    public List<HitData.DamageModPair> m_mods = new List<HitData.DamageModPair>();
+
+    public override void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) => speed += baseSpeed * m_speedModifier;
+    public override void ModifyDamageMods(ref HitData.DamageModifiers modifiers) => modifiers.Apply(m_mods);
+}
+
+public partial class SEMan
+{
+    public bool RemoveStatusEffect(StatusEffect se, bool quiet = false) => se != null && RemoveStatusEffect(se.NameHash(), quiet);
+}
+
+public partial class HitData
+{
+    public void ApplyModifier(float multiplier) => m_damage.Modify(multiplier);
+}
+
+public partial class MessageHud
+{
+    /// <summary>A message on the screen: printed, as the player's own messages are.</summary>
+    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null, bool priority = false, bool localize = true)
+    {
+        Debug.Log("[Message " + type + "] " + (localize ? Localization.instance.Localize(text) : text) + (amount > 1 ? " x" + amount : ""));
+    }
+}
+
+public partial class Character
+{
+    public float m_runTurnSpeed = 300f;
+
+    public static bool InInterior(Vector3 position) => false;
+    public float GetMaxHealthBase() => m_health * GetLevel();
+    public bool IsBlocking() => m_blocking;
+    public void TakeOff() { }
+    public CapsuleCollider GetCollider() => GetComponent<CapsuleCollider>();
+    public bool IsDodgeInvincible() => InDodge();
+}
+
+public partial class Humanoid
+{
+    protected override void Start()
+    {
+        base.Start();
+        if (!IsPlayer() && m_nview != null && m_nview.IsValid() && m_nview.IsOwner() && !m_nview.GetZDO().GetBool("itemsGiven"))
+        {
+            m_nview.GetZDO().Set("itemsGiven", true);
+            GiveDefaultItems();
+        }
+    }
+
+    /// <summary>The creature's own items go into its inventory and the first weapon in its hand.</summary>
+    protected void GiveDefaultItems()
+    {
+        foreach (GameObject prefab in m_defaultItems)
+        {
+            ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+            if (drop == null) continue;
+            ItemDrop.ItemData item = drop.m_itemData.Clone();
+            item.m_dropPrefab = prefab;
+            m_inventory.AddItem(item);
+            if (IsHandWeapon(item) && m_rightItem == null) EquipItem(item);
+        }
+    }
+
+    private static bool IsHandWeapon(ItemDrop.ItemData item)
+    {
+        ItemDrop.ItemData.ItemType type = item.m_shared.m_itemType;
+        return type == ItemDrop.ItemData.ItemType.OneHandedWeapon || type == ItemDrop.ItemData.ItemType.TwoHandedWeapon
+            || type == ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft || type == ItemDrop.ItemData.ItemType.Bow;
+    }
+
+    /// <summary>Equips the inventory weapon with the most damage.</summary>
+    public void EquipBestWeapon(Character targetCreature, StaticTarget targetStatic, Character hurtFriend, Character friend)
+    {
+        ItemDrop.ItemData best = null;
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
+            if (IsHandWeapon(item) && (best == null || item.GetDamage().GetTotalDamage() > best.GetDamage().GetTotalDamage())) best = item;
+        if (best != null && !IsItemEquiped(best)) EquipItem(best);
+    }
+}
+
+public partial class MonsterAI
+{
+    public bool m_circulateWhileCharging = true;
+    public float m_circleTargetInterval;
+    public float m_circleTargetDuration = 5f;
+}
+
+public partial class ItemDrop
+{
+    public partial class ItemData
+    {
+        public partial class SharedData
+        {
+            public float m_aiAttackInterval = 2f;
+        }
+    }
+}
+
+public partial class Attack
+{
+    public bool m_bowDraw;
+}
+
+public partial class ZNetView
+{
+    public void SetLocalScale(Vector3 scale) => transform.localScale = scale;
+}
+
+public static partial class ZDOVars
+{
+    public static readonly int s_scaleHash = "scale".GetStableHashCode();
+}
+
+public static partial class Utils
+{
+    public static float DistanceXZ(Vector3 v0, Vector3 v1) => new Vector2(v1.x - v0.x, v1.z - v0.z).magnitude;
+}
+
+public partial class Heightmap
+{
+    public bool IsLava(Vector3 worldPos, float lavaValue = 0.6f) => false;
+}
