@@ -23,7 +23,6 @@ public partial class Player
 {
     // The stand-in player has no bow draw.
     public bool IsDrawingBow() => false;
-    public float GetAttackDrawPercentage() => 0f;
 }
 
 

@@ -761,8 +761,8 @@ public partial class VisEquipment
     private int m_helmetItem;
 
     private void UpdateLodgroup() { }
-    private bool SetChestEquipped(int hash) { if (m_chestItem == hash) return false; m_chestItem = hash; UpdateLodgroup(); return true; }
-    private bool SetLegEquipped(int hash) { if (m_legItem == hash) return false; m_legItem = hash; UpdateLodgroup(); return true; }
+    private bool SetChestEquipped(int hash) { if (m_chestItem == hash) return false; m_chestItem = hash; Material armor = ArmorMaterial(hash); if (m_bodyModel != null && m_bodyModel.material != null) m_bodyModel.material.SetTexture(s_chestTex, armor != null ? armor.GetTexture(s_chestTex) : null); UpdateLodgroup(); return true; }
+    private bool SetLegEquipped(int hash) { if (m_legItem == hash) return false; m_legItem = hash; Material armor = ArmorMaterial(hash); if (m_bodyModel != null && m_bodyModel.material != null) m_bodyModel.material.SetTexture(s_legsTex, armor != null ? armor.GetTexture(s_legsTex) : null); UpdateLodgroup(); return true; }
     private bool SetShoulderEquipped(int hash, int variant) { if (m_shoulderItem == hash) return false; m_shoulderItem = hash; UpdateLodgroup(); return true; }
     private bool SetHelmetEquipped(int hash, int hairHash) { if (m_helmetItem == hash) return false; m_helmetItem = hash; UpdateLodgroup(); return true; }
 }

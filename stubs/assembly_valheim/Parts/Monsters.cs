@@ -78,6 +78,9 @@ public partial class Character
 
 public partial class Humanoid
 {
+    // No stand-in humanoid draws a bow.
+    public float GetAttackDrawPercentage() => 0f;
+
     protected override void Start()
     {
         base.Start();
@@ -133,6 +136,7 @@ public partial class ItemDrop
         public partial class SharedData
         {
             public float m_aiAttackInterval = 2f;
+            public Material m_armorMaterial;
         }
     }
 }
@@ -160,4 +164,37 @@ public static partial class Utils
 public partial class Heightmap
 {
     public bool IsLava(Vector3 worldPos, float lavaValue = 0.6f) => false;
+}
+
+public partial class VisEquipment
+{
+    [Serializable]
+    public partial class PlayerModel
+    {
+        public Material m_baseMaterial;
+    }
+
+    private static readonly int s_chestTex = Shader.PropertyToID("_ChestTex");
+    private static readonly int s_legsTex = Shader.PropertyToID("_LegsTex");
+    public PlayerModel[] m_models = new PlayerModel[0];
+
+    /// <summary>The material of the armor item with this prefab hash, whose chest and leg textures dress the body.</summary>
+    private static Material ArmorMaterial(int hash)
+    {
+        GameObject prefab = hash != 0 && ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(hash) : null;
+        ItemDrop item = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
+        return item != null ? item.m_itemData.m_shared.m_armorMaterial : null;
+    }
+
+    /// <summary>The body takes the model's base material and keeps the armor textures it wore.</summary>
+    private void UpdateBaseModel()
+    {
+        if (m_bodyModel == null || m_models.Length == 0) return;
+        Material baseMaterial = m_models[Mathf.Clamp(m_modelIndex, 0, m_models.Length - 1)].m_baseMaterial;
+        if (baseMaterial == null) return;
+        Material worn = m_bodyModel.material;
+        var body = new Material(baseMaterial);
+        if (worn != null) { body.SetTexture(s_chestTex, worn.GetTexture(s_chestTex)); body.SetTexture(s_legsTex, worn.GetTexture(s_legsTex)); }
+        m_bodyModel.material = body;
+    }
 }
