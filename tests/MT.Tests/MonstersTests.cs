@@ -1,0 +1,50 @@
+using System.Linq;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using PRIRONOR.Monsters.MiniBosses;
+using UnityEngine;
+using Xunit;
+
+namespace MT.Tests
+{
+    /// <summary>src/Monsters (MT Monsters): mini bosses, encounter power, console commands, the shadow hostility rule.</summary>
+    [Collection("host")]
+    public sealed class MonstersTests : System.IDisposable
+    {
+        private readonly HostFixture _f;
+
+        public MonstersTests(HostFixture f)
+        {
+            f.Reset();
+            _f = f;
+        }
+
+        private static Player Me => Player.m_localPlayer;
+
+        private static ConfigEntry<float> Entry(string section, string key) =>
+            (ConfigEntry<float>)Chainloader.PluginInfos["elriren.mt.monsters"].Instance.Config[section, key];
+
+        /// <summary>Magic's rank is a rung of the shared combat ladder: rank 3 is power 50.</summary>
+        private void Power(int magicRank) => _f.Run("devcommands", "mt_magic_rank " + magicRank, "devcommands", "wait 1.1");
+
+        private static Character Place(string prefab, Vector3 at) =>
+            Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity).GetComponent<Character>();
+
+        public void Dispose()
+        {
+            foreach (Character c in Character.GetAllCharacters().ToList().Where(c => c.name.StartsWith("Greydwarf") || c.name.StartsWith("Skeleton")))
+                ZNetScene.instance.Destroy(c.gameObject);
+            Power(0);
+        }
+
+        [Fact]
+        public void ConsoleCommandsPrintThePowerAndTheHumanoidReport()
+        {
+            Power(3);
+            string log = _f.Run("mt_monster_power", "mt_humanoids");
+            Assert.Contains("Power 50.0 | combat baseline 0.0 | progression 42.9 | area player level 50.0", log);
+            Assert.Contains("Skeleton | Undead | - | vis |  | YES | YES", log);
+            Assert.Matches(@"\d+ humanoid prefabs, \d+ with player weapons \(list in the log\)", log);
+        }
+    }
+}
