@@ -46,5 +46,19 @@ namespace MT.Tests
             Assert.Contains("Skeleton | Undead | - | vis |  | YES | YES", log);
             Assert.Matches(@"\d+ humanoid prefabs, \d+ with player weapons \(list in the log\)", log);
         }
+
+        [Fact]
+        public void ThePlayersPowerIsPublishedAndReadNearby()
+        {
+            Power(3);
+            ZDO zdo = Me.GetComponent<ZNetView>().GetZDO();
+            Assert.Equal(50f, zdo.GetFloat(MiniBoss.ZPlayerLevel));
+            Assert.Equal(50f, zdo.GetFloat("MT.CombatPower.v2"));
+            Assert.Equal(50f, MiniBoss.OwnLevel(Me));
+            Assert.Equal(50f, MiniBoss.PlayerLevelNear(_f.Home + Vector3.right * 100f));
+            Assert.Equal(0f, MiniBoss.PlayerLevelNear(_f.Home + Vector3.right * 200f));
+            Power(0);
+            Assert.Equal(10f, zdo.GetFloat(MiniBoss.ZPlayerLevel));
+        }
     }
 }
