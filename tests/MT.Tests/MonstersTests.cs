@@ -60,5 +60,44 @@ namespace MT.Tests
             Power(0);
             Assert.Equal(10f, zdo.GetFloat(MiniBoss.ZPlayerLevel));
         }
+
+        [Fact]
+        public void ACreatureAwayFromThePlayerBecomesAMiniBossByItsRoll()
+        {
+            Power(3);
+            ConfigEntry<float> chance = Entry("Mini Bosses", "Chance");
+            chance.Value = 1f;
+            try
+            {
+                Character creature = Place("Greydwarf", _f.Home + Vector3.right * 60f);
+                string log = _f.Run("wait 0.1");
+                MiniBoss boss = MiniBoss.Of(creature);
+                Assert.NotNull(boss);
+                Assert.Equal(2, boss.Rank);
+                Assert.Equal(4, creature.GetLevel());
+                Assert.Equal(1.14f, creature.transform.localScale.x, 3);
+                Assert.Equal(40f * 4 * 3f * 1.25f, creature.GetMaxHealth(), 1);
+                Assert.Equal("<color=#C77DFF>Champion $enemy_greydwarf</color>", creature.GetHoverText());
+                Assert.Contains("[Message Center] <color=#C77DFF>Champion $enemy_greydwarf</color> has appeared nearby!", log);
+                Assert.Single(Character.GetAllCharacters(), c => c != creature && c.name.StartsWith("Greydwarf") && (c.transform.position - creature.transform.position).magnitude < 9f);
+            }
+            finally { chance.Value = 0.15f; }
+        }
+
+        [Fact]
+        public void ACreatureNearThePlayerNeverBecomesAMiniBoss()
+        {
+            Power(3);
+            ConfigEntry<float> chance = Entry("Mini Bosses", "Chance");
+            chance.Value = 1f;
+            try
+            {
+                Character creature = Place("Greydwarf", _f.Home + Vector3.right * 20f);
+                _f.Run("wait 0.1");
+                Assert.Null(MiniBoss.Of(creature));
+                Assert.Equal("$enemy_greydwarf", creature.GetHoverText());
+            }
+            finally { chance.Value = 0.15f; }
+        }
     }
 }

@@ -64,7 +64,8 @@ public partial class MessageHud
     }
 }
 
-public partial class Character
+/// <summary>A creature shows its name when the player looks at it.</summary>
+public partial class Character : Hoverable
 {
     public float m_runTurnSpeed = 300f;
 
@@ -78,6 +79,8 @@ public partial class Character
 
 public partial class Humanoid
 {
+    protected float m_blockTimer = 9999f;
+
     // No stand-in humanoid draws a bow.
     public float GetAttackDrawPercentage() => 0f;
 
