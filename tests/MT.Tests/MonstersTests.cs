@@ -99,5 +99,19 @@ namespace MT.Tests
             }
             finally { chance.Value = 0.15f; }
         }
+
+        [Fact]
+        public void AlliedNpcsAreNoEnemiesOfTheShadow()
+        {
+            Character ally = Place("Skeleton", _f.Home + Vector3.back * 5f);
+            ally.m_faction = Character.Faction.Players;
+            Character shadow = Place("Skeleton", _f.Home + Vector3.back * 8f);
+            shadow.m_name = "$enemy_shadowperson";
+            Character skeleton = Place("Skeleton", _f.Home + Vector3.back * 11f);
+            Assert.False(BaseAI.IsEnemy(ally, shadow));
+            Assert.False(BaseAI.IsEnemy(shadow, ally));
+            Assert.True(BaseAI.IsEnemy(ally, skeleton));
+            Assert.True(BaseAI.IsEnemy(Me, shadow));
+        }
     }
 }
