@@ -71,7 +71,6 @@ public partial class Character : Hoverable
 
     public static bool InInterior(Vector3 position) => false;
     public float GetMaxHealthBase() => m_health * GetLevel();
-    public bool IsBlocking() => m_blocking;
     public void TakeOff() { }
     public CapsuleCollider GetCollider() => GetComponent<CapsuleCollider>();
     public bool IsDodgeInvincible() => InDodge();
