@@ -1,4 +1,3 @@
-using PRIRONOR.Villages.Resources;
 namespace PRIRONOR.Villages.Dialogue
 {
     /// <summary>

@@ -169,8 +169,8 @@ namespace PRIRONOR.Villages.Dialogue
             try
             {
                 GUI.depth = -50;
-                var width = ParchmentUi.Px(MockWidth);
-                var height = ParchmentUi.Px(MockHeight);
+                var width = ParchmentUi.Px(MockWidth, 1f);
+                var height = ParchmentUi.Px(MockHeight, 1f);
                 var scale = ParchmentUi.Scale(width, height);
                 var frame = ParchmentUi.Window(ParchmentUi.Centered(width, height, scale), scale);
                 var y = frame.y + ParchmentUi.Header(frame, scale, null, _name, _title);

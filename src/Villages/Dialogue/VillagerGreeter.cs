@@ -51,7 +51,7 @@ internal sealed class VillagerGreeter : MonoBehaviour
             if (_standing == null) MTFoundationPlugin.TryGetAdventurerStanding(out _standing);
             int rank = 0;
             // Without a standing service, the rank is treated as unknown when choosing the tier.
-            int tier = VillagerGreetingRules.Tier(_standing != null && _standing.TryGetRank(player, out rank), rank);
+            StandingTier tier = VillagerGreetingRules.Tier(_standing != null && _standing.TryGetRank(player, out rank), rank);
             // Adding the day to the role varies the line from day to day and between roles.
             string text = Localization.Tr.Get(VillagerGreetingRules.Key(tier, (int)villager.Role + (int)day));
             Chat.instance.SetNpcText(body.gameObject, Vector3.up * 2.2f, 20f, 5f, string.Empty, text, false);

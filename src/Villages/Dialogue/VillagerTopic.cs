@@ -1,5 +1,4 @@
 using PRIRONOR.Foundation.Public.Npc;
-using PRIRONOR.Villages.Dialogue.I18n;
 namespace PRIRONOR.Villages.Dialogue
 {
     /// <summary>

@@ -1,5 +1,4 @@
 using HarmonyLib;
-using PRIRONOR.Villages.Resources;
 using UnityEngine;
 
 namespace PRIRONOR.Villages.World
