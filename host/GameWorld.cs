@@ -30,6 +30,7 @@ namespace Host
             gui.AddComponent<Minimap>();
             VanillaPrefabs.Register(ZNetScene.instance, ObjectDB.instance);
             VanillaPrefabs.RegisterTrade(ZNetScene.instance, ObjectDB.instance);
+            VanillaPrefabs.RegisterVillages(ZNetScene.instance, ObjectDB.instance);
             VanillaPrefabs.AddPieceParts(ZNetScene.instance);
             SceneManager.LoadScene("main");
             Jotunn.Main.OnWorldStart();

@@ -120,3 +120,67 @@ public partial class Piece
 {
     public bool m_canBeRemoved = true;
 }
+
+public static partial class VanillaPrefabs
+{
+    /// <summary>(name, type, stack, food) of the items the villagers ask for, use and sell.</summary>
+    private static readonly (string Name, ItemDrop.ItemData.ItemType Type, int Stack, float Food)[] VillageItems =
+    {
+        ("AxeStone", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 0f),
+        ("Wood", ItemDrop.ItemData.ItemType.Material, 50, 0f), ("RoundLog", ItemDrop.ItemData.ItemType.Material, 50, 0f),
+        ("Flint", ItemDrop.ItemData.ItemType.Material, 50, 0f), ("LeatherScraps", ItemDrop.ItemData.ItemType.Material, 50, 0f),
+        ("DeerHide", ItemDrop.ItemData.ItemType.Material, 50, 0f), ("Feathers", ItemDrop.ItemData.ItemType.Material, 50, 0f),
+        ("Dandelion", ItemDrop.ItemData.ItemType.Material, 50, 0f), ("Thistle", ItemDrop.ItemData.ItemType.Material, 50, 0f),
+        ("Entrails", ItemDrop.ItemData.ItemType.Material, 50, 0f), ("NeckTail", ItemDrop.ItemData.ItemType.Material, 20, 0f),
+        ("RawMeat", ItemDrop.ItemData.ItemType.Material, 20, 0f), ("CarrotSeeds", ItemDrop.ItemData.ItemType.Material, 100, 0f),
+        ("TurnipSeeds", ItemDrop.ItemData.ItemType.Material, 100, 0f),
+        ("Raspberry", ItemDrop.ItemData.ItemType.Consumable, 50, 7f), ("Blueberries", ItemDrop.ItemData.ItemType.Consumable, 50, 8f),
+        ("Mushroom", ItemDrop.ItemData.ItemType.Consumable, 50, 15f), ("Honey", ItemDrop.ItemData.ItemType.Consumable, 50, 8f),
+        ("Carrot", ItemDrop.ItemData.ItemType.Consumable, 50, 10f), ("Turnip", ItemDrop.ItemData.ItemType.Consumable, 50, 10f),
+        ("NeckTailGrilled", ItemDrop.ItemData.ItemType.Consumable, 20, 25f), ("QueensJam", ItemDrop.ItemData.ItemType.Consumable, 10, 14f),
+        ("BoarJerky", ItemDrop.ItemData.ItemType.Consumable, 10, 23f), ("CarrotSoup", ItemDrop.ItemData.ItemType.Consumable, 10, 15f),
+        ("TurnipStew", ItemDrop.ItemData.ItemType.Consumable, 10, 18f),
+        ("MeadHealthMinor", ItemDrop.ItemData.ItemType.Consumable, 10, 0f), ("MeadStaminaMinor", ItemDrop.ItemData.ItemType.Consumable, 10, 0f),
+        ("MeadTasty", ItemDrop.ItemData.ItemType.Consumable, 10, 0f), ("MeadPoisonResist", ItemDrop.ItemData.ItemType.Consumable, 10, 0f),
+    };
+
+    private static readonly string[] VillagePieces = { "piece_bench01", "wood_fence", "piece_workbench", "wood_stack", "piece_chair" };
+
+    /// <summary>The prefabs of the Villages jobs: the items above, the camp's pieces, a torch with its fire and light, the
+    /// crop plots and the boar; fire_pit gets its Fireplace. Call after Register and RegisterTrade, before AddPieceParts.</summary>
+    public static void RegisterVillages(ZNetScene scene, ObjectDB db)
+    {
+        var root = new GameObject("_VanillaPrefabs_Villages");
+        root.SetActive(false);
+        foreach (var row in VillageItems)
+        {
+            if (scene.GetPrefab(row.Name) != null) continue;
+            GameObject item = ItemPrefab(new ItemRow(row.Name, row.Type, row.Stack, row.Name == "AxeStone" ? Skills.SkillType.Axes : Skills.SkillType.None, row.Name == "AxeStone" ? 15f : 0f), root.transform);
+            item.GetComponent<ItemDrop>().m_itemData.m_shared.m_food = row.Food;
+            scene.m_prefabs.Add(item);
+            db.m_items.Add(item);
+        }
+        foreach (string name in VillagePieces)
+            if (scene.GetPrefab(name) == null) scene.m_prefabs.Add(PiecePrefab(name, root.transform));
+        GameObject firePit = scene.GetPrefab("fire_pit");
+        if (firePit.GetComponent<Fireplace>() == null) firePit.AddComponent<Fireplace>();
+        if (scene.GetPrefab("piece_groundtorch_wood") == null)
+        {
+            GameObject torch = PiecePrefab("piece_groundtorch_wood", root.transform);
+            torch.AddComponent<Fireplace>();
+            Plain("fire", torch.transform).AddComponent<Light>();
+            scene.m_prefabs.Add(torch);
+        }
+        foreach (string crop in new[] { "Carrot", "Turnip" })
+        {
+            if (scene.GetPrefab("Pickable_" + crop) != null) continue;
+            GameObject plot = Networked("Pickable_" + crop, root.transform);
+            plot.AddComponent<Pickable>().m_itemPrefab = db.GetItemPrefab(crop);
+            scene.m_prefabs.Add(plot);
+        }
+        // The villagers are cloned from the Skeleton; like every creature of the game it syncs its animator.
+        GameObject skeleton = scene.GetPrefab("Skeleton");
+        if (skeleton.GetComponent<ZSyncAnimation>() == null) skeleton.AddComponent<ZSyncAnimation>();
+        if (scene.GetPrefab("Boar") == null) scene.m_prefabs.Add(CreaturePrefab("Boar", Character.Faction.AnimalsVeg, 20f, false, root.transform));
+    }
+}
