@@ -1,4 +1,4 @@
-// Stand-in for the game's members that the Villages part uses (villager loadout and AI settings, follow target, spawning, ground height, generated zones, locations, fireplaces, taming, wet weather): plain.
+// Stand-in for the game's members that the Villages part uses (villager loadout and AI settings, follow target, spawning, ground height, generated zones, locations, fireplaces, taming, wet weather) and the game's prefabs of its jobs: plain.
 using System.Collections.Generic;
 using UnityEngine;
 
