@@ -2,7 +2,7 @@ using System;
 using PRIRONOR.Weapons.Progression;
 using PRIRONOR.Weapons.Talents;
 using PRIRONOR.Weapons.WeaponArts;
-using Skills;
+using static Skills;
 using UnityEngine;
 
 namespace PRIRONOR.Weapons.Axes;

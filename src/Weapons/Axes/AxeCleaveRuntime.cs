@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using PRIRONOR.Weapons.Kernel;
 using PRIRONOR.Weapons.Progression;
 using PRIRONOR.Weapons.Talents;
-using Skills;
+using static Skills;
 using UnityEngine;
 
 namespace PRIRONOR.Weapons.Axes;

@@ -3,7 +3,7 @@ using PRIRONOR.Weapons.Kernel;
 using PRIRONOR.Weapons.Talents;
 using PRIRONOR.Weapons.Techniques.Rules;
 using PRIRONOR.Weapons.WeaponArts;
-using Skills;
+using static Skills;
 using UnityEngine;
 
 namespace PRIRONOR.Weapons.Axes;

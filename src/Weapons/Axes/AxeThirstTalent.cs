@@ -4,7 +4,7 @@ using PRIRONOR.Foundation.Public.Presentation;
 using PRIRONOR.Weapons.Kernel;
 using PRIRONOR.Weapons.Progression;
 using PRIRONOR.Weapons.Talents;
-using Skills;
+using static Skills;
 using UnityEngine;
 using WeaponPresentation = PRIRONOR.Weapons.Presentation.WeaponBloodVisual;
 

@@ -67,7 +67,7 @@ internal sealed class BowFletchingChest : MonoBehaviour
         {
             // The cooldown starts only after a successful conversion, so refused requests never
             // lock the chest.
-            _availableAt = Time.time + BowMasteryRules.Cooldown(0d, rank, 0d);
+            _availableAt = Time.time + (float)BowMasteryRules.Cooldown(0d, rank, 0d);
         }
         _view.InvokeRPC(sender, "MT_Sword_Fletching_v2Result", done ? BowFletchingRules.ArrowCount(rank) : 0);
     }

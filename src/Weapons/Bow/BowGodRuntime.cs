@@ -172,7 +172,7 @@ namespace PRIRONOR.Weapons.Bow
                         m_statusEffectHash = HitMarker
                     };
                     hit.SetAttacker(player);
-                    WeaponTalents.Hit(target, hit, qualified: false);
+                    WeaponTalents.Hit(target, hit, false);
                     target.Damage(hit);
                     // Stops once the caster dies or loses ownership partway through, leaving the
                     // remaining targets unhit.

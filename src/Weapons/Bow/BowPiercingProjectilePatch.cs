@@ -2,7 +2,6 @@ using HarmonyLib;
 using PRIRONOR.Weapons.Kernel;
 using PRIRONOR.Weapons.Presentation;
 using PRIRONOR.Weapons.Talents;
-using HitData = global::HitData;
 
 namespace PRIRONOR.Weapons.Bow
 {

@@ -4,7 +4,6 @@ using PRIRONOR.Weapons.Kernel;
 using PRIRONOR.Weapons.Progression;
 using PRIRONOR.Weapons.Talents;
 using UnityEngine;
-using HitData = global::HitData;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
 

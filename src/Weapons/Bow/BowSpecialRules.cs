@@ -76,30 +76,4 @@ namespace PRIRONOR.Weapons.Bow
         private static bool IsFinite(float value) => !float.IsNaN(value) && !float.IsInfinity(value);
         private static bool IsFinite(double value) => !double.IsNaN(value) && !double.IsInfinity(value);
     }
-
-    /// <summary>弓神的純規則；放箭時施放。</summary>
-    internal static class BowGodRules
-    {
-        internal const int RequiredRank = BowMasteryRules.Rank2;
-        internal const double BaseCooldown = 10d;
-        internal const int TargetCount = 3;
-
-        internal static double Cooldown(int rank) => BowMasteryRules.Cooldown(BaseCooldown, rank);
-        /// <summary>
-        /// The rain rules are reused only to detect InvalidState; every other outcome is judged
-        /// here again against a fixed cost of 40. The 0.0001 slack lets stamina that falls just
-        /// short of 40 through float rounding still count as enough.
-        /// </summary>
-        internal static BowGodAvailability Evaluate(int rank, float stamina, double now, double availableAt, bool prepared) => BowRainRules.Evaluate(rank, stamina, now, availableAt, prepared) == BowRainAvailability.InvalidState ? BowGodAvailability.InvalidState : prepared ? BowGodAvailability.AlreadyPrepared : rank < RequiredRank ? BowGodAvailability.NotLearned : now < availableAt ? BowGodAvailability.Cooldown : stamina + 0.0001f < 40f ? BowGodAvailability.InsufficientStamina : BowGodAvailability.Ready;
-        internal static float RankMultiplier(int rank) => BowShotRules.RankScale(rank, RequiredRank);
-        internal static float TensionMultiplier(float projectileSpeed, float maximumSpeed) => BowShotRules.Tension(projectileSpeed, maximumSpeed);
-        /// <summary>
-        /// The first target on the line takes full damage, the second half and the third a quarter;
-        /// every later target is scaled by 0.
-        /// </summary>
-        internal static float AttenuationFor(int targetIndex) => targetIndex == 0 ? 1f : targetIndex == 1 ? 0.5f : targetIndex == 2 ? 0.25f : 0f;
-    }
-
-    internal enum BowRainAvailability { Ready, AlreadyPrepared, NotLearned, Cooldown, InsufficientStamina, InvalidState }
-    internal enum BowGodAvailability { Ready, AlreadyPrepared, NotLearned, Cooldown, InsufficientStamina, InvalidState }
 }

@@ -62,7 +62,7 @@ namespace PRIRONOR.Weapons.Bow
         {
             Expire();
             if (!_prepared || !Ready || ammo == null || _firing) return 0;
-            if (!Player.HaveStamina(WeaponTalents.Cost(Player, 18f))) { Hud.instance?.StaminaBarEmptyFlash(); return 0; }
+            if (!Player.HaveStamina(WeaponTalents.Cost(Player, 18f))) { global::Hud.instance?.StaminaBarEmptyFlash(); return 0; }
             int arrows = BowVolleyRules.Arrows(Rank), extra = arrows - 1, available = 0;
             var inventory = Player.GetInventory();
             var items = inventory.GetAllItems();

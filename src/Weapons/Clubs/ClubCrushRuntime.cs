@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using PRIRONOR.Weapons.Config;
 using PRIRONOR.Weapons.Kernel;
 using PRIRONOR.Weapons.Progression;
 using PRIRONOR.Weapons.Runtime;

@@ -83,7 +83,7 @@ namespace PRIRONOR.Weapons.Clubs
             // back is ignored.
             if (MarkSeen(self, eventId))
             {
-                MTSwordPlugin.Current?.ClubCrushVisual?.Show(center, direction, radius, pulse);
+                Kernel.MTSwordPlugin.Current?.ClubCrushVisual?.Show(center, direction, radius, pulse);
             }
             if (router != null)
             {
@@ -127,7 +127,7 @@ namespace PRIRONOR.Weapons.Clubs
             {
                 return;
             }
-            MTSwordPlugin.Current?.ClubCrushVisual?.Show(center, direction, radius, pulse);
+            Kernel.MTSwordPlugin.Current?.ClubCrushVisual?.Show(center, direction, radius, pulse);
         }
 
         private static bool Finite(float value)

@@ -30,8 +30,8 @@ internal static class ClubEarthFx
         {
             return;
         }
-        var chunks = SwordVisualResources.Particles(host.transform, Stone, duration: 1.4f,
-            life: 0.32f, maxParticles: 96, expand: 1.4f);
+        var chunks = SwordVisualResources.Particles(host.transform, Stone, 1.4f,
+            0.32f, 96, 1.4f);
         var main = chunks.main;
         // Each chip picks a random tint between the two stone tones so the pile doesn't look
         // uniform.
@@ -59,7 +59,7 @@ internal static class ClubEarthFx
             renderer.sharedMaterial = SwordVisualResources.Shard;
         }
         var dust = SwordVisualResources.Particles(host.transform, new Color(0.7f, 0.6f, 0.48f, 0.5f),
-            duration: 1.6f, life: 0.9f, maxParticles: 48, expand: -0.05f);
+            1.6f, 0.9f, 48, -0.05f);
         for (var i = 0; i < chips; i++)
         {
             // Outward speed scales with the chip's offset, so chips near the rim fly wider than
@@ -112,7 +112,7 @@ internal static class ClubEarthFx
             return;
         }
         var disc = SwordVisualResources.Particles(host.transform, new Color(0.49f, 0.34f, 0.19f, 0.62f),
-            duration: 0.8f, life: 0.7f, maxParticles: 72, expand: 0.15f);
+            0.8f, 0.7f, 72, 0.15f);
         var size = disc.sizeOverLifetime;
         // Particles grow from 0.45 to 1.7 of their start size over their life.
         size.size = new ParticleSystem.MinMaxCurve(1f, AnimationCurve.Linear(0f, 0.45f, 1f, 1.7f));

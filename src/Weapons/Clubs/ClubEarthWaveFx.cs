@@ -58,7 +58,7 @@ internal static class ClubEarthWaveFx
                 at.y = ClubRockPool.GroundY(at);
                 var width = Random.Range(0.37f, 0.51f);
                 var highness = teethScale * Random.Range(0.8f, 1.1f) * (row == 0 ? 1f : 0.8f);
-                SwordEarthSpikeVisual.Create(at, width, highness, 1.55f, 12f, spray: true);
+                SwordEarthSpikeVisual.Create(at, width, highness, 1.55f, 12f, true);
             }
         }
         EmitSandyDust(center, f, 1.25f, 10, 2.6f);
@@ -97,7 +97,7 @@ internal static class ClubEarthWaveFx
             var at = origin + dir * (radius * Random.Range(0.68f, 0.95f));
             at.y = ClubRockPool.GroundY(at);
             SwordEarthSpikeVisual.Create(at, Random.Range(0.36f, 0.48f), Random.Range(1.55f, 2.25f),
-                1.65f, 14f, spray: true);
+                1.65f, 14f, true);
         }
         ClubRockPool.SpawnRollingFanRocks(origin, f, radius, 7);
         ClubGuardAudio.PlayLandslideSweep(origin, pulse);
@@ -119,7 +119,7 @@ internal static class ClubEarthWaveFx
         var origin = new Vector3(center.x, groundY + 0.05f, center.z);
         ClubAirFronts.Radial(origin, radius);
         ClubScorch.Play(origin, radius * 1.1f);
-        ClubShockRing.Play(origin, radius, cycle: 0.72f, waves: 2);
+        ClubShockRing.Play(origin, radius, 0.72f, 2);
         for (var i = 0; i < 8; i++)
         {
             // Eight spikes sit at roughly 45° steps, jittered by up to 8°.
@@ -128,7 +128,7 @@ internal static class ClubEarthWaveFx
                 (radius * Random.Range(0.78f, 0.96f));
             at.y = ClubRockPool.GroundY(at);
             SwordEarthSpikeVisual.Create(at, Random.Range(0.42f, 0.56f), Random.Range(1.85f, 2.65f),
-                2.1f, 14f, spray: true);
+                2.1f, 14f, true);
         }
         ClubRockPool.SpawnRingJumpRocks(origin, radius * 0.92f, 0.65f, 10);
         EmitOchrePerimeterRing(origin, radius * 0.82f, 24);
@@ -150,14 +150,14 @@ internal static class ClubEarthWaveFx
         ClubAirFronts.Radial(origin, closeRadius);
         AirWarp.Burst(origin + Vector3.up * 0.6f, f, closeRadius * 0.85f, 0.25f, 52f, 0.68f, SandyAirTint);
         ClubScorch.Play(origin, closeRadius * 0.95f);
-        ClubShockRing.Play(origin, closeRadius, cycle: 0.36f, waves: 1);
+        ClubShockRing.Play(origin, closeRadius, 0.36f, 1);
         for (var i = -1; i <= 1; i++)
         {
             var dir = Quaternion.AngleAxis(i * 30f, Vector3.up) * f;
             var at = origin + dir * (closeRadius * Random.Range(0.55f, 0.85f));
             at.y = ClubRockPool.GroundY(at);
             SwordEarthSpikeVisual.Create(at, Random.Range(0.34f, 0.46f), Random.Range(1.45f, 2.1f),
-                1.5f, 12f, spray: true);
+                1.5f, 12f, true);
         }
         ClubRockPool.SpawnPulsePebbles(origin, closeRadius * 0.85f, 5);
         EmitOchreDust(origin, closeRadius * 0.45f, 7, 1.9f);

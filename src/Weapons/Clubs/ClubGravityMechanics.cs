@@ -21,6 +21,7 @@ namespace PRIRONOR.Weapons.Clubs
             FaultTrap,
             SeismicJolt,
             GravityPrisonCrush,
+            GravityPulse,
             GravityLift,
             CancelGravityLift,
             GravityAttract,

@@ -9,7 +9,7 @@ namespace PRIRONOR.Weapons.Clubs
     // Short-lived club air effects.
     internal static class ClubAirFronts
     {
-        internal static void Radial(Vector3 center, float radius, bool inward, bool gravity)
+        internal static void Radial(Vector3 center, float radius, bool inward = false, bool gravity = false)
         {
             if (Jotunn.Managers.GUIManager.IsHeadless() || !SwordPresentationConfig.SlashEffects) return;
             // The gravity flag only selects colour; radius and direction pass through unchanged.

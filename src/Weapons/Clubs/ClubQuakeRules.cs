@@ -1,6 +1,4 @@
 using System;
-using PRIRONOR.Weapons.Conditions;
-using PRIRONOR.Weapons.Config;
 using PRIRONOR.Weapons.Kernel;
 using PRIRONOR.Weapons.Progression;
 using PRIRONOR.Weapons.Runtime;

@@ -596,9 +596,9 @@ namespace PRIRONOR.Weapons.Clubs
                 center,
                 radius,
                 holdUntil > 0f ? holdUntil + 0.8f : 1.25f,
-                inward ? GravityRockField.Motion.Inward : GravityRockField.Motion.OutwardLaunch,
-                seed: UnityEngine.Random.Range(10, 23),
-                holdUntil: holdUntil);
+                inward ? GravityRockField.Motion.Pull : GravityRockField.Motion.Push,
+                count: UnityEngine.Random.Range(10, 23),
+                hold: holdUntil);
         }
     }
 }

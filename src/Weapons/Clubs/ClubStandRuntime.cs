@@ -82,7 +82,7 @@ internal sealed class ClubStandRuntime
         // Re-evaluates every gate at execution time, so a cached availability cannot start a stand
         // that is no longer allowed.
         result = Availability;
-        if (result != ClubStandAvailability.Available)
+        if (result != ClubStandAvailability.Ready)
             return false;
 
         Player player = _session.Player;

@@ -75,7 +75,7 @@ namespace PRIRONOR.Weapons.Combat
         }
     }
 
-    [HarmonyLib.HarmonyPatch(typeof(Character), nameof(Character.RPC_Damage))]
+    [HarmonyLib.HarmonyPatch(typeof(Character), "RPC_Damage")]
     internal static class MartialDamageModifiersPatch
     {
         /// <summary>
@@ -94,7 +94,7 @@ namespace PRIRONOR.Weapons.Combat
         }
     }
 
-    [HarmonyLib.HarmonyPatch(typeof(Character), nameof(Character.ApplyDamage))]
+    [HarmonyLib.HarmonyPatch(typeof(Character), "ApplyDamage")]
     internal static class WeaponResolvedDamagePatch
     {
         /// <summary>

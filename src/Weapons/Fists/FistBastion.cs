@@ -1,6 +1,5 @@
 using System;
 using PRIRONOR.Weapons.Kernel;
-using PRIRONOR.Weapons.Networking;
 using PRIRONOR.Weapons.Presentation;
 using PRIRONOR.Weapons.Sword;
 using PRIRONOR.Weapons.Talents;

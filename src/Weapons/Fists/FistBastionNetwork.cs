@@ -1,7 +1,6 @@
 using HarmonyLib;
 using Jotunn.Managers;
 using PRIRONOR.Weapons.Kernel;
-using PRIRONOR.Weapons.Networking;
 using PRIRONOR.Weapons.Presentation;
 using PRIRONOR.Weapons.Sword;
 using PRIRONOR.Weapons.Talents;

@@ -183,7 +183,7 @@ namespace PRIRONOR.Weapons.Fists
             reason = !_fists.Valid || Player.IsSwimming() || Player.InAttack() || Player.InDodge()
                 ? FistAvailability.InvalidState
                 : _fists.Rank < FistBastionRules.RequiredRank
-                ? FistAvailability.RankTooLow
+                ? FistAvailability.NotLearned
                 : Remaining > 0f
                 ? FistAvailability.Cooldown
                 : WeaponTalents.Available(Player) < FistBastionRules.Cost

@@ -73,7 +73,7 @@ namespace PRIRONOR.Weapons.Fists
         /// Divides the legacy rank by AirPush, a constant of 10, so a legacy rank of 10 gives
         /// progress 1.
         /// </summary>
-        internal static float Progress(int rank) { return PRIRONOR.Weapons.Progression.MasteryLadderRules.LegacyRank(rank) / AirPush; }
+        internal static float Progress(int rank) { return PRIRONOR.Weapons.Progression.MasteryLadderRules.LegacyRank(rank, 0) / AirPush; }
         internal static float Cooldown(FistDefinition definition, int rank)
         {
             // Full progress cuts the cooldown by a quarter: 24 s becomes 18 s.

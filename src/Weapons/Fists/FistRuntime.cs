@@ -261,7 +261,7 @@ namespace PRIRONOR.Weapons.Fists
             Vector3 origin=Player.GetCenterPoint();
             Vector3 forward=Player.GetLookDir().normalized;
             int blows=future?1:FistRules.CadenceBlows(Time.timeAsDouble<_flurryUntil);
-            FistVfxRpc.Send(Player,future?FistVisualKind.EchoFuture:FistVisualKind.EchoSeven,origin,forward,count+(blows>1?.5f:0f));
+            FistVfxRpc.Send(Player,future?FistVisualKind.FutureEcho:FistVisualKind.CadenceEcho,origin,forward,count+(blows>1?.5f:0f));
             _echoes[slot]=MTSwordPlugin.Current.StartCoroutine(EchoSequence(slot,count,blows,damage,origin,forward,_combatGeneration,future));
         }
 

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using PRIRONOR.Foundation.Public.Actions;
 using PRIRONOR.Foundation.Public.Journal;
-using PRIRONOR.Weapons.Bows;
-using PRIRONOR.Weapons.DualWielding;
 using PRIRONOR.Weapons.Knives;
 using PRIRONOR.Weapons.Localization;
 using PRIRONOR.Weapons.Talents;

@@ -1,6 +1,5 @@
 using System;
 using PRIRONOR.Foundation.Public.Actions;
-using PRIRONOR.Foundation.Public.ActionBar;
 
 namespace PRIRONOR.Weapons.Kernel
 {

@@ -24,18 +24,18 @@ namespace PRIRONOR.Weapons.Kernel
         /// </summary>
         private static bool TryGetFistState(SwordPlayerSession session, string actionId, out ActionSlotState state)
         {
-            state = ActionSlotState.Empty();
+            state = ActionSlotState.Empty(-1);
             if (actionId == "fist_bastion")
             {
                 bool Active = session.Fists.Bastion.Active;
-                state = new ActionSlotState(SlotIndex: -1, ActionId: actionId, IsAvailable: Active ||
+                state = new ActionSlotState(-1, actionId, Active ||
                                                    session.Fists.Valid && session.Fists.Rank >= 4 &&
                                                    session.Fists.Bastion.Remaining <= 0f &&
                                                    WeaponTalents.Available(session.Player) >= 18f,
-                        Cooldown: session.Fists.Bastion.Remaining,
-                        TotalCooldown: 30f * FistPowerUsage.Talents(session).Cooldown,
-                        Charges: session.Fists.Bastion.ChargedPunches,
-                        MaxCharges: Active
+                        session.Fists.Bastion.Remaining,
+                        30f * FistPowerUsage.Talents(session).Cooldown,
+                        session.Fists.Bastion.ChargedPunches,
+                        Active
                             ? session.Fists.Bastion.MaximumPunches
                             : FistBastionRules.Punches(session.Fists.Rank))
                     .AsEquipped(Active);
@@ -47,14 +47,14 @@ namespace PRIRONOR.Weapons.Kernel
             if (!FistRules.TryGet(actionId, out var Definition))
                 return false;
             bool Prepared = session.Fists.IsPrepared(actionId);
-            state = new ActionSlotState(SlotIndex: -1, ActionId: actionId, IsAvailable: Prepared ||
+            state = new ActionSlotState(-1, actionId, Prepared ||
                     session.Fists.Availability(Definition) ==
-                    FistAvailability.Ready, Cooldown: session.Fists.Remaining(Definition),
-                    TotalCooldown: FistPowerUsage.Cooldown(Definition, session),
-                    Charges: Prepared
+                    FistAvailability.Ready, session.Fists.Remaining(Definition),
+                    FistPowerUsage.Cooldown(Definition, session),
+                    Prepared
                         ? session.Fists.ChargesOf(actionId)
                         : FistPowerUsage.Attacks(Definition, session),
-                    MaxCharges: FistPowerUsage.Attacks(Definition, session))
+                    FistPowerUsage.Attacks(Definition, session))
                 .AsEquipped(session.Fists.Active(actionId));
             return true;
         }
@@ -77,7 +77,7 @@ namespace PRIRONOR.Weapons.Kernel
                             ? "fist_bastion_locked"
                             : "tech_unavailable";
                 if (Failure == FistAvailability.Stamina)
-                    Hud.instance?.StaminaBarEmptyFlash();
+                    global::Hud.instance?.StaminaBarEmptyFlash();
                 else
                     Notice(session.Player, Reason);
                 return ActionInvocationResult.Failed(Reason);
@@ -98,7 +98,7 @@ namespace PRIRONOR.Weapons.Kernel
                             ? id + "_locked"
                             : "tech_unavailable";
             if (Availability == FistAvailability.Stamina)
-                Hud.instance?.StaminaBarEmptyFlash();
+                global::Hud.instance?.StaminaBarEmptyFlash();
             else
                 Notice(session.Player, Fail);
             return ActionInvocationResult.Failed(Fail);
@@ -239,7 +239,7 @@ namespace PRIRONOR.Weapons.Kernel
             out ActionSlotState state)
         {
             var Definition = AtgeirElementRules.Find(id);
-            state = ActionSlotState.Empty();
+            state = ActionSlotState.Empty(-1);
             if (Definition == null) return false;
             var player = session.Player;
             bool Prepared = session.PreparedWeaponAttacks.IsPrepared(id);

@@ -30,7 +30,7 @@ namespace PRIRONOR.Weapons.Kernel
         /// </summary>
         private bool TryGetActionStateCore(string actionId, out ActionSlotState state)
         {
-            state = ActionSlotState.Empty();
+            state = ActionSlotState.Empty(-1);
             if (string.IsNullOrEmpty(actionId) || SwordRemovedActions.IsRemoved(actionId))
                 return false;
             var session = MTSwordPlugin.Current?.Session;
@@ -51,10 +51,10 @@ namespace PRIRONOR.Weapons.Kernel
             if (tactical != null)
             {
                 bool TacticalEquipped = session.TacticalArts.Active(tactical);
-                state = new ActionSlotState(SlotIndex: -1, ActionId: actionId, IsAvailable: TacticalEquipped ||
+                state = new ActionSlotState(-1, actionId, TacticalEquipped ||
                                                    session.TacticalArts.Reason(tactical) == null,
-                        Cooldown: session.TacticalArts.Remaining(tactical),
-                        TotalCooldown: tactical.Cooldown, Charges: 1, MaxCharges: 1)
+                        session.TacticalArts.Remaining(tactical),
+                        tactical.Cooldown, 1, 1)
                     .AsEquipped(TacticalEquipped);
                 return true;
             }
@@ -62,11 +62,11 @@ namespace PRIRONOR.Weapons.Kernel
             var player = session.Player;
             if (actionId == "knife_ravenstep")
             {
-                state = new ActionSlotState(SlotIndex: -1, ActionId: actionId,
-                        IsAvailable: session.RavenStep.Reason == null,
-                        Cooldown: session.RavenStep.Remaining,
-                        TotalCooldown: 22f, Charges: 1,
-                        MaxCharges: 1)
+                state = new ActionSlotState(-1, actionId,
+                        session.RavenStep.Reason == null,
+                        session.RavenStep.Remaining,
+                        22f, 1,
+                        1)
                     .AsEquipped(session.RavenStep.Active || session.RavenStep.Aiming);
                 return true;
             }
@@ -77,10 +77,10 @@ namespace PRIRONOR.Weapons.Kernel
             // regardless of stamina or weapon.
             if (session.PreparedWeaponAttacks.IsPrepared(actionId))
             {
-                state = new ActionSlotState(SlotIndex: -1, ActionId: actionId, IsAvailable: true,
-                    Cooldown: 0f, TotalCooldown: 0f,
-                    Charges: session.PreparedWeaponAttacks.Charges(actionId),
-                    MaxCharges: session.PreparedWeaponAttacks.Maximum(actionId));
+                state = new ActionSlotState(-1, actionId, true,
+                    0f, 0f,
+                    session.PreparedWeaponAttacks.Charges(actionId),
+                    session.PreparedWeaponAttacks.Maximum(actionId));
                 return true;
             }
 
@@ -92,22 +92,22 @@ namespace PRIRONOR.Weapons.Kernel
                 return true;
             if (actionId == "club_reinforce")
             {
-                state = new ActionSlotState(SlotIndex: -1, ActionId: actionId,
-                    IsAvailable: session.ClubReinforce.Ready,
-                    Cooldown: session.ClubReinforce.CooldownRemaining, TotalCooldown: 0f,
-                    Charges: 1, MaxCharges: 1);
+                state = new ActionSlotState(-1, actionId,
+                    session.ClubReinforce.Ready,
+                    session.ClubReinforce.CooldownRemaining, 0f,
+                    1, 1);
                 return true;
             }
 
             if (actionId == "knife_veil")
             {
                 var active = session.KnifeVeil.Active;
-                state = new ActionSlotState(SlotIndex: -1, ActionId: actionId, IsAvailable: active ||
+                state = new ActionSlotState(-1, actionId, active ||
                                                    session.KnifeVeil.Availability ==
                                                    KnifeVeilAvailability.Ready,
-                        Cooldown: session.KnifeVeil.CooldownRemaining,
-                        TotalCooldown: 25f, Charges: 1,
-                        MaxCharges: 1)
+                        session.KnifeVeil.CooldownRemaining,
+                        25f, 1,
+                        1)
                     .AsEquipped(active);
                 return true;
             }
@@ -124,11 +124,11 @@ namespace PRIRONOR.Weapons.Kernel
                     : 0f;
                 // A bow preparation counts as equipped only while a bow is actually held, but it
                 // stays available while prepared.
-                state = new ActionSlotState(SlotIndex: -1, ActionId: actionId,
-                        IsAvailable: session.BowPiercing.IsPrepared ||
+                state = new ActionSlotState(-1, actionId,
+                        session.BowPiercing.IsPrepared ||
                                      availability == BowPiercingAvailability.Ready,
-                        Cooldown: cooldown, TotalCooldown: session.BowPiercing.CooldownTotal,
-                        Charges: 1, MaxCharges: 1)
+                        cooldown, (float)session.BowPiercing.CooldownTotal,
+                        1, 1)
                     .AsEquipped(session.BowPiercing.IsPrepared && held?.m_shared?.m_skillType ==
                         Skills.SkillType.Bows);
                 return true;
@@ -140,11 +140,11 @@ namespace PRIRONOR.Weapons.Kernel
                 float cooldown = availability == BowGodAvailability.Cooldown
                     ? session.BowGod.CooldownRemaining
                     : 0f;
-                state = new ActionSlotState(SlotIndex: -1, ActionId: actionId,
-                        IsAvailable: session.BowGod.IsPrepared ||
+                state = new ActionSlotState(-1, actionId,
+                        session.BowGod.IsPrepared ||
                                      availability == BowGodAvailability.Ready,
-                        Cooldown: cooldown, TotalCooldown: session.BowGod.CooldownTotal,
-                        Charges: 1, MaxCharges: 1)
+                        cooldown, (float)session.BowGod.CooldownTotal,
+                        1, 1)
                     .AsEquipped(session.BowGod.IsPrepared && held?.m_shared?.m_skillType ==
                         Skills.SkillType.Bows);
                 return true;
@@ -156,11 +156,11 @@ namespace PRIRONOR.Weapons.Kernel
                 float cooldown = availability == BowBindAvailability.Cooldown
                     ? session.BowBind.CooldownRemaining
                     : 0f;
-                state = new ActionSlotState(SlotIndex: -1, ActionId: actionId,
-                        IsAvailable: session.BowBind.IsPrepared ||
+                state = new ActionSlotState(-1, actionId,
+                        session.BowBind.IsPrepared ||
                                      availability == BowBindAvailability.Ready,
-                        Cooldown: cooldown, TotalCooldown: session.BowBind.CooldownTotal,
-                        Charges: 1, MaxCharges: 1)
+                        cooldown, (float)session.BowBind.CooldownTotal,
+                        1, 1)
                     .AsEquipped(session.BowBind.IsPrepared && held?.m_shared?.m_skillType ==
                         Skills.SkillType.Bows);
                 return true;
@@ -172,11 +172,11 @@ namespace PRIRONOR.Weapons.Kernel
                 float cooldown = availability == BowRainAvailability.Cooldown
                     ? session.BowRain.CooldownRemaining
                     : 0f;
-                state = new ActionSlotState(SlotIndex: -1, ActionId: actionId,
-                        IsAvailable: session.BowRain.IsPrepared ||
+                state = new ActionSlotState(-1, actionId,
+                        session.BowRain.IsPrepared ||
                                      availability == BowRainAvailability.Ready,
-                        Cooldown: cooldown, TotalCooldown: session.BowRain.CooldownTotal,
-                        Charges: 1, MaxCharges: 1)
+                        cooldown, (float)session.BowRain.CooldownTotal,
+                        1, 1)
                     .AsEquipped(session.BowRain.IsPrepared && held?.m_shared?.m_skillType ==
                         Skills.SkillType.Bows);
                 return true;
@@ -190,14 +190,14 @@ namespace PRIRONOR.Weapons.Kernel
                     : 0f;
                 // Cleave shows its remaining charges while prepared and its full maximum
                 // otherwise. The 8-second total is fixed here, not read from the runtime.
-                state = new ActionSlotState(SlotIndex: -1, ActionId: actionId,
-                    IsAvailable: session.AxeCleave.IsPrepared || availability ==
-                    AxeCleaveAvailability.Ready, Cooldown: cooldown,
-                    TotalCooldown: 8f,
-                    Charges: session.AxeCleave.IsPrepared
+                state = new ActionSlotState(-1, actionId,
+                    session.AxeCleave.IsPrepared || availability ==
+                    AxeCleaveAvailability.Ready, cooldown,
+                    8f,
+                    session.AxeCleave.IsPrepared
                         ? session.AxeCleave.Charges
                         : session.AxeCleave.Maximum,
-                    MaxCharges: session.AxeCleave.Maximum)
+                    session.AxeCleave.Maximum)
                     .AsEquipped(session.AxeCleave.IsPrepared &&
                                 held?.m_shared?.m_skillType == Skills.SkillType.Axes);
                 return true;
@@ -212,13 +212,13 @@ namespace PRIRONOR.Weapons.Kernel
                 // A total of 0 here and in the similar blocks below means no fixed total is given
                 // for the cooldown display.
                 state = new ActionSlotState(
-                    SlotIndex: -1,
-                    ActionId: actionId,
-                    IsAvailable: availability == AxeWhirlAvailability.Ready,
-                    Cooldown: cooldown,
-                    TotalCooldown: 0f,
-                    Charges: 1,
-                    MaxCharges: 1);
+                    -1,
+                    actionId,
+                    availability == AxeWhirlAvailability.Ready,
+                    cooldown,
+                    0f,
+                    1,
+                    1);
                 return true;
             }
 
@@ -229,13 +229,13 @@ namespace PRIRONOR.Weapons.Kernel
                     ? session.AxeThirst.CooldownRemaining
                     : 0f;
                 state = new ActionSlotState(
-                    SlotIndex: -1,
-                    ActionId: actionId,
-                    IsAvailable: availability == AxeThirstAvailability.Ready,
-                    Cooldown: cooldown,
-                    TotalCooldown: 0f,
-                    Charges: 1,
-                    MaxCharges: 1);
+                    -1,
+                    actionId,
+                    availability == AxeThirstAvailability.Ready,
+                    cooldown,
+                    0f,
+                    1,
+                    1);
                 return true;
             }
 
@@ -246,13 +246,13 @@ namespace PRIRONOR.Weapons.Kernel
                     ? session.AxeBoomerang.CooldownRemaining
                     : 0f;
                 state = new ActionSlotState(
-                    SlotIndex: -1,
-                    ActionId: actionId,
-                    IsAvailable: availability == AxeBoomerangAvailability.Ready,
-                    Cooldown: cooldown,
-                    TotalCooldown: 0f,
-                    Charges: 1,
-                    MaxCharges: 1);
+                    -1,
+                    actionId,
+                    availability == AxeBoomerangAvailability.Ready,
+                    cooldown,
+                    0f,
+                    1,
+                    1);
                 return true;
             }
 
@@ -262,11 +262,11 @@ namespace PRIRONOR.Weapons.Kernel
                 float cooldown = availability == ClubQuakeAvailability.Cooldown
                     ? session.ClubQuake.CooldownRemaining
                     : 0f;
-                state = new ActionSlotState(SlotIndex: -1, ActionId: actionId,
-                    IsAvailable: availability == ClubQuakeAvailability.Ready,
-                    Cooldown: cooldown,
-                    TotalCooldown: 0f,
-                    Charges: 1, MaxCharges: 1);
+                state = new ActionSlotState(-1, actionId,
+                    availability == ClubQuakeAvailability.Ready,
+                    cooldown,
+                    0f,
+                    1, 1);
                 return true;
             }
 
@@ -276,10 +276,10 @@ namespace PRIRONOR.Weapons.Kernel
                 float cooldown = availability == ClubSpinAvailability.Cooldown
                     ? session.ClubSpin.CooldownRemaining
                     : 0f;
-                state = new ActionSlotState(SlotIndex: -1, ActionId: actionId,
-                    IsAvailable: availability == ClubSpinAvailability.Ready,
-                    Cooldown: cooldown, TotalCooldown: 0f, Charges: 1,
-                    MaxCharges: 1);
+                state = new ActionSlotState(-1, actionId,
+                    availability == ClubSpinAvailability.Ready,
+                    cooldown, 0f, 1,
+                    1);
                 return true;
             }
 
@@ -289,11 +289,11 @@ namespace PRIRONOR.Weapons.Kernel
                 float cooldown = availability == ClubStandAvailability.Cooldown
                     ? session.ClubStand.CooldownRemaining
                     : 0f;
-                state = new ActionSlotState(SlotIndex: -1, ActionId: actionId,
-                    IsAvailable: availability == ClubStandAvailability.Ready,
-                    Cooldown: cooldown,
-                    TotalCooldown: 24f, Charges: 1,
-                    MaxCharges: 1);
+                state = new ActionSlotState(-1, actionId,
+                    availability == ClubStandAvailability.Ready,
+                    cooldown,
+                    24f, 1,
+                    1);
                 return true;
             }
 
@@ -303,10 +303,10 @@ namespace PRIRONOR.Weapons.Kernel
                 float cooldown = availability == ClubCrushAvailability.Cooldown
                     ? session.ClubCrush.CooldownRemaining
                     : 0f;
-                state = new ActionSlotState(SlotIndex: -1, ActionId: actionId,
-                    IsAvailable: availability == ClubCrushAvailability.Ready,
-                    Cooldown: cooldown, TotalCooldown: 0f, Charges: 1,
-                    MaxCharges: 1);
+                state = new ActionSlotState(-1, actionId,
+                    availability == ClubCrushAvailability.Ready,
+                    cooldown, 0f, 1,
+                    1);
                 return true;
             }
 
@@ -316,11 +316,11 @@ namespace PRIRONOR.Weapons.Kernel
                 float cooldown = availability == SpearLungeAvailability.Cooldown
                     ? session.SpearLunge.CooldownRemaining
                     : 0f;
-                state = new ActionSlotState(SlotIndex: -1, ActionId: actionId,
-                        IsAvailable: session.SpearLunge.IsPrepared ||
+                state = new ActionSlotState(-1, actionId,
+                        session.SpearLunge.IsPrepared ||
                                      availability == SpearLungeAvailability.Ready,
-                        Cooldown: cooldown, TotalCooldown: 0f,
-                        Charges: 1, MaxCharges: 1)
+                        cooldown, 0f,
+                        1, 1)
                     .AsEquipped(session.SpearLunge.IsPrepared && held?.m_shared?.m_skillType ==
                         Skills.SkillType.Spears);
                 return true;
@@ -332,11 +332,11 @@ namespace PRIRONOR.Weapons.Kernel
                 float cooldown = availability == KnifeDanceAvailability.Cooldown
                     ? session.KnifeDance.CooldownRemaining
                     : 0f;
-                state = new ActionSlotState(SlotIndex: -1, ActionId: actionId,
-                        IsAvailable: session.KnifeDance.IsActive ||
+                state = new ActionSlotState(-1, actionId,
+                        session.KnifeDance.IsActive ||
                                      availability == KnifeDanceAvailability.Ready,
-                        Cooldown: cooldown, TotalCooldown: 30f,
-                        Charges: 1, MaxCharges: 1)
+                        cooldown, 30f,
+                        1, 1)
                     .AsEquipped(session.KnifeDance.IsActive && held?.m_shared?.m_skillType ==
                         Skills.SkillType.Knives);
                 return true;
@@ -348,11 +348,11 @@ namespace PRIRONOR.Weapons.Kernel
                 float cooldown = availability == SpearVaultAvailability.Cooldown
                     ? session.SpearVault.CooldownRemaining
                     : 0f;
-                state = new ActionSlotState(SlotIndex: -1, ActionId: actionId,
-                    IsAvailable: availability == SpearVaultAvailability.Ready,
-                    Cooldown: cooldown,
-                    TotalCooldown: 0f, Charges: 1,
-                    MaxCharges: 1);
+                state = new ActionSlotState(-1, actionId,
+                    availability == SpearVaultAvailability.Ready,
+                    cooldown,
+                    0f, 1,
+                    1);
                 return true;
             }
 
@@ -362,10 +362,10 @@ namespace PRIRONOR.Weapons.Kernel
                 float cooldown = availability == SpearGuardAvailability.Cooldown
                     ? session.SpearGuard.CooldownRemaining
                     : 0f;
-                state = new ActionSlotState(SlotIndex: -1, ActionId: actionId,
-                    IsAvailable: availability == SpearGuardAvailability.Ready,
-                    Cooldown: cooldown,
-                    TotalCooldown: 0f, Charges: 1, MaxCharges: 1);
+                state = new ActionSlotState(-1, actionId,
+                    availability == SpearGuardAvailability.Ready,
+                    cooldown,
+                    0f, 1, 1);
                 return true;
             }
 
@@ -375,10 +375,10 @@ namespace PRIRONOR.Weapons.Kernel
                 float cooldown = availability == SpearDragonAvailability.Cooldown
                     ? session.SpearDragon.CooldownRemaining
                     : 0f;
-                state = new ActionSlotState(SlotIndex: -1, ActionId: actionId,
-                    IsAvailable: availability == SpearDragonAvailability.Ready,
-                    Cooldown: cooldown, TotalCooldown: 0f,
-                    Charges: 1, MaxCharges: 1);
+                state = new ActionSlotState(-1, actionId,
+                    availability == SpearDragonAvailability.Ready,
+                    cooldown, 0f,
+                    1, 1);
                 return true;
             }
 
@@ -388,11 +388,11 @@ namespace PRIRONOR.Weapons.Kernel
                 float cooldown = availability == KnifeFanAvailability.Cooldown
                     ? session.KnifeFan.CooldownRemaining
                     : 0f;
-                state = new ActionSlotState(SlotIndex: -1, ActionId: actionId,
-                    IsAvailable: availability == KnifeFanAvailability.Ready,
-                    Cooldown: cooldown,
-                    TotalCooldown: 12f,
-                    Charges: 1, MaxCharges: 1);
+                state = new ActionSlotState(-1, actionId,
+                    availability == KnifeFanAvailability.Ready,
+                    cooldown,
+                    12f,
+                    1, 1);
                 return true;
             }
 
@@ -402,11 +402,11 @@ namespace PRIRONOR.Weapons.Kernel
                 float cooldown = availability == KnifeParryAvailability.Cooldown
                     ? session.KnifeParry.CooldownRemaining
                     : 0f;
-                state = new ActionSlotState(SlotIndex: -1, ActionId: actionId,
-                    IsAvailable: availability == KnifeParryAvailability.Ready,
-                    Cooldown: cooldown,
-                    TotalCooldown: 10f, Charges: 1,
-                    MaxCharges: 1);
+                state = new ActionSlotState(-1, actionId,
+                    availability == KnifeParryAvailability.Ready,
+                    cooldown,
+                    10f, 1,
+                    1);
                 return true;
             }
 
@@ -416,9 +416,9 @@ namespace PRIRONOR.Weapons.Kernel
                 float cooldown = availability == AtgeirSweepAvailability.Cooldown
                     ? session.AtgeirSweep.CooldownRemaining
                     : 0f;
-                state = new ActionSlotState(SlotIndex: -1, ActionId: actionId,
-                    IsAvailable: availability == AtgeirSweepAvailability.Ready,
-                    Cooldown: cooldown, TotalCooldown: 0f, Charges: 1, MaxCharges: 1);
+                state = new ActionSlotState(-1, actionId,
+                    availability == AtgeirSweepAvailability.Ready,
+                    cooldown, 0f, 1, 1);
                 return true;
             }
 
@@ -428,9 +428,9 @@ namespace PRIRONOR.Weapons.Kernel
                 float cooldown = availability == AtgeirGaleAvailability.Cooldown
                     ? session.AtgeirGale.CooldownRemaining
                     : 0f;
-                state = new ActionSlotState(SlotIndex: -1, ActionId: actionId,
-                    IsAvailable: availability == AtgeirGaleAvailability.Ready,
-                    Cooldown: cooldown, TotalCooldown: 0f, Charges: 1, MaxCharges: 1);
+                state = new ActionSlotState(-1, actionId,
+                    availability == AtgeirGaleAvailability.Ready,
+                    cooldown, 0f, 1, 1);
                 return true;
             }
 
@@ -440,9 +440,9 @@ namespace PRIRONOR.Weapons.Kernel
                 float cooldown = availability == AtgeirMillAvailability.Cooldown
                     ? session.AtgeirMill.CooldownRemaining
                     : 0f;
-                state = new ActionSlotState(SlotIndex: -1, ActionId: actionId,
-                    IsAvailable: availability == AtgeirMillAvailability.Ready,
-                    Cooldown: cooldown, TotalCooldown: 0f, Charges: 1, MaxCharges: 1);
+                state = new ActionSlotState(-1, actionId,
+                    availability == AtgeirMillAvailability.Ready,
+                    cooldown, 0f, 1, 1);
                 return true;
             }
 
@@ -452,9 +452,9 @@ namespace PRIRONOR.Weapons.Kernel
                 float cooldown = availability == AtgeirReapAvailability.Cooldown
                     ? session.AtgeirReap.CooldownRemaining
                     : 0f;
-                state = new ActionSlotState(SlotIndex: -1, ActionId: actionId,
-                    IsAvailable: availability == AtgeirReapAvailability.Ready,
-                    Cooldown: cooldown, TotalCooldown: 0f, Charges: 1, MaxCharges: 1);
+                state = new ActionSlotState(-1, actionId,
+                    availability == AtgeirReapAvailability.Ready,
+                    cooldown, 0f, 1, 1);
                 return true;
             }
 
@@ -491,9 +491,9 @@ namespace PRIRONOR.Weapons.Kernel
                     if (charges <= 0 && launchCooldown <= 0f) charges = maxCharges;
                 }
 
-                state = new ActionSlotState(SlotIndex: -1, ActionId: actionId, IsAvailable: ready,
-                    Cooldown: launchCooldown, TotalCooldown: totalCooldown,
-                    Charges: charges, MaxCharges: maxCharges);
+                state = new ActionSlotState(-1, actionId, ready,
+                    launchCooldown, totalCooldown,
+                    charges, maxCharges);
                 return true;
             }
 
@@ -509,9 +509,9 @@ namespace PRIRONOR.Weapons.Kernel
                         session.Player.GetEitr() >= ability.Ability.Mana &&
                         ability.CanExecute(Time.timeAsDouble) &&
                         ability.Ability.CanApply(session);
-                state = new ActionSlotState(SlotIndex: -1, ActionId: actionId, IsAvailable: ready,
-                    Cooldown: ability.RemainingCooldown(Time.timeAsDouble), TotalCooldown: ability.TotalCooldown,
-                    Charges: 1, MaxCharges: 1);
+                state = new ActionSlotState(-1, actionId, ready,
+                    ability.RemainingCooldown(Time.timeAsDouble), ability.TotalCooldown,
+                    1, 1);
                 return true;
             }
 
@@ -521,18 +521,18 @@ namespace PRIRONOR.Weapons.Kernel
         private static bool TryGetWeaponArtState(SwordPlayerSession session, string actionId,
             out ActionSlotState state)
         {
-            state = ActionSlotState.Empty();
+            state = ActionSlotState.Empty(-1);
             var ability = WeaponArtActions.Find(actionId);
             if (ability == null) return false;
             bool active = session.WeaponArts.PreparedId == actionId;
             state = new ActionSlotState(
-                    SlotIndex: -1,
-                    ActionId: actionId,
-                    IsAvailable: active || session.WeaponArts.Ready(ability),
-                    Cooldown: session.WeaponArts.Remaining(ability),
-                    TotalCooldown: ability.Cooldown,
-                    Charges: 1,
-                    MaxCharges: 1)
+                    -1,
+                    actionId,
+                    active || session.WeaponArts.Ready(ability),
+                    session.WeaponArts.Remaining(ability),
+                    ability.Cooldown,
+                    1,
+                    1)
                 .AsEquipped(active);
             return true;
         }

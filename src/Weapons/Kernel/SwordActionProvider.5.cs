@@ -24,7 +24,7 @@ namespace PRIRONOR.Weapons.Kernel
             }
 
             int kind = Spears.SpearProjectionRules.Kind(id);
-            state = ActionSlotState.Empty();
+            state = ActionSlotState.Empty(-1);
             if (kind < 0) return false;
             // Projections show charges only while prepared and zero otherwise, with a fixed total
             // cooldown of 18 seconds.

@@ -29,7 +29,7 @@ namespace PRIRONOR.Weapons.Kernel
                     ? session.BowRetreat.CooldownRemaining
                     : 0f;
                 state = new ActionSlotState(-1, actionId, availability == BowRetreatAvailability.Ready,
-                    cooldown, session.BowRetreat.CooldownTotal, 1, 1);
+                    cooldown, (float)session.BowRetreat.CooldownTotal, 1, 1);
                 return true;
             }
 
@@ -52,7 +52,7 @@ namespace PRIRONOR.Weapons.Kernel
                     ? session.BowFocus.CooldownRemaining
                     : 0f;
                 state = new ActionSlotState(-1, actionId, availability == BowRetreatAvailability.Ready,
-                    cooldown, session.BowFocus.CooldownTotal, 1, 1);
+                    cooldown, (float)session.BowFocus.CooldownTotal, 1, 1);
                 return true;
             }
 
@@ -63,11 +63,11 @@ namespace PRIRONOR.Weapons.Kernel
                     ? session.BowEagle.CooldownRemaining
                     : 0f;
                 state = new ActionSlotState(-1, actionId, availability == BowRetreatAvailability.Ready,
-                    cooldown, session.BowEagle.CooldownTotal, 1, 1);
+                    cooldown, (float)session.BowEagle.CooldownTotal, 1, 1);
                 return true;
             }
 
-            state = ActionSlotState.Empty();
+            state = ActionSlotState.Empty(-1);
             return false;
         }
 

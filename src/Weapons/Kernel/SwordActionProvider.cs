@@ -181,7 +181,7 @@ namespace PRIRONOR.Weapons.Kernel
             result.Add(SwordActionDescriptorFactory.ForAtgeirSweep());
             result.Add(SwordActionDescriptorFactory.ForAtgeirGale());
             foreach (AtgeirElementRules.Definition Element in AtgeirElementRules.All)
-                result.Add(new(Element.Id, $"{Element.Id}_name", $"{Element.Id}_desc", Element.Id,
+                result.Add(new ActionDescriptor(Element.Id, $"{Element.Id}_name", $"{Element.Id}_desc", Element.Id,
                         "weapon.polearms")
                     .WithUsage(new(ActionCastKind.Instant, null, 0f, 18f, 0f, 0f)));
             result.Add(SwordActionDescriptorFactory.ForAtgeirMill());
@@ -437,7 +437,7 @@ namespace PRIRONOR.Weapons.Kernel
                     R == UtilityResult.Started ? null : "utility_unavailable";
                 if (R == UtilityResult.Started) return ActionInvocationResult.Succeeded();
                 // A stamina shortage flashes the stamina bar instead of showing a text notice.
-                if (R == UtilityResult.InsufficientStamina) Hud.instance?.StaminaBarEmptyFlash(); else Notice(player, Reason);
+                if (R == UtilityResult.InsufficientStamina) global::Hud.instance?.StaminaBarEmptyFlash(); else Notice(player, Reason);
                 return ActionInvocationResult.Failed(Reason);
             }
 
@@ -456,7 +456,7 @@ namespace PRIRONOR.Weapons.Kernel
         private static bool TryGetMasterRepairState(SwordPlayerSession session, string id,
             out ActionSlotState state)
         {
-            state = ActionSlotState.Empty();
+            state = ActionSlotState.Empty(-1);
             if (id != "master_repair") return false;
             var channel = session.RepairChannel;
             state = new ActionSlotState(-1, id, MasterRepair.Known(session), 0f, 0f, 0, 0,

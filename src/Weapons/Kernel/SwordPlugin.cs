@@ -7,7 +7,6 @@ using Jotunn.Utils;
 using UnityEngine;
 using PRIRONOR.Foundation.Kernel;
 using PRIRONOR.Foundation.Public.Actions;
-using PRIRONOR.Foundation.Public.ActionBar;
 using PRIRONOR.Foundation.Public.World;
 using PRIRONOR.Foundation.Public.Combat;
 using PRIRONOR.Foundation.Public.Icons;

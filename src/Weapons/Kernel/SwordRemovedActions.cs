@@ -1,7 +1,6 @@
 using System;
 using PRIRONOR.Foundation.Kernel;
 using PRIRONOR.Foundation.Public.Actions;
-using PRIRONOR.Foundation.Public.Inventory;
 using PRIRONOR.Weapons.Techniques.Rules;
 using UnityEngine;
 

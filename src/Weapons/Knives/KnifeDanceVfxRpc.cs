@@ -99,7 +99,7 @@ internal static class KnifeDanceVfxRpc
     }
 }
 
-[HarmonyLib.HarmonyPatch(typeof(Game), nameof(Game.Start))]
+[HarmonyLib.HarmonyPatch(typeof(Game), "Start")]
 internal static class KnifeDanceVfxRegistrationPatch
 {
     private static void Postfix()

@@ -139,7 +139,7 @@ internal static class KnifeFanThrowRpc
     private static bool Finite(Vector3 v) => Finite(v.x) && Finite(v.y) && Finite(v.z);
 }
 
-[HarmonyLib.HarmonyPatch(typeof(Game), nameof(Game.Start))]
+[HarmonyLib.HarmonyPatch(typeof(Game), "Start")]
 internal static class KnifeFanThrowRegistration
 {
     private static void Postfix() => KnifeFanThrowRpc.Register();

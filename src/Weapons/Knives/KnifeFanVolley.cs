@@ -144,7 +144,7 @@ internal sealed class KnifeFanVolley
     {
         // Each hit gets its own copy of the damage, with no stagger and a skill level of at least
         // 3.
-        var hit = new HitData { m_point = blade.Position, m_dir = blade.Direction, m_damage = _damage.Clone(), m_skill = Skills.SkillType.Knives, m_pushForce = KnifeFanRules.Knockback, m_staggerMultiplier = 0f, m_statusEffectHash = AirSlash.RendingEffect.Hash, m_skillLevel = Mathf.Max(3f, _damage.GetTotalPhysicalDamage() * 0.08f) };
+        var hit = new HitData { m_point = blade.Position, m_dir = blade.Direction, m_damage = _damage.Clone(), m_skill = Skills.SkillType.Knives, m_pushForce = KnifeFanRules.Knockback, m_staggerMultiplier = 0f, m_statusEffectHash = Techniques.AirSlash.RendingEffect.Hash, m_skillLevel = Mathf.Max(3f, _damage.GetTotalPhysicalDamage() * 0.08f) };
         hit.SetAttacker(_player); WeaponTalents.Hit(blade.Target, hit, false); blade.Target.Damage(hit);
     }
 }

@@ -1,7 +1,6 @@
 using Jotunn.Managers;
 using PRIRONOR.Weapons.Presentation;
 using PRIRONOR.Weapons.Progression;
-using PRIRONOR.Weapons.Upgrade.Runtime;
 using UnityEngine;
 
 namespace PRIRONOR.Weapons.Knives

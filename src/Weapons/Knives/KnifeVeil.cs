@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using HarmonyLib;
 using PRIRONOR.Foundation.Public.Npc;
 using PRIRONOR.Weapons.Kernel;
-using PRIRONOR.Weapons.Networking;
 using PRIRONOR.Weapons.Presentation;
 using PRIRONOR.Weapons.Progression;
 using PRIRONOR.Weapons.Runtime;
@@ -188,7 +187,7 @@ namespace PRIRONOR.Weapons.Knives
         }
     }
 
-    [HarmonyPatch(typeof(MonsterAI), nameof(MonsterAI.SetTarget))]
+    [HarmonyPatch(typeof(MonsterAI), "SetTarget")]
     internal static class KnifeVeilRetargetPatch
     {
         /// <summary>

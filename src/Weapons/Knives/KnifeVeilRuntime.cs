@@ -1,5 +1,4 @@
 using PRIRONOR.Weapons.Kernel;
-using PRIRONOR.Weapons.Networking;
 using PRIRONOR.Weapons.Presentation;
 using PRIRONOR.Weapons.Progression;
 using PRIRONOR.Weapons.Runtime;

@@ -4,7 +4,6 @@ using PRIRONOR.Weapons.GameAccess;
 using PRIRONOR.Weapons.Kernel;
 using PRIRONOR.Weapons.Localization;
 using PRIRONOR.Weapons.Presentation;
-using ItemDrop = global::ItemDrop;
 using Jotunn.Managers;
 using System.Collections;
 using System.Collections.Generic;

@@ -88,26 +88,26 @@ namespace PRIRONOR.Weapons.MasteryArts
                 _session.Train(SwordStyle.North, 3); }
             if (hit.m_skill == Skills.SkillType.Bows && IsOpen(MasteryWindow.HunterMark) && target == _marked) hit.m_damage.Modify(1.2f);
             if (hit.m_skill == Skills.SkillType.Axes && IsOpen(MasteryWindow.Fury))
-            { hit.m_damage.Modify(1.3f); if (hit.m_statusEffectHash == 0) hit.m_statusEffectHash = AirSlash.RendingEffect.Hash;
+            { hit.m_damage.Modify(1.3f); if (hit.m_statusEffectHash == 0) hit.m_statusEffectHash = Techniques.AirSlash.RendingEffect.Hash;
                 Vector3 direction = hit.m_dir.sqrMagnitude > .001f ? hit.m_dir.normalized : _session.Player.transform.forward;
                 MasteryArtVfxRpc.Send("axe_fury", MasteryLook.Wave, target.GetCenterPoint(), target.GetCenterPoint() + direction, 1); }
             if (hit.m_skill == Skills.SkillType.Axes && IsOpen(MasteryWindow.BloodChain))
             {
-                if (hit.m_statusEffectHash == 0) hit.m_statusEffectHash = AirSlash.RendingEffect.Hash;
+                if (hit.m_statusEffectHash == 0) hit.m_statusEffectHash = Techniques.AirSlash.RendingEffect.Hash;
                 // BloodChain applies bleed before the chain test below, so the first axe hit in
                 // the window can already satisfy it.
-                target.GetSEMan()?.AddStatusEffect(AirSlash.RendingEffect.Hash, true, 0, 0, -1);
+                target.GetSEMan()?.AddStatusEffect(Techniques.AirSlash.RendingEffect.Hash, true, 0, 0, -1);
             }
             // Chains are spaced at least ChainInterval (0.3 s) apart, whatever the number of hits.
             if (hit.m_skill == Skills.SkillType.Axes && IsOpen(MasteryWindow.BloodChain) && Time.timeAsDouble >= _nextChain &&
-                target.GetSEMan()?.HaveStatusEffect(AirSlash.RendingEffect.Hash) == true)
+                target.GetSEMan()?.HaveStatusEffect(Techniques.AirSlash.RendingEffect.Hash) == true)
             { _nextChain = Time.timeAsDouble + ChainInterval; var next = Nearest(target, MasteryArtCatalog.Find("axe_bloodchain").Range);
                 if (next != null) Execute("axe_bloodchain", e => { MasteryArtVfxRpc.Send(e.Def.Id, MasteryLook.Beam, target.GetCenterPoint(), next.GetCenterPoint(), 1);
                     e.HitWith(next, next.GetCenterPoint(), WeaponArtExecution.Flat(next.transform.position - target.transform.position, e.Forward), 1, false,
-                        AirSlash.RendingEffect.Hash, AxeArtRules.BleedLevel(e.Damage.GetTotalPhysicalDamage()), 0); });
+                        Techniques.AirSlash.RendingEffect.Hash, AxeArtRules.BleedLevel(e.Damage.GetTotalPhysicalDamage()), 0); });
                 else Execute("axe_bloodchain", e => { MasteryArtVfxRpc.Send(e.Def.Id, MasteryLook.Beam, e.Chest, target.GetCenterPoint(), 1);
                         e.HitWith(target, target.GetCenterPoint(), WeaponArtExecution.Flat(target.transform.position - e.Position, e.Forward), .6f, false,
-                            AirSlash.RendingEffect.Hash, AxeArtRules.BleedLevel(e.Damage.GetTotalPhysicalDamage()), 0); }); }
+                            Techniques.AirSlash.RendingEffect.Hash, AxeArtRules.BleedLevel(e.Damage.GetTotalPhysicalDamage()), 0); }); }
         }
         internal void OnKill(Skills.SkillType skill)
         { if (_disposed || skill != Skills.SkillType.Axes || !IsOpen(MasteryWindow.Fury)) return;

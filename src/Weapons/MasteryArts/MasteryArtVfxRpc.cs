@@ -22,7 +22,7 @@ namespace PRIRONOR.Weapons.MasteryArts
             // Registers once per ZRoutedRpc instance; a new instance after reconnecting is
             // registered again.
             if (routed == null || routed == _registered) return; routed.Register<ZPackage>(RpcName, Receive); _registered = routed; }
-        internal static void Send(string id, MasteryLook look, Vector3 origin, Vector3 other, float size)
+        internal static void Send(string id, MasteryLook look, Vector3 origin, Vector3 other, float size = 1f)
         {
             // Plays locally first, so visuals show with no network; Receive drops the sender's own
             // echo.

@@ -1,5 +1,4 @@
 using BepInEx;
-using PRIRONOR.Weapons.Config;
 
 namespace PRIRONOR.Weapons.Npc
 {

@@ -255,7 +255,7 @@ namespace PRIRONOR.Weapons.Npc
             // Skipped on headless servers: the glow is visual only.
             weapon.m_shared.m_startEffect?.Create(_actor.GetCenterPoint(), _actor.transform.rotation, _actor.transform, 1f, -1, default);
             // A trail glow on the weapon; the flourish flag is set for god-rank aura techniques.
-            if (!Jotunn.Managers.GUIManager.IsHeadless()) PRIRONOR.Weapons.Presentation.WeaponTrailGlow.Apply(_actor, new UnityEngine.Color(0.55f, 0.88f, 1f), 0.45f, 0.65f, d.Style == PRIRONOR.Weapons.Techniques.Definitions.SwordTechniqueStyle.Aura && d.RequiredRank >= 7, 2.2f);
+            if (!Jotunn.Managers.GUIManager.IsHeadless()) PRIRONOR.Weapons.Presentation.WeaponTrailGlow.Apply(_actor, new UnityEngine.Color(0.55f, 0.88f, 1f), 0.45f, 0.65f, d.Style == PRIRONOR.Weapons.Progression.SwordStyle.Water && d.RequiredRank >= 7, 2.2f);
             // The wave is sent to every client; the radius matches the damage radius m.
             PRIRONOR.Weapons.Techniques.Runtime.SwordWaveVfxRpc.Send(_actor, -1, c + Vector3.up * 1.1f, _actor.transform.forward, m, 24f, 1f, d.Id);   // the wave ring at chest height
             return true;

@@ -75,7 +75,7 @@ namespace PRIRONOR.Weapons.Presentation {
         }
     }
 
-    [HarmonyPatch(typeof(Game), nameof(Game.Start))]
+    [HarmonyPatch(typeof(Game), "Start")]
     internal static class AtgeirNativeTrailRegistration {
         /// <summary>
         /// Trail registration is repeated on every game start.

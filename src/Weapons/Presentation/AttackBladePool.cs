@@ -201,7 +201,7 @@ namespace PRIRONOR.Weapons.Presentation {
                 SwordSonicAudio.Snap(end);
             }
         }
-        internal static void PlayBloodChain(Vector3 point, bool impact) {
+        internal static void PlayBloodChain(Vector3 point, bool impact = false) {
             PlayClip(point, _bloodChain, 0.92f, impact ? Random.Range(0.96f, 1.04f) : 0.9f);
             if (impact) ClubGuardAudio.Play(point);
         }

@@ -2,7 +2,6 @@ using System.Linq;
 using Jotunn.Managers;
 using PRIRONOR.Visuals;
 using PRIRONOR.Weapons.Clubs;
-using PRIRONOR.Weapons.Swords;
 using UnityEngine;
 
 namespace PRIRONOR.Weapons.Presentation

@@ -79,7 +79,7 @@ namespace PRIRONOR.Weapons.Presentation
         /// The knife flag is ignored; this overload always sends a single copy.
         /// </summary>
         internal static void Send(Humanoid actor, bool knife) { Send(actor, 1); }
-        internal static void Send(Humanoid actor, int copies)
+        internal static void Send(Humanoid actor, int copies = 1)
         {
             if (actor == null)
             {

@@ -1,5 +1,4 @@
 using PRIRONOR.Foundation.Public.Presentation;
-using PRIRONOR.Weapons.Authoring.Runtime;
 using UnityEngine;
 
 namespace PRIRONOR.Weapons.Presentation
@@ -17,7 +16,7 @@ namespace PRIRONOR.Weapons.Presentation
             // Each definition links a badge id, icon and priority number to the status effect
             // names that show it; several names can share one badge.
             _lease = ActorEffectRegistry.Register(
-                "sword",
+                "sword", new[] {
                 new ActorEffectDefinition("veil", "knife_veil", 95, new[] { "PRIRONOR.Weapons.KnifeVeil" }),
                 new ActorEffectDefinition("paralysis", "effect_paralysis", 99, new[] { "PRIRONOR.Weapons.ThunderStun" }),
                 new ActorEffectDefinition("bind", "effect_root", 98, new[] { "MT_Sword_BowBind_v2" }),
@@ -29,7 +28,7 @@ namespace PRIRONOR.Weapons.Presentation
                 new ActorEffectDefinition("guard", "effect_guard", 55, new[] { "PRIRONOR.Weapons.Stoneward", "MT_Sword_ClubStand_v2", "MT_ArmaGuardiaPuas", "MT_ArmaContracorte", "PRIRONOR.Sword.Posture.flow" }),
                 new ActorEffectDefinition("last_stand", "effect_guard", 55, new[] { "PRIRONOR.Sword.Posture.last_stand" }),
                 new ActorEffectDefinition("prepared", "effect_empower", 45, new[] { "PRIRONOR.Sword.Posture.true_strike", "PRIRONOR.Sword.Posture.bleeding_edge" }),
-                new ActorEffectDefinition("feint", "effect_evasion", 50, new[] { "PRIRONOR.Sword.Posture.feint" }));
+                new ActorEffectDefinition("feint", "effect_evasion", 50, new[] { "PRIRONOR.Sword.Posture.feint" }) });
         }
 
         internal static void Disable()

@@ -126,7 +126,7 @@ internal sealed class SwordHumanoidPresentation : IHumanoidCombatPresentation
         {
             // The wide gold arc is the weapon's own trail, restyled for the strike.
             WeaponTrailGlow.Apply(actor, new Color(1f, 0.68f, 0.1f),
-                1f, 0.9f, boostCritical: true);
+                1f, 0.9f, goldenLight: true);
             TechniqueAudio.Play(position);
             GameCamera.instance?.AddShake(actor.transform.position, 12f, 0.6f);
             return;
@@ -186,7 +186,7 @@ internal sealed class SwordHumanoidPresentation : IHumanoidCombatPresentation
         {
             SwordRingVisual.Storm(center + Vector3.up, visual.Color, range);
             AirWarp.Dome(center, range * 0.55f, 0.5f, 0.35f);
-            TechniqueAudio.Burst(center + Vector3.up, TechniqueAudio.Voice.Slash, 6, 0.55f);
+            TechniqueAudio.Burst(center + Vector3.up, TechniqueAudio.Air, 6, 0.55f);
             return;
         }
         if (actionId == "river_cut")

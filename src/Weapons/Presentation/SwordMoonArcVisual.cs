@@ -47,7 +47,7 @@ internal sealed class SwordMoonArcVisual : MonoBehaviour
         {
             // The lines are in world space, so the arc keeps its path even when the carrier moves
             // or turns.
-            LineRenderer line = SwordVisualResources.NewLine(transform, worldSpace: true, Crest);
+            LineRenderer line = SwordVisualResources.NewLine(transform, world: true, Crest);
             line.sharedMaterial = SwordVisualResources.Water;
             line.positionCount = Points;
             line.enabled = false;

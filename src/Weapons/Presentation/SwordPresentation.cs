@@ -1,16 +1,13 @@
-using PRIRONOR.Weapons.Authoring.Runtime;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using PRIRONOR.Weapons.Localization;
 using PRIRONOR.Weapons.Progression;
-using PRIRONOR.Weapons.Techniques.Powers;
 using Jotunn.Configs;
 using Jotunn.Entities;
 using Jotunn.Extensions;
 using Jotunn.Managers;
-using PRIRONOR.Foundation.Public.Inventory;
 using PRIRONOR.Foundation.Public.Presentation;
 using PRIRONOR.Weapons.Techniques.Rules;
 using UnityEngine;

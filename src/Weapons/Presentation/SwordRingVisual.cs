@@ -27,7 +27,7 @@ namespace PRIRONOR.Weapons.Presentation
         /// <paramref name="refined"/> hace los movimientos más limpios y la energía más
         /// estrecha dentro del mismo motivo.</summary>
         public static void Launch(Humanoid p, SwordVisualDefinition d, float radius,
-                                  bool withTouki, bool refined = false)
+                                  bool withTouki = false, bool refined = false)
         {
             if (!SwordPresentationConfig.SlashEffects)
                 return;
@@ -153,7 +153,7 @@ namespace PRIRONOR.Weapons.Presentation
         }
 
         /// <summary>Estocada: cuatro pulsos a lo largo del recorrido.</summary>
-        public static void Thrust(Vector3 origin, Vector3 direction, float range, Color c, bool echo)
+        public static void Thrust(Vector3 origin, Vector3 direction, float range, Color c, bool echo = false)
         {
             if (!SwordPresentationConfig.SlashEffects)
                 return;
@@ -456,7 +456,7 @@ namespace PRIRONOR.Weapons.Presentation
 
         /// <summary>Tajo suelto de los conjuros: una explosión a la salida y medialunas de
         /// fuego en su punto medio.</summary>
-        public static void SpellCut(Vector3 origin, Vector3 direction, float range, Color c, bool echo)
+        public static void SpellCut(Vector3 origin, Vector3 direction, float range, Color c, bool echo = false)
         {
             if (!SwordPresentationConfig.SlashEffects)
                 return;

@@ -111,7 +111,7 @@ namespace PRIRONOR.Weapons.Presentation
         /// Plays the synthesized crack or the release clip on the first idle voice. The crack is
         /// louder, at 0.75 volume against 0.45.
         /// </summary>
-        internal static void Play(Vector3 position, bool crack)
+        internal static void Play(Vector3 position, bool crack = false)
         {
             if (!SwordPresentationConfig.AbilitySounds || _voices == null)
             {

@@ -7,7 +7,7 @@ namespace PRIRONOR.Weapons.Presentation
     internal enum SwordVisualKind
     {
         None, Supersonic, Other, AirSlash, CrescentMoon, LongSwordLight,
-        RiverCut, CurrentDance
+        RiverCut, CurrentDance, WorldParting
     }
 
     /// <summary>

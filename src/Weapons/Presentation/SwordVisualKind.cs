@@ -1,5 +1,4 @@
 using BepInEx.Bootstrap;
-using PRIRONOR.Weapons.Config;
 using UnityEngine;
 
 namespace PRIRONOR.Weapons.Presentation

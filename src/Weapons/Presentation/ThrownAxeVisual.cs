@@ -1,3 +1,4 @@
+using Jotunn.Managers;
 using System.Collections.Generic;
 using PRIRONOR.Weapons.Runtime;
 using PRIRONOR.Visuals;

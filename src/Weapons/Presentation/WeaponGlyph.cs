@@ -1,4 +1,3 @@
-using PRIRONOR.Foundation.Public.Hud;
 using PRIRONOR.Weapons.Npc;
 using PRIRONOR.Weapons.Progression;
 

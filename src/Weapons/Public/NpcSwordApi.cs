@@ -50,7 +50,7 @@ namespace PRIRONOR.Weapons.Public
             if (!GUIManager.IsHeadless())
             {
                 WeaponTrailGlow.Apply(humanoid, new Color(.55f, .88f, 1f), .45f, .65f,
-                    definition.Style == Enums.SwordTechniqueStyle.Slash && definition.RequiredRank >= 5, 2.2f);
+                    definition.Style == PRIRONOR.Weapons.Progression.SwordStyle.Sword && definition.RequiredRank >= 5, 2.2f);
             }
             // Reuses one wave component per actor instead of adding another each cast.
             NpcSwordWave wave = actor.GetComponent<NpcSwordWave>() ?? actor.gameObject.AddComponent<NpcSwordWave>();

@@ -66,7 +66,7 @@ namespace PRIRONOR.Weapons.Spears
             {
                 // Returning false skips the game's throw even when release fails. The empty
                 // stamina flash is the only feedback.
-                if (!session.SpearTeleport.Release(__instance)) Hud.instance?.StaminaBarEmptyFlash();
+                if (!session.SpearTeleport.Release(__instance)) global::Hud.instance?.StaminaBarEmptyFlash();
                 return false;
             }
             SpearProjectionRuntime runtime = session?.SpearProjection;
@@ -79,7 +79,7 @@ namespace PRIRONOR.Weapons.Spears
                 __instance.m_attackType == Attack.AttackType.Projectile,
                 __instance.m_consumeItem, runtime?.PreparedId != null)) return true;
             // Intercepts is true only if a projection is prepared, so runtime is not null here.
-            if (!runtime.Release(__instance)) Hud.instance?.StaminaBarEmptyFlash();
+            if (!runtime.Release(__instance)) global::Hud.instance?.StaminaBarEmptyFlash();
             return false;
         }
     }
@@ -173,6 +173,15 @@ namespace PRIRONOR.Weapons.Spears
             source.rolloffMode = AudioRolloffMode.Linear;
             source.Play();
             return source;
+        }
+
+        /// <summary>
+        /// Fire (kind 2) launches with the fireball sound; the other kinds with the spear throw.
+        /// </summary>
+        internal static void Launch(Vector3 point, int kind)
+        {
+            if (!Audible) return;
+            SwordVanillaFx.SpawnFirst(point, null, kind == 2 ? LaunchNames[1] : LaunchNames[0], LaunchNames[0]);
         }
 
         /// <summary>

@@ -1,7 +1,6 @@
 using System;
 using BepInEx.Bootstrap;
 using PRIRONOR.Weapons.Progression;
-using PRIRONOR.Weapons.Stamina;
 using UnityEngine;
 using PRIRONOR.Weapons.Presentation;
 

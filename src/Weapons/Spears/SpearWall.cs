@@ -22,7 +22,7 @@ namespace PRIRONOR.Weapons.Spears
                 // Angles are -30, -15, 15 and 30, so no echo points straight ahead.
                 Vector3 direction = Quaternion.AngleAxis(SpearWallRules.Angle(index), across) * forward;
                 Vector3 end = execution.End(execution.Chest, direction, execution.Range);
-                WeaponArtVfxRpc.Send(WeaponArtVfxRpc.Shape.SpearWall, execution.Chest, direction, (end - execution.Chest).magnitude);
+                WeaponArtVfxRpc.Send(WeaponArtVfxRpc.Shape.WallThrust, execution.Chest, direction, (end - execution.Chest).magnitude);
                 List<Character> targets = SwordQuery.All;
                 Vector3 measured = end - execution.Chest;
                 for (int targetIndex = 0; targetIndex < targets.Count; targetIndex++)

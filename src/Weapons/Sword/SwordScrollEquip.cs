@@ -58,7 +58,7 @@ namespace PRIRONOR.Weapons.Sword
 
         private static bool Magical(ItemDrop.ItemData item)
         {
-            return item?.m_shared != null && (item.m_shared.m_skillType == Skills.SkillType.Elementalmagic || item.m_shared.m_skillType == Skills.SkillType.BloodMagic);
+            return item?.m_shared != null && (item.m_shared.m_skillType == Skills.SkillType.ElementalMagic || item.m_shared.m_skillType == Skills.SkillType.BloodMagic);
         }
 
         internal static void Tick(Player player)

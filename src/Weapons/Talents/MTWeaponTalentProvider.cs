@@ -176,6 +176,8 @@ namespace PRIRONOR.Weapons.Talents
     }
     internal static class WeaponTalents
     {
+        /// <summary>Index of the spear tree, as Index(Spears) gives it.</summary>
+        internal const int PodSpear = 4;
         private static Player _parryPlayer;
         private static WeaponTalentBurstState _burst;
 

@@ -153,8 +153,8 @@ namespace PRIRONOR.Weapons.UI
         }
 
         static bool CanShow(Player player)
-            => player != null && !player.IsDead() && !player.IsTeleporting() && Hud.instance != null && Hud.instance.IsVisible()
-            && !Hud.IsUserHidden()
+            => player != null && !player.IsDead() && !player.IsTeleporting() && global::Hud.instance != null && global::Hud.instance.IsVisible()
+            && !global::Hud.IsUserHidden()
             && !Menu.IsVisible() && !InventoryGui.IsVisible() && !Minimap.IsOpen() && !Console.IsVisible() && !TextInput.IsVisible()
             && (Chat.instance == null || !Chat.instance.HasFocus());
 

@@ -91,7 +91,7 @@ namespace PRIRONOR.Weapons.Utilities
             FuryShellVisual stone = FuryShellVisual.Attach(carrier);
             if (stone != null) UnityEngine.Object.Destroy(stone,seconds);
             SwordPassiveVisuals.Flash(carrier.GetCenterPoint(),new Color(1f,0.1f,0.1f));
-            if (SwordPresentationConfig.AbilitySounds) TechniqueAudio.Play(carrier.GetCenterPoint(),TechniqueAction.Authority);
+            if (SwordPresentationConfig.AbilitySounds) TechniqueAudio.Play(carrier.GetCenterPoint(),TechniqueAudio.Fire);
         }
 
         internal static void Evade(Character carrier)

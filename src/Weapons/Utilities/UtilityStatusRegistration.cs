@@ -31,8 +31,8 @@ namespace PRIRONOR.Weapons.Utilities
             Register<BreathEffect>("PRIRONOR.Sword.CombatBreath", "util_breath", 20f, null);
             Register<BerserkerEffect>("PRIRONOR.Sword.Berserker", "util_berserk", 30f, null);
             Register<LastBreathEffect>("PRIRONOR.Sword.LastBreath", "util_last_breath", 30f, null);
-            Register<AirSlash.RendingEffect>("PRIRONOR.Sword.Rending", "rending", 7f, null);
-            Register<AirSlash.WindStanceEffect>("PRIRONOR.Sword.WindStance", "wind_stance", 30f, null);
+            Register<Techniques.AirSlash.RendingEffect>("PRIRONOR.Sword.Rending", "rending", 7f, null);
+            Register<Techniques.AirSlash.WindStanceEffect>("PRIRONOR.Sword.WindStance", "wind_stance", 30f, null);
             // These names do not share a prefix with the ones above, so keep each exactly as
             // written, since any lookup by name has to match it.
             Register<ClubStandEffect>("MT_Sword_ClubStand_v2", "weapon_club_stand", 5f,

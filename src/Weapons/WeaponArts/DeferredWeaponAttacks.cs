@@ -5,7 +5,6 @@ using PRIRONOR.Foundation.Public.Actions;
 using PRIRONOR.Foundation.Public.Combat;
 using PRIRONOR.Weapons.Axes;
 using PRIRONOR.Weapons.Clubs;
-using PRIRONOR.Weapons.Clubs.Gravity;
 using PRIRONOR.Weapons.Clubs.Thunder;
 using PRIRONOR.Weapons.Knives;
 using PRIRONOR.Weapons.Kernel;
@@ -386,7 +385,7 @@ internal sealed class DeferredWeaponAttacks
         if (player == null || target == null || target.IsDead() || !BaseAI.IsEnemy(player, target)) yield break;
         var hit = new HitData { m_damage = damage, m_point = target.GetCenterPoint(), m_dir = dir, m_skill = Skills.SkillType.Polearms, m_staggerMultiplier = 1.5f };
         hit.SetAttacker(player);
-        BasicAttackClassification.MarkDerived(hit);
+        BasicAttackClassification.MarkDerived(hit, BasicAttackClassification.AttackId(original));
         target.Damage(hit);
         SwordPassiveVisuals.Current(target.GetCenterPoint(), dir, new Color(.25f, .6f, 1f));
         AtgeirContactRpc.Echo(player, target.GetCenterPoint(), dir);

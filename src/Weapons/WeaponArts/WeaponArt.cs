@@ -348,8 +348,8 @@ internal sealed class WeaponArtExecution : IDisposable
     // A hit with its own damage scale, optionally unblockable, with a chosen
     // status and added poison.
     internal void HitWith(Character c, Vector3 point, Vector3 direction,
-        float damageScale, bool unblockable = false, int statusHash = 0,
-        float statusLevel = 0f, float poison = 0f)
+        float damageScale = 1f, bool unblockable = false, int status = 0,
+        float level = 0f, float poison = 0f)
     {
         if (!ValidNow || !Hostile(Player, c))
             return;
@@ -363,8 +363,8 @@ internal sealed class WeaponArtExecution : IDisposable
             m_damage = dmg, m_point = point, m_dir = direction, m_skill = Def.Skill,
             m_pushForce = Def.Push, m_staggerMultiplier = Def.Stagger,
             m_blockable = !unblockable,
-            m_statusEffectHash = statusHash != 0 ? statusHash : WeaponArtRuntime.HitMarker,
-            m_skillLevel = statusLevel,
+            m_statusEffectHash = status != 0 ? status : WeaponArtRuntime.HitMarker,
+            m_skillLevel = level,
         };
         hit.SetAttacker(Player);
         WeaponTalents.Hit(Player, c, hit, Def.Form is EchoForm || Def.Form is KnifeReflectionForm);

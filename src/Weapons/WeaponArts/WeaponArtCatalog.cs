@@ -1,11 +1,9 @@
 using PRIRONOR.Weapons.Knives;
 using PRIRONOR.Weapons.Clubs;
-using PRIRONOR.Weapons.Clubs.Gravity;
 using PRIRONOR.Weapons.Polearms;
 using PRIRONOR.Weapons.Progression;
 using PRIRONOR.Weapons.Presentation;
 using PRIRONOR.Weapons.Techniques;
-using PRIRONOR.Weapons.Techniques.Definitions.Polearms;
 using PRIRONOR.Weapons.Spears;
 
 namespace PRIRONOR.Weapons.WeaponArts;
@@ -27,7 +25,7 @@ internal static class EchoArtCatalog
     [
         new("spear_wall", "spear_wall", Skills.SkillType.Spears, WeaponMasteryKind.Spears, 5, 12f, 0f, 1.4f, 6f, .45f, 12f, 1.5f, new(.55f,.85f,1f), new SpearWallFanForm()),
         new("spear_echo", "spear_echo", Skills.SkillType.Spears, WeaponMasteryKind.Spears, 3, 30f, 14f, .42f, 6f, .65f, 3f, .6f, new(.2f,.65f,1f), new SpearResonanceForm(), 5, strikeCharge: WeaponArtStrikeCharge.SplitAcrossPulses),
-        new("axe_echo", "axe_echo", Skills.SkillType.Axes, WeaponMasteryKind.Axes, 3, 32f, 16f, .65f, 3.5f, 100f, 4f, .9f, new(1f,.16f,.12f), new AxeEchoForm(), 3, strikeCharge: WeaponArtStrikeCharge.SplitAcrossPulses),
+        new("axe_echo", "axe_echo", Skills.SkillType.Axes, WeaponMasteryKind.Axes, 3, 32f, 16f, .65f, 3.5f, 100f, 4f, .9f, new(1f,.16f,.12f), new Axes.AxeEchoForm(), 3, strikeCharge: WeaponArtStrikeCharge.SplitAcrossPulses),
         new("knife_echo", "knife_echo", Skills.SkillType.Knives, WeaponMasteryKind.Knives, 3, 24f, 12f, .32f, 2.8f, 75f, 1f, .4f, new(.8f,.3f,1f), new KnifeReflectionForm(), 6, false, false, 0f, -1, WeaponArtEquipment.MatchingSkill, WeaponArtRecovery.ModifiedCooldown, 6, strikeCharge: WeaponArtStrikeCharge.SplitAcrossPulses)
     ];
     internal static float StrikeCost(WeaponArtDefinition definition) => definition.StrikeCost();

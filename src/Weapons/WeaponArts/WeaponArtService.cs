@@ -1,5 +1,4 @@
 using HarmonyLib;
-using PRIRONOR.Weapons.Modifiers;
 using PRIRONOR.Weapons.Presentation;
 using PRIRONOR.Weapons.Progression;
 using UnityEngine;

@@ -115,7 +115,7 @@ namespace PRIRONOR.Weapons.WeaponArts
             // The thrust keeps its full 3D direction, so it returns before the flattening below.
             if (shape == Shape.WallThrust)
             {
-                Presentation.AttackBladePool.Project(o, o + dir.normalized * size, new Color(0.55f, 0.85f, 1f), sharp: true, tipDepth: 0f);
+                Presentation.AttackBladePool.Project(o, o + dir.normalized * size, new Color(0.55f, 0.85f, 1f), true, 0f);
                 Techniques.Runtime.TechniqueAudio.Play(o, 0);
                 return;
             }
@@ -132,7 +132,7 @@ namespace PRIRONOR.Weapons.WeaponArts
                 case Shape.ClubPressure:
                     AirWarp.Burst(o, dir, size, 0.4f, 80f, 0.9f, new Color(0.55f, 0.34f, 0.16f), false); Weapons.Clubs.ClubEarthWaveFx.PlaySeismicFrenzyPulse(o, dir, size); break;
                 case Shape.BladeFan: Presentation.WeaponArtLooks.KnifeFan(o, dir, size); break;
-                case Shape.GuardImpact: Presentation.WeaponArtLooks.DaggerContact(o, dir, Presentation.WeaponArtLooks.Lilac, 1f, executionImpact: false); break;
+                case Shape.GuardImpact: Presentation.WeaponArtLooks.DaggerContact(o, dir, Presentation.WeaponArtLooks.Lilac, 1f, false); break;
                 case Shape.Guard: Presentation.WeaponArtLooks.KnifeParry(o, dir); break;
                 case Shape.ShadowStep:
                 {

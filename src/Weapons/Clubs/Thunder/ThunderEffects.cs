@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using HarmonyLib;
-using PRIRONOR.Foundation.Public.Status;
 using UnityEngine;
 using PRIRONOR.Weapons.Kernel;
 using PRIRONOR.Weapons.Presentation;

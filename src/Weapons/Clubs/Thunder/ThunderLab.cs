@@ -1,6 +1,5 @@
 using Jotunn.Managers;
 using PRIRONOR.Weapons.Progression;
-using PRIRONOR.Weapons.Stamina;
 using UnityEngine;
 
 namespace PRIRONOR.Weapons.Clubs.Thunder
@@ -23,6 +22,7 @@ namespace PRIRONOR.Weapons.Clubs.Thunder
     internal enum ThunderLook
     {
         Stop,
+        None = Stop,
         Arc,
         Bolt,
         Stake,

@@ -125,7 +125,7 @@ namespace PRIRONOR.Weapons.Techniques.Adapters
         private bool _released;
         private bool _didMove;
 
-        internal ValheimAssaultMotion(Player player, Vector3 direction, float distance, Action completed)
+        internal ValheimAssaultMotion(Player player, Vector3 direction, float distance, Action completed = null)
         {
             if (player == null) throw new ArgumentNullException("player");
             if (float.IsNaN(distance) || float.IsInfinity(distance) || distance < 0f)

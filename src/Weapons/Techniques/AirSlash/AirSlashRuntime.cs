@@ -6,7 +6,6 @@ using PRIRONOR.Weapons.Techniques.Rules;
 using PRIRONOR.Weapons.Techniques.Runtime;
 using PRIRONOR.Weapons.Talents;
 using UnityEngine;
-using Skills = global::Skills;
 
 namespace PRIRONOR.Weapons.Techniques.AirSlash
 {
@@ -129,7 +128,7 @@ namespace PRIRONOR.Weapons.Techniques.AirSlash
             float cost = WeaponTalents.Cost(player, AirSlashRules.Stamina * Techniques.Rules.TechniqueParityRules.ChargeCostFactor(MaxCharges));
             if (!player.HaveStamina(cost))
             {
-                Hud.instance?.StaminaBarEmptyFlash();
+                global::Hud.instance?.StaminaBarEmptyFlash();
                 return false;
             }
 

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using PRIRONOR.Foundation.Public.Combat;
 using PRIRONOR.Weapons.Bleeding;
 using UnityEngine;
-using Skills = global::Skills;
 
 namespace PRIRONOR.Weapons.Techniques.AirSlash
 {
@@ -12,7 +11,10 @@ namespace PRIRONOR.Weapons.Techniques.AirSlash
     /// </summary>
     internal sealed class RendingEffect : StatusEffect
     {
+        private static readonly System.Action<Character, HitData, bool, bool, HitData.DamageModifier> ApplyDamage = HarmonyLib.AccessTools.MethodDelegate<System.Action<Character, HitData, bool, bool, HitData.DamageModifier>>(HarmonyLib.AccessTools.Method(typeof(Character), "ApplyDamage"));
         internal const string EffectName = "PRIRONOR.Sword.Rending";
+        internal const float MinimumSkillLevel = 3f;
+        internal const float StackFactorPerDamage = 0.08f;
         internal static readonly int Hash = EffectName.GetStableHashCode();
         private float _damage = 3f;
 
@@ -225,7 +227,7 @@ namespace PRIRONOR.Weapons.Techniques.AirSlash
             tick.m_point = m_character.GetCenterPoint();
             CombatNumberContext.TagHit(tick, kind);
             float before = m_character.GetHealth();
-            m_character.ApplyDamage(tick, false, false, HitData.DamageModifier.Normal);
+            ApplyDamage(m_character, tick, false, false, HitData.DamageModifier.Normal);
             // Text is shown only when health actually dropped.
             if (m_character.GetHealth() >= before)
             {

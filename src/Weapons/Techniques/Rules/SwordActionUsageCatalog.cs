@@ -25,7 +25,7 @@ namespace PRIRONOR.Weapons.Techniques.Rules {
 
         private static ActionUsage Prepared(float cost,double cooldown,float duration=0f) {
             return new ActionUsage(ActionCastKind.PreparedAttack,"stamina",cost,
-                (float)cooldown,durationSeconds:duration,attacks:1);
+                (float)cooldown,0f,duration,0f,1);
         }
 
         private static ActionUsage Instant(float cost,double cooldown,float duration=0f) {
@@ -84,7 +84,7 @@ namespace PRIRONOR.Weapons.Techniques.Rules {
             // constructor.
             Entries.Add("util_king_assault",Prepared(20f,12.0,0.25f));
             Entries.Add("util_breath",new ActionUsage(ActionCastKind.Instant,"mana",
-                20f,30f,durationSeconds:20f,attacks:0));
+                20f,30f,0f,20f,0f,0));
             Entries.Add("util_guard_break",Utility(new GuardBreak(),8f));
             Entries.Add("util_berserk",Utility(new Berserker(),30f));
             Entries.Add("util_smoke",Utility(new SmokeBomb(),20f));
@@ -160,19 +160,19 @@ namespace PRIRONOR.Weapons.Techniques.Rules {
                     current.PreparedWeaponAttacks.Window(id);
                 WeaponArtDefinition definition=MasteryArtCatalog.Find("club_bell");
                 return new ActionUsage(ActionCastKind.PreparedAttack,"stamina",
-                    stand ? 18f : definition.Stamina,stand ? 24f : definition.Cooldown,
-                    durationSeconds:stand ? 5f : 0f,
-                    preparationSeconds:strikeWindow,attacks:allowedStrikes);
+                    stand ? 18f : definition.Stamina,stand ? 24f : definition.Cooldown,0f,
+                    stand ? 5f : 0f,
+                    strikeWindow,allowedStrikes);
             }
             if(ClubThunderRules.Prepared(id)) {
                 WeaponArtDefinition definition=MasteryArtCatalog.Find(id);
                 int rank=current==null ? 0 :
                     current.WeaponMastery.Rank(WeaponMasteryKind.Clubs);
                 return new ActionUsage(ActionCastKind.PreparedAttack,"stamina",
-                    definition.Stamina,definition.Cooldown,durationSeconds:definition.Duration,
-                    preparationSeconds:current==null ? ChargedArtRules.PhysicalWindow(rank) :
+                    definition.Stamina,definition.Cooldown,0f,definition.Duration,
+                    current==null ? ChargedArtRules.PhysicalWindow(rank) :
                         current.PreparedWeaponAttacks.Window(id),
-                    attacks:current==null ? ChargedArtRules.PhysicalCharges(rank) :
+                    current==null ? ChargedArtRules.PhysicalCharges(rank) :
                         current.PreparedWeaponAttacks.Maximum(id));
             }
             // Physical charged arts display a zero cooldown and zero duration. When an echo
@@ -194,9 +194,9 @@ namespace PRIRONOR.Weapons.Techniques.Rules {
             }
             if(id=="axe_cleave") {
                 AxeCleaveRuntime axe=current==null ? null : current.AxeCleave;
-                return new ActionUsage(ActionCastKind.PreparedAttack,"stamina",20f,8f,
-                    preparationSeconds:0f,
-                    attacks:axe!=null ? axe.Maximum : AxeCleaveRules.HitCount(0));
+                return new ActionUsage(ActionCastKind.PreparedAttack,"stamina",20f,8f,0f,0f,
+                    0f,
+                    axe!=null ? axe.Maximum : AxeCleaveRules.HitCount(0));
             }
             // Each echo beyond the first adds 0.16 seconds. When there are no echoes, (0-1)*0.16
             // yields a negative duration.
@@ -221,9 +221,9 @@ namespace PRIRONOR.Weapons.Techniques.Rules {
             if(id=="util_smoke") {
                 SmokeBomb smoke=new SmokeBomb();
                 return new ActionUsage(ActionCastKind.Instant,"stamina",
-                    smoke.Stamina,(float)smoke.Cooldown,durationSeconds:20f,
-                    attacks:0,
-                    blocks:SmokeBomb.Charges(current==null ? 2 : current.Progress.Rank));
+                    smoke.Stamina,(float)smoke.Cooldown,0f,20f,0f,
+                    0,
+                    SmokeBomb.Charges(current==null ? 2 : current.Progress.Rank));
             }
             FistDefinition fist;
             if(FistRules.TryGet(id,out fist)) {
@@ -255,14 +255,14 @@ namespace PRIRONOR.Weapons.Techniques.Rules {
                 int maximum=flowSession!=null && flowSession.Flow!=null?flowSession.Flow.MaxChargesFor(id):FlowGuard.MaxCharges(0);
                 return new ActionUsage(ActionCastKind.Posture,"stamina",technique.StaminaCost,technique.CooldownSeconds,0,0,0,0,maximum);
             }
-            if(id=="true_strike") return new ActionUsage(ActionCastKind.Posture,"stamina",technique.StaminaCost,technique.CooldownSeconds,durationSeconds:technique.DurationSeconds,attacks:MartialPostureRules.TrueStrikeCharges(current==null?2:current.Progress.Rank));
+            if(id=="true_strike") return new ActionUsage(ActionCastKind.Posture,"stamina",technique.StaminaCost,technique.CooldownSeconds,0f,technique.DurationSeconds,0f,MartialPostureRules.TrueStrikeCharges(current==null?2:current.Progress.Rank));
             if(technique.IsPosture) return new ActionUsage(ActionCastKind.Posture,"stamina",technique.StaminaCost,technique.CooldownSeconds,durationSeconds:technique.DurationSeconds);
             SwordTechniqueManager techniques=current==null?null:current.Techniques;
             // With no technique manager, the defaults are frozen tide 1, North's Wrath 5, and
             // everything else 3.
             int maxCharges=techniques!=null?techniques.MaxCharges(id):(id=="frozen_tide"?1:id=="north_wrath"?5:3);
             // A single-charge art, and air slash always, get no preparation window.
-            return new ActionUsage(ActionCastKind.PreparedAttack,"stamina",technique.StaminaCost,technique.CooldownSeconds,durationSeconds:technique.DurationSeconds,preparationSeconds:maxCharges>1&&id!="air_slash"?(techniques!=null?techniques.EquipWindow(id):SwordTechniqueManager.EquipSeconds(id)):0f,attacks:maxCharges);
+            return new ActionUsage(ActionCastKind.PreparedAttack,"stamina",technique.StaminaCost,technique.CooldownSeconds,0f,technique.DurationSeconds,maxCharges>1&&id!="air_slash"?(techniques!=null?techniques.EquipWindow(id):SwordTechniqueManager.EquipSeconds(id)):0f,maxCharges);
         }
 
         internal static int EchoesPerAttack(string id,

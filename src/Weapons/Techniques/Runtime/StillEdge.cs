@@ -486,7 +486,8 @@ namespace PRIRONOR.Weapons.Techniques.Runtime
                 {
                     Vector3 step = _path[i] - _path[i - 1];
                     float distance = step.magnitude;
-                    bool blocked = distance > 0.0001f && Physics.Raycast(_path[i - 1], step / distance, out RaycastHit wall, distance, Walls, QueryTriggerInteraction.Ignore);
+                    RaycastHit wall = default;
+                    bool blocked = distance > 0.0001f && Physics.Raycast(_path[i - 1], step / distance, out wall, distance, Walls, QueryTriggerInteraction.Ignore);
                     // The path is clipped at the first wall hit and truncated after this point, so
                     // the ribbon and the damage both stop at the wall.
                     if (blocked) _path[i] = wall.point;

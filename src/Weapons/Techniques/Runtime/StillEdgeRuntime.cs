@@ -579,7 +579,7 @@ namespace PRIRONOR.Weapons.Techniques.Runtime
                 return;
             }
             var camera = Utils.GetMainCamera();
-            if (camera == null || (Hud.instance != null && !Hud.instance.IsVisible()))
+            if (camera == null || (global::Hud.instance != null && !global::Hud.instance.IsVisible()))
             {
                 _geometry.Hide(); return;
             }

@@ -22,7 +22,7 @@ namespace PRIRONOR.Weapons.Techniques.Runtime
         };
         private static readonly GameObject[] Prefabs = new GameObject[6];
         private static readonly List<GameObject> Swings = new List<GameObject>();
-        internal static void Play(Vector3 position, int profile)
+        internal static void Play(Vector3 position, int profile = Air)
         {
             // Unknown profiles are ignored silently rather than throwing.
             if (!SwordPresentationConfig.AbilitySounds || !Ready() ||
