@@ -10,8 +10,8 @@ namespace PRIRONOR.Weapons.Bleeding
     /// </summary>
     internal static class BloodDamageReceipt
     {
-        internal const string KnifeWindow = "MT.Weapons.Blood.KnifeUntil";
-        internal const string CounterPrefix = "MT.Weapons.Blood.Charges.";
+        internal const string KnifeWindow = "PRIRONOR.Weapons.Blood.KnifeUntil";
+        internal const string CounterPrefix = "PRIRONOR.Weapons.Blood.Charges.";
 
         private static bool RelentlessActive(Character attacker)
         {
@@ -67,7 +67,7 @@ namespace PRIRONOR.Weapons.Bleeding
             // A hit qualifies by axe talent, by carrying the rending hash itself, by an axe hit
             // carrying the breach hash, or by the attacker's open window.
             var marked = axeSource || hit.m_statusEffectHash == Techniques.AirSlash.RendingEffect.Hash ||
-                         hit.m_skill == Skills.SkillType.Axes && hit.m_statusEffectHash == "MT.Weapons.Breached".GetStableHashCode();
+                         hit.m_skill == Skills.SkillType.Axes && hit.m_statusEffectHash == "PRIRONOR.Weapons.Breached".GetStableHashCode();
             if (!marked && ZNet.instance != null)
             {
                 var view = attacker.GetComponent<ZNetView>();

@@ -31,7 +31,7 @@ internal sealed class ClubGravityPrisonField : MonoBehaviour
         // The prison recenters on the caster each pulse rather than staying where it was cast.
         _center = _caster.transform.position;
         _nextPulse += 1f;
-        var status = "MT.Weapons.HuntingPin".GetStableHashCode();
+        var status = "PRIRONOR.Weapons.HuntingPin".GetStableHashCode();
         var targets = SwordQuery.All;
         for (var i = 0; i < targets.Count; i++)
         {

@@ -58,9 +58,9 @@ namespace PRIRONOR.Weapons.Kernel
             var style = player.m_customData;
 
             // ── Grant mastery: set XP for all three styles ───────────────────
-            style["MT.Sword.XP.Sword"] = neededXp.ToString();
-            style["MT.Sword.XP.Water"] = neededXp.ToString();
-            style["MT.Sword.XP.North"] = neededXp.ToString();
+            style["PRIRONOR.Sword.XP.Sword"] = neededXp.ToString();
+            style["PRIRONOR.Sword.XP.Water"] = neededXp.ToString();
+            style["PRIRONOR.Sword.XP.North"] = neededXp.ToString();
             // The granted rank is stored separately from XP, so both must be written or the passed
             // trials and the XP-derived rank disagree.
             foreach (var eachStyle in new[]

@@ -302,7 +302,7 @@ internal sealed class KnifeVeilActor : MonoBehaviour
 
 internal sealed class KnifeVeilEffect : StatusEffect
 {
-    internal const string EffectName = "MT.Weapons.KnifeVeil";
+    internal const string EffectName = "PRIRONOR.Weapons.KnifeVeil";
     internal static readonly int Hash = EffectName.GetStableHashCode();
     private KnifeVeilActor? _actor;
     private ZDOID _origin;

@@ -41,7 +41,7 @@ internal sealed class SplitterForm : WeaponArtForm {
     // range along the facing.
     MasteryArtVfxRpc.Send(e.Def.Id, MasteryLook.Beam, e.Chest + Vector3.up * 1.2f, e.Chest + e.Forward * e.Range);
     // The true flag makes this cone unblockable, and every target hit gets the Breached status.
-    MasteryArtHits.Cone(e, e.Chest, e.Forward, e.Range, e.Def.Width, 1f, true, MasteryArtHits.Status("MT.Weapons.Breached"));
+    MasteryArtHits.Cone(e, e.Chest, e.Forward, e.Range, e.Def.Width, 1f, true, MasteryArtHits.Status("PRIRONOR.Weapons.Breached"));
     // Guard break lasts as long as the art's effect, counted from now on the double timeline.
     e.Session.GuardBreakUntil = Time.timeAsDouble + e.EffectDuration;
     yield break;
@@ -169,7 +169,7 @@ internal sealed class DustForm : WeaponArtForm {
   internal override IEnumerator Execute(WeaponArtExecution e) {
     MasteryArtVfxRpc.Send(e.Def.Id, MasteryLook.Fan, e.Chest, e.Chest + e.Forward, e.Range);
     MasteryArtHits.Cone(e, e.Chest, e.Forward, e.Range, e.Def.Width, 1f, false,
-      MasteryArtHits.Status("MT.Weapons.Interdicted"));
+      MasteryArtHits.Status("PRIRONOR.Weapons.Interdicted"));
     yield break;
   }
 }
@@ -249,7 +249,7 @@ internal sealed class UndertowForm : WeaponArtForm {
   internal override IEnumerator Execute(WeaponArtExecution e) {
     MasteryArtVfxRpc.Send(e.Def.Id, MasteryLook.Fan, e.Chest, e.Chest + e.Forward, e.Range);
     MasteryArtHits.Cone(e, e.Chest, e.Forward, e.Range, e.Def.Width, 1f, false,
-      MasteryArtHits.Status("MT.Weapons.Tripped"));
+      MasteryArtHits.Status("PRIRONOR.Weapons.Tripped"));
     yield break;
   }
 }
@@ -268,7 +268,7 @@ internal sealed class EyeOfStormForm : WeaponArtForm {
       if (i % 2 == 0) {
         MasteryArtVfxRpc.Send(e.Def.Id, MasteryLook.Ring, anchor, anchor + e.Forward, e.Range);
       }
-      MasteryArtHits.Radius(e, anchor, e.Range, 1f, MasteryArtHits.Status("MT.Weapons.HuntingPin"));
+      MasteryArtHits.Radius(e, anchor, e.Range, 1f, MasteryArtHits.Status("PRIRONOR.Weapons.HuntingPin"));
       yield return Delay;
     }
   }

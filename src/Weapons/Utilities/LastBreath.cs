@@ -23,7 +23,7 @@ namespace PRIRONOR.Weapons.Utilities
     internal sealed class LastBreathEffect : StatusEffect
     {
         internal const float DurationSeconds = 30f;
-        internal const string EffectName = "MT.Sword.LastBreath";
+        internal const string EffectName = "PRIRONOR.Sword.LastBreath";
         internal static readonly int Hash = EffectName.GetStableHashCode();
         private bool _rescued;
         private bool _healPending;

@@ -86,14 +86,14 @@ namespace PRIRONOR.Weapons.Utilities
         private MartialAuraVisual _visual;
         internal int Charges;
         internal int MaxCharges;
-        internal static int HashFor(string id) => ("MT.Sword.Posture." + id).GetStableHashCode();
+        internal static int HashFor(string id) => ("PRIRONOR.Sword.Posture." + id).GetStableHashCode();
         internal static bool Available(string id) => ObjectDB.instance == null || ObjectDB.instance.GetStatusEffect(HashFor(id)) != null;
         internal static void RegisterAll()
         {
             foreach (var rule in MartialPostureRules.All)
             {
                 var effect = ScriptableObject.CreateInstance<MartialPostureEffect>();
-                effect.name = "MT.Sword.Posture." + rule.Id;
+                effect.name = "PRIRONOR.Sword.Posture." + rule.Id;
                 effect.RuleId = rule.Id; effect.Rule = rule;
                 // Feint reuses the smoke-bomb utility's text keys and icon.
                 string key = rule.Id == "feint" ? "util_smoke" : ("espada_tech_" + rule.Id);

@@ -441,6 +441,7 @@ public static partial class VanillaPrefabs
         new ItemRow("AtgeirHimminAfl", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1, Skills.SkillType.Polearms, 125f),
         new ItemRow("SpearFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, Skills.SkillType.Spears, 20f),
         new ItemRow("MaceIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, Skills.SkillType.Clubs, 45f),
+        new ItemRow("FistFenrirClaw", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, Skills.SkillType.Unarmed, 60f),
     };
 
     /// <summary>The prefabs and parts of the Weapons jobs: the weapons that its arts and legendary copies need (a spear

@@ -16,7 +16,7 @@ namespace PRIRONOR.Weapons.Techniques.Adapters
         /// These are status effects from another module, matched by stable name hash. Paralysis or
         /// fear blocks the assault.
         /// </summary>
-        private static readonly int ParalysisHash = "PRIRONOR.Status.Paralysis".GetStableHashCode();
+        private static readonly int ParalysisHash = "MT_Magic_WorldParalysis".GetStableHashCode();
         private static readonly int FearHash = "PRIRONOR.Status.Fear".GetStableHashCode();
         private readonly Player _player;
         private readonly int _rank;

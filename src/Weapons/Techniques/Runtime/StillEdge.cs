@@ -320,7 +320,7 @@ namespace PRIRONOR.Weapons.Techniques.Runtime
         }
     }
 
-    internal sealed class SupersonicStanceEffect : StatusEffect { internal const string EffectName = "MT.Sword.SupersonicStance"; internal static readonly int Hash = EffectName.GetStableHashCode(); }
+    internal sealed class SupersonicStanceEffect : StatusEffect { internal const string EffectName = "PRIRONOR.Sword.SupersonicStance"; internal static readonly int Hash = EffectName.GetStableHashCode(); }
 
     [HarmonyLib.HarmonyPatch(typeof(Humanoid), nameof(Humanoid.StartAttack))]
     internal static class SupersonicSecondaryPatch
