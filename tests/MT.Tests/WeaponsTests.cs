@@ -27,6 +27,7 @@ namespace MT.Tests
             Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData);
             ItemDrop.ItemData item = Me.GetInventory().GetAllItems().Last();
             Me.EquipItem(item);
+            Me.AddStamina(100f);
             _host.Run("wait 0.3");
             return item;
         }
@@ -99,6 +100,63 @@ namespace MT.Tests
             Assert.True(Me.GetSEMan().HaveStatusEffect("PRIRONOR.Sword.CombatBreath".GetStableHashCode()));
             Assert.True(Slot("5").CooldownRemaining > 0f);
             Drop(sword);
+        }
+    
+        private static int Data(string key) => Me.m_customData.TryGetValue(key, out string text) ? int.Parse(text) : 0;
+
+        [Fact]
+        public void ConsoleCommandsSetTheSwordAndWeaponRanks()
+        {
+            string log = _host.Run("mt_sword_rank 3", "mt_weapon_rank spear 4", "mt_sword_test 9", "mt_weapon_rank lance 2");
+            Assert.True(Data("PRIRONOR.Sword.XP.Sword") > 0);
+            Assert.Equal(Data("PRIRONOR.Sword.XP.Sword"), Data("PRIRONOR.Sword.XP.North"));
+            Assert.True(Data("PRIRONOR.Sword.WeaponMastery.v2.Spears.XP") > 0);
+            Assert.Contains("All sword styles set to Rank 3", log);
+            Assert.Contains("spear mastery set to rank 4", log);
+            Assert.Contains("Usage: mt_sword_rank <0-7>", log);
+            Assert.Contains("Unknown weapon.", log);
+        }
+
+        [Fact]
+        public void SwingsTrainTheSwordAndTheBestRankRaisesMaxStamina()
+        {
+            _host.Run("mt_sword_rank 0");
+            ItemDrop.ItemData sword = Hold("SwordIron");
+            _host.Run("key Mouse0", "wait 1", "key Mouse0", "wait 1");
+            Assert.True(Data("PRIRONOR.Sword.XP.Sword") > 0);
+            _host.Run("mt_weapon_rank all 7");
+            Me.GetTotalFoodValue(out _, out float stamina, out _);
+            Assert.Equal(50f + 7 * 25f, stamina);
+            Drop(sword);
+        }
+
+        [Fact]
+        public void APreparedArtIsPutAwayWhenTheWeaponChanges()
+        {
+            _host.Run("mt_weapon_rank all 7");
+            ItemDrop.ItemData club = Hold("Club");
+            _host.Run("key 7", "wait 0.2");
+            Assert.True(Slot("7").IsEquipped);
+            ItemDrop.ItemData sword = Hold("SwordIron");
+            Drop(sword);
+            Me.EquipItem(club);
+            _host.Run("wait 0.3");
+            Assert.Equal("club_quake", Slot("7").ActionId);
+            Assert.False(Slot("7").IsEquipped);
+            Drop(club);
+        }
+
+        [Fact]
+        public void AnArtIsRefusedWithItsNoticeWhenStaminaIsShort()
+        {
+            _host.Run("mt_weapon_rank all 7", "wait 3.1");
+            ItemDrop.ItemData club = Hold("Club");
+            Me.UseStamina(1000f);
+            string log = _host.Run("key 7", "wait 0.2", "key Mouse0", "wait 1");
+            Assert.False(Slot("7").IsAvailable);
+            Assert.False(Slot("7").IsEquipped);
+            Assert.Contains("[Message TopLeft] tech unavailable", log);
+            Drop(club);
         }
     }
 }
