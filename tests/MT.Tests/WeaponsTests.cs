@@ -158,5 +158,75 @@ namespace MT.Tests
             Assert.Contains("[Message TopLeft] tech unavailable", log);
             Drop(club);
         }
+    
+        [Fact]
+        public void AltAndTheWheelTakeTheNextSwordInTheInventory()
+        {
+            ItemDrop.ItemData first = Hold("SwordIron");
+            ItemDrop.ItemData second = Hold("SwordBronze");
+            Me.EquipItem(first);
+            _host.Run("hold LeftAlt");
+            UnityEngine.Input.mouseScrollDelta = new UnityEngine.Vector2(0f, -1f);
+            _host.Run("wait 0.05");
+            UnityEngine.Input.mouseScrollDelta = UnityEngine.Vector2.zero;
+            _host.Run("release LeftAlt");
+            Assert.Same(second, Me.GetCurrentWeapon());
+            Drop(first);
+            Drop(second);
+        }
+
+        [Fact]
+        public void TheLegendaryWeaponsAreRegisteredAndABossDropsOne()
+        {
+            Assert.NotNull(ObjectDB.instance.GetItemPrefab("MT_EspadaGarra"));
+            Assert.NotNull(ObjectDB.instance.GetItemPrefab("MT_TridenteNegro"));
+            var chance = (BepInEx.Configuration.ConfigEntry<float>)BepInEx.Bootstrap.Chainloader.PluginInfos["elriren.mt.weapons"].Instance
+                .Config[new BepInEx.Configuration.ConfigDefinition("Legendary weapons", "BossWeaponChance")];
+            float was = chance.Value;
+            chance.Value = 1f;
+            try
+            {
+                Character boss = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Eikthyr"), Me.transform.position + UnityEngine.Vector3.back * 5f, UnityEngine.Quaternion.identity).GetComponent<Character>();
+                _host.Run("wait 0.05");
+                var hit = new HitData { m_point = boss.transform.position };
+                hit.m_damage.m_blunt = 100000f;
+                boss.Damage(hit);
+                _host.Run("wait 0.1");
+                ItemDrop drop = UnityEngine.Object.FindObjectsOfType<ItemDrop>().FirstOrDefault(d => d.name.StartsWith("MT_EspadaFalcata"));
+                Assert.NotNull(drop);
+                ZNetScene.instance.Destroy(drop.gameObject);
+            }
+            finally { chance.Value = was; }
+        }
+
+        [Fact]
+        public void TheKnifeVeilHidesThePlayerFromMonsters()
+        {
+            _host.Run("mt_weapon_rank all 7");
+            Assert.True(MTFoundationPlugin.TryGetActions(out IActionRegistry actions));
+            actions.Packs.SetSlotAssignment("weapon.knives", 0, 0, "knife_veil");
+            ItemDrop.ItemData knife = Hold("KnifeFlint");
+            _host.Run("key 1", "wait 0.2");
+            Assert.True(Me.GetSEMan().HaveStatusEffect("PRIRONOR.Weapons.KnifeVeil".GetStableHashCode()));
+            Character skeleton = Skeleton();
+            _host.Run("wait 2.5");
+            Assert.Null(((MonsterAI)skeleton.GetBaseAI()).GetTargetCreature());
+            UnityEngine.Object.Destroy(skeleton.gameObject);
+            actions.Packs.ClearSlot("weapon.knives", 0, 0);
+            Drop(knife);
+        }
+
+        [Fact]
+        public void TheNpcSwordApiSendsAWaveThatHitsItsTarget()
+        {
+            Character draugr = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Draugr"), Me.transform.position + Me.transform.forward * 4f, UnityEngine.Quaternion.identity).GetComponent<Character>();
+            _host.Run("wait 0.05");
+            ((Humanoid)draugr).EquipItem(ObjectDB.instance.GetItemPrefab("SwordIron").GetComponent<ItemDrop>().m_itemData.Clone());
+            float health = Me.GetHealth();
+            Assert.True(PRIRONOR.Weapons.Public.NpcSwordApi.Slash(draugr, Me, 1f));
+            _host.Run("wait 1");
+            Assert.True(Me.GetHealth() < health, "health " + health + " -> " + Me.GetHealth());
+            UnityEngine.Object.Destroy(draugr.gameObject);
+        }
     }
 }

@@ -445,7 +445,7 @@ public static partial class VanillaPrefabs
     };
 
     /// <summary>The prefabs and parts of the Weapons jobs: the weapons that its arts and legendary copies need (a spear
-    /// whose secondary attack is a throw), and on the player and the humanoid creatures the animation-event receiver of
+    /// whose secondary attack is a throw), the first boss, and on the player and the humanoid creatures the animation-event receiver of
     /// their model, plus the player's attack controller. Call after Register, before world start.</summary>
     public static void RegisterWeapons(ZNetScene scene, ObjectDB db)
     {
@@ -465,6 +465,12 @@ public static partial class VanillaPrefabs
             }
             scene.m_prefabs.Add(item);
             db.m_items.Add(item);
+        }
+        if (scene.GetPrefab("Eikthyr") == null)
+        {
+            GameObject boss = CreaturePrefab("Eikthyr", Character.Faction.Boss, 500f, false, root.transform);
+            boss.GetComponent<Character>().m_boss = true;
+            scene.m_prefabs.Add(boss);
         }
         foreach (GameObject prefab in scene.m_prefabs) AddWeaponsParts(prefab);
     }
