@@ -228,5 +228,31 @@ namespace MT.Tests
             Assert.True(Me.GetHealth() < health, "health " + health + " -> " + Me.GetHealth());
             UnityEngine.Object.Destroy(draugr.gameObject);
         }
+    
+        [Fact]
+        public void TheJournalShowsTheCombatPagesOfEachWeapon()
+        {
+            _host.Run("mt_weapon_rank all 3");
+            string shown = _host.Run("key F8", "screen");
+            Assert.Contains("screen: journal page sword", shown);
+            Assert.Contains("screen: journal tab progress", shown);
+            Assert.Contains("screen: sword style water", shown);
+            shown = _host.Run("click action loadout clubs", "click journal tab skills", "screen");
+            Assert.Contains("club quake", shown);
+            Assert.Contains("club stand", shown);
+        }
+
+        [Fact]
+        public void ATalentLearnedInTheJournalLowersTheCostOfTheBowArts()
+        {
+            _host.Run("mt_weapon_rank all 7", "key F8", "click action loadout bows", "click journal tab passives");
+            _host.Run("click journal talent learn #2", "key Escape");
+            Assert.Contains("weapon.bows.efficient", Me.m_customData["PRIRONOR.Weapons.v2.Talents.bows"]);
+            ItemDrop.ItemData bow = Hold("skeleton_bow");
+            float stamina = Me.GetStamina();
+            _host.Run("key 1", "wait 0.2");
+            Assert.Equal(stamina - 19f, Me.GetStamina(), 2);
+            Drop(bow);
+        }
     }
 }
