@@ -99,6 +99,7 @@ namespace MT.Tests
             Assert.True(Me.GetEitr() < eitr, "eitr " + eitr + " -> " + Me.GetEitr());
             Assert.True(Me.GetSEMan().HaveStatusEffect("PRIRONOR.Sword.CombatBreath".GetStableHashCode()));
             Assert.True(Slot("5").CooldownRemaining > 0f);
+            Me.GetSEMan().RemoveStatusEffect("PRIRONOR.Sword.CombatBreath".GetStableHashCode());
             Drop(sword);
         }
     
@@ -212,6 +213,7 @@ namespace MT.Tests
             _host.Run("wait 2.5");
             Assert.Null(((MonsterAI)skeleton.GetBaseAI()).GetTargetCreature());
             UnityEngine.Object.Destroy(skeleton.gameObject);
+            Me.GetSEMan().RemoveStatusEffect("PRIRONOR.Weapons.KnifeVeil".GetStableHashCode());
             actions.Packs.ClearSlot("weapon.knives", 0, 0);
             Drop(knife);
         }

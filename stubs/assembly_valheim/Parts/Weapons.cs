@@ -48,8 +48,9 @@ public partial class PlayerController : MonoBehaviour
     private void FixedUpdate()
     {
         if (m_character == null || m_character != Player.m_localPlayer || m_character.IsDead()) return;
-        bool attack = Input.GetKey(KeyCode.Mouse0);
-        bool secondary = Input.GetKey(KeyCode.Mouse2);
+        bool input = m_character.TakesInput();
+        bool attack = input && Input.GetKey(KeyCode.Mouse0);
+        bool secondary = input && Input.GetKey(KeyCode.Mouse2);
         m_character.SetControls(Vector3.zero, attack, attack, secondary, secondary, false, false, false, false, false, false);
         if (attack || secondary) m_character.StartAttack(null, secondary);
     }
@@ -154,6 +155,7 @@ public partial class Player
     public void UseStamina(float v) => m_stamina = Mathf.Max(0f, m_stamina - v);
     public bool IsRiding() => m_doodadController is Sadle;
     public bool CanSwitchPVP() => true;
+    internal bool TakesInput() => TakeInput();
     public override float GetStealthFactor() => base.GetStealthFactor();
     private float m_attackDrawTime;
     private bool m_attackHold;
@@ -442,10 +444,11 @@ public static partial class VanillaPrefabs
         new ItemRow("SpearFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, Skills.SkillType.Spears, 20f),
         new ItemRow("MaceIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, Skills.SkillType.Clubs, 45f),
         new ItemRow("FistFenrirClaw", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, Skills.SkillType.Unarmed, 60f),
+        new ItemRow("Wood", ItemDrop.ItemData.ItemType.Material, 50),
     };
 
     /// <summary>The prefabs and parts of the Weapons jobs: the weapons that its arts and legendary copies need (a spear
-    /// whose secondary attack is a throw), the first boss, and on the player and the humanoid creatures the animation-event receiver of
+    /// whose secondary attack is a throw), wood and a chest for the fletching, the first boss, and on the player and the humanoid creatures the animation-event receiver of
     /// their model, plus the player's attack controller. Call after Register, before world start.</summary>
     public static void RegisterWeapons(ZNetScene scene, ObjectDB db)
     {
@@ -465,6 +468,12 @@ public static partial class VanillaPrefabs
             }
             scene.m_prefabs.Add(item);
             db.m_items.Add(item);
+        }
+        if (scene.GetPrefab("piece_chest_wood") == null)
+        {
+            GameObject chest = PiecePrefab("piece_chest_wood", root.transform);
+            chest.AddComponent<Container>().m_name = "$piece_chest_wood";
+            scene.m_prefabs.Add(chest);
         }
         if (scene.GetPrefab("Eikthyr") == null)
         {
