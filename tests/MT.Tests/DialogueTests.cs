@@ -111,9 +111,11 @@ namespace MT.Tests
                 Humanoid npc = Friend("Astrid");
                 npc.gameObject.AddComponent<ZSyncAnimation>();
                 npc.gameObject.AddComponent<NpcHumanAppearance>();
-                _fixture.Run("wait 4");
+                // It greets the player first, once MT Dialogue's 3 s scan has found it; its answer waits 4 s after that line.
+                string greeted = "";
+                for (int i = 0; i < 40 && !greeted.Contains("[Say] Dverger:"); i++) greeted += _fixture.Run("wait 0.5");
                 Player.m_localPlayer.StartEmote("wave");
-                string log = _fixture.Run("wait 3");
+                string log = _fixture.Run("wait 6");
                 Assert.True(Said(log, "Ha! Likewise, Tester."), log);
             }
             finally { ZoneSystem.instance.m_waterLevel = sea; }

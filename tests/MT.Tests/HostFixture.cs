@@ -23,7 +23,7 @@ namespace MT.Tests
         }
 
         /// <summary>Puts the shared world back as it started, as far as tests disturb it: no focus window open, the
-        /// small map, no pause menu, the player at Home alive and whole, the mouse at zero, no key held, no dev commands.</summary>
+        /// small map, no pause menu, nothing lying on the ground, the player at Home alive and whole, the mouse at zero, no key held, no dev commands.</summary>
         public void Reset()
         {
             for (int i = 0; i < 5 && MTFoundationPlugin.TryGetFocus(out IFocusService focus) && focus.HasFocus; i++) Run("key Escape");
@@ -32,6 +32,7 @@ namespace MT.Tests
             Player me = Player.m_localPlayer;
             foreach (Character other in Character.GetAllCharacters().ToArray())
                 if (other != me) ZNetScene.instance.Destroy(other.gameObject);
+            foreach (ItemDrop drop in UnityEngine.Object.FindObjectsOfType<ItemDrop>()) ZNetScene.instance.Destroy(drop.gameObject);
             me.transform.position = Home;
             me.GetComponent<Rigidbody>().velocity = Vector3.zero;
             me.SetMoveDir(Vector3.zero);

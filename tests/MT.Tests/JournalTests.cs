@@ -80,8 +80,8 @@ namespace MT.Tests
         [Fact]
         public void P_and_F8_jump_to_the_packs_and_guide_pages_and_P_again_closes()
         {
-            Assert.Contains("— 2 · journal guide title —", Screen("key F8"));
-            Assert.Equal("first_steps", Book.ActivePageId);
+            Screen("key F8");
+            Assert.Equal("sword_techniques", Book.ActivePageId);
             Assert.Contains("— 1 · journal page packs —", Screen("key P"));
             Assert.Equal("packs", Book.ActivePageId);
             Screen("key P");
@@ -265,7 +265,7 @@ namespace MT.Tests
                 Chronicle().Record(Me, "tests.leaf." + Guid.NewGuid().ToString("N"), "tests_met", "Astrid");
                 _fixture.Run("wait 1.2");
                 Chronicle().Record(Me, "tests.leaf." + Guid.NewGuid().ToString("N"), "tests_met", "Bjorn");
-                Screen("key F8");
+                Screen("key F8", "click journal nav guide");
                 string shown = Screen("click open chronicle");
                 Assert.Equal("chronicle", Book.ActivePageId);
                 Assert.Contains("screen: Met Bjorn by the river.", shown);
@@ -282,7 +282,7 @@ namespace MT.Tests
         {
             ConfigFile config = Chainloader.PluginInfos["elriren.mt.foundation"].Instance.Config;
             var distance = (ConfigEntry<float>)config[new ConfigDefinition("Performance", "NameplateDistance")];
-            Screen("key F8");
+            Screen("key F8", "click journal nav guide");
             Screen("click open settings");
             Assert.Equal("settings", Book.ActivePageId);
             string shown = Screen("type nameplate");

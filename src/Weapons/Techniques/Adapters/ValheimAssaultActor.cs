@@ -16,7 +16,7 @@ namespace PRIRONOR.Weapons.Techniques.Adapters
         /// These are status effects from another module, matched by stable name hash. Paralysis or
         /// fear blocks the assault.
         /// </summary>
-        private static readonly int ParalysisHash = "PRIRONOR.Status.Paralysis".GetStableHashCode();
+        private static readonly int ParalysisHash = "MT_Magic_WorldParalysis".GetStableHashCode();
         private static readonly int FearHash = "PRIRONOR.Status.Fear".GetStableHashCode();
         private readonly Player _player;
         private readonly int _rank;
@@ -125,7 +125,7 @@ namespace PRIRONOR.Weapons.Techniques.Adapters
         private bool _released;
         private bool _didMove;
 
-        internal ValheimAssaultMotion(Player player, Vector3 direction, float distance, Action completed)
+        internal ValheimAssaultMotion(Player player, Vector3 direction, float distance, Action completed = null)
         {
             if (player == null) throw new ArgumentNullException("player");
             if (float.IsNaN(distance) || float.IsInfinity(distance) || distance < 0f)
