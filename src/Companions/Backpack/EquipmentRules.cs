@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using PRIRONOR.Content.Equipment;
-using PRIRONOR.Content.Equipment.Universe;
 
 namespace PRIRONOR.Companions.Backpack
 {
@@ -216,7 +214,7 @@ namespace PRIRONOR.Companions.Backpack
             // Weight class: tank is heavy, archer is medium, mage and healer are light. Any other
             // role flips a coin between heavy and medium, and that flip consumes a draw before
             // Pick runs.
-            ArmorSet piece = AdventurerArmorSets.Pick(role == AdventurerRole.Tank ? ArmorWeight.Heavy : (role == AdventurerRole.Archer ? ArmorWeight.Medium : (IsMage(role) ? ArmorWeight.Light : (rng.NextDouble() < 0.5 ? ArmorWeight.Heavy : ArmorWeight.Medium))), t, rng);
+            ArmorSet piece = AdventurerArmorSets.Pick(role == AdventurerRole.Tank ? ArmorWeight.Heavy : (role == AdventurerRole.Archer ? ArmorWeight.Medium : (IsMage(role) ? ArmorWeight.Mage : (rng.NextDouble() < 0.5 ? ArmorWeight.Heavy : ArmorWeight.Medium))), t, rng);
             if (piece != null) { helm = piece.Helmet; chest = piece.Chest; legs = piece.Legs; }
             else
             {

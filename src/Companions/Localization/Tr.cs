@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using Jotunn.Entities;
 using Jotunn.Managers;
 using UnityEngine;
-using PRIRONOR.Foundation.Public.Runtime;
 
 namespace PRIRONOR.Companions.Localization;
 

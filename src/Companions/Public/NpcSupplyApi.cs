@@ -4,15 +4,6 @@ using UnityEngine;
 
 namespace PRIRONOR.Companions.Public;
 
-/// <summary>Exchanges universal stamina capacity for a restricted carrier's own reserve.</summary>
-public interface INpcSupplyProvider
-{
-    bool TryGrantStamina(Character npc, bool first, bool second);
-}
-
-/// <summary>A framework type exposing both the carrier-specific reserve and the Core-compatible stamina pool.</summary>
-public interface INpcSupplyManager : INpcSupplyProvider, INpcStaminaManager { }
-
 /// <summary>Installs a supply provider until the returned lease is disposed.</summary>
 public static class NpcSupplyApi
 {

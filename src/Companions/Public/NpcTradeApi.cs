@@ -4,17 +4,6 @@ using UnityEngine;
 
 namespace PRIRONOR.Companions.Public;
 
-/// <summary>
-/// Optional item valuation supplied by a trade mod. This framework keeps no price table of its own.
-/// </summary>
-public interface INpcTradeValuation
-{
-    /// <summary>
-    /// Returns false when the provider has no price for the item.
-    /// </summary>
-    bool TryGetUnitPrice(ItemDrop.ItemData item, out int unitPrice);
-}
-
 public static class NpcTradeApi
 {
     internal static INpcTradeValuation Provider { get; private set; }

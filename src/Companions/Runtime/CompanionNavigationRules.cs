@@ -17,7 +17,7 @@ internal static class CompanionNavigationRules
         && !combatBusy
         && !forcedReturn
         && !swimming
-        && emotion == Emotion.None
+        && emotion == Emotion.Normal
         && (goal == LifeGoal.None || goal == LifeGoal.Solo || goal == LifeGoal.Patrol || goal == LifeGoal.Chat);
 
     /// <summary>

@@ -6,7 +6,7 @@ using PRIRONOR.Foundation.Public.Npc;
 using UnityEngine;
 
 /// <summary>Registers this module's RPCs when the game starts (RPCs must exist before any send).</summary>
-[HarmonyPatch(typeof(Game), nameof(Game.Start))]
+[HarmonyPatch(typeof(Game), "Start")]
 internal static class CompanionRpcPatch
 {
     private static void Postfix()

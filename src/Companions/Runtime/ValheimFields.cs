@@ -15,7 +15,7 @@ internal static class ValheimFields
 
     private static MoveToFn CreateMoveTo()
     {
-        var method = AccessTools.Method(typeof(BaseAI), nameof(BaseAI.MoveTo), [typeof(float), typeof(Vector3), typeof(float), typeof(bool)]);
+        var method = AccessTools.Method(typeof(BaseAI), "MoveTo", [typeof(float), typeof(Vector3), typeof(float), typeof(bool)]);
         // Null when the overload is not found; callers must check MoveTo before calling it.
         return method != null ? AccessTools.MethodDelegate<MoveToFn>(method) : null;
     }

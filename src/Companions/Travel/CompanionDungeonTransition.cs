@@ -11,7 +11,7 @@ namespace PRIRONOR.Companions.Travel
 {
     internal sealed class CompanionDungeonTransition : MonoBehaviour
     {
-        private static readonly AccessTools.FieldRef<Hud, CanvasGroup> LoadingScreen = AccessTools.FieldRefAccess<Hud, CanvasGroup>("m_loadingScreen");
+        private static readonly AccessTools.FieldRef<global::Hud, CanvasGroup> LoadingScreen = AccessTools.FieldRefAccess<global::Hud, CanvasGroup>("m_loadingScreen");
         private static readonly List<Character> Followers = new List<Character>(8);
         private static CompanionDungeonTransition _instance;
         private Player _traveller;
@@ -72,7 +72,7 @@ namespace PRIRONOR.Companions.Travel
         /// True while the game's loading screen covers the view.
         private static bool IsScreenCovered()
         {
-            Hud hud = global::Hud.instance;
+            global::Hud hud = global::Hud.instance;
             CanvasGroup loading = hud != null ? LoadingScreen(hud) : null;
             if (loading == null) return false;
             return CompanionTransitionRules.IsLoadingScreenActive(loading.gameObject.activeInHierarchy, loading.alpha);

@@ -1,10 +1,7 @@
-using PRIRONOR.Companions.Collection;
 using PRIRONOR.Companions.Life;
 using PRIRONOR.Companions.World;
 using PRIRONOR.Dialogue.Core;
-using PRIRONOR.Foundation.Fx;
 using PRIRONOR.Foundation.Public.Npc;
-using PRIRONOR.Foundation.Web;
 using UnityEngine;
 using ValheimAi = PRIRONOR.Foundation.Public.Npc.ValheimAi;
 

@@ -12,6 +12,7 @@ namespace PRIRONOR.Companions.Travel
         Returning,
         Finished,
         Suspended,
-        WaitingForBoat
+        WaitingForBoat,
+        Free
     }
 }

@@ -1,10 +1,6 @@
 using HarmonyLib;
-using PRIRONOR.Companions.Collection;
 using PRIRONOR.Eyes.Identification;
-using PRIRONOR.Foundation.Fx;
 using PRIRONOR.Foundation.Public.Npc;
-using PRIRONOR.Foundation.SaveTransfer;
-using PRIRONOR.Foundation.Web;
 using UnityEngine;
 using ValheimAi = PRIRONOR.Foundation.Public.Npc.ValheimAi;
 

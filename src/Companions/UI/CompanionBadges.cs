@@ -1,6 +1,7 @@
 using System;
 using PRIRONOR.Foundation.Public.Icons;
 using PRIRONOR.Foundation.Public.Npc;
+using PRIRONOR.Companions.Runtime;
 using UnityEngine;
 
 namespace PRIRONOR.Companions.UI

@@ -231,7 +231,7 @@ namespace PRIRONOR.Companions.UI
                 if (_npc.LeaderId == 0)
                 {
                     // Free NPCs only get hire, never orders or trade.
-                    if (CompanionWindowVisuals.Button(ref rowX, ref rowY, win, CommonUiIcon.Hire, _hireLabel, s, primary: true)) DoHire(p);
+                    if (CompanionWindowVisuals.Button(ref rowX, ref rowY, win, CommonUiIcon.Hire, _hireLabel, s, gold: true)) DoHire(p);
                     return;
                 }
                 if (!_npc.CanBeCommandedBy(p)) return;

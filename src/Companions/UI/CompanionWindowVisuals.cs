@@ -1,5 +1,7 @@
 using PRIRONOR.Foundation.Public.Icons;
 using PRIRONOR.Shared.UI;
+using Paper = PRIRONOR.Shared.UI.ParchmentUi;
+using Skin = PRIRONOR.Shared.UI.ParchmentPalette;
 using UnityEngine;
 
 namespace PRIRONOR.Companions.UI;

@@ -5,6 +5,8 @@ using PRIRONOR.Foundation.Kernel;
 using PRIRONOR.Foundation.Public.Focus;
 using PRIRONOR.Foundation.Public.Icons;
 using PRIRONOR.Shared.UI;
+using Paper = PRIRONOR.Shared.UI.ParchmentUi;
+using Skin = PRIRONOR.Shared.UI.ParchmentPalette;
 using UnityEngine;
 
 namespace PRIRONOR.Companions.UI;

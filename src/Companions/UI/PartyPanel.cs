@@ -7,6 +7,8 @@ using PRIRONOR.Companions.Runtime;
 using PRIRONOR.Foundation.Kernel;
 using PRIRONOR.Foundation.Public.Focus;
 using PRIRONOR.Shared.UI;
+using Paper = PRIRONOR.Shared.UI.ParchmentUi;
+using Skin = PRIRONOR.Shared.UI.ParchmentPalette;
 using UnityEngine;
 
 namespace PRIRONOR.Companions.UI;

@@ -100,7 +100,7 @@ namespace PRIRONOR.Companions.UI
         /// What an item is worth to the follower, from the standard economy vocabulary.
         private static float Value(string prefab, int quality, int count)
         {
-            INpcTradeProvider provider = NpcTradeApi.Provider;
+            INpcTradeValuation provider = NpcTradeApi.Provider;
             // Negative provider values are floored at zero before multiplying, so a bad value can
             // never make an offer worth less than nothing.
             return provider == null ? 0f : Mathf.Max(0f, provider.Value(prefab, quality)) * count;
@@ -231,7 +231,7 @@ namespace PRIRONOR.Companions.UI
                     string name = _theirs[i];
                     int stock = bag.TryGetValue(name, out int n) ? n : 0;
                     _ask.TryGetValue(name, out int want);
-                    if (Et.Row(new Rect(0f, i * rowH, right.width - 16f, rowH), s, Name(name), want + " / " + stock, want > 0))
+                    if (Et.Row(new Rect(0f, i * rowH, right.width - 16f, rowH), s, Name(name), want + " / " + stock, want > 0, false, null))
                     {
                         int next = Step(want, stock, true);
                         if (next > 0) _ask[name] = next; else _ask.Remove(name);

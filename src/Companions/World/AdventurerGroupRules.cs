@@ -30,6 +30,8 @@ namespace PRIRONOR.Companions.World
         public const float CalmToLeave = 40f;
         public const float DayCamp = 90f;
         public const float Arrived = 12f;
+        public const float ArrivalDistance = Arrived;
+        public const int MemberCount = 4;
 
         public static readonly string[] Places = { "village", "goblincamp", "greydwarf_camp", "swamphut", "ruin",
                                                    "tower", "charred", "fortress", "excavation", "giant",

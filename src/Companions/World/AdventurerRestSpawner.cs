@@ -212,7 +212,7 @@ namespace PRIRONOR.Companions.World
         {
             ZNetView view = instance != null ? instance.GetComponent<ZNetView>() : null;
             if (view == null || !view.IsValid() || !view.IsOwner()) return;
-            view.GetZDO().Set(Runtime.CompanionKeys.Role, (int)Runtime.AdventurerRole.Explorer, false);
+            view.GetZDO().Set(Runtime.CompanionKeys.Role, (int)Backpack.AdventurerRole.Explorer, false);
             instance.GetComponent<Runtime.CompanionNpc>()?.ApplyIdentityName();
         }
     }

@@ -1,0 +1,324 @@
+// Stand-in for the game's members that the Companions part calls and patches (cooking station, ladder, inventory grid and moves, container use, piece wake-up ...): plain, single-player.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class CookingStation : MonoBehaviour
+{
+    public Transform[] m_slots = new Transform[0];
+}
+
+public partial class Ladder : MonoBehaviour
+{
+    public Transform m_targetPos;
+}
+
+public partial class InventoryGrid : MonoBehaviour
+{
+    private Inventory m_inventory;
+
+    public Inventory GetInventory() => m_inventory;
+
+    /// <summary>Puts amount units of item from fromInventory into the slot at pos, when it is empty.</summary>
+    private bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos)
+    {
+        if (m_inventory == null || m_inventory.GetItemAt(pos.x, pos.y) != null) return false;
+        return m_inventory.MoveItemToThis(fromInventory, item, amount, pos.x, pos.y);
+    }
+}
+
+public partial class Container
+{
+    private bool m_inUse;
+
+    public void SetInUse(bool inUse) => m_inUse = inUse;
+}
+
+public partial class Inventory
+{
+    public void MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item)
+    {
+        if (fromInventory == null || item == null || !fromInventory.m_inventory.Contains(item)) return;
+        fromInventory.m_inventory.Remove(item);
+        if (!AddItem(item)) fromInventory.m_inventory.Add(item);
+        fromInventory.Changed();
+    }
+
+    public bool MoveItemToThis(Inventory fromInventory, ItemDrop.ItemData item, int amount, int x, int y)
+    {
+        if (fromInventory == null || item == null || amount <= 0 || GetItemAt(x, y) != null || !fromInventory.m_inventory.Contains(item)) return false;
+        amount = Math.Min(amount, item.m_stack);
+        ItemDrop.ItemData moved = item.Clone();
+        moved.m_stack = amount;
+        moved.m_gridPos = new Vector2i(x, y);
+        m_inventory.Add(moved);
+        fromInventory.RemoveItem(item, amount);
+        Changed();
+        return true;
+    }
+
+    public void MoveAll(Inventory fromInventory)
+    {
+        foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(fromInventory.GetAllItems())) MoveItemToThis(fromInventory, item);
+    }
+
+    /// <summary>Moves into this inventory the stacks of fromInventory whose kind it already holds; returns how many stacks moved.</summary>
+    public int StackAll(Inventory fromInventory, bool message = false)
+    {
+        int moved = 0;
+        foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(fromInventory.GetAllItems()))
+        {
+            if (item.m_equipped || !HaveItem(item.m_shared.m_name)) continue;
+            MoveItemToThis(fromInventory, item);
+            moved++;
+        }
+        return moved;
+    }
+}
+
+public partial class Piece
+{
+    public void Awake() { }
+}
+
+public partial class ItemDrop
+{
+    public bool m_autoPickup = true;
+
+    public void SetQuality(int quality) => m_itemData.m_quality = quality;
+
+    public partial class ItemData
+    {
+        /// <summary>Humanoid.m_unarmedWeapon stands here as the item itself, so its item data is the item.</summary>
+        public ItemData m_itemData => this;
+
+        public partial class SharedData
+        {
+            public float m_eitrRegenModifier;
+            public float m_movementModifier;
+            public string m_ammoType = "";
+        }
+    }
+}
+
+public partial class Inventory
+{
+    public bool HaveItem(string name, bool matchWorldLevel) => HaveItem(name);
+
+    /// <summary>The inventory's height is fixed when it is made; a corpse's grows to fit its loot.</summary>
+    public void SetHeight(int height) => typeof(Inventory).GetField(nameof(m_height), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(this, height);
+}
+
+public partial class CraftingStation
+{
+    public float m_rangeBuild = 20f;
+    public int m_useAnimation;
+
+    /// <summary>The station of that name within its build range of point; this world holds no upgrades, so its level is 1.</summary>
+    public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)
+    {
+        foreach (CraftingStation station in FindObjectsByType<CraftingStation>(FindObjectsSortMode.None))
+            if (station.m_name == name && Vector3.Distance(station.transform.position, point) <= station.m_rangeBuild) return station;
+        return null;
+    }
+
+    public int GetLevel(bool checkExtensions = true) => 1;
+}
+
+public partial class Recipe
+{
+    public int GetRequiredStationLevel(int quality) => Mathf.Max(1, m_minStationLevel) + (quality - 1);
+}
+
+public partial class Fireplace
+{
+    public bool m_infiniteFuel;
+
+    public bool IsBurning()
+    {
+        ZNetView view = GetComponent<ZNetView>();
+        return m_infiniteFuel || view != null && view.IsValid() && view.GetZDO().GetFloat(ZDOVars.s_fuel, 0f) > 0f;
+    }
+}
+
+public partial class Container
+{
+    public ZNetView m_rootObjectOverride;
+    public bool m_autoDestroyEmpty;
+    public bool m_checkGuardStone = true;
+}
+
+public partial class CharacterDrop
+{
+    private bool m_dropsEnabled = true;
+
+    public void SetDropsEnabled(bool enabled) => m_dropsEnabled = enabled;
+}
+
+public static partial class ZDOVars
+{
+    public static readonly int s_drops = "drops".GetStableHashCode();
+    public static readonly int s_items = "items".GetStableHashCode();
+    public static readonly int s_playerID = "playerID".GetStableHashCode();
+    public static readonly int s_state = "state".GetStableHashCode();
+    public static readonly int s_picked = "picked".GetStableHashCode();
+}
+
+public partial class ZNet
+{
+    public ZNetPeer GetPeer(long uid) => m_peers.Find(peer => peer.m_uid == uid);
+}
+
+/// <summary>Shakes the camera near an effect; nothing is rendered here.</summary>
+public partial class CamShaker : MonoBehaviour { }
+
+public partial class Character
+{
+    public float m_crouchSpeed = 2f;
+    public float m_acceleration = 1f;
+    public float m_runTurnSpeed = 300f;
+    public float m_jumpForceForward = 2f;
+    public float m_jumpForceTiredFactor = 0.7f;
+    public float m_airControl = 0.1f;
+
+    public virtual Skills GetSkills() => null;
+
+    public static bool InInterior(Vector3 position) => false;
+}
+
+public partial class Skills
+{
+    public float GetSkillFactor(SkillType skillType) => GetSkillLevel(skillType) / 100f;
+}
+
+public partial class Humanoid
+{
+    public void UnequipAllItems()
+    {
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems()) if (item.m_equipped) UnequipItem(item, false);
+    }
+
+    /// <summary>Equips the carried weapon with the most damage.</summary>
+    public void EquipBestWeapon(Character targetCreature, StaticTarget targetStatic, Character hurtFriend, Character friend)
+    {
+        ItemDrop.ItemData best = null;
+        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
+        {
+            ItemDrop.ItemData.ItemType type = item.m_shared.m_itemType;
+            bool weapon = type == ItemDrop.ItemData.ItemType.OneHandedWeapon || type == ItemDrop.ItemData.ItemType.TwoHandedWeapon || type == ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft || type == ItemDrop.ItemData.ItemType.Bow;
+            if (weapon && (best == null || item.GetDamage().GetTotalDamage() > best.GetDamage().GetTotalDamage())) best = item;
+        }
+        if (best != null && !IsItemEquiped(best)) EquipItem(best);
+    }
+}
+
+/// <summary>A seat: sitting attaches the user to its attach point.</summary>
+public partial class Chair : MonoBehaviour
+{
+    public Transform m_attachPoint;
+    public string m_attachAnimation = "attach_chair";
+    public bool m_inShip;
+
+    /// <summary>Nobody sits down in this world, so no chair is taken.</summary>
+    public bool IsInUse() => false;
+}
+
+public partial class Bed
+{
+    public Transform m_spawnPoint;
+}
+
+public partial class Pickable
+{
+    private bool m_picked;
+
+    public bool CanBePicked() => !m_picked;
+
+    public void SetPicked(bool picked)
+    {
+        m_picked = picked;
+        ZNetView view = GetComponent<ZNetView>();
+        if (view != null && view.IsValid()) view.GetZDO().Set(ZDOVars.s_picked, picked);
+    }
+}
+
+public partial class Ship
+{
+    private static Ship s_currentShip;
+
+    public static Ship GetLocalShip() => s_currentShip;
+}
+
+public partial class Door
+{
+    public bool m_canNotBeClosed;
+    public ItemDrop m_keyItem;
+}
+
+public partial class MonsterAI
+{
+    public bool m_attackPlayerObjects = true;
+    public bool m_avoidLava = true;
+    public bool m_skipLavaTargets;
+    public bool m_avoidLavaFlee = true;
+    public float m_circleTargetInterval;
+    public float m_circleTargetDuration = 5f;
+    public float m_fleeIfLowHealth;
+}
+
+public partial class Heightmap
+{
+    public bool IsLava(Vector3 worldPos, float lavaValue) => false;
+}
+
+public partial class HitData
+{
+    public void ApplyModifier(float multiplier) => m_damage.Modify(multiplier);
+}
+
+public partial class Hud
+{
+    public CanvasGroup m_loadingScreen;
+}
+
+public partial class ZoneSystem
+{
+    public partial class ZoneLocation
+    {
+        public string m_prefabName = "";
+        public float m_exteriorRadius = 20f;
+    }
+
+    public partial struct LocationInstance
+    {
+        public ZoneLocation m_location;
+        public Vector3 m_position;
+        public bool m_placed;
+    }
+
+    public Dictionary<Vector2i, LocationInstance> m_locationInstances = new Dictionary<Vector2i, LocationInstance>();
+}
+
+public partial class ZNetScene
+{
+    /// <summary>A networked object from its prefab: its ZNetView makes its ZDO.</summary>
+    public GameObject SpawnObject(Vector3 position, Quaternion rotation, GameObject prefab) => UnityEngine.Object.Instantiate(prefab, position, rotation);
+}
+
+/// <summary>A placed location; a no-build one forbids building within its exterior radius.</summary>
+public partial class Location : MonoBehaviour
+{
+    private static readonly List<Location> s_allLocations = new List<Location>();
+    public bool m_noBuild = true;
+    public float m_exteriorRadius = 20f;
+
+    private void Awake() => s_allLocations.Add(this);
+    private void OnDestroy() => s_allLocations.Remove(this);
+
+    public static bool IsInsideNoBuildLocation(Vector3 point)
+    {
+        foreach (Location location in s_allLocations)
+            if (location != null && location.m_noBuild && new Vector2(location.transform.position.x - point.x, location.transform.position.z - point.z).magnitude < location.m_exteriorRadius) return true;
+        return false;
+    }
+}
