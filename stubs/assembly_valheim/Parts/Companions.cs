@@ -32,6 +32,12 @@ public partial class Container
     private bool m_inUse;
 
     public void SetInUse(bool inUse) => m_inUse = inUse;
+
+    /// <summary>Stack All: the local player's stacks of kinds this container holds move into it.</summary>
+    private void StackAll()
+    {
+        if (Player.m_localPlayer != null) m_inventory.StackAll(Player.m_localPlayer.GetInventory());
+    }
 }
 
 public partial class Inventory
@@ -193,6 +199,17 @@ public partial class Skills
 
 public partial class Humanoid
 {
+    /// <summary>Drops amount units of item from inventory on the ground in front of the character.</summary>
+    public bool DropItem(Inventory inventory, ItemDrop.ItemData item, int amount)
+    {
+        if (inventory == null || item == null || amount <= 0 || !inventory.ContainsItem(item)) return false;
+        if (item.m_equipped) UnequipItem(item, false);
+        amount = Mathf.Min(amount, item.m_stack);
+        ItemDrop.DropItem(item, amount, transform.position + transform.forward + Vector3.up, transform.rotation);
+        inventory.RemoveItem(item, amount);
+        return true;
+    }
+
     public void UnequipAllItems()
     {
         foreach (ItemDrop.ItemData item in m_inventory.GetAllItems()) if (item.m_equipped) UnequipItem(item, false);
@@ -283,6 +300,11 @@ public partial class Hud
 
 public partial class ZoneSystem
 {
+    /// <summary>The zones whose ground has been made: the loaded ones.</summary>
+    private readonly HashSet<Vector2s> m_generatedZones = new HashSet<Vector2s>();
+
+    private void LateUpdate() => m_generatedZones.UnionWith(m_zones.Keys);
+
     public partial class ZoneLocation
     {
         public string m_prefabName = "";
