@@ -186,10 +186,18 @@ public partial class Character
     public float m_jumpForceForward = 2f;
     public float m_jumpForceTiredFactor = 0.7f;
     public float m_airControl = 0.1f;
+    protected CapsuleCollider m_collider;
 
     public virtual Skills GetSkills() => null;
 
     public static bool InInterior(Vector3 position) => false;
+}
+
+public partial class Player
+{
+    /// <summary>Equipment and status effects change no pace here.</summary>
+    private float GetJogSpeedFactor() => 1f;
+    private float GetRunSpeedFactor() => 1f;
 }
 
 public partial class Skills

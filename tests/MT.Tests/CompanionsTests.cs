@@ -1,0 +1,79 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using Xunit;
+
+namespace MT.Tests
+{
+    /// <summary>MT Companions: the adventurer, talking to it, hiring and wages, orders, the party window and following.</summary>
+    [Collection("host")]
+    public sealed class CompanionsTests : IDisposable
+    {
+        private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+        private static readonly Assembly Mt = Assembly.Load("MT");
+        private readonly HostFixture _f;
+        private readonly List<GameObject> _spawned = new List<GameObject>();
+
+        public CompanionsTests(HostFixture fixture)
+        {
+            _f = fixture;
+            _f.Reset();
+            Me.GetInventory().RemoveAll();
+        }
+
+        public void Dispose()
+        {
+            foreach (string key in Me.m_customData.Keys.Where(k => k.StartsWith("mt_grupo_") || k.StartsWith("mt_companions_")).ToList()) Me.m_customData.Remove(key);
+            foreach (GameObject go in _spawned) if (go) ZNetScene.instance.Destroy(go);
+            Me.GetInventory().RemoveAll();
+            _f.Run("wait 0.1");
+        }
+
+        private static Player Me => Player.m_localPlayer;
+
+        private static Type T(string name) => Mt.GetType("PRIRONOR.Companions." + name, true);
+
+        private static object Call(Type type, string method, params object[] args) => type.GetMethod(method, Any).Invoke(null, args);
+
+        private static ZDO Zdo(GameObject go) => go.GetComponent<ZNetView>().GetZDO();
+
+        private static long Leader(GameObject npc) => Zdo(npc).GetLong("mt_npc_lider");
+
+        private static int Coins => Me.GetInventory().CountItems("$item_coins");
+
+        /// <summary>An adventurer 3 m ahead of the player, on the road today (its seed is one that hiring accepts today).</summary>
+        private GameObject Adventurer()
+        {
+            _f.Run("devcommands", "spawn MT_Aventurero", "devcommands");
+            GameObject npc = Character.GetAllCharacters().Last(c => c.name.StartsWith("MT_Aventurero")).gameObject;
+            _spawned.Add(npc);
+            npc.transform.position = Me.transform.position + Vector3.forward * 3f;
+            long day = (long)Call(T("Runtime.CompanionWorld"), "Day");
+            int seed = Enumerable.Range(1, 1000).First(s => (bool)Call(T("Hiring.HiringRules"), "AvailableToday", s, day));
+            Zdo(npc).Set("mt_semilla", seed);
+            _f.Run("wait 0.2");
+            return npc;
+        }
+
+        /// <summary>Talks to the adventurer, opens its window from the conversation and presses Hire.</summary>
+        private string Hire(GameObject npc)
+        {
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 500);
+            return _f.Run("interact MT_Aventurero", "wait 0.1", "click hire…", "wait 0.1", "click hire_with_price", "wait 2");
+        }
+
+        [Fact]
+        public void TheAdventurerIsASkeletonCloneOfThePlayersFactionWithItsCompanionParts()
+        {
+            GameObject prefab = ZNetScene.instance.GetPrefab("MT_Aventurero");
+            Humanoid body = prefab.GetComponent<Humanoid>();
+            Assert.Equal(Character.Faction.Players, body.m_faction);
+            Assert.Equal(500f, body.m_health);
+            Assert.Empty(prefab.GetComponent<CharacterDrop>().m_drops);
+            foreach (string part in new[] { "Runtime.CompanionNpc", "Backpack.CompanionBackpack", "UI.CompanionInteraction", "World.AdventurerMissionGroup" })
+                Assert.NotNull(prefab.GetComponent(T(part)));
+        }
+    }
+}
