@@ -75,5 +75,36 @@ namespace MT.Tests
             foreach (string part in new[] { "Runtime.CompanionNpc", "Backpack.CompanionBackpack", "UI.CompanionInteraction", "World.AdventurerMissionGroup" })
                 Assert.NotNull(prefab.GetComponent(T(part)));
         }
+
+        [Fact]
+        public void TalkingToAnAdventurerOffersHireAndOpensItsWindowUntilEscape()
+        {
+            GameObject npc = Adventurer();
+            string talk = _f.Run("interact MT_Aventurero", "wait 0.1", "screen");
+            Assert.Contains("screen: hire…", talk);
+            string window = _f.Run("click hire…", "wait 0.1", "screen");
+            Assert.Contains("screen: " + npc.GetComponent<Character>().GetHoverName(), window);
+            Assert.Contains("screen: hire_with_price", window);
+            Assert.DoesNotContain("screen: hire_with_price", _f.Run("key Escape", "wait 0.1", "screen"));
+        }
+
+        [Fact]
+        public void HiringTakesTheContractPriceInCoinsAndTheAdventurerFollows()
+        {
+            GameObject npc = Adventurer();
+            string said = Hire(npc);
+            Assert.Equal(Me.GetPlayerID(), Leader(npc));
+            Assert.True(Zdo(npc).GetBool("mt_npc_sigue"));
+            Assert.InRange(Coins, 1, 499);
+            Assert.Contains("hire_done", said);
+        }
+
+        [Fact]
+        public void HiringWithoutEnoughCoinsIsRefused()
+        {
+            GameObject npc = Adventurer();
+            _f.Run("interact MT_Aventurero", "wait 0.1", "click hire…", "wait 0.1", "click hire_with_price", "wait 2");
+            Assert.Equal(0L, Leader(npc));
+        }
     }
 }
