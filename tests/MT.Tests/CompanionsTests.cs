@@ -64,6 +64,9 @@ namespace MT.Tests
             return _f.Run("interact MT_Aventurero", "wait 0.1", "click hire…", "wait 0.1", "click hire_with_price", "wait 2");
         }
 
+        /// <summary>Opens the companion's window from the conversation and presses the order's button.</summary>
+        private void Order(string button) => _f.Run("key Escape", "interact MT_Aventurero", "wait 0.1", "click conv_companion", "wait 0.1", "click " + button, "wait 0.1");
+
         [Fact]
         public void TheAdventurerIsASkeletonCloneOfThePlayersFactionWithItsCompanionParts()
         {
@@ -97,6 +100,25 @@ namespace MT.Tests
             Assert.True(Zdo(npc).GetBool("mt_npc_sigue"));
             Assert.InRange(Coins, 1, 499);
             Assert.Contains("hire_done", said);
+        }
+
+        [Fact]
+        public void TheWindowOrdersGuardRestFollowAndDismissOnTheSecondClick()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            ZDO zdo = Zdo(npc);
+            Order("order_guard");
+            Assert.True(zdo.GetBool("mt_npc_anclado") && !zdo.GetBool("mt_npc_sigue") && !zdo.GetBool("mt_npc_descansa"));
+            Order("order_rest");
+            Assert.True(zdo.GetBool("mt_npc_descansa"));
+            Order("order_follow");
+            Assert.True(zdo.GetBool("mt_npc_sigue") && !zdo.GetBool("mt_npc_anclado"));
+            Order("order_dismiss");
+            Assert.Equal(Me.GetPlayerID(), Leader(npc));
+            _f.Run("click order_dismiss_confirm", "wait 0.1");
+            Assert.Equal(0L, Leader(npc));
+            Assert.False(zdo.GetBool("mt_npc_sigue"));
         }
 
         [Fact]
