@@ -122,6 +122,19 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void NTogglesThePartyWindowWithACardPerMember()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            string name = npc.GetComponent<Character>().GetHoverName();
+            string shown = _f.Run("key Escape", "key N", "wait 0.1", "screen");
+            Assert.Contains("screen: order_regroup_all", shown);
+            Assert.DoesNotContain("screen: party_empty", shown);
+            Assert.Contains("screen: " + name, shown);
+            Assert.DoesNotContain("screen: order_regroup_all", _f.Run("key N", "wait 0.1", "screen"));
+        }
+
+        [Fact]
         public void HiringWithoutEnoughCoinsIsRefused()
         {
             GameObject npc = Adventurer();
