@@ -135,6 +135,18 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void AHiredAdventurerFollowsThePlayer()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            _f.Run("key Escape");
+            Vector3 start = npc.transform.position;
+            _f.Run("hold W", "wait 8", "release W", "wait 2");
+            Assert.True(Vector3.Distance(start, npc.transform.position) > 15f);
+            Assert.InRange(Vector3.Distance(Me.transform.position, npc.transform.position), 1f, 10f);
+        }
+
+        [Fact]
         public void HiringWithoutEnoughCoinsIsRefused()
         {
             GameObject npc = Adventurer();
