@@ -61,7 +61,7 @@ namespace MT.Tests
         private string Hire(GameObject npc)
         {
             Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 500);
-            return _f.Run("interact MT_Aventurero", "wait 0.1", "click hire…", "wait 0.1", "click hire_with_price", "wait 2");
+            return _f.Run("interact MT_Aventurero", "wait 0.1", "click hire…", "wait 0.1", "click Hire (", "wait 2");
         }
 
         /// <summary>Opens the companion's window from the conversation and presses the order's button.</summary>
@@ -87,8 +87,8 @@ namespace MT.Tests
             Assert.Contains("screen: hire…", talk);
             string window = _f.Run("click hire…", "wait 0.1", "screen");
             Assert.Contains("screen: " + npc.GetComponent<Character>().GetHoverName(), window);
-            Assert.Contains("screen: hire_with_price", window);
-            Assert.DoesNotContain("screen: hire_with_price", _f.Run("key Escape", "wait 0.1", "screen"));
+            Assert.Contains("screen: Hire (", window);
+            Assert.DoesNotContain("screen: Hire (", _f.Run("key Escape", "wait 0.1", "screen"));
         }
 
         [Fact]
@@ -99,7 +99,7 @@ namespace MT.Tests
             Assert.Equal(Me.GetPlayerID(), Leader(npc));
             Assert.True(Zdo(npc).GetBool("mt_npc_sigue"));
             Assert.InRange(Coins, 1, 499);
-            Assert.Contains("hire_done", said);
+            Assert.Contains(" joins you for " + (500 - Coins) + " coins", said);
         }
 
         [Fact]
@@ -150,7 +150,7 @@ namespace MT.Tests
         public void HiringWithoutEnoughCoinsIsRefused()
         {
             GameObject npc = Adventurer();
-            _f.Run("interact MT_Aventurero", "wait 0.1", "click hire…", "wait 0.1", "click hire_with_price", "wait 2");
+            _f.Run("interact MT_Aventurero", "wait 0.1", "click hire…", "wait 0.1", "click Hire (", "wait 2");
             Assert.Equal(0L, Leader(npc));
         }
     }
