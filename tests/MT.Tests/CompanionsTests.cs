@@ -147,6 +147,23 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void AWeekOnTheWageIsTakenInCoinsAndAnUnpaidOneDismissesAfterTheGrace()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            _f.Run("key Escape", "wait 12");
+            double week = EnvMan.instance.m_dayLengthSec * 7.0, now = ZNet.instance.GetTimeSeconds();
+            int purse = Coins;
+            Zdo(npc).Set("mt_pago_t", (long)(now - week - 60));
+            Assert.Contains("npc_wage_paid", _f.Run("wait 12"));
+            Assert.True(Coins < purse);
+            Zdo(npc).Set("mt_pago_t", (long)(now - week - EnvMan.instance.m_dayLengthSec * 2));
+            Me.GetInventory().RemoveAll();
+            Assert.Contains("npc_wage_unpaid", _f.Run("wait 12"));
+            Assert.Equal(0L, Leader(npc));
+        }
+
+        [Fact]
         public void HiringWithoutEnoughCoinsIsRefused()
         {
             GameObject npc = Adventurer();
