@@ -163,6 +163,7 @@ namespace PRIRONOR.Companions
             // registration to one per plugin life.
             if (this._prefabsRegistered) return;
             this._prefabsRegistered = true;
+            Backpack.EquipmentModCatalog.Initialize();
             World.AdventurerPrefabRegistrar.Register(this.Logger);
             if (this._driver == null)
                 this._driver = this.gameObject.AddComponent<Runtime.CompanionDriver>();
