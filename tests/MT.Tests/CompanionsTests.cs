@@ -164,6 +164,17 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void TheTradeIntegrationValuesItemsAndTheWindowOpensTheBarter()
+        {
+            object provider = T("Public.NpcTradeApi").GetProperty("Provider", Any).GetValue(null);
+            float sword = (float)provider.GetType().GetMethod("Value").Invoke(provider, new object[] { "SwordIron", 1 });
+            Assert.True(sword > (float)provider.GetType().GetMethod("Value").Invoke(provider, new object[] { "Resin", 1 }));
+            GameObject npc = Adventurer();
+            Hire(npc);
+            Assert.Contains("screen: trade_you_give", _f.Run("click trade_open", "wait 0.1", "screen"));
+        }
+
+        [Fact]
         public void HiringWithoutEnoughCoinsIsRefused()
         {
             GameObject npc = Adventurer();
