@@ -46,14 +46,20 @@ namespace MT.Tests
         /// <summary>An adventurer 3 m ahead of the player, on the road today (its seed is one that hiring accepts today).</summary>
         private GameObject Adventurer()
         {
-            _f.Run("devcommands", "spawn MT_Aventurero", "devcommands");
-            GameObject npc = Character.GetAllCharacters().Last(c => c.name.StartsWith("MT_Aventurero")).gameObject;
-            _spawned.Add(npc);
-            npc.transform.position = Me.transform.position + Vector3.forward * 3f;
+            GameObject npc = Spawn();
             long day = (long)Call(T("Runtime.CompanionWorld"), "Day");
             int seed = Enumerable.Range(1, 1000).First(s => (bool)Call(T("Hiring.HiringRules"), "AvailableToday", s, day));
             Zdo(npc).Set("mt_semilla", seed);
             _f.Run("wait 0.2");
+            return npc;
+        }
+
+        private GameObject Spawn()
+        {
+            _f.Run("devcommands", "spawn MT_Aventurero", "devcommands");
+            GameObject npc = Character.GetAllCharacters().Last(c => c.name.StartsWith("MT_Aventurero")).gameObject;
+            _spawned.Add(npc);
+            npc.transform.position = Me.transform.position + Vector3.forward * 3f;
             return npc;
         }
 
@@ -172,6 +178,20 @@ namespace MT.Tests
             GameObject npc = Adventurer();
             Hire(npc);
             Assert.Contains("screen: trade_you_give", _f.Run("click trade_open", "wait 0.1", "screen"));
+        }
+
+        [Fact]
+        public void TheToukiBodyGivesExtraHealthByRankOnTopOfTheCompanionsFactor()
+        {
+            GameObject npc = Spawn();
+            Character body = npc.GetComponent<Character>();
+            Type api = T("Public.NpcBodyApi");
+            object c = npc.GetComponent(T("Runtime.CompanionNpc"));
+            int rank = (int)c.GetType().GetProperty("Rank", Any).GetValue(c);
+            float extra = (float)Call(api, "ExtraFor", body, rank), factor = (float)c.GetType().GetProperty("HealthFactor", Any).GetValue(c);
+            Assert.True(extra > 0f && (float)Call(api, "ExtraFor", body, 6) > (float)Call(api, "ExtraFor", body, 0));
+            Assert.Equal(500f * factor + extra, body.GetMaxHealth(), 2);
+            Assert.True((float)Call(api, "RegenFactorFor", body, rank) > 1f);
         }
 
         [Fact]
