@@ -195,6 +195,29 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void AFallenAdventurerLeavesItsGearAndGoldInALootableCorpseThatTakesNothingBack()
+        {
+            Humanoid body = Spawn().GetComponent<Humanoid>();
+            int gear = body.GetInventory().GetAllItems().Count, gold = Zdo(body.gameObject).GetInt("mt_oro");
+            var hit = new HitData { m_point = body.transform.position };
+            hit.m_damage.m_blunt = 10000f;
+            body.Damage(hit);
+            _f.Run("wait 3");
+            Container corpse = UnityEngine.Object.FindObjectsOfType<Container>().Single(c => c.name == "MT_CorpseInventory");
+            _spawned.Add(corpse.transform.root.gameObject);
+            Inventory loot = corpse.GetInventory();
+            int coins = loot.CountItems("$item_coins");
+            Assert.True(coins >= gold && gold > 0);
+            Assert.Equal(Math.Min(3, gear) + 1, loot.GetAllItems().Count);
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Resin"), 5);
+            loot.MoveItemToThis(Me.GetInventory(), Me.GetInventory().GetAllItems()[0]);
+            Assert.Equal(5, Me.GetInventory().CountItems("$item_resin"));
+            Me.GetInventory().MoveAll(loot);
+            Assert.Equal(coins, Coins);
+            Assert.Empty(loot.GetAllItems());
+        }
+
+        [Fact]
         public void HiringWithoutEnoughCoinsIsRefused()
         {
             GameObject npc = Adventurer();
