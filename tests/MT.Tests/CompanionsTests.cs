@@ -218,6 +218,17 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void ATeleportingLeaderFindsItsCompanionBesideItOnArrival()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            _f.Run("key Escape", "wait 1");
+            Me.TeleportTo(_f.Home + new Vector3(60f, 0f, 0f), Quaternion.identity, true);
+            _f.Run("wait 0.5");
+            Assert.InRange(Vector3.Distance(Me.transform.position, npc.transform.position), 0.5f, 5f);
+        }
+
+        [Fact]
         public void HiringWithoutEnoughCoinsIsRefused()
         {
             GameObject npc = Adventurer();
