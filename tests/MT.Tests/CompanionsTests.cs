@@ -229,6 +229,23 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void ABossFallingNearAHiredCompanionGivesItExperience()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            int before = Zdo(npc).GetInt("mt_aventurero_exp");
+            _f.Run("key Escape", "devcommands", "spawn Draugr", "devcommands");
+            Character boss = Character.GetAllCharacters().Last(c => c.name.StartsWith("Draugr"));
+            _spawned.Add(boss.gameObject);
+            boss.m_boss = true;
+            var hit = new HitData { m_point = boss.transform.position };
+            hit.m_damage.m_blunt = 10000f;
+            boss.Damage(hit);
+            _f.Run("wait 0.5");
+            Assert.Equal(before + 3, Zdo(npc).GetInt("mt_aventurero_exp"));
+        }
+
+        [Fact]
         public void HiringWithoutEnoughCoinsIsRefused()
         {
             GameObject npc = Adventurer();
