@@ -184,6 +184,7 @@ namespace MT.Tests
         public void TheToukiBodyGivesExtraHealthByRankOnTopOfTheCompanionsFactor()
         {
             GameObject npc = Spawn();
+            _f.Run("wait 1");
             Character body = npc.GetComponent<Character>();
             Type api = T("Public.NpcBodyApi");
             object c = npc.GetComponent(T("Runtime.CompanionNpc"));
