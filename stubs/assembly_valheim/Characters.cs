@@ -228,7 +228,7 @@ public partial class Character : MonoBehaviour, IDestructible
 
 public partial class Humanoid : Character
 {
-    public ItemDrop.ItemData m_unarmedWeapon;
+    public ItemDrop m_unarmedWeapon;
     public EffectList m_pickupEffects = new EffectList();
     public EffectList m_dropEffects = new EffectList();
     public EffectList m_equipEffects = new EffectList();
@@ -258,7 +258,7 @@ public partial class Humanoid : Character
     }
 
     public Inventory GetInventory() => m_inventory;
-    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem ?? m_unarmedWeapon;
+    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem ?? m_leftItem ?? (m_unarmedWeapon != null ? m_unarmedWeapon.m_itemData : null);
     public override bool InAttack() => m_currentAttack != null;
 
     public virtual bool StartAttack(Character target, bool secondaryAttack)
@@ -343,7 +343,7 @@ public partial class Humanoid : Character
 
 public partial class Player : Humanoid
 {
-    /// <summary>The local player's frame: emotes, hotbar keys, and walking with W/A/S/D (Shift runs) along the look direction.</summary>
+    /// <summary>The local player's frame: emotes, hotbar keys, walking with W/A/S/D (Shift runs) along the look direction, and Space jumps.</summary>
     private void Update()
     {
         UpdateEmote();
@@ -354,6 +354,7 @@ public partial class Player : Humanoid
             + (Input.GetKey(KeyCode.D) ? right : Vector3.zero) - (Input.GetKey(KeyCode.A) ? right : Vector3.zero);
         SetMoveDir(move);
         SetRun(Input.GetKey(KeyCode.LeftShift));
+        if (ZInput.GetButtonDown("Jump")) Jump();
     }
 
     public static Player m_localPlayer;

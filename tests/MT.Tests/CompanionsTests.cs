@@ -199,16 +199,18 @@ namespace MT.Tests
         public void AFallenAdventurerLeavesItsGearAndGoldInALootableCorpseThatTakesNothingBack()
         {
             Humanoid body = Spawn().GetComponent<Humanoid>();
+            _f.Run("wait 1");
             int gear = body.GetInventory().GetAllItems().Count, gold = Zdo(body.gameObject).GetInt("mt_oro");
+            var before = UnityEngine.Object.FindObjectsOfType<Container>().ToList();
             var hit = new HitData { m_point = body.transform.position };
             hit.m_damage.m_blunt = 10000f;
             body.Damage(hit);
             _f.Run("wait 3");
-            Container corpse = UnityEngine.Object.FindObjectsOfType<Container>().Single(c => c.name == "MT_CorpseInventory");
+            Container corpse = UnityEngine.Object.FindObjectsOfType<Container>().Single(c => c.name == "MT_CorpseInventory" && !before.Contains(c));
             _spawned.Add(corpse.transform.root.gameObject);
             Inventory loot = corpse.GetInventory();
             int coins = loot.CountItems("$item_coins");
-            Assert.True(coins >= gold && gold > 0);
+            Assert.True(coins >= gold && gold > 0, coins + " " + gold);
             Assert.Equal(Math.Min(3, gear) + 1, loot.GetAllItems().Count);
             Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Resin"), 5);
             loot.MoveItemToThis(Me.GetInventory(), Me.GetInventory().GetAllItems()[0]);

@@ -30,7 +30,12 @@ namespace MT.Tests
             if (Minimap.IsOpen()) Minimap.instance.SetMapMode(Minimap.MapMode.Small);
             Menu.instance?.Hide();
             Player me = Player.m_localPlayer;
+            foreach (Character other in Character.GetAllCharacters().ToArray())
+                if (other != me) ZNetScene.instance.Destroy(other.gameObject);
             me.transform.position = Home;
+            me.GetComponent<Rigidbody>().velocity = Vector3.zero;
+            me.SetMoveDir(Vector3.zero);
+            me.SetSleeping(false);
             if (me.IsDead()) me.OnSpawned(false);
             me.SetHealth(me.GetMaxHealth());
             me.GetFoods().Clear();

@@ -138,8 +138,6 @@ public partial class Recipe
 
 public partial class Fireplace
 {
-    public bool m_infiniteFuel;
-
     public bool IsBurning()
     {
         ZNetView view = GetComponent<ZNetView>();
@@ -182,15 +180,12 @@ public partial class Character
 {
     public float m_crouchSpeed = 2f;
     public float m_acceleration = 1f;
-    public float m_runTurnSpeed = 300f;
     public float m_jumpForceForward = 2f;
     public float m_jumpForceTiredFactor = 0.7f;
     public float m_airControl = 0.1f;
     protected CapsuleCollider m_collider;
 
     public virtual Skills GetSkills() => null;
-
-    public static bool InInterior(Vector3 position) => false;
 }
 
 public partial class Player
@@ -221,19 +216,6 @@ public partial class Humanoid
     public void UnequipAllItems()
     {
         foreach (ItemDrop.ItemData item in m_inventory.GetAllItems()) if (item.m_equipped) UnequipItem(item, false);
-    }
-
-    /// <summary>Equips the carried weapon with the most damage.</summary>
-    public void EquipBestWeapon(Character targetCreature, StaticTarget targetStatic, Character hurtFriend, Character friend)
-    {
-        ItemDrop.ItemData best = null;
-        foreach (ItemDrop.ItemData item in m_inventory.GetAllItems())
-        {
-            ItemDrop.ItemData.ItemType type = item.m_shared.m_itemType;
-            bool weapon = type == ItemDrop.ItemData.ItemType.OneHandedWeapon || type == ItemDrop.ItemData.ItemType.TwoHandedWeapon || type == ItemDrop.ItemData.ItemType.TwoHandedWeaponLeft || type == ItemDrop.ItemData.ItemType.Bow;
-            if (weapon && (best == null || item.GetDamage().GetTotalDamage() > best.GetDamage().GetTotalDamage())) best = item;
-        }
-        if (best != null && !IsItemEquiped(best)) EquipItem(best);
     }
 }
 
@@ -282,23 +264,9 @@ public partial class Door
 
 public partial class MonsterAI
 {
-    public bool m_attackPlayerObjects = true;
     public bool m_avoidLava = true;
     public bool m_skipLavaTargets;
     public bool m_avoidLavaFlee = true;
-    public float m_circleTargetInterval;
-    public float m_circleTargetDuration = 5f;
-    public float m_fleeIfLowHealth;
-}
-
-public partial class Heightmap
-{
-    public bool IsLava(Vector3 worldPos, float lavaValue) => false;
-}
-
-public partial class HitData
-{
-    public void ApplyModifier(float multiplier) => m_damage.Modify(multiplier);
 }
 
 public partial class Hud
@@ -308,11 +276,6 @@ public partial class Hud
 
 public partial class ZoneSystem
 {
-    /// <summary>The zones whose ground has been made: the loaded ones.</summary>
-    private readonly HashSet<Vector2s> m_generatedZones = new HashSet<Vector2s>();
-
-    private void LateUpdate() => m_generatedZones.UnionWith(m_zones.Keys);
-
     public partial class ZoneLocation
     {
         public string m_prefabName = "";
@@ -327,28 +290,4 @@ public partial class ZoneSystem
     }
 
     public Dictionary<Vector2i, LocationInstance> m_locationInstances = new Dictionary<Vector2i, LocationInstance>();
-}
-
-public partial class ZNetScene
-{
-    /// <summary>A networked object from its prefab: its ZNetView makes its ZDO.</summary>
-    public GameObject SpawnObject(Vector3 position, Quaternion rotation, GameObject prefab) => UnityEngine.Object.Instantiate(prefab, position, rotation);
-}
-
-/// <summary>A placed location; a no-build one forbids building within its exterior radius.</summary>
-public partial class Location : MonoBehaviour
-{
-    private static readonly List<Location> s_allLocations = new List<Location>();
-    public bool m_noBuild = true;
-    public float m_exteriorRadius = 20f;
-
-    private void Awake() => s_allLocations.Add(this);
-    private void OnDestroy() => s_allLocations.Remove(this);
-
-    public static bool IsInsideNoBuildLocation(Vector3 point)
-    {
-        foreach (Location location in s_allLocations)
-            if (location != null && location.m_noBuild && new Vector2(location.transform.position.x - point.x, location.transform.position.z - point.z).magnitude < location.m_exteriorRadius) return true;
-        return false;
-    }
 }
