@@ -81,7 +81,6 @@ public partial class StatusEffect
 public partial class Character
 {
     public GameObject m_visual;
-    protected CapsuleCollider m_collider;
     protected Vector3 m_currentVel;
     protected bool m_groundContact = true;
 
@@ -243,8 +242,6 @@ public partial class ItemDrop
 {
     public partial class ItemData
     {
-        /// <summary>Humanoid.m_unarmedWeapon stands here as the item itself, so its item data is the item.</summary>
-        public ItemData m_itemData => this;
 
         public partial class SharedData
         {

@@ -1,0 +1,259 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using Xunit;
+
+namespace MT.Tests
+{
+    /// <summary>MT Companions: the adventurer, talking to it, hiring and wages, orders, the party window and following.</summary>
+    [Collection("host")]
+    public sealed class CompanionsTests : IDisposable
+    {
+        private const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+        private static readonly Assembly Mt = Assembly.Load("MT");
+        private readonly HostFixture _f;
+        private readonly List<GameObject> _spawned = new List<GameObject>();
+
+        public CompanionsTests(HostFixture fixture)
+        {
+            _f = fixture;
+            _f.Reset();
+            Me.GetInventory().RemoveAll();
+        }
+
+        public void Dispose()
+        {
+            foreach (string key in Me.m_customData.Keys.Where(k => k.StartsWith("mt_grupo_") || k.StartsWith("mt_companions_")).ToList()) Me.m_customData.Remove(key);
+            foreach (GameObject go in _spawned) if (go) ZNetScene.instance.Destroy(go);
+            Me.GetInventory().RemoveAll();
+            _f.Run("wait 0.1");
+        }
+
+        private static Player Me => Player.m_localPlayer;
+
+        private static Type T(string name) => Mt.GetType("PRIRONOR.Companions." + name, true);
+
+        private static object Call(Type type, string method, params object[] args) => type.GetMethod(method, Any).Invoke(null, args);
+
+        private static ZDO Zdo(GameObject go) => go.GetComponent<ZNetView>().GetZDO();
+
+        private static long Leader(GameObject npc) => Zdo(npc).GetLong("mt_npc_lider");
+
+        private static int Coins => Me.GetInventory().CountItems("$item_coins");
+
+        /// <summary>An adventurer 3 m ahead of the player, on the road today (its seed is one that hiring accepts today).</summary>
+        private GameObject Adventurer()
+        {
+            GameObject npc = Spawn();
+            long day = (long)Call(T("Runtime.CompanionWorld"), "Day");
+            int seed = Enumerable.Range(1, 1000).First(s => (bool)Call(T("Hiring.HiringRules"), "AvailableToday", s, day));
+            Zdo(npc).Set("mt_semilla", seed);
+            _f.Run("wait 0.2");
+            return npc;
+        }
+
+        private GameObject Spawn()
+        {
+            _f.Run("devcommands", "spawn MT_Aventurero", "devcommands");
+            GameObject npc = Character.GetAllCharacters().Last(c => c.name.StartsWith("MT_Aventurero")).gameObject;
+            _spawned.Add(npc);
+            npc.transform.position = Me.transform.position + Vector3.forward * 3f;
+            return npc;
+        }
+
+        /// <summary>Talks to the adventurer, opens its window from the conversation and presses Hire.</summary>
+        private string Hire(GameObject npc)
+        {
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 500);
+            return _f.Run("interact MT_Aventurero", "wait 0.1", "click hire…", "wait 0.1", "click Hire (", "wait 2");
+        }
+
+        /// <summary>Opens the companion's window from the conversation and presses the order's button.</summary>
+        private void Order(string button) => _f.Run("key Escape", "interact MT_Aventurero", "wait 0.1", "click conv_companion", "wait 0.1", "click " + button, "wait 0.1");
+
+        [Fact]
+        public void TheAdventurerIsASkeletonCloneOfThePlayersFactionWithItsCompanionParts()
+        {
+            GameObject prefab = ZNetScene.instance.GetPrefab("MT_Aventurero");
+            Humanoid body = prefab.GetComponent<Humanoid>();
+            Assert.Equal(Character.Faction.Players, body.m_faction);
+            Assert.Equal(500f, body.m_health);
+            Assert.Empty(prefab.GetComponent<CharacterDrop>().m_drops);
+            foreach (string part in new[] { "Runtime.CompanionNpc", "Backpack.CompanionBackpack", "UI.CompanionInteraction", "World.AdventurerMissionGroup" })
+                Assert.NotNull(prefab.GetComponent(T(part)));
+        }
+
+        [Fact]
+        public void TalkingToAnAdventurerOffersHireAndOpensItsWindowUntilEscape()
+        {
+            GameObject npc = Adventurer();
+            string talk = _f.Run("interact MT_Aventurero", "wait 0.1", "screen");
+            Assert.Contains("screen: hire…", talk);
+            string window = _f.Run("click hire…", "wait 0.1", "screen");
+            Assert.Contains("screen: " + npc.GetComponent<Character>().GetHoverName(), window);
+            Assert.Contains("screen: Hire (", window);
+            Assert.DoesNotContain("screen: Hire (", _f.Run("key Escape", "wait 0.1", "screen"));
+        }
+
+        [Fact]
+        public void HiringTakesTheContractPriceInCoinsAndTheAdventurerFollows()
+        {
+            GameObject npc = Adventurer();
+            string said = Hire(npc);
+            Assert.Equal(Me.GetPlayerID(), Leader(npc));
+            Assert.True(Zdo(npc).GetBool("mt_npc_sigue"));
+            Assert.InRange(Coins, 1, 499);
+            Assert.Contains(" joins you for " + (500 - Coins) + " coins", said);
+        }
+
+        [Fact]
+        public void TheWindowOrdersGuardRestFollowAndDismissOnTheSecondClick()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            ZDO zdo = Zdo(npc);
+            Order("order_guard");
+            Assert.True(zdo.GetBool("mt_npc_anclado") && !zdo.GetBool("mt_npc_sigue") && !zdo.GetBool("mt_npc_descansa"));
+            Order("order_rest");
+            Assert.True(zdo.GetBool("mt_npc_descansa"));
+            Order("order_follow");
+            Assert.True(zdo.GetBool("mt_npc_sigue") && !zdo.GetBool("mt_npc_anclado"));
+            Order("order_dismiss");
+            Assert.Equal(Me.GetPlayerID(), Leader(npc));
+            _f.Run("click order_dismiss_confirm", "wait 0.1");
+            Assert.Equal(0L, Leader(npc));
+            Assert.False(zdo.GetBool("mt_npc_sigue"));
+        }
+
+        [Fact]
+        public void NTogglesThePartyWindowWithACardPerMember()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            string name = npc.GetComponent<Character>().GetHoverName();
+            string shown = _f.Run("key Escape", "key N", "wait 0.1", "screen");
+            Assert.Contains("screen: order_regroup_all", shown);
+            Assert.DoesNotContain("screen: party_empty", shown);
+            Assert.Contains("screen: " + name, shown);
+            Assert.DoesNotContain("screen: order_regroup_all", _f.Run("key N", "wait 0.1", "screen"));
+        }
+
+        [Fact]
+        public void AHiredAdventurerFollowsThePlayer()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            _f.Run("key Escape");
+            Vector3 start = npc.transform.position;
+            _f.Run("hold W", "wait 8", "release W", "wait 2");
+            Assert.True(Vector3.Distance(start, npc.transform.position) > 15f);
+            Assert.InRange(Vector3.Distance(Me.transform.position, npc.transform.position), 1f, 10f);
+        }
+
+        [Fact]
+        public void AWeekOnTheWageIsTakenInCoinsAndAnUnpaidOneDismissesAfterTheGrace()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            _f.Run("key Escape", "wait 12");
+            double week = EnvMan.instance.m_dayLengthSec * 7.0, now = ZNet.instance.GetTimeSeconds();
+            int purse = Coins;
+            Zdo(npc).Set("mt_pago_t", (long)(now - week - 60));
+            Assert.Contains("npc_wage_paid", _f.Run("wait 12"));
+            Assert.True(Coins < purse);
+            Zdo(npc).Set("mt_pago_t", (long)(now - week - EnvMan.instance.m_dayLengthSec * 2));
+            Me.GetInventory().RemoveAll();
+            Assert.Contains("npc_wage_unpaid", _f.Run("wait 12"));
+            Assert.Equal(0L, Leader(npc));
+        }
+
+        [Fact]
+        public void TheTradeIntegrationValuesItemsAndTheWindowOpensTheBarter()
+        {
+            object provider = T("Public.NpcTradeApi").GetProperty("Provider", Any).GetValue(null);
+            float sword = (float)provider.GetType().GetMethod("Value").Invoke(provider, new object[] { "SwordIron", 1 });
+            Assert.True(sword > (float)provider.GetType().GetMethod("Value").Invoke(provider, new object[] { "Resin", 1 }));
+            GameObject npc = Adventurer();
+            Hire(npc);
+            Assert.Contains("screen: trade_you_give", _f.Run("click trade_open", "wait 0.1", "screen"));
+        }
+
+        [Fact]
+        public void TheToukiBodyGivesExtraHealthByRankOnTopOfTheCompanionsFactor()
+        {
+            GameObject npc = Spawn();
+            _f.Run("wait 1");
+            Character body = npc.GetComponent<Character>();
+            Type api = T("Public.NpcBodyApi");
+            object c = npc.GetComponent(T("Runtime.CompanionNpc"));
+            int rank = (int)c.GetType().GetProperty("Rank", Any).GetValue(c);
+            float extra = (float)Call(api, "ExtraFor", body, rank), factor = (float)c.GetType().GetProperty("HealthFactor", Any).GetValue(c);
+            Assert.True(extra > 0f && (float)Call(api, "ExtraFor", body, 6) > (float)Call(api, "ExtraFor", body, 0));
+            Assert.Equal(500f * factor + extra, body.GetMaxHealth(), 2);
+            Assert.True((float)Call(api, "RegenFactorFor", body, rank) > 1f);
+        }
+
+        [Fact]
+        public void AFallenAdventurerLeavesItsGearAndGoldInALootableCorpseThatTakesNothingBack()
+        {
+            Humanoid body = Spawn().GetComponent<Humanoid>();
+            _f.Run("wait 1");
+            int gear = body.GetInventory().GetAllItems().Count, gold = Zdo(body.gameObject).GetInt("mt_oro");
+            var before = UnityEngine.Object.FindObjectsOfType<Container>().ToList();
+            var hit = new HitData { m_point = body.transform.position };
+            hit.m_damage.m_blunt = 10000f;
+            body.Damage(hit);
+            _f.Run("wait 3");
+            Container corpse = UnityEngine.Object.FindObjectsOfType<Container>().Single(c => c.name == "MT_CorpseInventory" && !before.Contains(c));
+            _spawned.Add(corpse.transform.root.gameObject);
+            Inventory loot = corpse.GetInventory();
+            int coins = loot.CountItems("$item_coins");
+            Assert.True(coins >= gold && gold > 0, coins + " " + gold);
+            Assert.Equal(Math.Min(3, gear) + 1, loot.GetAllItems().Count);
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Resin"), 5);
+            loot.MoveItemToThis(Me.GetInventory(), Me.GetInventory().GetAllItems()[0]);
+            Assert.Equal(5, Me.GetInventory().CountItems("$item_resin"));
+            Me.GetInventory().MoveAll(loot);
+            Assert.Equal(coins, Coins);
+            Assert.Empty(loot.GetAllItems());
+        }
+
+        [Fact]
+        public void ATeleportingLeaderFindsItsCompanionBesideItOnArrival()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            _f.Run("key Escape", "wait 1");
+            Me.TeleportTo(_f.Home + new Vector3(60f, 0f, 0f), Quaternion.identity, true);
+            _f.Run("wait 0.5");
+            Assert.InRange(Vector3.Distance(Me.transform.position, npc.transform.position), 0.5f, 5f);
+        }
+
+        [Fact]
+        public void ABossFallingNearAHiredCompanionGivesItExperience()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            int before = Zdo(npc).GetInt("mt_aventurero_exp");
+            _f.Run("key Escape", "devcommands", "spawn Draugr", "devcommands");
+            Character boss = Character.GetAllCharacters().Last(c => c.name.StartsWith("Draugr"));
+            _spawned.Add(boss.gameObject);
+            boss.m_boss = true;
+            var hit = new HitData { m_point = boss.transform.position };
+            hit.m_damage.m_blunt = 10000f;
+            boss.Damage(hit);
+            _f.Run("wait 0.5");
+            Assert.Equal(before + 3, Zdo(npc).GetInt("mt_aventurero_exp"));
+        }
+
+        [Fact]
+        public void HiringWithoutEnoughCoinsIsRefused()
+        {
+            GameObject npc = Adventurer();
+            _f.Run("interact MT_Aventurero", "wait 0.1", "click hire…", "wait 0.1", "click Hire (", "wait 2");
+            Assert.Equal(0L, Leader(npc));
+        }
+    }
+}
