@@ -238,6 +238,7 @@ public partial class Humanoid : Character
     protected ItemDrop.ItemData m_rightItem;
     protected ItemDrop.ItemData m_hiddenLeftItem;
     protected ItemDrop.ItemData m_hiddenRightItem;
+    protected ItemDrop.ItemData m_utilityItem;
     protected Attack m_currentAttack;
     protected bool m_currentAttackIsSecondary;
     protected float m_timeSinceLastAttack;
@@ -301,6 +302,7 @@ public partial class Humanoid : Character
     {
         if (item == null) return false;
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield) m_leftItem = item;
+        else if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Utility) { if (m_utilityItem != null) m_utilityItem.m_equipped = false; m_utilityItem = item; }
         else m_rightItem = item;
         item.m_equipped = true;
         SetupAnimationState();
@@ -313,12 +315,13 @@ public partial class Humanoid : Character
         if (item == null) return;
         if (m_leftItem == item) m_leftItem = null;
         if (m_rightItem == item) m_rightItem = null;
+        if (m_utilityItem == item) m_utilityItem = null;
         item.m_equipped = false;
         SetupAnimationState();
         SetupVisEquipment(m_visEquipment, false);
     }
 
-    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (item == m_leftItem || item == m_rightItem);
+    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (item == m_leftItem || item == m_rightItem || item == m_utilityItem);
 
     protected void SetupAnimationState()
     {

@@ -23,9 +23,9 @@ namespace PRIRONOR.ArmorMk.Equipment
         /// </summary>
         static readonly AccessTools.FieldRef<Humanoid, ItemData> Utility = AccessTools.FieldRefAccess<Humanoid, ItemData>("m_utilityItem");
         static readonly AccessTools.FieldRef<Humanoid, ItemData> Left = AccessTools.FieldRefAccess<Humanoid, ItemData>("m_leftItem");
-        static readonly AccessTools.FieldRef<VisEquipment, int> VisualUtility = AccessTools.FieldRefAccess<VisEquipment, int>("m_utilityItem");
-        static readonly AccessTools.FieldRef<VisEquipment, int> VisualRight = AccessTools.FieldRefAccess<VisEquipment, int>("m_rightItem");
-        static readonly AccessTools.FieldRef<VisEquipment, int> VisualLeft = AccessTools.FieldRefAccess<VisEquipment, int>("m_leftItem");
+        static readonly AccessTools.FieldRef<VisEquipment, string> VisualUtility = AccessTools.FieldRefAccess<VisEquipment, string>("m_utilityItem");
+        static readonly AccessTools.FieldRef<VisEquipment, string> VisualRight = AccessTools.FieldRefAccess<VisEquipment, string>("m_rightItem");
+        static readonly AccessTools.FieldRef<VisEquipment, string> VisualLeft = AccessTools.FieldRefAccess<VisEquipment, string>("m_leftItem");
 
         /// <summary>
         /// Matches by drop prefab name, so an item with no drop prefab never matches and a null
@@ -53,13 +53,13 @@ namespace PRIRONOR.ArmorMk.Equipment
             // name's stable hash.
             return player != null && (Is(player.GetCurrentWeapon(), Cannon)
                 || player != Player.m_localPlayer && player.GetVisEquipment() != null
-                    && VisualRight(player.GetVisEquipment()) == Cannon.GetStableHashCode());
+                    && VisualRight(player.GetVisEquipment()) == Cannon);
         }
 
         internal static bool HasShieldVisual(Player player)
         {
             return player != null && player.GetVisEquipment() != null
-                && VisualLeft(player.GetVisEquipment()) == Shield.GetStableHashCode();
+                && VisualLeft(player.GetVisEquipment()) == Shield;
         }
 
         /// <summary>
@@ -72,9 +72,8 @@ namespace PRIRONOR.ArmorMk.Equipment
             ItemData value = Armor(player);
             if (player != null && player != Player.m_localPlayer && player.GetVisEquipment() != null)
             {
-                int q = VisualUtility(player.GetVisEquipment());
-                return q == Armor1.GetStableHashCode() ? MkVariant.MarkI
-                    : q == Armor2.GetStableHashCode() ? MkVariant.MarkII : null;
+                string q = VisualUtility(player.GetVisEquipment());
+                return q == Armor1 ? MkVariant.MarkI : q == Armor2 ? MkVariant.MarkII : null;
             }
             return Is(value, Armor1) ? MkVariant.MarkI : Is(value, Armor2) ? MkVariant.MarkII : null;
         }

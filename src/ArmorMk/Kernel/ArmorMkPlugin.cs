@@ -144,6 +144,7 @@ namespace PRIRONOR.ArmorMk.Kernel
         }
         private void Update()
         {
+            if (Player.m_localPlayer != null && Session?.Player != Player.m_localPlayer) Bind(Player.m_localPlayer);
             bool allowed = InputAllowed;
             Session?.Tick(allowed);
             // When input is blocked or no armour is worn, the hold timer is reset. A key held

@@ -61,6 +61,12 @@ namespace PRIRONOR.ArmorMk.Runtime
                 Integrity.SetCurrent(_armor != null ? _armor.m_durability : 0f);
                 _integrityVariant = Variant;
             }
+            if (!Jotunn.Managers.GUIManager.IsHeadless())
+            {
+                MkArmorVisual visual = Player.GetComponent<MkArmorVisual>();
+                if (visual == null) { visual = Player.gameObject.AddComponent<MkArmorVisual>(); Player.gameObject.AddComponent<MkWeaponMount>(); }
+                visual.Bind(Player);
+            }
             _ambient = Player.GetComponent<MkArmorAmbient>();
             Cannon.RefreshVisual();
             if (!ReferenceEquals(_cameraVariant, Variant))
@@ -100,6 +106,7 @@ namespace PRIRONOR.ArmorMk.Runtime
                 return;
             }
 
+            if (!ReferenceEquals(MkEquipment.Armor(Player), _armor)) RefreshEquipment();
             TrackLanding();
             if (Variant != null && _armor != null)
             {

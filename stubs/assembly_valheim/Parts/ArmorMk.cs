@@ -1,0 +1,139 @@
+// Stand-in for the game's members that the ArmorMk part uses (armor stands and their visual slots, the utility and hand-item visuals, the forge materials and ice staff it clones): plain.
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class ArmorStand : MonoBehaviour, Interactable, Hoverable
+{
+    public partial class ArmorStandSlot
+    {
+        public ItemDrop.ItemData m_item;
+        public string m_visualName = "";
+        public int m_visualHash;
+    }
+
+    public string m_name = "$piece_armorstand";
+    public List<ArmorStandSlot> m_slots = new List<ArmorStandSlot>();
+    public VisEquipment m_visEquipment;
+
+    private void Awake()
+    {
+        if (m_visEquipment == null) m_visEquipment = GetComponentInChildren<VisEquipment>();
+    }
+
+    /// <summary>The item goes from the user's inventory onto the first free slot.</summary>
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        if (item == null || item.m_dropPrefab == null) return false;
+        for (int i = 0; i < m_slots.Count; i++)
+        {
+            if (m_slots[i].m_item != null) continue;
+            if (user != null) { if (user.IsItemEquiped(item)) user.UnequipItem(item); user.GetInventory().RemoveItem(item); }
+            m_slots[i].m_item = item;
+            SetVisualItem(i, item.m_dropPrefab.name, item.m_variant);
+            return true;
+        }
+        return false;
+    }
+
+    /// <summary>Use takes the last placed item back into the user's inventory.</summary>
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold) return false;
+        for (int i = m_slots.Count - 1; i >= 0; i--)
+        {
+            if (m_slots[i].m_item == null) continue;
+            if (user != null) user.GetInventory().AddItem(m_slots[i].m_item);
+            m_slots[i].m_item = null;
+            SetVisualItem(i, "", 0);
+            return true;
+        }
+        return false;
+    }
+
+    private void SetVisualItem(int index, string itemName, int variant)
+    {
+        m_slots[index].m_visualName = itemName;
+        m_slots[index].m_visualHash = string.IsNullOrEmpty(itemName) ? 0 : itemName.GetStableHashCode();
+    }
+
+    public string GetHoverText() => Localization.instance.Localize(m_name);
+    public string GetHoverName() => Localization.instance.Localize(m_name);
+}
+
+public partial class VisEquipment
+{
+    private string m_utilityItem = "";
+}
+
+public static partial class VanillaPrefabs
+{
+    private static readonly ItemRow[] ArmorMkItems =
+    {
+        new ItemRow("BlackMetal", ItemDrop.ItemData.ItemType.Material, 30),
+        new ItemRow("Iron", ItemDrop.ItemData.ItemType.Material, 30),
+        new ItemRow("Crystal", ItemDrop.ItemData.ItemType.Material, 50),
+        new ItemRow("SurtlingCore", ItemDrop.ItemData.ItemType.Material, 20),
+        new ItemRow("StaffIceShards", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1, Skills.SkillType.ElementalMagic, 30f),
+    };
+
+    /// <summary>The prefabs of the ArmorMk jobs: the forge's Mk materials, the ice staff the cannon is cloned from, the
+    /// forge, and an armor stand with four slots. Call after Register, before world start.</summary>
+    public static void RegisterArmorMk(ZNetScene scene, ObjectDB db)
+    {
+        var root = new GameObject("_VanillaPrefabs_ArmorMk");
+        root.SetActive(false);
+        foreach (ItemRow row in ArmorMkItems)
+        {
+            if (scene.GetPrefab(row.Name) != null) continue;
+            GameObject item = ItemPrefab(row, root.transform);
+            scene.m_prefabs.Add(item);
+            db.m_items.Add(item);
+        }
+        if (scene.GetPrefab("forge") == null)
+        {
+            GameObject forge = PiecePrefab("forge", root.transform);
+            forge.AddComponent<CraftingStation>().m_name = "$piece_forge";
+            scene.m_prefabs.Add(forge);
+        }
+        if (scene.GetPrefab("ArmorStand") == null)
+        {
+            GameObject stand = PiecePrefab("ArmorStand", root.transform);
+            var body = new GameObject("body");
+            body.transform.SetParent(stand.transform, false);
+            ArmorStand armorStand = stand.AddComponent<ArmorStand>();
+            armorStand.m_visEquipment = body.AddComponent<VisEquipment>();
+            for (int i = 0; i < 4; i++) armorStand.m_slots.Add(new ArmorStand.ArmorStandSlot());
+            scene.m_prefabs.Add(stand);
+        }
+    }
+}
+
+public partial class VisEquipment
+{
+    private GameObject m_leftItemInstance;
+}
+
+public partial class ItemDrop
+{
+    public partial class ItemData
+    {
+        public partial class SharedData
+        {
+            public float m_blockPowerPerLevel;
+            public float m_deflectionForce;
+            public float m_movementModifier;
+            public float m_armorPerLevel;
+            public HitData.DamageTypes m_damagesPerLevel;
+            public List<HitData.DamageModPair> m_damageModifiers = new List<HitData.DamageModPair>();
+        }
+    }
+}
+
+public partial class GameCamera
+{
+    public Vector3 m_3rdOffset = new Vector3(0f, 1f, 0f);
+    public Vector3 m_3rdCombatOffset = new Vector3(0f, 1f, 0f);
+    public float m_minDistance = 1f;
+    public float m_maxDistance = 6f;
+    private float m_distance = 4f;
+}
