@@ -95,6 +95,8 @@ public static partial class VanillaPrefabs
             forge.AddComponent<CraftingStation>().m_name = "$piece_forge";
             scene.m_prefabs.Add(forge);
         }
+        GameObject tower = scene.GetPrefab("ShieldIronTower");
+        if (tower != null && tower.transform.Find("attach") == null) TowerShieldModel(tower.transform);
         if (scene.GetPrefab("ArmorStand") == null)
         {
             GameObject stand = PiecePrefab("ArmorStand", root.transform);
@@ -105,6 +107,23 @@ public static partial class VanillaPrefabs
             for (int i = 0; i < 4; i++) armorStand.m_slots.Add(new ArmorStand.ArmorStandSlot());
             scene.m_prefabs.Add(stand);
         }
+    }
+
+    /// <summary>The tower shield's board (0.8 x 1.2 x 0.05 m) under "attach", with a metallic material.</summary>
+    private static void TowerShieldModel(Transform shield)
+    {
+        var attach = new GameObject("attach");
+        attach.transform.SetParent(shield, false);
+        var board = new GameObject("shield_iron_tower");
+        board.transform.SetParent(attach.transform, false);
+        var corners = new Vector3[8];
+        for (int i = 0; i < 8; i++) corners[i] = new Vector3((i & 1) == 0 ? -0.4f : 0.4f, (i & 2) == 0 ? 0f : 1.2f, (i & 4) == 0 ? 0f : 0.05f);
+        var mesh = new Mesh { name = "shield_iron_tower", vertices = corners, triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6 } };
+        mesh.RecalculateBounds();
+        board.AddComponent<MeshFilter>().sharedMesh = mesh;
+        var material = new Material(Shader.Find("Custom/Creature")) { name = "shield_iron_tower" };
+        material.SetTexture("_MetallicGlossMap", new Texture2D(4, 4));
+        board.AddComponent<MeshRenderer>().sharedMaterial = material;
     }
 }
 
