@@ -46,7 +46,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         public bool m_cheated;
         public Vector2i m_gridPos;
         public SharedData m_shared = new SharedData();
-        public GameObject m_dropPrefab;
+        [NonSerialized] public GameObject m_dropPrefab;
         public Dictionary<string, string> m_customData = new Dictionary<string, string>();
 
         public ItemData Clone()

@@ -226,6 +226,8 @@ namespace MT.Tests
         public void NativeHudShowsSkillCooldownToukiBarAndMkIntegrity()
         {
             _skill.Cooldown = 2f;
+            IToukiResource touki = ToukiRegistry.Current;
+            IMkResource mk = MkRegistry.Current;
             ToukiRegistry.Current = new Touki();
             try
             {
@@ -240,8 +242,8 @@ namespace MT.Tests
             }
             finally
             {
-                ToukiRegistry.Current = null;
-                MkRegistry.Current = null;
+                ToukiRegistry.Current = touki;
+                MkRegistry.Current = mk;
             }
         }
 

@@ -1,0 +1,83 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using PRIRONOR.ArmorMk.Public;
+using PRIRONOR.Foundation.Public.Armor;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace MT.Tests
+{
+    /// <summary>src/ArmorMk (MT Armor Mk and its Touki integration): the Mk set, the powered session, propulsion,
+    /// ejection, cannon, shield, landing, visuals, journal page, HUD resource and body support.</summary>
+    [Collection("host")]
+    public sealed class ArmorMkTests : IDisposable
+    {
+        private readonly HostFixture _host;
+        private readonly List<ItemDrop.ItemData> _items = new List<ItemDrop.ItemData>();
+        private readonly List<GameObject> _spawned = new List<GameObject>();
+        /// <summary>The Touki state other tests leave behind is set aside, so that its defense does not take the hits.</summary>
+        private readonly List<KeyValuePair<string, string>> _touki;
+
+        public ArmorMkTests(HostFixture host)
+        {
+            host.Reset();
+            _host = host;
+            _touki = Me.m_customData.Where(p => p.Key.StartsWith("PRIRONOR.Touki.v2.")).ToList();
+            foreach (var pair in _touki) Me.m_customData.Remove(pair.Key);
+            Me.m_customData.Remove("MT_ExpulsionMk");
+            Me.AddEitr(100f);
+        }
+
+        public void Dispose()
+        {
+            foreach (ItemDrop.ItemData item in _items) { Me.UnequipItem(item); Me.GetInventory().RemoveItem(item); }
+            foreach (GameObject go in _spawned) if (go != null) Object.Destroy(go);
+            Me.m_customData.Remove("MT_ExpulsionMk");
+            foreach (string key in Me.m_customData.Keys.Where(k => k.StartsWith("PRIRONOR.Touki.v2.")).ToList()) Me.m_customData.Remove(key);
+            foreach (var pair in _touki) Me.m_customData[pair.Key] = pair.Value;
+            _host.Run("wait 0.05");
+        }
+
+        private static Player Me => Player.m_localPlayer;
+        private static IMkResource Mk => MkRegistry.Current;
+
+        private ItemDrop.ItemData Wear(string prefab)
+        {
+            ItemDrop.ItemData item = ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.Clone();
+            Me.GetInventory().AddItem(item);
+            Me.EquipItem(item);
+            _items.Add(item);
+            _host.Run("wait 0.05");
+            return item;
+        }
+
+        private Character Spawn(string prefab, Vector3 offset)
+        {
+            GameObject go = Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), _host.Home + offset, Quaternion.identity);
+            _spawned.Add(go);
+            _host.Run("wait 0.05");
+            return go.GetComponent<Character>();
+        }
+
+        private static ConfigEntry<float> Setting(string key) => (ConfigEntry<float>)Chainloader.PluginInfos["elriren.mt.armormk"]
+            .Instance.Config[new ConfigDefinition("Mk-I Armor", key)];
+
+        [Fact]
+        public void TheMkSetIsForgedAtTheForge()
+        {
+            Recipe armor = ObjectDB.instance.m_recipes.Single(r => r.name == "Recipe_MT_ArmaduraMk1");
+            Assert.Equal("$piece_forge", armor.m_craftingStation.m_name);
+            Assert.Equal(3, armor.m_minStationLevel);
+            Assert.Equal(new[] { "MT_CascoMk1", "MT_CorazaMk1", "MT_GrebasMk1", "BlackMetal", "Crystal" },
+                armor.m_resources.Select(r => r.m_resItem.name));
+            foreach (string part in new[] { "MT_ArmaduraMk2", "MT_EscudoMk1", "MT_CanonMk1" })
+                Assert.Contains(ObjectDB.instance.m_recipes, r => r.m_item.name == part);
+            Assert.NotNull(ZNetScene.instance.GetPrefab("MT_MkCannonBullet"));
+        }
+
+    }
+}
