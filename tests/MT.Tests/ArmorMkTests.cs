@@ -79,5 +79,35 @@ namespace MT.Tests
             Assert.NotNull(ZNetScene.instance.GetPrefab("MT_MkCannonBullet"));
         }
 
+        [Fact]
+        public void WearingTheArmorPowersItAndDrainsEitr()
+        {
+            _host.Run("spawn MT_ArmaduraMk1", "wait 0.2", "interact MT_ArmaduraMk1");
+            ItemDrop.ItemData armor = Me.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "MT_ArmaduraMk1");
+            _items.Add(armor);
+            Assert.Equal(0, armor.m_gridPos.y);
+            _host.Run("key Alpha" + (armor.m_gridPos.x + 1));
+            float eitr = Me.GetEitr();
+            _host.Run("wait 2");
+            Assert.True(Mk.IsWearingArmor && Mk.IsPowered);
+            Assert.InRange(eitr - Me.GetEitr(), 0.9f, 1.1f);
+
+            armor.m_durability = 0f;
+            string log = _host.Run("wait 0.05");
+            Assert.False(Mk.IsWearingArmor);
+            Assert.False(armor.m_equipped);
+            Assert.Contains("[Message TopLeft] broken", log);
+        }
+
+        [Fact]
+        public void OutOfEitrTheArmorIsTakenOff()
+        {
+            Wear("MT_ArmaduraMk1");
+            Me.UseEitr(Me.GetEitr());
+            string log = _host.Run("wait 0.05");
+            Assert.False(Mk.IsWearingArmor);
+            Assert.Contains("[Message TopLeft] no_energy", log);
+        }
+
     }
 }
