@@ -109,5 +109,26 @@ namespace MT.Tests
             Assert.Contains("[Message TopLeft] no_energy", log);
         }
 
+        [Fact]
+        public void PropulsionOnFSpendsEitrStartsTheCooldownAndShieldsForAMoment()
+        {
+            Wear("MT_ArmaduraMk1");
+            if (Mk.StepCooldownFraction > 0f) _host.Run("wait " + (Mk.StepCooldownFraction * 30f + 0.1f).ToString(System.Globalization.CultureInfo.InvariantCulture));
+            float eitr = Me.GetEitr();
+            _host.Run("key F");
+            Assert.InRange(eitr - Me.GetEitr(), 15f, 15.1f);
+            Assert.True(Mk.StepCooldownFraction > 0.99f);
+
+            var hit = new HitData { m_point = Me.GetCenterPoint() };
+            hit.m_damage.m_slash = 30f;
+            float health = Me.GetHealth();
+            Me.Damage(hit);
+            Assert.Equal(health, Me.GetHealth());
+
+            eitr = Me.GetEitr();
+            _host.Run("wait 0.5", "key F");
+            Assert.True(eitr - Me.GetEitr() < 1f);
+        }
+
     }
 }
