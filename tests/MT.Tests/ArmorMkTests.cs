@@ -130,5 +130,21 @@ namespace MT.Tests
             Assert.True(eitr - Me.GetEitr() < 1f);
         }
 
+        [Fact]
+        public void UTapTogglesAutomaticEjectionAndHoldingEjects()
+        {
+            ItemDrop.ItemData armor = Wear("MT_ArmaduraMk1");
+            Assert.Contains("[Message TopLeft] ejection_on", _host.Run("key U"));
+            Assert.True(Mk.IsAutomaticEjectionActive);
+            Assert.Contains("[Message TopLeft] ejection_off", _host.Run("key U"));
+
+            _host.Run("wait 0.1", "hold U", "wait 0.7", "release U");
+            Assert.False(armor.m_equipped);
+            Assert.False(armor.m_equipped);
+            _host.Run("wait 0.3");
+            Assert.True(Me.transform.position.y > _host.Home.y + 5f);
+            _host.Run("wait 3");
+        }
+
     }
 }
