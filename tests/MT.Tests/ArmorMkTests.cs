@@ -146,5 +146,42 @@ namespace MT.Tests
             _host.Run("wait 3");
         }
 
+        [Fact]
+        public void TheCannonFiresForEitrAndWearAndAKillRepairsIt()
+        {
+            Wear("MT_ArmaduraMk1");
+            ItemDrop.ItemData cannon = Wear("MT_CanonMk1");
+            float eitr = Me.GetEitr(), durability = cannon.m_durability;
+            _host.Run("hold Mouse0", "wait 0.5", "release Mouse0");
+            Assert.True(Object.FindObjectsOfType<Projectile>().Count(p => p.name.StartsWith("MT_MkCannonBullet")) >= 3);
+            Assert.True(eitr - Me.GetEitr() > 10f);
+            Assert.True(Mk.IsHoldingCannon && Mk.CannonHeatFraction > 0f);
+            Assert.True(cannon.m_durability < durability);
+
+            durability = cannon.m_durability;
+            Character skeleton = Spawn("Skeleton", Vector3.forward * 3f);
+            var hit = new HitData { m_skill = Skills.SkillType.ElementalMagic };
+            hit.m_damage.m_blunt = 1000f;
+            hit.SetAttacker(Me);
+            skeleton.Damage(hit);
+            Assert.True(cannon.m_durability > durability);
+        }
+
+        [Fact]
+        public void TheCannonOverheatsAfterItsShotsAndStopsFiring()
+        {
+            Setting("BulletHeat").Value = 3f;
+            try
+            {
+                Wear("MT_ArmaduraMk1");
+                Wear("MT_CanonMk1");
+                float eitr = Me.GetEitr();
+                _host.Run("hold Mouse0", "wait 1", "release Mouse0");
+                Assert.True(Mk.IsCannonOverheated);
+                Assert.InRange(eitr - Me.GetEitr(), 11.9f, 13f);
+            }
+            finally { Setting("BulletHeat").Value = 25f; }
+        }
+
     }
 }

@@ -255,7 +255,7 @@ namespace PRIRONOR.ArmorMk.Weapons
     [HarmonyPatch(typeof(Character), "OnDeath")]
     internal static class MkCannonVictoryPatch
     {
-        private static void Postfix(Character __instance) { MkCannonVictoryRpc.Confirm(__instance); }
+        private static void Prefix(Character __instance) { MkCannonVictoryRpc.Confirm(__instance); }
     }
 
     [HarmonyPatch(typeof(Humanoid), "StartAttack")]
