@@ -183,5 +183,25 @@ namespace MT.Tests
             finally { Setting("BulletHeat").Value = 25f; }
         }
 
+        [Fact]
+        public void TheMkShieldQuartersElementsAndAbsorbsArrowsForEitr()
+        {
+            Wear("MT_ArmaduraMk1");
+            Wear("MT_EscudoMk1");
+            var fire = new HitData { m_point = Me.GetCenterPoint() };
+            fire.m_damage.m_fire = 40f;
+            float health = Me.GetHealth();
+            Me.Damage(fire);
+            Assert.InRange(health - Me.GetHealth(), 0.1f, 10f);
+
+            var arrow = new HitData { m_ranged = true, m_point = Me.GetCenterPoint() };
+            arrow.m_damage.m_pierce = 40f;
+            health = Me.GetHealth();
+            float eitr = Me.GetEitr();
+            Me.Damage(arrow);
+            Assert.Equal(health, Me.GetHealth());
+            Assert.InRange(eitr - Me.GetEitr(), 5f, 5.1f);
+        }
+
     }
 }
