@@ -203,5 +203,17 @@ namespace MT.Tests
             Assert.InRange(eitr - Me.GetEitr(), 5f, 5.1f);
         }
 
+        [Fact]
+        public void APoweredLandingAfterAJumpStrikesEnemiesAround()
+        {
+            Wear("MT_ArmaduraMk1");
+            Character skeleton = Spawn("Skeleton", Vector3.right * 3f);
+            float health = skeleton.GetHealth();
+            Me.Jump();
+            Me.transform.position += Vector3.up * 6f;
+            _host.Run("wait 2");
+            Assert.True(skeleton == null || skeleton.GetHealth() < health);
+        }
+
     }
 }
