@@ -215,5 +215,24 @@ namespace MT.Tests
             Assert.True(skeleton == null || skeleton.GetHealth() < health);
         }
 
+        [Fact]
+        public void TheArmorIsFittedToTheBodyAndShownOnArmorStands()
+        {
+            ItemDrop.ItemData armor = Wear("MT_ArmaduraMk1");
+            Transform visual = Me.transform.Find("Visual");
+            Assert.Equal(1.4f, visual.localScale.x, 3);
+            Assert.Equal(new[] { "MT_ArmorMk_casco", "MT_ArmorMk_torso", "MT_ArmorMk_piernas" },
+                Me.GetComponentsInChildren<SkinnedMeshRenderer>(true).Where(r => r.enabled).Select(r => r.name));
+            Me.UnequipItem(armor);
+            _host.Run("wait 0.05");
+            Assert.Equal(1f, visual.localScale.x, 3);
+
+            GameObject stand = Object.Instantiate(ZNetScene.instance.GetPrefab("ArmorStand"), _host.Home + Vector3.left * 2f, Quaternion.identity);
+            _spawned.Add(stand);
+            _host.Run("wait 0.05");
+            stand.GetComponent<ArmorStand>().UseItem(Me, armor);
+            Assert.NotNull(stand.transform.Find("body/MT_ArmorMk_StaticModel"));
+        }
+
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game's members that the ArmorMk part uses (armor stands and their visual slots, the utility and hand-item visuals, the forge materials and ice staff it clones): plain.
+// Stand-in for the game's members that the ArmorMk part uses (armor stands and their visual slots, the utility and hand-item visuals, camera distances, the forge materials and ice staff it clones, the player's skinned body it fits the armor onto): plain.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -95,6 +95,8 @@ public static partial class VanillaPrefabs
             forge.AddComponent<CraftingStation>().m_name = "$piece_forge";
             scene.m_prefabs.Add(forge);
         }
+        GameObject player = scene.GetPrefab("Player");
+        if (player != null && player.GetComponent<VisEquipment>().m_bodyModel == null) PlayerBody(player);
         GameObject tower = scene.GetPrefab("ShieldIronTower");
         if (tower != null && tower.transform.Find("attach") == null) TowerShieldModel(tower.transform);
         if (scene.GetPrefab("ArmorStand") == null)
@@ -107,6 +109,43 @@ public static partial class VanillaPrefabs
             for (int i = 0; i < 4; i++) armorStand.m_slots.Add(new ArmorStand.ArmorStandSlot());
             scene.m_prefabs.Add(stand);
         }
+    }
+
+    /// <summary>The player's skinned body on a humanoid skeleton (Visual/Armature/Hips ...), its bones known to the animator.</summary>
+    private static void PlayerBody(GameObject player)
+    {
+        Transform visual = player.transform.Find("Visual");
+        var bones = new List<Transform>();
+        Animator animator = visual.GetComponent<Animator>();
+        Transform Bone(string name, Transform parent, Vector3 at, HumanBodyBones human)
+        {
+            var bone = new GameObject(name).transform;
+            bone.SetParent(parent, false);
+            bone.position = visual.position + at;
+            bones.Add(bone);
+            animator.SetBoneTransform(human, bone);
+            return bone;
+        }
+        var armature = new GameObject("Armature").transform;
+        armature.SetParent(visual, false);
+        Transform hips = Bone("Hips", armature, new Vector3(0f, 0.95f, 0f), HumanBodyBones.Hips);
+        Transform spine = Bone("Spine", hips, new Vector3(0f, 1.2f, 0f), HumanBodyBones.Spine);
+        Bone("Head", spine, new Vector3(0f, 1.65f, 0f), HumanBodyBones.Head);
+        Transform arm = Bone("RightArm", spine, new Vector3(0.2f, 1.45f, 0f), HumanBodyBones.RightUpperArm);
+        Transform forearm = Bone("RightForeArm", arm, new Vector3(0.45f, 1.45f, 0f), HumanBodyBones.RightLowerArm);
+        Bone("RightHand", forearm, new Vector3(0.7f, 1.45f, 0f), HumanBodyBones.RightHand);
+        Bone("LeftFoot", Bone("LeftUpLeg", hips, new Vector3(-0.1f, 0.9f, 0f), HumanBodyBones.LeftUpperLeg), new Vector3(-0.1f, 0.05f, 0f), HumanBodyBones.LeftFoot);
+        Bone("RightFoot", Bone("RightUpLeg", hips, new Vector3(0.1f, 0.9f, 0f), HumanBodyBones.RightUpperLeg), new Vector3(0.1f, 0.05f, 0f), HumanBodyBones.RightFoot);
+        GameObject body = visual.Find("body").gameObject;
+        var skin = body.AddComponent<SkinnedMeshRenderer>();
+        var bind = new Matrix4x4[bones.Count];
+        for (int i = 0; i < bones.Count; i++) bind[i] = bones[i].worldToLocalMatrix * body.transform.localToWorldMatrix;
+        skin.sharedMesh = new Mesh { name = "body", vertices = new[] { Vector3.zero, Vector3.up * 1.8f, Vector3.right * 0.3f }, triangles = new[] { 0, 1, 2 }, bindposes = bind };
+        skin.sharedMesh.RecalculateBounds();
+        skin.bones = bones.ToArray();
+        skin.rootBone = hips;
+        skin.sharedMaterial = new Material(Shader.Find("Custom/Player")) { name = "PlayerMaterial" };
+        player.GetComponent<VisEquipment>().m_bodyModel = skin;
     }
 
     /// <summary>The tower shield's board (0.8 x 1.2 x 0.05 m) under "attach", with a metallic material.</summary>
