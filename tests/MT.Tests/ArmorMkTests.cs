@@ -234,5 +234,20 @@ namespace MT.Tests
             Assert.NotNull(stand.transform.Find("body/MT_ArmorMk_StaticModel"));
         }
 
+        [Fact]
+        public void TheJournalPageChecksTheBuildAndTogglesEjection()
+        {
+            Wear("MT_ArmaduraMk1");
+            try
+            {
+                string shown = _host.Run("key J", "click journal nav armormk", "screen");
+                Assert.Contains("screen: build_mk1_ready", shown);
+                Assert.Contains("screen: 4 / 4", shown);
+                _host.Run("click journal_tab_guide", "click ejection_off");
+                Assert.True(Mk.IsAutomaticEjectionActive);
+            }
+            finally { _host.Run("key Escape"); }
+        }
+
     }
 }
