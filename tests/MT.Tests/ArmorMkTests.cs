@@ -249,5 +249,20 @@ namespace MT.Tests
             finally { _host.Run("key Escape"); }
         }
 
+        [Fact]
+        public void TheHudResourceShowsTheWornArmor()
+        {
+            Assert.False(Mk.IsWearingArmor);
+            ItemDrop.ItemData armor = Wear("MT_ArmaduraMk2");
+            Assert.Equal("MT_ArmaduraMk2", Mk.VariantName);
+            Assert.Equal(armor.GetMaxDurability(), Mk.IntegrityMax);
+            Assert.Equal("F", Mk.StepKeyLabel);
+            Mk.ToggleAutomaticEjection();
+            Assert.True(Mk.IsAutomaticEjectionActive);
+            Mk.ExecuteManualEjection();
+            Assert.False(armor.m_equipped);
+            _host.Run("wait 3");
+        }
+
     }
 }
