@@ -264,5 +264,13 @@ namespace MT.Tests
             _host.Run("wait 3");
         }
 
+        [Fact]
+        public void ToukiLevelsHardenTheArmoredBody()
+        {
+            Assert.Equal("MkToukiIntegration", MkBodySupport.Current.GetType().Name);
+            _host.Run("devcommands", "touki.despertar", "touki.nivel 10");
+            Assert.Equal(0.7f, MkBodySupport.Current.PhysicalDamageFactor, 3);
+            Assert.Equal(0.65f, MkBodySupport.Current.ElementalDamageFactor, 3);
+        }
     }
 }
