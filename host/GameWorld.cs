@@ -35,6 +35,7 @@ namespace Host
             VanillaPrefabs.AddPieceParts(ZNetScene.instance);
             VanillaPrefabs.RegisterTouki(ZNetScene.instance);
             VanillaPrefabs.RegisterWeapons(ZNetScene.instance, ObjectDB.instance);
+            VanillaPrefabs.RegisterArmorMk(ZNetScene.instance, ObjectDB.instance);
             SceneManager.LoadScene("main");
             Jotunn.Main.OnWorldStart();
 

@@ -107,14 +107,17 @@ namespace MT.Tests
         {
             var page = new Page { Render = c => { for (int i = 0; i < 60; i++) c.DrawParagraph("line " + i); } };
             IJournalPageRegistration registration = Pages().Register(page);
-            Screen("key J");
-            string shown = Screen("click tests page title");
-            Assert.Equal("tests_page", Book.ActivePageId);
-            Assert.Contains("screen: line 0", shown);
-            Assert.DoesNotContain("screen: line 0", Screen("key PageDown"));
-            Assert.Contains("screen: line 0", Screen("key Home"));
-
-            registration.Dispose();
+            try
+            {
+                // Its tab lies past the rail's viewport once every plugin's chapter stands, so the book is opened on it.
+                Screen("key J");
+                Book.Open("tests_page");
+                Assert.Equal("tests_page", Book.ActivePageId);
+                Assert.Contains("screen: line 0", Screen());
+                Assert.DoesNotContain("screen: line 0", Screen("key PageDown"));
+                Assert.Contains("screen: line 0", Screen("key Home"));
+            }
+            finally { registration.Dispose(); }
             Assert.Contains("— 1 · journal page packs —", Screen());
             Assert.Equal("packs", Book.ActivePageId);
         }

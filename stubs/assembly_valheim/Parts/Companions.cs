@@ -101,7 +101,6 @@ public partial class ItemDrop
         public partial class SharedData
         {
             public float m_eitrRegenModifier;
-            public float m_movementModifier;
             public string m_ammoType = "";
         }
     }

@@ -305,7 +305,6 @@ public partial class VisEquipment
 {
     public Transform m_leftHand;
     public Transform m_rightHand;
-    private GameObject m_leftItemInstance;
     private int m_currentRightItemHash;
     private int m_currentLeftItemHash;
     private int m_currentLeftItemVariant;
