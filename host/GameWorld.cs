@@ -32,6 +32,7 @@ namespace Host
             VanillaPrefabs.RegisterTrade(ZNetScene.instance, ObjectDB.instance);
             VanillaPrefabs.AddPieceParts(ZNetScene.instance);
             VanillaPrefabs.RegisterEyes(ZNetScene.instance, ObjectDB.instance);
+            VanillaPrefabs.RegisterMagic(ZNetScene.instance, ObjectDB.instance);
             SceneManager.LoadScene("main");
             Jotunn.Main.OnWorldStart();
 

@@ -192,10 +192,15 @@ namespace UnityEngine
         }
         private static int Order(MonoBehaviour mb) { var a = (DefaultExecutionOrder)mb.GetType().GetCustomAttribute(typeof(DefaultExecutionOrder), true); return a?.order ?? 0; }
 
+        /// <summary>Calls the method on every active behaviour; one made earlier in this frame gets its Start first.</summary>
         private static void Call(string name)
         {
             foreach (var mb in Active())
-                if (!mb.m_destroyed && mb.m_enabled && mb.gameObject.activeInHierarchy) Invoke(mb, name, null);
+                if (!mb.m_destroyed && mb.m_enabled && mb.gameObject.activeInHierarchy)
+                {
+                    if (s_started.Add(mb)) Invoke(mb, "Start", null);
+                    if (!mb.m_destroyed) Invoke(mb, name, null);
+                }
         }
 
         /// <summary>Runs one frame of dt seconds.</summary>

@@ -97,13 +97,14 @@ public partial class Character : MonoBehaviour, IDestructible
         float dt = Time.fixedDeltaTime;
         if (m_nview != null && m_nview.IsValid()) m_seman.Update(m_nview.GetZDO(), dt);
         if (m_staggerTimer > 0f) m_staggerTimer -= dt;
-        UpdateMotion(dt);
+        CustomFixedUpdate(dt);
     }
 
     /// <summary>Walks or runs along the move direction, turns toward the look direction, and carries a jump to landing.</summary>
     private void UpdateMotion(float dt)
     {
         if (IsDead()) return;
+        if (m_flying) { UpdateFlying(dt); FlyStep(dt); return; }
         Vector3 position = transform.position;
         if (CanMove() && m_moveDir.sqrMagnitude > 0.0001f)
         {
@@ -351,7 +352,8 @@ public partial class Humanoid : Character
 
 public partial class Player : Humanoid
 {
-    /// <summary>The local player's frame: emotes, hotbar keys, and walking with W/A/S/D (Shift runs) along the look direction.</summary>
+    /// <summary>The local player's frame: emotes, hotbar keys, and the controls: walking with W/A/S/D (Shift runs) along the
+    /// look direction, the attack buttons and the jump.</summary>
     private void Update()
     {
         UpdateEmote();
@@ -360,8 +362,8 @@ public partial class Player : Humanoid
         Vector3 forward = new Vector3(m_lookDir.x, 0f, m_lookDir.z).normalized, right = new Vector3(forward.z, 0f, -forward.x);
         Vector3 move = (Input.GetKey(KeyCode.W) ? forward : Vector3.zero) - (Input.GetKey(KeyCode.S) ? forward : Vector3.zero)
             + (Input.GetKey(KeyCode.D) ? right : Vector3.zero) - (Input.GetKey(KeyCode.A) ? right : Vector3.zero);
-        SetMoveDir(move);
-        SetRun(Input.GetKey(KeyCode.LeftShift));
+        SetControls(move, ZInput.GetButton("Attack"), ZInput.GetButton("Attack"), ZInput.GetButtonDown("SecondaryAttack"), ZInput.GetButton("SecondaryAttack"),
+            ZInput.GetButton("Block"), ZInput.GetButton("Block"), ZInput.GetButtonDown("Jump"), ZInput.GetButton("Crouch"), ZInput.GetButton("Run"), false);
     }
 
     public static Player m_localPlayer;

@@ -364,10 +364,13 @@ public partial class Projectile : MonoBehaviour
 
     public Vector3 GetVelocity() => m_vel;
 
+    /// <summary>Flies along its velocity; the first thing in its path (not its owner) takes the hit.</summary>
     private void FixedUpdate()
     {
+        if (m_didHit) return;
         float dt = Time.fixedDeltaTime;
         m_vel += Vector3.down * m_gravity * dt;
+        if (FindHit(m_vel * dt, out RaycastHit hit)) { transform.position = hit.point; OnHit(hit.collider, hit.point, false, hit.normal); return; }
         transform.position += m_vel * dt;
         m_ttl -= dt;
         if (m_ttl <= 0f) Destroy(gameObject);

@@ -1,6 +1,7 @@
 using PRIRONOR.Foundation.Kernel;
 using PRIRONOR.Foundation.Public.Actions;
 using PRIRONOR.Magic.Definitions;
+using System.Linq;
 using Xunit;
 
 namespace MT.Tests
@@ -14,8 +15,8 @@ namespace MT.Tests
         public MagicTests(HostFixture host)
         {
             _host = host;
+            _host.Reset();
             Terminal.m_cheat = true;
-            if (Minimap.IsOpen()) Minimap.instance.SetMapMode(Minimap.MapMode.Small);
         }
 
         private static Player Me => Player.m_localPlayer;
@@ -27,6 +28,33 @@ namespace MT.Tests
             Me.GetInventory().AddItem(wand);
             Me.EquipItem(wand);
             return wand;
+        }
+
+        /// <summary>Puts a spell in the magic pack's second slot (key 2), with every spell known at rank 6 and Eitr to spare.</summary>
+        private void Ready(string spellId)
+        {
+            _host.Run("mt_learn all", "mt_magic_rank 6");
+            Assert.True(MTFoundationPlugin.TryGetActions(out IActionRegistry actions));
+            actions.Packs.SetSlotAssignment("magic.focus", 0, 1, spellId);
+            _host.Run("mt_magic_mana 300", "wait 0.3");
+        }
+
+        /// <summary>A creature standing still 8 m ahead of Home (its mind off), in the crosshair of the camera.</summary>
+        private Character Spawn(string prefab, float ahead = 8f)
+        {
+            _host.Run("spawn " + prefab);
+            Character creature = Character.GetAllCharacters().Last(c => c.name.StartsWith(prefab));
+            creature.GetComponent<BaseAI>().enabled = false;
+            creature.SetMoveDir(UnityEngine.Vector3.zero);
+            creature.transform.position = _host.Home + UnityEngine.Vector3.forward * ahead;
+            GameCamera.instance.transform.LookAt(creature.transform.position + UnityEngine.Vector3.up * 0.5f);
+            return creature;
+        }
+
+        private static void Remove(Character creature)
+        {
+            if (creature != null) ZNetScene.instance.Destroy(creature.gameObject);
+            GameCamera.instance.transform.rotation = UnityEngine.Quaternion.identity;
         }
 
         private static void Drop(ItemDrop.ItemData item)
@@ -83,6 +111,23 @@ namespace MT.Tests
         {
             string log = _host.Run("mt_magic_cast curar");
             Assert.Contains("Failed to cast curar: magic_interrupted", log);
+        }
+    
+        [Fact]
+        public void AKeySelectsTheFireballAndAHeldClickChargesItIntoTheCreature()
+        {
+            Ready("bola_fuego");
+            ItemDrop.ItemData wand = HoldWand();
+            Character skeleton = Spawn("Skeleton");
+            try
+            {
+                float eitr = Me.GetEitr();
+                string log = _host.Run("key Alpha2", "hold Mouse0", "wait 1.5", "release Mouse0", "wait 0.5");
+                Assert.Contains("[DamageText", log);
+                Assert.True(skeleton == null, "the skeleton lives\n" + log);
+                Assert.True(Me.GetEitr() < eitr - 9f, "eitr " + eitr + " -> " + Me.GetEitr());
+            }
+            finally { Remove(skeleton); Drop(wand); }
         }
     }
 }

@@ -170,8 +170,8 @@ public partial class Character
     protected Vector3 m_pushForce;
     private float m_noise;
 
-    /// <summary>The per-frame step of the game's fixed update; the host's frame calls it through FixedUpdate's order.</summary>
-    public void CustomFixedUpdate(float dt) { }
+    /// <summary>The game's fixed step of a character that this machine owns: its motion (walking, jumping or flying).</summary>
+    public void CustomFixedUpdate(float dt) => UpdateMotion(dt);
     public void UpdateRotation(float turnSpeed, float dt) { }
     public void AddRootMotion(ref Vector3 vel) { }
 
@@ -221,7 +221,27 @@ public partial class Character
 
     protected virtual void Start() { }
     public virtual string GetHoverText() => GetHoverName();
-    public void UpdateFlying(float dt) { }
+    /// <summary>Flying: the body's velocity eases toward the move direction at the fly speed (fast when running).</summary>
+    public void UpdateFlying(float dt)
+    {
+        if (m_body == null) return;
+        Vector3 target = m_moveDir * (m_run ? m_flyFastSpeed : m_flySlowSpeed);
+        m_body.velocity = Vector3.Lerp(m_body.velocity, target, Mathf.Clamp01(dt * 10f));
+    }
+
+    /// <summary>The physics step of a flying body: it moves by its velocity and stops on the ground, and it is airborne
+    /// above it (so it falls from there when the flight ends).</summary>
+    private void FlyStep(float dt)
+    {
+        if (m_body == null) return;
+        Vector3 position = transform.position + m_body.velocity * dt;
+        float ground = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(position) : position.y;
+        if (position.y < ground) { position.y = ground; m_body.velocity = new Vector3(m_body.velocity.x, 0f, m_body.velocity.z); }
+        transform.position = position;
+        m_groundHeight = ground;
+        m_airborne = position.y > ground + 0.05f;
+        m_verticalVelocity = m_airborne ? m_body.velocity.y : 0f;
+    }
     public void StopMovementXZ() { m_moveDir = Vector3.zero; m_pushForce = Vector3.zero; }
     public void AddNoise(float range) => m_noise = Mathf.Max(m_noise, range);
     public virtual void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null) { }
@@ -283,7 +303,15 @@ public partial class Player
         m_eitrRegenTimer = 0f;
     }
 
-    public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false) { }
+    /// <summary>The controls of one frame: the move direction and run, an attack (primary or secondary) and a jump.</summary>
+    public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
+    {
+        SetMoveDir(movedir);
+        SetRun(run);
+        if (attack) StartAttack(null, false);
+        else if (secondaryAttack) StartAttack(null, true);
+        if (jump) Jump();
+    }
 
     public bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
@@ -316,7 +344,6 @@ public partial class Player
     {
         base.FixedUpdate();
         float dt = Time.fixedDeltaTime;
-        CustomFixedUpdate(dt);
         UpdateFood(dt);
         UpdateStats(dt);
     }
@@ -420,9 +447,46 @@ public partial class Projectile
     public GameObject m_visual;
     private bool m_didHit;
 
+    /// <summary>The nearest collider along the step that is neither the owner's nor an item on the ground.</summary>
+    private bool FindHit(Vector3 step, out RaycastHit found)
+    {
+        found = default;
+        float length = step.magnitude;
+        if (length < 1e-5f) return false;
+        int mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain", "character", "character_net", "character_noenv", "hitbox", "vehicle");
+        foreach (RaycastHit hit in Physics.RaycastAll(transform.position, step / length, length + m_rayRadius, mask, QueryTriggerInteraction.Ignore))
+        {
+            if (hit.collider.transform.IsChildOf(transform) || (m_owner != null && hit.collider.GetComponentInParent<Character>() == m_owner)) continue;
+            found = hit;
+            return true;
+        }
+        return false;
+    }
+
+    /// <summary>A hit: the hit data goes to what was struck, or to everything within the area of effect (not the owner);
+    /// then the hit effects and the spawn-on-hit, and the projectile is gone.</summary>
     public void OnHit(Collider collider, Vector3 hitPoint, bool water, Vector3 normal)
     {
+        if (m_didHit) return;
         m_didHit = true;
+        HitData hit = m_originalHitData != null ? m_originalHitData.Clone() : new HitData { m_damage = m_damage };
+        hit.m_point = hitPoint;
+        hit.m_dir = m_vel.sqrMagnitude > 0f ? m_vel.normalized : transform.forward;
+        hit.m_hitCollider = collider;
+        if (!string.IsNullOrEmpty(m_statusEffect) && hit.m_statusEffectHash == 0) hit.m_statusEffectHash = m_statusEffect.GetStableHashCode();
+        var struck = new HashSet<IDestructible>();
+        if (m_aoe > 0f)
+        {
+            foreach (Collider near in Physics.OverlapSphere(hitPoint, m_aoe))
+                if (near.GetComponentInParent<IDestructible>() is IDestructible target && !ReferenceEquals(target, m_owner)) struck.Add(target);
+        }
+        else if (collider != null && collider.GetComponentInParent<IDestructible>() is IDestructible target && !ReferenceEquals(target, m_owner)) struck.Add(target);
+        foreach (IDestructible target in struck) target.Damage(hit.Clone());
+        m_hitEffects.Create(hitPoint, Quaternion.identity);
+        if (m_spawnOnHit != null) Instantiate(m_spawnOnHit, hitPoint, Quaternion.identity);
+        ZNetView view = GetComponent<ZNetView>();
+        if (ZNetScene.instance != null && view != null && view.IsValid()) ZNetScene.instance.Destroy(gameObject);
+        else Destroy(gameObject);
     }
 }
 
@@ -883,5 +947,64 @@ public partial class Fireplace : MonoBehaviour
         ZNetView view = GetComponent<ZNetView>();
         if (view == null || !view.IsValid()) return;
         view.GetZDO().Set(ZDOVars.s_fuel, Mathf.Clamp(view.GetZDO().GetFloat(ZDOVars.s_fuel, 0f) + fuel, 0f, m_maxFuel));
+    }
+}
+
+public static partial class VanillaPrefabs
+{
+    /// <summary>The materials that Magic's recipes ask for.</summary>
+    private static readonly string[] MagicMaterials =
+    {
+        "Wood", "Eitr", "Crystal", "BlackCore", "Blackwood", "Coal", "DragonTear", "ElderBark", "FlametalNew", "Guck",
+        "MoltenCore", "Obsidian", "SurtlingCore", "YggdrasilWood",
+    };
+
+    private static readonly string[] MagicFoods = { "Blueberries", "Dandelion", "Thistle", "Honey" };
+
+    /// <summary>The projectiles that Magic's spells fire.</summary>
+    private static readonly string[] MagicProjectiles =
+        { "staff_fireball_projectile", "staff_iceshard_projectile", "dragon_ice_projectile", "bonemass_throw_projectile", "gdking_root_projectile" };
+
+    /// <summary>The effects that Magic's spells play by name.</summary>
+    private static readonly string[] MagicEffects =
+        { "fx_fireball_staff_explosion", "fx_chainlightning_hit", "vfx_Burning", "sfx_HiveQueen_callout", "fx_gdking_rootspawn" };
+
+    /// <summary>Magic's recipe materials, its projectiles and effects, the Wolf it summons, and a rock model on
+    /// rock4_forest (the template of its rocks).</summary>
+    public static void RegisterMagic(ZNetScene scene, ObjectDB db)
+    {
+        var root = new GameObject("_VanillaPrefabs_Magic");
+        root.SetActive(false);
+        foreach (string name in MagicMaterials.Concat(MagicFoods))
+        {
+            if (scene.GetPrefab(name) != null) continue;
+            bool food = MagicFoods.Contains(name);
+            GameObject item = ItemPrefab(new ItemRow(name, food ? ItemDrop.ItemData.ItemType.Consumable : ItemDrop.ItemData.ItemType.Material, food ? 50 : 100), root.transform);
+            scene.m_prefabs.Add(item);
+            db.m_items.Add(item);
+        }
+        foreach (string name in MagicProjectiles)
+        {
+            if (scene.GetPrefab(name) != null) continue;
+            GameObject projectile = Networked(name, root.transform);
+            projectile.AddComponent<Projectile>();
+            scene.m_prefabs.Add(projectile);
+        }
+        foreach (string name in MagicEffects)
+            if (scene.GetPrefab(name) == null) scene.m_nonNetViewPrefabs.Add(Plain(name, root.transform));
+        if (scene.GetPrefab("Wolf") == null)
+        {
+            GameObject wolf = CreaturePrefab("Wolf", Character.Faction.MountainMonsters, 80f, false, root.transform);
+            wolf.AddComponent<Tameable>();
+            scene.m_prefabs.Add(wolf);
+        }
+        GameObject rock = scene.GetPrefab("rock4_forest");
+        if (rock != null && rock.GetComponentInChildren<MeshRenderer>(true) == null)
+        {
+            GameObject model = Plain("model", rock.transform);
+            model.AddComponent<MeshFilter>();
+            model.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "rock" };
+            rock.AddComponent<Destructible>();
+        }
     }
 }
