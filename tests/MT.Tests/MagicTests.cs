@@ -35,7 +35,7 @@ namespace MT.Tests
         {
             _host.Run("mt_learn all", "mt_magic_rank 6");
             Assert.True(MTFoundationPlugin.TryGetActions(out IActionRegistry actions));
-            actions.Packs.SetSlotAssignment("magic.focus", 0, 1, spellId);
+            for (int slot = 0; slot < 8; slot++) actions.Packs.SetSlotAssignment("magic.focus", 0, slot, slot == 1 ? spellId : null);
             _host.Run("mt_magic_mana 300", "wait 0.3");
         }
 
@@ -128,6 +128,25 @@ namespace MT.Tests
                 Assert.True(Me.GetEitr() < eitr - 9f, "eitr " + eitr + " -> " + Me.GetEitr());
             }
             finally { Remove(skeleton); Drop(wand); }
+        }
+    
+        [Fact]
+        public void AltAndTheWheelSelectASpellOfTheBarAndAClickCastsIt()
+        {
+            Ready("curar");
+            ItemDrop.ItemData wand = HoldWand();
+            try
+            {
+                Me.SetHealth(Me.GetMaxHealth() * 0.3f);
+                float health = Me.GetHealth();
+                _host.Run("hold LeftAlt");
+                UnityEngine.Input.mouseScrollDelta = new UnityEngine.Vector2(0f, -1f);
+                _host.Run("wait 0.02");
+                UnityEngine.Input.mouseScrollDelta = UnityEngine.Vector2.zero;
+                string log = _host.Run("release LeftAlt", "hold Mouse0", "wait 0.1", "release Mouse0", "wait 2");
+                Assert.True(Me.GetHealth() > health, "health " + health + " -> " + Me.GetHealth() + "\n" + log);
+            }
+            finally { Drop(wand); }
         }
     }
 }
