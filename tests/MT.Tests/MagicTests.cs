@@ -148,5 +148,22 @@ namespace MT.Tests
             }
             finally { Drop(wand); }
         }
+    
+        [Fact]
+        public void LevitationLiftsThePlayerJumpRisesAndASecondTapLands()
+        {
+            Ready("levitar");
+            ItemDrop.ItemData wand = HoldWand();
+            try
+            {
+                float eitr = Me.GetEitr(), ground = _host.Home.y;
+                _host.Run("key Alpha2", "wait 0.5", "hold Space", "wait 0.5", "release Space");
+                Assert.True(Me.transform.position.y > ground + 2f, "y " + Me.transform.position.y);
+                Assert.True(Me.GetEitr() < eitr, "eitr " + eitr + " -> " + Me.GetEitr());
+                _host.Run("key Alpha2", "wait 2");
+                Assert.Equal(ground, Me.transform.position.y, 2);
+            }
+            finally { Drop(wand); }
+        }
     }
 }
