@@ -111,6 +111,7 @@ public partial class Character : MonoBehaviour, IDestructible
             float speed = IsSwimming() ? m_swimSpeed : (m_run ? m_runSpeed : m_speed);
             position += new Vector3(m_moveDir.x, 0f, m_moveDir.z).normalized * speed * Mathf.Min(1f, m_moveDir.magnitude) * dt;
         }
+        position += PushStep(dt);
         if (m_airborne)
         {
             m_verticalVelocity -= 20f * dt;

@@ -165,5 +165,19 @@ namespace MT.Tests
             }
             finally { Drop(wand); }
         }
+    
+        [Fact]
+        public void RepulsionPushesANearEnemyAway()
+        {
+            Ready("repulsion");
+            ItemDrop.ItemData wand = HoldWand();
+            Character skeleton = Spawn("Skeleton", 3f);
+            try
+            {
+                _host.Run("key Alpha2", "wait 1");
+                Assert.True(skeleton.transform.position.z > _host.Home.z + 6f, "z " + skeleton.transform.position.z);
+            }
+            finally { Remove(skeleton); Drop(wand); }
+        }
     }
 }

@@ -210,6 +210,15 @@ public partial class Character
 
     public void Stagger(Vector3 forceDirection) => m_staggerTimer = 1f;
     public void ApplyPushback(Vector3 dir, float pushForce) => m_pushForce += dir.normalized * pushForce;
+
+    /// <summary>A pushback carries the body along the ground at a tenth of its force in m/s, fading out within a second
+    /// or so (a push of 240 moves it about 6 m).</summary>
+    private Vector3 PushStep(float dt)
+    {
+        Vector3 step = new Vector3(m_pushForce.x, 0f, m_pushForce.z) * (0.1f * dt);
+        m_pushForce = m_pushForce.sqrMagnitude < 0.01f ? Vector3.zero : m_pushForce * Mathf.Exp(-4f * dt);
+        return step;
+    }
     public void ApplyPushback(HitData hit) { if (hit.m_pushForce > 0f) ApplyPushback(hit.m_dir, hit.m_pushForce); }
 
     /// <summary>Frost in a hit chills the target: the game's Frost status effect.</summary>
