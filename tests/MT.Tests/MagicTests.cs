@@ -179,5 +179,22 @@ namespace MT.Tests
             }
             finally { Remove(skeleton); Drop(wand); }
         }
+    
+        [Fact]
+        public void SummoningCallsATamedWolfBoundToTheCaster()
+        {
+            Ready("invocar_lobo");
+            ItemDrop.ItemData wand = HoldWand();
+            Character wolf = null;
+            try
+            {
+                _host.Run("key Alpha2", "wait 2");
+                wolf = Character.GetAllCharacters().LastOrDefault(c => c.name.StartsWith("Wolf"));
+                Assert.NotNull(wolf);
+                Assert.True(wolf.IsTamed());
+                Assert.Equal(Me.GetPlayerID(), wolf.GetComponent<ZNetView>().GetZDO().GetLong("mt_summoner"));
+            }
+            finally { Remove(wolf); Drop(wand); }
+        }
     }
 }
