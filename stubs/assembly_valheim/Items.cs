@@ -69,7 +69,8 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        if (m_itemData.m_dropPrefab == null && ZNetScene.instance != null) m_itemData.m_dropPrefab = ZNetScene.instance.GetPrefab(Utils.GetPrefabName(gameObject));
+        // An instance's drop prefab is the prefab it came from, never the instance itself (Instantiate remaps that reference).
+        if ((m_itemData.m_dropPrefab == null || m_itemData.m_dropPrefab == gameObject) && ZNetScene.instance != null) m_itemData.m_dropPrefab = ZNetScene.instance.GetPrefab(Utils.GetPrefabName(gameObject));
         if (m_nview != null && m_nview.IsValid()) m_itemData.m_stack = m_nview.GetZDO().GetInt("stack", m_itemData.m_stack);
     }
 

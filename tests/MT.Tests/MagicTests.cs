@@ -196,5 +196,41 @@ namespace MT.Tests
             }
             finally { Remove(wolf); Drop(wand); }
         }
+    
+        /// <summary>An awakened player who knows no spell.</summary>
+        private static void Forget()
+        {
+            foreach (string key in Me.m_customData.Keys.Where(k => k.StartsWith("PRIRONOR.Magic.v2.Learned.") || k.StartsWith("PRIRONOR.Magic.v2.RuneStone.")).ToList())
+                Me.m_customData.Remove(key);
+            Me.m_customData[MagicLearningPersistenceRules.AwakenedKey] = "1";
+        }
+
+        private static int Known() => MagicSpellCatalog.All.Count(s => MagicSpellKnowledgeRules.Knows(Me.m_customData, s));
+
+        [Fact]
+        public void ARunestoneTeachesASpellOnce()
+        {
+            Forget();
+            string log = _host.Run("spawn Runestone_Meadows", "interact Runestone", "interact Runestone");
+            try
+            {
+                Assert.Equal(1, Known());
+                Assert.Contains("$mtmagic_magic_runes_learned_spell", log);
+                Assert.Contains("$mtmagic_magic_runes_already_read", log);
+            }
+            finally { ZNetScene.instance.Destroy(UnityEngine.Object.FindObjectOfType<RuneStone>().gameObject); }
+        }
+
+        [Fact]
+        public void AMagicScrollTeachesASpellAndIsUsedUp()
+        {
+            Forget();
+            _host.Run("spawn MT_MagicScroll", "interact MT_MagicScroll");
+            ItemDrop.ItemData scroll = Me.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "MT_MagicScroll");
+            string log = _host.Run("key Alpha" + (scroll.m_gridPos.x + 1));
+            Assert.Equal(1, Known());
+            Assert.Contains("$mtmagic_magic_scroll_learned_spell", log);
+            Assert.DoesNotContain(scroll, Me.GetInventory().GetAllItems());
+        }
     }
 }

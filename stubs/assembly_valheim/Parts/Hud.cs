@@ -219,7 +219,7 @@ public partial class Player
     {
         ItemDrop.ItemData item = m_inventory.GetItemAt(index - 1, 0);
         if (item == null) return;
-        if (!item.IsEquipable()) { Debug.Log("[Hotbar] used " + item.m_shared.m_name); return; }
+        if (!item.IsEquipable()) { Debug.Log("[Hotbar] used " + item.m_shared.m_name); UseItem(m_inventory, item, false); return; }
         if (IsItemEquiped(item)) UnequipItem(item);
         else EquipItem(item);
     }

@@ -600,9 +600,15 @@ public partial class Cover
     public static bool IsUnderRoof(Vector3 startPos) => false;
 }
 
-public partial class RuneStone : MonoBehaviour
+/// <summary>A runestone is read with Use (its lore text is not kept here).</summary>
+public partial class RuneStone : MonoBehaviour, Hoverable, Interactable
 {
+    public string m_name = "$piece_lore";
+
     public bool Interact(Humanoid character, bool hold, bool alt) => !hold;
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+    public string GetHoverText() => GetHoverName() + "\n[E] Read";
+    public string GetHoverName() => Localization.instance.Localize(m_name);
 }
 
 [Serializable]
@@ -978,8 +984,8 @@ public static partial class VanillaPrefabs
     private static readonly string[] MagicEffects =
         { "fx_fireball_staff_explosion", "fx_chainlightning_hit", "vfx_Burning", "sfx_HiveQueen_callout", "fx_gdking_rootspawn" };
 
-    /// <summary>Magic's recipe materials, its projectiles and effects, the Wolf it summons, and a rock model on
-    /// rock4_forest (the template of its rocks).</summary>
+    /// <summary>Magic's recipe materials, its projectiles and effects, the Wolf it summons, a runestone to read, and a
+    /// rock model on rock4_forest (the template of its rocks).</summary>
     public static void RegisterMagic(ZNetScene scene, ObjectDB db)
     {
         var root = new GameObject("_VanillaPrefabs_Magic");
@@ -1006,6 +1012,14 @@ public static partial class VanillaPrefabs
             GameObject wolf = CreaturePrefab("Wolf", Character.Faction.MountainMonsters, 80f, false, root.transform);
             wolf.AddComponent<Tameable>();
             scene.m_prefabs.Add(wolf);
+        }
+        if (scene.GetPrefab("Runestone_Meadows") == null)
+        {
+            GameObject stone = Networked("Runestone_Meadows", root.transform);
+            stone.layer = LayerMask.NameToLayer("static_solid");
+            stone.AddComponent<BoxCollider>();
+            stone.AddComponent<RuneStone>();
+            scene.m_prefabs.Add(stone);
         }
         GameObject rock = scene.GetPrefab("rock4_forest");
         if (rock != null && rock.GetComponentInChildren<MeshRenderer>(true) == null)
