@@ -232,5 +232,28 @@ namespace MT.Tests
             Assert.Contains("$mtmagic_magic_scroll_learned_spell", log);
             Assert.DoesNotContain(scroll, Me.GetInventory().GetAllItems());
         }
+    
+        /// <summary>The Eitr that comes back in one second, once the regen delay after a use has passed.</summary>
+        private float RegenOfOneSecond()
+        {
+            Me.UseEitr(100f);
+            _host.Run("wait 2.5");
+            float eitr = Me.GetEitr();
+            _host.Run("wait 1");
+            return Me.GetEitr() - eitr;
+        }
+
+        [Fact]
+        public void MeditatingOnHSitsAndQuickensTheEitrRegen()
+        {
+            _host.Run("mt_magic_mana 300");
+            float plain = RegenOfOneSecond();
+            string log = _host.Run("key H");
+            float meditating = RegenOfOneSecond();
+            Assert.True(Me.InEmote(), log);
+            Assert.True(meditating > plain * 1.5f, plain + " -> " + meditating);
+            _host.Run("key H", "wait 0.2");
+            Assert.False(Me.InEmote());
+        }
     }
 }
