@@ -255,5 +255,20 @@ namespace MT.Tests
             _host.Run("key H", "wait 0.2");
             Assert.False(Me.InEmote());
         }
+    
+        [Fact]
+        public void TheJournalsGrimoirePageShowsTheSchoolsAndTogglesTheVitalLinkConsent()
+        {
+            Me.m_customData.Remove("MT.Magic.VitalLinkConsent");
+            try
+            {
+                string page = _host.Run("key J", "click journal nav grimoire", "screen");
+                Assert.Contains("screen: $mtmagic_school_fire", page);
+                string guide = _host.Run("click $mtmagic_journal_tab_guide", "click $mtmagic_vital_link_consent_off", "screen");
+                Assert.Equal("true", Me.m_customData["MT.Magic.VitalLinkConsent"]);
+                Assert.Contains("screen: $mtmagic_vital_link_consent_on", guide);
+            }
+            finally { Me.m_customData.Remove("MT.Magic.VitalLinkConsent"); }
+        }
     }
 }
