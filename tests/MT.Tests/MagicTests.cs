@@ -270,5 +270,21 @@ namespace MT.Tests
             }
             finally { Me.m_customData.Remove("MT.Magic.VitalLinkConsent"); }
         }
+    
+        [Fact]
+        public void TheBarrierLookAndSoundCommandsSetAndPlayWhatTheyName()
+        {
+            string log = _host.Run("mt_barrier_look sphere", "mt_barrier_look cube", "mt_sounds shield", "mt_fizzle none", "mt_disrupt sfx_nothing", "mt_play 0");
+            try
+            {
+                Assert.Contains("Barrier look: Sphere", log);
+                Assert.Contains("Usage: mt_barrier_look", log);
+                Assert.Contains("0 = sfx_shieldgenerator_shutdown", log);
+                Assert.Contains("mt_fizzle = none", log);
+                Assert.Contains("Not found: sfx_nothing", log);
+                Assert.Contains("Playing sfx_shieldgenerator_shutdown", log);
+            }
+            finally { _host.Run("mt_barrier_look hexagons", "mt_fizzle sfx_shieldgenerator_shutdown"); }
+        }
     }
 }

@@ -1007,6 +1007,8 @@ public static partial class VanillaPrefabs
         }
         foreach (string name in MagicEffects)
             if (scene.GetPrefab(name) == null) scene.m_nonNetViewPrefabs.Add(Plain(name, root.transform));
+        // The sound of a broken spell, among the scene's prefabs where Magic's sound commands list them.
+        if (scene.GetPrefab("sfx_shieldgenerator_shutdown") == null) scene.m_prefabs.Add(Plain("sfx_shieldgenerator_shutdown", root.transform));
         if (scene.GetPrefab("Wolf") == null)
         {
             GameObject wolf = CreaturePrefab("Wolf", Character.Faction.MountainMonsters, 80f, false, root.transform);
