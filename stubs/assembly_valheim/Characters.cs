@@ -112,6 +112,7 @@ public partial class Character : MonoBehaviour, IDestructible
             position += new Vector3(m_moveDir.x, 0f, m_moveDir.z).normalized * speed * Mathf.Min(1f, m_moveDir.magnitude) * dt;
         }
         position += PushStep(dt);
+        BodyStep(ref position, dt);
         if (m_airborne)
         {
             m_verticalVelocity -= 20f * dt;

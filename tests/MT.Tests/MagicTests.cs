@@ -286,5 +286,37 @@ namespace MT.Tests
             }
             finally { _host.Run("mt_barrier_look hexagons", "mt_fizzle sfx_shieldgenerator_shutdown"); }
         }
+    
+        [Fact]
+        public void IceStasisHoldsAWalkingCreatureInPlace()
+        {
+            Ready("estasis_hielo");
+            ItemDrop.ItemData wand = HoldWand();
+            Character skeleton = Spawn("Skeleton", 10f);
+            skeleton.GetComponent<BaseAI>().enabled = true;
+            try
+            {
+                _host.Run("wait 0.3", "key Alpha2", "wait 0.5");
+                UnityEngine.Vector3 held = skeleton.transform.position;
+                _host.Run("wait 1");
+                Assert.True(held.z < _host.Home.z + 10f, "it never walked");
+                Assert.Equal(held, skeleton.transform.position);
+            }
+            finally { Remove(skeleton); Drop(wand); }
+        }
+    
+        [Fact]
+        public void ZeroGravityRecitedAndReleasedLiftsTheCreaturesAround()
+        {
+            Ready("gravedad_cero");
+            ItemDrop.ItemData wand = HoldWand();
+            Character skeleton = Spawn("Skeleton", 6f);
+            try
+            {
+                _host.Run("key Alpha2", "hold Mouse0", "wait 4.6", "release Mouse0", "wait 1.5");
+                Assert.True(skeleton.transform.position.y > _host.Home.y + 3f, "y " + skeleton.transform.position.y);
+            }
+            finally { Remove(skeleton); Drop(wand); }
+        }
     }
 }

@@ -238,6 +238,22 @@ public partial class Character
         m_body.velocity = Vector3.Lerp(m_body.velocity, target, Mathf.Clamp01(dt * 10f));
     }
 
+    /// <summary>The physics step of a walking body: a velocity that something gave the body (a dash, a lift, a slam)
+    /// carries it along this step; a vertical one becomes its airborne motion, which falls and lands as a jump does.</summary>
+    private void BodyStep(ref Vector3 position, float dt)
+    {
+        if (m_body == null || m_body.isKinematic) return;
+        Vector3 v = m_body.velocity;
+        if (v.sqrMagnitude < 1e-6f) return;
+        position += new Vector3(v.x, 0f, v.z) * dt;
+        if (Mathf.Abs(v.y) > 1e-3f)
+        {
+            if (!m_airborne) m_groundHeight = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(position) : position.y;
+            if (v.y > 0f || position.y > m_groundHeight + 0.05f) { m_airborne = true; m_verticalVelocity = v.y; }
+        }
+        m_body.velocity = Vector3.zero;
+    }
+
     /// <summary>The physics step of a flying body: it moves by its velocity and stops on the ground, and it is airborne
     /// above it (so it falls from there when the flight ends).</summary>
     private void FlyStep(float dt)
@@ -982,7 +998,7 @@ public static partial class VanillaPrefabs
 
     /// <summary>The effects that Magic's spells play by name.</summary>
     private static readonly string[] MagicEffects =
-        { "fx_fireball_staff_explosion", "fx_chainlightning_hit", "vfx_Burning", "sfx_HiveQueen_callout", "fx_gdking_rootspawn" };
+        { "fx_fireball_staff_explosion", "fx_iceshard_launch", "fx_chainlightning_hit", "vfx_Burning", "sfx_HiveQueen_callout", "fx_gdking_rootspawn" };
 
     /// <summary>Magic's recipe materials, its projectiles and effects, the Wolf it summons, a runestone to read, and a
     /// rock model on rock4_forest (the template of its rocks).</summary>
