@@ -24,8 +24,9 @@ namespace MT.Tests
         /// <summary>The apprentice wand in the player's hand: the focus every cast needs.</summary>
         private static ItemDrop.ItemData HoldWand()
         {
-            ItemDrop.ItemData wand = ObjectDB.instance.GetItemPrefab("MT_VaritaAprendiz").GetComponent<ItemDrop>().m_itemData.Clone();
-            Me.GetInventory().AddItem(wand);
+            ItemDrop.ItemData prefab = ObjectDB.instance.GetItemPrefab("MT_VaritaAprendiz").GetComponent<ItemDrop>().m_itemData;
+            Me.GetInventory().AddItem(prefab.Clone());
+            ItemDrop.ItemData wand = Me.GetInventory().GetAllItems().Last(i => i.m_shared.m_name == prefab.m_shared.m_name);
             Me.EquipItem(wand);
             return wand;
         }
