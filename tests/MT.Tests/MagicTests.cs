@@ -1,6 +1,7 @@
 using PRIRONOR.Foundation.Kernel;
 using PRIRONOR.Foundation.Public.Actions;
 using PRIRONOR.Magic.Definitions;
+using PRIRONOR.Magic.Persistence;
 using System.Linq;
 using Xunit;
 
@@ -318,6 +319,23 @@ namespace MT.Tests
                 Assert.True(skeleton.transform.position.y > _host.Home.y + 3f, "y " + skeleton.transform.position.y);
             }
             finally { Remove(skeleton); Drop(wand); }
+        }
+    
+        [Fact]
+        public void TheJournalSetsTheIceLanceToHoldAndAHeldKeyThrowsItIntoTheCreature()
+        {
+            Ready("lanza_hielo");
+            ItemDrop.ItemData wand = HoldWand();
+            Character skeleton = Spawn("Skeleton");
+            try
+            {
+                _host.Run("key J", "click journal nav packs", "click spell lanza hielo name", "click $mtmagic_magic_mode_hold", "key J");
+                Assert.Equal(((int)MagicCastMode.Hold).ToString(), Me.m_customData[MagicCastModeStore.KeyPrefix + "lanza_hielo"]);
+                float health = skeleton.GetHealth();
+                string log = _host.Run("hold Alpha2", "wait 1.5", "release Alpha2", "wait 0.5");
+                Assert.True(skeleton == null || skeleton.GetHealth() < health, "health " + health + "\n" + log);
+            }
+            finally { Me.m_customData.Remove(MagicCastModeStore.KeyPrefix + "lanza_hielo"); Remove(skeleton); Drop(wand); }
         }
     }
 }
