@@ -42,7 +42,8 @@ public partial class BaseAI : MonoBehaviour
     public static bool IsEnemy(Character a, Character b)
     {
         if (a == null || b == null || a == b) return false;
-        Character.Faction fa = a.m_faction, fb = b.m_faction;
+        // A tamed creature sides with the players.
+        Character.Faction fa = a.IsTamed() ? Character.Faction.Players : a.m_faction, fb = b.IsTamed() ? Character.Faction.Players : b.m_faction;
         if (fa == fb) return false;
         if (fa == Character.Faction.AnimalsVeg || fb == Character.Faction.AnimalsVeg) return false;
         if (fa == Character.Faction.PlayerSpawned && fb == Character.Faction.Players || fb == Character.Faction.PlayerSpawned && fa == Character.Faction.Players) return false;

@@ -132,6 +132,16 @@ namespace MT.Tests
             finally { Remove(skeleton); Drop(wand); }
         }
     
+        /// <summary>Alt held and the wheel turned one notch down: the next spell of the bar is selected.</summary>
+        private void ScrollSelect()
+        {
+            _host.Run("hold LeftAlt");
+            UnityEngine.Input.mouseScrollDelta = new UnityEngine.Vector2(0f, -1f);
+            _host.Run("wait 0.02");
+            UnityEngine.Input.mouseScrollDelta = UnityEngine.Vector2.zero;
+            _host.Run("release LeftAlt");
+        }
+
         [Fact]
         public void AltAndTheWheelSelectASpellOfTheBarAndAClickCastsIt()
         {
@@ -141,11 +151,8 @@ namespace MT.Tests
             {
                 Me.SetHealth(Me.GetMaxHealth() * 0.3f);
                 float health = Me.GetHealth();
-                _host.Run("hold LeftAlt");
-                UnityEngine.Input.mouseScrollDelta = new UnityEngine.Vector2(0f, -1f);
-                _host.Run("wait 0.02");
-                UnityEngine.Input.mouseScrollDelta = UnityEngine.Vector2.zero;
-                string log = _host.Run("release LeftAlt", "hold Mouse0", "wait 0.1", "release Mouse0", "wait 2");
+                ScrollSelect();
+                string log = _host.Run("hold Mouse0", "wait 0.1", "release Mouse0", "wait 2");
                 Assert.True(Me.GetHealth() > health, "health " + health + " -> " + Me.GetHealth() + "\n" + log);
             }
             finally { Drop(wand); }
@@ -336,6 +343,23 @@ namespace MT.Tests
                 Assert.True(skeleton == null || skeleton.GetHealth() < health, "health " + health + "\n" + log);
             }
             finally { Me.m_customData.Remove(MagicCastModeStore.KeyPrefix + "lanza_hielo"); Remove(skeleton); Drop(wand); }
+        }
+    
+        [Fact]
+        public void TheMiddleButtonHealsTheTamedAllyUnderTheAim()
+        {
+            Ready("curar");
+            ItemDrop.ItemData wand = HoldWand();
+            Character wolf = Spawn("Wolf", 5f);
+            try
+            {
+                wolf.SetTamed(true);
+                wolf.SetHealth(20f);
+                ScrollSelect();
+                _host.Run("hold Mouse2", "wait 0.1", "release Mouse2", "wait 1.5");
+                Assert.True(wolf.GetHealth() > 20f, "health " + wolf.GetHealth());
+            }
+            finally { Remove(wolf); Drop(wand); }
         }
     }
 }

@@ -998,7 +998,7 @@ public static partial class VanillaPrefabs
 
     /// <summary>The effects that Magic's spells play by name.</summary>
     private static readonly string[] MagicEffects =
-        { "fx_fireball_staff_explosion", "fx_iceshard_launch", "fx_chainlightning_hit", "vfx_Burning", "sfx_HiveQueen_callout", "fx_gdking_rootspawn" };
+        { "fx_fireball_staff_explosion", "fx_iceshard_launch", "sfx_Potion_health_medium", "fx_chainlightning_hit", "vfx_Burning", "sfx_HiveQueen_callout", "fx_gdking_rootspawn" };
 
     /// <summary>Magic's recipe materials, its projectiles and effects, the Wolf it summons, a runestone to read, and a
     /// rock model on rock4_forest (the template of its rocks).</summary>
