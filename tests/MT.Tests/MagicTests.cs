@@ -361,5 +361,24 @@ namespace MT.Tests
             }
             finally { Remove(wolf); Drop(wand); }
         }
+    
+        [Fact]
+        public void UsefulHealsAreSavedAsHealingPracticeAndAHigherRankRaisesTheEitr()
+        {
+            Ready("curar");
+            ItemDrop.ItemData wand = HoldWand();
+            try
+            {
+                _host.Run("mt_magic_rank 0", "wait 0.1");
+                float low = Me.GetMaxEitr();
+                Me.m_customData.Remove("MT.Magic.v2.Progress.Healing.Practice.0");
+                Me.SetHealth(3f);
+                _host.Run("key Alpha2", "wait 3");
+                Assert.True(float.Parse(Me.m_customData["MT.Magic.v2.Progress.Healing.Practice.0"], System.Globalization.CultureInfo.InvariantCulture) > 0f);
+                _host.Run("mt_magic_rank 6", "wait 0.1");
+                Assert.True(Me.GetMaxEitr() > low, low + " -> " + Me.GetMaxEitr());
+            }
+            finally { Drop(wand); }
+        }
     }
 }
