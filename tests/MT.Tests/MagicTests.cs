@@ -380,5 +380,24 @@ namespace MT.Tests
             }
             finally { Drop(wand); }
         }
+    
+        [Fact]
+        public void AnInstantSpellCastWhileChargingTheFireballIsAQuickSecondCast()
+        {
+            Ready("bola_fuego");
+            Assert.True(MTFoundationPlugin.TryGetActions(out IActionRegistry actions));
+            actions.Packs.SetSlotAssignment("magic.focus", 0, 2, "curar");
+            ItemDrop.ItemData wand = HoldWand();
+            Character skeleton = Spawn("Skeleton");
+            try
+            {
+                Me.SetHealth(3f);
+                _host.Run("key Alpha2", "hold Mouse0", "wait 0.6", "key Alpha3", "wait 0.3");
+                Assert.True(Me.GetHealth() > 3f, "health " + Me.GetHealth());
+                string log = _host.Run("release Mouse0", "wait 0.5");
+                Assert.Contains("[DamageText", log);
+            }
+            finally { Remove(skeleton); Drop(wand); }
+        }
     }
 }
