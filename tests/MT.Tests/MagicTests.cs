@@ -399,5 +399,25 @@ namespace MT.Tests
             }
             finally { Remove(skeleton); Drop(wand); }
         }
+    
+        [Fact]
+        public void TheChronosphereSlowsAndThenHoldsAWalkingCreatureInItsField()
+        {
+            Ready("chronosphere");
+            ItemDrop.ItemData wand = HoldWand();
+            Character skeleton = Spawn("Skeleton", 6f);
+            try
+            {
+                skeleton.m_speed = 1f;
+                skeleton.SetRun(false);
+                skeleton.SetMoveDir(UnityEngine.Vector3.right);
+                _host.Run("key Alpha2", "hold Mouse0", "wait 1.6", "release Mouse0", "wait 6");
+                UnityEngine.Vector3 held = skeleton.transform.position;
+                _host.Run("wait 1");
+                Assert.True(held.x > 1f, "it never walked");
+                Assert.Equal(held, skeleton.transform.position);
+            }
+            finally { Remove(skeleton); Drop(wand); _host.Run("wait 24"); }
+        }
     }
 }
