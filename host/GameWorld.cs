@@ -36,6 +36,7 @@ namespace Host
             VanillaPrefabs.RegisterTouki(ZNetScene.instance);
             VanillaPrefabs.RegisterWeapons(ZNetScene.instance, ObjectDB.instance);
             VanillaPrefabs.RegisterArmorMk(ZNetScene.instance, ObjectDB.instance);
+            VanillaPrefabs.RegisterMagic(ZNetScene.instance, ObjectDB.instance);
             SceneManager.LoadScene("main");
             Jotunn.Main.OnWorldStart();
 

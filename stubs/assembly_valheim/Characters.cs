@@ -96,18 +96,21 @@ public partial class Character : MonoBehaviour, IDestructible
         float dt = Time.fixedDeltaTime;
         if (m_nview != null && m_nview.IsValid()) m_seman.Update(m_nview.GetZDO(), dt);
         if (m_staggerTimer > 0f) m_staggerTimer -= dt;
-        UpdateMotion(dt);
+        CustomFixedUpdate(dt);
     }
 
     /// <summary>Walks or swims along the move direction into the body's velocity, falls while airborne, moves by that velocity, lands, and turns toward the look direction.</summary>
     private void UpdateMotion(float dt)
     {
         if (IsDead()) return;
+        if (m_flying) { UpdateFlying(dt); FlyStep(dt); return; }
         if (IsSwimming()) UpdateSwimming(dt); else UpdateWalking(dt);
         Vector3 velocity = GetBodyVelocity();
+        // An upward velocity given to a body on the ground (a lift) makes it airborne.
+        if (!m_airborne && velocity.y > 1e-3f) { m_groundHeight = ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(transform.position) : transform.position.y; m_airborne = true; }
         if (m_airborne) velocity.y -= 20f * dt; else velocity.y = 0f;
         SetBodyVelocity(velocity);
-        transform.position += velocity * dt;
+        transform.position += velocity * dt + PushStep(dt);
         UpdateGroundContact(dt);
         Vector3 look = new Vector3(m_lookDir.x, 0f, m_lookDir.z);
         if (look.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(look.normalized), m_turnSpeed * dt);
@@ -346,7 +349,8 @@ public partial class Humanoid : Character
 
 public partial class Player : Humanoid
 {
-    /// <summary>The local player's frame: emotes, hotbar keys, walking with W/A/S/D (Shift runs) along the look direction, and Space jumps.</summary>
+    /// <summary>The local player's frame: emotes, hotbar keys, and the controls: walking with W/A/S/D (Shift runs) along the
+    /// look direction, the attack buttons and the jump.</summary>
     private void Update()
     {
         UpdateEmote();
@@ -355,9 +359,8 @@ public partial class Player : Humanoid
         Vector3 forward = new Vector3(m_lookDir.x, 0f, m_lookDir.z).normalized, right = new Vector3(forward.z, 0f, -forward.x);
         Vector3 move = (Input.GetKey(KeyCode.W) ? forward : Vector3.zero) - (Input.GetKey(KeyCode.S) ? forward : Vector3.zero)
             + (Input.GetKey(KeyCode.D) ? right : Vector3.zero) - (Input.GetKey(KeyCode.A) ? right : Vector3.zero);
-        SetMoveDir(move);
-        SetRun(Input.GetKey(KeyCode.LeftShift));
-        if (ZInput.GetButtonDown("Jump")) Jump();
+        SetControls(move, ZInput.GetButton("Attack"), ZInput.GetButton("Attack"), ZInput.GetButtonDown("SecondaryAttack"), ZInput.GetButton("SecondaryAttack"),
+            ZInput.GetButton("Block"), ZInput.GetButton("Block"), ZInput.GetButtonDown("Jump"), ZInput.GetButton("Crouch"), ZInput.GetButton("Run"), false);
     }
 
     public static Player m_localPlayer;

@@ -69,7 +69,8 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
     private void Awake()
     {
         m_nview = GetComponent<ZNetView>();
-        if (m_itemData.m_dropPrefab == null && ZNetScene.instance != null) m_itemData.m_dropPrefab = ZNetScene.instance.GetPrefab(Utils.GetPrefabName(gameObject));
+        // An instance's drop prefab is the prefab it came from, never the instance itself (Instantiate remaps that reference).
+        if ((m_itemData.m_dropPrefab == null || m_itemData.m_dropPrefab == gameObject) && ZNetScene.instance != null) m_itemData.m_dropPrefab = ZNetScene.instance.GetPrefab(Utils.GetPrefabName(gameObject));
         if (m_nview != null && m_nview.IsValid()) m_itemData.m_stack = m_nview.GetZDO().GetInt("stack", m_itemData.m_stack);
     }
 
@@ -364,10 +365,13 @@ public partial class Projectile : MonoBehaviour
 
     public Vector3 GetVelocity() => m_vel;
 
+    /// <summary>Flies along its velocity; the first thing in its path (not its owner) takes the hit.</summary>
     private void FixedUpdate()
     {
+        if (m_didHit) return;
         float dt = Time.fixedDeltaTime;
         m_vel += Vector3.down * m_gravity * dt;
+        if (FindHit(m_vel * dt, out RaycastHit hit)) { transform.position = hit.point; OnHit(hit.collider, hit.point, false, hit.normal); return; }
         transform.position += m_vel * dt;
         m_ttl -= dt;
         if (m_ttl <= 0f) Destroy(gameObject);

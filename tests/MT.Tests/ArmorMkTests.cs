@@ -158,8 +158,9 @@ namespace MT.Tests
             Assert.True(Mk.IsHoldingCannon && Mk.CannonHeatFraction > 0f);
             Assert.True(cannon.m_durability < durability);
 
+            // Behind the player, out of the path of the bullets still flying.
             durability = cannon.m_durability;
-            Character skeleton = Spawn("Skeleton", Vector3.forward * 3f);
+            Character skeleton = Spawn("Skeleton", Vector3.back * 3f);
             var hit = new HitData { m_skill = Skills.SkillType.ElementalMagic };
             hit.m_damage.m_blunt = 1000f;
             hit.SetAttacker(Me);

@@ -1,6 +1,8 @@
 using PRIRONOR.Foundation.Kernel;
 using PRIRONOR.Foundation.Public.Actions;
 using PRIRONOR.Magic.Definitions;
+using PRIRONOR.Magic.Persistence;
+using System.Linq;
 using Xunit;
 
 namespace MT.Tests
@@ -14,8 +16,8 @@ namespace MT.Tests
         public MagicTests(HostFixture host)
         {
             _host = host;
+            _host.Reset();
             Terminal.m_cheat = true;
-            if (Minimap.IsOpen()) Minimap.instance.SetMapMode(Minimap.MapMode.Small);
         }
 
         private static Player Me => Player.m_localPlayer;
@@ -23,10 +25,38 @@ namespace MT.Tests
         /// <summary>The apprentice wand in the player's hand: the focus every cast needs.</summary>
         private static ItemDrop.ItemData HoldWand()
         {
-            ItemDrop.ItemData wand = ObjectDB.instance.GetItemPrefab("MT_VaritaAprendiz").GetComponent<ItemDrop>().m_itemData.Clone();
-            Me.GetInventory().AddItem(wand);
+            ItemDrop.ItemData prefab = ObjectDB.instance.GetItemPrefab("MT_VaritaAprendiz").GetComponent<ItemDrop>().m_itemData;
+            Me.GetInventory().AddItem(prefab.Clone());
+            ItemDrop.ItemData wand = Me.GetInventory().GetAllItems().Last(i => i.m_shared.m_name == prefab.m_shared.m_name);
             Me.EquipItem(wand);
             return wand;
+        }
+
+        /// <summary>Puts a spell in the magic pack's second slot (key 2), with every spell known at rank 6 and Eitr to spare.</summary>
+        private void Ready(string spellId)
+        {
+            _host.Run("mt_learn all", "mt_magic_rank 6");
+            Assert.True(MTFoundationPlugin.TryGetActions(out IActionRegistry actions));
+            for (int slot = 0; slot < 8; slot++) actions.Packs.SetSlotAssignment("magic.focus", 0, slot, slot == 1 ? spellId : null);
+            _host.Run("mt_magic_mana 300", "wait 0.3");
+        }
+
+        /// <summary>A creature standing still 8 m ahead of Home (its mind off), in the crosshair of the camera.</summary>
+        private Character Spawn(string prefab, float ahead = 8f)
+        {
+            _host.Run("spawn " + prefab);
+            Character creature = Character.GetAllCharacters().Last(c => c.name.StartsWith(prefab));
+            creature.GetComponent<BaseAI>().enabled = false;
+            creature.SetMoveDir(UnityEngine.Vector3.zero);
+            creature.transform.position = _host.Home + UnityEngine.Vector3.forward * ahead;
+            GameCamera.instance.transform.LookAt(creature.transform.position + UnityEngine.Vector3.up * 0.5f);
+            return creature;
+        }
+
+        private static void Remove(Character creature)
+        {
+            if (creature != null) ZNetScene.instance.Destroy(creature.gameObject);
+            GameCamera.instance.transform.rotation = UnityEngine.Quaternion.identity;
         }
 
         private static void Drop(ItemDrop.ItemData item)
@@ -83,6 +113,311 @@ namespace MT.Tests
         {
             string log = _host.Run("mt_magic_cast curar");
             Assert.Contains("Failed to cast curar: magic_interrupted", log);
+        }
+    
+        [Fact]
+        public void AKeySelectsTheFireballAndAHeldClickChargesItIntoTheCreature()
+        {
+            Ready("bola_fuego");
+            ItemDrop.ItemData wand = HoldWand();
+            Character skeleton = Spawn("Skeleton");
+            try
+            {
+                float eitr = Me.GetEitr();
+                string log = _host.Run("key Alpha2", "hold Mouse0", "wait 1.5", "release Mouse0", "wait 0.5");
+                Assert.Contains("[DamageText", log);
+                Assert.True(skeleton == null, "the skeleton lives\n" + log);
+                Assert.True(Me.GetEitr() < eitr - 9f, "eitr " + eitr + " -> " + Me.GetEitr());
+            }
+            finally { Remove(skeleton); Drop(wand); }
+        }
+    
+        /// <summary>Alt held and the wheel turned one notch down: the next spell of the bar is selected.</summary>
+        private void ScrollSelect()
+        {
+            _host.Run("hold LeftAlt");
+            UnityEngine.Input.mouseScrollDelta = new UnityEngine.Vector2(0f, -1f);
+            _host.Run("wait 0.02");
+            UnityEngine.Input.mouseScrollDelta = UnityEngine.Vector2.zero;
+            _host.Run("release LeftAlt");
+        }
+
+        [Fact]
+        public void AltAndTheWheelSelectASpellOfTheBarAndAClickCastsIt()
+        {
+            Ready("curar");
+            ItemDrop.ItemData wand = HoldWand();
+            try
+            {
+                Me.SetHealth(Me.GetMaxHealth() * 0.3f);
+                float health = Me.GetHealth();
+                ScrollSelect();
+                string log = _host.Run("hold Mouse0", "wait 0.1", "release Mouse0", "wait 2");
+                Assert.True(Me.GetHealth() > health, "health " + health + " -> " + Me.GetHealth() + "\n" + log);
+            }
+            finally { Drop(wand); }
+        }
+    
+        [Fact]
+        public void LevitationLiftsThePlayerJumpRisesAndASecondTapLands()
+        {
+            Ready("levitar");
+            ItemDrop.ItemData wand = HoldWand();
+            try
+            {
+                float eitr = Me.GetEitr(), ground = _host.Home.y;
+                _host.Run("key Alpha2", "wait 0.5", "hold Space", "wait 0.5", "release Space");
+                Assert.True(Me.transform.position.y > ground + 2f, "y " + Me.transform.position.y);
+                Assert.True(Me.GetEitr() < eitr, "eitr " + eitr + " -> " + Me.GetEitr());
+                _host.Run("key Alpha2", "wait 2");
+                Assert.Equal(ground, Me.transform.position.y, 2);
+            }
+            finally { Drop(wand); }
+        }
+    
+        [Fact]
+        public void RepulsionPushesANearEnemyAway()
+        {
+            Ready("repulsion");
+            ItemDrop.ItemData wand = HoldWand();
+            Character skeleton = Spawn("Skeleton", 3f);
+            try
+            {
+                _host.Run("key Alpha2", "wait 1");
+                Assert.True(skeleton.transform.position.z > _host.Home.z + 6f, "z " + skeleton.transform.position.z);
+            }
+            finally { Remove(skeleton); Drop(wand); }
+        }
+    
+        [Fact]
+        public void SummoningCallsATamedWolfBoundToTheCaster()
+        {
+            Ready("invocar_lobo");
+            ItemDrop.ItemData wand = HoldWand();
+            Character wolf = null;
+            try
+            {
+                _host.Run("key Alpha2", "wait 2");
+                wolf = Character.GetAllCharacters().LastOrDefault(c => c.name.StartsWith("Wolf"));
+                Assert.NotNull(wolf);
+                Assert.True(wolf.IsTamed());
+                Assert.Equal(Me.GetPlayerID(), wolf.GetComponent<ZNetView>().GetZDO().GetLong("mt_summoner"));
+            }
+            finally { Remove(wolf); Drop(wand); }
+        }
+    
+        /// <summary>An awakened player who knows no spell.</summary>
+        private static void Forget()
+        {
+            foreach (string key in Me.m_customData.Keys.Where(k => k.StartsWith("PRIRONOR.Magic.v2.Learned.") || k.StartsWith("PRIRONOR.Magic.v2.RuneStone.")).ToList())
+                Me.m_customData.Remove(key);
+            Me.m_customData[MagicLearningPersistenceRules.AwakenedKey] = "1";
+        }
+
+        private static int Known() => MagicSpellCatalog.All.Count(s => MagicSpellKnowledgeRules.Knows(Me.m_customData, s));
+
+        [Fact]
+        public void ARunestoneTeachesASpellOnce()
+        {
+            Forget();
+            string log = _host.Run("spawn Runestone_Meadows", "interact Runestone", "interact Runestone");
+            try
+            {
+                Assert.Equal(1, Known());
+                Assert.Contains("$mtmagic_magic_runes_learned_spell", log);
+                Assert.Contains("$mtmagic_magic_runes_already_read", log);
+            }
+            finally { ZNetScene.instance.Destroy(UnityEngine.Object.FindObjectOfType<RuneStone>().gameObject); }
+        }
+
+        [Fact]
+        public void AMagicScrollTeachesASpellAndIsUsedUp()
+        {
+            Forget();
+            _host.Run("spawn MT_MagicScroll", "interact MT_MagicScroll");
+            ItemDrop.ItemData scroll = Me.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "MT_MagicScroll");
+            string log = _host.Run("key Alpha" + (scroll.m_gridPos.x + 1));
+            Assert.Equal(1, Known());
+            Assert.Contains("$mtmagic_magic_scroll_learned_spell", log);
+            Assert.DoesNotContain(scroll, Me.GetInventory().GetAllItems());
+        }
+    
+        /// <summary>The Eitr that comes back in one second, once the regen delay after a use has passed.</summary>
+        private float RegenOfOneSecond()
+        {
+            Me.UseEitr(100f);
+            _host.Run("wait 2.5");
+            float eitr = Me.GetEitr();
+            _host.Run("wait 1");
+            return Me.GetEitr() - eitr;
+        }
+
+        [Fact]
+        public void MeditatingOnHSitsAndQuickensTheEitrRegen()
+        {
+            _host.Run("mt_magic_mana 300");
+            float plain = RegenOfOneSecond();
+            string log = _host.Run("key H");
+            float meditating = RegenOfOneSecond();
+            Assert.True(Me.InEmote(), log);
+            Assert.True(meditating > plain * 1.5f, plain + " -> " + meditating);
+            _host.Run("key H", "wait 0.2");
+            Assert.False(Me.InEmote());
+        }
+    
+        [Fact]
+        public void TheJournalsGrimoirePageShowsTheSchoolsAndTogglesTheVitalLinkConsent()
+        {
+            Me.m_customData.Remove("MT.Magic.VitalLinkConsent");
+            try
+            {
+                string page = _host.Run("key J", "click journal nav grimoire", "screen");
+                Assert.Contains("screen: $mtmagic_school_fire", page);
+                string guide = _host.Run("click $mtmagic_journal_tab_guide", "click $mtmagic_vital_link_consent_off", "screen");
+                Assert.Equal("true", Me.m_customData["MT.Magic.VitalLinkConsent"]);
+                Assert.Contains("screen: $mtmagic_vital_link_consent_on", guide);
+            }
+            finally { Me.m_customData.Remove("MT.Magic.VitalLinkConsent"); }
+        }
+    
+        [Fact]
+        public void TheBarrierLookAndSoundCommandsSetAndPlayWhatTheyName()
+        {
+            string log = _host.Run("mt_barrier_look sphere", "mt_barrier_look cube", "mt_sounds shield", "mt_fizzle none", "mt_disrupt sfx_nothing", "mt_play 0");
+            try
+            {
+                Assert.Contains("Barrier look: Sphere", log);
+                Assert.Contains("Usage: mt_barrier_look", log);
+                Assert.Contains("0 = sfx_shieldgenerator_shutdown", log);
+                Assert.Contains("mt_fizzle = none", log);
+                Assert.Contains("Not found: sfx_nothing", log);
+                Assert.Contains("Playing sfx_shieldgenerator_shutdown", log);
+            }
+            finally { _host.Run("mt_barrier_look hexagons", "mt_fizzle sfx_shieldgenerator_shutdown"); }
+        }
+    
+        [Fact]
+        public void IceStasisHoldsAWalkingCreatureInPlace()
+        {
+            Ready("estasis_hielo");
+            ItemDrop.ItemData wand = HoldWand();
+            Character skeleton = Spawn("Skeleton", 10f);
+            skeleton.GetComponent<BaseAI>().enabled = true;
+            try
+            {
+                _host.Run("wait 0.3", "key Alpha2", "wait 0.5");
+                UnityEngine.Vector3 held = skeleton.transform.position;
+                _host.Run("wait 1");
+                Assert.True(held.z < _host.Home.z + 10f, "it never walked");
+                Assert.Equal(held, skeleton.transform.position);
+            }
+            finally { Remove(skeleton); Drop(wand); }
+        }
+    
+        [Fact]
+        public void ZeroGravityRecitedAndReleasedLiftsTheCreaturesAround()
+        {
+            Ready("gravedad_cero");
+            ItemDrop.ItemData wand = HoldWand();
+            Character skeleton = Spawn("Skeleton", 6f);
+            try
+            {
+                _host.Run("key Alpha2", "hold Mouse0", "wait 4.6", "release Mouse0", "wait 1.5");
+                Assert.True(skeleton.transform.position.y > _host.Home.y + 3f, "y " + skeleton.transform.position.y);
+            }
+            finally { Remove(skeleton); Drop(wand); }
+        }
+    
+        [Fact]
+        public void TheJournalSetsTheIceLanceToHoldAndAHeldKeyThrowsItIntoTheCreature()
+        {
+            Ready("lanza_hielo");
+            ItemDrop.ItemData wand = HoldWand();
+            Character skeleton = Spawn("Skeleton");
+            try
+            {
+                _host.Run("key J", "click journal nav packs", "click spell lanza hielo name", "click $mtmagic_magic_mode_hold", "key J");
+                Assert.Equal(((int)MagicCastMode.Hold).ToString(), Me.m_customData[MagicCastModeStore.KeyPrefix + "lanza_hielo"]);
+                float health = skeleton.GetHealth();
+                string log = _host.Run("hold Alpha2", "wait 1.5", "release Alpha2", "wait 0.5");
+                Assert.True(skeleton == null || skeleton.GetHealth() < health, "health " + health + "\n" + log);
+            }
+            finally { Me.m_customData.Remove(MagicCastModeStore.KeyPrefix + "lanza_hielo"); Remove(skeleton); Drop(wand); }
+        }
+    
+        [Fact]
+        public void TheMiddleButtonHealsTheTamedAllyUnderTheAim()
+        {
+            Ready("curar");
+            ItemDrop.ItemData wand = HoldWand();
+            Character wolf = Spawn("Wolf", 5f);
+            try
+            {
+                wolf.SetTamed(true);
+                wolf.SetHealth(20f);
+                ScrollSelect();
+                _host.Run("hold Mouse2", "wait 0.1", "release Mouse2", "wait 1.5");
+                Assert.True(wolf.GetHealth() > 20f, "health " + wolf.GetHealth());
+            }
+            finally { Remove(wolf); Drop(wand); }
+        }
+    
+        [Fact]
+        public void UsefulHealsAreSavedAsHealingPracticeAndAHigherRankRaisesTheEitr()
+        {
+            Ready("curar");
+            ItemDrop.ItemData wand = HoldWand();
+            try
+            {
+                _host.Run("mt_magic_rank 0", "wait 0.1");
+                float low = Me.GetMaxEitr();
+                Me.m_customData.Remove("MT.Magic.v2.Progress.Healing.Practice.0");
+                Me.SetHealth(3f);
+                _host.Run("key Alpha2", "wait 3");
+                Assert.True(float.Parse(Me.m_customData["MT.Magic.v2.Progress.Healing.Practice.0"], System.Globalization.CultureInfo.InvariantCulture) > 0f);
+                _host.Run("mt_magic_rank 6", "wait 0.1");
+                Assert.True(Me.GetMaxEitr() > low, low + " -> " + Me.GetMaxEitr());
+            }
+            finally { Drop(wand); }
+        }
+    
+        [Fact]
+        public void AnInstantSpellCastWhileChargingTheFireballIsAQuickSecondCast()
+        {
+            Ready("bola_fuego");
+            Assert.True(MTFoundationPlugin.TryGetActions(out IActionRegistry actions));
+            actions.Packs.SetSlotAssignment("magic.focus", 0, 2, "curar");
+            ItemDrop.ItemData wand = HoldWand();
+            Character skeleton = Spawn("Skeleton");
+            try
+            {
+                Me.SetHealth(3f);
+                _host.Run("key Alpha2", "hold Mouse0", "wait 0.6", "key Alpha3", "wait 0.3");
+                Assert.True(Me.GetHealth() > 3f, "health " + Me.GetHealth());
+                string log = _host.Run("release Mouse0", "wait 0.5");
+                Assert.Contains("[DamageText", log);
+            }
+            finally { Remove(skeleton); Drop(wand); }
+        }
+    
+        [Fact]
+        public void TheChronosphereSlowsAndThenHoldsAWalkingCreatureInItsField()
+        {
+            Ready("chronosphere");
+            ItemDrop.ItemData wand = HoldWand();
+            Character skeleton = Spawn("Skeleton", 6f);
+            try
+            {
+                skeleton.m_speed = 1f;
+                skeleton.SetRun(false);
+                skeleton.SetMoveDir(UnityEngine.Vector3.right);
+                _host.Run("key Alpha2", "hold Mouse0", "wait 1.6", "release Mouse0", "wait 6");
+                UnityEngine.Vector3 held = skeleton.transform.position;
+                _host.Run("wait 1");
+                Assert.True(held.x > 1f, "it never walked");
+                Assert.Equal(held, skeleton.transform.position);
+            }
+            finally { Remove(skeleton); Drop(wand); _host.Run("wait 24"); }
         }
     }
 }

@@ -147,5 +147,4 @@ public static partial class VanillaPrefabs
 /// <summary>A rune stone is read with the player's Use.</summary>
 public partial class RuneStone : Interactable
 {
-    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
