@@ -216,7 +216,9 @@ public partial class Character : MonoBehaviour, IDestructible
         foreach (GameObject go in created)
         {
             Ragdoll ragdoll = go.GetComponent<Ragdoll>();
-            if (ragdoll != null) OnRagdollCreated(ragdoll);
+            if (ragdoll == null) continue;
+            ragdoll.Setup(GetBodyVelocity(), 0f, 0f, 0f, GetComponent<CharacterDrop>());
+            OnRagdollCreated(ragdoll);
         }
         m_onDeath?.Invoke();
         if (ZNetScene.instance != null && m_nview != null && m_nview.IsValid()) ZNetScene.instance.Destroy(gameObject);

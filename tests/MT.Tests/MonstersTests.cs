@@ -34,6 +34,7 @@ namespace MT.Tests
         {
             foreach (Character c in Character.GetAllCharacters().ToList().Where(c => c.name.StartsWith("Greydwarf") || c.name.StartsWith("Skeleton")))
                 ZNetScene.instance.Destroy(c.gameObject);
+            foreach (Ragdoll r in Object.FindObjectsOfType<Ragdoll>()) ZNetScene.instance.Destroy(r.gameObject);
             Power(0);
         }
 
@@ -82,6 +83,28 @@ namespace MT.Tests
                 Assert.Single(Character.GetAllCharacters(), c => c != creature && c.name.StartsWith("Greydwarf") && (c.transform.position - creature.transform.position).magnitude < 9f);
             }
             finally { chance.Value = 0.15f; }
+        }
+
+        [Fact]
+        public void ADyingMiniBossLeavesARagdollOfItsScaleAndARisingReplacement()
+        {
+            Power(3);
+            ConfigEntry<float> chance = Entry("Mini Bosses", "Chance"), replacement = Entry("Mini Bosses", "ReplacementChance");
+            chance.Value = replacement.Value = 1f;
+            try
+            {
+                Character boss = Place("Greydwarf", _f.Home + Vector3.right * 60f);
+                boss.m_deathEffects = ZNetScene.instance.GetPrefab("Skeleton").GetComponent<Character>().m_deathEffects;
+                _f.Run("wait 0.1");
+                boss.Damage(new HitData { m_damage = { m_blunt = 10000f } });
+                _f.Run("wait 0.1");
+                Vector3 spot = _f.Home + Vector3.right * 60f;
+                Assert.Equal(1.14f, Object.FindObjectsOfType<Ragdoll>().Single(r => Vector3.Distance(r.transform.position, spot) < 1f).transform.localScale.x, 3);
+                MiniBoss next = Character.GetAllCharacters().Select(MiniBoss.Of).Single(b => b != null);
+                Assert.Equal((1, 2), (next.Generation, next.Rank));
+                Assert.InRange(Vector3.Distance(next.transform.position, spot), 45f, 60f);
+            }
+            finally { chance.Value = 0.15f; replacement.Value = 0.4f; }
         }
 
         [Fact]

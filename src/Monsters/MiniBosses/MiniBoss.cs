@@ -232,7 +232,7 @@ namespace PRIRONOR.Monsters.MiniBosses
             var sqr = radius * radius;
             foreach (var boss in Alive)
             {
-                if (boss.Key != null && !boss.Key.IsDead() && (boss.Key.transform.position - pos).sqrMagnitude <= sqr)
+                if (boss.Key != null && !boss.Key.IsDead() && !boss.Value._dead && (boss.Key.transform.position - pos).sqrMagnitude <= sqr)
                 {
                     count++;
                 }
