@@ -107,6 +107,35 @@ namespace MT.Tests
             finally { chance.Value = 0.15f; replacement.Value = 0.4f; }
         }
 
+        /// <summary>A creature placed far away rolls a mini boss (chance 1) and is then brought to where it is wanted.</summary>
+        private Character Boss(string prefab, Vector3 at)
+        {
+            ConfigEntry<float> chance = Entry("Mini Bosses", "Chance");
+            chance.Value = 1f;
+            Character boss = Place(prefab, _f.Home + Vector3.right * 60f);
+            _f.Run("wait 0.1");
+            chance.Value = 0.15f;
+            boss.transform.position = at;
+            return boss;
+        }
+
+        [Fact]
+        public void AMiniBossWindsUpItsPowerAndStrikesThePlayer()
+        {
+            Power(3);
+            Character boss = Boss("Greydwarf", _f.Home + Vector3.forward * 4f);
+            var hits = new System.Collections.Generic.List<float>();
+            System.Action<float, Character> hit = (damage, by) => { if (by == boss) hits.Add(damage); };
+            Me.m_onDamaged += hit;
+            _f.Run("wait 2.5");
+            Assert.Empty(hits);
+            Assert.NotEqual(0L, boss.GetComponent<ZNetView>().GetZDO().GetLong("PRIRONOR.Monsters.PowerStarted"));
+            _f.Run("wait 1.5");
+            Me.m_onDamaged -= hit;
+            // Roots: 14 x rank 2 (x2) x 3 stars (x1.36), held to the hit without the level's star damage (/2.5).
+            Assert.Equal(14f * 2f * 1.36f / 2.5f, Assert.Single(hits), 2);
+        }
+
         [Fact]
         public void ACreatureNearThePlayerNeverBecomesAMiniBoss()
         {

@@ -7,6 +7,7 @@ using PRIRONOR.Monsters.MiniBosses;
 using PRIRONOR.Monsters.Presentation;
 using UnityEngine;
 namespace PRIRONOR.Monsters.Tactics;
+[DefaultExecutionOrder(10001)]
 public sealed class MonsterTacticsBinding : MonoBehaviour
 {
     private static readonly string[] PredatorPrefixes = { "Wolf", "Fenring", "Ulv", "Lynx", "Asksvin", "Seeker", "Deathsquito", "Warg", "Feral", "Panther", "Cougar", "Tick" };
