@@ -137,6 +137,13 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void ThreeSkeletonsHuntingThePlayerCallOutTheirRing()
+        {
+            string log = _f.Run("devcommands", "spawn Skeleton 3", "wait 4");
+            Assert.Contains("[Message TopLeft] They are surrounding you!", log);
+        }
+
+        [Fact]
         public void ACreatureNearThePlayerNeverBecomesAMiniBoss()
         {
             Power(3);
