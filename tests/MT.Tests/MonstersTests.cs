@@ -144,6 +144,17 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void AWoundedSkeletonHardensAndShowsItsBadge()
+        {
+            _f.Run("devcommands", "spawn Skeleton", "wait 0.1");
+            Character skeleton = Character.GetAllCharacters().Single(c => c.name.StartsWith("Skeleton"));
+            skeleton.SetHealth(skeleton.GetMaxHealth() * 0.5f);
+            _f.Run("wait 3");
+            Assert.Contains(skeleton.GetSEMan().GetStatusEffects(), se => se.name == "MT_Monsters_SpeciesHarden");
+            Assert.True(skeleton.GetComponent<ZNetView>().GetZDO().GetBool("PRIRONOR.Foundation.v2.EffectBadge.monsters.harden".GetStableHashCode()));
+        }
+
+        [Fact]
         public void ACreatureNearThePlayerNeverBecomesAMiniBoss()
         {
             Power(3);
