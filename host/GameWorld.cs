@@ -34,6 +34,7 @@ namespace Host
             VanillaPrefabs.RegisterVillages(ZNetScene.instance, ObjectDB.instance);
             VanillaPrefabs.AddPieceParts(ZNetScene.instance);
             VanillaPrefabs.RegisterTouki(ZNetScene.instance);
+            VanillaPrefabs.RegisterMonsters(ZNetScene.instance);
             SceneManager.LoadScene("main");
             Jotunn.Main.OnWorldStart();
 

@@ -1,5 +1,6 @@
 using System.Linq;
 using BepInEx.Bootstrap;
+using HarmonyLib;
 using BepInEx.Configuration;
 using PRIRONOR.Monsters.MiniBosses;
 using UnityEngine;
@@ -30,8 +31,19 @@ namespace MT.Tests
         private static Character Place(string prefab, Vector3 at) =>
             Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity).GetComponent<Character>();
 
+        /// <summary>The player takes a few swings of the skeletons' clubs and lives.</summary>
+        private void Sturdy()
+        {
+            _health = Me.GetMaxHealth();
+            Me.SetMaxHealth(1000f);
+            Me.SetHealth(1000f);
+        }
+
+        private float _health;
+
         public void Dispose()
         {
+            if (_health > 0f) Me.SetMaxHealth(_health);
             foreach (Character c in Character.GetAllCharacters().ToList().Where(c => c.name.StartsWith("Greydwarf") || c.name.StartsWith("Skeleton")))
                 ZNetScene.instance.Destroy(c.gameObject);
             foreach (Ragdoll r in Object.FindObjectsOfType<Ragdoll>()) ZNetScene.instance.Destroy(r.gameObject);
@@ -139,6 +151,7 @@ namespace MT.Tests
         [Fact]
         public void ThreeSkeletonsHuntingThePlayerCallOutTheirRing()
         {
+            Sturdy();
             string log = _f.Run("devcommands", "spawn Skeleton 3", "wait 4");
             Assert.Contains("[Message TopLeft] They are surrounding you!", log);
         }
@@ -146,12 +159,43 @@ namespace MT.Tests
         [Fact]
         public void AWoundedSkeletonHardensAndShowsItsBadge()
         {
+            Sturdy();
             _f.Run("devcommands", "spawn Skeleton", "wait 0.1");
             Character skeleton = Character.GetAllCharacters().Single(c => c.name.StartsWith("Skeleton"));
             skeleton.SetHealth(skeleton.GetMaxHealth() * 0.5f);
             _f.Run("wait 3");
             Assert.Contains(skeleton.GetSEMan().GetStatusEffects(), se => se.name == "MT_Monsters_SpeciesHarden");
             Assert.True(skeleton.GetComponent<ZNetView>().GetZDO().GetBool("PRIRONOR.Foundation.v2.EffectBadge.monsters.harden".GetStableHashCode()));
+        }
+
+        [Fact]
+        public void AGoblinShamanRootsThePlayerAfterItsWarning()
+        {
+            _f.Run("devcommands", "spawn GoblinShaman", "wait 2.5");
+            Assert.DoesNotContain(Me.GetSEMan().GetStatusEffects(), se => se.name == "MT_Monsters_RunicRoots");
+            _f.Run("wait 1.5");
+            Assert.Contains(Me.GetSEMan().GetStatusEffects(), se => se.name == "MT_Monsters_RunicRoots");
+        }
+
+        /// <summary>Armed monsters take over the player's animation controller to swing player weapons; the stand-in
+        /// player has one only here, as armed skeletons would kill the 10-health player of other parts' tests.</summary>
+        [Fact]
+        public void ASkeletonOfTheMeadowsIsArmedWithAPlayersClub()
+        {
+            Animator body = ZNetScene.instance.GetPrefab("Player").GetComponentInChildren<Animator>(true);
+            body.runtimeAnimatorController = new RuntimeAnimatorController();
+            try
+            {
+                _f.Run("devcommands", "spawn Skeleton", "wait 0.1");
+                var skeleton = (Humanoid)Character.GetAllCharacters().Single(c => c.name.StartsWith("Skeleton"));
+                Assert.Equal("Club", skeleton.GetCurrentWeapon().m_dropPrefab.name);
+                Assert.Equal("Club", skeleton.GetComponent<ZNetView>().GetZDO().GetString("PRIRONOR.Monsters.Armory.Weapon"));
+            }
+            finally
+            {
+                body.runtimeAnimatorController = null;
+                AccessTools.Field(AccessTools.TypeByName("PRIRONOR.Monsters.Armory.MonsterArmory"), "_playerController").SetValue(null, null);
+            }
         }
 
         [Fact]

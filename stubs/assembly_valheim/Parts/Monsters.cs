@@ -200,3 +200,18 @@ public partial class VisEquipment
         m_bodyModel.material = body;
     }
 }
+
+public static partial class VanillaPrefabs
+{
+    /// <summary>The prefabs of the Monsters jobs: a goblin shaman, a humanoid of the Plains that wards its kin and roots
+    /// its foes. Call after Register.</summary>
+    public static void RegisterMonsters(ZNetScene scene)
+    {
+        if (scene.GetPrefab("GoblinShaman") != null) return;
+        var root = new GameObject("_VanillaPrefabs_Monsters");
+        root.SetActive(false);
+        GameObject shaman = CreaturePrefab("GoblinShaman", Character.Faction.PlainsMonsters, 100f, true, root.transform);
+        shaman.AddComponent<ZSyncAnimation>();
+        scene.m_prefabs.Add(shaman);
+    }
+}
