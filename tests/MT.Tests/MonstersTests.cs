@@ -199,6 +199,20 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void AChampionDropsAStackOfCoinsOfItsTier()
+        {
+            Power(3);
+            Vector3 spot = _f.Home + Vector3.right * 30f;
+            Character boss = Boss("Greydwarf", spot);
+            boss.Damage(new HitData { m_damage = { m_blunt = 10000f } });
+            _f.Run("wait 0.1");
+            ItemDrop[] coins = Object.FindObjectsOfType<ItemDrop>().Where(d => d.name.StartsWith("Coins") && Vector3.Distance(d.transform.position, spot) < 3f).ToArray();
+            foreach (ItemDrop coin in coins) ZNetScene.instance.Destroy(coin.gameObject);
+            // A champion of the Black Forest's tier, with no material of its own, drops 10 to 20 coins in one stack.
+            Assert.InRange(Assert.Single(coins).m_itemData.m_stack, 10, 20);
+        }
+
+        [Fact]
         public void ACreatureNearThePlayerNeverBecomesAMiniBoss()
         {
             Power(3);
