@@ -213,6 +213,21 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void ACreatureAboveItsStarSetupsIsDrawnAtTheLastOne()
+        {
+            Character creature = Place("Greydwarf", _f.Home + Vector3.right * 20f);
+            var stars = new GameObject("stars").AddComponent<LevelEffects>();
+            stars.transform.SetParent(creature.transform, false);
+            stars.m_levelSetups.Add(new LevelEffects.LevelSetup { m_scale = 1.1f });
+            stars.m_levelSetups.Add(new LevelEffects.LevelSetup { m_scale = 1.2f });
+            creature.SetLevel(6);
+            int errors = _f.Host.Errors;
+            _f.Run("wait 0.1");
+            Assert.Equal(errors, _f.Host.Errors);
+            Assert.Equal(1.2f, stars.transform.localScale.x, 3);
+        }
+
+        [Fact]
         public void ACreatureNearThePlayerNeverBecomesAMiniBoss()
         {
             Power(3);

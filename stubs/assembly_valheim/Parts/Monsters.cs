@@ -1,4 +1,4 @@
-// Stand-in for the game's members that the Monsters part calls and patches (ragdoll setup, ZDO state arrival and owner change, animation speed, level effects, stat status effects): plain, single-player.
+// Stand-in for the game's members that the Monsters part calls and patches (ragdoll setup, ZDO state arrival and owner change, animation speed, level effects drawn by level, stat status effects): plain, single-player.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -29,7 +29,18 @@ public partial class LevelEffects
 
     public List<LevelSetup> m_levelSetups = new List<LevelSetup>();
 
-    public void SetupLevelVisualization(int level) { }
+    private void Start()
+    {
+        Character character = GetComponentInParent<Character>();
+        if (character != null) SetupLevelVisualization(character.GetLevel());
+    }
+
+    /// <summary>A starred creature is drawn at the scale of its level's setup; level 2 takes the first.</summary>
+    public void SetupLevelVisualization(int level)
+    {
+        if (level <= 1) return;
+        transform.localScale = Vector3.one * m_levelSetups[level - 2].m_scale;
+    }
 }
 
 public partial class SE_Stats : StatusEffect
