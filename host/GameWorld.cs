@@ -37,6 +37,7 @@ namespace Host
             VanillaPrefabs.RegisterWeapons(ZNetScene.instance, ObjectDB.instance);
             VanillaPrefabs.RegisterArmorMk(ZNetScene.instance, ObjectDB.instance);
             VanillaPrefabs.RegisterMagic(ZNetScene.instance, ObjectDB.instance);
+            VanillaPrefabs.RegisterMonsters(ZNetScene.instance);
             SceneManager.LoadScene("main");
             Jotunn.Main.OnWorldStart();
 

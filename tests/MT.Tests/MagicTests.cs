@@ -309,7 +309,8 @@ namespace MT.Tests
                 UnityEngine.Vector3 held = skeleton.transform.position;
                 _host.Run("wait 1");
                 Assert.True(held.z < _host.Home.z + 10f, "it never walked");
-                Assert.Equal(held, skeleton.transform.position);
+                // Held where it stands; one caught in a leap still comes down.
+                Assert.Equal(new UnityEngine.Vector2(held.x, held.z), new UnityEngine.Vector2(skeleton.transform.position.x, skeleton.transform.position.z));
             }
             finally { Remove(skeleton); Drop(wand); }
         }
@@ -415,7 +416,8 @@ namespace MT.Tests
                 UnityEngine.Vector3 held = skeleton.transform.position;
                 _host.Run("wait 1");
                 Assert.True(held.x > 1f, "it never walked");
-                Assert.Equal(held, skeleton.transform.position);
+                // Held where it stands; one caught in a leap still comes down.
+                Assert.Equal(new UnityEngine.Vector2(held.x, held.z), new UnityEngine.Vector2(skeleton.transform.position.x, skeleton.transform.position.z));
             }
             finally { Remove(skeleton); Drop(wand); _host.Run("wait 24"); }
         }

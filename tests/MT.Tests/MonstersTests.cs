@@ -1,5 +1,6 @@
 using System.Linq;
 using BepInEx.Bootstrap;
+using HarmonyLib;
 using BepInEx.Configuration;
 using PRIRONOR.Monsters.MiniBosses;
 using UnityEngine;
@@ -30,10 +31,22 @@ namespace MT.Tests
         private static Character Place(string prefab, Vector3 at) =>
             Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity).GetComponent<Character>();
 
+        /// <summary>The player takes a few swings of the skeletons' clubs and lives.</summary>
+        private void Sturdy()
+        {
+            _health = Me.GetMaxHealth();
+            Me.SetMaxHealth(1000f);
+            Me.SetHealth(1000f);
+        }
+
+        private float _health;
+
         public void Dispose()
         {
+            if (_health > 0f) Me.SetMaxHealth(_health);
             foreach (Character c in Character.GetAllCharacters().ToList().Where(c => c.name.StartsWith("Greydwarf") || c.name.StartsWith("Skeleton")))
                 ZNetScene.instance.Destroy(c.gameObject);
+            foreach (Ragdoll r in Object.FindObjectsOfType<Ragdoll>()) ZNetScene.instance.Destroy(r.gameObject);
             Power(0);
         }
 
@@ -82,6 +95,148 @@ namespace MT.Tests
                 Assert.Single(Character.GetAllCharacters(), c => c != creature && c.name.StartsWith("Greydwarf") && (c.transform.position - creature.transform.position).magnitude < 9f);
             }
             finally { chance.Value = 0.15f; }
+        }
+
+        [Fact]
+        public void ADyingMiniBossLeavesARagdollOfItsScaleAndARisingReplacement()
+        {
+            Power(3);
+            ConfigEntry<float> chance = Entry("Mini Bosses", "Chance"), replacement = Entry("Mini Bosses", "ReplacementChance");
+            chance.Value = replacement.Value = 1f;
+            try
+            {
+                Character boss = Place("Greydwarf", _f.Home + Vector3.right * 60f);
+                boss.m_deathEffects = ZNetScene.instance.GetPrefab("Skeleton").GetComponent<Character>().m_deathEffects;
+                _f.Run("wait 0.1");
+                boss.Damage(new HitData { m_damage = { m_blunt = 10000f } });
+                _f.Run("wait 0.1");
+                Vector3 spot = _f.Home + Vector3.right * 60f;
+                Assert.Equal(1.14f, Object.FindObjectsOfType<Ragdoll>().Single(r => Vector3.Distance(r.transform.position, spot) < 1f).transform.localScale.x, 3);
+                MiniBoss next = Character.GetAllCharacters().Select(MiniBoss.Of).Single(b => b != null);
+                Assert.Equal((1, 2), (next.Generation, next.Rank));
+                Assert.InRange(Vector3.Distance(next.transform.position, spot), 45f, 60f);
+            }
+            finally { chance.Value = 0.15f; replacement.Value = 0.4f; }
+        }
+
+        /// <summary>A creature placed far away rolls a mini boss (chance 1) and is then brought to where it is wanted.</summary>
+        private Character Boss(string prefab, Vector3 at)
+        {
+            ConfigEntry<float> chance = Entry("Mini Bosses", "Chance");
+            chance.Value = 1f;
+            Character boss = Place(prefab, _f.Home + Vector3.right * 60f);
+            _f.Run("wait 0.1");
+            chance.Value = 0.15f;
+            boss.transform.position = at;
+            return boss;
+        }
+
+        [Fact]
+        public void AMiniBossWindsUpItsPowerAndStrikesThePlayer()
+        {
+            Power(3);
+            Character boss = Boss("Greydwarf", _f.Home + Vector3.forward * 4f);
+            var hits = new System.Collections.Generic.List<float>();
+            System.Action<float, Character> hit = (damage, by) => { if (by == boss) hits.Add(damage); };
+            Me.m_onDamaged += hit;
+            _f.Run("wait 2.5");
+            Assert.Empty(hits);
+            Assert.NotEqual(0L, boss.GetComponent<ZNetView>().GetZDO().GetLong("PRIRONOR.Monsters.PowerStarted"));
+            _f.Run("wait 1.5");
+            Me.m_onDamaged -= hit;
+            // Roots: 14 x rank 2 (x2) x 3 stars (x1.36), held to the hit without the level's star damage (/2.5).
+            Assert.Equal(14f * 2f * 1.36f / 2.5f, Assert.Single(hits), 2);
+        }
+
+        [Fact]
+        public void ThreeSkeletonsHuntingThePlayerCallOutTheirRing()
+        {
+            Sturdy();
+            string log = _f.Run("devcommands", "spawn Skeleton 3", "wait 4");
+            Assert.Contains("[Message TopLeft] They are surrounding you!", log);
+        }
+
+        [Fact]
+        public void AWoundedSkeletonHardensAndShowsItsBadge()
+        {
+            Sturdy();
+            _f.Run("devcommands", "spawn Skeleton", "wait 0.1");
+            Character skeleton = Character.GetAllCharacters().Single(c => c.name.StartsWith("Skeleton"));
+            skeleton.SetHealth(skeleton.GetMaxHealth() * 0.5f);
+            _f.Run("wait 3");
+            Assert.Contains(skeleton.GetSEMan().GetStatusEffects(), se => se.name == "MT_Monsters_SpeciesHarden");
+            Assert.True(skeleton.GetComponent<ZNetView>().GetZDO().GetBool("PRIRONOR.Foundation.v2.EffectBadge.monsters.harden".GetStableHashCode()));
+        }
+
+        [Fact]
+        public void AGoblinShamanRootsThePlayerAfterItsWarning()
+        {
+            // Its elemental spells (MT Magic's NPC casting) come first in the motors' order; they are left out here.
+            var elemental = (ConfigEntry<bool>)Chainloader.PluginInfos["elriren.mt.monsters"].Instance.Config["Monster AI", "ElementalPowers"];
+            elemental.Value = false;
+            try
+            {
+                _f.Run("devcommands", "spawn GoblinShaman", "wait 0.1");
+                ZDO shaman = Character.GetAllCharacters().Single(c => c.name.StartsWith("GoblinShaman")).GetComponent<ZNetView>().GetZDO();
+                for (int i = 0; i < 50 && shaman.GetLong("PRIRONOR.Monsters.ShamanStarted") == 0L; i++) _f.Run("wait 0.1");
+                Assert.Equal(2, shaman.GetInt("PRIRONOR.Monsters.ShamanPower"));
+                // The roots rise 1.2 s after the warning starts.
+                _f.Run("wait 1");
+                Assert.DoesNotContain(Me.GetSEMan().GetStatusEffects(), se => se.name == "MT_Monsters_RunicRoots");
+                _f.Run("wait 0.4");
+                Assert.Contains(Me.GetSEMan().GetStatusEffects(), se => se.name == "MT_Monsters_RunicRoots");
+            }
+            finally { elemental.Value = true; }
+        }
+
+        /// <summary>Armed monsters take over the player's animation controller to swing player weapons; the stand-in
+        /// player has one only here, as armed skeletons would kill the 10-health player of other parts' tests.</summary>
+        [Fact]
+        public void ASkeletonOfTheMeadowsIsArmedWithAPlayersClub()
+        {
+            Animator body = ZNetScene.instance.GetPrefab("Player").GetComponentInChildren<Animator>(true);
+            body.runtimeAnimatorController = new RuntimeAnimatorController();
+            try
+            {
+                _f.Run("devcommands", "spawn Skeleton", "wait 0.1");
+                var skeleton = (Humanoid)Character.GetAllCharacters().Single(c => c.name.StartsWith("Skeleton"));
+                Assert.Equal("Club", skeleton.GetCurrentWeapon().m_dropPrefab.name);
+                Assert.Equal("Club", skeleton.GetComponent<ZNetView>().GetZDO().GetString("PRIRONOR.Monsters.Armory.Weapon"));
+            }
+            finally
+            {
+                body.runtimeAnimatorController = null;
+                AccessTools.Field(AccessTools.TypeByName("PRIRONOR.Monsters.Armory.MonsterArmory"), "_playerController").SetValue(null, null);
+            }
+        }
+
+        [Fact]
+        public void AChampionDropsAStackOfCoinsOfItsTier()
+        {
+            Power(3);
+            Vector3 spot = _f.Home + Vector3.right * 30f;
+            Character boss = Boss("Greydwarf", spot);
+            boss.Damage(new HitData { m_damage = { m_blunt = 10000f } });
+            _f.Run("wait 0.1");
+            ItemDrop[] coins = Object.FindObjectsOfType<ItemDrop>().Where(d => d.name.StartsWith("Coins") && Vector3.Distance(d.transform.position, spot) < 3f).ToArray();
+            foreach (ItemDrop coin in coins) ZNetScene.instance.Destroy(coin.gameObject);
+            // A champion of the Black Forest's tier, with no material of its own, drops 10 to 20 coins in one stack.
+            Assert.InRange(Assert.Single(coins).m_itemData.m_stack, 10, 20);
+        }
+
+        [Fact]
+        public void ACreatureAboveItsStarSetupsIsDrawnAtTheLastOne()
+        {
+            Character creature = Place("Greydwarf", _f.Home + Vector3.right * 20f);
+            var stars = new GameObject("stars").AddComponent<LevelEffects>();
+            stars.transform.SetParent(creature.transform, false);
+            stars.m_levelSetups.Add(new LevelEffects.LevelSetup { m_scale = 1.1f });
+            stars.m_levelSetups.Add(new LevelEffects.LevelSetup { m_scale = 1.2f });
+            creature.SetLevel(6);
+            int errors = _f.Host.Errors;
+            _f.Run("wait 0.1");
+            Assert.Equal(errors, _f.Host.Errors);
+            Assert.Equal(1.2f, stars.transform.localScale.x, 3);
         }
 
         [Fact]
