@@ -1,59 +1,12 @@
-// Stand-in for the game's members that the Villages part uses (villager loadout and AI settings, follow target, spawning, ground height, generated zones, locations, fireplaces, taming, wet weather) and the game's prefabs of its jobs: plain.
+// Stand-in for the game's members that the Villages part uses (villager AI settings, spawning, generated zones, biome area, locations, fireplace fuel, removable pieces, wet weather) and the game's prefabs of its jobs: plain.
 using System.Collections.Generic;
 using UnityEngine;
-
-public partial class Humanoid
-{
-    public partial class ItemSet
-    {
-        public string m_name = "";
-        public GameObject[] m_items = new GameObject[0];
-    }
-
-    public partial class RandomItem
-    {
-        public GameObject m_prefab;
-        public float m_chance = 0.5f;
-    }
-
-    public GameObject[] m_defaultItems = new GameObject[0];
-    public GameObject[] m_randomWeapon = new GameObject[0];
-    public GameObject[] m_randomArmor = new GameObject[0];
-    public GameObject[] m_randomShield = new GameObject[0];
-    public ItemSet[] m_randomSets = new ItemSet[0];
-    public RandomItem[] m_randomItems = new RandomItem[0];
-}
-
-public partial class Character
-{
-    public string m_bossEvent = "";
-
-    /// <summary>Tamed state, kept in the creature's ZDO where IsTamed reads it.</summary>
-    public void SetTamed(bool tamed)
-    {
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("tamed", tamed);
-    }
-}
 
 public partial class MonsterAI
 {
     public bool m_attackPlayerObjects = true;
     public float m_fleeRange = 25f;
     public float m_fleeIfLowHealth;
-    public float m_circleTargetInterval;
-    private GameObject m_follow;
-
-    public GameObject GetFollowTarget() => m_follow;
-    public void SetFollowTarget(GameObject go) => m_follow = go;
-}
-
-public static partial class Utils
-{
-    public static float DistanceXZ(Vector3 v0, Vector3 v1)
-    {
-        float dx = v1.x - v0.x, dz = v1.z - v0.z;
-        return Mathf.Sqrt(dx * dx + dz * dz);
-    }
 }
 
 public partial class EnvMan
@@ -73,14 +26,6 @@ public partial class ZoneSystem
     private readonly HashSet<Vector2s> m_generatedZones = new HashSet<Vector2s>();
 
     private void LateUpdate() => m_generatedZones.UnionWith(m_zones.Keys);
-
-    /// <summary>The terrain height under a point; false where no terrain is loaded.</summary>
-    public bool GetGroundHeight(Vector3 p, out float height)
-    {
-        Heightmap heightmap = Heightmap.FindHeightmap(p);
-        height = 0f;
-        return heightmap != null && heightmap.GetWorldHeight(p, out height);
-    }
 }
 
 /// <summary>The world's one biome: every point lies in its median area.</summary>
@@ -111,7 +56,7 @@ public partial class LocationProxy : MonoBehaviour { }
 
 public partial class DungeonGenerator : MonoBehaviour { }
 
-public partial class Fireplace : MonoBehaviour
+public partial class Fireplace
 {
     public bool m_infiniteFuel;
 }
@@ -144,7 +89,7 @@ public static partial class VanillaPrefabs
         ("MeadTasty", ItemDrop.ItemData.ItemType.Consumable, 10, 0f), ("MeadPoisonResist", ItemDrop.ItemData.ItemType.Consumable, 10, 0f),
     };
 
-    private static readonly string[] VillagePieces = { "piece_bench01", "wood_fence", "piece_workbench", "wood_stack", "piece_chair" };
+    private static readonly string[] VillagePieces = { "piece_bench01", "wood_fence", "wood_stack", "piece_chair" };
 
     /// <summary>The prefabs of the Villages jobs: the items above, the camp's pieces, a torch with its fire and light, the
     /// crop plots and the boar; fire_pit gets its Fireplace. Call after Register and RegisterTrade, before AddPieceParts.</summary>
