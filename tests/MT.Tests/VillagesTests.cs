@@ -27,6 +27,7 @@ namespace MT.Tests
         private readonly Dictionary<string, string> _data;
         private readonly double _time;
         private readonly float _start = Time.time;
+        private readonly UnityEngine.Random.State _random = UnityEngine.Random.state;
 
         public VillagesTests(HostFixture fixture)
         {
@@ -39,7 +40,7 @@ namespace MT.Tests
         }
 
         /// <summary>Closes the windows, removes what the test made (hearths, villagers, pieces, village keys), gives back the spoken
-        /// lines and the clock, and puts the player back.</summary>
+        /// lines, the clock and the random rolls, and puts the player back.</summary>
         public void Dispose()
         {
             Call(Get(V("Dialogue.VillagerDialogueWindow"), "Instance"), "Close", FocusCloseReason.UserDismissed);
@@ -58,9 +59,11 @@ namespace MT.Tests
             Me.transform.position = Ground;
             _f.Run("wait 0.1");
             // MT Dialogue looks for new speakers every 3 s, and a Dialogue test relies on where in that cycle its NPC
-            // appears: each test here takes whole cycles.
+            // appears: each test here takes whole cycles. The rolls that later tests make (MT Monsters' champions) are
+            // left as they were.
             float over = (Time.time - _start) % 3f;
             if (over > 0.01f) _f.Run("wait " + (3f - over).ToString(System.Globalization.CultureInfo.InvariantCulture));
+            UnityEngine.Random.state = _random;
         }
 
         private static Player Me => Player.m_localPlayer;
