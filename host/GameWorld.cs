@@ -29,10 +29,11 @@ namespace Host
             gui.AddComponent<Console>();
             gui.AddComponent<Minimap>();
             VanillaPrefabs.Register(ZNetScene.instance, ObjectDB.instance);
+            VanillaPrefabs.RegisterEyes(ZNetScene.instance, ObjectDB.instance);
             VanillaPrefabs.RegisterTrade(ZNetScene.instance, ObjectDB.instance);
             VanillaPrefabs.RegisterVillages(ZNetScene.instance, ObjectDB.instance);
             VanillaPrefabs.AddPieceParts(ZNetScene.instance);
-            VanillaPrefabs.RegisterEyes(ZNetScene.instance, ObjectDB.instance);
+            VanillaPrefabs.RegisterTouki(ZNetScene.instance);
             SceneManager.LoadScene("main");
             Jotunn.Main.OnWorldStart();
 

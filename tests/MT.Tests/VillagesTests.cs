@@ -31,6 +31,7 @@ namespace MT.Tests
 
         public VillagesTests(HostFixture fixture)
         {
+            fixture.Reset();
             _f = fixture;
             _before = new HashSet<ZNetView>(UnityEngine.Object.FindObjectsOfType<ZNetView>());
             _data = new Dictionary<string, string>(Me.m_customData);

@@ -141,14 +141,13 @@ public partial class Player
     public float m_maxCarryWeight = 300f;
     private float m_stamina = 50f;
     private int m_emoteID;
-    private bool m_inBed;
     private bool m_placeMode;
     private bool m_attachedToShip;
     private Ship m_standingOnShip;
 
     public static Player GetPlayer(long playerID) => s_players.Find(p => p != null && p.GetPlayerID() == playerID);
 
-    public bool InBed() => m_inBed;
+    public bool InBed() => IsSleeping();
     public bool InPlaceMode() => m_placeMode;
     public bool IsAttachedToShip() => m_attachedToShip;
     public Ship GetStandingOnShip() => m_standingOnShip;
