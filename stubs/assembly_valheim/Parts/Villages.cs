@@ -1,34 +1,12 @@
-// Stand-in for the game's members that the Villages part uses (villager loadout and AI settings, follow target, spawning, ground height, generated zones, locations, fireplaces, taming, wet weather) and the game's prefabs of its jobs: plain.
+// Stand-in for the game's members that the Villages part uses (villager AI settings, spawning, generated zones, biome area, locations, fireplace fuel, removable pieces, wet weather) and the game's prefabs of its jobs: plain.
 using System.Collections.Generic;
 using UnityEngine;
-
-public partial class Humanoid
-{
-    public partial class ItemSet
-    {
-    }
-
-    public partial class RandomItem
-    {
-    }
-
-}
-
-public partial class Character
-{
-
-}
 
 public partial class MonsterAI
 {
     public bool m_attackPlayerObjects = true;
     public float m_fleeRange = 25f;
     public float m_fleeIfLowHealth;
-
-}
-
-public static partial class Utils
-{
 }
 
 public partial class EnvMan
@@ -48,7 +26,6 @@ public partial class ZoneSystem
     private readonly HashSet<Vector2s> m_generatedZones = new HashSet<Vector2s>();
 
     private void LateUpdate() => m_generatedZones.UnionWith(m_zones.Keys);
-
 }
 
 /// <summary>The world's one biome: every point lies in its median area.</summary>
@@ -79,7 +56,7 @@ public partial class LocationProxy : MonoBehaviour { }
 
 public partial class DungeonGenerator : MonoBehaviour { }
 
-public partial class Fireplace : MonoBehaviour
+public partial class Fireplace
 {
     public bool m_infiniteFuel;
 }
@@ -112,7 +89,7 @@ public static partial class VanillaPrefabs
         ("MeadTasty", ItemDrop.ItemData.ItemType.Consumable, 10, 0f), ("MeadPoisonResist", ItemDrop.ItemData.ItemType.Consumable, 10, 0f),
     };
 
-    private static readonly string[] VillagePieces = { "piece_bench01", "wood_fence", "piece_workbench", "wood_stack", "piece_chair" };
+    private static readonly string[] VillagePieces = { "piece_bench01", "wood_fence", "wood_stack", "piece_chair" };
 
     /// <summary>The prefabs of the Villages jobs: the items above, the camp's pieces, a torch with its fire and light, the
     /// crop plots and the boar; fire_pit gets its Fireplace. Call after Register and RegisterTrade, before AddPieceParts.</summary>
