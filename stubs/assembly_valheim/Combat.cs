@@ -80,7 +80,7 @@ public partial class HitData
         pkg.Write(m_toolTier); pkg.Write(m_pushForce); pkg.Write(m_backstabBonus); pkg.Write(m_staggerMultiplier);
         pkg.Write(m_dodgeable); pkg.Write(m_blockable); pkg.Write(m_ranged); pkg.Write(m_ignorePVP);
         pkg.Write(m_point); pkg.Write(m_dir); pkg.Write(m_statusEffectHash); pkg.Write(m_skillLevel); pkg.Write(m_itemLevel);
-        pkg.Write((int)m_skill); pkg.Write(m_skillRaiseAmount); pkg.Write(m_attacker);
+        pkg.Write((int)m_skill); pkg.Write(m_skillRaiseAmount); pkg.Write(m_attacker); pkg.Write((int)m_hitType);
     }
 
     public void Deserialize(ZPackage pkg)
@@ -91,6 +91,6 @@ public partial class HitData
         m_toolTier = pkg.ReadInt(); m_pushForce = pkg.ReadSingle(); m_backstabBonus = pkg.ReadSingle(); m_staggerMultiplier = pkg.ReadSingle();
         m_dodgeable = pkg.ReadBool(); m_blockable = pkg.ReadBool(); m_ranged = pkg.ReadBool(); m_ignorePVP = pkg.ReadBool();
         m_point = pkg.ReadVector3(); m_dir = pkg.ReadVector3(); m_statusEffectHash = pkg.ReadInt(); m_skillLevel = pkg.ReadSingle(); m_itemLevel = pkg.ReadShort();
-        m_skill = (Skills.SkillType)pkg.ReadInt(); m_skillRaiseAmount = pkg.ReadSingle(); m_attacker = pkg.ReadZDOID();
+        m_skill = (Skills.SkillType)pkg.ReadInt(); m_skillRaiseAmount = pkg.ReadSingle(); m_attacker = pkg.ReadZDOID(); m_hitType = (HitType)pkg.ReadInt();
     }
 }

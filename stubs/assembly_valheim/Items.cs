@@ -136,7 +136,7 @@ public partial class Inventory
         }
         while (left > 0)
         {
-            Vector2i pos = FindEmptySlot();
+            Vector2i pos = FindEmptySlot(true);
             if (pos.x < 0) { Changed(); return false; }
             ItemDrop.ItemData copy = item.Clone();
             copy.m_stack = Math.Min(left, Math.Max(1, item.m_shared.m_maxStackSize));
@@ -148,10 +148,10 @@ public partial class Inventory
         return true;
     }
 
-    private Vector2i FindEmptySlot()
+    private Vector2i FindEmptySlot(bool topFirst)
     {
-        for (int y = 0; y < m_height; y++)
-            for (int x = 0; x < m_width; x++)
+        for (int row = 0; row < m_height; row++)
+            for (int x = 0, y = topFirst ? row : m_height - 1 - row; x < m_width; x++)
                 if (!m_inventory.Any(i => i.m_gridPos.x == x && i.m_gridPos.y == y)) return new Vector2i(x, y);
         return new Vector2i(-1, -1);
     }

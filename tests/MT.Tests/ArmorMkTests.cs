@@ -140,9 +140,13 @@ namespace MT.Tests
 
             _host.Run("wait 0.1", "hold U", "wait 0.7", "release U");
             Assert.False(armor.m_equipped);
-            Assert.False(armor.m_equipped);
             _host.Run("wait 0.3");
             Assert.True(Me.transform.position.y > _host.Home.y + 5f);
+            var fall = new HitData { m_hitType = HitData.HitType.Fall, m_point = Me.GetCenterPoint() };
+            fall.m_damage.m_damage = 30f;
+            float health = Me.GetHealth();
+            Me.Damage(fall);
+            Assert.Equal(health, Me.GetHealth());
             _host.Run("wait 3");
         }
 

@@ -86,6 +86,58 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void TheCrossbowAnchorWaitsForCrossbowSkillTwentyThenSpendsItsCost()
+        {
+            Assert.True(MTFoundationPlugin.TryGetActions(out IActionRegistry actions));
+            actions.Packs.SetSlotAssignment("weapon.crossbows", 0, 0, "crossbow_anchor");
+            var levels = (System.Collections.Generic.Dictionary<Skills.SkillType, float>)HarmonyLib.AccessTools.Field(typeof(Skills), "m_levels").GetValue(Me.GetSkills());
+            ItemDrop.ItemData crossbow = Hold("CrossbowArbalest");
+            try
+            {
+                float stamina = Me.GetStamina();
+                _host.Run("key 1", "wait 0.2");
+                Assert.Equal(stamina, Me.GetStamina());
+                levels[Skills.SkillType.Crossbows] = 20f;
+                _host.Run("key 1", "wait 0.2");
+                Assert.True(Me.GetSEMan().HaveStatusEffect("crossbow_anchor".GetStableHashCode()));
+                Assert.True(Me.GetStamina() < stamina - 20f, "stamina " + stamina + " -> " + Me.GetStamina());
+                Assert.True(Slot("1").CooldownRemaining > 0f);
+            }
+            finally
+            {
+                levels.Remove(Skills.SkillType.Crossbows);
+                Me.GetSEMan().RemoveStatusEffect("crossbow_anchor".GetStableHashCode());
+                actions.Packs.ClearSlot("weapon.crossbows", 0, 0);
+                Drop(crossbow);
+            }
+        }
+
+        [Fact]
+        public void FletchingTurnsTheWoodOfANearbyChestIntoArrows()
+        {
+            _host.Run("mt_weapon_rank bow 1");
+            foreach (ItemDrop.ItemData wood in Me.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == "$item_wood").ToList()) Me.GetInventory().RemoveItem(wood);
+            var chest = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_chest_wood"), _host.Home + UnityEngine.Vector3.right * 2f, UnityEngine.Quaternion.identity);
+            ItemDrop.ItemData bow = Hold("skeleton_bow");
+            Assert.True(MTFoundationPlugin.TryGetActions(out IActionRegistry actions));
+            actions.Packs.SetSlotAssignment("weapon.bows", 0, 7, "bow_fletching");
+            try
+            {
+                Inventory store = chest.GetComponent<Container>().GetInventory();
+                store.AddItem(ObjectDB.instance.GetItemPrefab("Wood"), 5);
+                _host.Run("key 8", "wait 3.5");
+                string arrow = ObjectDB.instance.GetItemPrefab("ArrowWood").GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+                Assert.Contains(store.GetAllItems(), i => i.m_shared.m_name == arrow);
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(chest);
+                actions.Packs.ClearSlot("weapon.bows", 0, 7);
+                Drop(bow);
+            }
+        }
+
+        [Fact]
         public void InstantArtsSpendTheirCostAndStartTheirCooldown()
         {
             _host.Run("mt_weapon_rank all 7", "mt_sword_rank 7");

@@ -426,12 +426,13 @@ public static partial class VanillaPrefabs
         new ItemRow("SpearFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, Skills.SkillType.Spears, 20f),
         new ItemRow("MaceIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, Skills.SkillType.Clubs, 45f),
         new ItemRow("FistFenrirClaw", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, Skills.SkillType.Unarmed, 60f),
+        new ItemRow("CrossbowArbalest", ItemDrop.ItemData.ItemType.Bow, 1, Skills.SkillType.Crossbows, 100f),
         new ItemRow("Wood", ItemDrop.ItemData.ItemType.Material, 50),
     };
 
     /// <summary>The prefabs and parts of the Weapons jobs: the weapons that its arts and legendary copies need (a spear
     /// whose secondary attack is a throw), wood and a chest for the fletching, the first boss, and on the player and the humanoid creatures the animation-event receiver of
-    /// their model, plus the player's attack controller. Call after Register, before world start.</summary>
+    /// their model, plus the player's attack controller and skills. Call after Register, before world start.</summary>
     public static void RegisterWeapons(ZNetScene scene, ObjectDB db)
     {
         var root = new GameObject("_VanillaPrefabs_Weapons");
@@ -473,5 +474,6 @@ public static partial class VanillaPrefabs
         Transform visual = body.transform.Find("Visual");
         if (visual != null && visual.GetComponent<CharacterAnimEvent>() == null) visual.gameObject.AddComponent<CharacterAnimEvent>();
         if (body.GetComponent<Player>() != null && body.GetComponent<PlayerController>() == null) body.AddComponent<PlayerController>();
+        if (body.GetComponent<Player>() != null && body.GetComponent<Skills>() == null) body.AddComponent<Skills>();
     }
 }
