@@ -44,8 +44,8 @@ namespace Host
             var camera = new GameObject("Main Camera").AddComponent<Camera>();
             Camera.main = camera;
             camera.gameObject.AddComponent<GameCamera>();
-            // The world is a flat meadow 2 m above the sea (ZoneSystem loads that ground around the player).
-            var spawn = new Vector3(0f, ZoneSystem.instance.m_waterLevel + 2f, 0f);
+            // The world is a flat meadow 4 m above the sea (ZoneSystem loads that ground around the player).
+            var spawn = new Vector3(0f, ZoneSystem.instance.m_waterLevel + 4f, 0f);
             GameObject body = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), spawn, Quaternion.identity);
             Player player = body.GetComponent<Player>();
             Player.m_localPlayer = player;

@@ -130,7 +130,7 @@ public partial class MonsterAI : BaseAI
             if (enemy != null) SetTarget(enemy);
         }
         if (m_targetCreature != null && (!m_targetCreature || m_targetCreature.IsDead())) m_targetCreature = null;
-        if (m_targetCreature == null) { StopMoving(); return true; }
+        if (m_targetCreature == null) { Follow(dt); return true; }
         Humanoid humanoid = m_character as Humanoid;
         ItemDrop.ItemData weapon = humanoid != null ? humanoid.GetCurrentWeapon() : null;
         float range = weapon != null && weapon.m_shared.m_attack != null ? weapon.m_shared.m_attack.m_attackRange : 1.5f;

@@ -114,7 +114,7 @@ namespace MT.Tests
             Assert.Contains("screen: blueprint_complete", _fixture.Run("click confirm", "wait 1", "screen"));
             List<ZDO> placed = Placed();
             Assert.True(placed.Count >= 2);
-            Assert.All(placed, zdo => Assert.InRange((zdo.GetPosition() - new Vector3(target.x, 32f, target.z)).magnitude, 0f, 4f));
+            Assert.All(placed, zdo => Assert.InRange((zdo.GetPosition() - new Vector3(target.x, _fixture.Home.y, target.z)).magnitude, 0f, 4f));
             Assert.All(placed, zdo => Assert.Equal(22.5f, zdo.GetFloat("mt_blueprint_yaw_v2") - Player.m_localPlayer.transform.eulerAngles.y, 3));
         }
 

@@ -49,7 +49,7 @@ namespace MT.Tests
         private static Player Me => Player.m_localPlayer;
 
         /// <summary>Where the player stands; merchants are placed 2 m ahead of it.</summary>
-        private static Vector3 Ground => new Vector3(0f, ZoneSystem.instance.m_waterLevel + 2f, 0f);
+        private static Vector3 Ground => new Vector3(0f, ZoneSystem.instance.m_waterLevel + 4f, 0f);
 
         private static Vector3 Ahead => Ground + new Vector3(0f, 0f, 2f);
 

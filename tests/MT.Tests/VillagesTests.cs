@@ -143,7 +143,7 @@ namespace MT.Tests
             Assert.NotNull(ZNetScene.instance.GetPrefab("MT_Village_AlarmBell").GetComponent(V("World.VillageAlarmBellPiece")));
         }
 
-        [Fact(Skip = "The stand-in world is flat land 2 m above the sea; a village site needs ground 3 m above it (VillageSiteResolver.SeaClearance). Passes with the land 4 m above the sea.")]
+        [Fact]
         public void TheServerBuildsAVillageInASeededCellNearThePlayer()
         {
             long world = ZNet.instance.GetWorldUID();
@@ -155,7 +155,7 @@ namespace MT.Tests
             Me.transform.position = centre;
             Assert.Contains("Placed small village in generated cell " + cell + ",0.", _f.Run("wait 21"));
             GameObject hearth = Assert.Single(Near("MT_Village_Hearth_v2", centre, 40f));
-            Assert.Equal(4, Near("MT_Village_", hearth.transform.position, 8f).Count(v => v.GetComponent<Character>() != null));
+            Assert.Equal(4, Near("MT_Village_", hearth.transform.position, 30f).Count(v => v.GetComponent<Character>() != null));
             Assert.Equal(2, Near("bed", hearth.transform.position, 40f).Count);
             Assert.True(ZoneSystem.instance.GetGlobalKey("mt_village_v2_" + cell + "_0"));
         }
@@ -164,18 +164,18 @@ namespace MT.Tests
         public void AHearthPopulatesItsVillageOnceWithVillagersWhoKnowTheirHome()
         {
             GameObject hearth = Hearth();
-            var villagers = Near("MT_Village_", hearth.transform.position, 6f).Where(v => v.GetComponent<Character>() != null).ToList();
+            var villagers = Near("MT_Village_", hearth.transform.position, 30f).Where(v => v.GetComponent<Character>() != null).ToList();
             Assert.Equal(4, villagers.Count);
             foreach (GameObject villager in villagers)
                 Assert.Equal(hearth.transform.position, villager.GetComponent<ZNetView>().GetZDO().GetVec3("mt_village_home", Vector3.zero));
             Assert.True(hearth.GetComponent<ZNetView>().GetZDO().GetBool("mt_village_population_v1"));
             Call(hearth.GetComponent(V("World.VillageHearth")), "Start");
             _f.Run("wait 0.1");
-            Assert.Equal(4, Near("MT_Village_", hearth.transform.position, 6f).Count(v => v.GetComponent<Character>() != null));
+            Assert.Equal(4, Near("MT_Village_", hearth.transform.position, 30f).Count(v => v.GetComponent<Character>() != null));
         }
 
         [Fact]
-        public void VillagersFollowTheirRoutineSpotAndTakeUpTheirToolsAtWork()
+        public void VillagersWalkToTheirRoutineSpotAndTakeUpTheirToolsAtWork()
         {
             GameObject hearth = Hearth();
             GameObject woodcutter = Villager("Woodcutter");
@@ -187,8 +187,8 @@ namespace MT.Tests
             _f.Run("wait 0.5");
             Vector3 work = ai.GetFollowTarget().transform.position;
             Assert.Equal(hearth.transform.position + new Vector3(-8f, 0f, 4f), work);
-            woodcutter.transform.position = work;
-            _f.Run("wait 0.5");
+            _f.Run("wait 8");
+            Assert.True(Utils.DistanceXZ(woodcutter.transform.position, work) < 1.5f);
             Assert.Equal("AxeStone", woodcutter.GetComponent<Humanoid>().GetCurrentWeapon()?.m_dropPrefab?.name);
         }
 

@@ -36,7 +36,7 @@ public partial class Sign : MonoBehaviour
 }
 
 /// <summary>
-/// The game's zone loading: the zones around the local player are loaded, each a flat land 2 m above the water (a
+/// The game's zone loading: the zones around the local player are loaded, each a flat land 4 m above the water (a
 /// Heightmap and its collider on the terrain layer); terrain modifiers change the Heightmap's height, not the collider.
 /// </summary>
 public partial class ZoneSystem
@@ -60,7 +60,7 @@ public partial class ZoneSystem
         zone.layer = LayerMask.NameToLayer("terrain");
         Heightmap heightmap = zone.AddComponent<Heightmap>();
         heightmap.m_width = (int)(m_zoneSize / 2f);
-        heightmap.m_baseHeight = m_waterLevel + 2f;
+        heightmap.m_baseHeight = m_waterLevel + 4f;
         BoxCollider ground = zone.AddComponent<BoxCollider>();
         ground.center = new Vector3(0f, heightmap.m_baseHeight, 0f);
         ground.size = new Vector3(m_zoneSize, 0f, m_zoneSize);

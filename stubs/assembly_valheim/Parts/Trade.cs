@@ -172,11 +172,11 @@ public partial class ObjectDB
     }
 }
 
-/// <summary>The world's biome at a world x and z, and its flat land 2 m above the water.</summary>
+/// <summary>The world's biome at a world x and z, and its flat land 4 m above the water.</summary>
 public partial class WorldGenerator
 {
     public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel, bool waterAlwaysOcean) => Heightmap.FindBiome(new Vector3(wx, 0f, wy));
-    public float GetHeight(float wx, float wy) => ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel + 2f : 0f;
+    public float GetHeight(float wx, float wy) => ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel + 4f : 0f;
 }
 
 public static partial class VanillaPrefabs

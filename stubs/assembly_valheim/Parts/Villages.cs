@@ -1,4 +1,4 @@
-// Stand-in for the game's members that the Villages part uses (villager AI settings, spawning, generated zones, biome area, locations, fireplace fuel, removable pieces, wet weather) and the game's prefabs of its jobs: plain.
+// Stand-in for the game's members that the Villages part uses (villager AI settings and following, spawning, generated zones, biome area, locations, fireplace fuel, removable pieces, wet weather) and the game's prefabs of its jobs: plain.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -7,6 +7,13 @@ public partial class MonsterAI
     public bool m_attackPlayerObjects = true;
     public float m_fleeRange = 25f;
     public float m_fleeIfLowHealth;
+
+    /// <summary>With no creature to hunt it walks to its follow target (runs when far) and stands within a metre of it.</summary>
+    private void Follow(float dt)
+    {
+        if (m_follow == null) StopMoving();
+        else MoveTo(dt, m_follow.transform.position, 1f, Utils.DistanceXZ(transform.position, m_follow.transform.position) > 10f);
+    }
 }
 
 public partial class EnvMan
