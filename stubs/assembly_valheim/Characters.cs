@@ -112,6 +112,7 @@ public partial class Character : MonoBehaviour, IDestructible
         SetBodyVelocity(velocity);
         transform.position += velocity * dt + PushStep(dt);
         UpdateGroundContact(dt);
+        m_stepVelocity = new Vector3(GetBodyVelocity().x, 0f, GetBodyVelocity().z);
         Vector3 look = new Vector3(m_lookDir.x, 0f, m_lookDir.z);
         if (look.sqrMagnitude > 0.0001f) transform.rotation = Quaternion.RotateTowards(transform.rotation, Quaternion.LookRotation(look.normalized), m_turnSpeed * dt);
     }

@@ -115,6 +115,7 @@ namespace MT.Tests
             Wear("MT_ArmaduraMk1");
             if (Mk.StepCooldownFraction > 0f) _host.Run("wait " + (Mk.StepCooldownFraction * 30f + 0.1f).ToString(System.Globalization.CultureInfo.InvariantCulture));
             float eitr = Me.GetEitr();
+            UnityEngine.Vector3 from = Me.transform.position;
             _host.Run("key F");
             Assert.InRange(eitr - Me.GetEitr(), 15f, 15.1f);
             Assert.True(Mk.StepCooldownFraction > 0.99f);
@@ -128,6 +129,7 @@ namespace MT.Tests
             eitr = Me.GetEitr();
             _host.Run("wait 0.5", "key F");
             Assert.True(eitr - Me.GetEitr() < 1f);
+            Assert.True(Vector3.Distance(from, Me.transform.position) > 2f, "the dash did not move the player");
         }
 
         [Fact]

@@ -76,9 +76,15 @@ public partial class Character
     private Vector3 GetBodyVelocity() => m_body != null ? m_body.linearVelocity : m_velocity;
     private void SetBodyVelocity(Vector3 velocity) { if (m_body != null) m_body.linearVelocity = velocity; else m_velocity = velocity; }
 
-    /// <summary>Walking or running sets the body's planar velocity along the move direction, at the speed the status effects leave.</summary>
+    /// <summary>The planar velocity the last motion step left: one found changed was given by something else (a dash).</summary>
+    private Vector3 m_stepVelocity;
+
+    /// <summary>Walking or running sets the body's planar velocity along the move direction, at the speed the status effects
+    /// leave; a planar velocity given since the last step carries the body instead.</summary>
     private void UpdateWalking(float dt)
     {
+        Vector3 given = GetBodyVelocity();
+        if (new Vector3(given.x, 0f, given.z) != m_stepVelocity) return;
         Vector3 planar = new Vector3(m_moveDir.x, 0f, m_moveDir.z);
         float speed = m_run ? m_runSpeed : m_speed;
         m_seman.ApplyStatusEffectSpeedMods(ref speed, planar);
