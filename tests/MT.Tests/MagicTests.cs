@@ -421,5 +421,65 @@ namespace MT.Tests
             }
             finally { Remove(skeleton); Drop(wand); _host.Run("wait 24"); }
         }
+            [Fact]
+        public void TheWindGustAndTheStoneCannonHurtTheCreatureAhead()
+        {
+            foreach (string spell in new[] { "rafaga", "canon_piedra" })
+            {
+                Ready(spell);
+                ItemDrop.ItemData wand = HoldWand();
+                Character skeleton = Spawn("Skeleton", 5f);
+                try
+                {
+                    float health = skeleton.GetHealth();
+                    string log = _host.Run("key Alpha2", "hold Mouse0", "wait 1.5", "release Mouse0", "wait 1");
+                    Assert.True(skeleton == null || skeleton.GetHealth() < health, spell + " health " + health + "\n" + log);
+                }
+                finally { Remove(skeleton); Drop(wand); }
+            }
+        }
+
+        [Fact]
+        public void TheHealingFairyFollowsAndHealsTheCaster()
+        {
+            Ready("hada_sanadora");
+            ItemDrop.ItemData wand = HoldWand();
+            try
+            {
+                Me.SetHealth(Me.GetMaxHealth() * 0.3f);
+                float health = Me.GetHealth();
+                string log = _host.Run("key Alpha2", "wait 5");
+                Assert.NotNull(Character.GetAllCharacters().LastOrDefault(c => c.name.StartsWith("MT_Magic_HealingFairy")));
+                Assert.True(Me.GetHealth() > health, "health " + Me.GetHealth() + "\n" + log);
+            }
+            finally { _host.Run("key Alpha2", "wait 0.5"); Drop(wand); }
+        }
+
+        [Fact]
+        public void ARunicGrimoireTeachesThreeSpellsAndIsUsedUp()
+        {
+            Forget();
+            _host.Run("spawn MT_GrimorioRunico", "interact MT_GrimorioRunico");
+            ItemDrop.ItemData book = Me.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "MT_GrimorioRunico");
+            string log = _host.Run("key Alpha" + (book.m_gridPos.x + 1));
+            Assert.Equal(3, Known());
+            Assert.DoesNotContain(book, Me.GetInventory().GetAllItems());
+        }
+            [Fact]
+        public void TheSkillWheelSelectsTheFireballAndAClickThrowsIt()
+        {
+            Ready("bola_fuego");
+            ItemDrop.ItemData wand = HoldWand();
+            Character skeleton = Spawn("Skeleton");
+            try
+            {
+                _host.Run("hold Q", "wait 0.1");
+                UnityEngine.Input.mousePosition += new UnityEngine.Vector3(0f, 40f, 0f);
+                _host.Run("wait 0.1", "release Q", "wait 0.1");
+                string log = _host.Run("hold Mouse0", "wait 1.5", "release Mouse0", "wait 0.5");
+                Assert.Contains("[DamageText", log);
+            }
+            finally { Remove(skeleton); Drop(wand); }
+        }
     }
 }
