@@ -481,5 +481,77 @@ namespace MT.Tests
             }
             finally { Remove(skeleton); Drop(wand); }
         }
+            private string UseFromBar(string prefab)
+        {
+            ItemDrop.ItemData item = Me.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == prefab);
+            return _host.Run("key Alpha" + (item.m_gridPos.x + 1), "wait 0.1");
+        }
+
+        [Fact]
+        public void AHealingScrollHealsOnceInItsCooldownAndAnEitrPotionFillsTheEitr()
+        {
+            _host.Run("spawn MT_PergaminoCuracion 2", "interact MT_PergaminoCuracion", "interact MT_PergaminoCuracion", "spawn MT_PocionManaMenor", "interact MT_PocionManaMenor");
+            try
+            {
+                Me.SetHealth(Me.GetMaxHealth() * 0.3f);
+                float health = Me.GetHealth();
+                UseFromBar("MT_PergaminoCuracion");
+                Assert.True(Me.GetHealth() > health, "health " + health + " -> " + Me.GetHealth());
+                Assert.Contains("$mtmagic_magia_consumable_wait", UseFromBar("MT_PergaminoCuracion"));
+                Me.UseEitr(Me.GetEitr());
+                UseFromBar("MT_PocionManaMenor");
+                Assert.True(Me.GetEitr() >= 40f, "eitr " + Me.GetEitr());
+                Assert.DoesNotContain(Me.GetInventory().GetAllItems(), i => i.m_dropPrefab.name == "MT_PocionManaMenor");
+            }
+            finally { foreach (ItemDrop.ItemData item in Me.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name.StartsWith("MT_P")).ToList()) Me.GetInventory().RemoveItem(item); }
+        }
+            [Fact]
+        public void APassiveTalentChosenInTheGrimoireIsSavedForItsSchool()
+        {
+            _host.Run("mt_learn all", "mt_magic_rank 6");
+            string page = _host.Run("key J", "click journal nav grimoire", "click $mtmagic_journal_tab_passives", "click talent learn", "screen");
+            try
+            {
+                Assert.Contains(Me.m_customData.Keys, k => k.StartsWith("PRIRONOR.Magic.v2.Talents."));
+            }
+            finally { _host.Run("click talent reset", "click talent reset accept", "key J"); }
+            Assert.True(page.Length > 0, page);
+        }
+            [Fact]
+        public void AStudyCardChosenOnTheGuideTabBecomesTheActiveStudy()
+        {
+            Forget();
+            Me.m_customData["MT.Magic.Affinity.Healing"] = "400";
+            _host.Run("mt_magic_rank 3", "mt_learn curar");
+            try
+            {
+                string page = _host.Run("key J", "click journal nav grimoire", "click $mtmagic_journal_tab_guide", "click $mtmagic_magic_study_choose", "screen");
+                Assert.True(MagicStudyRules.Active(Me.m_customData) != null, page);
+            }
+            finally { MagicStudyRules.SetActive(Me.m_customData, null); Me.m_customData.Remove("MT.Magic.Affinity.Healing"); _host.Run("key J"); }
+        }
+            [Fact]
+        public void AVitalLinkPassesAQuarterOfTheHitsOnTheFollowingWolfToTheCaster()
+        {
+            Ready("vinculo_vital");
+            ItemDrop.ItemData wand = HoldWand();
+            Character wolf = Spawn("Wolf", 4f), skeleton = Spawn("Skeleton", 12f);
+            try
+            {
+                wolf.SetTamed(true);
+                wolf.GetComponent<MonsterAI>().SetFollowTarget(Me.gameObject);
+                GameCamera.instance.transform.LookAt(wolf.transform.position + UnityEngine.Vector3.up * 0.5f);
+                string log = _host.Run("key Alpha2", "hold Mouse0", "wait 1.5", "release Mouse0", "wait 0.5");
+                float health = Me.GetHealth(), wolfHealth = wolf.GetHealth();
+                HitData hit = new HitData();
+                hit.m_damage.m_slash = 20f;
+                hit.m_attacker = skeleton.GetZDOID();
+                wolf.Damage(hit);
+                _host.Run("wait 0.2");
+                Assert.True(Me.GetHealth() < health, "health " + health + " -> " + Me.GetHealth() + "\n" + log);
+                Assert.True(wolf.GetHealth() > wolfHealth - 20f, "wolf " + wolfHealth + " -> " + wolf.GetHealth());
+            }
+            finally { Remove(wolf); Remove(skeleton); Drop(wand); }
+        }
     }
 }

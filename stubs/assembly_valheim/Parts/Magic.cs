@@ -970,10 +970,10 @@ public static partial class VanillaPrefabs
     private static readonly string[] MagicMaterials =
     {
         "Wood", "Eitr", "Crystal", "BlackCore", "Blackwood", "Coal", "DragonTear", "ElderBark", "FlametalNew", "Guck",
-        "MoltenCore", "Obsidian", "SurtlingCore", "YggdrasilWood",
+        "MoltenCore", "Obsidian", "SurtlingCore", "YggdrasilWood", "MeadBaseEitrMinor",
     };
 
-    private static readonly string[] MagicFoods = { "Blueberries", "Dandelion", "Thistle", "Honey" };
+    private static readonly string[] MagicFoods = { "Blueberries", "Dandelion", "Thistle", "Honey", "MeadEitrMinor" };
 
     /// <summary>The projectiles that Magic's spells fire.</summary>
     private static readonly string[] MagicProjectiles =
