@@ -23,9 +23,9 @@ namespace MT.Tests
         private static Player Me => Player.m_localPlayer;
 
         /// <summary>The apprentice wand in the player's hand: the focus every cast needs.</summary>
-        private static ItemDrop.ItemData HoldWand()
+        private static ItemDrop.ItemData HoldWand(string focus = "MT_VaritaAprendiz")
         {
-            ItemDrop.ItemData prefab = ObjectDB.instance.GetItemPrefab("MT_VaritaAprendiz").GetComponent<ItemDrop>().m_itemData;
+            ItemDrop.ItemData prefab = ObjectDB.instance.GetItemPrefab(focus).GetComponent<ItemDrop>().m_itemData;
             Me.GetInventory().AddItem(prefab.Clone());
             ItemDrop.ItemData wand = Me.GetInventory().GetAllItems().Last(i => i.m_shared.m_name == prefab.m_shared.m_name);
             Me.EquipItem(wand);
@@ -552,6 +552,34 @@ namespace MT.Tests
                 Assert.True(wolf.GetHealth() > wolfHealth - 20f, "wolf " + wolfHealth + " -> " + wolf.GetHealth());
             }
             finally { Remove(wolf); Remove(skeleton); Drop(wand); }
+        }
+            /// <summary>The Eitr that one tap of key 2 spends, Eitr full and health low before it.</summary>
+        private float CostOfACast()
+        {
+            _host.Run("mt_magic_mana 300", "wait 0.3");
+            Me.SetHealth(Me.GetMaxHealth() * 0.3f);
+            float eitr = Me.GetEitr();
+            _host.Run("key Alpha2", "wait 1");
+            return eitr - Me.GetEitr();
+        }
+
+        [Fact]
+        public void AHealingCoreStaffHealsForLessEitrThanTheWandAndWearsWithTheCast()
+        {
+            Ready("curar");
+            ItemDrop.ItemData wand = HoldWand();
+            float withWand = CostOfACast();
+            Drop(wand);
+            _host.Run("wait 3");
+            ItemDrop.ItemData staff = HoldWand("MT_BastonAurelia");
+            try
+            {
+                float durability = staff.m_durability;
+                float withStaff = CostOfACast();
+                Assert.True(withStaff > 0f && withStaff < withWand, withWand + " -> " + withStaff);
+                Assert.True(staff.m_durability < durability, "durability " + durability + " -> " + staff.m_durability);
+            }
+            finally { Drop(staff); }
         }
     }
 }
