@@ -7,6 +7,9 @@ namespace PRIRONOR.Teleport.Public
     {
         Built = 0,
         Free = 1,
-        Guild = 2
+        Guild = 2,
+        World = Free,
+        Player = Built,
+        Neutral = Built
     }
 }

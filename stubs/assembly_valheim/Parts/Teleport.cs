@@ -1,0 +1,44 @@
+// Stand-in for the game's members that the Teleport part calls and patches (wear states, ward effect, location lookup, inventory hide ...): plain, single-player.
+using System;
+using UnityEngine;
+
+public partial class WearNTear
+{
+    public Action m_onDestroyed;
+    public GameObject m_new, m_worn, m_broken;
+    public MeshRenderer m_snow, m_snowWorn, m_snowBroken;
+}
+
+public partial class InventoryGui
+{
+    public void Hide() => m_visible = false;
+}
+
+public static partial class ZDOVars
+{
+    public static readonly int s_dead = "dead".GetStableHashCode();
+}
+
+public partial class PrivateArea
+{
+    public EffectList m_activateEffect = new EffectList();
+}
+
+public partial class ZoneSystem
+{
+    /// <summary>The placed or unplaced instance of the named location nearest to the point.</summary>
+    public bool FindClosestLocation(string name, Vector3 point, out LocationInstance closest)
+    {
+        closest = default;
+        float best = float.PositiveInfinity;
+        foreach (LocationInstance instance in m_locationInstances.Values)
+        {
+            float distance = instance.m_location != null && instance.m_location.m_prefabName == name ? Vector3.Distance(instance.m_position, point) : float.PositiveInfinity;
+            if (distance < best) { best = distance; closest = instance; }
+        }
+        return best < float.PositiveInfinity;
+    }
+
+    /// <summary>A loaded zone here holds all of its objects.</summary>
+    public bool IsZoneReadyForType(Vector2s zone, ZDO.ObjectType type) => IsZoneLoaded(zone);
+}
