@@ -7,6 +7,12 @@ public partial class WearNTear
     public Action m_onDestroyed;
     public GameObject m_new, m_worn, m_broken;
     public MeshRenderer m_snow, m_snowWorn, m_snowBroken;
+    private ZNetView m_nview;
+
+    private void Awake() => m_nview = GetComponent<ZNetView>();
+
+    /// <summary>No structural support is computed in this flat world: every piece stands.</summary>
+    private bool HaveSupport() => true;
 }
 
 public partial class InventoryGui
