@@ -406,7 +406,7 @@ public partial class Player : Humanoid
         Interactable interactable = go.GetComponentInParent<Interactable>();
         return interactable != null && interactable.Interact(this, hold, alt);
     }
-    public void SetPlayerID(long playerID, string name) { m_playerID = playerID; m_playerName = name; }
+    public void SetPlayerID(long playerID, string name) { m_playerID = playerID; m_playerName = name; if (m_nview != null && m_nview.GetZDO() != null) m_nview.GetZDO().Set(ZDOVars.s_playerID, playerID); }
     public string GetPlayerName() => m_playerName;
     public override string GetHoverName() => m_playerName;
     public Skills GetSkills() => m_skills;

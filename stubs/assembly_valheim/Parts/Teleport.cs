@@ -48,3 +48,28 @@ public partial class ZoneSystem
     /// <summary>A loaded zone here holds all of its objects.</summary>
     public bool IsZoneReadyForType(Vector2s zone, ZDO.ObjectType type) => IsZoneLoaded(zone);
 }
+
+/// <summary>The owner writes its object's position and rotation into the ZDO each frame, which other code reads.</summary>
+public partial class ZSyncTransform
+{
+    private ZNetView m_nview;
+
+    private void Awake() => m_nview = GetComponent<ZNetView>();
+
+    private void LateUpdate()
+    {
+        if (!m_syncPosition || m_nview == null || m_nview.GetZDO() == null || !m_nview.GetZDO().IsOwner()) return;
+        m_nview.GetZDO().SetPosition(transform.position);
+        m_nview.GetZDO().SetRotation(transform.rotation);
+    }
+}
+
+public static partial class VanillaPrefabs
+{
+    /// <summary>For the lead's world start: the player, as in the game, syncs its transform to its ZDO. Call after Register.</summary>
+    public static void RegisterTeleport(ZNetScene scene)
+    {
+        GameObject player = scene.GetPrefab("Player");
+        if (player != null && player.GetComponent<ZSyncTransform>() == null) player.AddComponent<ZSyncTransform>();
+    }
+}
