@@ -52,17 +52,22 @@ namespace MT.Tests
         }
 
         [Fact]
-        public void Travel_from_one_activated_circle_to_the_other()
+        public void Travel_from_one_activated_circle_to_the_other_with_pins_and_the_void()
         {
             Vector3 first = ActivateTwo();
+            foreach (GameObject circle in _circles)
+                Assert.Contains(Minimap.instance.m_pins, p => Vector3.Distance(p.m_pos, circle.transform.position) < 1.5f);
             string window = _f.Run("interact MT_CirculoAntiguo", "wait 0.2", "screen");
             Assert.Contains("Choose a destination", window);
-            _f.Run("click Travel", "wait 3");
+            _f.Run("click Travel", "wait 0.5");
+            Assert.True((bool)Rule("Travel.VoidTravelPresentation", "get_IsActive"));
+            _f.Run("wait 3");
             Assert.True(Vector3.Distance(Me.transform.position, first) < 1f, "player at " + Me.transform.position);
+            Assert.False((bool)Rule("Travel.VoidTravelPresentation", "get_IsActive"));
         }
 
         [Fact]
-        public void The_scroll_opens_the_window_and_is_used_up_on_arrival()
+        public void The_scroll_opens_the_window_is_used_up_on_arrival_and_is_sold_by_traders()
         {
             Vector3 first = ActivateTwo();
             Inventory inventory = Me.GetInventory();
@@ -76,6 +81,10 @@ namespace MT.Tests
             Assert.True(Vector3.Distance(Me.transform.position, first) < 1f || Vector3.Distance(Me.transform.position, first + new Vector3(16f, 0f, 0f)) < 1f,
                 "player at " + Me.transform.position);
             Assert.False(inventory.ContainsItem(scroll));
+            GameObject haldor = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Haldor"), _f.Home + new Vector3(6f, 0f, 6f), Quaternion.identity);
+            _circles.Add(haldor);
+            _f.Run("wait 0.1");
+            Assert.Contains(haldor.GetComponent<Trader>().m_items, t => t.m_prefab != null && t.m_prefab.gameObject == prefab && t.m_price == 60);
         }
 
         [Fact]

@@ -76,6 +76,9 @@ namespace MT.Tests
 
         private GameObject Trader() => Spawn("Haldor", Ahead);
 
+        /// <summary>Haldor's seeded cash: his wares, the teleport scroll (60) that MT Teleport adds among them.</summary>
+        private const int SeedCash = 1680;
+
         private static void Give(string item, int amount) => Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(item), amount);
 
         private static int Count(string item) => Me.GetInventory().CountItems("$item_" + item.ToLowerInvariant());
@@ -167,8 +170,8 @@ namespace MT.Tests
         public void TheStoreIsSeededFromTheTradersItemsAndCirculatesTowardThemDaily()
         {
             GameObject haldor = Trader();
-            Assert.StartsWith("MTS1|1|1620|", State(haldor));
-            Assert.Equal(new[] { "BeltStrength", "FishingBait", "FishingRod", "YmirRemains" }, Stock(haldor).Keys.OrderBy(k => k));
+            Assert.StartsWith("MTS1|1|" + SeedCash + "|", State(haldor));
+            Assert.Equal(new[] { "BeltStrength", "FishingBait", "FishingRod", "MT_PergaminoGremio", "YmirRemains" }, Stock(haldor).Keys.OrderBy(k => k));
             Give("Coins", 200);
             _f.Run("interact alt Haldor");
             Submit(0, "FishingBait", 10);
@@ -180,7 +183,7 @@ namespace MT.Tests
                 _f.Run("interact alt Haldor");
                 Assert.Equal(15, Stock(haldor)["FishingBait"]);
                 Assert.Equal(1, Stock(haldor)["Thunderstone"]);
-                Assert.Equal(1697, Cash(haldor));
+                Assert.Equal(SeedCash + 77, Cash(haldor));
             }
             finally
             {
@@ -194,7 +197,7 @@ namespace MT.Tests
         {
             Trader();
             string shown = _f.Run("interact alt Haldor", "screen");
-            Assert.Contains("screen: 1,620", shown);
+            Assert.Contains("screen: 1,680", shown);
             foreach (string line in new[] { "$item_ymirremains\nscreen: 120", "$item_fishingrod\nscreen: 350", "$item_beltstrength\nscreen: 950" })
                 Assert.Contains("screen: " + line, shown);
             Assert.DoesNotContain("thunderstone", shown);
@@ -213,7 +216,7 @@ namespace MT.Tests
             Assert.Contains("screen: market_trade_completed", Submit(1, "AmberPearl", 2));
             Assert.Equal(1, Count("AmberPearl"));
             Assert.Equal(80, Count("Coins"));
-            Assert.Equal(1620 + 30 - 10, Cash(haldor));
+            Assert.Equal(SeedCash + 30 - 10, Cash(haldor));
             Assert.Equal(17, Stock(haldor)["FishingBait"]);
             Assert.Equal(2, Stock(haldor)["AmberPearl"]);
             Assert.False(Me.m_customData.ContainsKey("mt_trade_receipt_v1"));
@@ -243,7 +246,7 @@ namespace MT.Tests
             Assert.Contains("screen: market_haggle_counter", _f.Run("screen"));
             Assert.Contains("screen: market_trade_completed", Submit(1, "SilverNecklace", 1));
             Assert.Equal(17, Count("Coins"));
-            Assert.Equal(1620 - 17, Cash(haldor));
+            Assert.Equal(SeedCash - 17, Cash(haldor));
         }
 
         [Fact]
