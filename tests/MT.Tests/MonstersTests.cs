@@ -44,9 +44,14 @@ namespace MT.Tests
         public void Dispose()
         {
             if (_health > 0f) Me.SetMaxHealth(_health);
-            foreach (Character c in Character.GetAllCharacters().ToList().Where(c => c.name.StartsWith("Greydwarf") || c.name.StartsWith("Skeleton")))
+            foreach (Character c in Character.GetAllCharacters().ToList().Where(c => c.name.StartsWith("Greydwarf") || c.name.StartsWith("Skeleton") || c.name.StartsWith("Wolf") || c.name.StartsWith("GoblinShaman")))
                 ZNetScene.instance.Destroy(c.gameObject);
             foreach (Ragdoll r in Object.FindObjectsOfType<Ragdoll>()) ZNetScene.instance.Destroy(r.gameObject);
+            // A shaman's roots leave the player rooted and resisting them for a while.
+            ZDO me = Me.GetComponent<ZNetView>().GetZDO();
+            me.Set("PRIRONOR.Monsters.RootEnd", 0L);
+            me.Set("PRIRONOR.Monsters.RootReady", 0L);
+            Me.GetSEMan().RemoveStatusEffect("MT_Monsters_RunicRoots".GetStableHashCode());
             Power(0);
         }
 
@@ -185,6 +190,30 @@ namespace MT.Tests
                 Assert.DoesNotContain(Me.GetSEMan().GetStatusEffects(), se => se.name == "MT_Monsters_RunicRoots");
                 _f.Run("wait 0.4");
                 Assert.Contains(Me.GetSEMan().GetStatusEffects(), se => se.name == "MT_Monsters_RunicRoots");
+            }
+            finally { elemental.Value = true; }
+        }
+
+        [Fact]
+        public void TwoStarWolvesAtMidRangeHowlAndRunFaster()
+        {
+            Character[] wolves = { Place("Wolf", _f.Home + new Vector3(-1f, 0f, 10f)), Place("Wolf", _f.Home + new Vector3(1f, 0f, 10f)) };
+            foreach (Character wolf in wolves) wolf.SetLevel(3);
+            _f.Run("wait 2");
+            foreach (Character wolf in wolves)
+                Assert.Contains(wolf.GetSEMan().GetStatusEffects(), se => se.name == "MT_Monsters_SpeciesPursuit");
+        }
+
+        [Fact]
+        public void AGoblinShamanWardsItsKinWithBark()
+        {
+            var elemental = (ConfigEntry<bool>)Chainloader.PluginInfos["elriren.mt.monsters"].Instance.Config["Monster AI", "ElementalPowers"];
+            elemental.Value = false;
+            try
+            {
+                _f.Run("devcommands", "spawn GoblinShaman 2", "wait 2");
+                Assert.Contains(Character.GetAllCharacters().Where(c => c.name.StartsWith("GoblinShaman")),
+                    c => c.GetSEMan().GetStatusEffects().Any(se => se.name == "MT_Monsters_BarkWard"));
             }
             finally { elemental.Value = true; }
         }
