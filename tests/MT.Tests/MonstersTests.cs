@@ -44,7 +44,7 @@ namespace MT.Tests
         public void Dispose()
         {
             if (_health > 0f) Me.SetMaxHealth(_health);
-            foreach (Character c in Character.GetAllCharacters().ToList().Where(c => c.name.StartsWith("Greydwarf") || c.name.StartsWith("Skeleton") || c.name.StartsWith("Wolf") || c.name.StartsWith("GoblinShaman")))
+            foreach (Character c in Character.GetAllCharacters().ToList().Where(c => c.name.StartsWith("Greydwarf") || c.name.StartsWith("Skeleton") || c.name.StartsWith("Wolf") || c.name.StartsWith("Boar") || c.name.StartsWith("GoblinShaman")))
                 ZNetScene.instance.Destroy(c.gameObject);
             foreach (Ragdoll r in Object.FindObjectsOfType<Ragdoll>()) ZNetScene.instance.Destroy(r.gameObject);
             // A shaman's roots leave the player rooted and resisting them for a while.
@@ -185,7 +185,9 @@ namespace MT.Tests
                 ZDO shaman = Character.GetAllCharacters().Single(c => c.name.StartsWith("GoblinShaman")).GetComponent<ZNetView>().GetZDO();
                 for (int i = 0; i < 50 && shaman.GetLong("PRIRONOR.Monsters.ShamanStarted") == 0L; i++) _f.Run("wait 0.1");
                 Assert.Equal(2, shaman.GetInt("PRIRONOR.Monsters.ShamanPower"));
-                // The roots rise 1.2 s after the warning starts.
+                // The roots rise 1.2 s after the warning starts. A half step keeps the rise off the net clock's 1.2 s mark,
+                // which the host's fixed steps would hit exactly (their float sum falls a tick short of it).
+                PlayerLoop.RunFrame(Host.StandInHost.Step / 2f);
                 _f.Run("wait 1");
                 Assert.DoesNotContain(Me.GetSEMan().GetStatusEffects(), se => se.name == "MT_Monsters_RunicRoots");
                 _f.Run("wait 0.4");
@@ -216,6 +218,33 @@ namespace MT.Tests
                     c => c.GetSEMan().GetStatusEffects().Any(se => se.name == "MT_Monsters_BarkWard"));
             }
             finally { elemental.Value = true; }
+        }
+
+        [Fact]
+        public void AGoblinShamanHurlsAFireballAfterItsWindUp()
+        {
+            Sturdy();
+            _f.Run("devcommands", "spawn GoblinShaman", "wait 0.1");
+            Character shaman = Character.GetAllCharacters().Single(c => c.name.StartsWith("GoblinShaman"));
+            var hits = new System.Collections.Generic.List<float>();
+            System.Action<float, Character> hit = (damage, by) => { if (by == shaman) hits.Add(damage); };
+            Me.m_onDamaged += hit;
+            _f.Run("wait 3");
+            Me.m_onDamaged -= hit;
+            Assert.Equal(1, shaman.GetComponent<ZNetView>().GetZDO().GetInt("MT.Monsters.ElementalNext"));
+            Assert.NotEmpty(hits);
+        }
+
+        /// <summary>The stand-in's boars never turn on anybody (no provocation), so this one is made a foe.</summary>
+        [Fact]
+        public void ATwoStarBoarChargesThroughThePlayerAndKnocksItBack()
+        {
+            Character boar = Place("Boar", _f.Home + Vector3.forward * 10f);
+            boar.m_faction = Character.Faction.ForestMonsters;
+            boar.SetLevel(3);
+            _f.Run("wait 3");
+            Assert.NotEqual(0L, boar.GetComponent<ZNetView>().GetZDO().GetLong("MT.Monsters.BeastChargeReady"));
+            Assert.True(boar.transform.position.z < 0f && Me.transform.position.z < -1f);
         }
 
         /// <summary>Armed monsters take over the player's animation controller to swing player weapons; the stand-in
