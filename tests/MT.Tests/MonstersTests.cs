@@ -247,6 +247,24 @@ namespace MT.Tests
             Assert.True(boar.transform.position.z < 0f && Me.transform.position.z < -1f);
         }
 
+        [Fact]
+        public void AOneStarSkeletonRaisesItsAncestralGuardAfterThreeQuickHits()
+        {
+            Sturdy();
+            Character skeleton = Place("Skeleton", _f.Home + Vector3.forward * 2f);
+            skeleton.SetLevel(2);
+            _f.Run("wait 1");
+            ZDO zdo = skeleton.GetComponent<ZNetView>().GetZDO();
+            bool guarded = false;
+            for (int i = 0; i < 3; i++)
+            {
+                skeleton.Damage(new HitData { m_attacker = Me.GetZDOID(), m_damage = { m_blunt = 1f } });
+                _f.Run("wait 0.1");
+            }
+            for (int i = 0; i < 25 && !guarded; i++) { _f.Run("wait 0.02"); guarded = zdo.GetLong("MT.Monsters.GuardReady") != 0L; }
+            Assert.True(guarded);
+        }
+
         /// <summary>Armed monsters take over the player's animation controller to swing player weapons; the stand-in
         /// player has one only here, as armed skeletons would kill the 10-health player of other parts' tests.</summary>
         [Fact]
