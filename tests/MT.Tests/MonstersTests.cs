@@ -265,6 +265,18 @@ namespace MT.Tests
             Assert.True(guarded);
         }
 
+        [Fact]
+        public void ABadlyWoundedWolfFleesFromThePlayer()
+        {
+            Sturdy();
+            Character wolf = Place("Wolf", _f.Home + Vector3.forward * 4f);
+            wolf.SetLevel(3);
+            _f.Run("wait 0.5");
+            wolf.SetHealth(wolf.GetMaxHealth() * 0.1f);
+            _f.Run("wait 3");
+            Assert.True(Vector3.Distance(wolf.transform.position, Me.transform.position) > 12f);
+        }
+
         /// <summary>Armed monsters take over the player's animation controller to swing player weapons; the stand-in
         /// player has one only here, as armed skeletons would kill the 10-health player of other parts' tests.</summary>
         [Fact]
