@@ -44,9 +44,14 @@ namespace MT.Tests
         public void Dispose()
         {
             if (_health > 0f) Me.SetMaxHealth(_health);
-            foreach (Character c in Character.GetAllCharacters().ToList().Where(c => c.name.StartsWith("Greydwarf") || c.name.StartsWith("Skeleton")))
+            foreach (Character c in Character.GetAllCharacters().ToList().Where(c => c.name.StartsWith("Greydwarf") || c.name.StartsWith("Skeleton") || c.name.StartsWith("Wolf") || c.name.StartsWith("Boar") || c.name.StartsWith("GoblinShaman")))
                 ZNetScene.instance.Destroy(c.gameObject);
             foreach (Ragdoll r in Object.FindObjectsOfType<Ragdoll>()) ZNetScene.instance.Destroy(r.gameObject);
+            // A shaman's roots leave the player rooted and resisting them for a while.
+            ZDO me = Me.GetComponent<ZNetView>().GetZDO();
+            me.Set("PRIRONOR.Monsters.RootEnd", 0L);
+            me.Set("PRIRONOR.Monsters.RootReady", 0L);
+            Me.GetSEMan().RemoveStatusEffect("MT_Monsters_RunicRoots".GetStableHashCode());
             Power(0);
         }
 
@@ -180,13 +185,96 @@ namespace MT.Tests
                 ZDO shaman = Character.GetAllCharacters().Single(c => c.name.StartsWith("GoblinShaman")).GetComponent<ZNetView>().GetZDO();
                 for (int i = 0; i < 50 && shaman.GetLong("PRIRONOR.Monsters.ShamanStarted") == 0L; i++) _f.Run("wait 0.1");
                 Assert.Equal(2, shaman.GetInt("PRIRONOR.Monsters.ShamanPower"));
-                // The roots rise 1.2 s after the warning starts.
+                // The roots rise 1.2 s after the warning starts. A half step keeps the rise off the net clock's 1.2 s mark,
+                // which the host's fixed steps would hit exactly (their float sum falls a tick short of it).
+                PlayerLoop.RunFrame(Host.StandInHost.Step / 2f);
                 _f.Run("wait 1");
                 Assert.DoesNotContain(Me.GetSEMan().GetStatusEffects(), se => se.name == "MT_Monsters_RunicRoots");
                 _f.Run("wait 0.4");
                 Assert.Contains(Me.GetSEMan().GetStatusEffects(), se => se.name == "MT_Monsters_RunicRoots");
             }
             finally { elemental.Value = true; }
+        }
+
+        [Fact]
+        public void TwoStarWolvesAtMidRangeHowlAndRunFaster()
+        {
+            Character[] wolves = { Place("Wolf", _f.Home + new Vector3(-1f, 0f, 10f)), Place("Wolf", _f.Home + new Vector3(1f, 0f, 10f)) };
+            foreach (Character wolf in wolves) wolf.SetLevel(3);
+            _f.Run("wait 2");
+            foreach (Character wolf in wolves)
+                Assert.Contains(wolf.GetSEMan().GetStatusEffects(), se => se.name == "MT_Monsters_SpeciesPursuit");
+        }
+
+        [Fact]
+        public void AGoblinShamanWardsItsKinWithBark()
+        {
+            var elemental = (ConfigEntry<bool>)Chainloader.PluginInfos["elriren.mt.monsters"].Instance.Config["Monster AI", "ElementalPowers"];
+            elemental.Value = false;
+            try
+            {
+                _f.Run("devcommands", "spawn GoblinShaman 2", "wait 2");
+                Assert.Contains(Character.GetAllCharacters().Where(c => c.name.StartsWith("GoblinShaman")),
+                    c => c.GetSEMan().GetStatusEffects().Any(se => se.name == "MT_Monsters_BarkWard"));
+            }
+            finally { elemental.Value = true; }
+        }
+
+        [Fact]
+        public void AGoblinShamanHurlsAFireballAfterItsWindUp()
+        {
+            Sturdy();
+            _f.Run("devcommands", "spawn GoblinShaman", "wait 0.1");
+            Character shaman = Character.GetAllCharacters().Single(c => c.name.StartsWith("GoblinShaman"));
+            var hits = new System.Collections.Generic.List<float>();
+            System.Action<float, Character> hit = (damage, by) => { if (by == shaman) hits.Add(damage); };
+            Me.m_onDamaged += hit;
+            _f.Run("wait 3");
+            Me.m_onDamaged -= hit;
+            Assert.Equal(1, shaman.GetComponent<ZNetView>().GetZDO().GetInt("MT.Monsters.ElementalNext"));
+            Assert.NotEmpty(hits);
+        }
+
+        /// <summary>The stand-in's boars never turn on anybody (no provocation), so this one is made a foe.</summary>
+        [Fact]
+        public void ATwoStarBoarChargesThroughThePlayerAndKnocksItBack()
+        {
+            Character boar = Place("Boar", _f.Home + Vector3.forward * 10f);
+            boar.m_faction = Character.Faction.ForestMonsters;
+            boar.SetLevel(3);
+            _f.Run("wait 3");
+            Assert.NotEqual(0L, boar.GetComponent<ZNetView>().GetZDO().GetLong("MT.Monsters.BeastChargeReady"));
+            Assert.True(boar.transform.position.z < 0f && Me.transform.position.z < -1f);
+        }
+
+        [Fact]
+        public void AOneStarSkeletonRaisesItsAncestralGuardAfterThreeQuickHits()
+        {
+            Sturdy();
+            Character skeleton = Place("Skeleton", _f.Home + Vector3.forward * 2f);
+            skeleton.SetLevel(2);
+            _f.Run("wait 1");
+            ZDO zdo = skeleton.GetComponent<ZNetView>().GetZDO();
+            bool guarded = false;
+            for (int i = 0; i < 3; i++)
+            {
+                skeleton.Damage(new HitData { m_attacker = Me.GetZDOID(), m_damage = { m_blunt = 1f } });
+                _f.Run("wait 0.1");
+            }
+            for (int i = 0; i < 25 && !guarded; i++) { _f.Run("wait 0.02"); guarded = zdo.GetLong("MT.Monsters.GuardReady") != 0L; }
+            Assert.True(guarded);
+        }
+
+        [Fact]
+        public void ABadlyWoundedWolfFleesFromThePlayer()
+        {
+            Sturdy();
+            Character wolf = Place("Wolf", _f.Home + Vector3.forward * 4f);
+            wolf.SetLevel(3);
+            _f.Run("wait 0.5");
+            wolf.SetHealth(wolf.GetMaxHealth() * 0.1f);
+            _f.Run("wait 3");
+            Assert.True(Vector3.Distance(wolf.transform.position, Me.transform.position) > 12f);
         }
 
         /// <summary>Armed monsters take over the player's animation controller to swing player weapons; the stand-in
