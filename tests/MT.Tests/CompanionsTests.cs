@@ -255,5 +255,47 @@ namespace MT.Tests
             _f.Run("interact MT_Aventurero", "wait 0.1", "click hire…", "wait 0.1", "click Hire (", "wait 2");
             Assert.Equal(0L, Leader(npc));
         }
+            [Fact]
+        public void TheWindowShowsAHiredCompanionsRankProgressContractAndBag()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            string shown = _f.Run("key Escape", "interact MT_Aventurero", "wait 0.1", "click conv_companion", "wait 0.6", "screen");
+            foreach (string key in new[] { "npc_rank_progress", "npc_contract", "npc_bag" }) Assert.Contains("screen: " + key, shown);
+        }
+
+        [Fact]
+        public void RegroupBringsAFarFollowerBesideTheLeader()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            _f.Run("key Escape");
+            npc.transform.position = Me.transform.position + Vector3.right * 40f;
+            _f.Run("key N", "wait 0.1", "click order_regroup_all", "wait 0.1", "key N");
+            Assert.InRange(Vector3.Distance(Me.transform.position, npc.transform.position), 0.5f, 6f);
+        }
+
+        [Fact]
+        public void AnExplorerSentToExploreReportsAThreatAheadToItsLeader()
+        {
+            GameObject npc = Adventurer();
+            Zdo(npc).Set("mt_rol", 5);
+            Hire(npc);
+            Order("order_explore");
+            Assert.Equal(1, Zdo(npc).GetInt("mt_scout_mode_v2"));
+            string said = _f.Run("devcommands", "spawn Skeleton", "devcommands");
+            Character foe = Character.GetAllCharacters().Last(c => c.name.StartsWith("Skeleton"));
+            _spawned.Add(foe.gameObject);
+            foe.GetComponent<MonsterAI>().enabled = false;
+            Assert.Contains("[Message TopLeft] scout_report", said + _f.Run("key Escape", "wait 2"));
+        }
+
+        [Fact]
+        public void ThePanelListsTheFollowersAtTheTopLeft()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            Assert.Contains("screen: " + npc.GetComponent<Character>().GetHoverName(), _f.Run("key Escape", "wait 0.6", "screen"));
+        }
     }
 }
