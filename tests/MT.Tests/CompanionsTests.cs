@@ -297,5 +297,38 @@ namespace MT.Tests
             Hire(npc);
             Assert.Contains("screen: " + npc.GetComponent<Character>().GetHoverName(), _f.Run("key Escape", "wait 0.6", "screen"));
         }
+        [Fact]
+        public void AFollowerFightsAnEnemyThatComesNearItsLeader()
+        {
+            GameObject npc = Adventurer();
+            Zdo(npc).Set("mt_rol", 0);
+            Hire(npc);
+            _f.Run("key Escape", "devcommands", "spawn Skeleton", "devcommands");
+            Character foe = Character.GetAllCharacters().Last(c => c.name.StartsWith("Skeleton"));
+            _spawned.Add(foe.gameObject);
+            foe.GetComponent<MonsterAI>().enabled = false;
+            _f.Run("wait 6");
+            Assert.True(foe.IsDead() || foe.GetHealth() < foe.GetMaxHealth());
+        }
+
+        [Fact]
+        public void ExperienceThatFillsTheRankRaisesItAndTellsTheLeader()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            object c = npc.GetComponent(T("Runtime.CompanionNpc"));
+            int rank = (int)c.GetType().GetProperty("Rank", Any).GetValue(c);
+            Zdo(npc).Set("mt_aventurero_exp", (int)Call(T("Party.EvolutionRules"), "Needs", rank) - 1);
+            _f.Run("key Escape", "devcommands", "spawn Draugr", "devcommands");
+            Character boss = Character.GetAllCharacters().Last(x => x.name.StartsWith("Draugr"));
+            _spawned.Add(boss.gameObject);
+            boss.m_boss = true;
+            var hit = new HitData { m_point = boss.transform.position };
+            hit.m_damage.m_blunt = 10000f;
+            int from = _f.Host.Log.Count;
+            boss.Damage(hit);
+            Assert.Contains("[Message Center] rankup", string.Join("\n", _f.Host.Log.Skip(from)) + _f.Run("wait 0.5"));
+            Assert.Equal(rank + 1, (int)c.GetType().GetProperty("Rank", Any).GetValue(c));
+        }
     }
 }
