@@ -330,5 +330,44 @@ namespace MT.Tests
             Assert.Contains("[Message Center] rankup", string.Join("\n", _f.Host.Log.Skip(from)) + _f.Run("wait 0.5"));
             Assert.Equal(rank + 1, (int)c.GetType().GetProperty("Rank", Any).GetValue(c));
         }
+            [Fact]
+        public void AGiftOfGoldConfirmedInTheGiftWindowFillsTheCompanionsPurse()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            _f.Run("key Escape");
+            int gold = Zdo(npc).GetInt("mt_oro"), purse = Coins;
+            ItemDrop.ItemData coins = Me.GetInventory().GetAllItems().First(i => i.m_shared.m_name == "$item_coins");
+            Assert.True((bool)Call(T("Public.NpcBackpackApi"), "TryGive", npc, Me, coins));
+            _f.Run("wait 0.1", "click gift_send", "wait 0.5");
+            Assert.Equal(gold + purse, Zdo(npc).GetInt("mt_oro"));
+            Assert.Equal(0, Coins);
+        }
+
+        [Fact]
+        public void TheTravelApiListsAndRecognisesTheLeadersFollowers()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            var followers = new List<Character>();
+            Call(T("Public.NpcTravelApi"), "Collect", Me, followers);
+            Assert.Equal(new[] { npc.GetComponent<Character>() }, followers);
+            Assert.True((bool)Call(T("Public.NpcTravelApi"), "IsFollowing", followers[0], Me.GetPlayerID()));
+            Assert.False((bool)Call(T("Public.NpcTravelApi"), "IsFollowing", followers[0], 1L));
+        }
+
+        [Fact]
+        public void AGuideContractSpawnsGuidesThatReportToTheRosterAndHoldOnTheWaitOrder()
+        {
+            Type session = T("Public.Travel.CompanionTravelSession");
+            Vector3 target = Me.transform.position + Me.transform.forward * 80f;
+            Assert.Equal(2, (int)Call(session, "Assign", "test_contract", 1, Me.transform.position, target, true, new[] { Me.GetPlayerID() }, 2, 3, true));
+            var roster = new List<ZDOID>();
+            Call(session, "ReportRoster", "test_contract", new Action<ZDOID>(roster.Add));
+            Assert.Equal(2, roster.Count);
+            Call(session, "Order", "test_contract", 1, Enum.Parse(T("Travel.GuideOrder"), "Wait"));
+            _f.Run("wait 1");
+            foreach (ZDOID id in roster) Assert.Equal(6, ZDOMan.instance.GetZDO(id).GetInt("mt_guide_activity"));
+        }
     }
 }
