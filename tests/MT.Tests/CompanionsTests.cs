@@ -369,5 +369,25 @@ namespace MT.Tests
             _f.Run("wait 1");
             foreach (ZDOID id in roster) Assert.Equal(6, ZDOMan.instance.GetZDO(id).GetInt("mt_guide_activity"));
         }
+            [Fact]
+        public void AFollowerMissingWhenItsLeaderRejoinsIsBroughtBackFromTheCharactersCopy()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            long id = Zdo(npc).GetLong("mt_npc_id");
+            Type snapshot = T("Party.CompanionSnapshot");
+            void Rejoin() { snapshot.GetField("_restoreDone", Any).SetValue(null, false); snapshot.GetField("_joinedAt", Any).SetValue(null, Time.time - 100f); snapshot.GetField("_nextSave", Any).SetValue(null, 0f); }
+            Rejoin();
+            _f.Run("key Escape", "wait 1");
+            Assert.Contains("mt_companions_copia_" + ZNet.instance.GetWorldUID(), Me.m_customData.Keys);
+            ZNetScene.instance.Destroy(npc);
+            ((HashSet<long>)snapshot.GetField("Seen", Any).GetValue(null)).Clear();
+            Rejoin();
+            Assert.Contains("brought back from the character copy", _f.Run("wait 1"));
+            GameObject back = Character.GetAllCharacters().Single(c => c.name.StartsWith("MT_Aventurero")).gameObject;
+            _spawned.Add(back);
+            Assert.Equal(id, Zdo(back).GetLong("mt_npc_id"));
+            Assert.Equal(Me.GetPlayerID(), Leader(back));
+        }
     }
 }
