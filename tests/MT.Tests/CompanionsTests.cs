@@ -389,5 +389,13 @@ namespace MT.Tests
             Assert.Equal(id, Zdo(back).GetLong("mt_npc_id"));
             Assert.Equal(Me.GetPlayerID(), Leader(back));
         }
+            [Fact]
+        public void AMissionGroupsNameShowsOnItsAdventurersNameplate()
+        {
+            GameObject npc = Spawn();
+            Zdo(npc).Set("mt_grupo_mision", 7);
+            string group = (string)Call(T("World.AdventurerGroupNames"), "Name", 7);
+            Assert.Contains("«" + group + "»", _f.Run("wait 0.6", "screen"));
+        }
     }
 }
