@@ -283,11 +283,15 @@ namespace MT.Tests
             Hire(npc);
             Order("order_explore");
             Assert.Equal(1, Zdo(npc).GetInt("mt_scout_mode_v2"));
-            string said = _f.Run("devcommands", "spawn Skeleton", "devcommands");
-            Character foe = Character.GetAllCharacters().Last(c => c.name.StartsWith("Skeleton"));
-            _spawned.Add(foe.gameObject);
-            foe.GetComponent<MonsterAI>().enabled = false;
-            Assert.Contains("[Message TopLeft] scout_report", said + _f.Run("key Escape", "wait 2"));
+            int from = _f.Host.Log.Count;
+            for (int i = 0; i < 4; i++)
+            {
+                Character foe = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Skeleton"), npc.transform.position + Quaternion.Euler(0f, 90f * i, 0f) * Vector3.forward * 18f, Quaternion.identity).GetComponent<Character>();
+                _spawned.Add(foe.gameObject);
+                foe.GetComponent<MonsterAI>().enabled = false;
+            }
+            _f.Run("key Escape", "wait 2");
+            Assert.Contains("[Message TopLeft] scout_report", string.Join("\n", _f.Host.Log.Skip(from)));
         }
 
         [Fact]
@@ -307,6 +311,7 @@ namespace MT.Tests
             Character foe = Character.GetAllCharacters().Last(c => c.name.StartsWith("Skeleton"));
             _spawned.Add(foe.gameObject);
             foe.GetComponent<MonsterAI>().enabled = false;
+            foe.transform.position = npc.transform.position + Vector3.right * 2f;
             _f.Run("wait 6");
             Assert.True(foe.IsDead() || foe.GetHealth() < foe.GetMaxHealth());
         }
@@ -396,6 +401,22 @@ namespace MT.Tests
             Zdo(npc).Set("mt_grupo_mision", 7);
             string group = (string)Call(T("World.AdventurerGroupNames"), "Name", 7);
             Assert.Contains("«" + group + "»", _f.Run("wait 0.6", "screen"));
+        }
+            [Fact]
+        public void ACompanionBuysFromAShopWithinReachThroughTheSupplyIntegration()
+        {
+            Character npc = Spawn().GetComponent<Character>();
+            var stall = new GameObject("MerchantStall");
+            stall.transform.position = npc.transform.position + Vector3.right * 5f;
+            stall.AddComponent<ZNetView>();
+            _spawned.Add(stall);
+            PRIRONOR.Trade.Public.TradeApi.ConfigureMerchant(stall, new PRIRONOR.Trade.Public.MerchantProfile("test_supply", 500, new[] { new PRIRONOR.Trade.Public.MerchantOffer("AmberPearl", 4) }, item => false));
+            _f.Run("wait 0.1");
+            var provider = (PRIRONOR.Companions.Public.INpcSupplyProvider)T("Public.NpcSupplyApi").GetField("Provider", Any).GetValue(null);
+            Assert.True(provider.TryBuy(npc, "AmberPearl", 2, 10000, out int bought, out int spent));
+            Assert.True(bought == 2 && spent > 0);
+            stall.transform.position += Vector3.right * 30f;
+            Assert.False(provider.TryBuy(npc, "AmberPearl", 1, 10000, out _, out _));
         }
     }
 }
