@@ -418,5 +418,28 @@ namespace MT.Tests
             stall.transform.position += Vector3.right * 30f;
             Assert.False(provider.TryBuy(npc, "AmberPearl", 1, 10000, out _, out _));
         }
+            [Fact]
+        public void AMissionGroupOfAdventurersSetsOutFromAVillageThatAPlayerNears()
+        {
+            FieldInfo clock = typeof(ZNet).GetField("m_netTime", Any);
+            double start = (double)clock.GetValue(ZNet.instance), days = EnvMan.instance.m_dayLengthSec * 12.0;
+            var places = ZoneSystem.instance.m_locationInstances;
+            var village = new ZoneSystem.ZoneLocation { m_prefabName = "village" };
+            for (int i = 0; i < 30; i++)
+                places[new Vector2i(9000 + i, 9000)] = new ZoneSystem.LocationInstance { m_location = village, m_placed = true, m_position = Me.transform.position + Quaternion.Euler(0f, 12f * i, 0f) * Vector3.forward * 100f };
+            try
+            {
+                clock.SetValue(ZNet.instance, start + days);
+                _f.Run("wait 21");
+                List<Character> party = Character.GetAllCharacters().Where(c => c.name.StartsWith("MT_Aventurero")).ToList();
+                Assert.NotEmpty(party);
+                Assert.All(party, c => Assert.NotEqual(0, Zdo(c.gameObject).GetInt("mt_grupo_mision")));
+            }
+            finally
+            {
+                for (int i = 0; i < 30; i++) places.Remove(new Vector2i(9000 + i, 9000));
+                clock.SetValue(ZNet.instance, (double)clock.GetValue(ZNet.instance) - days);
+            }
+        }
     }
 }
