@@ -301,6 +301,7 @@ namespace MT.Tests
             Hire(npc);
             Assert.Contains("screen: " + npc.GetComponent<Character>().GetHoverName(), _f.Run("key Escape", "wait 0.6", "screen"));
         }
+
         [Fact]
         public void AFollowerFightsAnEnemyThatComesNearItsLeader()
         {
@@ -310,7 +311,6 @@ namespace MT.Tests
             _f.Run("key Escape", "devcommands", "spawn Skeleton", "devcommands");
             Character foe = Character.GetAllCharacters().Last(c => c.name.StartsWith("Skeleton"));
             _spawned.Add(foe.gameObject);
-            foe.GetComponent<MonsterAI>().enabled = false;
             foe.transform.position = npc.transform.position + Vector3.right * 2f;
             _f.Run("wait 6");
             Assert.True(foe.IsDead() || foe.GetHealth() < foe.GetMaxHealth());
