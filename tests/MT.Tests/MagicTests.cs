@@ -23,9 +23,9 @@ namespace MT.Tests
         private static Player Me => Player.m_localPlayer;
 
         /// <summary>The apprentice wand in the player's hand: the focus every cast needs.</summary>
-        private static ItemDrop.ItemData HoldWand()
+        private static ItemDrop.ItemData HoldWand(string focus = "MT_VaritaAprendiz")
         {
-            ItemDrop.ItemData prefab = ObjectDB.instance.GetItemPrefab("MT_VaritaAprendiz").GetComponent<ItemDrop>().m_itemData;
+            ItemDrop.ItemData prefab = ObjectDB.instance.GetItemPrefab(focus).GetComponent<ItemDrop>().m_itemData;
             Me.GetInventory().AddItem(prefab.Clone());
             ItemDrop.ItemData wand = Me.GetInventory().GetAllItems().Last(i => i.m_shared.m_name == prefab.m_shared.m_name);
             Me.EquipItem(wand);
@@ -420,6 +420,166 @@ namespace MT.Tests
                 Assert.Equal(new UnityEngine.Vector2(held.x, held.z), new UnityEngine.Vector2(skeleton.transform.position.x, skeleton.transform.position.z));
             }
             finally { Remove(skeleton); Drop(wand); _host.Run("wait 24"); }
+        }
+            [Fact]
+        public void TheWindGustAndTheStoneCannonHurtTheCreatureAhead()
+        {
+            foreach (string spell in new[] { "rafaga", "canon_piedra" })
+            {
+                Ready(spell);
+                ItemDrop.ItemData wand = HoldWand();
+                Character skeleton = Spawn("Skeleton", 5f);
+                try
+                {
+                    float health = skeleton.GetHealth();
+                    string log = _host.Run("key Alpha2", "hold Mouse0", "wait 1.5", "release Mouse0", "wait 1");
+                    Assert.True(skeleton == null || skeleton.GetHealth() < health, spell + " health " + health + "\n" + log);
+                }
+                finally { Remove(skeleton); Drop(wand); }
+            }
+        }
+
+        [Fact]
+        public void TheHealingFairyFollowsAndHealsTheCaster()
+        {
+            Ready("hada_sanadora");
+            ItemDrop.ItemData wand = HoldWand();
+            try
+            {
+                Me.SetHealth(Me.GetMaxHealth() * 0.3f);
+                float health = Me.GetHealth();
+                string log = _host.Run("key Alpha2", "wait 5");
+                Assert.NotNull(Character.GetAllCharacters().LastOrDefault(c => c.name.StartsWith("MT_Magic_HealingFairy")));
+                Assert.True(Me.GetHealth() > health, "health " + Me.GetHealth() + "\n" + log);
+            }
+            finally { _host.Run("key Alpha2", "wait 0.5"); Drop(wand); }
+        }
+
+        [Fact]
+        public void ARunicGrimoireTeachesThreeSpellsAndIsUsedUp()
+        {
+            Forget();
+            _host.Run("spawn MT_GrimorioRunico", "interact MT_GrimorioRunico");
+            ItemDrop.ItemData book = Me.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "MT_GrimorioRunico");
+            string log = _host.Run("key Alpha" + (book.m_gridPos.x + 1));
+            Assert.Equal(3, Known());
+            Assert.DoesNotContain(book, Me.GetInventory().GetAllItems());
+        }
+            [Fact]
+        public void TheSkillWheelSelectsTheFireballAndAClickThrowsIt()
+        {
+            Ready("bola_fuego");
+            ItemDrop.ItemData wand = HoldWand();
+            Character skeleton = Spawn("Skeleton");
+            try
+            {
+                _host.Run("hold Q", "wait 0.1");
+                UnityEngine.Input.mousePosition += new UnityEngine.Vector3(0f, 40f, 0f);
+                _host.Run("wait 0.1", "release Q", "wait 0.1");
+                string log = _host.Run("hold Mouse0", "wait 1.5", "release Mouse0", "wait 0.5");
+                Assert.Contains("[DamageText", log);
+            }
+            finally { Remove(skeleton); Drop(wand); }
+        }
+            private string UseFromBar(string prefab)
+        {
+            ItemDrop.ItemData item = Me.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == prefab);
+            return _host.Run("key Alpha" + (item.m_gridPos.x + 1), "wait 0.1");
+        }
+
+        [Fact]
+        public void AHealingScrollHealsOnceInItsCooldownAndAnEitrPotionFillsTheEitr()
+        {
+            _host.Run("spawn MT_PergaminoCuracion 2", "interact MT_PergaminoCuracion", "interact MT_PergaminoCuracion", "spawn MT_PocionManaMenor", "interact MT_PocionManaMenor");
+            try
+            {
+                Me.SetHealth(Me.GetMaxHealth() * 0.3f);
+                float health = Me.GetHealth();
+                UseFromBar("MT_PergaminoCuracion");
+                Assert.True(Me.GetHealth() > health, "health " + health + " -> " + Me.GetHealth());
+                Assert.Contains("$mtmagic_magia_consumable_wait", UseFromBar("MT_PergaminoCuracion"));
+                Me.UseEitr(Me.GetEitr());
+                UseFromBar("MT_PocionManaMenor");
+                Assert.True(Me.GetEitr() >= 40f, "eitr " + Me.GetEitr());
+                Assert.DoesNotContain(Me.GetInventory().GetAllItems(), i => i.m_dropPrefab.name == "MT_PocionManaMenor");
+            }
+            finally { foreach (ItemDrop.ItemData item in Me.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name.StartsWith("MT_P")).ToList()) Me.GetInventory().RemoveItem(item); }
+        }
+            [Fact]
+        public void APassiveTalentChosenInTheGrimoireIsSavedForItsSchool()
+        {
+            _host.Run("mt_learn all", "mt_magic_rank 6");
+            string page = _host.Run("key J", "click journal nav grimoire", "click $mtmagic_journal_tab_passives", "click talent learn", "screen");
+            try
+            {
+                Assert.Contains(Me.m_customData.Keys, k => k.StartsWith("PRIRONOR.Magic.v2.Talents."));
+            }
+            finally { _host.Run("click talent reset", "click talent reset accept", "key J"); }
+            Assert.True(page.Length > 0, page);
+        }
+            [Fact]
+        public void AStudyCardChosenOnTheGuideTabBecomesTheActiveStudy()
+        {
+            Forget();
+            Me.m_customData["MT.Magic.Affinity.Healing"] = "400";
+            _host.Run("mt_magic_rank 3", "mt_learn curar");
+            try
+            {
+                string page = _host.Run("key J", "click journal nav grimoire", "click $mtmagic_journal_tab_guide", "click $mtmagic_magic_study_choose", "screen");
+                Assert.True(MagicStudyRules.Active(Me.m_customData) != null, page);
+            }
+            finally { MagicStudyRules.SetActive(Me.m_customData, null); Me.m_customData.Remove("MT.Magic.Affinity.Healing"); _host.Run("key J"); }
+        }
+            [Fact]
+        public void AVitalLinkPassesAQuarterOfTheHitsOnTheFollowingWolfToTheCaster()
+        {
+            Ready("vinculo_vital");
+            ItemDrop.ItemData wand = HoldWand();
+            Character wolf = Spawn("Wolf", 4f), skeleton = Spawn("Skeleton", 12f);
+            try
+            {
+                wolf.SetTamed(true);
+                wolf.GetComponent<MonsterAI>().SetFollowTarget(Me.gameObject);
+                GameCamera.instance.transform.LookAt(wolf.transform.position + UnityEngine.Vector3.up * 0.5f);
+                string log = _host.Run("key Alpha2", "hold Mouse0", "wait 1.5", "release Mouse0", "wait 0.5");
+                float health = Me.GetHealth(), wolfHealth = wolf.GetHealth();
+                HitData hit = new HitData();
+                hit.m_damage.m_slash = 20f;
+                hit.m_attacker = skeleton.GetZDOID();
+                wolf.Damage(hit);
+                _host.Run("wait 0.2");
+                Assert.True(Me.GetHealth() < health, "health " + health + " -> " + Me.GetHealth() + "\n" + log);
+                Assert.True(wolf.GetHealth() > wolfHealth - 20f, "wolf " + wolfHealth + " -> " + wolf.GetHealth());
+            }
+            finally { Remove(wolf); Remove(skeleton); Drop(wand); }
+        }
+            /// <summary>The Eitr that one tap of key 2 spends, Eitr full and health low before it.</summary>
+        private float CostOfACast()
+        {
+            _host.Run("mt_magic_mana 300", "wait 0.3");
+            Me.SetHealth(Me.GetMaxHealth() * 0.3f);
+            float eitr = Me.GetEitr();
+            _host.Run("key Alpha2", "wait 1");
+            return eitr - Me.GetEitr();
+        }
+
+        [Fact]
+        public void AHealingCoreStaffHealsForLessEitrThanTheWandAndWearsWithTheCast()
+        {
+            Ready("curar");
+            ItemDrop.ItemData wand = HoldWand();
+            float withWand = CostOfACast();
+            Drop(wand);
+            _host.Run("wait 3");
+            ItemDrop.ItemData staff = HoldWand("MT_BastonAurelia");
+            try
+            {
+                float durability = staff.m_durability;
+                float withStaff = CostOfACast();
+                Assert.True(withStaff > 0f && withStaff < withWand, withWand + " -> " + withStaff);
+                Assert.True(staff.m_durability < durability, "durability " + durability + " -> " + staff.m_durability);
+            }
+            finally { Drop(staff); }
         }
     }
 }
