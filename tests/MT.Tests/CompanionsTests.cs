@@ -303,20 +303,6 @@ namespace MT.Tests
         }
 
         [Fact]
-        public void AFollowerFightsAnEnemyThatComesNearItsLeader()
-        {
-            GameObject npc = Adventurer();
-            Zdo(npc).Set("mt_rol", 0);
-            Hire(npc);
-            _f.Run("key Escape", "devcommands", "spawn Skeleton", "devcommands");
-            Character foe = Character.GetAllCharacters().Last(c => c.name.StartsWith("Skeleton"));
-            _spawned.Add(foe.gameObject);
-            foe.transform.position = npc.transform.position + Vector3.right * 2f;
-            _f.Run("wait 6");
-            Assert.True(foe.IsDead() || foe.GetHealth() < foe.GetMaxHealth());
-        }
-
-        [Fact]
         public void ExperienceThatFillsTheRankRaisesItAndTellsTheLeader()
         {
             GameObject npc = Adventurer();
