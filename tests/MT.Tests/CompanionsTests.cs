@@ -255,5 +255,177 @@ namespace MT.Tests
             _f.Run("interact MT_Aventurero", "wait 0.1", "click hire…", "wait 0.1", "click Hire (", "wait 2");
             Assert.Equal(0L, Leader(npc));
         }
+            [Fact]
+        public void TheWindowShowsAHiredCompanionsRankProgressContractAndBag()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            string shown = _f.Run("key Escape", "interact MT_Aventurero", "wait 0.1", "click conv_companion", "wait 0.6", "screen");
+            foreach (string key in new[] { "npc_rank_progress", "npc_contract", "npc_bag" }) Assert.Contains("screen: " + key, shown);
+        }
+
+        [Fact]
+        public void RegroupBringsAFarFollowerBesideTheLeader()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            _f.Run("key Escape");
+            npc.transform.position = Me.transform.position + Vector3.right * 40f;
+            _f.Run("key N", "wait 0.1", "click order_regroup_all", "wait 0.1", "key N");
+            Assert.InRange(Vector3.Distance(Me.transform.position, npc.transform.position), 0.5f, 6f);
+        }
+
+        [Fact]
+        public void AnExplorerSentToExploreReportsAThreatAheadToItsLeader()
+        {
+            GameObject npc = Adventurer();
+            Zdo(npc).Set("mt_rol", 5);
+            Hire(npc);
+            Order("order_explore");
+            Assert.Equal(1, Zdo(npc).GetInt("mt_scout_mode_v2"));
+            int from = _f.Host.Log.Count;
+            for (int i = 0; i < 4; i++)
+            {
+                Character foe = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Skeleton"), npc.transform.position + Quaternion.Euler(0f, 90f * i, 0f) * Vector3.forward * 18f, Quaternion.identity).GetComponent<Character>();
+                _spawned.Add(foe.gameObject);
+                foe.GetComponent<MonsterAI>().enabled = false;
+            }
+            _f.Run("key Escape", "wait 2");
+            Assert.Contains("[Message TopLeft] scout_report", string.Join("\n", _f.Host.Log.Skip(from)));
+        }
+
+        [Fact]
+        public void ThePanelListsTheFollowersAtTheTopLeft()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            Assert.Contains("screen: " + npc.GetComponent<Character>().GetHoverName(), _f.Run("key Escape", "wait 0.6", "screen"));
+        }
+
+        [Fact]
+        public void ExperienceThatFillsTheRankRaisesItAndTellsTheLeader()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            object c = npc.GetComponent(T("Runtime.CompanionNpc"));
+            int rank = (int)c.GetType().GetProperty("Rank", Any).GetValue(c);
+            Zdo(npc).Set("mt_aventurero_exp", (int)Call(T("Party.EvolutionRules"), "Needs", rank) - 1);
+            _f.Run("key Escape", "devcommands", "spawn Draugr", "devcommands");
+            Character boss = Character.GetAllCharacters().Last(x => x.name.StartsWith("Draugr"));
+            _spawned.Add(boss.gameObject);
+            boss.m_boss = true;
+            var hit = new HitData { m_point = boss.transform.position };
+            hit.m_damage.m_blunt = 10000f;
+            int from = _f.Host.Log.Count;
+            boss.Damage(hit);
+            Assert.Contains("[Message Center] rankup", string.Join("\n", _f.Host.Log.Skip(from)) + _f.Run("wait 0.5"));
+            Assert.Equal(rank + 1, (int)c.GetType().GetProperty("Rank", Any).GetValue(c));
+        }
+            [Fact]
+        public void AGiftOfGoldConfirmedInTheGiftWindowFillsTheCompanionsPurse()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            _f.Run("key Escape");
+            int gold = Zdo(npc).GetInt("mt_oro"), purse = Coins;
+            ItemDrop.ItemData coins = Me.GetInventory().GetAllItems().First(i => i.m_shared.m_name == "$item_coins");
+            Assert.True((bool)Call(T("Public.NpcBackpackApi"), "TryGive", npc, Me, coins));
+            _f.Run("wait 0.1", "click gift_send", "wait 0.5");
+            Assert.Equal(gold + purse, Zdo(npc).GetInt("mt_oro"));
+            Assert.Equal(0, Coins);
+        }
+
+        [Fact]
+        public void TheTravelApiListsAndRecognisesTheLeadersFollowers()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            var followers = new List<Character>();
+            Call(T("Public.NpcTravelApi"), "Collect", Me, followers);
+            Assert.Equal(new[] { npc.GetComponent<Character>() }, followers);
+            Assert.True((bool)Call(T("Public.NpcTravelApi"), "IsFollowing", followers[0], Me.GetPlayerID()));
+            Assert.False((bool)Call(T("Public.NpcTravelApi"), "IsFollowing", followers[0], 1L));
+        }
+
+        [Fact]
+        public void AGuideContractSpawnsGuidesThatReportToTheRosterAndHoldOnTheWaitOrder()
+        {
+            Type session = T("Public.Travel.CompanionTravelSession");
+            Vector3 target = Me.transform.position + Me.transform.forward * 80f;
+            Assert.Equal(2, (int)Call(session, "Assign", "test_contract", 1, Me.transform.position, target, true, new[] { Me.GetPlayerID() }, 2, 3, true));
+            var roster = new List<ZDOID>();
+            Call(session, "ReportRoster", "test_contract", new Action<ZDOID>(roster.Add));
+            Assert.Equal(2, roster.Count);
+            Call(session, "Order", "test_contract", 1, Enum.Parse(T("Travel.GuideOrder"), "Wait"));
+            _f.Run("wait 1");
+            foreach (ZDOID id in roster) Assert.Equal(6, ZDOMan.instance.GetZDO(id).GetInt("mt_guide_activity"));
+        }
+            [Fact]
+        public void AFollowerMissingWhenItsLeaderRejoinsIsBroughtBackFromTheCharactersCopy()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            long id = Zdo(npc).GetLong("mt_npc_id");
+            Type snapshot = T("Party.CompanionSnapshot");
+            void Rejoin() { snapshot.GetField("_restoreDone", Any).SetValue(null, false); snapshot.GetField("_joinedAt", Any).SetValue(null, Time.time - 100f); snapshot.GetField("_nextSave", Any).SetValue(null, 0f); }
+            Rejoin();
+            _f.Run("key Escape", "wait 1");
+            Assert.Contains("mt_companions_copia_" + ZNet.instance.GetWorldUID(), Me.m_customData.Keys);
+            ZNetScene.instance.Destroy(npc);
+            ((HashSet<long>)snapshot.GetField("Seen", Any).GetValue(null)).Clear();
+            Rejoin();
+            Assert.Contains("brought back from the character copy", _f.Run("wait 1"));
+            GameObject back = Character.GetAllCharacters().Single(c => c.name.StartsWith("MT_Aventurero")).gameObject;
+            _spawned.Add(back);
+            Assert.Equal(id, Zdo(back).GetLong("mt_npc_id"));
+            Assert.Equal(Me.GetPlayerID(), Leader(back));
+        }
+            [Fact]
+        public void AMissionGroupsNameShowsOnItsAdventurersNameplate()
+        {
+            GameObject npc = Spawn();
+            Zdo(npc).Set("mt_grupo_mision", 7);
+            string group = (string)Call(T("World.AdventurerGroupNames"), "Name", 7);
+            Assert.Contains("«" + group + "»", _f.Run("wait 0.6", "screen"));
+        }
+            [Fact]
+        public void ACompanionBuysFromAShopWithinReachThroughTheSupplyIntegration()
+        {
+            Character npc = Spawn().GetComponent<Character>();
+            var stall = new GameObject("MerchantStall");
+            stall.transform.position = npc.transform.position + Vector3.right * 5f;
+            stall.AddComponent<ZNetView>();
+            _spawned.Add(stall);
+            PRIRONOR.Trade.Public.TradeApi.ConfigureMerchant(stall, new PRIRONOR.Trade.Public.MerchantProfile("test_supply", 500, new[] { new PRIRONOR.Trade.Public.MerchantOffer("AmberPearl", 4) }, item => false));
+            _f.Run("wait 0.1");
+            var provider = (PRIRONOR.Companions.Public.INpcSupplyProvider)T("Public.NpcSupplyApi").GetField("Provider", Any).GetValue(null);
+            Assert.True(provider.TryBuy(npc, "AmberPearl", 2, 10000, out int bought, out int spent));
+            Assert.True(bought == 2 && spent > 0);
+            stall.transform.position += Vector3.right * 30f;
+            Assert.False(provider.TryBuy(npc, "AmberPearl", 1, 10000, out _, out _));
+        }
+            [Fact]
+        public void AMissionGroupOfAdventurersSetsOutFromAVillageThatAPlayerNears()
+        {
+            FieldInfo clock = typeof(ZNet).GetField("m_netTime", Any);
+            double start = (double)clock.GetValue(ZNet.instance), days = EnvMan.instance.m_dayLengthSec * 12.0;
+            var places = ZoneSystem.instance.m_locationInstances;
+            var village = new ZoneSystem.ZoneLocation { m_prefabName = "village" };
+            for (int i = 0; i < 30; i++)
+                places[new Vector2i(9000 + i, 9000)] = new ZoneSystem.LocationInstance { m_location = village, m_placed = true, m_position = Me.transform.position + Quaternion.Euler(0f, 12f * i, 0f) * Vector3.forward * 100f };
+            try
+            {
+                clock.SetValue(ZNet.instance, start + days);
+                _f.Run("wait 21");
+                List<Character> party = Character.GetAllCharacters().Where(c => c.name.StartsWith("MT_Aventurero")).ToList();
+                Assert.NotEmpty(party);
+                Assert.All(party, c => Assert.NotEqual(0, Zdo(c.gameObject).GetInt("mt_grupo_mision")));
+            }
+            finally
+            {
+                for (int i = 0; i < 30; i++) places.Remove(new Vector2i(9000 + i, 9000));
+                clock.SetValue(ZNet.instance, (double)clock.GetValue(ZNet.instance) - days);
+            }
+        }
     }
 }
