@@ -25,7 +25,7 @@ namespace PRIRONOR.SevenPowers.Companions
         private void OnEnable()
         {
             // Registration is released through this handle on disable.
-            _inventory = OrstedInventoryApi.Register(NpcBackpackApi.TryGive);
+            _inventory = OrstedInventoryApi.Register(NpcBackpackApi.TryGive, null);
             _harmony = new Harmony(Guid);
             // Patches are limited to this assembly and namespace, so the spawn postfix below is
             // included.

@@ -261,7 +261,7 @@ namespace PRIRONOR.SevenPowers.Monument
                     new Vector3((Screen.width - canvasWidth * viewScale) * 0.5f,
                         (Screen.height - canvasHeight * viewScale) * 0.5f, 0f),
                     Quaternion.identity, new Vector3(viewScale, viewScale, 1f));
-                _skin.Surface(new Rect(0, 0, canvasWidth, canvasHeight));
+                _skin.Surface(new Rect(0, 0, canvasWidth, canvasHeight), false);
                 RunestoneGui.Label(new Rect(58, 38, 930, 78), _header, _skin.Heading);
                 if (_skin.Button(new Rect(1004, 44, 58, 46), "X", false))
                 {

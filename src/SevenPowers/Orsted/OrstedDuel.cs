@@ -165,7 +165,7 @@ namespace PRIRONOR.SevenPowers.Orsted
         internal static readonly List<OrstedBrain> Loaded = new List<OrstedBrain>();
     }
 
-    [HarmonyPatch(typeof(Character), nameof(Character.ApplyDamage))]
+    [HarmonyPatch(typeof(Character), "ApplyDamage")]
     internal static class OrstedDuelDamagePatch
     {
         private static void Prefix(Character __instance, HitData hit) { OrstedDuel.Clamp(__instance, hit); }

@@ -1,5 +1,4 @@
 using System.IO;
-using MT;
 using System.Reflection;
 
 namespace PRIRONOR.SevenPowers.Sword

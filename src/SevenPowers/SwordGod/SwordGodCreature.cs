@@ -37,7 +37,7 @@ namespace PRIRONOR.SevenPowers.SwordGod
                     "ArmorAshlandsMediumlegs", "ArmorCarapaceLegs", null, null, "CapeAsh", "CapeFeather");
             }
             HumanPowerLook.Configure(gameObject, "Hair10", "Beard3",
-                hair: new Vector3(0.38f, 0.3f, 0.24f), skin: new Vector3(0.95f, 0.88f, 0.8f));
+                hairColor: new Vector3(0.38f, 0.3f, 0.24f), skinColor: new Vector3(0.95f, 0.88f, 0.8f));
             // Components are added only when missing, so registering again does not stack
             // duplicates.
             if (gameObject.GetComponent<SwordGodMaster>() == null) gameObject.AddComponent<SwordGodMaster>();

@@ -37,7 +37,7 @@ namespace PRIRONOR.SevenPowers.TechniqueGod
                     "ArmorFlametalLegs", "ArmorCarapaceLegs", null, null, "CapeAsh", "CapeFeather");
             }
             HumanPowerLook.Configure(gameObject, "Hair5", "BeardNone",
-                hair: new Vector3(0.05f, 0.55f, 0.28f), skin: new Vector3(0.97f, 0.92f, 0.88f));
+                hairColor: new Vector3(0.05f, 0.55f, 0.28f), skinColor: new Vector3(0.97f, 0.92f, 0.88f));
             // Components are added only when missing, so registering again does not stack
             // duplicates.
             if (gameObject.GetComponent<TechniqueGodMaster>() == null) gameObject.AddComponent<TechniqueGodMaster>();

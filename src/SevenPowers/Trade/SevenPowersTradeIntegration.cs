@@ -105,7 +105,7 @@ namespace PRIRONOR.SevenPowers.Trade
         /// <summary>
         /// Falls back to "Trade" before localization is ready.
         /// </summary>
-        private static string TradeLabel => Localization.instance?.Localize("$mtsevenpowers_trade_action") ?? "Trade";
+        private static string TradeLabel => global::Localization.instance?.Localize("$mtsevenpowers_trade_action") ?? "Trade";
     }
 
     /// <summary>
