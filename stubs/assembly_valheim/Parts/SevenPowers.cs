@@ -163,3 +163,42 @@ public partial class Inventory
         return AddItem(item) ? item : null;
     }
 }
+
+public partial class ZoneSystem
+{
+    /// <summary>The server sends its global keys to a peer; single-player: this machine receives them.</summary>
+    private void SendGlobalKeys(long peer) => RPC_GlobalKeys(peer, GetGlobalKeys());
+
+    private void RPC_GlobalKeys(long sender, List<string> keys) { }
+}
+
+public partial class BaseAI
+{
+    protected StaticTarget FindClosestStaticPriorityTarget()
+    {
+        StaticTarget best = null;
+        float bestDistance = float.MaxValue;
+        foreach (StaticTarget target in UnityEngine.Object.FindObjectsByType<StaticTarget>(FindObjectsSortMode.None))
+        {
+            if (!target.m_primaryTarget) continue;
+            float distance = Vector3.Distance(transform.position, target.transform.position);
+            if (distance < bestDistance) { best = target; bestDistance = distance; }
+        }
+        return best;
+    }
+
+    protected StaticTarget FindRandomStaticTarget(float maxDistance)
+    {
+        var near = new List<StaticTarget>();
+        foreach (StaticTarget target in UnityEngine.Object.FindObjectsByType<StaticTarget>(FindObjectsSortMode.None))
+            if (target.m_randomTarget && Vector3.Distance(transform.position, target.transform.position) <= maxDistance) near.Add(target);
+        return near.Count == 0 ? null : near[UnityEngine.Random.Range(0, near.Count)];
+    }
+}
+
+public partial class WearNTear
+{
+    private List<Renderer> m_renderers = new List<Renderer>();
+
+    private void RPC_Damage(long sender, HitData hit) { }
+}
