@@ -202,3 +202,28 @@ public partial class WearNTear
 
     private void RPC_Damage(long sender, HitData hit) { }
 }
+
+public static partial class VanillaPrefabs
+{
+    private static readonly ItemRow[] SevenPowersItems =
+    {
+        new ItemRow("PlayerUnarmed", ItemDrop.ItemData.ItemType.Hands, 1, Skills.SkillType.Unarmed, 10f),
+        new ItemRow("CapeFeather", ItemDrop.ItemData.ItemType.Shoulder, 1, Skills.SkillType.None, 0f, 1f),
+    };
+
+    /// <summary>The player's bare fists (its unarmed weapon) and the feather cape that the powers clone or wear.</summary>
+    public static void RegisterSevenPowers(ZNetScene scene, ObjectDB db)
+    {
+        var root = new GameObject("_VanillaPrefabs_SevenPowers");
+        root.SetActive(false);
+        foreach (ItemRow row in SevenPowersItems)
+        {
+            if (scene.GetPrefab(row.Name) != null) continue;
+            GameObject item = ItemPrefab(row, root.transform);
+            scene.m_prefabs.Add(item);
+            db.m_items.Add(item);
+        }
+        Humanoid player = scene.GetPrefab("Player").GetComponent<Humanoid>();
+        if (player.m_unarmedWeapon == null) player.m_unarmedWeapon = scene.GetPrefab("PlayerUnarmed").GetComponent<ItemDrop>();
+    }
+}
