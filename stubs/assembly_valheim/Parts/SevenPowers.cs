@@ -227,3 +227,14 @@ public static partial class VanillaPrefabs
         if (player.m_unarmedWeapon == null) player.m_unarmedWeapon = scene.GetPrefab("PlayerUnarmed").GetComponent<ItemDrop>();
     }
 }
+
+public partial class BaseAI
+{
+    /// <summary>Walks after the object, running when it is far, and stops close to it.</summary>
+    protected void Follow(GameObject go, float dt)
+    {
+        float distance = Vector3.Distance(go.transform.position, transform.position);
+        if (distance < 3f) StopMoving();
+        else MoveTo(dt, go.transform.position, 0f, distance > 10f);
+    }
+}
