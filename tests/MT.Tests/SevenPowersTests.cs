@@ -116,5 +116,46 @@ namespace MT.Tests
             Assert.Equal(Me.GetHoverName(), holder);
             Assert.Contains(Me.GetHoverName(), _f.Run("potencias"));
         }
+
+        private GameObject DefeatedKalman()
+        {
+            GameObject kalman = Spawn("MT_Kalman");
+            kalman.GetComponent<MonsterAI>().enabled = false;
+            kalman.GetComponent<ZNetView>().GetZDO().Set("mt_kalman_vencido", true);
+            return kalman;
+        }
+
+        [Fact]
+        public void A_defeated_power_follows_its_challenger_on_use()
+        {
+            ZDO zdo = DefeatedKalman().GetComponent<ZNetView>().GetZDO();
+            _f.Run("interact MT_Kalman", "wait 0.1");
+            Assert.Equal(1, zdo.GetInt("mt_kalman_orden"));
+            Assert.Equal(Me.GetPlayerID(), zdo.GetLong("mt_kalman_leader_player_id"));
+        }
+
+        [Fact]
+        public void Trade_bridge_opens_a_defeated_powers_store_on_alt_use()
+        {
+            Assert.True(PowersCommerceApi.IsAvailable);
+            DefeatedKalman();
+            _f.Run("interact alt MT_Kalman", "wait 0.1");
+            Assert.True(PRIRONOR.Foundation.Kernel.MTFoundationPlugin.TryGetFocus(out var focus) && focus.HasFocus);
+        }
+
+        [Fact]
+        public void The_bridges_register_aura_spells_and_techniques_once()
+        {
+            Assert.NotNull(OrstedPowersApi.Spells);
+            Assert.NotNull(OrstedPowersApi.Techniques);
+            Assert.Throws<InvalidOperationException>(() => OrstedAuraApi.Register(new NoAura()));
+        }
+
+        private sealed class NoAura : IOrstedAuraProvider
+        {
+            public void Attach(Character actor) { }
+            public void Publish(Character actor, bool active) { }
+            public void Clear(Character actor) { }
+        }
     }
 }
