@@ -20,8 +20,9 @@ namespace MT.Tests
             Host = new StandInHost(null);
             Host.Start();
             Home = Player.m_localPlayer.transform.position;
-            // The powers' monuments placed near the player (with their pins) would stand in other parts' tests.
-            foreach (UnityEngine.Object placer in UnityEngine.Object.FindObjectsOfType(Type.GetType("PRIRONOR.SevenPowers.Monument.MonolithPlacer, MT"))) ((Behaviour)placer).enabled = false;
+            // The powers' monuments placed near the player and their random encounters (with their pins) would stand in other parts' tests.
+            foreach (string name in new[] { "Monument.MonolithPlacer", "Orsted.OrstedEncounters", "Kernel.PowerEncounters", "Badigadi.BadigadiEncounters" })
+                foreach (UnityEngine.Object placer in UnityEngine.Object.FindObjectsOfType(Type.GetType("PRIRONOR.SevenPowers." + name + ", MT"))) ((Behaviour)placer).enabled = false;
             foreach (PRIRONOR.SevenPowers.Monument.PowersMonument monument in PRIRONOR.SevenPowers.Monument.PowersMonument.Loaded.ToArray()) ZNetScene.instance.Destroy(monument.gameObject);
         }
 

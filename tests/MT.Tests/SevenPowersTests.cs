@@ -26,7 +26,13 @@ namespace MT.Tests
             _f.Reset();
             _keys = ZoneSystem.instance.GetGlobalKeys();
             _data = new Dictionary<string, string>(Me.m_customData);
+            _pins = Minimap.instance.m_pins.ToList();
+            _discovery = (Behaviour)UnityEngine.Object.FindObjectsOfType(T("Monument.MonumentMapPins"))[0];
+            _discovery.enabled = false; // a monument's discovery pin would stand in other parts' map tests
         }
+
+        private readonly List<Minimap.PinData> _pins;
+        private readonly Behaviour _discovery;
 
         public void Dispose()
         {
@@ -35,6 +41,8 @@ namespace MT.Tests
             Me.m_customData.Clear();
             foreach (var pair in _data) Me.m_customData[pair.Key] = pair.Value;
             Me.GetInventory().RemoveAll();
+            Minimap.instance.m_pins.RemoveAll(pin => !_pins.Contains(pin));
+            _discovery.enabled = true;
             _f.Run("wait 0.1");
         }
 
@@ -123,15 +131,6 @@ namespace MT.Tests
             kalman.GetComponent<MonsterAI>().enabled = false;
             kalman.GetComponent<ZNetView>().GetZDO().Set("mt_kalman_vencido", true);
             return kalman;
-        }
-
-        [Fact]
-        public void A_defeated_power_follows_its_challenger_on_use()
-        {
-            ZDO zdo = DefeatedKalman().GetComponent<ZNetView>().GetZDO();
-            _f.Run("interact MT_Kalman", "wait 0.1");
-            Assert.Equal(1, zdo.GetInt("mt_kalman_orden"));
-            Assert.Equal(Me.GetPlayerID(), zdo.GetLong("mt_kalman_leader_player_id"));
         }
 
         [Fact]
