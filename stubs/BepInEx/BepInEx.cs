@@ -1,5 +1,5 @@
 // Stand-in for the BepInEx plugin loader: plugin attributes, BaseUnityPlugin, config files, logging, paths and a
-// chainloader that finds [BepInPlugin] classes, orders them by [BepInDependency] and starts each as a component.
+// chainloader that finds [BepInPlugin] classes, orders them by GUID and [BepInDependency] and starts each as a component.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -95,7 +95,7 @@ namespace BepInEx.Bootstrap
         public static List<BaseUnityPlugin> Plugins => PluginInfos.Values.Select(p => p.Instance).Where(p => p != null).ToList();
         public static GameObject ManagerObject { get; private set; }
 
-        /// <summary>Finds every [BepInPlugin] class in the assemblies, orders them by their dependencies, skips one whose
+        /// <summary>Finds every [BepInPlugin] class in the assemblies, orders them by GUID and their dependencies, skips one whose
         /// hard dependency is missing, and creates each as a component of one manager object.</summary>
         public static void Start(IEnumerable<Assembly> assemblies)
         {
@@ -120,7 +120,7 @@ namespace BepInEx.Bootstrap
                 foreach (var d in p.Dependencies) if (found.TryGetValue(d.DependencyGUID, out var dep)) Visit(dep);
                 state[p.Metadata.GUID] = 2; ordered.Add(p);
             }
-            foreach (var p in found.Values.OrderBy(p => p.Metadata.GUID == "com.jotunn.jotunn" ? 0 : 1)) Visit(p);
+            foreach (var p in found.Values.OrderBy(p => p.Metadata.GUID == "com.jotunn.jotunn" ? 0 : 1).ThenBy(p => p.Metadata.GUID, StringComparer.Ordinal)) Visit(p);
             if (ManagerObject == null) { ManagerObject = new GameObject("BepInEx_Manager"); UnityEngine.Object.DontDestroyOnLoad(ManagerObject); }
             foreach (var p in ordered)
             {

@@ -76,8 +76,8 @@ namespace MT.Tests
 
         private GameObject Trader() => Spawn("Haldor", Ahead);
 
-        /// <summary>Haldor's seeded cash: his wares, the teleport scroll (60) that MT Teleport adds among them.</summary>
-        private const int SeedCash = 1680;
+        /// <summary>Haldor's seeded cash: his wares (MT Trade, loaded before MT Teleport, seeds the store before the scroll is added).</summary>
+        private const int SeedCash = 1620;
 
         private static void Give(string item, int amount) => Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(item), amount);
 
