@@ -116,7 +116,7 @@ public partial class Hud : MonoBehaviour
     public static bool IsUserHidden() => instance != null && instance.m_userHidden;
 }
 
-public partial class Chat : MonoBehaviour
+public partial class Chat : Terminal
 {
     public partial class NpcText
     {

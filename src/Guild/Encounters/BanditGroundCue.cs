@@ -49,7 +49,7 @@ namespace PRIRONOR.Guild.Encounters
                 // Set before the load, so a missing asset is tried only once; after a failed load
                 // every caller gets null and the aura stays off.
                 _auraLoaded = true;
-                var asset = gu.Material("MT_AuraMantle", "mt_ghost");
+                var asset = PRIRONOR.Visuals.BundleMaterials.Material("MT_AuraMantle", "mt_ghost");
                 if (asset != null)
                 {
                     // Copying the asset keeps per-renderer changes off the loaded asset; tuning

@@ -361,7 +361,7 @@ namespace PRIRONOR.Guild.Encounters {
             return false;
         }
         internal static int PickLeisure(float roll, bool hasFire) =>
-            LeisureIndex(NpcLeisureRules.Pick(roll, hasFire ? LeisureByFire : LeisureNoFire, -1));
+            LeisureIndex(NpcLeisureRules.Pick(roll, hasFire ? LeisureByFire : LeisureNoFire, -1, NpcLeisureActivity.Watch));
 
         /// <summary>
         /// The weights are relative and go to NpcLeisureRules.Pick. Stroll reuses the MealHeal

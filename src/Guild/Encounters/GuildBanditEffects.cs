@@ -226,9 +226,9 @@ public sealed class GuildBanditEffects : MonoBehaviour
             return;
         if (control)
         {
-            // Sand and net must come from a Sand-role enemy, land 0.75 to 3 s after launch, and
+            // Sand and net must come from a Trapper-role enemy, land 0.75 to 3 s after launch, and
             // hit within 1.5 m of the target (2.25 is 1.5 squared).
-            if (sourceRole != (int)GuildBanditRole.Sand
+            if (sourceRole != (int)BanditSquadRole.Trapper
                 || !BaseAI.IsEnemy(source.Body, _body) || travel < 0.75d || travel > 3d
                 || (point - transform.position).sqrMagnitude > 2.25f
                 || !_body.IsOnGround() || !GuildBanditSquadRules.CanControl(now,
@@ -256,9 +256,9 @@ public sealed class GuildBanditEffects : MonoBehaviour
         else
         {
             // A bandit may heal or harden itself; every other support effect must come from a
-            // Squire ally onto a squad member.
+            // Support ally onto a squad member.
             bool owned = source.Body == _body && (effect == GuildBanditEffect.Heal || effect == GuildBanditEffect.Harden);
-            if (!owned && sourceRole != (int)GuildBanditRole.Squire
+            if (!owned && sourceRole != (int)BanditSquadRole.Support
                 || BaseAI.IsEnemy(source.Body, _body) || _body.GetComponent<GuildBanditSquad>() == null)
                 return;
             // Self-casts consume the survival cooldown only after the role checks above pass.

@@ -248,7 +248,7 @@ namespace PRIRONOR.Guild.Encounters
             // bounds the others.
             var clamped = Math.Max(0, Math.Min(Bows.Length - 1, rank));
             if (role == BanditSquadRole.Swordsman) return Swords[clamped];
-            if (role == BanditSquadRole.Defender) return FrontWeapons[clamped];
+            if (role == BanditSquadRole.Front) return FrontWeapons[clamped];
             if (role == BanditSquadRole.Archer) return Bows[clamped];
             if (GuildBanditSquadRules.IsCaster(role)) return Foci[clamped];
             if (role == BanditSquadRole.Flanker) return GuildBanditSquadRules.Dagger(rank);

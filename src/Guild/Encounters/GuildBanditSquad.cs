@@ -100,7 +100,7 @@ public sealed class GuildBanditSquad : MonoBehaviour, INpcIntentProvider, INpcIn
             bool sand = GuildBanditSquadRules.CanSand(
                 away.sqrMagnitude, Vector3.Dot(transform.forward, away.normalized), blocking);
             _pendingTarget = target;
-            _pendingKind = sand ? (int)GuildBanditEffect.Slow : (int)GuildBanditEffect.Poison;
+            _pendingKind = sand ? (int)GuildBanditEffect.Sand : (int)GuildBanditEffect.Net;
             _releaseAt = time + 0.8f;
             _aimPoint = target.transform.position;
             // Network time in ticks stamps the cast so receivers can tell casts apart; it is 0

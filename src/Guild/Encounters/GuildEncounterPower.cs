@@ -18,6 +18,7 @@ namespace PRIRONOR.Guild.Encounters
         internal const float Radius = 160f;
         internal static float Near(Vector3 point) => PowerSnapshot.Near(point, Radius, SnapshotKey);
         internal static void Publish(Player player) => PowerSnapshot.Publish(player, SnapshotKey);
+        internal static float Own(Player player) => PowerSnapshot.Own(player);
     }
 
     /// <summary>Status effect that marks a bandit.</summary>

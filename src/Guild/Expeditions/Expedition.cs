@@ -5,57 +5,6 @@ using PRIRONOR.Guild.Missions;
 
 namespace PRIRONOR.Guild.Expeditions
 {
-    /// <summary>
-    /// Order is not used for comparison anywhere shown; phases are checked by name, so reordering
-    /// members changes only the numeric values stored by the codec, if it writes numbers.
-    /// </summary>
-    public enum ExpeditionPhase
-    {
-        Preparing,
-        Gathering,
-        Dispatched,
-        ReportPending,
-        GuideAvailable,
-        Failed,
-        AccompaniedSearch,
-        Identified,
-        Returning,
-        Closing,
-        Closed,
-    }
-
-    public enum ExpeditionMode
-    {
-        /// Отправить отряд и получить итоговый отчёт в срок.
-        Dispatch,
-
-        /// Доступные участники идут вместе, наблюдают действительную реакцию и идентифицируют цель.
-        Accompany,
-    }
-
-    /// Что пользователю разрешено знать.
-    public enum ExpeditionKnowledge
-    {
-        None,
-        Area,
-        Confirmed,
-    }
-
-    public enum ExpeditionOutcome
-    {
-        Applied,
-        Duplicate,
-        StaleRevision,
-        NotAuthorized,
-        WrongPhase,
-        NotPaid,
-        AlreadyPaid,
-        NotDue,
-        ArrivalRejected,
-        NoGuideInformation,
-        Invalid,
-    }
-
     /// Договор экспедиции, которым распоряжается сервер.
     public sealed class ExpeditionContract
     {

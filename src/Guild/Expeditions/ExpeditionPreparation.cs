@@ -21,10 +21,10 @@ namespace PRIRONOR.Guild.Expeditions
             if (d == null) return null;
             ExpeditionAdvice a = new ExpeditionAdvice();
             a.Danger = d.Danger;
-            // Danger 0..2 gives First, 3..4 Medium, 5 or more Hard.
-            a.Provisions = d.Danger <= 2 ? ExpeditionProvisions.First
-                         : d.Danger <= 4 ? ExpeditionProvisions.Medium
-                         : ExpeditionProvisions.Hard;
+            // Danger 0..2 gives Light, 3..4 Standard, 5 or more Heavy.
+            a.Provisions = d.Danger <= 2 ? ExpeditionProvisions.Light
+                         : d.Danger <= 4 ? ExpeditionProvisions.Standard
+                         : ExpeditionProvisions.Heavy;
             a.Boat = BoatNeed(d.Biome);
             // Winter alone always counts as a hazard, whatever the destination.
             a.SeasonalHazard = GuildScoutRules.IsFlooded(d, season) || GuildScoutRules.IsSnowedIn(d, season) || season == WorldSeason.Winter;

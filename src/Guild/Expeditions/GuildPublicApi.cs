@@ -31,7 +31,7 @@ namespace PRIRONOR.Guild.Expeditions
         /// </summary>
         Snapshot = 0, Create = 1, SetMode = 2, ConfirmPayment = 3,
         Depart = 4, ReportDelivered = 5, RequestGuide = 6, Retreat = 7,
-        Finish = 8, AddParticipant = 9, RemoveParticipant = 10, GuideOrder = 11
+        Finish = 8, AddParticipant = 9, RemoveParticipant = 10, GuideOrder = 11, Refresh = 12
     }
 
     /// <summary>

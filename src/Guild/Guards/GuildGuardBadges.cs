@@ -10,7 +10,7 @@ namespace PRIRONOR.Guild.Guards
             // Registers once per enable and skips headless servers, which draw no nameplates.
             if (_lease != null || Jotunn.Managers.GUIManager.IsHeadless()) return;
             IconService.RegisterAssembly(typeof(GuildGuardBadges).Assembly);
-            _icons = new BadgeIconSet("npc_guild_swordsman_silver", "npc_guild_archer_silver", "npc_guild_captain", "npc_guild_master");
+            _icons = new BadgeIconSet(new[] { "npc_guild_swordsman_silver", "npc_guild_archer_silver", "npc_guild_captain", "npc_guild_master" });
             _lease = NameplateRegistry.Register(Of, null, 20, null);
         }
         internal static UnityEngine.Sprite Of(Character actor)

@@ -506,7 +506,7 @@ namespace PRIRONOR.Guild.Guards
             public void Sense(NpcContext context)
             {
                 if (_owner._spellCaster == null) { _needsSupportCached = false; return; }
-                _owner._spellCaster.Configure(0L, 0, false, pursueEnemy: true);
+                _owner._spellCaster.Configure(0L, 0, false, captain: true);
                 // NeedsSupport is sampled at most every 0.3 s and cached; CanExecute reads the
                 // cached value every tick.
                 if (Time.time >= _nextSupportScan)
@@ -555,7 +555,7 @@ namespace PRIRONOR.Guild.Guards
             public NpcControlMode Drive(NpcContext context, float dt)
             {
                 _owner.ApplyAssignedTarget(context);
-                _owner._spellCaster?.Configure(0L, 0, false, pursueEnemy: true);
+                _owner._spellCaster?.Configure(0L, 0, false, captain: true);
                 Character target = context.Ai.GetTargetCreature();
                 if (_owner._spellCaster != null && _owner._spellCaster.Tick(target, GuildGuardMagicWorld.Stage(), false, dt))
                     return NpcControlMode.Owned;

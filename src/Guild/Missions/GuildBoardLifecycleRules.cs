@@ -16,7 +16,7 @@ namespace PRIRONOR.Guild.Missions
             // Contracts from another world never block an offer; a contract accepted today blocks
             // it whatever its state.
             return contractWorld == boardWorld && contractMission == offerMission &&
-                   (acceptedDay == currentDay || state == GuildMissionContractState.Inactive ||
+                   (acceptedDay == currentDay || state == GuildMissionContractState.Accepted ||
                     state == GuildMissionContractState.InProgress ||
                     state == GuildMissionContractState.ObjectiveComplete);
         }

@@ -15,7 +15,7 @@ namespace PRIRONOR.Guild.Missions
             GuildEnrollmentState state = GuildEnrollmentRules.Read(data, playerId);
             if (state == GuildEnrollmentState.Unreadable) return GuildEnrollmentResult.Unreadable;
             if (state == GuildEnrollmentState.Member) return GuildEnrollmentResult.Success;
-            if (GuildEnrollmentRules.Validate(name) != GuildEnrollmentValidation.Valid) return GuildEnrollmentResult.InvalidName;
+            if (GuildEnrollmentRules.Validate(name) != GuildNameProblem.None) return GuildEnrollmentResult.InvalidName;
             int fee = GuildEnrollmentRules.FeeFor(state);
             if (fee > 0 && !account.TryPay(fee)) return GuildEnrollmentResult.NoCoins;
             // The old values are captured after payment and before any write, so rollback restores

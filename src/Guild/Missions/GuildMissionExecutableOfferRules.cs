@@ -159,7 +159,7 @@ namespace PRIRONOR.Guild.Missions
                 }
 
                 var seasonal = mission.IsPreferredIn(context.Season);
-                var signals = GuildOfferSignals.DestinationRequirement
+                var signals = GuildOfferSignals.Travel
                     | (seasonal
                         ? GuildOfferSignals.Season
                         : GuildOfferSignals.OffSeason);

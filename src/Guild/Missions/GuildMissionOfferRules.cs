@@ -81,7 +81,7 @@ namespace PRIRONOR.Guild.Missions
                     continue;
                 }
 
-                var signals = local ? GuildOfferSignals.Locality : GuildOfferSignals.DestinationRequirement;
+                var signals = local ? GuildOfferSignals.Locality : GuildOfferSignals.Travel;
                 if (preferredSeason)
                 {
                     signals |= GuildOfferSignals.Season;

@@ -48,12 +48,6 @@ namespace PRIRONOR.Guild.Missions
         OffSeason = 1 << 4
     }
 
-    public enum GuildStoryTopic
-    {
-        WinterStock, FoodStore, Medicine, Forge, Overpopulation,
-        PestControl, Threat, Supplies, Survey, Bandits
-    }
-
     /// <summary>
     /// The default value is Accepted, so an unset contract reads as accepted.
     /// </summary>
@@ -86,10 +80,6 @@ namespace PRIRONOR.Guild.Missions
     public enum GuildScoutBlock { None, Unknown, SnowedIn, NotToday, AllAway }
 
     internal enum GuildEnrollmentResult { Success, InvalidName, Unreadable, NoCoins, SaveFailed }
-    /// <summary>
-    /// Numbering starts at 1, so the default value 0 is not one of the named states.
-    /// </summary>
-    internal enum GuildExpeditionState { Accepted = 1, Found = 2, Resolved = 3 }
     /// <summary>
     /// None means the name has no problem.
     /// </summary>

@@ -1,8 +1,8 @@
 using System;
-using World = PRIRONOR.Foundation.Public.World;
 
 namespace PRIRONOR.Guild.Missions
 {
+    using World = PRIRONOR.Foundation.Public.World;
     public static class GuildScoutRules
     {
         public const string Prefix = "SCT1";

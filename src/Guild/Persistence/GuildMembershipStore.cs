@@ -87,7 +87,7 @@ namespace PRIRONOR.Guild.Persistence
             // Clearing the cached player forces the next TryRead to parse again, since the
             // transaction may have rewritten the custom data.
             _player = null;
-            if (result == GuildEnrollmentResult.Saved)
+            if (result == GuildEnrollmentResult.Success)
             {
                 // A new member gets the welcome text; anyone else gets the name-saved text.
                 message = state == GuildEnrollmentState.NotMember ? string.Format(System.Globalization.CultureInfo.InvariantCulture, Tr.Get("guild_enrollment_success"), normalized) : string.Format(System.Globalization.CultureInfo.InvariantCulture, Tr.Get("guild_enrollment_name_saved"), normalized);

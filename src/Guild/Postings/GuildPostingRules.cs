@@ -25,7 +25,7 @@ namespace PRIRONOR.Guild.Postings
         /// </summary>
         public static bool Valid(GuildPostingKind kind, int trade, int price, int days)
         {
-            return (kind == GuildPostingKind.Contract || kind == GuildPostingKind.Hiring)
+            return (kind == GuildPostingKind.SeekingWork || kind == GuildPostingKind.Hiring)
                 && trade >= 0 && trade < Trades
                 && price >= 1 && price <= MaxPrice && days >= 1 && days <= MaxDays;
         }
@@ -43,7 +43,7 @@ namespace PRIRONOR.Guild.Postings
         {
             // A contract takes no escrow at publish; the accepting player pays the full Total
             // instead.
-            return p.Kind == GuildPostingKind.Contract ? p.Total : 0;
+            return p.Kind == GuildPostingKind.SeekingWork ? p.Total : 0;
         }
 
         public static int OpenOf(List<GuildPosting> list, long player)

@@ -47,7 +47,7 @@ namespace PRIRONOR.Guild.Postings
             // The button toggles between the two kinds. Valid accepts no others.
             if (context.DrawButton(GuildUiText.Get("post_kind_" + ((int)_kind).ToString()), true))
             {
-                _kind = _kind == GuildPostingKind.Hiring ? GuildPostingKind.Contract : GuildPostingKind.Hiring;
+                _kind = _kind == GuildPostingKind.Hiring ? GuildPostingKind.SeekingWork : GuildPostingKind.Hiring;
             }
             if (context.DrawButton(GuildUiText.Get("post_trade") + ": " + GuildUiText.Get("post_trade_" + _trade.ToString(CultureInfo.InvariantCulture)), true)) { _trade = (_trade + 1) % GuildPostingRules.Trades; }
             int price = PriceSteps[_priceStep];
@@ -87,7 +87,7 @@ namespace PRIRONOR.Guild.Postings
                 {
                     if (context.DrawButton(GuildUiText.Get("post_withdraw"), atBoard)) { GuildPostingBoard.Action(player, "withdraw", p, null); _feedback = GuildUiText.Get("post_withdrawn"); }
                 }
-                else if (context.DrawButton(p.Kind == GuildPostingKind.Contract ? string.Format(CultureInfo.InvariantCulture, GuildUiText.Get("post_hire"), p.Total) : GuildUiText.Get("post_take"), atBoard))
+                else if (context.DrawButton(p.Kind == GuildPostingKind.SeekingWork ? string.Format(CultureInfo.InvariantCulture, GuildUiText.Get("post_hire"), p.Total) : GuildUiText.Get("post_take"), atBoard))
                 {
                     GuildPostingBoard.Accept(player, p, out _feedback);
                 }

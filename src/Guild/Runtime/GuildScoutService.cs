@@ -65,8 +65,8 @@ namespace PRIRONOR.Guild.Runtime
         {
             message = string.Empty;
             // The destination must be the same registered instance, and the company must lie
-            // within the Patrol..Exploration range.
-            if (p == null || p != Player.m_localPlayer || !p.IsOwner() || p.IsDead() || d == null || GuildScoutRules.Find(d.Id) != d || c < GuildScoutCompany.Patrol || c > GuildScoutCompany.Exploration) return false;
+            // within the Trackers..Elite range.
+            if (p == null || p != Player.m_localPlayer || !p.IsOwner() || p.IsDead() || d == null || GuildScoutRules.Find(d.Id) != d || c < GuildScoutCompany.Trackers || c > GuildScoutCompany.Elite) return false;
             if (!GuildServiceAccess.IsRegistered(p)) { message = Tr.Get("guild_enrollment_visit_board"); return false; }
             int incomplete; bool promote; Vector3 place; int cost; PRIRONOR.Foundation.Public.World.WorldSeason season; int seed; GuildScoutOrder order;
             // Rank comes from stored contract data; if that cannot be loaded, the order is refused
@@ -113,7 +113,7 @@ namespace PRIRONOR.Guild.Runtime
                 if (!order.HasPlace || GuildScoutLocations.IsKnown(place)) lost = !GuildScoutLocations.Choose(d, p.transform.position, out place);
             }
             int refund = order.Result == GuildScoutResult.Failure ? GuildScoutRules.RefundOnFailure(order.Cost, order.Company) : 0;
-            GuildMailRules.MailType type = order.Result == GuildScoutResult.Success ? GuildMailRules.MailType.ScoutSuccess : order.Result == GuildScoutResult.Partial ? GuildMailRules.MailType.ScoutPartial : GuildMailRules.MailType.ScoutFailure;
+            GuildMailRules.MailType type = order.Result == GuildScoutResult.Success ? GuildMailRules.MailType.ExpeditionSuccess : order.Result == GuildScoutResult.Partial ? GuildMailRules.MailType.ExpeditionPartial : GuildMailRules.MailType.ExpeditionFailure;
             if (lost) { type = GuildMailRules.MailType.ExpeditionLost; refund = order.Cost; }
             // If the letter cannot be sent, the order is left in place and the return is retried
             // on a later tick.

@@ -6,7 +6,7 @@ namespace PRIRONOR.Guild.Trade
     /// </summary>
     internal static class GuildTradeText
     {
-        private static bool Spanish => Localization.instance != null && Localization.instance.GetSelectedLanguage() == "Spanish";
+        private static bool Spanish => global::Localization.instance != null && global::Localization.instance.GetSelectedLanguage() == "Spanish";
 
         internal static string NotEnoughCoins(int cost, int carried)
         {

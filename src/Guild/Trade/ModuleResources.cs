@@ -1,5 +1,5 @@
 using System.IO;
-using MT;
+using PRIRONOR.Embedded;
 using System.Reflection;
 
 namespace PRIRONOR.Guild.Trade

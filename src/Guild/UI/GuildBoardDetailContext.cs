@@ -113,9 +113,9 @@ internal sealed class GuildBoardDetailContext : IJournalContext
         for (var k = 0; k < face.Steps.Length; k++)
         {
             // Steps before StepsDone count as done; the next one is outlined as current, except on
-            // personal contracts.
+            // open offers.
             var done = k < face.StepsDone;
-            var current = k == face.StepsDone && face.Tone != GuildContractTone.Personal;
+            var current = k == face.StepsDone && face.Tone != GuildChipTone.Available;
             gx.Box(new Rect(0f, _y + (step_h - check) / 2f, check, check), done ? gv.ChipGreenRim : gv.Sheet,
                 current ? gv.ChipRedRim : gv.ButtonBorder, gx.Line(s) * (current ? 2f : 1f), gx.Px(2f, s));
             gx.Write(new Rect(check + gx.Px(8f, s), _y, obj_width - check - gx.Px(8f, s), step_h), face.Steps[k], done ? gw.Soft : gw.Sheet, s);
@@ -179,7 +179,7 @@ internal sealed class GuildBoardDetailContext : IJournalContext
             gx.Paragraph(ref _y, zero, story, gw.Soft, s);
         }
     }
-    internal bool DrawMainAction(string label, bool enabled, CommonUiIcon icon, bool gold)
+    internal bool DrawMainAction(string label, bool enabled, CommonUiIcon icon, bool gold = false)
     {
         var h = gx.Px(30f, _scale);
         // The button is never wider than the page, and it is aligned to the right edge.

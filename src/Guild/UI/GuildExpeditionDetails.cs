@@ -48,7 +48,7 @@ namespace PRIRONOR.Guild.UI
                 {
                     _destination = GuildScoutService.Name(view.DestinationId);
                     _company = GuildScoutService.CompanyName(view.Company);
-                    _mode = Tr(view.Mode == ExpeditionMode.Accompanied
+                    _mode = Tr(view.Mode == ExpeditionMode.Accompany
                         ? "guild_expedition_mode_accompany"
                         : "guild_expedition_mode_dispatch");
                     _phase = ExpeditionText.Phase(view.Phase);
@@ -107,7 +107,7 @@ namespace PRIRONOR.Guild.UI
                 case ExpeditionPhase.Gathering:
                     // Only accompanied or guided expeditions depart from here; a plain dispatch
                     // does not.
-                    if (view.Mode == ExpeditionMode.Accompanied || view.GuidedVisit)
+                    if (view.Mode == ExpeditionMode.Accompany || view.GuidedVisit)
                     {
                         if (!hasGuides)
                         {
@@ -121,7 +121,7 @@ namespace PRIRONOR.Guild.UI
                     // A guided visit cannot switch mode. The command carries the revision it was
                     // read at, along with the opposite mode.
                     if (!view.GuidedVisit &&
-                        context.DrawButton(Tr(view.Mode == ExpeditionMode.Accompanied
+                        context.DrawButton(Tr(view.Mode == ExpeditionMode.Accompany
                             ? "guild_expedition_switch_dispatch"
                             : "guild_expedition_switch_accompany"), true))
                     {
@@ -130,9 +130,9 @@ namespace PRIRONOR.Guild.UI
                             Kind = ExpeditionCommandKind.SetMode,
                             ContractId = view.ContractId,
                             ExpectedRevision = view.Revision,
-                            Mode = view.Mode == ExpeditionMode.Accompanied
-                                ? ExpeditionMode.Dispatched
-                                : ExpeditionMode.Accompanied
+                            Mode = view.Mode == ExpeditionMode.Accompany
+                                ? ExpeditionMode.Dispatch
+                                : ExpeditionMode.Accompany
                         });
                     }
                     if (context.DrawButton(Tr("guild_expedition_cancel"), true))
@@ -147,7 +147,7 @@ namespace PRIRONOR.Guild.UI
                         {
                             Kind = ExpeditionCommandKind.GuideOrder,
                             ContractId = view.ContractId,
-                            Player = (long)GuidedSearchOrder.Wait
+                            Player = (long)ExpeditionGuideOrder.Wait
                         });
                     }
                     if (context.DrawButton(Tr("guild_expedition_order_continue"), true))
@@ -156,7 +156,7 @@ namespace PRIRONOR.Guild.UI
                         {
                             Kind = ExpeditionCommandKind.GuideOrder,
                             ContractId = view.ContractId,
-                            Player = (long)GuidedSearchOrder.Continue
+                            Player = (long)ExpeditionGuideOrder.Continue
                         });
                     }
                     if (context.DrawButton(Tr("guild_expedition_order_return"), true))
@@ -185,7 +185,7 @@ namespace PRIRONOR.Guild.UI
                         {
                             Kind = ExpeditionCommandKind.GuideOrder,
                             ContractId = view.ContractId,
-                            Player = (long)GuidedSearchOrder.Wait
+                            Player = (long)ExpeditionGuideOrder.Wait
                         });
                     }
                     if (context.DrawButton(Tr("guild_expedition_return_guild"), true))

@@ -383,8 +383,8 @@ namespace PRIRONOR.Guild.UI
                     // The icon reflects two states: whether the letter is still sealed and whether
                     // it has gold left to claim.
                     Sprite iconSprite = GuildPieceIcons.Load(letter.HasGoldToClaim
-                        ? (letter.State == GuildMailRules.LetterState.Sealed ? "correo_cerrada_oro" : "correo_abierta_oro")
-                        : (letter.State == GuildMailRules.LetterState.Sealed ? "correo_cerrada" : "correo_abierta"));
+                        ? (letter.State == GuildMailRules.MailState.New ? "correo_cerrada_oro" : "correo_abierta_oro")
+                        : (letter.State == GuildMailRules.MailState.New ? "correo_cerrada" : "correo_abierta"));
                     if (gx.Row(row, s, rowTitle, value, selected, false, iconSprite))
                     {
                         _selectedLetterId = letter.Id;
@@ -579,7 +579,7 @@ namespace PRIRONOR.Guild.UI
                     int distance = (int)Vector3.Distance(character.transform.position, _mailbox.position);
                     string value = distance.ToString(CultureInfo.InvariantCulture) + "m";
                     bool isSelected = i == _selectedCandidate;
-                    if (gx.Row(row, s, name, value, isSelected))
+                    if (gx.Row(row, s, name, value, isSelected, false, null))
                     {
                         _selectedCandidate = i;
                     }

@@ -1,5 +1,4 @@
 using BepInEx;
-using PRIRONOR.Foundation.Implementations.Io;
 using PRIRONOR.Foundation.Kernel;
 using PRIRONOR.Foundation.Public.Focus;
 using PRIRONOR.Foundation.Public.Icons;
@@ -1023,7 +1022,7 @@ namespace PRIRONOR.Guild.UI
                 Rect sheet = gx.Window(gx.Centered(designWidth,
                     designHeight, scale), scale);
                 float y = sheet.y + gx.Header(sheet, scale, _icon,
-                    _title);
+                    _title, null);
                 float x = sheet.x + gx.Px(6f, scale);
                 // previousTab collects the clicked tab. It differs from _tab only when a new tab
                 // was chosen, and that change resets selection and scrolling.

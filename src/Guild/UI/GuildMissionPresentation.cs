@@ -529,7 +529,7 @@ namespace PRIRONOR.Guild.UI
         }
 
         private static string Localize(string token)
-        { return Localization.instance == null ? token : Localization.instance.Localize(token); }
+        { return global::Localization.instance == null ? token : global::Localization.instance.Localize(token); }
 
         /// <summary>
         /// All actions at a board need the same live, owning character that opened it, on the same
@@ -596,7 +596,7 @@ namespace PRIRONOR.Guild.UI
             for (int index = 0; index < catalog.Count; index++)
             {
                 GuildMissionDefinition mission = catalog[index]; if (mission == null) { continue; }
-                if (mission.Type == GuildMissionType.Combat) { result.Add(mission); }
+                if (mission.Type == GuildMissionType.Hunt) { result.Add(mission); }
                 else if (mission.Type == GuildMissionType.Gather && ObjectDB.instance != null)
                 {
                     GameObject prefab = ObjectDB.instance.GetItemPrefab(mission.ObjectiveId);

@@ -72,7 +72,7 @@ namespace PRIRONOR.Guild.UI
             int count = 0;
             foreach (GuildScoutDestination destination in GuildScoutRules.Destinations)
                 if (GuildScoutRules.Availability(destination, board.WorldId, board.BoardId, board.WorldDay, board.WorldProgress)
-                        == GuildScoutAvailability.Available)
+                        == GuildScoutBlock.None)
                     count++;
             return count;
         }
@@ -124,7 +124,7 @@ namespace PRIRONOR.Guild.UI
             {
                 GuildScoutDestination destination = GuildScoutRules.Destinations[i];
                 if (GuildScoutRules.Availability(destination, board.WorldId, board.BoardId, board.WorldDay, board.WorldProgress)
-                        != GuildScoutAvailability.Available)
+                        != GuildScoutBlock.None)
                     continue;
                 // Position comes from the count of visible cards, not the destination index, so
                 // hidden destinations leave no holes in the grid.

@@ -26,7 +26,7 @@ internal static class GuildCampFreeBed
             if (!IsFree(__instance)) return true;
             var piece = __instance.GetComponent<Piece>();
             var name = piece != null ? piece.m_name : "$piece_bed";
-            __result = Localization.instance.Localize(name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_bed_sleep");
+            __result = global::Localization.instance.Localize(name + "\n[<color=yellow><b>$KEY_Use</b></color>] $piece_bed_sleep");
             // Returning false replaces the original text, dropping owner and claim lines.
             return false;
         }

@@ -9,9 +9,4 @@ namespace PRIRONOR.Guild.World
         MaterialStall, ArmoryStall, ScrollStall, Bank, Barrel, Mailbox,
         Tent, Chest, WeaponRack
     }
-
-    internal enum GuildCampExpansionKind
-    {
-        Wall, Gate, Torch, Circle, Paving, Pole, Platform, Ladder, Railing
-    }
 }

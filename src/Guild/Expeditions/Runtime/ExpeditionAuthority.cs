@@ -136,8 +136,8 @@ namespace PRIRONOR.Guild.Expeditions.Runtime
                     // request-id replay check.
                     return Order(player, command.ContractId,
                         command.Player == 0L
-                            ? ExpeditionGuideOrder.Pause
-                            : ExpeditionGuideOrder.Resume);
+                            ? ExpeditionGuideOrder.Wait
+                            : ExpeditionGuideOrder.Continue);
             }
 
             // Everything below acts on a clone of the stored contract, so a rule that refuses the
@@ -179,7 +179,7 @@ namespace PRIRONOR.Guild.Expeditions.Runtime
                     // Guided departure is refused while the guide provider is not Ready. This
                     // check runs before the rules and does not record the request as the last one,
                     // so a retry with the same id is evaluated afresh.
-                    if (c.Mode == ExpeditionMode.Guided &&
+                    if (c.Mode == ExpeditionMode.Accompany &&
                         !GuideReady(c))
                         return ExpeditionOutcome.GuideUnavailable;
                     // The season comes from the calendar day, with 20 as the second argument. When
@@ -315,12 +315,12 @@ namespace PRIRONOR.Guild.Expeditions.Runtime
                     // only closed immediately when no leg exists.
                     if (GuideGeneration.ContainsKey(c.ContractId))
                     {
-                        // The phase is already Closing in this branch, so this amounts to: Abandon
-                        // after a Finish command, Amend after anything else.
+                        // The phase is already Closing in this branch, so this amounts to: Farewell
+                        // after a Finish command, Return after anything else.
                         OrderGuide(c, kind == ExpeditionCommandKind.Finish &&
                             c.Phase == ExpeditionPhase.Closing
-                            ? ExpeditionGuideOrder.Abandon
-                            : ExpeditionGuideOrder.Amend);
+                            ? ExpeditionGuideOrder.Farewell
+                            : ExpeditionGuideOrder.Return);
                     }
                     else
                     {

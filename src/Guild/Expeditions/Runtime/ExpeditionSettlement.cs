@@ -150,7 +150,7 @@ namespace PRIRONOR.Guild.Expeditions.Runtime
             var request = ExpeditionClient.Send(ExpeditionCommandKind.Finish, view, null);
             if (request.Length == 0) return;
             // Refunds apply only before departure and never to guided visits.
-            bool noRefund = (view.Phase != ExpeditionPhase.Ready && view.Phase != ExpeditionPhase.Gathering) || view.GuidedVisit;
+            bool noRefund = (view.Phase != ExpeditionPhase.Preparing && view.Phase != ExpeditionPhase.Gathering) || view.GuidedVisit;
             // The refund is recorded only when the send produced a request id, so an unsent cancel
             // owes nothing.
             if (view.Paid && !noRefund)
@@ -199,7 +199,7 @@ namespace PRIRONOR.Guild.Expeditions.Runtime
                 if (id != null) p.m_customData.Remove(payKey);
                 return;
             }
-            if (v.Phase != ExpeditionPhase.Ready) return;
+            if (v.Phase != ExpeditionPhase.Preparing) return;
             // Fresh book: pay exactly once right after the authority confirms it.
             if (id == null)
             {
@@ -236,10 +236,10 @@ namespace PRIRONOR.Guild.Expeditions.Runtime
             var key = LetterKey + v.ContractId;
             if (!p.m_customData.ContainsKey(key))
             {
-                // Any result other than Clear or Partial is mailed as a failure.
-                var type = v.Result == GuildScoutResult.Clear ? GuildMailRules.MailType.ScoutClear
-                    : v.Result == GuildScoutResult.Partial ? GuildMailRules.MailType.ScoutPartial
-                    : GuildMailRules.MailType.ScoutFailure;
+                // Any result other than Success or Partial is mailed as a failure.
+                var type = v.Result == GuildScoutResult.Success ? GuildMailRules.MailType.ExpeditionSuccess
+                    : v.Result == GuildScoutResult.Partial ? GuildMailRules.MailType.ExpeditionPartial
+                    : GuildMailRules.MailType.ExpeditionFailure;
                 int refund = v.Result == GuildScoutResult.Failure
                     ? GuildScoutRules.RefundOnFailure(v.Cost, v.Company) : 0;
                 // If the letter cannot be sent nothing is marked, so the next step tries again.

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using PRIRONOR.Guild.Public.Domain;
 using UnityEngine;
 
 namespace PRIRONOR.Guild.Public.Expeditions

@@ -1,0 +1,188 @@
+// Stand-in for the game's parts that the Guild part reads (bed hover text, terrain paint operations, the guild camp's prefabs).
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class Bed
+{
+    public string GetHoverText() => "$piece_bed";
+}
+
+public partial class EnvMan
+{
+    /// <summary>Sleep is allowed at night.</summary>
+    public static bool CanSleep() => instance != null && IsNight();
+}
+
+public partial class Humanoid
+{
+    public ItemDrop.ItemData LeftItem => m_leftItem;
+    private Transform m_attachPoint;
+    private string m_attachAnimation;
+
+    public void AttachStart(Transform attachPoint, GameObject colliderRoot, bool hideWeapons, bool isBed, bool onShip, string attachAnimation, Vector3 detachOffset)
+    {
+        m_attachPoint = attachPoint;
+        m_attachAnimation = attachAnimation;
+        transform.position = attachPoint.position;
+        if (isBed && this is Player player) player.SetSleeping(true);
+    }
+}
+
+public partial class Character
+{
+    public static void GetCharactersInRange(Vector3 point, float radius, List<Character> characters)
+    {
+        foreach (Character character in s_characters)
+            if (character != null && Vector3.Distance(character.transform.position, point) < radius) characters.Add(character);
+    }
+}
+
+public partial class Player
+{
+    public static void GetPlayersInRange(Vector3 point, float range, List<Player> players)
+    {
+        foreach (Player player in s_players)
+            if (player != null && Vector3.Distance(player.transform.position, point) < range) players.Add(player);
+    }
+}
+
+public partial class SEMan
+{
+    public static readonly int s_statusEffectPoison = "Poison".GetStableHashCode();
+}
+
+public partial class BaseAI
+{
+    public bool IsEnemy(Character other) => IsEnemy(m_character, other);
+    public bool CanSenseTarget(Character target) => CanSenseTarget(transform, transform.position, m_hearRange, m_viewRange, m_viewAngle, m_alerted, false, target, true, true);
+}
+
+public partial class MonsterAI
+{
+    public bool m_circulateWhileChargingFlying;
+    public float m_maxChaseDistance;
+}
+
+public partial class ItemDrop
+{
+    public partial class ItemData
+    {
+        public partial class SharedData
+        {
+            public float m_aiAttackMaxAngle = 15f;
+        }
+    }
+}
+
+public partial class Inventory
+{
+    public int NrOfItems() => m_inventory.Count;
+}
+
+public partial class Piece
+{
+    public bool m_notOnFloor;
+    public bool m_inCeilingOnly;
+    public bool m_groundOnly;
+    public bool m_notOnWood;
+    public bool m_clipEverything;
+    public bool m_notOnTiltingSurface;
+    public bool m_noInWater;
+}
+
+public partial class WearNTear
+{
+    public GameObject m_snow;
+    public GameObject m_snowWorn;
+    public GameObject m_snowBroken;
+    public Action m_onDestroyed;
+}
+
+/// <summary>Puts its object on the terrain at start, m_offset above the ground.</summary>
+public partial class SnapToGround : MonoBehaviour
+{
+    public float m_offset;
+
+    private void Start()
+    {
+        if (ZoneSystem.instance == null) return;
+        Vector3 p = transform.position;
+        transform.position = new Vector3(p.x, ZoneSystem.instance.GetGroundHeight(p) + m_offset, p.z);
+    }
+}
+
+/// <summary>The game's path finder: no navigation mesh is built here.</summary>
+public partial class Pathfinding : MonoBehaviour
+{
+    public static Pathfinding instance;
+}
+
+public partial class Location
+{
+    public static Location GetLocation(Vector3 point, bool checkDungeons = true)
+    {
+        foreach (Location location in s_allLocations)
+            if (location != null && Utils.DistanceXZ(location.transform.position, point) < location.m_exteriorRadius) return location;
+        return null;
+    }
+}
+
+public partial class ZoneSystem
+{
+    public partial class ZoneLocation
+    {
+        public PrefabReference m_prefab;
+    }
+
+    /// <summary>The location's prefab as the game refers to it, by name.</summary>
+    public partial struct PrefabReference
+    {
+        public string Name;
+    }
+
+    public bool LocationsGenerated => true;
+
+    public IEnumerable<LocationInstance> GetLocationList() => m_locationInstances.Values;
+
+    public bool FindLocations(string name, ref List<LocationInstance> locations)
+    {
+        foreach (LocationInstance instance in m_locationInstances.Values)
+            if (instance.m_location != null && instance.m_location.m_prefabName == name) locations.Add(instance);
+        return locations.Count > 0;
+    }
+}
+
+public partial class ZDOMan
+{
+    public bool GetAllZDOsWithPrefabIterative(string prefab, List<ZDO> zdos, ref int index)
+    {
+        int hash = prefab.GetStableHashCode();
+        foreach (ZDO zdo in m_objectsByID.Values)
+            if (zdo.GetPrefab() == hash) zdos.Add(zdo);
+        index = 1;
+        return true;
+    }
+}
+
+public partial class ZNetView
+{
+    public void Register<T, U, V, B, K>(string name, Action<long, T, U, V, B, K> f) => Add(name, f, typeof(T), typeof(U), typeof(V), typeof(B), typeof(K));
+}
+
+/// <summary>Terrain operation settings: kept as set; painting is not drawn.</summary>
+public partial class TerrainOp : MonoBehaviour
+{
+    public Settings m_settings = new Settings();
+
+    public class Settings
+    {
+        public bool m_level;
+        public bool m_raise;
+        public bool m_smooth;
+        public bool m_paintCleared;
+        public bool m_paintHeightCheck;
+        public TerrainModifier.PaintType m_paintType;
+        public float m_paintRadius;
+    }
+}
