@@ -38,6 +38,7 @@ namespace Host
             VanillaPrefabs.RegisterArmorMk(ZNetScene.instance, ObjectDB.instance);
             VanillaPrefabs.RegisterMagic(ZNetScene.instance, ObjectDB.instance);
             VanillaPrefabs.RegisterMonsters(ZNetScene.instance);
+            VanillaPrefabs.RegisterGuild(ZNetScene.instance);
             SceneManager.LoadScene("main");
             Jotunn.Main.OnWorldStart();
 

@@ -186,3 +186,44 @@ public partial class TerrainOp : MonoBehaviour
         public float m_paintRadius;
     }
 }
+
+public partial class Localization
+{
+    /// <summary>Chooses the language; the words already added stay.</summary>
+    public bool SetupLanguage(string language)
+    {
+        m_language = language;
+        return true;
+    }
+}
+
+public static partial class VanillaPrefabs
+{
+    /// <summary>The prefabs of the Guild jobs: the camp's banner and gate, and the elite draugr the outlaws are cloned from. Call after Register, before world start.</summary>
+    public static void RegisterGuild(ZNetScene scene)
+    {
+        if (scene.GetPrefab("piece_banner01") != null) return;
+        var root = new GameObject("_VanillaPrefabs_Guild");
+        root.SetActive(false);
+        scene.m_prefabs.Add(PiecePrefab("piece_banner01", root.transform));
+        GameObject gate = PiecePrefab("wood_gate", root.transform);
+        gate.AddComponent<Door>();
+        scene.m_prefabs.Add(gate);
+        GameObject draugr = CreaturePrefab("Draugr_Elite", Character.Faction.Undead, 200f, true, root.transform);
+        scene.m_prefabs.Add(draugr);
+        AddWeaponsParts(draugr);
+        Die(draugr.GetComponent<Character>(), scene, root.transform);
+    }
+}
+
+public partial class ZoneSystem
+{
+    /// <summary>The server hands its global keys to the peers: here, to this machine's own receiver.</summary>
+    private void SendGlobalKeys(long peer) => RPC_GlobalKeys(peer, GetGlobalKeys());
+
+    private void RPC_GlobalKeys(long sender, List<string> keys)
+    {
+        m_globalKeys.Clear();
+        foreach (string key in keys) m_globalKeys.Add(key);
+    }
+}
