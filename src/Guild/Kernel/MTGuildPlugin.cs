@@ -413,6 +413,8 @@ public sealed class MTGuildPlugin : BaseUnityPlugin, IAdventurerStandingProvider
         if (_campSpawner is null)
             _campSpawner = gameObject.AddComponent<GuildCampCellSpawner>();
         _campSpawner.Initialize(Logger);
+        if (GetComponent<GuildLairCellSpawner>() is null)
+            gameObject.AddComponent<GuildLairCellSpawner>().Initialize(_campSpawner);
         ZoneManager.OnVanillaLocationsAvailable += RegisterCampLocation;
     }
     private void RegisterCampLocation()

@@ -17,7 +17,7 @@ namespace PRIRONOR.Guild.Missions
         /// Changing this key leaves contracts saved under the old key unread, and the game loads as
         /// if none existed.
         /// </summary>
-        public const string SaveKey = "MT.Guild.v2.MissionContracts";
+        public const string SaveKey = "PRIRONOR.Guild.v2.MissionContracts";
         public const int MaximumContracts = 24;
         public const int MaximumEvidencePerContract = 64;
         /// <summary>

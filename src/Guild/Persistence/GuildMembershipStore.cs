@@ -34,10 +34,10 @@ namespace PRIRONOR.Guild.Persistence
                 return false;
             }
             string membership;
-            player.m_customData.TryGetValue("MT.Guild.v2.Membership", out membership);
+            player.m_customData.TryGetValue("PRIRONOR.Guild.v2.Membership", out membership);
             string contracts, expedition;
-            player.m_customData.TryGetValue("MT.Guild.v2.MissionContracts", out contracts);
-            player.m_customData.TryGetValue("MT.Guild.v2.Expedition", out expedition);
+            player.m_customData.TryGetValue("PRIRONOR.Guild.v2.MissionContracts", out contracts);
+            player.m_customData.TryGetValue("PRIRONOR.Guild.v2.Expedition", out expedition);
             // Parsing is cached and redone only when the player or one of the three raw stored
             // strings changes.
             if (player != _player || !string.Equals(membership, _membership, StringComparison.Ordinal) || !string.Equals(contracts, _contracts, StringComparison.Ordinal) || !string.Equals(expedition, _expedition, StringComparison.Ordinal))

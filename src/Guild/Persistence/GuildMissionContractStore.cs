@@ -43,7 +43,7 @@ namespace PRIRONOR.Guild.Persistence
                 _cachedWorldId = worldUid.ToString(CultureInfo.InvariantCulture);
             }
             string raw = player.m_customData.TryGetValue(
-                "MT.Guild.v2.MissionContracts", out string value) ? value : string.Empty;
+                "PRIRONOR.Guild.v2.MissionContracts", out string value) ? value : string.Empty;
             bool sourceChanged = !ReferenceEquals(player, _cachedPlayer)
                 || !string.Equals(raw, _cachedSerialized, StringComparison.Ordinal);
             // The same unreadable value is not parsed again until the player or the raw string
