@@ -199,7 +199,7 @@ public partial class Localization
 
 public static partial class VanillaPrefabs
 {
-    /// <summary>The prefabs of the Guild jobs: the camp's banner and gate, and the elite draugr the outlaws are cloned from. Call after Register, before world start.</summary>
+    /// <summary>The prefabs of the Guild jobs: the camp's banner and gate, the elite draugr the outlaws are cloned from, and the deer of the hunt contracts. Call after Register, before world start.</summary>
     public static void RegisterGuild(ZNetScene scene)
     {
         if (scene.GetPrefab("piece_banner01") != null) return;
@@ -213,6 +213,8 @@ public static partial class VanillaPrefabs
         scene.m_prefabs.Add(draugr);
         AddWeaponsParts(draugr);
         Die(draugr.GetComponent<Character>(), scene, root.transform);
+        // The hunt contracts' deer: in this stand-in an AnimalsVeg creature is nobody's enemy (BaseAI.IsEnemy), so a hunted deer stands in the forest monsters' faction.
+        scene.m_prefabs.Add(CreaturePrefab("Deer", Character.Faction.ForestMonsters, 10f, false, root.transform));
     }
 }
 

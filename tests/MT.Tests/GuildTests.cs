@@ -1,0 +1,94 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace MT.Tests
+{
+    /// <summary>MT Guild: enrolment at the mission board, contracts accepted, advanced by a kill and claimed.</summary>
+    [Collection("host")]
+    public sealed class GuildTests : IDisposable
+    {
+        private readonly HostFixture _f;
+
+        public GuildTests(HostFixture fixture)
+        {
+            _f = fixture;
+            _f.Reset();
+            Me.GetInventory().RemoveAll();
+        }
+
+        public void Dispose()
+        {
+            _f.Run("key Escape", "wait 0.1");
+            foreach (string key in Me.m_customData.Keys.Where(k => k.Contains("Guild")).ToList()) Me.m_customData.Remove(key);
+            foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<ZNetView>().Select(v => v.gameObject)
+                .Where(g => g.name.StartsWith("MT_Guild_Mission_Board")).ToList()) ZNetScene.instance.Destroy(go);
+            Me.GetInventory().RemoveAll();
+            _f.Run("wait 0.1");
+        }
+
+        private static Player Me => Player.m_localPlayer;
+
+        private static object Prop(object o, string name) => o.GetType().GetProperty(name).GetValue(o);
+
+        /// <summary>The player's open contracts, read the way the board reads them.</summary>
+        private static IEnumerable<object> Contracts()
+        {
+            Type store = System.Reflection.Assembly.Load("MT").GetType("PRIRONOR.Guild.Persistence.GuildMissionContractStore", true);
+            var args = new object[] { Me, null };
+            store.GetMethod("TryGetOpenContracts", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(Activator.CreateInstance(store, true), args);
+            return ((System.Collections.IEnumerable)args[1]).Cast<object>();
+        }
+
+        private static int Coins => Me.GetInventory().CountItems("$item_coins");
+
+        /// <summary>A board in front of the player; interacting as a non-member opens enrolment, the name is typed and Enter joins.</summary>
+        private string Enrol()
+        {
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 100);
+            return _f.Run("devcommands", "spawn MT_Guild_Mission_Board_v2", "devcommands", "wait 0.5",
+                "interact MT_Guild_Mission_Board", "wait 0.2", "type Rolf", "key Return", "wait 0.3");
+        }
+
+        [Fact]
+        public void EnrollingAtTheBoardTakesTheFeeAndOpensTheBoard()
+        {
+            string said = Enrol();
+            Assert.Contains("guild_enrollment_success", said);
+            Assert.Equal("1", Me.m_customData["PRIRONOR.Guild.v2.Membership"]);
+            Assert.Equal("Rolf", Me.m_customData["PRIRONOR.Guild.v2.AdventurerName"]);
+            Assert.Equal(80, Coins);
+            Assert.Contains("guild_board_tab_missions", _f.Run("screen"));
+        }
+
+        [Fact]
+        public void AHuntContractIsAcceptedAdvancedByAKillAndClaimed()
+        {
+            Enrol();
+            // The second offer of this board today is a hunt.
+            string said = _f.Run("click guild_face_type… #2", "wait 0.1", "click guild_journal_accept", "wait 0.2");
+            object contract = Contracts().Single();
+            object mission = Prop(contract, "Mission");
+            Assert.Equal("Deer", Prop(mission, "ObjectiveId"));
+            int count = (int)Prop(mission, "ObjectiveCount");
+            for (int i = 0; i < count; i++)
+            {
+                _f.Run("devcommands", "spawn Deer", "devcommands");
+                Character deer = Character.GetAllCharacters().Last(c => c.name.StartsWith("Deer"));
+                var hit = new HitData { m_point = deer.transform.position };
+                hit.m_damage.m_slash = 1000f;
+                hit.SetAttacker(Me);
+                deer.Damage(hit);
+                _f.Run("wait 0.3");
+            }
+            Assert.Equal(count, (int)Prop(Contracts().Single(), "Progress"));
+            Assert.Contains("guild_face_chip_ready", _f.Run("click guild_board_tab_contracts", "wait 0.1", "screen"));
+            said = _f.Run("click guild_journal_claim_reward", "wait 0.3");
+            Assert.Contains("guild_first_type_bonus", said);
+            Assert.True(Coins > 80, "the reward is paid in coins");
+            Assert.Empty(Contracts());
+        }
+    }
+}
