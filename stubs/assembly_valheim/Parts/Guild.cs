@@ -54,6 +54,15 @@ public partial class SEMan
 
 public partial class BaseAI
 {
+    private Vector3 m_patrolPoint;
+    private bool m_patrol;
+
+    private void SetPatrolPoint(Vector3 point)
+    {
+        m_patrol = true;
+        m_patrolPoint = point;
+    }
+
     public bool IsEnemy(Character other) => IsEnemy(m_character, other);
     public bool CanSenseTarget(Character target) => CanSenseTarget(transform, transform.position, m_hearRange, m_viewRange, m_viewAngle, m_alerted, false, target, true, true);
 }
