@@ -24,12 +24,16 @@ namespace MT.Tests
             _f.Run("key Escape", "wait 0.1");
             foreach (string key in Me.m_customData.Keys.Where(k => k.Contains("Guild")).ToList()) Me.m_customData.Remove(key);
             foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<ZNetView>().Select(v => v.gameObject)
-                .Where(g => g.name.StartsWith("MT_Guild_Mission_Board")).ToList()) ZNetScene.instance.Destroy(go);
+                .Where(g => Spawned.Any(g.name.StartsWith)).ToList()) ZNetScene.instance.Destroy(go);
             Me.GetInventory().RemoveAll();
             _f.Run("wait 0.1");
         }
 
+        private static readonly string[] Spawned = { "MT_Guild_", "MT_BuzonGremio", "MT_PuestoMercadoGremio", "MT_TiendaArmasGremio", "MT_Barbaro" };
+
         private static Player Me => Player.m_localPlayer;
+
+        private string Spawn(string prefab, string then) => _f.Run("devcommands", "spawn " + prefab, "devcommands", "wait 0.5", then, "wait 0.3", "screen");
 
         private static object Prop(object o, string name) => o.GetType().GetProperty(name).GetValue(o);
 
@@ -89,6 +93,47 @@ namespace MT.Tests
             Assert.Contains("guild_first_type_bonus", said);
             Assert.True(Coins > 80, "the reward is paid in coins");
             Assert.Empty(Contracts());
+        }
+        [Fact]
+        public void TheMailboxOpensForAMemberWithTheWelcomeLetter()
+        {
+            Enrol();
+            string said = Spawn("MT_BuzonGremio", "interact MT_BuzonGremio");
+            Assert.Contains("guild_mail_arrived", said);
+            Assert.Contains("guild_mail_greeting", said);
+        }
+
+        [Fact]
+        public void TheBoardShowsNewsRankingBountiesExpeditionsAndPostings()
+        {
+            Enrol();
+            Assert.True(_f.Run("click guild_news_title", "wait 0.1", "screen").Split("guild_news_").Length > 2, "the news tab lists news or says it has none");
+            Assert.Contains("guild_ranking_personal_line", _f.Run("click guild_ranking_title", "wait 0.1", "screen"));
+            Assert.Contains("guild_scout_dest_eikthyr", _f.Run("click guild_board_tab_expeditions", "wait 0.1", "screen"));
+            Assert.Contains("post_open_form", _f.Run("click post_tab", "wait 0.1", "screen"));
+            Assert.Contains("guild_bounties_aceptar", _f.Run("click guild_bounties_title", "wait 0.1", "screen"));
+        }
+
+        [Fact]
+        public void AStandTradesWithAMemberAndTheArmoryHeals()
+        {
+            Assert.DoesNotContain("market_title", Spawn("MT_PuestoMercadoGremio", "interact MT_PuestoMercadoGremio"));
+            Enrol();
+            Assert.Contains("market_title", _f.Run("interact MT_PuestoMercadoGremio", "wait 0.2", "screen"));
+            _f.Run("key Escape", "wait 0.1");
+            Me.SetHealth(10f);
+            Spawn("MT_TiendaArmasGremio", "interact alt MT_TiendaArmasGremio");
+            Assert.Equal(55, Coins);
+            Assert.Equal(Me.GetMaxHealth(), Me.GetHealth());
+        }
+
+        [Fact]
+        public void AGuardTalksAndBanditsSpawnWithoutFault()
+        {
+            Assert.Contains("[Say] MT_Guild_Guard_Infantry", Spawn("MT_Guild_Guard_Infantry", "interact MT_Guild_Guard"));
+            string said = Spawn("MT_BarbaroNomada", "wait 1");
+            Assert.DoesNotContain("Exception", said);
+            Assert.Contains(Character.GetAllCharacters(), c => c.name.StartsWith("MT_BarbaroNomada"));
         }
     }
 }

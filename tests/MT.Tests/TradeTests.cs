@@ -31,6 +31,9 @@ namespace MT.Tests
             _f = fixture;
             _f.Reset();
             _data = new Dictionary<string, string>(Me.m_customData);
+            // MT Guild Trade lets only guild members to the bank counter.
+            Me.m_customData["PRIRONOR.Guild.v2.Membership"] = "1";
+            Me.m_customData["PRIRONOR.Guild.v2.AdventurerName"] = "Rolf";
             Me.transform.position = Ground;
             Me.GetInventory().RemoveAll();
         }
