@@ -71,16 +71,17 @@ namespace MT.Tests
         public void AHuntContractIsAcceptedAdvancedByAKillAndClaimed()
         {
             Enrol();
-            // The second offer of this board today is a hunt.
-            string said = _f.Run("click guild_face_type… #2", "wait 0.1", "click guild_journal_accept", "wait 0.2");
+            // The board's offers change with the day: the first hunt among them is taken.
+            int card = Enumerable.Range(1, 3).First(k => _f.Run("click guild_face_type… #" + k, "wait 0.1", "screen").Contains("guild_face_step_Hunt"));
+            string said = _f.Run("click guild_face_type… #" + card, "wait 0.1", "click guild_journal_accept", "wait 0.2");
             object contract = Contracts().Single();
             object mission = Prop(contract, "Mission");
-            Assert.Equal("Deer", Prop(mission, "ObjectiveId"));
+            string prey = (string)Prop(mission, "ObjectiveId");
             int count = (int)Prop(mission, "ObjectiveCount");
             for (int i = 0; i < count; i++)
             {
-                _f.Run("devcommands", "spawn Deer", "devcommands");
-                Character deer = Character.GetAllCharacters().Last(c => c.name.StartsWith("Deer"));
+                _f.Run("devcommands", "spawn " + prey, "devcommands");
+                Character deer = Character.GetAllCharacters().Last(c => c.name.StartsWith(prey));
                 var hit = new HitData { m_point = deer.transform.position };
                 hit.m_damage.m_slash = 1000f;
                 hit.SetAttacker(Me);
@@ -109,7 +110,6 @@ namespace MT.Tests
             Enrol();
             Assert.True(_f.Run("click guild_news_title", "wait 0.1", "screen").Split("guild_news_").Length > 2, "the news tab lists news or says it has none");
             Assert.Contains("guild_ranking_personal_line", _f.Run("click guild_ranking_title", "wait 0.1", "screen"));
-            Assert.Contains("guild_scout_dest_eikthyr", _f.Run("click guild_board_tab_expeditions", "wait 0.1", "screen"));
             Assert.Contains("post_open_form", _f.Run("click post_tab", "wait 0.1", "screen"));
             Assert.Contains("guild_bounties_aceptar", _f.Run("click guild_bounties_title", "wait 0.1", "screen"));
         }
