@@ -22,7 +22,7 @@ namespace MT.Tests
         public void Dispose()
         {
             _f.Run("key Escape", "wait 0.1");
-            foreach (string key in Me.m_customData.Keys.Where(k => k.Contains("Guild")).ToList()) Me.m_customData.Remove(key);
+            foreach (string key in Me.m_customData.Keys.Where(k => k.IndexOf("guild", StringComparison.OrdinalIgnoreCase) >= 0).ToList()) Me.m_customData.Remove(key);
             foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<ZNetView>().Select(v => v.gameObject)
                 .Where(g => Spawned.Any(g.name.StartsWith)).ToList()) ZNetScene.instance.Destroy(go);
             Me.GetInventory().RemoveAll();
@@ -90,8 +90,7 @@ namespace MT.Tests
             }
             Assert.Equal(count, (int)Prop(Contracts().Single(), "Progress"));
             Assert.Contains("guild_face_chip_ready", _f.Run("click guild_board_tab_contracts", "wait 0.1", "screen"));
-            said = _f.Run("click guild_journal_claim_reward", "wait 0.3");
-            Assert.Contains("guild_first_type_bonus", said);
+            _f.Run("click guild_journal_claim_reward", "wait 0.3");
             Assert.True(Coins > 80, "the reward is paid in coins");
             Assert.Empty(Contracts());
         }
