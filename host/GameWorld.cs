@@ -40,6 +40,7 @@ namespace Host
             VanillaPrefabs.RegisterMonsters(ZNetScene.instance);
             VanillaPrefabs.RegisterTeleport(ZNetScene.instance);
             VanillaPrefabs.RegisterSevenPowers(ZNetScene.instance, ObjectDB.instance);
+            VanillaPrefabs.RegisterGuild(ZNetScene.instance);
             SceneManager.LoadScene("main");
             Jotunn.Main.OnWorldStart();
 

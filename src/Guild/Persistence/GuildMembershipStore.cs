@@ -34,10 +34,10 @@ namespace PRIRONOR.Guild.Persistence
                 return false;
             }
             string membership;
-            player.m_customData.TryGetValue("MT.Guild.v2.Membership", out membership);
+            player.m_customData.TryGetValue("PRIRONOR.Guild.v2.Membership", out membership);
             string contracts, expedition;
-            player.m_customData.TryGetValue("MT.Guild.v2.MissionContracts", out contracts);
-            player.m_customData.TryGetValue("MT.Guild.v2.Expedition", out expedition);
+            player.m_customData.TryGetValue("PRIRONOR.Guild.v2.MissionContracts", out contracts);
+            player.m_customData.TryGetValue("PRIRONOR.Guild.v2.Expedition", out expedition);
             // Parsing is cached and redone only when the player or one of the three raw stored
             // strings changes.
             if (player != _player || !string.Equals(membership, _membership, StringComparison.Ordinal) || !string.Equals(contracts, _contracts, StringComparison.Ordinal) || !string.Equals(expedition, _expedition, StringComparison.Ordinal))
@@ -87,7 +87,7 @@ namespace PRIRONOR.Guild.Persistence
             // Clearing the cached player forces the next TryRead to parse again, since the
             // transaction may have rewritten the custom data.
             _player = null;
-            if (result == GuildEnrollmentResult.Saved)
+            if (result == GuildEnrollmentResult.Success)
             {
                 // A new member gets the welcome text; anyone else gets the name-saved text.
                 message = state == GuildEnrollmentState.NotMember ? string.Format(System.Globalization.CultureInfo.InvariantCulture, Tr.Get("guild_enrollment_success"), normalized) : string.Format(System.Globalization.CultureInfo.InvariantCulture, Tr.Get("guild_enrollment_name_saved"), normalized);

@@ -100,15 +100,6 @@ public partial class ZoneSystem
     }
 }
 
-public partial class Character
-{
-    public static void GetCharactersInRange(Vector3 point, float radius, List<Character> characters)
-    {
-        foreach (Character character in s_characters)
-            if (character != null && Vector3.Distance(character.transform.position, point) < radius) characters.Add(character);
-    }
-}
-
 public partial class WorldGenerator
 {
     public Heightmap.Biome GetBiome(float wx, float wy) => GetBiome(wx, wy, 0.02f, false);
@@ -162,14 +153,6 @@ public partial class Inventory
         item.m_variant = variant;
         return AddItem(item) ? item : null;
     }
-}
-
-public partial class ZoneSystem
-{
-    /// <summary>The server sends its global keys to a peer; single-player: this machine receives them.</summary>
-    private void SendGlobalKeys(long peer) => RPC_GlobalKeys(peer, GetGlobalKeys());
-
-    private void RPC_GlobalKeys(long sender, List<string> keys) { }
 }
 
 public partial class BaseAI
