@@ -171,7 +171,7 @@ namespace MT.Tests
         {
             GameObject haldor = Trader();
             Assert.StartsWith("MTS1|1|" + SeedCash + "|", State(haldor));
-            Assert.Equal(new[] { "BeltStrength", "FishingBait", "FishingRod", "MT_PergaminoGremio", "YmirRemains" }, Stock(haldor).Keys.OrderBy(k => k));
+            Assert.Equal(new[] { "BeltStrength", "FishingBait", "FishingRod", "YmirRemains" }, Stock(haldor).Keys.OrderBy(k => k));
             Give("Coins", 200);
             _f.Run("interact alt Haldor");
             Submit(0, "FishingBait", 10);
@@ -183,7 +183,7 @@ namespace MT.Tests
                 _f.Run("interact alt Haldor");
                 Assert.Equal(15, Stock(haldor)["FishingBait"]);
                 Assert.Equal(1, Stock(haldor)["Thunderstone"]);
-                Assert.Equal(SeedCash + 77, Cash(haldor));
+                Assert.Equal(SeedCash + 105, Cash(haldor)); // a quarter of the way a day toward his base cash, which counts the scroll (60) added after the seed
             }
             finally
             {
@@ -197,7 +197,7 @@ namespace MT.Tests
         {
             Trader();
             string shown = _f.Run("interact alt Haldor", "screen");
-            Assert.Contains("screen: 1,680", shown);
+            Assert.Contains("screen: 1,620", shown);
             foreach (string line in new[] { "$item_ymirremains\nscreen: 120", "$item_fishingrod\nscreen: 350", "$item_beltstrength\nscreen: 950" })
                 Assert.Contains("screen: " + line, shown);
             Assert.DoesNotContain("thunderstone", shown);
