@@ -171,6 +171,7 @@ namespace UnityEngine
         private static string s_typed;
         private static string s_nextControl, s_focused;
         private static bool s_textFieldSeen;
+        private static readonly HashSet<string> s_namedFields = new HashSet<string>();
         private static readonly Stack<Vector2> s_groups = new Stack<Vector2>();
         private static List<Rect> s_frameRects = new List<Rect>(), s_lastRects = new List<Rect>();
         private static readonly Queue<Event> s_passes = new Queue<Event>();
@@ -210,7 +211,7 @@ namespace UnityEngine
         /// engine sends them; each carries the Shift/Control/Alt held.</summary>
         internal static void BeginFrame()
         {
-            s_frame = new List<string>(); s_frameRects = new List<Rect>(); s_textFieldSeen = false; s_passes.Clear(); s_pointed = null;
+            s_frame = new List<string>(); s_frameRects = new List<Rect>(); s_textFieldSeen = false; s_namedFields.Clear(); s_passes.Clear(); s_pointed = null;
             EventModifiers mods = (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift) ? EventModifiers.Shift : 0)
                 | (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl) ? EventModifiers.Control : 0)
                 | (Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt) ? EventModifiers.Alt : 0);
@@ -250,7 +251,7 @@ namespace UnityEngine
             return found >= 0;
         }
         internal static void BeginBehaviour() { foreach (Vector2 g in s_groups) Event.current.mousePosition += g; color = Color.white; backgroundColor = Color.white; contentColor = Color.white; enabled = true; matrix = Matrix4x4.identity; s_groups.Clear(); s_clips.Clear(); }
-        internal static void EndFrame() { s_last = s_frame; s_lastRects = s_frameRects; s_clicks.Clear(); if (s_typed != null && s_textFieldSeen) s_typed = null; }
+        internal static void EndFrame() { if (s_focused != null && !s_namedFields.Contains(s_focused)) s_focused = null; s_last = s_frame; s_lastRects = s_frameRects; s_clicks.Clear(); if (s_typed != null && s_textFieldSeen) s_typed = null; }
         /// <summary>A button is pressed by a left click released inside its rect (the mouse passes of a `click`).</summary>
         internal static bool Pressed(Rect r)
         {
@@ -271,6 +272,7 @@ namespace UnityEngine
         internal static string Field(string text)
         {
             string name = s_nextControl; s_nextControl = null;
+            if (name != null) s_namedFields.Add(name);
             bool target = s_typed != null && (s_focused != null ? name == s_focused : !s_textFieldSeen);
             s_textFieldSeen = true;
             if (target) { text = s_typed; s_typed = null; changed = true; }
