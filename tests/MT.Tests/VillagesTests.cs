@@ -153,7 +153,7 @@ namespace MT.Tests
             Call(cells, "TryGetZone", zone);
             var centre = new Vector3((int)zone[4] * 64f, Ground.y, (int)zone[5] * 64f);
             Me.transform.position = centre;
-            Assert.Contains("Placed small village in generated cell " + cell + ",0.", _f.Run("wait 21"));
+            string log21 = _f.Run("wait 21"); Assert.True(log21.Contains("Placed small village in generated cell " + cell + ",0."), log21);
             GameObject hearth = Assert.Single(Near("MT_Village_Hearth_v2", centre, 40f));
             Assert.Equal(4, Near("MT_Village_", hearth.transform.position, 30f).Count(v => v.GetComponent<Character>() != null));
             Assert.Equal(2, Near("bed", hearth.transform.position, 40f).Count);
