@@ -309,7 +309,7 @@ public partial class Humanoid : Character
         if (item == null) return false;
         if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield) m_leftItem = item;
         else if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Utility) { if (m_utilityItem != null) m_utilityItem.m_equipped = false; m_utilityItem = item; }
-        else m_rightItem = item;
+        else if (!Wear(item)) m_rightItem = item;
         item.m_equipped = true;
         SetupAnimationState();
         SetupVisEquipment(m_visEquipment, false);
@@ -322,12 +322,13 @@ public partial class Humanoid : Character
         if (m_leftItem == item) m_leftItem = null;
         if (m_rightItem == item) m_rightItem = null;
         if (m_utilityItem == item) m_utilityItem = null;
+        m_wornItems.Remove(item);
         item.m_equipped = false;
         SetupAnimationState();
         SetupVisEquipment(m_visEquipment, false);
     }
 
-    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (item == m_leftItem || item == m_rightItem || item == m_utilityItem);
+    public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (item == m_leftItem || item == m_rightItem || item == m_utilityItem || m_wornItems.Contains(item));
 
     protected void SetupAnimationState()
     {

@@ -303,6 +303,24 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void AFollowerGivenASwordFightsAnEnemyThatComesNearItsLeader()
+        {
+            GameObject npc = Adventurer();
+            Zdo(npc).Set("mt_rol", 0);
+            object c = npc.GetComponent(T("Runtime.CompanionNpc"));
+            c.GetType().GetMethod("RebindSpellCaster", Any).Invoke(c, null); // the body reads its role when enabled
+            Hire(npc);
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("SwordIron"), 1);
+            Assert.True((bool)Call(T("Public.NpcBackpackApi"), "TryGive", npc, Me, Me.GetInventory().GetAllItems().First(i => i.m_shared.m_name == "$item_swordiron")));
+            _f.Run("wait 0.1", "click gift_send", "key Escape", "devcommands", "spawn Skeleton", "devcommands");
+            Character foe = Character.GetAllCharacters().Last(x => x.name.StartsWith("Skeleton"));
+            _spawned.Add(foe.gameObject);
+            foe.transform.position = npc.transform.position + Vector3.right * 2f;
+            _f.Run("wait 6");
+            Assert.True(!foe || foe.GetHealth() < foe.GetMaxHealth());
+        }
+
+        [Fact]
         public void ExperienceThatFillsTheRankRaisesItAndTellsTheLeader()
         {
             GameObject npc = Adventurer();

@@ -216,6 +216,19 @@ public partial class Humanoid
     {
         foreach (ItemDrop.ItemData item in m_inventory.GetAllItems()) if (item.m_equipped) UnequipItem(item, false);
     }
+
+    /// <summary>Armour, capes and ammo are worn, one of each kind, and never held in a hand.</summary>
+    private readonly List<ItemDrop.ItemData> m_wornItems = new List<ItemDrop.ItemData>();
+
+    private bool Wear(ItemDrop.ItemData item)
+    {
+        ItemDrop.ItemData.ItemType type = item.m_shared.m_itemType;
+        if (type != ItemDrop.ItemData.ItemType.Helmet && type != ItemDrop.ItemData.ItemType.Chest && type != ItemDrop.ItemData.ItemType.Legs
+            && type != ItemDrop.ItemData.ItemType.Shoulder && type != ItemDrop.ItemData.ItemType.Ammo) return false;
+        foreach (ItemDrop.ItemData worn in m_wornItems.FindAll(w => w.m_shared.m_itemType == type)) { worn.m_equipped = false; m_wornItems.Remove(worn); }
+        m_wornItems.Add(item);
+        return true;
+    }
 }
 
 /// <summary>A seat: sitting attaches the user to its attach point.</summary>
