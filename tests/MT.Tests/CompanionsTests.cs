@@ -321,6 +321,27 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void AFollowerWhoSawAGuardOfTheSamePartyFallGoesToMournBesideIt()
+        {
+            GameObject guard = Adventurer();
+            Hire(guard);
+            Order("order_guard");
+            _f.Run("key Escape");
+            Me.transform.position = _f.Home + Vector3.left * 10f;
+            GameObject witness = Adventurer();
+            Hire(witness);
+            _f.Run("key Escape");
+            var before = UnityEngine.Object.FindObjectsOfType<Container>().ToList();
+            var hit = new HitData { m_point = guard.transform.position };
+            hit.m_damage.m_blunt = 10000f;
+            guard.GetComponent<Character>().Damage(hit);
+            _f.Run("wait 1");
+            _spawned.AddRange(UnityEngine.Object.FindObjectsOfType<Container>().Where(c => !before.Contains(c)).Select(c => c.transform.root.gameObject));
+            object c = witness.GetComponent(T("Runtime.CompanionNpc"));
+            Assert.Equal("Mourn", c.GetType().GetProperty("Goal", Any).GetValue(c).ToString());
+        }
+
+        [Fact]
         public void ExperienceThatFillsTheRankRaisesItAndTellsTheLeader()
         {
             GameObject npc = Adventurer();
