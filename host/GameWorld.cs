@@ -39,6 +39,7 @@ namespace Host
             VanillaPrefabs.RegisterMagic(ZNetScene.instance, ObjectDB.instance);
             VanillaPrefabs.RegisterMonsters(ZNetScene.instance);
             VanillaPrefabs.RegisterTeleport(ZNetScene.instance);
+            VanillaPrefabs.RegisterCompanions(ZNetScene.instance, ObjectDB.instance);
             SceneManager.LoadScene("main");
             Jotunn.Main.OnWorldStart();
 

@@ -443,6 +443,27 @@ namespace MT.Tests
             stall.transform.position += Vector3.right * 30f;
             Assert.False(provider.TryBuy(npc, "AmberPearl", 1, 10000, out _, out _));
         }
+        [Fact]
+        public void ACompanionNearAShopRestocksItsThirdPotionOfTheWorldsStageWithItsOwnGold()
+        {
+            var stall = new GameObject("MerchantStall");
+            stall.transform.position = Me.transform.position + Vector3.forward * 3f + Vector3.right * 5f;
+            stall.AddComponent<ZNetView>();
+            _spawned.Add(stall);
+            var meads = new[] { "MeadHealthMinor", "MeadHealthMedium", "MeadHealthMajor" }.Select(m => new PRIRONOR.Trade.Public.MerchantOffer(m, 5, "", 10)).ToArray();
+            PRIRONOR.Trade.Public.TradeApi.ConfigureMerchant(stall, new PRIRONOR.Trade.Public.MerchantProfile("test_restock", 500, meads, item => false));
+            _f.Run("wait 0.1");
+            ZoneSystem.instance.SetGlobalKey("defeated_gdking");
+            try
+            {
+                GameObject npc = Spawn();
+                _f.Run("wait 1");
+                Assert.Equal("MeadHealthMedium:3", Zdo(npc).GetString("mt_mochila"));
+                Assert.Equal(20, Zdo(npc).GetInt("mt_oro"));
+            }
+            finally { ZoneSystem.instance.RemoveGlobalKey("defeated_gdking"); }
+        }
+
             [Fact]
         public void AMissionGroupOfAdventurersSetsOutFromAVillageThatAPlayerNears()
         {

@@ -303,3 +303,22 @@ public partial class ZoneSystem
 
     public Dictionary<Vector2i, LocationInstance> m_locationInstances = new Dictionary<Vector2i, LocationInstance>();
 }
+
+public static partial class VanillaPrefabs
+{
+    private static readonly string[] CompanionPotions = { "MeadHealthMinor", "MeadHealthMedium", "MeadHealthMajor" };
+
+    /// <summary>The prefabs of the Companions jobs: the health meads a companion buys to restock. Call after Register.</summary>
+    public static void RegisterCompanions(ZNetScene scene, ObjectDB db)
+    {
+        var root = new GameObject("_VanillaPrefabs_Companions");
+        root.SetActive(false);
+        foreach (string name in CompanionPotions)
+        {
+            if (scene.GetPrefab(name) != null) continue;
+            GameObject item = ItemPrefab(new ItemRow(name, ItemDrop.ItemData.ItemType.Consumable, 10), root.transform);
+            scene.m_prefabs.Add(item);
+            db.m_items.Add(item);
+        }
+    }
+}
