@@ -427,6 +427,17 @@ namespace MT.Tests
             string group = (string)Call(T("World.AdventurerGroupNames"), "Name", 7);
             Assert.Contains("«" + group + "»", _f.Run("wait 0.6", "screen"));
         }
+        [Fact]
+        public void AnAdventurersNameplateBadgeIsTheGlyphOfItsRoleAndRank()
+        {
+            Character npc = Spawn().GetComponent<Character>();
+            _f.Run("wait 0.1");
+            string id = (string)Call(T("UI.CompanionBadges"), "IconId", npc.GetComponent(T("Runtime.CompanionNpc")));
+            Texture2D glyph = PRIRONOR.Foundation.Public.Icons.IconService.GetIcon(id);
+            Assert.NotNull(glyph);
+            Assert.Same(glyph, PRIRONOR.Foundation.Public.Npc.NameplateRegistry.BadgeOf(npc).texture);
+        }
+
             [Fact]
         public void ACompanionBuysFromAShopWithinReachThroughTheSupplyIntegration()
         {
