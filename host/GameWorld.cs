@@ -41,6 +41,7 @@ namespace Host
             VanillaPrefabs.RegisterTeleport(ZNetScene.instance);
             VanillaPrefabs.RegisterSevenPowers(ZNetScene.instance, ObjectDB.instance);
             VanillaPrefabs.RegisterGuild(ZNetScene.instance);
+            VanillaPrefabs.RegisterCompanions(ZNetScene.instance, ObjectDB.instance);
             SceneManager.LoadScene("main");
             Jotunn.Main.OnWorldStart();
 

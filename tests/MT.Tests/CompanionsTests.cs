@@ -303,6 +303,45 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void AFollowerGivenASwordFightsAnEnemyThatComesNearItsLeader()
+        {
+            GameObject npc = Adventurer();
+            Zdo(npc).Set("mt_rol", 0);
+            object c = npc.GetComponent(T("Runtime.CompanionNpc"));
+            c.GetType().GetMethod("RebindSpellCaster", Any).Invoke(c, null); // the body reads its role when enabled
+            Hire(npc);
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("SwordIron"), 1);
+            Assert.True((bool)Call(T("Public.NpcBackpackApi"), "TryGive", npc, Me, Me.GetInventory().GetAllItems().First(i => i.m_shared.m_name == "$item_swordiron")));
+            _f.Run("wait 0.1", "click gift_send", "key Escape", "devcommands", "spawn Skeleton", "devcommands");
+            Character foe = Character.GetAllCharacters().Last(x => x.name.StartsWith("Skeleton"));
+            _spawned.Add(foe.gameObject);
+            foe.transform.position = npc.transform.position + Vector3.right * 2f;
+            _f.Run("wait 6");
+            Assert.True(!foe || foe.GetHealth() < foe.GetMaxHealth());
+        }
+
+        [Fact]
+        public void AFollowerWhoSawAGuardOfTheSamePartyFallGoesToMournBesideIt()
+        {
+            GameObject guard = Adventurer();
+            Hire(guard);
+            Order("order_guard");
+            _f.Run("key Escape");
+            Me.transform.position = _f.Home + Vector3.left * 10f;
+            GameObject witness = Adventurer();
+            Hire(witness);
+            _f.Run("key Escape");
+            var before = UnityEngine.Object.FindObjectsOfType<Container>().ToList();
+            var hit = new HitData { m_point = guard.transform.position };
+            hit.m_damage.m_blunt = 10000f;
+            guard.GetComponent<Character>().Damage(hit);
+            _f.Run("wait 1");
+            _spawned.AddRange(UnityEngine.Object.FindObjectsOfType<Container>().Where(c => !before.Contains(c)).Select(c => c.transform.root.gameObject));
+            object c = witness.GetComponent(T("Runtime.CompanionNpc"));
+            Assert.Equal("Mourn", c.GetType().GetProperty("Goal", Any).GetValue(c).ToString());
+        }
+
+        [Fact]
         public void ExperienceThatFillsTheRankRaisesItAndTellsTheLeader()
         {
             GameObject npc = Adventurer();
@@ -388,6 +427,17 @@ namespace MT.Tests
             string group = (string)Call(T("World.AdventurerGroupNames"), "Name", 7);
             Assert.Contains("«" + group + "»", _f.Run("wait 0.6", "screen"));
         }
+        [Fact]
+        public void AnAdventurersNameplateBadgeIsTheGlyphOfItsRoleAndRank()
+        {
+            Character npc = Spawn().GetComponent<Character>();
+            _f.Run("wait 0.1");
+            string id = (string)Call(T("UI.CompanionBadges"), "IconId", npc.GetComponent(T("Runtime.CompanionNpc")));
+            Texture2D glyph = PRIRONOR.Foundation.Public.Icons.IconService.GetIcon(id);
+            Assert.NotNull(glyph);
+            Assert.Same(glyph, PRIRONOR.Foundation.Public.Npc.NameplateRegistry.BadgeOf(npc).texture);
+        }
+
             [Fact]
         public void ACompanionBuysFromAShopWithinReachThroughTheSupplyIntegration()
         {
@@ -404,6 +454,27 @@ namespace MT.Tests
             stall.transform.position += Vector3.right * 30f;
             Assert.False(provider.TryBuy(npc, "AmberPearl", 1, 10000, out _, out _));
         }
+        [Fact]
+        public void ACompanionNearAShopRestocksItsThirdPotionOfTheWorldsStageWithItsOwnGold()
+        {
+            var stall = new GameObject("MerchantStall");
+            stall.transform.position = Me.transform.position + Vector3.forward * 3f + Vector3.right * 5f;
+            stall.AddComponent<ZNetView>();
+            _spawned.Add(stall);
+            var meads = new[] { "MeadHealthMinor", "MeadHealthMedium", "MeadHealthMajor" }.Select(m => new PRIRONOR.Trade.Public.MerchantOffer(m, 5, "", 10)).ToArray();
+            PRIRONOR.Trade.Public.TradeApi.ConfigureMerchant(stall, new PRIRONOR.Trade.Public.MerchantProfile("test_restock", 500, meads, item => false));
+            _f.Run("wait 0.1");
+            ZoneSystem.instance.SetGlobalKey("defeated_gdking");
+            try
+            {
+                GameObject npc = Spawn();
+                _f.Run("wait 1");
+                Assert.Equal("MeadHealthMedium:3", Zdo(npc).GetString("mt_mochila"));
+                Assert.Equal(20, Zdo(npc).GetInt("mt_oro"));
+            }
+            finally { ZoneSystem.instance.RemoveGlobalKey("defeated_gdking"); }
+        }
+
             [Fact]
         public void AMissionGroupOfAdventurersSetsOutFromAVillageThatAPlayerNears()
         {
