@@ -44,7 +44,7 @@ namespace MT.Tests
         public void Dispose()
         {
             if (_health > 0f) Me.SetMaxHealth(_health);
-            foreach (Character c in Character.GetAllCharacters().ToList().Where(c => c.name.StartsWith("Greydwarf") || c.name.StartsWith("Skeleton") || c.name.StartsWith("Wolf") || c.name.StartsWith("Boar") || c.name.StartsWith("GoblinShaman")))
+            foreach (Character c in Character.GetAllCharacters().ToList().Where(c => c.name.StartsWith("Greydwarf") || c.name.StartsWith("Skeleton") || c.name.StartsWith("Wolf") || c.name.StartsWith("Boar") || c.name.StartsWith("GoblinShaman") || c.name.StartsWith("Troll") || c.name.StartsWith("Blob")))
                 ZNetScene.instance.Destroy(c.gameObject);
             foreach (Ragdoll r in Object.FindObjectsOfType<Ragdoll>()) ZNetScene.instance.Destroy(r.gameObject);
             // A shaman's roots leave the player rooted and resisting them for a while.
@@ -153,6 +153,65 @@ namespace MT.Tests
             Assert.Equal(14f * 2f * 1.36f / 2.5f, Assert.Single(hits), 2);
         }
 
+        /// <summary>The damage, by type, of each hit that this creature lands on the player while the lines run.</summary>
+        private System.Collections.Generic.List<HitData.DamageTypes> HitsBy(Character by, params string[] lines)
+        {
+            var hits = new System.Collections.Generic.List<HitData.DamageTypes>();
+            System.Action<float, Character> hit = (damage, attacker) => { if (attacker == by) hits.Add(LastHit(Me).m_damage); };
+            Me.m_onDamaged += hit;
+            _f.Run(lines);
+            Me.m_onDamaged -= hit;
+            return hits;
+        }
+
+        private static readonly AccessTools.FieldRef<Character, HitData> LastHit = AccessTools.FieldRefAccess<Character, HitData>("m_lastHit");
+
+        /// <summary>A troll's tremor strikes with blunt force (16), a blob's venom poisons (10): x rank 2 (x2) x 3 stars
+        /// (x1.36), held to the hit without the level's star damage (/2.5).</summary>
+        [Theory]
+        [InlineData("Troll", 16f, 0f)]
+        [InlineData("Blob", 0f, 10f)]
+        public void AHeavyOrVenomousMiniBossUsesThePowerOfItsKind(string prefab, float blunt, float poison)
+        {
+            Power(3);
+            HitData.DamageTypes hit = Assert.Single(HitsBy(Boss(prefab, _f.Home + Vector3.forward * 3f), "wait 4"));
+            Assert.Equal(blunt * 2f * 1.36f / 2.5f, hit.m_blunt, 2);
+            Assert.Equal(poison * 2f * 1.36f / 2.5f, hit.m_poison, 2);
+        }
+
+        /// <summary>An armed skeleton's cleave slashes (18 x 2 x 1.36); the sturdy player's hit keeps the rank's extra damage (x1.2).</summary>
+        [Fact]
+        public void AnArmedMiniBossCleavesWithItsWeapon()
+        {
+            Power(3);
+            Sturdy();
+            Animator body = ZNetScene.instance.GetPrefab("Player").GetComponentInChildren<Animator>(true);
+            body.runtimeAnimatorController = new RuntimeAnimatorController();
+            try
+            {
+                Character boss = Boss("Skeleton", _f.Home + Vector3.forward * 3f);
+                Assert.Equal(18f * 2f * 1.36f * 1.2f, Assert.Single(HitsBy(boss, "wait 4")).m_slash, 2);
+            }
+            finally
+            {
+                body.runtimeAnimatorController = null;
+                AccessTools.Field(AccessTools.TypeByName("PRIRONOR.Monsters.Armory.MonsterArmory"), "_playerController").SetValue(null, null);
+            }
+        }
+
+        [Fact]
+        public void AWoundedTrollRagesAndABlobTurnsVenomous()
+        {
+            Character troll = Place("Troll", _f.Home + new Vector3(-2f, 0f, 5f)), blob = Place("Blob", _f.Home + new Vector3(2f, 0f, 5f));
+            troll.SetLevel(3);
+            blob.SetLevel(3);
+            _f.Run("wait 0.5");
+            troll.SetHealth(troll.GetMaxHealth() * 0.4f);
+            _f.Run("wait 2");
+            Assert.Contains(troll.GetSEMan().GetStatusEffects(), se => se.name == "MT_Monsters_SpeciesRage");
+            Assert.Contains(blob.GetSEMan().GetStatusEffects(), se => se.name == "MT_Monsters_SpeciesVenom");
+        }
+
         [Fact]
         public void ThreeSkeletonsHuntingThePlayerCallOutTheirRing()
         {
@@ -185,9 +244,7 @@ namespace MT.Tests
                 ZDO shaman = Character.GetAllCharacters().Single(c => c.name.StartsWith("GoblinShaman")).GetComponent<ZNetView>().GetZDO();
                 for (int i = 0; i < 50 && shaman.GetLong("PRIRONOR.Monsters.ShamanStarted") == 0L; i++) _f.Run("wait 0.1");
                 Assert.Equal(2, shaman.GetInt("PRIRONOR.Monsters.ShamanPower"));
-                // The roots rise 1.2 s after the warning starts. A half step keeps the rise off the net clock's 1.2 s mark,
-                // which the host's fixed steps would hit exactly (their float sum falls a tick short of it).
-                PlayerLoop.RunFrame(Host.StandInHost.Step / 2f);
+                // The roots rise 1.2 s after the warning starts.
                 _f.Run("wait 1");
                 Assert.DoesNotContain(Me.GetSEMan().GetStatusEffects(), se => se.name == "MT_Monsters_RunicRoots");
                 _f.Run("wait 0.4");

@@ -23,9 +23,9 @@ namespace PRIRONOR.Monsters.Tactics
         readonly ZNetView _view;
         Character _enemy, _ally;
         ShamanPower _casting;
-        long _started;
+        long _started, _impact;
         UnityEngine.Vector3 _point;
-        float _impact, _recover, _check;
+        float _recover, _check;
         /// <summary>
         /// Stays busy through the recovery window after impact, not only while a cast is pending.
         /// </summary>
@@ -48,7 +48,7 @@ namespace PRIRONOR.Monsters.Tactics
                 // point.
                 if (enemy != _enemy) { Cancel(); return false; }
                 _binding.Ai.StopMoving(); MonsterFields.LookAt(_binding.Ai, _point);
-                if (now < _impact) return true;
+                if (MiniBossPowerMotor.Clock < _impact) return true;
                 // Clearing the cast before sending means one impact resolves exactly once per
                 // cast.
                 ShamanPower power = _casting; _casting = ShamanPower.None;
@@ -86,7 +86,7 @@ namespace PRIRONOR.Monsters.Tactics
             // Roots aim 0.35 s ahead along the enemy's velocity, e.g. 4 m/s puts the point 1.4 m
             // ahead.
             _point = next == ShamanPower.Bark ? _ally.GetCenterPoint() : enemy.transform.position + enemy.GetVelocity() * 0.35f;
-            _impact = now + ShamanPowerRules.Warning(next);
+            _impact = clock + (long)(ShamanPowerRules.Warning(next) * TimeSpan.TicksPerSecond);
             data.Set(PointKey, _point);
             data.Set(AllyKey, _ally != null ? _ally.GetZDOID() : ZDOID.None);
             data.Set(KindKey, (int)next);

@@ -215,7 +215,7 @@ public partial class VisEquipment
 public static partial class VanillaPrefabs
 {
     /// <summary>The prefabs of the Monsters jobs: a goblin shaman, a humanoid of the Plains that wards its kin and roots
-    /// its foes. Call after Register.</summary>
+    /// its foes; a troll of the Black Forest (tremor, rage) and a blob of the Swamp (venom). Call after Register.</summary>
     public static void RegisterMonsters(ZNetScene scene)
     {
         if (scene.GetPrefab("GoblinShaman") != null) return;
@@ -224,5 +224,7 @@ public static partial class VanillaPrefabs
         GameObject shaman = CreaturePrefab("GoblinShaman", Character.Faction.PlainsMonsters, 100f, true, root.transform);
         shaman.AddComponent<ZSyncAnimation>();
         scene.m_prefabs.Add(shaman);
+        scene.m_prefabs.Add(CreaturePrefab("Troll", Character.Faction.ForestMonsters, 600f, false, root.transform));
+        scene.m_prefabs.Add(CreaturePrefab("Blob", Character.Faction.Undead, 50f, false, root.transform));
     }
 }
