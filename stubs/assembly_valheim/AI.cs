@@ -79,11 +79,11 @@ public partial class BaseAI : MonoBehaviour
 
     protected bool HavePath(Vector3 target) => true;
 
-    /// <summary>Walks or runs straight toward the point; true once within dist of it.</summary>
+    /// <summary>Walks or runs straight toward the point (a flier also climbs or sinks to it); true once within dist of it.</summary>
     protected bool MoveTo(float dt, Vector3 point, float dist, bool run)
     {
         Vector3 delta = point - transform.position;
-        delta.y = 0f;
+        if (m_character == null || !m_character.m_flying) delta.y = 0f;
         if (delta.magnitude <= dist) { StopMoving(); return true; }
         if (m_character == null) return false;
         m_character.SetMoveDir(delta.normalized);

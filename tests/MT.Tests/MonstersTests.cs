@@ -2,6 +2,7 @@ using System.Linq;
 using BepInEx.Bootstrap;
 using HarmonyLib;
 using BepInEx.Configuration;
+using PRIRONOR.Foundation.Public.Npc;
 using PRIRONOR.Monsters.MiniBosses;
 using UnityEngine;
 using Xunit;
@@ -44,7 +45,7 @@ namespace MT.Tests
         public void Dispose()
         {
             if (_health > 0f) Me.SetMaxHealth(_health);
-            foreach (Character c in Character.GetAllCharacters().ToList().Where(c => c.name.StartsWith("Greydwarf") || c.name.StartsWith("Skeleton") || c.name.StartsWith("Wolf") || c.name.StartsWith("Boar") || c.name.StartsWith("GoblinShaman") || c.name.StartsWith("Troll") || c.name.StartsWith("Blob")))
+            foreach (Character c in Character.GetAllCharacters().ToList().Where(c => c.name.StartsWith("Greydwarf") || c.name.StartsWith("Skeleton") || c.name.StartsWith("Wolf") || c.name.StartsWith("Boar") || c.name.StartsWith("GoblinShaman") || c.name.StartsWith("Troll") || c.name.StartsWith("Blob") || c.name.StartsWith("Deathsquito")))
                 ZNetScene.instance.Destroy(c.gameObject);
             foreach (Ragdoll r in Object.FindObjectsOfType<Ragdoll>()) ZNetScene.instance.Destroy(r.gameObject);
             // A shaman's roots leave the player rooted and resisting them for a while.
@@ -185,18 +186,32 @@ namespace MT.Tests
         {
             Power(3);
             Sturdy();
-            Animator body = ZNetScene.instance.GetPrefab("Player").GetComponentInChildren<Animator>(true);
-            body.runtimeAnimatorController = new RuntimeAnimatorController();
-            try
+            Armed(() =>
             {
                 Character boss = Boss("Skeleton", _f.Home + Vector3.forward * 3f);
                 Assert.Equal(18f * 2f * 1.36f * 1.2f, Assert.Single(HitsBy(boss, "wait 4")).m_slash, 2);
-            }
-            finally
+            });
+        }
+
+        /// <summary>A skeleton's stamina (50, + 0.7 x the player's power 10) pays 20 a swing; below 40% it jumps back.</summary>
+        [Fact]
+        public void AnArmedSkeletonTiresWithItsSwingsAndJumpsBack()
+        {
+            Sturdy();
+            Armed(() =>
             {
-                body.runtimeAnimatorController = null;
-                AccessTools.Field(AccessTools.TypeByName("PRIRONOR.Monsters.Armory.MonsterArmory"), "_playerController").SetValue(null, null);
-            }
+                Character skeleton = Place("Skeleton", _f.Home + Vector3.forward * 3f);
+                float near = 3f;
+                for (int i = 0; i < 150 && skeleton.IsOnGround(); i++)
+                {
+                    near = skeleton.transform.position.z;
+                    _f.Run("wait 0.02");
+                }
+                Assert.True(skeleton.transform.position.z > near);
+                Assert.True(NpcVitals.TryGet(skeleton, NpcVitalKind.Stamina, out float stamina, out float max));
+                Assert.Equal(57f, max, 1);
+                Assert.InRange(stamina, 57f - 40f, 57f * 0.4f);
+            });
         }
 
         [Fact]
@@ -210,6 +225,40 @@ namespace MT.Tests
             _f.Run("wait 2");
             Assert.Contains(troll.GetSEMan().GetStatusEffects(), se => se.name == "MT_Monsters_SpeciesRage");
             Assert.Contains(blob.GetSEMan().GetStatusEffects(), se => se.name == "MT_Monsters_SpeciesVenom");
+        }
+
+        /// <summary>An elite skeleton (4 stars) 12 m away, with a player of power 50 near, steps in at the Touki step's 16 m/s.</summary>
+        [Fact]
+        public void AnEliteSkeletonClosesInWithAToukiStep()
+        {
+            Power(3);
+            Character skeleton = Place("Skeleton", _f.Home + Vector3.forward * 12f);
+            skeleton.SetLevel(4);
+            float fastest = 0f;
+            for (int i = 0; i < 50; i++)
+            {
+                Vector3 from = skeleton.transform.position;
+                _f.Run("wait 0.02");
+                fastest = Mathf.Max(fastest, Vector3.Distance(from, skeleton.transform.position) / 0.02f);
+            }
+            Assert.Equal(16f, fastest, 1);
+            Assert.NotEqual(0L, skeleton.GetComponent<ZNetView>().GetZDO().GetLong("PRIRONOR.Monsters.StepReady"));
+        }
+
+        /// <summary>A two-star deathsquito circles 4 m above the player before it dives at it.</summary>
+        [Fact]
+        public void ADeathsquitoCirclesAboveThePlayerThenDives()
+        {
+            Character squito = Place("Deathsquito", _f.Home + Vector3.forward * 10f);
+            squito.SetLevel(3);
+            float highest = 0f;
+            for (int i = 0; i < 250; i++)
+            {
+                _f.Run("wait 0.02");
+                highest = Mathf.Max(highest, squito.transform.position.y - _f.Home.y);
+            }
+            Assert.InRange(highest, 3.5f, 4.5f);
+            Assert.True(Vector3.Distance(squito.transform.position, Me.transform.position) < 1f);
         }
 
         [Fact]
@@ -339,15 +388,21 @@ namespace MT.Tests
         [Fact]
         public void ASkeletonOfTheMeadowsIsArmedWithAPlayersClub()
         {
-            Animator body = ZNetScene.instance.GetPrefab("Player").GetComponentInChildren<Animator>(true);
-            body.runtimeAnimatorController = new RuntimeAnimatorController();
-            try
+            Armed(() =>
             {
                 _f.Run("devcommands", "spawn Skeleton", "wait 0.1");
                 var skeleton = (Humanoid)Character.GetAllCharacters().Single(c => c.name.StartsWith("Skeleton"));
                 Assert.Equal("Club", skeleton.GetCurrentWeapon().m_dropPrefab.name);
                 Assert.Equal("Club", skeleton.GetComponent<ZNetView>().GetZDO().GetString("PRIRONOR.Monsters.Armory.Weapon"));
-            }
+            });
+        }
+
+        /// <summary>Runs the test with the player's animation controller, which the armory needs to arm monsters.</summary>
+        private static void Armed(System.Action test)
+        {
+            Animator body = ZNetScene.instance.GetPrefab("Player").GetComponentInChildren<Animator>(true);
+            body.runtimeAnimatorController = new RuntimeAnimatorController();
+            try { test(); }
             finally
             {
                 body.runtimeAnimatorController = null;

@@ -215,7 +215,8 @@ public partial class VisEquipment
 public static partial class VanillaPrefabs
 {
     /// <summary>The prefabs of the Monsters jobs: a goblin shaman, a humanoid of the Plains that wards its kin and roots
-    /// its foes; a troll of the Black Forest (tremor, rage) and a blob of the Swamp (venom). Call after Register.</summary>
+    /// its foes; a troll of the Black Forest (tremor, rage), a blob of the Swamp (venom) and a deathsquito, a flier of
+    /// the Plains. Call after Register.</summary>
     public static void RegisterMonsters(ZNetScene scene)
     {
         if (scene.GetPrefab("GoblinShaman") != null) return;
@@ -226,5 +227,8 @@ public static partial class VanillaPrefabs
         scene.m_prefabs.Add(shaman);
         scene.m_prefabs.Add(CreaturePrefab("Troll", Character.Faction.ForestMonsters, 600f, false, root.transform));
         scene.m_prefabs.Add(CreaturePrefab("Blob", Character.Faction.Undead, 50f, false, root.transform));
+        GameObject squito = CreaturePrefab("Deathsquito", Character.Faction.PlainsMonsters, 10f, false, root.transform);
+        squito.GetComponent<Character>().m_flying = true;
+        scene.m_prefabs.Add(squito);
     }
 }
