@@ -245,6 +245,29 @@ namespace MT.Tests
             Assert.NotEqual(0L, skeleton.GetComponent<ZNetView>().GetZDO().GetLong("PRIRONOR.Monsters.StepReady"));
         }
 
+        /// <summary>A skeleton held up by a wall 1 m high (the stand-in's bodies pass through walls, so the test stops it
+        /// there, as the game's physics would) jumps over it after 0.8 s of standing still.</summary>
+        [Fact]
+        public void ASkeletonStoppedByALowWallJumpsOverIt()
+        {
+            var wall = new GameObject("low wall") { layer = LayerMask.NameToLayer("piece") };
+            wall.transform.position = _f.Home + new Vector3(0f, 0.5f, 5f);
+            wall.AddComponent<BoxCollider>().size = new Vector3(4f, 1f, 0.2f);
+            Character skeleton = Place("Skeleton", _f.Home + Vector3.forward * 5.6f);
+            try
+            {
+                for (int i = 0; i < 150 && skeleton.IsOnGround(); i++)
+                {
+                    _f.Run("wait 0.02");
+                    if (skeleton.IsOnGround() && skeleton.transform.position.z < 5.6f) skeleton.transform.position = _f.Home + Vector3.forward * 5.6f;
+                }
+                Assert.False(skeleton.IsOnGround());
+                _f.Run("wait 1");
+                Assert.True(skeleton.transform.position.z < 4.9f);
+            }
+            finally { Object.Destroy(wall); }
+        }
+
         /// <summary>A two-star deathsquito circles 4 m above the player before it dives at it.</summary>
         [Fact]
         public void ADeathsquitoCirclesAboveThePlayerThenDives()
