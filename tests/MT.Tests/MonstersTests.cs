@@ -2,6 +2,7 @@ using System.Linq;
 using BepInEx.Bootstrap;
 using HarmonyLib;
 using BepInEx.Configuration;
+using PRIRONOR.Foundation.Public.Npc;
 using PRIRONOR.Monsters.MiniBosses;
 using UnityEngine;
 using Xunit;
@@ -44,7 +45,7 @@ namespace MT.Tests
         public void Dispose()
         {
             if (_health > 0f) Me.SetMaxHealth(_health);
-            foreach (Character c in Character.GetAllCharacters().ToList().Where(c => c.name.StartsWith("Greydwarf") || c.name.StartsWith("Skeleton") || c.name.StartsWith("Wolf") || c.name.StartsWith("Boar") || c.name.StartsWith("GoblinShaman")))
+            foreach (Character c in Character.GetAllCharacters().ToList().Where(c => c.name.StartsWith("Greydwarf") || c.name.StartsWith("Skeleton") || c.name.StartsWith("Wolf") || c.name.StartsWith("Boar") || c.name.StartsWith("GoblinShaman") || c.name.StartsWith("Troll") || c.name.StartsWith("Blob") || c.name.StartsWith("Deathsquito")))
                 ZNetScene.instance.Destroy(c.gameObject);
             foreach (Ragdoll r in Object.FindObjectsOfType<Ragdoll>()) ZNetScene.instance.Destroy(r.gameObject);
             // A shaman's roots leave the player rooted and resisting them for a while.
@@ -153,6 +154,136 @@ namespace MT.Tests
             Assert.Equal(14f * 2f * 1.36f / 2.5f, Assert.Single(hits), 2);
         }
 
+        /// <summary>The damage, by type, of each hit that this creature lands on the player while the lines run.</summary>
+        private System.Collections.Generic.List<HitData.DamageTypes> HitsBy(Character by, params string[] lines)
+        {
+            var hits = new System.Collections.Generic.List<HitData.DamageTypes>();
+            System.Action<float, Character> hit = (damage, attacker) => { if (attacker == by) hits.Add(LastHit(Me).m_damage); };
+            Me.m_onDamaged += hit;
+            _f.Run(lines);
+            Me.m_onDamaged -= hit;
+            return hits;
+        }
+
+        private static readonly AccessTools.FieldRef<Character, HitData> LastHit = AccessTools.FieldRefAccess<Character, HitData>("m_lastHit");
+
+        /// <summary>A troll's tremor strikes with blunt force (16), a blob's venom poisons (10): x rank 2 (x2) x 3 stars
+        /// (x1.36), held to the hit without the level's star damage (/2.5).</summary>
+        [Theory]
+        [InlineData("Troll", 16f, 0f)]
+        [InlineData("Blob", 0f, 10f)]
+        public void AHeavyOrVenomousMiniBossUsesThePowerOfItsKind(string prefab, float blunt, float poison)
+        {
+            Power(3);
+            HitData.DamageTypes hit = Assert.Single(HitsBy(Boss(prefab, _f.Home + Vector3.forward * 3f), "wait 4"));
+            Assert.Equal(blunt * 2f * 1.36f / 2.5f, hit.m_blunt, 2);
+            Assert.Equal(poison * 2f * 1.36f / 2.5f, hit.m_poison, 2);
+        }
+
+        /// <summary>An armed skeleton's cleave slashes (18 x 2 x 1.36); the sturdy player's hit keeps the rank's extra damage (x1.2).</summary>
+        [Fact]
+        public void AnArmedMiniBossCleavesWithItsWeapon()
+        {
+            Power(3);
+            Sturdy();
+            Armed(() =>
+            {
+                Character boss = Boss("Skeleton", _f.Home + Vector3.forward * 3f);
+                Assert.Equal(18f * 2f * 1.36f * 1.2f, Assert.Single(HitsBy(boss, "wait 4")).m_slash, 2);
+            });
+        }
+
+        /// <summary>A skeleton's stamina (50, + 0.7 x the player's power 10) pays 20 a swing; below 40% it jumps back.</summary>
+        [Fact]
+        public void AnArmedSkeletonTiresWithItsSwingsAndJumpsBack()
+        {
+            Sturdy();
+            Armed(() =>
+            {
+                Character skeleton = Place("Skeleton", _f.Home + Vector3.forward * 3f);
+                float near = 3f;
+                for (int i = 0; i < 150 && skeleton.IsOnGround(); i++)
+                {
+                    near = skeleton.transform.position.z;
+                    _f.Run("wait 0.02");
+                }
+                Assert.True(skeleton.transform.position.z > near);
+                Assert.True(NpcVitals.TryGet(skeleton, NpcVitalKind.Stamina, out float stamina, out float max));
+                Assert.Equal(57f, max, 1);
+                Assert.InRange(stamina, 57f - 40f, 57f * 0.4f);
+            });
+        }
+
+        [Fact]
+        public void AWoundedTrollRagesAndABlobTurnsVenomous()
+        {
+            Character troll = Place("Troll", _f.Home + new Vector3(-2f, 0f, 5f)), blob = Place("Blob", _f.Home + new Vector3(2f, 0f, 5f));
+            troll.SetLevel(3);
+            blob.SetLevel(3);
+            _f.Run("wait 0.5");
+            troll.SetHealth(troll.GetMaxHealth() * 0.4f);
+            _f.Run("wait 2");
+            Assert.Contains(troll.GetSEMan().GetStatusEffects(), se => se.name == "MT_Monsters_SpeciesRage");
+            Assert.Contains(blob.GetSEMan().GetStatusEffects(), se => se.name == "MT_Monsters_SpeciesVenom");
+        }
+
+        /// <summary>An elite skeleton (4 stars) 12 m away, with a player of power 50 near, steps in at the Touki step's 16 m/s.</summary>
+        [Fact]
+        public void AnEliteSkeletonClosesInWithAToukiStep()
+        {
+            Power(3);
+            Character skeleton = Place("Skeleton", _f.Home + Vector3.forward * 12f);
+            skeleton.SetLevel(4);
+            float fastest = 0f;
+            for (int i = 0; i < 50; i++)
+            {
+                Vector3 from = skeleton.transform.position;
+                _f.Run("wait 0.02");
+                fastest = Mathf.Max(fastest, Vector3.Distance(from, skeleton.transform.position) / 0.02f);
+            }
+            Assert.Equal(16f, fastest, 1);
+            Assert.NotEqual(0L, skeleton.GetComponent<ZNetView>().GetZDO().GetLong("PRIRONOR.Monsters.StepReady"));
+        }
+
+        /// <summary>A skeleton held up by a wall 1 m high (the stand-in's bodies pass through walls, so the test stops it
+        /// there, as the game's physics would) jumps over it after 0.8 s of standing still.</summary>
+        [Fact]
+        public void ASkeletonStoppedByALowWallJumpsOverIt()
+        {
+            var wall = new GameObject("low wall") { layer = LayerMask.NameToLayer("piece") };
+            wall.transform.position = _f.Home + new Vector3(0f, 0.5f, 5f);
+            wall.AddComponent<BoxCollider>().size = new Vector3(4f, 1f, 0.2f);
+            Character skeleton = Place("Skeleton", _f.Home + Vector3.forward * 5.6f);
+            try
+            {
+                for (int i = 0; i < 150 && skeleton.IsOnGround(); i++)
+                {
+                    _f.Run("wait 0.02");
+                    if (skeleton.IsOnGround() && skeleton.transform.position.z < 5.6f) skeleton.transform.position = _f.Home + Vector3.forward * 5.6f;
+                }
+                Assert.False(skeleton.IsOnGround());
+                _f.Run("wait 1");
+                Assert.True(skeleton.transform.position.z < 4.9f);
+            }
+            finally { Object.Destroy(wall); }
+        }
+
+        /// <summary>A two-star deathsquito circles 4 m above the player before it dives at it.</summary>
+        [Fact]
+        public void ADeathsquitoCirclesAboveThePlayerThenDives()
+        {
+            Character squito = Place("Deathsquito", _f.Home + Vector3.forward * 10f);
+            squito.SetLevel(3);
+            float highest = 0f;
+            for (int i = 0; i < 250; i++)
+            {
+                _f.Run("wait 0.02");
+                highest = Mathf.Max(highest, squito.transform.position.y - _f.Home.y);
+            }
+            Assert.InRange(highest, 3.5f, 4.5f);
+            Assert.True(Vector3.Distance(squito.transform.position, Me.transform.position) < 1f);
+        }
+
         [Fact]
         public void ThreeSkeletonsHuntingThePlayerCallOutTheirRing()
         {
@@ -185,9 +316,7 @@ namespace MT.Tests
                 ZDO shaman = Character.GetAllCharacters().Single(c => c.name.StartsWith("GoblinShaman")).GetComponent<ZNetView>().GetZDO();
                 for (int i = 0; i < 50 && shaman.GetLong("PRIRONOR.Monsters.ShamanStarted") == 0L; i++) _f.Run("wait 0.1");
                 Assert.Equal(2, shaman.GetInt("PRIRONOR.Monsters.ShamanPower"));
-                // The roots rise 1.2 s after the warning starts. A half step keeps the rise off the net clock's 1.2 s mark,
-                // which the host's fixed steps would hit exactly (their float sum falls a tick short of it).
-                PlayerLoop.RunFrame(Host.StandInHost.Step / 2f);
+                // The roots rise 1.2 s after the warning starts.
                 _f.Run("wait 1");
                 Assert.DoesNotContain(Me.GetSEMan().GetStatusEffects(), se => se.name == "MT_Monsters_RunicRoots");
                 _f.Run("wait 0.4");
@@ -282,15 +411,21 @@ namespace MT.Tests
         [Fact]
         public void ASkeletonOfTheMeadowsIsArmedWithAPlayersClub()
         {
-            Animator body = ZNetScene.instance.GetPrefab("Player").GetComponentInChildren<Animator>(true);
-            body.runtimeAnimatorController = new RuntimeAnimatorController();
-            try
+            Armed(() =>
             {
                 _f.Run("devcommands", "spawn Skeleton", "wait 0.1");
                 var skeleton = (Humanoid)Character.GetAllCharacters().Single(c => c.name.StartsWith("Skeleton"));
                 Assert.Equal("Club", skeleton.GetCurrentWeapon().m_dropPrefab.name);
                 Assert.Equal("Club", skeleton.GetComponent<ZNetView>().GetZDO().GetString("PRIRONOR.Monsters.Armory.Weapon"));
-            }
+            });
+        }
+
+        /// <summary>Runs the test with the player's animation controller, which the armory needs to arm monsters.</summary>
+        private static void Armed(System.Action test)
+        {
+            Animator body = ZNetScene.instance.GetPrefab("Player").GetComponentInChildren<Animator>(true);
+            body.runtimeAnimatorController = new RuntimeAnimatorController();
+            try { test(); }
             finally
             {
                 body.runtimeAnimatorController = null;
