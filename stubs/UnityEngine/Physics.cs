@@ -4,6 +4,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("assembly_valheim")]
+
 namespace UnityEngine
 {
     public enum ForceMode { Force = 0, Acceleration = 5, Impulse = 1, VelocityChange = 2 }
@@ -39,6 +41,8 @@ namespace UnityEngine
         public Vector3 velocity { get; set; }
         public Vector3 linearVelocity { get => velocity; set => velocity = value; }
         public Vector3 angularVelocity { get; set; }
+        /// <summary>Set by a body whose owner moves it itself (a character): the fixed step leaves it alone.</summary>
+        internal bool m_ownerMoves;
         public float mass { get; set; } = 1f;
         public float drag { get; set; }
         public float angularDrag { get; set; } = 0.05f;
@@ -139,6 +143,8 @@ namespace UnityEngine
         public static void IgnoreCollision(Collider a, Collider b) { }
         public static void IgnoreCollision(Collider a, Collider b, bool ignore) { }
         public static void IgnoreLayerCollision(int a, int b, bool ignore) { }
+        /// <summary>The fixed step: every free body (not kinematic, not moved by its owner) moves by its velocity.</summary>
+        internal static void Step(float dt) { foreach (Rigidbody b in Object.FindObjectsOfType<Rigidbody>()) if (!b.isKinematic && !b.m_ownerMoves) b.transform.position += b.velocity * dt; }
 
         private static IEnumerable<Collider> All(int mask, QueryTriggerInteraction q) =>
             Object.FindObjectsOfType<Collider>().Where(c => c.enabled && ((1 << c.gameObject.layer) & mask) != 0 && (!c.isTrigger || q == QueryTriggerInteraction.Collide || q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers));

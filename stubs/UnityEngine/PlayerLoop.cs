@@ -212,6 +212,7 @@ namespace UnityEngine
             {
                 Time.BeginFixed();
                 Call("FixedUpdate");
+                Physics.Step(Time.fixedDeltaTime);
                 RunCoroutines("fixed");
                 Time.EndFixed();
             }

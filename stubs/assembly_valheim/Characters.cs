@@ -78,6 +78,7 @@ public partial class Character : MonoBehaviour, IDestructible
         m_nview = GetComponent<ZNetView>();
         m_zanim = GetComponent<ZSyncAnimation>();
         m_body = GetComponent<Rigidbody>();
+        if (m_body != null) m_body.m_ownerMoves = true;
         m_baseAI = GetComponent<BaseAI>();
         m_animator = GetComponentInChildren<Animator>();
         m_seman = new SEMan(this, m_nview);

@@ -581,5 +581,29 @@ namespace MT.Tests
             }
             finally { Drop(staff); }
         }
-    }
+    
+        [Fact]
+        public void ObjectHandlingGrabsALogCarriesItToTheAimAndLetsGo()
+        {
+            Ready("mover_objeto");
+            ItemDrop.ItemData wand = HoldWand();
+            _host.Run("spawn Wood", "wait 0.1");
+            ItemDrop log = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Last();
+            log.transform.position = _host.Home + new UnityEngine.Vector3(0f, 0.5f, 7f);
+            GameCamera.instance.transform.LookAt(log.transform.position);
+            ZDO zdo = log.GetComponent<ZNetView>().GetZDO();
+            try
+            {
+                Assert.Contains("handling_started", _host.Run("key Alpha2", "wait 1.5"));
+                Assert.True(zdo.GetLong("PRIRONOR.Magic.ObjectHandling.Until", 0L) > 0L);
+                GameCamera.instance.transform.rotation = UnityEngine.Quaternion.LookRotation(UnityEngine.Vector3.right);
+                _host.Run("wait 3");
+                Assert.True(log.transform.position.x > 2f && log.transform.position.z < 3f, "log at " + log.transform.position);
+                _host.Run("key Alpha2", "wait 1.5");
+                Assert.Equal(0L, zdo.GetLong("PRIRONOR.Magic.ObjectHandling.Until", 0L));
+                Assert.True(log.GetComponent<UnityEngine.Rigidbody>().velocity.magnitude <= 1f);
+            }
+            finally { Drop(wand); Remove(null); }
+        }
+}
 }

@@ -1014,6 +1014,9 @@ public static partial class VanillaPrefabs
             wolf.AddComponent<Tameable>();
             scene.m_prefabs.Add(wolf);
         }
+        // A dropped log of wood syncs its position, as the game's item drops do (object handling moves it).
+        GameObject wood = scene.GetPrefab("Wood");
+        if (wood != null && wood.GetComponent<ZSyncTransform>() == null) wood.AddComponent<ZSyncTransform>();
         if (scene.GetPrefab("Runestone_Meadows") == null)
         {
             GameObject stone = Networked("Runestone_Meadows", root.transform);
