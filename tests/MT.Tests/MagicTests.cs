@@ -605,5 +605,36 @@ namespace MT.Tests
             }
             finally { Drop(wand); Remove(null); }
         }
+
+        [Fact]
+        public void AVitalLinkToAnotherPlayerWaitsForTheirConsent()
+        {
+            Ready("vinculo_vital");
+            ItemDrop.ItemData wand = HoldWand();
+            Player friend = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), _host.Home + UnityEngine.Vector3.forward * 4f, UnityEngine.Quaternion.identity).GetComponent<Player>();
+            Character skeleton = Spawn("Skeleton", 12f);
+            try
+            {
+                GameCamera.instance.transform.LookAt(friend.transform.position + UnityEngine.Vector3.up * 0.5f);
+                float Shared()
+                {
+                    float health = Me.GetHealth();
+                    HitData hit = new HitData();
+                    hit.m_damage.m_slash = 8f;
+                    hit.m_attacker = skeleton.GetZDOID();
+                    friend.Damage(hit);
+                    _host.Run("wait 0.2");
+                    return health - Me.GetHealth();
+                }
+                string log = _host.Run("key Alpha2", "hold Mouse0", "wait 1.5", "release Mouse0", "wait 0.5");
+                Assert.Equal(0f, Shared());
+                // The other player's consent, as their client shares it on their body's ZDO.
+                friend.GetComponent<ZNetView>().GetZDO().Set("MT_Magic_VitalLinkConsent_v1", true);
+                GameCamera.instance.transform.LookAt(friend.transform.position + UnityEngine.Vector3.up * 0.5f);
+                log += _host.Run("wait 3", "key Alpha2", "hold Mouse0", "wait 1.5", "release Mouse0", "wait 0.5");
+                Assert.True(Shared() > 0f, log);
+            }
+            finally { Remove(friend); Remove(skeleton); Drop(wand); }
+        }
 }
 }
