@@ -28,6 +28,7 @@ namespace Host
             gui.AddComponent<Menu>();
             gui.AddComponent<Console>();
             gui.AddComponent<Minimap>();
+            gui.AddComponent<InventoryGui>();
             VanillaPrefabs.Register(ZNetScene.instance, ObjectDB.instance);
             VanillaPrefabs.RegisterEyes(ZNetScene.instance, ObjectDB.instance);
             VanillaPrefabs.RegisterTrade(ZNetScene.instance, ObjectDB.instance);

@@ -80,6 +80,33 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void AHelmetIsCraftedAtAForgeOfLevelThreeFromItsResources()
+        {
+            GameObject forge = Object.Instantiate(ZNetScene.instance.GetPrefab("forge"), _host.Home + Vector3.forward * 3f, Quaternion.identity);
+            _spawned.Add(forge);
+            foreach (string name in new[] { "BlackMetal", "Iron", "Crystal" })
+                Me.GetInventory().AddItem(ZNetScene.instance.GetPrefab(name), 10);
+            Func<string, int> count = name => Me.GetInventory().CountItems(ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
+            try
+            {
+                string helmet = ObjectDB.instance.GetItemPrefab("MT_CascoMk1").GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+                _host.Run("interact forge", "wait 0.05", "click " + helmet, "click Craft");
+                Assert.Equal(0, count("MT_CascoMk1"));
+                foreach (string name in new[] { "forge_ext1", "forge_ext2" })
+                    _spawned.Add(Object.Instantiate(ZNetScene.instance.GetPrefab(name), forge.transform.position + Vector3.right * 2f, Quaternion.identity));
+                _host.Run("wait 0.05", "click Craft");
+                Assert.Equal(1, count("MT_CascoMk1"));
+                Assert.Equal(new[] { 0, 0, 7 }, new[] { count("BlackMetal"), count("Iron"), count("Crystal") });
+            }
+            finally
+            {
+                InventoryGui.instance.Hide();
+                foreach (string name in new[] { "MT_CascoMk1", "BlackMetal", "Iron", "Crystal" })
+                    Me.GetInventory().RemoveItem(ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData.m_shared.m_name, 99);
+            }
+        }
+
+        [Fact]
         public void WearingTheArmorPowersItAndDrainsEitr()
         {
             _host.Run("spawn MT_ArmaduraMk1", "wait 0.2", "interact MT_ArmaduraMk1");

@@ -636,5 +636,33 @@ namespace MT.Tests
             }
             finally { Remove(friend); Remove(skeleton); Drop(wand); }
         }
+
+        [Fact]
+        public void AHealingScrollIsCraftedAtTheWorkbenchForTwentyEitr()
+        {
+            UnityEngine.GameObject bench = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_workbench"), _host.Home + UnityEngine.Vector3.forward * 3f, UnityEngine.Quaternion.identity);
+            string[] names = { "MT_PapelPergamino", "MT_TintaMagica", "Dandelion", "MT_PergaminoCuracion" };
+            int Count(string prefab) => Me.GetInventory().CountItems(ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
+            foreach (string name in names.Take(3)) Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(name), 2);
+            try
+            {
+                Me.UseEitr(Me.GetEitr() - 10f);
+                string scroll = ObjectDB.instance.GetItemPrefab("MT_PergaminoCuracion").GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+                string log = _host.Run("interact piece_workbench", "wait 0.05", "click " + scroll, "click Craft");
+                Assert.Contains("magia_scroll_need_mana", log);
+                Assert.Equal(0, Count("MT_PergaminoCuracion"));
+                _host.Run("mt_magic_mana 100");
+                float eitr = Me.GetEitr();
+                _host.Run("click Craft");
+                Assert.Equal(new[] { 1, 1, 0, 1 }, names.Select(Count));
+                Assert.Equal(eitr - 20f, Me.GetEitr(), 1);
+            }
+            finally
+            {
+                InventoryGui.instance.Hide();
+                UnityEngine.Object.Destroy(bench);
+                foreach (string name in names) Me.GetInventory().RemoveItem(ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData.m_shared.m_name, 99);
+            }
+        }
 }
 }

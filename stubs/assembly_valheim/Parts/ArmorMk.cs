@@ -1,4 +1,4 @@
-// Stand-in for the game's members that the ArmorMk part uses (armor stands and their visual slots, the utility and hand-item visuals, camera distances, the forge materials and ice staff it clones, the player's skinned body it fits the armor onto): plain.
+// Stand-in for the game's members that the ArmorMk part uses (armor stands and their visual slots, the utility and hand-item visuals, camera distances, the forge materials and ice staff it clones, the player's skinned body it fits the armor onto, the forge's extensions and crafting at a station): plain.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -65,6 +65,53 @@ public partial class VisEquipment
     private string m_utilityItem = "";
 }
 
+/// <summary>Using a crafting station opens the crafting window.</summary>
+public partial class CraftingStation : Interactable
+{
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || user != Player.m_localPlayer || InventoryGui.instance == null) return false;
+        InventoryGui.instance.Show(null);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+}
+
+/// <summary>A piece that raises the level of a station of its kind within its distance.</summary>
+public partial class StationExtension : MonoBehaviour
+{
+    public CraftingStation m_craftingStation;
+    public float m_maxStationDistance = 5f;
+}
+
+public partial class Piece
+{
+    public partial class Requirement
+    {
+        public int GetAmount(int qualityLevel) => qualityLevel <= 1 ? m_amount : (qualityLevel - 1) * m_amountPerLevel;
+    }
+}
+
+/// <summary>Crafting: a station of the recipe's kind and level within reach, and the resources in the inventory.</summary>
+public partial class Player
+{
+    public bool HaveRequirements(Recipe recipe, bool discover, int qualityLevel)
+    {
+        CraftingStation station = recipe.m_craftingStation == null ? null : CraftingStation.HaveBuildStationInRange(recipe.m_craftingStation.m_name, transform.position);
+        if (recipe.m_craftingStation != null && (station == null || station.GetLevel() < recipe.GetRequiredStationLevel(qualityLevel))) return false;
+        foreach (Piece.Requirement requirement in recipe.m_resources)
+            if (requirement.m_resItem != null && m_inventory.CountItems(requirement.m_resItem.m_itemData.m_shared.m_name) < requirement.GetAmount(qualityLevel)) return false;
+        return true;
+    }
+
+    public void ConsumeResources(Piece.Requirement[] requirements, int qualityLevel)
+    {
+        foreach (Piece.Requirement requirement in requirements)
+            if (requirement.m_resItem != null) m_inventory.RemoveItem(requirement.m_resItem.m_itemData.m_shared.m_name, requirement.GetAmount(qualityLevel));
+    }
+}
+
 public static partial class VanillaPrefabs
 {
     private static readonly ItemRow[] ArmorMkItems =
@@ -95,6 +142,14 @@ public static partial class VanillaPrefabs
             forge.AddComponent<CraftingStation>().m_name = "$piece_forge";
             scene.m_prefabs.Add(forge);
         }
+        // The forge's two extensions, which raise it to level 3.
+        foreach (string name in new[] { "forge_ext1", "forge_ext2" })
+            if (scene.GetPrefab(name) == null)
+            {
+                GameObject extension = PiecePrefab(name, root.transform);
+                extension.AddComponent<StationExtension>().m_craftingStation = scene.GetPrefab("forge").GetComponent<CraftingStation>();
+                scene.m_prefabs.Add(extension);
+            }
         GameObject player = scene.GetPrefab("Player");
         if (player != null && player.GetComponent<VisEquipment>().m_bodyModel == null) PlayerBody(player);
         GameObject tower = scene.GetPrefab("ShieldIronTower");

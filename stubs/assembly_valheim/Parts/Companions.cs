@@ -119,7 +119,7 @@ public partial class CraftingStation
     public float m_rangeBuild = 20f;
     public int m_useAnimation;
 
-    /// <summary>The station of that name within its build range of point; this world holds no upgrades, so its level is 1.</summary>
+    /// <summary>The station of that name within its build range of point; its level is 1 and one more for each extension of its kind near it.</summary>
     public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)
     {
         foreach (CraftingStation station in FindObjectsByType<CraftingStation>(FindObjectsSortMode.None))
@@ -127,7 +127,7 @@ public partial class CraftingStation
         return null;
     }
 
-    public int GetLevel(bool checkExtensions = true) => 1;
+    public int GetLevel(bool checkExtensions = true) => 1 + (checkExtensions ? Array.FindAll(FindObjectsByType<StationExtension>(FindObjectsSortMode.None), e => e.m_craftingStation != null && e.m_craftingStation.m_name == m_name && Vector3.Distance(e.transform.position, transform.position) <= e.m_maxStationDistance).Length : 0);
 }
 
 public partial class Recipe

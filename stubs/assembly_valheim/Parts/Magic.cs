@@ -1,4 +1,4 @@
-// Stand-in for the game's members that the Magic part calls and patches (Eitr use and regen, status-effect modifiers, item use, projectile hits, resource damage RPCs, terrain paint, animals' procreation, crops, beds and cover, runestones, drop tables): plain, single-player.
+// Stand-in for the game's members that the Magic part calls and patches (Eitr use and regen, status-effect modifiers, item use, projectile hits, resource damage RPCs, terrain paint, animals' procreation, crops, beds and cover, runestones, drop tables, the crafting window): plain, single-player.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -743,7 +743,26 @@ public partial class InventoryGui
     private Recipe m_craftRecipe;
 
     public void Show(Container container, int activeGroup = 1) => m_visible = true;
-    private void DoCrafting(Player player) { }
+
+    /// <summary>Crafts the chosen recipe at quality 1 where the player has what it needs: its resources are taken, its item added.</summary>
+    private void DoCrafting(Player player)
+    {
+        if (m_craftRecipe == null || m_craftRecipe.m_item == null || !player.HaveRequirements(m_craftRecipe, false, 1)) return;
+        if (!player.GetInventory().AddItem(m_craftRecipe.m_item.gameObject, m_craftRecipe.m_amount)) return;
+        player.ConsumeResources(m_craftRecipe.m_resources, 1);
+    }
+
+    /// <summary>The crafting list while the window is open: a button for each recipe of a station within reach, and Craft.</summary>
+    private void OnGUI()
+    {
+        Player player = Player.m_localPlayer;
+        if (!m_visible || player == null || ObjectDB.instance == null) return;
+        float y = 10f;
+        foreach (Recipe recipe in ObjectDB.instance.m_recipes)
+            if (recipe != null && recipe.m_enabled && recipe.m_item != null && recipe.m_craftingStation != null && CraftingStation.HaveBuildStationInRange(recipe.m_craftingStation.m_name, player.transform.position) != null
+                && GUI.Button(new Rect(10f, y += 22f, 300f, 20f), Localization.instance.Localize(recipe.m_item.m_itemData.m_shared.m_name))) m_craftRecipe = recipe;
+        if (m_craftRecipe != null && GUI.Button(new Rect(320f, 32f, 100f, 20f), "Craft")) DoCrafting(player);
+    }
 }
 
 public partial class EnvMan
