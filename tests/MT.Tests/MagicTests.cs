@@ -664,5 +664,30 @@ namespace MT.Tests
                 foreach (string name in names) Me.GetInventory().RemoveItem(ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData.m_shared.m_name, 99);
             }
         }
+
+        [Fact]
+        public void AMinorShieldTakesTheHitInsteadOfTheCaster()
+        {
+            Ready("escudo_menor");
+            ItemDrop.ItemData wand = HoldWand();
+            Character skeleton = Spawn("Skeleton", 3f);
+            var before = Me.GetSEMan().GetStatusEffects().ToList();
+            try
+            {
+                string log = _host.Run("key Alpha2", "wait 2");
+                float health = Me.GetHealth();
+                HitData hit = new HitData();
+                hit.m_damage.m_slash = 8f;
+                hit.m_attacker = skeleton.GetZDOID();
+                Me.Damage(hit);
+                _host.Run("wait 0.2");
+                Assert.True(Me.GetHealth() > health - 1f, health + " -> " + Me.GetHealth() + "\n" + log);
+            }
+            finally
+            {
+                foreach (StatusEffect shield in Me.GetSEMan().GetStatusEffects().Except(before).ToList()) Me.GetSEMan().RemoveStatusEffect(shield.NameHash());
+                Remove(skeleton); Drop(wand);
+            }
+        }
 }
 }
