@@ -161,7 +161,9 @@ namespace UnityEngine
                 if (t1 > tmin) { tmin = t1; axis = i; sign = s; }
                 tmax = Mathf.Min(tmax, t2); if (tmin > tmax) return false;
             }
-            Vector3 n = Vector3.zero; if (axis >= 0) n[axis] = sign; else n = -d;
+            // As in the engine, a ray does not find a collider that it starts inside.
+            if (axis < 0) return false;
+            Vector3 n = Vector3.zero; n[axis] = sign;
             hit = new RaycastHit { point = ray.GetPoint(tmin), normal = n, distance = tmin, collider = c };
             return true;
         }

@@ -689,5 +689,23 @@ namespace MT.Tests
                 Remove(skeleton); Drop(wand);
             }
         }
+
+        [Fact]
+        public void GravityGraspHoldsACreatureAndCarriesItWithTheAim()
+        {
+            Ready("presa_gravitatoria");
+            ItemDrop.ItemData wand = HoldWand();
+            Character skeleton = Spawn("Skeleton", 6f);
+            try
+            {
+                float eitr = Me.GetEitr();
+                _host.Run("key Alpha2", "hold Mouse0", "wait 1");
+                GameCamera.instance.transform.rotation = UnityEngine.Quaternion.LookRotation(UnityEngine.Vector3.right);
+                _host.Run("wait 3");
+                Assert.True(skeleton.transform.position.x > 2f, "skeleton at " + skeleton.transform.position);
+                Assert.True(Me.GetEitr() < eitr - 35f, "eitr " + eitr + " -> " + Me.GetEitr());
+            }
+            finally { _host.Run("release Mouse0", "wait 2.5"); Remove(skeleton); Drop(wand); }
+        }
 }
 }
