@@ -109,10 +109,20 @@ namespace MT.Tests
         }
 
         [Fact]
-        public void WithoutAFocusNoSpellIsCast()
+        public void MagicCastForcesASpellWithAFocusAndNotWithout()
         {
             string log = _host.Run("mt_magic_cast curar");
             Assert.Contains("Failed to cast curar: magic_interrupted", log);
+            _host.Run("mt_magic_mana 150");
+            ItemDrop.ItemData wand = HoldWand();
+            try
+            {
+                Me.SetHealth(Me.GetMaxHealth() * 0.3f);
+                float health = Me.GetHealth();
+                Assert.Contains("Casting curar successfully", _host.Run("mt_magic_cast curar", "wait 2"));
+                Assert.True(Me.GetHealth() > health, "health " + health + " -> " + Me.GetHealth());
+            }
+            finally { Drop(wand); }
         }
     
         [Fact]
