@@ -109,10 +109,20 @@ namespace MT.Tests
         }
 
         [Fact]
-        public void WithoutAFocusNoSpellIsCast()
+        public void MagicCastForcesASpellWithAFocusAndNotWithout()
         {
             string log = _host.Run("mt_magic_cast curar");
             Assert.Contains("Failed to cast curar: magic_interrupted", log);
+            _host.Run("mt_magic_mana 150");
+            ItemDrop.ItemData wand = HoldWand();
+            try
+            {
+                Me.SetHealth(Me.GetMaxHealth() * 0.3f);
+                float health = Me.GetHealth();
+                Assert.Contains("Casting curar successfully", _host.Run("mt_magic_cast curar", "wait 2"));
+                Assert.True(Me.GetHealth() > health, "health " + health + " -> " + Me.GetHealth());
+            }
+            finally { Drop(wand); }
         }
     
         [Fact]
@@ -581,5 +591,131 @@ namespace MT.Tests
             }
             finally { Drop(staff); }
         }
-    }
+    
+        [Fact]
+        public void ObjectHandlingGrabsALogCarriesItToTheAimAndLetsGo()
+        {
+            Ready("mover_objeto");
+            ItemDrop.ItemData wand = HoldWand();
+            _host.Run("spawn Wood", "wait 0.1");
+            ItemDrop log = UnityEngine.Object.FindObjectsOfType<ItemDrop>().Last();
+            log.transform.position = _host.Home + new UnityEngine.Vector3(0f, 0.5f, 7f);
+            GameCamera.instance.transform.LookAt(log.transform.position);
+            ZDO zdo = log.GetComponent<ZNetView>().GetZDO();
+            try
+            {
+                Assert.Contains("handling_started", _host.Run("key Alpha2", "wait 1.5"));
+                Assert.True(zdo.GetLong("PRIRONOR.Magic.ObjectHandling.Until", 0L) > 0L);
+                GameCamera.instance.transform.rotation = UnityEngine.Quaternion.LookRotation(UnityEngine.Vector3.right);
+                _host.Run("wait 3");
+                Assert.True(log.transform.position.x > 2f && log.transform.position.z < 3f, "log at " + log.transform.position);
+                _host.Run("key Alpha2", "wait 1.5");
+                Assert.Equal(0L, zdo.GetLong("PRIRONOR.Magic.ObjectHandling.Until", 0L));
+                Assert.True(log.GetComponent<UnityEngine.Rigidbody>().velocity.magnitude <= 1f);
+            }
+            finally { Drop(wand); Remove(null); }
+        }
+
+        [Fact]
+        public void AVitalLinkToAnotherPlayerWaitsForTheirConsent()
+        {
+            Ready("vinculo_vital");
+            ItemDrop.ItemData wand = HoldWand();
+            Player friend = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), _host.Home + UnityEngine.Vector3.forward * 4f, UnityEngine.Quaternion.identity).GetComponent<Player>();
+            Character skeleton = Spawn("Skeleton", 12f);
+            try
+            {
+                GameCamera.instance.transform.LookAt(friend.transform.position + UnityEngine.Vector3.up * 0.5f);
+                float Shared()
+                {
+                    float health = Me.GetHealth();
+                    HitData hit = new HitData();
+                    hit.m_damage.m_slash = 8f;
+                    hit.m_attacker = skeleton.GetZDOID();
+                    friend.Damage(hit);
+                    _host.Run("wait 0.2");
+                    return health - Me.GetHealth();
+                }
+                string log = _host.Run("key Alpha2", "hold Mouse0", "wait 1.5", "release Mouse0", "wait 0.5");
+                Assert.Equal(0f, Shared());
+                // The other player's consent, as their client shares it on their body's ZDO.
+                friend.GetComponent<ZNetView>().GetZDO().Set("MT_Magic_VitalLinkConsent_v1", true);
+                GameCamera.instance.transform.LookAt(friend.transform.position + UnityEngine.Vector3.up * 0.5f);
+                log += _host.Run("wait 3", "key Alpha2", "hold Mouse0", "wait 1.5", "release Mouse0", "wait 0.5");
+                Assert.True(Shared() > 0f, log);
+            }
+            finally { Remove(friend); Remove(skeleton); Drop(wand); }
+        }
+
+        [Fact]
+        public void AHealingScrollIsCraftedAtTheWorkbenchForTwentyEitr()
+        {
+            UnityEngine.GameObject bench = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_workbench"), _host.Home + UnityEngine.Vector3.forward * 3f, UnityEngine.Quaternion.identity);
+            string[] names = { "MT_PapelPergamino", "MT_TintaMagica", "Dandelion", "MT_PergaminoCuracion" };
+            int Count(string prefab) => Me.GetInventory().CountItems(ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
+            foreach (string name in names.Take(3)) Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(name), 2);
+            try
+            {
+                Me.UseEitr(Me.GetEitr() - 10f);
+                string scroll = ObjectDB.instance.GetItemPrefab("MT_PergaminoCuracion").GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+                string log = _host.Run("interact piece_workbench", "wait 0.05", "click " + scroll, "click Craft");
+                Assert.Contains("magia_scroll_need_mana", log);
+                Assert.Equal(0, Count("MT_PergaminoCuracion"));
+                _host.Run("mt_magic_mana 100");
+                float eitr = Me.GetEitr();
+                _host.Run("click Craft");
+                Assert.Equal(new[] { 1, 1, 0, 1 }, names.Select(Count));
+                Assert.Equal(eitr - 20f, Me.GetEitr(), 1);
+            }
+            finally
+            {
+                InventoryGui.instance.Hide();
+                UnityEngine.Object.Destroy(bench);
+                foreach (string name in names) Me.GetInventory().RemoveItem(ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData.m_shared.m_name, 99);
+            }
+        }
+
+        [Fact]
+        public void AMinorShieldTakesTheHitInsteadOfTheCaster()
+        {
+            Ready("escudo_menor");
+            ItemDrop.ItemData wand = HoldWand();
+            Character skeleton = Spawn("Skeleton", 3f);
+            var before = Me.GetSEMan().GetStatusEffects().ToList();
+            try
+            {
+                string log = _host.Run("key Alpha2", "wait 2");
+                float health = Me.GetHealth();
+                HitData hit = new HitData();
+                hit.m_damage.m_slash = 8f;
+                hit.m_attacker = skeleton.GetZDOID();
+                Me.Damage(hit);
+                _host.Run("wait 0.2");
+                Assert.True(Me.GetHealth() > health - 1f, health + " -> " + Me.GetHealth() + "\n" + log);
+            }
+            finally
+            {
+                foreach (StatusEffect shield in Me.GetSEMan().GetStatusEffects().Except(before).ToList()) Me.GetSEMan().RemoveStatusEffect(shield.NameHash());
+                Remove(skeleton); Drop(wand);
+            }
+        }
+
+        [Fact]
+        public void GravityGraspHoldsACreatureAndCarriesItWithTheAim()
+        {
+            Ready("presa_gravitatoria");
+            ItemDrop.ItemData wand = HoldWand();
+            Character skeleton = Spawn("Skeleton", 6f);
+            try
+            {
+                float eitr = Me.GetEitr();
+                _host.Run("key Alpha2", "hold Mouse0", "wait 1");
+                GameCamera.instance.transform.rotation = UnityEngine.Quaternion.LookRotation(UnityEngine.Vector3.right);
+                _host.Run("wait 3");
+                Assert.True(skeleton.transform.position.x > 2f, "skeleton at " + skeleton.transform.position);
+                Assert.True(Me.GetEitr() < eitr - 35f, "eitr " + eitr + " -> " + Me.GetEitr());
+            }
+            finally { _host.Run("release Mouse0", "wait 2.5"); Remove(skeleton); Drop(wand); }
+        }
+}
 }
