@@ -134,6 +134,145 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void A_defeated_power_follows_its_challenger_on_use_then_takes_orders_in_conversation()
+        {
+            ZDO zdo = DefeatedKalman().GetComponent<ZNetView>().GetZDO();
+            Assert.Contains("kalman_follow", _f.Run("interact MT_Kalman", "wait 0.1"));
+            Assert.Equal(1, zdo.GetInt("mt_kalman_orden"));
+            Assert.Equal(Me.GetPlayerID(), zdo.GetLong("mt_kalman_leader_player_id"));
+            // Recruited, he is a companion on the players' side: Use opens the conversation with his orders.
+            Assert.Contains("screen: order_guard", _f.Run("interact MT_Kalman", "wait 0.1", "click Orders", "wait 0.1", "screen"));
+        }
+
+        private static string Key(string member) => (string)Get(T("Kernel.SevenPowersConfig"), member);
+
+        /// <summary>Switches a timed world behaviour on (due at once) or off.</summary>
+        private static void Toggle(string behaviour, string timer, bool on)
+        {
+            MonoBehaviour runner = UnityEngine.Object.FindObjectsOfType<MonoBehaviour>(true).First(b => b.GetType() == T(behaviour));
+            runner.enabled = on;
+            runner.GetType().GetField(timer, Any).SetValue(runner, 0f);
+        }
+
+        [Fact]
+        public void The_placer_raises_a_monument_at_a_cell_site_near_the_player()
+        {
+            long world = ZNet.instance.GetWorldUID();
+            int cx = Enumerable.Range(-3, 7).First(x => PRIRONOR.SevenPowers.Monument.MonolithRules.HasMonolith(world, x, 0));
+            PRIRONOR.SevenPowers.Monument.MonolithRules.CellPoint(world, cx, 0, out float x, out float z);
+            Me.transform.position = new Vector3(x, _f.Home.y, z);
+            Toggle("Monument.MonolithPlacer", "_next", true);
+            _f.Run("wait 0.1");
+            Toggle("Monument.MonolithPlacer", "_next", false);
+            var monument = PRIRONOR.SevenPowers.Monument.PowersMonument.Loaded.Single(m => m.IsWorldMonument);
+            _spawned.Add(monument.gameObject);
+            Assert.True(Vector3.Distance(monument.transform.position, Me.transform.position) < 40f);
+            Assert.True(ZoneSystem.instance.GetGlobalKey(PRIRONOR.SevenPowers.Monument.MonolithRules.CellKey(cx, 0)));
+        }
+
+        [Fact]
+        public void The_monument_scouts_the_current_power_for_coins_and_pins_it()
+        {
+            ZoneSystem.instance.SetGlobalKey(Key("KalmanRequiredBoss"));
+            Spawn("MT_Kalman", 12f).GetComponent<MonsterAI>().enabled = false;
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 100);
+            Spawn("MT_MonumentoPotencias_Mundo");
+            string log = _f.Run("interact MT_MonumentoPotencias", "click monument_find #2", "wait 0.5");
+            Assert.Contains("[Message Center] monument_scout", log);
+            Assert.Equal(25, Me.GetInventory().CountItems("$item_coins"));
+            Assert.Contains(Minimap.instance.m_pins, pin => pin.m_name.StartsWith("monument_scout"));
+        }
+
+        [Fact]
+        public void A_world_monument_nearby_is_pinned_and_remembered()
+        {
+            _discovery.enabled = true;
+            Spawn("MT_MonumentoPotencias_Mundo", 10f);
+            string log = _f.Run("wait 1.1");
+            _discovery.enabled = false;
+            Assert.Contains("[Message TopLeft] monument_found", log);
+            Assert.Contains(Me.m_customData.Keys, key => key.StartsWith("MT.SevenPowers.Monuments.v1."));
+        }
+
+        [Fact]
+        public void The_current_power_appears_at_night_beside_a_monument()
+        {
+            ZoneSystem.instance.SetGlobalKey(Key("KalmanRequiredBoss"));
+            Spawn("MT_MonumentoPotencias_Mundo", 10f);
+            FieldInfo clock = typeof(ZNet).GetField("m_netTime", Any);
+            double now = (double)clock.GetValue(ZNet.instance), day = EnvMan.instance.m_dayLengthSec;
+            clock.SetValue(ZNet.instance, Math.Floor(now / day) * day + 0.1 * day);
+            Toggle("Kernel.PowerEncounters", "_nextCheck", true);
+            string log = _f.Run("wait 0.1");
+            Toggle("Kernel.PowerEncounters", "_nextCheck", false);
+            clock.SetValue(ZNet.instance, now);
+            Assert.Contains("[Message Center] kalman_appears", log);
+            Assert.True(ZoneSystem.instance.GetGlobalKey("mt_kalman_aparecido"));
+            Assert.Contains(Character.GetAllCharacters(), c => c.name.StartsWith("MT_Kalman"));
+        }
+
+        private static List<PRIRONOR.Foundation.Public.Npc.ConversationOption> Talk(GameObject npc)
+        {
+            Assert.True(PRIRONOR.Foundation.Kernel.MTFoundationPlugin.TryGetConversation(out var talk));
+            var options = new List<PRIRONOR.Foundation.Public.Npc.ConversationOption>();
+            talk.Collect(npc.GetComponent<Character>(), Me, options);
+            return options;
+        }
+
+        [Fact]
+        public void Orsted_and_Badigadi_offer_their_duels_in_conversation()
+        {
+            GameObject orsted = Spawn("MT_Orsted");
+            orsted.GetComponent<MonsterAI>().enabled = false;
+            Assert.Subset(Talk(orsted).Select(o => o.Title).ToHashSet(), new HashSet<string> { "duel_friendly", "duel_death" });
+            Assert.Equal("rank_title", orsted.GetComponent<PRIRONOR.Foundation.Public.Npc.NpcConversationPresentation>().Caption);
+            GameObject badigadi = Spawn("MT_Badigadi", 6f);
+            badigadi.GetComponent<MonsterAI>().enabled = false;
+            Assert.Equal(new[] { "duel_death" }, Talk(badigadi).Select(o => o.Title));
+        }
+
+        [Fact]
+        public void A_guardian_wears_its_seat_badge_until_a_player_claims_it_and_is_bowed_to()
+        {
+            Character kalman = DefeatedKalman().GetComponent<Character>();
+            Assert.NotNull(PRIRONOR.Foundation.Public.Npc.NameplateRegistry.BadgeOf(kalman));
+            Assert.Null(PRIRONOR.Foundation.Public.Npc.NameplateRegistry.BadgeOf(Me));
+            ZoneSystem.instance.SetGlobalKey(PowerRankingRules.ClaimKey(7, Me.GetPlayerName(), 1));
+            _f.Run("wait 0.1");
+            Assert.Null(PRIRONOR.Foundation.Public.Npc.NameplateRegistry.BadgeOf(kalman));
+            Assert.NotNull(PRIRONOR.Foundation.Public.Npc.NameplateRegistry.BadgeOf(Me));
+            ZNetScene.instance.Destroy(kalman.gameObject);
+            Spawn("Dverger").GetComponent<Character>().m_faction = Character.Faction.Players;
+            Assert.Contains("recognition_", _f.Run("wait 10.5", "screen"));
+        }
+
+        [Fact]
+        public void A_guardian_takes_55_percent_of_a_hit_but_all_of_a_fall()
+        {
+            Character kalman = Spawn("MT_Kalman").GetComponent<Character>();
+            kalman.GetComponent<MonsterAI>().enabled = false;
+            float Hit(HitData.HitType type)
+            {
+                float health = kalman.GetHealth();
+                var hit = new HitData { m_point = kalman.transform.position, m_hitType = type };
+                hit.m_damage.m_blunt = 100f;
+                kalman.Damage(hit);
+                return health - kalman.GetHealth();
+            }
+            Assert.Equal(0.55f, Hit(HitData.HitType.Undefined) / Hit(HitData.HitType.Fall), 2);
+        }
+
+        [Fact]
+        public void A_power_effect_is_drawn_from_the_pool_and_returned_when_done()
+        {
+            PRIRONOR.SevenPowers.Vfx.PowerVfx.Circle(Me.transform.position, 2f, 0.5f);
+            Func<bool> drawn = () => UnityEngine.Object.FindObjectsOfType<MeshRenderer>().Any(r => r.name == "MT_PowerFx_Cylinder" && r.transform.parent == null);
+            Assert.True(drawn());
+            _f.Run("wait 0.6");
+            Assert.False(drawn());
+        }
+
+        [Fact]
         public void Trade_bridge_opens_a_defeated_powers_store_on_alt_use()
         {
             Assert.True(PowersCommerceApi.IsAvailable);
