@@ -186,9 +186,9 @@ namespace MT.Tests
         [Fact]
         public void A_world_monument_nearby_is_pinned_and_remembered()
         {
-            _discovery.enabled = true;
             Spawn("MT_MonumentoPotencias_Mundo", 10f);
-            string log = _f.Run("wait 1.1");
+            Toggle("Monument.MonumentMapPins", "_next", true);
+            string log = _f.Run("wait 0.1");
             _discovery.enabled = false;
             Assert.Contains("[Message TopLeft] monument_found", log);
             Assert.Contains(Me.m_customData.Keys, key => key.StartsWith("MT.SevenPowers.Monuments.v1."));
@@ -243,7 +243,8 @@ namespace MT.Tests
             Assert.NotNull(PRIRONOR.Foundation.Public.Npc.NameplateRegistry.BadgeOf(Me));
             ZNetScene.instance.Destroy(kalman.gameObject);
             Spawn("Dverger").GetComponent<Character>().m_faction = Character.Faction.Players;
-            Assert.Contains("recognition_", _f.Run("wait 10.5", "screen"));
+            Toggle("Kernel.PowerRecognition", "_nextSeat", true);
+            Assert.Contains("recognition_", _f.Run("wait 1.1", "screen"));
         }
 
         [Fact]
