@@ -88,6 +88,99 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void A_following_companion_and_Orsted_travel_along()
+        {
+            Vector3 first = ActivateTwo();
+            long me = Me.GetPlayerID();
+            GameObject companion = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MT_Aventurero"), Me.transform.position + Vector3.right * 2f, Quaternion.identity);
+            GameObject orsted = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MT_Orsted"), Me.transform.position + Vector3.left * 2f, Quaternion.identity);
+            _circles.Add(companion);
+            _circles.Add(orsted);
+            _f.Run("wait 0.1");
+            ZDO hired = companion.GetComponent<ZNetView>().GetZDO(), power = orsted.GetComponent<ZNetView>().GetZDO();
+            hired.Set("mt_npc_lider", me);
+            hired.Set("mt_npc_sigue", true);
+            power.Set("mt_pot_orden", 1);
+            power.Set("mt_pot_lider_player_id", me);
+            typeof(PRIRONOR.SevenPowers.Orsted.OrstedBrain).GetMethod("ReadState", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(orsted.GetComponent<PRIRONOR.SevenPowers.Orsted.OrstedBrain>(), null);
+            _f.Run("interact MT_CirculoAntiguo", "wait 0.2", "click Travel", "wait 1.8");
+            Assert.True(Vector3.Distance(Me.transform.position, first) < 1f, "player at " + Me.transform.position);
+            foreach (GameObject follower in new[] { companion, orsted })
+                Assert.True(Vector3.Distance(follower.transform.position, first) < 3.5f, follower.name + " at " + follower.transform.position);
+        }
+
+        [Fact]
+        public void A_ruin_with_its_ancient_circle_rises_in_the_circle_cell_the_player_stands_in()
+        {
+            long world = ZNet.instance.GetWorldUID();
+            int cell = Enumerable.Range(3, 40).First(c => (bool)Rule("Rules.CircleWorldRules", "HasCircle", world, c, 0));
+            var zone = new object[] { world, cell, 0, 0, 0 };
+            Rule("Rules.CircleWorldRules", "SelectedZone", zone);
+            string key = (string)Rule("Rules.CircleWorldRules", "GlobalKey", cell, 0);
+            Vector3 site = new Vector3((int)zone[3] * 64f, _f.Home.y, (int)zone[4] * 64f);
+            try
+            {
+                Me.transform.position = site;
+                _f.Run("wait 11", "wait 2");
+                Assert.True(ZoneSystem.instance.GetGlobalKey(key));
+                Assert.Contains(UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None), v => v.name.StartsWith("MT_CirculoAntiguo") &&
+                    v.GetZDO().GetString("mt_blueprint_operation_v2", "") == key && Vector3.Distance(v.transform.position, site) < 40f);
+            }
+            finally
+            {
+                foreach (ZNetView piece in UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None))
+                    if (piece.GetZDO() != null && piece.GetZDO().GetString("mt_blueprint_operation_v2", "") == key) ZNetScene.instance.Destroy(piece.gameObject);
+                ZoneSystem.instance.RemoveGlobalKey(key);
+            }
+        }
+
+        [Fact]
+        public void An_activated_free_circle_is_sold_to_the_guild_and_released_by_its_seller_only()
+        {
+            ActivateTwo();
+            var circle = _circles[1].GetComponent<PRIRONOR.Teleport.Circles.TeleportCircle>();
+            ZDO zdo = circle.GetComponent<ZNetView>().GetZDO();
+            zdo.Set("mt_circulo_dueno", 1);
+            Assert.True(circle.RequestSale(Me));
+            _f.Run("wait 0.1");
+            Assert.Equal(1, zdo.GetInt("mt_circulo_dueno"));
+            using (PRIRONOR.Teleport.Public.TeleportApi.RegisterEconomy(new FreeFare()))
+            using (PRIRONOR.Teleport.Public.TeleportApi.RegisterSaleAuthorization((seller, at) => seller == Me.GetPlayerID()))
+            {
+                _f.Run("wait 0.5");
+                Assert.True(circle.RequestSale(Me));
+                _f.Run("wait 0.1");
+                Assert.Equal(2, zdo.GetInt("mt_circulo_dueno"));
+                Assert.Equal(Me.GetPlayerID(), zdo.GetLong("mt_circulo_vendedor"));
+                Assert.False(PRIRONOR.Teleport.Circles.TeleportCircle.TryRelease(zdo, Me.GetPlayerID() + 1));
+                Assert.True(PRIRONOR.Teleport.Circles.TeleportCircle.TryRelease(zdo, Me.GetPlayerID()));
+                Assert.Equal(1, zdo.GetInt("mt_circulo_dueno"));
+                Assert.Equal(0L, zdo.GetLong("mt_circulo_vendedor"));
+            }
+        }
+
+        private sealed class FreeFare : PRIRONOR.Teleport.Public.ITeleportEconomy
+        {
+            public int Quote(Player player, Vector3 origin, PRIRONOR.Teleport.Public.CircleInfo destination) => 0;
+            public bool TryReserve(Player player, Vector3 origin, PRIRONOR.Teleport.Public.CircleInfo destination, string receiptId,
+                out PRIRONOR.Teleport.Public.ITravelPayment payment, out string reason) { payment = null; reason = null; return true; }
+        }
+
+        [Fact]
+        public void A_built_circle_that_is_destroyed_is_forgotten()
+        {
+            GameObject built = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MT_PortalGremio"), _f.Home + new Vector3(0f, 0f, 2f), Quaternion.identity);
+            _circles.Add(built);
+            built.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, Me.GetPlayerID());
+            Assert.Contains("Circle activated", _f.Run("wait 0.1", "interact MT_PortalGremio", "wait 0.5"));
+            Func<bool> known = () => PRIRONOR.Teleport.Public.TeleportApi.GetActivated(Me).Any(c => Vector3.Distance(c.Position, _f.Home + new Vector3(0f, 0f, 2f)) < 1f);
+            Assert.True(known());
+            built.GetComponent<WearNTear>().Destroy();
+            _f.Run("wait 0.1");
+            Assert.False(known());
+        }
+
+        [Fact]
         public void Requests_and_aliases_keep_to_their_rules()
         {
             // Activation needs the player at that very circle, within 6 m; the first discoverer stays.

@@ -1,4 +1,4 @@
-// Stand-in for the game's members that the Teleport part calls and patches (wear states, ward effect, location lookup, inventory hide ...): plain, single-player.
+// Stand-in for the game's members that the Teleport part calls and patches (wear states and destruction, ward effect, location lookup, inventory hide ...): plain, single-player.
 using System;
 using UnityEngine;
 
@@ -13,6 +13,9 @@ public partial class WearNTear
 
     /// <summary>No structural support is computed in this flat world: every piece stands.</summary>
     private bool HaveSupport() => true;
+
+    /// <summary>The piece is broken or removed: its listeners hear it, then its networked object goes.</summary>
+    public void Destroy(HitData hitData = null, bool blockDrop = false) { m_onDestroyed?.Invoke(); ZNetScene.instance.Destroy(gameObject); }
 }
 
 public partial class InventoryGui
