@@ -118,6 +118,9 @@ namespace MT.Tests
             Rule("Rules.CircleWorldRules", "SelectedZone", zone);
             string key = (string)Rule("Rules.CircleWorldRules", "GlobalKey", cell, 0);
             Vector3 site = new Vector3((int)zone[3] * 64f, _f.Home.y, (int)zone[4] * 64f);
+            string ruin = System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "PRIRONOR", "planos", "circulos", "circulo_ruina.blueprint");
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(ruin));
+            System.IO.File.WriteAllText(ruin, "#Name:circulo_ruina\n#Pieces\nstone_floor_2x2;Misc;0;0;0;0;0;0;1;\"\";1;1;1\nMT_CirculoAntiguo;Misc;0;0;0;0;0;0;1;\"\";1;1;1\n");
             try
             {
                 Me.transform.position = site;
@@ -129,8 +132,9 @@ namespace MT.Tests
             finally
             {
                 foreach (ZNetView piece in UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None))
-                    if (piece.GetZDO() != null && piece.GetZDO().GetString("mt_blueprint_operation_v2", "") == key) ZNetScene.instance.Destroy(piece.gameObject);
+                    if (piece.GetZDO() != null && piece.gameObject != Me.gameObject && Vector3.Distance(piece.transform.position, site) < 150f) ZNetScene.instance.Destroy(piece.gameObject);
                 ZoneSystem.instance.RemoveGlobalKey(key);
+                System.IO.File.Delete(ruin);
             }
         }
 
