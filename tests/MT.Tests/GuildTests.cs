@@ -126,6 +126,30 @@ namespace MT.Tests
             Assert.Equal(Me.GetMaxHealth(), Me.GetHealth());
         }
 
+        private static Type G(string name) => System.Reflection.Assembly.Load("MT").GetType("PRIRONOR.Guild." + name, true);
+
+        [Fact]
+        public void TheServerBuildsACampWithItsBoardAndMailboxInTheStartCell()
+        {
+            object[] args = { ZNet.instance.GetWorldUID(), 0, 0, WorldGenerator.instance, null };
+            Assert.True((bool)G("World.GuildCampCellSpawner").GetMethod("TryGetPlannedSite", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, args));
+            var site = (Vector3)args[4];
+            Me.transform.position = site;
+            string said = _f.Run("wait 11");
+            List<GameObject> camp = UnityEngine.Object.FindObjectsOfType<ZNetView>().Select(v => v.gameObject)
+                .Where(g => Utils.DistanceXZ(g.transform.position, site) < 30f).ToList();
+            try
+            {
+                Assert.Contains("Placed Guild camp perimeter in generated cell 0,0.", said);
+                Assert.Contains(camp, g => g.name.StartsWith("MT_Guild_Mission_Board"));
+                Assert.Contains(camp, g => g.name.StartsWith("MT_BuzonGremio"));
+            }
+            finally
+            {
+                foreach (GameObject go in camp) if (go != null && go != Me.gameObject) ZNetScene.instance.Destroy(go);
+            }
+        }
+
         [Fact]
         public void AGuardTalksAndBanditsSpawnWithoutFault()
         {
