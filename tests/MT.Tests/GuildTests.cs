@@ -150,6 +150,54 @@ namespace MT.Tests
             }
         }
 
+        private static void Field(object o, string name, object value) =>
+            o.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(o, value);
+
+        [Fact]
+        public void TheOutpostBannerGoesOnlyBesideAnActivatedCircleSellsItToTheGuildAndItsBreakFreesIt()
+        {
+            Enrol();
+            _f.Run("key Escape");
+            Vector3 at = _f.Home + new Vector3(0f, 0f, 2f);
+            GameObject prefab = ZNetScene.instance.GetPrefab("MT_Guild_Outpost_Banner_v2");
+            var made = new List<GameObject> { UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MT_CirculoAntiguo"), at, Quaternion.identity) };
+            try
+            {
+                // A free ancient circle (a world circle's owner follows its cell by default).
+                made[0].GetComponent<ZNetView>().GetZDO().Set("mt_circulo_dueno", 1);
+                Assert.Contains("Circle activated", _f.Run("wait 0.1", "interact MT_CirculoAntiguo", "wait 0.5"));
+                ZNetView.m_forceDisableInit = true;
+                GameObject ghost = UnityEngine.Object.Instantiate(prefab, at + new Vector3(0f, 0f, 30f), Quaternion.identity);
+                ZNetView.m_forceDisableInit = false;
+                made.Add(ghost);
+                Field(Me, "m_placementGhost", ghost);
+                Assert.Contains("mtguild_guild_banner_only_circle", _f.Run("wait 0.1"));
+                Assert.Equal("Invalid", Me.GetType().GetField("m_placementStatus", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Me).ToString());
+                ghost.transform.position = at + new Vector3(3f, 0f, 0f);
+                _f.Run("wait 0.1");
+                Assert.Equal("Valid", Me.GetType().GetField("m_placementStatus", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Me).ToString());
+                Field(Me, "m_placementGhost", null);
+                ZNetScene.instance.Destroy(ghost);
+
+                GameObject banner = UnityEngine.Object.Instantiate(prefab, at + new Vector3(3f, 0f, 0f), Quaternion.identity);
+                made.Add(banner);
+                banner.GetComponent<Piece>().SetCreator(Me.GetPlayerID(), default);
+                _f.Run("wait 0.5");
+                object info = Prop(made[0].GetComponent("TeleportCircle"), "Info");
+                Assert.Equal("Guild", Prop(info, "Owner").ToString());
+                Assert.Equal(Me.GetPlayerID(), (long)Prop(info, "SellerId"));
+                banner.GetComponent<WearNTear>().m_onDestroyed();
+                _f.Run("wait 0.3");
+                Assert.Equal("Free", Prop(Prop(made[0].GetComponent("TeleportCircle"), "Info"), "Owner").ToString());
+            }
+            finally
+            {
+                Field(Me, "m_placementGhost", null);
+                foreach (GameObject go in made) if (go != null) ZNetScene.instance.Destroy(go);
+                System.Reflection.Assembly.Load("MT").GetType("PRIRONOR.Teleport.Persistence.CircleDiscovery").GetMethod("Reset", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).Invoke(null, null);
+            }
+        }
+
         [Fact]
         public void AGuardTalksAndBanditsSpawnWithoutFault()
         {

@@ -14,7 +14,7 @@ using UnityEngine;
 /// <summary>Consumes the public Guild and Teleport contracts.</summary>
 [BepInPlugin(Guid, "MT Guild Teleport", Version)]
 [BepInDependency("elriren.mt.teleport",
-    flags: BepInDependency.DependencyFlags.SoftDependency)]
+    Flags: BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency("elriren.mt.guild", "0.4.17")]
 public sealed class GuildTeleportIntegration : BaseUnityPlugin
 {
@@ -259,7 +259,7 @@ public sealed class GuildTeleportIntegration : BaseUnityPlugin
             new GuildCircleAdapter(destination), receipt, day,
             amount);
         // AlreadyPosted counts as success, so posting the same receipt again does not warn.
-        if (result != GuildOutpostFeeResult.Accepted
+        if (result != GuildOutpostFeeResult.Posted
             && result != GuildOutpostFeeResult.AlreadyPosted)
         {
             base.Logger.LogWarning("Travel fare ledger rejected " + result);

@@ -1,4 +1,4 @@
-// Stand-in for the game's parts that the Guild part reads (bed hover text, terrain paint operations, the guild camp's prefabs).
+// Stand-in for the game's parts that the Guild part reads (bed hover text, terrain paint operations, the build ghost's check, a text localized with its words, a sector range by two areas, the guild camp's prefabs).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -45,6 +45,34 @@ public partial class Player
         foreach (Player player in s_players)
             if (player != null && Vector3.Distance(player.transform.position, point) < range) players.Add(player);
     }
+}
+
+/// <summary>The build ghost: while one is up it is checked each frame; the stand-in's own check finds every place valid.</summary>
+public partial class Player
+{
+    public enum PlacementStatus { Valid, Invalid }
+
+    private GameObject m_placementGhost;
+    private PlacementStatus m_placementStatus;
+    private bool m_placementGhostValid;
+
+    private void LateUpdate()
+    {
+        if (m_placementGhost != null) UpdatePlacementGhost(false);
+    }
+
+    private void UpdatePlacementGhost(bool flashGuardStone)
+    {
+        m_placementStatus = PlacementStatus.Valid;
+        SetPlacementGhostValid(true);
+    }
+
+    private void SetPlacementGhostValid(bool valid) => m_placementGhostValid = valid;
+}
+
+public partial struct SimulationDistance
+{
+    public SimulationDistance(int area, int distantArea) : this(area, distantArea, false) { }
 }
 
 public partial class SEMan
@@ -168,6 +196,14 @@ public partial class TerrainOp : MonoBehaviour
 
 public partial class Localization
 {
+    /// <summary>The text localized, with its words put in for {0}, {1} ...</summary>
+    public string Localize(string text, params string[] words)
+    {
+        string result = Localize(text);
+        for (int i = 0; i < words.Length; i++) result = result.Replace("{" + i + "}", words[i]);
+        return result;
+    }
+
     /// <summary>Chooses the language; the words already added stay.</summary>
     public bool SetupLanguage(string language)
     {
@@ -178,13 +214,15 @@ public partial class Localization
 
 public static partial class VanillaPrefabs
 {
-    /// <summary>The prefabs of the Guild jobs: the camp's banner and gate, the elite draugr the outlaws are cloned from, and the deer of the hunt contracts. Call after Register, before world start.</summary>
+    /// <summary>The prefabs of the Guild jobs: the camp's banner (a piece that can break) and gate, the elite draugr the outlaws are cloned from, and the deer of the hunt contracts. Call after Register, before world start.</summary>
     public static void RegisterGuild(ZNetScene scene)
     {
         if (scene.GetPrefab("piece_banner01") != null) return;
         var root = new GameObject("_VanillaPrefabs_Guild");
         root.SetActive(false);
-        scene.m_prefabs.Add(PiecePrefab("piece_banner01", root.transform));
+        GameObject banner = PiecePrefab("piece_banner01", root.transform);
+        banner.AddComponent<WearNTear>();
+        scene.m_prefabs.Add(banner);
         GameObject gate = PiecePrefab("wood_gate", root.transform);
         gate.AddComponent<Door>();
         scene.m_prefabs.Add(gate);
