@@ -199,6 +199,34 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void TravelToAGuildCircleCostsTheFare()
+        {
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 100);
+            Vector3 first = _f.Home + new Vector3(0f, 0f, 2f);
+            var made = new List<GameObject>();
+            try
+            {
+                foreach (Vector3 at in new[] { first, first + new Vector3(16f, 0f, 0f) })
+                {
+                    made.Add(UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MT_CirculoAntiguo"), at, Quaternion.identity));
+                    made[made.Count - 1].GetComponent<ZNetView>().GetZDO().Set("mt_circulo_dueno", made.Count == 1 ? 1 : 2);
+                    Me.transform.position = at - new Vector3(0f, 0f, 2f);
+                    Assert.Contains("Circle activated", _f.Run("wait 0.1", "interact MT_CirculoAntiguo", "wait 0.5"));
+                }
+                Me.transform.position = first - new Vector3(0f, 0f, 2f);
+                string said = _f.Run("interact MT_CirculoAntiguo", "wait 0.2", "click Travel", "wait 3");
+                Assert.True(Vector3.Distance(Me.transform.position, made[1].transform.position) < 1f, "player at " + Me.transform.position);
+                Assert.Equal(80, Coins);
+                Assert.DoesNotContain("Travel fare ledger rejected", said);
+            }
+            finally
+            {
+                foreach (GameObject go in made) if (go != null) ZNetScene.instance.Destroy(go);
+                System.Reflection.Assembly.Load("MT").GetType("PRIRONOR.Teleport.Persistence.CircleDiscovery").GetMethod("Reset", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).Invoke(null, null);
+            }
+        }
+
+        [Fact]
         public void AGuardTalksAndBanditsSpawnWithoutFault()
         {
             Assert.Contains("[Say] MT_Guild_Guard_Infantry", Spawn("MT_Guild_Guard_Infantry", "interact MT_Guild_Guard"));
