@@ -227,6 +227,22 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void AGuildCircleKeepsItsOutpostLedger()
+        {
+            GameObject circle = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MT_CirculoAntiguo"), _f.Home + new Vector3(0f, 0f, 30f), Quaternion.identity);
+            circle.GetComponent<ZNetView>().GetZDO().Set("mt_circulo_dueno", 2);
+            try
+            {
+                string said = _f.Run("wait 11");
+                Assert.False(string.IsNullOrEmpty(circle.GetComponent<ZNetView>().GetZDO().GetString("mt_guild_outpost_ledger_v2", "")), said);
+            }
+            finally
+            {
+                foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<ZNetView>().Select(v => v.gameObject).Where(g => Utils.DistanceXZ(g.transform.position, circle.transform.position) < 20f).ToList()) ZNetScene.instance.Destroy(go);
+            }
+        }
+
+        [Fact]
         public void AGuardTalksAndBanditsSpawnWithoutFault()
         {
             Assert.Contains("[Say] MT_Guild_Guard_Infantry", Spawn("MT_Guild_Guard_Infantry", "interact MT_Guild_Guard"));

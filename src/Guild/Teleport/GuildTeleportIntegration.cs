@@ -42,6 +42,14 @@ public sealed class GuildTeleportIntegration : BaseUnityPlugin
     private IDisposable _banner;
     private Harmony _harmony;
 
+    /// <summary>The outpost settings and the outpost blueprint catalog, once.</summary>
+    private void Awake()
+    {
+        GuildOutpostSettings.Bind(Config);
+        if (PRIRONOR.Foundation.Kernel.MTFoundationPlugin.TryGetWorldConstruction(out var construction))
+            GuildOutpostBlueprints.RegisterCatalog(construction);
+    }
+
     /// <summary>Deterministic Mods Control lifecycle.</summary>
     private void OnEnable()
     {
