@@ -53,7 +53,7 @@ public partial class ZoneSystem : MonoBehaviour
     public bool IsZoneLoaded(Vector2s zone) => Heightmap.FindHeightmap(new Vector3(zone.x * 64f, 0f, zone.y * 64f)) != null;
 
     public bool GetGlobalKey(string name) => m_globalKeys.Contains(name.ToLowerInvariant());
-    public void SetGlobalKey(string name) => m_globalKeys.Add(name.ToLowerInvariant());
+    public void SetGlobalKey(string name) { m_globalKeys.Add(name.ToLowerInvariant()); SendGlobalKeys(ZRoutedRpc.Everybody); }
     public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
     public List<string> GetGlobalKeys() => m_globalKeys.ToList();
 }

@@ -243,6 +243,19 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void AGuardsUniformFollowsTheWorldsBossKeys()
+        {
+            Spawn("MT_Guild_Guard_Infantry", "wait 0.5");
+            Component uniform = Character.GetAllCharacters().Last(c => c.name.StartsWith("MT_Guild_Guard_Infantry")).GetComponent(G("Guards.GuildGuardEquipment"));
+            try
+            {
+                ZoneSystem.instance.SetGlobalKey("defeated_bonemass");
+                Assert.Equal(3, (int)uniform.GetType().GetField("_requestedTier", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(uniform));
+            }
+            finally { ZoneSystem.instance.RemoveGlobalKey("defeated_bonemass"); }
+        }
+
+        [Fact]
         public void AGuardTalksAndBanditsSpawnWithoutFault()
         {
             Assert.Contains("[Say] MT_Guild_Guard_Infantry", Spawn("MT_Guild_Guard_Infantry", "interact MT_Guild_Guard"));
