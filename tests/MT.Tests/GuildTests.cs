@@ -11,18 +11,21 @@ namespace MT.Tests
     public sealed class GuildTests : IDisposable
     {
         private readonly HostFixture _f;
+        private readonly Dictionary<string, string> _data;
 
         public GuildTests(HostFixture fixture)
         {
             _f = fixture;
             _f.Reset();
+            _data = new Dictionary<string, string>(Me.m_customData);
             Me.GetInventory().RemoveAll();
         }
 
         public void Dispose()
         {
             _f.Run("key Escape", "wait 0.1");
-            foreach (string key in Me.m_customData.Keys.Where(k => k.IndexOf("guild", StringComparison.OrdinalIgnoreCase) >= 0).ToList()) Me.m_customData.Remove(key);
+            Me.m_customData.Clear();
+            foreach (var pair in _data) Me.m_customData[pair.Key] = pair.Value;
             foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<ZNetView>().Select(v => v.gameObject)
                 .Where(g => Spawned.Any(g.name.StartsWith)).ToList()) ZNetScene.instance.Destroy(go);
             Me.GetInventory().RemoveAll();
