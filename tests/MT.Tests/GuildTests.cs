@@ -11,18 +11,21 @@ namespace MT.Tests
     public sealed class GuildTests : IDisposable
     {
         private readonly HostFixture _f;
+        private readonly Dictionary<string, string> _data;
 
         public GuildTests(HostFixture fixture)
         {
             _f = fixture;
             _f.Reset();
+            _data = new Dictionary<string, string>(Me.m_customData);
             Me.GetInventory().RemoveAll();
         }
 
         public void Dispose()
         {
             _f.Run("key Escape", "wait 0.1");
-            foreach (string key in Me.m_customData.Keys.Where(k => k.IndexOf("guild", StringComparison.OrdinalIgnoreCase) >= 0).ToList()) Me.m_customData.Remove(key);
+            Me.m_customData.Clear();
+            foreach (var pair in _data) Me.m_customData[pair.Key] = pair.Value;
             foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<ZNetView>().Select(v => v.gameObject)
                 .Where(g => Spawned.Any(g.name.StartsWith)).ToList()) ZNetScene.instance.Destroy(go);
             Me.GetInventory().RemoveAll();
@@ -124,6 +127,135 @@ namespace MT.Tests
             Spawn("MT_TiendaArmasGremio", "interact alt MT_TiendaArmasGremio");
             Assert.Equal(55, Coins);
             Assert.Equal(Me.GetMaxHealth(), Me.GetHealth());
+        }
+
+        private static Type G(string name) => System.Reflection.Assembly.Load("MT").GetType("PRIRONOR.Guild." + name, true);
+
+        [Fact]
+        public void TheServerBuildsACampWithItsBoardAndMailboxInTheStartCell()
+        {
+            object[] args = { ZNet.instance.GetWorldUID(), 0, 0, WorldGenerator.instance, null };
+            Assert.True((bool)G("World.GuildCampCellSpawner").GetMethod("TryGetPlannedSite", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, args));
+            var site = (Vector3)args[4];
+            Me.transform.position = site;
+            string said = _f.Run("wait 11");
+            List<GameObject> camp = UnityEngine.Object.FindObjectsOfType<ZNetView>().Select(v => v.gameObject)
+                .Where(g => Utils.DistanceXZ(g.transform.position, site) < 30f).ToList();
+            try
+            {
+                Assert.Contains("Placed Guild camp perimeter in generated cell 0,0.", said);
+                Assert.Contains(camp, g => g.name.StartsWith("MT_Guild_Mission_Board"));
+                Assert.Contains(camp, g => g.name.StartsWith("MT_BuzonGremio"));
+            }
+            finally
+            {
+                foreach (GameObject go in camp) if (go != null && go != Me.gameObject) ZNetScene.instance.Destroy(go);
+            }
+        }
+
+        private static void Field(object o, string name, object value) =>
+            o.GetType().GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(o, value);
+
+        [Fact]
+        public void TheOutpostBannerGoesOnlyBesideAnActivatedCircleSellsItToTheGuildAndItsBreakFreesIt()
+        {
+            Enrol();
+            _f.Run("key Escape");
+            Vector3 at = _f.Home + new Vector3(0f, 0f, 2f);
+            GameObject prefab = ZNetScene.instance.GetPrefab("MT_Guild_Outpost_Banner_v2");
+            var made = new List<GameObject> { UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MT_CirculoAntiguo"), at, Quaternion.identity) };
+            try
+            {
+                // A free ancient circle (a world circle's owner follows its cell by default).
+                made[0].GetComponent<ZNetView>().GetZDO().Set("mt_circulo_dueno", 1);
+                Assert.Contains("Circle activated", _f.Run("wait 0.1", "interact MT_CirculoAntiguo", "wait 0.5"));
+                ZNetView.m_forceDisableInit = true;
+                GameObject ghost = UnityEngine.Object.Instantiate(prefab, at + new Vector3(0f, 0f, 30f), Quaternion.identity);
+                ZNetView.m_forceDisableInit = false;
+                made.Add(ghost);
+                Field(Me, "m_placementGhost", ghost);
+                Assert.Contains("mtguild_guild_banner_only_circle", _f.Run("wait 0.1"));
+                Assert.Equal("Invalid", Me.GetType().GetField("m_placementStatus", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Me).ToString());
+                ghost.transform.position = at + new Vector3(3f, 0f, 0f);
+                _f.Run("wait 0.1");
+                Assert.Equal("Valid", Me.GetType().GetField("m_placementStatus", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Me).ToString());
+                Field(Me, "m_placementGhost", null);
+                ZNetScene.instance.Destroy(ghost);
+
+                GameObject banner = UnityEngine.Object.Instantiate(prefab, at + new Vector3(3f, 0f, 0f), Quaternion.identity);
+                made.Add(banner);
+                banner.GetComponent<Piece>().SetCreator(Me.GetPlayerID(), default);
+                _f.Run("wait 0.5");
+                object info = Prop(made[0].GetComponent("TeleportCircle"), "Info");
+                Assert.Equal("Guild", Prop(info, "Owner").ToString());
+                Assert.Equal(Me.GetPlayerID(), (long)Prop(info, "SellerId"));
+                banner.GetComponent<WearNTear>().m_onDestroyed();
+                _f.Run("wait 0.3");
+                Assert.Equal("Free", Prop(Prop(made[0].GetComponent("TeleportCircle"), "Info"), "Owner").ToString());
+            }
+            finally
+            {
+                Field(Me, "m_placementGhost", null);
+                foreach (GameObject go in made) if (go != null) ZNetScene.instance.Destroy(go);
+                System.Reflection.Assembly.Load("MT").GetType("PRIRONOR.Teleport.Persistence.CircleDiscovery").GetMethod("Reset", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).Invoke(null, null);
+            }
+        }
+
+        [Fact]
+        public void TravelToAGuildCircleCostsTheFare()
+        {
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 100);
+            Vector3 first = _f.Home + new Vector3(0f, 0f, 2f);
+            var made = new List<GameObject>();
+            try
+            {
+                foreach (Vector3 at in new[] { first, first + new Vector3(16f, 0f, 0f) })
+                {
+                    made.Add(UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MT_CirculoAntiguo"), at, Quaternion.identity));
+                    made[made.Count - 1].GetComponent<ZNetView>().GetZDO().Set("mt_circulo_dueno", made.Count == 1 ? 1 : 2);
+                    Me.transform.position = at - new Vector3(0f, 0f, 2f);
+                    Assert.Contains("Circle activated", _f.Run("wait 0.1", "interact MT_CirculoAntiguo", "wait 0.5"));
+                }
+                Me.transform.position = first - new Vector3(0f, 0f, 2f);
+                string said = _f.Run("interact MT_CirculoAntiguo", "wait 0.2", "click Travel", "wait 3");
+                Assert.True(Vector3.Distance(Me.transform.position, made[1].transform.position) < 1f, "player at " + Me.transform.position);
+                Assert.Equal(80, Coins);
+                Assert.DoesNotContain("Travel fare ledger rejected", said);
+            }
+            finally
+            {
+                foreach (GameObject go in made) if (go != null) ZNetScene.instance.Destroy(go);
+                System.Reflection.Assembly.Load("MT").GetType("PRIRONOR.Teleport.Persistence.CircleDiscovery").GetMethod("Reset", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).Invoke(null, null);
+            }
+        }
+
+        [Fact]
+        public void AGuildCircleKeepsItsOutpostLedger()
+        {
+            GameObject circle = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MT_CirculoAntiguo"), _f.Home + new Vector3(0f, 0f, 30f), Quaternion.identity);
+            circle.GetComponent<ZNetView>().GetZDO().Set("mt_circulo_dueno", 2);
+            try
+            {
+                string said = _f.Run("wait 11");
+                Assert.False(string.IsNullOrEmpty(circle.GetComponent<ZNetView>().GetZDO().GetString("mt_guild_outpost_ledger_v2", "")), said);
+            }
+            finally
+            {
+                foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<ZNetView>().Select(v => v.gameObject).Where(g => Utils.DistanceXZ(g.transform.position, circle.transform.position) < 20f).ToList()) ZNetScene.instance.Destroy(go);
+            }
+        }
+
+        [Fact]
+        public void AGuardsUniformFollowsTheWorldsBossKeys()
+        {
+            Spawn("MT_Guild_Guard_Infantry", "wait 0.5");
+            Component uniform = Character.GetAllCharacters().Last(c => c.name.StartsWith("MT_Guild_Guard_Infantry")).GetComponent(G("Guards.GuildGuardEquipment"));
+            try
+            {
+                ZoneSystem.instance.SetGlobalKey("defeated_bonemass");
+                Assert.Equal(3, (int)uniform.GetType().GetField("_requestedTier", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(uniform));
+            }
+            finally { ZoneSystem.instance.RemoveGlobalKey("defeated_bonemass"); }
         }
 
         [Fact]
