@@ -74,11 +74,25 @@ namespace MT.Tests
         public void AHuntContractIsAcceptedAdvancedByAKillAndClaimed()
         {
             Enrol();
-            // The board's offers change with the day: the first hunt among them is taken.
-            int card = Enumerable.Range(1, 3).First(k => _f.Run("click guild_face_type… #" + k, "wait 0.1", "screen").Contains("guild_face_step_Hunt"));
-            string said = _f.Run("click guild_face_type… #" + card, "wait 0.1", "click guild_journal_accept", "wait 0.2");
-            object contract = Contracts().Single();
-            object mission = Prop(contract, "Mission");
+            // Each board draws its own offers: boards are put up until a hunt that counts in this all-Meadows world is taken.
+            object mission = null;
+            for (int board = 0; mission == null; board++)
+            {
+                Assert.True(board < 10, "no Meadows hunt offered");
+                if (board > 0)
+                {
+                    _f.Run("key Escape", "wait 0.1");
+                    Me.m_customData.Remove("PRIRONOR.Guild.v2.MissionContracts");
+                    foreach (ZNetView view in UnityEngine.Object.FindObjectsOfType<ZNetView>().Where(v => v.name.StartsWith("MT_Guild_Mission_Board"))) ZNetScene.instance.Destroy(view.gameObject);
+                    _f.Run("devcommands", "spawn MT_Guild_Mission_Board_v2", "devcommands", "wait 0.5", "interact MT_Guild_Mission_Board", "wait 0.2");
+                }
+                int card = Enumerable.Range(1, 3).FirstOrDefault(k => _f.Run("click guild_face_type… #" + k, "wait 0.1", "screen").Contains("guild_face_step_Hunt"));
+                if (card == 0) continue;
+                _f.Run("click guild_face_type… #" + card, "wait 0.1", "click guild_journal_accept", "wait 0.2");
+                object offered = Prop(Contracts().Single(), "Mission");
+                string destination = (string)Prop(offered, "DestinationBiome");
+                if (string.IsNullOrEmpty(destination) ? ((string[])Prop(offered, "LocalBiomes")).Contains("Meadows") : destination == "Meadows") mission = offered;
+            }
             string prey = (string)Prop(mission, "ObjectiveId");
             int count = (int)Prop(mission, "ObjectiveCount");
             for (int i = 0; i < count; i++)

@@ -9,7 +9,7 @@ namespace MT.Tests
 {
     /// <summary>src/Magic (MT Magic) with src/Visuals: console commands, casting from the action bar, focus awakening.</summary>
     [Collection("host")]
-    public sealed class MagicTests
+    public sealed class MagicTests : System.IDisposable
     {
         private readonly HostFixture _host;
 
@@ -19,6 +19,9 @@ namespace MT.Tests
             _host.Reset();
             Terminal.m_cheat = true;
         }
+
+        /// <summary>The ranks put back to the start's: a ranked mage would count as a stronger player in later parts' tests.</summary>
+        public void Dispose() => _host.Run("mt_magic_rank 0");
 
         private static Player Me => Player.m_localPlayer;
 
