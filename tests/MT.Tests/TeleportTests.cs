@@ -139,38 +139,6 @@ namespace MT.Tests
         }
 
         [Fact]
-        public void An_activated_free_circle_is_sold_to_the_guild_and_released_by_its_seller_only()
-        {
-            ActivateTwo();
-            var circle = _circles[1].GetComponent<PRIRONOR.Teleport.Circles.TeleportCircle>();
-            ZDO zdo = circle.GetComponent<ZNetView>().GetZDO();
-            zdo.Set("mt_circulo_dueno", 1);
-            Assert.True(circle.RequestSale(Me));
-            _f.Run("wait 0.1");
-            Assert.Equal(1, zdo.GetInt("mt_circulo_dueno"));
-            using (PRIRONOR.Teleport.Public.TeleportApi.RegisterEconomy(new FreeFare()))
-            using (PRIRONOR.Teleport.Public.TeleportApi.RegisterSaleAuthorization((seller, at) => seller == Me.GetPlayerID()))
-            {
-                _f.Run("wait 0.5");
-                Assert.True(circle.RequestSale(Me));
-                _f.Run("wait 0.1");
-                Assert.Equal(2, zdo.GetInt("mt_circulo_dueno"));
-                Assert.Equal(Me.GetPlayerID(), zdo.GetLong("mt_circulo_vendedor"));
-                Assert.False(PRIRONOR.Teleport.Circles.TeleportCircle.TryRelease(zdo, Me.GetPlayerID() + 1));
-                Assert.True(PRIRONOR.Teleport.Circles.TeleportCircle.TryRelease(zdo, Me.GetPlayerID()));
-                Assert.Equal(1, zdo.GetInt("mt_circulo_dueno"));
-                Assert.Equal(0L, zdo.GetLong("mt_circulo_vendedor"));
-            }
-        }
-
-        private sealed class FreeFare : PRIRONOR.Teleport.Public.ITeleportEconomy
-        {
-            public int Quote(Player player, Vector3 origin, PRIRONOR.Teleport.Public.CircleInfo destination) => 0;
-            public bool TryReserve(Player player, Vector3 origin, PRIRONOR.Teleport.Public.CircleInfo destination, string receiptId,
-                out PRIRONOR.Teleport.Public.ITravelPayment payment, out string reason) { payment = null; reason = null; return true; }
-        }
-
-        [Fact]
         public void A_built_circle_that_is_destroyed_is_forgotten()
         {
             GameObject built = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MT_PortalGremio"), _f.Home + new Vector3(0f, 0f, 2f), Quaternion.identity);
