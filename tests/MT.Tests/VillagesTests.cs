@@ -148,9 +148,12 @@ namespace MT.Tests
         {
             long world = ZNet.instance.GetWorldUID();
             Type cells = V("World.VillageCellRules");
-            int cell = Enumerable.Range(1, 64).First(x => (bool)Call(cells, "HasVillage", world, x, 0));
-            object[] zone = { world, cell, 0, 0, 0, 0 };
-            Call(cells, "TryGetZone", zone);
+            // A Guild camp built beside the player first would rule the village's site out: take a cell whose first zone has none.
+            Type camps = Mt.GetType("PRIRONOR.Guild.World.GuildCampCellRules", true);
+            object[] zone = null;
+            int cell = Enumerable.Range(1, 64).First(x => (bool)Call(cells, "HasVillage", world, x, 0)
+                && (bool)Call(cells, "TryGetZone", zone = new object[] { world, x, 0, 0, 0, 0 })
+                && !(bool)Call(camps, "HasCamp", world, (int)zone[4] >> 3, (int)zone[5] >> 3));
             var centre = new Vector3((int)zone[4] * 64f, Ground.y, (int)zone[5] * 64f);
             Me.transform.position = centre;
             string log21 = _f.Run("wait 21"); Assert.True(log21.Contains("Placed small village in generated cell " + cell + ",0."), log21);
