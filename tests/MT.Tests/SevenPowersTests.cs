@@ -184,6 +184,26 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void Scouting_an_absent_power_places_it_in_its_biome_at_least_600_m_away()
+        {
+            ZoneSystem.instance.SetGlobalKey(Key("KalmanRequiredBoss"));
+            foreach (Character old in Character.GetAllCharacters().Where(c => c.name.StartsWith("MT_Kalman")).ToList()) ZNetScene.instance.Destroy(old.gameObject);
+            var plains = new GameObject("Plains").AddComponent<Heightmap>(); // the world east of 600 m is plains, Kalman's land
+            plains.m_biome = Heightmap.Biome.Plains;
+            plains.m_width = 20000;
+            plains.transform.position = Me.transform.position + Vector3.right * 20600f;
+            _spawned.Add(plains.gameObject);
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 100);
+            Spawn("MT_MonumentoPotencias_Mundo");
+            string log = _f.Run("interact MT_MonumentoPotencias", "click monument_find #2", "wait 0.5");
+            Assert.Contains("[Message Center] monument_scout_arrived", log);
+            Character kalman = Character.GetAllCharacters().Single(c => c.name.StartsWith("MT_Kalman"));
+            _spawned.Add(kalman.gameObject);
+            Assert.True(Vector3.Distance(kalman.transform.position, Me.transform.position) >= 600f);
+            Assert.True(ZoneSystem.instance.GetGlobalKey("mt_kalman_aparecido"));
+        }
+
+        [Fact]
         public void A_world_monument_nearby_is_pinned_and_remembered()
         {
             Spawn("MT_MonumentoPotencias_Mundo", 10f);
