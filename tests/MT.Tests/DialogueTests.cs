@@ -54,6 +54,9 @@ namespace MT.Tests
         [Fact]
         public void AFriendlyNpcGreetsThePlayerWhoComesNear()
         {
+            // The greetings are a bag shared by every NPC that gives no line twice within 30 min: two greetings earlier in the run would silence this one.
+            ((PRIRONOR.Dialogue.Rules.PhraseSelector)typeof(PRIRONOR.Dialogue.Rules.PhraseSelector).Assembly.GetType("PRIRONOR.Dialogue.Runtime.DialogueDirector")
+                .GetField("Selector", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Reset();
             Friend("Astrid");
             string log = _fixture.Run("wait 20");
             Assert.True(Said(log, "Hello, Tester.") || Said(log, "Well met, Tester."), log);

@@ -42,6 +42,7 @@ namespace MT.Tests
             foreach (var pair in _data) Me.m_customData[pair.Key] = pair.Value;
             Me.GetInventory().RemoveAll();
             Minimap.instance.m_pins.RemoveAll(pin => !_pins.Contains(pin));
+            Toggle("Kernel.PowerRecognition", "_nextSeat", true); // the player's seat is read again, or NPCs would still bow to a seat taken back
             _f.Run("wait 0.1");
             _discovery.enabled = true;
         }
@@ -226,9 +227,72 @@ namespace MT.Tests
             string log = _f.Run("wait 0.1");
             Toggle("Kernel.PowerEncounters", "_nextCheck", false);
             clock.SetValue(ZNet.instance, now);
+            _spawned.AddRange(Character.GetAllCharacters().Where(c => c.name.StartsWith("MT_Kalman")).Select(c => c.gameObject));
             Assert.Contains("[Message Center] kalman_appears", log);
             Assert.True(ZoneSystem.instance.GetGlobalKey("mt_kalman_aparecido"));
-            Assert.Contains(Character.GetAllCharacters(), c => c.name.StartsWith("MT_Kalman"));
+            Assert.Contains(_spawned, go => go && go.name.StartsWith("MT_Kalman"));
+        }
+
+        /// <summary>Seats 7 down to below the given rank are claimed by the player, so that rank is the current one.</summary>
+        private static void ClaimBelow(int rank)
+        {
+            for (int seat = 7; seat > rank; seat--) ZoneSystem.instance.SetGlobalKey(PowerRankingRules.ClaimKey(seat, Me.GetPlayerName(), 1));
+        }
+
+        [Fact]
+        public void Orsted_is_first_heard_of_as_a_rumor_with_a_monument_pin()
+        {
+            ClaimBelow(2);
+            ZoneSystem.instance.SetGlobalKey(Key("RequiredBoss"));
+            Me.m_customData.Remove("mt_orsted_rumor");
+            Toggle("Orsted.OrstedEncounters", "_next", true);
+            string log = _f.Run("wait 0.1");
+            Assert.Contains("[Message Center] orsted_rumor", log);
+            Assert.True(Me.m_customData.ContainsKey("mt_orsted_rumor"));
+            Assert.Contains(Minimap.instance.m_pins, pin => pin.m_name == "orsted_pin");
+            Assert.DoesNotContain(Character.GetAllCharacters(), c => c.name.StartsWith("MT_Orsted"));
+        }
+
+        [Fact]
+        public void Orsteds_friendly_duel_ends_at_his_health_floor_and_makes_the_player_his_friend()
+        {
+            Character orsted = Spawn("MT_Orsted").GetComponent<Character>();
+            orsted.GetComponent<MonsterAI>().enabled = false;
+            Assert.Contains("duel_friendly_start", _f.Run("interact MT_Orsted", "click duel_friendly", "wait 0.1"));
+            var hit = new HitData { m_point = orsted.transform.position };
+            hit.m_damage.m_blunt = 1000000f;
+            hit.SetAttacker(Me);
+            orsted.Damage(hit);
+            _f.Run("wait 0.1");
+            Assert.False(orsted.IsDead());
+            Assert.Equal(0.1f, orsted.GetHealth() / orsted.GetMaxHealth(), 2);
+            Assert.True(Me.m_customData.ContainsKey("mt_orsted_duel_won"));
+            Assert.True(PowerRanking.TryReadClaim(2, out string holder, out _) && holder == Me.GetHoverName());
+        }
+
+        [Fact]
+        public void Badigadi_appears_once_in_his_mountains()
+        {
+            ClaimBelow(3);
+            ZoneSystem.instance.SetGlobalKey(Key("BadigadiRequiredBoss"));
+            Heightmap ground = Heightmap.FindHeightmap(Me.transform.position);
+            var chance = (BepInEx.Configuration.ConfigEntry<float>)T("Kernel.SevenPowersConfig").GetField("_badigadiChance", Any).GetValue(null);
+            float before = chance.Value;
+            ground.m_biome = Heightmap.Biome.Mountain;
+            chance.Value = 0.1f;
+            string log = "";
+            for (int i = 0; i < 300 && !ZoneSystem.instance.GetGlobalKey("mt_badigadi_aparecido"); i++)
+            {
+                Toggle("Badigadi.BadigadiEncounters", "_next", true);
+                log += _f.Run("wait 0.02");
+            }
+            ground.m_biome = Heightmap.Biome.Meadows;
+            chance.Value = before;
+            _spawned.AddRange(Character.GetAllCharacters().Where(c => c.name.StartsWith("MT_Badigadi")).Select(c => c.gameObject));
+            Assert.Contains("[Message Center] badigadi_appears", log);
+            Assert.Single(_spawned, go => go && go.name.StartsWith("MT_Badigadi"));
+            Toggle("Badigadi.BadigadiEncounters", "_next", true);
+            Assert.DoesNotContain("badigadi_appears", _f.Run("wait 0.1"));
         }
 
         private static List<PRIRONOR.Foundation.Public.Npc.ConversationOption> Talk(GameObject npc)
