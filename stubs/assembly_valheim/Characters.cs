@@ -169,8 +169,9 @@ public partial class Character : MonoBehaviour, IDestructible
     public void SetHealth(float health)
     {
         health = Mathf.Max(health, 0f);
+        // The body keeps the last health too: a creature killed and gone from the net still reads its end health.
+        m_localHealth = health;
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set("health", health);
-        else m_localHealth = health;
     }
     public virtual float GetMaxHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("max_health", m_health) : m_health;
     public float GetHealthPercentage() => GetMaxHealth() <= 0f ? 0f : GetHealth() / GetMaxHealth();

@@ -720,5 +720,128 @@ namespace MT.Tests
             }
             finally { _host.Run("release Mouse0", "wait 2.5"); Remove(skeleton); Drop(wand); }
         }
+
+        [Fact]
+        public void AnAntidoteCuresThePoisonOnTheCaster()
+        {
+            Ready("antidoto");
+            ItemDrop.ItemData wand = HoldWand();
+            StatusEffect poison = UnityEngine.ScriptableObject.CreateInstance<StatusEffect>();
+            poison.name = "Poison";
+            poison.m_ttl = 60f;
+            try
+            {
+                Me.GetSEMan().AddStatusEffect(poison);
+                _host.Run("key Alpha2", "wait 1");
+                Assert.False(Me.GetSEMan().HaveStatusEffect(poison.NameHash()));
+            }
+            finally { Me.GetSEMan().RemoveStatusEffect(poison.NameHash()); Drop(wand); }
+        }
+
+        [Fact]
+        public void AnEarthWallRisesInThreePanelsAroundTheCaster()
+        {
+            Ready("muro_tierra");
+            ItemDrop.ItemData wand = HoldWand();
+            try
+            {
+                string log = _host.Run("key Alpha2", "wait 1");
+                Assert.True(UnityEngine.Object.FindObjectsOfType<Piece>().Count(p => p.name.StartsWith("stone_wall_4x2")) >= 3, log);
+            }
+            finally
+            {
+                foreach (Piece wall in UnityEngine.Object.FindObjectsOfType<Piece>().Where(p => p.name.StartsWith("stone_wall_4x2"))) ZNetScene.instance.Destroy(wall.gameObject);
+                Drop(wand);
+            }
+        }
+
+        [Fact]
+        public void TheThunderstormForcesItsWeather()
+        {
+            Ready("tormenta_electrica");
+            ItemDrop.ItemData wand = HoldWand();
+            System.Reflection.FieldInfo forced = typeof(EnvMan).GetField("m_forceEnv", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            try
+            {
+                string log = _host.Run("key Alpha2", "hold Mouse0", "wait 4", "release Mouse0", "wait 1");
+                Assert.True("ThunderStorm" == (string)forced.GetValue(EnvMan.instance), log);
+            }
+            finally { EnvMan.instance.SetForceEnvironment(""); Drop(wand); }
+        }
+
+        [Fact]
+        public void AnEarthDecoyDrawsTheCreatureAwayFromTheCaster()
+        {
+            Ready("earth_decoy");
+            ItemDrop.ItemData wand = HoldWand();
+            Character skeleton = Spawn("Skeleton", 14f);
+            try
+            {
+                Me.SetLookDir(UnityEngine.Vector3.forward * 6f - Me.GetEyePoint() + _host.Home);
+                string log = _host.Run("key Alpha2", "wait 0.5");
+                skeleton.GetComponent<BaseAI>().enabled = true;
+                // The creature looks for a target every 2 s; the spawn's first look may already have found the caster.
+                log += _host.Run("wait 2.5");
+                Character decoy = Character.GetAllCharacters().LastOrDefault(c => c.name.StartsWith("MT_Magic_EarthDecoy"));
+                Assert.True(decoy != null, log);
+                Assert.Equal(decoy, skeleton.GetComponent<MonsterAI>().GetTargetCreature());
+            }
+            finally
+            {
+                Remove(Character.GetAllCharacters().LastOrDefault(c => c.name.StartsWith("MT_Magic_EarthDecoy")));
+                foreach (string key in Me.m_customData.Keys.Where(k => k.StartsWith("PRIRONOR.Magic.Decoy.")).ToList()) Me.m_customData.Remove(key);
+                Me.SetLookDir(UnityEngine.Vector3.forward);
+                Remove(skeleton); Drop(wand);
+            }
+        }
+
+        [Fact]
+        public void AFermenterBrewsTheEitrPotionBaseIntoPotionsToDrink()
+        {
+            Fermenter fermenter = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("fermenter"), _host.Home + UnityEngine.Vector3.forward * 2f, UnityEngine.Quaternion.identity).GetComponent<Fermenter>();
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("MT_BasePocionManaMenor"), 1);
+            try
+            {
+                fermenter.m_fermentationDuration = 2f;
+                string log = _host.Run("interact fermenter", "wait 3", "interact fermenter", "wait 0.2");
+                foreach (ItemDrop drop in UnityEngine.Object.FindObjectsOfType<ItemDrop>().Where(d => d.name.StartsWith("MT_PocionManaMenor")).ToList()) log += _host.Run("interact MT_PocionManaMenor");
+                Assert.Equal(6, Me.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name == "MT_PocionManaMenor").Sum(i => i.m_stack));
+                // An Eitr potion drunk by an earlier test may still hold the shared cooldown.
+                _host.Run("wait " + (PRIRONOR.Magic.Consumables.MagicConsumableCooldowns.Remaining(Me, "mana") + 0.1f).ToString(System.Globalization.CultureInfo.InvariantCulture));
+                Me.UseEitr(Me.GetEitr());
+                UseFromBar("MT_PocionManaMenor");
+                Assert.True(Me.GetEitr() >= 40f, "eitr " + Me.GetEitr() + "\n" + log);
+            }
+            finally
+            {
+                foreach (ItemDrop.ItemData item in Me.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name.Contains("PocionManaMenor")).ToList()) Me.GetInventory().RemoveItem(item);
+                ZNetScene.instance.Destroy(fermenter.gameObject);
+            }
+        }
+
+        [Fact]
+        public void KillingWithASpellAndAssistingWithAHealCountAsVictoriesOfTheirSchools()
+        {
+            Ready("bola_fuego");
+            ItemDrop.ItemData wand = HoldWand();
+            Me.m_customData.Remove("MT.Magic.v2.FirstVictory.Fire.Skeleton");
+            Me.m_customData.Remove("MT.Magic.v2.FirstVictory.Healing.Skeleton");
+            Character skeleton = Spawn("Skeleton");
+            try
+            {
+                string log = _host.Run("key Alpha2", "hold Mouse0", "wait 1.5", "release Mouse0", "wait 0.5");
+                Assert.True(Me.m_customData.ContainsKey("MT.Magic.v2.FirstVictory.Fire.Skeleton"), log);
+                Ready("curar");
+                skeleton = Spawn("Skeleton", 5f);
+                Me.SetHealth(Me.GetMaxHealth() * 0.3f);
+                _host.Run("key Alpha2", "wait 1");
+                HitData hit = new HitData();
+                hit.m_damage.m_slash = 1000f;
+                skeleton.Damage(hit);
+                _host.Run("wait 0.2");
+                Assert.True(Me.m_customData.ContainsKey("MT.Magic.v2.FirstVictory.Healing.Skeleton"));
+            }
+            finally { Remove(skeleton); Drop(wand); }
+        }
 }
 }

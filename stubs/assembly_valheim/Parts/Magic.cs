@@ -1,4 +1,4 @@
-// Stand-in for the game's members that the Magic part calls and patches (Eitr use and regen, status-effect modifiers, item use, projectile hits, resource damage RPCs, terrain paint, animals' procreation, crops, beds and cover, runestones, drop tables, the crafting window): plain, single-player.
+// Stand-in for the game's members that the Magic part calls and patches (Eitr use and regen, status-effect modifiers, item use, projectile hits, resource damage RPCs, terrain paint, animals' procreation, crops, beds and cover, runestones, drop tables, the crafting window, the fermenter): plain, single-player.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -983,6 +983,52 @@ public partial class Fireplace : MonoBehaviour
     }
 }
 
+/// <summary>A fermenter: Use puts in the first item of the user's inventory that one of its conversions takes, and once
+/// it has fermented for m_fermentationDuration seconds Use drops what the conversion makes.</summary>
+public partial class Fermenter : MonoBehaviour, Interactable
+{
+    [Serializable]
+    public partial class ItemConversion
+    {
+        public ItemDrop m_from;
+        public ItemDrop m_to;
+        public int m_producedItems = 4;
+    }
+
+    public float m_fermentationDuration = 2400f;
+    public List<ItemConversion> m_conversion = new List<ItemConversion>();
+
+    private ItemConversion GetConversion(string from) => m_conversion.FirstOrDefault(c => c.m_from != null && c.m_from.gameObject.name == from);
+
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        ZNetView view = GetComponent<ZNetView>();
+        if (hold || view == null || !view.IsValid()) return false;
+        ZDO zdo = view.GetZDO();
+        string content = zdo.GetString("Content");
+        if (content == "")
+        {
+            ItemDrop.ItemData item = user.GetInventory().GetAllItems().FirstOrDefault(i => i.m_dropPrefab != null && GetConversion(i.m_dropPrefab.name) != null);
+            return item != null && UseItem(user, item);
+        }
+        ItemConversion conversion = GetConversion(content);
+        if (conversion == null || (ZNet.instance.GetTime() - new DateTime(zdo.GetLong("StartTime"))).TotalSeconds < m_fermentationDuration) return false;
+        zdo.Set("Content", "");
+        ItemDrop.DropItem(conversion.m_to.m_itemData, conversion.m_producedItems, transform.position + transform.forward + Vector3.up, Quaternion.identity);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item)
+    {
+        ZNetView view = GetComponent<ZNetView>();
+        if (view == null || !view.IsValid() || view.GetZDO().GetString("Content") != "" || item?.m_dropPrefab == null || GetConversion(item.m_dropPrefab.name) == null) return false;
+        user.GetInventory().RemoveOneItem(item);
+        view.GetZDO().Set("Content", item.m_dropPrefab.name);
+        view.GetZDO().Set("StartTime", ZNet.instance.GetTime().Ticks);
+        return true;
+    }
+}
+
 public static partial class VanillaPrefabs
 {
     /// <summary>The materials that Magic's recipes ask for.</summary>
@@ -1002,7 +1048,7 @@ public static partial class VanillaPrefabs
     private static readonly string[] MagicEffects =
         { "fx_fireball_staff_explosion", "fx_iceshard_launch", "sfx_Potion_health_medium", "fx_chainlightning_hit", "vfx_Burning", "sfx_HiveQueen_callout", "fx_gdking_rootspawn" };
 
-    /// <summary>Magic's recipe materials, its projectiles and effects, the Wolf it summons, a runestone to read, and a
+    /// <summary>Magic's recipe materials, its projectiles and effects, the Wolf it summons, a wall panel, a fermenter, a runestone to read, and a
     /// rock model on rock4_forest (the template of its rocks).</summary>
     public static void RegisterMagic(ZNetScene scene, ObjectDB db)
     {
@@ -1036,6 +1082,14 @@ public static partial class VanillaPrefabs
         // A dropped log of wood syncs its position, as the game's item drops do (object handling moves it).
         GameObject wood = scene.GetPrefab("Wood");
         if (wood != null && wood.GetComponent<ZSyncTransform>() == null) wood.AddComponent<ZSyncTransform>();
+        // The wall panel that the earth wall raises, and the fermenter that brews the potions.
+        if (scene.GetPrefab("stone_wall_4x2") == null) scene.m_prefabs.Add(PiecePrefab("stone_wall_4x2", root.transform));
+        if (scene.GetPrefab("fermenter") == null)
+        {
+            GameObject fermenter = PiecePrefab("fermenter", root.transform);
+            fermenter.AddComponent<Fermenter>();
+            scene.m_prefabs.Add(fermenter);
+        }
         if (scene.GetPrefab("Runestone_Meadows") == null)
         {
             GameObject stone = Networked("Runestone_Meadows", root.transform);
