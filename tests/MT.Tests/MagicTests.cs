@@ -756,15 +756,15 @@ namespace MT.Tests
         }
 
         [Fact]
-        public void TheThunderstormForcesItsWeather()
+        public void ClearingTheSkyForcesClearWeather()
         {
-            Ready("tormenta_electrica");
+            Ready("despejar_cielo");
             ItemDrop.ItemData wand = HoldWand();
             System.Reflection.FieldInfo forced = typeof(EnvMan).GetField("m_forceEnv", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
             try
             {
                 string log = _host.Run("key Alpha2", "hold Mouse0", "wait 4", "release Mouse0", "wait 1");
-                Assert.True("ThunderStorm" == (string)forced.GetValue(EnvMan.instance), log);
+                Assert.True("Clear" == (string)forced.GetValue(EnvMan.instance), log);
             }
             finally { EnvMan.instance.SetForceEnvironment(""); Drop(wand); }
         }
@@ -840,6 +840,13 @@ namespace MT.Tests
                 skeleton.Damage(hit);
                 _host.Run("wait 0.2");
                 Assert.True(Me.m_customData.ContainsKey("MT.Magic.v2.FirstVictory.Healing.Skeleton"));
+                // A tamed creature is no victory, however it dies.
+                skeleton = Spawn("Wolf", 5f);
+                skeleton.SetTamed(true);
+                Me.m_customData.Remove("MT.Magic.v2.FirstVictory.Healing.Wolf");
+                skeleton.Damage(hit);
+                _host.Run("wait 0.2");
+                Assert.False(Me.m_customData.ContainsKey("MT.Magic.v2.FirstVictory.Healing.Wolf"));
             }
             finally { Remove(skeleton); Drop(wand); }
         }
