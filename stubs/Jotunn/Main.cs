@@ -15,13 +15,14 @@ namespace Jotunn
 
         /// <summary>Host: call at world start, once ZNetScene.instance and ObjectDB.instance hold the game's own prefabs.
         /// Fires PrefabManager.OnVanillaPrefabsAvailable (the first time only, as after the game's first load), registers
-        /// every custom prefab, item (with its recipe), status effect, piece and creature added so far into ZNetScene,
+        /// every custom prefab, item (with its recipe), fermenter conversion, status effect, piece and creature added so far into ZNetScene,
         /// ObjectDB and the piece tables (those added later go in at once), then fires ZoneManager.OnVanillaLocationsAvailable.</summary>
         public static void OnWorldStart()
         {
             PrefabManager.Instance.FireVanillaPrefabsAvailable();
             PrefabManager.Instance.RegisterAll();
             ItemManager.Instance.RegisterAll();
+            ItemManager.Instance.AddConversions();
             PieceManager.Instance.RegisterAll();
             CreatureManager.Instance.RegisterAll();
             ZoneManager.Instance.FireVanillaLocationsAvailable();

@@ -1,15 +1,11 @@
 // Stand-in for Jotunn's fermenter conversions (the Magic part brews its potions with them): at world start, once the items are registered, each kept conversion goes into the Fermenter of its station.
-using System.Runtime.CompilerServices;
 using UnityEngine;
 
 namespace Jotunn.Managers
 {
     public partial class ItemManager
     {
-        [ModuleInitializer]
-        internal static void ListenForWorldStart() => ZoneManager.OnVanillaLocationsAvailable += () => Instance.AddConversions();
-
-        private void AddConversions()
+        internal void AddConversions()
         {
             foreach (var conversion in Conversions)
             {
