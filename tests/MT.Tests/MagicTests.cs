@@ -284,10 +284,12 @@ namespace MT.Tests
             Me.m_customData.Remove("MT.Magic.VitalLinkConsent");
             try
             {
-                string page = _host.Run("key J", "click journal nav grimoire", "screen");
+                string page = _host.Run("mt_learn all", "key J", "click journal nav grimoire", "screen");
                 Assert.Contains("screen: $mtmagic_school_fire", page);
                 string guide = _host.Run("click $mtmagic_journal_tab_guide", "click $mtmagic_vital_link_consent_off", "screen");
                 Assert.Equal("true", Me.m_customData["MT.Magic.VitalLinkConsent"]);
+                // Shared on the body's ZDO, where another player's link reads it.
+                Assert.True(Me.GetComponent<ZNetView>().GetZDO().GetBool("MT_Magic_VitalLinkConsent_v1"));
                 Assert.Contains("screen: $mtmagic_vital_link_consent_on", guide);
             }
             finally { Me.m_customData.Remove("MT.Magic.VitalLinkConsent"); }
