@@ -38,13 +38,14 @@ namespace MT.Tests
         private static object Rule(string type, string method, params object[] args) =>
             Mt.GetType("PRIRONOR.Teleport." + type).GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public).Invoke(null, args);
 
-        /// <summary>Two circles 16 m apart, each activated from 2 m; the player is left at the second.</summary>
+        /// <summary>Two free circles 16 m apart (in one world in three the Home cell's are the Guild's, with a fare), each activated from 2 m; the player is left at the second.</summary>
         private Vector3 ActivateTwo()
         {
             Vector3 first = _f.Home + new Vector3(0f, 0f, 2f);
             foreach (Vector3 at in new[] { first, first + new Vector3(16f, 0f, 0f) })
             {
                 _circles.Add(UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MT_CirculoAntiguo"), at, Quaternion.identity));
+                _circles[_circles.Count - 1].GetComponent<ZNetView>().GetZDO().Set("mt_circulo_dueno", (int)PRIRONOR.Teleport.Public.CircleOwner.Free);
                 Me.transform.position = at - new Vector3(0f, 0f, 2f);
                 Assert.Contains("Circle activated", _f.Run("wait 0.1", "interact MT_CirculoAntiguo", "wait 0.5"));
             }
@@ -113,14 +114,14 @@ namespace MT.Tests
         public void A_ruin_with_its_ancient_circle_rises_in_the_circle_cell_the_player_stands_in()
         {
             long world = ZNet.instance.GetWorldUID();
-            int cell = Enumerable.Range(3, 40).First(c => (bool)Rule("Rules.CircleWorldRules", "HasCircle", world, c, 0));
-            var zone = new object[] { world, cell, 0, 0, 0 };
-            Rule("Rules.CircleWorldRules", "SelectedZone", zone);
+            // A Guild camp or a village built there first would rule the ruin's site out: take a cell with neither.
+            var zone = new object[5];
+            int cell = Enumerable.Range(3, 40).First(c => (bool)Rule("Rules.CircleWorldRules", "HasCircle", world, c, 0)
+                && Rule("Rules.CircleWorldRules", "SelectedZone", zone = new object[] { world, c, 0, 0, 0 }) == null
+                && !(bool)Mt.GetType("PRIRONOR.Guild.World.GuildCampCellRules").GetMethod("HasCamp", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { world, c, 0 })
+                && !(bool)Mt.GetType("PRIRONOR.Villages.World.VillageCellRules").GetMethod("HasVillage", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { world, (int)zone[3] >> 4, 0 }));
             string key = (string)Rule("Rules.CircleWorldRules", "GlobalKey", cell, 0);
             Vector3 site = new Vector3((int)zone[3] * 64f, _f.Home.y, (int)zone[4] * 64f);
-            string ruin = System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "PRIRONOR", "planos", "circulos", "circulo_ruina.blueprint");
-            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(ruin));
-            System.IO.File.WriteAllText(ruin, "#Name:circulo_ruina\n#Pieces\nstone_floor_2x2;Misc;0;0;0;0;0;0;1;\"\";1;1;1\nMT_CirculoAntiguo;Misc;0;0;0;0;0;0;1;\"\";1;1;1\n");
             try
             {
                 Me.transform.position = site;
@@ -134,7 +135,39 @@ namespace MT.Tests
                 foreach (ZNetView piece in UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None))
                     if (piece.GetZDO() != null && piece.gameObject != Me.gameObject && Vector3.Distance(piece.transform.position, site) < 150f) ZNetScene.instance.Destroy(piece.gameObject);
                 ZoneSystem.instance.RemoveGlobalKey(key);
-                System.IO.File.Delete(ruin);
+            }
+        }
+
+        [Fact]
+        public void A_circle_rises_on_a_fortress_roof_and_a_ruin_faces_a_boss_altar()
+        {
+            // Far from every other test's site, in one zone: the ruin's site at one corner, the fortress at the other, the altar 120 m north of the site.
+            Vector3 here = new Vector3(-6400f, _f.Home.y, -6400f), site = here + new Vector3(-25f, 0f, -25f);
+            GameObject fortress = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Hildir_plainsfortress"), here + new Vector3(25f, 0f, 25f), Quaternion.identity);
+            GameObject altar = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Eikthyrnir"), site + new Vector3(0f, 0f, 120f), Quaternion.identity);
+            string tower = "mt_circulo_sealed_tower_-100_-100";
+            string ruin = (string)Rule("Rules.CircleWorldRules", "GlobalKey", 1000000 + Mathf.RoundToInt(altar.transform.position.x / 16f), 1000000 + Mathf.RoundToInt(altar.transform.position.z / 16f));
+            try
+            {
+                Me.transform.position = here;
+                _f.Run("wait 0.2", "wait 13");
+                var circles = UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None).Where(v => v.name.StartsWith("MT_CirculoAntiguo")).ToList();
+                Assert.Contains(circles, v => v.GetZDO().GetString("mt_circulo_sealed_tower", "") == tower && v.transform.position.y > fortress.transform.position.y + 11f);
+                Assert.True(ZoneSystem.instance.GetGlobalKey(ruin));
+                Assert.Contains(circles, v => v.GetZDO().GetString("mt_blueprint_operation_v2", "") == ruin && Utils.DistanceXZ(v.transform.position, site) < 5f);
+            }
+            finally
+            {
+                foreach (ZNetView piece in UnityEngine.Object.FindObjectsByType<ZNetView>(FindObjectsSortMode.None))
+                    if (piece.GetZDO() != null && piece.gameObject != Me.gameObject && Vector3.Distance(piece.transform.position, here) < 200f) ZNetScene.instance.Destroy(piece.gameObject);
+                foreach (GameObject location in new[] { fortress, altar })
+                {
+                    Vector2s zone = ZoneSystem.GetZone(location.transform.position);
+                    ZoneSystem.instance.m_locationInstances.Remove(new Vector2i(zone.x, zone.y));
+                    UnityEngine.Object.Destroy(location);
+                }
+                ZoneSystem.instance.RemoveGlobalKey(tower);
+                ZoneSystem.instance.RemoveGlobalKey(ruin);
             }
         }
 

@@ -76,6 +76,20 @@ namespace MT.Tests
         private static object Call(object target, string method, params object[] args) =>
             target == null ? null : (target as Type ?? target.GetType()).GetMethod(method, Any).Invoke(target is Type ? null : target, args);
 
+        /// <summary>Whether MT Teleport raises a ruin within 120 m of the zone's centre: a circle cell of the 3x3 around it whose circle zone lies within 3 zones.</summary>
+        private static bool RuinNear(long world, int zx, int zz)
+        {
+            Type circles = Mt.GetType("PRIRONOR.Teleport.Rules.CircleWorldRules", true);
+            for (int cx = (zx >> 3) - 1; cx <= (zx >> 3) + 1; cx++)
+                for (int cz = (zz >> 3) - 1; cz <= (zz >> 3) + 1; cz++)
+                {
+                    object[] at = { world, cx, cz, 0, 0 };
+                    Call(circles, "SelectedZone", at);
+                    if ((bool)Call(circles, "HasCircle", world, cx, cz) && Math.Abs((int)at[3] - zx) <= 3 && Math.Abs((int)at[4] - zz) <= 3) return true;
+                }
+            return false;
+        }
+
         private static object Get(object target, string member)
         {
             Type type = target as Type ?? target.GetType();
@@ -148,12 +162,12 @@ namespace MT.Tests
         {
             long world = ZNet.instance.GetWorldUID();
             Type cells = V("World.VillageCellRules");
-            // A Guild camp built beside the player first would rule the village's site out: take a cell whose first zone has none.
+            // A Guild camp or a circle ruin built beside the player first would rule the village's site out: take a cell whose first zone has none.
             Type camps = Mt.GetType("PRIRONOR.Guild.World.GuildCampCellRules", true);
             object[] zone = null;
             int cell = Enumerable.Range(1, 64).First(x => (bool)Call(cells, "HasVillage", world, x, 0)
                 && (bool)Call(cells, "TryGetZone", zone = new object[] { world, x, 0, 0, 0, 0 })
-                && !(bool)Call(camps, "HasCamp", world, (int)zone[4] >> 3, (int)zone[5] >> 3));
+                && !(bool)Call(camps, "HasCamp", world, (int)zone[4] >> 3, (int)zone[5] >> 3) && !RuinNear(world, (int)zone[4], (int)zone[5]));
             var centre = new Vector3((int)zone[4] * 64f, Ground.y, (int)zone[5] * 64f);
             Me.transform.position = centre;
             string log21 = _f.Run("wait 21"); Assert.True(log21.Contains("Placed small village in generated cell " + cell + ",0."), log21);

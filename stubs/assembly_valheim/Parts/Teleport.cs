@@ -1,4 +1,4 @@
-// Stand-in for the game's members that the Teleport part calls and patches (wear states and destruction, ward effect, location lookup, inventory hide ...): plain, single-player.
+// Stand-in for the game's members that the Teleport part calls and patches (wear states and destruction, ward effect, location lookup and placed locations, inventory hide ...): plain, single-player.
 using System;
 using UnityEngine;
 
@@ -31,6 +31,20 @@ public static partial class ZDOVars
 public partial class PrivateArea
 {
     public EffectList m_activateEffect = new EffectList();
+}
+
+/// <summary>A location standing in the world is the placed location instance of its zone, as when the game places it there.</summary>
+public partial class Location
+{
+    private void Start()
+    {
+        Vector2s zone = ZoneSystem.GetZone(transform.position);
+        if (ZoneSystem.instance == null || ZoneSystem.instance.m_locationInstances.ContainsKey(new Vector2i(zone.x, zone.y))) return;
+        ZoneSystem.instance.m_locationInstances[new Vector2i(zone.x, zone.y)] = new ZoneSystem.LocationInstance
+        {
+            m_location = new ZoneSystem.ZoneLocation { m_prefabName = Utils.GetPrefabName(gameObject.name) }, m_position = transform.position, m_placed = true
+        };
+    }
 }
 
 public partial class ZoneSystem
@@ -74,5 +88,21 @@ public static partial class VanillaPrefabs
     {
         GameObject player = scene.GetPrefab("Player");
         if (player != null && player.GetComponent<ZSyncTransform>() == null) player.AddComponent<ZSyncTransform>();
+        if (scene.GetPrefab("Hildir_plainsfortress") != null) return;
+        var root = new GameObject("_VanillaPrefabs_Teleport");
+        root.SetActive(false);
+        // The game's locations whose sites the circles take: a fortress with a 12 m tower of flat roof, and Eikthyr's altar.
+        foreach (string name in new[] { "Hildir_plainsfortress", "Eikthyrnir" })
+        {
+            var location = new GameObject(name);
+            location.transform.SetParent(root.transform, false);
+            location.AddComponent<Location>();
+            scene.m_nonNetViewPrefabs.Add(location);
+        }
+        var tower = new GameObject("tower") { layer = LayerMask.NameToLayer("static_solid") };
+        tower.transform.SetParent(scene.GetPrefab("Hildir_plainsfortress").transform, false);
+        BoxCollider walls = tower.AddComponent<BoxCollider>();
+        walls.center = new Vector3(0f, 6f, 0f);
+        walls.size = new Vector3(10f, 12f, 10f);
     }
 }
