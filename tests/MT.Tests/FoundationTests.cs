@@ -83,7 +83,8 @@ namespace MT.Tests
             long length = EnvMan.instance.m_dayLengthSec;
             EnvMan.instance.m_dayLengthSec = 1;
             long before = calendar.CurrentDate.Day;
-            _host.Host.Wait(1.01f);
+            // To the middle of the next day, wherever in its day the clock stands (the earlier tests' waits set that).
+            _host.Host.Wait(1.5f - (float)(ZNet.instance.GetTimeSeconds() % 1.0));
             Assert.Equal(before + 1, calendar.CurrentDate.Day);
             EnvMan.instance.m_dayLengthSec = length;
             Assert.Equal(20, calendar.GetDate(25).DaysPerSeason);

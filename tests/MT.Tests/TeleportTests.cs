@@ -114,12 +114,13 @@ namespace MT.Tests
         public void A_ruin_with_its_ancient_circle_rises_in_the_circle_cell_the_player_stands_in()
         {
             long world = ZNet.instance.GetWorldUID();
-            // A Guild camp or a village built there first would rule the ruin's site out: take a cell with neither.
+            // A Guild camp or lair or a village built there first would rule the ruin's site out: take a cell with none.
+            Func<string, string, object[], bool> has = (type, method, args) => (bool)Mt.GetType("PRIRONOR." + type).GetMethod(method, BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, args);
             var zone = new object[5];
             int cell = Enumerable.Range(3, 40).First(c => (bool)Rule("Rules.CircleWorldRules", "HasCircle", world, c, 0)
                 && Rule("Rules.CircleWorldRules", "SelectedZone", zone = new object[] { world, c, 0, 0, 0 }) == null
-                && !(bool)Mt.GetType("PRIRONOR.Guild.World.GuildCampCellRules").GetMethod("HasCamp", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { world, c, 0 })
-                && !(bool)Mt.GetType("PRIRONOR.Villages.World.VillageCellRules").GetMethod("HasVillage", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { world, (int)zone[3] >> 4, 0 }));
+                && !has("Guild.World.GuildCampCellRules", "HasCamp", new object[] { world, c, 0 }) && !has("Guild.Encounters.GuildLairCellSpawner", "HasLair", new object[] { world, c, 0 })
+                && !has("Villages.World.VillageCellRules", "HasVillage", new object[] { world, (int)zone[3] >> 4, 0 }));
             string key = (string)Rule("Rules.CircleWorldRules", "GlobalKey", cell, 0);
             Vector3 site = new Vector3((int)zone[3] * 64f, _f.Home.y, (int)zone[4] * 64f);
             try

@@ -162,12 +162,13 @@ namespace MT.Tests
         {
             long world = ZNet.instance.GetWorldUID();
             Type cells = V("World.VillageCellRules");
-            // A Guild camp or a circle ruin built beside the player first would rule the village's site out: take a cell whose first zone has none.
-            Type camps = Mt.GetType("PRIRONOR.Guild.World.GuildCampCellRules", true);
+            // A Guild camp or lair or a circle ruin built beside the player first would rule the village's site out: take a cell whose first zone has none.
+            Type camps = Mt.GetType("PRIRONOR.Guild.World.GuildCampCellRules", true), lairs = Mt.GetType("PRIRONOR.Guild.Encounters.GuildLairCellSpawner", true);
             object[] zone = null;
             int cell = Enumerable.Range(1, 64).First(x => (bool)Call(cells, "HasVillage", world, x, 0)
                 && (bool)Call(cells, "TryGetZone", zone = new object[] { world, x, 0, 0, 0, 0 })
-                && !(bool)Call(camps, "HasCamp", world, (int)zone[4] >> 3, (int)zone[5] >> 3) && !RuinNear(world, (int)zone[4], (int)zone[5]));
+                && !(bool)Call(camps, "HasCamp", world, (int)zone[4] >> 3, (int)zone[5] >> 3) && !(bool)Call(lairs, "HasLair", world, (int)zone[4] >> 3, (int)zone[5] >> 3)
+                && !RuinNear(world, (int)zone[4], (int)zone[5]));
             var centre = new Vector3((int)zone[4] * 64f, Ground.y, (int)zone[5] * 64f);
             Me.transform.position = centre;
             string log21 = _f.Run("wait 21"); Assert.True(log21.Contains("Placed small village in generated cell " + cell + ",0."), log21);
