@@ -260,6 +260,29 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void AGuildOutpostPastItsGroundStagesBuildsAnUpgradeFromTheCatalog()
+        {
+            GameObject circle = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MT_CirculoAntiguo"), _f.Home + new Vector3(0f, 0f, 200f), Quaternion.identity);
+            ZDO zdo = circle.GetComponent<ZNetView>().GetZDO();
+            zdo.Set("mt_circulo_dueno", 2);
+            zdo.Set("mt_guild_outpost_ledger_v2", "1|500|0|0|5|0|5|0\n");
+            // The ground around the circle is loaded (the player stands there for no frame), beyond the 100 m the building keeps from players.
+            Me.transform.position = circle.transform.position;
+            typeof(ZoneSystem).GetMethod("Update", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(ZoneSystem.instance, null);
+            Me.transform.position = _f.Home;
+            try
+            {
+                string said = _f.Run("wait 11", "wait 11");
+                Assert.Contains(UnityEngine.Object.FindObjectsOfType<ZNetView>(), v => v.GetZDO() != null && v.GetZDO().GetString("mt_blueprint_operation_v2", "").EndsWith(":5:0") && v.name.StartsWith("stone_floor_2x2"));
+                Assert.Contains("|5|1|", zdo.GetString("mt_guild_outpost_ledger_v2", "") + Prop(circle.GetComponent(G("Outposts.GuildOutpostController")), "StatusReason"));
+            }
+            finally
+            {
+                foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<ZNetView>().Select(v => v.gameObject).Where(g => Utils.DistanceXZ(g.transform.position, circle.transform.position) < 80f).ToList()) ZNetScene.instance.Destroy(go);
+            }
+        }
+
+        [Fact]
         public void AGuardsUniformFollowsTheWorldsBossKeys()
         {
             Spawn("MT_Guild_Guard_Infantry", "wait 0.5");
