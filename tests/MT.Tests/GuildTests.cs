@@ -283,6 +283,42 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void ABountyTakenAtTheBoardRaisesAnOutlawCampNearbyAndItsOutlawsDefeatPaysTheGold()
+        {
+            Enrol();
+            // The world is all Meadows: ground 400 m out and beyond is Black Forest for this hunt.
+            Heightmap forest = new GameObject("BlackForest").AddComponent<Heightmap>();
+            forest.m_width = 1500;
+            forest.m_biome = Heightmap.Biome.BlackForest;
+            forest.m_baseHeight = 34f;
+            Vector3 camp = Vector3.zero;
+            try
+            {
+                using (PRIRONOR.Foundation.Public.Progression.CombatLadder.Register(p => 3))
+                {
+                    Assert.Contains("guild_bounty_accepted", _f.Run("click guild_bounties_title", "wait 0.1", "click guild_bounties_aceptar", "wait 0.2"));
+                    object site = G("Missions.Bounties.GuildBountyHunt").GetMethod("Site", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { Me });
+                    camp = new Vector3((float)site.GetType().GetField("X").GetValue(site), 34f, (float)site.GetType().GetField("Z").GetValue(site));
+                    Me.transform.position = camp + new Vector3(0f, 0f, 30f);
+                    Assert.Contains("guild_bounty_smoke", _f.Run("wait 2.5"));
+                }
+                Character outlaw = Character.GetAllCharacters().Single(c => c.name.StartsWith("MT_Bounty_Garreth"));
+                var hit = new HitData { m_point = outlaw.transform.position };
+                hit.m_damage.m_slash = 100000f;
+                hit.SetAttacker(Me);
+                outlaw.Damage(hit);
+                Assert.Equal("1", Me.m_customData["mt_guild_bounty_defeated_garreth"]);
+                Assert.Equal(220, Coins);
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(forest.gameObject);
+                foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<ZNetView>().Select(v => v.gameObject).Where(g => g != Me.gameObject && Utils.DistanceXZ(g.transform.position, camp) < 60f).ToList()) ZNetScene.instance.Destroy(go);
+                Me.transform.position = _f.Home;
+            }
+        }
+
+        [Fact]
         public void AGuardsUniformFollowsTheWorldsBossKeys()
         {
             Spawn("MT_Guild_Guard_Infantry", "wait 0.5");
