@@ -319,6 +319,25 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void AMembersStandingIsAnsweredToOtherPluginsAndTheJournalShowsTheGuildPage()
+        {
+            Assert.True(PRIRONOR.Foundation.Kernel.MTFoundationPlugin.TryGetAdventurerStanding(out var standing));
+            Assert.False(standing.TryGetRank(Me, out _));
+            Enrol();
+            _f.Run("key Escape", "wait 0.1");
+            Assert.True(standing.TryGetRank(Me, out int rank));
+            Assert.Equal(0, rank);
+            PRIRONOR.Journal.UI.JournalBookWindow.Instance.Open("guild_missions");
+            try
+            {
+                string shown = _f.Run("wait 0.1", "screen");
+                Assert.Contains("Rolf  ·  journal rank label F", shown);
+                Assert.Contains("guild_journal_rank_title", shown);
+            }
+            finally { PRIRONOR.Journal.UI.JournalBookWindow.Instance.Close(PRIRONOR.Foundation.Public.Focus.FocusCloseReason.UserDismissed); }
+        }
+
+        [Fact]
         public void AGuardsUniformFollowsTheWorldsBossKeys()
         {
             Spawn("MT_Guild_Guard_Infantry", "wait 0.5");
