@@ -338,6 +338,17 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void AHiringPostedAtTheBoardEscrowsItsPayAndWithdrawingItPaysItBack()
+        {
+            Enrol();
+            // The form is scrolled to its end (the pointer over it) to reach the publish button.
+            _f.Run("click post_tab", "wait 0.2", "click post_open_form", "wait 0.1", "click post_trade_0", "key End", "wait 0.1", "click post_publish", "wait 0.3");
+            Assert.Equal(40, 80 - Coins);
+            Assert.Contains("guild_post_paid", _f.Run("click post_withdraw", "wait 4"));
+            Assert.Equal(80, Coins);
+        }
+
+        [Fact]
         public void AGuardsUniformFollowsTheWorldsBossKeys()
         {
             Spawn("MT_Guild_Guard_Infantry", "wait 0.5");
