@@ -349,6 +349,38 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void ScoutsDispatchedToAnAltarAreChargedAndComeBackWithTheirReport()
+        {
+            Enrol();
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 400);
+            var cell = new Vector2i(9100, 9100);
+            ZoneSystem.instance.m_locationInstances[cell] = new ZoneSystem.LocationInstance { m_location = new ZoneSystem.ZoneLocation { m_prefabName = "Eikthyrnir" }, m_position = _f.Home + new Vector3(600f, 0f, 0f) };
+            var clock = typeof(ZNet).GetField("m_netTime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            double start = (double)clock.GetValue(ZNet.instance), days = EnvMan.instance.m_dayLengthSec * 4.0;
+            try
+            {
+                // Hired as the board's scout card does (trackers sent on their own).
+                System.Reflection.MethodInfo hire = G("Expeditions.Runtime.ExpeditionSettlement").GetMethod("Hire", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+                var ps = hire.GetParameters();
+                object[] args = { Me, PRIRONOR.Guild.Missions.GuildScoutRules.Find("eikthyr"), Enum.ToObject(ps[2].ParameterType, 0), Enum.Parse(ps[3].ParameterType, "Dispatch"), "board", 1L, null };
+                // The places were placed after the board first asked for them: the list is asked anew by the first hire, and its answer lets the second go out.
+                G("Runtime.GuildScoutLocations").GetField("_world", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+                Assert.True((bool)hire.Invoke(null, args) || (bool)hire.Invoke(null, args), (string)args[6]);
+                _f.Run("wait 7");
+                Assert.Equal(330, Coins);
+                clock.SetValue(ZNet.instance, start + days);
+                Assert.Contains("guild_scout_back", _f.Run("wait 7"));
+                Assert.Contains(Me.m_customData.Keys, k => k.StartsWith("mt_exp_letter."));
+            }
+            finally
+            {
+                Minimap.instance.RemovePin(_f.Home + new Vector3(600f, 0f, 0f), 200f);
+                ZoneSystem.instance.m_locationInstances.Remove(cell);
+                clock.SetValue(ZNet.instance, (double)clock.GetValue(ZNet.instance) - days);
+            }
+        }
+
+        [Fact]
         public void AGuardsUniformFollowsTheWorldsBossKeys()
         {
             Spawn("MT_Guild_Guard_Infantry", "wait 0.5");

@@ -102,11 +102,13 @@ namespace PRIRONOR.Guild.Expeditions.Runtime
                 message = Tr.Get("guild_scout_all_known");
                 return false;
             }
-            _hireRequest = ExpeditionClient.Send(new ExpeditionCommand { Kind = ExpeditionCommandKind.Create,
+            // The id is kept before sending: on a host the reply comes back inside Send.
+            string sent = ExpeditionClient.Send(new ExpeditionCommand { Kind = ExpeditionCommandKind.Create, RequestId = _hireRequest = ExpeditionClient.NewRequestId(),
                 ContractId = boardId ?? string.Empty, DestinationId = d.Id, Company = c, Mode = mode, X = pin.x, Z = pin.z });
+            if (sent.Length == 0) _hireRequest = string.Empty;
             message = Tr.Get("guild_expedition_booking");
             // An empty request id means nothing was sent.
-            return _hireRequest.Length > 0;
+            return sent.Length > 0;
         }
 
         /// <summary>
