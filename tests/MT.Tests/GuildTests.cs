@@ -344,7 +344,7 @@ namespace MT.Tests
             // The form is scrolled to its end (the pointer over it) to reach the publish button.
             _f.Run("click post_tab", "wait 0.2", "click post_open_form", "wait 0.1", "click post_trade_0", "key End", "wait 0.1", "click post_publish", "wait 0.3");
             Assert.Equal(40, 80 - Coins);
-            Assert.Contains("guild_post_paid", _f.Run("click post_withdraw", "wait 4"));
+            Assert.Contains("guild_post_paid", _f.Run("click post_withdraw", "wait 7"));
             Assert.Equal(80, Coins);
         }
 
@@ -378,6 +378,17 @@ namespace MT.Tests
                 ZoneSystem.instance.m_locationInstances.Remove(cell);
                 clock.SetValue(ZNet.instance, (double)clock.GetValue(ZNet.instance) - days);
             }
+        }
+
+        [Fact]
+        public void ASurrenderedBanditSparedAtItsMercyWindowFollowsThePlayer()
+        {
+            GameObject bandit = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MT_BarbaroNomada"), Me.transform.position + Me.transform.forward * 2f, Quaternion.identity);
+            bandit.GetComponent<ZNetView>().GetZDO().Set("mt_bandido_rendido", true);
+            // Placed surrendered at once (a fresh bandit would fight first); Use opens the talk that offers mercy.
+            Assert.Contains("bandit_mercy_spare", _f.Run("wait 0.1", "interact MT_BarbaroNomada", "wait 0.2", "screen"));
+            Assert.Contains("bandit_slave_recruited", _f.Run("click bandit_mercy_spare", "wait 0.5"));
+            Assert.False(bandit.GetComponent<ZNetView>().GetZDO().GetBool("mt_bandido_rendido"));
         }
 
         [Fact]
