@@ -279,6 +279,7 @@ namespace MT.Tests
             finally
             {
                 foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<ZNetView>().Select(v => v.gameObject).Where(g => Utils.DistanceXZ(g.transform.position, circle.transform.position) < 80f).ToList()) ZNetScene.instance.Destroy(go);
+                System.Reflection.Assembly.Load("MT").GetType("PRIRONOR.Teleport.Persistence.CircleDiscovery").GetMethod("Reset", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).Invoke(null, null);
             }
         }
 
