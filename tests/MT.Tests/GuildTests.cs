@@ -260,6 +260,139 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void AGuildOutpostPastItsGroundStagesBuildsAnUpgradeFromTheCatalog()
+        {
+            GameObject circle = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MT_CirculoAntiguo"), _f.Home + new Vector3(0f, 0f, 200f), Quaternion.identity);
+            ZDO zdo = circle.GetComponent<ZNetView>().GetZDO();
+            zdo.Set("mt_circulo_dueno", 2);
+            zdo.Set("mt_guild_outpost_ledger_v2", "1|500|0|0|5|0|5|0\n");
+            // The ground around the circle is loaded (the player stands there for no frame), beyond the 100 m the building keeps from players.
+            Me.transform.position = circle.transform.position;
+            typeof(ZoneSystem).GetMethod("Update", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(ZoneSystem.instance, null);
+            Me.transform.position = _f.Home;
+            try
+            {
+                string said = _f.Run("wait 11", "wait 11");
+                Assert.Contains(UnityEngine.Object.FindObjectsOfType<ZNetView>(), v => v.GetZDO() != null && v.GetZDO().GetString("mt_blueprint_operation_v2", "").EndsWith(":5:0") && v.name.StartsWith("stone_floor_2x2"));
+                Assert.Contains("|5|1|", zdo.GetString("mt_guild_outpost_ledger_v2", "") + Prop(circle.GetComponent(G("Outposts.GuildOutpostController")), "StatusReason"));
+            }
+            finally
+            {
+                foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<ZNetView>().Select(v => v.gameObject).Where(g => Utils.DistanceXZ(g.transform.position, circle.transform.position) < 80f).ToList()) ZNetScene.instance.Destroy(go);
+                System.Reflection.Assembly.Load("MT").GetType("PRIRONOR.Teleport.Persistence.CircleDiscovery").GetMethod("Reset", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).Invoke(null, null);
+            }
+        }
+
+        [Fact]
+        public void ABountyTakenAtTheBoardRaisesAnOutlawCampNearbyAndItsOutlawsDefeatPaysTheGold()
+        {
+            Enrol();
+            // The world is all Meadows: ground 400 m out and beyond is Black Forest for this hunt.
+            Heightmap forest = new GameObject("BlackForest").AddComponent<Heightmap>();
+            forest.m_width = 1500;
+            forest.m_biome = Heightmap.Biome.BlackForest;
+            forest.m_baseHeight = 34f;
+            Vector3 camp = Vector3.zero;
+            try
+            {
+                using (PRIRONOR.Foundation.Public.Progression.CombatLadder.Register(p => 3))
+                {
+                    Assert.Contains("guild_bounty_accepted", _f.Run("click guild_bounties_title", "wait 0.1", "click guild_bounties_aceptar", "wait 0.2"));
+                    object site = G("Missions.Bounties.GuildBountyHunt").GetMethod("Site", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { Me });
+                    camp = new Vector3((float)site.GetType().GetField("X").GetValue(site), 34f, (float)site.GetType().GetField("Z").GetValue(site));
+                    Me.transform.position = camp + new Vector3(0f, 0f, 30f);
+                    Assert.Contains("guild_bounty_smoke", _f.Run("wait 2.5"));
+                }
+                Character outlaw = Character.GetAllCharacters().Single(c => c.name.StartsWith("MT_Bounty_Garreth"));
+                var hit = new HitData { m_point = outlaw.transform.position };
+                hit.m_damage.m_slash = 100000f;
+                hit.SetAttacker(Me);
+                outlaw.Damage(hit);
+                Assert.Equal("1", Me.m_customData["mt_guild_bounty_defeated_garreth"]);
+                Assert.Equal(220, Coins);
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(forest.gameObject);
+                foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<ZNetView>().Select(v => v.gameObject).Where(g => g != Me.gameObject && Utils.DistanceXZ(g.transform.position, camp) < 60f).ToList()) ZNetScene.instance.Destroy(go);
+                Me.transform.position = _f.Home;
+            }
+        }
+
+        [Fact]
+        public void AMembersStandingIsAnsweredToOtherPluginsAndTheJournalShowsTheGuildPage()
+        {
+            Assert.True(PRIRONOR.Foundation.Kernel.MTFoundationPlugin.TryGetAdventurerStanding(out var standing));
+            Assert.False(standing.TryGetRank(Me, out _));
+            Enrol();
+            _f.Run("key Escape", "wait 0.1");
+            Assert.True(standing.TryGetRank(Me, out int rank));
+            Assert.Equal(0, rank);
+            PRIRONOR.Journal.UI.JournalBookWindow.Instance.Open("guild_missions");
+            try
+            {
+                string shown = _f.Run("wait 0.1", "screen");
+                Assert.Contains("Rolf  ·  journal rank label F", shown);
+                Assert.Contains("guild_journal_rank_title", shown);
+            }
+            finally { PRIRONOR.Journal.UI.JournalBookWindow.Instance.Close(PRIRONOR.Foundation.Public.Focus.FocusCloseReason.UserDismissed); }
+        }
+
+        [Fact]
+        public void AHiringPostedAtTheBoardEscrowsItsPayAndWithdrawingItPaysItBack()
+        {
+            Enrol();
+            // The form is scrolled to its end (the pointer over it) to reach the publish button.
+            _f.Run("click post_tab", "wait 0.2", "click post_open_form", "wait 0.1", "click post_trade_0", "key End", "wait 0.1", "click post_publish", "wait 0.3");
+            Assert.Equal(40, 80 - Coins);
+            Assert.Contains("guild_post_paid", _f.Run("click post_withdraw", "wait 7"));
+            Assert.Equal(80, Coins);
+        }
+
+        [Fact]
+        public void ScoutsDispatchedToAnAltarAreChargedAndComeBackWithTheirReport()
+        {
+            Enrol();
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 400);
+            var cell = new Vector2i(9100, 9100);
+            ZoneSystem.instance.m_locationInstances[cell] = new ZoneSystem.LocationInstance { m_location = new ZoneSystem.ZoneLocation { m_prefabName = "Eikthyrnir" }, m_position = _f.Home + new Vector3(600f, 0f, 0f) };
+            var clock = typeof(ZNet).GetField("m_netTime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            double start = (double)clock.GetValue(ZNet.instance), days = EnvMan.instance.m_dayLengthSec * 4.0;
+            try
+            {
+                // Hired as the board's scout card does (trackers sent on their own).
+                System.Reflection.MethodInfo hire = G("Expeditions.Runtime.ExpeditionSettlement").GetMethod("Hire", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+                var ps = hire.GetParameters();
+                object[] args = { Me, PRIRONOR.Guild.Missions.GuildScoutRules.Find("eikthyr"), Enum.ToObject(ps[2].ParameterType, 0), Enum.Parse(ps[3].ParameterType, "Dispatch"), "board", 1L, null };
+                // The places were placed after the board first asked for them: the list is asked anew by the first hire, and its answer lets the second go out.
+                G("Runtime.GuildScoutLocations").GetField("_world", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+                Assert.True((bool)hire.Invoke(null, args) || (bool)hire.Invoke(null, args), (string)args[6]);
+                _f.Run("wait 7");
+                Assert.Equal(330, Coins);
+                clock.SetValue(ZNet.instance, start + days);
+                Assert.Contains("guild_scout_back", _f.Run("wait 7"));
+                Assert.Contains(Me.m_customData.Keys, k => k.StartsWith("mt_exp_letter."));
+            }
+            finally
+            {
+                Minimap.instance.RemovePin(_f.Home + new Vector3(600f, 0f, 0f), 200f);
+                ZoneSystem.instance.m_locationInstances.Remove(cell);
+                clock.SetValue(ZNet.instance, (double)clock.GetValue(ZNet.instance) - days);
+            }
+        }
+
+        [Fact]
+        public void ASurrenderedBanditSparedAtItsMercyWindowFollowsThePlayer()
+        {
+            GameObject bandit = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MT_BarbaroNomada"), Me.transform.position + Me.transform.forward * 2f, Quaternion.identity);
+            bandit.GetComponent<ZNetView>().GetZDO().Set("mt_bandido_rendido", true);
+            // Placed surrendered at once (a fresh bandit would fight first); Use opens the talk that offers mercy.
+            Assert.Contains("bandit_mercy_spare", _f.Run("wait 0.1", "interact MT_BarbaroNomada", "wait 0.2", "screen"));
+            Assert.Contains("bandit_slave_recruited", _f.Run("click bandit_mercy_spare", "wait 0.5"));
+            Assert.False(bandit.GetComponent<ZNetView>().GetZDO().GetBool("mt_bandido_rendido"));
+        }
+
+        [Fact]
         public void AGuardsUniformFollowsTheWorldsBossKeys()
         {
             Spawn("MT_Guild_Guard_Infantry", "wait 0.5");
