@@ -55,8 +55,7 @@ namespace MT.Tests
         public void AFriendlyNpcGreetsThePlayerWhoComesNear()
         {
             // The greetings are a bag shared by every NPC that gives no line twice within 30 min: two greetings earlier in the run would silence this one.
-            ((PRIRONOR.Dialogue.Rules.PhraseSelector)typeof(PRIRONOR.Dialogue.Rules.PhraseSelector).Assembly.GetType("PRIRONOR.Dialogue.Runtime.DialogueDirector")
-                .GetField("Selector", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Reset();
+            FreshPhrases();
             Friend("Astrid");
             string log = _fixture.Run("wait 20");
             Assert.True(Said(log, "Hello, Tester.") || Said(log, "Well met, Tester."), log);
@@ -124,9 +123,15 @@ namespace MT.Tests
             finally { ZoneSystem.instance.m_waterLevel = sea; }
         }
 
+        private static void FreshPhrases() =>
+            ((PRIRONOR.Dialogue.Rules.PhraseSelector)typeof(PRIRONOR.Dialogue.Rules.PhraseSelector).Assembly.GetType("PRIRONOR.Dialogue.Runtime.DialogueDirector")
+                .GetField("Selector", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Reset();
+
         [Fact]
         public void ANpcSpeaksOnAFactAnotherPluginPublishes()
         {
+            // Its one line is not said twice within 30 min: an NPC that saw an earlier test's cast may have said it.
+            FreshPhrases();
             Humanoid npc = Friend("Astrid");
             _fixture.Run("wait 4");
             Assert.True(MTFoundationPlugin.TryGetNpcFacts(out INpcFactService facts));

@@ -302,9 +302,11 @@ public partial class Localization
 
 public partial class ZNet
 {
-    private static long s_worldUID;
+    /// <summary>The stand-in world's id, fixed as a saved world's is: what the plugins generate from it lands in the same
+    /// cells on every start.</summary>
+    private static long s_worldUID = 0x5EED5EEDL;
 
-    public long GetWorldUID() => s_worldUID != 0L ? s_worldUID : (s_worldUID = GetUID() ^ 0x5EEDL);
+    public long GetWorldUID() => s_worldUID;
 }
 
 public partial class ZInput
