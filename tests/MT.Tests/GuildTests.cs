@@ -393,6 +393,34 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void ABanditLairPlacedFromItsLocationIsOccupiedByAWarlordWhoseDeathConquersIt()
+        {
+            var locations = (System.Collections.IDictionary)typeof(Jotunn.Managers.ZoneManager).GetField("Locations", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Jotunn.Managers.ZoneManager.Instance);
+            Transform lair = ((Jotunn.Entities.CustomLocation)locations["MT_CampamentoBandido"]).Prefab.transform;
+            Vector3 at = _f.Home + new Vector3(0f, 0f, 30f);
+            // Placed as the world places a location: each of its pieces at its spot.
+            for (int i = 0; i < lair.childCount; i++)
+                UnityEngine.Object.Instantiate(lair.GetChild(i).gameObject, at + lair.GetChild(i).localPosition, lair.GetChild(i).localRotation);
+            try
+            {
+                // A player of some power nearby: the lair is held against them.
+                using (PRIRONOR.Foundation.Public.Progression.CombatLadder.Register(p => 3))
+                    Assert.Contains("guild_lair_found", _f.Run("wait 6"));
+                Character warlord = Character.GetAllCharacters().Single(c => c.name.StartsWith("MT_CaudilloBandido"));
+                var hit = new HitData { m_point = warlord.transform.position };
+                hit.m_damage.m_slash = 100000f;
+                hit.SetAttacker(Me);
+                warlord.Damage(hit);
+                Assert.Contains("Bandit lair conquered", _f.Run("wait 6"));
+            }
+            finally
+            {
+                foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<ZNetView>().Select(v => v.gameObject).Where(g => g != Me.gameObject && Utils.DistanceXZ(g.transform.position, at) < 40f).ToList()) ZNetScene.instance.Destroy(go);
+                Minimap.instance.RemovePin(at, 60f);
+            }
+        }
+
+        [Fact]
         public void AGuardsUniformFollowsTheWorldsBossKeys()
         {
             Spawn("MT_Guild_Guard_Infantry", "wait 0.5");
