@@ -349,24 +349,63 @@ namespace MT.Tests
             Assert.Equal(80, Coins);
         }
 
-        [Fact]
-        public void ScoutsDispatchedToAnAltarAreChargedAndComeBackWithTheirReport()
+        private static readonly Vector2i AltarCell = new Vector2i(9100, 9100);
+
+        /// <summary>A member with coins hires trackers to an altar 600 m away, as the board's scout card hires them.</summary>
+        private void Hire(string mode)
         {
             Enrol();
             Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 400);
-            var cell = new Vector2i(9100, 9100);
-            ZoneSystem.instance.m_locationInstances[cell] = new ZoneSystem.LocationInstance { m_location = new ZoneSystem.ZoneLocation { m_prefabName = "Eikthyrnir" }, m_position = _f.Home + new Vector3(600f, 0f, 0f) };
+            ZoneSystem.instance.m_locationInstances[AltarCell] = new ZoneSystem.LocationInstance { m_location = new ZoneSystem.ZoneLocation { m_prefabName = "Eikthyrnir" }, m_position = _f.Home + new Vector3(600f, 0f, 0f) };
+            System.Reflection.MethodInfo hire = G("Expeditions.Runtime.ExpeditionSettlement").GetMethod("Hire", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
+            var ps = hire.GetParameters();
+            object[] args = { Me, PRIRONOR.Guild.Missions.GuildScoutRules.Find("eikthyr"), Enum.ToObject(ps[2].ParameterType, 0), Enum.Parse(ps[3].ParameterType, mode), "board", 1L, null };
+            // The places were placed after the board first asked for them: the list is asked anew by the first hire, and its answer lets the second go out.
+            G("Runtime.GuildScoutLocations").GetField("_world", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
+            Assert.True((bool)hire.Invoke(null, args) || (bool)hire.Invoke(null, args), (string)args[6]);
+        }
+
+        /// <summary>The player's own expedition sent the command the board's buttons send.</summary>
+        private static void Send(string command)
+        {
+            Type client = G("Expeditions.Runtime.ExpeditionClient");
+            object view = client.GetMethod("Mine", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { Me });
+            System.Reflection.MethodInfo send = client.GetMethods(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).First(m => m.Name == "Send" && m.GetParameters().Length == 3);
+            send.Invoke(null, new[] { Enum.Parse(send.GetParameters()[0].ParameterType, command), view, null });
+        }
+
+        [Fact]
+        public void GuidesHiredToAccompanyThePlayerGatherBesideThemWhenTheyDepart()
+        {
+            try
+            {
+                Hire("Accompany");
+                _f.Run("wait 4");
+                Send("Depart");
+                _f.Run("wait 3");
+                Assert.Contains(Character.GetAllCharacters(), c => c.name.StartsWith("MT_Aventurero") && Utils.DistanceXZ(c.transform.position, Me.transform.position) < 30f);
+            }
+            finally
+            {
+                Send("Retreat");
+                _f.Run("wait 1");
+                Send("Finish");
+                _f.Run("wait 3");
+                foreach (Character guide in Character.GetAllCharacters().Where(c => c.name.StartsWith("MT_Aventurero")).ToList()) ZNetScene.instance.Destroy(guide.gameObject);
+                Minimap.instance.RemovePin(_f.Home + new Vector3(600f, 0f, 0f), 200f);
+                ZoneSystem.instance.m_locationInstances.Remove(AltarCell);
+            }
+        }
+
+        [Fact]
+        public void ScoutsDispatchedToAnAltarAreChargedAndComeBackWithTheirReport()
+        {
             var clock = typeof(ZNet).GetField("m_netTime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
             double start = (double)clock.GetValue(ZNet.instance), days = EnvMan.instance.m_dayLengthSec * 4.0;
             try
             {
                 // Hired as the board's scout card does (trackers sent on their own).
-                System.Reflection.MethodInfo hire = G("Expeditions.Runtime.ExpeditionSettlement").GetMethod("Hire", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-                var ps = hire.GetParameters();
-                object[] args = { Me, PRIRONOR.Guild.Missions.GuildScoutRules.Find("eikthyr"), Enum.ToObject(ps[2].ParameterType, 0), Enum.Parse(ps[3].ParameterType, "Dispatch"), "board", 1L, null };
-                // The places were placed after the board first asked for them: the list is asked anew by the first hire, and its answer lets the second go out.
-                G("Runtime.GuildScoutLocations").GetField("_world", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
-                Assert.True((bool)hire.Invoke(null, args) || (bool)hire.Invoke(null, args), (string)args[6]);
+                Hire("Dispatch");
                 _f.Run("wait 7");
                 Assert.Equal(330, Coins);
                 clock.SetValue(ZNet.instance, start + days);
@@ -376,7 +415,7 @@ namespace MT.Tests
             finally
             {
                 Minimap.instance.RemovePin(_f.Home + new Vector3(600f, 0f, 0f), 200f);
-                ZoneSystem.instance.m_locationInstances.Remove(cell);
+                ZoneSystem.instance.m_locationInstances.Remove(AltarCell);
                 clock.SetValue(ZNet.instance, (double)clock.GetValue(ZNet.instance) - days);
             }
         }
