@@ -431,15 +431,44 @@ namespace MT.Tests
             Assert.False(bandit.GetComponent<ZNetView>().GetZDO().GetBool("mt_bandido_rendido"));
         }
 
+        /// <summary>Places a registered location as the world places one: each of its pieces at its spot.</summary>
+        private static void PlaceLocation(string name, Vector3 at)
+        {
+            var locations = (System.Collections.IDictionary)typeof(Jotunn.Managers.ZoneManager).GetField("Locations", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Jotunn.Managers.ZoneManager.Instance);
+            Transform location = ((Jotunn.Entities.CustomLocation)locations[name]).Prefab.transform;
+            for (int i = 0; i < location.childCount; i++)
+                UnityEngine.Object.Instantiate(location.GetChild(i).gameObject, at + location.GetChild(i).localPosition, location.GetChild(i).localRotation);
+        }
+
+        private static void Clear(Vector3 at, float radius)
+        {
+            foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<ZNetView>().Select(v => v.gameObject).Where(g => g != Me.gameObject && Utils.DistanceXZ(g.transform.position, at) < radius).ToList()) ZNetScene.instance.Destroy(go);
+        }
+
+        [Fact]
+        public void TheHarbourPlacedFromItsLocationHasItsBoardMailboxAndGarrison()
+        {
+            Vector3 at = _f.Home + new Vector3(-60f, 0f, 0f);
+            bool Guarded() => Character.GetAllCharacters().Any(c => c.name.StartsWith("MT_Guild_Guard") && Utils.DistanceXZ(c.transform.position, at) < 40f);
+            Assert.False(Guarded());
+            PlaceLocation("MT_PuertoGremio", at);
+            try
+            {
+                _f.Run("wait 1");
+                var placed = UnityEngine.Object.FindObjectsOfType<ZNetView>().Where(v => Utils.DistanceXZ(v.transform.position, at) < 40f).Select(v => v.name).ToList();
+                Assert.Contains(placed, n => n.StartsWith("MT_Guild_Mission_Board_v2"));
+                Assert.Contains(placed, n => n.StartsWith("MT_BuzonGremio"));
+                // The camp banner garrisons its site once: guards and trainees.
+                Assert.True(Guarded());
+            }
+            finally { Clear(at, 45f); }
+        }
+
         [Fact]
         public void ABanditLairPlacedFromItsLocationIsOccupiedByAWarlordWhoseDeathConquersIt()
         {
-            var locations = (System.Collections.IDictionary)typeof(Jotunn.Managers.ZoneManager).GetField("Locations", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Jotunn.Managers.ZoneManager.Instance);
-            Transform lair = ((Jotunn.Entities.CustomLocation)locations["MT_CampamentoBandido"]).Prefab.transform;
             Vector3 at = _f.Home + new Vector3(0f, 0f, 30f);
-            // Placed as the world places a location: each of its pieces at its spot.
-            for (int i = 0; i < lair.childCount; i++)
-                UnityEngine.Object.Instantiate(lair.GetChild(i).gameObject, at + lair.GetChild(i).localPosition, lair.GetChild(i).localRotation);
+            PlaceLocation("MT_CampamentoBandido", at);
             try
             {
                 // A player of some power nearby: the lair is held against them.
@@ -454,7 +483,7 @@ namespace MT.Tests
             }
             finally
             {
-                foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<ZNetView>().Select(v => v.gameObject).Where(g => g != Me.gameObject && Utils.DistanceXZ(g.transform.position, at) < 40f).ToList()) ZNetScene.instance.Destroy(go);
+                Clear(at, 40f);
                 Minimap.instance.RemovePin(at, 60f);
             }
         }
