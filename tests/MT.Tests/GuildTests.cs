@@ -211,7 +211,7 @@ namespace MT.Tests
             {
                 Field(Me, "m_placementGhost", null);
                 foreach (GameObject go in made) if (go != null) ZNetScene.instance.Destroy(go);
-                System.Reflection.Assembly.Load("MT").GetType("PRIRONOR.Teleport.Persistence.CircleDiscovery").GetMethod("Reset", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).Invoke(null, null);
+                ForgetCircles();
             }
         }
 
@@ -239,7 +239,7 @@ namespace MT.Tests
             finally
             {
                 foreach (GameObject go in made) if (go != null) ZNetScene.instance.Destroy(go);
-                System.Reflection.Assembly.Load("MT").GetType("PRIRONOR.Teleport.Persistence.CircleDiscovery").GetMethod("Reset", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).Invoke(null, null);
+                ForgetCircles();
             }
         }
 
@@ -255,7 +255,7 @@ namespace MT.Tests
             }
             finally
             {
-                foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<ZNetView>().Select(v => v.gameObject).Where(g => Utils.DistanceXZ(g.transform.position, circle.transform.position) < 20f).ToList()) ZNetScene.instance.Destroy(go);
+                Clear(circle.transform.position, 20f);
             }
         }
 
@@ -278,8 +278,8 @@ namespace MT.Tests
             }
             finally
             {
-                foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<ZNetView>().Select(v => v.gameObject).Where(g => Utils.DistanceXZ(g.transform.position, circle.transform.position) < 80f).ToList()) ZNetScene.instance.Destroy(go);
-                System.Reflection.Assembly.Load("MT").GetType("PRIRONOR.Teleport.Persistence.CircleDiscovery").GetMethod("Reset", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).Invoke(null, null);
+                Clear(circle.transform.position, 80f);
+                ForgetCircles();
             }
         }
 
@@ -314,7 +314,7 @@ namespace MT.Tests
             finally
             {
                 UnityEngine.Object.Destroy(forest.gameObject);
-                foreach (GameObject go in UnityEngine.Object.FindObjectsOfType<ZNetView>().Select(v => v.gameObject).Where(g => g != Me.gameObject && Utils.DistanceXZ(g.transform.position, camp) < 60f).ToList()) ZNetScene.instance.Destroy(go);
+                Clear(camp, 60f);
                 Me.transform.position = _f.Home;
             }
         }
@@ -439,6 +439,9 @@ namespace MT.Tests
             for (int i = 0; i < location.childCount; i++)
                 UnityEngine.Object.Instantiate(location.GetChild(i).gameObject, at + location.GetChild(i).localPosition, location.GetChild(i).localRotation);
         }
+
+        private static void ForgetCircles() =>
+            System.Reflection.Assembly.Load("MT").GetType("PRIRONOR.Teleport.Persistence.CircleDiscovery").GetMethod("Reset", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public).Invoke(null, null);
 
         private static void Clear(Vector3 at, float radius)
         {

@@ -38,9 +38,10 @@ public partial class Location
 {
     private void Start()
     {
-        Vector2s zone = ZoneSystem.GetZone(transform.position);
-        if (ZoneSystem.instance == null || ZoneSystem.instance.m_locationInstances.ContainsKey(new Vector2i(zone.x, zone.y))) return;
-        ZoneSystem.instance.m_locationInstances[new Vector2i(zone.x, zone.y)] = new ZoneSystem.LocationInstance
+        Vector2s at = ZoneSystem.GetZone(transform.position);
+        var zone = new Vector2i(at.x, at.y);
+        if (ZoneSystem.instance == null || ZoneSystem.instance.m_locationInstances.ContainsKey(zone)) return;
+        ZoneSystem.instance.m_locationInstances[zone] = new ZoneSystem.LocationInstance
         {
             m_location = new ZoneSystem.ZoneLocation { m_prefabName = Utils.GetPrefabName(gameObject.name) }, m_position = transform.position, m_placed = true
         };
