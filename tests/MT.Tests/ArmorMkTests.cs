@@ -238,6 +238,31 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void BlockingWithTheMkShieldAbsorbsAnElementalHitCuresTheBurnAndStaggersTheAttacker()
+        {
+            Wear("MT_ArmaduraMk1");
+            Wear("MT_EscudoMk1");
+            Character skeleton = Spawn("Skeleton", Me.transform.forward * 2f);
+            StatusEffect burning = ScriptableObject.CreateInstance<StatusEffect>();
+            burning.name = "Burning";
+            burning.m_ttl = 60f;
+            Me.GetSEMan().AddStatusEffect(burning);
+            try
+            {
+                _host.Run("hold Mouse1", "wait 0.05");
+                var fire = new HitData { m_point = Me.GetCenterPoint() };
+                fire.m_damage.m_fire = 40f;
+                fire.SetAttacker(skeleton);
+                float health = Me.GetHealth();
+                Me.Damage(fire);
+                Assert.Equal(health, Me.GetHealth());
+                Assert.False(Me.GetSEMan().HaveStatusEffect(burning.NameHash()));
+                Assert.True(skeleton.IsStaggering());
+            }
+            finally { _host.Run("release Mouse1"); Me.GetSEMan().RemoveStatusEffect(burning.NameHash()); }
+        }
+
+        [Fact]
         public void APoweredLandingAfterAJumpStrikesEnemiesAround()
         {
             Wear("MT_ArmaduraMk1");

@@ -311,11 +311,12 @@ public partial class Player
         m_eitrRegenTimer = 0f;
     }
 
-    /// <summary>The controls of one frame: the move direction and run, an attack (primary or secondary) and a jump.</summary>
+    /// <summary>The controls of one frame: the move direction and run, an attack (primary or secondary), the held block and a jump.</summary>
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge = false)
     {
         SetMoveDir(movedir);
         SetRun(run);
+        m_blocking = blockHold;
         if (attack) StartAttack(null, false);
         else if (secondaryAttack) StartAttack(null, true);
         if (jump) Jump();

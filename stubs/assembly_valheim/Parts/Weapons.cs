@@ -37,8 +37,8 @@ public partial class CharacterAnimEvent : MonoBehaviour
     public void TrailOff() { }
 }
 
-/// <summary>Reads the local player's attack buttons (Mouse0 the attack, Mouse2 the secondary) and passes them on as the
-/// game's controller does; a pressed button starts the swing.</summary>
+/// <summary>Reads the local player's attack buttons (Mouse0 the attack, Mouse2 the secondary, Mouse1 the block) and passes
+/// them on as the game's controller does; a pressed button starts the swing.</summary>
 public partial class PlayerController : MonoBehaviour
 {
     private Player m_character;
@@ -51,7 +51,8 @@ public partial class PlayerController : MonoBehaviour
         bool input = m_character.TakesInput();
         bool attack = input && Input.GetKey(KeyCode.Mouse0);
         bool secondary = input && Input.GetKey(KeyCode.Mouse2);
-        m_character.SetControls(Vector3.zero, attack, attack, secondary, secondary, false, false, false, false, false, false);
+        bool block = input && Input.GetKey(KeyCode.Mouse1);
+        m_character.SetControls(Vector3.zero, attack, attack, secondary, secondary, block, block, false, false, false, false);
         if (attack || secondary) m_character.StartAttack(null, secondary);
     }
 }
