@@ -556,7 +556,8 @@ namespace MT.Tests
                 wolf.SetTamed(true);
                 wolf.GetComponent<MonsterAI>().SetFollowTarget(Me.gameObject);
                 GameCamera.instance.transform.LookAt(wolf.transform.position + UnityEngine.Vector3.up * 0.5f);
-                string log = _host.Run("key Alpha2", "hold Mouse0", "wait 1.5", "release Mouse0", "wait 0.5");
+                // The other vital-link test may have left the spell on its 18 s cooldown.
+                string log = _host.Run("wait 18", "key Alpha2", "hold Mouse0", "wait 1.5", "release Mouse0", "wait 0.5");
                 float health = Me.GetHealth(), wolfHealth = wolf.GetHealth();
                 HitData hit = new HitData();
                 hit.m_damage.m_slash = 20f;
@@ -641,7 +642,8 @@ namespace MT.Tests
                     _host.Run("wait 0.2");
                     return health - Me.GetHealth();
                 }
-                string log = _host.Run("key Alpha2", "hold Mouse0", "wait 1.5", "release Mouse0", "wait 0.5");
+                // The other vital-link test may have left the spell on its 18 s cooldown.
+                string log = _host.Run("wait 18", "key Alpha2", "hold Mouse0", "wait 1.5", "release Mouse0", "wait 0.5");
                 Assert.Equal(0f, Shared());
                 // The other player's consent, as their client shares it on their body's ZDO.
                 friend.GetComponent<ZNetView>().GetZDO().Set("MT_Magic_VitalLinkConsent_v1", true);
