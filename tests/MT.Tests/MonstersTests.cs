@@ -4,6 +4,7 @@ using HarmonyLib;
 using BepInEx.Configuration;
 using PRIRONOR.Foundation.Public.Npc;
 using PRIRONOR.Monsters.MiniBosses;
+using PRIRONOR.Monsters.Tactics;
 using UnityEngine;
 using Xunit;
 
@@ -45,7 +46,7 @@ namespace MT.Tests
         public void Dispose()
         {
             if (_health > 0f) Me.SetMaxHealth(_health);
-            foreach (Character c in Character.GetAllCharacters().ToList().Where(c => c.name.StartsWith("Greydwarf") || c.name.StartsWith("Skeleton") || c.name.StartsWith("Wolf") || c.name.StartsWith("Boar") || c.name.StartsWith("GoblinShaman") || c.name.StartsWith("Troll") || c.name.StartsWith("Blob") || c.name.StartsWith("Deathsquito")))
+            foreach (Character c in Character.GetAllCharacters().ToList().Where(c => c.name.StartsWith("Greydwarf") || c.name.StartsWith("Skeleton") || c.name.StartsWith("Draugr") || c.name.StartsWith("Wolf") || c.name.StartsWith("Boar") || c.name.StartsWith("GoblinShaman") || c.name.StartsWith("Troll") || c.name.StartsWith("Blob") || c.name.StartsWith("Deathsquito")))
                 ZNetScene.instance.Destroy(c.gameObject);
             foreach (Ragdoll r in Object.FindObjectsOfType<Ragdoll>()) ZNetScene.instance.Destroy(r.gameObject);
             // A shaman's roots leave the player rooted and resisting them for a while.
@@ -292,6 +293,46 @@ namespace MT.Tests
             Assert.Contains("[Message TopLeft] They are surrounding you!", log);
         }
 
+        /// <summary>On Hard two skeletons flank the player: they call it out and come round to his sides (Normal brings them
+        /// straight at him).</summary>
+        [Fact]
+        public void TwoSkeletonsOnHardFlankThePlayer()
+        {
+            Sturdy();
+            var difficulty = (ConfigEntry<MonsterDifficulty>)Chainloader.PluginInfos["elriren.mt.monsters"].Instance.Config["Monster AI", "Difficulty"];
+            difficulty.Value = MonsterDifficulty.Hard;
+            try
+            {
+                Character[] pair = { Place("Skeleton", _f.Home + new Vector3(4f, 0f, 4f)), Place("Skeleton", _f.Home + new Vector3(-4f, 0f, 4f)) };
+                bool[] beside = new bool[2];
+                string log = "";
+                for (int i = 0; i < 50; i++)
+                {
+                    log += _f.Run("wait 0.02");
+                    for (int k = 0; k < 2; k++)
+                    {
+                        Vector3 at = pair[k].transform.position - _f.Home;
+                        beside[k] |= Mathf.Abs(at.x) > 2f && at.z < 1f;
+                    }
+                }
+                Assert.Contains("[Message TopLeft] They are flanking you!", log);
+                Assert.All(beside, Assert.True);
+            }
+            finally { difficulty.Value = MonsterDifficulty.Normal; }
+        }
+
+        /// <summary>A shielded draugr and an archer form a line: the archer backs off behind the shield, away from the player.</summary>
+        [Fact]
+        public void AShieldedDraugrAndAnArcherFormAShieldLine()
+        {
+            Sturdy();
+            var shield = (Humanoid)Place("Draugr", _f.Home + Vector3.forward * 6f);
+            shield.m_defaultItems = new[] { ZNetScene.instance.GetPrefab("ShieldIronTower") };
+            Character archer = Place("Draugr_Ranged", _f.Home + new Vector3(1f, 0f, 3f));
+            Assert.Contains("[Message TopLeft] A shield line forms!", _f.Run("wait 2"));
+            Assert.True(archer.transform.position.z - _f.Home.z > 7f);
+        }
+
         [Fact]
         public void AWoundedSkeletonHardensAndShowsItsBadge()
         {
@@ -460,6 +501,21 @@ namespace MT.Tests
             _f.Run("wait 0.1");
             Assert.Equal(errors, _f.Host.Errors);
             Assert.Equal(1.2f, stars.transform.localScale.x, 3);
+        }
+
+        /// <summary>The body's armor texture reads go through the checked getter, which gives null for a shader without the
+        /// texture (the stand-in engine answers both getters alike, so the rewritten calls are what is checked).</summary>
+        [Fact]
+        public void TheBodysTextureReadsGoThroughTheCheckedGetter()
+        {
+            var native = AccessTools.Method(typeof(Material), "GetTexture", new[] { typeof(int) });
+            var safe = AccessTools.Method(AccessTools.TypeByName("PRIRONOR.Monsters.Patches.EquipmentTextureAccess"), "GetTexture");
+            foreach (string method in new[] { "UpdateBaseModel", "SetChestEquipped", "SetLegEquipped" })
+            {
+                var code = PatchProcessor.GetCurrentInstructions(AccessTools.Method(typeof(VisEquipment), method));
+                Assert.Contains(code, i => i.Calls(safe));
+                Assert.DoesNotContain(code, i => i.Calls(native));
+            }
         }
 
         [Fact]

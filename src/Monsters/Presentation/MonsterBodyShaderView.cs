@@ -436,7 +436,7 @@ public sealed class MonsterBodyShaderView : MonoBehaviour
 
         if (_veilBundle == null)
         {
-            using var stream = ModuleResources.Open(typeof(MonsterBodyShaderView).Assembly, "PRIRONOR.Monsters.mt_veil");
+            using var stream = ModuleResources.Open(typeof(MonsterBodyShaderView).Assembly, "mt_veil");
             if (stream != null)
             {
                 using var memory = new System.IO.MemoryStream();

@@ -227,6 +227,7 @@ public static partial class VanillaPrefabs
         scene.m_prefabs.Add(shaman);
         scene.m_prefabs.Add(CreaturePrefab("Troll", Character.Faction.ForestMonsters, 600f, false, root.transform));
         scene.m_prefabs.Add(CreaturePrefab("Blob", Character.Faction.Undead, 50f, false, root.transform));
+        scene.m_prefabs.Add(CreaturePrefab("Draugr_Ranged", Character.Faction.Undead, 100f, true, root.transform));
         GameObject squito = CreaturePrefab("Deathsquito", Character.Faction.PlainsMonsters, 10f, false, root.transform);
         squito.GetComponent<Character>().m_flying = true;
         scene.m_prefabs.Add(squito);
