@@ -512,5 +512,87 @@ namespace MT.Tests
             Assert.DoesNotContain("Exception", said);
             Assert.Contains(Character.GetAllCharacters(), c => c.name.StartsWith("MT_BarbaroNomada"));
         }
+
+        /// <summary>The options that talking to this character offers the player, as the conversation window collects them.</summary>
+        private static List<PRIRONOR.Foundation.Public.Npc.ConversationOption> Talk(Character npc)
+        {
+            Assert.True(PRIRONOR.Foundation.Kernel.MTFoundationPlugin.TryGetConversation(out var talk));
+            var options = new List<PRIRONOR.Foundation.Public.Npc.ConversationOption>();
+            talk.Collect(npc, Me, options);
+            return options;
+        }
+
+        [Fact]
+        public void AGuardBesideAStandOffersItsMerchantTalkAndTheMembersRankGradesTheSupplyPriceAndEarnsReputation()
+        {
+            // A Trade test links a guild of its own and then clears the link: the integration is enabled anew, as Mods Control does, and links the guild again.
+            var integration = (Behaviour)BepInEx.Bootstrap.Chainloader.PluginInfos["elriren.mt.guild.trade"].Instance;
+            integration.enabled = false;
+            integration.enabled = true;
+            Spawn("MT_TiendaArmasGremio", "wait 0.1");
+            Spawn("MT_Guild_Guard_Infantry", "wait 0.1");
+            Character guard = Character.GetAllCharacters().Last(c => c.name.StartsWith("MT_Guild_Guard_Infantry"));
+            Assert.DoesNotContain("career_ask_need", _f.Run("interact MT_Guild_Guard", "wait 0.1", "screen", "key Escape", "wait 0.1"));
+            Enrol();
+            // Opening the stand's market posts its wholesale order.
+            _f.Run("key Escape", "wait 0.1", "interact MT_TiendaArmasGremio", "wait 0.2", "key Escape", "wait 0.1");
+            Assert.Contains("career_ask_need", _f.Run("interact MT_Guild_Guard", "wait 0.1", "screen", "key Escape", "wait 0.1"));
+            Me.m_customData["MT.Trade.Career.Xp"] = "3500";
+            var offer = Talk(guard).Single(o => o.Title == "career_offer");
+            Assert.Equal("career_needs_level", offer.Status);
+            Assert.True(PRIRONOR.Guild.Missions.GuildMissionContractPersistence.TryAddPoints(Me.m_customData, 1200));
+            offer = Talk(guard).Single(o => o.Title == "career_offer");
+            Assert.True(offer.Available, offer.Status);
+            Assert.StartsWith("career_signed", offer.Choose(Me));
+            // The supply rate carries the 4 % of the career level that rank D lets the player reach.
+            string[] agreement = Me.m_customData["MT.Trade.Career.Agreements"].Split('|');
+            Assert.Equal(PRIRONOR.Trade.Market.SupplierAgreementRules.UnitPrice(PRIRONOR.Trade.Valuation.TradeItemValue.PrefabValue(agreement[1]), 0, 4), int.Parse(agreement[3]));
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(agreement[1]), int.Parse(agreement[2]));
+            Assert.Contains("career_reputation", Talk(guard).Single(o => o.Title == "career_deliver").Choose(Me));
+            // Rank D's contract is worth 65 points: the supplier gets half, 32 (64 half points).
+            PRIRONOR.Guild.Missions.GuildMissionContractPersistence.TryLoad(Me.m_customData, out _, out int half, out _);
+            Assert.Equal(2400 + 64, half);
+        }
+
+        [Fact]
+        public void TheBankServesOnlyGuildMembers()
+        {
+            try
+            {
+                string said = Spawn("MT_Banco", "interact MT_Banco");
+                Assert.Contains("guild_registration_required", said);
+                Assert.DoesNotContain("bank_title", said);
+                Enrol();
+                Assert.Contains("bank_title", _f.Run("key Escape", "wait 0.1", "interact MT_Banco", "wait 0.1", "screen"));
+            }
+            finally { foreach (ZNetView bank in UnityEngine.Object.FindObjectsOfType<ZNetView>().Where(v => v.name.StartsWith("MT_Banco"))) ZNetScene.instance.Destroy(bank.gameObject); }
+        }
+
+        [Fact]
+        public void AnOutpostPaysItsSellersWeeklyRentIntoTheBank()
+        {
+            var clock = typeof(ZNet).GetField("m_netTime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            double week = EnvMan.instance.m_dayLengthSec * 7.0;
+            // A circle the player sold to the guild, as its saved sale stands.
+            GameObject circle = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MT_CirculoAntiguo"), _f.Home + new Vector3(0f, 0f, 30f), Quaternion.identity);
+            ZDO zdo = circle.GetComponent<ZNetView>().GetZDO();
+            zdo.Set("mt_circulo_dueno", 2);
+            zdo.Set("mt_circulo_vendedor", Me.GetPlayerID());
+            zdo.Set("mt_circulo_venta_orden", 1L);
+            try
+            {
+                _f.Run("wait 10");
+                Assert.Equal(0, PRIRONOR.Trade.Public.BankApi.Balance(Me));
+                clock.SetValue(ZNet.instance, (double)clock.GetValue(ZNet.instance) + week);
+                string said = _f.Run("wait 10", "wait 10");
+                Assert.True(PRIRONOR.Trade.Public.BankApi.Balance(Me) > 0, said + zdo.GetString("mt_guild_outpost_ledger_v2", ""));
+            }
+            finally
+            {
+                clock.SetValue(ZNet.instance, (double)clock.GetValue(ZNet.instance) - week);
+                Clear(circle.transform.position, 20f);
+                ForgetCircles();
+            }
+        }
     }
 }
