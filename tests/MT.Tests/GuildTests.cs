@@ -525,10 +525,6 @@ namespace MT.Tests
         [Fact]
         public void AGuardBesideAStandOffersItsMerchantTalkAndTheMembersRankGradesTheSupplyPriceAndEarnsReputation()
         {
-            // A Trade test links a guild of its own and then clears the link: the integration is enabled anew, as Mods Control does, and links the guild again.
-            var integration = (Behaviour)BepInEx.Bootstrap.Chainloader.PluginInfos["elriren.mt.guild.trade"].Instance;
-            integration.enabled = false;
-            integration.enabled = true;
             Spawn("MT_TiendaArmasGremio", "wait 0.1");
             Spawn("MT_Guild_Guard_Infantry", "wait 0.1");
             Character guard = Character.GetAllCharacters().Last(c => c.name.StartsWith("MT_Guild_Guard_Infantry"));

@@ -357,13 +357,19 @@ namespace MT.Tests
             GameObject stall = Stall(PearlBuyer());
             Give("AmberPearl", 2);
             Me.m_customData["MT.Trade.Career.Xp"] = "3495";
-            Assert.True(TradeApi.OpenMerchant(stall, Me));
-            Assert.Contains("[Message Center] career_level_up", Submit(1, "AmberPearl", 2));
-            Assert.Equal("3507", Me.m_customData["MT.Trade.Career.Xp"]);
-            Assert.StartsWith("career_signed", Choose(stall, "career_offer"));
-            Give("AmberPearl", 5);
-            Assert.StartsWith("career_delivered career_window_done", Choose(stall, "career_deliver"));
-            Assert.Equal((0, 12 + 60), (Count("AmberPearl"), Count("Coins")));
+            // A guild whose rank is unknown, as with no guild plugin: the career is not held at the guild's gate.
+            TradeApi.RegisterGuildLink(p => -1, p => 0);
+            try
+            {
+                Assert.True(TradeApi.OpenMerchant(stall, Me));
+                Assert.Contains("[Message Center] career_level_up", Submit(1, "AmberPearl", 2));
+                Assert.Equal("3507", Me.m_customData["MT.Trade.Career.Xp"]);
+                Assert.StartsWith("career_signed", Choose(stall, "career_offer"));
+                Give("AmberPearl", 5);
+                Assert.StartsWith("career_delivered career_window_done", Choose(stall, "career_deliver"));
+                Assert.Equal((0, 12 + 60), (Count("AmberPearl"), Count("Coins")));
+            }
+            finally { RelinkGuild(); }
             Assert.True(MTFoundationPlugin.TryGetJournal(out var journal) && journal.TryGetProvider("trade_merchant", out _));
         }
 
@@ -392,6 +398,15 @@ namespace MT.Tests
                 Assert.Equal(7, TradeApi.RewardSupplierDelivery(Me));
             }
             Assert.Equal(-1, TradeApi.GuildRankOf(Me));
+            RelinkGuild();
+        }
+
+        /// <summary>Puts back the Guild's link that a test's own replaced: its integration enabled anew links the guild again.</summary>
+        private static void RelinkGuild()
+        {
+            var integration = (Behaviour)BepInEx.Bootstrap.Chainloader.PluginInfos["elriren.mt.guild.trade"].Instance;
+            integration.enabled = false;
+            integration.enabled = true;
         }
 
         [Fact]
