@@ -196,6 +196,50 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void AMasterAdventurerTakesLessDamageAndOnceHurtInAFightItsMantleBurnsAndItHitsHarder()
+        {
+            GameObject npc = Adventurer();
+            Zdo(npc).Set("mt_aventurero_rango_v2", 6);
+            Hire(npc);
+            _f.Run("key Escape", "wait 1");
+            Character body = npc.GetComponent<Character>();
+            Assert.True(PRIRONOR.Foundation.Public.Npc.NpcVitals.TryGet(body, PRIRONOR.Foundation.Public.Npc.NpcVitalKind.Touki, out float charge, out float max));
+            Assert.True(max == PRIRONOR.Touki.Public.ToukiBodyApi.Capacity(10) && charge == max, charge + "/" + max);
+            Character[] foes = new[] { 2f, 40f }.Select(x => UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Skeleton"), npc.transform.position + Vector3.right * x, Quaternion.identity).GetComponent<Character>()).ToArray();
+            _spawned.AddRange(foes.Select(x => x.gameObject));
+            foes[1].GetComponent<MonsterAI>().enabled = false;
+            foes[0].m_health = 1e6f;
+            foes[0].SetHealth(1e6f);
+            object c = npc.GetComponent(T("Runtime.CompanionNpc"));
+            float health = body.GetHealth(), guard = (float)c.GetType().GetProperty("GuardFactor", Any).GetValue(c);
+            var hit = new HitData { m_point = body.transform.position };
+            hit.m_damage.m_blunt = health;
+            hit.SetAttacker(foes[0]);
+            body.Damage(hit);
+            Assert.Equal(health * guard * 0.7f, health - body.GetHealth(), 1);
+            _f.Run("wait 0.5");
+            Assert.Equal(10, PRIRONOR.Touki.Public.ToukiBodyApi.NpcToukiLevel(body));
+            float before = foes[1].GetHealth();
+            var blow = new HitData { m_point = foes[1].transform.position };
+            blow.m_damage.m_blunt = 1f;
+            blow.SetAttacker(body);
+            foes[1].Damage(blow);
+            Assert.Equal((float)c.GetType().GetProperty("DamageFactor", Any).GetValue(c) * 1.75f, before - foes[1].GetHealth(), 3);
+        }
+
+        [Fact]
+        public void ACombatProfileOfBodyRankFiveOrMoreGetsTheToukiPresentationAtOnce()
+        {
+            _f.Run("devcommands", "spawn Skeleton", "devcommands");
+            Character foe = Character.GetAllCharacters().Last(x => x.name.StartsWith("Skeleton"));
+            _spawned.Add(foe.gameObject);
+            PRIRONOR.Foundation.Public.Npc.NpcCombatProfile.Configure(foe, 4, 4, 1);
+            Assert.Null(foe.GetComponent<PRIRONOR.Touki.Public.NpcToukiPresentation>());
+            PRIRONOR.Foundation.Public.Npc.NpcCombatProfile.Configure(foe, 5, 5, 1);
+            Assert.NotNull(foe.GetComponent<PRIRONOR.Touki.Public.NpcToukiPresentation>());
+        }
+
+        [Fact]
         public void AFallenAdventurerLeavesItsGearAndGoldInALootableCorpseThatTakesNothingBack()
         {
             Humanoid body = Spawn().GetComponent<Humanoid>();
