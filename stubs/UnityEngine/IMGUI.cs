@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's immediate-mode GUI (UnityEngine.IMGUIModule): nothing is rendered; drawn text is
 // recorded with its place for the host's `screen`; the host's `click`/`type` answer buttons and text fields by label, and a
-// click also presses the mouse where that text was drawn (each frame: key, mouse, then Repaint passes; groups clip).
+// click also presses the mouse where that text was drawn (each frame: Layout, key, mouse, then Repaint passes; groups clip).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -206,7 +206,7 @@ namespace UnityEngine
             s_frame.Add(GUIStyle.Plain(text));
             s_frameRects.Add(screen);
         }
-        /// <summary>A frame's OnGUI passes: one KeyDown per key pressed, a MouseDown at the mouse for a button pressed,
+        /// <summary>A frame's OnGUI passes: Layout, one KeyDown per key pressed, a MouseDown at the mouse for a button pressed,
         /// a MouseDown/MouseUp at the text that a queued click names (drawn in the last frame), then Repaint, as the
         /// engine sends them; each carries the Shift/Control/Alt held.</summary>
         internal static void BeginFrame()
@@ -215,6 +215,7 @@ namespace UnityEngine
             EventModifiers mods = (Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift) ? EventModifiers.Shift : 0)
                 | (Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl) ? EventModifiers.Control : 0)
                 | (Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt) ? EventModifiers.Alt : 0);
+            s_passes.Enqueue(new Event { type = EventType.Layout, mousePosition = Input.mousePosition, modifiers = mods });
             foreach (KeyCode k in Enum.GetValues(typeof(KeyCode)))
                 if (k != KeyCode.None && k < KeyCode.Mouse0 && Input.GetKeyDown(k)) s_passes.Enqueue(new Event { type = EventType.KeyDown, keyCode = k, modifiers = mods });
             int button = Input.GetMouseButtonDown(0) ? 0 : Input.GetMouseButtonDown(1) ? 1 : Input.GetMouseButtonDown(2) ? 2 : -1;
@@ -263,7 +264,7 @@ namespace UnityEngine
         /// <summary>A queued click whose text was not drawn in the last frame presses the button with that label.</summary>
         internal static bool Clicked(string label)
         {
-            if (!enabled || string.IsNullOrEmpty(label) || s_pointed != null) return false;
+            if (!enabled || string.IsNullOrEmpty(label) || s_pointed != null || Event.current.type == EventType.Layout) return false;
             string plain = GUIStyle.Plain(label);
             for (int i = 0; i < s_clicks.Count; i++)
                 if (plain.IndexOf(s_clicks[i], StringComparison.OrdinalIgnoreCase) >= 0) { s_clicks.RemoveAt(i); changed = true; return true; }
@@ -272,6 +273,7 @@ namespace UnityEngine
         internal static string Field(string text)
         {
             string name = s_nextControl; s_nextControl = null;
+            if (Event.current.type == EventType.Layout) return text ?? "";
             if (name != null) s_namedFields.Add(name);
             bool target = s_typed != null && (s_focused != null ? name == s_focused : !s_textFieldSeen);
             s_textFieldSeen = true;

@@ -221,7 +221,8 @@ namespace UnityEngine
             RunInvokes();
             Call("LateUpdate");
             GUI.BeginFrame();
-            do foreach (var mb in Active()) if (!mb.m_destroyed && mb.m_enabled) { GUI.BeginBehaviour(); Invoke(mb, "OnGUI", null); }
+            // The Layout pass goes only to behaviours that use GUI layout, as in the engine.
+            do foreach (var mb in Active()) if (!mb.m_destroyed && mb.m_enabled && (mb.useGUILayout || Event.current.type != EventType.Layout)) { GUI.BeginBehaviour(); Invoke(mb, "OnGUI", null); }
             while (GUI.NextPass());
             GUI.EndFrame();
             RunCoroutines("end");

@@ -170,14 +170,26 @@ namespace MT.Tests
         }
 
         [Fact]
-        public void TheTradeIntegrationValuesItemsAndTheWindowOpensTheBarter()
+        public void TheTradeIntegrationValuesItems()
         {
             object provider = T("Public.NpcTradeApi").GetProperty("Provider", Any).GetValue(null);
             float sword = (float)provider.GetType().GetMethod("Value").Invoke(provider, new object[] { "SwordIron", 1 });
             Assert.True(sword > (float)provider.GetType().GetMethod("Value").Invoke(provider, new object[] { "Resin", 1 }));
+        }
+
+        [Fact]
+        public void TheBarterWindowListsThePlayersGoodsAndAFairOfferPutsThemInTheCompanionsBag()
+        {
             GameObject npc = Adventurer();
             Hire(npc);
-            Assert.Contains("screen: trade_you_give", _f.Run("click trade_open", "wait 0.1", "screen"));
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("MeadHealthMinor"), 2);
+            object backpack = npc.GetComponent(T("Backpack.CompanionBackpack"));
+            int Stock() => ((Dictionary<string, int>)backpack.GetType().GetMethod("Bag", Any).Invoke(backpack, null)).TryGetValue("MeadHealthMinor", out int n) ? n : 0;
+            int stock = Stock();
+            Assert.Contains("screen: $item_meadhealthminor", _f.Run("click trade_open", "wait 0.1", "screen"));
+            _f.Run("click $item_meadhealthminor", "wait 0.1", "click trade_propose", "wait 0.5");
+            Assert.Equal(1, Me.GetInventory().CountItems("$item_meadhealthminor"));
+            Assert.Equal(stock + 1, Stock());
         }
 
         [Fact]
