@@ -144,7 +144,12 @@ public partial class Character : MonoBehaviour, IDestructible
         if (effects) m_jumpEffects.Create(transform.position, transform.rotation, transform);
     }
 
-    protected virtual void SetupMaxHealth() => SetHealth(GetMaxHealth());
+    /// <summary>Max health starts again from the base health (m_health) where something changed it, and health is full.</summary>
+    protected virtual void SetupMaxHealth()
+    {
+        if (m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetFloat("max_health", -1f) >= 0f) SetMaxHealth(m_health);
+        SetHealth(GetMaxHealth());
+    }
 
     public static List<Character> GetAllCharacters() => s_characters;
 

@@ -193,6 +193,55 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void TheConversationOrdersAHiredCompanionToGuardAndDismissesIt()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            _f.Run("key Escape", "interact MT_Aventurero", "wait 0.1", "click Orders", "wait 0.1", "click order_guard", "wait 0.1");
+            Assert.True(Zdo(npc).GetBool("mt_npc_anclado") && !Zdo(npc).GetBool("mt_npc_sigue"));
+            _f.Run("key Escape", "interact MT_Aventurero", "wait 0.1", "click More", "wait 0.1", "click order_dismiss", "wait 0.1");
+            Assert.Equal(0L, Leader(npc));
+        }
+
+        [Fact]
+        public void FollowersGrowStrongerAsTheirLeadersWorldBeatsMoreBosses()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            object c = npc.GetComponent(T("Runtime.CompanionNpc"));
+            float Factor() => (float)c.GetType().GetProperty("DamageFactor", Any).GetValue(c);
+            _f.Run("key Escape", "wait 5.5");
+            float damage = Factor(), health = npc.GetComponent<Character>().GetMaxHealth();
+            string[] bosses = { "defeated_eikthyr", "defeated_gdking", "defeated_bonemass", "defeated_dragon", "defeated_goblinking" };
+            try
+            {
+                foreach (string boss in bosses) ZoneSystem.instance.SetGlobalKey(boss);
+                _f.Run("wait 5.5");
+                Assert.True(Factor() > damage * 1.2f);
+                Assert.True(npc.GetComponent<Character>().GetMaxHealth() > health * 1.2f);
+            }
+            finally { foreach (string boss in bosses) ZoneSystem.instance.RemoveGlobalKey(boss); }
+        }
+
+        [Fact]
+        public void AFollowerThatDiesIsDroppedFromTheCharactersCopy()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            T("Party.CompanionSnapshot").GetField("_restoreDone", Any).SetValue(null, true);
+            T("Party.CompanionSnapshot").GetField("_nextSave", Any).SetValue(null, 0f);
+            _f.Run("key Escape", "wait 1");
+            string key = "mt_companions_copia_" + ZNet.instance.GetWorldUID();
+            Assert.Contains(key, Me.m_customData.Keys);
+            var hit = new HitData { m_point = npc.transform.position };
+            hit.m_damage.m_blunt = 100000f;
+            npc.GetComponent<Character>().Damage(hit);
+            _f.Run("wait 1");
+            _spawned.AddRange(UnityEngine.Object.FindObjectsOfType<Container>().Where(x => x.name == "MT_CorpseInventory").Select(x => x.transform.root.gameObject));
+            Assert.DoesNotContain(key, Me.m_customData.Keys);
+        }
+
+        [Fact]
         public void TheToukiBodyGivesExtraHealthByRankOnTopOfTheCompanionsFactor()
         {
             GameObject npc = Spawn();
