@@ -580,6 +580,32 @@ namespace MT.Tests
             finally { ZoneSystem.instance.RemoveGlobalKey("defeated_gdking"); }
         }
 
+        [Fact]
+        public void APlayerNearingACellsRestSpotFindsACampWithTwoAdventurers()
+        {
+            Type rules = T("World.AdventurerRestRules");
+            long world = ZNet.instance.GetWorldUID();
+            int cx = new[] { 1, -1, 2, -2 }.First(x => (bool)Call(rules, "HasSpot", world, x, 0));
+            object[] spot = { world, cx, 0, 0, 0, 0 };
+            Call(rules, "SpotZone", spot);
+            Vector3 site = new Vector3((int)spot[4] * 64f, ZoneSystem.instance.m_waterLevel + 4f, (int)spot[5] * 64f);
+            string key = (string)Call(rules, "GlobalKey", cx, 0);
+            var before = UnityEngine.Object.FindObjectsOfType<ZNetView>().ToList();
+            Me.transform.position = site + new Vector3(30f, 0f, 30f);
+            try
+            {
+                _f.Run("wait 16");
+                Assert.True(ZoneSystem.instance.GetGlobalKey(key));
+                var camp = UnityEngine.Object.FindObjectsOfType<ZNetView>().Where(v => !before.Contains(v) && Vector3.Distance(v.transform.position, site) < 10f).Select(v => v.name.Replace("(Clone)", "")).OrderBy(n => n);
+                Assert.Equal(new[] { "fire_pit", "MT_Aventurero", "MT_Aventurero", "MT_Gremio_barril", "MT_Gremio_carpa", "MT_Gremio_carpa", "piece_bench01", "piece_groundtorch_wood" }.OrderBy(n => n), camp);
+            }
+            finally
+            {
+                _spawned.AddRange(UnityEngine.Object.FindObjectsOfType<ZNetView>().Where(v => !before.Contains(v) && Vector3.Distance(v.transform.position, site) < 20f).Select(v => v.gameObject));
+                ZoneSystem.instance.RemoveGlobalKey(key);
+            }
+        }
+
             [Fact]
         public void AMissionGroupOfAdventurersSetsOutFromAVillageThatAPlayerNears()
         {
