@@ -141,6 +141,27 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void AFullPartyRefusesAHireUntilItsAbsentMembersAreFreedFromThePartyWindow()
+        {
+            Me.m_customData["mt_grupo_" + ZNet.instance.GetWorldUID()] = (string)Call(T("Party.PartyRules"), "Write", new List<long> { 11, 12, 13, 14 });
+            GameObject npc = Adventurer();
+            Assert.Contains("screen: party_full", Hire(npc) + _f.Run("screen"));
+            Assert.Equal(0L, Leader(npc));
+            _f.Run("key Escape", "key N", "wait 0.1", "click party_free_away", "wait 0.1", "key N");
+            Hire(npc);
+            Assert.Equal(Me.GetPlayerID(), Leader(npc));
+        }
+
+        [Fact]
+        public void APartyNamedInThePartyWindowShowsOnItsCompanionsNameplate()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            _f.Run("key Escape", "key N", "wait 0.1", "type Wolves", "wait 0.1", "click party_name_save", "wait 0.1", "key N");
+            Assert.Contains("«Wolves»", _f.Run("wait 0.6", "screen"));
+        }
+
+        [Fact]
         public void AHiredAdventurerFollowsThePlayer()
         {
             GameObject npc = Adventurer();
@@ -239,6 +260,19 @@ namespace MT.Tests
             _f.Run("wait 1");
             _spawned.AddRange(UnityEngine.Object.FindObjectsOfType<Container>().Where(x => x.name == "MT_CorpseInventory").Select(x => x.transform.root.gameObject));
             Assert.DoesNotContain(key, Me.m_customData.Keys);
+        }
+
+        [Fact]
+        public void AnAdventurerChallengedFromItsWindowTurnsOnThePlayer()
+        {
+            GameObject npc = Adventurer();
+            _f.Run("interact MT_Aventurero", "wait 0.1", "click hire…", "wait 0.1", "click fight", "wait 0.1");
+            Assert.False(Zdo(npc).GetBool("mt_aventurero_hostil"));
+            _f.Run("click fight_confirm", "wait 0.2");
+            Character body = npc.GetComponent<Character>();
+            Assert.True(Zdo(npc).GetBool("mt_aventurero_hostil"));
+            Assert.True(BaseAI.IsEnemy(body, Me));
+            Assert.Same(Me, body.GetBaseAI().GetTargetCreature());
         }
 
         [Fact]
