@@ -371,6 +371,21 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void ATeleportingPlayerTakesNoDamageUntilASecondAfterArrival()
+        {
+            var hit = new HitData { m_point = Me.transform.position };
+            hit.m_damage.m_blunt = 5f;
+            Me.TeleportTo(_f.Home + new Vector3(60f, 0f, 0f), Quaternion.identity, true);
+            float health = Me.GetHealth();
+            Me.Damage(hit);
+            _f.Run("wait 0.1");
+            Assert.Equal(health, Me.GetHealth());
+            _f.Run("wait 2");
+            Me.Damage(hit.Clone());
+            Assert.True(Me.GetHealth() < health);
+        }
+
+        [Fact]
         public void ABossFallingNearAHiredCompanionGivesItExperience()
         {
             GameObject npc = Adventurer();
@@ -478,6 +493,25 @@ namespace MT.Tests
             _spawned.AddRange(UnityEngine.Object.FindObjectsOfType<Container>().Where(c => !before.Contains(c)).Select(c => c.transform.root.gameObject));
             object c = witness.GetComponent(T("Runtime.CompanionNpc"));
             Assert.Equal("Mourn", c.GetType().GetProperty("Goal", Any).GetValue(c).ToString());
+        }
+
+        [Fact]
+        public void AnotherModuleHiresThroughThePartyServiceAndAMissionCreditsTheCompanionOnlyAfterItFought()
+        {
+            GameObject npc = Adventurer();
+            Zdo(npc).Set("mt_aventurero_rango_v2", 1);
+            Zdo(npc).Set("mt_aventurero_exp", 0);
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 500);
+            Assert.True(PRIRONOR.Foundation.Kernel.MTFoundationPlugin.TryGetCompanionParty(out var party));
+            Assert.True(party.TryHire(Me, npc.GetComponent<Character>(), out _));
+            _f.Run("wait 2");
+            Assert.Equal(Me.GetPlayerID(), Leader(npc));
+            party.ReportMissionCompleted(Me, Me.transform.position, 3, 0, false);
+            Assert.Equal(0, Zdo(npc).GetInt("mt_aventurero_exp"));
+            _spawned.Add(UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Skeleton"), npc.transform.position + Vector3.right * 2f, Quaternion.identity));
+            _f.Run("wait 1");
+            party.ReportMissionCompleted(Me, Me.transform.position, 3, 0, false);
+            Assert.Equal(3, Zdo(npc).GetInt("mt_aventurero_exp"));
         }
 
         [Fact]
