@@ -86,7 +86,7 @@ namespace MT.Tests
         }
 
         [Fact]
-        public void TalkingToAnAdventurerOffersHireAndOpensItsWindowUntilEscape()
+        public void TalkingToAnAdventurerOffersHireAndOpensItsWindowUntilEscapeOrThePlayerWalksOff()
         {
             GameObject npc = Adventurer();
             string talk = _f.Run("interact MT_Aventurero", "wait 0.1", "screen");
@@ -95,6 +95,9 @@ namespace MT.Tests
             Assert.Contains("screen: " + npc.GetComponent<Character>().GetHoverName(), window);
             Assert.Contains("screen: Hire (", window);
             Assert.DoesNotContain("screen: Hire (", _f.Run("key Escape", "wait 0.1", "screen"));
+            _f.Run("interact MT_Aventurero", "wait 0.1", "click hire…", "wait 0.1");
+            Me.transform.position += Vector3.back * 5f;
+            Assert.DoesNotContain("screen: Hire (", _f.Run("wait 0.1", "screen"));
         }
 
         [Fact]
