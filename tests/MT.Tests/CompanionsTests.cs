@@ -506,7 +506,9 @@ namespace MT.Tests
             Zdo(npc).Set("mt_aventurero_exp", 0);
             Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 500);
             Assert.True(PRIRONOR.Foundation.Kernel.MTFoundationPlugin.TryGetCompanionParty(out var party));
-            Assert.True(party.TryHire(Me, npc.GetComponent<Character>(), out _));
+            // The service keeps one provider: an earlier test class that registered its own and let it go left the slot empty.
+            party.Register((PRIRONOR.Foundation.Public.Npc.ICompanionPartyProvider)T("Party.PartyRoster").GetField("Instance", Any).GetValue(null));
+            Assert.True(party.TryHire(Me, npc.GetComponent<Character>(), out string said), said);
             _f.Run("wait 2");
             Assert.Equal(Me.GetPlayerID(), Leader(npc));
             party.ReportMissionCompleted(Me, Me.transform.position, 3, 0, false);
