@@ -86,7 +86,7 @@ namespace MT.Tests
         }
 
         [Fact]
-        public void TalkingToAnAdventurerOffersHireAndOpensItsWindowUntilEscape()
+        public void TalkingToAnAdventurerOffersHireAndOpensItsWindowUntilEscapeOrThePlayerWalksOff()
         {
             GameObject npc = Adventurer();
             string talk = _f.Run("interact MT_Aventurero", "wait 0.1", "screen");
@@ -95,6 +95,9 @@ namespace MT.Tests
             Assert.Contains("screen: " + npc.GetComponent<Character>().GetHoverName(), window);
             Assert.Contains("screen: Hire (", window);
             Assert.DoesNotContain("screen: Hire (", _f.Run("key Escape", "wait 0.1", "screen"));
+            _f.Run("interact MT_Aventurero", "wait 0.1", "click hire…", "wait 0.1");
+            Me.transform.position += Vector3.back * 5f;
+            Assert.DoesNotContain("screen: Hire (", _f.Run("wait 0.1", "screen"));
         }
 
         [Fact]
@@ -141,6 +144,27 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void AFullPartyRefusesAHireUntilItsAbsentMembersAreFreedFromThePartyWindow()
+        {
+            Me.m_customData["mt_grupo_" + ZNet.instance.GetWorldUID()] = (string)Call(T("Party.PartyRules"), "Write", new List<long> { 11, 12, 13, 14 });
+            GameObject npc = Adventurer();
+            Assert.Contains("screen: party_full", Hire(npc) + _f.Run("screen"));
+            Assert.Equal(0L, Leader(npc));
+            _f.Run("key Escape", "key N", "wait 0.1", "click party_free_away", "wait 0.1", "key N");
+            Hire(npc);
+            Assert.Equal(Me.GetPlayerID(), Leader(npc));
+        }
+
+        [Fact]
+        public void APartyNamedInThePartyWindowShowsOnItsCompanionsNameplate()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            _f.Run("key Escape", "key N", "wait 0.1", "type Wolves", "wait 0.1", "click party_name_save", "wait 0.1", "key N");
+            Assert.Contains("«Wolves»", _f.Run("wait 0.6", "screen"));
+        }
+
+        [Fact]
         public void AHiredAdventurerFollowsThePlayer()
         {
             GameObject npc = Adventurer();
@@ -170,14 +194,88 @@ namespace MT.Tests
         }
 
         [Fact]
-        public void TheTradeIntegrationValuesItemsAndTheWindowOpensTheBarter()
+        public void TheTradeIntegrationValuesItems()
         {
             object provider = T("Public.NpcTradeApi").GetProperty("Provider", Any).GetValue(null);
             float sword = (float)provider.GetType().GetMethod("Value").Invoke(provider, new object[] { "SwordIron", 1 });
             Assert.True(sword > (float)provider.GetType().GetMethod("Value").Invoke(provider, new object[] { "Resin", 1 }));
+        }
+
+        [Fact]
+        public void TheBarterWindowListsThePlayersGoodsAndAFairOfferPutsThemInTheCompanionsBag()
+        {
             GameObject npc = Adventurer();
             Hire(npc);
-            Assert.Contains("screen: trade_you_give", _f.Run("click trade_open", "wait 0.1", "screen"));
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("MeadHealthMinor"), 2);
+            object backpack = npc.GetComponent(T("Backpack.CompanionBackpack"));
+            int Stock() => ((Dictionary<string, int>)backpack.GetType().GetMethod("Bag", Any).Invoke(backpack, null)).TryGetValue("MeadHealthMinor", out int n) ? n : 0;
+            int stock = Stock();
+            Assert.Contains("screen: $item_meadhealthminor", _f.Run("click trade_open", "wait 0.1", "screen"));
+            _f.Run("click $item_meadhealthminor", "wait 0.1", "click trade_propose", "wait 0.5");
+            Assert.Equal(1, Me.GetInventory().CountItems("$item_meadhealthminor"));
+            Assert.Equal(stock + 1, Stock());
+        }
+
+        [Fact]
+        public void TheConversationOrdersAHiredCompanionToGuardAndDismissesIt()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            _f.Run("key Escape", "interact MT_Aventurero", "wait 0.1", "click Orders", "wait 0.1", "click order_guard", "wait 0.1");
+            Assert.True(Zdo(npc).GetBool("mt_npc_anclado") && !Zdo(npc).GetBool("mt_npc_sigue"));
+            _f.Run("key Escape", "interact MT_Aventurero", "wait 0.1", "click More", "wait 0.1", "click order_dismiss", "wait 0.1");
+            Assert.Equal(0L, Leader(npc));
+        }
+
+        [Fact]
+        public void FollowersGrowStrongerAsTheirLeadersWorldBeatsMoreBosses()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            object c = npc.GetComponent(T("Runtime.CompanionNpc"));
+            float Factor() => (float)c.GetType().GetProperty("DamageFactor", Any).GetValue(c);
+            _f.Run("key Escape", "wait 5.5");
+            float damage = Factor(), health = npc.GetComponent<Character>().GetMaxHealth();
+            string[] bosses = { "defeated_eikthyr", "defeated_gdking", "defeated_bonemass", "defeated_dragon", "defeated_goblinking" };
+            try
+            {
+                foreach (string boss in bosses) ZoneSystem.instance.SetGlobalKey(boss);
+                _f.Run("wait 5.5");
+                Assert.True(Factor() > damage * 1.2f);
+                Assert.True(npc.GetComponent<Character>().GetMaxHealth() > health * 1.2f);
+            }
+            finally { foreach (string boss in bosses) ZoneSystem.instance.RemoveGlobalKey(boss); }
+        }
+
+        [Fact]
+        public void AFollowerThatDiesIsDroppedFromTheCharactersCopy()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            T("Party.CompanionSnapshot").GetField("_restoreDone", Any).SetValue(null, true);
+            T("Party.CompanionSnapshot").GetField("_nextSave", Any).SetValue(null, 0f);
+            _f.Run("key Escape", "wait 1");
+            string key = "mt_companions_copia_" + ZNet.instance.GetWorldUID();
+            Assert.Contains(key, Me.m_customData.Keys);
+            var hit = new HitData { m_point = npc.transform.position };
+            hit.m_damage.m_blunt = 100000f;
+            npc.GetComponent<Character>().Damage(hit);
+            _f.Run("wait 1");
+            _spawned.AddRange(UnityEngine.Object.FindObjectsOfType<Container>().Where(x => x.name == "MT_CorpseInventory").Select(x => x.transform.root.gameObject));
+            Assert.DoesNotContain(key, Me.m_customData.Keys);
+        }
+
+        [Fact]
+        public void AnAdventurerChallengedFromItsWindowTurnsOnThePlayer()
+        {
+            GameObject npc = Adventurer();
+            _f.Run("interact MT_Aventurero", "wait 0.1", "click hire…", "wait 0.1", "click fight", "wait 0.1");
+            Assert.False(Zdo(npc).GetBool("mt_aventurero_hostil"));
+            _f.Run("click fight_confirm", "wait 0.2");
+            Character body = npc.GetComponent<Character>();
+            Assert.True(Zdo(npc).GetBool("mt_aventurero_hostil"));
+            Assert.True(BaseAI.IsEnemy(body, Me));
+            Assert.Same(Me, body.GetBaseAI().GetTargetCreature());
         }
 
         [Fact]
@@ -193,6 +291,50 @@ namespace MT.Tests
             Assert.True(extra > 0f && (float)Call(api, "ExtraFor", body, 6) > (float)Call(api, "ExtraFor", body, 0));
             Assert.Equal(500f * factor + extra, body.GetMaxHealth(), 2);
             Assert.True((float)Call(api, "RegenFactorFor", body, rank) > 1f);
+        }
+
+        [Fact]
+        public void AMasterAdventurerTakesLessDamageAndOnceHurtInAFightItsMantleBurnsAndItHitsHarder()
+        {
+            GameObject npc = Adventurer();
+            Zdo(npc).Set("mt_aventurero_rango_v2", 6);
+            Hire(npc);
+            _f.Run("key Escape", "wait 1");
+            Character body = npc.GetComponent<Character>();
+            Assert.True(PRIRONOR.Foundation.Public.Npc.NpcVitals.TryGet(body, PRIRONOR.Foundation.Public.Npc.NpcVitalKind.Touki, out float charge, out float max));
+            Assert.True(max == PRIRONOR.Touki.Public.ToukiBodyApi.Capacity(10) && charge == max, charge + "/" + max);
+            Character[] foes = new[] { 2f, 40f }.Select(x => UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Skeleton"), npc.transform.position + Vector3.right * x, Quaternion.identity).GetComponent<Character>()).ToArray();
+            _spawned.AddRange(foes.Select(x => x.gameObject));
+            foes[1].GetComponent<MonsterAI>().enabled = false;
+            foes[0].m_health = 1e6f;
+            foes[0].SetHealth(1e6f);
+            object c = npc.GetComponent(T("Runtime.CompanionNpc"));
+            float health = body.GetHealth(), guard = (float)c.GetType().GetProperty("GuardFactor", Any).GetValue(c);
+            var hit = new HitData { m_point = body.transform.position };
+            hit.m_damage.m_blunt = health;
+            hit.SetAttacker(foes[0]);
+            body.Damage(hit);
+            Assert.Equal(health * guard * 0.7f, health - body.GetHealth(), 1);
+            _f.Run("wait 0.5");
+            Assert.Equal(10, PRIRONOR.Touki.Public.ToukiBodyApi.NpcToukiLevel(body));
+            float before = foes[1].GetHealth();
+            var blow = new HitData { m_point = foes[1].transform.position };
+            blow.m_damage.m_blunt = 1f;
+            blow.SetAttacker(body);
+            foes[1].Damage(blow);
+            Assert.Equal((float)c.GetType().GetProperty("DamageFactor", Any).GetValue(c) * 1.75f, before - foes[1].GetHealth(), 3);
+        }
+
+        [Fact]
+        public void ACombatProfileOfBodyRankFiveOrMoreGetsTheToukiPresentationAtOnce()
+        {
+            _f.Run("devcommands", "spawn Skeleton", "devcommands");
+            Character foe = Character.GetAllCharacters().Last(x => x.name.StartsWith("Skeleton"));
+            _spawned.Add(foe.gameObject);
+            PRIRONOR.Foundation.Public.Npc.NpcCombatProfile.Configure(foe, 4, 4, 1);
+            Assert.Null(foe.GetComponent<PRIRONOR.Touki.Public.NpcToukiPresentation>());
+            PRIRONOR.Foundation.Public.Npc.NpcCombatProfile.Configure(foe, 5, 5, 1);
+            Assert.NotNull(foe.GetComponent<PRIRONOR.Touki.Public.NpcToukiPresentation>());
         }
 
         [Fact]
@@ -229,6 +371,21 @@ namespace MT.Tests
             Me.TeleportTo(_f.Home + new Vector3(60f, 0f, 0f), Quaternion.identity, true);
             _f.Run("wait 0.5");
             Assert.InRange(Vector3.Distance(Me.transform.position, npc.transform.position), 0.5f, 5f);
+        }
+
+        [Fact]
+        public void ATeleportingPlayerTakesNoDamageUntilASecondAfterArrival()
+        {
+            var hit = new HitData { m_point = Me.transform.position };
+            hit.m_damage.m_blunt = 5f;
+            Me.TeleportTo(_f.Home + new Vector3(60f, 0f, 0f), Quaternion.identity, true);
+            float health = Me.GetHealth();
+            Me.Damage(hit);
+            _f.Run("wait 0.1");
+            Assert.Equal(health, Me.GetHealth());
+            _f.Run("wait 2");
+            Me.Damage(hit.Clone());
+            Assert.True(Me.GetHealth() < health);
         }
 
         [Fact]
@@ -339,6 +496,27 @@ namespace MT.Tests
             _spawned.AddRange(UnityEngine.Object.FindObjectsOfType<Container>().Where(c => !before.Contains(c)).Select(c => c.transform.root.gameObject));
             object c = witness.GetComponent(T("Runtime.CompanionNpc"));
             Assert.Equal("Mourn", c.GetType().GetProperty("Goal", Any).GetValue(c).ToString());
+        }
+
+        [Fact]
+        public void AnotherModuleHiresThroughThePartyServiceAndAMissionCreditsTheCompanionOnlyAfterItFought()
+        {
+            GameObject npc = Adventurer();
+            Zdo(npc).Set("mt_aventurero_rango_v2", 1);
+            Zdo(npc).Set("mt_aventurero_exp", 0);
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 500);
+            Assert.True(PRIRONOR.Foundation.Kernel.MTFoundationPlugin.TryGetCompanionParty(out var party));
+            // The service keeps one provider: an earlier test class that registered its own and let it go left the slot empty.
+            party.Register((PRIRONOR.Foundation.Public.Npc.ICompanionPartyProvider)T("Party.PartyRoster").GetField("Instance", Any).GetValue(null));
+            Assert.True(party.TryHire(Me, npc.GetComponent<Character>(), out string said), said);
+            _f.Run("wait 2");
+            Assert.Equal(Me.GetPlayerID(), Leader(npc));
+            party.ReportMissionCompleted(Me, Me.transform.position, 3, 0, false);
+            Assert.Equal(0, Zdo(npc).GetInt("mt_aventurero_exp"));
+            _spawned.Add(UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Skeleton"), npc.transform.position + Vector3.right * 2f, Quaternion.identity));
+            _f.Run("wait 1");
+            party.ReportMissionCompleted(Me, Me.transform.position, 3, 0, false);
+            Assert.Equal(3, Zdo(npc).GetInt("mt_aventurero_exp"));
         }
 
         [Fact]
@@ -473,6 +651,32 @@ namespace MT.Tests
                 Assert.Equal(20, Zdo(npc).GetInt("mt_oro"));
             }
             finally { ZoneSystem.instance.RemoveGlobalKey("defeated_gdking"); }
+        }
+
+        [Fact]
+        public void APlayerNearingACellsRestSpotFindsACampWithTwoAdventurers()
+        {
+            Type rules = T("World.AdventurerRestRules");
+            long world = ZNet.instance.GetWorldUID();
+            int cx = new[] { 1, -1, 2, -2 }.First(x => (bool)Call(rules, "HasSpot", world, x, 0));
+            object[] spot = { world, cx, 0, 0, 0, 0 };
+            Call(rules, "SpotZone", spot);
+            Vector3 site = new Vector3((int)spot[4] * 64f, ZoneSystem.instance.m_waterLevel + 4f, (int)spot[5] * 64f);
+            string key = (string)Call(rules, "GlobalKey", cx, 0);
+            var before = UnityEngine.Object.FindObjectsOfType<ZNetView>().ToList();
+            Me.transform.position = site + new Vector3(30f, 0f, 30f);
+            try
+            {
+                _f.Run("wait 16");
+                Assert.True(ZoneSystem.instance.GetGlobalKey(key));
+                var camp = UnityEngine.Object.FindObjectsOfType<ZNetView>().Where(v => !before.Contains(v) && Vector3.Distance(v.transform.position, site) < 10f).Select(v => v.name.Replace("(Clone)", "")).OrderBy(n => n);
+                Assert.Equal(new[] { "fire_pit", "MT_Aventurero", "MT_Aventurero", "MT_Gremio_barril", "MT_Gremio_carpa", "MT_Gremio_carpa", "piece_bench01", "piece_groundtorch_wood" }.OrderBy(n => n), camp);
+            }
+            finally
+            {
+                _spawned.AddRange(UnityEngine.Object.FindObjectsOfType<ZNetView>().Where(v => !before.Contains(v) && Vector3.Distance(v.transform.position, site) < 20f).Select(v => v.gameObject));
+                ZoneSystem.instance.RemoveGlobalKey(key);
+            }
         }
 
             [Fact]
