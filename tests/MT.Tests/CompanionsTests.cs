@@ -392,6 +392,8 @@ namespace MT.Tests
         public void ABossFallingNearAHiredCompanionGivesItExperience()
         {
             GameObject npc = Adventurer();
+            // Its rank is drawn from its object id at birth; a high one rises only with merit.
+            Zdo(npc).Set("mt_aventurero_rango_v2", 1);
             Hire(npc);
             int before = Zdo(npc).GetInt("mt_aventurero_exp");
             _f.Run("key Escape", "devcommands", "spawn Draugr", "devcommands");
@@ -506,8 +508,6 @@ namespace MT.Tests
             Zdo(npc).Set("mt_aventurero_exp", 0);
             Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 500);
             Assert.True(PRIRONOR.Foundation.Kernel.MTFoundationPlugin.TryGetCompanionParty(out var party));
-            // The service keeps one provider: an earlier test class that registered its own and let it go left the slot empty.
-            party.Register((PRIRONOR.Foundation.Public.Npc.ICompanionPartyProvider)T("Party.PartyRoster").GetField("Instance", Any).GetValue(null));
             Assert.True(party.TryHire(Me, npc.GetComponent<Character>(), out string said), said);
             _f.Run("wait 2");
             Assert.Equal(Me.GetPlayerID(), Leader(npc));
@@ -523,6 +523,8 @@ namespace MT.Tests
         public void ExperienceThatFillsTheRankRaisesItAndTellsTheLeader()
         {
             GameObject npc = Adventurer();
+            // Its rank is drawn from its object id at birth; a high one rises only with merit.
+            Zdo(npc).Set("mt_aventurero_rango_v2", 1);
             Hire(npc);
             object c = npc.GetComponent(T("Runtime.CompanionNpc"));
             int rank = (int)c.GetType().GetProperty("Rank", Any).GetValue(c);
@@ -667,7 +669,8 @@ namespace MT.Tests
             Me.transform.position = site + new Vector3(30f, 0f, 30f);
             try
             {
-                _f.Run("wait 16");
+                // Looked at as soon as the camp stands: its adventurers soon go about their rest.
+                for (int i = 0; i < 32 && !ZoneSystem.instance.GetGlobalKey(key); i++) _f.Run("wait 0.5");
                 Assert.True(ZoneSystem.instance.GetGlobalKey(key));
                 var camp = UnityEngine.Object.FindObjectsOfType<ZNetView>().Where(v => !before.Contains(v) && Vector3.Distance(v.transform.position, site) < 10f).Select(v => v.name.Replace("(Clone)", "")).OrderBy(n => n);
                 Assert.Equal(new[] { "fire_pit", "MT_Aventurero", "MT_Aventurero", "MT_Gremio_barril", "MT_Gremio_carpa", "MT_Gremio_carpa", "piece_bench01", "piece_groundtorch_wood" }.OrderBy(n => n), camp);

@@ -81,10 +81,21 @@ namespace MT.Tests
             zdo.Set("mt_dlg_lider", Player.m_localPlayer.GetPlayerID());
             zdo.Set("mt_dlg_salvo", 8);
             Assert.True(MTFoundationPlugin.TryGetCompanionParty(out ICompanionPartyService party));
-            _leases.Add(party.Register(new Party { Member = npc }));
-            string log = _fixture.Run("wait 30");
-            Assert.True(Said(log, "I'm glad to travel with you, Tester."), log);
-            Assert.Equal(1, zdo.GetInt("mt_dlg_conf"));
+            IDisposable lease = party.Register(new Party { Member = npc });
+            try
+            {
+                string log = _fixture.Run("wait 30");
+                Assert.True(Said(log, "I'm glad to travel with you, Tester."), log);
+                Assert.Equal(1, zdo.GetInt("mt_dlg_conf"));
+            }
+            finally
+            {
+                // This party took the Companions roster's place in the service's one slot: the Companions plugin enabled anew registers it again.
+                lease.Dispose();
+                var companions = (Behaviour)BepInEx.Bootstrap.Chainloader.PluginInfos[PRIRONOR.Companions.MTCompanionsPlugin.Guid].Instance;
+                companions.enabled = false;
+                companions.enabled = true;
+            }
         }
 
         [Fact]
