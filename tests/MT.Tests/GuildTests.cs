@@ -59,6 +59,14 @@ namespace MT.Tests
                 "interact MT_Guild_Mission_Board", "wait 0.2", "type Rolf", "key Return", "wait 0.3");
         }
 
+        /// <summary>The open board is closed and taken down, and a new one is put up in front of the player and opened.</summary>
+        private void ReplaceBoard()
+        {
+            _f.Run("key Escape", "wait 0.1");
+            foreach (ZNetView view in UnityEngine.Object.FindObjectsOfType<ZNetView>().Where(v => v.name.StartsWith("MT_Guild_Mission_Board"))) ZNetScene.instance.Destroy(view.gameObject);
+            _f.Run("devcommands", "spawn MT_Guild_Mission_Board_v2", "devcommands", "wait 0.5", "interact MT_Guild_Mission_Board", "wait 0.2");
+        }
+
         [Fact]
         public void EnrollingAtTheBoardTakesTheFeeAndOpensTheBoard()
         {
@@ -81,10 +89,8 @@ namespace MT.Tests
                 Assert.True(board < 10, "no Meadows hunt offered");
                 if (board > 0)
                 {
-                    _f.Run("key Escape", "wait 0.1");
                     Me.m_customData.Remove("PRIRONOR.Guild.v2.MissionContracts");
-                    foreach (ZNetView view in UnityEngine.Object.FindObjectsOfType<ZNetView>().Where(v => v.name.StartsWith("MT_Guild_Mission_Board"))) ZNetScene.instance.Destroy(view.gameObject);
-                    _f.Run("devcommands", "spawn MT_Guild_Mission_Board_v2", "devcommands", "wait 0.5", "interact MT_Guild_Mission_Board", "wait 0.2");
+                    ReplaceBoard();
                 }
                 int card = Enumerable.Range(1, 3).FirstOrDefault(k => _f.Run("click guild_face_type… #" + k, "wait 0.1", "screen").Contains("guild_face_step_Hunt"));
                 if (card == 0) continue;
@@ -351,18 +357,25 @@ namespace MT.Tests
 
         private static readonly Vector2i AltarCell = new Vector2i(9100, 9100);
 
-        /// <summary>A member with coins hires trackers to an altar 600 m away, as the board's scout card hires them.</summary>
+        /// <summary>A member with coins hires trackers to an altar 600 m away by a button of the board's first scout card
+        /// (Accompany, then Dispatch). Scouts are all away on some boards and days, and each board offers its own places:
+        /// boards are put up a step aside until one offers the altar.</summary>
         private void Hire(string mode)
         {
-            Enrol();
             Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 400);
             ZoneSystem.instance.m_locationInstances[AltarCell] = new ZoneSystem.LocationInstance { m_location = new ZoneSystem.ZoneLocation { m_prefabName = "Eikthyrnir" }, m_position = _f.Home + new Vector3(600f, 0f, 0f) };
-            System.Reflection.MethodInfo hire = G("Expeditions.Runtime.ExpeditionSettlement").GetMethod("Hire", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-            var ps = hire.GetParameters();
-            object[] args = { Me, PRIRONOR.Guild.Missions.GuildScoutRules.Find("eikthyr"), Enum.ToObject(ps[2].ParameterType, 0), Enum.Parse(ps[3].ParameterType, mode), "board", 1L, null };
-            // The places were placed after the board first asked for them: the list is asked anew by the first hire, and its answer lets the second go out.
             G("Runtime.GuildScoutLocations").GetField("_world", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
-            Assert.True((bool)hire.Invoke(null, args) || (bool)hire.Invoke(null, args), (string)args[6]);
+            Enrol();
+            for (int board = 1; !_f.Run("click guild_board_tab_expeditions", "wait 0.1", "screen").Contains("scout_motive_eikthyr"); board++)
+            {
+                Assert.True(board < 12, "no board offers the altar");
+                Me.transform.position = _f.Home + new Vector3(3f * board, 0f, 0f);
+                ReplaceBoard();
+            }
+            // The buttons lie below the fold (the list is scrolled with the pointer over it); the first press asks for the
+            // places, which were placed after the board first asked for them, and the second sends the company out.
+            string press = "click guild_expedi… #" + (mode == "Accompany" ? 1 : 2);
+            _f.Run("click scout_motive_eikthyr", "key End", "wait 0.1", press, "wait 0.3", press, "wait 0.3");
         }
 
         /// <summary>The player's own expedition sent the command the board's buttons send.</summary>
@@ -404,7 +417,7 @@ namespace MT.Tests
             double start = (double)clock.GetValue(ZNet.instance), days = EnvMan.instance.m_dayLengthSec * 4.0;
             try
             {
-                // Hired as the board's scout card does (trackers sent on their own).
+                // Hired at the board by the scout card's Dispatch button (trackers sent on their own).
                 Hire("Dispatch");
                 _f.Run("wait 7");
                 Assert.Equal(330, Coins);
