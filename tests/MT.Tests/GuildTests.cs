@@ -518,6 +518,57 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void AStoneCircleInvestigationTakenAtTheBoardIsFoundThereResolvedAtTheBoardAndItsNewsShownOnTheMap()
+        {
+            var cell = new Vector2i(9200, 9200);
+            Vector3 circle = _f.Home + new Vector3(0f, 0f, 700f);
+            ZoneSystem.instance.m_locationInstances[cell] = new ZoneSystem.LocationInstance { m_location = new ZoneSystem.ZoneLocation { m_prefabName = "StoneCircle", m_prefab = new ZoneSystem.PrefabReference { Name = "StoneCircle" } }, m_position = circle };
+            var site = new GameObject("StoneCircle");
+            site.transform.position = circle;
+            site.AddComponent<Location>();
+            try
+            {
+                Enrol();
+                Assert.Contains("expedition_accepted", _f.Run("click guild_board_tab_expeditions", "wait 0.1", "click expedition_accept", "wait 0.1", "screen"));
+                _f.Run("key Escape", "wait 0.1");
+                // The map is explored around the player where they stand: at the circle the find is recorded.
+                Me.transform.position = circle;
+                _f.Run("wait 1");
+                Me.transform.position = _f.Home;
+                Assert.Contains("expedition_resolve", _f.Run("interact MT_Guild_Mission_Board", "wait 0.2", "click guild_board_tab_expeditions", "wait 0.1", "screen"));
+                _f.Run("click expedition_resolve", "wait 0.1");
+                Assert.EndsWith("|3", Me.m_customData["PRIRONOR.Guild.v2.Expedition"]); // resolved
+                _f.Run("click guild_news_title", "wait 0.1", "click guild_news_headline_circulo", "wait 0.1", "click guild_news_map", "wait 0.1");
+                Assert.True(Minimap.IsOpen(), "the news shows the circle on the map");
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(site);
+                ZoneSystem.instance.m_locationInstances.Remove(cell);
+                Minimap.instance.RemovePin(circle, 50f);
+            }
+        }
+
+        [Fact]
+        public void TheGuildsPiecesStandInTheHammersOwnCategoryAndTheMailboxSellsTheCourierCoreItsRecipeNeeds()
+        {
+            List<Piece> pieces = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Select(p => p.GetComponent<Piece>()).ToList();
+            Piece mailbox = pieces.Single(p => p.name == "MT_BuzonGremio");
+            Assert.False(Enum.IsDefined(typeof(Piece.PieceCategory), mailbox.m_category));
+            foreach (string name in new[] { "MT_Gremio_cofre", "MT_Gremio_carpa", "MT_PuestoMercadoGremio", "MT_TiendaArmasGremio", "MT_Guild_Outpost_Banner_v2" })
+                Assert.Equal(mailbox.m_category, pieces.Single(p => p.name == name).m_category);
+            Assert.DoesNotContain(pieces, p => p.name.StartsWith("MT_Guild_Mission_Board"));
+            Assert.Contains(mailbox.m_resources, r => r.m_resItem != null && r.m_resItem.name == "MT_GuildCourierCore");
+            Enrol();
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 70);
+            _f.Run("key Escape", "wait 0.1");
+            Spawn("MT_BuzonGremio", "interact MT_BuzonGremio");
+            Assert.Contains("guild_courier_purchase_success", _f.Run("click guild_courier_supplies", "wait 0.1", "click guild_courier_buy", "wait 0.1", "screen"));
+            Assert.Equal(0, Coins);
+            Assert.Equal(1, Me.GetInventory().CountItems(ObjectDB.instance.GetItemPrefab("MT_GuildCourierCore").GetComponent<ItemDrop>().m_itemData.m_shared.m_name));
+        }
+
+        [Fact]
         public void AGuardTalksAndBanditsSpawnWithoutFault()
         {
             Assert.Contains("[Say] MT_Guild_Guard_Infantry", Spawn("MT_Guild_Guard_Infantry", "interact MT_Guild_Guard"));
