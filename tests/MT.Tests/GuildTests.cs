@@ -78,27 +78,35 @@ namespace MT.Tests
             Assert.Contains("guild_board_tab_missions", _f.Run("screen"));
         }
 
-        [Fact]
-        public void AHuntContractIsAcceptedAdvancedByAKillAndClaimed()
+        /// <summary>Each board draws its own offers: boards are put up until an offer of that type that fits is taken; its mission.</summary>
+        private object TakeOffer(string type, Func<object, bool> fits)
         {
-            Enrol();
-            // Each board draws its own offers: boards are put up until a hunt that counts in this all-Meadows world is taken.
-            object mission = null;
-            for (int board = 0; mission == null; board++)
+            for (int board = 0; ; board++)
             {
-                Assert.True(board < 10, "no Meadows hunt offered");
+                Assert.True(board < 10, "no fitting " + type + " offered");
                 if (board > 0)
                 {
                     Me.m_customData.Remove("PRIRONOR.Guild.v2.MissionContracts");
                     ReplaceBoard();
                 }
-                int card = Enumerable.Range(1, 3).FirstOrDefault(k => _f.Run("click guild_face_type… #" + k, "wait 0.1", "screen").Contains("guild_face_step_Hunt"));
+                int card = Enumerable.Range(1, 3).FirstOrDefault(k => _f.Run("click guild_face_type… #" + k, "wait 0.1", "screen").Contains("guild_face_step_" + type));
                 if (card == 0) continue;
                 _f.Run("click guild_face_type… #" + card, "wait 0.1", "click guild_journal_accept", "wait 0.2");
                 object offered = Prop(Contracts().Single(), "Mission");
-                string destination = (string)Prop(offered, "DestinationBiome");
-                if (string.IsNullOrEmpty(destination) ? ((string[])Prop(offered, "LocalBiomes")).Contains("Meadows") : destination == "Meadows") mission = offered;
+                if (fits(offered)) return offered;
             }
+        }
+
+        [Fact]
+        public void AHuntContractIsAcceptedAdvancedByAKillAndClaimed()
+        {
+            Enrol();
+            // A hunt that counts in this all-Meadows world.
+            object mission = TakeOffer("Hunt", offered =>
+            {
+                string destination = (string)Prop(offered, "DestinationBiome");
+                return string.IsNullOrEmpty(destination) ? ((string[])Prop(offered, "LocalBiomes")).Contains("Meadows") : destination == "Meadows";
+            });
             string prey = (string)Prop(mission, "ObjectiveId");
             int count = (int)Prop(mission, "ObjectiveCount");
             for (int i = 0; i < count; i++)
@@ -117,6 +125,7 @@ namespace MT.Tests
             Assert.True(Coins > 80, "the reward is paid in coins");
             Assert.Empty(Contracts());
         }
+
         [Fact]
         public void TheMailboxOpensForAMemberWithTheWelcomeLetter()
         {
@@ -515,6 +524,20 @@ namespace MT.Tests
                 Assert.Equal(3, (int)uniform.GetType().GetField("_requestedTier", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(uniform));
             }
             finally { ZoneSystem.instance.RemoveGlobalKey("defeated_bonemass"); }
+        }
+
+        [Fact]
+        public void AGatherContractTakesItsSuppliesFromTheInventoryAtTheBoard()
+        {
+            Enrol();
+            object mission = TakeOffer("Gather", offered => true);
+            GameObject item = ObjectDB.instance.GetItemPrefab((string)Prop(mission, "ObjectiveId"));
+            int count = (int)Prop(mission, "ObjectiveCount");
+            Me.GetInventory().AddItem(item, count + 2);
+            // The button lies below the fold: the details are scrolled to their end (the pointer over them).
+            Assert.Contains("guild_journal_supply_delivered", _f.Run("click guild_board_tab_contracts", "wait 0.1", "click guild_journal_supply_instruction", "key End", "wait 0.1", "click guild_journal_deliver_supplies", "wait 0.2", "screen"));
+            Assert.Equal(2, Me.GetInventory().CountItems(item.GetComponent<ItemDrop>().m_itemData.m_shared.m_name));
+            Assert.Equal(count, (int)Prop(Contracts().Single(), "Progress"));
         }
 
         [Fact]
