@@ -541,6 +541,27 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void AGuildTentIsSleptInAtNightWithoutBeingClaimed()
+        {
+            var clock = typeof(ZNet).GetField("m_netTime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            double start = (double)clock.GetValue(ZNet.instance), day = EnvMan.instance.m_dayLengthSec;
+            try
+            {
+                Assert.Contains("piece_bed_sleep", Spawn("MT_Gremio_carpa", "hover MT_Gremio_carpa"));
+                Bed tent = UnityEngine.Object.FindObjectsOfType<Bed>().Single(b => b.name.StartsWith("MT_Gremio_carpa"));
+                clock.SetValue(ZNet.instance, Math.Floor(start / day) * day + 0.9 * day);
+                _f.Run("interact MT_Gremio_carpa", "wait 0.1");
+                Assert.True(Me.IsSleeping());
+                Assert.Equal(tent.transform.position, Me.transform.position);
+            }
+            finally
+            {
+                clock.SetValue(ZNet.instance, start);
+                Clear(Me.transform.position, 3f);
+            }
+        }
+
+        [Fact]
         public void AStoneCircleInvestigationTakenAtTheBoardIsFoundThereResolvedAtTheBoardAndItsNewsShownOnTheMap()
         {
             var cell = new Vector2i(9200, 9200);

@@ -3,9 +3,10 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public partial class Bed
+public partial class Bed : Hoverable
 {
     public string GetHoverText() => "$piece_bed";
+    public string GetHoverName() => "$piece_bed";
 }
 
 public partial class EnvMan
