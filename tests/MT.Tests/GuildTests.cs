@@ -161,7 +161,7 @@ namespace MT.Tests
         private static Type G(string name) => System.Reflection.Assembly.Load("MT").GetType("PRIRONOR.Guild." + name, true);
 
         [Fact]
-        public void TheServerBuildsACampWithItsBoardAndMailboxInTheStartCell()
+        public void TheServerBuildsACampWithItsBoardAndMailboxInTheStartCellWhereTheGuildDirectoryFindsIt()
         {
             object[] args = { ZNet.instance.GetWorldUID(), 0, 0, WorldGenerator.instance, null };
             Assert.True((bool)G("World.GuildCampCellSpawner").GetMethod("TryGetPlannedSite", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, args));
@@ -175,6 +175,11 @@ namespace MT.Tests
                 Assert.Contains("Placed Guild camp perimeter in generated cell 0,0.", said);
                 Assert.Contains(camp, g => g.name.StartsWith("MT_Guild_Mission_Board"));
                 Assert.Contains(camp, g => g.name.StartsWith("MT_BuzonGremio"));
+                // The guild directory that other plugins ask now knows the camp as built.
+                Assert.True(PRIRONOR.Foundation.Kernel.MTFoundationPlugin.TryGetGuildDirectory(out var guilds));
+                Assert.True(guilds.TryFindNearest(site, out Vector3 nearest, out bool exact));
+                Assert.Equal(site, nearest);
+                Assert.True(exact);
             }
             finally
             {
