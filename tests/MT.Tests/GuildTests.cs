@@ -49,6 +49,15 @@ namespace MT.Tests
             return ((System.Collections.IEnumerable)args[1]).Cast<object>();
         }
 
+        /// <summary>The player deals the character a blow it can't survive.</summary>
+        private static void Slay(Character target)
+        {
+            var hit = new HitData { m_point = target.transform.position };
+            hit.m_damage.m_slash = 100000f;
+            hit.SetAttacker(Me);
+            target.Damage(hit);
+        }
+
         private static int Coins => Me.GetInventory().CountItems("$item_coins");
 
         /// <summary>A board in front of the player; interacting as a non-member opens enrolment, the name is typed and Enter joins.</summary>
@@ -113,10 +122,7 @@ namespace MT.Tests
             {
                 _f.Run("devcommands", "spawn " + prey, "devcommands");
                 Character deer = Character.GetAllCharacters().Last(c => c.name.StartsWith(prey));
-                var hit = new HitData { m_point = deer.transform.position };
-                hit.m_damage.m_slash = 1000f;
-                hit.SetAttacker(Me);
-                deer.Damage(hit);
+                Slay(deer);
                 _f.Run("wait 0.3");
             }
             Assert.Equal(count, (int)Prop(Contracts().Single(), "Progress"));
@@ -324,10 +330,7 @@ namespace MT.Tests
                     Assert.Contains("guild_bounty_smoke", _f.Run("wait 2.5"));
                 }
                 Character outlaw = Character.GetAllCharacters().Single(c => c.name.StartsWith("MT_Bounty_Garreth"));
-                var hit = new HitData { m_point = outlaw.transform.position };
-                hit.m_damage.m_slash = 100000f;
-                hit.SetAttacker(Me);
-                outlaw.Damage(hit);
+                Slay(outlaw);
                 Assert.Equal("1", Me.m_customData["mt_guild_bounty_defeated_garreth"]);
                 Assert.Equal(220, Coins);
             }
@@ -505,10 +508,7 @@ namespace MT.Tests
                 using (PRIRONOR.Foundation.Public.Progression.CombatLadder.Register(p => 3))
                     Assert.Contains("guild_lair_found", _f.Run("wait 6"));
                 Character warlord = Character.GetAllCharacters().Single(c => c.name.StartsWith("MT_CaudilloBandido"));
-                var hit = new HitData { m_point = warlord.transform.position };
-                hit.m_damage.m_slash = 100000f;
-                hit.SetAttacker(Me);
-                warlord.Damage(hit);
+                Slay(warlord);
                 Assert.Contains("Bandit lair conquered", _f.Run("wait 6"));
             }
             finally
@@ -564,6 +564,32 @@ namespace MT.Tests
                 clock.SetValue(ZNet.instance, start);
                 Clear(Me.transform.position, 3f);
             }
+        }
+
+        [Fact]
+        public void ABossKilledBesideAMemberPaysStandingOnceAndMakesTheNews()
+        {
+            Enrol();
+            _f.Run("key Escape", "wait 0.1");
+            // The world marks the boss defeated, as its death does in the game.
+            ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
+            try
+            {
+                _f.Run("devcommands", "spawn Eikthyr", "devcommands");
+                Character boss = Character.GetAllCharacters().Last(c => c.name.StartsWith("Eikthyr"));
+                boss.m_defeatSetGlobalKey = "defeated_eikthyr";
+                Slay(boss);
+                _f.Run("wait 0.3");
+                Assert.Equal("defeated_eikthyr", Me.m_customData["mt_guild_boss_rewards"]);
+                object store = Activator.CreateInstance(G("Persistence.GuildMissionContractStore"), true);
+                var progress = new object[] { Me, 0, false };
+                store.GetType().GetMethod("TryGetRankProgress", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(store, progress);
+                Assert.True((int)progress[1] >= 100, "the boss's 50 points (counted in halves) beside the kill's own");
+                string board = _f.Run("interact MT_Guild_Mission_Board", "wait 0.2", "click guild_news_title", "wait 0.1", "screen");
+                Assert.DoesNotContain("guild_boss_reward_msg", board);
+                Assert.Contains("guild_news_headline_jefe", board);
+            }
+            finally { ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr"); }
         }
 
         [Fact]
