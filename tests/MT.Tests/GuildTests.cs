@@ -567,29 +567,32 @@ namespace MT.Tests
         }
 
         [Fact]
-        public void ABossKilledBesideAMemberPaysStandingOnceAndMakesTheNews()
+        public void ABossKilledBesideAMemberPaysStandingOnceRaisesTheRankAndTheGuildWritesWithGold()
         {
             Enrol();
             _f.Run("key Escape", "wait 0.1");
-            // The world marks the boss defeated, as its death does in the game.
-            ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
+            Spawn("MT_BuzonGremio", "interact MT_BuzonGremio");
+            _f.Run("key Escape", "wait 0.1");
+            // The world marks the boss defeated, as its death does in the game (the stand-in's one boss body carries Bonemass's key).
+            ZoneSystem.instance.SetGlobalKey("defeated_bonemass");
             try
             {
                 _f.Run("devcommands", "spawn Eikthyr", "devcommands");
                 Character boss = Character.GetAllCharacters().Last(c => c.name.StartsWith("Eikthyr"));
-                boss.m_defeatSetGlobalKey = "defeated_eikthyr";
+                boss.m_defeatSetGlobalKey = "defeated_bonemass";
                 Slay(boss);
-                _f.Run("wait 0.3");
-                Assert.Equal("defeated_eikthyr", Me.m_customData["mt_guild_boss_rewards"]);
-                object store = Activator.CreateInstance(G("Persistence.GuildMissionContractStore"), true);
-                var progress = new object[] { Me, 0, false };
-                store.GetType().GetMethod("TryGetRankProgress", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(store, progress);
-                Assert.True((int)progress[1] >= 100, "the boss's 50 points (counted in halves) beside the kill's own");
-                string board = _f.Run("interact MT_Guild_Mission_Board", "wait 0.2", "click guild_news_title", "wait 0.1", "screen");
-                Assert.DoesNotContain("guild_boss_reward_msg", board);
-                Assert.Contains("guild_news_headline_jefe", board);
+                // Its 200 points raise the member from F to E.
+                Assert.Contains("guild_journal_rank_title", _f.Run("wait 0.3", "screen"));
+                Assert.Equal("defeated_bonemass", Me.m_customData["mt_guild_boss_rewards"]);
+                string news = _f.Run("interact MT_Guild_Mission_Board", "wait 0.2", "click guild_news_title", "wait 0.1", "screen");
+                Assert.DoesNotContain("guild_boss_reward_msg", news);
+                Assert.Contains("guild_news_headline_jefe", news);
+                Assert.Contains("guild_news_headline_rango", news);
+                // The guild's letter for the new rank carries gold, claimed at the mailbox.
+                _f.Run("key Escape", "wait 0.1", "interact MT_BuzonGremio", "wait 0.2", "click guild_mail_claim_button", "wait 0.1");
+                Assert.Equal(130, Coins);
             }
-            finally { ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr"); }
+            finally { ZoneSystem.instance.RemoveGlobalKey("defeated_bonemass"); }
         }
 
         [Fact]
