@@ -647,6 +647,35 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void ACampPlacedFromItsLocationGrowsItsSanctuaryAndTellsAVisitorAtItsThresholdItsLoreOnce()
+        {
+            Vector3 at = _f.Home + new Vector3(60f, 0f, -60f);
+            List<string> keys = ZoneSystem.instance.GetGlobalKeys();
+            PlaceLocation("MT_Guild_Camp_v2", at);
+            try
+            {
+                _f.Run("wait 1");
+                var placed = UnityEngine.Object.FindObjectsOfType<ZNetView>().Where(v => Utils.DistanceXZ(v.transform.position, at) < 40f).ToList();
+                Assert.Contains(placed, v => v.name.StartsWith("MT_Guild_Mission_Board_v2"));
+                Assert.Contains(placed, v => v.name.StartsWith("MT_PortalGremio"));
+                Transform banner = placed.First(v => v.name.StartsWith("MT_Guild_Camp_Banner_v2")).transform;
+                // The hall's threshold lies 8 m ahead of the camp's centre.
+                var layout = new object[] { banner, null, null };
+                G("World.GuildCampExpansion").GetMethod("Layout", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, layout);
+                Me.transform.position = (Vector3)layout[1] + (Quaternion)layout[2] * new Vector3(0f, 0f, 8f);
+                Assert.Contains("guild_camp_sanctuary_lore", _f.Run("wait 2.5"));
+                Assert.DoesNotContain("guild_camp_sanctuary_lore", _f.Run("wait 4.5"));
+            }
+            finally
+            {
+                Clear(at, 60f);
+                ForgetCircles();
+                // The camp marked its cell as built.
+                foreach (string key in ZoneSystem.instance.GetGlobalKeys().Except(keys)) ZoneSystem.instance.RemoveGlobalKey(key);
+            }
+        }
+
+        [Fact]
         public void AGuardTalksAndBanditsSpawnWithoutFault()
         {
             Assert.Contains("[Say] MT_Guild_Guard_Infantry", Spawn("MT_Guild_Guard_Infantry", "interact MT_Guild_Guard"));
