@@ -395,17 +395,19 @@ namespace MT.Tests
             _f.Run("click scout_motive_eikthyr", "key End", "wait 0.1", press, "wait 0.3", press, "wait 0.3");
         }
 
+        /// <summary>The player's own open expedition, as the board reads it (null when none).</summary>
+        private static object Mine() =>
+            G("Expeditions.Runtime.ExpeditionClient").GetMethod("Mine", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { Me });
+
         /// <summary>The player's own expedition sent the command the board's buttons send.</summary>
         private static void Send(string command)
         {
-            Type client = G("Expeditions.Runtime.ExpeditionClient");
-            object view = client.GetMethod("Mine", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { Me });
-            System.Reflection.MethodInfo send = client.GetMethods(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).First(m => m.Name == "Send" && m.GetParameters().Length == 3);
-            send.Invoke(null, new[] { Enum.Parse(send.GetParameters()[0].ParameterType, command), view, null });
+            System.Reflection.MethodInfo send = G("Expeditions.Runtime.ExpeditionClient").GetMethods(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).First(m => m.Name == "Send" && m.GetParameters().Length == 3);
+            send.Invoke(null, new[] { Enum.Parse(send.GetParameters()[0].ParameterType, command), Mine(), null });
         }
 
         [Fact]
-        public void GuidesHiredToAccompanyThePlayerGatherBesideThemWhenTheyDepart()
+        public void GuidesHiredToAccompanyThePlayerGatherBesideThemWhenTheyDepartAndTheExpeditionIsLostWithTheLastOfThem()
         {
             try
             {
@@ -414,6 +416,11 @@ namespace MT.Tests
                 Send("Depart");
                 _f.Run("wait 3");
                 Assert.Contains(Character.GetAllCharacters(), c => c.name.StartsWith("MT_Aventurero") && Utils.DistanceXZ(c.transform.position, Me.transform.position) < 30f);
+                // The company is lost with its last guide: the expedition ends.
+                Assert.NotNull(Mine());
+                foreach (Character guide in Character.GetAllCharacters().Where(c => c.name.StartsWith("MT_Aventurero")).ToList()) Slay(guide);
+                _f.Run("wait 3");
+                Assert.Null(Mine());
             }
             finally
             {
