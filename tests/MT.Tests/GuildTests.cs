@@ -683,6 +683,29 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void AnAdventurerNearTheMailboxIsHiredFromItsRecruitTab()
+        {
+            Enrol();
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 500);
+            _f.Run("key Escape", "wait 0.1", "devcommands", "spawn MT_Aventurero", "devcommands");
+            Character adventurer = Character.GetAllCharacters().Last(c => c.name.StartsWith("MT_Aventurero"));
+            // Adventurers take work on some days only: this one is free today.
+            Type hiring = System.Reflection.Assembly.Load("MT").GetType("PRIRONOR.Companions.Hiring.HiringRules", true);
+            long day = (long)System.Reflection.Assembly.Load("MT").GetType("PRIRONOR.Companions.Runtime.CompanionWorld", true).GetMethod("Day", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static).Invoke(null, null);
+            adventurer.GetComponent<ZNetView>().GetZDO().Set("mt_semilla", Enumerable.Range(1, 1000).First(seed => (bool)hiring.GetMethod("AvailableToday", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { seed, day })));
+            try
+            {
+                Spawn("MT_BuzonGremio", "interact MT_BuzonGremio");
+                Assert.Contains("guild_recruit_sign", _f.Run("click guild_mail_tab_recruit", "wait 1.6", "screen"));
+                _f.Run("click guild_recruit_sign", "wait 2");
+                Assert.True(PRIRONOR.Foundation.Kernel.MTFoundationPlugin.TryGetCompanionParty(out var party));
+                Assert.True(party.TryGetLeaderId(adventurer, out long leader) && leader == Me.GetPlayerID(), "hired by the player");
+                Assert.True(Coins < 580, "the hire is paid");
+            }
+            finally { ZNetScene.instance.Destroy(adventurer.gameObject); }
+        }
+
+        [Fact]
         public void AGuardTalksAndBanditsSpawnWithoutFault()
         {
             Assert.Contains("[Say] MT_Guild_Guard_Infantry", Spawn("MT_Guild_Guard_Infantry", "interact MT_Guild_Guard"));
