@@ -451,6 +451,9 @@ namespace MT.Tests
             }
             finally
             {
+                // The reported expedition is closed, so that the board hires again.
+                Send("Finish");
+                _f.Run("wait 3");
                 Minimap.instance.RemovePin(_f.Home + new Vector3(600f, 0f, 0f), 200f);
                 ZoneSystem.instance.m_locationInstances.Remove(AltarCell);
                 clock.SetValue(ZNet.instance, (double)clock.GetValue(ZNet.instance) - days);
@@ -703,6 +706,32 @@ namespace MT.Tests
                 Assert.True(Coins < 580, "the hire is paid");
             }
             finally { ZNetScene.instance.Destroy(adventurer.gameObject); }
+        }
+
+        [Fact]
+        public void AnOutpostBannerPutUpBeforeItsCircleWasActivatedSellsItWhenUsed()
+        {
+            Enrol();
+            _f.Run("key Escape");
+            Vector3 at = _f.Home + new Vector3(0f, 0f, 2f);
+            var made = new List<GameObject> { UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MT_CirculoAntiguo"), at, Quaternion.identity) };
+            string Owner() => Prop(Prop(made[0].GetComponent("TeleportCircle"), "Info"), "Owner").ToString();
+            try
+            {
+                made[0].GetComponent<ZNetView>().GetZDO().Set("mt_circulo_dueno", 1);
+                made.Add(UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MT_Guild_Outpost_Banner_v2"), at + new Vector3(3f, 0f, 0f), Quaternion.identity));
+                made[1].GetComponent<Piece>().SetCreator(Me.GetPlayerID(), default);
+                _f.Run("wait 0.5");
+                Assert.Equal("Free", Owner());
+                Assert.Contains("Circle activated", _f.Run("interact MT_CirculoAntiguo", "wait 0.5"));
+                _f.Run("interact MT_Guild_Outpost_Banner", "wait 0.5");
+                Assert.Equal("Guild", Owner());
+            }
+            finally
+            {
+                foreach (GameObject go in made) if (go != null) ZNetScene.instance.Destroy(go);
+                ForgetCircles();
+            }
         }
 
         [Fact]
