@@ -460,15 +460,33 @@ namespace MT.Tests
             }
         }
 
-        [Fact]
-        public void ASurrenderedBanditSparedAtItsMercyWindowFollowsThePlayer()
+        /// <summary>A bandit placed surrendered at once (a fresh bandit would fight first) before the player; Use opens the talk that offers mercy.</summary>
+        private ZDO SurrenderedBandit()
         {
             GameObject bandit = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MT_BarbaroNomada"), Me.transform.position + Me.transform.forward * 2f, Quaternion.identity);
             bandit.GetComponent<ZNetView>().GetZDO().Set("mt_bandido_rendido", true);
-            // Placed surrendered at once (a fresh bandit would fight first); Use opens the talk that offers mercy.
             Assert.Contains("bandit_mercy_spare", _f.Run("wait 0.1", "interact MT_BarbaroNomada", "wait 0.2", "screen"));
+            return bandit.GetComponent<ZNetView>().GetZDO();
+        }
+
+        [Fact]
+        public void ASurrenderedBanditSparedAtItsMercyWindowFollowsThePlayerUntilGivenItsFreedom()
+        {
+            ZDO bandit = SurrenderedBandit();
             Assert.Contains("bandit_slave_recruited", _f.Run("click bandit_mercy_spare", "wait 0.5"));
-            Assert.False(bandit.GetComponent<ZNetView>().GetZDO().GetBool("mt_bandido_rendido"));
+            Assert.False(bandit.GetBool("mt_bandido_rendido"));
+            Assert.Equal(Me.GetPlayerID(), bandit.GetLong("mt_bandido_esclavo_lider"));
+            // The follower's owner reopens the window with the alternate Use.
+            _f.Run("key Escape", "wait 0.1", "interact alt MT_BarbaroNomada", "wait 0.2", "click bandit_freedom_option", "wait 0.5");
+            Assert.Equal(0L, bandit.GetLong("mt_bandido_esclavo_lider"));
+        }
+
+        [Fact]
+        public void ASurrenderedBanditExecutedAtItsMercyWindowDies()
+        {
+            SurrenderedBandit();
+            _f.Run("click bandit_mercy_execute", "wait 0.5");
+            Assert.DoesNotContain(Character.GetAllCharacters(), c => c.name.StartsWith("MT_BarbaroNomada") && !c.IsDead());
         }
 
         /// <summary>Places a registered location as the world places one: each of its pieces at its spot.</summary>
@@ -732,6 +750,13 @@ namespace MT.Tests
                 foreach (GameObject go in made) if (go != null) ZNetScene.instance.Destroy(go);
                 ForgetCircles();
             }
+        }
+
+        [Fact]
+        public void AGuardAskedHowToJoinPointsToTheBoard()
+        {
+            Assert.Contains("guard_ask_join", Spawn("MT_Guild_Guard_Infantry", "interact MT_Guild_Guard"));
+            Assert.Contains("[Say] MT_Guild_Guard_Infantry: guard_join_board", _f.Run("click guard_ask_join", "wait 0.3"));
         }
 
         [Fact]
