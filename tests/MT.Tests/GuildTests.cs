@@ -49,6 +49,15 @@ namespace MT.Tests
             return ((System.Collections.IEnumerable)args[1]).Cast<object>();
         }
 
+        /// <summary>The player deals the character a blow it can't survive.</summary>
+        private static void Slay(Character target)
+        {
+            var hit = new HitData { m_point = target.transform.position };
+            hit.m_damage.m_slash = 100000f;
+            hit.SetAttacker(Me);
+            target.Damage(hit);
+        }
+
         private static int Coins => Me.GetInventory().CountItems("$item_coins");
 
         /// <summary>A board in front of the player; interacting as a non-member opens enrolment, the name is typed and Enter joins.</summary>
@@ -57,6 +66,14 @@ namespace MT.Tests
             Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 100);
             return _f.Run("devcommands", "spawn MT_Guild_Mission_Board_v2", "devcommands", "wait 0.5",
                 "interact MT_Guild_Mission_Board", "wait 0.2", "type Rolf", "key Return", "wait 0.3");
+        }
+
+        /// <summary>The open board is closed and taken down, and a new one is put up in front of the player and opened.</summary>
+        private void ReplaceBoard()
+        {
+            _f.Run("key Escape", "wait 0.1");
+            foreach (ZNetView view in UnityEngine.Object.FindObjectsOfType<ZNetView>().Where(v => v.name.StartsWith("MT_Guild_Mission_Board"))) ZNetScene.instance.Destroy(view.gameObject);
+            _f.Run("devcommands", "spawn MT_Guild_Mission_Board_v2", "devcommands", "wait 0.5", "interact MT_Guild_Mission_Board", "wait 0.2");
         }
 
         [Fact]
@@ -70,39 +87,42 @@ namespace MT.Tests
             Assert.Contains("guild_board_tab_missions", _f.Run("screen"));
         }
 
+        /// <summary>Each board draws its own offers: boards are put up until an offer of that type that fits is taken; its mission.</summary>
+        private object TakeOffer(string type, Func<object, bool> fits)
+        {
+            for (int board = 0; ; board++)
+            {
+                Assert.True(board < 10, "no fitting " + type + " offered");
+                if (board > 0)
+                {
+                    Me.m_customData.Remove("PRIRONOR.Guild.v2.MissionContracts");
+                    ReplaceBoard();
+                }
+                int card = Enumerable.Range(1, 3).FirstOrDefault(k => _f.Run("click guild_face_type… #" + k, "wait 0.1", "screen").Contains("guild_face_step_" + type));
+                if (card == 0) continue;
+                _f.Run("click guild_face_type… #" + card, "wait 0.1", "click guild_journal_accept", "wait 0.2");
+                object offered = Prop(Contracts().Single(), "Mission");
+                if (fits(offered)) return offered;
+            }
+        }
+
         [Fact]
         public void AHuntContractIsAcceptedAdvancedByAKillAndClaimed()
         {
             Enrol();
-            // Each board draws its own offers: boards are put up until a hunt that counts in this all-Meadows world is taken.
-            object mission = null;
-            for (int board = 0; mission == null; board++)
+            // A hunt that counts in this all-Meadows world.
+            object mission = TakeOffer("Hunt", offered =>
             {
-                Assert.True(board < 10, "no Meadows hunt offered");
-                if (board > 0)
-                {
-                    _f.Run("key Escape", "wait 0.1");
-                    Me.m_customData.Remove("PRIRONOR.Guild.v2.MissionContracts");
-                    foreach (ZNetView view in UnityEngine.Object.FindObjectsOfType<ZNetView>().Where(v => v.name.StartsWith("MT_Guild_Mission_Board"))) ZNetScene.instance.Destroy(view.gameObject);
-                    _f.Run("devcommands", "spawn MT_Guild_Mission_Board_v2", "devcommands", "wait 0.5", "interact MT_Guild_Mission_Board", "wait 0.2");
-                }
-                int card = Enumerable.Range(1, 3).FirstOrDefault(k => _f.Run("click guild_face_type… #" + k, "wait 0.1", "screen").Contains("guild_face_step_Hunt"));
-                if (card == 0) continue;
-                _f.Run("click guild_face_type… #" + card, "wait 0.1", "click guild_journal_accept", "wait 0.2");
-                object offered = Prop(Contracts().Single(), "Mission");
                 string destination = (string)Prop(offered, "DestinationBiome");
-                if (string.IsNullOrEmpty(destination) ? ((string[])Prop(offered, "LocalBiomes")).Contains("Meadows") : destination == "Meadows") mission = offered;
-            }
+                return string.IsNullOrEmpty(destination) ? ((string[])Prop(offered, "LocalBiomes")).Contains("Meadows") : destination == "Meadows";
+            });
             string prey = (string)Prop(mission, "ObjectiveId");
             int count = (int)Prop(mission, "ObjectiveCount");
             for (int i = 0; i < count; i++)
             {
                 _f.Run("devcommands", "spawn " + prey, "devcommands");
                 Character deer = Character.GetAllCharacters().Last(c => c.name.StartsWith(prey));
-                var hit = new HitData { m_point = deer.transform.position };
-                hit.m_damage.m_slash = 1000f;
-                hit.SetAttacker(Me);
-                deer.Damage(hit);
+                Slay(deer);
                 _f.Run("wait 0.3");
             }
             Assert.Equal(count, (int)Prop(Contracts().Single(), "Progress"));
@@ -111,6 +131,7 @@ namespace MT.Tests
             Assert.True(Coins > 80, "the reward is paid in coins");
             Assert.Empty(Contracts());
         }
+
         [Fact]
         public void TheMailboxOpensForAMemberWithTheWelcomeLetter()
         {
@@ -146,7 +167,7 @@ namespace MT.Tests
         private static Type G(string name) => System.Reflection.Assembly.Load("MT").GetType("PRIRONOR.Guild." + name, true);
 
         [Fact]
-        public void TheServerBuildsACampWithItsBoardAndMailboxInTheStartCell()
+        public void TheServerBuildsACampWithItsBoardAndMailboxInTheStartCellWhereTheGuildDirectoryFindsIt()
         {
             object[] args = { ZNet.instance.GetWorldUID(), 0, 0, WorldGenerator.instance, null };
             Assert.True((bool)G("World.GuildCampCellSpawner").GetMethod("TryGetPlannedSite", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, args));
@@ -160,6 +181,11 @@ namespace MT.Tests
                 Assert.Contains("Placed Guild camp perimeter in generated cell 0,0.", said);
                 Assert.Contains(camp, g => g.name.StartsWith("MT_Guild_Mission_Board"));
                 Assert.Contains(camp, g => g.name.StartsWith("MT_BuzonGremio"));
+                // The guild directory that other plugins ask now knows the camp as built.
+                Assert.True(PRIRONOR.Foundation.Kernel.MTFoundationPlugin.TryGetGuildDirectory(out var guilds));
+                Assert.True(guilds.TryFindNearest(site, out Vector3 nearest, out bool exact));
+                Assert.Equal(site, nearest);
+                Assert.True(exact);
             }
             finally
             {
@@ -304,10 +330,7 @@ namespace MT.Tests
                     Assert.Contains("guild_bounty_smoke", _f.Run("wait 2.5"));
                 }
                 Character outlaw = Character.GetAllCharacters().Single(c => c.name.StartsWith("MT_Bounty_Garreth"));
-                var hit = new HitData { m_point = outlaw.transform.position };
-                hit.m_damage.m_slash = 100000f;
-                hit.SetAttacker(Me);
-                outlaw.Damage(hit);
+                Slay(outlaw);
                 Assert.Equal("1", Me.m_customData["mt_guild_bounty_defeated_garreth"]);
                 Assert.Equal(220, Coins);
             }
@@ -351,31 +374,40 @@ namespace MT.Tests
 
         private static readonly Vector2i AltarCell = new Vector2i(9100, 9100);
 
-        /// <summary>A member with coins hires trackers to an altar 600 m away, as the board's scout card hires them.</summary>
+        /// <summary>A member with coins hires trackers to an altar 600 m away by a button of the board's first scout card
+        /// (Accompany, then Dispatch). Scouts are all away on some boards and days, and each board offers its own places:
+        /// boards are put up a step aside until one offers the altar.</summary>
         private void Hire(string mode)
         {
-            Enrol();
             Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 400);
             ZoneSystem.instance.m_locationInstances[AltarCell] = new ZoneSystem.LocationInstance { m_location = new ZoneSystem.ZoneLocation { m_prefabName = "Eikthyrnir" }, m_position = _f.Home + new Vector3(600f, 0f, 0f) };
-            System.Reflection.MethodInfo hire = G("Expeditions.Runtime.ExpeditionSettlement").GetMethod("Hire", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-            var ps = hire.GetParameters();
-            object[] args = { Me, PRIRONOR.Guild.Missions.GuildScoutRules.Find("eikthyr"), Enum.ToObject(ps[2].ParameterType, 0), Enum.Parse(ps[3].ParameterType, mode), "board", 1L, null };
-            // The places were placed after the board first asked for them: the list is asked anew by the first hire, and its answer lets the second go out.
             G("Runtime.GuildScoutLocations").GetField("_world", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
-            Assert.True((bool)hire.Invoke(null, args) || (bool)hire.Invoke(null, args), (string)args[6]);
+            Enrol();
+            for (int board = 1; !_f.Run("click guild_board_tab_expeditions", "wait 0.1", "screen").Contains("scout_motive_eikthyr"); board++)
+            {
+                Assert.True(board < 12, "no board offers the altar");
+                Me.transform.position = _f.Home + new Vector3(3f * board, 0f, 0f);
+                ReplaceBoard();
+            }
+            // The buttons lie below the fold (the list is scrolled with the pointer over it); the first press asks for the
+            // places, which were placed after the board first asked for them, and the second sends the company out.
+            string press = "click guild_expedi… #" + (mode == "Accompany" ? 1 : 2);
+            _f.Run("click scout_motive_eikthyr", "key End", "wait 0.1", press, "wait 0.3", press, "wait 0.3");
         }
+
+        /// <summary>The player's own open expedition, as the board reads it (null when none).</summary>
+        private static object Mine() =>
+            G("Expeditions.Runtime.ExpeditionClient").GetMethod("Mine", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { Me });
 
         /// <summary>The player's own expedition sent the command the board's buttons send.</summary>
         private static void Send(string command)
         {
-            Type client = G("Expeditions.Runtime.ExpeditionClient");
-            object view = client.GetMethod("Mine", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { Me });
-            System.Reflection.MethodInfo send = client.GetMethods(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).First(m => m.Name == "Send" && m.GetParameters().Length == 3);
-            send.Invoke(null, new[] { Enum.Parse(send.GetParameters()[0].ParameterType, command), view, null });
+            System.Reflection.MethodInfo send = G("Expeditions.Runtime.ExpeditionClient").GetMethods(System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).First(m => m.Name == "Send" && m.GetParameters().Length == 3);
+            send.Invoke(null, new[] { Enum.Parse(send.GetParameters()[0].ParameterType, command), Mine(), null });
         }
 
         [Fact]
-        public void GuidesHiredToAccompanyThePlayerGatherBesideThemWhenTheyDepart()
+        public void GuidesHiredToAccompanyThePlayerGatherBesideThemWhenTheyDepartAndTheExpeditionIsLostWithTheLastOfThem()
         {
             try
             {
@@ -384,6 +416,11 @@ namespace MT.Tests
                 Send("Depart");
                 _f.Run("wait 3");
                 Assert.Contains(Character.GetAllCharacters(), c => c.name.StartsWith("MT_Aventurero") && Utils.DistanceXZ(c.transform.position, Me.transform.position) < 30f);
+                // The company is lost with its last guide: the expedition ends.
+                Assert.NotNull(Mine());
+                foreach (Character guide in Character.GetAllCharacters().Where(c => c.name.StartsWith("MT_Aventurero")).ToList()) Slay(guide);
+                _f.Run("wait 3");
+                Assert.Null(Mine());
             }
             finally
             {
@@ -404,7 +441,7 @@ namespace MT.Tests
             double start = (double)clock.GetValue(ZNet.instance), days = EnvMan.instance.m_dayLengthSec * 4.0;
             try
             {
-                // Hired as the board's scout card does (trackers sent on their own).
+                // Hired at the board by the scout card's Dispatch button (trackers sent on their own).
                 Hire("Dispatch");
                 _f.Run("wait 7");
                 Assert.Equal(330, Coins);
@@ -414,21 +451,42 @@ namespace MT.Tests
             }
             finally
             {
+                // The reported expedition is closed, so that the board hires again.
+                Send("Finish");
+                _f.Run("wait 3");
                 Minimap.instance.RemovePin(_f.Home + new Vector3(600f, 0f, 0f), 200f);
                 ZoneSystem.instance.m_locationInstances.Remove(AltarCell);
                 clock.SetValue(ZNet.instance, (double)clock.GetValue(ZNet.instance) - days);
             }
         }
 
-        [Fact]
-        public void ASurrenderedBanditSparedAtItsMercyWindowFollowsThePlayer()
+        /// <summary>A bandit placed surrendered at once (a fresh bandit would fight first) before the player; Use opens the talk that offers mercy.</summary>
+        private ZDO SurrenderedBandit()
         {
             GameObject bandit = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MT_BarbaroNomada"), Me.transform.position + Me.transform.forward * 2f, Quaternion.identity);
             bandit.GetComponent<ZNetView>().GetZDO().Set("mt_bandido_rendido", true);
-            // Placed surrendered at once (a fresh bandit would fight first); Use opens the talk that offers mercy.
             Assert.Contains("bandit_mercy_spare", _f.Run("wait 0.1", "interact MT_BarbaroNomada", "wait 0.2", "screen"));
+            return bandit.GetComponent<ZNetView>().GetZDO();
+        }
+
+        [Fact]
+        public void ASurrenderedBanditSparedAtItsMercyWindowFollowsThePlayerUntilGivenItsFreedom()
+        {
+            ZDO bandit = SurrenderedBandit();
             Assert.Contains("bandit_slave_recruited", _f.Run("click bandit_mercy_spare", "wait 0.5"));
-            Assert.False(bandit.GetComponent<ZNetView>().GetZDO().GetBool("mt_bandido_rendido"));
+            Assert.False(bandit.GetBool("mt_bandido_rendido"));
+            Assert.Equal(Me.GetPlayerID(), bandit.GetLong("mt_bandido_esclavo_lider"));
+            // The follower's owner reopens the window with the alternate Use.
+            _f.Run("key Escape", "wait 0.1", "interact alt MT_BarbaroNomada", "wait 0.2", "click bandit_freedom_option", "wait 0.5");
+            Assert.Equal(0L, bandit.GetLong("mt_bandido_esclavo_lider"));
+        }
+
+        [Fact]
+        public void ASurrenderedBanditExecutedAtItsMercyWindowDies()
+        {
+            SurrenderedBandit();
+            _f.Run("click bandit_mercy_execute", "wait 0.5");
+            Assert.DoesNotContain(Character.GetAllCharacters(), c => c.name.StartsWith("MT_BarbaroNomada") && !c.IsDead());
         }
 
         /// <summary>Places a registered location as the world places one: each of its pieces at its spot.</summary>
@@ -478,10 +536,7 @@ namespace MT.Tests
                 using (PRIRONOR.Foundation.Public.Progression.CombatLadder.Register(p => 3))
                     Assert.Contains("guild_lair_found", _f.Run("wait 6"));
                 Character warlord = Character.GetAllCharacters().Single(c => c.name.StartsWith("MT_CaudilloBandido"));
-                var hit = new HitData { m_point = warlord.transform.position };
-                hit.m_damage.m_slash = 100000f;
-                hit.SetAttacker(Me);
-                warlord.Damage(hit);
+                Slay(warlord);
                 Assert.Contains("Bandit lair conquered", _f.Run("wait 6"));
             }
             finally
@@ -502,6 +557,206 @@ namespace MT.Tests
                 Assert.Equal(3, (int)uniform.GetType().GetField("_requestedTier", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(uniform));
             }
             finally { ZoneSystem.instance.RemoveGlobalKey("defeated_bonemass"); }
+        }
+
+        [Fact]
+        public void AGatherContractTakesItsSuppliesFromTheInventoryAtTheBoard()
+        {
+            Enrol();
+            object mission = TakeOffer("Gather", offered => true);
+            GameObject item = ObjectDB.instance.GetItemPrefab((string)Prop(mission, "ObjectiveId"));
+            int count = (int)Prop(mission, "ObjectiveCount");
+            Me.GetInventory().AddItem(item, count + 2);
+            // The button lies below the fold: the details are scrolled to their end (the pointer over them).
+            Assert.Contains("guild_journal_supply_delivered", _f.Run("click guild_board_tab_contracts", "wait 0.1", "click guild_journal_supply_instruction", "key End", "wait 0.1", "click guild_journal_deliver_supplies", "wait 0.2", "screen"));
+            Assert.Equal(2, Me.GetInventory().CountItems(item.GetComponent<ItemDrop>().m_itemData.m_shared.m_name));
+            Assert.Equal(count, (int)Prop(Contracts().Single(), "Progress"));
+        }
+
+        [Fact]
+        public void AGuildTentIsSleptInAtNightWithoutBeingClaimed()
+        {
+            var clock = typeof(ZNet).GetField("m_netTime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            double start = (double)clock.GetValue(ZNet.instance), day = EnvMan.instance.m_dayLengthSec;
+            try
+            {
+                Assert.Contains("piece_bed_sleep", Spawn("MT_Gremio_carpa", "hover MT_Gremio_carpa"));
+                Bed tent = UnityEngine.Object.FindObjectsOfType<Bed>().Single(b => b.name.StartsWith("MT_Gremio_carpa"));
+                clock.SetValue(ZNet.instance, Math.Floor(start / day) * day + 0.9 * day);
+                _f.Run("interact MT_Gremio_carpa", "wait 0.1");
+                Assert.True(Me.IsSleeping());
+                Assert.Equal(tent.transform.position, Me.transform.position);
+            }
+            finally
+            {
+                clock.SetValue(ZNet.instance, start);
+                Clear(Me.transform.position, 3f);
+            }
+        }
+
+        [Fact]
+        public void ABossKilledBesideAMemberPaysStandingOnceRaisesTheRankAndTheGuildWritesWithGold()
+        {
+            Enrol();
+            _f.Run("key Escape", "wait 0.1");
+            Spawn("MT_BuzonGremio", "interact MT_BuzonGremio");
+            _f.Run("key Escape", "wait 0.1");
+            // The world marks the boss defeated, as its death does in the game (the stand-in's one boss body carries Bonemass's key).
+            ZoneSystem.instance.SetGlobalKey("defeated_bonemass");
+            try
+            {
+                _f.Run("devcommands", "spawn Eikthyr", "devcommands");
+                Character boss = Character.GetAllCharacters().Last(c => c.name.StartsWith("Eikthyr"));
+                boss.m_defeatSetGlobalKey = "defeated_bonemass";
+                Slay(boss);
+                // Its 200 points raise the member from F to E.
+                Assert.Contains("guild_journal_rank_title", _f.Run("wait 0.3", "screen"));
+                Assert.Equal("defeated_bonemass", Me.m_customData["mt_guild_boss_rewards"]);
+                string news = _f.Run("interact MT_Guild_Mission_Board", "wait 0.2", "click guild_news_title", "wait 0.1", "screen");
+                Assert.DoesNotContain("guild_boss_reward_msg", news);
+                Assert.Contains("guild_news_headline_jefe", news);
+                Assert.Contains("guild_news_headline_rango", news);
+                // The guild's letter for the new rank carries gold, claimed at the mailbox.
+                _f.Run("key Escape", "wait 0.1", "interact MT_BuzonGremio", "wait 0.2", "click guild_mail_claim_button", "wait 0.1");
+                Assert.Equal(130, Coins);
+            }
+            finally { ZoneSystem.instance.RemoveGlobalKey("defeated_bonemass"); }
+        }
+
+        [Fact]
+        public void AStoneCircleInvestigationTakenAtTheBoardIsFoundThereResolvedAtTheBoardAndItsNewsShownOnTheMap()
+        {
+            var cell = new Vector2i(9200, 9200);
+            Vector3 circle = _f.Home + new Vector3(0f, 0f, 700f);
+            ZoneSystem.instance.m_locationInstances[cell] = new ZoneSystem.LocationInstance { m_location = new ZoneSystem.ZoneLocation { m_prefabName = "StoneCircle", m_prefab = new ZoneSystem.PrefabReference { Name = "StoneCircle" } }, m_position = circle };
+            var site = new GameObject("StoneCircle");
+            site.transform.position = circle;
+            site.AddComponent<Location>();
+            try
+            {
+                Enrol();
+                Assert.Contains("expedition_accepted", _f.Run("click guild_board_tab_expeditions", "wait 0.1", "click expedition_accept", "wait 0.1", "screen"));
+                _f.Run("key Escape", "wait 0.1");
+                // The map is explored around the player where they stand: at the circle the find is recorded.
+                Me.transform.position = circle;
+                _f.Run("wait 1");
+                Me.transform.position = _f.Home;
+                Assert.Contains("expedition_resolve", _f.Run("interact MT_Guild_Mission_Board", "wait 0.2", "click guild_board_tab_expeditions", "wait 0.1", "screen"));
+                _f.Run("click expedition_resolve", "wait 0.1");
+                Assert.EndsWith("|3", Me.m_customData["PRIRONOR.Guild.v2.Expedition"]); // resolved
+                _f.Run("click guild_news_title", "wait 0.1", "click guild_news_headline_circulo", "wait 0.1", "click guild_news_map", "wait 0.1");
+                Assert.True(Minimap.IsOpen(), "the news shows the circle on the map");
+            }
+            finally
+            {
+                UnityEngine.Object.Destroy(site);
+                ZoneSystem.instance.m_locationInstances.Remove(cell);
+                Minimap.instance.RemovePin(circle, 50f);
+            }
+        }
+
+        [Fact]
+        public void TheGuildsPiecesStandInTheHammersOwnCategoryAndTheMailboxSellsTheCourierCoreItsRecipeNeeds()
+        {
+            List<Piece> pieces = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces.Select(p => p.GetComponent<Piece>()).ToList();
+            Piece mailbox = pieces.Single(p => p.name == "MT_BuzonGremio");
+            Assert.False(Enum.IsDefined(typeof(Piece.PieceCategory), mailbox.m_category));
+            foreach (string name in new[] { "MT_Gremio_cofre", "MT_Gremio_carpa", "MT_PuestoMercadoGremio", "MT_TiendaArmasGremio", "MT_Guild_Outpost_Banner_v2" })
+                Assert.Equal(mailbox.m_category, pieces.Single(p => p.name == name).m_category);
+            Assert.DoesNotContain(pieces, p => p.name.StartsWith("MT_Guild_Mission_Board"));
+            Assert.Contains(mailbox.m_resources, r => r.m_resItem != null && r.m_resItem.name == "MT_GuildCourierCore");
+            Enrol();
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 70);
+            _f.Run("key Escape", "wait 0.1");
+            Spawn("MT_BuzonGremio", "interact MT_BuzonGremio");
+            Assert.Contains("guild_courier_purchase_success", _f.Run("click guild_courier_supplies", "wait 0.1", "click guild_courier_buy", "wait 0.1", "screen"));
+            Assert.Equal(0, Coins);
+            Assert.Equal(1, Me.GetInventory().CountItems(ObjectDB.instance.GetItemPrefab("MT_GuildCourierCore").GetComponent<ItemDrop>().m_itemData.m_shared.m_name));
+        }
+
+        [Fact]
+        public void ACampPlacedFromItsLocationGrowsItsSanctuaryAndTellsAVisitorAtItsThresholdItsLoreOnce()
+        {
+            Vector3 at = _f.Home + new Vector3(60f, 0f, -60f);
+            List<string> keys = ZoneSystem.instance.GetGlobalKeys();
+            PlaceLocation("MT_Guild_Camp_v2", at);
+            try
+            {
+                _f.Run("wait 1");
+                var placed = UnityEngine.Object.FindObjectsOfType<ZNetView>().Where(v => Utils.DistanceXZ(v.transform.position, at) < 40f).ToList();
+                Assert.Contains(placed, v => v.name.StartsWith("MT_Guild_Mission_Board_v2"));
+                Assert.Contains(placed, v => v.name.StartsWith("MT_PortalGremio"));
+                Transform banner = placed.First(v => v.name.StartsWith("MT_Guild_Camp_Banner_v2")).transform;
+                // The hall's threshold lies 8 m ahead of the camp's centre.
+                var layout = new object[] { banner, null, null };
+                G("World.GuildCampExpansion").GetMethod("Layout", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, layout);
+                Me.transform.position = (Vector3)layout[1] + (Quaternion)layout[2] * new Vector3(0f, 0f, 8f);
+                Assert.Contains("guild_camp_sanctuary_lore", _f.Run("wait 2.5"));
+                Assert.DoesNotContain("guild_camp_sanctuary_lore", _f.Run("wait 4.5"));
+            }
+            finally
+            {
+                Clear(at, 60f);
+                ForgetCircles();
+                // The camp marked its cell as built.
+                foreach (string key in ZoneSystem.instance.GetGlobalKeys().Except(keys)) ZoneSystem.instance.RemoveGlobalKey(key);
+            }
+        }
+
+        [Fact]
+        public void AnAdventurerNearTheMailboxIsHiredFromItsRecruitTab()
+        {
+            Enrol();
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 500);
+            _f.Run("key Escape", "wait 0.1", "devcommands", "spawn MT_Aventurero", "devcommands");
+            Character adventurer = Character.GetAllCharacters().Last(c => c.name.StartsWith("MT_Aventurero"));
+            // Adventurers take work on some days only: this one is free today.
+            Type hiring = System.Reflection.Assembly.Load("MT").GetType("PRIRONOR.Companions.Hiring.HiringRules", true);
+            long day = (long)System.Reflection.Assembly.Load("MT").GetType("PRIRONOR.Companions.Runtime.CompanionWorld", true).GetMethod("Day", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static).Invoke(null, null);
+            adventurer.GetComponent<ZNetView>().GetZDO().Set("mt_semilla", Enumerable.Range(1, 1000).First(seed => (bool)hiring.GetMethod("AvailableToday", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { seed, day })));
+            try
+            {
+                Spawn("MT_BuzonGremio", "interact MT_BuzonGremio");
+                Assert.Contains("guild_recruit_sign", _f.Run("click guild_mail_tab_recruit", "wait 1.6", "screen"));
+                _f.Run("click guild_recruit_sign", "wait 2");
+                Assert.True(PRIRONOR.Foundation.Kernel.MTFoundationPlugin.TryGetCompanionParty(out var party));
+                Assert.True(party.TryGetLeaderId(adventurer, out long leader) && leader == Me.GetPlayerID(), "hired by the player");
+                Assert.True(Coins < 580, "the hire is paid");
+            }
+            finally { ZNetScene.instance.Destroy(adventurer.gameObject); }
+        }
+
+        [Fact]
+        public void AnOutpostBannerPutUpBeforeItsCircleWasActivatedSellsItWhenUsed()
+        {
+            Enrol();
+            _f.Run("key Escape");
+            Vector3 at = _f.Home + new Vector3(0f, 0f, 2f);
+            var made = new List<GameObject> { UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MT_CirculoAntiguo"), at, Quaternion.identity) };
+            string Owner() => Prop(Prop(made[0].GetComponent("TeleportCircle"), "Info"), "Owner").ToString();
+            try
+            {
+                made[0].GetComponent<ZNetView>().GetZDO().Set("mt_circulo_dueno", 1);
+                made.Add(UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MT_Guild_Outpost_Banner_v2"), at + new Vector3(3f, 0f, 0f), Quaternion.identity));
+                made[1].GetComponent<Piece>().SetCreator(Me.GetPlayerID(), default);
+                _f.Run("wait 0.5");
+                Assert.Equal("Free", Owner());
+                Assert.Contains("Circle activated", _f.Run("interact MT_CirculoAntiguo", "wait 0.5"));
+                _f.Run("interact MT_Guild_Outpost_Banner", "wait 0.5");
+                Assert.Equal("Guild", Owner());
+            }
+            finally
+            {
+                foreach (GameObject go in made) if (go != null) ZNetScene.instance.Destroy(go);
+                ForgetCircles();
+            }
+        }
+
+        [Fact]
+        public void AGuardAskedHowToJoinPointsToTheBoard()
+        {
+            Assert.Contains("guard_ask_join", Spawn("MT_Guild_Guard_Infantry", "interact MT_Guild_Guard"));
+            Assert.Contains("[Say] MT_Guild_Guard_Infantry: guard_join_board", _f.Run("click guard_ask_join", "wait 0.3"));
         }
 
         [Fact]
