@@ -783,8 +783,10 @@ namespace MT.Tests
             Spawn("MT_TiendaArmasGremio", "wait 0.1");
             Spawn("MT_Guild_Guard_Infantry", "wait 0.1");
             Character guard = Character.GetAllCharacters().Last(c => c.name.StartsWith("MT_Guild_Guard_Infantry"));
-            Assert.DoesNotContain("career_ask_need", _f.Run("interact MT_Guild_Guard", "wait 0.1", "screen", "key Escape", "wait 0.1"));
-            Enrol();
+            // The guard keeps its post, within talking distance: on patrol it may walk off.
+            guard.GetComponent<BaseAI>().enabled = false;
+            Assert.DoesNotContain(Talk(guard), o => o.Title == "career_ask_need");
+            Assert.Contains("guild_enrollment_success", Enrol());
             // Opening the stand's market posts its wholesale order.
             _f.Run("key Escape", "wait 0.1", "interact MT_TiendaArmasGremio", "wait 0.2", "key Escape", "wait 0.1");
             Assert.Contains("career_ask_need", _f.Run("interact MT_Guild_Guard", "wait 0.1", "screen", "key Escape", "wait 0.1"));
