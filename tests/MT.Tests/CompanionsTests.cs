@@ -43,13 +43,15 @@ namespace MT.Tests
 
         private static int Coins => Me.GetInventory().CountItems("$item_coins");
 
-        /// <summary>An adventurer 3 m ahead of the player, on the road today (its seed is one that hiring accepts today).</summary>
+        /// <summary>An adventurer 3 m ahead of the player, on the road today (its seed is one that hiring accepts today), of rank 1.</summary>
         private GameObject Adventurer()
         {
             GameObject npc = Spawn();
             long day = (long)Call(T("Runtime.CompanionWorld"), "Day");
             int seed = Enumerable.Range(1, 1000).First(s => (bool)Call(T("Hiring.HiringRules"), "AvailableToday", s, day));
             Zdo(npc).Set("mt_semilla", seed);
+            // Its rank is drawn from its object id at birth; a high one rises only with merit.
+            Zdo(npc).Set("mt_aventurero_rango_v2", 1);
             _f.Run("wait 0.2");
             return npc;
         }
@@ -392,8 +394,6 @@ namespace MT.Tests
         public void ABossFallingNearAHiredCompanionGivesItExperience()
         {
             GameObject npc = Adventurer();
-            // Its rank is drawn from its object id at birth; a high one rises only with merit.
-            Zdo(npc).Set("mt_aventurero_rango_v2", 1);
             Hire(npc);
             int before = Zdo(npc).GetInt("mt_aventurero_exp");
             _f.Run("key Escape", "devcommands", "spawn Draugr", "devcommands");
@@ -504,7 +504,6 @@ namespace MT.Tests
         public void AnotherModuleHiresThroughThePartyServiceAndAMissionCreditsTheCompanionOnlyAfterItFought()
         {
             GameObject npc = Adventurer();
-            Zdo(npc).Set("mt_aventurero_rango_v2", 1);
             Zdo(npc).Set("mt_aventurero_exp", 0);
             Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 500);
             Assert.True(PRIRONOR.Foundation.Kernel.MTFoundationPlugin.TryGetCompanionParty(out var party));
@@ -523,8 +522,6 @@ namespace MT.Tests
         public void ExperienceThatFillsTheRankRaisesItAndTellsTheLeader()
         {
             GameObject npc = Adventurer();
-            // Its rank is drawn from its object id at birth; a high one rises only with merit.
-            Zdo(npc).Set("mt_aventurero_rango_v2", 1);
             Hire(npc);
             object c = npc.GetComponent(T("Runtime.CompanionNpc"));
             int rank = (int)c.GetType().GetProperty("Rank", Any).GetValue(c);

@@ -60,6 +60,9 @@ namespace MT.Tests
 
         private static int Coins => Me.GetInventory().CountItems("$item_coins");
 
+        /// <summary>The world's clock, which tests move on and put back.</summary>
+        private static readonly HarmonyLib.AccessTools.FieldRef<ZNet, double> NetTime = HarmonyLib.AccessTools.FieldRefAccess<ZNet, double>("m_netTime");
+
         /// <summary>A board in front of the player; interacting as a non-member opens enrolment, the name is typed and Enter joins.</summary>
         private string Enrol()
         {
@@ -437,15 +440,14 @@ namespace MT.Tests
         [Fact]
         public void ScoutsDispatchedToAnAltarAreChargedAndComeBackWithTheirReport()
         {
-            var clock = typeof(ZNet).GetField("m_netTime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-            double start = (double)clock.GetValue(ZNet.instance), days = EnvMan.instance.m_dayLengthSec * 4.0;
+            double start = NetTime(ZNet.instance), days = EnvMan.instance.m_dayLengthSec * 4.0;
             try
             {
                 // Hired at the board by the scout card's Dispatch button (trackers sent on their own).
                 Hire("Dispatch");
                 _f.Run("wait 7");
                 Assert.Equal(330, Coins);
-                clock.SetValue(ZNet.instance, start + days);
+                NetTime(ZNet.instance) = start + days;
                 Assert.Contains("guild_scout_back", _f.Run("wait 7"));
                 Assert.Contains(Me.m_customData.Keys, k => k.StartsWith("mt_exp_letter."));
             }
@@ -456,7 +458,7 @@ namespace MT.Tests
                 _f.Run("wait 3");
                 Minimap.instance.RemovePin(_f.Home + new Vector3(600f, 0f, 0f), 200f);
                 ZoneSystem.instance.m_locationInstances.Remove(AltarCell);
-                clock.SetValue(ZNet.instance, (double)clock.GetValue(ZNet.instance) - days);
+                NetTime(ZNet.instance) -= days;
             }
         }
 
@@ -576,20 +578,19 @@ namespace MT.Tests
         [Fact]
         public void AGuildTentIsSleptInAtNightWithoutBeingClaimed()
         {
-            var clock = typeof(ZNet).GetField("m_netTime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-            double start = (double)clock.GetValue(ZNet.instance), day = EnvMan.instance.m_dayLengthSec;
+            double start = NetTime(ZNet.instance), day = EnvMan.instance.m_dayLengthSec;
             try
             {
                 Assert.Contains("piece_bed_sleep", Spawn("MT_Gremio_carpa", "hover MT_Gremio_carpa"));
                 Bed tent = UnityEngine.Object.FindObjectsOfType<Bed>().Single(b => b.name.StartsWith("MT_Gremio_carpa"));
-                clock.SetValue(ZNet.instance, Math.Floor(start / day) * day + 0.9 * day);
+                NetTime(ZNet.instance) = Math.Floor(start / day) * day + 0.9 * day;
                 _f.Run("interact MT_Gremio_carpa", "wait 0.1");
                 Assert.True(Me.IsSleeping());
                 Assert.Equal(tent.transform.position, Me.transform.position);
             }
             finally
             {
-                clock.SetValue(ZNet.instance, start);
+                NetTime(ZNet.instance) = start;
                 Clear(Me.transform.position, 3f);
             }
         }
@@ -824,7 +825,6 @@ namespace MT.Tests
         [Fact]
         public void AnOutpostPaysItsSellersWeeklyRentIntoTheBank()
         {
-            var clock = typeof(ZNet).GetField("m_netTime", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
             double week = EnvMan.instance.m_dayLengthSec * 7.0;
             // A circle the player sold to the guild, as its saved sale stands.
             GameObject circle = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MT_CirculoAntiguo"), _f.Home + new Vector3(0f, 0f, 30f), Quaternion.identity);
@@ -836,13 +836,13 @@ namespace MT.Tests
             {
                 _f.Run("wait 10");
                 Assert.Equal(0, PRIRONOR.Trade.Public.BankApi.Balance(Me));
-                clock.SetValue(ZNet.instance, (double)clock.GetValue(ZNet.instance) + week);
+                NetTime(ZNet.instance) += week;
                 string said = _f.Run("wait 10", "wait 10");
                 Assert.True(PRIRONOR.Trade.Public.BankApi.Balance(Me) > 0, said + zdo.GetString("mt_guild_outpost_ledger_v2", ""));
             }
             finally
             {
-                clock.SetValue(ZNet.instance, (double)clock.GetValue(ZNet.instance) - week);
+                NetTime(ZNet.instance) -= week;
                 Clear(circle.transform.position, 20f);
                 ForgetCircles();
             }
