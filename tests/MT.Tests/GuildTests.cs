@@ -784,8 +784,10 @@ namespace MT.Tests
             Spawn("MT_TiendaArmasGremio", "wait 0.1");
             Spawn("MT_Guild_Guard_Infantry", "wait 0.1");
             Character guard = Character.GetAllCharacters().Last(c => c.name.StartsWith("MT_Guild_Guard_Infantry"));
-            // The guard keeps its post, within talking distance: on patrol it may walk off.
+            // The guard keeps its post beside the player, within talking distance (the stand pushed it out to 6 m, where a
+            // conversation closes; on patrol it may walk off).
             guard.GetComponent<BaseAI>().enabled = false;
+            guard.transform.position = Me.transform.position + Me.transform.right * 2f;
             Assert.DoesNotContain(Talk(guard), o => o.Title == "career_ask_need");
             Assert.Contains("guild_enrollment_success", Enrol());
             // Opening the stand's market posts its wholesale order.
