@@ -769,6 +769,39 @@ namespace MT.Tests
             Assert.Contains(Character.GetAllCharacters(), c => c.name.StartsWith("MT_BarbaroNomada"));
         }
 
+        [Fact]
+        public void PastTheGraceDaysTheSpawnersMinuteTicksRaiseABandOfALeaderAndTroopsOutOfSightOfThePlayerAndTheGuards()
+        {
+            var spawner = (MonoBehaviour)UnityEngine.Object.FindObjectsOfType(G("Encounters.GuildBanditSpawner")).Single();
+            System.Reflection.MethodInfo tick = HarmonyLib.AccessTools.Method(spawner.GetType(), "Update");
+            List<Character> Band() => Character.GetAllCharacters().Where(c => c.name.StartsWith("MT_Barbaro")).ToList();
+            // Each tick let through its 60 s gate: a band at 1-5 % a minute (a spot off the loaded ground raises none), so 2000 minutes never miss.
+            bool Minutes() { for (int i = 0; i < 2000 && Band().Count == 0; i++) { Field(spawner, "_next", 0f); tick.Invoke(spawner, null); } return Band().Count > 0; }
+            double start = NetTime(ZNet.instance), day = EnvMan.instance.m_dayLengthSec;
+            using (PRIRONOR.Foundation.Public.Progression.CombatLadder.Register(p => 3))
+                try
+                {
+                    // A player strong enough to draw a band, once the second's power snapshot is published.
+                    _f.Run("wait 1.1");
+                    NetTime(ZNet.instance) = day * 2.5;
+                    Assert.False(Minutes());
+                    NetTime(ZNet.instance) = day * 3.5;
+                    Assert.True(Minutes());
+                    Character leader = Band().Single(c => c.name.StartsWith("MT_BarbaroJefe"));
+                    List<Character> troops = Band().Where(c => c.name.StartsWith("MT_BarbaroNomada")).ToList();
+                    Assert.InRange(troops.Count, 2, 4);
+                    // The last of the troops supports the others.
+                    Assert.Contains(troops, c => c.GetComponent<ZNetView>().GetZDO().GetInt("mt_bandit_squad_role", -1) == (int)PRIRONOR.Guild.Encounters.BanditSquadRole.Support);
+                    Assert.InRange(Utils.DistanceXZ(leader.transform.position, Me.transform.position), 70f, 140f);
+                    Assert.DoesNotContain(Character.GetAllCharacters(), c => c.GetComponent(G("Guards.GuildGuardEquipment")) != null && Utils.DistanceXZ(c.transform.position, leader.transform.position) < 220f);
+                }
+                finally
+                {
+                    NetTime(ZNet.instance) = start;
+                    foreach (Character c in Band()) ZNetScene.instance.Destroy(c.gameObject);
+                }
+        }
+
         /// <summary>The options that talking to this character offers the player, as the conversation window collects them.</summary>
         private static List<PRIRONOR.Foundation.Public.Npc.ConversationOption> Talk(Character npc)
         {
