@@ -480,6 +480,52 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void AFollowerLeavesADeerAloneUntilItsLeaderStrikesItThenJoinsTheHunt()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            _f.Run("key Escape", "devcommands", "spawn Deer", "devcommands");
+            Character deer = Character.GetAllCharacters().Last(x => x.name.StartsWith("Deer"));
+            _spawned.Add(deer.gameObject);
+            deer.transform.position = npc.transform.position + Vector3.right * 3f;
+            MonsterAI ai = npc.GetComponent<MonsterAI>();
+            _f.Run("wait 3");
+            Assert.True(deer.GetHealth() == deer.GetMaxHealth() && ai.GetTargetCreature() != deer, "a peaceful animal is left alone");
+            var hit = new HitData { m_point = deer.transform.position };
+            hit.m_damage.m_blunt = 1f;
+            hit.SetAttacker(Me);
+            deer.Damage(hit);
+            _f.Run("wait 3");
+            Assert.True(!deer || deer.IsDead() || ai.GetTargetCreature() == deer);
+        }
+
+        [Fact]
+        public void AFreeAdventurerMovesOnToANewCampWithinAFewRoamPeriods()
+        {
+            GameObject npc = Adventurer();
+            ZDO zdo = Zdo(npc);
+            FieldInfo clock = typeof(ZNet).GetField("m_netTime", Any);
+            double skipped = 0.0;
+            _f.Run("wait 1");
+            Vector3 camp = zdo.GetVec3("mt_npc_ancla", Vector3.zero);
+            float Moved() => Vector3.Distance(zdo.GetVec3("mt_npc_ancla", camp), camp);
+            try
+            {
+                // Each new roam period (15 min of world time) a free band's leader, here alone, may pick a camp 35-75 m away.
+                for (int i = 0; i < 8 && Moved() == 0f; i++)
+                {
+                    skipped += 900.0;
+                    clock.SetValue(ZNet.instance, (double)clock.GetValue(ZNet.instance) + 900.0);
+                    _f.Run("wait 25");
+                }
+            }
+            finally { clock.SetValue(ZNet.instance, (double)clock.GetValue(ZNet.instance) - skipped); }
+            Assert.InRange(Moved(), 35f, 75f);
+            _f.Run("wait 5");
+            Assert.True(Vector3.Distance(npc.transform.position, zdo.GetVec3("mt_npc_ancla", camp)) < Moved() - 5f, "it heads for the new camp");
+        }
+
+        [Fact]
         public void AFollowerWhoSawAGuardOfTheSamePartyFallGoesToMournBesideIt()
         {
             GameObject guard = Adventurer();

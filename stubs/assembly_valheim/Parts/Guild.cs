@@ -231,8 +231,11 @@ public static partial class VanillaPrefabs
         scene.m_prefabs.Add(draugr);
         AddWeaponsParts(draugr);
         Die(draugr.GetComponent<Character>(), scene, root.transform);
-        // The hunt contracts' deer: in this stand-in an AnimalsVeg creature is nobody's enemy (BaseAI.IsEnemy), so a hunted deer stands in the forest monsters' faction.
-        scene.m_prefabs.Add(CreaturePrefab("Deer", Character.Faction.ForestMonsters, 10f, false, root.transform));
+        // The hunt contracts' deer: in this stand-in an AnimalsVeg creature is nobody's enemy (BaseAI.IsEnemy), so a hunted deer stands in the forest monsters' faction; it is game, with an AnimalAI as the game's deer has.
+        GameObject deer = CreaturePrefab("Deer", Character.Faction.ForestMonsters, 10f, false, root.transform);
+        UnityEngine.Object.DestroyImmediate(deer.GetComponent<MonsterAI>());
+        deer.AddComponent<AnimalAI>();
+        scene.m_prefabs.Add(deer);
     }
 }
 
