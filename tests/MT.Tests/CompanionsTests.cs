@@ -37,6 +37,9 @@ namespace MT.Tests
 
         private static object Call(Type type, string method, params object[] args) => type.GetMethod(method, Any).Invoke(null, args);
 
+        /// <summary>The world's clock, which tests move on and put back.</summary>
+        private static readonly HarmonyLib.AccessTools.FieldRef<ZNet, double> NetTime = HarmonyLib.AccessTools.FieldRefAccess<ZNet, double>("m_netTime");
+
         private static ZDO Zdo(GameObject go) => go.GetComponent<ZNetView>().GetZDO();
 
         private static long Leader(GameObject npc) => Zdo(npc).GetLong("mt_npc_lider");
@@ -504,7 +507,6 @@ namespace MT.Tests
         {
             GameObject npc = Adventurer();
             ZDO zdo = Zdo(npc);
-            FieldInfo clock = typeof(ZNet).GetField("m_netTime", Any);
             double skipped = 0.0;
             _f.Run("wait 1");
             Vector3 camp = zdo.GetVec3("mt_npc_ancla", Vector3.zero);
@@ -515,11 +517,11 @@ namespace MT.Tests
                 for (int i = 0; i < 8 && Moved() == 0f; i++)
                 {
                     skipped += 900.0;
-                    clock.SetValue(ZNet.instance, (double)clock.GetValue(ZNet.instance) + 900.0);
+                    NetTime(ZNet.instance) += 900.0;
                     _f.Run("wait 25");
                 }
             }
-            finally { clock.SetValue(ZNet.instance, (double)clock.GetValue(ZNet.instance) - skipped); }
+            finally { NetTime(ZNet.instance) -= skipped; }
             Assert.InRange(Moved(), 35f, 75f);
             _f.Run("wait 5");
             Assert.True(Vector3.Distance(npc.transform.position, zdo.GetVec3("mt_npc_ancla", camp)) < Moved() - 5f, "it heads for the new camp");
@@ -728,15 +730,14 @@ namespace MT.Tests
             [Fact]
         public void AMissionGroupOfAdventurersSetsOutFromAVillageThatAPlayerNears()
         {
-            FieldInfo clock = typeof(ZNet).GetField("m_netTime", Any);
-            double start = (double)clock.GetValue(ZNet.instance), days = EnvMan.instance.m_dayLengthSec * 12.0;
+            double start = NetTime(ZNet.instance), days = EnvMan.instance.m_dayLengthSec * 12.0;
             var places = ZoneSystem.instance.m_locationInstances;
             var village = new ZoneSystem.ZoneLocation { m_prefabName = "village" };
             for (int i = 0; i < 30; i++)
                 places[new Vector2i(9000 + i, 9000)] = new ZoneSystem.LocationInstance { m_location = village, m_placed = true, m_position = Me.transform.position + Quaternion.Euler(0f, 12f * i, 0f) * Vector3.forward * 100f };
             try
             {
-                clock.SetValue(ZNet.instance, start + days);
+                NetTime(ZNet.instance) = start + days;
                 _f.Run("wait 21");
                 List<Character> party = Character.GetAllCharacters().Where(c => c.name.StartsWith("MT_Aventurero")).ToList();
                 Assert.NotEmpty(party);
@@ -745,7 +746,7 @@ namespace MT.Tests
             finally
             {
                 for (int i = 0; i < 30; i++) places.Remove(new Vector2i(9000 + i, 9000));
-                clock.SetValue(ZNet.instance, (double)clock.GetValue(ZNet.instance) - days);
+                NetTime(ZNet.instance) -= days;
             }
         }
     }
