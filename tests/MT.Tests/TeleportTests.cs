@@ -68,24 +68,41 @@ namespace MT.Tests
         }
 
         [Fact]
-        public void The_scroll_opens_the_window_is_used_up_on_arrival_and_is_sold_by_traders()
+        public void The_scroll_read_from_hotbar_slot_1_opens_the_window_travels_to_the_chosen_row_and_is_used_up()
         {
             Vector3 first = ActivateTwo();
             Inventory inventory = Me.GetInventory();
             GameObject prefab = ZNetScene.instance.GetPrefab("MT_PergaminoGremio");
             inventory.AddItem(prefab, 1);
             ItemDrop.ItemData scroll = inventory.GetAllItems().First(i => i.m_dropPrefab == prefab);
+            ItemDrop.ItemData inSlot1 = inventory.GetItemAt(0, 0);
+            if (inSlot1 != null && inSlot1 != scroll) inSlot1.m_gridPos = scroll.m_gridPos;
+            scroll.m_gridPos = new Vector2i(0, 0);
             Me.transform.position += new Vector3(0f, 0f, -30f);
-            Me.UseItem(inventory, scroll, false);
-            Assert.Contains("The scroll carries you", _f.Run("wait 0.2", "screen"));
-            _f.Run("key Alpha1", "click Travel", "wait 3");
+            Vector3 reading = Me.transform.position;
+            string window = _f.Run("key 1", "wait 0.2", "screen");
+            Assert.Contains("The scroll carries you", window);
+            Assert.Contains("screen: Travel", window);
+            Assert.True(Vector3.Distance(Me.transform.position, reading) < 0.5f, "player at " + Me.transform.position);
+            _f.Run("key 1", "wait 3");
             Assert.True(Vector3.Distance(Me.transform.position, first) < 1f || Vector3.Distance(Me.transform.position, first + new Vector3(16f, 0f, 0f)) < 1f,
                 "player at " + Me.transform.position);
             Assert.False(inventory.ContainsItem(scroll));
-            GameObject haldor = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Haldor"), _f.Home + new Vector3(6f, 0f, 6f), Quaternion.identity);
-            _circles.Add(haldor);
-            _f.Run("wait 0.1");
-            Assert.Contains(haldor.GetComponent<Trader>().m_items, t => t.m_prefab != null && t.m_prefab.gameObject == prefab && t.m_price == 60);
+        }
+
+        [Fact]
+        public void The_market_of_a_trader_sells_the_scroll_at_its_price()
+        {
+            Inventory inventory = Me.GetInventory();
+            GameObject prefab = ZNetScene.instance.GetPrefab("MT_PergaminoGremio");
+            foreach (ItemDrop.ItemData held in inventory.GetAllItems().Where(i => i.m_dropPrefab == prefab).ToList()) inventory.RemoveItem(held);
+            inventory.RemoveItem("$item_coins", inventory.CountItems("$item_coins"));
+            inventory.AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 60);
+            _circles.Add(UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Haldor"), _f.Home + new Vector3(2f, 0f, 2f), Quaternion.identity));
+            Assert.Contains("screen: Teleport scroll\nscreen: 60", _f.Run("wait 0.1", "interact alt Haldor", "screen"));
+            _f.Run("click Teleport scroll", "click market_buy #2", "wait 0.3");
+            Assert.Equal(1, inventory.GetAllItems().Where(i => i.m_dropPrefab == prefab).Sum(i => i.m_stack));
+            Assert.Equal(0, inventory.CountItems("$item_coins"));
         }
 
         [Fact]

@@ -79,8 +79,8 @@ namespace MT.Tests
 
         private GameObject Trader() => Spawn("Haldor", Ahead);
 
-        /// <summary>Haldor's seeded cash: his wares (MT Trade, loaded before MT Teleport, seeds the store before the scroll is added).</summary>
-        private const int SeedCash = 1620;
+        /// <summary>Haldor's seeded cash: his wares and the teleport scroll (60) that MT Teleport adds to them.</summary>
+        private const int SeedCash = 1680;
 
         private static void Give(string item, int amount) => Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(item), amount);
 
@@ -174,7 +174,7 @@ namespace MT.Tests
         {
             GameObject haldor = Trader();
             Assert.StartsWith("MTS1|1|" + SeedCash + "|", State(haldor));
-            Assert.Equal(new[] { "BeltStrength", "FishingBait", "FishingRod", "YmirRemains" }, Stock(haldor).Keys.OrderBy(k => k));
+            Assert.Equal(new[] { "BeltStrength", "FishingBait", "FishingRod", "MT_PergaminoGremio", "YmirRemains" }, Stock(haldor).Keys.OrderBy(k => k));
             Give("Coins", 200);
             _f.Run("interact alt Haldor");
             Submit(0, "FishingBait", 10);
@@ -186,7 +186,7 @@ namespace MT.Tests
                 _f.Run("interact alt Haldor");
                 Assert.Equal(15, Stock(haldor)["FishingBait"]);
                 Assert.Equal(1, Stock(haldor)["Thunderstone"]);
-                Assert.Equal(SeedCash + 105, Cash(haldor)); // a quarter of the way a day toward his base cash, which counts the scroll (60) added after the seed
+                Assert.Equal(SeedCash + 77, Cash(haldor)); // two days, each a quarter of the way from SeedCash + 100 toward his base cash (SeedCash + 50 with the Thunderstone)
             }
             finally
             {
@@ -200,7 +200,7 @@ namespace MT.Tests
         {
             Trader();
             string shown = _f.Run("interact alt Haldor", "screen");
-            Assert.Contains("screen: 1,620", shown);
+            Assert.Contains("screen: 1,680", shown);
             foreach (string line in new[] { "$item_ymirremains\nscreen: 120", "$item_fishingrod\nscreen: 350", "$item_beltstrength\nscreen: 950" })
                 Assert.Contains("screen: " + line, shown);
             Assert.DoesNotContain("thunderstone", shown);

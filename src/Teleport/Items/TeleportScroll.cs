@@ -66,7 +66,8 @@ namespace PRIRONOR.Teleport.Items
         }
     }
 
-    [HarmonyPatch(typeof(Trader), "Start")]
+    // First among the Trader.Start postfixes, so that a market seeded from m_items there sells the scroll too.
+    [HarmonyPatch(typeof(Trader), "Start"), HarmonyPriority(Priority.First)]
     internal static class TraderScrollPatch
     {
         private static void Postfix(Trader __instance)

@@ -77,6 +77,7 @@ internal sealed class CircleWindow : MonoBehaviour, IModWindow {
     private string _message;
     private bool _filterDirty;
     private int _selection;
+    private int _openedFrame;
     private Vector2 _scrollPosition;
     private Vector3 _openingPosition;
 
@@ -126,6 +127,7 @@ internal sealed class CircleWindow : MonoBehaviour, IModWindow {
         window._message = string.Empty;
         window._search = string.Empty;
         window._selection = 0;
+        window._openedFrame = Time.frameCount;
         window._scrollPosition = Vector2.zero;
         // The rows must exist before focus is taken, so an empty list can be refused without
         // acquiring focus.
@@ -371,8 +373,9 @@ internal sealed class CircleWindow : MonoBehaviour, IModWindow {
         var e = Event.current; if (e.type != EventType.KeyDown) return;
         if(_editingAlias!=null){if(e.keyCode==KeyCode.Return||e.keyCode==KeyCode.KeypadEnter){e.Use();SaveAlias();}return;}
         // Number keys 1–9 travel to that list position, but only when the search is empty and the
-        // search box doesn't have focus, so typing digits still works.
-        if (e.keyCode >= KeyCode.Alpha1 && e.keyCode <= KeyCode.Alpha9 &&
+        // search box doesn't have focus, so typing digits still works. The hotbar key that opened the
+        // window in this frame is not a choice.
+        if (e.keyCode >= KeyCode.Alpha1 && e.keyCode <= KeyCode.Alpha9 && Time.frameCount != _openedFrame &&
             GUI.GetNameOfFocusedControl() != "CircleSearch" && string.IsNullOrEmpty(_search))
         {
             // Keys past the end of the list are ignored by TravelSelected's range check.
