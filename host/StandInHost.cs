@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using BepInEx.Logging;
 using UnityEngine;
 
@@ -79,8 +80,25 @@ namespace Host
                     Frames(1);
                     break;
                 case "hover": Print(GameWorld.Hover(rest)); break;
+                case "config": Print(Config(rest)); Frames(1); break;
                 default: GameWorld.Console(line); Frames(1); break;
             }
+        }
+
+        /// <summary>Sets a plugin's config entry as the configuration manager does ("GUID SECTION KEY VALUE"; a section or key
+        /// may hold spaces), so that its SettingChanged fires and the file is saved.</summary>
+        private static string Config(string line)
+        {
+            string guid = line.Split(' ')[0], rest = line.Substring(guid.Length).Trim();
+            if (!Chainloader.PluginInfos.TryGetValue(guid, out BepInEx.PluginInfo info) || info.Instance == null) return "config: no plugin " + guid;
+            ConfigFile file = info.Instance.Config;
+            string section = file.Keys.Select(d => d.Section).Where(s => rest == s || rest.StartsWith(s + " ")).OrderByDescending(s => s.Length).FirstOrDefault();
+            if (section == null) return "config: " + guid + " has no such section; its sections: " + string.Join(", ", file.Keys.Select(d => d.Section).Distinct());
+            rest = rest.Substring(section.Length).Trim();
+            ConfigDefinition key = file.Keys.Where(d => d.Section == section && (rest == d.Key || rest.StartsWith(d.Key + " "))).OrderByDescending(d => d.Key.Length).FirstOrDefault();
+            if (key == null) return "config: [" + section + "] has no such key; its keys: " + string.Join(", ", file.Keys.Where(d => d.Section == section).Select(d => d.Key));
+            file[key].SetSerializedValue(rest.Substring(key.Key.Length).Trim());
+            return "config: [" + section + "] " + key.Key + " = " + file[key].GetSerializedValue();
         }
 
         private static KeyCode Key(string name) =>
