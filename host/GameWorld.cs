@@ -86,6 +86,23 @@ namespace Host
             return target == null ? "hover: nothing named " + name : "hover: " + target.GetHoverText();
         }
 
+        /// <summary>What the player sees of a creature (name, level, health, what it holds and wears, status effects,
+        /// tamed or not), or of an object its name.</summary>
+        public static string Inspect(string name)
+        {
+            var c = Nearest<Character>(name);
+            if (c == null) return Nearest<Hoverable>(name) is Hoverable h ? "inspect: " + h.GetHoverName()
+                : Nearest<Piece>(name) is Piece piece ? "inspect: " + Localization.instance.Localize(piece.m_name) : "inspect: nothing named " + name;
+            string Names(IEnumerable<string> names) => names.Any() ? string.Join(", ", names.Select(n => Localization.instance.Localize(n))) : "nothing";
+            string text = "inspect: " + c.GetHoverName() + ", level " + c.GetLevel() + ", health " + Mathf.CeilToInt(c.GetHealth()) + "/" + Mathf.CeilToInt(c.GetMaxHealth());
+            if (c is Humanoid body)
+            {
+                var held = new[] { body.GetCurrentWeapon(), body.LeftItem }.Where(i => i != null && i != body.m_unarmedWeapon?.m_itemData).Distinct().ToList();
+                text += ", holds " + Names(held.Select(i => i.m_shared.m_name)) + ", wears " + Names(body.GetInventory().GetEquippedItems().Except(held).Select(i => i.m_shared.m_name));
+            }
+            return text + ", status effects " + Names(c.GetSEMan().GetStatusEffects().Select(se => se.m_name.Length > 0 ? se.m_name : se.name)) + (c.IsTamed() ? ", tamed" : ", not tamed");
+        }
+
         /// <summary>Text shown by uGUI and TextMeshPro components that are active in the world.</summary>
         public static IEnumerable<string> ScreenText() =>
             Object.FindObjectsOfType<TMPro.TMP_Text>().Select(t => t.text)
