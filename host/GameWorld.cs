@@ -86,6 +86,24 @@ namespace Host
             return target == null ? "hover: nothing named " + name : "hover: " + target.GetHoverText();
         }
 
+        /// <summary>The build click with the build tool in hand and the piece chosen from its table: refused without the
+        /// piece's resources in the inventory; placed 2 m in front of the player, on the ground, and its resources spent.</summary>
+        public static string Build(string name)
+        {
+            Player player = Player.m_localPlayer;
+            PieceTable table = player.GetCurrentWeapon()?.m_shared.m_buildPieces;
+            if (table == null) return "build: no build tool in hand";
+            Piece piece = table.m_pieces.Where(p => p != null && p.name.Equals(name, System.StringComparison.OrdinalIgnoreCase)).Select(p => p.GetComponent<Piece>()).FirstOrDefault();
+            if (piece == null) return "build: no " + name + " on the tool's table";
+            string missing = string.Join(", ", piece.m_resources.Where(r => r.m_resItem != null && player.GetInventory().CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.GetAmount(1)).Select(r => r.GetAmount(1) + " " + r.m_resItem.name));
+            if (missing.Length > 0) return "build: " + name + " needs " + missing;
+            Vector3 at = player.transform.position + player.transform.forward * 2f;
+            at.y = ZoneSystem.instance.GetGroundHeight(at);
+            if (!player.PlacePiece(piece, at, Quaternion.Euler(0f, player.transform.rotation.eulerAngles.y, 0f), false)) return "build: " + name + " can't be placed there";
+            player.ConsumeResources(piece.m_resources, 1);
+            return "build: placed " + name;
+        }
+
         /// <summary>What the player sees of a creature (name, level, health, what it holds and wears, status effects,
         /// tamed or not), or of an object its name.</summary>
         public static string Inspect(string name)

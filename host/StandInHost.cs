@@ -81,6 +81,7 @@ namespace Host
                     break;
                 case "hover": Print(GameWorld.Hover(rest)); break;
                 case "config": Print(Config(rest)); Frames(1); break;
+                case "build": Print(GameWorld.Build(rest)); Frames(1); break;
                 case "inspect": Print(GameWorld.Inspect(rest)); break;
                 default: GameWorld.Console(line); Frames(1); break;
             }

@@ -271,7 +271,7 @@ public partial class ZInput
     private readonly Dictionary<string, KeyCode> m_buttons = new Dictionary<string, KeyCode>
     {
         { "Attack", KeyCode.Mouse0 }, { "SecondaryAttack", KeyCode.Mouse2 }, { "Block", KeyCode.Mouse1 }, { "Use", KeyCode.E },
-        { "Run", KeyCode.LeftShift }, { "Jump", KeyCode.Space }, { "Crouch", KeyCode.LeftControl },
+        { "Run", KeyCode.LeftShift }, { "Jump", KeyCode.Space }, { "Crouch", KeyCode.LeftControl }, { "Remove", KeyCode.Mouse2 },
     };
 
     public void AddButton(string name, KeyCode key) => m_buttons[name] = key;

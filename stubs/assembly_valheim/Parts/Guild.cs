@@ -1,4 +1,4 @@
-// Stand-in for the game's parts that the Guild part reads (bed hover text, terrain paint operations, the build ghost's check, a text localized with its words, a sector range by two areas, the guild camp's prefabs).
+// Stand-in for the game's parts that the Guild part reads (bed hover text, terrain paint operations, the build ghost's check, the placement it guards and the build tool's removal, a text localized with its words, a sector range by two areas, the guild camp's prefabs).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -60,6 +60,21 @@ public partial class Player
     private void LateUpdate()
     {
         if (m_placementGhost != null) UpdatePlacementGhost(false);
+        if (this == m_localPlayer && TakeInput() && GetCurrentWeapon()?.m_shared.m_buildPieces != null && ZInput.GetButtonDown("Remove")) RemovePiece();
+    }
+
+    /// <summary>The build tool's Remove takes down the piece that a player built in front of this one (where the game's
+    /// crosshair would be on it).</summary>
+    private bool RemovePiece()
+    {
+        Vector3 at = transform.position + transform.forward * 2f;
+        Piece piece = null;
+        foreach (Piece p in FindObjectsByType<Piece>(FindObjectsSortMode.None))
+            if (p.IsPlacedByPlayer() && Vector3.Distance(p.transform.position, at) < 2f && (piece == null || Vector3.Distance(p.transform.position, at) < Vector3.Distance(piece.transform.position, at))) piece = p;
+        WearNTear wear = piece != null ? piece.GetComponent<WearNTear>() : null;
+        if (wear == null) return false;
+        wear.Destroy();
+        return true;
     }
 
     private void UpdatePlacementGhost(bool flashGuardStone)
@@ -69,6 +84,21 @@ public partial class Player
     }
 
     private void SetPlacementGhostValid(bool valid) => m_placementGhostValid = valid;
+
+    /// <summary>The build click: the piece's ghost is checked where it would stand; on a valid place the piece is placed
+    /// there with this player as its creator.</summary>
+    public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack)
+    {
+        ZNetView.m_forceDisableInit = true;
+        m_placementGhost = Instantiate(piece.gameObject, pos, rot);
+        ZNetView.m_forceDisableInit = false;
+        UpdatePlacementGhost(false);
+        DestroyImmediate(m_placementGhost);
+        m_placementGhost = null;
+        if (m_placementStatus != PlacementStatus.Valid) return false;
+        Instantiate(piece.gameObject, pos, rot).GetComponent<Piece>().SetCreator(GetPlayerID(), default);
+        return true;
+    }
 }
 
 public partial struct SimulationDistance
