@@ -86,6 +86,41 @@ namespace Host
             return target == null ? "hover: nothing named " + name : "hover: " + target.GetHoverText();
         }
 
+        /// <summary>The build click with the build tool in hand and the piece chosen from its table: refused without the
+        /// piece's resources in the inventory; placed 2 m in front of the player, on the ground, and its resources spent.</summary>
+        public static string Build(string name)
+        {
+            Player player = Player.m_localPlayer;
+            PieceTable table = player.GetCurrentWeapon()?.m_shared.m_buildPieces;
+            if (table == null) return "build: no build tool in hand";
+            Piece piece = table.m_pieces.Where(p => p != null && p.name.Equals(name, System.StringComparison.OrdinalIgnoreCase)).Select(p => p.GetComponent<Piece>()).FirstOrDefault();
+            if (piece == null) return "build: no " + name + " on the tool's table";
+            string missing = string.Join(", ", piece.m_resources.Where(r => r.m_resItem != null && player.GetInventory().CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.GetAmount(1)).Select(r => r.GetAmount(1) + " " + r.m_resItem.name));
+            if (missing.Length > 0) return "build: " + name + " needs " + missing;
+            Vector3 at = player.transform.position + player.transform.forward * 2f;
+            at.y = ZoneSystem.instance.GetGroundHeight(at);
+            if (!player.PlacePiece(piece, at, Quaternion.Euler(0f, player.transform.rotation.eulerAngles.y, 0f), false)) return "build: " + name + " can't be placed there";
+            player.ConsumeResources(piece.m_resources, 1);
+            return "build: placed " + name;
+        }
+
+        /// <summary>What the player sees of a creature (name, level, health, what it holds and wears, status effects,
+        /// tamed or not), or of an object its name.</summary>
+        public static string Inspect(string name)
+        {
+            var c = Nearest<Character>(name);
+            if (c == null) return Nearest<Hoverable>(name) is Hoverable h ? "inspect: " + h.GetHoverName()
+                : Nearest<Piece>(name) is Piece piece ? "inspect: " + Localization.instance.Localize(piece.m_name) : "inspect: nothing named " + name;
+            string Names(IEnumerable<string> names) => names.Any() ? string.Join(", ", names.Select(n => Localization.instance.Localize(n))) : "nothing";
+            string text = "inspect: " + c.GetHoverName() + ", level " + c.GetLevel() + ", health " + Mathf.CeilToInt(c.GetHealth()) + "/" + Mathf.CeilToInt(c.GetMaxHealth());
+            if (c is Humanoid body)
+            {
+                var held = new[] { body.GetCurrentWeapon(), body.LeftItem }.Where(i => i != null && i != body.m_unarmedWeapon?.m_itemData).Distinct().ToList();
+                text += ", holds " + Names(held.Select(i => i.m_shared.m_name)) + ", wears " + Names(body.GetInventory().GetEquippedItems().Except(held).Select(i => i.m_shared.m_name));
+            }
+            return text + ", status effects " + Names(c.GetSEMan().GetStatusEffects().Select(se => se.m_name.Length > 0 ? se.m_name : se.name)) + (c.IsTamed() ? ", tamed" : ", not tamed");
+        }
+
         /// <summary>Text shown by uGUI and TextMeshPro components that are active in the world.</summary>
         public static IEnumerable<string> ScreenText() =>
             Object.FindObjectsOfType<TMPro.TMP_Text>().Select(t => t.text)
