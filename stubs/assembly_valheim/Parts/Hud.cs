@@ -12,6 +12,8 @@ public partial class Hud
     public GuiBar m_eitrBarFast;
     public GuiBar m_eitrBarSlow;
     public TMP_Text m_eitrText;
+    public TMP_Text m_healthText;
+    public TMP_Text m_staminaText;
     public RectTransform m_statusEffectListRoot;
     private bool m_pieceSelectionVisible;
     private bool m_radialVisible;
@@ -23,13 +25,14 @@ public partial class Hud
     private void Start()
     {
         m_healthPanel = Panel("HealthPanel", transform).gameObject;
+        m_healthText = Label("HealthText", m_healthPanel.transform);
         m_staminaBar2Root = Panel("StaminaBar2", transform);
+        m_staminaText = Label("StaminaText", m_staminaBar2Root);
         m_statusEffectListRoot = Panel("StatusEffects", transform);
         m_eitrBarRoot = Panel("EitrBar", transform);
         m_eitrBarSlow = GuiBar.Create("bar_slow", m_eitrBarRoot);
         m_eitrBarFast = GuiBar.Create("bar_fast", m_eitrBarRoot);
         m_eitrText = Label("EitrText", m_eitrBarRoot);
-        m_eitrBarRoot.gameObject.SetActive(false);
 
         var bar = Panel("HotKeyBar", transform);
         bar.gameObject.SetActive(false);
@@ -37,6 +40,16 @@ public partial class Hud
         bar.gameObject.SetActive(true);
         Panel("KeyHints", transform).gameObject.AddComponent<KeyHints>();
         Panel("MessageHud", transform).gameObject.AddComponent<MessageHud>();
+    }
+
+    /// <summary>The vitals' numbers, the local player's values each frame.</summary>
+    private void Update()
+    {
+        Player player = Player.m_localPlayer;
+        if (player == null) return;
+        m_healthText.text = Mathf.CeilToInt(player.GetHealth()).ToString();
+        m_staminaText.text = Mathf.CeilToInt(player.GetStamina()).ToString();
+        UpdateEitr(player, Time.deltaTime);
     }
 
     internal static RectTransform Panel(string name, Transform parent)

@@ -807,7 +807,8 @@ public partial class Hud
 {
     public Animator m_eitrAnimator;
 
-    private void UpdateEitr(Player player, float dt) { }
+    /// <summary>The Eitr number, shown while the player has any Eitr at all.</summary>
+    private void UpdateEitr(Player player, float dt) => m_eitrText.text = player.GetMaxEitr() > 0f ? Mathf.CeilToInt(player.GetEitr()).ToString() : "";
 }
 
 public partial class Piece
