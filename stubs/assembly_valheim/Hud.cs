@@ -1,4 +1,4 @@
-// Stand-in for the game's HUD (EnemyHud, Hud, Chat speech rows, DamageText, Menu, Localization): which characters show a nameplate, floating texts, the pause menu.
+// Stand-in for the game's HUD (EnemyHud, Hud, Chat speech rows, DamageText, Menu, InventoryGui, Localization): which characters show a nameplate, floating texts, the pause menu, the inventory window.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -216,12 +216,67 @@ public partial class Menu : MonoBehaviour
 
     private void Update()
     {
-        if (Input.GetKeyDown(KeyCode.Escape)) { if (m_visible) Hide(); else Show(); }
+        if (Input.GetKeyDown(KeyCode.Escape) && !InventoryGui.IsVisible()) { if (m_visible) Hide(); else Show(); }
     }
 
     public static bool IsVisible() => instance != null && instance.m_visible;
     public void Show() => m_visible = true;
     public void Hide() => m_visible = false;
+}
+
+/// <summary>The inventory window: the player's grid and an opened container's, a row for each stack with its count.</summary>
+public partial class InventoryGui
+{
+    private Container m_currentContainer;
+    private InventoryGrid m_playerGrid;
+    private InventoryGrid m_containerGrid;
+
+    private void Start()
+    {
+        m_playerGrid = Hud.Panel("PlayerGrid", transform).gameObject.AddComponent<InventoryGrid>();
+        m_containerGrid = Hud.Panel("ContainerGrid", transform).gameObject.AddComponent<InventoryGrid>();
+    }
+
+    public void Show(Container container, int activeGroup = 1)
+    {
+        m_visible = true;
+        m_currentContainer = container;
+    }
+
+    public void Hide()
+    {
+        m_visible = false;
+        m_currentContainer = null;
+    }
+
+    /// <summary>Tab opens and closes the window, Esc closes it (after the pause menu has let that Esc pass).</summary>
+    private void LateUpdate()
+    {
+        if (Player.m_localPlayer == null || Console.IsVisible()) return;
+        if (m_visible && (Input.GetKeyDown(KeyCode.Tab) || Input.GetKeyDown(KeyCode.Escape))) Hide();
+        else if (!m_visible && Input.GetKeyDown(KeyCode.Tab) && !Menu.IsVisible()) Show(null);
+    }
+
+    private void DrawGrids(Player player)
+    {
+        m_playerGrid.m_inventory = player.GetInventory();
+        m_containerGrid.m_inventory = m_currentContainer != null ? m_currentContainer.GetInventory() : null;
+        DrawGrid(m_playerGrid, m_containerGrid, 440f, player.GetPlayerName());
+        if (m_containerGrid.m_inventory != null) DrawGrid(m_containerGrid, m_playerGrid, 660f, m_currentContainer.GetHoverName());
+    }
+
+    /// <summary>The grid's stacks in slot order; clicking one drags it onto the other grid's first empty slot.</summary>
+    private static void DrawGrid(InventoryGrid grid, InventoryGrid other, float x, string title)
+    {
+        GUI.Label(new Rect(x, 10f, 210f, 20f), title);
+        float y = 10f;
+        foreach (ItemDrop.ItemData item in grid.m_inventory.GetAllItems().OrderBy(i => i.m_gridPos.y).ThenBy(i => i.m_gridPos.x).ToArray())
+        {
+            if (!GUI.Button(new Rect(x, y += 22f, 210f, 20f), Localization.instance.Localize(item.m_shared.m_name) + " x" + item.m_stack) || other.m_inventory == null) continue;
+            Vector2i slot = other.m_inventory.FindEmptySlot(true);
+            if (slot.x >= 0) other.DropItem(grid.m_inventory, item, item.m_stack, slot);
+        }
+    }
 }
 
 public partial class Localization

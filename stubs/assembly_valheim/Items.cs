@@ -148,7 +148,7 @@ public partial class Inventory
         return true;
     }
 
-    private Vector2i FindEmptySlot(bool topFirst)
+    internal Vector2i FindEmptySlot(bool topFirst)
     {
         for (int row = 0; row < m_height; row++)
             for (int x = 0, y = topFirst ? row : m_height - 1 - row; x < m_width; x++)
@@ -390,11 +390,11 @@ public partial class Container : MonoBehaviour, Hoverable, Interactable
     public string GetHoverText() => GetHoverName() + "\n[E] Open";
     public string GetHoverName() => Localization.instance.Localize(m_name);
 
-    /// <summary>Opening shows the contents; there is no container window in this stand-in.</summary>
+    /// <summary>Opening asks the container (this machine owns it) to open in the player's inventory window.</summary>
     public bool Interact(Humanoid character, bool hold, bool alt)
     {
-        if (hold || character == null) return false;
-        Debug.Log("[Container] " + GetHoverName() + ": " + string.Join(", ", m_inventory.GetAllItems().Select(i => Localization.instance.Localize(i.m_shared.m_name) + " x" + i.m_stack)));
+        if (hold || !(character is Player player)) return false;
+        RPC_RequestOpen(ZNet.GetUID(), player.GetPlayerID());
         return true;
     }
 

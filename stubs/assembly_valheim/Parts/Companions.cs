@@ -15,12 +15,12 @@ public partial class Ladder : MonoBehaviour
 
 public partial class InventoryGrid : MonoBehaviour
 {
-    private Inventory m_inventory;
+    internal Inventory m_inventory;
 
     public Inventory GetInventory() => m_inventory;
 
     /// <summary>Puts amount units of item from fromInventory into the slot at pos, when it is empty.</summary>
-    private bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos)
+    internal bool DropItem(Inventory fromInventory, ItemDrop.ItemData item, int amount, Vector2i pos)
     {
         if (m_inventory == null || m_inventory.GetItemAt(pos.x, pos.y) != null) return false;
         return m_inventory.MoveItemToThis(fromInventory, item, amount, pos.x, pos.y);

@@ -729,7 +729,11 @@ public partial class Recipe
 public partial class Container
 {
     public bool IsInUse() => false;
-    private void RPC_RequestOpen(long uid, long playerID) { }
+    /// <summary>The container opens in the window of the player who asked.</summary>
+    private void RPC_RequestOpen(long uid, long playerID)
+    {
+        if (Player.m_localPlayer != null && Player.m_localPlayer.GetPlayerID() == playerID) InventoryGui.instance?.Show(this);
+    }
     private void RPC_RequestStack(long uid, long playerID) { }
     private void RPC_RequestTakeAll(long uid, long playerID) { }
 }
@@ -742,8 +746,6 @@ public partial class AnimalAI
 public partial class InventoryGui
 {
     private Recipe m_craftRecipe;
-
-    public void Show(Container container, int activeGroup = 1) => m_visible = true;
 
     /// <summary>Crafts the chosen recipe at quality 1 where the player has what it needs: its resources are taken, its item added.</summary>
     private void DoCrafting(Player player)
@@ -758,6 +760,7 @@ public partial class InventoryGui
     {
         Player player = Player.m_localPlayer;
         if (!m_visible || player == null || ObjectDB.instance == null) return;
+        DrawGrids(player);
         float y = 10f;
         foreach (Recipe recipe in ObjectDB.instance.m_recipes)
             if (recipe != null && recipe.m_enabled && recipe.m_item != null && recipe.m_craftingStation != null && CraftingStation.HaveBuildStationInRange(recipe.m_craftingStation.m_name, player.transform.position) != null

@@ -1,4 +1,4 @@
-// Stand-in for the game's members that the Teleport part calls and patches (wear states and destruction, ward effect, location lookup and placed locations, inventory hide ...): plain, single-player.
+// Stand-in for the game's members that the Teleport part calls and patches (wear states and destruction, ward effect, location lookup and placed locations ...): plain, single-player.
 using System;
 using UnityEngine;
 
@@ -16,11 +16,6 @@ public partial class WearNTear
 
     /// <summary>The piece is broken or removed: its listeners hear it, then its networked object goes.</summary>
     public void Destroy(HitData hitData = null, bool blockDrop = false) { m_onDestroyed?.Invoke(); ZNetScene.instance.Destroy(gameObject); }
-}
-
-public partial class InventoryGui
-{
-    public void Hide() => m_visible = false;
 }
 
 public static partial class ZDOVars
