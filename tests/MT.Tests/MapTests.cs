@@ -95,8 +95,9 @@ namespace MT.Tests
         {
             Pin(10f, 0f, "TestAlpha");
             Pin(20f, 0f, "TestBeta", Minimap.PinType.Boss);
-            string all = _f.Run("key M", "screen");
-            string found = _f.Run("type alpha", "wait 0.4", "screen");
+            // The panel's rows are whole lines; the map's own pin labels ("TestBeta (20, 0)") stand beside them.
+            string[] all = _f.Run("key M", "screen").Split('\n');
+            string[] found = _f.Run("type alpha", "wait 0.4", "screen").Split('\n');
             string folded = _f.Run("click «", "screen");
             _f.Run("click mapa_desplegar", "click ×");
             Assert.Contains("screen: TestAlpha", all);
@@ -104,7 +105,7 @@ namespace MT.Tests
             Assert.Contains("screen: TestAlpha", found);
             Assert.DoesNotContain("screen: TestBeta", found);
             Assert.Contains("screen: « mapa_desplegar", folded);
-            Assert.DoesNotContain("screen: TestAlpha", folded);
+            Assert.DoesNotContain("screen: TestAlpha", folded.Split('\n'));
             Assert.False(MapPlugin.PanelPlegado.Value);
         }
 

@@ -24,6 +24,8 @@ public partial class Minimap : MonoBehaviour
         public bool m_animate;
         public RectTransform m_uiElement;
         public Image m_iconElement;
+        /// <summary>The pin's name and place on the large map.</summary>
+        public Text m_nameElement;
     }
 
     public static Minimap instance;
@@ -34,6 +36,7 @@ public partial class Minimap : MonoBehaviour
     public RawImage m_mapImageLarge;
     public RectTransform m_pinRootSmall;
     public RectTransform m_pinNameRootSmall;
+    private RectTransform m_pinNameRootLarge;
     public RectTransform m_smallMarker;
     public RectTransform m_windMarker;
     public Text m_biomeNameSmall;
@@ -77,6 +80,8 @@ public partial class Minimap : MonoBehaviour
         m_largeRoot = Panel("large", canvas.transform);
         m_mapImageLarge = Panel("map", m_largeRoot.transform).AddComponent<RawImage>();
         Place(m_mapImageLarge.rectTransform, new Vector2(Screen.width / 2f, Screen.height / 2f), new Vector2(Screen.width, Screen.height));
+        m_pinNameRootLarge = (RectTransform)Panel("pin_name_root", m_largeRoot.transform).transform;
+        Place(m_pinNameRootLarge, m_mapImageLarge.rectTransform.localPosition, m_mapImageLarge.rectTransform.sizeDelta);
         SetMapMode(MapMode.Small);
     }
 
@@ -125,7 +130,12 @@ public partial class Minimap : MonoBehaviour
         m_mapImageLarge.uvRect = View(centre + m_mapOffset, m_largeZoom);
         m_biomeNameSmall.text = "$biome_" + player.GetCurrentBiome().ToString().ToLowerInvariant();
         foreach (PinData pin in m_pins)
-            if (pin.m_uiElement != null) pin.m_uiElement.localPosition = SmallPoint(pin.m_pos);
+        {
+            if (pin.m_uiElement != null) pin.m_uiElement.localPosition = MapPoint(m_mapImageSmall, pin.m_pos);
+            if (m_mode != MapMode.Large || pin.m_nameElement == null) continue;
+            pin.m_nameElement.rectTransform.localPosition = MapPoint(m_mapImageLarge, pin.m_pos);
+            pin.m_nameElement.text = (Localization.instance.Localize(pin.m_name) + " (" + Mathf.RoundToInt(pin.m_pos.x) + ", " + Mathf.RoundToInt(pin.m_pos.z) + ")").Trim();
+        }
     }
 
     private float WorldSize => m_textureSize * m_pixelSize;
@@ -133,11 +143,11 @@ public partial class Minimap : MonoBehaviour
     private Rect View(Vector3 centre, float zoom) =>
         new Rect(centre.x / WorldSize + 0.5f - zoom / 2f, centre.z / WorldSize + 0.5f - zoom / 2f, zoom, zoom);
 
-    /// <summary>Where a world point falls inside the small map, relative to its centre.</summary>
-    private Vector3 SmallPoint(Vector3 world)
+    /// <summary>Where a world point falls inside a map image, relative to its centre.</summary>
+    private Vector3 MapPoint(RawImage map, Vector3 world)
     {
-        Rect uv = m_mapImageSmall.uvRect;
-        Vector2 size = m_mapImageSmall.rectTransform.sizeDelta;
+        Rect uv = map.uvRect;
+        Vector2 size = map.rectTransform.sizeDelta;
         return new Vector3(((world.x / WorldSize + 0.5f - uv.x) / uv.width - 0.5f) * size.x,
                            ((world.z / WorldSize + 0.5f - uv.y) / uv.height - 0.5f) * size.y);
     }
@@ -209,6 +219,7 @@ public partial class Minimap : MonoBehaviour
         pin.m_uiElement = (RectTransform)element.transform;
         pin.m_iconElement = element.AddComponent<Image>();
         pin.m_uiElement.sizeDelta = new Vector2(16f, 16f);
+        pin.m_nameElement = Panel("pin_name", m_pinNameRootLarge).AddComponent<Text>();
         m_pins.Add(pin);
         return pin;
     }
@@ -217,8 +228,10 @@ public partial class Minimap : MonoBehaviour
     {
         if (pin == null || !m_pins.Remove(pin)) return;
         if (pin.m_uiElement != null) Destroy(pin.m_uiElement.gameObject);
+        if (pin.m_nameElement != null) Destroy(pin.m_nameElement.gameObject);
         pin.m_uiElement = null;
         pin.m_iconElement = null;
+        pin.m_nameElement = null;
     }
 
     /// <summary>Removes the nearest pin within radius of pos.</summary>
