@@ -72,6 +72,12 @@ namespace Host
                 case "release": Input.Release(Key(rest)); Frames(1); break;
                 case "click": GUI.QueueClick(rest); Frames(1); break;
                 case "type": GUI.QueueTyping(rest); Frames(1); break;
+                case "drag":
+                    int arrow = rest.IndexOf("->", StringComparison.Ordinal);
+                    if (arrow < 0) { Print("drag: TEXT -> TEXT"); break; }
+                    GUI.QueueDrag(rest.Substring(0, arrow).Trim(), rest.Substring(arrow + 2).Trim());
+                    Frames(3);
+                    break;
                 case "screen": Frames(1); foreach (string text in GUI.LastFrameText.Concat(GameWorld.ScreenText())) Print("screen: " + text); break;
                 case "interact":
                     bool alt = rest.StartsWith("alt ");

@@ -1,6 +1,7 @@
 // Stand-in for the Unity engine's immediate-mode GUI (UnityEngine.IMGUIModule): nothing is rendered; drawn text is
-// recorded with its place for the host's `screen`; the host's `click`/`type` answer buttons and text fields by label, and a
-// click also presses the mouse where that text was drawn (each frame: Layout, key, mouse, then Repaint passes; groups clip).
+// recorded with its place for the host's `screen`; the host's `click`/`type` answer buttons and text fields by label, a
+// click also presses the mouse where that text was drawn, and a `drag` presses it at one text, moves it to another and lets
+// go there, a frame each (each frame: Layout, key, mouse, then Repaint passes; groups clip).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -176,6 +177,9 @@ namespace UnityEngine
         private static List<Rect> s_frameRects = new List<Rect>(), s_lastRects = new List<Rect>();
         private static readonly Queue<Event> s_passes = new Queue<Event>();
         private static string s_pointed;
+        private static string s_dragFrom, s_dragTo;
+        private static int s_dragStep;
+        private static Vector2 s_dragStart, s_dragEnd;
         private static readonly Stack<Rect> s_clips = new Stack<Rect>();
         public static GUISkin skin { get; set; } = ScriptableObject.CreateInstance<GUISkin>();
         public static Color color { get; set; } = Color.white;
@@ -189,6 +193,9 @@ namespace UnityEngine
 
         /// <summary>Host: clicks, on the next frame, the first button whose label holds text.</summary>
         public static void QueueClick(string text) => s_clicks.Add(text);
+        /// <summary>Host: in the next three frames, a left MouseDown where the first text was drawn in the last frame, a
+        /// MouseDrag to where the second was drawn, and a MouseUp there.</summary>
+        public static void QueueDrag(string from, string to) { s_dragFrom = from; s_dragTo = to; s_dragStep = 0; }
         /// <summary>Host: types text into the focused text field (or the first one drawn) on the next frame.</summary>
         public static void QueueTyping(string text) => s_typed = text;
         /// <summary>Host: the text drawn in the last frame.</summary>
@@ -207,7 +214,7 @@ namespace UnityEngine
             s_frameRects.Add(screen);
         }
         /// <summary>A frame's OnGUI passes: Layout, one KeyDown per key pressed, a MouseDown at the mouse for a button pressed,
-        /// a MouseDown/MouseUp at the text that a queued click names (drawn in the last frame), then Repaint, as the
+        /// a MouseDown/MouseUp at the text that a queued click names (drawn in the last frame), a queued drag's step, then Repaint, as the
         /// engine sends them; each carries the Shift/Control/Alt held.</summary>
         internal static void BeginFrame()
         {
@@ -228,6 +235,13 @@ namespace UnityEngine
                     s_pointed = click;
                     break;
                 }
+            if (s_dragFrom != null && (s_dragStep > 0 || Pointed(s_dragFrom, out s_dragStart) && Pointed(s_dragTo, out s_dragEnd)))
+            {
+                EventType type = s_dragStep == 0 ? EventType.MouseDown : s_dragStep == 1 ? EventType.MouseDrag : EventType.MouseUp;
+                s_passes.Enqueue(new Event { type = type, button = 0, clickCount = 1, mousePosition = s_dragStep == 0 ? s_dragStart : s_dragEnd, delta = s_dragStep == 1 ? s_dragEnd - s_dragStart : Vector2.zero, modifiers = mods });
+                if (++s_dragStep == 3) s_dragFrom = null;
+            }
+            else s_dragFrom = null;
             s_passes.Enqueue(new Event { type = EventType.Repaint, mousePosition = Input.mousePosition, modifiers = mods });
             Event.current = s_passes.Dequeue();
         }
