@@ -78,6 +78,12 @@ namespace Host
                     GUI.QueueDrag(rest.Substring(0, arrow).Trim(), rest.Substring(arrow + 2).Trim());
                     Frames(3);
                     break;
+                case "mouse":
+                    float[] move = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries).Select(v => float.Parse(v, CultureInfo.InvariantCulture)).ToArray();
+                    Input.MoveMouse(move[0], move[1]);
+                    Frames(1);
+                    break;
+                case "scroll": Input.mouseScrollDelta = new Vector2(0f, float.Parse(rest, CultureInfo.InvariantCulture)); Frames(1); break;
                 case "screen": Frames(1); foreach (string text in GUI.LastFrameText.Concat(GameWorld.ScreenText())) Print("screen: " + text); break;
                 case "interact":
                     bool alt = rest.StartsWith("alt ");

@@ -1,4 +1,5 @@
-// Stand-in for the Unity engine's input (UnityEngine.InputLegacyModule): key states that the host presses and holds.
+// Stand-in for the Unity engine's input (UnityEngine.InputLegacyModule): key states that the host presses and holds, and the
+// mouse that it moves and whose wheel it turns (each for one frame).
 using System;
 using System.Collections.Generic;
 
@@ -28,6 +29,7 @@ namespace UnityEngine
         private static readonly HashSet<KeyCode> s_down = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> s_up = new HashSet<KeyCode>();
         private static readonly HashSet<KeyCode> s_releaseAfterFrame = new HashSet<KeyCode>();
+        private static Vector2 s_mouseMove;
         public static Vector3 mousePosition { get; set; }
         public static Vector2 mouseScrollDelta { get; set; }
         public static string inputString { get; set; } = "";
@@ -41,9 +43,11 @@ namespace UnityEngine
         /// <summary>Host: holds a key down until Release.</summary>
         public static void Hold(KeyCode k) { if (s_held.Add(k)) s_down.Add(k); }
         public static void Release(KeyCode k) { if (s_held.Remove(k)) s_up.Add(k); }
+        /// <summary>Host: moves the mouse by (dx, dy) pixels in this frame.</summary>
+        public static void MoveMouse(float dx, float dy) { s_mouseMove = new Vector2(dx, dy); mousePosition += new Vector3(dx, dy, 0f); }
         internal static void EndFrame()
         {
-            s_down.Clear(); s_up.Clear(); inputString = "";
+            s_down.Clear(); s_up.Clear(); inputString = ""; s_mouseMove = Vector2.zero; mouseScrollDelta = Vector2.zero;
             foreach (var k in s_releaseAfterFrame) if (s_held.Remove(k)) s_up.Add(k);
             s_releaseAfterFrame.Clear();
         }
@@ -57,7 +61,7 @@ namespace UnityEngine
         public static bool GetMouseButton(int b) => GetKey(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonDown(int b) => GetKeyDown(KeyCode.Mouse0 + b);
         public static bool GetMouseButtonUp(int b) => GetKeyUp(KeyCode.Mouse0 + b);
-        public static float GetAxis(string axis) => axis == "Mouse ScrollWheel" ? mouseScrollDelta.y : 0f;
+        public static float GetAxis(string axis) => axis == "Mouse ScrollWheel" ? mouseScrollDelta.y : axis == "Mouse X" ? s_mouseMove.x : axis == "Mouse Y" ? s_mouseMove.y : 0f;
         public static float GetAxisRaw(string axis) => GetAxis(axis);
         public static bool GetButton(string name) => false;
         public static bool GetButtonDown(string name) => false;

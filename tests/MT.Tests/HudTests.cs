@@ -160,8 +160,7 @@ namespace MT.Tests
             string shown = _host.Run("hold Q", "wait 0.1", "screen");
             Assert.Contains("screen: PACK 1 / 1", shown);
             Assert.Contains("Release Q to use", shown);
-            Input.mousePosition += new Vector3(0f, 40f, 0f);
-            Assert.Contains("screen: Strike", _host.Run("wait 0.1", "screen"));
+            Assert.Contains("screen: Strike", _host.Run("mouse 0 40", "wait 0.1", "screen"));
             _host.Run("release Q");
             Assert.Equal(ActionInvocationSource.Wheel, Assert.Single(_skill.Invoked).Source);
             Assert.DoesNotContain("PACK 1 / 1", _host.Run("screen"));

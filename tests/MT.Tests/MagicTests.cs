@@ -489,8 +489,7 @@ namespace MT.Tests
             try
             {
                 _host.Run("hold Q", "wait 0.1");
-                UnityEngine.Input.mousePosition += new UnityEngine.Vector3(0f, 40f, 0f);
-                _host.Run("wait 0.1", "release Q", "wait 0.1");
+                _host.Run("mouse 0 40", "wait 0.1", "release Q", "wait 0.1");
                 string log = _host.Run("hold Mouse0", "wait 1.5", "release Mouse0", "wait 0.5");
                 Assert.Contains("[DamageText", log);
             }

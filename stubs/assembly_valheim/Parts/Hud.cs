@@ -1,4 +1,4 @@
-// Stand-in for the game's HUD parts that the Hud part reads (hotkey bar, Eitr bar, key hints, messages, damage texts) and the player's hotbar keys, vitals and foods.
+// Stand-in for the game's HUD parts that the Hud part reads (hotkey bar, Eitr bar, key hints, messages, damage texts) and the player's hotbar keys, mouse look (turning the camera), vitals and foods.
 using System.Collections.Generic;
 using TMPro;
 using UnityEngine;
@@ -224,26 +224,23 @@ public partial class Player
         else EquipItem(item);
     }
 
-    public void SetMouseLook(Vector2 mouseLook) => m_mouseLook = mouseLook;
+    /// <summary>The mouse look: a pixel turns the look one degree (up looks up, pitch within 89 degrees), and the camera,
+    /// 2 m up and 3 m behind the player, turns with it.</summary>
+    public void SetMouseLook(Vector2 mouseLook)
+    {
+        m_mouseLook = mouseLook;
+        if (mouseLook == Vector2.zero) return;
+        float yaw = Mathf.Atan2(m_lookDir.x, m_lookDir.z) * Mathf.Rad2Deg + mouseLook.x;
+        float pitch = Mathf.Clamp(-Mathf.Asin(Mathf.Clamp(m_lookDir.y, -1f, 1f)) * Mathf.Rad2Deg - mouseLook.y, -89f, 89f);
+        m_lookDir = Quaternion.Euler(pitch, yaw, 0f) * Vector3.forward;
+        if (GameCamera.instance != null) GameCamera.instance.transform.SetPositionAndRotation(transform.position + Vector3.up * 2f - m_lookDir * 3f, Quaternion.LookRotation(m_lookDir));
+    }
 }
 
 public partial class ZInput
 {
-    private static Vector3 s_lastMouse;
-    private static int s_lastMouseFrame = -1;
-    private static Vector2 s_mouseDelta;
-
-    /// <summary>How far the mouse moved since the frame before.</summary>
-    public static Vector2 GetMouseDelta()
-    {
-        if (Time.frameCount != s_lastMouseFrame)
-        {
-            s_mouseDelta = Input.mousePosition - s_lastMouse;
-            s_lastMouse = Input.mousePosition;
-            s_lastMouseFrame = Time.frameCount;
-        }
-        return s_mouseDelta;
-    }
+    /// <summary>How far the mouse moved in this frame.</summary>
+    public static Vector2 GetMouseDelta() => new Vector2(Input.GetAxis("Mouse X"), Input.GetAxis("Mouse Y"));
 
     public static bool GetKeyUp(KeyCode key, bool logWarning = true) => Input.GetKeyUp(key);
     public static bool IsGamepadActive() => false;
