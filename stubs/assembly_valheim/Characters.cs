@@ -651,4 +651,12 @@ public partial class Skills : MonoBehaviour
 
     private readonly Dictionary<SkillType, float> m_levels = new Dictionary<SkillType, float>();
     public float GetSkillLevel(SkillType skill) => m_levels.TryGetValue(skill, out float level) ? level : 0f;
+
+    /// <summary>The console's raiseskill: the named skill goes up by that many levels, up to 100.</summary>
+    public void CheatRaiseSkill(string name, float value)
+    {
+        if (!Enum.TryParse(name, true, out SkillType skill) || !Enum.IsDefined(typeof(SkillType), skill)) { Console.instance?.Print("Skill not found " + name); return; }
+        m_levels[skill] = Mathf.Clamp(GetSkillLevel(skill) + value, 0f, 100f);
+        Console.instance?.Print("Skill increased " + skill + ": " + m_levels[skill]);
+    }
 }

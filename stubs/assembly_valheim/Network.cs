@@ -369,6 +369,7 @@ public partial class ZNet : MonoBehaviour
         localQuality = 1f; remoteQuality = 1f; ping = 0; outByteSec = 0f; inByteSec = 0f;
     }
     public DateTime GetTime() => new DateTime(2000, 1, 1).AddSeconds(m_netTime);
+    public void SetNetTime(double time) => m_netTime = time;
 }
 
 public partial class ZRoutedRpc

@@ -1,6 +1,7 @@
-// Stand-in for the game's console (Terminal, Console): registered commands run from typed lines, the game's own devcommands and spawn, printed output.
+// Stand-in for the game's console (Terminal, Console): registered commands run from typed lines, the game's own commands (devcommands, spawn, pos, goto, setkey, skiptime, raiseskill), printed output.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using UnityEngine;
 
@@ -67,7 +68,44 @@ public partial class Terminal : MonoBehaviour
             }
             args.Context?.AddString("Spawning object " + args[1]);
         }, true);
+        new ConsoleCommand("pos", "prints the player's position", args =>
+        {
+            if (Player.m_localPlayer != null) args.Context?.AddString("Player position (X,Y,Z): " + Player.m_localPlayer.transform.position.ToString("F0"));
+        });
+        new ConsoleCommand("goto", "[x] [z] teleports the player there, on the ground", args =>
+        {
+            Player player = Player.m_localPlayer;
+            if (args.Length < 3 || !Number(args[1], out float x) || !Number(args[2], out float z)) { args.Context?.AddString("Syntax: goto [x] [z]"); return; }
+            if (player == null) return;
+            var to = new Vector3(x, 0f, z);
+            to.y = ZoneSystem.instance.GetGroundHeight(to, out float ground) ? ground : WorldGenerator.instance.GetHeight(x, z);
+            player.TeleportTo(to, player.transform.rotation, true);
+        }, true);
+        new ConsoleCommand("setkey", "[key] sets a global key", args =>
+        {
+            if (args.Length < 2) { args.Context?.AddString("Syntax: setkey [key]"); return; }
+            ZoneSystem.instance.SetGlobalKey(args[1]);
+            args.Context?.AddString("Setting global key " + args[1]);
+        }, true);
+        new ConsoleCommand("resetkeys", "removes every global key", args =>
+        {
+            ZoneSystem.instance.ResetGlobalKeys();
+            args.Context?.AddString("Global keys cleared");
+        }, true);
+        new ConsoleCommand("skiptime", "[seconds] moves the world clock forward", args =>
+        {
+            if (args.Length < 2 || !Number(args[1], out float seconds)) { args.Context?.AddString("Syntax: skiptime [seconds]"); return; }
+            ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + seconds);
+            args.Context?.AddString("Skipping " + seconds + "s, day " + EnvMan.instance.GetDay());
+        }, true);
+        new ConsoleCommand("raiseskill", "[skill] [amount] raises a skill", args =>
+        {
+            if (args.Length < 3 || !Number(args[2], out float amount)) { args.Context?.AddString("Syntax: raiseskill [skill] [amount]"); return; }
+            Player.m_localPlayer?.GetSkills().CheatRaiseSkill(args[1], amount);
+        }, true);
     }
+
+    private static bool Number(string text, out float value) => float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
 
     public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)
     {

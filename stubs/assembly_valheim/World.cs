@@ -56,6 +56,7 @@ public partial class ZoneSystem : MonoBehaviour
     public void SetGlobalKey(string name) { m_globalKeys.Add(name.ToLowerInvariant()); SendGlobalKeys(ZRoutedRpc.Everybody); }
     public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
     public List<string> GetGlobalKeys() => m_globalKeys.ToList();
+    public void ResetGlobalKeys() { m_globalKeys.Clear(); SendGlobalKeys(ZRoutedRpc.Everybody); }
 }
 
 public partial class Heightmap : MonoBehaviour
