@@ -1,4 +1,4 @@
-// Stand-in for Jotunn's ZoneManager: location containers (inactive holders the mods fill), custom locations kept, and the OnVanillaLocationsAvailable event.
+// Stand-in for Jotunn's ZoneManager: location containers (inactive holders the mods fill), custom locations kept and handed to the game's world, and the OnVanillaLocationsAvailable event.
 using System;
 using System.Collections.Generic;
 using Jotunn.Entities;
@@ -36,9 +36,23 @@ namespace Jotunn.Managers
             string name = customLocation.Prefab.name;
             if (Locations.ContainsKey(name)) { Logger.LogWarning("Location " + name + " was already added."); return false; }
             Locations[name] = customLocation;
+            Register(customLocation);
             return true;
         }
 
-        internal void FireVanillaLocationsAvailable() => PrefabManager.Invoke(OnVanillaLocationsAvailable, "OnVanillaLocationsAvailable");
+        internal void FireVanillaLocationsAvailable()
+        {
+            PrefabManager.Invoke(OnVanillaLocationsAvailable, "OnVanillaLocationsAvailable");
+            foreach (CustomLocation location in Locations.Values) Register(location);
+        }
+
+        /// <summary>Hands a location to the game's world, once there is one: its prefab to ZNetScene, a ZoneLocation of its name to ZoneSystem.</summary>
+        private static void Register(CustomLocation location)
+        {
+            string name = location.Prefab.name;
+            if (ZoneSystem.instance == null || ZNetScene.instance == null || ZoneSystem.instance.GetLocation(name) != null) return;
+            ZNetScene.instance.m_nonNetViewPrefabs.Add(location.Prefab);
+            ZoneSystem.instance.m_locations.Add(new ZoneSystem.ZoneLocation { m_prefabName = name, m_prefab = new ZoneSystem.PrefabReference { Name = name } });
+        }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for the game's console (Terminal, Console): registered commands run from typed lines, the game's own commands (devcommands, spawn, pos, goto, setkey, skiptime, raiseskill), printed output.
+// Stand-in for the game's console (Terminal, Console): registered commands run from typed lines, the game's own commands (devcommands, spawn, pos, goto, setkey, skiptime, raiseskill, location), printed output.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -102,6 +102,16 @@ public partial class Terminal : MonoBehaviour
         {
             if (args.Length < 3 || !Number(args[2], out float amount)) { args.Context?.AddString("Syntax: raiseskill [skill] [amount]"); return; }
             Player.m_localPlayer?.GetSkills().CheatRaiseSkill(args[1], amount);
+        }, true);
+        new ConsoleCommand("location", "[name] places a location at the player", args =>
+        {
+            Player player = Player.m_localPlayer;
+            if (args.Length < 2) { args.Context?.AddString("Syntax: location [name]"); return; }
+            ZoneSystem.ZoneLocation location = ZoneSystem.instance.GetLocation(args[1]);
+            if (location == null) { args.Context?.AddString("Missing location " + args[1]); return; }
+            if (player == null) return;
+            ZoneSystem.instance.SpawnLocation(location, player.transform.position, Quaternion.identity);
+            args.Context?.AddString("Spawning location " + args[1]);
         }, true);
     }
 

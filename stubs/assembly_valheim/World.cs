@@ -57,6 +57,18 @@ public partial class ZoneSystem : MonoBehaviour
     public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
     public List<string> GetGlobalKeys() => m_globalKeys.ToList();
     public void ResetGlobalKeys() { m_globalKeys.Clear(); SendGlobalKeys(ZRoutedRpc.Everybody); }
+
+    /// <summary>The registered locations, each placed from the prefab of its name.</summary>
+    public List<ZoneLocation> m_locations = new List<ZoneLocation>();
+
+    public ZoneLocation GetLocation(string name) => m_locations.Find(l => l.m_prefabName == name);
+
+    /// <summary>Places a location: each part of its prefab stands on its own at the point, turned by the rotation.</summary>
+    public void SpawnLocation(ZoneLocation location, Vector3 position, Quaternion rotation)
+    {
+        foreach (Transform part in ZNetScene.instance.GetPrefab(location.m_prefab.Name).transform)
+            Instantiate(part.gameObject, position + rotation * part.localPosition, rotation * part.localRotation);
+    }
 }
 
 public partial class Heightmap : MonoBehaviour
