@@ -61,6 +61,9 @@ namespace Host
 
         public static void Console(string line) => global::Console.instance.TryRunCommand(line);
 
+        /// <summary>A chat line that starts with "/" is a command typed in the chat (an emote: /wave, /sit ...).</summary>
+        public static void Chat(string line) => global::Chat.instance.TryRunCommand(line.Substring(1));
+
         /// <summary>The nearest active object whose name holds the text, with the component that the player would use.</summary>
         private static T Nearest<T>(string name) where T : class
         {

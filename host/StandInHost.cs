@@ -79,7 +79,7 @@ namespace Host
                     Frames(1);
                     break;
                 case "hover": Print(GameWorld.Hover(rest)); break;
-                default: GameWorld.Console(line); Frames(1); break;
+                default: if (line.StartsWith("/")) GameWorld.Chat(line); else GameWorld.Console(line); Frames(1); break;
             }
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for the game's console (Terminal, Console): registered commands run from typed lines, the game's own commands (devcommands, spawn, pos, goto, setkey, skiptime, raiseskill, location), printed output.
+// Stand-in for the game's console (Terminal, Console): registered commands run from typed lines, the game's own commands (devcommands, spawn, pos, goto, setkey, skiptime, raiseskill, location, emotes), printed output.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -41,6 +41,9 @@ public partial class Terminal : MonoBehaviour
 
         public void RunAction(ConsoleEventArgs args) => m_action?.Invoke(args);
     }
+
+    /// <summary>The emotes that a player starts by typing /NAME in chat.</summary>
+    private static readonly string[] Emotes = { "wave", "sit", "challenge", "cheer", "nonono", "thumbsup", "point", "blowkiss", "bow", "cower", "cry", "despair", "flex", "comehere", "headbang", "kneel", "laugh", "roar", "shrug", "dance", "relax", "toast", "rest" };
 
     protected virtual void Awake() => InitTerminal();
 
@@ -113,6 +116,8 @@ public partial class Terminal : MonoBehaviour
             ZoneSystem.instance.SpawnLocation(location, player.transform.position, Quaternion.identity);
             args.Context?.AddString("Spawning location " + args[1]);
         }, true);
+        foreach (string emote in Emotes)
+            new ConsoleCommand(emote, "emote: " + emote, args => Player.m_localPlayer?.StartEmote(emote));
     }
 
     private static bool Number(string text, out float value) => float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
