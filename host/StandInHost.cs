@@ -95,7 +95,7 @@ namespace Host
                 case "config": Print(Config(rest)); Frames(1); break;
                 case "build": Print(GameWorld.Build(rest)); Frames(1); break;
                 case "inspect": Print(GameWorld.Inspect(rest)); break;
-                default: GameWorld.Console(line); Frames(1); break;
+                default: if (line.StartsWith("/")) GameWorld.Chat(line); else GameWorld.Console(line); Frames(1); break;
             }
         }
 

@@ -1,6 +1,7 @@
-// Stand-in for the game's console (Terminal, Console): registered commands run from typed lines, the game's own devcommands and spawn, printed output.
+// Stand-in for the game's console (Terminal, Console): registered commands run from typed lines, the game's own commands (devcommands, spawn, pos, goto, setkey, skiptime, raiseskill, location, emotes), printed output.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using UnityEngine;
 
@@ -41,6 +42,9 @@ public partial class Terminal : MonoBehaviour
         public void RunAction(ConsoleEventArgs args) => m_action?.Invoke(args);
     }
 
+    /// <summary>The emotes that a player starts by typing /NAME in chat.</summary>
+    private static readonly string[] Emotes = { "wave", "sit", "challenge", "cheer", "nonono", "thumbsup", "point", "blowkiss", "bow", "cower", "cry", "despair", "flex", "comehere", "headbang", "kneel", "laugh", "roar", "shrug", "dance", "relax", "toast", "rest" };
+
     protected virtual void Awake() => InitTerminal();
 
     /// <summary>The game's own commands.</summary>
@@ -67,7 +71,56 @@ public partial class Terminal : MonoBehaviour
             }
             args.Context?.AddString("Spawning object " + args[1]);
         }, true);
+        new ConsoleCommand("pos", "prints the player's position", args =>
+        {
+            if (Player.m_localPlayer != null) args.Context?.AddString("Player position (X,Y,Z): " + Player.m_localPlayer.transform.position.ToString("F0"));
+        });
+        new ConsoleCommand("goto", "[x] [z] teleports the player there, on the ground", args =>
+        {
+            Player player = Player.m_localPlayer;
+            if (args.Length < 3 || !Number(args[1], out float x) || !Number(args[2], out float z)) { args.Context?.AddString("Syntax: goto [x] [z]"); return; }
+            if (player == null) return;
+            var to = new Vector3(x, 0f, z);
+            to.y = ZoneSystem.instance.GetGroundHeight(to, out float ground) ? ground : WorldGenerator.instance.GetHeight(x, z);
+            player.TeleportTo(to, player.transform.rotation, true);
+        }, true);
+        new ConsoleCommand("setkey", "[key] sets a global key", args =>
+        {
+            if (args.Length < 2) { args.Context?.AddString("Syntax: setkey [key]"); return; }
+            ZoneSystem.instance.SetGlobalKey(args[1]);
+            args.Context?.AddString("Setting global key " + args[1]);
+        }, true);
+        new ConsoleCommand("resetkeys", "removes every global key", args =>
+        {
+            ZoneSystem.instance.ResetGlobalKeys();
+            args.Context?.AddString("Global keys cleared");
+        }, true);
+        new ConsoleCommand("skiptime", "[seconds] moves the world clock forward", args =>
+        {
+            if (args.Length < 2 || !Number(args[1], out float seconds)) { args.Context?.AddString("Syntax: skiptime [seconds]"); return; }
+            ZNet.instance.SetNetTime(ZNet.instance.GetTimeSeconds() + seconds);
+            args.Context?.AddString("Skipping " + seconds + "s, day " + EnvMan.instance.GetDay());
+        }, true);
+        new ConsoleCommand("raiseskill", "[skill] [amount] raises a skill", args =>
+        {
+            if (args.Length < 3 || !Number(args[2], out float amount)) { args.Context?.AddString("Syntax: raiseskill [skill] [amount]"); return; }
+            Player.m_localPlayer?.GetSkills().CheatRaiseSkill(args[1], amount);
+        }, true);
+        new ConsoleCommand("location", "[name] places a location at the player", args =>
+        {
+            Player player = Player.m_localPlayer;
+            if (args.Length < 2) { args.Context?.AddString("Syntax: location [name]"); return; }
+            ZoneSystem.ZoneLocation location = ZoneSystem.instance.GetLocation(args[1]);
+            if (location == null) { args.Context?.AddString("Missing location " + args[1]); return; }
+            if (player == null) return;
+            ZoneSystem.instance.SpawnLocation(location, player.transform.position, Quaternion.identity);
+            args.Context?.AddString("Spawning location " + args[1]);
+        }, true);
+        foreach (string emote in Emotes)
+            new ConsoleCommand(emote, "emote: " + emote, args => Player.m_localPlayer?.StartEmote(emote));
     }
+
+    private static bool Number(string text, out float value) => float.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
 
     public void TryRunCommand(string text, bool silentFail = false, bool skipAllowedCheck = false)
     {
