@@ -43,13 +43,16 @@ namespace Host
             VanillaPrefabs.RegisterSevenPowers(ZNetScene.instance, ObjectDB.instance);
             VanillaPrefabs.RegisterGuild(ZNetScene.instance);
             VanillaPrefabs.RegisterCompanions(ZNetScene.instance, ObjectDB.instance);
+            VanillaPrefabs.RegisterLocations(ZNetScene.instance, ZoneSystem.instance);
             SceneManager.LoadScene("main");
             Jotunn.Main.OnWorldStart();
+            // World generation spreads the game's and the mods' locations over the map (README: the stand-in world).
+            ZoneSystem.instance.GenerateLocations();
 
             var camera = new GameObject("Main Camera").AddComponent<Camera>();
             Camera.main = camera;
             camera.gameObject.AddComponent<GameCamera>();
-            // The world is a flat meadow 4 m above the sea (ZoneSystem loads that ground around the player).
+            // The player starts in the middle of the meadows, on flat land 4 m above the sea (ZoneSystem loads that ground around the player).
             var spawn = new Vector3(0f, ZoneSystem.instance.m_waterLevel + 4f, 0f);
             GameObject body = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), spawn, Quaternion.identity);
             Player player = body.GetComponent<Player>();

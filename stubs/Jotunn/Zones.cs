@@ -1,6 +1,7 @@
-// Stand-in for Jotunn's ZoneManager: location containers (inactive holders the mods fill), custom locations kept, and the OnVanillaLocationsAvailable event.
+// Stand-in for Jotunn's ZoneManager: location containers (inactive holders the mods fill), custom locations kept and handed to the game's world generation, and the OnVanillaLocationsAvailable event.
 using System;
 using System.Collections.Generic;
+using Jotunn.Configs;
 using Jotunn.Entities;
 using UnityEngine;
 
@@ -39,6 +40,20 @@ namespace Jotunn.Managers
             return true;
         }
 
-        internal void FireVanillaLocationsAvailable() => PrefabManager.Invoke(OnVanillaLocationsAvailable, "OnVanillaLocationsAvailable");
+        /// <summary>Fires the event, then hands each custom location to the game's world generation, its prefab a Location of its exterior radius.</summary>
+        internal void FireVanillaLocationsAvailable()
+        {
+            PrefabManager.Invoke(OnVanillaLocationsAvailable, "OnVanillaLocationsAvailable");
+            foreach (KeyValuePair<string, CustomLocation> pair in Locations)
+            {
+                LocationConfig config = pair.Value.Config;
+                (pair.Value.Prefab.GetComponent<Location>() ?? pair.Value.Prefab.AddComponent<Location>()).m_exteriorRadius = config.ExteriorRadius;
+                ZoneSystem.instance.m_locations.Add(new ZoneSystem.ZoneLocation
+                {
+                    m_prefabName = pair.Key, m_prefab = new ZoneSystem.PrefabReference { Name = pair.Key, Asset = pair.Value.Prefab }, m_exteriorRadius = config.ExteriorRadius,
+                    m_biome = config.Biome, m_quantity = config.Quantity, m_minDistanceFromSimilar = config.MinDistanceFromSimilar,
+                });
+            }
+        }
     }
 }

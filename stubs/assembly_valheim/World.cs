@@ -1,4 +1,4 @@
-// Stand-in for the game's world (Game, EnvMan, ZoneSystem with global keys, Heightmap, TerrainModifier, ClutterSystem, EffectArea, Piece, Pickable, FootStep, Utils, ZInput, ZLog): zones, terrain heights, helpers.
+// Stand-in for the game's world (Game, EnvMan, ZoneSystem with global keys and locations, Heightmap, TerrainModifier, ClutterSystem, EffectArea, Piece, Pickable, FootStep, Utils, ZInput, ZLog): zones, terrain heights, the locations placed over the map, helpers.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -56,6 +56,60 @@ public partial class ZoneSystem : MonoBehaviour
     public void SetGlobalKey(string name) { m_globalKeys.Add(name.ToLowerInvariant()); SendGlobalKeys(ZRoutedRpc.Everybody); }
     public void RemoveGlobalKey(string name) => m_globalKeys.Remove(name.ToLowerInvariant());
     public List<string> GetGlobalKeys() => m_globalKeys.ToList();
+}
+
+/// <summary>The world's locations: spread over the map at world start, placed when their zone loads.</summary>
+public partial class ZoneSystem
+{
+    /// <summary>The map's radius, and the spawn area about the start that no location takes.</summary>
+    private const float WorldRadius = 10000f, SpawnAreaRadius = 800f;
+
+    public partial class ZoneLocation
+    {
+        public Heightmap.Biome m_biome;
+        public int m_quantity;
+        public float m_minDistanceFromSimilar;
+    }
+
+    public partial struct PrefabReference
+    {
+        public GameObject Asset;
+    }
+
+    /// <summary>The locations that world generation places: the game's own, then those that mods add.</summary>
+    public List<ZoneLocation> m_locations = new List<ZoneLocation>();
+
+    /// <summary>Each location its quantity of times, at points that the world id seeds, in its biomes, one to a zone, out of
+    /// the spawn area and its least distance from its like; recorded unplaced.</summary>
+    public void GenerateLocations()
+    {
+        foreach (ZoneLocation location in m_locations)
+        {
+            var random = new System.Random(unchecked((int)ZNet.instance.GetWorldUID() ^ location.m_prefabName.GetStableHashCode()));
+            var placed = new List<Vector3>();
+            for (int tries = 0; placed.Count < location.m_quantity && tries < 100000; tries++)
+            {
+                float radius = Mathf.Sqrt((float)random.NextDouble()) * WorldRadius, angle = (float)random.NextDouble() * 2f * Mathf.PI;
+                var point = new Vector3(Mathf.Cos(angle) * radius, 0f, Mathf.Sin(angle) * radius);
+                point.y = WorldGenerator.instance.GetHeight(point.x, point.z);
+                Vector2s at = GetZone(point);
+                var zone = new Vector2i(at.x, at.y);
+                if (radius < SpawnAreaRadius || (WorldGenerator.instance.GetBiome(point) & location.m_biome) == 0 || m_locationInstances.ContainsKey(zone)
+                    || placed.Any(other => Utils.DistanceXZ(other, point) < location.m_minDistanceFromSimilar)) continue;
+                m_locationInstances[zone] = new LocationInstance { m_location = location, m_position = point };
+                placed.Add(point);
+            }
+        }
+    }
+
+    /// <summary>A zone that loads places its location: the location's objects are spawned and the instance marked placed.</summary>
+    private void PlaceLocations(Vector2i zone)
+    {
+        if (!m_locationInstances.TryGetValue(zone, out LocationInstance instance) || instance.m_placed || instance.m_location == null) return;
+        if (instance.m_location.m_prefab.Asset != null) Instantiate(instance.m_location.m_prefab.Asset, instance.m_position, Quaternion.identity);
+        instance.m_placed = true;
+        m_locationInstances[zone] = instance;
+    }
 }
 
 public partial class Heightmap : MonoBehaviour
@@ -317,3 +371,36 @@ public partial class MineRock : MonoBehaviour { }
 public partial class MineRock5 : MonoBehaviour { }
 public partial class SpawnArea : MonoBehaviour { }
 public partial class CreatureSpawner : MonoBehaviour { }
+
+public static partial class VanillaPrefabs
+{
+    /// <summary>The game's own locations that the code looks up by name, each in its biome.</summary>
+    private static readonly (string Name, Heightmap.Biome Biome)[] GameLocations =
+    {
+        ("Eikthyrnir", Heightmap.Biome.Meadows), ("StoneCircle", Heightmap.Biome.Meadows), ("GDKing", Heightmap.Biome.BlackForest),
+        ("Crypt2", Heightmap.Biome.BlackForest), ("TrollCave02", Heightmap.Biome.BlackForest), ("Bonemass", Heightmap.Biome.Swamp),
+        ("SunkenCrypt4", Heightmap.Biome.Swamp), ("Dragonqueen", Heightmap.Biome.Mountain), ("MountainCave02", Heightmap.Biome.Mountain),
+        ("GoblinKing", Heightmap.Biome.Plains), ("GoblinCamp2", Heightmap.Biome.Plains), ("Hildir_plainsfortress", Heightmap.Biome.Plains),
+        ("Mistlands_DvergrBossEntrance1", Heightmap.Biome.Mistlands), ("FaderLocation", Heightmap.Biome.AshLands),
+    };
+
+    /// <summary>For the lead's world start, before Jotunn's locations: the game's locations for world generation, five of
+    /// each, each a prefab holding its Location. Call after RegisterTeleport.</summary>
+    public static void RegisterLocations(ZNetScene scene, ZoneSystem zones)
+    {
+        var root = new GameObject("_VanillaPrefabs_Locations");
+        root.SetActive(false);
+        foreach ((string name, Heightmap.Biome biome) in GameLocations)
+        {
+            GameObject prefab = scene.GetPrefab(name);
+            if (prefab == null)
+            {
+                prefab = new GameObject(name);
+                prefab.transform.SetParent(root.transform, false);
+                prefab.AddComponent<Location>();
+                scene.m_nonNetViewPrefabs.Add(prefab);
+            }
+            zones.m_locations.Add(new ZoneSystem.ZoneLocation { m_prefabName = name, m_prefab = new ZoneSystem.PrefabReference { Name = name, Asset = prefab }, m_biome = biome, m_quantity = 5 });
+        }
+    }
+}

@@ -159,7 +159,13 @@ namespace MT.Tests
         public void The_placer_raises_a_monument_at_a_cell_site_near_the_player()
         {
             long world = ZNet.instance.GetWorldUID();
-            int cx = Enumerable.Range(-3, 7).First(x => PRIRONOR.SevenPowers.Monument.MonolithRules.HasMonolith(world, x, 0));
+            // A cell whose monolith point lies in a biome of the monuments (the world's biomes are rings about the start).
+            int cx = Enumerable.Range(-3, 7).First(c =>
+            {
+                PRIRONOR.SevenPowers.Monument.MonolithRules.CellPoint(world, c, 0, out float px, out float pz);
+                return PRIRONOR.SevenPowers.Monument.MonolithRules.HasMonolith(world, c, 0)
+                    && (WorldGenerator.instance.GetBiome(new Vector3(px, 0f, pz)) & PRIRONOR.SevenPowers.Monument.MonolithPlacer.Biomes) != 0;
+            });
             PRIRONOR.SevenPowers.Monument.MonolithRules.CellPoint(world, cx, 0, out float x, out float z);
             Me.transform.position = new Vector3(x, _f.Home.y, z);
             Toggle("Monument.MonolithPlacer", "_next", true);

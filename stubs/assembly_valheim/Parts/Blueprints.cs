@@ -37,7 +37,8 @@ public partial class Sign : MonoBehaviour
 
 /// <summary>
 /// The game's zone loading: the zones around the local player are loaded, each a flat land 4 m above the water (a
-/// Heightmap and its collider on the terrain layer); terrain modifiers change the Heightmap's height, not the collider.
+/// Heightmap of the zone's biome and its collider on the terrain layer), and the location of the zone is placed there;
+/// terrain modifiers change the Heightmap's height, not the collider.
 /// </summary>
 public partial class ZoneSystem
 {
@@ -61,9 +62,11 @@ public partial class ZoneSystem
         Heightmap heightmap = zone.AddComponent<Heightmap>();
         heightmap.m_width = (int)(m_zoneSize / 2f);
         heightmap.m_baseHeight = m_waterLevel + 4f;
+        heightmap.m_biome = WorldGenerator.instance.GetBiome(zone.transform.position);
         BoxCollider ground = zone.AddComponent<BoxCollider>();
         ground.center = new Vector3(0f, heightmap.m_baseHeight, 0f);
         ground.size = new Vector3(m_zoneSize, 0f, m_zoneSize);
+        PlaceLocations(new Vector2i(x, y));
         return zone;
     }
 }

@@ -31,14 +31,28 @@ public partial class TextInput : MonoBehaviour
     public static bool IsVisible() => instance != null && instance.m_visible;
 }
 
-/// <summary>The world's biome layout: the stand-in world is one meadow.</summary>
+/// <summary>The world's biome layout: rings about the start, Meadows first, the others farther out, the rings again
+/// every 3 km to the world's edge; a zone lies wholly in the ring of its centre.</summary>
 public partial class WorldGenerator
 {
     private static WorldGenerator s_instance;
+    private static readonly float[] s_ringEdges = { 1000f, 1300f, 1600f, 1900f, 2200f, 2500f, 2750f, 3000f };
+    private static readonly Heightmap.Biome[] s_rings =
+    {
+        Heightmap.Biome.Meadows, Heightmap.Biome.BlackForest, Heightmap.Biome.Swamp, Heightmap.Biome.Mountain,
+        Heightmap.Biome.Plains, Heightmap.Biome.Mistlands, Heightmap.Biome.AshLands, Heightmap.Biome.DeepNorth,
+    };
 
     public static WorldGenerator instance => s_instance ??= new WorldGenerator();
 
-    public Heightmap.Biome GetBiome(Vector3 point) => Heightmap.Biome.Meadows;
+    public Heightmap.Biome GetBiome(Vector3 point)
+    {
+        Vector2s zone = ZoneSystem.GetZone(point);
+        float distance = new Vector2(zone.x, zone.y).magnitude * 64f % 3000f;
+        int ring = 0;
+        while (distance >= s_ringEdges[ring]) ring++;
+        return s_rings[ring];
+    }
 }
 
 public partial class EnvSetup

@@ -288,7 +288,7 @@ public partial class Heightmap
     public static Biome FindBiome(Vector3 point)
     {
         Heightmap heightmap = FindHeightmap(point);
-        return heightmap != null ? heightmap.m_biome : Biome.Meadows;
+        return heightmap != null ? heightmap.m_biome : WorldGenerator.instance.GetBiome(point);
     }
 }
 

@@ -175,7 +175,7 @@ public partial class ObjectDB
 /// <summary>The world's biome at a world x and z, and its flat land 4 m above the water.</summary>
 public partial class WorldGenerator
 {
-    public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel, bool waterAlwaysOcean) => Heightmap.FindBiome(new Vector3(wx, 0f, wy));
+    public Heightmap.Biome GetBiome(float wx, float wy, float oceanLevel, bool waterAlwaysOcean) => GetBiome(new Vector3(wx, 0f, wy));
     public float GetHeight(float wx, float wy) => ZoneSystem.instance != null ? ZoneSystem.instance.m_waterLevel + 4f : 0f;
 }
 

@@ -35,7 +35,7 @@ public partial class ZoneSystem
     private void LateUpdate() => m_generatedZones.UnionWith(m_zones.Keys);
 }
 
-/// <summary>The world's one biome: every point lies in its median area.</summary>
+/// <summary>Every point lies in its biome's median area.</summary>
 public partial class WorldGenerator
 {
     public Heightmap.BiomeArea GetBiomeArea(Vector3 point) => Heightmap.BiomeArea.Median;
