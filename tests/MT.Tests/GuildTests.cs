@@ -316,11 +316,6 @@ namespace MT.Tests
         public void ABountyTakenAtTheBoardRaisesAnOutlawCampNearbyAndItsOutlawsDefeatPaysTheGold()
         {
             Enrol();
-            // The world is all Meadows: ground 400 m out and beyond is Black Forest for this hunt.
-            Heightmap forest = new GameObject("BlackForest").AddComponent<Heightmap>();
-            forest.m_width = 1500;
-            forest.m_biome = Heightmap.Biome.BlackForest;
-            forest.m_baseHeight = 34f;
             Vector3 camp = Vector3.zero;
             try
             {
@@ -339,7 +334,6 @@ namespace MT.Tests
             }
             finally
             {
-                UnityEngine.Object.Destroy(forest.gameObject);
                 Clear(camp, 60f);
                 Me.transform.position = _f.Home;
             }

@@ -195,11 +195,6 @@ namespace MT.Tests
         {
             ZoneSystem.instance.SetGlobalKey(Key("KalmanRequiredBoss"));
             foreach (Character old in Character.GetAllCharacters().Where(c => c.name.StartsWith("MT_Kalman")).ToList()) ZNetScene.instance.Destroy(old.gameObject);
-            var plains = new GameObject("Plains").AddComponent<Heightmap>(); // the world east of 600 m is plains, Kalman's land
-            plains.m_biome = Heightmap.Biome.Plains;
-            plains.m_width = 20000;
-            plains.transform.position = Me.transform.position + Vector3.right * 20600f;
-            _spawned.Add(plains.gameObject);
             Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 100);
             Spawn("MT_MonumentoPotencias_Mundo");
             string log = _f.Run("interact MT_MonumentoPotencias", "click monument_find #2", "wait 0.5");
