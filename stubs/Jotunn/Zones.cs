@@ -1,6 +1,7 @@
-// Stand-in for Jotunn's ZoneManager: location containers (inactive holders the mods fill), custom locations kept and handed to the game's world, and the OnVanillaLocationsAvailable event.
+// Stand-in for Jotunn's ZoneManager: location containers (inactive holders the mods fill), custom locations kept and handed to the game's world generation, and the OnVanillaLocationsAvailable event.
 using System;
 using System.Collections.Generic;
+using Jotunn.Configs;
 using Jotunn.Entities;
 using UnityEngine;
 
@@ -46,13 +47,20 @@ namespace Jotunn.Managers
             foreach (CustomLocation location in Locations.Values) Register(location);
         }
 
-        /// <summary>Hands a location to the game's world, once there is one: its prefab to ZNetScene, a ZoneLocation of its name to ZoneSystem.</summary>
+        /// <summary>Hands a location to the game's world generation, once there is a world: its prefab to ZNetScene with a
+        /// Location of its exterior radius, a ZoneLocation of its name and config to ZoneSystem.</summary>
         private static void Register(CustomLocation location)
         {
             string name = location.Prefab.name;
             if (ZoneSystem.instance == null || ZNetScene.instance == null || ZoneSystem.instance.GetLocation(name) != null) return;
+            LocationConfig config = location.Config;
+            (location.Prefab.GetComponent<Location>() ?? location.Prefab.AddComponent<Location>()).m_exteriorRadius = config.ExteriorRadius;
             ZNetScene.instance.m_nonNetViewPrefabs.Add(location.Prefab);
-            ZoneSystem.instance.m_locations.Add(new ZoneSystem.ZoneLocation { m_prefabName = name, m_prefab = new ZoneSystem.PrefabReference { Name = name } });
+            ZoneSystem.instance.m_locations.Add(new ZoneSystem.ZoneLocation
+            {
+                m_prefabName = name, m_prefab = new ZoneSystem.PrefabReference { Name = name, Asset = location.Prefab }, m_exteriorRadius = config.ExteriorRadius,
+                m_biome = config.Biome, m_quantity = config.Quantity, m_minDistanceFromSimilar = config.MinDistanceFromSimilar,
+            });
         }
     }
 }
