@@ -196,6 +196,14 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void AMerchantsDemandFollowsTheBiomeHeStandsIn()
+        {
+            GameObject haldor = Spawn("Haldor", new Vector3(0f, _f.Home.y, 1150f));
+            object store = haldor.GetComponent(TradeType("Runtime.MarketTraderStore"));
+            Assert.Equal("market_demand_plenty", Call(store, "DemandReason", "Wood")); // building wood in the Black Forest
+        }
+
+        [Fact]
         public void TheSnapshotBringsTheMerchantsCashStockAndPricesToTheWindow()
         {
             Trader();

@@ -138,7 +138,7 @@ namespace PRIRONOR.Companions.World
         private static bool ValidGround(ref Vector3 site, WorldGenerator world)
         {
             float center = world.GetHeight(site.x, site.z);
-            Heightmap.Biome biome = world.GetBiome(site.x, center, site.z, false);
+            Heightmap.Biome biome = world.GetBiome(new Vector3(site.x, center, site.z));
             if (biome == Heightmap.Biome.None || biome == Heightmap.Biome.Ocean) return false;
             // The centre must sit at least 3 m above water. The four samples 8 m out must stay
             // within 2.5 m of each other in height.

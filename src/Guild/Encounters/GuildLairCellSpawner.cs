@@ -159,7 +159,7 @@ namespace PRIRONOR.Guild.Encounters
         private static bool Valid(Vector3 c, WorldGenerator world, out float height, out Heightmap.Biome biome)
         {
             height = world.GetHeight(c.x, c.z);
-            biome = world.GetBiome(c.x, height, c.z, false);
+            biome = world.GetBiome(new Vector3(c.x, height, c.z));
             if (biome != Heightmap.Biome.Meadows && biome != Heightmap.Biome.BlackForest && biome != Heightmap.Biome.Plains && biome != Heightmap.Biome.Mistlands)
                 return false;
             c.y = height;

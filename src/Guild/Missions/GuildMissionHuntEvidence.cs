@@ -38,7 +38,7 @@ namespace PRIRONOR.Guild.Missions
 
             Vector3 point = __instance.transform.position;
             float height = generator.GetHeight(point.x, point.z);
-            string biome = generator.GetBiome(point.x, height, point.z, false).ToString();
+            string biome = generator.GetBiome(new Vector3(point.x, height, point.z)).ToString();
             string prefab = Utils.GetPrefabName(__instance.gameObject);
             if (string.IsNullOrWhiteSpace(prefab)) return;
 

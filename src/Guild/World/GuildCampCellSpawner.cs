@@ -490,7 +490,7 @@ namespace PRIRONOR.Guild.World
         private static bool IsValidSite(Vector3 candidate, WorldGenerator world, out float height)
         {
             height = world.GetHeight(candidate.x, candidate.z);
-            var biome = world.GetBiome(candidate.x, height, candidate.z, false);
+            var biome = world.GetBiome(new Vector3(candidate.x, height, candidate.z));
             // Sites with no biome or in ocean are rejected before any other test.
             if (biome == Heightmap.Biome.None || biome == Heightmap.Biome.Ocean)
             {

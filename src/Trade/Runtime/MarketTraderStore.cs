@@ -159,7 +159,7 @@ namespace PRIRONOR.Trade.Runtime
             // The biome is cached on first successful lookup, on the assumption that a merchant
             // does not move. It is not cached while WorldGenerator is missing, so a later call
             // retries.
-            _biomeTag = generator.GetBiome(position.x, generator.GetHeight(position.x, position.z), position.z, false).ToString();
+            _biomeTag = generator.GetBiome(position).ToString();
             return _biomeTag;
         }
 

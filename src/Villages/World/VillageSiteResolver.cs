@@ -69,7 +69,7 @@ namespace PRIRONOR.Villages.World
         internal static bool IsValidSite(Vector3 candidate, WorldGenerator world, out float height)
         {
             height = world.GetHeight(candidate.x, candidate.z);
-            var biome = world.GetBiome(candidate.x, height, candidate.z, false);
+            var biome = world.GetBiome(new Vector3(candidate.x, height, candidate.z));
             if (biome == Heightmap.Biome.None || biome == Heightmap.Biome.Ocean)
                 return false;
 
