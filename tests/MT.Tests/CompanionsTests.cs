@@ -153,7 +153,7 @@ namespace MT.Tests
         {
             Me.m_customData["mt_grupo_" + ZNet.instance.GetWorldUID()] = (string)Call(T("Party.PartyRules"), "Write", new List<long> { 11, 12, 13, 14 });
             GameObject npc = Adventurer();
-            Assert.Contains("screen: party_full", Hire(npc) + _f.Run("screen"));
+            Assert.Contains("screen: Your party is full (4 at most)", Hire(npc) + _f.Run("screen"));
             Assert.Equal(0L, Leader(npc));
             _f.Run("key Escape", "key N", "wait 0.1", "click party_free_away", "wait 0.1", "key N");
             Hire(npc);
@@ -189,12 +189,15 @@ namespace MT.Tests
             _f.Run("key Escape", "wait 12");
             double week = EnvMan.instance.m_dayLengthSec * 7.0, now = ZNet.instance.GetTimeSeconds();
             int purse = Coins;
+            string name = npc.GetComponent<Character>().GetHoverName();
             Zdo(npc).Set("mt_pago_t", (long)(now - week - 60));
-            Assert.Contains("npc_wage_paid", _f.Run("wait 12"));
-            Assert.True(Coins < purse);
+            string paid = _f.Run("wait 12");
+            int wage = purse - Coins;
+            Assert.True(wage > 0);
+            Assert.Contains("You paid " + name + " a wage of " + wage + " coins", paid);
             Zdo(npc).Set("mt_pago_t", (long)(now - week - EnvMan.instance.m_dayLengthSec * 2));
             Me.GetInventory().RemoveAll();
-            Assert.Contains("npc_wage_unpaid", _f.Run("wait 12"));
+            Assert.Contains(name + " left you: a wage of " + wage + " coins unpaid", _f.Run("wait 12"));
             Assert.Equal(0L, Leader(npc));
         }
 
@@ -423,7 +426,10 @@ namespace MT.Tests
             GameObject npc = Adventurer();
             Hire(npc);
             string shown = _f.Run("key Escape", "interact MT_Aventurero", "wait 0.1", "click conv_companion", "wait 0.6", "screen");
-            foreach (string key in new[] { "npc_rank_progress", "npc_contract", "npc_bag" }) Assert.Contains("screen: " + key, shown);
+            object bag = npc.GetComponent(T("Backpack.CompanionBackpack"));
+            Assert.Matches(@"screen: Rank [FEDCBAS] · \d+/\d+ to rank [FEDCBAS]", shown);
+            Assert.Matches(@"screen: Contract: \d+ coins a week", shown);
+            Assert.Contains("screen: Bag: " + bag.GetType().GetProperty("Gold", Any).GetValue(bag) + " gold, " + bag.GetType().GetProperty("Potions", Any).GetValue(bag) + " potions", shown);
         }
 
         [Fact]
@@ -453,7 +459,7 @@ namespace MT.Tests
                 foe.GetComponent<MonsterAI>().enabled = false;
             }
             _f.Run("key Escape", "wait 2");
-            Assert.Contains("[Message TopLeft] scout_report", string.Join("\n", _f.Host.Log.Skip(from)));
+            Assert.Matches(@"\[Message TopLeft\] " + System.Text.RegularExpressions.Regex.Escape(npc.GetComponent<Character>().GetHoverName()) + @": .+ ahead, \d+ m away", string.Join("\n", _f.Host.Log.Skip(from)));
         }
 
         [Fact]
@@ -582,7 +588,9 @@ namespace MT.Tests
             hit.m_damage.m_blunt = 10000f;
             int from = _f.Host.Log.Count;
             boss.Damage(hit);
-            Assert.Contains("[Message Center] rankup", string.Join("\n", _f.Host.Log.Skip(from)) + _f.Run("wait 0.5"));
+            string[] ranks = (string[])T("Party.StrengthRules").GetField("Ranks", Any).GetValue(null);
+            string said = string.Join("\n", _f.Host.Log.Skip(from)) + _f.Run("wait 0.5");
+            Assert.Contains("[Message Center] " + npc.GetComponent<Character>().GetHoverName() + " reached rank " + ranks[rank + 1], said);
             Assert.Equal(rank + 1, (int)c.GetType().GetProperty("Rank", Any).GetValue(c));
         }
             [Fact]
