@@ -828,16 +828,17 @@ namespace MT.Tests
             Assert.Contains("career_ask_need", _f.Run("interact MT_Guild_Guard", "wait 0.1", "screen", "key Escape", "wait 0.1"));
             Me.m_customData["MT.Trade.Career.Xp"] = "3500";
             var offer = Talk(guard).Single(o => o.Title == "career_offer");
-            Assert.Equal("career_needs_level", offer.Status);
+            Assert.Equal("Agreements open at level career_level_4.", offer.Status);
             Assert.True(PRIRONOR.Guild.Missions.GuildMissionContractPersistence.TryAddPoints(Me.m_customData, 1200));
             offer = Talk(guard).Single(o => o.Title == "career_offer");
             Assert.True(offer.Available, offer.Status);
-            Assert.StartsWith("career_signed", offer.Choose(Me));
+            string signed = offer.Choose(Me);
             // The supply rate carries the 4 % of the career level that rank D lets the player reach.
             string[] agreement = Me.m_customData["MT.Trade.Career.Agreements"].Split('|');
+            Assert.Matches("^Agreement signed: " + agreement[2] + " .+ at " + agreement[3] + @" coins each, 3 deliveries, one every 4 days\.$", signed);
             Assert.Equal(PRIRONOR.Trade.Market.SupplierAgreementRules.UnitPrice(PRIRONOR.Trade.Valuation.TradeItemValue.PrefabValue(agreement[1]), 0, 4), int.Parse(agreement[3]));
             Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(agreement[1]), int.Parse(agreement[2]));
-            Assert.Contains("career_reputation", Talk(guard).Single(o => o.Title == "career_deliver").Choose(Me));
+            Assert.Contains("+32 reputation.", Talk(guard).Single(o => o.Title == "career_deliver").Choose(Me));
             // Rank D's contract is worth 65 points: the supplier gets half, 32 (64 half points).
             PRIRONOR.Guild.Missions.GuildMissionContractPersistence.TryLoad(Me.m_customData, out _, out int half, out _);
             Assert.Equal(2400 + 64, half);

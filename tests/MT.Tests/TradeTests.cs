@@ -246,7 +246,7 @@ namespace MT.Tests
             Give("SilverNecklace", 1);
             _f.Run("interact alt Haldor");
             Call(Window, "PerformHaggle", Row(1, "SilverNecklace", 1));
-            Assert.Contains("screen: market_haggle_counter", _f.Run("screen"));
+            Assert.Contains("screen: I can offer 17 each, 17 coins in all.", _f.Run("screen"));
             Assert.Contains("screen: market_trade_completed", Submit(1, "SilverNecklace", 1));
             Assert.Equal(17, Count("Coins"));
             Assert.Equal(SeedCash - 17, Cash(haldor));
@@ -362,11 +362,11 @@ namespace MT.Tests
             try
             {
                 Assert.True(TradeApi.OpenMerchant(stall, Me));
-                Assert.Contains("[Message Center] career_level_up", Submit(1, "AmberPearl", 2));
+                Assert.Contains("[Message Center] Merchant level up: career_level_4!", Submit(1, "AmberPearl", 2));
                 Assert.Equal("3507", Me.m_customData["MT.Trade.Career.Xp"]);
-                Assert.StartsWith("career_signed", Choose(stall, "career_offer"));
+                Assert.Matches(@"^Agreement signed: 5 .+ at 12 coins each, 3 deliveries, one every 4 days\.$", Choose(stall, "career_offer"));
                 Give("AmberPearl", 5);
-                Assert.StartsWith("career_delivered career_window_done", Choose(stall, "career_deliver"));
+                Assert.Matches(@"^Delivered 5 .+: 60 coins\. career_window_done", Choose(stall, "career_deliver"));
                 Assert.Equal((0, 12 + 60), (Count("AmberPearl"), Count("Coins")));
             }
             finally { RelinkGuild(); }
@@ -394,7 +394,7 @@ namespace MT.Tests
             {
                 var options = new List<ConversationOption>();
                 TradeApi.CollectMerchantTalk(stall, Me, options, 10);
-                Assert.Equal("career_needs_level", options.Single(o => o.Title == "career_offer").Status);
+                Assert.Equal("Agreements open at level career_level_4.", options.Single(o => o.Title == "career_offer").Status);
                 Assert.Equal(7, TradeApi.RewardSupplierDelivery(Me));
             }
             Assert.Equal(-1, TradeApi.GuildRankOf(Me));
