@@ -83,7 +83,7 @@ namespace MT.Tests
         public void EnrollingAtTheBoardTakesTheFeeAndOpensTheBoard()
         {
             string said = Enrol();
-            Assert.Contains("guild_enrollment_success", said);
+            Assert.Contains("Welcome to the guild, Rolf!", said);
             Assert.Equal("1", Me.m_customData["PRIRONOR.Guild.v2.Membership"]);
             Assert.Equal("Rolf", Me.m_customData["PRIRONOR.Guild.v2.AdventurerName"]);
             Assert.Equal(80, Coins);
@@ -101,7 +101,7 @@ namespace MT.Tests
                     Me.m_customData.Remove("PRIRONOR.Guild.v2.MissionContracts");
                     ReplaceBoard();
                 }
-                int card = Enumerable.Range(1, 3).FirstOrDefault(k => _f.Run("click guild_face_type… #" + k, "wait 0.1", "screen").Contains("guild_face_step_" + type));
+                int card = Enumerable.Range(1, 3).FirstOrDefault(k => _f.Run("click guild_face_type… #" + k, "wait 0.1", "screen").Split('\n').Any(line => System.Text.RegularExpressions.Regex.IsMatch(line, "^screen: " + type + @" \d+ \w+$")));
                 if (card == 0) continue;
                 _f.Run("click guild_face_type… #" + card, "wait 0.1", "click guild_journal_accept", "wait 0.2");
                 object offered = Prop(Contracts().Single(), "Mission");
@@ -149,7 +149,7 @@ namespace MT.Tests
         {
             Enrol();
             Assert.True(_f.Run("click guild_news_title", "wait 0.1", "screen").Split("guild_news_").Length > 2, "the news tab lists news or says it has none");
-            Assert.Contains("guild_ranking_personal_line", _f.Run("click guild_ranking_title", "wait 0.1", "screen"));
+            Assert.Matches(@"screen: You: rank F, \d+/\d+ points, place \d+", _f.Run("click guild_ranking_title", "wait 0.1", "screen"));
             Assert.Contains("post_open_form", _f.Run("click post_tab", "wait 0.1", "screen"));
             Assert.Contains("guild_bounties_aceptar", _f.Run("click guild_bounties_title", "wait 0.1", "screen"));
         }
@@ -217,7 +217,7 @@ namespace MT.Tests
                 ZNetView.m_forceDisableInit = false;
                 made.Add(ghost);
                 Field(Me, "m_placementGhost", ghost);
-                Assert.Contains("mtguild_guild_banner_only_circle", _f.Run("wait 0.1"));
+                Assert.Matches(@"Place the banner within \d+ m of an ancient circle you activated\.", _f.Run("wait 0.1"));
                 Assert.Equal("Invalid", Me.GetType().GetField("m_placementStatus", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(Me).ToString());
                 ghost.transform.position = at + new Vector3(3f, 0f, 0f);
                 _f.Run("wait 0.1");
@@ -326,7 +326,7 @@ namespace MT.Tests
             {
                 using (PRIRONOR.Foundation.Public.Progression.CombatLadder.Register(p => 3))
                 {
-                    Assert.Contains("guild_bounty_accepted", _f.Run("click guild_bounties_title", "wait 0.1", "click guild_bounties_aceptar", "wait 0.2"));
+                    Assert.Matches(@"Bounty accepted: .+ in .+, 140 gold\.", _f.Run("click guild_bounties_title", "wait 0.1", "click guild_bounties_aceptar", "wait 0.2"));
                     object site = G("Missions.Bounties.GuildBountyHunt").GetMethod("Site", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { Me });
                     camp = new Vector3((float)site.GetType().GetField("X").GetValue(site), 34f, (float)site.GetType().GetField("Z").GetValue(site));
                     Me.transform.position = camp + new Vector3(0f, 0f, 30f);
@@ -359,7 +359,7 @@ namespace MT.Tests
             {
                 string shown = _f.Run("wait 0.1", "screen");
                 Assert.Contains("Rolf  ·  journal rank label F", shown);
-                Assert.Contains("guild_journal_rank_title", shown);
+                Assert.Contains("screen: Rank F", shown);
             }
             finally { PRIRONOR.Journal.UI.JournalBookWindow.Instance.Close(PRIRONOR.Foundation.Public.Focus.FocusCloseReason.UserDismissed); }
         }
@@ -371,7 +371,7 @@ namespace MT.Tests
             // The form is scrolled to its end (the pointer over it) to reach the publish button.
             _f.Run("click post_tab", "wait 0.2", "click post_open_form", "wait 0.1", "click post_trade_0", "key End", "wait 0.1", "click post_publish", "wait 0.3");
             Assert.Equal(40, 80 - Coins);
-            Assert.Contains("guild_post_paid", _f.Run("click post_withdraw", "wait 7"));
+            Assert.Contains("You were paid 40 coins.", _f.Run("click post_withdraw", "wait 7"));
             Assert.Equal(80, Coins);
         }
 
@@ -611,14 +611,14 @@ namespace MT.Tests
                 boss.m_defeatSetGlobalKey = "defeated_bonemass";
                 Slay(boss);
                 // Its 200 points raise the member from F to E.
-                Assert.Contains("guild_journal_rank_title", _f.Run("wait 0.3", "screen"));
+                Assert.Contains("screen: Rank E", _f.Run("wait 0.3", "screen"));
                 Assert.Equal("defeated_bonemass", Me.m_customData["mt_guild_boss_rewards"]);
                 string news = _f.Run("interact MT_Guild_Mission_Board", "wait 0.2", "click guild_news_title", "wait 0.1", "screen");
-                Assert.DoesNotContain("guild_boss_reward_msg", news);
+                Assert.DoesNotContain("guild points.", news);
                 Assert.Contains("guild_news_headline_jefe", news);
                 Assert.Contains("guild_news_headline_rango", news);
                 // The guild's letter for the new rank carries gold, claimed at the mailbox.
-                _f.Run("key Escape", "wait 0.1", "interact MT_BuzonGremio", "wait 0.2", "click guild_mail_claim_button", "wait 0.1");
+                _f.Run("key Escape", "wait 0.1", "interact MT_BuzonGremio", "wait 0.2", "click Claim 50 gold", "wait 0.1");
                 Assert.Equal(130, Coins);
             }
             finally { ZoneSystem.instance.RemoveGlobalKey("defeated_bonemass"); }
@@ -718,8 +718,8 @@ namespace MT.Tests
             try
             {
                 Spawn("MT_BuzonGremio", "interact MT_BuzonGremio");
-                Assert.Contains("guild_recruit_sign", _f.Run("click guild_mail_tab_recruit", "wait 1.6", "screen"));
-                _f.Run("click guild_recruit_sign", "wait 2");
+                Assert.Matches(@"screen: Sign \(\d+ coins\)", _f.Run("click guild_mail_tab_recruit", "wait 1.6", "screen"));
+                _f.Run("click Sign (", "wait 2");
                 Assert.True(PRIRONOR.Foundation.Kernel.MTFoundationPlugin.TryGetCompanionParty(out var party));
                 Assert.True(party.TryGetLeaderId(adventurer, out long leader) && leader == Me.GetPlayerID(), "hired by the player");
                 Assert.True(Coins < 580, "the hire is paid");
@@ -822,7 +822,7 @@ namespace MT.Tests
             guard.GetComponent<BaseAI>().enabled = false;
             guard.transform.position = Me.transform.position + Me.transform.right * 2f;
             Assert.DoesNotContain(Talk(guard), o => o.Title == "career_ask_need");
-            Assert.Contains("guild_enrollment_success", Enrol());
+            Assert.Contains("Welcome to the guild, Rolf!", Enrol());
             // Opening the stand's market posts its wholesale order.
             _f.Run("key Escape", "wait 0.1", "interact MT_TiendaArmasGremio", "wait 0.2", "key Escape", "wait 0.1");
             Assert.Contains("career_ask_need", _f.Run("interact MT_Guild_Guard", "wait 0.1", "screen", "key Escape", "wait 0.1"));
