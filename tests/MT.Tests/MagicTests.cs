@@ -237,7 +237,7 @@ namespace MT.Tests
             try
             {
                 Assert.Equal(1, Known());
-                Assert.Contains("$mtmagic_magic_runes_learned_spell", log);
+                Assert.Matches("The runes taught you .*" + System.Text.RegularExpressions.Regex.Escape(MagicSpellCatalog.All.Single(s => MagicSpellKnowledgeRules.Knows(Me.m_customData, s)).DisplayNameKey) + @"\.", log);
                 Assert.Contains("$mtmagic_magic_runes_already_read", log);
             }
             finally { ZNetScene.instance.Destroy(UnityEngine.Object.FindObjectOfType<RuneStone>().gameObject); }
@@ -251,7 +251,7 @@ namespace MT.Tests
             ItemDrop.ItemData scroll = Me.GetInventory().GetAllItems().Single(i => i.m_dropPrefab.name == "MT_MagicScroll");
             string log = _host.Run("key Alpha" + (scroll.m_gridPos.x + 1));
             Assert.Equal(1, Known());
-            Assert.Contains("$mtmagic_magic_scroll_learned_spell", log);
+            Assert.Matches("You learned .*" + System.Text.RegularExpressions.Regex.Escape(MagicSpellCatalog.All.Single(s => MagicSpellKnowledgeRules.Knows(Me.m_customData, s)).DisplayNameKey) + @"\.", log);
             Assert.DoesNotContain(scroll, Me.GetInventory().GetAllItems());
         }
     
@@ -512,7 +512,7 @@ namespace MT.Tests
                 float health = Me.GetHealth();
                 UseFromBar("MT_PergaminoCuracion");
                 Assert.True(Me.GetHealth() > health, "health " + health + " -> " + Me.GetHealth());
-                Assert.Contains("$mtmagic_magia_consumable_wait", UseFromBar("MT_PergaminoCuracion"));
+                Assert.Matches(@"Wait \d+ s\.", UseFromBar("MT_PergaminoCuracion"));
                 Me.UseEitr(Me.GetEitr());
                 UseFromBar("MT_PocionManaMenor");
                 Assert.True(Me.GetEitr() >= 40f, "eitr " + Me.GetEitr());
@@ -610,7 +610,7 @@ namespace MT.Tests
             ZDO zdo = log.GetComponent<ZNetView>().GetZDO();
             try
             {
-                Assert.Contains("handling_started", _host.Run("key Alpha2", "wait 1.5"));
+                Assert.Matches(@"Holding mass [\d.]+ of [\d.]+\.", _host.Run("key Alpha2", "wait 1.5"));
                 Assert.True(zdo.GetLong("PRIRONOR.Magic.ObjectHandling.Until", 0L) > 0L);
                 GameCamera.instance.transform.rotation = UnityEngine.Quaternion.LookRotation(UnityEngine.Vector3.right);
                 _host.Run("wait 3");
@@ -666,7 +666,7 @@ namespace MT.Tests
                 Me.UseEitr(Me.GetEitr() - 10f);
                 string scroll = ObjectDB.instance.GetItemPrefab("MT_PergaminoCuracion").GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
                 string log = _host.Run("interact piece_workbench", "wait 0.05", "click " + scroll, "click Craft");
-                Assert.Contains("magia_scroll_need_mana", log);
+                Assert.Contains("You need 20 mana.", log);
                 Assert.Equal(0, Count("MT_PergaminoCuracion"));
                 _host.Run("mt_magic_mana 100");
                 float eitr = Me.GetEitr();
