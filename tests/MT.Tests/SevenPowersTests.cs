@@ -107,7 +107,7 @@ namespace MT.Tests
         {
             Spawn("MT_MonumentoPotencias_Mundo");
             string screen = _f.Run("interact MT_MonumentoPotencias", "screen");
-            Assert.Contains("monument_find", screen);
+            Assert.Matches(@"screen: Find \(\d+ coins\)", screen);
             Assert.Contains("title_7", screen);
             _f.Run("click monument_close_button", "wait 0.1");
         }
@@ -117,8 +117,8 @@ namespace MT.Tests
         {
             GameObject kalman = Spawn("MT_Kalman");
             kalman.GetComponent<MonsterAI>().enabled = false; // he would kill a player without food in one blow
-            Assert.Contains("duel_lethal_confirm", _f.Run("interact MT_Kalman"));
-            Assert.Contains("duel_lethal_start", _f.Run("interact MT_Kalman", "wait 0.1"));
+            Assert.Contains("[Message Center] Ask again to fight kalman_name to the death.", _f.Run("interact MT_Kalman"));
+            Assert.Contains("[Message Center] A duel to the death with kalman_name begins.", _f.Run("interact MT_Kalman", "wait 0.1"));
             Kill(kalman.GetComponent<Character>());
             _f.Run("wait 0.5");
             Assert.True(PowerRanking.TryReadClaim(7, out string holder, out _));
@@ -137,8 +137,9 @@ namespace MT.Tests
         [Fact]
         public void A_defeated_power_follows_its_challenger_on_use_then_takes_orders_in_conversation()
         {
-            ZDO zdo = DefeatedKalman().GetComponent<ZNetView>().GetZDO();
-            Assert.Contains("kalman_follow", _f.Run("interact MT_Kalman", "wait 0.1"));
+            GameObject kalman = DefeatedKalman();
+            ZDO zdo = kalman.GetComponent<ZNetView>().GetZDO();
+            Assert.Contains("[Message Center] kalman_name follows you.", _f.Run("interact MT_Kalman", "wait 0.1"));
             Assert.Equal(1, zdo.GetInt("mt_kalman_orden"));
             Assert.Equal(Me.GetPlayerID(), zdo.GetLong("mt_kalman_leader_player_id"));
             // Recruited, he is a companion on the players' side: Use opens the conversation with his orders.
@@ -178,10 +179,10 @@ namespace MT.Tests
             Spawn("MT_Kalman", 12f).GetComponent<MonsterAI>().enabled = false;
             Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 100);
             Spawn("MT_MonumentoPotencias_Mundo");
-            string log = _f.Run("interact MT_MonumentoPotencias", "click monument_find #2", "wait 0.5");
-            Assert.Contains("[Message Center] monument_scout", log);
+            string log = _f.Run("interact MT_MonumentoPotencias", "click Find ( #2", "wait 0.5");
+            Assert.Matches(@"\[Message Center\] \S+ is (about \d+ m \S+ of the stone, in|somewhere in) \S+\.", log);
             Assert.Equal(25, Me.GetInventory().CountItems("$item_coins"));
-            Assert.Contains(Minimap.instance.m_pins, pin => pin.m_name.StartsWith("monument_scout"));
+            Assert.Contains(Minimap.instance.m_pins, pin => pin.m_name.StartsWith("Clue: "));
         }
 
         [Fact]
@@ -196,8 +197,8 @@ namespace MT.Tests
             _spawned.Add(plains.gameObject);
             Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Coins"), 100);
             Spawn("MT_MonumentoPotencias_Mundo");
-            string log = _f.Run("interact MT_MonumentoPotencias", "click monument_find #2", "wait 0.5");
-            Assert.Contains("[Message Center] monument_scout_arrived", log);
+            string log = _f.Run("interact MT_MonumentoPotencias", "click Find ( #2", "wait 0.5");
+            Assert.Matches(@"\[Message Center\] The scout found \S+\.\n", log);
             Character kalman = Character.GetAllCharacters().Single(c => c.name.StartsWith("MT_Kalman"));
             _spawned.Add(kalman.gameObject);
             Assert.True(Vector3.Distance(kalman.transform.position, Me.transform.position) >= 600f);
@@ -211,7 +212,7 @@ namespace MT.Tests
             Toggle("Monument.MonumentMapPins", "_next", true);
             string log = _f.Run("wait 0.1");
             _discovery.enabled = false;
-            Assert.Contains("[Message TopLeft] monument_found", log);
+            Assert.Contains("[Message TopLeft] Found: monument_name", log);
             Assert.Contains(Me.m_customData.Keys, key => key.StartsWith("MT.SevenPowers.Monuments.v1."));
         }
 
@@ -309,7 +310,7 @@ namespace MT.Tests
             GameObject orsted = Spawn("MT_Orsted");
             orsted.GetComponent<MonsterAI>().enabled = false;
             Assert.Subset(Talk(orsted).Select(o => o.Title).ToHashSet(), new HashSet<string> { "duel_friendly", "duel_death" });
-            Assert.Equal("rank_title", orsted.GetComponent<PRIRONOR.Foundation.Public.Npc.NpcConversationPresentation>().Caption);
+            Assert.Equal("Power 2 · " + PowerRanking.Title(2), orsted.GetComponent<PRIRONOR.Foundation.Public.Npc.NpcConversationPresentation>().Caption);
             GameObject badigadi = Spawn("MT_Badigadi", 6f);
             badigadi.GetComponent<MonsterAI>().enabled = false;
             Assert.Equal(new[] { "duel_death" }, Talk(badigadi).Select(o => o.Title));
@@ -328,7 +329,9 @@ namespace MT.Tests
             ZNetScene.instance.Destroy(kalman.gameObject);
             Spawn("Dverger").GetComponent<Character>().m_faction = Character.Faction.Players;
             Toggle("Kernel.PowerRecognition", "_nextSeat", true);
-            Assert.Contains("recognition_", _f.Run("wait 1.1", "screen"));
+            string bow = _f.Run("wait 1.1").Split('\n').First(l => l.Contains("[Say] Dverger: "));
+            Assert.Contains(Me.GetPlayerName(), bow);
+            Assert.Contains(PowerRanking.Title(7), bow);
         }
 
         [Fact]
