@@ -62,11 +62,11 @@ namespace MT.Tests
             Input.mousePosition = new Vector3(300f, 540f);
             string set = _f.Run("key M", "hold LeftControl", "key Mouse0", "release LeftControl", "key M");
             Minimap.PinData destination = Pins.Single(p => p.m_name == "mapa_destino");
-            Assert.Contains("[Message TopLeft] mapa_msg_destino", set);
+            Assert.Matches(@"\[Message TopLeft\] Destination mapa_destino: [\d.]+ k?m mapa_dir_\d", set);
             Assert.Contains(Player.m_localPlayer.m_customData.Keys, k => k.StartsWith("MT_Mapa_Seguir_"));
 
             Player.m_localPlayer.transform.position = destination.m_pos;
-            Assert.Contains("[Message Center] mapa_msg_llegada", _f.Run("wait 1"));
+            Assert.Contains("[Message Center] You reached mapa_destino", _f.Run("wait 1"));
             Assert.DoesNotContain(destination, Pins);
         }
 
@@ -76,8 +76,8 @@ namespace MT.Tests
             string log = Press(MapPlugin.TeclaMarcarAqui, KeyCode.F10) + _f.Run("key M", "click mapa_seguir", "key M")
                 + Press(MapPlugin.TeclaDejarDeSeguir, KeyCode.F9);
             Assert.Contains(Pins, p => p.m_type == Minimap.PinType.Icon3 && p.m_name == "mapa_nombre_marca" && p.m_pos == _f.Home);
-            Assert.Contains("mapa_msg_marca", log);
-            Assert.Contains("mapa_msg_siguiendo", log);
+            Assert.Contains("Pinned mapa_nombre_marca", log);
+            Assert.Matches(@"Following .+: [\d.]+ k?m mapa_dir_\d", log);
             Assert.Contains("mapa_msg_dejar_todo", log);
         }
 
@@ -87,7 +87,7 @@ namespace MT.Tests
             Pin(0f, 60f, "TestMarker");
             string log = _f.Run("key M", "click mapa_seguir", "key M", "screen");
             Assert.Contains("screen: TestMarker", log);
-            Assert.Contains("screen: mapa_m", log);
+            Assert.Matches(@"screen: \d+ m", log);
         }
 
         [Fact]
@@ -146,7 +146,7 @@ namespace MT.Tests
             Input.mousePosition = new Vector3(960f, 540f);
             int count = Pins.Count;
             string log = _f.Run("key M", "hold LeftControl", "key Mouse0", "key Mouse0", "release LeftControl");
-            Assert.Contains("mapa_msg_siguiendo", log);
+            Assert.Matches(@"Following TestGuard: [\d.]+ k?m mapa_dir_\d", log);
             Assert.False(pin.m_checked);
             Assert.Equal(count, Pins.Count);
 
@@ -174,7 +174,7 @@ namespace MT.Tests
             Pin(9f, 0f, "TestTwo");
             string log = _f.Run("key M", "click mapa_seguir", "wait 0.4", "click mapa_seguir");
             MapPlugin.MaxSeguidos.Value = 5;
-            Assert.Contains("mapa_msg_max", log);
+            Assert.Contains("Following at most 1; the oldest point was dropped.", log);
         }
 
         [Fact]
