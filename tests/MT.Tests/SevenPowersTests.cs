@@ -330,6 +330,7 @@ namespace MT.Tests
             ZNetScene.instance.Destroy(kalman.gameObject);
             Spawn("Dverger").GetComponent<Character>().m_faction = Character.Faction.Players;
             Toggle("Kernel.PowerRecognition", "_nextSeat", true);
+            Toggle("Kernel.PowerRecognition", "_nextReaction", true); // Kalman may have been bowed to once the claim was read
             string bow = _f.Run("wait 1.1").Split('\n').First(l => l.Contains("[Say] Dverger: "));
             Assert.Contains(Me.GetPlayerName(), bow);
             Assert.Contains(PowerRanking.Title(7), bow);
