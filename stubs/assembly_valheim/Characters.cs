@@ -78,6 +78,7 @@ public partial class Character : MonoBehaviour, IDestructible
         m_nview = GetComponent<ZNetView>();
         m_zanim = GetComponent<ZSyncAnimation>();
         m_body = GetComponent<Rigidbody>();
+        m_collider = GetComponent<CapsuleCollider>();
         if (m_body != null) m_body.m_ownerMoves = true;
         m_baseAI = GetComponent<BaseAI>();
         m_animator = GetComponentInChildren<Animator>();
@@ -631,6 +632,25 @@ public partial class Attack
             target.Damage(hit);
         }
         return true;
+    }
+
+    /// <summary>The swing's hit: each living character other than the attacker within the attack's range and angle in front
+    /// takes the weapon's damage. A swing started at a given target struck it at its start.</summary>
+    public void DoMeleeAttack()
+    {
+        if (m_character == null || m_weapon == null || m_target != null) return;
+        Transform origin = m_character.transform;
+        foreach (Character other in Character.GetAllCharacters().ToArray())
+        {
+            Vector3 to = other.transform.position - origin.position;
+            to.y = 0f;
+            if (other == m_character || other.IsDead() || other.GetHealth() <= 0f || to.magnitude > m_attackRange + 1f || Vector3.Angle(origin.forward, to) > m_attackAngle * 0.5f) continue;
+            var hit = new HitData { m_damage = m_weapon.GetDamage(), m_point = other.GetCenterPoint(), m_dir = to.normalized, m_pushForce = m_weapon.m_shared.m_attackForce, m_skill = m_weapon.m_shared.m_skillType,
+                m_blockable = m_weapon.m_shared.m_blockable, m_dodgeable = m_weapon.m_shared.m_dodgeable, m_backstabBonus = m_weapon.m_shared.m_backstabBonus };
+            hit.SetAttacker(m_character);
+            ModifyDamage(hit);
+            other.Damage(hit);
+        }
     }
 
     /// <summary>False once the swing is over or was stopped.</summary>

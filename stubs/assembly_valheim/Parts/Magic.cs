@@ -687,7 +687,6 @@ public partial class Attack
 
     public void FireProjectileBurst() { }
     public void DoAreaAttack() { }
-    public void DoMeleeAttack() { }
     public void ProjectileAttackTriggered() { }
 }
 
