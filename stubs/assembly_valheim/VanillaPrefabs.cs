@@ -133,7 +133,9 @@ public static partial class VanillaPrefabs
     {
         GameObject go = Networked("Player", parent);
         Body(go);
-        go.AddComponent<Player>().m_name = "Human";
+        Player player = go.AddComponent<Player>();
+        player.m_name = "Human";
+        player.m_health = 25f;
         go.AddComponent<VisEquipment>();
         go.AddComponent<FootStep>();
         return go;

@@ -33,19 +33,17 @@ namespace MT.Tests
         private static Character Place(string prefab, Vector3 at) =>
             Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity).GetComponent<Character>();
 
-        /// <summary>The player takes a few swings of the skeletons' clubs and lives.</summary>
+        /// <summary>The player takes a few swings of the skeletons' clubs and lives: a meal of 975 health on the base 25.</summary>
         private void Sturdy()
         {
-            _health = Me.GetMaxHealth();
-            Me.SetMaxHealth(1000f);
+            Me.GetFoods().Add(new Player.Food { m_item = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_food = 975f } }, m_time = 1000f });
+            _f.Run("wait 0.02");
             Me.SetHealth(1000f);
         }
 
-        private float _health;
-
         public void Dispose()
         {
-            if (_health > 0f) Me.SetMaxHealth(_health);
+            Me.GetFoods().Clear();
             foreach (Character c in Character.GetAllCharacters().ToList().Where(c => c.name.StartsWith("Greydwarf") || c.name.StartsWith("Skeleton") || c.name.StartsWith("Draugr") || c.name.StartsWith("Wolf") || c.name.StartsWith("Boar") || c.name.StartsWith("GoblinShaman") || c.name.StartsWith("Troll") || c.name.StartsWith("Blob") || c.name.StartsWith("Deathsquito")))
                 ZNetScene.instance.Destroy(c.gameObject);
             foreach (Ragdoll r in Object.FindObjectsOfType<Ragdoll>()) ZNetScene.instance.Destroy(r.gameObject);

@@ -30,6 +30,8 @@ namespace MT.Tests
             Me.m_customData.Clear();
             foreach (var pair in _data) Me.m_customData[pair.Key] = pair.Value;
             Rule("Persistence.CircleDiscovery", "Reset");
+            // The map's circle pins follow the activations, now none.
+            Rule("UI.CircleMapPins", "Reload");
             _f.Reset();
         }
 

@@ -30,7 +30,7 @@ namespace MT.Tests
             Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData);
             ItemDrop.ItemData item = Me.GetInventory().GetAllItems().Last();
             Me.EquipItem(item);
-            Me.AddStamina(100f);
+            Me.AddStamina(Me.GetMaxStamina());
             _host.Run("wait 0.3");
             return item;
         }

@@ -331,6 +331,9 @@ public partial class Player
 
     public bool AlwaysRotateCamera() => false;
 
+    public float m_staminaRegen = 6f;
+    public float m_staminaRegenDelay = 1f;
+    private float m_staminaRegenTimer;
     public float m_eiterRegen = 5f;
     public float m_eitrRegenDelay = 2f;
     private float m_eitrRegenTimer;
@@ -357,16 +360,27 @@ public partial class Player
         UpdateStats(dt);
     }
 
+    /// <summary>Max health, stamina and Eitr are the base plus what the eaten foods give.</summary>
     private void UpdateFood(float dt)
     {
         GetTotalFoodValue(out float hp, out float stamina, out float eitr);
+        SetMaxHealth(hp);
+        m_maxStamina = stamina;
+        if (m_stamina > m_maxStamina) m_stamina = m_maxStamina;
         m_maxEitr = eitr;
         if (m_eitr > m_maxEitr) m_eitr = m_maxEitr;
     }
 
-    /// <summary>Eitr comes back at its regen rate once none was used for the regen delay.</summary>
+    /// <summary>Stamina and Eitr each come back at their regen rate once none was used for their regen delay.</summary>
     private void UpdateStats(float dt)
     {
+        m_staminaRegenTimer += dt;
+        if (m_stamina < m_maxStamina && m_staminaRegenTimer >= m_staminaRegenDelay)
+        {
+            float staminaMultiplier = 1f;
+            m_seman?.ModifyStaminaRegen(ref staminaMultiplier);
+            m_stamina = Mathf.Min(m_maxStamina, m_stamina + m_staminaRegen * staminaMultiplier * dt);
+        }
         m_eitrRegenTimer += dt;
         if (m_eitr >= m_maxEitr || m_eitrRegenTimer < m_eitrRegenDelay) return;
         float multiplier = 1f;

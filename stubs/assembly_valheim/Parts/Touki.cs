@@ -42,6 +42,7 @@ public partial class Player
     {
         if (v == 0f) return;
         m_stamina = Mathf.Clamp(m_stamina - v, 0f, Mathf.Max(m_stamina, m_maxStamina));
+        m_staminaRegenTimer = 0f;
     }
 
     public override bool HaveStamina(float amount = 0f) => m_stamina > amount;
