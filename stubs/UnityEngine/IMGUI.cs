@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's immediate-mode GUI (UnityEngine.IMGUIModule): nothing is rendered; drawn text is
 // recorded with its place for the host's `screen`; the host's `click`/`type` answer buttons and text fields by label, and a
-// click also presses the mouse where that text was drawn (each frame: Layout, key, mouse, then Repaint passes; groups clip).
+// click also moves the pointer to where that text was drawn and presses it there (each frame: Layout, key, mouse, then Repaint passes; groups clip).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -217,12 +217,14 @@ namespace UnityEngine
                 | (Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt) ? EventModifiers.Alt : 0);
             s_passes.Enqueue(new Event { type = EventType.Layout, mousePosition = Input.mousePosition, modifiers = mods });
             foreach (KeyCode k in Enum.GetValues(typeof(KeyCode)))
-                if (k != KeyCode.None && k < KeyCode.Mouse0 && Input.GetKeyDown(k)) s_passes.Enqueue(new Event { type = EventType.KeyDown, keyCode = k, modifiers = mods });
+                if (k != KeyCode.None && k < KeyCode.Mouse0 && Input.GetKeyDown(k)) s_passes.Enqueue(new Event { type = EventType.KeyDown, keyCode = k, mousePosition = Input.mousePosition, modifiers = mods });
             int button = Input.GetMouseButtonDown(0) ? 0 : Input.GetMouseButtonDown(1) ? 1 : Input.GetMouseButtonDown(2) ? 2 : -1;
             if (button >= 0) s_passes.Enqueue(new Event { type = EventType.MouseDown, button = button, clickCount = 1, mousePosition = Input.mousePosition, modifiers = mods });
             foreach (string click in s_clicks)
                 if (Pointed(click, out Vector2 point))
                 {
+                    // The pointer moves there and stays, as a player's click leaves it.
+                    Input.mousePosition = point;
                     s_passes.Enqueue(new Event { type = EventType.MouseDown, button = 0, clickCount = 1, mousePosition = point, modifiers = mods });
                     s_passes.Enqueue(new Event { type = EventType.MouseUp, button = 0, clickCount = 1, mousePosition = point, modifiers = mods });
                     s_pointed = click;
@@ -251,7 +253,7 @@ namespace UnityEngine
             point = found >= 0 ? s_lastRects[found].center : default;
             return found >= 0;
         }
-        internal static void BeginBehaviour() { foreach (Vector2 g in s_groups) Event.current.mousePosition += g; color = Color.white; backgroundColor = Color.white; contentColor = Color.white; enabled = true; matrix = Matrix4x4.identity; s_groups.Clear(); s_clips.Clear(); }
+        internal static void BeginBehaviour() { GUIUtility.s_controlID = 0; foreach (Vector2 g in s_groups) Event.current.mousePosition += g; color = Color.white; backgroundColor = Color.white; contentColor = Color.white; enabled = true; matrix = Matrix4x4.identity; s_groups.Clear(); s_clips.Clear(); }
         internal static void EndFrame() { if (s_focused != null && !s_namedFields.Contains(s_focused)) s_focused = null; s_last = s_frame; s_lastRects = s_frameRects; s_clicks.Clear(); if (s_typed != null && s_textFieldSeen) s_typed = null; }
         /// <summary>A button is pressed by a left click released inside its rect (the mouse passes of a `click`).</summary>
         internal static bool Pressed(Rect r)
@@ -376,9 +378,11 @@ namespace UnityEngine
         public static int hotControl { get; set; }
         public static int keyboardControl { get; set; }
         public static string systemCopyBuffer { get; set; } = "";
-        public static int GetControlID(FocusType focus) => 0;
-        public static int GetControlID(int hint, FocusType focus) => 0;
-        public static int GetControlID(int hint, FocusType focus, Rect r) => 0;
+        /// <summary>A behaviour's controls are numbered from 1 in each OnGUI pass, in the order they ask, so a control keeps its id across passes.</summary>
+        internal static int s_controlID;
+        public static int GetControlID(FocusType focus) => ++s_controlID;
+        public static int GetControlID(int hint, FocusType focus) => ++s_controlID;
+        public static int GetControlID(int hint, FocusType focus, Rect r) => ++s_controlID;
         public static Vector2 GUIToScreenPoint(Vector2 p) => p;
         public static Vector2 ScreenToGUIPoint(Vector2 p) => p;
         public static Rect GUIToScreenRect(Rect r) => r;

@@ -395,7 +395,7 @@ namespace MT.Tests
             // The buttons lie below the fold (the list is scrolled with the pointer over it); the first press asks for the
             // places, which were placed after the board first asked for them, and the second sends the company out.
             string press = "click guild_expedi… #" + (mode == "Accompany" ? 1 : 2);
-            _f.Run("click scout_motive_eikthyr", "key End", "wait 0.1", press, "wait 0.3", press, "wait 0.3");
+            _f.Run("click guild_scout_dest_eikthyr", "key End", "wait 0.1", press, "wait 0.3", press, "wait 0.3");
         }
 
         /// <summary>The player's own open expedition, as the board reads it (null when none).</summary>
