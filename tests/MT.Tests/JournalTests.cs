@@ -29,6 +29,7 @@ namespace MT.Tests
         public void Dispose() => Book.Close(FocusCloseReason.UserDismissed);
 
         private static JournalBookWindow Book => JournalBookWindow.Instance;
+        private static readonly HarmonyLib.AccessTools.FieldRef<ZNet, double> NetTime = HarmonyLib.AccessTools.FieldRefAccess<ZNet, double>("m_netTime");
         private static long Me => Player.m_localPlayer.GetPlayerID();
         private string Screen(params string[] lines) => _fixture.Run(lines.Append("screen").ToArray());
 
@@ -57,10 +58,14 @@ namespace MT.Tests
         [Fact]
         public void J_opens_the_book_with_the_world_date_and_place_and_Escape_closes_it()
         {
+            // In the morning of a new world's first day, day 1 of the world's clock.
+            double now = NetTime(ZNet.instance);
+            NetTime(ZNet.instance) = 1.3 * EnvMan.instance.m_dayLengthSec;
             string shown = Screen("key J");
+            NetTime(ZNet.instance) = now;
             Assert.True(Book.IsOpen);
             Assert.Contains("screen: journal title", shown);
-            Assert.Contains("Day 1 of journal season spring, year 1 · journal biome meadows", shown);
+            Assert.Contains("Day 2 of journal season spring, year 1 · journal biome meadows", shown);
             Assert.Contains("screen: Tester", shown);
             Assert.True(MTFoundationPlugin.TryGetFocus(out IFocusService focus) && focus.HasFocus);
 

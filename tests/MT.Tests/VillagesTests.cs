@@ -69,6 +69,13 @@ namespace MT.Tests
 
         private static Player Me => Player.m_localPlayer;
 
+        /// <summary>Sets the clock back to the start of the day (midnight), which it returns.</summary>
+        private static double Midnight()
+        {
+            long day = EnvMan.instance.m_dayLengthSec;
+            return NetTime(ZNet.instance) = Math.Floor(NetTime(ZNet.instance) / day) * day;
+        }
+
         private static Vector3 Ground => new Vector3(0f, WorldGenerator.instance.GetHeight(0f, 0f), 0f);
 
         private static Type V(string name) => Mt.GetType("PRIRONOR.Villages." + name, true);
@@ -195,13 +202,14 @@ namespace MT.Tests
         [Fact]
         public void VillagersWalkToTheirRoutineSpotAndTakeUpTheirToolsAtWork()
         {
+            double midnight = Midnight();
             GameObject hearth = Hearth();
             GameObject woodcutter = Villager("Woodcutter");
             MonsterAI ai = woodcutter.GetComponent<MonsterAI>();
             Assert.NotNull(woodcutter.GetComponent<PRIRONOR.Foundation.Npc.NpcIntentArbitrator>());
             // At midnight the woodcutter rests 16 m west of the hearth; at 0.3 of the day he works 8 m west, 4 m north.
             Assert.Equal(hearth.transform.position + new Vector3(-16f, 0f, 2f), ai.GetFollowTarget().transform.position);
-            NetTime(ZNet.instance) = 0.3 * EnvMan.instance.m_dayLengthSec;
+            NetTime(ZNet.instance) = midnight + 0.3 * EnvMan.instance.m_dayLengthSec;
             _f.Run("wait 0.5");
             Vector3 work = ai.GetFollowTarget().transform.position;
             Assert.Equal(hearth.transform.position + new Vector3(-8f, 0f, 4f), work);
@@ -213,6 +221,7 @@ namespace MT.Tests
         [Fact]
         public void UseOnAVillagerOpensTheTalkAndItsOwnWindowOffersNewsWorkFavorAndTrade()
         {
+            Midnight();
             Hearth();
             GameObject farmer = Villager("Farmer");
             // The villager's own Use opens its parchment window; its buttons are run through the window's handlers.
