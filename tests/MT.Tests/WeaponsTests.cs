@@ -297,6 +297,9 @@ namespace MT.Tests
             shown = _host.Run("click action loadout clubs", "click journal tab skills", "screen");
             Assert.Contains("club quake", shown);
             Assert.Contains("club stand", shown);
+            shown = _host.Run("click club quake", "wait 0.1", "click journal detail more", "wait 0.1", "screen");
+            Assert.Contains("Needs club rank 1 · your rank: 3", shown);
+            Assert.Contains("Cost 24 stamina · 3 attacks within 20 s · no cooldown", shown);
         }
 
         [Fact]
