@@ -85,7 +85,7 @@ namespace MT.Tests
             Assert.Equal("75%", eye.m_shared.m_equipStatusEffect.GetIconText());
             int from = _host.Host.Log.Count;
             EyeItems.ConsumeDurability(EyeItems.FarSight, 100f);
-            Assert.Contains("worn_out_repair_its_station", string.Join("\n", _host.Host.Log.Skip(from)));
+            Assert.Contains("mteyes_item_eye_farsight is worn out; repair it at its crafting station.", string.Join("\n", _host.Host.Log.Skip(from)));
             Assert.Equal("0%", eye.m_shared.m_equipStatusEffect.GetIconText());
         }
 
