@@ -259,13 +259,17 @@ public partial class WeakSpot : MonoBehaviour { }
 
 public partial class Humanoid
 {
-    /// <summary>Consumes or equips an item, as the game's inventory use does.</summary>
+    /// <summary>Consumes or equips an item, as the game's inventory use does: a player eats a food (refused when it can't),
+    /// and a consumable's status effect (a mead's) starts.</summary>
     public void UseItem(Inventory inventory, ItemDrop.ItemData item, bool fromInventoryGui)
     {
         if (inventory == null) inventory = m_inventory;
         if (item == null || !inventory.ContainsItem(item)) return;
         if (item.IsEquipable()) { if (IsItemEquiped(item)) UnequipItem(item); else EquipItem(item); return; }
-        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Consumable) inventory.RemoveOneItem(item);
+        if (item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Consumable) return;
+        if (this is Player player && item.m_shared.m_food + item.m_shared.m_foodStamina + item.m_shared.m_foodEitr > 0f && !player.EatFood(item)) return;
+        if (item.m_shared.m_consumeStatusEffect != null) m_seman.AddStatusEffect(item.m_shared.m_consumeStatusEffect, true);
+        inventory.RemoveOneItem(item);
     }
 
     public void UpdateAttack(float dt) { }
@@ -360,9 +364,24 @@ public partial class Player
         UpdateStats(dt);
     }
 
-    /// <summary>Max health, stamina and Eitr are the base plus what the eaten foods give.</summary>
+    /// <summary>A food joins the eaten ones for its burn time: three at most, and not the same food twice.</summary>
+    public bool EatFood(ItemDrop.ItemData item)
+    {
+        if (m_foods.Count >= 3 || m_foods.Any(food => food.m_item != null && food.m_item.m_shared.m_name == item.m_shared.m_name))
+        {
+            Message(MessageHud.MessageType.Center, "You can't eat more");
+            return false;
+        }
+        m_foods.Add(new Food { m_item = item.Clone(), m_time = item.m_shared.m_foodBurnTime });
+        return true;
+    }
+
+    /// <summary>The eaten foods burn down and go when their time is out; max health, stamina and Eitr are the base plus
+    /// what the foods left give.</summary>
     private void UpdateFood(float dt)
     {
+        foreach (Food food in m_foods) food.m_time -= dt;
+        m_foods.RemoveAll(food => food.m_time <= 0f);
         GetTotalFoodValue(out float hp, out float stamina, out float eitr);
         SetMaxHealth(hp);
         m_maxStamina = stamina;
@@ -722,6 +741,7 @@ public partial class ItemDrop
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;
+            public float m_foodBurnTime = 1800f;
         }
     }
 }
