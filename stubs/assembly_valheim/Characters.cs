@@ -623,7 +623,15 @@ public partial class Attack
         m_weapon = weapon;
         m_target = target;
         Attack source = secondary ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
-        if (source != null) { m_attackAnimation = source.m_attackAnimation; m_attackRandomAnimations = source.m_attackRandomAnimations; m_attackChainLevels = source.m_attackChainLevels; m_attackRange = source.m_attackRange; m_attackDuration = source.m_attackDuration; }
+        if (source != null) { m_attackAnimation = source.m_attackAnimation; m_attackRandomAnimations = source.m_attackRandomAnimations; m_attackChainLevels = source.m_attackChainLevels; m_attackRange = source.m_attackRange; m_attackDuration = source.m_attackDuration; m_attackStamina = source.m_attackStamina; }
+        // The swing costs its stamina as it starts; without enough it does not start.
+        float stamina = GetAttackStamina();
+        if (stamina > 0f && !character.HaveStamina(stamina))
+        {
+            if (character == Player.m_localPlayer) Hud.instance?.StaminaBarEmptyFlash();
+            return false;
+        }
+        if (character is Player player) player.UseStamina(stamina);
         if (zanim != null && !string.IsNullOrEmpty(m_attackAnimation)) zanim.SetTrigger(m_attackAnimation);
         if (target != null && Vector3.Distance(character.transform.position, target.transform.position) <= m_attackRange + 1f)
         {

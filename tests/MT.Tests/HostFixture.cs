@@ -27,7 +27,7 @@ namespace MT.Tests
         }
 
         /// <summary>Puts the shared world back as it started, as far as tests disturb it: no focus window open, the
-        /// small map, no pause menu, nothing lying on the ground, the player at Home alive and whole, the mouse at zero, no key held, no dev commands.</summary>
+        /// small map, no pause menu, nothing lying on the ground, the player at Home alive and whole with full stamina, the mouse at zero, no key held, no dev commands.</summary>
         public void Reset()
         {
             for (int i = 0; i < 5 && MTFoundationPlugin.TryGetFocus(out IFocusService focus) && focus.HasFocus; i++) Run("key Escape");
@@ -44,6 +44,7 @@ namespace MT.Tests
             if (me.IsDead()) me.OnSpawned(false);
             me.SetHealth(me.GetMaxHealth());
             me.GetFoods().Clear();
+            me.AddStamina(me.GetMaxStamina());
             UnityEngine.Input.mousePosition = Vector3.zero;
             foreach (KeyCode key in Enum.GetValues(typeof(KeyCode))) UnityEngine.Input.Release(key);
             Terminal.m_cheat = false;
