@@ -1,4 +1,4 @@
-// Stand-in for Jotunn's plugin entry (Jotunn.Main, loaded first by the chainloader), its world-start trigger Main.OnWorldStart for the host, and Jotunn.Logger.
+// Stand-in for Jotunn's plugin entry (Jotunn.Main, loaded first by the chainloader), its patches of the game, its world-start trigger Main.OnWorldStart for the host, and Jotunn.Logger.
 using BepInEx;
 using BepInEx.Logging;
 using Jotunn.Managers;
@@ -12,6 +12,9 @@ namespace Jotunn
         public const string ModName = "Jotunn";
         // The project's plugins ask for at least 2.30.2 ([BepInDependency(Jotunn.Main.ModGuid, "2.30.2")]).
         public const string Version = "2.30.2";
+
+        /// <summary>Jotunn's patches of the game go in as it loads (the console's raiseskill for the custom skills).</summary>
+        private void Awake() => new HarmonyLib.Harmony(ModGuid).PatchAll(typeof(Main).Assembly);
 
         /// <summary>Host: call at world start, once ZNetScene.instance and ObjectDB.instance hold the game's own prefabs.
         /// Fires PrefabManager.OnVanillaPrefabsAvailable (the first time only, as after the game's first load), registers

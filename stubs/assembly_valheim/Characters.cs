@@ -648,6 +648,7 @@ public partial class Attack
     {
         if (m_character == null || m_weapon == null || m_target != null) return;
         Transform origin = m_character.transform;
+        bool hitSomeone = false;
         foreach (Character other in Character.GetAllCharacters().ToArray())
         {
             Vector3 to = other.transform.position - origin.position;
@@ -658,7 +659,10 @@ public partial class Attack
             hit.SetAttacker(m_character);
             ModifyDamage(hit);
             other.Damage(hit);
+            hitSomeone = true;
         }
+        // A swing that struck trains the weapon's skill.
+        if (hitSomeone && m_character is Player player) player.RaiseSkill(m_weapon.m_shared.m_skillType, m_raiseSkillAmount);
     }
 
     /// <summary>False once the swing is over or was stopped.</summary>

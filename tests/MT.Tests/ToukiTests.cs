@@ -289,5 +289,32 @@ namespace MT.Tests
             }
             finally { UnityEngine.Object.Destroy(stone); }
         }
+
+        [Fact]
+        public void SwingsThatHitTrainDominionOnceAwakened()
+        {
+            var dominion = (Skills.SkillType)AccessTools.Property(AccessTools.TypeByName("PRIRONOR.Touki.Progression.ToukiSkill"), "Dominion").GetValue(null);
+            var levels = (System.Collections.Generic.Dictionary<Skills.SkillType, float>)AccessTools.Field(typeof(Skills), "m_levels").GetValue(Me.GetSkills());
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Club").GetComponent<ItemDrop>().m_itemData);
+            ItemDrop.ItemData club = Me.GetInventory().GetAllItems().Last();
+            Me.EquipItem(club);
+            _host.Run("touki.despertar", "spawn Skeleton", "wait 0.2");
+            Character skeleton = Character.GetAllCharacters().Single(c => c.name.StartsWith("Skeleton"));
+            try
+            {
+                float before = Me.GetSkillLevel(dominion);
+                _host.Run("key Mouse0", "wait 1");
+                Assert.True(skeleton.GetHealth() < skeleton.GetMaxHealth());
+                Assert.True(Me.GetSkillLevel(dominion) > before);
+            }
+            finally
+            {
+                levels.Remove(dominion);
+                levels.Remove(Skills.SkillType.Clubs);
+                Me.UnequipItem(club);
+                Me.GetInventory().RemoveItem(club);
+                ZNetScene.instance.Destroy(skeleton.gameObject);
+            }
+        }
     }
 }
