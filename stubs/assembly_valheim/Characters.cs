@@ -202,11 +202,13 @@ public partial class Character : MonoBehaviour, IDestructible
         if (hit.HaveAttacker() && attacker == null) return;
         m_lastHit = hit;
         if (attacker != null && !attacker.IsPlayer() && m_baseAI != null && !m_baseAI.IsAlerted()) hit.m_backstabBonus = Mathf.Max(hit.m_backstabBonus, 1f);
+        // The target's own modifiers and its status effects' resist or sharpen each damage type.
+        hit.ApplyResistance(GetDamageModifiers(), out HitData.DamageModifier mod);
         m_seman.OnDamaged(hit, attacker);
         if (m_baseAI != null) m_baseAI.OnDamaged(hit.GetTotalDamage(), attacker);
         ApplyPushback(hit);
         if (hit.m_damage.m_frost > 0f) AddFrostDamage(hit.m_damage.m_frost, hit.m_itemLevel);
-        ApplyDamage(hit, true, true, HitData.DamageModifier.Normal);
+        ApplyDamage(hit, true, true, mod);
     }
 
     protected void ApplyDamage(HitData hit, bool showDamageText, bool triggerEffects, HitData.DamageModifier mod = HitData.DamageModifier.Normal)

@@ -60,6 +60,41 @@ public partial class HitData
     public ZDOID m_attacker = ZDOID.None;
 
     public HitData Clone() => (HitData)MemberwiseClone();
+
+    /// <summary>Scales each damage type by the target's modifier for it (immune or ignored: none, very resistant: a quarter,
+    /// resistant: half, slightly resistant: three quarters, slightly weak: 1.25, weak: 1.5, very weak: double); the hit's
+    /// modifier is that of its largest damage type.</summary>
+    public void ApplyResistance(DamageModifiers modifiers, out DamageModifier significantModifier)
+    {
+        DamageModifier significant = DamageModifier.Normal;
+        float most = 0f;
+        float Resist(float damage, DamageModifier modifier)
+        {
+            if (damage > most) { most = damage; significant = modifier; }
+            switch (modifier)
+            {
+                case DamageModifier.Immune: case DamageModifier.Ignore: return 0f;
+                case DamageModifier.VeryResistant: return damage * 0.25f;
+                case DamageModifier.Resistant: return damage * 0.5f;
+                case DamageModifier.SlightlyResistant: return damage * 0.75f;
+                case DamageModifier.SlightlyWeak: return damage * 1.25f;
+                case DamageModifier.Weak: return damage * 1.5f;
+                case DamageModifier.VeryWeak: return damage * 2f;
+                default: return damage;
+            }
+        }
+        m_damage.m_blunt = Resist(m_damage.m_blunt, modifiers.m_blunt);
+        m_damage.m_slash = Resist(m_damage.m_slash, modifiers.m_slash);
+        m_damage.m_pierce = Resist(m_damage.m_pierce, modifiers.m_pierce);
+        m_damage.m_chop = Resist(m_damage.m_chop, modifiers.m_chop);
+        m_damage.m_pickaxe = Resist(m_damage.m_pickaxe, modifiers.m_pickaxe);
+        m_damage.m_fire = Resist(m_damage.m_fire, modifiers.m_fire);
+        m_damage.m_frost = Resist(m_damage.m_frost, modifiers.m_frost);
+        m_damage.m_lightning = Resist(m_damage.m_lightning, modifiers.m_lightning);
+        m_damage.m_poison = Resist(m_damage.m_poison, modifiers.m_poison);
+        m_damage.m_spirit = Resist(m_damage.m_spirit, modifiers.m_spirit);
+        significantModifier = significant;
+    }
     public float GetTotalDamage() => m_damage.GetTotalDamage();
     public float GetTotalPhysicalDamage() => m_damage.GetTotalPhysicalDamage();
     public bool HaveAttacker() => !m_attacker.IsNone();

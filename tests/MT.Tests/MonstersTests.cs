@@ -332,15 +332,26 @@ namespace MT.Tests
         }
 
         [Fact]
-        public void AWoundedSkeletonHardensAndShowsItsBadge()
+        public void AWoundedSkeletonHardensShowsItsBadgeAndTakesLessFromABlow()
         {
             Sturdy();
             _f.Run("devcommands", "spawn Skeleton", "wait 0.1");
             Character skeleton = Character.GetAllCharacters().Single(c => c.name.StartsWith("Skeleton"));
+            float Blow()
+            {
+                var hit = new HitData();
+                hit.m_damage.m_slash = 8f;
+                hit.SetAttacker(Me);
+                float health = skeleton.GetHealth();
+                skeleton.Damage(hit);
+                return health - skeleton.GetHealth();
+            }
+            float soft = Blow();
             skeleton.SetHealth(skeleton.GetMaxHealth() * 0.5f);
             _f.Run("wait 3");
             Assert.Contains(skeleton.GetSEMan().GetStatusEffects(), se => se.name == "MT_Monsters_SpeciesHarden");
             Assert.True(skeleton.GetComponent<ZNetView>().GetZDO().GetBool("PRIRONOR.Foundation.v2.EffectBadge.monsters.harden".GetStableHashCode()));
+            Assert.Equal(soft * 0.75f, Blow(), 2);
         }
 
         [Fact]
