@@ -624,11 +624,13 @@ public partial class Attack
         m_target = target;
         Attack source = secondary ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
         if (source != null) { m_attackAnimation = source.m_attackAnimation; m_attackRandomAnimations = source.m_attackRandomAnimations; m_attackChainLevels = source.m_attackChainLevels; m_attackRange = source.m_attackRange; m_attackDuration = source.m_attackDuration; }
+        if (!string.IsNullOrEmpty(weapon.m_shared.m_ammoType) && !UseAmmo(out m_ammoItem)) return false;
         if (zanim != null && !string.IsNullOrEmpty(m_attackAnimation)) zanim.SetTrigger(m_attackAnimation);
-        if (target != null && Vector3.Distance(character.transform.position, target.transform.position) <= m_attackRange + 1f)
+        if (target != null && source?.m_attackType != AttackType.Projectile && Vector3.Distance(character.transform.position, target.transform.position) <= m_attackRange + 1f)
         {
             var hit = new HitData { m_damage = weapon.GetDamage(), m_point = target.GetCenterPoint(), m_dir = (target.transform.position - character.transform.position).normalized };
             hit.SetAttacker(character);
+            character.GetSEMan().ModifyAttack(weapon.m_shared.m_skillType, ref hit);
             target.Damage(hit);
         }
         return true;
@@ -649,6 +651,7 @@ public partial class Attack
                 m_blockable = m_weapon.m_shared.m_blockable, m_dodgeable = m_weapon.m_shared.m_dodgeable, m_backstabBonus = m_weapon.m_shared.m_backstabBonus };
             hit.SetAttacker(m_character);
             ModifyDamage(hit);
+            m_character.GetSEMan().ModifyAttack(hit.m_skill, ref hit);
             other.Damage(hit);
         }
     }

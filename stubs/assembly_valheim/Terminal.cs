@@ -67,6 +67,8 @@ public partial class Terminal : MonoBehaviour
             for (int i = 0; i < amount; i++)
             {
                 Vector3 position = player.transform.position + player.transform.forward * 2f + Vector3.up + UnityEngine.Random.insideUnitSphere * (amount > 1 ? 0.5f : 0f);
+                // A creature lands on its feet at once (the stand-in's characters don't fall).
+                if (prefab.GetComponent<Character>() != null) position.y = ZoneSystem.instance.GetGroundHeight(position);
                 Instantiate(prefab, position, Quaternion.Euler(0f, player.transform.rotation.eulerAngles.y, 0f));
             }
             args.Context?.AddString("Spawning object " + args[1]);

@@ -62,7 +62,7 @@ public static partial class VanillaPrefabs
         "sfx_sledge_hit", "sfx_shield_blocked", "sfx_crossbow_fire", "sfx_bow_fire", "sfx_ballista_fire", "sfx_arbalest_fire",
     };
 
-    private static readonly string[] Projectiles = { "troll_throw_projectile", "projectile_troll_stone" };
+    private static readonly string[] Projectiles = { "troll_throw_projectile", "projectile_troll_stone", "bow_projectile" };
 
     /// <summary>Builds every prefab under an inactive root (so no Awake runs on them) and adds them to the scene and database.</summary>
     public static void Register(ZNetScene scene, ObjectDB db)
@@ -72,6 +72,12 @@ public static partial class VanillaPrefabs
         GameObject player = PlayerPrefab(root.transform);
         scene.m_prefabs.Add(player);
         Die(player.GetComponent<Character>(), scene, root.transform);
+        foreach (string name in Projectiles)
+        {
+            GameObject projectile = Networked(name, root.transform);
+            projectile.AddComponent<Projectile>();
+            scene.m_prefabs.Add(projectile);
+        }
         foreach (ItemRow row in Items)
         {
             GameObject item = ItemPrefab(row, root.transform);
@@ -86,12 +92,6 @@ public static partial class VanillaPrefabs
         }
         foreach (string name in Pieces) scene.m_prefabs.Add(PiecePrefab(name, root.transform));
         foreach (string name in Effects) scene.m_nonNetViewPrefabs.Add(Plain(name, root.transform));
-        foreach (string name in Projectiles)
-        {
-            GameObject projectile = Networked(name, root.transform);
-            projectile.AddComponent<Projectile>();
-            scene.m_prefabs.Add(projectile);
-        }
     }
 
     /// <summary>A humanoid leaves a ragdoll ("NAME_ragdoll") through its death effects.</summary>
@@ -122,7 +122,7 @@ public static partial class VanillaPrefabs
     {
         go.layer = LayerMask.NameToLayer("character");
         go.AddComponent<Rigidbody>();
-        go.AddComponent<CapsuleCollider>();
+        go.AddComponent<CapsuleCollider>().center = Vector3.up;
         var visual = new GameObject("Visual");
         visual.transform.SetParent(go.transform, false);
         visual.AddComponent<Animator>();
@@ -172,6 +172,10 @@ public static partial class VanillaPrefabs
         shared.m_armor = row.Armor;
         shared.m_value = row.Value;
         shared.m_useDurability = row.Stack == 1 && row.Type != ItemDrop.ItemData.ItemType.Utility;
+        // A bow shoots arrows and a crossbow bolts, each ammo flying as the bow projectile.
+        if (row.Type == ItemDrop.ItemData.ItemType.Bow || row.Type == ItemDrop.ItemData.ItemType.Ammo) shared.m_ammoType = row.Skill == Skills.SkillType.Crossbows ? "$ammo_bolts" : "$ammo_arrows";
+        if (row.Type == ItemDrop.ItemData.ItemType.Ammo) shared.m_attack.m_attackProjectile = ZNetScene.instance.GetPrefab("bow_projectile");
+        if (row.Type == ItemDrop.ItemData.ItemType.Bow) { shared.m_attack.m_attackType = Attack.AttackType.Projectile; shared.m_attack.m_bowDraw = row.Skill == Skills.SkillType.Bows; }
         drop.m_itemData.m_dropPrefab = go;
         return go;
     }

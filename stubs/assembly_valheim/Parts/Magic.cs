@@ -699,9 +699,51 @@ public partial class Attack
     public EffectList m_startEffect = new EffectList();
     public EffectList m_triggerEffect = new EffectList();
 
-    public void FireProjectileBurst() { }
+    /// <summary>A bow or crossbow takes one ammo of its type from the inventory: the ammo worn, or else the first of its type,
+    /// which is then worn. Without any the attack is refused with the game's message.</summary>
+    private bool UseAmmo(out ItemDrop.ItemData ammoItem)
+    {
+        string type = m_weapon.m_shared.m_ammoType;
+        Inventory inventory = m_character.GetInventory();
+        ammoItem = m_character.GetAmmoItem();
+        if (ammoItem == null || ammoItem.m_shared.m_ammoType != type || !inventory.ContainsItem(ammoItem))
+            ammoItem = inventory.GetAllItems().FirstOrDefault(i => i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo && i.m_shared.m_ammoType == type);
+        if (ammoItem == null)
+        {
+            (m_character as Player)?.Message(MessageHud.MessageType.Center, "$msg_outof " + type);
+            return false;
+        }
+        if (!m_character.IsItemEquiped(ammoItem)) m_character.EquipItem(ammoItem);
+        inventory.RemoveItem(ammoItem, 1);
+        return true;
+    }
+
+    /// <summary>The attack's projectiles (the ammo's own, or else the attack's) leave in front of the attacker along its aim,
+    /// each within the attack's accuracy in degrees, carrying the weapon's and the ammo's damage as the attacker's status
+    /// effects shape it.</summary>
+    public void FireProjectileBurst()
+    {
+        GameObject prefab = m_ammoItem != null && m_ammoItem.m_shared.m_attack.m_attackProjectile != null ? m_ammoItem.m_shared.m_attack.m_attackProjectile : m_attackProjectile;
+        if (prefab == null || m_character == null) return;
+        GetProjectileSpawnPoint(out Vector3 spawnPoint, out Vector3 aimDir);
+        for (int i = 0; i < m_projectiles; i++)
+        {
+            Vector3 dir = Quaternion.AngleAxis(UnityEngine.Random.Range(0f, m_projectileAccuracy), Vector3.Cross(aimDir, UnityEngine.Random.onUnitSphere)) * aimDir;
+            var hit = new HitData { m_damage = m_weapon.GetDamage(), m_pushForce = m_weapon.m_shared.m_attackForce, m_skill = m_weapon.m_shared.m_skillType, m_ranged = true,
+                m_blockable = m_weapon.m_shared.m_blockable, m_dodgeable = m_weapon.m_shared.m_dodgeable, m_backstabBonus = m_weapon.m_shared.m_backstabBonus };
+            if (m_ammoItem != null) hit.m_damage.Add(m_ammoItem.GetDamage());
+            hit.SetAttacker(m_character);
+            ModifyDamage(hit);
+            m_character.GetSEMan().ModifyAttack(hit.m_skill, ref hit);
+            GameObject go = UnityEngine.Object.Instantiate(prefab, spawnPoint, Quaternion.LookRotation(dir));
+            go.GetComponent<Projectile>()?.Setup(m_character, dir * m_projectileVel, m_attackHitNoise, hit, m_weapon, m_ammoItem);
+        }
+    }
+
     public void DoAreaAttack() { }
-    public void ProjectileAttackTriggered() { }
+
+    /// <summary>The release of a projectile attack: its burst leaves.</summary>
+    public void ProjectileAttackTriggered() => FireProjectileBurst();
 }
 
 public partial class ItemDrop

@@ -99,7 +99,6 @@ public partial class Character
 
 public partial class Humanoid
 {
-    protected ItemDrop.ItemData m_ammoItem;
     private Attack m_triggeredAttack;
 
     /// <summary>True once per swing: its attack has landed and its hit event has not fallen yet.</summary>
@@ -118,7 +117,8 @@ public partial class Humanoid
 
     public static float m_perfectBlockInterval = 0.25f;
 
-    public ItemDrop.ItemData GetAmmoItem() => m_ammoItem;
+    /// <summary>The ammo worn (equipped).</summary>
+    public ItemDrop.ItemData GetAmmoItem() => m_wornItems.Find(i => i.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Ammo);
 
     /// <summary>The shield in the left hand, or else the weapon held.</summary>
     protected ItemDrop.ItemData GetCurrentBlocker() => m_leftItem != null ? m_leftItem : GetCurrentWeapon();
@@ -428,11 +428,12 @@ public static partial class VanillaPrefabs
         new ItemRow("MaceIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, Skills.SkillType.Clubs, 45f),
         new ItemRow("FistFenrirClaw", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, Skills.SkillType.Unarmed, 60f),
         new ItemRow("CrossbowArbalest", ItemDrop.ItemData.ItemType.Bow, 1, Skills.SkillType.Crossbows, 100f),
+        new ItemRow("BoltBone", ItemDrop.ItemData.ItemType.Ammo, 100, Skills.SkillType.Crossbows, 20f),
         new ItemRow("Wood", ItemDrop.ItemData.ItemType.Material, 50),
     };
 
     /// <summary>The prefabs and parts of the Weapons jobs: the weapons that its arts and legendary copies need (a spear
-    /// whose secondary attack is a throw), wood and a chest for the fletching, the first boss, and on the player and the humanoid creatures the animation-event receiver of
+    /// whose secondary attack is a throw, the crossbow's bolts), wood and a chest for the fletching, the first boss, and on the player and the humanoid creatures the animation-event receiver of
     /// their model, plus the player's attack controller and skills. Call after Register, before world start.</summary>
     public static void RegisterWeapons(ZNetScene scene, ObjectDB db)
     {
