@@ -182,6 +182,7 @@ public partial class Character : MonoBehaviour, IDestructible
     public virtual float GetMaxHealth() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetFloat("max_health", m_health) : m_health;
     public float GetHealthPercentage() => GetMaxHealth() <= 0f ? 0f : GetHealth() / GetMaxHealth();
     public virtual bool IsDead() => false;
+    public virtual bool InGodMode() => false;
 
     public virtual bool IsCrouching() => m_crouchToggled;
     public virtual float GetStealthFactor() => IsCrouching() ? 0.5f : 1f;
@@ -197,7 +198,7 @@ public partial class Character : MonoBehaviour, IDestructible
 
     private void RPC_Damage(long sender, HitData hit)
     {
-        if (!m_nview.IsOwner() || GetHealth() <= 0f || IsDead()) return;
+        if (!m_nview.IsOwner() || GetHealth() <= 0f || IsDead() || InGodMode()) return;
         Character attacker = hit.GetAttacker();
         if (hit.HaveAttacker() && attacker == null) return;
         m_lastHit = hit;
@@ -383,6 +384,7 @@ public partial class Player : Humanoid
     private string m_playerName = "";
     private bool m_dead;
     private bool m_pvp;
+    private bool m_godMode;
     private Skills m_skills;
     private IDoodadController m_doodadController;
 
@@ -407,6 +409,9 @@ public partial class Player : Humanoid
 
     public override bool IsPlayer() => true;
     public override bool IsDead() => m_dead;
+    /// <summary>The console's god mode: while on, no hit harms the player.</summary>
+    public override bool InGodMode() => m_godMode;
+    public void SetGodMode(bool godMode) => m_godMode = godMode;
     public long GetPlayerID() => m_playerID;
 
     /// <summary>The player's Use on an object: the first Interactable on it or its parents handles it.</summary>

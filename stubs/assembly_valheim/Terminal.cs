@@ -1,4 +1,4 @@
-// Stand-in for the game's console (Terminal, Console): registered commands run from typed lines, the game's own commands (devcommands, spawn, pos, goto, setkey, skiptime, raiseskill, location, emotes), printed output.
+// Stand-in for the game's console (Terminal, Console): registered commands run from typed lines, the game's own commands (devcommands, spawn, pos, goto, setkey, skiptime, raiseskill, god, location, emotes), printed output.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -107,6 +107,13 @@ public partial class Terminal : MonoBehaviour
         {
             if (args.Length < 3 || !Number(args[2], out float amount)) { args.Context?.AddString("Syntax: raiseskill [skill] [amount]"); return; }
             Player.m_localPlayer?.GetSkills().CheatRaiseSkill(args[1], amount);
+        }, true);
+        new ConsoleCommand("god", "the player takes no damage (on or off)", args =>
+        {
+            Player player = Player.m_localPlayer;
+            if (player == null) return;
+            player.SetGodMode(!player.InGodMode());
+            args.Context?.AddString("God mode: " + player.InGodMode());
         }, true);
         new ConsoleCommand("location", "[name] places a location at the player", args =>
         {
