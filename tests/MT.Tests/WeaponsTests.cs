@@ -41,13 +41,16 @@ namespace MT.Tests
             Me.GetInventory().RemoveItem(item);
         }
 
-        /// <summary>A skeleton placed in front of the player, as the spawn command places it.</summary>
-        private Character Skeleton()
+        /// <summary>A creature placed in front of the player, as the spawn command places it.</summary>
+        private Character Spawn(string prefab)
         {
             var before = Character.GetAllCharacters().ToList();
-            _host.Run("spawn Skeleton", "wait 0.2");
-            return Character.GetAllCharacters().Except(before).Single(c => c.name.StartsWith("Skeleton"));
+            _host.Run("spawn " + prefab, "wait 0.2");
+            return Character.GetAllCharacters().Except(before).Single(c => c.name.StartsWith(prefab));
         }
+
+        /// <summary>Puts ammo in the inventory; a shot wears and takes it.</summary>
+        private static void Ammo(string prefab, int count) => Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(prefab), count);
 
         private static ActionSlotState Slot(string key)
         {
@@ -68,7 +71,7 @@ namespace MT.Tests
         {
             _host.Run("mt_weapon_rank all 7", "mt_sword_rank 7");
             ItemDrop.ItemData item = Hold(weapon);
-            Character skeleton = Skeleton();
+            Character skeleton = Spawn("Skeleton");
             try
             {
                 Me.AddStamina(100f);
@@ -109,6 +112,62 @@ namespace MT.Tests
                 Me.GetSEMan().RemoveStatusEffect("crossbow_anchor".GetStableHashCode());
                 actions.Packs.ClearSlot("weapon.crossbows", 0, 0);
                 Drop(crossbow);
+            }
+        }
+
+        [Fact]
+        public void TheCrossbowAnchorsShotStrikesThirtyPercentHarder()
+        {
+            Assert.True(MTFoundationPlugin.TryGetActions(out IActionRegistry actions));
+            actions.Packs.SetSlotAssignment("weapon.crossbows", 0, 0, "crossbow_anchor");
+            var levels = (System.Collections.Generic.Dictionary<Skills.SkillType, float>)HarmonyLib.AccessTools.Field(typeof(Skills), "m_levels").GetValue(Me.GetSkills());
+            levels[Skills.SkillType.Crossbows] = 20f;
+            ItemDrop.ItemData crossbow = Hold("CrossbowArbalest");
+            Ammo("BoltBone", 3);
+            Character boss = Spawn("Eikthyr");
+            try
+            {
+                float health = boss.GetHealth();
+                _host.Run("key Mouse0", "wait 1");
+                float plain = health - boss.GetHealth();
+                Me.AddStamina(100f);
+                _host.Run("key 1", "wait 0.2", "key Mouse0", "wait 1");
+                Assert.True(plain > 0f);
+                Assert.Equal(plain * 1.3f, health - plain - boss.GetHealth(), 2);
+            }
+            finally
+            {
+                levels.Remove(Skills.SkillType.Crossbows);
+                Me.GetSEMan().RemoveStatusEffect("crossbow_anchor".GetStableHashCode());
+                actions.Packs.ClearSlot("weapon.crossbows", 0, 0);
+                Drop(Me.GetAmmoItem());
+                Drop(crossbow);
+            }
+        }
+
+        [Fact]
+        public void AFocusedBowShotLoosesThreeArrowsForOne()
+        {
+            _host.Run("mt_weapon_rank bow 7");
+            Assert.True(MTFoundationPlugin.TryGetActions(out IActionRegistry actions));
+            actions.Packs.SetSlotAssignment("weapon.bows", 0, 7, "bow_focus");
+            ItemDrop.ItemData bow = Hold("skeleton_bow");
+            Ammo("ArrowWood", 5);
+            float arrow = bow.GetDamage().GetTotalDamage() + Me.GetInventory().GetAllItems().Last().GetDamage().GetTotalDamage();
+            Character boss = Spawn("Eikthyr");
+            try
+            {
+                float health = boss.GetHealth();
+                _host.Run("key 8", "wait 0.2", "key Mouse0", "wait 1");
+                Assert.Equal(4, Me.GetInventory().CountItems("$item_arrowwood"));
+                Assert.True(health - boss.GetHealth() > arrow, "health " + health + " -> " + boss.GetHealth() + ", one arrow " + arrow);
+            }
+            finally
+            {
+                Me.GetSEMan().RemoveStatusEffect("MT_Sword_BowFocus_v2".GetStableHashCode());
+                actions.Packs.ClearSlot("weapon.bows", 0, 7);
+                Drop(Me.GetAmmoItem());
+                Drop(bow);
             }
         }
 
@@ -264,7 +323,7 @@ namespace MT.Tests
             ItemDrop.ItemData knife = Hold("KnifeFlint");
             _host.Run("key 1", "wait 0.2");
             Assert.True(Me.GetSEMan().HaveStatusEffect("PRIRONOR.Weapons.KnifeVeil".GetStableHashCode()));
-            Character skeleton = Skeleton();
+            Character skeleton = Spawn("Skeleton");
             _host.Run("wait 2.5");
             Assert.Null(((MonsterAI)skeleton.GetBaseAI()).GetTargetCreature());
             UnityEngine.Object.Destroy(skeleton.gameObject);
