@@ -1,4 +1,4 @@
-// Stand-in for the game's console (Terminal, Console): registered commands run from typed lines, the game's own commands (devcommands, spawn, pos, goto, setkey, skiptime, raiseskill, location, emotes), printed output.
+// Stand-in for the game's console (Terminal, Console): registered commands run from typed lines, the game's own commands (devcommands, spawn, pos, goto, setkey, skiptime, raiseskill, god, location, emotes), printed output.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -67,6 +67,8 @@ public partial class Terminal : MonoBehaviour
             for (int i = 0; i < amount; i++)
             {
                 Vector3 position = player.transform.position + player.transform.forward * 2f + Vector3.up + UnityEngine.Random.insideUnitSphere * (amount > 1 ? 0.5f : 0f);
+                // A creature lands on its feet at once (the stand-in's characters don't fall).
+                if (prefab.GetComponent<Character>() != null) position.y = ZoneSystem.instance.GetGroundHeight(position);
                 Instantiate(prefab, position, Quaternion.Euler(0f, player.transform.rotation.eulerAngles.y, 0f));
             }
             args.Context?.AddString("Spawning object " + args[1]);
@@ -105,6 +107,13 @@ public partial class Terminal : MonoBehaviour
         {
             if (args.Length < 3 || !Number(args[2], out float amount)) { args.Context?.AddString("Syntax: raiseskill [skill] [amount]"); return; }
             Player.m_localPlayer?.GetSkills().CheatRaiseSkill(args[1], amount);
+        }, true);
+        new ConsoleCommand("god", "the player takes no damage (on or off)", args =>
+        {
+            Player player = Player.m_localPlayer;
+            if (player == null) return;
+            player.SetGodMode(!player.InGodMode());
+            args.Context?.AddString("God mode: " + player.InGodMode());
         }, true);
         new ConsoleCommand("location", "[name] places a location at the player", args =>
         {
