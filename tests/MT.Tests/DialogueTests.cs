@@ -151,6 +151,24 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void AnNpcCallsOutTheBossItFights()
+        {
+            // Its one line is not said twice within 30 min.
+            FreshPhrases();
+            Humanoid npc = Friend("Astrid");
+            // It greets the player first; the boss comes once that line is out, past the 2 s that an urgent line waits after another.
+            string greeted = "";
+            for (int i = 0; i < 40 && !greeted.Contains("[Say] Dverger:"); i++) greeted += _fixture.Run("wait 0.5");
+            _fixture.Run("wait 2");
+            Transform player = Player.m_localPlayer.transform;
+            GameObject boss = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Eikthyr"), player.position + player.forward * 12f, Quaternion.identity);
+            _spawned.Add(boss);
+            npc.GetBaseAI().OnDamaged(1f, boss.GetComponent<Character>());
+            string log = _fixture.Run("wait 3");
+            Assert.True(Said(log, "That's $enemy_eikthyr! Stand your ground!"), log);
+        }
+
+        [Fact]
         public void UseOnAFriendlyNpcOpensTheConversationMenu()
         {
             Humanoid npc = Friend("Astrid");

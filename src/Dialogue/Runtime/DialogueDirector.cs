@@ -407,7 +407,7 @@ namespace PRIRONOR.Dialogue.Runtime
                 if (p.Situation == Situation.Emote && !CanReact(s, p.EmotePlayer)) continue;
                 if (p.Gesture == "emote_blowkiss" && !MayReturnAffection(s.Body, p.EmotePlayer)) continue;
                 // Background lines are not released while the body is in danger.
-                if (p.Situation >= Situation.Heal && WorldProbe.InDanger(s.Body, 18f)) continue;
+                if (p.Situation >= Situation.Patrol && WorldProbe.InDanger(s.Body, 18f)) continue;
 
                 // The gesture is played only after the line is sent, so a line dropped above
                 // leaves no orphaned gesture.
@@ -579,7 +579,7 @@ namespace PRIRONOR.Dialogue.Runtime
             }
             var s = FactSituations[category];
             // Background facts stay valid for 12 seconds, others for 4.
-            speaker.FactUntil[(int)s] = Time.time + (s >= Situation.Heal ? 12f : 4f);
+            speaker.FactUntil[(int)s] = Time.time + (s >= Situation.Patrol ? 12f : 4f);
             if (s == Situation.Cast && !string.IsNullOrEmpty(detail))
                 speaker.CastName = detail;
             return true;
