@@ -348,14 +348,29 @@ namespace MT.Tests
             _f.Run("key Escape", "wait 0.1");
             Assert.True(standing.TryGetRank(Me, out int rank));
             Assert.Equal(0, rank);
+            string shown = GuildPage();
+            Assert.Contains("Rolf  ·  journal rank label F", shown);
+            Assert.Contains("screen: Rank F", shown);
+        }
+
+        /// <summary>What the journal shows, opened at its guild page.</summary>
+        private string GuildPage()
+        {
             PRIRONOR.Journal.UI.JournalBookWindow.Instance.Open("guild_missions");
-            try
-            {
-                string shown = _f.Run("wait 0.1", "screen");
-                Assert.Contains("Rolf  ·  journal rank label F", shown);
-                Assert.Contains("screen: Rank F", shown);
-            }
+            try { return _f.Run("wait 0.1", "screen"); }
             finally { PRIRONOR.Journal.UI.JournalBookWindow.Instance.Close(PRIRONOR.Foundation.Public.Focus.FocusCloseReason.UserDismissed); }
+        }
+
+        [Fact]
+        public void ARankPlacementOnJoiningIsShownWithItsPointsOnTheJournalsStandingTab()
+        {
+            // A combat ladder rank of 2 places the new member at D without any points.
+            using (PRIRONOR.Foundation.Public.Progression.CombatLadder.Register(p => 2))
+                Assert.Contains("The guild places you at rank D.", Enrol());
+            _f.Run("key Escape", "wait 0.1");
+            string shown = GuildPage();
+            Assert.Contains("screen: 0 / 4500", shown);
+            Assert.DoesNotContain("screen: Rank F", shown);
         }
 
         [Fact]

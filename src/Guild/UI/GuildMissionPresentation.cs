@@ -74,6 +74,7 @@ namespace PRIRONOR.Guild.UI
         private int _guildRank;
         private bool _hasHighRiskMerit;
         private bool _standingMerit;
+        private int _standingRank;
         private float _standingRatio;
         private string _bountyLineId;
         private int _tab;
@@ -331,14 +332,15 @@ namespace PRIRONOR.Guild.UI
         }
 
         /// <summary>
-        /// Reformats the standing text only when the language, half-points or high-risk merit
-        /// changed.
+        /// Reformats the standing text only when the language, half-points, rank or high-risk
+        /// merit changed.
         /// </summary>
         private void RefreshStandingText(bool textChanged)
         {
-            if (!textChanged && _standingHalfPoints == _rankHalfPoints && _standingMerit == _hasHighRiskMerit)
+            if (!textChanged && _standingHalfPoints == _rankHalfPoints && _standingRank == _guildRank && _standingMerit == _hasHighRiskMerit)
             { return; }
             _standingHalfPoints = _rankHalfPoints;
+            _standingRank = _guildRank;
             _standingMerit = _hasHighRiskMerit;
             // A negative next rank means the top rank is reached. The max title then replaces the
             // progress text and the bar is full.
