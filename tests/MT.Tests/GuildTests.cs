@@ -321,7 +321,10 @@ namespace MT.Tests
             {
                 using (PRIRONOR.Foundation.Public.Progression.CombatLadder.Register(p => 3))
                 {
-                    Assert.Matches(@"Bounty accepted: .+ in .+, 140 gold\.", _f.Run("click guild_bounties_title", "wait 0.1", "click guild_bounties_aceptar", "wait 0.2"));
+                    string accepted = _f.Run("click guild_bounties_title", "wait 0.1", "click guild_bounties_aceptar", "wait 0.2");
+                    Assert.Matches(@"Bounty accepted: .+ in .+, 140 gold\.", accepted);
+                    // Its clues in chat, as one sentence.
+                    Assert.Matches(@"(?m)\] Hunt .+: look for clues in [^.]+\.$", accepted);
                     object site = G("Missions.Bounties.GuildBountyHunt").GetMethod("Site", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { Me });
                     camp = new Vector3((float)site.GetType().GetField("X").GetValue(site), 34f, (float)site.GetType().GetField("Z").GetValue(site));
                     Me.transform.position = camp + new Vector3(0f, 0f, 30f);
