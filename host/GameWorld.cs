@@ -110,11 +110,24 @@ namespace Host
             return "build: placed " + name;
         }
 
+        /// <summary>The nearest creature or object whose name holds the text (null if none), and the mouse move (a degree a
+        /// pixel) that turns the player's look, level, toward it.</summary>
+        public static string Face(string name, out Vector2 turn)
+        {
+            turn = Vector2.zero;
+            var target = (Component)Nearest<Character>(name) ?? Nearest<MonoBehaviour>(name);
+            if (target == null) return null;
+            Vector3 look = Player.m_localPlayer.GetLookDir(), to = target.transform.position - Player.m_localPlayer.transform.position;
+            turn = new Vector2(Mathf.DeltaAngle(Mathf.Atan2(look.x, look.z) * Mathf.Rad2Deg, Mathf.Atan2(to.x, to.z) * Mathf.Rad2Deg), -Mathf.Asin(Mathf.Clamp(look.y, -1f, 1f)) * Mathf.Rad2Deg);
+            return target.gameObject.name;
+        }
+
         /// <summary>What the player sees of a creature (name, level, health, what it holds and wears, status effects,
-        /// tamed or not), or of an object its name.</summary>
+        /// tamed or not, where it stands and how far off), or of an object its name; the player's own name reads the player.</summary>
         public static string Inspect(string name)
         {
-            var c = Nearest<Character>(name);
+            Player me = Player.m_localPlayer;
+            var c = me != null && me.GetPlayerName().Equals(name, System.StringComparison.OrdinalIgnoreCase) ? me : Nearest<Character>(name);
             if (c == null) return Nearest<Hoverable>(name) is Hoverable h ? "inspect: " + h.GetHoverName()
                 : Nearest<Piece>(name) is Piece piece ? "inspect: " + Localization.instance.Localize(piece.m_name) : "inspect: nothing named " + name;
             string Names(IEnumerable<string> names) => names.Any() ? string.Join(", ", names.Select(n => Localization.instance.Localize(n))) : "nothing";
@@ -124,7 +137,8 @@ namespace Host
                 var held = new[] { body.GetCurrentWeapon(), body.LeftItem }.Where(i => i != null && i != body.m_unarmedWeapon?.m_itemData).Distinct().ToList();
                 text += ", holds " + Names(held.Select(i => i.m_shared.m_name)) + ", wears " + Names(body.GetInventory().GetEquippedItems().Except(held).Select(i => i.m_shared.m_name));
             }
-            return text + ", status effects " + Names(c.GetSEMan().GetStatusEffects().Select(se => se.m_name.Length > 0 ? se.m_name : se.name)) + (c.IsTamed() ? ", tamed" : ", not tamed");
+            return text + ", status effects " + Names(c.GetSEMan().GetStatusEffects().Select(se => se.m_name.Length > 0 ? se.m_name : se.name)) + (c.IsTamed() ? ", tamed" : ", not tamed")
+                + ", at " + c.transform.position.ToString("F1") + ", " + Vector3.Distance(me.transform.position, c.transform.position).ToString("F1") + " m away";
         }
 
         /// <summary>Text shown by uGUI and TextMeshPro components that are active in the world.</summary>

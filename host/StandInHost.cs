@@ -95,6 +95,15 @@ namespace Host
                 case "config": Print(Config(rest)); Frames(1); break;
                 case "build": Print(GameWorld.Build(rest)); Frames(1); break;
                 case "inspect": Print(GameWorld.Inspect(rest)); break;
+                case "face":
+                    string faced = GameWorld.Face(rest, out Vector2 turn);
+                    if (faced == null) { Print("face: nothing named " + rest); break; }
+                    Input.MoveMouse(turn.x, turn.y);
+                    // The body turns toward the look at its turn speed.
+                    Player me = Player.m_localPlayer;
+                    for (int i = 0; i < 50 && (i == 0 || Vector3.Angle(me.transform.forward, Vector3.ProjectOnPlane(me.GetLookDir(), Vector3.up)) > 1f); i++) Frames(1);
+                    Print("face: " + faced);
+                    break;
                 default: if (line.StartsWith("/")) GameWorld.Chat(line); else GameWorld.Console(line); Frames(1); break;
             }
         }

@@ -145,10 +145,11 @@ public partial class Character : MonoBehaviour, IDestructible
         if (effects) m_jumpEffects.Create(transform.position, transform.rotation, transform);
     }
 
-    /// <summary>Max health starts again from the base health (m_health) where something changed it, and health is full.</summary>
+    /// <summary>Max health starts again from the base health (m_health) times the level (its stars) where something changed
+    /// it or the level is above 1, and health is full.</summary>
     protected virtual void SetupMaxHealth()
     {
-        if (m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetFloat("max_health", -1f) >= 0f) SetMaxHealth(m_health);
+        if (m_nview != null && m_nview.IsValid() && (GetLevel() > 1 || m_nview.GetZDO().GetFloat("max_health", -1f) >= 0f)) SetMaxHealth(m_health * GetLevel());
         SetHealth(GetMaxHealth());
     }
 

@@ -57,17 +57,19 @@ public partial class Terminal : MonoBehaviour
             m_cheat = !m_cheat;
             args.Context?.AddString("Dev commands: " + m_cheat);
         });
-        new ConsoleCommand("spawn", "[prefab] [amount] spawns in front of the player", args =>
+        new ConsoleCommand("spawn", "[prefab] [amount] [level] spawns in front of the player", args =>
         {
             Player player = Player.m_localPlayer;
             if (args.Length < 2 || player == null || ZNetScene.instance == null) return;
             GameObject prefab = ZNetScene.instance.GetPrefab(args[1]);
             if (prefab == null) { args.Context?.AddString("Missing object " + args[1]); return; }
             int amount = args.Length > 2 && int.TryParse(args[2], out int n) ? Mathf.Max(1, n) : 1;
+            int level = args.Length > 3 && int.TryParse(args[3], out int l) ? l : 1;
             for (int i = 0; i < amount; i++)
             {
                 Vector3 position = player.transform.position + player.transform.forward * 2f + Vector3.up + UnityEngine.Random.insideUnitSphere * (amount > 1 ? 0.5f : 0f);
-                Instantiate(prefab, position, Quaternion.Euler(0f, player.transform.rotation.eulerAngles.y, 0f));
+                GameObject spawned = Instantiate(prefab, position, Quaternion.Euler(0f, player.transform.rotation.eulerAngles.y, 0f));
+                if (level > 1) spawned.GetComponent<Character>()?.SetLevel(level);
             }
             args.Context?.AddString("Spawning object " + args[1]);
         }, true);
