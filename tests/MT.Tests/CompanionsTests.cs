@@ -508,6 +508,34 @@ namespace MT.Tests
             Assert.True(!deer || deer.IsDead() || ai.GetTargetCreature() == deer);
         }
 
+        /// <summary>A kill of its leader's is spoken of only for an enemy above level 1 (one star, from the console's spawn),
+        /// and then by chance: each try waits out the line's cooldown.</summary>
+        [Fact]
+        public void AHiredCompanionPraisesItsLeadersKillOfAStarredEnemy()
+        {
+            GameObject npc = Adventurer();
+            Hire(npc);
+            var chattiness = (BepInEx.Configuration.ConfigEntry<float>)BepInEx.Bootstrap.Chainloader.PluginInfos["elriren.mt.dialogue"].Instance.Config["Dialogues", "Chattiness"];
+            chattiness.Value = 2f;
+            try
+            {
+                string said = _f.Run("key Escape");
+                for (int i = 0; i < 6 && !said.Contains("Nice strike, Tester!"); i++)
+                {
+                    _f.Run("wait 21", "devcommands", "spawn Skeleton 1 2", "devcommands");
+                    Character foe = Character.GetAllCharacters().Last(x => x.name.StartsWith("Skeleton"));
+                    _spawned.Add(foe.gameObject);
+                    var hit = new HitData { m_point = foe.transform.position };
+                    hit.m_damage.m_blunt = 10000f;
+                    hit.SetAttacker(Me);
+                    foe.Damage(hit);
+                    said = _f.Run("wait 2");
+                }
+                Assert.Contains("Nice strike, Tester!", said);
+            }
+            finally { chattiness.Value = (float)chattiness.DefaultValue; }
+        }
+
         [Fact]
         public void AFreeAdventurerMovesOnToANewCampWithinAFewRoamPeriods()
         {
