@@ -325,6 +325,8 @@ namespace MT.Tests
             Call(Bank, "AskLoan");
             Call(Bank, "ConfirmLoan");
             Assert.Equal((1100, 1100), (BankApi.Debt(Me), Count("Coins")));
+            // The coins land in stacks of the configured size (4000), set on the coin when the item database woke.
+            Assert.Equal(new[] { 1100 }, Me.GetInventory().GetAllItems().Where(i => i.m_shared.m_name == "$item_coins").Select(i => i.m_stack));
             Call(Bank, "Repay", 1100);
             Assert.Equal((0, 0), (BankApi.Debt(Me), Count("Coins")));
             Assert.Equal(new[] { BankMovementKind.Repay, BankMovementKind.Borrow, BankMovementKind.Withdraw, BankMovementKind.Deposit },
