@@ -286,11 +286,19 @@ namespace UnityEngine
                 if (plain.IndexOf(s_clicks[i], StringComparison.OrdinalIgnoreCase) >= 0) { s_clicks.RemoveAt(i); changed = true; return true; }
             return false;
         }
-        internal static string Field(string text)
+        /// <summary>A text field: a left click in its rect (or a queued click naming it, as an empty field shows no text) gives it the
+        /// keyboard, so typing goes there and GetNameOfFocusedControl names it (a field without a name is focused as none).</summary>
+        internal static string Field(string text, Rect r = default)
         {
             string name = s_nextControl; s_nextControl = null;
             if (Event.current.type == EventType.Layout) return text ?? "";
             if (name != null) s_namedFields.Add(name);
+            Event e = Event.current;
+            if (enabled && (e.type == EventType.MouseDown && e.button == 0 && r.Contains(e.mousePosition) || name != null && s_pointed == null && s_clicks.RemoveAll(c => string.Equals(c, name, StringComparison.OrdinalIgnoreCase)) > 0))
+            {
+                s_focused = name;
+                if (e.type == EventType.MouseDown) e.Use();
+            }
             bool target = s_typed != null && (s_focused != null ? name == s_focused : !s_textFieldSeen);
             s_textFieldSeen = true;
             if (target) { text = s_typed; s_typed = null; changed = true; }
@@ -326,14 +334,14 @@ namespace UnityEngine
         public static int Toolbar(Rect r, int selected, string[] texts, GUIStyle style) => Toolbar(r, selected, texts);
         public static int SelectionGrid(Rect r, int selected, string[] texts, int xCount) => Toolbar(r, selected, texts);
         public static int SelectionGrid(Rect r, int selected, string[] texts, int xCount, GUIStyle style) => Toolbar(r, selected, texts);
-        public static string TextField(Rect r, string text) => Field(text);
-        public static string TextField(Rect r, string text, GUIStyle style) => Field(text);
-        public static string TextField(Rect r, string text, int maxLength) { string t = Field(text); return t.Length > maxLength ? t.Substring(0, maxLength) : t; }
+        public static string TextField(Rect r, string text) => Field(text, r);
+        public static string TextField(Rect r, string text, GUIStyle style) => Field(text, r);
+        public static string TextField(Rect r, string text, int maxLength) { string t = Field(text, r); return t.Length > maxLength ? t.Substring(0, maxLength) : t; }
         public static string TextField(Rect r, string text, int maxLength, GUIStyle style) => TextField(r, text, maxLength);
-        public static string TextArea(Rect r, string text) => Field(text);
-        public static string TextArea(Rect r, string text, GUIStyle style) => Field(text);
+        public static string TextArea(Rect r, string text) => Field(text, r);
+        public static string TextArea(Rect r, string text, GUIStyle style) => Field(text, r);
         public static string TextArea(Rect r, string text, int maxLength, GUIStyle style) => TextField(r, text, maxLength);
-        public static string PasswordField(Rect r, string text, char mask) => Field(text);
+        public static string PasswordField(Rect r, string text, char mask) => Field(text, r);
         public static float HorizontalSlider(Rect r, float value, float left, float right) => value;
         public static float HorizontalSlider(Rect r, float value, float left, float right, GUIStyle slider, GUIStyle thumb) => value;
         public static float VerticalSlider(Rect r, float value, float top, float bottom) => value;

@@ -159,12 +159,12 @@ namespace MT.Tests
             Input.mouseScrollDelta = Vector2.zero;
             Assert.Equal(zoom, Minimap.instance.m_largeZoom);
 
-            GUI.FocusControl("MT_Mapa_Buscar");
-            _f.Run("wait 0.1");
+            // A click in the search box gives it the keyboard: M typed there leaves the map open.
+            string typed = _f.Run("click mapa_buscar", "type mm", "key M", "screen");
             Assert.True(Minimap.InTextInput());
-            _f.Run("key M");
-            GUI.FocusControl(null);
             Assert.True(Minimap.IsOpen());
+            Assert.Contains("screen: mm", typed.Split('\n'));
+            _f.Run("click ×");
         }
 
         [Fact]

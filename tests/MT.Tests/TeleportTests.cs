@@ -70,6 +70,16 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void A_circle_renamed_in_its_window_shows_its_new_name_there_and_on_its_pin()
+        {
+            ActivateTwo();
+            string window = _f.Run("interact MT_CirculoAntiguo", "wait 0.2", "click Rename", "click CircleAlias", "type Hearth", "click Save", "screen");
+            Assert.Contains("screen: Name saved", window);
+            Assert.Contains("screen: Hearth", window.Split('\n'));
+            Assert.Single(Minimap.instance.m_pins, p => p.m_name == "Hearth");
+        }
+
+        [Fact]
         public void The_scroll_read_from_hotbar_slot_1_opens_the_window_travels_to_the_chosen_row_and_is_used_up()
         {
             Vector3 first = ActivateTwo();
