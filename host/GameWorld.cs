@@ -23,6 +23,7 @@ namespace Host
             world.AddComponent<ZoneSystem>();
             world.AddComponent<EnvMan>();
             world.AddComponent<Game>();
+            world.AddComponent<SpawnSystem>();
             var gui = new GameObject("_GameMain/GUI");
             gui.AddComponent<Hud>();
             gui.AddComponent<EnemyHud>();

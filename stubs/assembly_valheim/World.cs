@@ -1,4 +1,4 @@
-// Stand-in for the game's world (Game, EnvMan, ZoneSystem with global keys and locations, Heightmap, TerrainModifier, ClutterSystem, EffectArea, Piece, Pickable, FootStep, Utils, ZInput, ZLog): zones, terrain heights, the locations placed over the map, helpers.
+// Stand-in for the game's world (Game, EnvMan, ZoneSystem with global keys and locations, SpawnSystem's wild creatures, Heightmap, TerrainModifier, ClutterSystem, EffectArea, Piece, Pickable, FootStep, Utils, ZInput, ZLog): zones, terrain heights, the locations placed over the map, helpers.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -378,6 +378,41 @@ public partial class MineRock : MonoBehaviour { }
 public partial class MineRock5 : MonoBehaviour { }
 public partial class SpawnArea : MonoBehaviour { }
 public partial class CreatureSpawner : MonoBehaviour { }
+
+/// <summary>The world's wild creatures: every 4 s, by each player, one of the creatures of the player's biome may start at a
+/// random point 40-80 m away on loaded ground; by day a chance of 0.3 while fewer than 3 of the biome's kinds stand within
+/// 80 m, at night 0.6 and 6. Disabled, it spawns nothing.</summary>
+public partial class SpawnSystem : MonoBehaviour
+{
+    private static readonly Dictionary<Heightmap.Biome, string[]> s_wild = new Dictionary<Heightmap.Biome, string[]>
+    {
+        [Heightmap.Biome.Meadows] = new[] { "Boar" },
+        [Heightmap.Biome.BlackForest] = new[] { "Greydwarf", "Skeleton", "Troll" },
+        [Heightmap.Biome.Swamp] = new[] { "Draugr", "Draugr_Ranged", "Blob" },
+        [Heightmap.Biome.Mountain] = new[] { "Wolf", "Hatchling" },
+        [Heightmap.Biome.Plains] = new[] { "Deathsquito", "GoblinShaman" },
+    };
+    private float m_timer;
+
+    private void Update()
+    {
+        if ((m_timer += Time.deltaTime) < 4f || ZNetScene.instance == null || ZoneSystem.instance == null) return;
+        m_timer = 0f;
+        bool night = EnvMan.IsNight();
+        foreach (Player player in Player.GetAllPlayers())
+        {
+            Vector3 at = player.transform.position;
+            if (!s_wild.TryGetValue(WorldGenerator.instance.GetBiome(at), out string[] kinds) || UnityEngine.Random.value >= (night ? 0.6f : 0.3f)) continue;
+            GameObject[] prefabs = kinds.Select(k => ZNetScene.instance.GetPrefab(k)).Where(p => p != null).ToArray();
+            if (prefabs.Length == 0 || prefabs.Sum(p => GetNrOfInstances(p, at, 80f)) >= (night ? 6 : 3)) continue;
+            Vector2 ring = UnityEngine.Random.insideUnitCircle.normalized * UnityEngine.Random.Range(40f, 80f);
+            Vector3 point = at + new Vector3(ring.x, 0f, ring.y);
+            if (!ZoneSystem.instance.GetGroundHeight(point, out float ground)) continue;
+            point.y = ground;
+            Instantiate(prefabs[UnityEngine.Random.Range(0, prefabs.Length)], point, Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f));
+        }
+    }
+}
 
 public static partial class VanillaPrefabs
 {

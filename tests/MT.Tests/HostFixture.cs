@@ -23,6 +23,8 @@ namespace MT.Tests
             // The powers' monuments placed near the player and their random encounters (with their pins) would stand in other parts' tests.
             foreach (string name in new[] { "Monument.MonolithPlacer", "Orsted.OrstedEncounters", "Kernel.PowerEncounters", "Badigadi.BadigadiEncounters" })
                 foreach (UnityEngine.Object placer in UnityEngine.Object.FindObjectsOfType(Type.GetType("PRIRONOR.SevenPowers." + name + ", MT"))) ((Behaviour)placer).enabled = false;
+            // Wild creatures would walk into other parts' tests: the world's spawn system is off (README: the stand-in world).
+            foreach (SpawnSystem spawns in UnityEngine.Object.FindObjectsOfType<SpawnSystem>()) spawns.enabled = false;
             foreach (PRIRONOR.SevenPowers.Monument.PowersMonument monument in PRIRONOR.SevenPowers.Monument.PowersMonument.Loaded.ToArray()) ZNetScene.instance.Destroy(monument.gameObject);
         }
 
