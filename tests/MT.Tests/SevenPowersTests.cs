@@ -328,10 +328,12 @@ namespace MT.Tests
             Assert.Null(PRIRONOR.Foundation.Public.Npc.NameplateRegistry.BadgeOf(kalman));
             Assert.NotNull(PRIRONOR.Foundation.Public.Npc.NameplateRegistry.BadgeOf(Me));
             ZNetScene.instance.Destroy(kalman.gameObject);
+            int from = _f.Host.Log.Count; // the Dverger may be bowed to already in the frames it is spawned in
             Spawn("Dverger").GetComponent<Character>().m_faction = Character.Faction.Players;
             Toggle("Kernel.PowerRecognition", "_nextSeat", true);
             Toggle("Kernel.PowerRecognition", "_nextReaction", true); // Kalman may have been bowed to once the claim was read
-            string bow = _f.Run("wait 1.1").Split('\n').First(l => l.Contains("[Say] Dverger: "));
+            _f.Run("wait 1.1");
+            string bow = _f.Host.Log.Skip(from).First(l => l.Contains("[Say] Dverger: "));
             Assert.Contains(Me.GetPlayerName(), bow);
             Assert.Contains(PowerRanking.Title(7), bow);
         }
