@@ -664,16 +664,24 @@ public partial class Attack
             Vector3 to = other.transform.position - origin.position;
             to.y = 0f;
             if (other == m_character || other.IsDead() || other.GetHealth() <= 0f || to.magnitude > m_attackRange + 1f || Vector3.Angle(origin.forward, to) > m_attackAngle * 0.5f) continue;
-            var hit = new HitData { m_damage = m_weapon.GetDamage(), m_point = other.GetCenterPoint(), m_dir = to.normalized, m_pushForce = m_weapon.m_shared.m_attackForce, m_skill = m_weapon.m_shared.m_skillType,
-                m_blockable = m_weapon.m_shared.m_blockable, m_dodgeable = m_weapon.m_shared.m_dodgeable, m_backstabBonus = m_weapon.m_shared.m_backstabBonus };
-            hit.SetAttacker(m_character);
-            ModifyDamage(hit);
-            m_character.GetSEMan().ModifyAttack(hit.m_skill, ref hit);
-            other.Damage(hit);
+            other.Damage(WeaponHit(other.GetCenterPoint(), to.normalized, false));
             hitSomeone = true;
         }
         // A swing that struck trains the weapon's skill.
         if (hitSomeone && m_character is Player player) player.RaiseSkill(m_weapon.m_shared.m_skillType, m_raiseSkillAmount);
+    }
+
+    /// <summary>The weapon's hit (with its ammo's damage), the attacker set, shaped by the attack's multipliers and the
+    /// attacker's status effects.</summary>
+    private HitData WeaponHit(Vector3 point, Vector3 dir, bool ranged)
+    {
+        var hit = new HitData { m_damage = m_weapon.GetDamage(), m_point = point, m_dir = dir, m_ranged = ranged, m_pushForce = m_weapon.m_shared.m_attackForce, m_skill = m_weapon.m_shared.m_skillType,
+            m_blockable = m_weapon.m_shared.m_blockable, m_dodgeable = m_weapon.m_shared.m_dodgeable, m_backstabBonus = m_weapon.m_shared.m_backstabBonus };
+        if (m_ammoItem != null) hit.m_damage.Add(m_ammoItem.GetDamage());
+        hit.SetAttacker(m_character);
+        ModifyDamage(hit);
+        m_character.GetSEMan().ModifyAttack(hit.m_skill, ref hit);
+        return hit;
     }
 
     /// <summary>False once the swing is over or was stopped.</summary>

@@ -748,12 +748,7 @@ public partial class Attack
         for (int i = 0; i < m_projectiles; i++)
         {
             Vector3 dir = Quaternion.AngleAxis(UnityEngine.Random.Range(0f, m_projectileAccuracy), Vector3.Cross(aimDir, UnityEngine.Random.onUnitSphere)) * aimDir;
-            var hit = new HitData { m_damage = m_weapon.GetDamage(), m_pushForce = m_weapon.m_shared.m_attackForce, m_skill = m_weapon.m_shared.m_skillType, m_ranged = true,
-                m_blockable = m_weapon.m_shared.m_blockable, m_dodgeable = m_weapon.m_shared.m_dodgeable, m_backstabBonus = m_weapon.m_shared.m_backstabBonus };
-            if (m_ammoItem != null) hit.m_damage.Add(m_ammoItem.GetDamage());
-            hit.SetAttacker(m_character);
-            ModifyDamage(hit);
-            m_character.GetSEMan().ModifyAttack(hit.m_skill, ref hit);
+            HitData hit = WeaponHit(Vector3.zero, Vector3.zero, true);
             GameObject go = UnityEngine.Object.Instantiate(prefab, spawnPoint, Quaternion.LookRotation(dir));
             go.GetComponent<Projectile>()?.Setup(m_character, dir * m_projectileVel, m_attackHitNoise, hit, m_weapon, m_ammoItem);
         }
