@@ -357,10 +357,10 @@ namespace MT.Tests
         }
 
         /// <summary>What the journal shows, opened at its guild page.</summary>
-        private string GuildPage()
+        private string GuildPage(string tab = null)
         {
             PRIRONOR.Journal.UI.JournalBookWindow.Instance.Open("guild_missions");
-            try { return _f.Run("wait 0.1", "screen"); }
+            try { return tab == null ? _f.Run("wait 0.1", "screen") : _f.Run("wait 0.1", "click " + tab, "wait 0.1", "screen"); }
             finally { PRIRONOR.Journal.UI.JournalBookWindow.Instance.Close(PRIRONOR.Foundation.Public.Focus.FocusCloseReason.UserDismissed); }
         }
 
@@ -624,6 +624,8 @@ namespace MT.Tests
                 Slay(boss);
                 // Its 200 points raise the member from F to E.
                 Assert.Contains("screen: Rank E", _f.Run("wait 0.3", "screen"));
+                // The history names the promotion by points as the rank reached.
+                Assert.Contains("Reached rank E", GuildPage("guild_tab_history"));
                 Assert.Equal("defeated_bonemass", Me.m_customData["mt_guild_boss_rewards"]);
                 string news = _f.Run("interact MT_Guild_Mission_Board", "wait 0.2", "click guild_news_title", "wait 0.1", "screen");
                 Assert.DoesNotContain("guild points.", news);
