@@ -59,6 +59,8 @@ namespace Host
             camera.gameObject.AddComponent<GameCamera>();
             // The player starts in the middle of the meadows, on flat land 4 m above the sea (ZoneSystem loads that ground around the player).
             var spawn = new Vector3(0f, ZoneSystem.instance.m_waterLevel + 4f, 0f);
+            // The first boss's stone stands in the spawn area, 10 m behind the start (README: the stand-in world).
+            Object.Instantiate(ZNetScene.instance.GetPrefab("BossStone_Eikthyr"), spawn + new Vector3(0f, 0f, -10f), Quaternion.identity);
             GameObject body = Object.Instantiate(ZNetScene.instance.GetPrefab("Player"), spawn, Quaternion.identity);
             Player player = body.GetComponent<Player>();
             Player.m_localPlayer = player;

@@ -236,6 +236,8 @@ public partial class Character : MonoBehaviour, IDestructible
             ragdoll.Setup(GetBodyVelocity(), 0f, 0f, 0f, GetComponent<CharacterDrop>());
             OnRagdollCreated(ragdoll);
         }
+        // A boss's death marks it defeated in the world (its global key, as the console's setkey does).
+        if (!string.IsNullOrEmpty(m_defeatSetGlobalKey) && ZoneSystem.instance != null) ZoneSystem.instance.SetGlobalKey(m_defeatSetGlobalKey);
         m_onDeath?.Invoke();
         if (ZNetScene.instance != null && m_nview != null && m_nview.IsValid()) ZNetScene.instance.Destroy(gameObject);
         else Destroy(gameObject);
@@ -366,12 +368,13 @@ public partial class Humanoid : Character
 public partial class Player : Humanoid
 {
     /// <summary>The local player's frame: emotes, hotbar keys, and the controls: walking with W/A/S/D (Shift runs) along the
-    /// look direction, the attack buttons and the jump.</summary>
+    /// look direction, the attack buttons, the jump and the Power button (the chosen Forsaken Power).</summary>
     private void Update()
     {
         UpdateEmote();
         UpdateHotbar();
         if (this != m_localPlayer || !TakeInput()) return;
+        if (ZInput.GetButtonDown("GP")) StartGuardianPower();
         Vector3 forward = new Vector3(m_lookDir.x, 0f, m_lookDir.z).normalized, right = new Vector3(forward.z, 0f, -forward.x);
         Vector3 move = (Input.GetKey(KeyCode.W) ? forward : Vector3.zero) - (Input.GetKey(KeyCode.S) ? forward : Vector3.zero)
             + (Input.GetKey(KeyCode.D) ? right : Vector3.zero) - (Input.GetKey(KeyCode.A) ? right : Vector3.zero);

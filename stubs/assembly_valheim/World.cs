@@ -333,6 +333,7 @@ public partial class ZInput
     {
         { "Attack", KeyCode.Mouse0 }, { "SecondaryAttack", KeyCode.Mouse2 }, { "Block", KeyCode.Mouse1 }, { "Use", KeyCode.E },
         { "Run", KeyCode.LeftShift }, { "Jump", KeyCode.Space }, { "Crouch", KeyCode.LeftControl }, { "Remove", KeyCode.Mouse2 },
+        { "GP", KeyCode.F },
     };
 
     public void AddButton(string name, KeyCode key) => m_buttons[name] = key;

@@ -311,7 +311,7 @@ namespace MT.Tests
                 Assert.NotNull(drop);
                 ZNetScene.instance.Destroy(drop.gameObject);
             }
-            finally { chance.Value = was; }
+            finally { chance.Value = was; ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr"); }
         }
 
         [Fact]

@@ -1,4 +1,4 @@
-// Stand-in for the game's members that the Touki part calls and patches (stamina use and its status-effect cuts, sleep, health/stamina regen modifiers, skill-raise modifiers): plain, single-player.
+// Stand-in for the game's members that the Touki part calls and patches (stamina use and its status-effect cuts, sleep, the Forsaken Power and its boss stone, health/stamina regen modifiers, skill-raise modifiers): plain, single-player.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -64,6 +64,9 @@ public partial class Player
         m_seman.AddStatusEffect(m_guardianSE, true);
         return true;
     }
+
+    /// <summary>The Forsaken Power the player chose at a boss stone.</summary>
+    public void SetGuardianPower(StatusEffect power) => m_guardianSE = power;
 
     public bool IsSleeping() => m_sleeping;
     public void SetSleeping(bool sleep) => m_sleeping = sleep;
@@ -148,7 +151,31 @@ public static partial class VanillaPrefabs
         stone.AddComponent<BoxCollider>();
         stone.AddComponent<RuneStone>();
         scene.m_prefabs.Add(stone);
+        // The start's boss stone of the first boss, with its Forsaken Power.
+        GameObject bossStone = Plain("BossStone_Eikthyr", root.transform);
+        BossStone eikthyr = bossStone.AddComponent<BossStone>();
+        eikthyr.m_globalKey = "defeated_eikthyr";
+        eikthyr.m_guardianPower = ScriptableObject.CreateInstance<StatusEffect>();
+        eikthyr.m_guardianPower.name = "GP_Eikthyr";
+        eikthyr.m_guardianPower.m_ttl = 300f;
+        scene.m_nonNetViewPrefabs.Add(bossStone);
     }
+}
+
+/// <summary>A boss stone at the start: used once its boss is defeated (its global key set), its power becomes the player's Forsaken Power.</summary>
+public partial class BossStone : MonoBehaviour, Interactable
+{
+    public string m_globalKey = "";
+    public StatusEffect m_guardianPower;
+
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        if (hold || !(user is Player player) || ZoneSystem.instance == null || !ZoneSystem.instance.GetGlobalKey(m_globalKey)) return false;
+        player.SetGuardianPower(m_guardianPower);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
 }
 
 /// <summary>A rune stone is read with the player's Use.</summary>

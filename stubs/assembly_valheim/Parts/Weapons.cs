@@ -464,6 +464,7 @@ public static partial class VanillaPrefabs
         {
             GameObject boss = CreaturePrefab("Eikthyr", Character.Faction.Boss, 500f, false, root.transform);
             boss.GetComponent<Character>().m_boss = true;
+            boss.GetComponent<Character>().m_defeatSetGlobalKey = "defeated_eikthyr";
             scene.m_prefabs.Add(boss);
         }
         foreach (GameObject prefab in scene.m_prefabs) AddWeaponsParts(prefab);
