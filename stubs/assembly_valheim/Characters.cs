@@ -632,6 +632,7 @@ public partial class Attack
         m_target = target;
         Attack source = secondary ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
         if (source != null) { m_attackAnimation = source.m_attackAnimation; m_attackRandomAnimations = source.m_attackRandomAnimations; m_attackChainLevels = source.m_attackChainLevels; m_attackRange = source.m_attackRange; m_attackDuration = source.m_attackDuration; m_attackStamina = source.m_attackStamina; }
+        TakeSettings(source);
         // The swing costs its stamina as it starts; without enough it does not start.
         float stamina = GetAttackStamina();
         if (stamina > 0f && !character.HaveStamina(stamina))
@@ -644,10 +645,7 @@ public partial class Attack
         if (zanim != null && !string.IsNullOrEmpty(m_attackAnimation)) zanim.SetTrigger(m_attackAnimation);
         if (target != null && source?.m_attackType != AttackType.Projectile && Vector3.Distance(character.transform.position, target.transform.position) <= m_attackRange + 1f)
         {
-            var hit = new HitData { m_damage = weapon.GetDamage(), m_point = target.GetCenterPoint(), m_dir = (target.transform.position - character.transform.position).normalized };
-            hit.SetAttacker(character);
-            character.GetSEMan().ModifyAttack(weapon.m_shared.m_skillType, ref hit);
-            target.Damage(hit);
+            target.Damage(WeaponHit(target.GetCenterPoint(), (target.transform.position - character.transform.position).normalized, false));
         }
         return true;
     }
@@ -671,15 +669,15 @@ public partial class Attack
         if (hitSomeone && m_character is Player player) player.RaiseSkill(m_weapon.m_shared.m_skillType, m_raiseSkillAmount);
     }
 
-    /// <summary>The weapon's hit (with its ammo's damage), the attacker set, shaped by the attack's multipliers and the
-    /// attacker's status effects.</summary>
+    /// <summary>The weapon's hit (with its ammo's damage), the attacker set, shaped by the attack's multipliers, a creature's
+    /// level (its stars: x1.5 at level 2, x2 at 3; not the player's) and the attacker's status effects.</summary>
     private HitData WeaponHit(Vector3 point, Vector3 dir, bool ranged)
     {
         var hit = new HitData { m_damage = m_weapon.GetDamage(), m_point = point, m_dir = dir, m_ranged = ranged, m_pushForce = m_weapon.m_shared.m_attackForce, m_skill = m_weapon.m_shared.m_skillType,
             m_blockable = m_weapon.m_shared.m_blockable, m_dodgeable = m_weapon.m_shared.m_dodgeable, m_backstabBonus = m_weapon.m_shared.m_backstabBonus };
         if (m_ammoItem != null) hit.m_damage.Add(m_ammoItem.GetDamage());
         hit.SetAttacker(m_character);
-        ModifyDamage(hit);
+        ModifyDamage(hit, m_character.IsPlayer() ? 1f : 1f + 0.5f * Mathf.Max(0, m_character.GetLevel() - 1));
         m_character.GetSEMan().ModifyAttack(hit.m_skill, ref hit);
         return hit;
     }

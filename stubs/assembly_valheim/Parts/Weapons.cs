@@ -89,7 +89,8 @@ public partial class Character
     private void RPC_Stagger(long sender, Vector3 forceDirection) => Stagger(forceDirection);
 
     public virtual float GetSkillFactor(Skills.SkillType skill) => 0f;
-    public virtual float GetRandomSkillFactor(Skills.SkillType skill) => GetSkillFactor(skill);
+    /// <summary>A random factor that rises with the skill: between 0.25 and 0.5 at skill 0, 1 at skill 100.</summary>
+    public virtual float GetRandomSkillFactor(Skills.SkillType skill) => Mathf.Lerp(UnityEngine.Random.Range(0.25f, 0.5f), 1f, GetSkillFactor(skill));
     public float GetStaminaPercentage() => this is Player player ? player.GetStaminaPercentage() : 1f;
     public bool IsPVPEnabled() => this is Player player && player.IsPVPEnabled();
     public virtual bool InCutscene() => false;
@@ -104,14 +105,11 @@ public partial class Humanoid
     /// <summary>True once per swing: its attack has landed and its hit event has not fallen yet.</summary>
     public bool AttackTriggerDue() => m_currentAttack != null && m_currentAttack != m_triggeredAttack && m_currentAttack.HasLanded();
 
-    /// <summary>The swing's hit event: the attack takes the settings of the weapon's attack it started from, then hits.</summary>
+    /// <summary>The swing's hit event: the attack, with the settings it took when it started, hits.</summary>
     public void OnAttackTrigger()
     {
         if (m_currentAttack == null) return;
         m_triggeredAttack = m_currentAttack;
-        ItemDrop.ItemData weapon = GetCurrentWeapon();
-        Attack source = weapon == null ? null : m_currentAttackIsSecondary ? weapon.m_shared.m_secondaryAttack : weapon.m_shared.m_attack;
-        m_currentAttack.TakeSettings(source);
         m_currentAttack.OnAttackTrigger();
     }
 
