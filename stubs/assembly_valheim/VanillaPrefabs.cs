@@ -133,6 +133,7 @@ public static partial class VanillaPrefabs
     {
         GameObject go = Networked("Player", parent);
         Body(go);
+        go.GetComponentInChildren<Animator>(true).runtimeAnimatorController = new RuntimeAnimatorController();
         Player player = go.AddComponent<Player>();
         player.m_name = "Human";
         player.m_health = 25f;

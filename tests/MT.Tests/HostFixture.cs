@@ -25,6 +25,9 @@ namespace MT.Tests
                 foreach (UnityEngine.Object placer in UnityEngine.Object.FindObjectsOfType(Type.GetType("PRIRONOR.SevenPowers." + name + ", MT"))) ((Behaviour)placer).enabled = false;
             // Wild creatures would walk into other parts' tests: the world's spawn system is off (README: the stand-in world).
             foreach (SpawnSystem spawns in UnityEngine.Object.FindObjectsOfType<SpawnSystem>()) spawns.enabled = false;
+            // Monsters armed with the player's weapons would kill the low-health player of other parts' tests: the player's
+            // animation controller, which the armory takes over to arm them, is gone (MonstersTests' Armed gives it back).
+            ZNetScene.instance.GetPrefab("Player").GetComponentInChildren<UnityEngine.Animator>(true).runtimeAnimatorController = null;
             foreach (PRIRONOR.SevenPowers.Monument.PowersMonument monument in PRIRONOR.SevenPowers.Monument.PowersMonument.Loaded.ToArray()) ZNetScene.instance.Destroy(monument.gameObject);
         }
 
