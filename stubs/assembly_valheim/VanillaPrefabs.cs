@@ -175,7 +175,8 @@ public static partial class VanillaPrefabs
         // A bow shoots arrows and a crossbow bolts, each ammo flying as the bow projectile.
         if (row.Type == ItemDrop.ItemData.ItemType.Bow || row.Type == ItemDrop.ItemData.ItemType.Ammo) shared.m_ammoType = row.Skill == Skills.SkillType.Crossbows ? "$ammo_bolts" : "$ammo_arrows";
         if (row.Type == ItemDrop.ItemData.ItemType.Ammo) shared.m_attack.m_attackProjectile = ZNetScene.instance.GetPrefab("bow_projectile");
-        if (row.Type == ItemDrop.ItemData.ItemType.Bow) { shared.m_attack.m_attackType = Attack.AttackType.Projectile; shared.m_attack.m_bowDraw = row.Skill == Skills.SkillType.Bows; }
+        // A creature holding a bow or crossbow shoots from afar, as far as its AI's attack range.
+        if (row.Type == ItemDrop.ItemData.ItemType.Bow) { shared.m_attack.m_attackType = Attack.AttackType.Projectile; shared.m_attack.m_bowDraw = row.Skill == Skills.SkillType.Bows; shared.m_aiAttackRange = shared.m_attack.m_attackRange = 20f; }
         drop.m_itemData.m_dropPrefab = go;
         return go;
     }

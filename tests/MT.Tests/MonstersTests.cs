@@ -94,7 +94,7 @@ namespace MT.Tests
                 Assert.Equal(2, boss.Rank);
                 Assert.Equal(4, creature.GetLevel());
                 Assert.Equal(1.14f, creature.transform.localScale.x, 3);
-                Assert.Equal(40f * 4 * 3f * 1.25f, creature.GetMaxHealth(), 1);
+                Assert.Equal(40f * 3f * 1.25f, creature.GetMaxHealth(), 1);
                 Assert.Equal("<color=#C77DFF>Champion $enemy_greydwarf</color>", creature.GetHoverText());
                 Assert.Contains("[Message Center] <color=#C77DFF>Champion $enemy_greydwarf</color> has appeared nearby!", log);
                 Assert.Single(Character.GetAllCharacters(), c => c != creature && c.name.StartsWith("Greydwarf") && (c.transform.position - creature.transform.position).magnitude < 9f);

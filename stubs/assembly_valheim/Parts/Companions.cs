@@ -308,15 +308,32 @@ public static partial class VanillaPrefabs
 {
     private static readonly string[] CompanionPotions = { "MeadHealthMinor", "MeadHealthMedium", "MeadHealthMajor" };
 
-    /// <summary>The prefabs of the Companions jobs: the health meads a companion buys to restock. Call after Register.</summary>
+    private static ItemRow Bow(string name, float damage) => new ItemRow(name, ItemDrop.ItemData.ItemType.Bow, 1, Skills.SkillType.Bows, damage);
+    private static ItemRow Arrow(string name, float damage) => new ItemRow(name, ItemDrop.ItemData.ItemType.Ammo, 100, Skills.SkillType.Bows, damage);
+
+    private static readonly ItemRow[] CompanionRangedItems =
+    {
+        Bow("Bow", 20f), Bow("BowFineWood", 30f), Bow("BowHuntsman", 40f), Bow("BowDraugrFang", 50f), Bow("BowSpineSnap", 60f),
+        Bow("BowAshlands", 70f), Bow("BowAshlandsBlood", 70f), Bow("BowAshlandsStorm", 70f),
+        new ItemRow("CrossbowRipper", ItemDrop.ItemData.ItemType.Bow, 1, Skills.SkillType.Crossbows, 120f),
+        Arrow("ArrowFlint", 25f), Arrow("ArrowBronze", 30f), Arrow("ArrowFire", 30f), Arrow("ArrowIron", 40f), Arrow("ArrowPoison", 40f),
+        Arrow("ArrowObsidian", 50f), Arrow("ArrowSilver", 55f), Arrow("ArrowFrost", 55f), Arrow("ArrowNeedle", 60f), Arrow("ArrowCharred", 80f),
+        new ItemRow("BoltBlackmetal", ItemDrop.ItemData.ItemType.Ammo, 100, Skills.SkillType.Crossbows, 60f),
+        new ItemRow("BoltCharred", ItemDrop.ItemData.ItemType.Ammo, 100, Skills.SkillType.Crossbows, 80f),
+    };
+
+    /// <summary>The prefabs of the Companions jobs: the health meads a companion buys to restock, and the bows, crossbows,
+    /// arrows and bolts of the adventurers' kits. Call after Register.</summary>
     public static void RegisterCompanions(ZNetScene scene, ObjectDB db)
     {
         var root = new GameObject("_VanillaPrefabs_Companions");
         root.SetActive(false);
-        foreach (string name in CompanionPotions)
+        var rows = new List<ItemRow>(CompanionRangedItems);
+        foreach (string name in CompanionPotions) rows.Add(new ItemRow(name, ItemDrop.ItemData.ItemType.Consumable, 10));
+        foreach (ItemRow row in rows)
         {
-            if (scene.GetPrefab(name) != null) continue;
-            GameObject item = ItemPrefab(new ItemRow(name, ItemDrop.ItemData.ItemType.Consumable, 10), root.transform);
+            if (scene.GetPrefab(row.Name) != null) continue;
+            GameObject item = ItemPrefab(row, root.transform);
             scene.m_prefabs.Add(item);
             db.m_items.Add(item);
         }

@@ -81,7 +81,7 @@ public partial class Character : Hoverable
     public float m_runTurnSpeed = 300f;
 
     public static bool InInterior(Vector3 position) => false;
-    public float GetMaxHealthBase() => m_health * GetLevel();
+    public float GetMaxHealthBase() => m_health;
     public void TakeOff() { }
     public CapsuleCollider GetCollider() => GetComponent<CapsuleCollider>();
     public bool IsDodgeInvincible() => InDodge();
