@@ -357,10 +357,10 @@ namespace MT.Tests
         }
 
         /// <summary>What the journal shows, opened at its guild page.</summary>
-        private string GuildPage(string tab = null)
+        private string GuildPage(string tab = "guild_tab_progress")
         {
             PRIRONOR.Journal.UI.JournalBookWindow.Instance.Open("guild_missions");
-            try { return tab == null ? _f.Run("wait 0.1", "screen") : _f.Run("wait 0.1", "click " + tab, "wait 0.1", "screen"); }
+            try { return _f.Run("wait 0.1", "click " + tab, "wait 0.1", "screen"); }
             finally { PRIRONOR.Journal.UI.JournalBookWindow.Instance.Close(PRIRONOR.Foundation.Public.Focus.FocusCloseReason.UserDismissed); }
         }
 
