@@ -138,7 +138,8 @@ public partial class Inventory
         {
             Vector2i pos = FindEmptySlot(true);
             if (pos.x < 0) { Changed(); return false; }
-            ItemDrop.ItemData copy = item.Clone();
+            // An item that goes whole into one new slot is itself the slot's item, as in the game (so it stays the one equipped).
+            ItemDrop.ItemData copy = left == item.m_stack && left <= Math.Max(1, item.m_shared.m_maxStackSize) ? item : item.Clone();
             copy.m_stack = Math.Min(left, Math.Max(1, item.m_shared.m_maxStackSize));
             copy.m_gridPos = pos;
             m_inventory.Add(copy);
