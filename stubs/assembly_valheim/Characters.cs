@@ -319,9 +319,9 @@ public partial class Humanoid : Character
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null) return false;
-        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield) m_leftItem = item;
+        if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Shield) { if (m_leftItem != item) UnequipItem(m_leftItem, false); m_leftItem = item; }
         else if (item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Utility) { if (m_utilityItem != null) m_utilityItem.m_equipped = false; m_utilityItem = item; }
-        else if (!Wear(item)) m_rightItem = item;
+        else if (!Wear(item)) { if (m_rightItem != item) UnequipItem(m_rightItem, false); m_rightItem = item; }
         item.m_equipped = true;
         SetupAnimationState();
         SetupVisEquipment(m_visEquipment, false);

@@ -240,12 +240,15 @@ public partial class InventoryGui
     public void Show(Container container, int activeGroup = 1)
     {
         m_visible = true;
+        if (m_currentContainer != null && m_currentContainer != container) m_currentContainer.SetInUse(false);
         m_currentContainer = container;
+        if (container != null) container.SetInUse(true);
     }
 
     public void Hide()
     {
         m_visible = false;
+        if (m_currentContainer != null) m_currentContainer.SetInUse(false);
         m_currentContainer = null;
     }
 

@@ -34,7 +34,13 @@ public partial struct ZDOID : IEquatable<ZDOID>
     public bool IsNone() => UserID == 0L && ID == 0u;
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
-    public override int GetHashCode() => UserID.GetHashCode() ^ ID.GetHashCode();
+    /// <summary>The two parts mixed, so that ids made one after another give unrelated hashes.</summary>
+    public override int GetHashCode()
+    {
+        ulong h = unchecked((ulong)UserID * 0x9E3779B97F4A7C15UL ^ ID);
+        h = unchecked((h ^ h >> 33) * 0xFF51AFD7ED558CCDUL);
+        return (int)(h ^ h >> 33);
+    }
     public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
     public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
     public override string ToString() => UserID + ":" + ID;

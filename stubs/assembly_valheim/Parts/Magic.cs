@@ -798,7 +798,7 @@ public partial class Recipe
 
 public partial class Container
 {
-    public bool IsInUse() => false;
+    public bool IsInUse() => m_inUse;
     /// <summary>The container opens in the window of the player who asked.</summary>
     private void RPC_RequestOpen(long uid, long playerID)
     {
