@@ -109,7 +109,7 @@ namespace MT.Tests
         [Fact]
         public void WearingTheArmorPowersItAndDrainsEitr()
         {
-            _host.Run("spawn MT_ArmaduraMk1", "wait 0.2", "interact MT_ArmaduraMk1");
+            _host.Run("devcommands", "spawn MT_ArmaduraMk1", "wait 0.2", "interact MT_ArmaduraMk1");
             ItemDrop.ItemData armor = Me.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == "MT_ArmaduraMk1");
             _items.Add(armor);
             Assert.Equal(0, armor.m_gridPos.y);

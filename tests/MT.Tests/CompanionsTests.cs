@@ -361,13 +361,16 @@ namespace MT.Tests
             Inventory loot = corpse.GetInventory();
             int coins = loot.CountItems("$item_coins");
             Assert.True(coins >= gold && gold > 0, coins + " " + gold);
-            Assert.Equal(Math.Min(3, gear) + 1, loot.GetAllItems().Count);
+            Assert.Equal(gear + 1, loot.GetAllItems().Count);
+            int units = loot.GetAllItems().Sum(i => i.m_stack) - coins;
             Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("Resin"), 5);
             loot.MoveItemToThis(Me.GetInventory(), Me.GetInventory().GetAllItems()[0]);
             Assert.Equal(5, Me.GetInventory().CountItems("$item_resin"));
             Me.GetInventory().MoveAll(loot);
             Assert.Equal(coins, Coins);
-            Assert.Empty(loot.GetAllItems());
+            // The body gives up three units of its gear at most: what stays (an archer's hundred arrows) is more than is left of that.
+            int taken = units - loot.GetAllItems().Sum(i => i.m_stack);
+            Assert.All(loot.GetAllItems(), i => Assert.True(taken <= 3 && i.m_stack > 3 - taken));
         }
 
         [Fact]

@@ -456,8 +456,8 @@ namespace MT.Tests
             Assert.True(Vector3.Distance(wolf.transform.position, Me.transform.position) > 12f);
         }
 
-        /// <summary>Armed monsters take over the player's animation controller to swing player weapons; the stand-in
-        /// player has one only here, as armed skeletons would kill the 10-health player of other parts' tests.</summary>
+        /// <summary>Armed monsters take over the player's animation controller to swing player weapons; HostFixture takes it
+        /// away and it is given back only here, as armed skeletons would kill the 10-health player of other parts' tests.</summary>
         [Fact]
         public void ASkeletonOfTheMeadowsIsArmedWithAPlayersClub()
         {
