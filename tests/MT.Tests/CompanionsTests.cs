@@ -59,12 +59,12 @@ namespace MT.Tests
             return npc;
         }
 
+        /// <summary>Places an adventurer as `spawn` does, with no frame run, so that what a test sets (its rank) is there at its
+        /// first frame: a mantle keeps the capacity of the rank it is first seen at.</summary>
         private GameObject Spawn()
         {
-            _f.Run("devcommands", "spawn MT_Aventurero", "devcommands");
-            GameObject npc = Character.GetAllCharacters().Last(c => c.name.StartsWith("MT_Aventurero")).gameObject;
+            GameObject npc = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("MT_Aventurero"), Me.transform.position + Vector3.forward * 3f, Quaternion.identity);
             _spawned.Add(npc);
-            npc.transform.position = Me.transform.position + Vector3.forward * 3f;
             return npc;
         }
 
@@ -517,6 +517,10 @@ namespace MT.Tests
         public void AHiredCompanionPraisesItsLeadersKillOfAStarredEnemy()
         {
             GameObject npc = Adventurer();
+            // A swordsman: a mage's spell lines take its turn to speak.
+            Zdo(npc).Set("mt_rol", 0);
+            object c = npc.GetComponent(T("Runtime.CompanionNpc"));
+            c.GetType().GetMethod("RebindSpellCaster", Any).Invoke(c, null);
             Hire(npc);
             var chattiness = (BepInEx.Configuration.ConfigEntry<float>)BepInEx.Bootstrap.Chainloader.PluginInfos["elriren.mt.dialogue"].Instance.Config["Dialogues", "Chattiness"];
             chattiness.Value = 2f;
