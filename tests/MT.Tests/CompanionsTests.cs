@@ -522,6 +522,9 @@ namespace MT.Tests
             object c = npc.GetComponent(T("Runtime.CompanionNpc"));
             c.GetType().GetMethod("RebindSpellCaster", Any).Invoke(c, null);
             Hire(npc);
+            // A line once drawn is not said again for half an hour: the phrase bags start afresh, as another test may have drawn this one.
+            object selector = Type.GetType("PRIRONOR.Dialogue.Runtime.DialogueDirector, MT").GetField("Selector", Any).GetValue(null);
+            selector.GetType().GetMethod("Reset").Invoke(selector, null);
             var chattiness = (BepInEx.Configuration.ConfigEntry<float>)BepInEx.Bootstrap.Chainloader.PluginInfos["elriren.mt.dialogue"].Instance.Config["Dialogues", "Chattiness"];
             chattiness.Value = 2f;
             try
