@@ -59,6 +59,14 @@ namespace MT.Tests
             return npc;
         }
 
+        /// <summary>Makes the adventurer a swordsman (role 0); the body reads its role when enabled, so its spell caster is bound again.</summary>
+        private static void Swordsman(GameObject npc)
+        {
+            Zdo(npc).Set("mt_rol", 0);
+            object c = npc.GetComponent(T("Runtime.CompanionNpc"));
+            c.GetType().GetMethod("RebindSpellCaster", Any).Invoke(c, null);
+        }
+
         /// <summary>Places an adventurer as `spawn` does, with no frame run, so that what a test sets (its rank) is there at its
         /// first frame: a mantle keeps the capacity of the rank it is first seen at.</summary>
         private GameObject Spawn()
@@ -477,9 +485,7 @@ namespace MT.Tests
         public void AFollowerGivenASwordFightsAnEnemyThatComesNearItsLeader()
         {
             GameObject npc = Adventurer();
-            Zdo(npc).Set("mt_rol", 0);
-            object c = npc.GetComponent(T("Runtime.CompanionNpc"));
-            c.GetType().GetMethod("RebindSpellCaster", Any).Invoke(c, null); // the body reads its role when enabled
+            Swordsman(npc);
             Hire(npc);
             Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("SwordIron"), 1);
             Assert.True((bool)Call(T("Public.NpcBackpackApi"), "TryGive", npc, Me, Me.GetInventory().GetAllItems().First(i => i.m_shared.m_name == "$item_swordiron")));
@@ -518,9 +524,7 @@ namespace MT.Tests
         {
             GameObject npc = Adventurer();
             // A swordsman: a mage's spell lines take its turn to speak.
-            Zdo(npc).Set("mt_rol", 0);
-            object c = npc.GetComponent(T("Runtime.CompanionNpc"));
-            c.GetType().GetMethod("RebindSpellCaster", Any).Invoke(c, null);
+            Swordsman(npc);
             Hire(npc);
             // A line once drawn is not said again for half an hour: the phrase bags start afresh, as another test may have drawn this one.
             object selector = Type.GetType("PRIRONOR.Dialogue.Runtime.DialogueDirector, MT").GetField("Selector", Any).GetValue(null);
