@@ -262,6 +262,26 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void APreparedCleaveIsDroppedOnAWeaponSwitchItsCooldownStartingOnceASwingWasSpent()
+        {
+            _host.Run("mt_weapon_rank all 7");
+            ItemDrop.ItemData axe = Hold("AxeIron");
+            foreach (bool swing in new[] { false, true })
+            {
+                _host.Run("key 8", "wait 0.2");
+                Assert.True(Slot("8").IsEquipped);
+                if (swing) _host.Run("key Mouse0", "wait 1.5");
+                Drop(Hold("SwordIron"));
+                Me.EquipItem(axe);
+                _host.Run("wait 0.3");
+                Assert.Equal("axe_cleave", Slot("8").ActionId);
+                Assert.False(Slot("8").IsEquipped);
+                Assert.Equal(swing, Slot("8").CooldownRemaining > 0f);
+            }
+            Drop(axe);
+        }
+
+        [Fact]
         public void AnArtIsRefusedWithItsNoticeWhenStaminaIsShort()
         {
             _host.Run("mt_weapon_rank all 7", "wait 3.1");

@@ -191,7 +191,7 @@ namespace PRIRONOR.Weapons.Kernel
             _switchedAt=UnityEngine.Time.timeAsDouble;
             KnifeVeil.Cancel();RavenStep.Cancel();TacticalArts.Cancel();
             SpearVault.Cancel();SpearDragon.Cancel();SpearGuard.Cancel();SpearProjection.Clear();SpearTeleport.Clear();
-            AtgeirMill.Cancel();AtgeirReap.Cancel();ClubSpin.Cancel();ClubCrush.Cancel();
+            AtgeirMill.Cancel();AtgeirReap.Cancel();ClubSpin.Cancel();ClubCrush.Cancel();AxeCleave.CancelPreparation();
             Player.GetSEMan()?.RemoveStatusEffect(ClubStandEffect.Hash,false);
             WeaponArts.EquipmentChanged();
             BowVolley.Cancel();BowFletching.Dispose();
