@@ -1,7 +1,8 @@
 // Stand-in for the Unity engine's immediate-mode GUI (UnityEngine.IMGUIModule): nothing is rendered; drawn text is
 // recorded with its place for the host's `screen`; the host's `click`/`type` answer buttons and text fields by label, a
 // click also moves the pointer to where that text was drawn and presses it there, and a `drag` presses it at one text,
-// moves it to another and lets go there, a frame each (each frame: Layout, key, mouse, then Repaint passes; groups clip).
+// moves it to another and lets go there, a frame each; a turned wheel scrolls where the pointer is (each frame: Layout,
+// key, mouse, then Repaint passes; groups clip).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -214,7 +215,7 @@ namespace UnityEngine
             s_frameRects.Add(screen);
         }
         /// <summary>A frame's OnGUI passes: Layout, one KeyDown per key pressed, a MouseDown at the mouse for a button pressed,
-        /// a MouseDown/MouseUp at the text that a queued click names (drawn in the last frame), a queued drag's step, then Repaint, as the
+        /// a ScrollWheel there for a wheel turned, a MouseDown/MouseUp at the text that a queued click names (drawn in the last frame), a queued drag's step, then Repaint, as the
         /// engine sends them; each carries the Shift/Control/Alt held.</summary>
         internal static void BeginFrame()
         {
@@ -227,6 +228,8 @@ namespace UnityEngine
                 if (k != KeyCode.None && k < KeyCode.Mouse0 && Input.GetKeyDown(k)) s_passes.Enqueue(new Event { type = EventType.KeyDown, keyCode = k, mousePosition = Input.mousePosition, modifiers = mods });
             int button = Input.GetMouseButtonDown(0) ? 0 : Input.GetMouseButtonDown(1) ? 1 : Input.GetMouseButtonDown(2) ? 2 : -1;
             if (button >= 0) s_passes.Enqueue(new Event { type = EventType.MouseDown, button = button, clickCount = 1, mousePosition = Input.mousePosition, modifiers = mods });
+            // A turned wheel scrolls at the pointer; IMGUI counts down as positive, the opposite of Input.mouseScrollDelta.
+            if (Input.mouseScrollDelta.y != 0f) s_passes.Enqueue(new Event { type = EventType.ScrollWheel, delta = new Vector2(0f, -Input.mouseScrollDelta.y), mousePosition = Input.mousePosition, modifiers = mods });
             foreach (string click in s_clicks)
                 if (Pointed(click, out Vector2 point))
                 {

@@ -167,6 +167,28 @@ namespace MT.Tests
             Assert.Equal(Me.GetMaxHealth(), Me.GetHealth());
         }
 
+        [Fact]
+        public void TheWheelOverAStandsListBringsItsNinthOfferIntoViewToBeBought()
+        {
+            Enrol();
+            // Eikthyr beaten, the material stand offers more than the eight rows its list shows.
+            ZoneSystem.instance.SetGlobalKey("defeated_eikthyr");
+            try
+            {
+                string shown = Spawn("MT_PuestoMercadoGremio", "interact MT_PuestoMercadoGremio");
+                Type window = System.Reflection.Assembly.Load("MT").GetType("PRIRONOR.Trade.Runtime.MarketTradeWindow", true);
+                var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.Instance;
+                object open = window.GetProperty("Instance", flags).GetValue(null);
+                var names = ((System.Collections.IEnumerable)window.GetProperty("CurrentEntries", flags).GetValue(open)).Cast<object>().Select(r => (string)Prop(r, "DisplayName")).ToList();
+                Assert.DoesNotContain("screen: " + names[8] + "\n", shown);
+                // The pointer rests on the list where the first row was clicked, and the wheel turns down there.
+                Assert.Contains("screen: " + names[8] + "\n", _f.Run("click " + names[0], "scroll -3", "screen"));
+                _f.Run("click " + names[8], "click market_buy #2", "wait 0.2");
+                Assert.Equal(1, Me.GetInventory().CountItems(names[8]));
+            }
+            finally { ZoneSystem.instance.RemoveGlobalKey("defeated_eikthyr"); }
+        }
+
         private static Type G(string name) => System.Reflection.Assembly.Load("MT").GetType("PRIRONOR.Guild." + name, true);
 
         [Fact]
