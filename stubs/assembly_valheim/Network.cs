@@ -341,8 +341,8 @@ public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
     private static long s_uid;
-    /// <summary>A new world's clock starts in the morning of day 1 (a day lasts EnvMan's 1200 s).</summary>
-    private double m_netTime = 1.3 * 1200;
+    /// <summary>A new world's clock starts in the morning of day 1 (a day lasts EnvMan's 1800 s).</summary>
+    private double m_netTime = 1.3 * 1800;
     private bool m_isServer = true;
     private readonly List<ZNetPeer> m_peers = new List<ZNetPeer>();
 

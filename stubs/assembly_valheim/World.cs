@@ -21,7 +21,7 @@ public partial class Game : MonoBehaviour
 public partial class EnvMan : MonoBehaviour
 {
     public static EnvMan instance;
-    public long m_dayLengthSec = 1200L;
+    public long m_dayLengthSec = 1800L;
 
     private void Awake() => instance = this;
     private void OnDestroy() { if (instance == this) instance = null; }
