@@ -170,6 +170,38 @@ namespace MT.Tests
             Assert.True(Me.GetSEMan().HaveStatusEffect("MT_ToukiPasivo".GetStableHashCode()));
         }
 
+        [Fact]
+        public void AHurtPlayersFoodHealsFasterWithATrainedBody()
+        {
+            var levels = (System.Collections.Generic.Dictionary<Skills.SkillType, float>)AccessTools.Field(typeof(Skills), "m_levels").GetValue(Me.GetSkills());
+            var saved = new System.Collections.Generic.Dictionary<Skills.SkillType, float>(levels);
+            Skills.SkillType[] body = { Skills.SkillType.Swords, Skills.SkillType.Blocking, Skills.SkillType.Run, Skills.SkillType.Jump, Skills.SkillType.Swim, Skills.SkillType.Bows, Skills.SkillType.Sneak, Skills.SkillType.WoodCutting, Skills.SkillType.Pickaxes };
+            ItemDrop.ItemData food = new ItemDrop.ItemData();
+            food.m_shared.m_food = 50f;
+            food.m_shared.m_foodRegen = 4f;
+            Me.GetFoods().Add(new Player.Food { m_item = food, m_time = 1000f });
+            // Hurt, then one of the food's 10-second heals.
+            float Healed(float skill)
+            {
+                foreach (Skills.SkillType s in body) levels[s] = skill;
+                Me.SetHealth(10f);
+                AccessTools.Field(typeof(Player), "m_foodRegenTimer").SetValue(Me, 0f);
+                _host.Run("wait 10.1");
+                return Me.GetHealth() - 10f;
+            }
+            try
+            {
+                float untrained = Healed(0f);
+                Assert.True(untrained > 0f);
+                Assert.True(Healed(100f) > untrained);
+            }
+            finally
+            {
+                levels.Clear();
+                foreach (var level in saved) levels[level.Key] = level.Value;
+            }
+        }
+
         private static Character Spawn(string prefab, Vector3 offset) =>
             UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), Me.transform.position + offset, Quaternion.identity).GetComponent<Character>();
 

@@ -341,6 +341,7 @@ public partial class Player
     public float m_eiterRegen = 5f;
     public float m_eitrRegenDelay = 2f;
     private float m_eitrRegenTimer;
+    private float m_foodRegenTimer;
     public EffectList m_skillLevelupEffects = new EffectList();
     private int m_playerModel;
 
@@ -377,7 +378,7 @@ public partial class Player
     }
 
     /// <summary>The eaten foods burn down and go when their time is out; max health, stamina and Eitr are the base plus
-    /// what the foods left give.</summary>
+    /// what the foods left give. Every 10 s the foods' health regen heals the player, times the status effects' modifier.</summary>
     private void UpdateFood(float dt)
     {
         foreach (Food food in m_foods) food.m_time -= dt;
@@ -388,6 +389,14 @@ public partial class Player
         if (m_stamina > m_maxStamina) m_stamina = m_maxStamina;
         m_maxEitr = eitr;
         if (m_eitr > m_maxEitr) m_eitr = m_maxEitr;
+        m_foodRegenTimer += dt;
+        if (m_foodRegenTimer < 10f) return;
+        m_foodRegenTimer = 0f;
+        float regen = m_foods.Sum(food => food.m_item != null ? food.m_item.m_shared.m_foodRegen : 0f);
+        if (regen <= 0f) return;
+        float multiplier = 1f;
+        m_seman?.ModifyHealthRegen(ref multiplier);
+        Heal(regen * multiplier);
     }
 
     /// <summary>Stamina and Eitr each come back at their regen rate once none was used for their regen delay.</summary>
@@ -778,6 +787,7 @@ public partial class ItemDrop
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;
+            public float m_foodRegen;
             public float m_foodBurnTime = 1800f;
         }
     }

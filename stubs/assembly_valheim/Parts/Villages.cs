@@ -75,25 +75,25 @@ public partial class Piece
 
 public static partial class VanillaPrefabs
 {
-    /// <summary>(name, type, stack, food) of the items the villagers ask for, use and sell.</summary>
-    private static readonly (string Name, ItemDrop.ItemData.ItemType Type, int Stack, float Food)[] VillageItems =
+    /// <summary>(name, type, stack, food, health regen) of the items the villagers ask for, use and sell.</summary>
+    private static readonly (string Name, ItemDrop.ItemData.ItemType Type, int Stack, float Food, float Regen)[] VillageItems =
     {
-        ("AxeStone", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 0f),
-        ("Wood", ItemDrop.ItemData.ItemType.Material, 50, 0f), ("RoundLog", ItemDrop.ItemData.ItemType.Material, 50, 0f),
-        ("Flint", ItemDrop.ItemData.ItemType.Material, 50, 0f), ("LeatherScraps", ItemDrop.ItemData.ItemType.Material, 50, 0f),
-        ("DeerHide", ItemDrop.ItemData.ItemType.Material, 50, 0f), ("Feathers", ItemDrop.ItemData.ItemType.Material, 50, 0f),
-        ("Dandelion", ItemDrop.ItemData.ItemType.Material, 50, 0f), ("Thistle", ItemDrop.ItemData.ItemType.Material, 50, 0f),
-        ("Entrails", ItemDrop.ItemData.ItemType.Material, 50, 0f), ("NeckTail", ItemDrop.ItemData.ItemType.Material, 20, 0f),
-        ("RawMeat", ItemDrop.ItemData.ItemType.Material, 20, 0f), ("CarrotSeeds", ItemDrop.ItemData.ItemType.Material, 100, 0f),
-        ("TurnipSeeds", ItemDrop.ItemData.ItemType.Material, 100, 0f),
-        ("Raspberry", ItemDrop.ItemData.ItemType.Consumable, 50, 7f), ("Blueberries", ItemDrop.ItemData.ItemType.Consumable, 50, 8f),
-        ("Mushroom", ItemDrop.ItemData.ItemType.Consumable, 50, 15f), ("Honey", ItemDrop.ItemData.ItemType.Consumable, 50, 8f),
-        ("Carrot", ItemDrop.ItemData.ItemType.Consumable, 50, 10f), ("Turnip", ItemDrop.ItemData.ItemType.Consumable, 50, 10f),
-        ("NeckTailGrilled", ItemDrop.ItemData.ItemType.Consumable, 20, 25f), ("QueensJam", ItemDrop.ItemData.ItemType.Consumable, 10, 14f),
-        ("BoarJerky", ItemDrop.ItemData.ItemType.Consumable, 10, 23f), ("CarrotSoup", ItemDrop.ItemData.ItemType.Consumable, 10, 15f),
-        ("TurnipStew", ItemDrop.ItemData.ItemType.Consumable, 10, 18f),
-        ("MeadHealthMinor", ItemDrop.ItemData.ItemType.Consumable, 10, 0f), ("MeadStaminaMinor", ItemDrop.ItemData.ItemType.Consumable, 10, 0f),
-        ("MeadTasty", ItemDrop.ItemData.ItemType.Consumable, 10, 0f), ("MeadPoisonResist", ItemDrop.ItemData.ItemType.Consumable, 10, 0f),
+        ("AxeStone", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 0f, 0f),
+        ("Wood", ItemDrop.ItemData.ItemType.Material, 50, 0f, 0f), ("RoundLog", ItemDrop.ItemData.ItemType.Material, 50, 0f, 0f),
+        ("Flint", ItemDrop.ItemData.ItemType.Material, 50, 0f, 0f), ("LeatherScraps", ItemDrop.ItemData.ItemType.Material, 50, 0f, 0f),
+        ("DeerHide", ItemDrop.ItemData.ItemType.Material, 50, 0f, 0f), ("Feathers", ItemDrop.ItemData.ItemType.Material, 50, 0f, 0f),
+        ("Dandelion", ItemDrop.ItemData.ItemType.Material, 50, 0f, 0f), ("Thistle", ItemDrop.ItemData.ItemType.Material, 50, 0f, 0f),
+        ("Entrails", ItemDrop.ItemData.ItemType.Material, 50, 0f, 0f), ("NeckTail", ItemDrop.ItemData.ItemType.Material, 20, 0f, 0f),
+        ("RawMeat", ItemDrop.ItemData.ItemType.Material, 20, 0f, 0f), ("CarrotSeeds", ItemDrop.ItemData.ItemType.Material, 100, 0f, 0f),
+        ("TurnipSeeds", ItemDrop.ItemData.ItemType.Material, 100, 0f, 0f),
+        ("Raspberry", ItemDrop.ItemData.ItemType.Consumable, 50, 7f, 1f), ("Blueberries", ItemDrop.ItemData.ItemType.Consumable, 50, 8f, 1f),
+        ("Mushroom", ItemDrop.ItemData.ItemType.Consumable, 50, 15f, 1f), ("Honey", ItemDrop.ItemData.ItemType.Consumable, 50, 8f, 1f),
+        ("Carrot", ItemDrop.ItemData.ItemType.Consumable, 50, 10f, 1f), ("Turnip", ItemDrop.ItemData.ItemType.Consumable, 50, 10f, 1f),
+        ("NeckTailGrilled", ItemDrop.ItemData.ItemType.Consumable, 20, 25f, 2f), ("QueensJam", ItemDrop.ItemData.ItemType.Consumable, 10, 14f, 2f),
+        ("BoarJerky", ItemDrop.ItemData.ItemType.Consumable, 10, 23f, 2f), ("CarrotSoup", ItemDrop.ItemData.ItemType.Consumable, 10, 15f, 2f),
+        ("TurnipStew", ItemDrop.ItemData.ItemType.Consumable, 10, 18f, 2f),
+        ("MeadHealthMinor", ItemDrop.ItemData.ItemType.Consumable, 10, 0f, 0f), ("MeadStaminaMinor", ItemDrop.ItemData.ItemType.Consumable, 10, 0f, 0f),
+        ("MeadTasty", ItemDrop.ItemData.ItemType.Consumable, 10, 0f, 0f), ("MeadPoisonResist", ItemDrop.ItemData.ItemType.Consumable, 10, 0f, 0f),
     };
 
     private static readonly string[] VillagePieces = { "piece_bench01", "wood_fence", "wood_stack", "piece_chair" };
@@ -109,6 +109,7 @@ public static partial class VanillaPrefabs
             if (scene.GetPrefab(row.Name) != null) continue;
             GameObject item = ItemPrefab(new ItemRow(row.Name, row.Type, row.Stack, row.Name == "AxeStone" ? Skills.SkillType.Axes : Skills.SkillType.None, row.Name == "AxeStone" ? 15f : 0f), root.transform);
             item.GetComponent<ItemDrop>().m_itemData.m_shared.m_food = row.Food;
+            item.GetComponent<ItemDrop>().m_itemData.m_shared.m_foodRegen = row.Regen;
             scene.m_prefabs.Add(item);
             db.m_items.Add(item);
         }
