@@ -50,6 +50,14 @@ public static partial class VanillaPrefabs
         ("Raven", Character.Faction.Players, 10f, false),
     };
 
+    /// <summary>The blow of each creature that fights with its own body (claws, tusks, fists, bite): its attack, with which
+    /// its MonsterAI strikes, rising with the creature's biome and size.</summary>
+    private static readonly Dictionary<string, float> Attacks = new Dictionary<string, float>
+    {
+        ["Greydwarf"] = 5f, ["Boar"] = 10f, ["Eikthyr"] = 20f, ["Blob"] = 15f, ["Surtling"] = 20f, ["TentaRoot"] = 20f, ["Troll"] = 40f,
+        ["Wolf"] = 25f, ["Hatchling"] = 25f, ["Moose"] = 30f, ["StoneGolem"] = 60f, ["Deathsquito"] = 40f, ["Lox"] = 50f, ["Seeker"] = 50f, ["Asksvin"] = 60f,
+    };
+
     private static readonly string[] Pieces =
     {
         "fire_pit", "bed", "wood_pole2", "wood_beam", "stone_wall_2x1", "stone_floor_2x2", "stake_wall", "sign",
@@ -146,15 +154,27 @@ public static partial class VanillaPrefabs
     {
         GameObject go = Networked(name, parent);
         Body(go);
-        Character character = humanoid ? go.AddComponent<Humanoid>() : go.AddComponent<Character>();
+        bool fights = Attacks.TryGetValue(name, out float attack);
+        Character character = humanoid || fights ? go.AddComponent<Humanoid>() : go.AddComponent<Character>();
         character.m_name = "$enemy_" + name.ToLowerInvariant();
         character.m_faction = faction;
         character.m_health = health;
+        if (fights) ((Humanoid)character).m_unarmedWeapon = AttackPrefab(name, attack, parent);
         if (humanoid) go.AddComponent<VisEquipment>();
         go.AddComponent<MonsterAI>();
         go.AddComponent<CharacterDrop>();
         go.AddComponent<FootStep>();
         return go;
+    }
+
+    /// <summary>A creature's own attack ("NAME_attack"), the weapon of its empty hands.</summary>
+    private static ItemDrop AttackPrefab(string creature, float damage, Transform parent)
+    {
+        ItemDrop attack = Plain(creature + "_attack", parent).AddComponent<ItemDrop>();
+        attack.m_itemData.m_shared.m_name = creature + "_attack";
+        attack.m_itemData.m_shared.m_damages.m_slash = damage;
+        attack.m_itemData.m_shared.m_attack.m_attackAnimation = "attack";
+        return attack;
     }
 
     private static GameObject ItemPrefab(ItemRow row, Transform parent)

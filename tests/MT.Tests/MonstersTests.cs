@@ -33,7 +33,7 @@ namespace MT.Tests
         private static Character Place(string prefab, Vector3 at) =>
             Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), at, Quaternion.identity).GetComponent<Character>();
 
-        /// <summary>The player takes a few swings of the skeletons' clubs and lives: a meal of 975 health on the base 25.</summary>
+        /// <summary>The player takes a few swings of the skeletons' clubs or the beasts' blows and lives: a meal of 975 health on the base 25.</summary>
         private void Sturdy()
         {
             Me.GetFoods().Add(new Player.Food { m_item = new ItemDrop.ItemData { m_shared = new ItemDrop.ItemData.SharedData { m_food = 975f } }, m_time = 1000f });
@@ -216,7 +216,9 @@ namespace MT.Tests
         [Fact]
         public void AWoundedTrollRagesAndABlobTurnsVenomous()
         {
-            Character troll = Place("Troll", _f.Home + new Vector3(-2f, 0f, 5f)), blob = Place("Blob", _f.Home + new Vector3(2f, 0f, 5f));
+            Sturdy();
+            // Apart, each nearer the player than the other, so that the two hunt the player and not each other.
+            Character troll = Place("Troll", _f.Home + new Vector3(-5f, 0f, 3f)), blob = Place("Blob", _f.Home + new Vector3(5f, 0f, 3f));
             troll.SetLevel(3);
             blob.SetLevel(3);
             _f.Run("wait 0.5");
@@ -378,6 +380,7 @@ namespace MT.Tests
         [Fact]
         public void TwoStarWolvesAtMidRangeHowlAndRunFaster()
         {
+            Sturdy();
             Character[] wolves = { Place("Wolf", _f.Home + new Vector3(-1f, 0f, 10f)), Place("Wolf", _f.Home + new Vector3(1f, 0f, 10f)) };
             foreach (Character wolf in wolves) wolf.SetLevel(3);
             _f.Run("wait 2");

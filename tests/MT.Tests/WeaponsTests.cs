@@ -125,6 +125,8 @@ namespace MT.Tests
             ItemDrop.ItemData crossbow = Hold("CrossbowArbalest");
             Ammo("BoltBone", 3);
             Character boss = Spawn("Eikthyr");
+            // Eikthyr strikes back: the player, in god mode, lives for both shots.
+            Me.SetGodMode(true);
             try
             {
                 float health = boss.GetHealth();
@@ -137,6 +139,7 @@ namespace MT.Tests
             }
             finally
             {
+                Me.SetGodMode(false);
                 levels.Remove(Skills.SkillType.Crossbows);
                 Me.GetSEMan().RemoveStatusEffect("crossbow_anchor".GetStableHashCode());
                 actions.Packs.ClearSlot("weapon.crossbows", 0, 0);

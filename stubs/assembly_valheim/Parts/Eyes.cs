@@ -80,11 +80,6 @@ public static partial class VanillaPrefabs
         {
             GameObject greydwarf = CreaturePrefab("Greydwarf", Character.Faction.ForestMonsters, 40f, true, root.transform);
             greydwarf.AddComponent<ZSyncAnimation>();
-            var claws = Plain("Greydwarf_attack", root.transform).AddComponent<ItemDrop>();
-            claws.m_itemData.m_shared.m_name = "Greydwarf_attack";
-            claws.m_itemData.m_shared.m_damages.m_slash = 5f;
-            claws.m_itemData.m_shared.m_attack.m_attackAnimation = "attack";
-            greydwarf.GetComponent<Humanoid>().m_unarmedWeapon = claws;
             scene.m_prefabs.Add(greydwarf);
         }
     }

@@ -1123,7 +1123,15 @@ public static partial class VanillaPrefabs
     private static readonly string[] MagicEffects =
         { "fx_fireball_staff_explosion", "fx_iceshard_launch", "sfx_Potion_health_medium", "fx_chainlightning_hit", "vfx_Burning", "sfx_HiveQueen_callout", "fx_gdking_rootspawn" };
 
-    /// <summary>Magic's recipe materials, its projectiles and effects, the Wolf it summons, a wall panel, a fermenter, a runestone to read, and a
+    /// <summary>The other creatures that Magic's spells summon, each of its biome's faction.</summary>
+    private static readonly (string Name, Character.Faction Faction, float Health)[] MagicSummons =
+    {
+        ("Surtling", Character.Faction.Demon, 30f), ("TentaRoot", Character.Faction.ForestMonsters, 20f), ("Moose", Character.Faction.AnimalsVeg, 150f),
+        ("StoneGolem", Character.Faction.MountainMonsters, 800f), ("Lox", Character.Faction.PlainsMonsters, 1000f), ("Seeker", Character.Faction.MistlandsMonsters, 160f),
+        ("Asksvin", Character.Faction.Demon, 300f),
+    };
+
+    /// <summary>Magic's recipe materials, its projectiles and effects, the Wolf and the other creatures it summons, a wall panel, a fermenter, a runestone to read, and a
     /// rock model on rock4_forest (the template of its rocks).</summary>
     public static void RegisterMagic(ZNetScene scene, ObjectDB db)
     {
@@ -1154,6 +1162,8 @@ public static partial class VanillaPrefabs
             wolf.AddComponent<Tameable>();
             scene.m_prefabs.Add(wolf);
         }
+        foreach (var c in MagicSummons)
+            if (scene.GetPrefab(c.Name) == null) scene.m_prefabs.Add(CreaturePrefab(c.Name, c.Faction, c.Health, false, root.transform));
         // A dropped log of wood syncs its position, as the game's item drops do (object handling moves it).
         GameObject wood = scene.GetPrefab("Wood");
         if (wood != null && wood.GetComponent<ZSyncTransform>() == null) wood.AddComponent<ZSyncTransform>();
