@@ -59,10 +59,10 @@ namespace MT.Tests
             return npc;
         }
 
-        /// <summary>Makes the adventurer a swordsman (role 0); the body reads its role when enabled, so its spell caster is bound again.</summary>
-        private static void Swordsman(GameObject npc)
+        /// <summary>Gives the adventurer a role (0 a swordsman, 2 a mage); the body reads its role when enabled, so its spell caster is bound again.</summary>
+        private static void Role(GameObject npc, int role)
         {
-            Zdo(npc).Set("mt_rol", 0);
+            Zdo(npc).Set("mt_rol", role);
             object c = npc.GetComponent(T("Runtime.CompanionNpc"));
             c.GetType().GetMethod("RebindSpellCaster", Any).Invoke(c, null);
         }
@@ -485,7 +485,7 @@ namespace MT.Tests
         public void AFollowerGivenASwordFightsAnEnemyThatComesNearItsLeader()
         {
             GameObject npc = Adventurer();
-            Swordsman(npc);
+            Role(npc, 0);
             Hire(npc);
             Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("SwordIron"), 1);
             Assert.True((bool)Call(T("Public.NpcBackpackApi"), "TryGive", npc, Me, Me.GetInventory().GetAllItems().First(i => i.m_shared.m_name == "$item_swordiron")));
@@ -524,7 +524,7 @@ namespace MT.Tests
         {
             GameObject npc = Adventurer();
             // A swordsman: a mage's spell lines take its turn to speak.
-            Swordsman(npc);
+            Role(npc, 0);
             Hire(npc);
             // A line once drawn is not said again for half an hour: the phrase bags start afresh, as another test may have drawn this one.
             object selector = Type.GetType("PRIRONOR.Dialogue.Runtime.DialogueDirector, MT").GetField("Selector", Any).GetValue(null);
@@ -775,6 +775,21 @@ namespace MT.Tests
                 _spawned.AddRange(UnityEngine.Object.FindObjectsOfType<ZNetView>().Where(v => !before.Contains(v) && Vector3.Distance(v.transform.position, site) < 20f).Select(v => v.gameObject));
                 ZoneSystem.instance.RemoveGlobalKey(key);
             }
+        }
+
+        [Fact]
+        public void ACampsExplorerHoldsAndWearsTheExplorersKitThoughItFirstRolledACaster()
+        {
+            GameObject npc = Spawn();
+            // Of rank 0 (its kit is stage 0's), and it first rolled a mage, as a camp's first adventurer may.
+            Zdo(npc).Set("mt_aventurero_rango_v2", 0);
+            Role(npc, 2);
+            Call(T("World.ExplorerEncounter"), "Assign", npc);
+            _f.Run("wait 1");
+            Humanoid body = npc.GetComponent<Humanoid>();
+            string[] kit = (string[])Call(T("Backpack.ExplorerEquipmentRules"), "Loadout", 0);
+            Assert.Contains(body.GetCurrentWeapon()?.m_dropPrefab?.name, kit);
+            Assert.All(body.GetInventory().GetAllItems().Where(body.IsItemEquiped), i => Assert.Contains(i.m_dropPrefab.name, kit));
         }
 
             [Fact]

@@ -104,7 +104,7 @@ namespace PRIRONOR.Companions.Runtime
             Party.PartyRoster.Instance.Remove(this);
         }
 
-        private void RebindSpellCaster()
+        internal void RebindSpellCaster()
         {
             if (_body != null)
             {

@@ -213,7 +213,10 @@ namespace PRIRONOR.Companions.World
             ZNetView view = instance != null ? instance.GetComponent<ZNetView>() : null;
             if (view == null || !view.IsValid() || !view.IsOwner()) return;
             view.GetZDO().Set(Runtime.CompanionKeys.Role, (int)Backpack.AdventurerRole.Explorer, false);
-            instance.GetComponent<Runtime.CompanionNpc>()?.ApplyIdentityName();
+            Runtime.CompanionNpc npc = instance.GetComponent<Runtime.CompanionNpc>();
+            npc?.ApplyIdentityName();
+            // The body bound its spell caster for the role it rolled when enabled; bind it again for the explorer.
+            npc?.RebindSpellCaster();
         }
     }
 
