@@ -45,7 +45,7 @@ namespace Host
             VanillaPrefabs.RegisterMonsters(ZNetScene.instance);
             VanillaPrefabs.RegisterTeleport(ZNetScene.instance);
             VanillaPrefabs.RegisterSevenPowers(ZNetScene.instance, db);
-            VanillaPrefabs.RegisterGuild(ZNetScene.instance);
+            VanillaPrefabs.RegisterGuild(ZNetScene.instance, db);
             VanillaPrefabs.RegisterCompanions(ZNetScene.instance, db);
             items.SetActive(true);
             VanillaPrefabs.RegisterLocations(ZNetScene.instance, ZoneSystem.instance);

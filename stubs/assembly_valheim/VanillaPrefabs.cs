@@ -39,7 +39,34 @@ public static partial class VanillaPrefabs
         new ItemRow("CapeLinen", ItemDrop.ItemData.ItemType.Shoulder, 1, armor: 1f),
         new ItemRow("CapeDeerHide", ItemDrop.ItemData.ItemType.Shoulder, 1, armor: 1f),
         new ItemRow("BeltStrength", ItemDrop.ItemData.ItemType.Utility, 1),
+        // The weapons, armour and meads that several parts' tables name, by tier: Meadows, Black Forest, Swamp, Mountain, Plains, Mistlands, Ash Lands.
+        OneHanded("AxeFlint", Skills.SkillType.Axes, 18f), new ItemRow("Torch", ItemDrop.ItemData.ItemType.Torch, 1, Skills.SkillType.Clubs, 4f),
+        OneHanded("KnifeCopper", Skills.SkillType.Knives, 25f), OneHanded("AxeBronze", Skills.SkillType.Axes, 33f), OneHanded("MaceBronze", Skills.SkillType.Clubs, 35f), OneHanded("SpearBronze", Skills.SkillType.Spears, 35f),
+        OneHanded("SpearElderbark", Skills.SkillType.Spears, 50f), TwoHanded("AtgeirIron", Skills.SkillType.Polearms, 55f), TwoHanded("Battleaxe", Skills.SkillType.Axes, 60f),
+        OneHanded("KnifeSilver", Skills.SkillType.Knives, 55f), OneHanded("SpearWolfFang", Skills.SkillType.Spears, 70f), OneHanded("MaceSilver", Skills.SkillType.Clubs, 75f), TwoHanded("BattleaxeCrystal", Skills.SkillType.Axes, 85f),
+        OneHanded("KnifeBlackMetal", Skills.SkillType.Knives, 70f), OneHanded("AxeBlackMetal", Skills.SkillType.Axes, 90f), OneHanded("MaceNeedle", Skills.SkillType.Clubs, 95f),
+        TwoHanded("KnifeSkollAndHati", Skills.SkillType.Knives, 90f), OneHanded("SpearCarapace", Skills.SkillType.Spears, 105f), OneHanded("AxeJotunBane", Skills.SkillType.Axes, 110f),
+        TwoHanded("THSwordSlayer", Skills.SkillType.Swords, 150f),
+        Shield("ShieldWood", 10f), Shield("ShieldBronzeBuckler", 15f), Shield("ShieldBanded", 25f), Shield("ShieldSilver", 40f), Shield("ShieldBlackmetal", 50f), Shield("ShieldCarapace", 60f),
+        Helmet("HelmetTrollLeather", 6f), Chest("ArmorTrollLeatherChest", 6f), Legs("ArmorTrollLeatherLegs", 6f), Helmet("HelmetBronze", 8f), Legs("ArmorBronzeLegs", 8f),
+        Helmet("HelmetRoot", 10f), Chest("ArmorRootChest", 10f), Legs("ArmorRootLegs", 10f), Helmet("HelmetIron", 14f), Chest("ArmorIronChest", 14f), Legs("ArmorIronLegs", 14f),
+        Helmet("HelmetFenring", 16f), Chest("ArmorFenringChest", 16f), Legs("ArmorFenringLegs", 16f), Helmet("HelmetDrake", 20f), Chest("ArmorWolfChest", 20f), Legs("ArmorWolfLegs", 20f),
+        Helmet("HelmetMage", 18f), Chest("ArmorMageChest", 18f), Legs("ArmorMageLegs", 18f), Helmet("HelmetPadded", 26f), Chest("ArmorPaddedCuirass", 26f), Legs("ArmorPaddedGreaves", 26f),
+        Helmet("HelmetCarapace", 30f), Chest("ArmorCarapaceChest", 30f), Legs("ArmorCarapaceLegs", 30f),
+        Chest("ArmorMageChest_Ashlands", 26f), Legs("ArmorMageLegs_Ashlands", 26f), Helmet("HelmetAshlandsMediumHood", 32f), Chest("ArmorAshlandsMediumChest", 32f), Legs("ArmorAshlandsMediumlegs", 32f),
+        Helmet("HelmetFlametal", 38f), Chest("ArmorFlametalChest", 38f), Legs("ArmorFlametalLegs", 38f),
+        Cape("CapeTrollHide"), Cape("CapeWolf"), Cape("CapeLox"), Cape("CapeAsh"),
+        new ItemRow("MeadStaminaMedium", ItemDrop.ItemData.ItemType.Consumable, 10), new ItemRow("MeadFrostResist", ItemDrop.ItemData.ItemType.Consumable, 10),
     };
+
+    private static ItemRow OneHanded(string name, Skills.SkillType skill, float damage) => new ItemRow(name, ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, skill, damage);
+    private static ItemRow TwoHanded(string name, Skills.SkillType skill, float damage) => new ItemRow(name, ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1, skill, damage);
+    /// <summary>A shield's armour is its block armour.</summary>
+    private static ItemRow Shield(string name, float block) => new ItemRow(name, ItemDrop.ItemData.ItemType.Shield, 1, Skills.SkillType.Blocking, armor: block);
+    private static ItemRow Helmet(string name, float armor) => new ItemRow(name, ItemDrop.ItemData.ItemType.Helmet, 1, armor: armor);
+    private static ItemRow Chest(string name, float armor) => new ItemRow(name, ItemDrop.ItemData.ItemType.Chest, 1, armor: armor);
+    private static ItemRow Legs(string name, float armor) => new ItemRow(name, ItemDrop.ItemData.ItemType.Legs, 1, armor: armor);
+    private static ItemRow Cape(string name) => new ItemRow(name, ItemDrop.ItemData.ItemType.Shoulder, 1, armor: 1f);
 
     private static readonly (string Name, Character.Faction Faction, float Health, bool Humanoid)[] Creatures =
     {
@@ -92,6 +119,18 @@ public static partial class VanillaPrefabs
         }
         foreach (string name in Pieces) scene.m_prefabs.Add(PiecePrefab(name, root.transform));
         foreach (string name in Effects) scene.m_nonNetViewPrefabs.Add(Plain(name, root.transform));
+    }
+
+    /// <summary>Registers each row whose name no prefab has yet.</summary>
+    private static void AddItems(IEnumerable<ItemRow> rows, Transform parent, ZNetScene scene, ObjectDB db)
+    {
+        foreach (ItemRow row in rows)
+        {
+            if (scene.GetPrefab(row.Name) != null) continue;
+            GameObject item = ItemPrefab(row, parent);
+            scene.m_prefabs.Add(item);
+            db.m_items.Add(item);
+        }
     }
 
     /// <summary>A humanoid leaves a ragdoll ("NAME_ragdoll") through its death effects.</summary>
@@ -170,7 +209,7 @@ public static partial class VanillaPrefabs
         shared.m_maxStackSize = row.Stack;
         shared.m_skillType = row.Skill;
         shared.m_damages.m_slash = row.Damage;
-        shared.m_armor = row.Armor;
+        if (row.Type == ItemDrop.ItemData.ItemType.Shield) shared.m_blockPower = row.Armor; else shared.m_armor = row.Armor;
         shared.m_value = row.Value;
         shared.m_useDurability = row.Stack == 1 && row.Type != ItemDrop.ItemData.ItemType.Utility;
         // A bow shoots arrows and a crossbow bolts, each ammo flying as the bow projectile.

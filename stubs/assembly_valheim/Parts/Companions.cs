@@ -322,13 +322,25 @@ public static partial class VanillaPrefabs
         new ItemRow("BoltCharred", ItemDrop.ItemData.ItemType.Ammo, 100, Skills.SkillType.Crossbows, 80f),
     };
 
+    /// <summary>The arms and armour that only the adventurers' tables name, by tier.</summary>
+    private static readonly ItemRow[] CompanionGearItems =
+    {
+        Shield("ShieldWoodTower", 18f), Shield("ShieldBoneTower", 20f), Shield("ShieldIronBuckler", 25f), Shield("ShieldSerpentscale", 35f), Shield("ShieldBlackmetalTower", 55f),
+        Shield("ShieldCarapaceBuckler", 55f), Shield("ShieldFlametal", 70f), Shield("ShieldFlametalTower", 75f),
+        TwoHanded("SledgeStagbreaker", Skills.SkillType.Clubs, 40f), OneHanded("KnifeChitin", Skills.SkillType.Knives, 40f), TwoHanded("SledgeIron", Skills.SkillType.Clubs, 70f),
+        OneHanded("MaceFrost", Skills.SkillType.Clubs, 75f), TwoHanded("SledgeDemolisher", Skills.SkillType.Clubs, 115f), OneHanded("SwordDyrnwyn", Skills.SkillType.Swords, 140f),
+        OneHanded("MaceEldner", Skills.SkillType.Clubs, 140f), TwoHanded("AxeBerzerkr", Skills.SkillType.Axes, 140f), OneHanded("SpearSplitner", Skills.SkillType.Spears, 130f),
+        Helmet("HelmetMage_Ashlands", 26f), Cape("CapeAsksvin"),
+    };
+
     /// <summary>The prefabs of the Companions jobs: the health meads a companion buys to restock, and the bows, crossbows,
-    /// arrows and bolts of the adventurers' kits. Call after Register.</summary>
+    /// arrows and bolts, arms and armour of the adventurers' kits. Call after Register.</summary>
     public static void RegisterCompanions(ZNetScene scene, ObjectDB db)
     {
         var root = new GameObject("_VanillaPrefabs_Companions");
         root.SetActive(false);
         var rows = new List<ItemRow>(CompanionRangedItems);
+        rows.AddRange(CompanionGearItems);
         foreach (string name in CompanionPotions) rows.Add(new ItemRow(name, ItemDrop.ItemData.ItemType.Consumable, 10));
         foreach (ItemRow row in rows)
         {

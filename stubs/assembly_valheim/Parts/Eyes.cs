@@ -53,7 +53,7 @@ public static partial class VanillaPrefabs
         new ItemRow("Silver", ItemDrop.ItemData.ItemType.Material, 30),
         new ItemRow("Crystal", ItemDrop.ItemData.ItemType.Material, 50),
         new ItemRow("TrophyHatchling", ItemDrop.ItemData.ItemType.Trophy, 20),
-        new ItemRow("Ruby", ItemDrop.ItemData.ItemType.Material, 30),
+        new ItemRow("Ruby", ItemDrop.ItemData.ItemType.Material, 30, value: 20),
     };
 
     /// <summary>The prefabs of the Eyes jobs: the eyes' materials, the workbench and forge, and a Greydwarf, a monster

@@ -245,12 +245,24 @@ public partial class Localization
 
 public static partial class VanillaPrefabs
 {
-    /// <summary>The prefabs of the Guild jobs: the camp's banner (a piece that can break) and gate, the elite draugr the outlaws are cloned from, and the deer of the hunt contracts. Call after Register, before world start.</summary>
-    public static void RegisterGuild(ZNetScene scene)
+    /// <summary>The village armour that the bandits' tables and the armory name, and the material stand's goods.</summary>
+    private static readonly ItemRow[] GuildItems =
+    {
+        Chest("ArmorLeatherChest", 2f), Legs("ArmorLeatherLegs", 2f),
+        Material("BoneFragments", 50), Material("CopperOre", 30), Material("TinOre", 30), Material("Copper", 30), Material("Tin", 30), Material("BronzeNails", 100),
+        Material("IronScrap", 30), Material("IronNails", 100), Material("Chain", 50), Material("SilverOre", 30), Material("Tar", 50), Material("Flax", 50),
+        Material("LinenThread", 50), Material("BlackMetalScrap", 30), Material("BlackMarble", 50), Material("Sap", 50), Material("Grausten", 50),
+    };
+
+    private static ItemRow Material(string name, int stack) => new ItemRow(name, ItemDrop.ItemData.ItemType.Material, stack);
+
+    /// <summary>The prefabs of the Guild jobs: the items above, the camp's banner (a piece that can break) and gate, the elite draugr the outlaws are cloned from, and the deer of the hunt contracts. Call after Register, before world start.</summary>
+    public static void RegisterGuild(ZNetScene scene, ObjectDB db)
     {
         if (scene.GetPrefab("piece_banner01") != null) return;
         var root = new GameObject("_VanillaPrefabs_Guild");
         root.SetActive(false);
+        AddItems(GuildItems, root.transform, scene, db);
         GameObject banner = PiecePrefab("piece_banner01", root.transform);
         banner.AddComponent<WearNTear>();
         scene.m_prefabs.Add(banner);

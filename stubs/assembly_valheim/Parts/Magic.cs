@@ -1110,10 +1110,20 @@ public static partial class VanillaPrefabs
     private static readonly string[] MagicMaterials =
     {
         "Wood", "Eitr", "Crystal", "BlackCore", "Blackwood", "Coal", "DragonTear", "ElderBark", "FlametalNew", "Guck",
-        "MoltenCore", "Obsidian", "SurtlingCore", "YggdrasilWood", "MeadBaseEitrMinor",
+        "MoltenCore", "Obsidian", "SurtlingCore", "YggdrasilWood", "Bloodbag", "Ectoplasm", "FreezeGland", "Ooze",
     };
 
-    private static readonly string[] MagicFoods = { "Blueberries", "Dandelion", "Thistle", "Honey", "MeadEitrMinor" };
+    private static readonly string[] MagicFoods = { "Blueberries", "Dandelion", "Thistle", "Honey", "MeadEitrMinor", "Cloudberry", "MushroomYellow" };
+
+    /// <summary>The mead bases that Magic's potions are cloned from, each worth what its cauldron recipe takes (a mead is valued by its base), and the barley wine.</summary>
+    private static readonly ItemRow[] MagicMeads =
+    {
+        new ItemRow("MeadBaseHealthMinor", ItemDrop.ItemData.ItemType.Material, 10, value: 30), new ItemRow("MeadBaseStaminaMinor", ItemDrop.ItemData.ItemType.Material, 10, value: 30),
+        new ItemRow("MeadBaseTasty", ItemDrop.ItemData.ItemType.Material, 10, value: 30), new ItemRow("MeadBasePoisonResist", ItemDrop.ItemData.ItemType.Material, 10, value: 40),
+        new ItemRow("MeadBaseHealthMedium", ItemDrop.ItemData.ItemType.Material, 10, value: 60), new ItemRow("MeadBaseStaminaMedium", ItemDrop.ItemData.ItemType.Material, 10, value: 60),
+        new ItemRow("MeadBaseFrostResist", ItemDrop.ItemData.ItemType.Material, 10, value: 60), new ItemRow("BarleyWineBase", ItemDrop.ItemData.ItemType.Material, 10, value: 80),
+        new ItemRow("MeadBaseEitrMinor", ItemDrop.ItemData.ItemType.Material, 10, value: 100), new ItemRow("BarleyWine", ItemDrop.ItemData.ItemType.Consumable, 10),
+    };
 
     /// <summary>The projectiles that Magic's spells fire.</summary>
     private static readonly string[] MagicProjectiles =
@@ -1137,6 +1147,7 @@ public static partial class VanillaPrefabs
             scene.m_prefabs.Add(item);
             db.m_items.Add(item);
         }
+        AddItems(MagicMeads, root.transform, scene, db);
         foreach (string name in MagicProjectiles)
         {
             if (scene.GetPrefab(name) != null) continue;

@@ -104,7 +104,7 @@ public partial class Humanoid
         }
     }
 
-    /// <summary>The creature's own items go into its inventory and the first weapon in its hand.</summary>
+    /// <summary>The creature's own items go into its inventory, the first weapon in its hand and its armour and cape on its body.</summary>
     protected void GiveDefaultItems()
     {
         foreach (GameObject prefab in m_defaultItems)
@@ -114,8 +114,15 @@ public partial class Humanoid
             ItemDrop.ItemData item = drop.m_itemData.Clone();
             item.m_dropPrefab = prefab;
             m_inventory.AddItem(item);
-            if (IsHandWeapon(item) && m_rightItem == null) EquipItem(item);
+            if (IsHandWeapon(item) ? m_rightItem == null : IsArmour(item)) EquipItem(item);
         }
+    }
+
+    private static bool IsArmour(ItemDrop.ItemData item)
+    {
+        ItemDrop.ItemData.ItemType type = item.m_shared.m_itemType;
+        return type == ItemDrop.ItemData.ItemType.Helmet || type == ItemDrop.ItemData.ItemType.Chest || type == ItemDrop.ItemData.ItemType.Legs
+            || type == ItemDrop.ItemData.ItemType.Shoulder;
     }
 
     private static bool IsHandWeapon(ItemDrop.ItemData item)
