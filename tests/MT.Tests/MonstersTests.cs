@@ -459,14 +459,15 @@ namespace MT.Tests
         /// <summary>Armed monsters take over the player's animation controller to swing player weapons; HostFixture takes it
         /// away and it is given back only here, as armed skeletons would kill the 10-health player of other parts' tests.</summary>
         [Fact]
-        public void ASkeletonOfTheMeadowsIsArmedWithAPlayersClub()
+        public void ASkeletonOfTheMeadowsIsArmedWithAPlayersMeadowsWeapon()
         {
             Armed(() =>
             {
                 _f.Run("devcommands", "spawn Skeleton", "wait 0.1");
                 var skeleton = (Humanoid)Character.GetAllCharacters().Single(c => c.name.StartsWith("Skeleton"));
-                Assert.Equal("Club", skeleton.GetCurrentWeapon().m_dropPrefab.name);
-                Assert.Equal("Club", skeleton.GetComponent<ZNetView>().GetZDO().GetString("PRIRONOR.Monsters.Armory.Weapon"));
+                string weapon = skeleton.GetCurrentWeapon().m_dropPrefab.name;
+                Assert.Contains(weapon, new[] { "Club", "AxeFlint" });
+                Assert.Equal(weapon, skeleton.GetComponent<ZNetView>().GetZDO().GetString("PRIRONOR.Monsters.Armory.Weapon"));
             });
         }
 

@@ -249,12 +249,12 @@ public static partial class VanillaPrefabs
     private static readonly ItemRow[] GuildItems =
     {
         Chest("ArmorLeatherChest", 2f), Legs("ArmorLeatherLegs", 2f),
-        Material("BoneFragments", 50), Material("CopperOre", 30), Material("TinOre", 30), Material("Copper", 30), Material("Tin", 30), Material("BronzeNails", 100),
-        Material("IronScrap", 30), Material("IronNails", 100), Material("Chain", 50), Material("SilverOre", 30), Material("Tar", 50), Material("Flax", 50),
-        Material("LinenThread", 50), Material("BlackMetalScrap", 30), Material("BlackMarble", 50), Material("Sap", 50), Material("Grausten", 50),
+        Resource("BoneFragments", 50), Resource("CopperOre", 30), Resource("TinOre", 30), Resource("Copper", 30), Resource("Tin", 30), Resource("BronzeNails", 100),
+        Resource("IronScrap", 30), Resource("IronNails", 100), Resource("Chain", 50), Resource("SilverOre", 30), Resource("Tar", 50), Resource("Flax", 50),
+        Resource("LinenThread", 50), Resource("BlackMetalScrap", 30), Resource("BlackMarble", 50), Resource("Sap", 50), Resource("Grausten", 50),
     };
 
-    private static ItemRow Material(string name, int stack) => new ItemRow(name, ItemDrop.ItemData.ItemType.Material, stack);
+    private static ItemRow Resource(string name, int stack) => new ItemRow(name, ItemDrop.ItemData.ItemType.Material, stack);
 
     /// <summary>The prefabs of the Guild jobs: the items above, the camp's banner (a piece that can break) and gate, the elite draugr the outlaws are cloned from, and the deer of the hunt contracts. Call after Register, before world start.</summary>
     public static void RegisterGuild(ZNetScene scene, ObjectDB db)
