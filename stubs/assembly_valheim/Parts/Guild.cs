@@ -245,12 +245,24 @@ public partial class Localization
 
 public static partial class VanillaPrefabs
 {
-    /// <summary>The prefabs of the Guild jobs: the camp's banner (a piece that can break) and gate, the elite draugr the outlaws are cloned from, and the deer of the hunt contracts. Call after Register, before world start.</summary>
-    public static void RegisterGuild(ZNetScene scene)
+    /// <summary>The village armour that the bandits' tables and the armory name, and the material stand's goods.</summary>
+    private static readonly ItemRow[] GuildItems =
+    {
+        Chest("ArmorLeatherChest", 2f), Legs("ArmorLeatherLegs", 2f),
+        Resource("BoneFragments", 50), Resource("CopperOre", 30), Resource("TinOre", 30), Resource("Copper", 30), Resource("Tin", 30), Resource("BronzeNails", 100),
+        Resource("IronScrap", 30), Resource("IronNails", 100), Resource("Chain", 50), Resource("SilverOre", 30), Resource("Tar", 50), Resource("Flax", 50),
+        Resource("LinenThread", 50), Resource("BlackMetalScrap", 30), Resource("BlackMarble", 50), Resource("Sap", 50), Resource("Grausten", 50),
+    };
+
+    private static ItemRow Resource(string name, int stack) => new ItemRow(name, ItemDrop.ItemData.ItemType.Material, stack);
+
+    /// <summary>The prefabs of the Guild jobs: the items above, the camp's banner (a piece that can break) and gate, the elite draugr the outlaws are cloned from, and the deer of the hunt contracts. Call after Register, before world start.</summary>
+    public static void RegisterGuild(ZNetScene scene, ObjectDB db)
     {
         if (scene.GetPrefab("piece_banner01") != null) return;
         var root = new GameObject("_VanillaPrefabs_Guild");
         root.SetActive(false);
+        AddItems(GuildItems, root.transform, scene, db);
         GameObject banner = PiecePrefab("piece_banner01", root.transform);
         banner.AddComponent<WearNTear>();
         scene.m_prefabs.Add(banner);
