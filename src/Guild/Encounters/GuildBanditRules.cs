@@ -333,10 +333,10 @@ namespace PRIRONOR.Guild.Encounters
             new[] { "AxeFlint", "Club", "SpearFlint", "AxeFlint", "Club", "KnifeFlint" },
             new[] { "SwordBronze", "AxeBronze", "MaceBronze", "SpearBronze", "AtgeirBronze", "SwordBronze" },
             new[] { "SwordIron", "MaceIron", "AxeIron", "SpearElderbark", "AtgeirIron", "Battleaxe" },
-            new[] { "SwordSilver", "MaceSilver", "SpearWolf", "Battleaxe", "AtgeirIron", "SwordSilver" },
+            new[] { "SwordSilver", "MaceSilver", "SpearWolfFang", "Battleaxe", "AtgeirIron", "SwordSilver" },
             new[] { "SwordBlackmetal", "AxeBlackMetal", "MaceNeedle", "AtgeirBlackmetal", "BattleaxeCrystal", "SwordBlackmetal" },
-            new[] { "SwordMistwalker", "AxeJotunBane", "SpearCarapace", "AtgeirHimminafl", "THSwordKrom", "MaceNeedle" },
-            new[] { "SwordMistwalker", "THSwordKrom", "AxeJotunBane", "AtgeirHimminafl", "BattleaxeCrystal", "MaceNeedle", "KnifeSkollAndHati", "BowSpineSnap" },
+            new[] { "SwordMistwalker", "AxeJotunBane", "SpearCarapace", "AtgeirHimminAfl", "THSwordKrom", "MaceNeedle" },
+            new[] { "SwordMistwalker", "THSwordKrom", "AxeJotunBane", "AtgeirHimminAfl", "BattleaxeCrystal", "MaceNeedle", "KnifeSkollAndHati", "BowSpineSnap" },
         };
 
         /// <summary>
