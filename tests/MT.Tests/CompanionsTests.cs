@@ -785,11 +785,18 @@ namespace MT.Tests
             Zdo(npc).Set("mt_aventurero_rango_v2", 0);
             Role(npc, 2);
             Call(T("World.ExplorerEncounter"), "Assign", npc);
-            _f.Run("wait 1");
-            Humanoid body = npc.GetComponent<Humanoid>();
-            string[] kit = (string[])Call(T("Backpack.ExplorerEquipmentRules"), "Loadout", 0);
-            Assert.Contains(body.GetCurrentWeapon()?.m_dropPrefab?.name, kit);
-            Assert.All(body.GetInventory().GetAllItems().Where(body.IsItemEquiped), i => Assert.Contains(i.m_dropPrefab.name, kit));
+            // By day: at night an adventurer holds its travel torch.
+            double start = NetTime(ZNet.instance), day = EnvMan.instance.m_dayLengthSec, noon = (Math.Floor(start / day) + 1.5) * day;
+            NetTime(ZNet.instance) = noon;
+            try
+            {
+                _f.Run("wait 1");
+                Humanoid body = npc.GetComponent<Humanoid>();
+                string[] kit = (string[])Call(T("Backpack.ExplorerEquipmentRules"), "Loadout", 0);
+                Assert.Contains(body.GetCurrentWeapon()?.m_dropPrefab?.name, kit);
+                Assert.All(body.GetInventory().GetAllItems().Where(body.IsItemEquiped), i => Assert.Contains(i.m_dropPrefab.name, kit));
+            }
+            finally { NetTime(ZNet.instance) -= noon - start; }
         }
 
             [Fact]

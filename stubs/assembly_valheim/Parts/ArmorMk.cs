@@ -129,13 +129,7 @@ public static partial class VanillaPrefabs
     {
         var root = new GameObject("_VanillaPrefabs_ArmorMk");
         root.SetActive(false);
-        foreach (ItemRow row in ArmorMkItems)
-        {
-            if (scene.GetPrefab(row.Name) != null) continue;
-            GameObject item = ItemPrefab(row, root.transform);
-            scene.m_prefabs.Add(item);
-            db.m_items.Add(item);
-        }
+        AddItems(ArmorMkItems, root.transform, scene, db);
         if (scene.GetPrefab("forge") == null)
         {
             GameObject forge = PiecePrefab("forge", root.transform);

@@ -342,12 +342,6 @@ public static partial class VanillaPrefabs
         var rows = new List<ItemRow>(CompanionRangedItems);
         rows.AddRange(CompanionGearItems);
         foreach (string name in CompanionPotions) rows.Add(new ItemRow(name, ItemDrop.ItemData.ItemType.Consumable, 10));
-        foreach (ItemRow row in rows)
-        {
-            if (scene.GetPrefab(row.Name) != null) continue;
-            GameObject item = ItemPrefab(row, root.transform);
-            scene.m_prefabs.Add(item);
-            db.m_items.Add(item);
-        }
+        AddItems(rows, root.transform, scene, db);
     }
 }

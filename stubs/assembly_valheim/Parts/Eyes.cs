@@ -62,13 +62,7 @@ public static partial class VanillaPrefabs
     {
         var root = new GameObject("_VanillaPrefabs_Eyes");
         root.SetActive(false);
-        foreach (ItemRow row in EyesItems)
-        {
-            if (scene.GetPrefab(row.Name) != null) continue;
-            GameObject item = ItemPrefab(row, root.transform);
-            scene.m_prefabs.Add(item);
-            db.m_items.Add(item);
-        }
+        AddItems(EyesItems, root.transform, scene, db);
         foreach (string name in new[] { "piece_workbench", "forge" })
         {
             if (scene.GetPrefab(name) != null) continue;

@@ -199,13 +199,7 @@ public static partial class VanillaPrefabs
     {
         var root = new GameObject("_VanillaPrefabs_SevenPowers");
         root.SetActive(false);
-        foreach (ItemRow row in SevenPowersItems)
-        {
-            if (scene.GetPrefab(row.Name) != null) continue;
-            GameObject item = ItemPrefab(row, root.transform);
-            scene.m_prefabs.Add(item);
-            db.m_items.Add(item);
-        }
+        AddItems(SevenPowersItems, root.transform, scene, db);
         Humanoid player = scene.GetPrefab("Player").GetComponent<Humanoid>();
         if (player.m_unarmedWeapon == null) player.m_unarmedWeapon = scene.GetPrefab("PlayerUnarmed").GetComponent<ItemDrop>();
     }

@@ -207,13 +207,7 @@ public static partial class VanillaPrefabs
     {
         var root = new GameObject("_VanillaPrefabs_Trade");
         root.SetActive(false);
-        foreach (ItemRow row in TradeItems)
-        {
-            if (scene.GetPrefab(row.Name) != null) continue;
-            GameObject item = ItemPrefab(row, root.transform);
-            scene.m_prefabs.Add(item);
-            db.m_items.Add(item);
-        }
+        AddItems(TradeItems, root.transform, scene, db);
         ItemDrop hammer = db.GetItemPrefab("Hammer").GetComponent<ItemDrop>();
         if (hammer.m_itemData.m_shared.m_buildPieces == null)
         {
