@@ -155,7 +155,7 @@ public partial class MonsterAI : BaseAI
     public override void OnDamaged(float damage, Character attacker)
     {
         base.OnDamaged(damage, attacker);
-        if (attacker != null && m_targetCreature == null) SetTarget(attacker);
+        if (m_targetCreature == null && IsEnemy(m_character, attacker)) SetTarget(attacker);
     }
 }
 

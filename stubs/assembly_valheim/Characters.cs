@@ -654,10 +654,10 @@ public partial class Attack
     }
 
     /// <summary>The swing's hit: each living character other than the attacker within the attack's range and angle in front
-    /// takes the weapon's damage. A swing started at a given target struck it at its start.</summary>
+    /// takes the weapon's damage. A swing started at a given target struck it at its start, and stays its swing once it is gone.</summary>
     public void DoMeleeAttack()
     {
-        if (m_character == null || m_weapon == null || m_target != null) return;
+        if (m_character == null || m_weapon == null || (object)m_target != null) return;
         Transform origin = m_character.transform;
         bool hitSomeone = false;
         foreach (Character other in Character.GetAllCharacters().ToArray())

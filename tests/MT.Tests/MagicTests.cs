@@ -215,6 +215,13 @@ namespace MT.Tests
                 Assert.NotNull(wolf);
                 Assert.True(wolf.IsTamed());
                 Assert.Equal(Me.GetPlayerID(), wolf.GetComponent<ZNetView>().GetZDO().GetLong("mt_summoner"));
+                // Struck by its caster, it does not turn on him.
+                HitData punch = new HitData();
+                punch.m_damage.m_blunt = 5f;
+                punch.SetAttacker(Me);
+                wolf.Damage(punch);
+                _host.Run("wait 0.1");
+                Assert.NotSame(Me, wolf.GetComponent<MonsterAI>().GetTargetCreature());
             }
             finally { Remove(wolf); Drop(wand); }
         }
