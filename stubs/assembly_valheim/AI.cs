@@ -131,6 +131,13 @@ public partial class MonsterAI : BaseAI
         }
         if (m_targetCreature != null && (!m_targetCreature || m_targetCreature.IsDead())) m_targetCreature = null;
         if (m_targetCreature == null) { Follow(dt); return true; }
+        // Below its flee share of health it runs away from its target while that is within its flee range, and does not strike it.
+        if (m_character != null && m_character.GetHealthPercentage() < m_fleeIfLowHealth)
+        {
+            if (Vector3.Distance(transform.position, m_targetCreature.transform.position) < m_fleeRange) MoveTo(dt, transform.position * 2f - m_targetCreature.transform.position, 0f, true);
+            else StopMoving();
+            return true;
+        }
         Humanoid humanoid = m_character as Humanoid;
         ItemDrop.ItemData weapon = humanoid != null ? humanoid.GetCurrentWeapon() : null;
         float range = weapon != null && weapon.m_shared.m_attack != null ? weapon.m_shared.m_attack.m_attackRange : 1.5f;

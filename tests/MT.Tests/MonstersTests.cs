@@ -417,12 +417,10 @@ namespace MT.Tests
             Assert.NotEmpty(hits);
         }
 
-        /// <summary>The stand-in's boars never turn on anybody (no provocation), so this one is made a foe.</summary>
         [Fact]
         public void ATwoStarBoarChargesThroughThePlayerAndKnocksItBack()
         {
             Character boar = Place("Boar", _f.Home + Vector3.forward * 10f);
-            boar.m_faction = Character.Faction.ForestMonsters;
             boar.SetLevel(3);
             _f.Run("wait 3");
             Assert.NotEqual(0L, boar.GetComponent<ZNetView>().GetZDO().GetLong("MT.Monsters.BeastChargeReady"));

@@ -284,6 +284,29 @@ namespace MT.Tests
             Assert.Contains("[Message Center] bell_cooldown", _f.Run("interact AlarmBell"));
         }
 
+        /// <summary>A wolf in the village, held off by the player (god mode): each villager within its flee range (20 m) who does
+        /// not hide at home runs from it, and none strikes it.</summary>
+        [Fact]
+        public void VillagersRunFromAWolfInTheVillageAndNoneStrikesIt()
+        {
+            GameObject hearth = Hearth();
+            _f.Run("wait 4", "devcommands", "god");
+            try
+            {
+                Me.transform.position = hearth.transform.position + Vector3.back * 10f;
+                _f.Run("spawn Wolf", "wait 0.2");
+                Character wolf = Character.GetAllCharacters().Single(c => c.name.StartsWith("Wolf"));
+                var before = Near("MT_Village_", hearth.transform.position, 30f).Where(v => v.GetComponent<Character>() != null)
+                    .ToDictionary(v => v, v => Vector3.Distance(v.transform.position, wolf.transform.position));
+                _f.Run("wait 4");
+                var fleeing = before.Keys.Where(v => before[v] < 20f && Utils.DistanceXZ(v.transform.position, hearth.transform.position) > 3f).ToList();
+                Assert.NotEmpty(fleeing);
+                foreach (GameObject villager in fleeing) Assert.True(Vector3.Distance(villager.transform.position, wolf.transform.position) > before[villager], villager.name);
+                Assert.Equal(wolf.GetMaxHealth(), wolf.GetHealth());
+            }
+            finally { _f.Run("god", "devcommands"); }
+        }
+
         [Fact]
         public void TheFarmRaisesTamedBoarsAndReplantsBarePlotsAfterTwoDays()
         {

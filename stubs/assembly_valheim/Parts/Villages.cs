@@ -134,6 +134,7 @@ public static partial class VanillaPrefabs
         // The villagers are cloned from the Skeleton; like every creature of the game it syncs its animator.
         GameObject skeleton = scene.GetPrefab("Skeleton");
         if (skeleton.GetComponent<ZSyncAnimation>() == null) skeleton.AddComponent<ZSyncAnimation>();
-        if (scene.GetPrefab("Boar") == null) scene.m_prefabs.Add(CreaturePrefab("Boar", Character.Faction.AnimalsVeg, 20f, false, root.transform));
+        // The boar is hunted game that fights back: as the hunted deer (Parts/Guild.cs) it stands in the forest monsters' faction; a tamed farm boar sides with the players.
+        if (scene.GetPrefab("Boar") == null) scene.m_prefabs.Add(CreaturePrefab("Boar", Character.Faction.ForestMonsters, 20f, false, root.transform));
     }
 }
