@@ -17,8 +17,6 @@ public static partial class VanillaPrefabs
         new ItemRow("Coins", ItemDrop.ItemData.ItemType.Material, 999, value: 1),
         new ItemRow("Resin", ItemDrop.ItemData.ItemType.Material, 50, value: 0),
         new ItemRow("Stone", ItemDrop.ItemData.ItemType.Material, 50),
-        new ItemRow("CookedMeat", ItemDrop.ItemData.ItemType.Consumable, 20),
-        new ItemRow("CookedDeerMeat", ItemDrop.ItemData.ItemType.Consumable, 20),
         new ItemRow("Club", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, Skills.SkillType.Clubs, 12f),
         new ItemRow("SwordIron", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, Skills.SkillType.Swords, 55f),
         new ItemRow("KnifeFlint", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, Skills.SkillType.Knives, 10f),

@@ -318,6 +318,19 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void Badigadi_strikes_with_his_fists_in_a_duel()
+        {
+            Character badigadi = Spawn("MT_Badigadi", 2f).GetComponent<Character>();
+            var blows = new List<float>();
+            Action<float, Character> hit = (damage, by) => { if (by == badigadi) blows.Add(damage); };
+            Me.m_onDamaged += hit;
+            Assert.Contains("A duel to the death with badigadi_name begins.", _f.Run("interact MT_Badigadi", "click duel_death", "wait 0.1", "click duel_death", "wait 1"));
+            Me.m_onDamaged -= hit;
+            // His fists' 110 blunt (his opening technique deals 0.96 of it), not the 10 of a bare hand.
+            Assert.InRange(blows.First(), 100f, 110f);
+        }
+
+        [Fact]
         public void A_guardian_wears_its_seat_badge_until_a_player_claims_it_and_is_bowed_to()
         {
             Character kalman = DefeatedKalman().GetComponent<Character>();

@@ -104,7 +104,7 @@ public partial class Humanoid
         }
     }
 
-    /// <summary>The creature's own items go into its inventory, the first weapon in its hand and its armour and cape on its body.</summary>
+    /// <summary>The creature's own items go into its inventory, the first weapon (or its fists, a Hands item) in its hand and its armour and cape on its body.</summary>
     protected void GiveDefaultItems()
     {
         foreach (GameObject prefab in m_defaultItems)
@@ -114,7 +114,7 @@ public partial class Humanoid
             ItemDrop.ItemData item = drop.m_itemData.Clone();
             item.m_dropPrefab = prefab;
             m_inventory.AddItem(item);
-            if (IsHandWeapon(item) ? m_rightItem == null : IsArmour(item)) EquipItem(item);
+            if (IsHandWeapon(item) || item.m_shared.m_itemType == ItemDrop.ItemData.ItemType.Hands ? m_rightItem == null : IsArmour(item)) EquipItem(item);
         }
     }
 

@@ -91,7 +91,8 @@ public static partial class VanillaPrefabs
         ("Carrot", ItemDrop.ItemData.ItemType.Consumable, 50, 10f, 1f), ("Turnip", ItemDrop.ItemData.ItemType.Consumable, 50, 10f, 1f),
         ("NeckTailGrilled", ItemDrop.ItemData.ItemType.Consumable, 20, 25f, 2f), ("QueensJam", ItemDrop.ItemData.ItemType.Consumable, 10, 14f, 2f),
         ("BoarJerky", ItemDrop.ItemData.ItemType.Consumable, 10, 23f, 2f), ("CarrotSoup", ItemDrop.ItemData.ItemType.Consumable, 10, 15f, 2f),
-        ("TurnipStew", ItemDrop.ItemData.ItemType.Consumable, 10, 18f, 2f),
+        ("TurnipStew", ItemDrop.ItemData.ItemType.Consumable, 10, 18f, 2f), ("CookedMeat", ItemDrop.ItemData.ItemType.Consumable, 20, 30f, 2f),
+        ("CookedDeerMeat", ItemDrop.ItemData.ItemType.Consumable, 20, 35f, 2f),
         ("MeadHealthMinor", ItemDrop.ItemData.ItemType.Consumable, 10, 0f, 0f), ("MeadStaminaMinor", ItemDrop.ItemData.ItemType.Consumable, 10, 0f, 0f),
         ("MeadTasty", ItemDrop.ItemData.ItemType.Consumable, 10, 0f, 0f), ("MeadPoisonResist", ItemDrop.ItemData.ItemType.Consumable, 10, 0f, 0f),
     };
