@@ -219,6 +219,30 @@ namespace MT.Tests
             finally { Remove(wolf); Drop(wand); }
         }
     
+        [Fact]
+        public void AMountSpellBringsASaddledLoxThatFollowsAndTheNextMountSpellDismissesIt()
+        {
+            Ready("invocar_bestia");
+            ItemDrop.ItemData wand = HoldWand();
+            Character lox = null, asksvin = null;
+            try
+            {
+                string log = _host.Run("key Alpha2", "wait 3");
+                lox = Character.GetAllCharacters().SingleOrDefault(c => c.name.StartsWith("Lox"));
+                Assert.True(lox != null, log);
+                Assert.True(lox.GetComponent<ZNetView>().GetZDO().GetBool("mt_mount"));
+                Assert.True(lox.GetComponent<Tameable>().m_saddle.gameObject.activeSelf);
+                _host.Run("hold W", "wait 4", "release W", "wait 3");
+                Assert.True(UnityEngine.Vector3.Distance(lox.transform.position, Me.transform.position) < 5f, "lox at " + lox.transform.position + ", player at " + Me.transform.position);
+                Ready("invocar_asksvin");
+                log = _host.Run("key Alpha2", "wait 3");
+                asksvin = Character.GetAllCharacters().SingleOrDefault(c => c.name.StartsWith("Asksvin"));
+                Assert.True(asksvin != null, log);
+                Assert.True(lox == null, "the Lox is still out");
+            }
+            finally { Remove(lox); Remove(asksvin); Drop(wand); }
+        }
+
         /// <summary>An awakened player who knows no spell.</summary>
         private static void Forget()
         {
@@ -795,6 +819,27 @@ namespace MT.Tests
                 foreach (string key in Me.m_customData.Keys.Where(k => k.StartsWith("PRIRONOR.Magic.Decoy.")).ToList()) Me.m_customData.Remove(key);
                 Me.SetLookDir(UnityEngine.Vector3.forward);
                 Remove(skeleton); Drop(wand);
+            }
+        }
+
+        [Fact]
+        public void ACauldronMakesAPotionBaseFromItsRecipesMaterials()
+        {
+            UnityEngine.GameObject cauldron = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("piece_cauldron"), _host.Home + UnityEngine.Vector3.forward * 3f, UnityEngine.Quaternion.identity);
+            string[] names = { "Thistle", "GreydwarfEye", "Blueberries", "Honey", "MT_BasePocionManaMenor" };
+            int Count(string prefab) => Me.GetInventory().CountItems(ObjectDB.instance.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared.m_name);
+            foreach (string name in names.Take(4)) Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab(name), 6);
+            try
+            {
+                string potionBase = ObjectDB.instance.GetItemPrefab("MT_BasePocionManaMenor").GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+                _host.Run("interact piece_cauldron", "wait 0.05", "click " + potionBase, "click Craft");
+                Assert.Equal(new[] { 1, 1, 1, 4, 1 }, names.Select(Count));
+            }
+            finally
+            {
+                InventoryGui.instance.Hide();
+                UnityEngine.Object.Destroy(cauldron);
+                foreach (string name in names) Me.GetInventory().RemoveItem(ObjectDB.instance.GetItemPrefab(name).GetComponent<ItemDrop>().m_itemData.m_shared.m_name, 99);
             }
         }
 

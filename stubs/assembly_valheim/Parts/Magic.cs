@@ -1,4 +1,4 @@
-// Stand-in for the game's members that the Magic part calls and patches (Eitr use and regen, status-effect modifiers, item use, projectile hits, resource damage RPCs, terrain paint, animals' procreation, crops, beds and cover, runestones, drop tables, the crafting window, the fermenter): plain, single-player.
+// Stand-in for the game's members that the Magic part calls and patches (Eitr use and regen, status-effect modifiers, item use, projectile hits, resource damage RPCs, terrain paint, animals' procreation, crops, beds and cover, runestones, drop tables, the crafting window, the fermenter, a tameable's saddle): plain, single-player.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -923,7 +923,23 @@ public partial class Sadle
 
 public partial class Tameable
 {
-    private void Awake() { }
+    /// <summary>A saddle is put on through the owner's AddSaddle: it is marked in the ZDO and shown, and a saddled creature keeps it when loaded again.</summary>
+    private void Awake()
+    {
+        ZNetView view = GetComponent<ZNetView>();
+        if (view == null || !view.IsValid()) return;
+        view.Register("AddSaddle", RPC_AddSaddle);
+        SetSaddle(view.GetZDO().GetBool("HaveSaddle"));
+    }
+
+    private void RPC_AddSaddle(long sender)
+    {
+        ZNetView view = GetComponent<ZNetView>();
+        if (!view.IsOwner() || m_saddle == null || view.GetZDO().GetBool("HaveSaddle")) return;
+        view.GetZDO().Set("HaveSaddle", true);
+        SetSaddle(true);
+    }
+
     private bool DropSaddle(Vector3 userPoint) => false;
 
     public bool m_dropSaddleOnDeath = true;
@@ -1151,7 +1167,7 @@ public static partial class VanillaPrefabs
         ("Asksvin", Character.Faction.Demon, 300f),
     };
 
-    /// <summary>Magic's recipe materials, its projectiles and effects, the Wolf and the other creatures it summons, a wall panel, a fermenter, a runestone to read, and a
+    /// <summary>Magic's recipe materials, its projectiles and effects, the Wolf and the other creatures it summons (the mounts saddled), a wall panel, a fermenter, a cauldron, a runestone to read, and a
     /// rock model on rock4_forest (the template of its rocks).</summary>
     public static void RegisterMagic(ZNetScene scene, ObjectDB db)
     {
@@ -1185,16 +1201,31 @@ public static partial class VanillaPrefabs
         }
         foreach (var c in MagicSummons)
             if (scene.GetPrefab(c.Name) == null) scene.m_prefabs.Add(CreaturePrefab(c.Name, c.Faction, c.Health, false, root.transform));
+        // The mounts among them are tameable, each with its saddle, hidden until one is put on.
+        foreach (string name in new[] { "Lox", "Asksvin", "Moose" })
+        {
+            GameObject mount = scene.GetPrefab(name);
+            if (mount.GetComponent<Tameable>() != null) continue;
+            GameObject saddle = Plain("Saddle", mount.transform);
+            saddle.SetActive(false);
+            mount.AddComponent<Tameable>().m_saddle = saddle.AddComponent<Sadle>();
+        }
         // A dropped log of wood syncs its position, as the game's item drops do (object handling moves it).
         GameObject wood = scene.GetPrefab("Wood");
         if (wood != null && wood.GetComponent<ZSyncTransform>() == null) wood.AddComponent<ZSyncTransform>();
-        // The wall panel that the earth wall raises, and the fermenter that brews the potions.
+        // The wall panel that the earth wall raises, the fermenter that brews the potions, and the cauldron where their bases are made.
         if (scene.GetPrefab("stone_wall_4x2") == null) scene.m_prefabs.Add(PiecePrefab("stone_wall_4x2", root.transform));
         if (scene.GetPrefab("fermenter") == null)
         {
             GameObject fermenter = PiecePrefab("fermenter", root.transform);
             fermenter.AddComponent<Fermenter>();
             scene.m_prefabs.Add(fermenter);
+        }
+        if (scene.GetPrefab("piece_cauldron") == null)
+        {
+            GameObject cauldron = PiecePrefab("piece_cauldron", root.transform);
+            cauldron.AddComponent<CraftingStation>().m_name = "$piece_cauldron";
+            scene.m_prefabs.Add(cauldron);
         }
         if (scene.GetPrefab("Runestone_Meadows") == null)
         {

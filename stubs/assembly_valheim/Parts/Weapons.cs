@@ -362,7 +362,7 @@ public partial class PrivateArea
 
 public partial class Tameable
 {
-    public void SetSaddle(bool enabled) { }
+    public void SetSaddle(bool enabled) { if (m_saddle != null) m_saddle.gameObject.SetActive(enabled); }
 }
 
 public partial class Game
