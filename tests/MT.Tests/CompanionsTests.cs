@@ -517,6 +517,49 @@ namespace MT.Tests
             Assert.True(!deer || deer.IsDead() || ai.GetTargetCreature() == deer);
         }
 
+        /// <summary>A killed deer is destroyed as it dies: its hunter's meat is counted all the same, so the camp meal starts.</summary>
+        [Fact]
+        public void AFollowerThatKilledADeerCooksItByAFireOnceItsLeaderSitsInACalmPlace()
+        {
+            GameObject npc = Adventurer();
+            Role(npc, 0);
+            Hire(npc);
+            // A sword, so that its hunt does not hang on the kit it drew (a staff strikes for 3).
+            Me.GetInventory().AddItem(ObjectDB.instance.GetItemPrefab("SwordIron"), 1);
+            Call(T("Public.NpcBackpackApi"), "TryGive", npc, Me, Me.GetInventory().GetAllItems().First(i => i.m_shared.m_name == "$item_swordiron"));
+            _f.Run("wait 0.1", "click gift_send");
+            var before = UnityEngine.Object.FindObjectsOfType<ZNetView>().ToList();
+            string meat = ObjectDB.instance.GetItemPrefab("CookedDeerMeat").GetComponent<ItemDrop>().m_itemData.m_shared.m_name;
+            // The companion's swings at the deer may catch its leader, who stands by with the health of no food.
+            Me.SetGodMode(true);
+            try
+            {
+                // The leader's punch sets the party on the deer.
+                _f.Run("key Escape", "devcommands", "spawn Deer 1 15", "devcommands", "face Deer", "key Mouse0", "wait 0.5");
+                Character deer = Character.GetAllCharacters().Last(x => x.name.StartsWith("Deer"));
+                // It stands: a fleeing deer leads its hunter past the leash that keeps it by its leader.
+                deer.GetBaseAI().enabled = false;
+                for (int i = 0; i < 20 && deer; i++) _f.Run("wait 1");
+                Assert.False(deer, "the party killed the deer");
+                string said = _f.Run("/sit");
+                for (int i = 0; i < 90 && !said.Contains(meat); i++) said += _f.Run("wait 1");
+                Assert.Contains("[Say] MT_Aventurero: life_cooking", said);
+                Assert.Contains(said.Split('\n'), l => l.Contains("[Say] MT_Aventurero:") && l.Contains(meat));
+                // Its hunger falls to 0 as it eats (and then rises 1/1200 a second).
+                Assert.True(Zdo(npc).GetFloat("mt_hambre", 1f) < 0.001f);
+                var camp = UnityEngine.Object.FindObjectsOfType<ZNetView>().Where(v => !before.Contains(v)).ToList();
+                Vector3 fire = camp.Single(v => v.name.StartsWith("fire_pit")).transform.position;
+                Assert.Single(camp, v => v.name.StartsWith("piece_cookingstation"));
+                Assert.Contains(camp, v => v.name.StartsWith("CookedDeerMeat") && Vector3.Distance(v.transform.position, fire) < 2f);
+            }
+            finally
+            {
+                Me.StopEmote();
+                Me.SetGodMode(false);
+                _spawned.AddRange(UnityEngine.Object.FindObjectsOfType<ZNetView>().Where(v => !before.Contains(v)).Select(v => v.gameObject));
+            }
+        }
+
         /// <summary>A kill of its leader's is spoken of only for an enemy above level 1 (one star, from the console's spawn),
         /// and then by chance: each try waits out the line's cooldown.</summary>
         [Fact]

@@ -749,8 +749,9 @@ namespace PRIRONOR.Companions.Runtime
             }
             // Only a game animal that this companion targets counts as its prey.
             if (foe != null && Life.Prey.IsGame(foe)) { _prey = foe; }
-            // A hunted animal that dies adds to the companion's meat.
-            if (_prey != null && _prey.IsDead())
+            // A hunted animal that dies adds to the companion's meat; a killed one is destroyed as it
+            // dies, so a prey whose object is gone counts as dead.
+            if (_prey is not null && (_prey == null || _prey.IsDead()))
             {
                 z.Set(CompanionKeys.Meat, Life.HungerRules.AddMeat(Meat));
                 _prey = null;
