@@ -46,15 +46,18 @@ namespace MT.Tests
 
         private static int Coins => Me.GetInventory().CountItems("$item_coins");
 
-        /// <summary>An adventurer 3 m ahead of the player, on the road today (its seed is one that hiring accepts today), of rank 1.</summary>
-        private GameObject Adventurer()
+        /// <summary>An adventurer 3 m ahead of the player, on the road today (its seed is one that hiring accepts today), of the
+        /// rank given (1 unless named).</summary>
+        private GameObject Adventurer(int rank = 1)
         {
             GameObject npc = Spawn();
             long day = (long)Call(T("Runtime.CompanionWorld"), "Day");
             int seed = Enumerable.Range(1, 1000).First(s => (bool)Call(T("Hiring.HiringRules"), "AvailableToday", s, day));
             Zdo(npc).Set("mt_semilla", seed);
-            // Its rank is drawn from its object id at birth; a high one rises only with merit.
-            Zdo(npc).Set("mt_aventurero_rango_v2", 1);
+            // Its rank is drawn from its object id at birth, and its body's combat profile took that rank as it was enabled;
+            // the profile is configured again with the rank set here, before the mantle driver can first see the body.
+            Zdo(npc).Set("mt_aventurero_rango_v2", rank);
+            Rebind(npc);
             _f.Run("wait 0.2");
             return npc;
         }
@@ -63,6 +66,12 @@ namespace MT.Tests
         private static void Role(GameObject npc, int role)
         {
             Zdo(npc).Set("mt_rol", role);
+            Rebind(npc);
+        }
+
+        /// <summary>Binds the body's spell caster and combat profile again, as it is enabled, from what its object holds now.</summary>
+        private static void Rebind(GameObject npc)
+        {
             object c = npc.GetComponent(T("Runtime.CompanionNpc"));
             c.GetType().GetMethod("RebindSpellCaster", Any).Invoke(c, null);
         }
@@ -312,8 +321,7 @@ namespace MT.Tests
         [Fact]
         public void AMasterAdventurerTakesLessDamageAndOnceHurtInAFightItsMantleBurnsAndItHitsHarder()
         {
-            GameObject npc = Adventurer();
-            Zdo(npc).Set("mt_aventurero_rango_v2", 6);
+            GameObject npc = Adventurer(6);
             Hire(npc);
             _f.Run("key Escape", "wait 1");
             Character body = npc.GetComponent<Character>();
@@ -561,7 +569,8 @@ namespace MT.Tests
         }
 
         /// <summary>A kill of its leader's is spoken of only for an enemy above level 1 (one star, from the console's spawn),
-        /// and then by chance: each try waits out the line's cooldown.</summary>
+        /// and then by chance: here every roll of the dialogue's choice of line passes, so the line comes at the companion's
+        /// next look (within a second) after its reaction time (at most 1.4 s).</summary>
         [Fact]
         public void AHiredCompanionPraisesItsLeadersKillOfAStarredEnemy()
         {
@@ -572,26 +581,25 @@ namespace MT.Tests
             // A line once drawn is not said again for half an hour: the phrase bags start afresh, as another test may have drawn this one.
             object selector = Type.GetType("PRIRONOR.Dialogue.Runtime.DialogueDirector, MT").GetField("Selector", Any).GetValue(null);
             selector.GetType().GetMethod("Reset").Invoke(selector, null);
-            var chattiness = (BepInEx.Configuration.ConfigEntry<float>)BepInEx.Bootstrap.Chainloader.PluginInfos["elriren.mt.dialogue"].Instance.Config["Dialogues", "Chattiness"];
-            chattiness.Value = 2f;
+            var harmony = new HarmonyLib.Harmony("MT.Tests.Companions.praise");
+            harmony.Patch(typeof(PRIRONOR.Dialogue.Rules.DialogueRules).GetMethod("Choose"), new HarmonyLib.HarmonyMethod(typeof(CompanionsTests).GetMethod(nameof(EveryRollPasses), Any)));
             try
             {
-                string said = _f.Run("key Escape");
-                for (int i = 0; i < 6 && !said.Contains("Nice strike, Tester!"); i++)
-                {
-                    _f.Run("wait 21", "devcommands", "spawn Skeleton 1 2", "devcommands");
-                    Character foe = Character.GetAllCharacters().Last(x => x.name.StartsWith("Skeleton"));
-                    _spawned.Add(foe.gameObject);
-                    var hit = new HitData { m_point = foe.transform.position };
-                    hit.m_damage.m_blunt = 10000f;
-                    hit.SetAttacker(Me);
-                    foe.Damage(hit);
-                    said = _f.Run("wait 2");
-                }
-                Assert.Contains("Nice strike, Tester!", said);
+                // The hiring's lines (the greeting comes after it) are past the gap that a line keeps before the next (12.5 s).
+                _f.Run("key Escape", "wait 21", "devcommands", "spawn Skeleton 1 2", "devcommands");
+                Character foe = Character.GetAllCharacters().Last(x => x.name.StartsWith("Skeleton"));
+                _spawned.Add(foe.gameObject);
+                var hit = new HitData { m_point = foe.transform.position };
+                hit.m_damage.m_blunt = 10000f;
+                hit.SetAttacker(Me);
+                foe.Damage(hit);
+                Assert.Contains("Nice strike, Tester!", _f.Run("wait 3"));
             }
-            finally { chattiness.Value = (float)chattiness.DefaultValue; }
+            finally { harmony.UnpatchAll(harmony.Id); }
         }
+
+        /// <summary>Harmony prefix on the dialogue's choice of line: its chance rolls draw 0, so each passes.</summary>
+        private static void EveryRollPasses(ref Func<double> random) => random = () => 0d;
 
         [Fact]
         public void AFreeAdventurerMovesOnToANewCampWithinAFewRoamPeriods()
