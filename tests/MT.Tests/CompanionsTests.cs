@@ -570,7 +570,7 @@ namespace MT.Tests
 
         /// <summary>A kill of its leader's is spoken of only for an enemy above level 1 (one star, from the console's spawn),
         /// and then by chance: here every roll of the dialogue's choice of line passes, so the line comes at the companion's
-        /// next look (within a second) after its reaction time (at most 1.4 s).</summary>
+        /// next look (1.1 s apart at most) after its reaction time (at most 1.4 s).</summary>
         [Fact]
         public void AHiredCompanionPraisesItsLeadersKillOfAStarredEnemy()
         {
