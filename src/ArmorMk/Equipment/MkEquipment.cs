@@ -146,11 +146,11 @@ namespace PRIRONOR.ArmorMk.Equipment
                 new RequirementConfig("SurtlingCore", 10, 0, true));
             Part("MT_GrebasMk1", "grebas_mk1", 18f, "piernas", new RequirementConfig("BlackMetal", 20, 0, true),
                 new RequirementConfig("Iron", 20, 0, true), new RequirementConfig("SurtlingCore", 4, 0, true));
-            // Parts are consumed at craft time (upgrade amount 1 only keeps them in later quality
+            // Parts are consumed at craft time (upgrade amount 0 leaves them out of later quality
             // levels); upgrades cost metal and crystal only.
             Armor(MkVariant.MarkI, "armadura_mk1",
-                new RequirementConfig(MkEquipment.Helmet, 1, 1, true), new RequirementConfig(MkEquipment.Core, 1, 1, true),
-                new RequirementConfig(MkEquipment.Greaves, 1, 1, true), new RequirementConfig("BlackMetal", 0, 10, true),
+                new RequirementConfig(MkEquipment.Helmet, 1, 0, true), new RequirementConfig(MkEquipment.Core, 1, 0, true),
+                new RequirementConfig(MkEquipment.Greaves, 1, 0, true), new RequirementConfig("BlackMetal", 0, 10, true),
                 new RequirementConfig("Crystal", 0, 5, true));
             // Mark II forges from the Mark I set.
             Armor(MkVariant.MarkII, "armadura_mk2",
