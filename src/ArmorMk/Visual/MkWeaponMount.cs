@@ -147,8 +147,8 @@ namespace PRIRONOR.ArmorMk.Visual
             _cannon = new GameObject(CannonArm) { layer = _player.gameObject.layer };
             _cannon.transform.SetParent(hands, false);
             // The aim is built in template world space and then expressed relative to the
-            // forearm's rotation, so it follows the live hand bone.
-            _cannon.transform.localRotation = Quaternion.Inverse(templateForeArm.rotation) *
+            // hand's rotation, so it follows the live hand bone.
+            _cannon.transform.localRotation = Quaternion.Inverse((templateHand != null ? templateHand : templateForeArm).rotation) *
                 Quaternion.LookRotation(cannonAim, handAxis);
             float scale = armor
                 ? ArmorMkConfig.Size.Value * MkEquipment.Variant(_player).SizeMultiplier
