@@ -20,6 +20,7 @@ namespace PRIRONOR.Blueprints.Placement
         private readonly List<ConstructionPiecePlacement> _calculated = new List<ConstructionPiecePlacement>(4000);
         private readonly HashSet<string> _activeOperations = new HashSet<string>(StringComparer.Ordinal);
         private readonly List<ZDO> _nearby = new List<ZDO>(2048);
+        private readonly Dictionary<string, IEnumerator> _running = new Dictionary<string, IEnumerator>(StringComparer.Ordinal);
         private static readonly AccessTools.FieldRef<ZDOMan, Dictionary<ZDOID, ZDO>> WorldObjects = AccessTools.FieldRefAccess<ZDOMan, Dictionary<ZDOID, ZDO>>("m_objectsByID");
         private static readonly MethodInfo SetSignText = AccessTools.Method(typeof(Sign), "SetText", new[] { typeof(string) });
         private bool _stopping;
@@ -99,8 +100,10 @@ namespace PRIRONOR.Blueprints.Placement
             if (!ValidateSite(plan, origin, options.OperationId, options.CreatorId, options.AllowCreatorStructures,
                 out reason)) return false;
             _activeOperations.Add(options.OperationId);
-            StartCoroutine(Place(plan, origin, yaw, options.OperationId, options.CreatorId, options.AllowCreatorStructures,
-                fingerprint, receipts, options.CanContinue, options.FillTerrain, options.BedrockPlatform, completed));
+            var routine = Place(plan, origin, yaw, options.OperationId, options.CreatorId, options.AllowCreatorStructures,
+                fingerprint, receipts, options.CanContinue, options.FillTerrain, options.BedrockPlatform, completed);
+            _running[options.OperationId] = routine;
+            StartCoroutine(routine);
             reason = string.Empty;
             return true;
         }
@@ -146,6 +149,7 @@ namespace PRIRONOR.Blueprints.Placement
             finally
             {
                 _activeOperations.Remove(operationId);
+                _running.Remove(operationId);
                 Notify(completed, new ConstructionPlacementResult(success, reason, operationId, spawned.AsReadOnly(), -1));
             }
         }
@@ -361,12 +365,14 @@ namespace PRIRONOR.Blueprints.Placement
 
         /// <summary>
         /// Setting _stopping makes queue requests fail while the component is disabled. Stopped
-        /// coroutines still run their finally blocks, but the set is cleared here anyway.
+        /// coroutines are disposed here so their finally blocks run, and the set is cleared anyway.
         /// </summary>
         private void OnDisable()
         {
             _stopping = true;
             StopAllCoroutines();
+            foreach (var routine in new List<IEnumerator>(_running.Values)) (routine as IDisposable)?.Dispose();
+            _running.Clear();
             _activeOperations.Clear();
         }
 
