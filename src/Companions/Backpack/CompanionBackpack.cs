@@ -390,7 +390,9 @@ namespace PRIRONOR.Companions.Backpack
             if (!IsOwner || package == null || package.Size() > 4096) return;
             Player player = Player.GetPlayer(playerId);
             ZNetView playerView = player != null ? player.GetComponent<ZNetView>() : null;
-            if (playerView == null || !playerView.IsValid() || playerView.GetZDO().GetOwner() != sender) return;
+            if (playerView == null || !playerView.IsValid() || playerView.GetZDO().GetOwner() != sender || !CanReceiveFrom(player)
+                || (player.transform.position - transform.position).sqrMagnitude > 25f)
+                return;
             ApplyTrade(playerId, package, sender);
         }
 
