@@ -477,6 +477,7 @@ namespace PRIRONOR.Companions.Runtime
             {
                 zdo.Set(CompanionKeys.GuideActivity, (int)next);
                 _progressAt = now;
+                _searchProbeAt = now;
                 _bestDistance = float.MaxValue;
             }
             // The rally point moves only when the party is close (12 units), the guide is on land
@@ -630,6 +631,8 @@ namespace PRIRONOR.Companions.Runtime
             return true;
         }
 
+        private float _searchProbeAt;
+
         private Vector3 GuidePoint(
             Travel.GuideActivity activity,
             Vector3 me,
@@ -654,10 +657,11 @@ namespace PRIRONOR.Companions.Runtime
                     delta.y = 0f;
                     // The search moves to the next offset once the probe is within 6 units (36
                     // squared) or after 30 seconds without reaching it.
-                    if (delta.sqrMagnitude < 36f || now - _progressAt > 30f)
+                    if (delta.sqrMagnitude < 36f || now - _searchProbeAt > 30f)
                     {
                         _searchStep++;
                         _progressAt = now;
+                        _searchProbeAt = now;
                     }
                     return LegPoint(me, probe, now);
                 case Travel.GuideActivity.Regrouping:
