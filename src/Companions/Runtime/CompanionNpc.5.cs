@@ -311,8 +311,8 @@ namespace PRIRONOR.Companions.Runtime {
 		private void OnOrderRpc(long sender, long playerId, int order, long proposedId) {
 			if (!IsOwner)
 				return;
-			// Scouting is only accepted from the named player's own client.
-			if (order == (int)CompanionOrder.Explore && !ScoutSenderAuthorized(sender, playerId))
+			// Orders are only accepted from the named player's own client.
+			if (!ScoutSenderAuthorized(sender, playerId))
 				return;
 			ApplyOrder(playerId, order, proposedId);
 			ApplyIdentityName();
