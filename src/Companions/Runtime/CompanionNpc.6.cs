@@ -59,6 +59,7 @@ namespace PRIRONOR.Companions.Runtime {
             // Swimming is handled entirely by SwimTowards; the land move below is skipped.
             if (_o.SwimTowards(leash)) return global::PRIRONOR.Foundation.Public.Npc.NpcControlMode.Owned;
             if (context.Ai!=null) {
+                if (ValheimFields.MoveTo==null) return global::PRIRONOR.Foundation.Public.Npc.NpcControlMode.Vanilla;
                 ValheimFields.MoveTo(context.Ai, dt, leash, 2f, true);
                 Player leader=_o.Leader;
                 // When the leader is in the water, the companion is pushed straight toward the
