@@ -158,16 +158,17 @@ namespace PRIRONOR.Dialogue.Runtime
                 On(e, Situation.Orsted);
             }
 
+            if (!inCombat && e.LeaderId != 0L)
+            {
+                OwnerReturns(e, owner, t);
+            }
+
             if (leader != null)
             {
                 Leader(e, t, ctx, leader, me, inCombat, boss, enemies, ended, bossDefeated, inside);
             }
             else if (!inCombat)
             {
-                if (e.LeaderId != 0L)
-                {
-                    OwnerReturns(e, owner, t);
-                }
                 Neutral(e, t);
                 // A hurt stranger nearby suppresses the greeting found in the same pass.
                 if (e.Active[(int)Situation.StrangerHurt])
