@@ -124,7 +124,7 @@ namespace PRIRONOR.Eyes.FarSight
             // Hotkey zoom wins over the bow zoom, which grows with draw strength.
             var targetZoom = hotkeyHeld && shouldZoom
                 ? _targetZoom
-                : isBowDrawing
+                : isBowDrawing && shouldZoom
                     ? FarSightRules.CalculateBowZoom(
                         player.GetAttackDrawPercentage(),
                         FarSightRules.DefaultBowZoom
