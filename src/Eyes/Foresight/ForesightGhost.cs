@@ -40,7 +40,9 @@ namespace PRIRONOR.Eyes.Foresight
 
         private static ForesightGhost CreateGhostObject()
         {
-            var go = new GameObject("MT_ForesightGhost");
+            var go = GameObject.CreatePrimitive(PrimitiveType.Capsule);
+            go.name = "MT_ForesightGhost";
+            Destroy(go.GetComponent<Collider>());
             var ghost = go.AddComponent<ForesightGhost>();
 
             // One material is created lazily and shared by every ghost.
@@ -54,6 +56,8 @@ namespace PRIRONOR.Eyes.Foresight
                     color = new Color(1f, 0.78f, 0.15f, 0.35f)
                 };
             }
+
+            go.GetComponent<Renderer>().sharedMaterial = _ghostMaterial;
 
             return ghost;
         }
