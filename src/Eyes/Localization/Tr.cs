@@ -64,7 +64,7 @@ internal static class Tr
             return string.Empty;
         }
         // Only text starting with "$" is translated; anything else passes through unchanged.
-        return text.StartsWith("$") ? Get(text.Substring(1)) : text;
+        return text.StartsWith("$") ? Get(text.StartsWith("$mteyes_") ? text : text.Substring(1)) : text;
     }
 
     private static void Add(CustomLocalization localization, Assembly assembly, string language)
