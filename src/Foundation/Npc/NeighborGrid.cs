@@ -69,7 +69,7 @@ namespace PRIRONOR.Foundation.Npc
             int maxX = Cell(x + radius) + 1;
             int minZ = Cell(z - radius) - 1;
             int maxZ = Cell(z + radius) + 1;
-            long cells = (long)(maxX - minX + 1) * (long)(maxZ - minZ + 1);
+            double cells = ((double)maxX - minX + 1) * ((double)maxZ - minZ + 1);
 
             // Scanning every item is cheaper once the cell window is as large as the item count.
             if (float.IsInfinity(radius) || float.IsNaN(x) || float.IsNaN(z) || cells >= _count)
