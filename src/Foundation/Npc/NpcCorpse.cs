@@ -174,6 +174,12 @@ namespace PRIRONOR.Foundation.Npc
     {
         // A corpse that was already lying around before a reload produces no
         // OnRagdollCreated at all.
-        private static void Postfix(Ragdoll __instance) => NpcRemains.RaiseRestored(__instance);
+        private static void Postfix(Ragdoll __instance)
+        {
+            ZNetView view = __instance != null ? __instance.GetComponent<ZNetView>() : null;
+            if (view == null || !view.IsValid() || !view.GetZDO().GetBool("mt_npc_corpse", false)) return;
+            if (__instance.GetComponent<NpcCorpse>() != null) return;
+            NpcRemains.RaiseRestored(__instance);
+        }
     }
 }
