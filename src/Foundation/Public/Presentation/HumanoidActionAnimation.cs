@@ -87,7 +87,7 @@ public sealed class HumanoidActionAnimation : MonoBehaviour
     /// </summary>
     public bool BeginLoop(string parameter)
     {
-        if (_looping && _parameter == parameter && Owns
+        if (_looping && (_parameter == parameter || _parameter == parameter + "0") && Owns
             && _body != null && !_body.IsDead())
         {
             return true;
