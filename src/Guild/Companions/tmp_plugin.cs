@@ -174,9 +174,11 @@ internal sealed class ExpeditionGuideAdapter : PRIRONOR.Guild.Public.Expeditions
         if (contract == null || !_active.TryGetValue(contract, out Active a) || a.Leg.Generation != generation)
             return;
         ZDO z = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(id) : null;
-        // A fact about a live entity is accepted only from its current owner. A fact about an
-        // unloaded entity is accepted only if that id is already a known guide.
-        if (z != null && z.GetOwner() != sender) return;
+        // A fact about a live entity is accepted only from its current owner, and only for the
+        // contract that the entity carries. A fact about an unloaded entity is accepted only if
+        // that id is already a known guide.
+        if (z != null && (z.GetOwner() != sender ||
+            PRIRONOR.Companions.Public.Travel.CompanionTravelSession.ContractOf(z) != contract)) return;
         if (z == null && !a.Guides.Contains(id)) return;
         if (fact == PRIRONOR.Companions.Public.Travel.CompanionTravelFact.GuideDied)
         {
