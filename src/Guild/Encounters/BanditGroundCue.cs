@@ -310,7 +310,9 @@ namespace PRIRONOR.Guild.Encounters
                 if (complete) return;
             }
 
+            var found = new List<SkinnedMeshRenderer>(_sources);
             DestroyShells();
+            _sources.AddRange(found);
             _shellsBuilt = true;
 
             for (int i = 0; i < _sources.Count; i++)
