@@ -19,7 +19,15 @@ namespace PRIRONOR.Guild.Expeditions.Runtime
             string file = FileFor(world), backup = file + ".bak";
             try
             {
-                if (File.Exists(file)) repository.Load(File.ReadAllText(file));
+                try
+                {
+                    if (File.Exists(file)) repository.Load(File.ReadAllText(file));
+                }
+                catch (Exception ex)
+                {
+                    Debug.LogWarning("[PRIRONOR.Guild] Expeditions main file could not be read: " + ex.Message);
+                    repository = new ExpeditionRepository(world);
+                }
                 // The backup is consulted when the main file is empty or partly damaged, and wins
                 // only if it holds more contracts.
                 if (repository.Count == 0 || repository.RejectedLines > 0)
