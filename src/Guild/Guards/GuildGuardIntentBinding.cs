@@ -226,8 +226,8 @@ namespace PRIRONOR.Guild.Guards
             if (to.sqrMagnitude < 0.01f) return false;
             // Perpendicular to the flat line toward the target; _strafeSign picks the side and
             // flips when a wall lies within 1.5 units, so the archer steps the other way.
-            var side = Vector3.Cross(Vector3.up, to.normalized) * _strafeSign;
-            if (Physics.Raycast(_character.transform.position + Vector3.up, side, 1.5f)) _strafeSign = -_strafeSign;
+            var side = Vector3.Cross(Vector3.up, to.normalized);
+            if (Physics.Raycast(_character.transform.position + Vector3.up, side * _strafeSign, 1.5f)) _strafeSign = -_strafeSign;
             _character.SetMoveDir(side * _strafeSign);
             _character.SetLookDir(to.normalized, 0f);
             return true;
