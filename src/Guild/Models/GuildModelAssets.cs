@@ -238,6 +238,7 @@ namespace PRIRONOR.Guild.Models
                     {
                         if (line.Length < 2 || line[0] == '#') continue;
                         string[] p = line.Split(null as char[], StringSplitOptions.RemoveEmptyEntries);
+                        if (p.Length == 0) continue;
                         switch (p[0])
                         {
                             case "v":
