@@ -245,7 +245,7 @@ namespace PRIRONOR.Guild.Postings
                     if (lines.Length > 3) _receipts = lines[3];
                 }
             }
-            catch (Exception e) { Debug.LogWarning("[PRIRONOR.Guild] Job board could not be read: " + e.Message); }
+            catch (Exception e) { Debug.LogWarning("[PRIRONOR.Guild] Job board could not be read: " + e.Message); _loadedWorld = null; return false; }
             return true;
         }
 
@@ -297,6 +297,7 @@ namespace PRIRONOR.Guild.Postings
             long player;
             if (t.Length < 2 || !long.TryParse(t[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out player) || player == 0) return;
             if (op == "snapshot") { SendSnapshot(sender); return; }
+            if (player != SenderPlayer(sender)) return;
             bool changed;
             switch (op)
             {
@@ -311,6 +312,14 @@ namespace PRIRONOR.Guild.Postings
                 default: return;
             }
             if (changed) Save(true);
+        }
+
+        private static long SenderPlayer(long sender)
+        {
+            if (sender == ZDOMan.GetSessionID()) return Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0;
+            ZNetPeer peer = ZNet.instance.GetPeer(sender);
+            ZDO zdo = peer != null && ZDOMan.instance != null ? ZDOMan.instance.GetZDO(peer.m_characterID) : null;
+            return zdo != null ? zdo.GetLong("playerID", 0L) : 0;
         }
 
         private static void Credit(long player, int gold)
@@ -329,9 +338,9 @@ namespace PRIRONOR.Guild.Postings
                 return false;
             List<GuildPosting> all = GuildPostingRules.Read(_postings);
             GuildPostingKind valid = (GuildPostingKind)kind;
-            bool accepted = GuildPostingRules.Valid(valid, trade, price, days) && all.Count < 40 &&
-                GuildPostingRules.OpenOf(all, player) < 3 && cost == GuildPostingRules.DepositOnPublish(valid, price, days);
-            if (!accepted) { Credit(player, cost); return cost > 0; }
+            bool paid = GuildPostingRules.Valid(valid, trade, price, days) && cost == GuildPostingRules.DepositOnPublish(valid, price, days);
+            bool accepted = paid && all.Count < 40 && GuildPostingRules.OpenOf(all, player) < 3;
+            if (!accepted) { if (paid) Credit(player, cost); return paid && cost > 0; }
             all.Add(new GuildPosting { Id = GuildPostingRules.NextId(all), Kind = valid, Trade = trade, PricePerDay = price, Days = days,
                 Author = player, AuthorName = GuildPostingRules.Clean(t[5]), Deposit = cost });
             _postings = GuildPostingRules.Write(all);
@@ -346,7 +355,8 @@ namespace PRIRONOR.Guild.Postings
             GuildPosting a = GuildPostingRules.Find(all, id);
             if (a == null || a.State != GuildPostingState.Open || a.Author == player || cost != GuildPostingRules.DepositOnAccept(a))
             {
-                Credit(player, cost); return cost > 0;
+                bool refund = a != null && cost == GuildPostingRules.DepositOnAccept(a);
+                if (refund) Credit(player, cost); return refund && cost > 0;
             }
             a.Other = player; a.OtherName = GuildPostingRules.Clean(t[2]); a.State = GuildPostingState.InProgress;
             a.Deposit += cost;
