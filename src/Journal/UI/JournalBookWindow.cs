@@ -317,7 +317,7 @@ namespace PRIRONOR.Journal.UI
 				{
 					string tabPageId, tabTitle, tabIcon;
 					ChapterAt(index, pages, out tabPageId, out tabTitle, out tabIcon);
-					float width = ChapterWidth(tabTitle, style, s) + fillerWidth;
+					float width = ChapterWidth(tabTitle, GetStyle(15, FontStyle.Bold, TextAnchor.MiddleLeft, ShellSoft, s), s) + fillerWidth;
 					// Tabs entirely outside the viewport are neither drawn nor clickable.
 					if (x + width > 0f && x < viewport.width)
 						DrawChapterRow(new Rect(x, 0f, width, height), tabPageId, tabTitle, tabIcon, s, interactive);
