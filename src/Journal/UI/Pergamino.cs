@@ -33,7 +33,7 @@ namespace PRIRONOR.Journal.UI
                     float borde = Mathf.Min(Mathf.Min(u, 1f - u), Mathf.Min(v, 1f - v));
                     // Darkens the margins: full effect at the edge, none from 9% of the page
                     // inward.
-                    float oculto = 1f - Mathf.SmoothStep(0f, 0.09f, borde);
+                    float oculto = 1f - Mathf.SmoothStep(0f, 1f, borde / 0.09f);
                     Color c = Color * (0.93f + 0.10f * noise);
                     // Stain and edge weights together stay under 1, so the brown tone never fully
                     // replaces the parchment.
