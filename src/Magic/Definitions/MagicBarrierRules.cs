@@ -26,8 +26,8 @@ public static class MagicBarrierRules
 
     public static float CalculateRemainingCapacity(float remainingCapacity, float absorbedDamage)
     {
-        if (!IsPositiveFinite(remainingCapacity) ||
-            !IsPositiveFinite(absorbedDamage)) return 0f;
+        if (!IsPositiveFinite(remainingCapacity)) return 0f;
+        if (!IsPositiveFinite(absorbedDamage)) return remainingCapacity;
         float remaining = remainingCapacity - absorbedDamage;
         // Never returns a negative capacity, so an exhausted shield reads exactly zero.
         return remaining > 0f ? remaining : 0f;
