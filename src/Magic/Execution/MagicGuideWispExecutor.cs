@@ -24,8 +24,10 @@ namespace PRIRONOR.Magic.Execution
             // Recast on an active wisp counts as success even if AddStatusEffect returns null, so
             // the visual is still refreshed.
             bool existing = seMan.HaveStatusEffect(GuideWispStatusEffect.Hash);
-            if (seMan.AddStatusEffect(GuideWispStatusEffect.Hash, true, 0, duration) == null && !existing)
+            var effect = seMan.AddStatusEffect(GuideWispStatusEffect.Hash, true);
+            if (effect == null && !existing)
                 return false;
+            if (effect != null) effect.m_ttl = duration;
             // The visual is client-side only, so other clients never build a wisp for this player.
             if (player == Player.m_localPlayer) MagicGuideWispVisual.Show(player, duration);
             return true;
