@@ -83,8 +83,9 @@ namespace PRIRONOR.Magic.Execution
             if (seMan == null) return false;
             // The rate is passed as the skill level, which SetLevel stores; the duration is set
             // afterwards because AddStatusEffect takes no time to live.
-            return seMan.AddStatusEffect(MagicRegenerationStatusEffect.Hash, true, 0,
-                healingPerSecond) is MagicRegenerationStatusEffect status && status.SetDuration(duration);
+            var added = seMan.AddStatusEffect(MagicRegenerationStatusEffect.Hash, true, 0, healingPerSecond);
+            return (added ?? seMan.GetStatusEffect(MagicRegenerationStatusEffect.Hash)) is MagicRegenerationStatusEffect status &&
+                status.SetDuration(duration);
         }
     }
 
