@@ -32,8 +32,11 @@ namespace PRIRONOR.Magic.Execution
                 return false;
             SEMan manager = player.GetSEMan();
             // Succeeds only when the manager actually returns this effect type.
-            return manager != null &&
-                manager.AddStatusEffect(MagicResistanceStatusEffect.Hash, true, 0, duration) is MagicResistanceStatusEffect;
+            if (manager == null ||
+                !(manager.AddStatusEffect(MagicResistanceStatusEffect.Hash, true, 0, 0f) is MagicResistanceStatusEffect applied))
+                return false;
+            applied.m_ttl = duration;
+            return true;
         }
     }
 }
