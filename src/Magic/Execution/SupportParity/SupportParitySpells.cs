@@ -206,7 +206,7 @@ namespace PRIRONOR.Magic.Execution.SupportParity
                 MagicFx.Damage(ctx.Power, stats),
                 stats.Push,
                 null,
-                SupportStatusEffects.Name(SupportStatusKind.Slow),
+                "Poison",
                 1f,
                 stats.Area);
             // The area is set on the projectile again after creation, as well as being passed into
