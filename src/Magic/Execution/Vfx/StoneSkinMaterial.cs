@@ -19,7 +19,8 @@ namespace PRIRONOR.Magic.Execution.Vfx
         {
             // The material is loaded once and then shared; callers should copy it before changing
             // it.
-            if (_template != null) return _template;
+            if (_template != null)
+                return _template.shader != null && _template.shader.isSupported ? _template : null;
             if (_bundle == null)
             {
                 using Stream bundleStream = ModuleResources.Open(
