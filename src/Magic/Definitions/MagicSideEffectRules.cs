@@ -28,7 +28,7 @@ namespace PRIRONOR.Magic.Definitions
         internal const float HolyAuraShield = 150f;
         internal const float HolyAuraRegeneration = 4f;
         internal const float HolyAuraRegenerationSeconds = 20f;
-        internal const float FortressInnerRadius = 4.5f;
+        internal const float FortressInnerRadius = 2.96f;
         internal const float FortressMaxHeight = 4f;
         internal const int FortressMinSides = 4;
 

@@ -41,9 +41,9 @@ internal static partial class EarthWorldSpells
         for (int i = 0; i < 6; i++)
         {
             var rotation = Quaternion.Euler(0f, i * 360f / 6f, 0f);
-            // Six walls at 60° steps, 5 units out, close the ring. Each wall measures its own
+            // Six walls at 60° steps, about 2·√3 units out, close the ring. Each wall measures its own
             // ground, so the 0 base is unused.
-            StoneWall(p, center + rotation * Vector3.forward * 5f, rotation,
+            StoneWall(p, center + rotation * Vector3.forward * 3.46f, rotation,
                 EarthSpellRules.Floors(ctx.SchoolRank, true), true, 0f, center, i);
         }
         return SpellOutcome.Useful;

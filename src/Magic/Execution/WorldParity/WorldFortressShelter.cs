@@ -15,7 +15,7 @@ namespace PRIRONOR.Magic.Execution.WorldParity
         private static readonly bool[] CacheInside = new bool[16];
         private const string CenterKey = "mt_fort_centro";
         private const string SideKey = "mt_fort_lado";
-        private const float InnerRadius = 4.5f;
+        private const float InnerRadius = 2.96f;
         private const float MergeCenters = 0.5f;
         private const int CacheSize = 16;
         private const float CacheSeconds = 1f;
