@@ -14,12 +14,13 @@ using PRIRONOR.Magic.Execution.Utility;
 static class WeatherWorldSpells{
  private const string RpcName="MT_Magic_WeatherRpc";
  private static bool _rpcRegistered;
+ private static ZRoutedRpc _rpcInstance;
 
  internal static void EnsureRpc(){
-  // Registration is deferred until the routed RPC system exists and done once per session.
-  if(_rpcRegistered||ZRoutedRpc.instance==null)return;
+  // Registration is deferred until the routed RPC system exists and done once per routed RPC instance.
+  if((_rpcRegistered&&_rpcInstance==ZRoutedRpc.instance)||ZRoutedRpc.instance==null)return;
   ZRoutedRpc.instance.Register<Vector3,string,float>(RpcName,OnWeatherReceived);
-  _rpcRegistered=true;
+  _rpcRegistered=true;_rpcInstance=ZRoutedRpc.instance;
  }
 
  internal static float Scaled(MagicSpellDefinition s,MagicCastContext ctx,float seconds){
