@@ -174,6 +174,33 @@ namespace PRIRONOR.Magic.Execution.WorldParity
                 _view.GetZDO().SetPosition(position);
             }
         }
+        private void Update()
+        {
+            // Non-owners follow the position, scale and shape the owner writes, since Place may
+            // change them every pulse.
+            if (_view == null || !_view.IsValid() || _view.IsOwner())
+            {
+                return;
+            }
+            ZDO zdo = _view.GetZDO();
+            Vector3 position = zdo.GetPosition();
+            if (transform.position != position)
+            {
+                transform.position = position;
+            }
+            Vector3 scale = zdo.GetVec3(ScaleKey, transform.localScale);
+            if (transform.localScale != scale)
+            {
+                transform.localScale = scale;
+                ScaleTexture(scale);
+            }
+            Mesh mesh = zdo.GetBool(SpikeKey) ? _spike : _column;
+            if (_filter != null && _filter.sharedMesh != mesh)
+            {
+                _filter.sharedMesh = mesh;
+                _collider.sharedMesh = mesh;
+            }
+        }
         private void Awake()
         {
             _view = GetComponent<ZNetView>();
