@@ -313,7 +313,7 @@ internal sealed class NpcMagicCaster : INpcSpellCaster, IDisposable, INpcUtility
                     (c.transform.position - _actor.transform.position).sqrMagnitude > 400f) continue;
                 bool visible = ReferenceEquals(c, _actor) || NpcMagicSpells.CanSee(_actor, c);
                 if (c is Player player && player.GetPlayerID() == _leaderId && visible) captain = c;
-                if (NpcSupportTargets.HasAilment(c)) { afflictedCount++; if (afflicted == null) afflicted = c; }
+                if (visible && NpcSupportTargets.HasAilment(c)) { afflictedCount++; if (afflicted == null) afflicted = c; }
                 if (visible && NpcSupportTargets.IsThreatened(c, 8f)) {
                     threatened++;
                     // Prefers the weakest threatened ally other than the caster for guard spells;
