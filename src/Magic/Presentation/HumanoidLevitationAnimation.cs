@@ -252,10 +252,11 @@ namespace PRIRONOR.Magic.Presentation
             _flying = true;
             PublishPose(2);
             _rising = false;
-            _pose = FlightPose.Descending;
             _landingPending = false;
             var take = string.IsNullOrEmpty(LevitationAnimationSettings.Takeoff.Value)
                 ? null : Clip(LevitationAnimationSettings.Takeoff.Value);
+            // Flying lets SetState's one-shot guard keep a takeoff whole; without one, Floating must pass it.
+            _pose = take != null ? FlightPose.Flying : FlightPose.Descending;
             if (take != null) Play(p, take, false);
             else SetState(p, FlightPose.Floating);
         }
