@@ -48,7 +48,7 @@ namespace PRIRONOR.Magic.UI
             _shown = MTMagicPlugin.Current?.CastCtrl?.PendingUtilitySpell ?? MTMagicPlugin.Current?.CastCtrl?.State.ActiveSpell ?? MTMagicPlugin.Current?.CastCtrl?.SelectedSpell;
             if (!Visible(player) || _shown == null || !UtilitySpellRules.IsSelectedSpell(_shown.Id) || IsFairy(_shown.Id))
             {
-                _label = null; if (_area != null) _area.enabled = false; return;
+                _label = null; _previous = null; if (_area != null) _area.enabled = false; return;
             }
             float field = _shown.ManaCost; string detail = string.Empty;
             if (_shown.Id == "fertilidad")
