@@ -159,11 +159,11 @@ namespace PRIRONOR.Monsters.Localization
                     // applies.
                     if (items.Count == 0) continue;
                     arrays[key] = items.ToArray();
-                    // Each item is registered under both a 1-based and a 0-based suffix. For
-                    // example, items [a, b] give _1=a, _0=a, _2=b, _1=b. Because the 1-based key
-                    // is overwritten by the next item's 0-based key, the final _1 is b. The bare
-                    // key maps to the first item.
-                    for (int i = 0; i < items.Count; i++)
+                    // Each item is registered under both a 1-based and a 0-based suffix, from the
+                    // last item to the first. For example, items [a, b] give _2=b, _1=b, _1=a,
+                    // _0=a. Because the next item's 0-based key is overwritten by the 1-based key,
+                    // the final _1 is a. The bare key maps to the first item.
+                    for (int i = items.Count - 1; i >= 0; i--)
                     {
                         string indexedKey = "$" + key + "_" + (i + 1);
                         localization.AddTranslation(ref language, ref indexedKey, items[i]);
