@@ -569,10 +569,11 @@ public sealed class MonsterTacticsBinding : MonoBehaviour
         if (inAttack && Humanoid != null && MonsterFields.HaveQueuedChain(Humanoid)
             && ContinuesCombo(cap, target) && distance <= (AttackReach() + 1.15f) && Ai.CanSeeTarget(target))
         {
-            _comboHits++; CommittedUntil = now + 1.35f; _lastStrikeAt = now;
+            CommittedUntil = now + 1.35f; _lastStrikeAt = now;
             MonsterFields.LookAt(Ai, targetPosition);
             if (NpcAttackControl.TryStartChained(Humanoid, target))
             {
+                _comboHits++;
                 SpendStamina(20f, now); _wasInAttack = true;
                 return false;
             }
