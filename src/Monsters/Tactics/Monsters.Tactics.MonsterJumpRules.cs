@@ -13,7 +13,7 @@ namespace PRIRONOR.Monsters.Tactics
         // Casters and heavy hitters stay put instead of hopping out to dodge.
         private static readonly string[] Excluded =
         {
-            "GoblinBrute", "GoblinShaman", "CharredMage", "CharredWarlock", "Greydwarf_Elite"
+            "GoblinBrute", "GoblinShaman", "CharredMage", "CharredWarlock", "Charred_Mage", "Charred_Warlock", "Greydwarf_Elite"
         };
 
         /// <summary>
