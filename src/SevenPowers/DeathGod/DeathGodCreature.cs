@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using HarmonyLib;
 using Jotunn.Configs;
 using Jotunn.Entities;
@@ -146,6 +147,7 @@ namespace PRIRONOR.SevenPowers.DeathGod
             PowerVfx.Wave(destination + Vector3.up * 0.5f, 3.5f, false);
             PowerStrikes.Swing(Character, target);
             int count = Physics.OverlapSphereNonAlloc(destination, 3.2f, _hitBuffer);
+            var struck = new HashSet<Character>();
             for (int i = 0; i < count; i++)
             {
                 // Each slot is cleared after being read, so the buffer keeps no collider alive
@@ -153,8 +155,8 @@ namespace PRIRONOR.SevenPowers.DeathGod
                 var hit = _hitBuffer[i] != null ? _hitBuffer[i].GetComponentInParent<Character>() : null;
                 _hitBuffer[i] = null;
                 // The slash skips himself, the dead and non-enemies. A character with several
-                // colliders in range can be hit once per collider.
-                if (hit == null || hit == Character || hit.IsDead() || !BaseAI.IsEnemy(Character, hit)) continue;
+                // colliders in range is hit only once.
+                if (hit == null || hit == Character || hit.IsDead() || !BaseAI.IsEnemy(Character, hit) || !struck.Add(hit)) continue;
                 var data = new HitData
                 {
                     m_point = hit.GetCenterPoint(),
