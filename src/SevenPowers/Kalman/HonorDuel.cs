@@ -41,7 +41,6 @@ namespace PRIRONOR.SevenPowers.Kalman
             // Only the authoritative owner starts a duel, and a master already in a duel is left
             // alone.
             if (master == null || challenger == null || !master.HasAuthority || master.Duel != null) return;
-            lethal = true;
             HonorDuel d = master.gameObject.AddComponent<HonorDuel>();
             d._master = master;
             d._challenger = challenger;
