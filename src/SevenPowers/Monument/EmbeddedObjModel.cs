@@ -321,6 +321,10 @@ internal static class EmbeddedObjModel
                     string[] tokens = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
                     // Lines of two or more characters always yield a token, except when all
                     // whitespace.
+                    if (tokens.Length == 0)
+                    {
+                        continue;
+                    }
                     switch (tokens[0])
                     {
                         case "v":
