@@ -188,7 +188,7 @@ namespace PRIRONOR.SevenPowers
       {
         string boneName = rig.ExtraNames[i];
         int parent;
-        if (!index.TryGetValue(rig.ExtraParents[i], out parent))
+        if (!index.TryGetValue(CleanBoneName(rig.ExtraParents[i]), out parent))
         {
           Debug.LogError("[PRIRONOR.SevenPowers] " + meshName + ": missing parent bone " + rig.ExtraParents[i]);
           return false;
