@@ -74,8 +74,9 @@ namespace PRIRONOR.SevenPowers.TechniqueGod
             Vfx.PowerVfx.Line(start, end, 2.5f, 0.5f); // Mantiene la geometria visible mientras el proyectil reduce la distancia grande.
             Vfx.PowerVfx.Bullet(start + Vector3.up, end + Vector3.up, 50f);
             Orsted.Powers.PowerStrikes.Swing(Character, target);
-            // Six spheres of radius 1.8 along the 18 m path, 3 m apart, so an enemy touching
-            // several spheres is hit once per sphere it touches.
+            // Six spheres of radius 1.8 along the 18 m path, 3 m apart; an enemy touching
+            // several spheres is hit only once.
+            var struck = new System.Collections.Generic.HashSet<Character>();
             for (int i = 1; i <= 6; i++)
             {
                 int count = UnityEngine.Physics.OverlapSphereNonAlloc(Vector3.Lerp(start, end, i / 6f) + Vector3.up, 1.8f, _hitBuffer);
@@ -84,7 +85,7 @@ namespace PRIRONOR.SevenPowers.TechniqueGod
                     var character = _hitBuffer[j] != null ? _hitBuffer[j].GetComponentInParent<Character>() : null;
                     // Slots are cleared so the shared buffer holds no stale colliders.
                     _hitBuffer[j] = null;
-                    if (character == null || character == Character || character.IsDead() || !BaseAI.IsEnemy(Character, character)) continue;
+                    if (character == null || character == Character || character.IsDead() || !BaseAI.IsEnemy(Character, character) || !struck.Add(character)) continue;
                     HitData hit = new HitData { m_point = character.GetCenterPoint(), m_dir = dir, m_pushForce = 90f, m_staggerMultiplier = 2f, m_damage = new HitData.DamageTypes { m_slash = 130f, m_blunt = 60f } };
                     hit.SetAttacker(Character); character.Damage(hit);
                 }
@@ -100,11 +101,12 @@ namespace PRIRONOR.SevenPowers.TechniqueGod
             Orsted.Powers.PowerStrikes.Swing(Character, target);
             
             int count = UnityEngine.Physics.OverlapSphereNonAlloc(pos, 6f, _hitBuffer);
+            var struck = new System.Collections.Generic.HashSet<Character>();
             for (int i = 0; i < count; i++)
             {
                 var other = _hitBuffer[i] != null ? _hitBuffer[i].GetComponentInParent<Character>() : null;
                 _hitBuffer[i] = null;
-                if (other == null || other == Character || other.IsDead()) continue;
+                if (other == null || other == Character || other.IsDead() || !struck.Add(other)) continue;
                 if (!BaseAI.IsEnemy(Character, other)) continue;
                 
                 // A small upward part is added so the push lifts targets slightly as well as
