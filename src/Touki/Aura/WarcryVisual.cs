@@ -85,10 +85,14 @@ internal sealed class WarcryVisual : MonoBehaviour
         _nextSlot = (_nextSlot + 1) % Capacity;
         HideSlot(slot, stopAudio: true);
         _casters[slot] = caster;
+        _radii[slot] = radius;
+        _active[slot] = _material != null;
+        for (int wave = 0; _active[slot] && wave < WarcryPresentationRules.Waves; wave++) _waves[slot * WarcryPresentationRules.Waves + wave].position = origin;
         _audio?.Play(slot, origin + Vector3.up * 0.45f);
         Visuals.AirWarp.Dome(origin, Mathf.Min(radius, WarcryPresentationRules.CasterCameraRange),
             0.8f, 0.9f);
         var camera = GameCamera.instance;
+        _camera = camera != null ? camera.transform : null;
         bool localCaster = Player.m_localPlayer != null
                            && Player.m_localPlayer.GetZDOID().Equals(caster);
         if (camera != null)
