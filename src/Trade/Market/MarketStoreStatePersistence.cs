@@ -404,7 +404,7 @@ internal static class MarketStoreStatePersistence
 
         // Computed in long so quantity times price cannot overflow before the cap is checked.
         long newCash = current.Cash + ((long)quantity * unitPrice);
-        if (newCash > maximumCash)
+        if (newCash + GetReservedCash(current, MarketTradeDirection.PlayerBuys) > maximumCash)
         {
             return false;
         }
