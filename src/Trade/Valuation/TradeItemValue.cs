@@ -50,6 +50,8 @@ namespace PRIRONOR.Trade.Valuation
         /// </summary>
         private static readonly Dictionary<string, float> Cache = new Dictionary<string, float>();
         private static readonly HashSet<string> Calculating = new HashSet<string>();
+        // Ids given an explicit value through SetValue.
+        private static readonly HashSet<string> Overrides = new HashSet<string>();
 
         /// <summary>
         /// Computed values persist until cleared, including zeros cached while the item database
@@ -69,6 +71,7 @@ namespace PRIRONOR.Trade.Valuation
                 return;
             }
             BaseValues[id] = valor;
+            Overrides.Add(id);
             // Only this id is dropped. Cached items derived from it keep their old price until
             // ClearCache.
             Cache.Remove(id);
@@ -144,8 +147,9 @@ namespace PRIRONOR.Trade.Valuation
             {
                 return 0f;
             }
-            // Order of precedence: the game's own value, then the table, then derived prices.
-            if (shared.m_value > 0)
+            // Order of precedence: values set through SetValue, the game's own value, then the
+            // table, then derived prices.
+            if (shared.m_value > 0 && !Overrides.Contains(id))
             {
                 return shared.m_value;
             }
