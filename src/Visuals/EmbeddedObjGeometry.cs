@@ -117,6 +117,7 @@ internal static class EmbeddedObjGeometry
         // resizes the submesh list.
         if (meshVertices.Count == 0) return null;
         var mesh = new Mesh { name = modelName };
+        if (meshVertices.Count > 65535) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
         mesh.SetVertices(meshVertices);
         mesh.SetNormals(meshNormals);
         mesh.SetUVs(0, meshUVs);
