@@ -118,6 +118,9 @@ namespace PRIRONOR.Weapons.Clubs
             float duration)
         {
             if (!MTFoundationPlugin.TryGetMovement(out var service) || service == null) return;
+            var previousToken = _token;
+            var previousPlayer = _player;
+            var previousSource = _source;
             _player = player;
             _source = source;
             // Fields are set before TryStart so Step and Stop see this player and source if the
@@ -125,8 +128,9 @@ namespace PRIRONOR.Weapons.Clubs
             if (!service.TryStart(new MovementRequest(this, MovementPriority), out _token))
             {
                 // Another movement owns the player; the gravity motion is dropped.
-                _token = null;
-                _player = null;
+                _token = previousToken;
+                _player = previousPlayer;
+                _source = previousSource;
                 return;
             }
             ClubEnemyMotion.BeginOnLocalPlayer(player, kind, anchor, duration);
