@@ -301,7 +301,7 @@ namespace PRIRONOR.Weapons.Clubs
             float dt = Time.deltaTime;
             // While delayed, the fragment stays still; it is re-enabled for rendering once the
             // delay runs out.
-            if (_delay > 0f)
+            if (_delay > 0f || (_renderer != null && !_renderer.enabled))
             {
                 _delay -= dt;
                 if (_delay <= 0f && _renderer != null)
@@ -440,7 +440,7 @@ namespace PRIRONOR.Weapons.Clubs
             // instances keep earlier state.
             rock._filter.sharedMesh = _meshes[Mathf.Abs(variant) % _meshes.Length];
             rock._renderer.sharedMaterial = SharedStoneMaterial();
-            rock._renderer.enabled = true;
+            rock._renderer.enabled = false;
             rock._baseScale = scale;
             rock._age = 0f;
             rock._delay = 0f;
