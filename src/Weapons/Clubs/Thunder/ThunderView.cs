@@ -184,6 +184,12 @@ internal sealed class ThunderView : MonoBehaviour
         float fade = Mathf.Clamp01((_ends - Time.time) / Mathf.Min(.2f, _duration));
         Vector3 start = _a != null ? _a.GetCenterPoint() : _from;
         Vector3 end = _b != null ? _b.GetCenterPoint() : _to;
+        if (_look == ThunderLook.Charge)
+        {
+            // Charge draws a 1.1 m vertical spark above the weapon point.
+            start = _mace != null ? _mace.Point : _from;
+            end = start + Vector3.up * 1.1f;
+        }
         if (_look == ThunderLook.Link && (_a == null || _b == null || _a.IsDead() || _b.IsDead())
             || _look == ThunderLook.GravityLink && (_a == null || _a.IsDead()))
         { Stop(); return; }
@@ -246,12 +252,6 @@ internal sealed class ThunderView : MonoBehaviour
                     line.SetPosition(p, mace + spread * ((f - .5f) * .4f) + twist * twisted);
                 }
                 continue;
-            }
-            if (_look == ThunderLook.Charge)
-            {
-                // Charge draws a 1.1 m vertical spark above the weapon point.
-                start = _mace != null ? _mace.Point : _from;
-                end = start + Vector3.up * 1.1f;
             }
             if (_look is ThunderLook.Gravity or ThunderLook.GravityLink)
             {
