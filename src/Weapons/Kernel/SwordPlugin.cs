@@ -109,7 +109,6 @@ namespace PRIRONOR.Weapons.Kernel
         private void Awake()
         {
             Tr.Load();
-            _talentRegistration=TalentRegistry.Register(WeaponTalentProvider.Instance);
             // Headless servers skip shader, material and icon loading, since those need a
             // rendering context.
             if(!GUIManager.IsHeadless())
@@ -202,6 +201,7 @@ namespace PRIRONOR.Weapons.Kernel
         private void OnEnable()
         {
             _encounterPowerRegistration=WeaponEncounterPower.Register();
+            _talentRegistration=TalentRegistry.Register(WeaponTalentProvider.Instance);
             _concealment=ActorConcealment.Register(new KnifeVeilConcealment());
             var combatants=SwordQuery.All;
             // Combatants that already exist when the plugin enables get the veil actor attached
