@@ -51,9 +51,9 @@ namespace PRIRONOR.Weapons.Knives
         }
         private void LateUpdate()
         {
-            // Ends itself once the deadline passes or the player dies, teleports or switches off
-            // knives.
-            if (_actor==null||_actor.IsDead()||_actor.IsTeleporting()||Time.time>=_until||_actor.GetCurrentWeapon()?.m_shared?.m_skillType!=Skills.SkillType.Knives) { enabled=false; Destroy(this); return; }
+            // Ends itself once the deadline passes or the player dies, teleports or, on the owning
+            // client, switches off knives.
+            if (_actor==null||_actor.IsDead()||_actor.IsTeleporting()||Time.time>=_until||(_actor.IsOwner()&&_actor.GetCurrentWeapon()?.m_shared?.m_skillType!=Skills.SkillType.Knives)) { enabled=false; Destroy(this); return; }
             _shards?.Update(Presentation.SwordPresentationConfig.SlashEffects);
         }
         private void OnDisable() { _shards?.Update(false); if (_runes!=null) _runes.Stop(); }
