@@ -51,7 +51,7 @@ namespace PRIRONOR.Weapons.MasteryArts
             // Reopening ShadowStep restarts the charge count; a watcher that is still running
             // keeps going and just sees the later deadline.
             if (window == MasteryWindow.ShadowStep) _shadowCharges = 0;
-            if (window == MasteryWindow.ShadowStep && _shadowWatch == null && MTSwordPlugin.Current != null)
+            if (window == MasteryWindow.ShadowStep && _shadowWatch == null && IsOpen(MasteryWindow.ShadowStep) && MTSwordPlugin.Current != null)
                 _shadowWatch = MTSwordPlugin.Current.StartCoroutine(WatchDodge());
         }
         internal void Mark(Character target, float seconds)
