@@ -22,6 +22,7 @@ namespace PRIRONOR.Weapons.Npc
         private readonly List<float> _hits=new List<float>();
         private Coroutine _running;
         private bool _launchedProjectile;
+        private bool _ended;
 
         internal NpcFistTechniques(Humanoid actor){ _actor=actor; if(actor!=null&&actor.GetComponent<PRIRONOR.Weapons.Fists.FistNetwork>()==null) actor.gameObject.AddComponent<PRIRONOR.Weapons.Fists.FistNetwork>(); }
         private float Scale=>Mathf.Max(1f,_actor.transform.localScale.y);
@@ -127,7 +128,7 @@ namespace PRIRONOR.Weapons.Npc
                 // physics does not undo the teleport step.
                 if(body!=null){body.position=p;body.linearVelocity=Vector3.zero;}_actor.transform.position=p;yield return new WaitForFixedUpdate();
             }
-            if(Alive()&&target!=null&&!ActorConcealment.IsHidden(target)&&Vector3.Distance(_actor.transform.position,target.transform.position)<=Reach+0.5f)Strike(target,1.2f*FistRules.DamageScale(rank),2f,18f,false);_running=null;
+            if(Alive()&&target!=null&&!ActorConcealment.IsHidden(target)&&Vector3.Distance(_actor.transform.position,target.transform.position)<=Reach+0.5f)Strike(target,1.2f*FistRules.DamageScale(rank),2f,18f,false);_running=null;_ended=true;
         }
 
         private IEnumerator Cadence(Character target,int rank)
@@ -140,7 +141,7 @@ namespace PRIRONOR.Weapons.Npc
                 yield return wait;if(!Alive()||!Hostile(target)||ActorConcealment.IsHidden(target)||Vector3.Distance(origin,target.GetCenterPoint())>Reach+0.5f||Physics.Linecast(origin,target.GetCenterPoint(),Walls,QueryTriggerInteraction.Ignore))continue;
                 Hit(target,target.GetCenterPoint(),dir,0.28f*FistRules.DamageScale(rank),8f,0.6f);
             }
-            _running=null;
+            _running=null;_ended=true;
         }
 
         private bool Expansion(int rank)
@@ -176,7 +177,7 @@ namespace PRIRONOR.Weapons.Npc
             }
             // The projectile stop message is sent even after early exits so the remote visual
             // never lingers.
-            if(_actor!=null)PRIRONOR.Weapons.Fists.FistVfxRpc.Send(_actor,PRIRONOR.Weapons.Fists.FistVisualKind.StopProjectile,position,direction,id);_launchedProjectile=false;_running=null;
+            if(_actor!=null)PRIRONOR.Weapons.Fists.FistVfxRpc.Send(_actor,PRIRONOR.Weapons.Fists.FistVisualKind.StopProjectile,position,direction,id);_launchedProjectile=false;_running=null;_ended=true;
         }
 
         private void Strike(Character target,float multiplier,float stagger,float push,bool left)
@@ -199,7 +200,7 @@ namespace PRIRONOR.Weapons.Npc
         }
 
         private int Charges(float now){_hits.RemoveAll(t=>now-t>ComboWindow);return NpcFistRules.Charges(_hits.Count);}
-        private Coroutine Start(IEnumerator routine)=>MTSwordPlugin.Current!=null?MTSwordPlugin.Current.StartCoroutine(routine):null;
+        private Coroutine Start(IEnumerator routine){if(MTSwordPlugin.Current==null)return null;_ended=false;Coroutine c=MTSwordPlugin.Current.StartCoroutine(routine);return _ended?null:c;}
         private bool AliveProjectile()=>_actor!=null&&!_actor.IsDead()&&_actor.IsOwner()&&!_actor.IsStaggering();
         private bool Alive()=>_actor!=null&&!_actor.IsDead()&&_actor.IsOwner()&&!_actor.IsStaggering()&&ActorConcealment.MayAutoAttack(_actor);
         private bool Hostile(Character c)=>c!=null&&c!=_actor&&!c.IsDead()&&BaseAI.IsEnemy(_actor,c);
