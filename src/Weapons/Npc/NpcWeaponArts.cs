@@ -128,7 +128,7 @@ namespace PRIRONOR.Weapons.Npc
                 Vector3 offset = candidate.GetCenterPoint() - _actor.GetCenterPoint();
                 // The candidate's radius is added, so large bodies are hit at their edge.
                 if (offset.magnitude > reach + candidate.GetRadius()) continue;
-                if (Mathf.Abs(offset.y) > 3f) continue;   // same level only — no fanning enemies on the roof
+                if (Mathf.Abs(offset.y) > 3f && skill != Skills.SkillType.Bows && skill != Skills.SkillType.Crossbows) continue;   // same level only — no fanning enemies on the roof
                 if (!all && candidate != target) continue;
                 // Each extra target needs its own clear line, not just the main target.
                 if (Physics.Linecast(_actor.GetCenterPoint(), candidate.GetCenterPoint(), Walls, QueryTriggerInteraction.Ignore)) continue;
