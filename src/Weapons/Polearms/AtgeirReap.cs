@@ -155,8 +155,8 @@ namespace PRIRONOR.Weapons.Polearms
             }
             _pulses++;
             _owner.Pulse(_player, _weapon);
-            // Returns false after every pulse, so each Step call yields at most one step.
-            return false;
+            // Each Step call yields at most one step; the operation ends after the fourth pulse.
+            return _pulses < 4;
         }
 
         public void Stop(MovementStopReason reason)
