@@ -178,7 +178,7 @@ namespace PRIRONOR.Weapons.Presentation
                 // Age starts at 0.2 at release and the ribbon stays fully opaque through the first
                 // half of the fade.
                 r.Properties.SetFloat(AgeId, 0.2f + t * 0.8f);
-                r.Properties.SetFloat(FadeId, 1f - Mathf.SmoothStep(0.5f, 1f, t));
+                r.Properties.SetFloat(FadeId, 1f - Mathf.SmoothStep(0f, 1f, (t - 0.5f) * 2f));
                 r.Renderer.SetPropertyBlock(r.Properties);
             }
         }
