@@ -198,11 +198,12 @@ namespace PRIRONOR.Weapons.Presentation
             // not track later camera turns.
             slot.Rotation = camera != null ? Quaternion.LookRotation(-camera.transform.forward, camera.transform.up) : Quaternion.identity;
             // A motion-1 glyph is rolled so its long axis lines up with the on-screen direction of
-            // travel. The -90 makes the mesh's +Y axis point along that direction.
+            // travel. Local X is screen-left here, so the angle is mirrored and offset by 90 to make
+            // the mesh's +Y axis point along that direction.
             if (camera != null && motion == 1)
             {
                 Vector3 screenSlope = camera.WorldToScreenPoint(origin + slot.Direction) - camera.WorldToScreenPoint(origin);
-                float tilt = Mathf.Atan2(screenSlope.y, screenSlope.x) * Mathf.Rad2Deg - 90f;
+                float tilt = 90f - Mathf.Atan2(screenSlope.y, screenSlope.x) * Mathf.Rad2Deg;
                 slot.Rotation *= Quaternion.AngleAxis(tilt, Vector3.forward);
             }
             slot.Root.gameObject.SetActive(true);
