@@ -22,7 +22,7 @@ namespace PRIRONOR.Weapons.Spears {
         /// Shared instance: a WaitForSeconds holds no per-use state, so one object serves every
         /// pulse.
         /// </summary>
-        private static readonly WaitForSeconds PulseDelay=new WaitForSeconds(3f);
+        private static readonly WaitForSeconds PulseDelay=new WaitForSeconds(SpearGuardRules.DurationSeconds/SpearGuardRules.PulseCount);
 
         private readonly SwordPlayerSession _session;
         private readonly Collider[] _colliders=new Collider[ColliderCapacity];
@@ -72,7 +72,7 @@ namespace PRIRONOR.Weapons.Spears {
 
         private IEnumerator Execute(Player player) {
             try {
-                for(int pulse=0;pulse<1;pulse++) {
+                for(int pulse=0;pulse<SpearGuardRules.PulseCount;pulse++) {
                     // Each pulse first confirms the player still qualifies and still holds the
                     // same spear; otherwise the run ends and the finally removes the effect.
                     if(_disposed||player==null||!player.IsOwner()||player.IsDead()||
