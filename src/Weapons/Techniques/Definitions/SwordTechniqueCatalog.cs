@@ -132,7 +132,7 @@ namespace PRIRONOR.Weapons.Techniques.Definitions
         {
             AirSlash, WindThrust, NorthWhirl, Supersonic, SpellCut,
             RiverCut, CurrentDance, SteelStorm, LongSwordLight,
-            SwampFist, ThunderJudgment, FrozenTide, NorthWrath, BleedingEdge, Flow, LastStand, TrueStrike, StillEdge
+            SwampFist, ThunderJudgment, FrozenTide, NorthWrath, BleedingEdge, Flow, LastStand, TrueStrike, StillEdge, CrescentMoon
         };
 
         /// <summary>
