@@ -126,6 +126,7 @@ internal sealed class DeferredWeaponAttacks
                 // needed to remove entries while iterating.
                 var remove = new List<string>(_loads.Keys);
                 for (var i = 0; i < remove.Count; i++) if (!IsPrepared(remove[i])) _loads.Remove(remove[i]);
+                _expires = 0d;
                 var charges = ChargesFor(id);
                 _loads[id] = new PreparedLoad
                 {
