@@ -396,5 +396,15 @@ namespace MT.Tests
             Assert.Equal(stamina - 19f, Me.GetStamina(), 2);
             Drop(bow);
         }
+
+        [Fact]
+        public void TheWeaponTalentsStayRegisteredWhenThePluginIsEnabledAgain()
+        {
+            var plugin = (UnityEngine.MonoBehaviour)BepInEx.Bootstrap.Chainloader.PluginInfos["elriren.mt.weapons"].Instance;
+            plugin.enabled = false;
+            plugin.enabled = true;
+            _host.Run("wait 0.1");
+            Assert.True(PRIRONOR.Foundation.Public.Talents.TalentRegistry.TryGet("weapon.bows", out _, out _));
+        }
     }
 }
