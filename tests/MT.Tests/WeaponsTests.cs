@@ -406,5 +406,20 @@ namespace MT.Tests
             _host.Run("wait 0.1");
             Assert.True(PRIRONOR.Foundation.Public.Talents.TalentRegistry.TryGet("weapon.bows", out _, out _));
         }
+
+        [Fact]
+        public void AGodRankNpcsChargedBowShotHitsATargetAboveIt()
+        {
+            var archer = (Humanoid)UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab("Draugr"), Me.transform.position + Me.transform.forward * 10f, UnityEngine.Quaternion.identity).GetComponent<Character>();
+            _host.Run("wait 0.05");
+            archer.EquipItem(ObjectDB.instance.GetItemPrefab("skeleton_bow").GetComponent<ItemDrop>().m_itemData.Clone());
+            Me.transform.position += UnityEngine.Vector3.up * 5f;
+            var user = PRIRONOR.Foundation.Public.Npc.NpcTechniqueCasting.Attach(archer);
+            float health = Me.GetHealth();
+            for (int i = 0; i < 40 && Me.GetHealth() >= health; i++) { user.Tick(Me, 7, 0.1f); _host.Run("wait 0.1"); }
+            Assert.True(Me.GetHealth() < health, "health " + health + " -> " + Me.GetHealth());
+            user.Dispose();
+            UnityEngine.Object.Destroy(archer.gameObject);
+        }
     }
 }
