@@ -89,9 +89,6 @@ namespace PRIRONOR.Magic.Kernel
         {
             Current    = this;
             Tr.Load();
-            // Talents are registered in Awake but released in OnDisable, so re-enabling the plugin
-            // does not register them again.
-            _talentRegistration = TalentRegistry.Register(MagicTalentProvider.Instance);
             IconService.RegisterAssembly(typeof(MTMagicPlugin).Assembly);
             CastCtrl   = new CastController(_manaResource = new PlayerEitrManaResource());
             CurrentRank = 0;
@@ -167,6 +164,7 @@ namespace PRIRONOR.Magic.Kernel
         private void OnEnable()
         {
             _encounterPowerRegistration = MagicEncounterPower.Register();
+            _talentRegistration = TalentRegistry.Register(MagicTalentProvider.Instance);
             _barrierDefenseRegistration = IncomingHitDefense.RegisterBarrier(PRIRONOR.Magic.Execution.SupportParity.SupportDefense.AbsorbBarriers);
             _scrollLoot                 = CreatureLoot.Register(PRIRONOR.Magic.Learning.MagicScrollDropPatch.Contribute);
             _equipmentLoot              = CreatureLoot.Register(PRIRONOR.Magic.Equipment.MagicEquipmentDropPatch.Contribute);
