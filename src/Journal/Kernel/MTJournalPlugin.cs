@@ -50,19 +50,8 @@ public sealed class MTJournalPlugin : BaseUnityPlugin
 
     private void Awake()
     {
-        Current = this;
         // Texts are loaded before anything else so later UI creation can already resolve keys.
         Tr.Load();
-        // The chronicle is registered only when both the chronicle registry and the world calendar
-        // are available.
-        if (MTFoundationPlugin.TryGetJournalChronicle(
-                out IJournalChronicleRegistry chronicles) &&
-            MTFoundationPlugin.TryGetWorldCalendar(out IWorldCalendarService worldCalendar))
-        {
-            _chronicleService = new JournalChronicleService(worldCalendar);
-            _chronicleRegistration = chronicles.Register(_chronicleService);
-        }
-
         _keyJournal = Config.Bind("Controls", "JournalKey", KeyCode.J, "Key to open the adventurer's journal chronicle");
         _keyPacks = Config.Bind("Controls", "PacksKey", KeyCode.P, "Key to open the skill packs equipment page directly");
         _keyTechniques = Config.Bind("Controls", "TechniquesKey", KeyCode.F8, "Key to open the techniques page in the journal");
@@ -106,6 +95,16 @@ public sealed class MTJournalPlugin : BaseUnityPlugin
 
     private void OnEnable()
     {
+        Current = this;
+        // The chronicle is registered only when both the chronicle registry and the world calendar
+        // are available.
+        if (MTFoundationPlugin.TryGetJournalChronicle(
+                out IJournalChronicleRegistry chronicles) &&
+            MTFoundationPlugin.TryGetWorldCalendar(out IWorldCalendarService worldCalendar))
+        {
+            _chronicleService = new JournalChronicleService(worldCalendar);
+            _chronicleRegistration = chronicles.Register(_chronicleService);
+        }
         // Pages and the open-request handler are registered once, even if the plugin is enabled
         // again.
         if (_pageRegistry is null &&
