@@ -59,6 +59,22 @@ namespace MT.Tests
             return state;
         }
 
+        [Fact]
+        public void TheReapStepsFourTimesForward()
+        {
+            _host.Run("mt_weapon_rank all 7");
+            Assert.True(MTFoundationPlugin.TryGetActions(out IActionRegistry actions));
+            actions.Packs.SetSlotAssignment("weapon.polearms", 0, 0, "atgeir_reap");
+            ItemDrop.ItemData atgeir = Hold("AtgeirBronze");
+            try
+            {
+                UnityEngine.Vector3 start = Me.transform.position;
+                _host.Run("key 1", "wait 0.2", "key Mouse0", "wait 2");
+                Assert.True((Me.transform.position - start).magnitude > 5f, "moved " + (Me.transform.position - start));
+            }
+            finally { actions.Packs.ClearSlot("weapon.polearms", 0, 0); Drop(atgeir); }
+        }
+
         [Theory]
         [InlineData("SwordIron", "1", "air_slash")]
         [InlineData("AxeIron", "7", "axe_whirl")]
