@@ -117,6 +117,17 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void AWarcryDrawsItsWaveAroundTheCaster()
+        {
+            // The warcry as the caster's client announces it to every peer (the action's 45 s cooldown is shared with other tests).
+            ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "MT_Touki_WarcryVfx_v3", Me.GetZDOID(), Me.GetCenterPoint(), UniversalArtRules.WarcryReach(5f));
+            _host.Run("wait 1");
+            MeshRenderer wave = UnityEngine.Object.FindObjectsOfType<MeshRenderer>().FirstOrDefault(r => r.enabled && r.name == "MT_Warcry_PressureWave");
+            Assert.NotNull(wave);
+            Assert.True(Vector3.Distance(wave.transform.position, Me.GetCenterPoint()) < 0.5f, "wave at " + wave.transform.position);
+        }
+
+        [Fact]
         public void AJumpPressInTheAirJumpsAgainForEitr()
         {
             _host.Run("touki.despertar", "touki.nivel 6");
