@@ -790,6 +790,30 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void TheEarthFortressClosesItsRingOfSixWalls()
+        {
+            Ready("fortaleza_tierra");
+            ItemDrop.ItemData wand = HoldWand();
+            try
+            {
+                string log = _host.Run("key Alpha2", "hold Mouse0", "wait 4", "release Mouse0", "wait 1");
+                Piece[] walls = UnityEngine.Object.FindObjectsOfType<Piece>().Where(p => p.name.StartsWith("stone_wall_4x2")).ToArray();
+                Assert.True(walls.Length >= 6, log);
+                // The right end of every 4 m wall meets the left end of the next one round the ring.
+                foreach (Piece wall in walls)
+                {
+                    UnityEngine.Vector3 end = wall.transform.position + wall.transform.right * 2f;
+                    Assert.Contains(walls, next => new UnityEngine.Vector2(next.transform.position.x - next.transform.right.x * 2f - end.x, next.transform.position.z - next.transform.right.z * 2f - end.z).magnitude < 0.1f);
+                }
+            }
+            finally
+            {
+                foreach (Piece wall in UnityEngine.Object.FindObjectsOfType<Piece>().Where(p => p.name.StartsWith("stone_wall_4x2"))) ZNetScene.instance.Destroy(wall.gameObject);
+                Drop(wand);
+            }
+        }
+
+        [Fact]
         public void ClearingTheSkyForcesClearWeather()
         {
             Ready("despejar_cielo");
