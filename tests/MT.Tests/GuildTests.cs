@@ -806,6 +806,27 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void AnAnnouncedBanditWearsTheAuraOverItsBody()
+        {
+            Spawn("MT_BarbaroNomada", "wait 0.1");
+            Character bandit = Character.GetAllCharacters().Last(c => c.name.StartsWith("MT_BarbaroNomada"));
+            Component cue = bandit.GetComponent(G("Encounters.BanditGroundCue"));
+            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Static;
+            System.Reflection.FieldInfo aura = cue.GetType().GetField("_sharedAuraMaterial", flags), loaded = cue.GetType().GetField("_auraLoaded", flags);
+            object[] kept = { aura.GetValue(null), loaded.GetValue(null) };
+            // The aura's asset bundle is not in the host: a plain material takes its place.
+            aura.SetValue(null, new Material(Shader.Find("Sprites/Default")));
+            loaded.SetValue(null, true);
+            try
+            {
+                cue.GetType().GetMethod("Show", flags).Invoke(cue, new object[] { bandit.transform.position, 5f, false });
+                _f.Run("wait 0.1");
+                Assert.Contains(bandit.GetComponentsInChildren<SkinnedMeshRenderer>(true), r => r.name == "MT_BanditShaderShell" && r.enabled);
+            }
+            finally { aura.SetValue(null, kept[0]); loaded.SetValue(null, kept[1]); }
+        }
+
+        [Fact]
         public void PastTheGraceDaysTheSpawnersMinuteTicksRaiseABandOfALeaderAndTroopsOutOfSightOfThePlayerAndTheGuards()
         {
             var spawner = (MonoBehaviour)UnityEngine.Object.FindObjectsOfType(G("Encounters.GuildBanditSpawner")).Single();
