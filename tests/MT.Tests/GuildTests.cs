@@ -827,6 +827,31 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void AJobBoardFileUnreadableAtLoadIsReadOnceItCanBeAndKeepsItsBalances()
+        {
+            Type board = G("Postings.GuildPostingBoard");
+            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+            string file = System.IO.Path.Combine(BepInEx.Paths.ConfigPath, "PRIRONOR.Guild", "postings_" + ZNet.instance.GetWorldUID() + ".txt");
+            string[] kept = System.IO.File.Exists(file) ? System.IO.File.ReadAllLines(file) : null;
+            System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(file));
+            System.IO.File.WriteAllLines(file, new[] { "", Me.GetPlayerID() + "=25", "", "" });
+            bool Ready() => (bool)board.GetProperty("Ready", flags).GetValue(null);
+            try
+            {
+                board.GetField("_loadedWorld", flags).SetValue(null, null);
+                // Another process holds the file while the world loads.
+                using (new System.IO.FileStream(file, System.IO.FileMode.Open, System.IO.FileAccess.ReadWrite, System.IO.FileShare.None)) Ready();
+                Assert.True(Ready());
+                Assert.Equal(25, (int)board.GetMethod("Balance", flags).Invoke(null, new object[] { Me.GetPlayerID() }));
+            }
+            finally
+            {
+                if (kept != null) System.IO.File.WriteAllLines(file, kept); else System.IO.File.Delete(file);
+                board.GetField("_loadedWorld", flags).SetValue(null, null);
+            }
+        }
+
+        [Fact]
         public void PastTheGraceDaysTheSpawnersMinuteTicksRaiseABandOfALeaderAndTroopsOutOfSightOfThePlayerAndTheGuards()
         {
             var spawner = (MonoBehaviour)UnityEngine.Object.FindObjectsOfType(G("Encounters.GuildBanditSpawner")).Single();
