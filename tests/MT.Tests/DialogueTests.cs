@@ -99,6 +99,31 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void ACompanionGreetsItsLeaderBackAfterAMinuteAway()
+        {
+            FreshPhrases();
+            Humanoid npc = Friend("Astrid");
+            Assert.True(MTFoundationPlugin.TryGetCompanionParty(out ICompanionPartyService party));
+            IDisposable lease = party.Register(new Party { Member = npc });
+            try
+            {
+                Vector3 at = npc.transform.position;
+                if (!Terminal.m_cheat) _fixture.Run("devcommands");
+                // Seen near first, so the return is no first-sight reunion; then over a minute 30 m off.
+                _fixture.Run("wait 10", $"goto {(int)at.x + 30} {(int)at.z}", "wait 65", $"goto {(int)at.x + 2} {(int)at.z}");
+                string log = _fixture.Run("wait 20");
+                Assert.True(Said(log, "You're back, Tester!"), log);
+            }
+            finally
+            {
+                lease.Dispose();
+                var companions = (Behaviour)BepInEx.Bootstrap.Chainloader.PluginInfos[PRIRONOR.Companions.MTCompanionsPlugin.Guid].Instance;
+                companions.enabled = false;
+                companions.enabled = true;
+            }
+        }
+
+        [Fact]
         public void AWitnessLamentsAFallenAllyAndRemembersTheLoss()
         {
             Humanoid witness = Friend("Astrid");
