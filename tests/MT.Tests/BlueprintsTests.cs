@@ -169,6 +169,21 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void APlacementCutShortByDisablingThePluginStillReportsItsEnd()
+        {
+            Assert.True(MTFoundationPlugin.TryGetWorldConstruction(out IWorldConstructionService service));
+            var pieces = Enumerable.Range(0, 13).Select(i => new BlueprintPiece { PrefabId = "wood_beam", Category = "Misc", Px = 2f * i, Rw = 1f, Sx = 1f, Sy = 1f, Sz = 1f }).ToList();
+            var options = new ConstructionPlacementOptions { OperationId = "test:" + Guid.NewGuid().ToString("N"), AutoFoundation = false, FillTerrain = false };
+            ConstructionPlacementResult result = null;
+            Assert.True(service.TryQueuePlacement(new BlueprintDefinition("test/row", "row", pieces), Player.m_localPlayer.transform.position + new Vector3(-20f, 0f, -20f), 0f, options, r => result = r, out string reason), reason);
+            var plugin = (Behaviour)BepInEx.Bootstrap.Chainloader.PluginInfos[PRIRONOR.Blueprints.Kernel.MTBlueprintsPlugin.Guid].Instance;
+            plugin.enabled = false;
+            plugin.enabled = true;
+            Assert.NotNull(result);
+            Assert.False(result.Success);
+        }
+
+        [Fact]
         public void VillageBlueprintWithoutAHearthIsRefused()
         {
             string name = SaveCapture("click target_village");
