@@ -82,6 +82,7 @@ namespace PRIRONOR.SevenPowers.SwordGod
             transform.position = endpoint;
             PowerStrikes.Swing(Character, target);
             int n = Physics.OverlapSphereNonAlloc(endpoint, 3.5f, _hitBuffer);
+            var struck = new System.Collections.Generic.HashSet<Character>();
             for (int i = 0; i < n; i++)
             {
                 Character c = _hitBuffer[i] != null ? _hitBuffer[i].GetComponentInParent<Character>() : null;
@@ -89,15 +90,15 @@ namespace PRIRONOR.SevenPowers.SwordGod
                 _hitBuffer[i] = null;
                 // Skips self, the dead, and anything the game does not count as hostile, so allies
                 // in the 3.5 m radius take no damage.
-                if (c == null || c == Character || c.IsDead() || !BaseAI.IsEnemy(Character, c)) continue;
+                if (c == null || c == Character || c.IsDead() || !BaseAI.IsEnemy(Character, c) || !struck.Add(c)) continue;
                 HitData hit = new HitData
                 {
                     m_point = c.GetCenterPoint(), m_dir = dir, m_pushForce = 85f, m_staggerMultiplier = 2f,
                     m_damage = new HitData.DamageTypes { m_slash = 145f, m_pierce = 30f }
                 };
                 hit.SetAttacker(Character);
-                // Every enemy in the radius is hit, and a collider that appears twice in the sweep
-                // is hit twice; for example, 145 slash plus 30 pierce per hit.
+                // Every enemy in the radius is hit once, even with several colliders; for example,
+                // 145 slash plus 30 pierce.
                 c.Damage(hit);
             }
         }
