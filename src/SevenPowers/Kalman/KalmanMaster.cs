@@ -87,6 +87,7 @@ namespace PRIRONOR.SevenPowers.Kalman
             PowerVfx.Wave(center + Vector3.up * 0.5f, 4.5f, false);
             PowerStrikes.Swing(Character, target);
             int hits = Physics.OverlapSphereNonAlloc(center, 4.5f, _hitBuffer);
+            var struck = new System.Collections.Generic.HashSet<Character>();
             for (int i = 0; i < hits; i++)
             {
                 Character other = _hitBuffer[i] != null
@@ -95,7 +96,7 @@ namespace PRIRONOR.SevenPowers.Kalman
                 // buffer.
                 _hitBuffer[i] = null;
                 if (other == null || other == Character || other.IsDead()
-                    || !BaseAI.IsEnemy(Character, other)) continue;
+                    || !BaseAI.IsEnemy(Character, other) || !struck.Add(other)) continue;
                 // Points from the victim toward Kalman, so the push force drags enemies inward;
                 // the small upward part lifts them slightly.
                 Vector3 outward = transform.position - other.transform.position;
