@@ -122,12 +122,12 @@ public sealed class FlyingSlash : IOrstedPower
     {
         PowerStrikes.Swing(brain.Character, strike.Target);
         // Six spheres of radius 1.44 m placed every 16/6 ≈ 2.67 m overlap a little, covering the
-        // line from a point past the start to its end. Each sphere clears its own seen set, so one
-        // target inside two spheres is hit twice.
+        // line from a point past the start to its end. The spheres share one seen set, so a
+        // target inside two spheres is hit once.
         for (int k = 1; k <= 6; k++)
         {
             PowerStrikes.Area(brain, Vector3.Lerp(strike.A, strike.B, k / 6f) + Vector3.up,
-                1.44f, 0f, 75f, 0f, 60f, 1.5f);
+                1.44f, 0f, 75f, 0f, 60f, 1.5f, k > 1);
         }
         PowerVfx.Bullet(strike.A + Vector3.up, strike.B + Vector3.up, 45f);
     }
@@ -310,7 +310,7 @@ public sealed class DragonGodSword : IOrstedPower
         {
             // Five spheres 2.4 m apart along the 12 m line.
             PowerStrikes.Area(brain, Vector3.Lerp(strike.A, strike.B, k / 5f) + Vector3.up,
-                1.3f, 0f, 90f, 0f, 70f, 2f);
+                1.3f, 0f, 90f, 0f, 70f, 2f, k > 1);
         }
         PowerVfx.Bullet(strike.A + Vector3.up, strike.B + Vector3.up, 50f);
     }

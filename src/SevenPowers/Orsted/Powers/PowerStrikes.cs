@@ -7,7 +7,8 @@ namespace PRIRONOR.SevenPowers.Orsted.Powers;
 
 /// <summary>
 /// Common damage helpers. A strike applies a standard hit (HitData.Damage) to every enemy
-/// character in a sphere. It skips the caster, the dead and anyone already hit by the same call.
+/// character in a sphere. It skips the caster, the dead and anyone already hit by the same call,
+/// or by the calls it joins.
 /// </summary>
 public static class PowerStrikes
 {
@@ -20,7 +21,7 @@ public static class PowerStrikes
 
     public static int Area(
         OrstedBrain brain, Vector3 center, float radius,
-        float blunt, float slash, float fire, float push, float stagger)
+        float blunt, float slash, float fire, float push, float stagger, bool joined = false)
     {
         Character self = brain != null ? brain.Character : null;
         if (self == null || self.IsDead())
@@ -33,9 +34,9 @@ public static class PowerStrikes
         bool inside = brain.IsAllied;
         int count = Physics.OverlapSphereNonAlloc(center, radius, Buffer);
         int hit = 0;
-        // Cleared before and after, so one target is hit at most once per call, even with several
-        // colliders.
-        Seen.Clear();
+        // Cleared before unless joined to the previous call, so one target is hit at most once per
+        // call or joined strike, even with several colliders.
+        if (!joined) Seen.Clear();
 
         for (int i = 0; i < count; i++)
         {
@@ -73,7 +74,6 @@ public static class PowerStrikes
             hit++;
         }
 
-        Seen.Clear();
         return hit;
     }
 
