@@ -234,11 +234,13 @@ internal static class TeleportModelAssets
                 string line;
                 while ((line = reader.ReadLine()) != null)
                 {
-                    // Skips comments and lines too short to hold a keyword and a value, which also
-                    // guarantees tok[0] exists.
+                    // Skips comments, lines too short to hold a keyword and a value, and lines of
+                    // whitespace only, which leave no tok[0].
                     if (line.Length < 2 || line[0] == '#')
                         continue;
                     string[] tok = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+                    if (tok.Length == 0)
+                        continue;
                     switch (tok[0])
                     {
                         case "v":
