@@ -147,6 +147,7 @@ namespace PRIRONOR.Visuals
                     }
 
                     Mesh mesh = new Mesh { name = modelName };
+                    if (positions.Count > 65535) mesh.indexFormat = UnityEngine.Rendering.IndexFormat.UInt32;
                     mesh.SetVertices(positions);
                     mesh.SetNormals(normals);
                     mesh.SetUVs(0, uvs);
