@@ -85,7 +85,7 @@ namespace PRIRONOR.Trade.Models
             if (vertices.Count == 0 || triangles.Count == 0) throw new InvalidDataException("Empty model " + name);
             Vector3 min = vertices[0], max = vertices[0];
             foreach (Vector3 vertex in vertices) { min = Vector3.Min(min, vertex); max = Vector3.Max(max, vertex); }
-            return new Mesh { name = name, vertices = vertices.ToArray(), triangles = triangles.ToArray(), bounds = new Bounds((min + max) * 0.5f, max - min) };
+            return new Mesh { name = name, indexFormat = vertices.Count > 65535 ? UnityEngine.Rendering.IndexFormat.UInt32 : UnityEngine.Rendering.IndexFormat.UInt16, vertices = vertices.ToArray(), triangles = triangles.ToArray(), bounds = new Bounds((min + max) * 0.5f, max - min) };
         }
 
         private static float Number(string text) => float.Parse(text, NumberStyles.Float, CultureInfo.InvariantCulture);
