@@ -368,6 +368,23 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void The_technique_gods_flying_slash_hits_an_enemy_where_two_of_its_spheres_meet_once()
+        {
+            GameObject god = Spawn("MT_TechniqueGod");
+            god.GetComponent<MonsterAI>().enabled = false;
+            Component master = god.GetComponent(T("TechniqueGod.TechniqueGodMaster"));
+            float Slash(float ahead)
+            {
+                Character enemy = Spawn("Greydwarf", 3f + ahead).GetComponent<Character>();
+                enemy.SetMaxHealth(10000f); enemy.SetHealth(10000f);
+                master.GetType().GetMethod("ExecuteFlyingSlash", Any).Invoke(master, new object[] { enemy });
+                return 10000f - enemy.GetHealth();
+            }
+            Slash(3f); // the first also lands his sword swing
+            Assert.Equal(Slash(3f), Slash(4.5f));
+        }
+
+        [Fact]
         public void A_power_effect_is_drawn_from_the_pool_and_returned_when_done()
         {
             PRIRONOR.SevenPowers.Vfx.PowerVfx.Circle(Me.transform.position, 2f, 0.5f);
