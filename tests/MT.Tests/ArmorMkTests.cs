@@ -80,6 +80,13 @@ namespace MT.Tests
         }
 
         [Fact]
+        public void UpgradingTheMarkIArmorCostsOnlyBlackMetalAndCrystal()
+        {
+            Recipe armor = ObjectDB.instance.m_recipes.Single(r => r.name == "Recipe_MT_ArmaduraMk1");
+            Assert.Equal(new[] { 0, 0, 0, 10, 5 }, armor.m_resources.Select(r => r.GetAmount(2)));
+        }
+
+        [Fact]
         public void AHelmetIsCraftedAtAForgeOfLevelThreeFromItsResources()
         {
             GameObject forge = Object.Instantiate(ZNetScene.instance.GetPrefab("forge"), _host.Home + Vector3.forward * 3f, Quaternion.identity);
