@@ -6,7 +6,7 @@ using PRIRONOR.Weapons.Progression;
 using PRIRONOR.Weapons.Talents;
 using static Skills;
 using UnityEngine;
-using WeaponPresentation = PRIRONOR.Weapons.Presentation.WeaponBloodVisual;
+using WeaponBloodVisual = PRIRONOR.Weapons.Presentation.WeaponBloodVisual;
 
 namespace PRIRONOR.Weapons.Axes;
 
@@ -124,7 +124,7 @@ internal sealed class AxeThirstRuntime
         // here.
         _session.TrainWeapon(WeaponMasteryKind.Axes, AxeThirstRules.RequiredRank);
         var masteryRank = _session.WeaponMastery.Rank(WeaponMasteryKind.Axes);
-        WeaponPresentation.Play(player, 4f);
+        WeaponBloodVisual.Play(player, 4f);
         HumanoidCombatPresentationRegistry.TryPlayWeaponGesture(player);
         var count = CollectBleedingTargets(player, masteryRank);
         var origin = player.transform.position + Vector3.up * 1.1f;

@@ -1,10 +1,10 @@
 namespace PRIRONOR.Weapons.Combat
 {
-    using Bleeding = PRIRONOR.Weapons.Bleeding.BloodDamageReceipt;
-    using Kernel = PRIRONOR.Weapons.Kernel.MTSwordPlugin;
-    using KnifeDance = PRIRONOR.Weapons.Knives.KnifeDanceAuraNetwork;
-    using Npc = PRIRONOR.Weapons.Npc.NpcMartialMastery;
-    using Talents = PRIRONOR.Weapons.Talents.WeaponTalentProvider;
+    using BloodDamageReceipt = PRIRONOR.Weapons.Bleeding.BloodDamageReceipt;
+    using MTSwordPlugin = PRIRONOR.Weapons.Kernel.MTSwordPlugin;
+    using KnifeDanceAuraNetwork = PRIRONOR.Weapons.Knives.KnifeDanceAuraNetwork;
+    using NpcMartialMastery = PRIRONOR.Weapons.Npc.NpcMartialMastery;
+    using WeaponTalentProvider = PRIRONOR.Weapons.Talents.WeaponTalentProvider;
 
     /// <summary>
     /// 무예의 완성된 치명타. 침해·처단은 방패처럼 피해량을 변형하고,
@@ -33,13 +33,13 @@ namespace PRIRONOR.Weapons.Combat
 
             // The larger of the two sources wins; they are not stacked. For example, 1.5 and 2
             // give 2, not 3.
-            float multiplier = UnityEngine.Mathf.Max(Bleeding.CriticalMultiplier(target, attacker),
-                KnifeDance.CriticalMultiplier(attacker, hit));
+            float multiplier = UnityEngine.Mathf.Max(BloodDamageReceipt.CriticalMultiplier(target, attacker),
+                KnifeDanceAuraNetwork.CriticalMultiplier(attacker, hit));
             var player = attacker as Player;
             // The axe talent's 15% chance is rolled only when no other source already gave a
             // critical.
             if (multiplier <= 1f && player != null && hit.m_skill == Skills.SkillType.Axes &&
-                Talents.Instance.For(player, 1).AxeCritHeal && UnityEngine.Random.value < .15f)
+                WeaponTalentProvider.Instance.For(player, 1).AxeCritHeal && UnityEngine.Random.value < .15f)
             {
                 multiplier = 2f;
             }
@@ -60,7 +60,7 @@ namespace PRIRONOR.Weapons.Combat
                 return;
             }
             // 참수(6종)의 치유 6: 도끼 치명타마다 최대 체력 10%(최소 15) 회복.
-            if (hit.m_skill == Skills.SkillType.Axes && Talents.Instance.For(player, 1).AxeCritHeal)
+            if (hit.m_skill == Skills.SkillType.Axes && WeaponTalentProvider.Instance.For(player, 1).AxeCritHeal)
             {
                 // Heals 10% of maximum health, at least 15. For example, 100 max health gives 15
                 // and 300 gives 30.
@@ -68,7 +68,7 @@ namespace PRIRONOR.Weapons.Combat
             }
             // 단검가(6)도 등급화된 치명 콤보의 보편 능력이다.
             else if (hit.m_skill == Skills.SkillType.Knives &&
-                     Talents.Instance.For(player, 3).KnifeCritHeal)
+                     WeaponTalentProvider.Instance.For(player, 3).KnifeCritHeal)
             {
                 player.Heal(UnityEngine.Mathf.Max(15f, player.GetMaxHealth() * .1f), true);
             }
@@ -90,7 +90,7 @@ namespace PRIRONOR.Weapons.Combat
             }
             MartialCriticals.Apply(__instance, hit);
             var attacker = hit.GetAttacker();
-            Npc.For(attacker, hit.m_skill)?.Modify(attacker, __instance, hit);
+            NpcMartialMastery.For(attacker, hit.m_skill)?.Modify(attacker, __instance, hit);
         }
     }
 
@@ -102,11 +102,11 @@ namespace PRIRONOR.Weapons.Combat
         /// </summary>
         [HarmonyLib.HarmonyPriority(HarmonyLib.Priority.Last)]
         private static void Prefix(Character __instance, HitData hit, bool __runOriginal,
-            out Bleeding.Snapshot __state)
+            out BloodDamageReceipt.Snapshot __state)
         {
             // The bleeding snapshot is taken before damage lands and is confirmed in Postfix once
             // damage has been applied.
-            __state = __runOriginal ? Bleeding.Capture(__instance, hit) : default(Bleeding.Snapshot);
+            __state = __runOriginal ? BloodDamageReceipt.Capture(__instance, hit) : default(BloodDamageReceipt.Snapshot);
             // 방벽의 흡수는 수정치에 기대지 않고 원본과 함께 실행될 때 즉시 지급한다.
             // 이후 플레이어 선 훅이 피해를 막아도 사용한 흡수가 보존된다.
             if (!__runOriginal || __instance != Player.m_localPlayer || !__instance.IsOwner()
@@ -119,10 +119,10 @@ namespace PRIRONOR.Weapons.Combat
             {
                 return;
             }
-            Kernel.Current?.Session?.Fists.Bastion.Absorb(hit);
+            MTSwordPlugin.Current?.Session?.Fists.Bastion.Absorb(hit);
         }
 
-        private static void Postfix(Character __instance, Bleeding.Snapshot __state)
-            => Bleeding.Confirm(__instance, __state);
+        private static void Postfix(Character __instance, BloodDamageReceipt.Snapshot __state)
+            => BloodDamageReceipt.Confirm(__instance, __state);
     }
 }
