@@ -17,7 +17,7 @@ static void Postfix(Projectile __instance,Collider collider,Vector3 hitPoint,Vec
 {if(!__state.WasHit&&DidHit(__instance)){__state.Flight?.Impact(collider,hitPoint,normal,__state.Owned);__state.Visual?.Impact(hitPoint);}}}
 
 internal sealed class SpearProjectionFlight:MonoBehaviour
-{const float TurnRate=65;static readonly AccessTools.FieldRef<Projectile,Vector3> Velocity=AccessTools.FieldRefAccess<Projectile,Vector3>("m_vel");
+{const float TurnRate=SpearProjectionFlightRules.TurnDegrees;static readonly AccessTools.FieldRef<Projectile,Vector3> Velocity=AccessTools.FieldRefAccess<Projectile,Vector3>("m_vel");
 Projectile _projectile;ZNetView _view;Player _owner;HitData _hit;Character _target;float _nextSearch;bool _ended;int _kind;
 /// <summary>
 /// Keeps its own clone of the hit for splash copies. Zero gravity and drag keep the speed constant
@@ -25,7 +25,7 @@ Projectile _projectile;ZNetView _view;Player _owner;HitData _hit;Character _targ
 /// because Impact does the splash.
 /// </summary>
 internal static void Attach(Projectile projectile,Player owner,HitData hit,int kind)
-{SpearProjectionFlight f=projectile.gameObject.AddComponent<SpearProjectionFlight>();f._projectile=projectile;f._view=projectile.GetComponent<ZNetView>();f._owner=owner;f._hit=hit.Clone();f._kind=kind;projectile.m_gravity=0;projectile.m_drag=0;projectile.m_rayRadius=Mathf.Max(projectile.m_rayRadius,.4f);projectile.m_aoe=0;projectile.m_hitMidFlight=false;}
+{SpearProjectionFlight f=projectile.gameObject.AddComponent<SpearProjectionFlight>();f._projectile=projectile;f._view=projectile.GetComponent<ZNetView>();f._owner=owner;f._hit=hit.Clone();f._kind=kind;projectile.m_gravity=0;projectile.m_drag=0;projectile.m_rayRadius=Mathf.Max(projectile.m_rayRadius,SpearProjectionFlightRules.CollisionRadius);projectile.m_aoe=0;projectile.m_hitMidFlight=false;}
 /// <summary>
 /// Only the owning peer steers, and only while the thrower lives and the flight has not ended.
 /// </summary>

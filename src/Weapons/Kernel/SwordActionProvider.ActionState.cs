@@ -65,7 +65,7 @@ namespace PRIRONOR.Weapons.Kernel
                 state = new ActionSlotState(-1, actionId,
                         session.RavenStep.Reason == null,
                         session.RavenStep.Remaining,
-                        22f, 1,
+                        RavenStepRules.Cooldown, 1,
                         1)
                     .AsEquipped(session.RavenStep.Active || session.RavenStep.Aiming);
                 return true;

@@ -29,11 +29,11 @@ namespace PRIRONOR.Weapons.Kernel
             {
                 bool Active = session.Fists.Bastion.Active;
                 state = new ActionSlotState(-1, actionId, Active ||
-                                                   session.Fists.Valid && session.Fists.Rank >= 4 &&
+                                                   session.Fists.Valid && session.Fists.Rank >= FistBastionRules.RequiredRank &&
                                                    session.Fists.Bastion.Remaining <= 0f &&
-                                                   WeaponTalents.Available(session.Player) >= 18f,
+                                                   WeaponTalents.Available(session.Player) >= FistBastionRules.Cost,
                         session.Fists.Bastion.Remaining,
-                        30f * FistPowerUsage.Talents(session).Cooldown,
+                        FistBastionRules.Cooldown * FistPowerUsage.Talents(session).Cooldown,
                         session.Fists.Bastion.ChargedPunches,
                         Active
                             ? session.Fists.Bastion.MaximumPunches
@@ -250,7 +250,7 @@ namespace PRIRONOR.Weapons.Kernel
                              player.GetCurrentWeapon()?.m_shared?.m_skillType ==
                              Skills.SkillType.Polearms && player.HaveStamina(Definition.Cost);
             state = new ActionSlotState(-1, id,
-                    Available, Cooldown, 18f, Prepared
+                    Available, Cooldown, AtgeirElementRules.Cooldown, Prepared
                         ? session.PreparedWeaponAttacks.Charges(id)
                         : 0, Prepared ? session.PreparedWeaponAttacks.Maximum(id) : 0)
                 .AsEquipped(Prepared);

@@ -10,6 +10,10 @@ using PRIRONOR.Weapons.Utilities;
 using PRIRONOR.Weapons.Tactical;
 using PRIRONOR.Weapons.Fists;
 using PRIRONOR.Weapons.Techniques.Definitions;
+using PRIRONOR.Weapons.Knives;
+using PRIRONOR.Weapons.Bow;
+using PRIRONOR.Weapons.Axes;
+using PRIRONOR.Weapons.Clubs;
 
 namespace PRIRONOR.Weapons.Kernel
 {
@@ -26,7 +30,7 @@ namespace PRIRONOR.Weapons.Kernel
             if (session == null || string.IsNullOrEmpty(actionId) || SwordRemovedActions.IsRemoved(actionId)) return null;
             // Spear teleport needs spear mastery rank 3.
             if (actionId == "spear_teleport")
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Spears), 3, true, true);
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Spears), SpearTeleportRules.Rank, true, true);
             var atgeir = AtgeirElementRules.Find(actionId);
             if (atgeir != null)
             {
@@ -55,13 +59,13 @@ namespace PRIRONOR.Weapons.Kernel
             if (actionId == "master_repair")
                 return new WeaponPowerRequirement(
                     MasterRepair.HighestRank(session),
-                    10,
+                    MasterRepair.RequiredRank,
                     true,
                     true);
             if (actionId == "knife_ravenstep")
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Knives), 3, true, true);
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Knives), RavenStepRules.Rank, true, true);
             if (actionId == "fist_bastion")
-                return new WeaponPowerRequirement(session.Fists.Rank, 4, true, true);
+                return new WeaponPowerRequirement(session.Fists.Rank, FistBastionRules.RequiredRank, true, true);
             var tactical = TacticalArtCatalog.Find(actionId);
             if (tactical != null)
                 return new WeaponPowerRequirement(session.TacticalArts.Rank(tactical), tactical.Rank, true,
@@ -78,7 +82,7 @@ namespace PRIRONOR.Weapons.Kernel
             }
 
             if (actionId == "knife_veil")
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Knives), 2, true, true);
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Knives), KnifeVeilRules.RequiredRank, true, true);
             if (SwordTechniqueCatalog.TryGet(actionId, out var technique))
                 return new WeaponPowerRequirement(session.TechniqueRank(technique), technique.RequiredRank, true, true);
             // A util_ id that matches no utility returns null here and never falls through to the
@@ -100,64 +104,64 @@ namespace PRIRONOR.Weapons.Kernel
             // The remaining fixed ids use each weapon's mastery rank. bow_rain needs only rank 2,
             // below bow_focus and bow_bind at 3.
             if (string.Equals(actionId, "bow_fletching", StringComparison.Ordinal))
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Bows), 1, true, true);
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Bows), BowFletchingRules.RequiredRank, true, true);
             if (string.Equals(actionId, "bow_piercing", StringComparison.Ordinal))
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Bows), 1, true, true);
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Bows), BowPiercingRules.RequiredRank, true, true);
             if (string.Equals(actionId, "bow_retreat", StringComparison.Ordinal))
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Bows), 2, true, true);
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Bows), BowRetreatRules.RequiredRank, true, true);
             if (string.Equals(actionId, "bow_focus", StringComparison.Ordinal))
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Bows), 3, true, true);
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Bows), BowFocusRules.RequiredRank, true, true);
             if (string.Equals(actionId, "bow_eagle", StringComparison.Ordinal))
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Bows), 4, true, true);
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Bows), BowEagleRules.RequiredRank, true, true);
             if (string.Equals(actionId, "bow_rain", StringComparison.Ordinal))
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Bows), 2, true, true);
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Bows), BowRainRules.RequiredRank, true, true);
             if (string.Equals(actionId, "bow_bind", StringComparison.Ordinal))
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Bows), 3, true, true);
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Bows), BowBindRules.RequiredRank, true, true);
             if (string.Equals(actionId, "bow_god", StringComparison.Ordinal))
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Bows), 4, true, true);
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Bows), BowGodRules.RequiredRank, true, true);
             if (string.Equals(actionId, "axe_cleave", StringComparison.Ordinal))
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Axes), 1, true, true);
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Axes), AxeCleaveRules.RequiredRank, true, true);
             if (string.Equals(actionId, "axe_whirl", StringComparison.Ordinal))
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Axes), 2, true, true);
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Axes), AxeWhirlRules.RequiredRank, true, true);
             if (string.Equals(actionId, "axe_thirst", StringComparison.Ordinal))
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Axes), 3, true, true);
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Axes), AxeThirstRules.RequiredRank, true, true);
             if (string.Equals(actionId, "axe_boomerang", StringComparison.Ordinal))
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Axes), 4, true, true);
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Axes), AxeBoomerangRules.RequiredRank, true, true);
             if (actionId == "club_reinforce")
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Clubs), 5, true, true);
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Clubs), ClubReinforceRuntime.RequiredRank, true, true);
             if (string.Equals(actionId, "club_quake", StringComparison.Ordinal))
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Clubs), 1, true, true);
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Clubs), ClubQuakeRules.RequiredRank, true, true);
             if (string.Equals(actionId, "club_spin", StringComparison.Ordinal))
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Clubs), 2, true, true);
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Clubs), ClubSpinRuntime.RequiredRank, true, true);
             if (string.Equals(actionId, "club_stand", StringComparison.Ordinal))
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Clubs), 3, true, true);
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Clubs), ClubStandRules.RequiredRank, true, true);
             if (string.Equals(actionId, "club_crush", StringComparison.Ordinal))
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Clubs), 4, true, true);
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Clubs), ClubCrushRules.RequiredRank, true, true);
             if (string.Equals(actionId, "spear_vault", StringComparison.Ordinal))
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Spears), 2, true, true);
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Spears), SpearVaultRules.RequiredRank, true, true);
             if (string.Equals(actionId, "spear_guard", StringComparison.Ordinal))
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Spears), 3, true, true);
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Spears), SpearGuardRules.RequiredRank, true, true);
             if (string.Equals(actionId, "spear_dragon", StringComparison.Ordinal))
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Spears), 4, true, true);
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Spears), SpearDragonRules.RequiredRank, true, true);
             if (string.Equals(actionId, "knife_dance", StringComparison.Ordinal))
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Knives), 1, true,
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Knives), KnifeDanceRules.RequiredRank, true,
                     true);
             if (string.Equals(actionId, "knife_fan", StringComparison.Ordinal))
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Knives), 2, true, true);
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Knives), KnifeFanRules.RequiredRank, true, true);
             if (string.Equals(actionId, "knife_parry", StringComparison.Ordinal))
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Knives), 3, true,
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Knives), KnifeParryRules.RequiredRank, true,
                     true);
             if (string.Equals(actionId, "atgeir_sweep", StringComparison.Ordinal))
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Polearms), 1, true,
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Polearms), AtgeirSweepRules.RequiredRank, true,
                     true);
             if (string.Equals(actionId, "atgeir_gale", StringComparison.Ordinal))
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Polearms), 2, true,
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Polearms), AtgeirGaleRules.RequiredRank, true,
                     true);
             if (string.Equals(actionId, "atgeir_mill", StringComparison.Ordinal))
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Polearms), 3, true,
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Polearms), AtgeirMillRules.RequiredRank, true,
                     true);
             if (string.Equals(actionId, "atgeir_reap", StringComparison.Ordinal))
-                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Polearms), 4, true,
+                return new WeaponPowerRequirement(session.WeaponMastery.Rank(WeaponMasteryKind.Polearms), AtgeirReapRules.RequiredRank, true,
                     true);
             return null;
         }

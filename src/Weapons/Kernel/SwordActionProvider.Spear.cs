@@ -16,7 +16,7 @@ namespace PRIRONOR.Weapons.Kernel
             {
                 session.SpearTeleport.Expire();
                 state = new ActionSlotState(-1, id, session.SpearTeleport.Available,
-                        session.SpearTeleport.Cooldown, 20f,
+                        session.SpearTeleport.Cooldown, SpearTeleportRules.Cooldown,
                         session.SpearTeleport.Charges,
                         1)
                     .AsEquipped(session.SpearTeleport.Active);
@@ -31,7 +31,7 @@ namespace PRIRONOR.Weapons.Kernel
             bool Prepared = session.SpearProjection.PreparedId == id;
             state = new ActionSlotState(-1, id,
                     Prepared || session.SpearProjection.Ready(kind),
-                    session.SpearProjection.Cooldown(kind), 18f, Prepared
+                    session.SpearProjection.Cooldown(kind), SpearProjectionRules.Cooldown, Prepared
                         ? session.SpearProjection.Charges
                         : 0, Prepared ? session.SpearProjection.Maximum : 0)
                 .AsEquipped(Prepared);

@@ -25,7 +25,7 @@ namespace PRIRONOR.Weapons.Spears {
             float effectiveCost=usage.ResourceCost*modifiers.Cost;
             // Projection kinds use a fixed 18 second base; teleport shows its own current total,
             // and the remaining arts project zero.
-            double effectiveCooldown=SpearProjectionRules.Kind(id)>=0?18f*modifiers.Cooldown:
+            double effectiveCooldown=SpearProjectionRules.Kind(id)>=0?SpearProjectionRules.Cooldown*modifiers.Cooldown:
                 id=="spear_teleport"?session.SpearTeleport.CooldownTotal:
                 id=="spear_vault"?0.0*modifiers.Cooldown:
                 id=="spear_dragon"?0.0*modifiers.Cooldown:0;
