@@ -22,7 +22,7 @@ namespace PRIRONOR.Magic.Definitions
         public static float ChargeSeconds(float charge) { return MagicChargeRules.ChargeSeconds(charge); }
         public static float Investment(float charge, float cost) { return MagicChargeRules.Investment(charge, cost); }
         public static float MinimumTotalCost(float charge, float cost) { return MagicChargeRules.MinimumTotalCost(charge, cost); }
-        public static float MaximumHoldCost(float cost) { return MagicChargeRules.MaximumHoldCost(cost); }
+        public static float HoldManaPerSecond(float cost) { return MagicChargeRules.HoldManaPerSecond(cost); }
     }
 
     public static class FireballStageRules

@@ -67,7 +67,7 @@ public static class MagicChargeRules
     public static float MinimumTotalCost(float charge, float cost) =>
         cost + Investment(charge, cost);
 
-    public static float MaximumHoldCost(float cost) => cost * HoldCostPerSecond;
+    public static float HoldManaPerSecond(float cost) => cost * HoldCostPerSecond;
 
     /// <summary>The area grows with the square root of the charge, slower than the
     /// potency does.</summary>

@@ -32,7 +32,7 @@ namespace PRIRONOR.Magic.Kernel
             else text.Append('\n').Append(Tr.Get("fireball_journal_stage_all"));
             AppendPayload(text,rank,focus,1f,usage.ResourceCost);
             AppendPayload(text,rank,focus,maxCharge,usage.ResourceCost);
-            text.Append('\n').Append(Tr.Format("fireball_journal_charge",maxCharge,FireballSpellRules.ChargeSeconds(maxCharge),FireballSpellRules.Investment(maxCharge,usage.ResourceCost),FireballSpellRules.MaximumHoldCost(usage.ResourceCost),6f));
+            text.Append('\n').Append(Tr.Format("fireball_journal_charge",maxCharge,FireballSpellRules.ChargeSeconds(maxCharge),FireballSpellRules.Investment(maxCharge,usage.ResourceCost),FireballSpellRules.HoldManaPerSecond(usage.ResourceCost),6f));
             MagicTalentModifiers talents=MagicTalentProvider.Instance.For(player,(int)spell.School);
             if(talents.Focus)text.Append('\n').Append(Tr.Format("fireball_journal_focus",MagicTalentCapstoneRules.FireFocusMultiplier(talents.Power,true)));
             if(talents.Burst)text.Append('\n').Append(Tr.Format("fireball_journal_burst",1.5f,2f));
