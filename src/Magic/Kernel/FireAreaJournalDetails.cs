@@ -26,7 +26,7 @@ namespace PRIRONOR.Magic.Kernel
             if(maxCharge>1.01f)
             {
                 AppendPayload(text,player,spell,area,talents,rank,maxCharge,usage.ResourceCost);
-                text.Append('\n').Append(Tr.Format("fireball_journal_charge",maxCharge,MagicChargeRules.ChargeSeconds(maxCharge),MagicChargeRules.Investment(maxCharge,usage.ResourceCost),MagicChargeRules.HoldManaPerSecond(usage.ResourceCost),6f));
+                text.Append('\n').Append(Tr.Format("fireball_journal_charge",maxCharge,MagicChargeRules.ChargeSeconds(maxCharge),MagicChargeRules.Investment(maxCharge,usage.ResourceCost),MagicChargeRules.HoldManaPerSecond(usage.ResourceCost),MagicChargeRules.ManaPerCharge));
             }
             if(area.Pulses>1)
             {

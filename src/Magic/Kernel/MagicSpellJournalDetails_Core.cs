@@ -32,7 +32,7 @@ namespace PRIRONOR.Magic.Kernel
             else text.Append('\n').Append(Tr.Get("fireball_journal_stage_all"));
             AppendPayload(text,rank,focus,1f,usage.ResourceCost);
             AppendPayload(text,rank,focus,maxCharge,usage.ResourceCost);
-            text.Append('\n').Append(Tr.Format("fireball_journal_charge",maxCharge,FireballSpellRules.ChargeSeconds(maxCharge),FireballSpellRules.Investment(maxCharge,usage.ResourceCost),FireballSpellRules.HoldManaPerSecond(usage.ResourceCost),6f));
+            text.Append('\n').Append(Tr.Format("fireball_journal_charge",maxCharge,FireballSpellRules.ChargeSeconds(maxCharge),FireballSpellRules.Investment(maxCharge,usage.ResourceCost),FireballSpellRules.HoldManaPerSecond(usage.ResourceCost),MagicChargeRules.ManaPerCharge));
             MagicTalentModifiers talents=MagicTalentProvider.Instance.For(player,(int)spell.School);
             if(talents.Focus)text.Append('\n').Append(Tr.Format("fireball_journal_focus",MagicTalentCapstoneRules.FireFocusMultiplier(talents.Power,true)));
             if(talents.Burst)text.Append('\n').Append(Tr.Format("fireball_journal_burst",1.5f,2f));
@@ -50,7 +50,7 @@ namespace PRIRONOR.Magic.Kernel
             // Fire damage is scaled twice, first by payload power and then by rank concentration,
             // while push follows payload power alone at 3 per unit.
             float power=FireballSpellRules.PayloadPower(MagicPowerRules.CastPower(focus,charge,rank),charge);float fire=FireballSpellRules.Fire*power*MagicPowerRules.Concentration(rank,charge,true);float push=3f*power;
-            text.Append('\n').Append(Tr.Format("fireball_journal_payload",charge,fire,push,MagicChargeRules.FireballRadius(charge,rank>=3),FireballSpellRules.MinimumTotalCost(charge,cost),MagicProjectileRules.Speed(30f,charge,rank)));
+            text.Append('\n').Append(Tr.Format("fireball_journal_payload",charge,fire,push,MagicChargeRules.FireballRadius(charge,rank>=3),FireballSpellRules.MinimumTotalCost(charge,cost),MagicProjectileRules.Speed(FireballSpellRules.Speed,charge,rank)));
         }
         /// <summary>
         /// Locale keys are built from the lowercased enum name, so renaming a stage changes which

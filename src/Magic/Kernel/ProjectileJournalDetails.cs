@@ -26,7 +26,7 @@ namespace PRIRONOR.Magic.Kernel
     // A second payload block at the rank's maximum charge, so the player can compare it against
     // the uncharged line above.
     AppendPayload(text,player,spell,rank,maxCharge,usage.ResourceCost);
-    text.Append('\n').Append(Tr.Format("fireball_journal_charge",maxCharge,MagicChargeRules.ChargeSeconds(maxCharge),MagicChargeRules.Investment(maxCharge,usage.ResourceCost),MagicChargeRules.HoldManaPerSecond(usage.ResourceCost),6f));
+    text.Append('\n').Append(Tr.Format("fireball_journal_charge",maxCharge,MagicChargeRules.ChargeSeconds(maxCharge),MagicChargeRules.Investment(maxCharge,usage.ResourceCost),MagicChargeRules.HoldManaPerSecond(usage.ResourceCost),MagicChargeRules.ManaPerCharge));
    }
    MagicTalentModifiers t=MagicTalentProvider.Instance.For(player,(int)spell.School);
    // Focus and burst lines appear only for spells that count as a direct cast or have a primary

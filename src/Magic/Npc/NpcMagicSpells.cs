@@ -44,7 +44,7 @@ namespace PRIRONOR.Magic.Npc {
                 // The fireball launches 0.6 higher than the charge origin; an origin is passed
                 // only for ballistic aim.
                 Vector3 origin = HumanoidChargeOrigin.For(actor) + Vector3.up * 0.6f;
-                return MagicFx.Projectile(actor, spell, context, "staff_fireball_projectile", ballisticAim ? Aim(spell, origin, target.GetCenterPoint(), 30f) : aimDelta, 30f, MagicFx.Damage(power, 3f, 0f, 0f, FireballSpellRules.Fire, 0f, 0f, 0f, 0f), 0f, ballisticAim ? (Vector3?)origin : null) != null;
+                return MagicFx.Projectile(actor, spell, context, "staff_fireball_projectile", ballisticAim ? Aim(spell, origin, target.GetCenterPoint(), FireballSpellRules.Speed) : aimDelta, FireballSpellRules.Speed, MagicFx.Damage(power, FireballSpellRules.Blunt, 0f, 0f, FireballSpellRules.Fire, 0f, 0f, 0f, 0f), 0f, ballisticAim ? (Vector3?)origin : null) != null;
             }
             if (id == "tormenta_fuego")
             {

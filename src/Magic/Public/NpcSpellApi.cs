@@ -45,7 +45,7 @@ namespace PRIRONOR.Magic.Public
                     case "bala_piedra":
                         p = MagicFx.Projectile(actor, null, context, "MT_BalaPiedra", dir, 35f, MagicFx.Damage(power, MagicPowerRules.Base(0), 0f, MagicPowerRules.Base(0) * .5f), 30f, origin, null, .55f); if (p != null) p.m_blockable = true; break;
                     case "bola_fuego":
-                        p = MagicFx.Projectile(actor, null, context, "staff_fireball_projectile", dir, 30f, MagicFx.Damage(power, 3f, 0f, 0f, FireballSpellRules.Fire), 0f, origin); break;
+                        p = MagicFx.Projectile(actor, null, context, "staff_fireball_projectile", dir, FireballSpellRules.Speed, MagicFx.Damage(power, FireballSpellRules.Blunt, 0f, 0f, FireballSpellRules.Fire), 0f, origin); break;
                     case "lanza_hielo":
                         p = MagicFx.Projectile(actor, null, context, "dragon_ice_projectile", dir, 35f, MagicFx.Damage(power, 0f, 0f, MagicPowerRules.Base(2) * .5f, 0f, MagicPowerRules.Base(2)), 0f, origin, null, 1f, 0f, 1f, ProjectileLook.IceLance); break;
                     // Catalog spells without a case here are refused even though TryGet found

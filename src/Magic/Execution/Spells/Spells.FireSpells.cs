@@ -39,7 +39,7 @@ namespace PRIRONOR.Magic.Execution.Spells
             // at Saint rank.
             float power = FireballSpellRules.PayloadPower(ctx.Power, ctx.Charge);
             float radius = MagicChargeRules.FireballRadius(ctx.Charge, ctx.AtLeast(MagicRank.Saint));
-            Projectile ball = MagicFx.Projectile(p, s, ctx, Fireball, MagicFx.AimDir(p), 30f, MagicFx.Damage(power, 3f, 0f, 0f, FireballSpellRules.Fire), 0f, null, null, 1f, radius);
+            Projectile ball = MagicFx.Projectile(p, s, ctx, Fireball, MagicFx.AimDir(p), FireballSpellRules.Speed, MagicFx.Damage(power, FireballSpellRules.Blunt, 0f, 0f, FireballSpellRules.Fire), 0f, null, null, 1f, radius);
             if (!ball) return SpellOutcome.Failed;
             return SpellOutcome.Fired;
         }
