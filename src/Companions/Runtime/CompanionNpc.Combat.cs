@@ -312,7 +312,7 @@ namespace PRIRONOR.Companions.Runtime {
 			if (!IsOwner)
 				return;
 			// Orders are only accepted from the named player's own client.
-			if (!ScoutSenderAuthorized(sender, playerId))
+			if (!OrderSenderAuthorized(sender, playerId))
 				return;
 			ApplyOrder(playerId, order, proposedId);
 			ApplyIdentityName();
@@ -652,8 +652,8 @@ namespace PRIRONOR.Companions.Runtime {
 			me.Message(MessageHud.MessageType.TopLeft, Tr.Get("scout_report", _body.GetHoverName(), creature, Mathf.CeilToInt(distance)));
 		}
 
-// The owner's view of who may grant this mode: the player's own client, or the peer whose character is that player.
-		private bool ScoutSenderAuthorized(long sender, long playerId) {
+// The owner's view of who may give an order: the player's own client, or the peer whose character is that player.
+		private bool OrderSenderAuthorized(long sender, long playerId) {
 			List<Player> players = Player.GetAllPlayers();
 			for (int i = 0; i < players.Count; i++)
 				if (players[i].GetPlayerID() == playerId && players[i].GetOwner() == sender)
