@@ -177,42 +177,42 @@ namespace PRIRONOR.Companions.UI
                 // A negative depth draws this window above other OnGUI layers; the saved depth is
                 // restored in finally.
                 GUI.depth = -50;
-                float w = et.Px(MockWidth, 1f);
-                float h = et.Px(MockHeight, 1f);
-                float s = et.Scale(w, h);
-                Rect win = et.Window(et.Centered(w, h, s), s);
-                float top = win.y + et.Header(win, s, PartyWindow.Icon, _name, _title);
+                float w = ParchmentUi.Px(MockWidth, 1f);
+                float h = ParchmentUi.Px(MockHeight, 1f);
+                float s = ParchmentUi.Scale(w, h);
+                Rect win = ParchmentUi.Window(ParchmentUi.Centered(w, h, s), s);
+                float top = win.y + ParchmentUi.Header(win, s, PartyWindow.Icon, _name, _title);
                 bool explorerWithOrders = _npc.IsAdventurer && _npc.Role == AdventurerRole.Explorer && _npc.LeaderId != 0;
                 // Explorers with a leader get a third row of buttons for the expedition order, so
                 // the scroll area shrinks.
-                float buttonHeight = et.Px(26f * (explorerWithOrders ? 3 : 2) + 22f, s);
-                Rect sheet = et.Sheet(new Rect(win.x, top, win.width, win.yMax - buttonHeight - top), s);
+                float buttonHeight = ParchmentUi.Px(26f * (explorerWithOrders ? 3 : 2) + 22f, s);
+                Rect sheet = ParchmentUi.Sheet(new Rect(win.x, top, win.width, win.yMax - buttonHeight - top), s);
                 Rect viewport = sheet;
                 // Content height comes from the previous frame's layout, so the scroll range lags
                 // one frame after content changes.
-                Rect content = new Rect(0, 0, viewport.width - et.Px(18f, s), Mathf.Max(viewport.height, _contentHeight));
+                Rect content = new Rect(0, 0, viewport.width - ParchmentUi.Px(18f, s), Mathf.Max(viewport.height, _contentHeight));
                 _scroll = GUI.BeginScrollView(viewport, _scroll, content, false, false);
                 float y = content.y;
                 if (_npc.LeaderId == 0 && _npc.Backpack != null)
                 {
                     float half = content.width / 2f;
-                    CompanionWindowVisuals.Cost(new Rect(content.x, y, half, et.Px(44f, s)), CommonUiIcon.Coins, _upfrontLabel, _upfrontValue, s);
-                    CompanionWindowVisuals.Cost(new Rect(content.x + half, y, half, et.Px(44f, s)), CommonUiIcon.Calendar, _weeklyLabel, _weeklyValue, s);
-                    y += et.Px(52f, s);
+                    CompanionWindowVisuals.Cost(new Rect(content.x, y, half, ParchmentUi.Px(44f, s)), CommonUiIcon.Coins, _upfrontLabel, _upfrontValue, s);
+                    CompanionWindowVisuals.Cost(new Rect(content.x + half, y, half, ParchmentUi.Px(44f, s)), CommonUiIcon.Calendar, _weeklyLabel, _weeklyValue, s);
+                    y += ParchmentUi.Px(52f, s);
                 }
                 CompanionWindowVisuals.Row(ref y, content, CommonUiIcon.Contract, _line, s);
                 CompanionWindowVisuals.Row(ref y, content, CommonUiIcon.Experience, _progress, s);
                 if (!string.IsNullOrEmpty(_progress))
                 {
                     // The bar is drawn just under the progress row's text, indented past its icon.
-                    et.Bar(new Rect(content.x + et.Px(34f, s), y - et.Px(5f, s), content.width - et.Px(34f, s), et.Px(5f, s)), _progressFill, s);
-                    y += et.Px(8f, s);
+                    ParchmentUi.Bar(new Rect(content.x + ParchmentUi.Px(34f, s), y - ParchmentUi.Px(5f, s), content.width - ParchmentUi.Px(34f, s), ParchmentUi.Px(5f, s)), _progressFill, s);
+                    y += ParchmentUi.Px(8f, s);
                 }
                 CompanionWindowVisuals.Row(ref y, content, CommonUiIcon.Calendar, _contract, s);
                 CompanionWindowVisuals.Row(ref y, content, CommonUiIcon.Backpack, _bag, s);
                 _contentHeight = y;
                 GUI.EndScrollView();
-                float rowY = win.yMax - buttonHeight + et.Px(8f, s);
+                float rowY = win.yMax - buttonHeight + ParchmentUi.Px(8f, s);
                 float rowX = win.xMax;
                 if (CompanionWindowVisuals.Button(ref rowX, ref rowY, win, CommonUiIcon.Close, Tr.Get("close"), s))
                 {

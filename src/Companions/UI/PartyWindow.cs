@@ -197,30 +197,30 @@ namespace PRIRONOR.Companions.UI
             try
             {
                 GUI.depth = -60;
-                var width = et.Px(MockWidth, 1f);
-                var height = et.Px(MockHeight, 1f);
-                var s = et.Scale(width, height);
-                var window = et.Window(et.Centered(width, height, s), s);
-                var y = window.y + et.Header(window, s, Icon, _header, Tr.Get("party_hint"));
+                var width = ParchmentUi.Px(MockWidth, 1f);
+                var height = ParchmentUi.Px(MockHeight, 1f);
+                var s = ParchmentUi.Scale(width, height);
+                var window = ParchmentUi.Window(ParchmentUi.Centered(width, height, s), s);
+                var y = window.y + ParchmentUi.Header(window, s, Icon, _header, Tr.Get("party_hint"));
 
                 // The party's name comes first (B039).
-                y = NameRow(player, new Rect(window.x, y, window.width, et.Px(26f, s)), s);
+                y = NameRow(player, new Rect(window.x, y, window.width, ParchmentUi.Px(26f, s)), s);
 
                 var rowTop = y;
-                var footerHeight = et.Px(52f, s);
+                var footerHeight = ParchmentUi.Px(52f, s);
                 var rows = new Rect(window.x, rowTop, window.width, window.yMax - footerHeight - rowTop);
                 if (_members.Count + _far.Count == 0)
                 {
-                    var sheet = et.Sheet(rows, s);
+                    var sheet = ParchmentUi.Sheet(rows, s);
                     var py = sheet.y;
-                    et.Paragraph(ref py, sheet, Tr.Get("party_empty"), er.Soft, s, 8f);
+                    ParchmentUi.Paragraph(ref py, sheet, Tr.Get("party_empty"), ParchmentText.Soft, s, 8f);
                 }
                 else
                 {
                     Sheets(player, rows, s);
                 }
 
-                Footer(player, new Rect(window.x, window.yMax - footerHeight + et.Px(8f, s), window.width,
+                Footer(player, new Rect(window.x, window.yMax - footerHeight + ParchmentUi.Px(8f, s), window.width,
                     footerHeight), s);
             }
             finally
@@ -233,7 +233,7 @@ namespace PRIRONOR.Companions.UI
         private float NameRow(Player p, Rect row, float s)
         {
             var right = row.xMax;
-            if (et.ButtonRight(ref right, row.y, Tr.Get("party_name_save"), s))
+            if (ParchmentUi.ButtonRight(ref right, row.y, Tr.Get("party_name_save"), s))
             {
                 PartyName.Set(p, _partyName);
                 // The name is read back after saving, so the field and message show the stored
@@ -243,19 +243,19 @@ namespace PRIRONOR.Companions.UI
                     ? Tr.Get("party_name_saved", _partyName)
                     : Tr.Get("party_name_cleared");
             }
-            var labelWidth = et.Px(150f, s);
-            var gap = et.Px(8f, s);
-            et.Write(new Rect(row.x, row.y, labelWidth, row.height), Tr.Get("party_name"), er.Footer, s,
+            var labelWidth = ParchmentUi.Px(150f, s);
+            var gap = ParchmentUi.Px(8f, s);
+            ParchmentUi.Write(new Rect(row.x, row.y, labelWidth, row.height), Tr.Get("party_name"), ParchmentText.Footer, s,
                 TextAnchor.MiddleLeft);
-            _partyName = et.WoodTextField(new Rect(row.x + labelWidth, row.y, right - row.x - labelWidth - gap,
+            _partyName = ParchmentUi.WoodTextField(new Rect(row.x + labelWidth, row.y, right - row.x - labelWidth - gap,
                 row.height), "mt_party_name", _partyName ?? string.Empty, 32, s);
-            return row.yMax + et.Px(Gap, s);
+            return row.yMax + ParchmentUi.Px(Gap, s);
         }
 
         private void Sheets(Player p, Rect zone, float s)
         {
-            var gap = et.Px(Gap, s);
-            var sheetHeight = et.Px(SheetHeight, s);
+            var gap = ParchmentUi.Px(Gap, s);
+            var sheetHeight = ParchmentUi.Px(SheetHeight, s);
 
             // Two sheets per row.
             const int perRow = 2;
@@ -265,7 +265,7 @@ namespace PRIRONOR.Companions.UI
             var rows = (count + perRow - 1) / perRow;
             var contentHeight = rows * sheetHeight + (rows - 1) * gap;
             var scrolls = contentHeight > zone.height;
-            var scrollWidth = scrolls ? et.Px(14f, s) : 0f;
+            var scrollWidth = scrolls ? ParchmentUi.Px(14f, s) : 0f;
             // Two sheets share the width left after the scrollbar, minus the single gap between
             // them.
             var sheetWidth = (zone.width - scrollWidth - gap) / perRow;
@@ -325,24 +325,24 @@ namespace PRIRONOR.Companions.UI
         // A line with a small common icon before it.
         private static void IconLine(ref float y, Rect sheet, CommonUiIcon icon, string text, float s)
         {
-            var icons = et.Px(18f, s);
-            var h = et.Px(20f, s);
-            var gap = et.Px(6f, s);
+            var icons = ParchmentUi.Px(18f, s);
+            var h = ParchmentUi.Px(20f, s);
+            var gap = ParchmentUi.Px(6f, s);
             CommonUiIcons.Draw(new Rect(sheet.x, y + (h - icons) / 2f, icons, icons), icon);
-            et.Write(new Rect(sheet.x + icons + gap, y, sheet.width - icons - gap, h), text, er.Sheet, s,
+            ParchmentUi.Write(new Rect(sheet.x + icons + gap, y, sheet.width - icons - gap, h), text, ParchmentText.Sheet, s,
                 TextAnchor.MiddleLeft);
-            y += h + et.Px(2f, s);
+            y += h + ParchmentUi.Px(2f, s);
         }
 
         // One framed bar with its label — health, XP.
         private static void LabeledBar(ref float y, Rect sheet, string label, float fill, Color color, float s)
         {
-            var barHeight = et.Px(14f, s);
+            var barHeight = ParchmentUi.Px(14f, s);
             var bar = new Rect(sheet.x, y, sheet.width, barHeight);
-            et.Box(bar, eq.BarBack, eq.SheetBorder, et.Line(s));
-            et.Fill(new Rect(bar.x + 1f, bar.y + 1f, (bar.width - 2f) * Mathf.Clamp01(fill), barHeight - 2f), color);
-            et.Write(bar, label, er.Soft, s, TextAnchor.MiddleCenter);
-            y += barHeight + et.Px(4f, s);
+            ParchmentUi.Box(bar, ParchmentPalette.BarBack, ParchmentPalette.SheetBorder, ParchmentUi.Line(s));
+            ParchmentUi.Fill(new Rect(bar.x + 1f, bar.y + 1f, (bar.width - 2f) * Mathf.Clamp01(fill), barHeight - 2f), color);
+            ParchmentUi.Write(bar, label, ParchmentText.Soft, s, TextAnchor.MiddleCenter);
+            y += barHeight + ParchmentUi.Px(4f, s);
         }
 
         private void Sheet(Player p, int i, Rect r, float s)
@@ -350,14 +350,14 @@ namespace PRIRONOR.Companions.UI
             var m = _members[i];
             if (m == null || m.Body == null) return;
             var card = _cards[i];
-            var sheet = et.Sheet(r, s);
+            var sheet = ParchmentUi.Sheet(r, s);
             var y = sheet.y;
 
             // Two columns under the status — the body and the pouch (B040).
             const float columns = 2;
 
             // The body's own crest, on the right (B040).
-            var badge = card.Badge != null ? et.Px(34f, s) : 0f;
+            var badge = card.Badge != null ? ParchmentUi.Px(34f, s) : 0f;
             // Textures are drawn only on Repaint. The badge's pixel rect inside its atlas is
             // turned into 0–1 texture coordinates, so a 64 px wide rect in a 256 px texture spans
             // 0.25.
@@ -368,14 +368,14 @@ namespace PRIRONOR.Companions.UI
                 GUI.DrawTextureWithTexCoords(new Rect(sheet.xMax - badge, sheet.y, badge, badge), tex,
                     new Rect(cr.x / tex.width, cr.y / tex.height, cr.width / tex.width, cr.height / tex.height), true);
             }
-            et.SheetTitle(ref y, new Rect(sheet.x, sheet.y, sheet.width - badge, sheet.height),
+            ParchmentUi.SheetTitle(ref y, new Rect(sheet.x, sheet.y, sheet.width - badge, sheet.height),
                 m.Body.GetHoverName(), card.Title, s);
 
             // Following / Waiting (B040), in a chip beside the badge.
             var chip = card.State;
-            var chipWidth = et.Width(chip, er.SheetSmall, s) + et.Px(16f, s);
-            et.Chip(sheet.xMax - badge - chipWidth / 2f - et.Px(4f, s), sheet.y + et.Px(2f, s), chip,
-                card.Following ? eq.ChipGreen : eq.ChipGold, card.Following ? eq.ChipGreenRim : eq.ChipGoldRim, s);
+            var chipWidth = ParchmentUi.Width(chip, ParchmentText.SheetSmall, s) + ParchmentUi.Px(16f, s);
+            ParchmentUi.Chip(sheet.xMax - badge - chipWidth / 2f - ParchmentUi.Px(4f, s), sheet.y + ParchmentUi.Px(2f, s), chip,
+                card.Following ? ParchmentPalette.ChipGreen : ParchmentPalette.ChipGold, card.Following ? ParchmentPalette.ChipGreenRim : ParchmentPalette.ChipGoldRim, s);
 
             // Two columns: the pouch on the left, the days on the right.
             var half = sheet.width / columns;
@@ -389,15 +389,15 @@ namespace PRIRONOR.Companions.UI
                     : new Color(0.7f, 0.22f, 0.16f), s);
             if (card.Xp != null)
             {
-                LabeledBar(ref y, sheet, card.Xp, card.XpFill, eq.Highlight, s);
+                LabeledBar(ref y, sheet, card.Xp, card.XpFill, ParchmentPalette.Highlight, s);
             }
 
             // The pouch (B040): gold on top, then what it holds.
             var secondTop = y;
-            var coins = et.Px(20f, s);
+            var coins = ParchmentUi.Px(20f, s);
             var column = new Rect(sheet.x, y, half, coins);
-            et.Gold(column, card.Gold, er.Sheet, s, TextAnchor.MiddleLeft);
-            y += et.Px(22f, s);
+            ParchmentUi.Gold(column, card.Gold, ParchmentText.Sheet, s, TextAnchor.MiddleLeft);
+            y += ParchmentUi.Px(22f, s);
             column.y = y;
             IconLine(ref y, column, CommonUiIcon.Backpack, Tr.Get("party_card_potions", card.Potions), s);
 
@@ -417,12 +417,12 @@ namespace PRIRONOR.Companions.UI
             }
 
             // Orders, pinned to the sheet's bottom edge, flush right.
-            y = Mathf.Max(y, sheet.yMax - et.Px(26f, s));
+            y = Mathf.Max(y, sheet.yMax - ParchmentUi.Px(26f, s));
             var order = sheet.xMax;
             // Dismiss takes two clicks. The first only marks this companion, and the second, on
             // the same companion, sends the order.
             var dismiss = _confirm == m ? Tr.Get("order_dismiss_confirm") : Tr.Get("order_dismiss");
-            if (et.ButtonRight(ref order, y, dismiss, s, CommonUiIcon.Leave))
+            if (ParchmentUi.ButtonRight(ref order, y, dismiss, s, CommonUiIcon.Leave))
             {
                 if (_confirm == m)
                 {
@@ -433,7 +433,7 @@ namespace PRIRONOR.Companions.UI
                     _confirm = m;
                 }
             }
-            if (et.ButtonRight(ref order, y, Tr.Get("order_guard"), s, CommonUiIcon.Guard))
+            if (ParchmentUi.ButtonRight(ref order, y, Tr.Get("order_guard"), s, CommonUiIcon.Guard))
             {
                 Order(m, p, CompanionOrder.Guard);
             }
@@ -443,14 +443,14 @@ namespace PRIRONOR.Companions.UI
         // party.
         private void FarSheet(int i, Rect r, float s)
         {
-            var sheet = et.Sheet(r, s);
+            var sheet = ParchmentUi.Sheet(r, s);
             var y = sheet.y;
             var away = Tr.Get("party_state_far");
-            var chipWidth = et.Width(away, er.SheetSmall, s) + et.Px(16f, s);
-            et.Chip(sheet.xMax - chipWidth / 2f, sheet.y + et.Px(2f, s), away, eq.ChipGrey, eq.ChipGreyRim, s);
-            et.SheetTitle(ref y, new Rect(sheet.x, sheet.y, sheet.width - chipWidth, sheet.height),
+            var chipWidth = ParchmentUi.Width(away, ParchmentText.SheetSmall, s) + ParchmentUi.Px(16f, s);
+            ParchmentUi.Chip(sheet.xMax - chipWidth / 2f, sheet.y + ParchmentUi.Px(2f, s), away, ParchmentPalette.ChipGrey, ParchmentPalette.ChipGreyRim, s);
+            ParchmentUi.SheetTitle(ref y, new Rect(sheet.x, sheet.y, sheet.width - chipWidth, sheet.height),
                 _farNames[i], null, s);
-            et.Paragraph(ref y, sheet, Tr.Get("party_far_hint"), er.Soft, s, 8f);
+            ParchmentUi.Paragraph(ref y, sheet, Tr.Get("party_far_hint"), ParchmentText.Soft, s, 8f);
         }
 
         /// <summary>
@@ -472,13 +472,13 @@ namespace PRIRONOR.Companions.UI
         private void Footer(Player p, Rect footer, float s)
         {
             var right = footer.xMax;
-            if (et.ButtonRight(ref right, footer.y, Tr.Get("close"), s))
+            if (ParchmentUi.ButtonRight(ref right, footer.y, Tr.Get("close"), s))
             {
                 Close(FocusCloseReason.UserDismissed);
                 // Nothing else in the footer is drawn or handled once the window has closed.
                 return;
             }
-            if (et.ButtonRight(ref right, footer.y, Tr.Get("order_regroup_all"), s, CommonUiIcon.Follow))
+            if (ParchmentUi.ButtonRight(ref right, footer.y, Tr.Get("order_regroup_all"), s, CommonUiIcon.Follow))
             {
                 _confirm = null;
                 var sent = CompanionCommands.RegroupAll(p);
@@ -486,7 +486,7 @@ namespace PRIRONOR.Companions.UI
                 _refreshAt = 0f;
             }
             // The button to free absent members is offered only while someone is away.
-            if (_away > 0 && et.ButtonRight(ref right, footer.y, Tr.Get("party_free_away"), s))
+            if (_away > 0 && ParchmentUi.ButtonRight(ref right, footer.y, Tr.Get("party_free_away"), s))
             {
                 // Frees the members that are not with the party (B040).
                 PartyRoster.Instance.FreeAbsent(p);
@@ -498,7 +498,7 @@ namespace PRIRONOR.Companions.UI
                 : _away > 0 ? Tr.Get("party_away", _away) : null;
             if (text != null)
             {
-                et.Write(new Rect(footer.x, footer.y, right - footer.x, et.Px(26f, s)), text, er.Footer, s,
+                ParchmentUi.Write(new Rect(footer.x, footer.y, right - footer.x, ParchmentUi.Px(26f, s)), text, ParchmentText.Footer, s,
                     TextAnchor.MiddleLeft);
             }
         }

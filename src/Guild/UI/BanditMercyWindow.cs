@@ -48,13 +48,13 @@ internal sealed class BanditMercyWindow : MonoBehaviour, IModWindow
     {
         // Each trait row is a square icon with its text beside it; y advances 36 scaled pixels,
         // leaving 8 below a 28-pixel icon.
-        var icon_size = gx.Px(28f, s);
+        var icon_size = ParchmentUi.Px(28f, s);
         // Textures are drawn only on Repaint; drawing them on layout or input events would do
         // nothing useful.
         if (icon != null && Event.current.type == EventType.Repaint)
             GUI.DrawTexture(new Rect(area.x, y, icon_size, icon_size), icon, ScaleMode.ScaleToFit, true);
-        gx.Write(new Rect(area.x + icon_size + gx.Px(8f, s), y, area.width - icon_size, icon_size), text, gw.Sheet, s, TextAnchor.MiddleLeft, false);
-        y += gx.Px(36f, s);
+        ParchmentUi.Write(new Rect(area.x + icon_size + ParchmentUi.Px(8f, s), y, area.width - icon_size, icon_size), text, ParchmentText.Sheet, s, TextAnchor.MiddleLeft, false);
+        y += ParchmentUi.Px(36f, s);
     }
     internal static bool Open(GuildBandit? bandit, Player player)
     {
@@ -124,13 +124,13 @@ internal sealed class BanditMercyWindow : MonoBehaviour, IModWindow
             // Negative depth draws above other IMGUI windows; the previous depth is restored in
             // finally.
             GUI.depth = -80;
-            var width = gx.Px(460f, 1f);
+            var width = ParchmentUi.Px(460f, 1f);
             // Surrendered bandits show no trait rows, so their window is 80 pixels shorter.
-            var height = gx.Px(_bandit.IsSurrendered ? 230f : 310f, 1f);
-            var scale = gx.Scale(width, height);
-            var page = gx.Window(gx.Centered(width, height, scale), scale);
-            var y = page.y + gx.Header(page, scale, null, _bandit.GetHoverName(), Tr.Get(_bandit.IsSurrendered ? "bandit_mercy_free" : "bandit_relationship_title"));
-            gx.Paragraph(ref y, page, _message, gw.Sheet, scale);
+            var height = ParchmentUi.Px(_bandit.IsSurrendered ? 230f : 310f, 1f);
+            var scale = ParchmentUi.Scale(width, height);
+            var page = ParchmentUi.Window(ParchmentUi.Centered(width, height, scale), scale);
+            var y = page.y + ParchmentUi.Header(page, scale, null, _bandit.GetHoverName(), Tr.Get(_bandit.IsSurrendered ? "bandit_mercy_free" : "bandit_relationship_title"));
+            ParchmentUi.Paragraph(ref y, page, _message, ParchmentText.Sheet, scale);
             if (!_bandit.IsSurrendered)
             {
                 DrawTrait(ref y, page, _prideIcon, _prideText, scale);
@@ -139,7 +139,7 @@ internal sealed class BanditMercyWindow : MonoBehaviour, IModWindow
             var right = page.xMax;
             if (!_bandit.IsSurrendered)
             {
-                if (gx.ButtonRight(ref right, page.yMax - gx.Px(26f, scale), Tr.Get("bandit_freedom_option"), scale))
+                if (ParchmentUi.ButtonRight(ref right, page.yMax - ParchmentUi.Px(26f, scale), Tr.Get("bandit_freedom_option"), scale))
                 {
                     _bandit.OfferFreedom(_player);
                     Close(FocusCloseReason.UserDismissed);
@@ -147,13 +147,13 @@ internal sealed class BanditMercyWindow : MonoBehaviour, IModWindow
                 // A follower only gets the freedom button.
                 return;
             }
-            if (gx.ButtonRight(ref right, page.yMax - gx.Px(26f, scale), Tr.Get("bandit_mercy_execute"), scale))
+            if (ParchmentUi.ButtonRight(ref right, page.yMax - ParchmentUi.Px(26f, scale), Tr.Get("bandit_mercy_execute"), scale))
             {
                 _bandit.ExecuteSurrendered(_player);
                 Close(FocusCloseReason.UserDismissed);
                 return;
             }
-            if (gx.ButtonRight(ref right, page.yMax - gx.Px(26f, scale), Tr.Get("bandit_mercy_spare"), scale))
+            if (ParchmentUi.ButtonRight(ref right, page.yMax - ParchmentUi.Px(26f, scale), Tr.Get("bandit_mercy_spare"), scale))
             {
                 // Spare returns the next message to show; an empty or null result means nothing
                 // more to say, and the dialog closes.

@@ -93,11 +93,11 @@ namespace PRIRONOR.Guild.UI
                 if (e.type == EventType.Repaint)
                 {
                     Color palm = cream ? Cream : Brown;
-                    gx.Fill(new Rect(rail.center.x - scale, rail.y, 2f * scale, rail.height),
+                    ParchmentUi.Fill(new Rect(rail.center.x - scale, rail.y, 2f * scale, rail.height),
                         palm * new Color(1f, 1f, 1f, 0.3f));
                     // The grip is drawn from the position after input, not from gripY, so it
                     // matches this frame's scroll.
-                    gx.Box(new Rect(rail.x + 2f * scale, area.y + position.y / range * travel, 8f * scale, grip),
+                    ParchmentUi.Box(new Rect(rail.x + 2f * scale, area.y + position.y / range * travel, 8f * scale, grip),
                         palm, palm, scale, 2f * scale);
                 }
             }

@@ -105,13 +105,13 @@ namespace PRIRONOR.Guild.UI
             switch (tone)
             {
                 case GuildChipTone.Available:
-                    fill = gv.ChipGreen; rim = gv.ChipGreenRim; return;
+                    fill = ParchmentPalette.ChipGreen; rim = ParchmentPalette.ChipGreenRim; return;
                 case GuildChipTone.Ready:
-                    fill = gv.ChipGold; rim = gv.ChipGoldRim; return;
+                    fill = ParchmentPalette.ChipGold; rim = ParchmentPalette.ChipGoldRim; return;
                 case GuildChipTone.Progress:
-                    fill = gv.ChipRed; rim = gv.ChipRedRim; return;
+                    fill = ParchmentPalette.ChipRed; rim = ParchmentPalette.ChipRedRim; return;
                 default:
-                    fill = gv.ChipGrey; rim = gv.ChipGreyRim; return;
+                    fill = ParchmentPalette.ChipGrey; rim = ParchmentPalette.ChipGreyRim; return;
             }
         }
     }

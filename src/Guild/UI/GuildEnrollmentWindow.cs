@@ -154,15 +154,15 @@ namespace PRIRONOR.Guild.UI
             try
             {
                 GUI.depth = -50;
-                float layoutScale = gx.Px(Width, 1f);
-                float layoutHeight = gx.Px(Height, 1f);
-                float scale = gx.Scale(layoutScale, layoutHeight);
-                Rect panel = gx.Window(gx.Centered(layoutScale, layoutHeight, scale), scale);
-                float y = panel.y + gx.Header(panel, scale, null, Text("guild_enrollment_title"), null);
-                float footerHeight = gx.Px(66f, scale);
-                Rect body = gx.Panel(new Rect(panel.x, y, panel.width,
+                float layoutScale = ParchmentUi.Px(Width, 1f);
+                float layoutHeight = ParchmentUi.Px(Height, 1f);
+                float scale = ParchmentUi.Scale(layoutScale, layoutHeight);
+                Rect panel = ParchmentUi.Window(ParchmentUi.Centered(layoutScale, layoutHeight, scale), scale);
+                float y = panel.y + ParchmentUi.Header(panel, scale, null, Text("guild_enrollment_title"), null);
+                float footerHeight = ParchmentUi.Px(66f, scale);
+                Rect body = ParchmentUi.Panel(new Rect(panel.x, y, panel.width,
                     panel.yMax - y - footerHeight), scale);
-                Rect sheet = gx.Sheet(body, scale);
+                Rect sheet = ParchmentUi.Sheet(body, scale);
                 float rowY = sheet.y;
                 bool unreadable = _state == GuildEnrollmentState.Unreadable;
 
@@ -170,40 +170,40 @@ namespace PRIRONOR.Guild.UI
                 // missing name is shown as free.
                 if (!unreadable)
                 {
-                    gx.Paragraph(ref rowY, sheet,
+                    ParchmentUi.Paragraph(ref rowY, sheet,
                         Text(_state == GuildEnrollmentState.MemberNeedsName ? "guild_enrollment_complete_intro" : "guild_enrollment_intro"),
-                        gw.Sheet, scale);
+                        ParchmentText.Sheet, scale);
                     DrawNameField(ref rowY, sheet, scale);
-                    float lineHeight = gx.Px(22f, scale);
+                    float lineHeight = ParchmentUi.Px(22f, scale);
                     float half = sheet.width * 0.5f;
                     if (_state == GuildEnrollmentState.NotMember)
                     {
-                        gx.Write(new Rect(sheet.x, rowY, half, lineHeight), Text("guild_enrollment_rank"), gw.Soft, scale, TextAnchor.MiddleLeft);
-                        gx.Write(new Rect(sheet.x + half, rowY, half, lineHeight), "F", gw.Sheet, scale, TextAnchor.MiddleLeft);
+                        ParchmentUi.Write(new Rect(sheet.x, rowY, half, lineHeight), Text("guild_enrollment_rank"), ParchmentText.Soft, scale, TextAnchor.MiddleLeft);
+                        ParchmentUi.Write(new Rect(sheet.x + half, rowY, half, lineHeight), "F", ParchmentText.Sheet, scale, TextAnchor.MiddleLeft);
                         rowY += lineHeight;
-                        gx.Write(new Rect(sheet.x, rowY, half, lineHeight), Text("guild_enrollment_fee"), gw.Soft, scale, TextAnchor.MiddleLeft);
-                        gx.Gold(new Rect(sheet.x + half, rowY, half, lineHeight), 20, gw.Sheet, scale, TextAnchor.MiddleLeft);
+                        ParchmentUi.Write(new Rect(sheet.x, rowY, half, lineHeight), Text("guild_enrollment_fee"), ParchmentText.Soft, scale, TextAnchor.MiddleLeft);
+                        ParchmentUi.Gold(new Rect(sheet.x + half, rowY, half, lineHeight), 20, ParchmentText.Sheet, scale, TextAnchor.MiddleLeft);
                         rowY += lineHeight;
                     }
                     else
                     {
-                        gx.Write(new Rect(sheet.x, rowY, half, lineHeight), Text("guild_enrollment_fee"), gw.Soft, scale, TextAnchor.MiddleLeft);
-                        gx.Write(new Rect(sheet.x + half, rowY, half, lineHeight), Text("guild_enrollment_free"), gw.Sheet, scale, TextAnchor.MiddleLeft);
+                        ParchmentUi.Write(new Rect(sheet.x, rowY, half, lineHeight), Text("guild_enrollment_fee"), ParchmentText.Soft, scale, TextAnchor.MiddleLeft);
+                        ParchmentUi.Write(new Rect(sheet.x + half, rowY, half, lineHeight), Text("guild_enrollment_free"), ParchmentText.Sheet, scale, TextAnchor.MiddleLeft);
                         rowY += lineHeight;
                     }
                 }
                 if (!string.IsNullOrEmpty(_message))
                 {
-                    gx.Write(new Rect(sheet.x, rowY + gx.Px(4f, scale), sheet.width,
-                        sheet.yMax - rowY - gx.Px(4f, scale)), _message, gw.Warning, scale,
+                    ParchmentUi.Write(new Rect(sheet.x, rowY + ParchmentUi.Px(4f, scale), sheet.width,
+                        sheet.yMax - rowY - ParchmentUi.Px(4f, scale)), _message, ParchmentText.Warning, scale,
                         TextAnchor.UpperLeft, true);
                 }
 
                 // Buttons are laid out from the right edge: cancel first, then the action to its
                 // left.
-                float buttonY = panel.yMax - footerHeight + gx.Px(8f, scale);
+                float buttonY = panel.yMax - footerHeight + ParchmentUi.Px(8f, scale);
                 float cursor = panel.xMax;
-                if (gx.ButtonRight(ref cursor, buttonY, Text("guild_enrollment_cancel"), scale, CommonUiIcon.Back))
+                if (ParchmentUi.ButtonRight(ref cursor, buttonY, Text("guild_enrollment_cancel"), scale, CommonUiIcon.Back))
                 {
                     Close(FocusCloseReason.UserDismissed);
                     return;
@@ -213,7 +213,7 @@ namespace PRIRONOR.Guild.UI
                     string action = Text(_state == GuildEnrollmentState.MemberNeedsName
                         ? "guild_enrollment_save_name"
                         : "guild_enrollment_join");
-                    if (gx.ButtonRight(ref cursor, buttonY, action, scale, CommonUiIcon.Contract) || confirmKey)
+                    if (ParchmentUi.ButtonRight(ref cursor, buttonY, action, scale, CommonUiIcon.Contract) || confirmKey)
                     {
                         if (confirmKey)
                         {
@@ -230,8 +230,8 @@ namespace PRIRONOR.Guild.UI
                         }
                     }
                 }
-                gx.Write(new Rect(panel.x, panel.yMax - gx.Px(16f, scale), panel.width,
-                    gx.Px(16f, scale)), Text("guild_enrollment_hint"), gw.Footer, scale,
+                ParchmentUi.Write(new Rect(panel.x, panel.yMax - ParchmentUi.Px(16f, scale), panel.width,
+                    ParchmentUi.Px(16f, scale)), Text("guild_enrollment_hint"), ParchmentText.Footer, scale,
                     TextAnchor.MiddleCenter);
             }
             finally
@@ -242,15 +242,15 @@ namespace PRIRONOR.Guild.UI
 
         void DrawNameField(ref float y, Rect sheet, float s)
         {
-            float labelHeight = gx.Px(22f, s);
-            float fieldHeight = gx.Px(28f, s);
-            gx.Write(new Rect(sheet.x, y, sheet.width, labelHeight),
-                Text("guild_enrollment_name"), gw.Soft, s, TextAnchor.MiddleLeft);
+            float labelHeight = ParchmentUi.Px(22f, s);
+            float fieldHeight = ParchmentUi.Px(28f, s);
+            ParchmentUi.Write(new Rect(sheet.x, y, sheet.width, labelHeight),
+                Text("guild_enrollment_name"), ParchmentText.Soft, s, TextAnchor.MiddleLeft);
             y += labelHeight;
             Rect field = new Rect(sheet.x, y, sheet.width, fieldHeight);
-            gx.Box(field, gv.BarBack, gv.SheetBorder, gx.Line(s), gx.Px(3f, s));
+            ParchmentUi.Box(field, ParchmentPalette.BarBack, ParchmentPalette.SheetBorder, ParchmentUi.Line(s), ParchmentUi.Px(3f, s));
             // The name is capped at 40 characters by the field.
-            string edited = gx.SheetTextField(field, NameControl, _name, 40, s);
+            string edited = ParchmentUi.SheetTextField(field, NameControl, _name, 40, s);
             if (!string.Equals(edited, _name, StringComparison.Ordinal))
             {
                 _name = edited;
@@ -263,7 +263,7 @@ namespace PRIRONOR.Guild.UI
                 GUI.FocusControl(NameControl);
                 _focusName = false;
             }
-            y += fieldHeight + gx.Px(8f, s);
+            y += fieldHeight + ParchmentUi.Px(8f, s);
         }
 
         void RefreshLabels()

@@ -197,26 +197,26 @@ namespace PRIRONOR.Guild.UI
                 // The previous depth is restored in the finally block so that other windows keep
                 // their own depth.
                 GUI.depth = -50;
-                float wantedWidth = gx.Px(Width, 1f);
-                float wantedHeight = gx.Px(Height, 1f);
-                float scale = gx.Scale(wantedWidth, wantedHeight);
-                Rect window = gx.Window(gx.Centered(wantedWidth, wantedHeight, scale), scale);
+                float wantedWidth = ParchmentUi.Px(Width, 1f);
+                float wantedHeight = ParchmentUi.Px(Height, 1f);
+                float scale = ParchmentUi.Scale(wantedWidth, wantedHeight);
+                Rect window = ParchmentUi.Window(ParchmentUi.Centered(wantedWidth, wantedHeight, scale), scale);
 
-                float y = window.y + gx.Header(window, scale, _icon, _title, null);
-                DrawTabs(window.x + gx.Px(6f, scale), ref y, scale);
+                float y = window.y + ParchmentUi.Header(window, scale, _icon, _title, null);
+                DrawTabs(window.x + ParchmentUi.Px(6f, scale), ref y, scale);
 
-                float actionHeight = gx.Px(34f, scale);
-                Rect content = gx.Panel(new Rect(window.x, y, window.width, window.yMax - actionHeight - y), scale);
+                float actionHeight = ParchmentUi.Px(34f, scale);
+                Rect content = ParchmentUi.Panel(new Rect(window.x, y, window.width, window.yMax - actionHeight - y), scale);
                 Rect bottomBar = new Rect(
                     window.x,
-                    window.yMax - actionHeight + gx.Px(4f, scale),
+                    window.yMax - actionHeight + ParchmentUi.Px(4f, scale),
                     window.width,
-                    gx.Px(26f, scale));
+                    ParchmentUi.Px(26f, scale));
 
                 // Buttons are laid out from the right. Each ButtonRight call moves actionsRightX
                 // left, so the close button is always rightmost and tab buttons go to its left.
                 float actionsRightX = bottomBar.xMax;
-                if (gx.ButtonRight(
+                if (ParchmentUi.ButtonRight(
                     ref actionsRightX,
                     bottomBar.y,
                     _close,
@@ -232,14 +232,14 @@ namespace PRIRONOR.Guild.UI
                 if (!string.IsNullOrEmpty(_feedbackMessage))
                 {
                     // The feedback text ends 10 scaled units before the buttons placed so far.
-                    gx.Write(
+                    ParchmentUi.Write(
                         new Rect(
                             bottomBar.x,
                             bottomBar.y,
-                            actionsRightX - bottomBar.x - gx.Px(10f, scale),
+                            actionsRightX - bottomBar.x - ParchmentUi.Px(10f, scale),
                             bottomBar.height),
                         _feedbackMessage,
-                        gw.Wood,
+                        ParchmentText.Wood,
                         scale);
                 }
 
@@ -271,7 +271,7 @@ namespace PRIRONOR.Guild.UI
             float x = startX;
             int unread = GuildMailService.GetUnreadCount(_player);
             string letterLabel = _tabLetters + (unread > 0 ? " (" + unread.ToString(CultureInfo.InvariantCulture) + ")" : string.Empty);
-            if (gx.Tab(ref x, y, letterLabel, _tab == 0, s, CommonUiIcon.Mail))
+            if (ParchmentUi.Tab(ref x, y, letterLabel, _tab == 0, s, CommonUiIcon.Mail))
             {
                 _tab = 0;
                 _feedbackMessage = string.Empty;
@@ -280,56 +280,56 @@ namespace PRIRONOR.Guild.UI
                 ReloadLetters();
             }
 
-            if (gx.Tab(ref x, y, _tabContracts, _tab == 1, s, CommonUiIcon.Contract))
+            if (ParchmentUi.Tab(ref x, y, _tabContracts, _tab == 1, s, CommonUiIcon.Contract))
             {
                 _tab = 1;
                 _feedbackMessage = string.Empty;
             }
 
-            if (gx.Tab(ref x, y, _tabRecruit, _tab == 2, s, CommonUiIcon.Hire))
+            if (ParchmentUi.Tab(ref x, y, _tabRecruit, _tab == 2, s, CommonUiIcon.Hire))
             {
                 _tab = 2;
                 _feedbackMessage = string.Empty;
             }
 
-            if (gx.Tab(ref x, y, Tr.Get("guild_courier_supplies"), _tab == 3, s, CommonUiIcon.Coins))
+            if (ParchmentUi.Tab(ref x, y, Tr.Get("guild_courier_supplies"), _tab == 3, s, CommonUiIcon.Coins))
             {
                 _tab = 3;
                 _feedbackMessage = string.Empty;
             }
 
-            y += gx.Px(25f, s) - gx.Line(s);
+            y += ParchmentUi.Px(25f, s) - ParchmentUi.Line(s);
         }
 
         private void DrawSuppliesTab(Rect content, float s)
         {
-            content = gx.Sheet(content, s);
+            content = ParchmentUi.Sheet(content, s);
             float y = content.y;
             Sprite icon = GuildPieceIcons.Load("guild_courier_core");
-            float imageSize = gx.Px(72f, s);
+            float imageSize = ParchmentUi.Px(72f, s);
             if (icon != null)
             {
                 GUI.DrawTexture(new Rect(content.x, y, imageSize, imageSize), icon.texture, ScaleMode.ScaleToFit);
             }
 
             Rect text = new Rect(
-                content.x + imageSize + gx.Px(12f, s),
+                content.x + imageSize + ParchmentUi.Px(12f, s),
                 y,
-                content.width - imageSize - gx.Px(12f, s),
+                content.width - imageSize - ParchmentUi.Px(12f, s),
                 content.height);
-            gx.Paragraph(ref y, text, Tr.Get("guild_courier_core_name"), gw.Sheet, s);
-            gx.Paragraph(ref y, text, Tr.Get("guild_courier_core_description"), gw.Sheet, s);
+            ParchmentUi.Paragraph(ref y, text, Tr.Get("guild_courier_core_name"), ParchmentText.Sheet, s);
+            ParchmentUi.Paragraph(ref y, text, Tr.Get("guild_courier_core_description"), ParchmentText.Sheet, s);
             // The next block starts below whichever is taller, the icon or the text beside it,
             // plus a 16-unit gap.
-            y = Mathf.Max(y, content.y + imageSize) + gx.Px(16f, s);
+            y = Mathf.Max(y, content.y + imageSize) + ParchmentUi.Px(16f, s);
 
-            gx.Paragraph(ref y, content, Tr.Get("guild_courier_recipe"), gw.Sheet, s);
+            ParchmentUi.Paragraph(ref y, content, Tr.Get("guild_courier_recipe"), ParchmentText.Sheet, s);
             CommonUiIcons.Draw(new Rect(content.x, y, 22f * s, 22f * s), CommonUiIcon.Coins);
-            gx.Write(new Rect(content.x + 28f * s, y, 100f * s, 24f * s), "150", gw.Sheet, s);
+            ParchmentUi.Write(new Rect(content.x + 28f * s, y, 100f * s, 24f * s), "150", ParchmentText.Sheet, s);
             y += 30f * s;
 
             float actionsRight = content.xMax;
-            if (gx.ButtonRight(
+            if (ParchmentUi.ButtonRight(
                 ref actionsRight,
                 y,
                 Tr.Get("guild_courier_buy"),
@@ -346,12 +346,12 @@ namespace PRIRONOR.Guild.UI
             if (_letters.Count == 0)
             {
                 float y = content.y;
-                gx.Paragraph(ref y, content, Tr.Get("guild_mail_empty"), gw.Sheet, s);
+                ParchmentUi.Paragraph(ref y, content, Tr.Get("guild_mail_empty"), ParchmentText.Sheet, s);
                 return;
             }
 
-            float listWidth = gx.Px(ListWidth, s);
-            float gap = gx.Px(8f, s);
+            float listWidth = ParchmentUi.Px(ListWidth, s);
+            float gap = ParchmentUi.Px(8f, s);
             Rect list = new Rect(content.x, content.y, listWidth, content.height);
             Rect detail = new Rect(
                 content.x + listWidth + gap,
@@ -359,12 +359,12 @@ namespace PRIRONOR.Guild.UI
                 content.width - listWidth - gap,
                 content.height);
 
-            Rect viewport = gx.List(list, s);
-            float rowHeight = gx.Px(RowHeight, s);
+            Rect viewport = ParchmentUi.List(list, s);
+            float rowHeight = ParchmentUi.Px(RowHeight, s);
             float contentHeight = _letters.Count * rowHeight;
             // When the rows are taller than the viewport, 14 scaled units are held back for the
             // vertical scrollbar.
-            float width = contentHeight > viewport.height ? viewport.width - gx.Px(14f, s) : viewport.width;
+            float width = contentHeight > viewport.height ? viewport.width - ParchmentUi.Px(14f, s) : viewport.width;
             _listScroll = GUI.BeginScrollView(
                 viewport,
                 _listScroll,
@@ -385,7 +385,7 @@ namespace PRIRONOR.Guild.UI
                     Sprite iconSprite = GuildPieceIcons.Load(letter.HasGoldToClaim
                         ? (letter.State == GuildMailRules.MailState.New ? "correo_cerrada_oro" : "correo_abierta_oro")
                         : (letter.State == GuildMailRules.MailState.New ? "correo_cerrada" : "correo_abierta"));
-                    if (gx.Row(row, s, rowTitle, value, selected, false, iconSprite))
+                    if (ParchmentUi.Row(row, s, rowTitle, value, selected, false, iconSprite))
                     {
                         _selectedLetterId = letter.Id;
                         _bodyScroll = Vector2.zero;
@@ -406,18 +406,18 @@ namespace PRIRONOR.Guild.UI
             GuildMailRules.GuildLetter selectedLetter = _letters.Find(x => x.Id == _selectedLetterId);
             if (selectedLetter == null)
             {
-                gx.Write(detail, Tr.Get("guild_mail_select_prompt"), gw.Soft, s, TextAnchor.UpperLeft);
+                ParchmentUi.Write(detail, Tr.Get("guild_mail_select_prompt"), ParchmentText.Soft, s, TextAnchor.UpperLeft);
                 return;
             }
 
-            Rect page = gx.Sheet(detail, s);
+            Rect page = ParchmentUi.Sheet(detail, s);
             float pageY = page.y;
             string title = GuildMailService.GetLetterTitle(selectedLetter);
             string subtitle = GuildMailService.GetLetterSubtitle(selectedLetter);
             // The seal shows only on letters that carried gold which has already been claimed.
             if (selectedLetter.Gold > 0 && !selectedLetter.HasGoldToClaim && _seal != null)
             {
-                float sealSize = gx.Px(48f, s);
+                float sealSize = ParchmentUi.Px(48f, s);
                 GUI.DrawTexture(
                     new Rect(page.xMax - sealSize, page.y, sealSize, sealSize),
                     _seal,
@@ -425,7 +425,7 @@ namespace PRIRONOR.Guild.UI
                     true);
             }
 
-            gx.SheetTitle(ref pageY, page, title, subtitle, s);
+            ParchmentUi.SheetTitle(ref pageY, page, title, subtitle, s);
 
             Rect bodyPanel = new Rect(
                 page.x,
@@ -433,19 +433,19 @@ namespace PRIRONOR.Guild.UI
                 page.width,
                 page.yMax - pageY);
             string body = GuildMailService.GetLetterBody(selectedLetter);
-            float bodyHeight = gx.Height(body, gw.Sheet, s, bodyPanel.width - gx.Px(14f, s));
+            float bodyHeight = ParchmentUi.Height(body, ParchmentText.Sheet, s, bodyPanel.width - ParchmentUi.Px(14f, s));
             _bodyScroll = GUI.BeginScrollView(
                 bodyPanel,
                 _bodyScroll,
-                new Rect(0f, 0f, bodyPanel.width - gx.Px(14f, s), Mathf.Max(bodyPanel.height, bodyHeight)));
+                new Rect(0f, 0f, bodyPanel.width - ParchmentUi.Px(14f, s), Mathf.Max(bodyPanel.height, bodyHeight)));
             try
             {
                 float inner = 0f;
-                gx.Paragraph(
+                ParchmentUi.Paragraph(
                     ref inner,
-                    new Rect(0f, 0f, bodyPanel.width - gx.Px(14f, s), bodyHeight),
+                    new Rect(0f, 0f, bodyPanel.width - ParchmentUi.Px(14f, s), bodyHeight),
                     body,
-                    gw.Sheet,
+                    ParchmentText.Sheet,
                     s);
             }
             finally
@@ -458,7 +458,7 @@ namespace PRIRONOR.Guild.UI
                 string claimLabel = Tr.Get("guild_mail_claim_button").Replace(
                     "{0}",
                     selectedLetter.Gold.ToString(CultureInfo.InvariantCulture));
-                if (gx.ButtonRight(ref actionsRightX, bottomBar.y, claimLabel, s, CommonUiIcon.Coins))
+                if (ParchmentUi.ButtonRight(ref actionsRightX, bottomBar.y, claimLabel, s, CommonUiIcon.Coins))
                 {
                     // The list is reloaded only after a successful claim so the letter's claimed
                     // state shows. On failure only the message is shown.
@@ -476,7 +476,7 @@ namespace PRIRONOR.Guild.UI
             else
             {
                 string deleteLabel = Tr.Get("guild_mail_delete_button");
-                if (gx.ButtonRight(ref actionsRightX, bottomBar.y, deleteLabel, s, CommonUiIcon.Close))
+                if (ParchmentUi.ButtonRight(ref actionsRightX, bottomBar.y, deleteLabel, s, CommonUiIcon.Close))
                 {
                     // Deleting is offered only for letters with no gold left to claim. Afterwards
                     // the first remaining letter is selected, or -1 when none are left.
@@ -490,16 +490,16 @@ namespace PRIRONOR.Guild.UI
 
         private void DrawContractsTab(Rect content, float s)
         {
-            Rect sheet = gx.Sheet(content, s);
+            Rect sheet = ParchmentUi.Sheet(content, s);
             float y = sheet.y;
-            gx.SheetTitle(
+            ParchmentUi.SheetTitle(
                 ref y,
                 sheet,
                 Tr.Get("guild_journal_title"),
                 Tr.Get("guild_mail_home_contracts"),
                 s);
-            gx.Paragraph(ref y, sheet, Tr.Get("guild_journal_intro"), gw.Sheet, s);
-            gx.Paragraph(ref y, sheet, Tr.Get("guild_journal_rank_guidance"), gw.Soft, s);
+            ParchmentUi.Paragraph(ref y, sheet, Tr.Get("guild_journal_intro"), ParchmentText.Sheet, s);
+            ParchmentUi.Paragraph(ref y, sheet, Tr.Get("guild_journal_rank_guidance"), ParchmentText.Soft, s);
         }
 
         private void DrawRecruitTab(Rect content, Rect bottomBar, ref float actionsRightX, float s)
@@ -535,12 +535,12 @@ namespace PRIRONOR.Guild.UI
 
             if (_candidates.Count == 0)
             {
-                Rect sheet = gx.Sheet(content, s);
+                Rect sheet = ParchmentUi.Sheet(content, s);
                 float y = sheet.y;
-                gx.SheetTitle(ref y, sheet, Tr.Get("guild_recruit_camp_title"),
+                ParchmentUi.SheetTitle(ref y, sheet, Tr.Get("guild_recruit_camp_title"),
                     Tr.Get("guild_recruit_camp_intro"), s);
-                gx.Paragraph(ref y, sheet, Tr.Get("guild_recruit_camp_empty"), gw.WoodSoft, s);
-                gx.Paragraph(ref y, sheet, Tr.Get("guild_compania_descanso"), gw.Soft, s);
+                ParchmentUi.Paragraph(ref y, sheet, Tr.Get("guild_recruit_camp_empty"), ParchmentText.WoodSoft, s);
+                ParchmentUi.Paragraph(ref y, sheet, Tr.Get("guild_compania_descanso"), ParchmentText.Soft, s);
                 return;
             }
 
@@ -548,16 +548,16 @@ namespace PRIRONOR.Guild.UI
             // into range before use.
             _selectedCandidate = Mathf.Clamp(_selectedCandidate, 0, _candidates.Count - 1);
             Character selected = _candidates[_selectedCandidate];
-            float listWidth = gx.Px(ListWidth, s);
-            float gap = gx.Px(8f, s);
+            float listWidth = ParchmentUi.Px(ListWidth, s);
+            float gap = ParchmentUi.Px(8f, s);
             Rect list = new Rect(content.x, content.y, listWidth, content.height);
             Rect detail = new Rect(content.x + listWidth + gap, content.y,
                 content.width - listWidth - gap, content.height);
 
-            Rect viewport = gx.List(list, s);
-            float rowHeight = gx.Px(RowHeight, s);
+            Rect viewport = ParchmentUi.List(list, s);
+            float rowHeight = ParchmentUi.Px(RowHeight, s);
             float contentHeight = _candidates.Count * rowHeight;
-            float width = contentHeight > viewport.height ? viewport.width - gx.Px(14f, s) : viewport.width;
+            float width = contentHeight > viewport.height ? viewport.width - ParchmentUi.Px(14f, s) : viewport.width;
             _candidateScroll = GUI.BeginScrollView(viewport, _candidateScroll,
                 new Rect(0, 0, width, Mathf.Max(viewport.height, contentHeight)));
             try
@@ -579,7 +579,7 @@ namespace PRIRONOR.Guild.UI
                     int distance = (int)Vector3.Distance(character.transform.position, _mailbox.position);
                     string value = distance.ToString(CultureInfo.InvariantCulture) + "m";
                     bool isSelected = i == _selectedCandidate;
-                    if (gx.Row(row, s, name, value, isSelected, false, null))
+                    if (ParchmentUi.Row(row, s, name, value, isSelected, false, null))
                     {
                         _selectedCandidate = i;
                     }
@@ -590,35 +590,35 @@ namespace PRIRONOR.Guild.UI
                 GUI.EndScrollView();
             }
 
-            Rect page = gx.Sheet(detail, s);
+            Rect page = ParchmentUi.Sheet(detail, s);
             float pageY = page.y;
             string candidateName = selected.GetHoverName();
             int candidateDistance = (int)Vector3.Distance(
                 selected.transform.position,
                 _mailbox.position);
-            gx.SheetTitle(ref pageY, page, candidateName, Tr.Get("guild_recruit_camp_title"), s);
+            ParchmentUi.SheetTitle(ref pageY, page, candidateName, Tr.Get("guild_recruit_camp_title"), s);
             // The hire price and button appear only while the companion party service is
             // available.
             if (MTFoundationPlugin.TryGetCompanionParty(out ICompanionPartyService party))
             {
                 int cost = party.GetHirePrice(selected);
-                gx.Paragraph(
+                ParchmentUi.Paragraph(
                     ref pageY,
                     page,
                     Tr.Format("guild_recruit_cost", cost),
-                    gw.Figure,
+                    ParchmentText.Figure,
                     s);
-                gx.Paragraph(
+                ParchmentUi.Paragraph(
                     ref pageY,
                     page,
                     Tr.Format("guild_recruit_distance", candidateDistance),
-                    gw.Soft,
+                    ParchmentText.Soft,
                     s);
-                gx.Paragraph(ref pageY, page,
-                    Tr.Get("guild_recruit_camp_intro"), gw.Sheet, s);
+                ParchmentUi.Paragraph(ref pageY, page,
+                    Tr.Get("guild_recruit_camp_intro"), ParchmentText.Sheet, s);
 
                 string sign = Tr.Format("guild_recruit_sign", cost);
-                if (gx.ButtonRight(ref actionsRightX, bottomBar.y, sign, s, CommonUiIcon.Hire))
+                if (ParchmentUi.ButtonRight(ref actionsRightX, bottomBar.y, sign, s, CommonUiIcon.Hire))
                 {
                     if (party.TryHire(_player, selected, out string result))
                     {

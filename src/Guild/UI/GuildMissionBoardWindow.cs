@@ -281,32 +281,32 @@ namespace PRIRONOR.Guild.UI
                 return;
             }
             BountyText text = _bountyText[definition];
-            float icon = gx.Px(15f, scale);
+            float icon = ParchmentUi.Px(15f, scale);
             float y = inside.y;
             CommonUiIcons.Draw(new Rect(inside.x, y, icon, icon),
                 CommonUiIcon.Fight);
-            gx.Write(
-                new Rect(inside.x + icon + gx.Px(4f, scale), y,
-                    inside.width * 0.6f, line), _bounties, gw.Soft,
+            ParchmentUi.Write(
+                new Rect(inside.x + icon + ParchmentUi.Px(4f, scale), y,
+                    inside.width * 0.6f, line), _bounties, ParchmentText.Soft,
                 scale, TextAnchor.MiddleLeft);
             y += line;
-            gx.Write(
-                new Rect(inside.x, y, inside.width, gx.Px(20f, scale)),
-                text.Name, gw.SheetTitle, scale, TextAnchor.MiddleLeft);
-            y += gx.Px(22f, scale);
+            ParchmentUi.Write(
+                new Rect(inside.x, y, inside.width, ParchmentUi.Px(20f, scale)),
+                text.Name, ParchmentText.SheetTitle, scale, TextAnchor.MiddleLeft);
+            y += ParchmentUi.Px(22f, scale);
             CommonUiIcons.Draw(new Rect(inside.x, y, icon, icon),
                 CommonUiIcon.Location);
-            gx.Write(
-                new Rect(inside.x + icon + gx.Px(4f, scale), y,
-                    inside.width * 0.55f, line), text.Biome, gw.Soft,
+            ParchmentUi.Write(
+                new Rect(inside.x + icon + ParchmentUi.Px(4f, scale), y,
+                    inside.width * 0.55f, line), text.Biome, ParchmentText.Soft,
                 scale, TextAnchor.MiddleLeft);
-            float rewardWidth = gx.Width(text.Reward, gw.Sheet, scale);
+            float rewardWidth = ParchmentUi.Width(text.Reward, ParchmentText.Sheet, scale);
             CommonUiIcons.Draw(
-                new Rect(inside.xMax - rewardWidth - icon - gx.Px(4f, scale),
+                new Rect(inside.xMax - rewardWidth - icon - ParchmentUi.Px(4f, scale),
                     y, icon, icon), CommonUiIcon.Coins);
-            gx.Write(
+            ParchmentUi.Write(
                 new Rect(inside.xMax - rewardWidth - 2f, y,
-                    rewardWidth + 2f, line), text.Reward, gw.Sheet,
+                    rewardWidth + 2f, line), text.Reward, ParchmentText.Sheet,
                 scale, TextAnchor.MiddleLeft);
             // Clicking the already-selected paper does nothing, so the detail scroll position is
             // not lost.
@@ -480,39 +480,39 @@ namespace PRIRONOR.Guild.UI
         /// </summary>
         private void DrawExpeditions(Rect panel, float scale)
         {
-            Rect sheet = gx.Sheet(panel, scale);
-            float contentWidth = sheet.width - gx.Px(14f, scale);
+            Rect sheet = ParchmentUi.Sheet(panel, scale);
+            float contentWidth = sheet.width - ParchmentUi.Px(14f, scale);
             Rect content = new Rect(0f, 0f, contentWidth,
                 Mathf.Max(sheet.height, _detailHeight));
             _detailScroll = GuildBoardScroll.Begin(sheet, _detailScroll,
                 content, scale, false);
-            float margin = gx.Px(10f, scale);
-            bool columns = contentWidth >= gx.Px(650f, scale);
+            float margin = ParchmentUi.Px(10f, scale);
+            bool columns = contentWidth >= ParchmentUi.Px(650f, scale);
             float columnWidth = columns
                 ? (contentWidth - margin) * 0.5f
                 : contentWidth;
-            float investigationHeight = Mathf.Max(gx.Px(180f, scale),
+            float investigationHeight = Mathf.Max(ParchmentUi.Px(180f, scale),
                 _investigationHeight);
-            Rect investigation = gx.Paper(new Rect(0f, 0f,
+            Rect investigation = ParchmentUi.Paper(new Rect(0f, 0f,
                 columnWidth, investigationHeight), scale, false);
             // _details is reset for each group because both papers share one context and read
             // their own height from it.
             GUI.BeginGroup(investigation);
             _details.Reset(_playerId, investigation.width, scale);
             _presentation.RenderBoardInvestigation(_details);
-            _investigationHeight = _details.Height + gx.Px(24f, scale);
+            _investigationHeight = _details.Height + ParchmentUi.Px(24f, scale);
             GUI.EndGroup();
             float statusY = columns ? 0f : investigationHeight + margin;
-            float scoutHeight = Mathf.Max(gx.Px(180f, scale),
+            float scoutHeight = Mathf.Max(ParchmentUi.Px(180f, scale),
                 _scoutStatusHeight);
-            Rect scoutStatus = gx.Paper(new Rect(
+            Rect scoutStatus = ParchmentUi.Paper(new Rect(
                 columns ? columnWidth + margin : 0f, statusY,
                 columnWidth, scoutHeight), scale, false);
             GUI.BeginGroup(scoutStatus);
             _details.Reset(_playerId, scoutStatus.width, scale);
             bool scoutGridVisible =
                 _presentation.RenderBoardScoutStatus(_details);
-            _scoutStatusHeight = _details.Height + gx.Px(24f, scale);
+            _scoutStatusHeight = _details.Height + ParchmentUi.Px(24f, scale);
             GUI.EndGroup();
             float contentHeight = columns
                 ? Mathf.Max(investigationHeight, scoutHeight)
@@ -545,26 +545,26 @@ namespace PRIRONOR.Guild.UI
             {
                 return;
             }
-            float width = gx.Px(240f, scale);
-            float padding = gx.Px(6f, scale);
-            float height = gx.Height(text, gw.Soft, scale,
+            float width = ParchmentUi.Px(240f, scale);
+            float padding = ParchmentUi.Px(6f, scale);
+            float height = ParchmentUi.Height(text, ParchmentText.Soft, scale,
                 width - padding * 2f) + padding * 2f;
             Vector2 mouse = Event.current.mousePosition;
             Rect rect = new Rect(
-                Mathf.Min(mouse.x + gx.Px(14f, scale),
+                Mathf.Min(mouse.x + ParchmentUi.Px(14f, scale),
                     Screen.width - width),
-                mouse.y + gx.Px(14f, scale), width, height);
+                mouse.y + ParchmentUi.Px(14f, scale), width, height);
             // Flip the tooltip above the cursor when it would leave
             // the bottom of the screen.
             if (rect.yMax > Screen.height)
             {
                 rect.y = mouse.y - height - padding;
             }
-            gx.Box(rect, gv.Sheet, gv.SheetBorder, gx.Line(scale),
-                gx.Px(3f, scale));
-            gx.Write(new Rect(rect.x + padding, rect.y + padding,
+            ParchmentUi.Box(rect, ParchmentPalette.Sheet, ParchmentPalette.SheetBorder, ParchmentUi.Line(scale),
+                ParchmentUi.Px(3f, scale));
+            ParchmentUi.Write(new Rect(rect.x + padding, rect.y + padding,
                 width - padding * 2f, height - padding * 2f), text,
-                gw.Soft, scale, TextAnchor.UpperLeft, true);
+                ParchmentText.Soft, scale, TextAnchor.UpperLeft, true);
         }
 
         /// <summary>
@@ -577,27 +577,27 @@ namespace PRIRONOR.Guild.UI
                 _visibleBounties;
             if (definitions.Count == 0)
             {
-                gx.Write(gx.Sheet(panel, scale),
-                    GuildUiText.Get("guild_bounty_no_matching"), gw.Soft,
+                ParchmentUi.Write(ParchmentUi.Sheet(panel, scale),
+                    GuildUiText.Get("guild_bounty_no_matching"), ParchmentText.Soft,
                     scale, TextAnchor.MiddleCenter);
                 return;
             }
             _selected = Mathf.Clamp(_selected, 0,
                 definitions.Count - 1);
 
-            float gap = gx.Px(10f, scale);
-            float rowHeight = gx.Px(48f, scale);
-            float listWidth = Mathf.Min(gx.Px(250f, scale),
+            float gap = ParchmentUi.Px(10f, scale);
+            float rowHeight = ParchmentUi.Px(48f, scale);
+            float listWidth = Mathf.Min(ParchmentUi.Px(250f, scale),
                 panel.width * 0.34f);
             Rect list = new Rect(panel.x, panel.y, listWidth,
                 panel.height);
-            Rect listBody = gx.List(list, scale);
-            float rowGap = gx.Px(6f, scale);
+            Rect listBody = ParchmentUi.List(list, scale);
+            float rowGap = ParchmentUi.Px(6f, scale);
             // Rows with gaps between them but none after the last. Example: 3 rows of 48 with a
             // gap of 6 give 3 × 54 − 6 = 156.
             float contentHeight =
                 definitions.Count * (rowHeight + rowGap) - rowGap;
-            float contentWidth = listBody.width - gx.Px(14f, scale);
+            float contentWidth = listBody.width - ParchmentUi.Px(14f, scale);
             _listScroll = GuildBoardScroll.Begin(listBody, _listScroll,
                 new Rect(0f, 0f, contentWidth, contentHeight), scale,
                 true);
@@ -606,21 +606,21 @@ namespace PRIRONOR.Guild.UI
                 GuildBountyDefinition definition = definitions[i];
                 Rect row = new Rect(0f, i * (rowHeight + rowGap),
                     contentWidth, rowHeight);
-                gx.Box(row, i == _selected
-                    ? gv.SelectedRow : gv.List, gv.WoodBorder, scale,
-                    gx.Px(3f, scale));
-                float padding = gx.Px(6f, scale);
+                ParchmentUi.Box(row, i == _selected
+                    ? ParchmentPalette.SelectedRow : ParchmentPalette.List, ParchmentPalette.WoodBorder, scale,
+                    ParchmentUi.Px(3f, scale));
+                float padding = ParchmentUi.Px(6f, scale);
                 Rect inside = new Rect(row.x + padding, row.y + padding,
                     row.width - padding * 2f, row.height - padding * 2f);
-                float rankWidth = gx.Px(36f, scale);
+                float rankWidth = ParchmentUi.Px(36f, scale);
                 GuildServiceArt.DrawRank(
                     new Rect(inside.x, inside.y, rankWidth,
                         inside.height),
                     definition.RequiredRank, scale);
-                gx.Write(new Rect(
+                ParchmentUi.Write(new Rect(
                         inside.x + rankWidth, inside.y,
                         inside.width - rankWidth, inside.height),
-                    _bountyText[definition].Name, gw.Wood, scale,
+                    _bountyText[definition].Name, ParchmentText.Wood, scale,
                     TextAnchor.MiddleLeft, true);
                 if (GUI.Button(row, GUIContent.none, GUIStyle.none)
                     && _selected != i)
@@ -634,7 +634,7 @@ namespace PRIRONOR.Guild.UI
             Rect detailPanel = new Rect(
                 list.xMax + gap, panel.y,
                 panel.xMax - list.xMax - gap, panel.height);
-            Rect sheet = gx.Sheet(detailPanel, scale);
+            Rect sheet = ParchmentUi.Sheet(detailPanel, scale);
             DrawWantedDetail(sheet, definitions[_selected], scale);
         }
 
@@ -646,23 +646,23 @@ namespace PRIRONOR.Guild.UI
             GuildBountyDefinition def, float s)
         {
             BountyText text = _bountyText[def];
-            float gap = gx.Px(8f, s);
-            float contentWidth = sheet.width - gx.Px(14f, s);
+            float gap = ParchmentUi.Px(8f, s);
+            float contentWidth = sheet.width - ParchmentUi.Px(14f, s);
             float summaryHeight = DrawBountySummary(def, contentWidth, s,
                 false, false) + gap;
-            float descHeight = gx.Height(text.Description,
-                gw.Sheet, s, contentWidth);
+            float descHeight = ParchmentUi.Height(text.Description,
+                ParchmentText.Sheet, s, contentWidth);
             float actionY = summaryHeight + descHeight + gap;
-            float actionH = gx.Px(44f, s);
+            float actionH = ParchmentUi.Px(44f, s);
             float contentHeight = actionY + actionH;
 
             _detailScroll = GuildBoardScroll.Begin(sheet, _detailScroll,
                 new Rect(0f, 0f, contentWidth, contentHeight), s, false);
             DrawBountySummary(def, contentWidth, s, false, true);
-            gx.Fill(new Rect(0f, summaryHeight - gap * 0.5f,
-                contentWidth, gx.Line(s)), gv.Rule);
-            gx.Write(new Rect(0f, summaryHeight, contentWidth,
-                    descHeight), text.Description, gw.Sheet, s,
+            ParchmentUi.Fill(new Rect(0f, summaryHeight - gap * 0.5f,
+                contentWidth, ParchmentUi.Line(s)), ParchmentPalette.Rule);
+            ParchmentUi.Write(new Rect(0f, summaryHeight, contentWidth,
+                    descHeight), text.Description, ParchmentText.Sheet, s,
                 TextAnchor.UpperLeft, true);
             Player player = Player.m_localPlayer;
 
@@ -681,15 +681,15 @@ namespace PRIRONOR.Guild.UI
             float width, float s, bool defeated, bool draw)
         {
             BountyText text = _bountyText[def];
-            float gap = gx.Px(8f, s);
-            float lineHeight = gx.Px(20f, s);
-            float portrait = gx.Px(82f, s);
+            float gap = ParchmentUi.Px(8f, s);
+            float lineHeight = ParchmentUi.Px(20f, s);
+            float portrait = ParchmentUi.Px(82f, s);
             float left = portrait + gap;
             float textWidth = width - left;
             float nameHeight = Mathf.Max(lineHeight,
-                gx.Height(text.Name, gw.SheetTitle, s, textWidth));
+                ParchmentUi.Height(text.Name, ParchmentText.SheetTitle, s, textWidth));
             float titleHeight = Mathf.Max(lineHeight,
-                gx.Height(text.Title, gw.Soft, s, textWidth));
+                ParchmentUi.Height(text.Title, ParchmentText.Soft, s, textWidth));
             float textHeight = nameHeight + titleHeight + gap;
             float total = Mathf.Max(portrait + lineHeight,
                 textHeight + lineHeight * 3f);
@@ -700,17 +700,17 @@ namespace PRIRONOR.Guild.UI
             GuildBoardArt.DrawPortrait(
                 new Rect(0f, 0f, portrait, portrait),
                 def.PortraitIndex, defeated);
-            gx.Write(new Rect(left, 0f, textWidth, nameHeight),
-                text.Name, gw.SheetTitle, s, TextAnchor.UpperLeft, true);
-            gx.Write(new Rect(left, nameHeight, textWidth, titleHeight),
-                text.Title, gw.Soft, s, TextAnchor.UpperLeft, true);
+            ParchmentUi.Write(new Rect(left, 0f, textWidth, nameHeight),
+                text.Name, ParchmentText.SheetTitle, s, TextAnchor.UpperLeft, true);
+            ParchmentUi.Write(new Rect(left, nameHeight, textWidth, titleHeight),
+                text.Title, ParchmentText.Soft, s, TextAnchor.UpperLeft, true);
             DrawWantedFact(left, textHeight, textWidth, lineHeight,
                 text.Biome, CommonUiIcon.Location, s);
             DrawWantedFact(left, textHeight + lineHeight, textWidth,
                 lineHeight, text.Reward, CommonUiIcon.Coins, s);
-            gx.Write(new Rect(left + lineHeight, textHeight + lineHeight * 2f,
+            ParchmentUi.Write(new Rect(left + lineHeight, textHeight + lineHeight * 2f,
                 textWidth - lineHeight, lineHeight), text.Points,
-                gw.Soft, s, TextAnchor.MiddleLeft);
+                ParchmentText.Soft, s, TextAnchor.MiddleLeft);
             GuildServiceArt.DrawRank(
                 new Rect(0f, portrait, portrait, lineHeight),
                 def.RequiredRank, s);
@@ -720,11 +720,11 @@ namespace PRIRONOR.Guild.UI
         private static void DrawWantedFact(float x, float y, float width,
             float line, string text, CommonUiIcon icon, float scale)
         {
-            float size = gx.Px(16f, scale);
+            float size = ParchmentUi.Px(16f, scale);
             CommonUiIcons.Draw(new Rect(x, y + (line - size) * 0.5f,
                 size, size), icon);
-            gx.Write(new Rect(x + line, y, width - line, line), text,
-                gw.Sheet, scale, TextAnchor.MiddleLeft);
+            ParchmentUi.Write(new Rect(x + line, y, width - line, line), text,
+                ParchmentText.Sheet, scale, TextAnchor.MiddleLeft);
         }
 
         /// <summary>
@@ -746,17 +746,17 @@ namespace PRIRONOR.Guild.UI
             float x = action.x;
             float y = action.y;
             float width = action.width;
-            float icon = gx.Px(16f, s);
+            float icon = ParchmentUi.Px(16f, s);
             if (!active && !canHunt)
             {
                 CommonUiIcons.Draw(
-                    new Rect(x, y + gx.Px(4f, s), icon, icon),
+                    new Rect(x, y + ParchmentUi.Px(4f, s), icon, icon),
                     CommonUiIcon.Warning);
-                gx.Write(
-                    new Rect(x + icon + gx.Px(4f, s), y,
-                        width - icon - gx.Px(4f, s), action.height),
+                ParchmentUi.Write(
+                    new Rect(x + icon + ParchmentUi.Px(4f, s), y,
+                        width - icon - ParchmentUi.Px(4f, s), action.height),
                     text.NeedRank[Mathf.Clamp(playerRank, 0, 6)],
-                    gw.Warning, s, TextAnchor.MiddleLeft, true);
+                    ParchmentText.Warning, s, TextAnchor.MiddleLeft, true);
                 return;
             }
             string label = GuildUiText.Get(active
@@ -766,14 +766,14 @@ namespace PRIRONOR.Guild.UI
                 ? CommonUiIcon.Location
                 : CommonUiIcon.Contract;
             float buttonWidth = Mathf.Min(width,
-                gx.ButtonWidth(label, s, buttonIcon));
+                ParchmentUi.ButtonWidth(label, s, buttonIcon));
             Rect buttonRect = new Rect(action.center.x - buttonWidth * 0.5f,
-                y, buttonWidth, Mathf.Min(action.height, gx.Px(26f, s)));
+                y, buttonWidth, Mathf.Min(action.height, ParchmentUi.Px(26f, s)));
             // GUI.enabled is global IMGUI state, so it is restored immediately after the one
             // button it should affect.
             bool wasEnabled = GUI.enabled;
             GUI.enabled = wasEnabled && !otherActive;
-            bool clicked = gx.Button(buttonRect, label, s, buttonIcon);
+            bool clicked = ParchmentUi.Button(buttonRect, label, s, buttonIcon);
             GUI.enabled = wasEnabled;
             if (clicked)
             {
@@ -1016,48 +1016,48 @@ namespace PRIRONOR.Guild.UI
             try
             {
                 GUI.depth = -50;
-                float designWidth = gx.Px(Width, 1f);
-                float designHeight = gx.Px(Height, 1f);
-                float scale = gx.Scale(designWidth, designHeight);
-                Rect sheet = gx.Window(gx.Centered(designWidth,
+                float designWidth = ParchmentUi.Px(Width, 1f);
+                float designHeight = ParchmentUi.Px(Height, 1f);
+                float scale = ParchmentUi.Scale(designWidth, designHeight);
+                Rect sheet = ParchmentUi.Window(ParchmentUi.Centered(designWidth,
                     designHeight, scale), scale);
-                float y = sheet.y + gx.Header(sheet, scale, _icon,
+                float y = sheet.y + ParchmentUi.Header(sheet, scale, _icon,
                     _title, null);
-                float x = sheet.x + gx.Px(6f, scale);
+                float x = sheet.x + ParchmentUi.Px(6f, scale);
                 // previousTab collects the clicked tab. It differs from _tab only when a new tab
                 // was chosen, and that change resets selection and scrolling.
                 int previousTab = _tab;
-                if (gx.WrappedTab(ref x, ref y, sheet, _offers,
+                if (ParchmentUi.WrappedTab(ref x, ref y, sheet, _offers,
                         _tab == 0, scale, CommonUiIcon.Contract))
                 {
                     previousTab = 0;
                 }
-                if (gx.WrappedTab(ref x, ref y, sheet, _contracts,
+                if (ParchmentUi.WrappedTab(ref x, ref y, sheet, _contracts,
                         _tab == 1, scale, CommonUiIcon.Backpack))
                 {
                     previousTab = 1;
                 }
-                if (gx.WrappedTab(ref x, ref y, sheet, _expeditions,
+                if (ParchmentUi.WrappedTab(ref x, ref y, sheet, _expeditions,
                         _tab == 2, scale, CommonUiIcon.Calendar))
                 {
                     previousTab = 2;
                 }
-                if (gx.WrappedTab(ref x, ref y, sheet, _bounties,
+                if (ParchmentUi.WrappedTab(ref x, ref y, sheet, _bounties,
                         _tab == 3, scale, CommonUiIcon.Fight))
                 {
                     previousTab = 3;
                 }
-                if (gx.WrappedTab(ref x, ref y, sheet, _ranking,
+                if (ParchmentUi.WrappedTab(ref x, ref y, sheet, _ranking,
                         _tab == 4, scale, CommonUiIcon.Rank))
                 {
                     previousTab = 4;
                 }
-                if (gx.WrappedTab(ref x, ref y, sheet, _news,
+                if (ParchmentUi.WrappedTab(ref x, ref y, sheet, _news,
                         _tab == 5, scale, CommonUiIcon.News))
                 {
                     previousTab = 5;
                 }
-                if (gx.WrappedTab(ref x, ref y, sheet, _postings,
+                if (ParchmentUi.WrappedTab(ref x, ref y, sheet, _postings,
                         _tab == 6, scale, CommonUiIcon.Mail))
                 {
                     previousTab = 6;
@@ -1068,10 +1068,10 @@ namespace PRIRONOR.Guild.UI
                     ResetSelection();
                 }
 
-                y += gx.Px(25f, scale) - gx.Line(scale);
+                y += ParchmentUi.Px(25f, scale) - ParchmentUi.Line(scale);
                 const float footerHeight = 66f;
-                Rect body = gx.Panel(new Rect(sheet.x, y, sheet.width,
-                    sheet.yMax - y - gx.Px(footerHeight, scale)), scale);
+                Rect body = ParchmentUi.Panel(new Rect(sheet.x, y, sheet.width,
+                    sheet.yMax - y - ParchmentUi.Px(footerHeight, scale)), scale);
                 if (_tab == 0 || _tab == 1)
                 {
                     DrawContracts(body, scale);
@@ -1115,26 +1115,26 @@ namespace PRIRONOR.Guild.UI
 
                 // The back button sits at the right of the footer;
                 // the status message fills the space left of it.
-                float buttonY = sheet.yMax - gx.Px(footerHeight, scale)
-                    + gx.Px(8f, scale);
+                float buttonY = sheet.yMax - ParchmentUi.Px(footerHeight, scale)
+                    + ParchmentUi.Px(8f, scale);
                 float rightX = sheet.xMax;
-                if (gx.ButtonRight(ref rightX, buttonY, _back, scale,
+                if (ParchmentUi.ButtonRight(ref rightX, buttonY, _back, scale,
                         CommonUiIcon.Back))
                 {
                     Close(FocusCloseReason.UserDismissed);
                     return;
                 }
                 // A refresh request takes priority over ordinary feedback in the footer.
-                gx.Write(new Rect(
+                ParchmentUi.Write(new Rect(
                         sheet.x,
                         buttonY,
                         rightX - sheet.x,
-                        gx.Px(30f, scale)),
+                        ParchmentUi.Px(30f, scale)),
                     _presentation.BoardNeedsRefresh ? _refreshMessage
-                        : _presentation.Feedback, gw.Wood, scale,
+                        : _presentation.Feedback, ParchmentText.Wood, scale,
                     TextAnchor.MiddleLeft, true);
-                gx.Write(new Rect(sheet.x, sheet.yMax - gx.Px(16f, scale),
-                        sheet.width, gx.Px(16f, scale)), _hint, gw.Footer,
+                ParchmentUi.Write(new Rect(sheet.x, sheet.yMax - ParchmentUi.Px(16f, scale),
+                        sheet.width, ParchmentUi.Px(16f, scale)), _hint, ParchmentText.Footer,
                     scale, TextAnchor.MiddleCenter);
             }
             finally
@@ -1157,10 +1157,10 @@ namespace PRIRONOR.Guild.UI
         /// </summary>
         private void DrawContracts(Rect panel, float scale)
         {
-            float gap = gx.Px(10f, scale);
-            float paperWidth = gx.Px(PapersWidth, scale);
-            Rect area = new Rect(panel.x, panel.y + gx.Px(4f, scale),
-                paperWidth, panel.height - gx.Px(4f, scale));
+            float gap = ParchmentUi.Px(10f, scale);
+            float paperWidth = ParchmentUi.Px(PapersWidth, scale);
+            Rect area = new Rect(panel.x, panel.y + ParchmentUi.Px(4f, scale),
+                paperWidth, panel.height - ParchmentUi.Px(4f, scale));
             int papers = _tab == 0
                 ? _presentation.OfferCount
                 : _presentation.ContractCount;
@@ -1170,8 +1170,8 @@ namespace PRIRONOR.Guild.UI
                 ? Mathf.Clamp(_selected, 0, count - 1) : -1;
             if (count == 0)
             {
-                gx.Write(area, _tab == 0 ? _emptyOffers : _empty,
-                    gw.WoodSoft, scale, TextAnchor.MiddleCenter, true);
+                ParchmentUi.Write(area, _tab == 0 ? _emptyOffers : _empty,
+                    ParchmentText.WoodSoft, scale, TextAnchor.MiddleCenter, true);
             }
             else
             {
@@ -1188,79 +1188,79 @@ namespace PRIRONOR.Guild.UI
         private void DrawPapers(Rect area, int count, float scale)
         {
             int contractOffset = _presentation.ContractCount;
-            float gap = gx.Px(8f, scale);
-            float paperHeight = gx.Px(PaperHeight, scale);
-            float line = gx.Px(16f, scale);
+            float gap = ParchmentUi.Px(8f, scale);
+            float paperHeight = ParchmentUi.Px(PaperHeight, scale);
+            float line = ParchmentUi.Px(16f, scale);
             float total = count * (paperHeight + gap);
             // The scrollbar width is reserved only when the papers overflow the area.
             float scrollWidth = total > area.height
-                ? gx.Px(14f, scale) : 0f;
+                ? ParchmentUi.Px(14f, scale) : 0f;
             float width = area.width - scrollWidth
-                - gx.Px(4f, scale);
+                - ParchmentUi.Px(4f, scale);
             _listScroll = GuildBoardScroll.Begin(area, _listScroll,
                 new Rect(0f, 0f, area.width - scrollWidth,
                     Mathf.Max(area.height, total)), scale, false);
             for (int i = 0; i < count; i++)
             {
-                Rect paper = new Rect(gx.Px(2f, scale),
-                    gx.Px(2f, scale) + i * (paperHeight + gap), width,
+                Rect paper = new Rect(ParchmentUi.Px(2f, scale),
+                    ParchmentUi.Px(2f, scale) + i * (paperHeight + gap), width,
                     paperHeight);
-                Matrix4x4 matrix = gx.Tilt(paper, i);
-                Rect inside = gx.Paper(paper, scale, i == _selected);
+                Matrix4x4 matrix = ParchmentUi.Tilt(paper, i);
+                Rect inside = ParchmentUi.Paper(paper, scale, i == _selected);
                 if (_tab == 1 && i >= contractOffset)
                 {
                     DrawBountyContractPaper(paper, inside,
                         i - contractOffset, i, scale, line);
-                    gx.Straighten(matrix);
+                    ParchmentUi.Straighten(matrix);
                     continue;
                 }
                 GuildContractFace face = _tab == 0
                     ? _presentation.OfferAt(i).Face
                     : _presentation.ContractAt(i).Face;
-                float icon = gx.Px(15f, scale);
+                float icon = ParchmentUi.Px(15f, scale);
                 float y = inside.y;
                 CommonUiIcons.Draw(new Rect(inside.x, y, icon, icon),
                     face.KindIcon);
-                gx.Write(
-                    new Rect(inside.x + icon + gx.Px(4f, scale), y,
+                ParchmentUi.Write(
+                    new Rect(inside.x + icon + ParchmentUi.Px(4f, scale), y,
                         inside.width * 0.6f, line), face.KindText,
-                    gw.Soft, scale, TextAnchor.MiddleLeft);
+                    ParchmentText.Soft, scale, TextAnchor.MiddleLeft);
                 if (_tab != 0)
                 {
                     Color fill;
                     Color textColor;
                     GuildContractFace.ChipColors(face.Tone, out fill,
                         out textColor);
-                    float chipWidth = gx.Width(face.ChipText,
-                            gw.SheetSmall, scale)
-                        + gx.Px(16f, scale);
-                    gx.Chip(inside.xMax - chipWidth * 0.5f,
-                        y - gx.Px(1f, scale), face.ChipText, fill,
+                    float chipWidth = ParchmentUi.Width(face.ChipText,
+                            ParchmentText.SheetSmall, scale)
+                        + ParchmentUi.Px(16f, scale);
+                    ParchmentUi.Chip(inside.xMax - chipWidth * 0.5f,
+                        y - ParchmentUi.Px(1f, scale), face.ChipText, fill,
                         textColor, scale);
                 }
                 y += line;
-                gx.Write(new Rect(inside.x, y, inside.width,
-                        gx.Px(20f, scale)), face.ShortTitle,
-                    gw.SheetTitle, scale, TextAnchor.MiddleLeft);
-                y += gx.Px(22f, scale);
+                ParchmentUi.Write(new Rect(inside.x, y, inside.width,
+                        ParchmentUi.Px(20f, scale)), face.ShortTitle,
+                    ParchmentText.SheetTitle, scale, TextAnchor.MiddleLeft);
+                y += ParchmentUi.Px(22f, scale);
                 CommonUiIcons.Draw(new Rect(inside.x, y, icon, icon),
                     CommonUiIcon.Location);
-                gx.Write(new Rect(inside.x + icon + gx.Px(4f, scale), y,
+                ParchmentUi.Write(new Rect(inside.x + icon + ParchmentUi.Px(4f, scale), y,
                         inside.width * 0.55f, line), face.ZoneText,
-                    gw.Soft, scale, TextAnchor.MiddleLeft);
-                float detailWidth = gx.Width(face.PaperDetail, gw.Sheet,
+                    ParchmentText.Soft, scale, TextAnchor.MiddleLeft);
+                float detailWidth = ParchmentUi.Width(face.PaperDetail, ParchmentText.Sheet,
                     scale);
                 if (_tab == 0)
                 {
                     CommonUiIcons.Draw(
                         new Rect(inside.xMax - detailWidth - icon
-                            - gx.Px(4f, scale), y, icon, icon),
+                            - ParchmentUi.Px(4f, scale), y, icon, icon),
                         CommonUiIcon.Coins);
                 }
-                gx.Write(new Rect(
+                ParchmentUi.Write(new Rect(
                         inside.xMax - detailWidth - 2f, y,
                         detailWidth + 2f, line), face.PaperDetail,
-                    gw.Sheet, scale, TextAnchor.MiddleLeft);
+                    ParchmentText.Sheet, scale, TextAnchor.MiddleLeft);
                 if (GUI.Button(paper, GUIContent.none, GUIStyle.none)
                     && _selected != i)
                 {
@@ -1268,7 +1268,7 @@ namespace PRIRONOR.Guild.UI
                     _confirmAbandonBounty = null;
                     _detailScroll = Vector2.zero;
                 }
-                gx.Straighten(matrix);
+                ParchmentUi.Straighten(matrix);
             }
             GuildBoardScroll.End();
         }
@@ -1279,8 +1279,8 @@ namespace PRIRONOR.Guild.UI
         /// </summary>
         private void DrawDetail(Rect panel, float scale)
         {
-            Rect sheet = gx.Sheet(panel, scale);
-            float contentWidth = sheet.width - gx.Px(14f, scale);
+            Rect sheet = ParchmentUi.Sheet(panel, scale);
+            float contentWidth = sheet.width - ParchmentUi.Px(14f, scale);
             Rect content = new Rect(0f, 0f, contentWidth,
                 Mathf.Max(sheet.height, _detailHeight));
             _detailScroll = GuildBoardScroll.Begin(sheet,
@@ -1315,22 +1315,22 @@ namespace PRIRONOR.Guild.UI
                 GuildNewsManager.GetActiveNews();
             if (articles.Count == 0)
             {
-                gx.Write(panel, GuildUiText.Get("guild_news_empty"),
-                    gw.WoodSoft, s, TextAnchor.MiddleCenter, true);
+                ParchmentUi.Write(panel, GuildUiText.Get("guild_news_empty"),
+                    ParchmentText.WoodSoft, s, TextAnchor.MiddleCenter, true);
                 return;
             }
 
-            float gap = gx.Px(10f, s);
-            float rowHeight = gx.Px(86f, s);
-            float listWidth = Mathf.Min(gx.Px(250f, s), panel.width * 0.34f);
+            float gap = ParchmentUi.Px(10f, s);
+            float rowHeight = ParchmentUi.Px(86f, s);
+            float listWidth = Mathf.Min(ParchmentUi.Px(250f, s), panel.width * 0.34f);
             Rect list = new Rect(panel.x, panel.y, listWidth, panel.height);
             Rect detailPanel = new Rect(list.xMax + gap, panel.y,
                 panel.width - listWidth - gap, panel.height);
             // The selection is shared across tabs and clamped here to the article count.
             _selected = Mathf.Clamp(_selected, 0, articles.Count - 1);
 
-            Rect listBody = gx.List(list, s);
-            float contentWidth = listBody.width - gx.Px(14f, s);
+            Rect listBody = ParchmentUi.List(list, s);
+            float contentWidth = listBody.width - ParchmentUi.Px(14f, s);
             _listScroll = GuildBoardScroll.Begin(listBody, _listScroll,
                 new Rect(0f, 0f, contentWidth,
                     Mathf.Max(listBody.height,
@@ -1338,21 +1338,21 @@ namespace PRIRONOR.Guild.UI
             for (int i = 0; i < articles.Count; i++)
             {
                 Rect row = new Rect(0f, i * rowHeight, contentWidth,
-                    rowHeight - gx.Px(6f, s));
-                gx.Box(row, i == _selected ? gv.SelectedRow : gv.List,
-                    gv.WoodBorder, s, gx.Px(3f, s));
+                    rowHeight - ParchmentUi.Px(6f, s));
+                ParchmentUi.Box(row, i == _selected ? ParchmentPalette.SelectedRow : ParchmentPalette.List,
+                    ParchmentPalette.WoodBorder, s, ParchmentUi.Px(3f, s));
                 GuildServiceArt.Draw(new Rect(
-                    gx.Px(5f, s), row.y + gx.Px(7f, s),
-                    gx.Px(22f, s), gx.Px(22f, s)), GuildServiceIcon.News);
-                gx.Write(new Rect(
-                        gx.Px(32f, s), row.y + gx.Px(5f, s),
-                        contentWidth - gx.Px(38f, s), gx.Px(40f, s)),
-                    articles[i].Title, gw.Wood, s,
+                    ParchmentUi.Px(5f, s), row.y + ParchmentUi.Px(7f, s),
+                    ParchmentUi.Px(22f, s), ParchmentUi.Px(22f, s)), GuildServiceIcon.News);
+                ParchmentUi.Write(new Rect(
+                        ParchmentUi.Px(32f, s), row.y + ParchmentUi.Px(5f, s),
+                        contentWidth - ParchmentUi.Px(38f, s), ParchmentUi.Px(40f, s)),
+                    articles[i].Title, ParchmentText.Wood, s,
                     TextAnchor.UpperLeft, true);
-                gx.Write(new Rect(
-                        gx.Px(8f, s), row.y + gx.Px(49f, s),
-                        contentWidth - gx.Px(16f, s), gx.Px(20f, s)),
-                    articles[i].DateText, gw.WoodSoft, s,
+                ParchmentUi.Write(new Rect(
+                        ParchmentUi.Px(8f, s), row.y + ParchmentUi.Px(49f, s),
+                        contentWidth - ParchmentUi.Px(16f, s), ParchmentUi.Px(20f, s)),
+                    articles[i].DateText, ParchmentText.WoodSoft, s,
                     TextAnchor.MiddleLeft);
                 if (GUI.Button(row, GUIContent.none, GUIStyle.none)
                     && _selected != i)
@@ -1368,11 +1368,11 @@ namespace PRIRONOR.Guild.UI
         private void DrawNewsArticle(Rect panel,
             GuildNewsManager.GuildNewsItem item, float s)
         {
-            Rect sheet = gx.Sheet(panel, s);
-            float actionHeight = item.HasLocation ? gx.Px(36f, s) : 0f;
+            Rect sheet = ParchmentUi.Sheet(panel, s);
+            float actionHeight = item.HasLocation ? ParchmentUi.Px(36f, s) : 0f;
             Rect scroll = new Rect(sheet.x, sheet.y, sheet.width,
                 sheet.height - actionHeight);
-            float contentWidth = scroll.width - gx.Px(14f, s);
+            float contentWidth = scroll.width - ParchmentUi.Px(14f, s);
             _detailScroll = GuildBoardScroll.Begin(scroll, _detailScroll,
                 new Rect(0f, 0f, contentWidth,
                     Mathf.Max(scroll.height, _detailHeight)), s, false);
@@ -1388,11 +1388,11 @@ namespace PRIRONOR.Guild.UI
             if (item.HasLocation)
             {
                 string label = GuildUiText.Get("guild_news_map");
-                float buttonWidth = gx.ButtonWidth(label, s) + gx.Px(24f, s);
+                float buttonWidth = ParchmentUi.ButtonWidth(label, s) + ParchmentUi.Px(24f, s);
                 if (GuildServiceArt.Button(
                         new Rect(sheet.xMax - buttonWidth,
-                            sheet.yMax - gx.Px(30f, s), buttonWidth,
-                            gx.Px(28f, s)), label, s,
+                            sheet.yMax - ParchmentUi.Px(30f, s), buttonWidth,
+                            ParchmentUi.Px(28f, s)), label, s,
                         GuildServiceIcon.Map))
                 {
                     // The location is read before closing, and the map is opened only after the
@@ -1409,7 +1409,7 @@ namespace PRIRONOR.Guild.UI
         /// </summary>
         private void DrawRanking(Rect panel, float scale)
         {
-            Rect sheet = gx.Sheet(panel, scale);
+            Rect sheet = ParchmentUi.Sheet(panel, scale);
             Player player = Player.m_localPlayer;
             int rankPoints = _presentation != null
                 ? _presentation.RankPoints : 0;
@@ -1428,19 +1428,19 @@ namespace PRIRONOR.Guild.UI
             int playerPosition =
                 GuildRankingManager.FindPlayerPosition(player, entries);
             float y = sheet.y;
-            gx.Write(new Rect(sheet.x, y, sheet.width, gx.Px(16f, scale)),
-                GuildUiText.Get("guild_ranking_subtitle"), gw.Soft,
+            ParchmentUi.Write(new Rect(sheet.x, y, sheet.width, ParchmentUi.Px(16f, scale)),
+                GuildUiText.Get("guild_ranking_subtitle"), ParchmentText.Soft,
                 scale, TextAnchor.MiddleCenter);
-            y += gx.Px(22f, scale);
+            y += ParchmentUi.Px(22f, scale);
             GuildServiceArt.DrawRank(new Rect(sheet.x, y,
-                gx.Px(62f, scale), gx.Px(32f, scale)), guildRank, scale);
-            gx.Write(new Rect(sheet.x + gx.Px(68f, scale), y,
-                    sheet.width - gx.Px(68f, scale), gx.Px(32f, scale)),
+                ParchmentUi.Px(62f, scale), ParchmentUi.Px(32f, scale)), guildRank, scale);
+            ParchmentUi.Write(new Rect(sheet.x + ParchmentUi.Px(68f, scale), y,
+                    sheet.width - ParchmentUi.Px(68f, scale), ParchmentUi.Px(32f, scale)),
                 PersonalLine(guildRank, rankPoints, playerPosition),
-                gw.Sheet, scale, TextAnchor.MiddleLeft);
-            y += gx.Px(38f, scale);
+                ParchmentText.Sheet, scale, TextAnchor.MiddleLeft);
+            y += ParchmentUi.Px(38f, scale);
 
-            float rowHeight = gx.Px(28f, scale);
+            float rowHeight = ParchmentUi.Px(28f, scale);
             DrawRankingRow(new Rect(sheet.x, y, sheet.width, rowHeight),
                 null, 0, false, scale);
             y += rowHeight;
@@ -1453,7 +1453,7 @@ namespace PRIRONOR.Guild.UI
                 ? 2 : 0);
             float total = rowTotal * rowHeight;
             float contentWidth = total > tableArea.height
-                ? tableArea.width - gx.Px(14f, scale)
+                ? tableArea.width - ParchmentUi.Px(14f, scale)
                 : tableArea.width;
             _listScroll = GuildBoardScroll.Begin(tableArea,
                 _listScroll, new Rect(0f, 0f, contentWidth,
@@ -1468,8 +1468,8 @@ namespace PRIRONOR.Guild.UI
             if (playerPosition > visibleTop
                 && playerPosition <= entries.Count)
             {
-                gx.Write(new Rect(0f, visibleTop * rowHeight,
-                        contentWidth, rowHeight), "⋯", gw.Soft, scale,
+                ParchmentUi.Write(new Rect(0f, visibleTop * rowHeight,
+                        contentWidth, rowHeight), "⋯", ParchmentText.Soft, scale,
                     TextAnchor.MiddleCenter);
                 GuildRankingEntry entry = entries[playerPosition - 1];
                 DrawRankingRow(new Rect(0f, (visibleTop + 1) * rowHeight,
@@ -1518,33 +1518,33 @@ namespace PRIRONOR.Guild.UI
             bool header = m == null;
             if (isPlayer)
             {
-                gx.Fill(f, gv.Highlight);
+                ParchmentUi.Fill(f, ParchmentPalette.Highlight);
             }
             else if (!header && pos % 2 == 0)
             {
-                gx.Fill(f, new Color(0.71f, 0.57f, 0.34f, 0.13f));
+                ParchmentUi.Fill(f, new Color(0.71f, 0.57f, 0.34f, 0.13f));
             }
 
-            gw style = header ? gw.Soft : gw.Sheet;
-            float padding = gx.Px(6f, s);
+            ParchmentText style = header ? ParchmentText.Soft : ParchmentText.Sheet;
+            float padding = ParchmentUi.Px(6f, s);
             float x = f.x + padding;
-            float positionWidth = gx.Px(32f, s);
+            float positionWidth = ParchmentUi.Px(32f, s);
             float detailWidth = (f.width - positionWidth - padding * 2f)
                 * 0.44f;
             float metric = (f.width - positionWidth - detailWidth
                 - padding * 2f) / 3f;
 
-            gx.Write(new Rect(x, f.y, positionWidth, f.height),
+            ParchmentUi.Write(new Rect(x, f.y, positionWidth, f.height),
                 header ? "#" : m.PositionText, style, s,
                 TextAnchor.MiddleLeft);
             x += positionWidth;
-            gx.Write(new Rect(x, f.y, detailWidth, f.height),
+            ParchmentUi.Write(new Rect(x, f.y, detailWidth, f.height),
                 header ? GuildUiText.Get("guild_ranking_col_nombre")
                     : m.Name, style, s, TextAnchor.MiddleLeft);
             x += detailWidth;
             if (header)
             {
-                gx.Write(new Rect(x, f.y, metric, f.height),
+                ParchmentUi.Write(new Rect(x, f.y, metric, f.height),
                     GuildUiText.Get("guild_ranking_col_rango"), style, s,
                     TextAnchor.MiddleLeft);
             }
@@ -1554,15 +1554,15 @@ namespace PRIRONOR.Guild.UI
                     m.Rank, s);
             }
             x += metric;
-            gx.Write(new Rect(x, f.y, metric, f.height),
+            ParchmentUi.Write(new Rect(x, f.y, metric, f.height),
                 header ? GuildUiText.Get("guild_ranking_col_puntos")
                     : m.PointsText, style, s, TextAnchor.MiddleRight);
             x += metric;
-            gx.Write(new Rect(x, f.y, metric, f.height),
+            ParchmentUi.Write(new Rect(x, f.y, metric, f.height),
                 header ? GuildUiText.Get("guild_ranking_col_bajas")
                     : m.KillsText, style, s, TextAnchor.MiddleRight);
-            gx.Fill(new Rect(f.x, f.yMax - gx.Line(s), f.width,
-                gx.Line(s)), gv.Rule);
+            ParchmentUi.Fill(new Rect(f.x, f.yMax - ParchmentUi.Line(s), f.width,
+                ParchmentUi.Line(s)), ParchmentPalette.Rule);
         }
 
         /// <summary>

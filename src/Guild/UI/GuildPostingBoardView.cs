@@ -179,21 +179,21 @@ namespace PRIRONOR.Guild.UI
             {
                 return;
             }
-            Rect sheet = gx.Sheet(panel, s);
+            Rect sheet = ParchmentUi.Sheet(panel, s);
             float y = sheet.y;
-            gx.SheetTitle(ref y, sheet, L("post_title"), null, s);
-            gx.Paragraph(ref y, sheet, L("post_intro"), gw.Soft, s);
+            ParchmentUi.SheetTitle(ref y, sheet, L("post_title"), null, s);
+            ParchmentUi.Paragraph(ref y, sheet, L("post_intro"), ParchmentText.Soft, s);
             string formLabel = L(_formOpen ? "post_close_form" : "post_open_form");
-            float formButtonWidth = gx.ButtonWidth(formLabel, s, CommonUiIcon.Mail);
-            gx.Write(new Rect(sheet.x, y, sheet.width - formButtonWidth - gx.Px(8f, s), gx.Px(26f, s)), _rep, gw.Soft, s, TextAnchor.MiddleLeft, false);
-            if (gx.Button(new Rect(sheet.xMax - formButtonWidth, y, formButtonWidth, gx.Px(26f, s)), formLabel, s, CommonUiIcon.Mail))
+            float formButtonWidth = ParchmentUi.ButtonWidth(formLabel, s, CommonUiIcon.Mail);
+            ParchmentUi.Write(new Rect(sheet.x, y, sheet.width - formButtonWidth - ParchmentUi.Px(8f, s), ParchmentUi.Px(26f, s)), _rep, ParchmentText.Soft, s, TextAnchor.MiddleLeft, false);
+            if (ParchmentUi.Button(new Rect(sheet.xMax - formButtonWidth, y, formButtonWidth, ParchmentUi.Px(26f, s)), formLabel, s, CommonUiIcon.Mail))
             {
                 _formOpen = !_formOpen;
             }
-            y += gx.Px(32f, s);
-            Rect area = new Rect(sheet.x, y, sheet.width, Mathf.Max(gx.Px(40f, s), sheet.yMax - y));
-            bool wide = area.width >= gx.Px(650f, s);
-            float gap = gx.Px(14f, s);
+            y += ParchmentUi.Px(32f, s);
+            Rect area = new Rect(sheet.x, y, sheet.width, Mathf.Max(ParchmentUi.Px(40f, s), sheet.yMax - y));
+            bool wide = area.width >= ParchmentUi.Px(650f, s);
+            float gap = ParchmentUi.Px(14f, s);
             // On a wide panel the form takes 42% of the width beside the list; on a narrow one the
             // list takes the top 42% and the form sits below it.
             float formWidth = !_formOpen ? 0f : wide ? area.width * 0.42f : area.width;
@@ -215,35 +215,35 @@ namespace PRIRONOR.Guild.UI
 
         private void DrawList(Rect area, float s, long me, Player player, bool atBoard)
         {
-            float cardHeight = gx.Px(180f, s);
-            float width = area.width - gx.Px(14f, s);
+            float cardHeight = ParchmentUi.Px(180f, s);
+            float width = area.width - ParchmentUi.Px(14f, s);
             // Content height is the card count times the card height, but never less than the
             // view, so an empty list still scrolls as one page.
             _listScroll = GuildBoardScroll.Begin(area, _listScroll, new Rect(0f, 0f, width, Mathf.Max(area.height, _views.Count * cardHeight)), s);
             if (!_ready)
             {
-                gx.Write(new Rect(0f, 0f, width, gx.Px(60f, s)), L("post_loading"), gw.Soft, s);
+                ParchmentUi.Write(new Rect(0f, 0f, width, ParchmentUi.Px(60f, s)), L("post_loading"), ParchmentText.Soft, s);
             }
             else if (_views.Count == 0)
             {
-                gx.Write(new Rect(0f, 0f, width, gx.Px(80f, s)), L("post_none"), gw.Soft, s);
+                ParchmentUi.Write(new Rect(0f, 0f, width, ParchmentUi.Px(80f, s)), L("post_none"), ParchmentText.Soft, s);
             }
             for (int i = 0; i < _views.Count; i++)
             {
                 View view = _views[i];
                 GuildPosting posting = view.Posting;
-                Rect card = gx.Paper(new Rect(0f, i * cardHeight, width, cardHeight - gx.Px(8f, s)), s, false);
+                Rect card = ParchmentUi.Paper(new Rect(0f, i * cardHeight, width, cardHeight - ParchmentUi.Px(8f, s)), s, false);
                 float y = card.y;
-                GuildServiceArt.Draw(new Rect(card.x, y, gx.Px(26f, s), gx.Px(26f, s)), (GuildServiceIcon)(posting.Trade == 0 ? 6 : 5));
-                gx.Write(new Rect(card.x + gx.Px(32f, s), y, card.width - gx.Px(32f, s), gx.Px(34f, s)), view.Title, gw.Sheet, s);
-                y += gx.Px(38f, s);
-                gx.Write(new Rect(card.x, y, card.width, gx.Px(22f, s)), view.Author, gw.Soft, s, TextAnchor.MiddleLeft, false);
-                y += gx.Px(24f, s);
-                CommonUiIcons.Draw(new Rect(card.x, y, gx.Px(18f, s), gx.Px(18f, s)), CommonUiIcon.Coins);
-                gx.Write(new Rect(card.x + gx.Px(24f, s), y, card.width - gx.Px(24f, s), gx.Px(22f, s)), view.Terms, gw.SheetSmall, s, TextAnchor.MiddleLeft, false);
-                y += gx.Px(25f, s);
-                gx.Write(new Rect(card.x, y, card.width, gx.Px(34f, s)), view.State, gw.Soft, s);
-                y += gx.Px(36f, s);
+                GuildServiceArt.Draw(new Rect(card.x, y, ParchmentUi.Px(26f, s), ParchmentUi.Px(26f, s)), (GuildServiceIcon)(posting.Trade == 0 ? 6 : 5));
+                ParchmentUi.Write(new Rect(card.x + ParchmentUi.Px(32f, s), y, card.width - ParchmentUi.Px(32f, s), ParchmentUi.Px(34f, s)), view.Title, ParchmentText.Sheet, s);
+                y += ParchmentUi.Px(38f, s);
+                ParchmentUi.Write(new Rect(card.x, y, card.width, ParchmentUi.Px(22f, s)), view.Author, ParchmentText.Soft, s, TextAnchor.MiddleLeft, false);
+                y += ParchmentUi.Px(24f, s);
+                CommonUiIcons.Draw(new Rect(card.x, y, ParchmentUi.Px(18f, s), ParchmentUi.Px(18f, s)), CommonUiIcon.Coins);
+                ParchmentUi.Write(new Rect(card.x + ParchmentUi.Px(24f, s), y, card.width - ParchmentUi.Px(24f, s), ParchmentUi.Px(22f, s)), view.Terms, ParchmentText.SheetSmall, s, TextAnchor.MiddleLeft, false);
+                y += ParchmentUi.Px(25f, s);
+                ParchmentUi.Write(new Rect(card.x, y, card.width, ParchmentUi.Px(34f, s)), view.State, ParchmentText.Soft, s);
+                y += ParchmentUi.Px(36f, s);
                 float x = card.x;
                 if (posting.State == GuildPostingState.Open)
                 {
@@ -296,77 +296,77 @@ namespace PRIRONOR.Guild.UI
         /// </summary>
         private static bool Action(ref float x, float y, Rect bounds, string label, float s, bool enabled)
         {
-            float width = Mathf.Min(bounds.width / 2f - gx.Px(4f, s), gx.ButtonWidth(label, s));
+            float width = Mathf.Min(bounds.width / 2f - ParchmentUi.Px(4f, s), ParchmentUi.ButtonWidth(label, s));
             // GUI.enabled is restored so the disabled state does not spread to later controls.
             bool old = GUI.enabled;
             GUI.enabled = old && enabled;
-            bool changed = gx.Button(new Rect(x, y, width, gx.Px(28f, s)), label, s);
+            bool changed = ParchmentUi.Button(new Rect(x, y, width, ParchmentUi.Px(28f, s)), label, s);
             GUI.enabled = old;
-            x += width + gx.Px(6f, s);
+            x += width + ParchmentUi.Px(6f, s);
             return changed;
         }
 
         private void DrawForm(Rect area, float s, Player player, bool atBoard)
         {
-            float width = area.width - gx.Px(14f, s);
+            float width = area.width - ParchmentUi.Px(14f, s);
             // Uses the height measured on the previous frame, because the form's height is only
             // known after it has been drawn.
             _formScroll = GuildBoardScroll.Begin(area, _formScroll, new Rect(0f, 0f, width, Mathf.Max(area.height, _formHeight)), s);
             Rect all = new Rect(0f, 0f, width, 0f);
             float y = 0f;
-            gx.SheetTitle(ref y, all, L("post_new"), null, s);
-            float half = (width - gx.Px(6f, s)) / 2f;
+            ParchmentUi.SheetTitle(ref y, all, L("post_new"), null, s);
+            float half = (width - ParchmentUi.Px(6f, s)) / 2f;
             for (int i = 0; i < 2; i++)
             {
-                Rect kind = new Rect(i * (half + gx.Px(6f, s)), y, half, gx.Px(38f, s));
+                Rect kind = new Rect(i * (half + ParchmentUi.Px(6f, s)), y, half, ParchmentUi.Px(38f, s));
                 if (GuildServiceArt.Button(kind, L("post_kind_" + i), s, (GuildServiceIcon)(i == 0 ? 5 : 6)))
                 {
                     _kind = (GuildPostingKind)i;
                 }
                 if ((int)_kind == i)
                 {
-                    gx.Fill(new Rect(kind.x, kind.yMax - gx.Px(2f, s), kind.width, gx.Px(2f, s)), gv.Highlight);
+                    ParchmentUi.Fill(new Rect(kind.x, kind.yMax - ParchmentUi.Px(2f, s), kind.width, ParchmentUi.Px(2f, s)), ParchmentPalette.Highlight);
                 }
             }
-            y += gx.Px(46f, s);
-            gx.Write(new Rect(0f, y, width, gx.Px(20f, s)), L("post_trade"), gw.Soft, s, TextAnchor.MiddleLeft, false);
-            y += gx.Px(23f, s);
+            y += ParchmentUi.Px(46f, s);
+            ParchmentUi.Write(new Rect(0f, y, width, ParchmentUi.Px(20f, s)), L("post_trade"), ParchmentText.Soft, s, TextAnchor.MiddleLeft, false);
+            y += ParchmentUi.Px(23f, s);
             for (int i = 0; i < _trades.Length; i++)
             {
                 // Trades are laid out in two columns; the loop moves down one row for every two
                 // trades.
-                Rect option = new Rect((i % 2) * (half + gx.Px(6f, s)), y + (i / 2) * gx.Px(34f, s), half, gx.Px(30f, s));
-                gx.Box(option, _trade == i ? gv.Highlight : gv.BarBack, gv.SheetBorder, s, gx.Px(2f, s));
-                gx.Write(option, _trades[i], gw.SheetSmall, s, TextAnchor.MiddleCenter, false);
+                Rect option = new Rect((i % 2) * (half + ParchmentUi.Px(6f, s)), y + (i / 2) * ParchmentUi.Px(34f, s), half, ParchmentUi.Px(30f, s));
+                ParchmentUi.Box(option, _trade == i ? ParchmentPalette.Highlight : ParchmentPalette.BarBack, ParchmentPalette.SheetBorder, s, ParchmentUi.Px(2f, s));
+                ParchmentUi.Write(option, _trades[i], ParchmentText.SheetSmall, s, TextAnchor.MiddleCenter, false);
                 if (GUI.Button(option, GUIContent.none, GUIStyle.none))
                 {
                     _trade = i;
                 }
             }
             // Rounds the row count up so an odd number of trades still reserves its last row.
-            y += ((_trades.Length + 1) / 2) * gx.Px(34f, s) + gx.Px(8f, s);
+            y += ((_trades.Length + 1) / 2) * ParchmentUi.Px(34f, s) + ParchmentUi.Px(8f, s);
             Stepper(ref y, width, L("post_price"), _priceText, s, true);
             Stepper(ref y, width, L("post_days"), _daysText, s, false);
-            CommonUiIcons.Draw(new Rect(0f, y, gx.Px(22f, s), gx.Px(22f, s)), CommonUiIcon.Coins);
-            gx.Write(new Rect(gx.Px(28f, s), y, width - gx.Px(28f, s), gx.Px(24f, s)), L("post_total"), gw.SheetSmall, s, TextAnchor.MiddleLeft, false);
-            gx.Write(new Rect(gx.Px(28f, s), y, width - gx.Px(28f, s), gx.Px(24f, s)), _totalText, gw.Sheet, s, TextAnchor.MiddleRight, false);
-            y += gx.Px(30f, s);
-            gx.Paragraph(ref y, all, L(_kind == GuildPostingKind.Hiring ? "post_note_pay" : "post_note_paid"), gw.Soft, s);
+            CommonUiIcons.Draw(new Rect(0f, y, ParchmentUi.Px(22f, s), ParchmentUi.Px(22f, s)), CommonUiIcon.Coins);
+            ParchmentUi.Write(new Rect(ParchmentUi.Px(28f, s), y, width - ParchmentUi.Px(28f, s), ParchmentUi.Px(24f, s)), L("post_total"), ParchmentText.SheetSmall, s, TextAnchor.MiddleLeft, false);
+            ParchmentUi.Write(new Rect(ParchmentUi.Px(28f, s), y, width - ParchmentUi.Px(28f, s), ParchmentUi.Px(24f, s)), _totalText, ParchmentText.Sheet, s, TextAnchor.MiddleRight, false);
+            y += ParchmentUi.Px(30f, s);
+            ParchmentUi.Paragraph(ref y, all, L(_kind == GuildPostingKind.Hiring ? "post_note_pay" : "post_note_paid"), ParchmentText.Soft, s);
             bool old = GUI.enabled;
             // Publishing needs the player at the board and the board data loaded.
             GUI.enabled = old && atBoard && _ready;
-            if (GuildServiceArt.Button(new Rect(0f, y, Mathf.Min(width, gx.Px(160f, s)), gx.Px(30f, s)), L("post_publish"), s, GuildServiceIcon.Postings))
+            if (GuildServiceArt.Button(new Rect(0f, y, Mathf.Min(width, ParchmentUi.Px(160f, s)), ParchmentUi.Px(30f, s)), L("post_publish"), s, GuildServiceIcon.Postings))
             {
                 // Sends the price value from Prices, not the stepper index.
                 GuildPostingBoard.Publish(player, _kind, _trade, Prices[_price], _days, out _feedback);
             }
             GUI.enabled = old;
-            y += gx.Px(36f, s);
+            y += ParchmentUi.Px(36f, s);
             if (!string.IsNullOrEmpty(_feedback))
             {
-                gx.Paragraph(ref y, all, _feedback, gw.Warning, s);
+                ParchmentUi.Paragraph(ref y, all, _feedback, ParchmentText.Warning, s);
             }
-            _formHeight = y + gx.Px(8f, s);
+            _formHeight = y + ParchmentUi.Px(8f, s);
             GuildBoardScroll.End();
         }
 
@@ -376,11 +376,11 @@ namespace PRIRONOR.Guild.UI
         /// </summary>
         private void Stepper(ref float y, float width, string label, string value, float s, bool price)
         {
-            gx.Write(new Rect(0f, y, width, gx.Px(20f, s)), label, gw.Soft, s, TextAnchor.MiddleLeft, false);
-            y += gx.Px(22f, s);
-            bool minus = gx.Button(new Rect(0f, y, gx.Px(30f, s), gx.Px(28f, s)), "−", s);
-            bool plus = gx.Button(new Rect(width - gx.Px(30f, s), y, gx.Px(30f, s), gx.Px(28f, s)), "+", s);
-            gx.Write(new Rect(gx.Px(34f, s), y, width - gx.Px(68f, s), gx.Px(28f, s)), value, gw.Sheet, s, TextAnchor.MiddleCenter, false);
+            ParchmentUi.Write(new Rect(0f, y, width, ParchmentUi.Px(20f, s)), label, ParchmentText.Soft, s, TextAnchor.MiddleLeft, false);
+            y += ParchmentUi.Px(22f, s);
+            bool minus = ParchmentUi.Button(new Rect(0f, y, ParchmentUi.Px(30f, s), ParchmentUi.Px(28f, s)), "−", s);
+            bool plus = ParchmentUi.Button(new Rect(width - ParchmentUi.Px(30f, s), y, ParchmentUi.Px(30f, s), ParchmentUi.Px(28f, s)), "+", s);
+            ParchmentUi.Write(new Rect(ParchmentUi.Px(34f, s), y, width - ParchmentUi.Px(68f, s), ParchmentUi.Px(28f, s)), value, ParchmentText.Sheet, s, TextAnchor.MiddleCenter, false);
             if (minus || plus)
             {
                 if (price)
@@ -393,7 +393,7 @@ namespace PRIRONOR.Guild.UI
                 }
                 Values();
             }
-            y += gx.Px(36f, s);
+            y += ParchmentUi.Px(36f, s);
         }
 
         private sealed class View

@@ -47,7 +47,7 @@ namespace PRIRONOR.Guild.UI
         {
             // The minimum width never scales below 0.85, so very small scales still need a
             // readable width per column before adding one.
-            float gap = gx.Px(Gap, s), minimum = gx.Px(MinimumCardWidth, Mathf.Max(s, 0.85f));
+            float gap = ParchmentUi.Px(Gap, s), minimum = ParchmentUi.Px(MinimumCardWidth, Mathf.Max(s, 0.85f));
             // Example: width 760, gap 8, minimum 240 gives floor(768 / 248) = 3 columns; a panel
             // narrower than one card still gets 1.
             return Mathf.Clamp(Mathf.FloorToInt((width + gap) / (minimum + gap)), 1, 3);
@@ -60,7 +60,7 @@ namespace PRIRONOR.Guild.UI
             int columns = Columns(width, s), rows = (count + columns - 1) / columns;
             // Each row counts one trailing gap, so the height is one gap taller than the cards
             // strictly need.
-            return rows * (gx.Px(CardHeight, s) + gx.Px(Gap, s));
+            return rows * (ParchmentUi.Px(CardHeight, s) + ParchmentUi.Px(Gap, s));
         }
         /// <summary>
         /// Must apply the same availability test as Draw, or Measure and the drawn grid would
@@ -119,7 +119,7 @@ namespace PRIRONOR.Guild.UI
             int columns = Columns(width, s), visible = 0;
             // Cards share the width left after gaps; a card can be narrower than MinimumCardWidth
             // when only one column fits.
-            float gap = gx.Px(Gap, s), cardHeight = gx.Px(CardHeight, s), cardWidth = (width - (columns - 1) * gap) / columns;
+            float gap = ParchmentUi.Px(Gap, s), cardHeight = ParchmentUi.Px(CardHeight, s), cardWidth = (width - (columns - 1) * gap) / columns;
             for (int i = 0; i < GuildScoutRules.Destinations.Length; i++)
             {
                 GuildScoutDestination destination = GuildScoutRules.Destinations[i];
@@ -142,34 +142,34 @@ namespace PRIRONOR.Guild.UI
             // of drawn with missing text.
             CardText text = _text[index];
             if (text == null) return;
-            Rect c = gx.Paper(r, s, false);
-            float pad = gx.Px(6f, s), width = c.width - 2f * pad, x = c.x + pad, y = c.y + pad;
+            Rect c = ParchmentUi.Paper(r, s, false);
+            float pad = ParchmentUi.Px(6f, s), width = c.width - 2f * pad, x = c.x + pad, y = c.y + pad;
             GuildServiceArt.DrawDestination(new Rect(x, y, 58f * s, 58f * s), d.Id);
-            gx.Write(new Rect(x + 64f * s, y, width - 64f * s, 38f * s), text.Title, gw.Sheet, s, TextAnchor.UpperLeft, true);
+            ParchmentUi.Write(new Rect(x + 64f * s, y, width - 64f * s, 38f * s), text.Title, ParchmentText.Sheet, s, TextAnchor.UpperLeft, true);
             y += 60f * s;
-            gx.Write(new Rect(x, y, width - 64f * s, 26f * s), GuildUiText.Get("guild_danger_rank"), gw.Soft, s, TextAnchor.MiddleLeft, false);
+            ParchmentUi.Write(new Rect(x, y, width - 64f * s, 26f * s), GuildUiText.Get("guild_danger_rank"), ParchmentText.Soft, s, TextAnchor.MiddleLeft, false);
             // Danger seems to start at 1 while rank indices start at 0, hence the shift and the
             // clamp to the 0..6 rank range.
             GuildServiceArt.DrawRank(new Rect(x + width - 60f * s, y, 60f * s, 26f * s), Mathf.Clamp(d.Danger - 1, 0, 6), s);
-            y += gx.Px(20f, s);
-            float motiveHeight = gx.Px(64f, s);
-            gx.Write(new Rect(x, y, width, motiveHeight), text.Motive, gw.Soft, s, TextAnchor.UpperLeft, true);
+            y += ParchmentUi.Px(20f, s);
+            float motiveHeight = ParchmentUi.Px(64f, s);
+            ParchmentUi.Write(new Rect(x, y, width, motiveHeight), text.Motive, ParchmentText.Soft, s, TextAnchor.UpperLeft, true);
             y += motiveHeight;
             if (GuildScoutRules.IsFlooded(d, season))
-                gx.Write(new Rect(x, y, width, gx.Px(15f, s)), GuildUiText.Get("scout_flooded"), gw.Warning, s, TextAnchor.MiddleLeft, false);
+                ParchmentUi.Write(new Rect(x, y, width, ParchmentUi.Px(15f, s)), GuildUiText.Get("scout_flooded"), ParchmentText.Warning, s, TextAnchor.MiddleLeft, false);
             // Space for the flood line is always reserved so the rows below do not move with the
             // season.
-            y += gx.Px(17f, s);
+            y += ParchmentUi.Px(17f, s);
             int chosen = Selected(index, board.PlayerRank);
-            float row = gx.Px(25f, s);
+            float row = ParchmentUi.Px(25f, s);
             for (int i = 0; i < Companies; i++)
             {
                 GuildScoutCompany company = CompanyOptions[i];
                 GuildScoutRules.CompanyAllowed(company, board.PlayerRank);
                 Rect rowRect = new Rect(x, y, width, row);
-                gx.Box(rowRect, i == chosen ? gv.Highlight : gv.BarBack, gv.SheetBorder, gx.Line(s), gx.Px(3f, s));
+                ParchmentUi.Box(rowRect, i == chosen ? ParchmentPalette.Highlight : ParchmentPalette.BarBack, ParchmentPalette.SheetBorder, ParchmentUi.Line(s), ParchmentUi.Px(3f, s));
                 float labelWidth = width * 0.51f;
-                gx.Write(new Rect(x + pad, y, labelWidth - pad, row), text.Company[i], gw.SheetSmall, s, TextAnchor.MiddleLeft, false);
+                ParchmentUi.Write(new Rect(x + pad, y, labelWidth - pad, row), text.Company[i], ParchmentText.SheetSmall, s, TextAnchor.MiddleLeft, false);
                 GuildServiceArt.DrawRank(new Rect(x + width - 56f * s, y, 52f * s, row), GuildScoutRules.CompanyMinimumRank(company), s);
                 // An invisible button over the whole row records the click; it is drawn after the
                 // row contents, so it does not hide them.
@@ -178,31 +178,31 @@ namespace PRIRONOR.Guild.UI
                     _company[index] = i;
                     chosen = i;
                 }
-                y += row + gx.Px(3f, s);
+                y += row + ParchmentUi.Px(3f, s);
             }
-            y += gx.Px(3f, s);
+            y += ParchmentUi.Px(3f, s);
             // Casting the index back to the enum assumes the enum values run 0..n-1 in declaration
             // order, matching CompanyOptions.
             GuildScoutCompany selected = (GuildScoutCompany)chosen;
             // A disallowed company can still be selected and shown; only the buttons below are
             // disabled for it.
             bool hasRank = GuildScoutRules.CompanyAllowed(selected, board.PlayerRank);
-            float stat = gx.Px(RiskSize, s);
+            float stat = ParchmentUi.Px(RiskSize, s);
             DrawStats(new Rect(x, y, width, stat), d, selected, season, text, chosen, s);
             // DrawStats fills two rows: cost and days, then risk below.
-            y += stat * 2f + gx.Px(6f, s);
-            gx.Write(new Rect(x, y, width, stat), text.Requirement[chosen], hasRank ? gw.Soft : gw.Warning, s, TextAnchor.MiddleCenter, false);
+            y += stat * 2f + ParchmentUi.Px(6f, s);
+            ParchmentUi.Write(new Rect(x, y, width, stat), text.Requirement[chosen], hasRank ? ParchmentText.Soft : ParchmentText.Warning, s, TextAnchor.MiddleCenter, false);
             y += stat;
-            gx.Write(new Rect(x, y, width, stat * 2f), text.Advice, gw.SheetSmall, s, TextAnchor.UpperLeft, true);
-            y += stat * 2f + gx.Px(4f, s);
-            float button = (width - gx.Px(6f, s)) / 2f, height = gx.Px(26f, s);
+            ParchmentUi.Write(new Rect(x, y, width, stat * 2f), text.Advice, ParchmentText.SheetSmall, s, TextAnchor.UpperLeft, true);
+            y += stat * 2f + ParchmentUi.Px(4f, s);
+            float button = (width - ParchmentUi.Px(6f, s)) / 2f, height = ParchmentUi.Px(26f, s);
             bool old = GUI.enabled;
             // Keeps any outer disabled state; hiring also needs the rank and standing at the
             // board.
             GUI.enabled = old && hasRank && atBoard;
-            if (gx.Button(new Rect(x, y, button, height), text.Accompany, s, CommonUiIcon.Contract))
+            if (ParchmentUi.Button(new Rect(x, y, button, height), text.Accompany, s, CommonUiIcon.Contract))
                 Hire(player, d, selected, ExpeditionMode.Accompany, board, section);
-            if (gx.Button(new Rect(x + width - button, y, button, height), text.Dispatch, s, CommonUiIcon.Contract))
+            if (ParchmentUi.Button(new Rect(x + width - button, y, button, height), text.Dispatch, s, CommonUiIcon.Contract))
                 Hire(player, d, selected, ExpeditionMode.Dispatch, board, section);
             // Restores GUI.enabled so controls drawn after this card are not left disabled.
             GUI.enabled = old;
@@ -231,16 +231,16 @@ namespace PRIRONOR.Guild.UI
 
         private void DrawStats(Rect r, GuildScoutDestination d, GuildScoutCompany c, WorldSeason season, CardText text, int chosen, float s)
         {
-            float icon = gx.Px(18f, s), small = gx.Px(4f, s), half = r.width / 2f;
+            float icon = ParchmentUi.Px(18f, s), small = ParchmentUi.Px(4f, s), half = r.width / 2f;
             CommonUiIcons.Draw(new Rect(r.x, r.y, icon, icon), CommonUiIcon.Coins);
-            gx.Write(new Rect(r.x + icon + small, r.y, half - icon - small, r.height), text.Cost[chosen], gw.SheetSmall, s, TextAnchor.MiddleLeft, false);
+            ParchmentUi.Write(new Rect(r.x + icon + small, r.y, half - icon - small, r.height), text.Cost[chosen], ParchmentText.SheetSmall, s, TextAnchor.MiddleLeft, false);
             CommonUiIcons.Draw(new Rect(r.x + half, r.y, icon, icon), CommonUiIcon.Calendar);
-            gx.Write(new Rect(r.x + half + icon + small, r.y, half - icon - small, r.height), text.Days[chosen], gw.SheetSmall, s, TextAnchor.MiddleLeft, false);
+            ParchmentUi.Write(new Rect(r.x + half + icon + small, r.y, half - icon - small, r.height), text.Days[chosen], ParchmentText.SheetSmall, s, TextAnchor.MiddleLeft, false);
             int chance = GuildScoutRules.SuccessChance(d, c, season);
-            float riskSize = gx.Px(RiskSize, s);
+            float riskSize = ParchmentUi.Px(RiskSize, s);
             Rect risk = new Rect(r.x, r.y + r.height, r.width, r.height);
             GuildBoardArt.DrawRisk(new Rect(risk.x, risk.y, riskSize, riskSize), GuildScoutRules.RiskTier(chance));
-            gx.Write(new Rect(r.x + riskSize + small, risk.y, r.width - riskSize - small, r.height), text.Odds[chosen], gw.SheetSmall, s, TextAnchor.MiddleLeft, false);
+            ParchmentUi.Write(new Rect(r.x + riskSize + small, risk.y, r.width - riskSize - small, r.height), text.Odds[chosen], ParchmentText.SheetSmall, s, TextAnchor.MiddleLeft, false);
             // A transparent label over the risk row only carries the tooltip.
             GUI.Label(risk, _riskTip, GUIStyle.none);
         }

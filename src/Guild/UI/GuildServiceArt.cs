@@ -62,12 +62,12 @@ namespace PRIRONOR.Guild.UI
         {
             // The icon is capped at 28 scaled pixels, and the letter keeps at least 18 pixels of
             // width even in a narrow rect.
-            float icon = Mathf.Min(r.height, gx.Px(28f, s));
+            float icon = Mathf.Min(r.height, ParchmentUi.Px(28f, s));
             Texture2D texture;
             if (Event.current.type == EventType.Repaint && IconService.TryGetCachedIcon(RankIconId(rank), out texture))
                 GUI.DrawTexture(new Rect(r.x, r.center.y - icon / 2f, icon, icon), texture, ScaleMode.ScaleToFit, true);
-            gx.Write(new Rect(r.x + icon + gx.Px(3f, s), r.y, Mathf.Max(gx.Px(18f, s), r.width - icon - gx.Px(3f, s)), r.height),
-                Letters[Mathf.Clamp(rank, 0, 6)], gw.Sheet, s, TextAnchor.MiddleLeft, false);
+            ParchmentUi.Write(new Rect(r.x + icon + ParchmentUi.Px(3f, s), r.y, Mathf.Max(ParchmentUi.Px(18f, s), r.width - icon - ParchmentUi.Px(3f, s)), r.height),
+                Letters[Mathf.Clamp(rank, 0, 6)], ParchmentText.Sheet, s, TextAnchor.MiddleLeft, false);
         }
         internal static void DrawDestination(Rect r, string id)
         {
@@ -78,10 +78,10 @@ namespace PRIRONOR.Guild.UI
         }
         internal static bool Button(Rect r, string text, float s, GuildServiceIcon icon)
         {
-            bool pressed = gx.Button(r, string.Empty, s);
-            float size = gx.Px(20f, s);
-            Draw(new Rect(r.x + gx.Px(5f, s), r.center.y - size / 2f, size, size), icon);
-            gx.Write(new Rect(r.x + gx.Px(28f, s), r.y, r.width - gx.Px(32f, s), r.height), text, gw.Button, s, TextAnchor.MiddleCenter, false);
+            bool pressed = ParchmentUi.Button(r, string.Empty, s);
+            float size = ParchmentUi.Px(20f, s);
+            Draw(new Rect(r.x + ParchmentUi.Px(5f, s), r.center.y - size / 2f, size, size), icon);
+            ParchmentUi.Write(new Rect(r.x + ParchmentUi.Px(28f, s), r.y, r.width - ParchmentUi.Px(32f, s), r.height), text, ParchmentText.Button, s, TextAnchor.MiddleCenter, false);
             return pressed;
         }
     }

@@ -391,22 +391,22 @@ namespace PRIRONOR.Trade.Bank
             try
             {
                 GUI.depth = -50;
-                float s = sp.Px(MockWidth, 1f), h = sp.Px(MockHeight, 1f);
-                float scale = sp.Scale(s, h);
-                Rect r = sp.Window(sp.Centered(s, h, scale), scale);
-                float y = r.y + sp.Header(r, scale, _icon, _title, _shared);
-                float x = r.x + sp.Px(6f, scale);
-                if (sp.Tab(ref x, y, _accountTab, _page == Page.Account, scale, CommonUiIcon.Deposit))
+                float s = ParchmentUi.Px(MockWidth, 1f), h = ParchmentUi.Px(MockHeight, 1f);
+                float scale = ParchmentUi.Scale(s, h);
+                Rect r = ParchmentUi.Window(ParchmentUi.Centered(s, h, scale), scale);
+                float y = r.y + ParchmentUi.Header(r, scale, _icon, _title, _shared);
+                float x = r.x + ParchmentUi.Px(6f, scale);
+                if (ParchmentUi.Tab(ref x, y, _accountTab, _page == Page.Account, scale, CommonUiIcon.Deposit))
                     SelectPage(Page.Account);
-                if (sp.Tab(ref x, y, _loanTab, _page == Page.Loan, scale, CommonUiIcon.Borrow))
+                if (ParchmentUi.Tab(ref x, y, _loanTab, _page == Page.Loan, scale, CommonUiIcon.Borrow))
                     SelectPage(Page.Loan);
-                if (sp.Tab(ref x, y, _movesTab, _page == Page.Movements, scale, CommonUiIcon.Calendar))
+                if (ParchmentUi.Tab(ref x, y, _movesTab, _page == Page.Movements, scale, CommonUiIcon.Calendar))
                     SelectPage(Page.Movements);
-                y += sp.Px(25f, scale) - sp.Line(scale);
-                float actionTop = sp.Px(40f, scale);
-                Rect field = sp.Panel(new Rect(r.x, y,
+                y += ParchmentUi.Px(25f, scale) - ParchmentUi.Line(scale);
+                float actionTop = ParchmentUi.Px(40f, scale);
+                Rect field = ParchmentUi.Panel(new Rect(r.x, y,
                     r.width, r.yMax - actionTop - y), scale);
-                Rect sheet = sp.Sheet(field, scale);
+                Rect sheet = ParchmentUi.Sheet(field, scale);
                 if (_page == Page.Account)
                     DrawAccount(sheet, scale);
                 else if (_page == Page.Loan)
@@ -414,9 +414,9 @@ namespace PRIRONOR.Trade.Bank
                 else
                     DrawMovements(sheet, scale);
 
-                float actions = r.yMax - sp.Px(26f, scale);
+                float actions = r.yMax - ParchmentUi.Px(26f, scale);
                 float closeRight = r.xMax;
-                if (sp.ButtonRight(ref closeRight, actions, _close, scale, CommonUiIcon.Close))
+                if (ParchmentUi.ButtonRight(ref closeRight, actions, _close, scale, CommonUiIcon.Close))
                 {
                     Close(FocusCloseReason.UserDismissed);
                     // Close has already cleared the player, so the rest of the frame is skipped.
@@ -426,15 +426,15 @@ namespace PRIRONOR.Trade.Bank
                     : _isOverdue ? _overdue : "";
                 if (note.Length > 0)
                 {
-                    float icon = sp.Px(18f, scale);
+                    float icon = ParchmentUi.Px(18f, scale);
                     // The overdue note is recognised by comparing it with the overdue text, so it
                     // gets the warning style even though it is not an error message.
                     bool warning = _messageIsError || note == _overdue;
-                    CommonUiIcons.Draw(new Rect(r.x, actions + sp.Px(4f, scale),
+                    CommonUiIcons.Draw(new Rect(r.x, actions + ParchmentUi.Px(4f, scale),
                         icon, icon), warning ? CommonUiIcon.Warning : CommonUiIcon.Success);
-                    sp.Write(new Rect(r.x + icon + sp.Px(6f, scale), actions,
-                        closeRight - r.x - icon, sp.Px(26f, scale)),
-                        note, warning ? so.WoodSoft : so.Wood, scale,
+                    ParchmentUi.Write(new Rect(r.x + icon + ParchmentUi.Px(6f, scale), actions,
+                        closeRight - r.x - icon, ParchmentUi.Px(26f, scale)),
+                        note, warning ? ParchmentText.WoodSoft : ParchmentText.Wood, scale,
                         TextAnchor.MiddleLeft, true);
                 }
             }
@@ -461,64 +461,64 @@ namespace PRIRONOR.Trade.Bank
         // Section 1: account balance + purse, amount row, deposit/withdraw.
         private void DrawAccount(Rect sheet, float s)
         {
-            float gap = sp.Px(12f, s), boxHeight = sp.Px(72f, s);
+            float gap = ParchmentUi.Px(12f, s), boxHeight = ParchmentUi.Px(72f, s);
             float box = (sheet.width - gap) / 2f;
             float y = sheet.y;
-            Box(new Rect(sheet.x, y, box, boxHeight), _purse, _coinsText, CommonUiIcon.Backpack, sn.RewardFill, s);
-            Box(new Rect(sheet.x + box + gap, y, box, boxHeight), _account, _balanceText, CommonUiIcon.Coins, sn.ChipGold, s);
+            Box(new Rect(sheet.x, y, box, boxHeight), _purse, _coinsText, CommonUiIcon.Backpack, ParchmentPalette.RewardFill, s);
+            Box(new Rect(sheet.x + box + gap, y, box, boxHeight), _account, _balanceText, CommonUiIcon.Coins, ParchmentPalette.ChipGold, s);
             y += boxHeight + gap;
             y = AmountRow(sheet, y, s, _allPurse, _coins, _allAccount, _balance);
-            float buttonH = sp.Px(32f, s);
-            if (sp.Button(new Rect(sheet.x, y, box, buttonH), _deposit, s, CommonUiIcon.Deposit))
+            float buttonH = ParchmentUi.Px(32f, s);
+            if (ParchmentUi.Button(new Rect(sheet.x, y, box, buttonH), _deposit, s, CommonUiIcon.Deposit))
                 Operate(true);
-            if (sp.Button(new Rect(sheet.x + box + gap, y, box, buttonH), _withdraw, s, CommonUiIcon.Withdraw))
+            if (ParchmentUi.Button(new Rect(sheet.x + box + gap, y, box, buttonH), _withdraw, s, CommonUiIcon.Withdraw))
                 Operate(false);
             y += buttonH + gap;
-            sp.Write(new Rect(sheet.x, y, sheet.width, sheet.yMax - y), _description, so.Soft, s, TextAnchor.UpperLeft, true);
+            ParchmentUi.Write(new Rect(sheet.x, y, sheet.width, sheet.yMax - y), _description, ParchmentText.Soft, s, TextAnchor.UpperLeft, true);
         }
 
         // Loan section: the three terms always; while a debt is open, its state
         // and the repay form instead (one loan per account, so no second borrow).
         private void DrawLoan(Rect sheet, float s)
         {
-            float gap = sp.Px(12f, s);
+            float gap = ParchmentUi.Px(12f, s);
             float y = sheet.y;
             if (_debt > 0)
             {
-                float box = (sheet.width - gap) / 2f, boxH = sp.Px(72f, s);
+                float box = (sheet.width - gap) / 2f, boxH = ParchmentUi.Px(72f, s);
                 Box(new Rect(sheet.x, y, box, boxH), _debtLabel, _debtText, CommonUiIcon.Repay,
-                    _isOverdue ? sn.ChipRed : sn.RewardFill, s);
-                Box(new Rect(sheet.x + box + gap, y, box, boxH), _purse, _coinsText, CommonUiIcon.Backpack, sn.RewardFill, s);
+                    _isOverdue ? ParchmentPalette.ChipRed : ParchmentPalette.RewardFill, s);
+                Box(new Rect(sheet.x + box + gap, y, box, boxH), _purse, _coinsText, CommonUiIcon.Backpack, ParchmentPalette.RewardFill, s);
                 y += boxH + gap;
-                CommonUiIcons.Draw(new Rect(sheet.x, y, sp.Px(18f, s), sp.Px(18f, s)), CommonUiIcon.Calendar);
-                sp.Write(new Rect(sheet.x + sp.Px(24f, s), y, sheet.width, sp.Px(18f, s)), _dueText, _isOverdue ? so.Warning : so.Sheet, s);
-                y += sp.Px(24f, s);
+                CommonUiIcons.Draw(new Rect(sheet.x, y, ParchmentUi.Px(18f, s), ParchmentUi.Px(18f, s)), CommonUiIcon.Calendar);
+                ParchmentUi.Write(new Rect(sheet.x + ParchmentUi.Px(24f, s), y, sheet.width, ParchmentUi.Px(18f, s)), _dueText, _isOverdue ? ParchmentText.Warning : ParchmentText.Sheet, s);
+                y += ParchmentUi.Px(24f, s);
                 // The progress bar is the repaid fraction of principal plus interest. It is
                 // guarded against division by zero when no loan total is known.
-                sp.Bar(new Rect(sheet.x, y, sheet.width, sp.Px(10f, s)), _loanTotal > 0 ? (float)_loanRepaid / _loanTotal : 0f, s);
-                y += sp.Px(20f, s);
+                ParchmentUi.Bar(new Rect(sheet.x, y, sheet.width, ParchmentUi.Px(10f, s)), _loanTotal > 0 ? (float)_loanRepaid / _loanTotal : 0f, s);
+                y += ParchmentUi.Px(20f, s);
                 y = AmountRow(sheet, y, s);
-                float buttonH = sp.Px(32f, s);
+                float buttonH = ParchmentUi.Px(32f, s);
                 // Text that does not parse does nothing here. "0" parses and reaches Repay, which
                 // reports it as invalid.
-                if (sp.Button(new Rect(sheet.x, y, box, buttonH), _repay, s, CommonUiIcon.Repay)
+                if (ParchmentUi.Button(new Rect(sheet.x, y, box, buttonH), _repay, s, CommonUiIcon.Repay)
                     && int.TryParse(_amount, NumberStyles.None, CultureInfo.InvariantCulture, out int repayAmount))
                     Repay(repayAmount);
-                if (sp.Button(new Rect(sheet.x + box + gap, y, box, buttonH), _repayAll, s, CommonUiIcon.Coins))
+                if (ParchmentUi.Button(new Rect(sheet.x + box + gap, y, box, buttonH), _repayAll, s, CommonUiIcon.Coins))
                     Repay(Math.Min(_debt, _coins));
                 return;
             }
 
-            float termW = (sheet.width - gap * 2f) / 3f, termH = sp.Px(62f, s);
+            float termW = (sheet.width - gap * 2f) / 3f, termH = ParchmentUi.Px(62f, s);
             Term(new Rect(sheet.x, y, termW, termH), _termMax, _termMaxValue, s);
             Term(new Rect(sheet.x + termW + gap, y, termW, termH), _termDays, _termDaysValue, s);
             Term(new Rect(sheet.x + (termW + gap) * 2f, y, termW, termH), _termInterest, _termInterestValue, s);
             y += termH + gap;
-            float warnIcon = sp.Px(18f, s);
+            float warnIcon = ParchmentUi.Px(18f, s);
             CommonUiIcons.Draw(new Rect(sheet.x, y, warnIcon, warnIcon), CommonUiIcon.Warning);
-            float warnH = sp.Height(_loanWarning, so.Warning, s, sheet.width - warnIcon - sp.Px(6f, s));
-            sp.Write(new Rect(sheet.x + warnIcon + sp.Px(6f, s), y,
-                sheet.width - warnIcon - sp.Px(6f, s), warnH), _loanWarning, so.Warning, s,
+            float warnH = ParchmentUi.Height(_loanWarning, ParchmentText.Warning, s, sheet.width - warnIcon - ParchmentUi.Px(6f, s));
+            ParchmentUi.Write(new Rect(sheet.x + warnIcon + ParchmentUi.Px(6f, s), y,
+                sheet.width - warnIcon - ParchmentUi.Px(6f, s), warnH), _loanWarning, ParchmentText.Warning, s,
                 TextAnchor.UpperLeft, true);
             y += warnH + gap;
 
@@ -526,32 +526,32 @@ namespace PRIRONOR.Trade.Bank
             // borrow button.
             if (_confirmAmount > 0)
             {
-                float panelH = sp.Px(84f, s);
+                float panelH = ParchmentUi.Px(84f, s);
                 Rect panel = new Rect(sheet.x, y, sheet.width, panelH);
-                sp.Box(panel, sn.ChipRed, sn.ChipRedRim, sp.Line(s) * 2f, sp.Px(3f, s));
-                sp.Write(new Rect(panel.x + gap, panel.y + sp.Px(6f, s),
-                    panel.width - gap * 2f, sp.Px(40f, s)),
-                    _confirmText, so.Sheet, s, TextAnchor.UpperLeft, true);
-                float actionH = sp.Px(26f, s);
+                ParchmentUi.Box(panel, ParchmentPalette.ChipRed, ParchmentPalette.ChipRedRim, ParchmentUi.Line(s) * 2f, ParchmentUi.Px(3f, s));
+                ParchmentUi.Write(new Rect(panel.x + gap, panel.y + ParchmentUi.Px(6f, s),
+                    panel.width - gap * 2f, ParchmentUi.Px(40f, s)),
+                    _confirmText, ParchmentText.Sheet, s, TextAnchor.UpperLeft, true);
+                float actionH = ParchmentUi.Px(26f, s);
                 float actionW = (panel.width - gap * 3f) / 2f;
-                float actionY = panel.yMax - actionH - sp.Px(8f, s);
-                if (sp.Button(new Rect(panel.x + gap, actionY, actionW, actionH), _cancel, s, CommonUiIcon.Back))
+                float actionY = panel.yMax - actionH - ParchmentUi.Px(8f, s);
+                if (ParchmentUi.Button(new Rect(panel.x + gap, actionY, actionW, actionH), _cancel, s, CommonUiIcon.Back))
                 {
                     _confirmAmount = 0;
                     Say("");
                 }
                 Rect confirmButton = new Rect(panel.x + gap * 2f + actionW, actionY, actionW, actionH);
-                sp.Box(sp.Grow(confirmButton, sp.Px(2f, s)),
-                    sn.Highlight, sn.Highlight, 0f, sp.Px(4f, s));
-                if (sp.Button(confirmButton, _confirm, s, CommonUiIcon.Borrow))
+                ParchmentUi.Box(ParchmentUi.Grow(confirmButton, ParchmentUi.Px(2f, s)),
+                    ParchmentPalette.Highlight, ParchmentPalette.Highlight, 0f, ParchmentUi.Px(4f, s));
+                if (ParchmentUi.Button(confirmButton, _confirm, s, CommonUiIcon.Borrow))
                     ConfirmLoan();
                 return;
             }
 
             y = AmountRow(sheet, y, s);
-            float requestH = sp.Px(32f, s);
-            float requestW = Mathf.Min(sheet.width, sp.ButtonWidth(_borrow, s, CommonUiIcon.Borrow) + sp.Px(20f, s));
-            if (sp.Button(new Rect(sheet.x, y, requestW, requestH), _borrow, s, CommonUiIcon.Borrow))
+            float requestH = ParchmentUi.Px(32f, s);
+            float requestW = Mathf.Min(sheet.width, ParchmentUi.ButtonWidth(_borrow, s, CommonUiIcon.Borrow) + ParchmentUi.Px(20f, s));
+            if (ParchmentUi.Button(new Rect(sheet.x, y, requestW, requestH), _borrow, s, CommonUiIcon.Borrow))
                 AskLoan();
         }
 
@@ -559,24 +559,24 @@ namespace PRIRONOR.Trade.Bank
         // indexed row per movement, alternate rows shaded.
         private void DrawMovements(Rect sheet, float s)
         {
-            float headerH = sp.Px(26f, s), dayColumn = sp.Px(70f, s);
-            float trunk = sp.Px(110f, s), icon = sp.Px(18f, s);
+            float headerH = ParchmentUi.Px(26f, s), dayColumn = ParchmentUi.Px(70f, s);
+            float trunk = ParchmentUi.Px(110f, s), icon = ParchmentUi.Px(18f, s);
             float y = sheet.y;
-            sp.Write(new Rect(sheet.x, y, dayColumn, headerH), _colDay, so.Soft, s);
-            sp.Write(new Rect(sheet.x + dayColumn, y, sheet.width - dayColumn - trunk, headerH), _colMove, so.Soft, s);
-            sp.Write(new Rect(sheet.xMax - trunk, y, trunk, headerH), _colAmount, so.Soft, s, TextAnchor.MiddleRight);
+            ParchmentUi.Write(new Rect(sheet.x, y, dayColumn, headerH), _colDay, ParchmentText.Soft, s);
+            ParchmentUi.Write(new Rect(sheet.x + dayColumn, y, sheet.width - dayColumn - trunk, headerH), _colMove, ParchmentText.Soft, s);
+            ParchmentUi.Write(new Rect(sheet.xMax - trunk, y, trunk, headerH), _colAmount, ParchmentText.Soft, s, TextAnchor.MiddleRight);
             y += headerH;
-            sp.Fill(new Rect(sheet.x, y, sheet.width, sp.Line(s)), sn.Rule);
+            ParchmentUi.Fill(new Rect(sheet.x, y, sheet.width, ParchmentUi.Line(s)), ParchmentPalette.Rule);
             if (_moveCount == 0)
             {
-                sp.Write(new Rect(sheet.x, y + sp.Px(10f, s), sheet.width, sp.Px(40f, s)), _movesEmpty, so.Soft, s, TextAnchor.UpperLeft, true);
+                ParchmentUi.Write(new Rect(sheet.x, y + ParchmentUi.Px(10f, s), sheet.width, ParchmentUi.Px(40f, s)), _movesEmpty, ParchmentText.Soft, s, TextAnchor.UpperLeft, true);
                 return;
             }
-            Rect content = new Rect(sheet.x, y + sp.Px(2f, s), sheet.width, sheet.yMax - y - sp.Px(2f, s));
+            Rect content = new Rect(sheet.x, y + ParchmentUi.Px(2f, s), sheet.width, sheet.yMax - y - ParchmentUi.Px(2f, s));
             // Each row is one header height tall. When the rows exceed the visible height, 16 px
             // are reserved for the vertical scrollbar.
             float rows = _moveCount * headerH;
-            float rowWidth = content.width - (rows > content.height ? sp.Px(16f, s) : 0f);
+            float rowWidth = content.width - (rows > content.height ? ParchmentUi.Px(16f, s) : 0f);
             _movesScroll = GUI.BeginScrollView(content, _movesScroll,
                 new Rect(0f, 0f, rowWidth, Mathf.Max(content.height, rows)));
             for (int i = 0; i < _moveCount; i++)
@@ -584,11 +584,11 @@ namespace PRIRONOR.Trade.Bank
                 float rowY = i * headerH;
                 // Odd rows are shaded, so rows alternate starting with an unshaded first row.
                 if (i % 2 == 1)
-                    sp.Fill(new Rect(0f, rowY, rowWidth, headerH), new Color(0.71f, 0.57f, 0.34f, 0.13f));
-                sp.Write(new Rect(sp.Px(6f, s), rowY, dayColumn, headerH), _moveDay[i], so.Sheet, s);
+                    ParchmentUi.Fill(new Rect(0f, rowY, rowWidth, headerH), new Color(0.71f, 0.57f, 0.34f, 0.13f));
+                ParchmentUi.Write(new Rect(ParchmentUi.Px(6f, s), rowY, dayColumn, headerH), _moveDay[i], ParchmentText.Sheet, s);
                 CommonUiIcons.Draw(new Rect(dayColumn, rowY + (headerH - icon) / 2f, icon, icon), _moveIcon[i]);
-                sp.Write(new Rect(dayColumn + icon + sp.Px(6f, s), rowY, rowWidth - dayColumn - icon - trunk, headerH), _moveText[i], so.Sheet, s);
-                sp.Write(new Rect(rowWidth - trunk, rowY, trunk - sp.Px(6f, s), headerH), _moveAmount[i], _movePositive[i] ? so.Gain : so.Warning, s, TextAnchor.MiddleRight);
+                ParchmentUi.Write(new Rect(dayColumn + icon + ParchmentUi.Px(6f, s), rowY, rowWidth - dayColumn - icon - trunk, headerH), _moveText[i], ParchmentText.Sheet, s);
+                ParchmentUi.Write(new Rect(rowWidth - trunk, rowY, trunk - ParchmentUi.Px(6f, s), headerH), _moveAmount[i], _movePositive[i] ? ParchmentText.Gain : ParchmentText.Warning, s, TextAnchor.MiddleRight);
             }
             GUI.EndScrollView();
         }
@@ -598,13 +598,13 @@ namespace PRIRONOR.Trade.Bank
         private float AmountRow(Rect sheet, float y, float s, string firstLabel = null, int firstValue = 0,
             string secondLabel = null, int secondValue = 0)
         {
-            float h = sp.Px(26f, s), gap = sp.Px(8f, s);
-            float labelWidth = sp.Width(_quantity, so.Sheet, s);
-            sp.Write(new Rect(sheet.x, y, labelWidth + 2f, h), _quantity, so.Sheet, s, TextAnchor.MiddleLeft);
-            Rect field = new Rect(sheet.x + labelWidth + gap, y, sp.Px(120f, s), h);
+            float h = ParchmentUi.Px(26f, s), gap = ParchmentUi.Px(8f, s);
+            float labelWidth = ParchmentUi.Width(_quantity, ParchmentText.Sheet, s);
+            ParchmentUi.Write(new Rect(sheet.x, y, labelWidth + 2f, h), _quantity, ParchmentText.Sheet, s, TextAnchor.MiddleLeft);
+            Rect field = new Rect(sheet.x + labelWidth + gap, y, ParchmentUi.Px(120f, s), h);
             // A 9-character limit keeps any digit string below int.MaxValue. The largest is
             // 999,999,999, well under 2,147,483,647.
-            string edited = sp.WoodTextField(field, "PRIRONOR.Bank.Amount", _amount, 9, s);
+            string edited = ParchmentUi.WoodTextField(field, "PRIRONOR.Bank.Amount", _amount, 9, s);
             if (edited != _amount)
             {
                 _amount = edited;
@@ -616,38 +616,38 @@ namespace PRIRONOR.Trade.Bank
             float cursor = field.xMax + gap;
             if (firstLabel != null)
             {
-                float width = sp.ButtonWidth(firstLabel, s);
-                if (sp.Button(new Rect(cursor, y, width, h), firstLabel, s))
+                float width = ParchmentUi.ButtonWidth(firstLabel, s);
+                if (ParchmentUi.Button(new Rect(cursor, y, width, h), firstLabel, s))
                     _amount = firstValue.ToString(CultureInfo.InvariantCulture);
                 cursor += width + gap;
             }
             if (secondLabel != null)
             {
-                float width = sp.ButtonWidth(secondLabel, s);
-                if (sp.Button(new Rect(cursor, y, width, h), secondLabel, s))
+                float width = ParchmentUi.ButtonWidth(secondLabel, s);
+                if (ParchmentUi.Button(new Rect(cursor, y, width, h), secondLabel, s))
                     _amount = secondValue.ToString(CultureInfo.InvariantCulture);
             }
-            return y + h + sp.Px(12f, s);
+            return y + h + ParchmentUi.Px(12f, s);
         }
 
         private static void Box(Rect r, string label, string value, CommonUiIcon icon, Color fill, float s)
         {
-            sp.Box(r, fill, sn.SheetBorder, sp.Line(s), sp.Px(3f, s));
-            float pad = sp.Px(10f, s), coin = sp.Px(30f, s);
-            sp.Write(new Rect(r.x + pad, r.y + sp.Px(6f, s), r.width - pad * 2f, sp.Px(16f, s)), label, so.Soft, s);
-            CommonUiIcons.Draw(new Rect(r.x + pad, r.y + sp.Px(28f, s), coin, coin), icon);
-            sp.Write(new Rect(r.x + pad + coin + sp.Px(8f, s), r.y + sp.Px(24f, s),
-                r.width - coin - pad * 2f, sp.Px(38f, s)), value, so.Big, s);
+            ParchmentUi.Box(r, fill, ParchmentPalette.SheetBorder, ParchmentUi.Line(s), ParchmentUi.Px(3f, s));
+            float pad = ParchmentUi.Px(10f, s), coin = ParchmentUi.Px(30f, s);
+            ParchmentUi.Write(new Rect(r.x + pad, r.y + ParchmentUi.Px(6f, s), r.width - pad * 2f, ParchmentUi.Px(16f, s)), label, ParchmentText.Soft, s);
+            CommonUiIcons.Draw(new Rect(r.x + pad, r.y + ParchmentUi.Px(28f, s), coin, coin), icon);
+            ParchmentUi.Write(new Rect(r.x + pad + coin + ParchmentUi.Px(8f, s), r.y + ParchmentUi.Px(24f, s),
+                r.width - coin - pad * 2f, ParchmentUi.Px(38f, s)), value, ParchmentText.Big, s);
         }
 
         // One loan term: a figure over its label, boxed like every other pair.
         private static void Term(Rect r, string label, string value, float s)
         {
-            sp.Box(r, sn.RewardFill, sn.SheetBorder, sp.Line(s), sp.Px(3f, s));
-            sp.Write(new Rect(r.x, r.y + sp.Px(6f, s), r.width, sp.Px(28f, s)),
-                value, so.Figure, s, TextAnchor.MiddleCenter);
-            sp.Write(new Rect(r.x, r.y + sp.Px(36f, s), r.width, sp.Px(18f, s)),
-                label, so.Soft, s, TextAnchor.MiddleCenter);
+            ParchmentUi.Box(r, ParchmentPalette.RewardFill, ParchmentPalette.SheetBorder, ParchmentUi.Line(s), ParchmentUi.Px(3f, s));
+            ParchmentUi.Write(new Rect(r.x, r.y + ParchmentUi.Px(6f, s), r.width, ParchmentUi.Px(28f, s)),
+                value, ParchmentText.Figure, s, TextAnchor.MiddleCenter);
+            ParchmentUi.Write(new Rect(r.x, r.y + ParchmentUi.Px(36f, s), r.width, ParchmentUi.Px(18f, s)),
+                label, ParchmentText.Soft, s, TextAnchor.MiddleCenter);
         }
     }
 }

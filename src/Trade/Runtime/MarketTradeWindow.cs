@@ -6,6 +6,7 @@ using PRIRONOR.Foundation.Kernel;
 using PRIRONOR.Foundation.Public.Focus;
 using PRIRONOR.Foundation.Public.Icons;
 using PRIRONOR.Shared;
+using PRIRONOR.Shared.UI;
 using PRIRONOR.Trade.Kernel;
 using PRIRONOR.Trade.Localization;
 using PRIRONOR.Trade.Market;
@@ -631,28 +632,28 @@ namespace PRIRONOR.Trade.Runtime
             {
                 GUI.depth = -50;
 
-                float w = sp.Px(MockWidth, 1f);
-                float h = sp.Px(MockHeight, 1f);
-                float ui = sp.Scale(w, h);
-                Rect window = sp.Window(sp.Centered(w, h, ui), ui);
-                float y = window.y + sp.Header(window, ui, _icon, _titleText,
+                float w = ParchmentUi.Px(MockWidth, 1f);
+                float h = ParchmentUi.Px(MockHeight, 1f);
+                float ui = ParchmentUi.Scale(w, h);
+                Rect window = ParchmentUi.Window(ParchmentUi.Centered(w, h, ui), ui);
+                float y = window.y + ParchmentUi.Header(window, ui, _icon, _titleText,
                     _hasSnapshot ? _orderText : _stateText);
 
                 DrawBalances(window, ref y, ui);
 
-                float x = window.x + sp.Px(6f, ui);
-                if (sp.Tab(ref x, y, _buyTabText, _tradeMode == 0, ui,
+                float x = window.x + ParchmentUi.Px(6f, ui);
+                if (ParchmentUi.Tab(ref x, y, _buyTabText, _tradeMode == 0, ui,
                     PRIRONOR.Foundation.Public.Icons.CommonUiIcon.Buy) && _tradeMode != 0) SetMode(0);
-                if (sp.Tab(ref x, y, _sellTabText, _tradeMode == 1, ui,
+                if (ParchmentUi.Tab(ref x, y, _sellTabText, _tradeMode == 1, ui,
                     PRIRONOR.Foundation.Public.Icons.CommonUiIcon.Sell) && _tradeMode != 1) SetMode(1);
-                y += sp.Px(25f, ui) - sp.Line(ui);
+                y += ParchmentUi.Px(25f, ui) - ParchmentUi.Line(ui);
 
-                float footerHeight = sp.Px(56f, ui);
+                float footerHeight = ParchmentUi.Px(56f, ui);
                 Rect frame = new Rect(window.x, y, window.width,
                     window.yMax - footerHeight - y);
-                Rect body = sp.Panel(frame, ui);
-                Rect listFrame = new Rect(body.x, body.y, sp.Px(ListWidth, ui), body.height);
-                float gap = sp.Px(10f, ui);
+                Rect body = ParchmentUi.Panel(frame, ui);
+                Rect listFrame = new Rect(body.x, body.y, ParchmentUi.Px(ListWidth, ui), body.height);
+                float gap = ParchmentUi.Px(10f, ui);
                 Rect sheetFrame = new Rect(listFrame.xMax + gap, body.y,
                     body.xMax - listFrame.xMax - gap, body.height);
 
@@ -682,9 +683,9 @@ namespace PRIRONOR.Trade.Runtime
 
         private void DrawList(Rect frame, float s, Event current)
         {
-            Rect list = sp.List(frame, s);
+            Rect list = ParchmentUi.List(frame, s);
             List<DisplayStockEntry> entries = CurrentEntries;
-            float row = sp.Px(25f, s);
+            float row = ParchmentUi.Px(25f, s);
             float contentHeight = entries.Count * row;
             float maxScroll = Mathf.Max(0f, contentHeight - list.height);
             // Mouse wheel lives here, the only element in list space.
@@ -701,7 +702,7 @@ namespace PRIRONOR.Trade.Runtime
             {
                 string message = !_hasSnapshot ? _stateText :
                     _tradeMode == 0 ? _emptyText : _emptySaleText;
-                sp.Write(list, message, so.WoodSoft, s, TextAnchor.MiddleCenter, true);
+                ParchmentUi.Write(list, message, ParchmentText.WoodSoft, s, TextAnchor.MiddleCenter, true);
                 return;
             }
             GUI.BeginGroup(list);
@@ -717,7 +718,7 @@ namespace PRIRONOR.Trade.Runtime
                 }
                 DisplayStockEntry entry = entries[index];
                 bool sold = entry.MaximumQuantity <= 0;
-                if (sp.Row(rowFrame, s, entry.DisplayName, entry.PriceText, index == _selected, sold, entry.Icon))
+                if (ParchmentUi.Row(rowFrame, s, entry.DisplayName, entry.PriceText, index == _selected, sold, entry.Icon))
                 {
                     // Selecting a different row resets the quantity to 1, so a large amount is not
                     // carried over to an item with a different limit.
@@ -730,26 +731,26 @@ namespace PRIRONOR.Trade.Runtime
 
         private void DrawSheet(Rect frame, float s)
         {
-            Rect sheet = sp.Sheet(frame, s);
+            Rect sheet = ParchmentUi.Sheet(frame, s);
             List<DisplayStockEntry> entries = CurrentEntries;
             if (_selected < 0 || _selected >= entries.Count)
             {
                 return;
             }
             DisplayStockEntry entry = entries[_selected];
-            float buttonHeight = sp.Px(26f, s);
-            float detailHeight = Mathf.Max(0f, sheet.height - sp.Px(116f, s));
+            float buttonHeight = ParchmentUi.Px(26f, s);
+            float detailHeight = Mathf.Max(0f, sheet.height - ParchmentUi.Px(116f, s));
             Rect details = new Rect(sheet.x, sheet.y, sheet.width, detailHeight);
             GUI.BeginGroup(details);
             Rect canvas = new Rect(0f, 0f, details.width, details.height);
             float innerY = 0f;
-            sp.SheetTitle(ref innerY, canvas, entry.DisplayName, entry.SubText, s);
-            sp.Paragraph(ref innerY, canvas, entry.Description, so.Soft, s);
+            ParchmentUi.SheetTitle(ref innerY, canvas, entry.DisplayName, entry.SubText, s);
+            ParchmentUi.Paragraph(ref innerY, canvas, entry.Description, ParchmentText.Soft, s);
             GUI.EndGroup();
             float wideY = details.yMax;
             if (entry.UnitPrice > 0)
             {
-                sp.GoldField(ref wideY, sheet,
+                ParchmentUi.GoldField(ref wideY, sheet,
                     _tradeMode == 0 ? _unitPriceText : _salePriceText,
                     entry.UnitPrice, s);
             }
@@ -759,28 +760,28 @@ namespace PRIRONOR.Trade.Runtime
             }
 
             float quantityY = wideY;
-            float quantityWidth = sp.Width(_quantityText, so.Sheet, s);
-            sp.Write(new Rect(sheet.x, quantityY, quantityWidth + 2f, buttonHeight),
-                _quantityText, so.Sheet, s, TextAnchor.MiddleLeft, false);
-            _quantity = sp.Quantity(new Rect(sheet.x + quantityWidth + sp.Px(8f, s), quantityY,
-                sp.Px(96f, s), buttonHeight), _quantity, entry.MaximumQuantity, s);
-            quantityY += buttonHeight + sp.Px(6f, s);
+            float quantityWidth = ParchmentUi.Width(_quantityText, ParchmentText.Sheet, s);
+            ParchmentUi.Write(new Rect(sheet.x, quantityY, quantityWidth + 2f, buttonHeight),
+                _quantityText, ParchmentText.Sheet, s, TextAnchor.MiddleLeft, false);
+            _quantity = ParchmentUi.Quantity(new Rect(sheet.x + quantityWidth + ParchmentUi.Px(8f, s), quantityY,
+                ParchmentUi.Px(96f, s), buttonHeight), _quantity, entry.MaximumQuantity, s);
+            quantityY += buttonHeight + ParchmentUi.Px(6f, s);
             int total;
             if (TryGetTotal(entry, _quantity, out total))
             {
-                Rect line = new Rect(sheet.x, quantityY, sheet.width, sp.Px(38f, s));
-                sp.Fill(line, sn.RewardFill);
-                float accent = sp.Px(8f, s);
+                Rect line = new Rect(sheet.x, quantityY, sheet.width, ParchmentUi.Px(38f, s));
+                ParchmentUi.Fill(line, ParchmentPalette.RewardFill);
+                float accent = ParchmentUi.Px(8f, s);
                 line.xMin += accent;
                 line.xMax -= accent;
-                quantityY += sp.Px(6f, s);
-                sp.GoldField(ref quantityY, line, _totalText, total, s, so.Figure);
+                quantityY += ParchmentUi.Px(6f, s);
+                ParchmentUi.GoldField(ref quantityY, line, _totalText, total, s, ParchmentText.Figure);
             }
         }
 
         private void DrawFooter(Rect footer, float s)
         {
-            float footerHeight = sp.Px(26f, s);
+            float footerHeight = ParchmentUi.Px(26f, s);
             float right = footer.xMax;
             float y = footer.y;
             List<DisplayStockEntry> entries = CurrentEntries;
@@ -790,20 +791,20 @@ namespace PRIRONOR.Trade.Runtime
             if (_tradeMode == 1 && entry != null)
             {
                 bool used = _haggledItems.Contains(entry.ItemId);
-                float chipWidth = sp.Width(used ? _haggleUsedText : _haggleAvailableText, so.SheetSmall, s) + sp.Px(16f, s);
-                sp.Chip(footer.x + chipWidth / 2f, y, used ? _haggleUsedText : _haggleAvailableText,
-                    used ? sn.ChipGrey : sn.ChipGold, used ? sn.ChipGreyRim : sn.ChipGoldRim, s);
+                float chipWidth = ParchmentUi.Width(used ? _haggleUsedText : _haggleAvailableText, ParchmentText.SheetSmall, s) + ParchmentUi.Px(16f, s);
+                ParchmentUi.Chip(footer.x + chipWidth / 2f, y, used ? _haggleUsedText : _haggleAvailableText,
+                    used ? ParchmentPalette.ChipGrey : ParchmentPalette.ChipGold, used ? ParchmentPalette.ChipGreyRim : ParchmentPalette.ChipGoldRim, s);
             }
 
             bool enabled = GUI.enabled;
             // Submit stays disabled after a successful send until a snapshot rebuilds the row.
             // This blocks duplicate sends of the same trade.
             GUI.enabled = enabled && entry != null && entry.MaximumQuantity > 0 && !entry.HasSubmitted;
-            bool submit = sp.ButtonRight(ref right, y, _tradeMode == 0 ? _buyText : _sellText, s,
+            bool submit = ParchmentUi.ButtonRight(ref right, y, _tradeMode == 0 ? _buyText : _sellText, s,
                 _tradeMode == 0 ? PRIRONOR.Foundation.Public.Icons.CommonUiIcon.Buy : PRIRONOR.Foundation.Public.Icons.CommonUiIcon.Sell);
             if (_tradeMode == 1 && entry != null && entry.MaximumQuantity > 0 &&
                 !_haggledItems.Contains(entry.ItemId) &&
-                sp.ButtonRight(ref right, y, _haggleText, s, PRIRONOR.Foundation.Public.Icons.CommonUiIcon.Hire))
+                ParchmentUi.ButtonRight(ref right, y, _haggleText, s, PRIRONOR.Foundation.Public.Icons.CommonUiIcon.Hire))
             {
                 PerformHaggle(entry);
             }
@@ -816,37 +817,37 @@ namespace PRIRONOR.Trade.Runtime
                 entry.HasSubmitted = SubmitTrade(entry);
             }
 
-            Rect hint = new Rect(footer.x, y + footerHeight + sp.Px(6f, s), footer.width, sp.Px(16f, s));
+            Rect hint = new Rect(footer.x, y + footerHeight + ParchmentUi.Px(6f, s), footer.width, ParchmentUi.Px(16f, s));
             // This compares references to the cached strings. Any other state text, such as a
             // trade result or haggle message, counts as transient and replaces the hint.
             bool transient = _hasSnapshot && !ReferenceEquals(_stateText, _loadedText) && !ReferenceEquals(_stateText, _emptyText);
-            sp.Write(hint, transient ? _stateText : _hintText,
-                transient ? so.Wood : so.Footer, s, TextAnchor.MiddleCenter);
+            ParchmentUi.Write(hint, transient ? _stateText : _hintText,
+                transient ? ParchmentText.Wood : ParchmentText.Footer, s, TextAnchor.MiddleCenter);
         }
 
         /// <summary>
         /// Returns the total drawn width, which is the label width plus a 4 px gap plus the figure
         /// width.
         /// </summary>
-        private static float GoldLabel(Rect r, float s, string label, int gold, so style)
+        private static float GoldLabel(Rect r, float s, string label, int gold, ParchmentText style)
         {
-            float w = sp.Width(label, style, s);
-            sp.Write(new Rect(r.x, r.y, w + 2f, r.height), label, style, s, TextAnchor.MiddleLeft);
-            float figW = sp.Gold(new Rect(r.x + w + sp.Px(4f, s), r.y, 0f, r.height),
+            float w = ParchmentUi.Width(label, style, s);
+            ParchmentUi.Write(new Rect(r.x, r.y, w + 2f, r.height), label, style, s, TextAnchor.MiddleLeft);
+            float figW = ParchmentUi.Gold(new Rect(r.x + w + ParchmentUi.Px(4f, s), r.y, 0f, r.height),
                 gold, style, s, TextAnchor.MiddleLeft);
-            return w + sp.Px(4f, s) + figW;
+            return w + ParchmentUi.Px(4f, s) + figW;
         }
 
         private void DrawBalances(Rect content, ref float y, float s)
         {
-            float h = sp.Px(26f, s);
-            GoldLabel(new Rect(content.x, y, 0f, h), s, _yourCoinsText, _playerCoins, so.Wood);
+            float h = ParchmentUi.Px(26f, s);
+            GoldLabel(new Rect(content.x, y, 0f, h), s, _yourCoinsText, _playerCoins, ParchmentText.Wood);
             if (_hasSnapshot)
             {
                 GoldLabel(new Rect(content.center.x, y, 0f, h),
-                    s, _storeFundsText, _storeCash, so.WoodSoft);
+                    s, _storeFundsText, _storeCash, ParchmentText.WoodSoft);
             }
-            y += h + sp.Px(6f, s);
+            y += h + ParchmentUi.Px(6f, s);
         }
 
         /// <summary>
