@@ -1466,7 +1466,7 @@ namespace PRIRONOR.Journal.UI
                 else
                 {
                     if (!packs.TryGetCastMode(card.ActionId, out name, out _)) continue;
-                    icon = CastModeIcons.GetModeIconId(card.ActionId, (Foundation.Public.Actions.ActionCastKind)(card.Usage != null ? (int)card.Usage.CastKind : (int)Foundation.Public.Actions.ActionCastKind.Item));
+                    icon = CastModeIcons.GetModeIconId(card.ActionId, card.Usage != null ? card.Usage.CastKind : ActionCastKind.Item);
                     active = true;
                 }
                 Rect cell = new Rect(row.x + i % columns * (cellWidth + 6f * s), cells + i / columns * (cellHeight + 6f * s), cellWidth, cellHeight);
