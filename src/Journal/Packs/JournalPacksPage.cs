@@ -818,7 +818,7 @@ internal sealed class JournalPacksPage
     {
         if( _currentPacks == null )
             return -1;
-        for( int i = 0; i < 8; i++ )
+        for( int i = 0; i < Slots; i++ )
             if( string.Equals( EffectiveAction( _currentPacks, i ), actionId,
                     System.StringComparison.Ordinal ) )
                 return i;
@@ -1269,7 +1269,7 @@ internal sealed class JournalPacksPage
         if( ev.rawType != EventType.MouseUp || ev.button != 0 )
             return;
         JournalPackDrop drop = JournalPackDropRules.Resolve( _dragActive,
-            _dragSourceSlot, hoveredSlot, _removeDropArea.Contains( ev.mousePosition ), 8 );
+            _dragSourceSlot, hoveredSlot, _removeDropArea.Contains( ev.mousePosition ), Slots );
         if( drop == JournalPackDrop.Assign || drop == JournalPackDrop.Swap )
         {
             // Swap case: the target's current action is read before either write, because writing
@@ -1306,9 +1306,8 @@ internal sealed class JournalPacksPage
         if( !packs.IsActionKnown( actionId ) )
             return;
         // Clears any other slot in the current pack that already shows this action, so the same
-        // action never occupies two slots at once. The slot count here is a literal 8 that matches
-        // Slots.
-        for( int i = 0; i < 8; i++ )
+        // action never occupies two slots at once.
+        for( int i = 0; i < Slots; i++ )
             if( i != slot && string.Equals( EffectiveAction( packs, i ), actionId,
                     System.StringComparison.Ordinal ) )
                 packs.SetSlotAssignment( _selectedLoadoutId, _selectedPack, i,

@@ -92,7 +92,7 @@ namespace PRIRONOR.Monsters.Tactics
             data.Set(KindKey, (int)next);
             // Cooldowns are stored as absolute ticks on the shared clock, 22 s for bark and 18 s
             // for roots, so they survive ownership changes.
-            data.Set(next == ShamanPower.Bark ? BarkReady : RootsReady, clock + (long)((next == ShamanPower.Bark ? 22f : 18f) * TimeSpan.TicksPerSecond));
+            data.Set(next == ShamanPower.Bark ? BarkReady : RootsReady, clock + (long)((next == ShamanPower.Bark ? ShamanPowerRules.BarkCooldown : ShamanPowerRules.RootCooldown) * TimeSpan.TicksPerSecond));
             // Started is written last; receivers check it against the window, and Cancel zeroes
             // it.
             data.Set(StartedKey, clock);
@@ -106,7 +106,7 @@ namespace PRIRONOR.Monsters.Tactics
         {
             // Starting best at 144 limits picks to the same 12 m radius the gather uses.
             Character found = null; float best = 144f;
-            PRIRONOR.Foundation.Public.Npc.NpcNeighborhood.Gather(self.transform.position, 12f, AllyScan);
+            PRIRONOR.Foundation.Public.Npc.NpcNeighborhood.Gather(self.transform.position, ShamanPowerRules.Range, AllyScan);
             for (int i = 0; i < AllyScan.Count; ++i)
             {
                 Character candidate = AllyScan[i];
