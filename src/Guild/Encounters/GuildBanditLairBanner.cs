@@ -145,10 +145,9 @@ namespace PRIRONOR.Guild.Encounters
 
         private void Occupy(ZDO zdo)
         {
-            // The value from GuildEncounterPower.Near gates the spawn and scales gear and loot,
-            // despite its name.
-            var dayLength = GuildEncounterPower.Near(transform.position);
-            if (!BanditEncounterRules.CanSpawn(dayLength)) return;
+            // The value from GuildEncounterPower.Near gates the spawn and scales gear and loot.
+            var power = GuildEncounterPower.Near(transform.position);
+            if (!BanditEncounterRules.CanSpawn(power)) return;
 
             var biome = GuildBanditRules.BiomeRank((int)WorldGenerator.instance.GetBiome(transform.position));
             // Biomes without a rank, such as ocean, are treated like rank 1.
@@ -163,7 +162,7 @@ namespace PRIRONOR.Guild.Encounters
             // the next check.
             if (warlord == null) return;
 
-            GuildBandit.Setup(warlord, GuildLairRules.WarlordGearRank(biome), 3, ZDOID.None, dayLength);
+            GuildBandit.Setup(warlord, GuildLairRules.WarlordGearRank(biome), 3, ZDOID.None, power);
             zdo.Set(WarlordKey, warlord.GetComponent<ZNetView>().GetZDO().m_uid);
 
             // Surviving troops are counted first, so a reoccupation only tops the band back up to
@@ -178,12 +177,12 @@ namespace PRIRONOR.Guild.Encounters
                     GuildBanditRules.MemberRank(biome, UnityEngine.Random.value),
                     GuildBanditRules.Level(false, UnityEngine.Random.value),
                     ZDOID.None,
-                    dayLength);
+                    power);
                 var squad = member.GetComponent<GuildBanditSquad>();
                 if (squad != null) squad.SetRole(GuildBanditSquadRules.MemberRole(i, troopCount));
             }
 
-            FillChest(zdo, BanditEncounterRules.Rank(biome, dayLength));
+            FillChest(zdo, BanditEncounterRules.Rank(biome, power));
             // Occupied is set last, after the warlord id is stored, so a lair whose spawn failed
             // is never marked occupied.
             zdo.Set(OccupiedKey, true);
