@@ -297,7 +297,7 @@ namespace PRIRONOR.Guild.Postings
             long player;
             if (t.Length < 2 || !long.TryParse(t[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out player) || player == 0) return;
             if (op == "snapshot") { SendSnapshot(sender); return; }
-            if (player != SenderPlayer(sender)) return;
+            if (player != PRIRONOR.Guild.Expeditions.Runtime.ExpeditionAuthority.PlayerOf(sender)) return;
             bool changed;
             switch (op)
             {
@@ -312,14 +312,6 @@ namespace PRIRONOR.Guild.Postings
                 default: return;
             }
             if (changed) Save(true);
-        }
-
-        private static long SenderPlayer(long sender)
-        {
-            if (sender == ZDOMan.GetSessionID()) return Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0;
-            ZNetPeer peer = ZNet.instance.GetPeer(sender);
-            ZDO zdo = peer != null && ZDOMan.instance != null ? ZDOMan.instance.GetZDO(peer.m_characterID) : null;
-            return zdo != null ? zdo.GetLong("playerID", 0L) : 0;
         }
 
         private static void Credit(long player, int gold)

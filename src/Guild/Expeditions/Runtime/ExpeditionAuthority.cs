@@ -662,7 +662,7 @@ namespace PRIRONOR.Guild.Expeditions.Runtime
             }
         }
 
-        private static long PlayerOf(long sender)
+        internal static long PlayerOf(long sender)
         {
             // On a hosting client, the sender is its own session, and the player is the local one.
             if (sender == ZDOMan.GetSessionID())
