@@ -153,7 +153,7 @@ namespace PRIRONOR.Magic.Execution.WorldParity
             Mesh mesh = spike ? _spike : _column;
             _filter.sharedMesh = mesh;
             _collider.sharedMesh = mesh;
-            // Only the owner writes the ZDO; other peers get the shape in Start.
+            // Only the owner writes the ZDO; other peers get the shape in Start and Update.
             if (_view != null && _view.IsValid() && _view.IsOwner())
             {
                 _view.GetZDO().Set(ScaleKey, scale);
@@ -189,16 +189,10 @@ namespace PRIRONOR.Magic.Execution.WorldParity
                 transform.position = position;
             }
             Vector3 scale = zdo.GetVec3(ScaleKey, transform.localScale);
-            if (transform.localScale != scale)
+            bool spike = zdo.GetBool(SpikeKey);
+            if (transform.localScale != scale || _filter.sharedMesh != (spike ? _spike : _column))
             {
-                transform.localScale = scale;
-                ScaleTexture(scale);
-            }
-            Mesh mesh = zdo.GetBool(SpikeKey) ? _spike : _column;
-            if (_filter != null && _filter.sharedMesh != mesh)
-            {
-                _filter.sharedMesh = mesh;
-                _collider.sharedMesh = mesh;
+                Write(scale, spike);
             }
         }
         private void Awake()
