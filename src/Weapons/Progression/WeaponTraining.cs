@@ -255,7 +255,9 @@ namespace PRIRONOR.Weapons.Progression
                 hit.m_damage.Modify(1.2f);
             }
 
-            int incomingHash = hit.m_statusEffectHash;
+            // The hash is captured before the counter or MartialPostureEffect.Compose may change it,
+            // so marker detection sees the incoming value.
+            int statusHash = hit.m_statusEffectHash;
             if (hit.m_skill != Skills.SkillType.Bows &&
                 hit.m_skill != Skills.SkillType.Crossbows &&
                 session.ConsumeCounter())
@@ -274,9 +276,6 @@ namespace PRIRONOR.Weapons.Progression
                 }
             }
 
-            // The hash is captured before the counter or MartialPostureEffect.Compose may change it,
-            // so marker detection sees the incoming value.
-            int statusHash = incomingHash;
             MartialPostureEffect.Compose(localPlayer, hit);
             // Hits tagged by technique runtimes get only the empowerment multiplier and return
             // early, with no mastery training or style bonuses.
