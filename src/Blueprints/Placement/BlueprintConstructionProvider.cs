@@ -18,9 +18,8 @@ namespace PRIRONOR.Blueprints.Placement
         private const string FingerprintKey = "mt_blueprint_fingerprint_v2";
         private const string ReadyKey = "mt_blueprint_ready_v2";
         private readonly List<ConstructionPiecePlacement> _calculated = new List<ConstructionPiecePlacement>(4000);
-        private readonly HashSet<string> _activeOperations = new HashSet<string>(StringComparer.Ordinal);
+        private readonly Dictionary<string, IEnumerator> _activeOperations = new Dictionary<string, IEnumerator>(StringComparer.Ordinal);
         private readonly List<ZDO> _nearby = new List<ZDO>(2048);
-        private readonly Dictionary<string, IEnumerator> _running = new Dictionary<string, IEnumerator>(StringComparer.Ordinal);
         private static readonly AccessTools.FieldRef<ZDOMan, Dictionary<ZDOID, ZDO>> WorldObjects = AccessTools.FieldRefAccess<ZDOMan, Dictionary<ZDOID, ZDO>>("m_objectsByID");
         private static readonly MethodInfo SetSignText = AccessTools.Method(typeof(Sign), "SetText", new[] { typeof(string) });
         private bool _stopping;
@@ -76,7 +75,7 @@ namespace PRIRONOR.Blueprints.Placement
             if (options == null || !ConstructionValidationRules.ValidOperationId(options.OperationId)) { reason = "blueprint_operation_invalid"; return false; }
             // At most 4 concurrent operations, and an operation id can't be queued twice while it
             // is running.
-            if (_activeOperations.Contains(options.OperationId) || _activeOperations.Count >= 4) { reason = "blueprint_busy"; return false; }
+            if (_activeOperations.ContainsKey(options.OperationId) || _activeOperations.Count >= 4) { reason = "blueprint_busy"; return false; }
             Func<bool> canContinue = options.CanContinue;
             if (!CanContinue(canContinue)) { reason = "blueprint_cancelled"; return false; }
             if (!TryPreparePlacement(blueprint, origin, yaw, options, out var plan, out reason)) return false;
@@ -99,10 +98,9 @@ namespace PRIRONOR.Blueprints.Placement
             // exist are not seen as a foreign base.
             if (!ValidateSite(plan, origin, options.OperationId, options.CreatorId, options.AllowCreatorStructures,
                 out reason)) return false;
-            _activeOperations.Add(options.OperationId);
             var routine = Place(plan, origin, yaw, options.OperationId, options.CreatorId, options.AllowCreatorStructures,
                 fingerprint, receipts, options.CanContinue, options.FillTerrain, options.BedrockPlatform, completed);
-            _running[options.OperationId] = routine;
+            _activeOperations[options.OperationId] = routine;
             StartCoroutine(routine);
             reason = string.Empty;
             return true;
@@ -149,7 +147,6 @@ namespace PRIRONOR.Blueprints.Placement
             finally
             {
                 _activeOperations.Remove(operationId);
-                _running.Remove(operationId);
                 Notify(completed, new ConstructionPlacementResult(success, reason, operationId, spawned.AsReadOnly(), -1));
             }
         }
@@ -371,8 +368,7 @@ namespace PRIRONOR.Blueprints.Placement
         {
             _stopping = true;
             StopAllCoroutines();
-            foreach (var routine in new List<IEnumerator>(_running.Values)) (routine as IDisposable)?.Dispose();
-            _running.Clear();
+            foreach (var routine in new List<IEnumerator>(_activeOperations.Values)) (routine as IDisposable)?.Dispose();
             _activeOperations.Clear();
         }
 
