@@ -366,8 +366,9 @@ internal sealed class KnifeVeilGhost : MonoBehaviour
         for (int i = Pool.Count; i < MaxActive; i++)
         {
             GameObject obj = new("MT_PhantomVeilGhost");
-            obj.SetActive(false);
             KnifeVeilGhost snapshot = obj.AddComponent<KnifeVeilGhost>();
+            // Added while active, so OnDestroy frees the copies of a snapshot that never plays.
+            obj.SetActive(false);
             snapshot._material = new Material(material) { hideFlags = HideFlags.DontSave };
             snapshot._sourceMaterial = material;
             snapshot._color = material.HasProperty("_Color") ? material.color : Color.white;

@@ -60,8 +60,10 @@ namespace PRIRONOR.Visuals
       for (int i = Pool.Count; i < MaxActive; ++i)
       {
         GameObject go = new GameObject("MT_PhantomVeilGhost");
-        go.SetActive(false);
         PhantomVeilGhost ghost = go.AddComponent<PhantomVeilGhost>();
+        // Added while active: Unity runs OnDestroy only for a component that has been awake, so a
+        // ghost that never plays still frees its copies.
+        go.SetActive(false);
         // Each ghost fades its own copy of the material; the shared source material is never
         // changed.
         ghost._material = new Material(material);

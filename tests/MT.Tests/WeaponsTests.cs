@@ -362,6 +362,9 @@ namespace MT.Tests
             ItemDrop.ItemData knife = Hold("KnifeFlint");
             _host.Run("key 1", "wait 0.2");
             Assert.True(Me.GetSEMan().HaveStatusEffect("PRIRONOR.Weapons.KnifeVeil".GetStableHashCode()));
+            // The veil's pool of afterimages is filled at once; one that never played frees its material copy with the pool.
+            var pool = (System.Collections.IList)System.Type.GetType("PRIRONOR.Visuals.PhantomVeilGhost, MT").GetField("Pool", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null);
+            var copy = (UnityEngine.Material)pool[0].GetType().GetField("_material", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(pool[0]);
             Character skeleton = Spawn("Skeleton");
             _host.Run("wait 2.5");
             Assert.Null(((MonsterAI)skeleton.GetBaseAI()).GetTargetCreature());
@@ -369,6 +372,11 @@ namespace MT.Tests
             Me.GetSEMan().RemoveStatusEffect("PRIRONOR.Weapons.KnifeVeil".GetStableHashCode());
             actions.Packs.ClearSlot("weapon.knives", 0, 0);
             Drop(knife);
+            var plugin = (UnityEngine.MonoBehaviour)BepInEx.Bootstrap.Chainloader.PluginInfos["elriren.mt.weapons"].Instance;
+            plugin.enabled = false;
+            plugin.enabled = true;
+            _host.Run("wait 0.1");
+            Assert.True(copy == null);
         }
 
         [Fact]
